@@ -1,0 +1,29 @@
+using System;
+using Cysharp.Threading.Tasks;
+using cpCommon;
+using DG.Tweening;
+using FancyScrollView;
+using SuperScrollView;
+using UnityEngine;
+using UnityEngine.UI;
+using Utility.Spine;
+using Utility;
+using UnityEngine.U2D;
+using DG.Tweening.Core.Easing;
+using HttpProtocol;
+using Object = UnityEngine.Object;
+using UnityEngine.Rendering;
+using Spine.Unity;
+using Random = UnityEngine.Random;
+using Utility.Base;
+
+
+/// <summary>
+/// The click callback and selected index are shared by the cells. The index starts at -1, not at
+/// the first cell.
+/// </summary>
+public class Context
+{
+	public Action<int> OnCellClicked;
+	public int SelectedIndex = -1;
+}

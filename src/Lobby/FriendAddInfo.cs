@@ -1,0 +1,16 @@
+using System;
+
+namespace Lobby
+{
+    [Serializable]
+    public class FriendAddInfo
+    {
+        public int e;
+        public string s;
+        public bool IsOk;
+        /// <summary>
+        /// Defaults to "" so a reply without ErrString counts as no error.
+        /// </summary>
+        public string ErrString = "";
+    }
+}

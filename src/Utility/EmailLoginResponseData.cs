@@ -1,0 +1,24 @@
+using System;
+
+namespace Utility
+{
+    /// <summary>
+    /// EmailLoginResponseData
+    /// </summary>
+    [Serializable]
+    public class EmailLoginResponseData : ResponseData
+    {
+        /// <summary>
+        /// 錯誤代號
+        /// </summary>
+        public int e;
+        /// <summary>
+        /// 快速登入碼
+        /// </summary>
+        public string QuicklyToken;
+        /// <summary>
+        /// 鎖定碼
+        /// </summary>
+        public string WsToken;
+    }
+}

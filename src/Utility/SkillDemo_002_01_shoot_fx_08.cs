@@ -1,0 +1,152 @@
+using UnityEngine;
+using Spine;
+using Spine.Unity;
+using Cysharp.Threading.Tasks;
+
+namespace Utility
+{
+    /// <summary>
+    /// Single-stage effect: plays the animation named layer_target once on track 0, then hides the
+    /// canvas when it completes.
+    /// </summary>
+    public class SkillDemo_002_01_shoot_fx_08 : SkillDemoSkillBase, SkillDemoSkillInterface
+    {
+        /// <summary>
+        /// Initialize
+        /// </summary>
+        /// <param name="skillid"></param>
+        /// <param name="target"></param>
+        public void Initialize(int skillid = 0, string target = null, string layer = null, int characterID = 0)
+        {
+            InitializeUI(skillid, target, layer, characterID);
+        }
+
+        /// <summary>
+        /// Clear
+        /// </summary>
+        public void Clear()
+        {
+            ClearConfig();
+        }
+
+        /// <summary>
+        /// 技能
+        /// </summary>
+        /// <param name="skillID"></param>
+        /// <param name="releaseID"></param>
+        /// <param name="isAudio"></param>
+        /// <param name="layer"></param>
+        /// <param name="target"></param>
+        public void Skill(int skillID, int releaseID, bool isAudio, string layer, string target)
+        {
+            // The release ID is stored before the animation check, so DestroyByReleaseID still
+            // matches this release when the animation is missing.
+            SetReleaseID(releaseID);
+            // For example, layer "top" and target "1p" give "top_1p".
+            string animationName = layer + "_" + target;
+
+            if (HasAnimation(animationName))
+            {
+                // Sound plays only when the animation exists, since this check sits inside the
+                // HasAnimation branch.
+                if (isAudio)
+                {
+                    PlaySkillSource();
+                }
+
+                ShowDefault();
+                ShowCanvas();
+                ResetDefault();
+
+                // The handler is attached to this TrackEntry, not to the AnimationState, so
+                // handlers do not pile up across repeated calls.
+                GetSpineDefault().AnimationState.SetAnimation(0, animationName, false).Complete += (TrackEntry) =>
+                {
+                    HideCanvas();
+                };
+            }
+            else
+            {
+                FailAnimation(animationName);
+            }
+        }
+
+        /// <summary>
+        /// 技能 >> 護盾持續狀態
+        /// </summary>
+        /// <param name="startAnimation"></param>
+        /// <param name="loopAnimation"></param>
+        /// <param name="endAnimation"></param>
+        /// <param name="duration"></param>
+        /// <param name="releaseID"></param>
+        /// <param name="isAudio"></param>
+        public void Shield(string startAnimation, string loopAnimation, string endAnimation, int duration, int releaseID, bool isAudio)
+        {
+        }
+
+        /// <summary>
+        /// 技能 >> 護盾結束狀態
+        /// </summary>
+        public void EndShield()
+        {
+        }
+
+        /// <summary>
+        /// 發送訊息，根據 releaseID 來銷毀物件
+        /// </summary>
+        /// <param name="releaseID"></param>
+        /// <param name="cb"></param>
+        public void DestroyByReleaseID(int releaseID, string breakType, System.Action cb = null)
+        {
+            // Calls for other releases are ignored. The callback runs before DestroyUI, while the
+            // effect still exists.
+            if (GetReleaseID() == releaseID)
+            {
+                if (cb != null)
+                {
+                    cb();
+                }
+
+                DestroyUI(releaseID);
+            }
+        }
+
+        /// <summary>
+        /// Reset
+        /// </summary>
+        public void Reset()
+        {
+            ResetConfig();
+        }
+
+        /// <summary>
+        /// 奧義開始
+        /// </summary>
+        public void CheckUltimate()
+        {
+        }
+
+        /// <summary>
+        /// 奧義結束
+        /// </summary>
+        public void UltimateEnd()
+        {
+        }
+
+        /// <summary>
+        /// 結束技能
+        /// </summary>
+        public void StopEndAnimation()
+        {
+        }
+
+        /// <summary>
+        /// 設置速度
+        /// </summary>
+        /// <param name="timeScale"></param>
+        public void SetAnimtaionTimeScale(float timeScale)
+        {
+            SetTimeScale(timeScale);
+        }
+    }
+}

@@ -1,0 +1,109 @@
+using Cysharp.Threading.Tasks;
+using CyleTec.Data;
+using Spine;
+using System;
+using Utility.Other;
+using Utility.Singleton;
+
+namespace Utility
+{
+    /// <summary>
+    /// Two-stage effect, "layer_target_1" then "layer_target_2", hidden after the second; dims
+    /// while an ultimate shows.
+    /// </summary>
+    public class SkillDemo_003_01_shoot_fx_18 : SkillDemoSkillBase, SkillDemoSkillInterface
+    {
+        #region Initialize / Clear
+        string _animationName;
+        bool isRank4 = false;
+        public void Initialize(int skillid = 0, string target = null, string layer = null, int characterID = 0)
+        {
+            InitializeUI(skillid, target, layer, characterID);
+        }       
+        public void Clear()
+        {
+            ClearConfig();
+        }
+        #endregion
+        #region Skill / Shield
+        public void Skill(int skillID, int releaseID, bool isAudio, string layer, string target)
+        {
+            SetReleaseID(releaseID);
+            string animation = layer + "_" + target + "_1";
+            var ft = SkillTable.Inst.FindDataByID(skillID);
+            // Matches anywhere in the name, so a target holding "bottom" also sets it. Only ever
+            // set to true; it stays set for later releases on this instance.
+            if (animation.Contains("bottom"))
+            {
+                isRank4 = true;
+            }
+            // Sound plays before the animation check, so it is heard even when the start animation
+            // is missing.
+            if (isAudio) PlaySkillSource(false);
+            if (HasAnimation(animation))
+            {
+                _animationName = animation;
+                ShowDefault();
+                ShowCanvas();
+                ResetDefault();
+                TrackEntry trackEntry = GetSpineDefault().AnimationState.SetAnimation(0, animation, false);
+                // Stage two starts from this entry's Complete, after stage one plays through.
+                trackEntry.Complete += delegate (TrackEntry v)
+                {
+                    EndSkillEffect(layer, target);
+                    return;
+                };
+                return;
+            }
+            FailAnimation(animation);
+        }
+        void EndSkillEffect(string layer, string target)
+        {
+            string end = layer + "_" + target + "_2";
+            if (HasAnimation(end))
+            {
+                TrackEntry trackEntry = GetSpineDefault().AnimationState.SetAnimation(0, end, false);
+                trackEntry.Complete += delegate (TrackEntry v)
+                {
+                    HideCanvas();
+                    return;
+                };
+                return;
+            }
+            FailAnimation(end);
+        }
+        public void Shield(string startAnimation, string loopAnimation, string endAnimation, int duration, int releaseID, bool isAudio) { }
+        public void EndShield() { }
+        public void DestroyByReleaseID(int releaseID, string breakType, System.Action cb = null)
+        {
+            if (GetReleaseID() == releaseID)
+            {
+                // The callback runs before DestroyUI; other release IDs are ignored.
+                if (cb != null) cb();
+                DestroyUI(releaseID);
+            }
+        }
+        #endregion
+        #region Reset
+        public void Reset()
+        {
+            ResetConfig();
+        }        
+        public void CheckUltimate() {
+            // Alpha 0.8 while an ultimate shows; UltimateEnd restores 1.
+            canvasGroup.alpha = 0.8f;
+        }
+        public void UltimateEnd() {
+            canvasGroup.alpha = 1;
+        }
+        public void StopEndAnimation() { }
+        #endregion
+        #region Utility Function
+
+        public void SetAnimtaionTimeScale(float timeScale)
+        {
+            SetTimeScale(timeScale);
+        }
+        #endregion
+    }
+}
