@@ -10,7 +10,7 @@ using Utility.Singleton;
 using Utility.Tool;
 
 /// <summary>
-/// Uploads compressed client logs on RequestLog events and reports each result to WriteLog under
+/// Uploads compressed client logs on DoLogAPI events and reports each result to WriteLog under
 /// the request's Seq.
 /// </summary>
 public class LogAPI : APIBase<LogConfig, InitializeArgs, LogResponseData>, IWebRequestPost<LogRequestData>, IDestroyable, IEventListener<LogEvent>
@@ -128,7 +128,7 @@ public class LogAPI : APIBase<LogConfig, InitializeArgs, LogResponseData>, IWebR
     
     public void OnEventTrigger(LogEvent events)
     {
-        if (events.Type == LogEventType.RequestLog)
+        if (events.Type == LogEventType.DoLogAPI)
         {
             CallAPI(events.LogRequestData);
         }

@@ -6,11 +6,6 @@ namespace Lobby
 	/// <summary>
 	/// 戰績畫面事件型別
 	/// </summary>
-	public enum BattleRecordEventType
-	{
-		// 出現戰績的排名列表
-		BattleRecordListShow
-	}
 
 	/// <summary>
 	/// 戰績畫面事件

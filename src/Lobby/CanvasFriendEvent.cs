@@ -6,6 +6,8 @@ namespace Lobby
 	{
 		CanvasMainOpen,
 		CanvasFriendOpen,
+		ShowCanvas,
+		HideCanvas,
 	}
 
 	public struct CanvasFriendEvent

@@ -29,6 +29,12 @@ namespace Lobby
         OpenTrackMembers,
         OpenTrackMilestone,
         CloseTrackDetail,
+        RoundResult,
+        SeasonRank,
+        Prize,
+        PrizeGet,
+        PrizeRecord,
+        Error,
     }
 
     /// <summary>獎勵領取狀態</summary>

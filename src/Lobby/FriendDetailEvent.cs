@@ -8,7 +8,9 @@ namespace Lobby
 		Create,
 		SetFriendDetailInfo,
 		SetModeStatistics,
-		Hide
+		Hide,
+		FriendResultStatistics,
+		FriendScoreRankStatistics,
 	}
 
 	public struct FriendDetailEvent

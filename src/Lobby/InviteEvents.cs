@@ -4,15 +4,6 @@ namespace Lobby
 {
     // 邀請碼子系統事件。InviteView 監聽綁定成功 / 失敗，
     // InviteInfoComment 監聽伺服端推送與好友碼刷新。
-    public enum InviteEventType
-    {
-        /// <summary>伺服推送最新邀請碼狀態（Send 117001 回應 / 被好友綁定後 117500）</summary>
-        InfoUpdated,
-        /// <summary>好友綁定成功回應（Send 115001 回應成功）</summary>
-        BindSucceeded,
-        /// <summary>好友綁定回應有錯誤</summary>
-        BindFailed,
-    }
 
     /// <summary>
     /// One static instance is reused. Every Trigger overwrites all fields, so omitted arguments

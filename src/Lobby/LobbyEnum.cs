@@ -199,26 +199,6 @@ namespace Lobby
     /// <summary>
     /// 好友詳細資訊面板事件
     /// </summary> 
-    public enum FriendDetailEventType
-    {
-        /// <summary>
-        /// 好友資訊
-        /// </summary>
-        SetFriendDetailInfo , 
-        /// <summary>
-        /// 戰绩統計資訊
-        /// </summary>
-        FriendResultStatistics , 
-        /// <summary>
-        /// 好友收藏角色分數統計結果
-        /// </summary>
-        FriendScoreRankStatistics,
-        /// <summary>
-        /// Hide is declared last, so new members can be appended after it without shifting the
-        /// others.
-        /// </summary>
-        Hide
-    }
 
     /// <summary>
     /// 排行榜事件
@@ -254,18 +234,6 @@ namespace Lobby
     /// <summary>
     /// 我的邀請好友面板事件
     /// </summary>
-    public enum CanvasFriendEventType
-    {
-        /// <summary>
-        /// 顯示面板
-        /// </summary>
-        ShowCanvas,
-
-        /// <summary>
-        /// 關閉面板
-        /// </summary>
-        HideCanvas,
-    }
 
     /// <summary>
     /// 遊戲幣獲取方式面板事件
@@ -455,6 +423,7 @@ namespace Lobby
         SetGroupRecord,
         /// <summary>設定特定記錄的詳細配對資訊</summary>
         SetRecordDetail,
+        BattleRecordListShow,
     }
 
     /// <summary>
@@ -592,6 +561,8 @@ namespace Lobby
         BindFailed,
         RedeemFailed,
         Notify,
+        InfoUpdated,
+        BindSucceeded,
     }
     /// <summary>
     /// Starts at 1, so 0 is not a defined notify type.

@@ -3,19 +3,6 @@ using Utility.Event;
 namespace Lobby
 {
     /// <summary>社團競速事件種類。</summary>
-    public enum SocietiesRaceGroupEventType
-    {
-        /// <summary>競速資訊。</summary>
-        Info = 1,
-        /// <summary>結算回合結果（次數、戰況數字）。</summary>
-        RoundDone,
-        /// <summary>報名結果。</summary>
-        Signup,
-        /// <summary>自動報名切換結果。</summary>
-        AutoSignup,
-        /// <summary>成員名單。</summary>
-        MemberList,
-    }
 
     public struct SocietiesRaceGroupEvent
     {

@@ -38,5 +38,10 @@ namespace Lobby
         // 狀態機 → Canvas：成員資料取得失敗
         MemberListFailed,
 
+        Info,
+        RoundDone,
+        Signup,
+        AutoSignup,
+        MemberList,
     }
 }

@@ -4,19 +4,6 @@ using Utility.Event;
 namespace Lobby
 {
     // 社團競速群組賽季/獎勵的事件通知
-    public enum SocietiesRaceGroupSeasonEventType
-    {
-        /// <summary>
-        /// Values count up from 0 in declaration order, so inserting a member shifts every member
-        /// after it.
-        /// </summary>
-        RoundResult = 0,
-        SeasonRank,
-        Prize,
-        PrizeGet,
-        PrizeRecord,
-        Error,
-    }
 
     /// <summary>
     /// Trigger fills every payload field from its arguments, and any argument not passed is null.

@@ -452,7 +452,9 @@ namespace Lobby
     {
         AccountInvalid,
 
-        RefreshBalance
+        RefreshBalance,
+        ShowCanvas,
+        HideCanvas,
     }
 
     /// <summary>

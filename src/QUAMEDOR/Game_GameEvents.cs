@@ -11,23 +11,8 @@ namespace QUAMEDOR
     /// Values start at 0, with HideCanvas at 1. The victory, defeat and result data enums share
     /// this layout.
     /// </summary>
-    public enum ClubRaceGroupVictoryEventType
-    {
-        ShowCanvas = 0,
-        HideCanvas,
-    }
 
-    public enum ClubRaceGroupDefeatEventType
-    {
-        ShowCanvas = 0,
-        HideCanvas,
-    }
 
-    public enum ClubRaceGroupResultDataEventType
-    {
-        ShowCanvas = 0,
-        HideCanvas,
-    }
 
     public struct ClubRaceGroupDefeatEvent
     {

@@ -147,7 +147,7 @@ namespace Utility
                 }
                 else
                 {
-                    AppleLoginRequestEvent.Trigger(AppleLoginRequestEventType.DoAppleLoginAPI, apiData);
+                    AppleLoginRequestEvent.Trigger(AppleLoginRequestEventType.DoAppleLogin, apiData);
                 }
             }
             else

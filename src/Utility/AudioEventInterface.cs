@@ -634,7 +634,8 @@ namespace Utility {
 
     /// <summary> 快速提示事件 </summary>
     public enum FastTipEventType {
-        Tip
+        Tip,
+        CreateFastTip,
     }
 
     /// <summary> 每日任務進度顯示分類事件 </summary>
@@ -653,7 +654,9 @@ namespace Utility {
     public enum ItemEventType {
         GetItemEvent,
         SilenceGetItemEvent, CheckItemInfo,CheckPrizeInfo, GetItemConfirmClicked, GetItemClosed,
-        CloseItemInfo
+        CloseItemInfo,
+        View,
+        GetNew,
     }
 
     /// <summary>
@@ -812,10 +815,6 @@ namespace Utility {
     /// <summary>
     /// 設定事件
     /// </summary>
-    public enum SettingEventType {
-        ShowSetting, AccountManage, UpdateSaveAndClear, SetBgm, SetSe,
-        FAQ, Language, OpenCustomerService, Logout, TermsOfService, PrivacyPolicy
-    }
 
     /// <summary>
     /// 帳號管理事件
@@ -1027,9 +1026,6 @@ namespace Utility {
     /// <summary>
     /// 共用劇情事件
     /// </summary>
-    public enum PlotEventType {
-        ShowPlot, HidePlot,UpdatePlot, UpdateDay,SelectMainPlot, HideMainPlot, HideDailyPlot
-    }
 
     /// <summary>
     /// 認證
@@ -1060,7 +1056,8 @@ namespace Utility {
 
     /// <summary>社團競賽小組結果事件</summary>
     public enum ClubRaceGroupResultEventType {
-        Received
+        Received,
+        ShowResultSummary,
     }
 
     /// <summary> 20260124 更新 新手教學 </summary>

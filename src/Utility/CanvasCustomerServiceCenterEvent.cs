@@ -2,10 +2,6 @@ using Utility.Event;
 
 namespace Utility
 {
-    public enum CustomerServiceEventType
-    {
-        OpenCustomerService,
-    }
     public struct CustomerServiceEvent
     {
         public CustomerServiceEventType Type;

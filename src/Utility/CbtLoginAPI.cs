@@ -5,7 +5,7 @@ using Utility.Tool;
 namespace Utility
 {
     /// <summary>
-    /// Forwards DoCbtLogin to the server and reports through CbtLoginResponseEvent.
+    /// Forwards DoCbtLoginAPI to the server and reports through CbtLoginResponseEvent.
     /// </summary>
     public class CbtLoginAPI : APIBase<CbtLoginConfig, InitializeArgs, CbtLoginResponseData>,
                              IWebRequestPost<CbtLoginRequestData>,
@@ -14,7 +14,7 @@ namespace Utility
         public override void Initialize(InitializeArgs args)
         {
             base.Initialize(args);
-            // DoCbtLogin events are not received until this runs; OnDestroyEvent removes the
+            // DoCbtLoginAPI events are not received until this runs; OnDestroyEvent removes the
             // subscription.
             EventMGR.Subscribe<CbtLoginRequestEvent>(this);
         }
@@ -40,7 +40,7 @@ namespace Utility
         {
             switch (events.Type)
             {
-                case CbtLoginRequestEventType.DoCbtLogin:
+                case CbtLoginRequestEventType.DoCbtLoginAPI:
                     CallAPI(events.CbtLoginRequestData);
                     break;
             }

@@ -2,10 +2,6 @@ using Utility.Event;
 
 namespace Utility
 {
-    public enum ClubRaceGroupResultEventType
-    {
-        ShowResultSummary
-    }
 
     public struct ClubRaceGroupResultEvent
     {

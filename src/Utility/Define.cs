@@ -168,7 +168,12 @@ namespace Utility
         UpdateAllChapterProgress,
         EnterBattleSucceeded,
         EnterBattleFailed,
-        AwardClaimFailed
+        AwardClaimFailed,
+        UpdatePlot,
+        UpdateDay,
+        SelectMainPlot,
+        HideMainPlot,
+        HideDailyPlot,
     }
 
     /// <summary>
@@ -187,13 +192,6 @@ namespace Utility
     /// <summary>
     /// Ignored is 0 and so is the default outcome.
     /// </summary>
-    public enum PullPinOutcome
-    {
-        Ignored,
-        Continue,
-        Clear,
-        Fail
-    }
 
     public enum QuicklyLoginRequestEventType
     {
@@ -353,6 +351,17 @@ namespace Utility
         BindGoogleFinish,
         BindDiscordFinish,
         OpenSerialRedeem,
+        ShowSetting,
+        AccountManage,
+        UpdateSaveAndClear,
+        SetBgm,
+        SetSe,
+        FAQ,
+        Language,
+        OpenCustomerService,
+        Logout,
+        TermsOfService,
+        PrivacyPolicy,
     }
 
     public enum SkillDemoEventType

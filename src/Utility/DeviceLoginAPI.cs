@@ -5,7 +5,7 @@ using Utility.Tool;
 namespace Utility
 {
     /// <summary>
-    /// Forwards DoDeviceLogin to the server and reports through DeviceLoginResponseEvent.
+    /// Forwards DoDeviceLoginAPI to the server and reports through DeviceLoginResponseEvent.
     /// </summary>
     public class DeviceLoginAPI : APIBase<DeviceLoginConfig, InitializeArgs, DeviceLoginResponseData>,
                              IWebRequestPost<DeviceLoginRequestData>,
@@ -14,7 +14,7 @@ namespace Utility
         public override void Initialize(InitializeArgs args)
         {
             base.Initialize(args);
-            // DoDeviceLogin events are not received until this runs; OnDestroyEvent removes the
+            // DoDeviceLoginAPI events are not received until this runs; OnDestroyEvent removes the
             // subscription.
             EventMGR.Subscribe<DeviceLoginRequestEvent>(this);
         }
@@ -40,7 +40,7 @@ namespace Utility
         {
             switch (events.Type)
             {
-                case DeviceLoginRequestEventType.DoDeviceLogin:
+                case DeviceLoginRequestEventType.DoDeviceLoginAPI:
                     CallAPI(events.DeviceLoginRequestData);
                     break;
             }

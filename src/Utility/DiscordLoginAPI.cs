@@ -5,7 +5,7 @@ using Utility.Tool;
 namespace Utility
 {
     /// <summary>
-    /// Forwards DoDiscordLogin to the server and reports through DiscordLoginResponseEvent.
+    /// Forwards DoDiscordLoginAPI to the server and reports through DiscordLoginResponseEvent.
     /// </summary>
     public class DiscordLoginAPI : APIBase<DiscordLoginConfig, InitializeArgs, DiscordLoginResponseData>,
                              IWebRequestPost<DiscordLoginRequestData>,
@@ -14,7 +14,7 @@ namespace Utility
         public override void Initialize(InitializeArgs args)
         {
             base.Initialize(args);
-            // DoDiscordLogin events are not received until this runs; OnDestroyEvent removes the
+            // DoDiscordLoginAPI events are not received until this runs; OnDestroyEvent removes the
             // subscription.
             EventMGR.Subscribe<DiscordLoginRequestEvent>(this);
         }
@@ -40,7 +40,7 @@ namespace Utility
         {
             switch (events.Type)
             {
-                case DiscordLoginRequestEventType.DoDiscordLogin:
+                case DiscordLoginRequestEventType.DoDiscordLoginAPI:
                     CallAPI(events.DiscordLoginRequestData);
                     break;
             }

@@ -5,7 +5,7 @@ using Utility.Tool;
 namespace Utility
 {
     /// <summary>
-    /// Forwards DoDiscordState to the server and reports through DiscordStateResponseEvent.
+    /// Forwards DoDiscordStateAPI to the server and reports through DiscordStateResponseEvent.
     /// </summary>
     public class DiscordStateAPI : APIBase<DiscordStateConfig, InitializeArgs, DiscordStateResponseData>,
                              IWebRequestPost<DiscordStateRequestData>,
@@ -14,7 +14,7 @@ namespace Utility
         public override void Initialize(InitializeArgs args)
         {
             base.Initialize(args);
-            // DoDiscordState events are not received until this runs; OnDestroyEvent removes the
+            // DoDiscordStateAPI events are not received until this runs; OnDestroyEvent removes the
             // subscription.
             EventMGR.Subscribe<DiscordStateRequestEvent>(this);
         }
@@ -40,7 +40,7 @@ namespace Utility
         {
             switch (events.Type)
             {
-                case DiscordStateRequestEventType.DoDiscordState:
+                case DiscordStateRequestEventType.DoDiscordStateAPI:
                     CallAPI(events.DiscordStateRequestData);
                     break;
             }

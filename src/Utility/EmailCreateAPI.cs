@@ -18,13 +18,13 @@ namespace Utility
         }
 
         /// <summary>
-        /// Only DoEmailCreate is handled; other types are ignored.
+        /// Only DoEmailCreateAPI is handled; other types are ignored.
         /// </summary>
         public void OnEventTrigger(EmailCreateRequestEvent events)
         {
             switch (events.Type)
             {
-                case EmailCreateRequestEventType.DoEmailCreate:
+                case EmailCreateRequestEventType.DoEmailCreateAPI:
                     CallAPI(events.EmailCreateRequestData);
                     break;
             }
@@ -33,7 +33,7 @@ namespace Utility
         public override void Initialize(InitializeArgs args)
         {
             base.Initialize(args);
-            // DoEmailCreate events are not received until this subscription; OnDestroyEvent
+            // DoEmailCreateAPI events are not received until this subscription; OnDestroyEvent
             // removes it.
             EventMGR.Subscribe<EmailCreateRequestEvent>(this);
         }

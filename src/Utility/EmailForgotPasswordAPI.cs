@@ -5,7 +5,7 @@ using Utility.Tool;
 namespace Utility
 {
     /// <summary>
-    /// Sends the forgot-password request on DoEmailForgotPassword and reports the outcome through
+    /// Sends the forgot-password request on DoEmailForgotPasswordAPI and reports the outcome through
     /// EmailForgotPasswordResponseEvent.
     /// </summary>
     public class EmailForgotPasswordAPI : APIBase<EmailForgotPasswordConfig, InitializeArgs, EmailForgotPasswordResponseData>,
@@ -15,7 +15,7 @@ namespace Utility
         public override void Initialize(InitializeArgs args)
         {
             base.Initialize(args);
-            // DoEmailForgotPassword events are received only after this subscription;
+            // DoEmailForgotPasswordAPI events are received only after this subscription;
             // OnDestroyEvent removes it.
             EventMGR.Subscribe<EmailForgotPasswordEvent>(this);
         }
@@ -36,13 +36,13 @@ namespace Utility
         
 
         /// <summary>
-        /// Only DoEmailForgotPassword is handled; other types fall through and do nothing.
+        /// Only DoEmailForgotPasswordAPI is handled; other types fall through and do nothing.
         /// </summary>
         public void OnEventTrigger(EmailForgotPasswordEvent events)
         {
             switch (events.Type)
             {
-                case EmailForgotPasswordEventType.DoEmailForgotPassword:
+                case EmailForgotPasswordEventType.DoEmailForgotPasswordAPI:
                     CallAPI(events.EmailForgotPasswordRequestData);
                     break;
             }

@@ -5,7 +5,7 @@ using Utility.Tool;
 namespace Utility
 {
     /// <summary>
-    /// Sends forgot-password verification to the server on DoEmailForgotPasswordVerify and reports
+    /// Sends forgot-password verification to the server on DoEmailForgotPasswordVerifyAPI and reports
     /// through EmailForgotPasswordVerifyResponseEvent.
     /// </summary>
     public class EmailForgotPasswordVerifyAPI : APIBase<EmailForgotPasswordVerifyConfig, InitializeArgs, EmailForgotPasswordVerifyResponseData>,
@@ -36,13 +36,13 @@ namespace Utility
         
 
         /// <summary>
-        /// Only DoEmailForgotPasswordVerify is handled; any other type is ignored.
+        /// Only DoEmailForgotPasswordVerifyAPI is handled; any other type is ignored.
         /// </summary>
         public void OnEventTrigger(EmailForgotPasswordVerifyRequestEvent events)
         {
             switch (events.Type)
             {
-                case EmailForgotPasswordVerifyRequestEventType.DoEmailForgotPasswordVerify:
+                case EmailForgotPasswordVerifyRequestEventType.DoEmailForgotPasswordVerifyAPI:
                     CallAPI(events.EmailForgotPasswordVerifyRequestData);
                     break;
             }

@@ -32,7 +32,7 @@ namespace Utility
 
             switch (eventtype)
             {
-                case EmailLoginRequestEventType.OnEmailLoginRequest:
+                case EmailLoginRequestEventType.DoEmailLoginAPI:
 
                     // The account is stored as the pending login token before the request is sent,
                     // so it is already set when the response event fires.

@@ -32,7 +32,7 @@ namespace Utility
             switch (eventtype)
             {
                 // Unlike the login calls, verification stores no pending login token.
-                case EmailVerifyRequestEventType.OnEmailVerifyRequest:
+                case EmailVerifyRequestEventType.DoEmailVerifyAPI:
 
                     CallAPI(events.EmailVerifyRequestData);
                     break;

@@ -53,7 +53,7 @@ namespace Utility
 
             switch (eventtype)
             {
-                case FBLoginRequestEventType.OnFBLoginRequest:
+                case FBLoginRequestEventType.DoFBLoginAPI:
 
                     // The access token string becomes the pending login token before the request
                     // goes out.

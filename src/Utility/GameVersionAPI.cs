@@ -56,7 +56,7 @@ namespace Utility
 
             switch (eventtype)
             {
-                case GameVersionRequestEventType.OnGameVersionRequest:
+                case GameVersionRequestEventType.DoGameVersionAPI:
                     
                     CallAPI();
                     break;

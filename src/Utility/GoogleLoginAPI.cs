@@ -53,7 +53,7 @@ namespace Utility
 
             switch (eventtype)
             {
-                case GoogleLoginRequestEventType.OnGoogleLoginRequest:
+                case GoogleLoginRequestEventType.DoGoogleLoginAPI:
 
                     // The Google ID token becomes the pending login token before the request is
                     // sent.

@@ -7,18 +7,6 @@ namespace Utility
     /// <summary>
     /// 道具相關事件類型
     /// </summary>
-    public enum ItemEventType
-    {
-        /// <summary>
-        /// 檢視道具詳情
-        /// </summary>
-        View,
-
-        /// <summary>
-        /// 獲得新道具
-        /// </summary>
-        GetNew
-    }
 
     /// <summary>
     /// 道具事件

@@ -60,24 +60,4 @@ namespace Utility
     ///  - SetProgressbar：更新進度條與百分比
     ///  - SetLoadingSize：更新顯示用下載大小/數值
     /// </summary>
-    public enum LaunchLoadingEventType
-    {
-        /// <summary>顯示啟動載入畫面。</summary>
-        ShowCanvas,
-        
-        /// <summary>隱藏啟動載入畫面。</summary>
-        HideCanvas,
-        
-        /// <summary>切換為下載中的說明文字。</summary>
-        DownloadTip,
-        
-        /// <summary>更新進度條。</summary>
-        SetProgressbar,
-        
-        /// <summary>更新進度百分比/數值文字。</summary>
-        SetLoadingSize,
-
-        /// <summary>Logo 相關事件。</summary>
-        OpenLogo
-    }
 }

@@ -2,20 +2,11 @@ using Utility.Event;
 
 namespace Utility
 {
-    public enum CbtLoginRequestEventType
-    {
-        DoCbtLogin
-    }
 
     /// <summary>
     /// Complete covers every server reply, whatever its content; Failed only follows a failed
     /// request and carries null.
     /// </summary>
-    public enum CbtLoginResponseEventType
-    {
-        OnCbtLoginComplete,
-        OnCbtLoginFailed,
-    }
 
     public struct CbtLoginRequestEvent
     {

@@ -2,20 +2,11 @@ using Utility.Event;
 
 namespace Utility
 {
-    public enum DeviceLoginRequestEventType
-    {
-        DoDeviceLogin
-    }
 
     /// <summary>
     /// Complete follows every server reply regardless of content; Failed follows a failed request
     /// and always carries null.
     /// </summary>
-    public enum DeviceLoginResponseEventType
-    {
-        OnDeviceLoginComplete,
-        OnDeviceLoginFailed,
-    }
 
     public struct DeviceLoginRequestEvent
     {

@@ -2,20 +2,11 @@ using Utility.Event;
 
 namespace Utility
 {
-    public enum EmailCreateRequestEventType
-    {
-        DoEmailCreate
-    }
 
     /// <summary>
     /// Failed comes with data when the server returns a nonzero e, and with null when the request
     /// fails.
     /// </summary>
-    public enum EmailCreateResponseEventType
-    {
-        OnEmailCreateComplete,
-        OnEmailCreateFailed
-    }
 
     public struct EmailCreateRequestEvent
     {

@@ -5,20 +5,11 @@ namespace Utility
     /// <summary>
     /// Only DoEmailForgotPassword exists; EmailForgotPasswordAPI ignores any other value.
     /// </summary>
-    public enum EmailForgotPasswordEventType
-    {
-        DoEmailForgotPassword
-    }
 
     /// <summary>
     /// Failed comes with the server response when its e is nonzero, or with null when the request
     /// failed.
     /// </summary>
-    public enum EmailForgotPasswordResponseEventType
-    {
-        OnEmailForgotPasswordComplete,
-        OnEmailForgotPasswordFailed
-    }
 
     public struct EmailForgotPasswordEvent
     {

@@ -6,20 +6,11 @@ namespace Utility
     /// Request side of forgot-password verification; EmailForgotPasswordVerifyAPI acts only on
     /// DoEmailForgotPasswordVerify.
     /// </summary>
-    public enum EmailForgotPasswordVerifyRequestEventType
-    {
-        DoEmailForgotPasswordVerify
-    }
 
     /// <summary>
     /// Failed carries the server response when its e is nonzero, and null when the request itself
     /// failed, so listeners must null-check.
     /// </summary>
-    public enum EmailForgotPasswordVerifyResponseEventType
-    {
-        OnEmailForgotPasswordVerifyComplete,
-        OnEmailForgotPasswordVerifyFailed
-    }
 
     public struct EmailForgotPasswordVerifyRequestEvent
     {

@@ -2,19 +2,10 @@ using Utility.Event;
 
 namespace Utility
 {
-    public enum EmailLoginRequestEventType
-    {
-        DoEmailLogin
-    }
 
     /// <summary>
     /// Listeners cannot assume a payload: Trigger defaults the data to null.
     /// </summary>
-    public enum EmailLoginResponseEventType
-    {
-        OnEmailLoginComplete,
-        OnEmailLoginFailed,
-    }
 
     public struct EmailLoginRequestEvent
     {

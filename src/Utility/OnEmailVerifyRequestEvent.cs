@@ -2,19 +2,10 @@ using Utility.Event;
 
 namespace Utility
 {
-    public enum EmailVerifyRequestEventType
-    {
-        DoEmailVerify
-    }
 
     /// <summary>
     /// Listeners cannot assume a payload: Trigger defaults the data to null.
     /// </summary>
-    public enum EmailVerifyResponseEventType
-    {
-        OnEmailVerifyComplete,
-        OnEmailVerifyFailed,
-    }
 
     public struct EmailVerifyRequestEvent
     {

@@ -2,19 +2,10 @@ using Utility.Event;
 
 namespace Utility
 {
-    public enum FBLoginRequestEventType
-    {
-        DoFBLogin
-    }
 
     /// <summary>
     /// Listeners cannot assume a payload: Trigger defaults the data to null.
     /// </summary>
-    public enum FBLoginResponseEventType
-    {
-        OnFBLoginComplete,
-        OnFBLoginFailed,
-    }
 
     public struct FBLoginRequestEvent
     {

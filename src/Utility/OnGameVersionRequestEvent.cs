@@ -2,16 +2,7 @@ using Utility.Event;
 
 namespace Utility
 {
-    public enum GameVersionRequestEventType
-    {
-        DoGameVersion
-    }
 
-    public enum GameVersionResponseEventType
-    {
-        OnGameVersionComplete,
-        OnGameVersionFailed,
-    }
 
     /// <summary>
     /// Carries no payload; only the type is sent.

@@ -2,19 +2,10 @@ using Utility.Event;
 
 namespace Utility
 {
-    public enum GoogleLoginRequestEventType
-    {
-        DoGoogleLogin
-    }
 
     /// <summary>
     /// Listeners cannot assume a payload: Trigger defaults the data to null.
     /// </summary>
-    public enum GoogleLoginResponseEventType
-    {
-        OnGoogleLoginComplete,
-        OnGoogleLoginFailed,
-    }
 
     public struct GoogleLoginRequestEvent
     {

@@ -2,19 +2,10 @@ using Utility.Event;
 
 namespace Utility
 {
-    public enum LogEventType
-    {
-        DoLog
-    }
 
     /// <summary>
     /// Listeners cannot assume a payload: Trigger defaults the data to null.
     /// </summary>
-    public enum LogResponseEventType
-    {
-        OnLogComplete,
-        OnLogFailed,
-    }
 
     public struct LogEvent
     {

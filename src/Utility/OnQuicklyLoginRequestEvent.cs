@@ -2,19 +2,10 @@ using Utility.Event;
 
 namespace Utility
 {
-    public enum QuicklyLoginRequestEventType
-    {
-        DoQuicklyLogin
-    }
 
     /// <summary>
     /// Listeners cannot assume a payload: Trigger defaults the data to null.
     /// </summary>
-    public enum QuicklyLoginResponseEventType
-    {
-        OnQuicklyLoginComplete,
-        OnQuicklyLoginFailed,
-    }
 
     public struct QuicklyLoginRequestEvent
     {

@@ -2,16 +2,7 @@ using Utility.Event;
 
 namespace Utility
 {
-    public enum SpecListRequestEventType
-    {
-        DoSpecListRequest
-    }
 
-    public enum SpecListResponseEventType
-    {
-        OnSpecListComplete,
-        OnSpecListFailed,
-    }
 
     /// <summary>
     /// Carries no payload; only the type is sent.

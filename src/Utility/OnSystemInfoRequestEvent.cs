@@ -2,16 +2,7 @@ using Utility.Event;
 
 namespace Utility
 {
-    public enum SystemInfoRequestEventType
-    {
-        DoSystemInfo
-    }
 
-    public enum SystemInfoResponseEventType
-    {
-        OnSystemInfoComplete,
-        OnSystemInfoFailed,
-    }
 
     /// <summary>
     /// Carries no payload; only the type is sent.

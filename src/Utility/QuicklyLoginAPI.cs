@@ -52,7 +52,7 @@ namespace Utility
 
             switch (eventtype)
             {
-                case QuicklyLoginRequestEventType.OnQuicklyLoginRequest:
+                case QuicklyLoginRequestEventType.DoQuicklyLoginAPI:
 
                     // No pending login token is stored. The saved quick-login token travels inside
                     // the request data itself.

@@ -52,7 +52,7 @@ namespace Utility
 
             switch (eventtype)
             {
-                case SpecListRequestEventType.OnSpecListRequest:
+                case SpecListRequestEventType.DoSpecListAPI:
 
                     CallAPI();
                     break;

@@ -51,7 +51,7 @@ namespace Utility
 
             switch (eventtype)
             {
-                case SystemInfoRequestEventType.OnSystemInfoRequest:
+                case SystemInfoRequestEventType.DoSystemInfoAPI:
 
                     CallAPI();
                     break;

@@ -27,15 +27,6 @@ namespace Utility
     }
 
     /// <summary>Apple 登入請求事件類型</summary>
-    public enum AppleLoginRequestEventType
-    {
-        DoAppleLoginAPI,
-    }
 
     /// <summary>Apple 登入回應事件類型</summary>
-    public enum AppleLoginResponseEventType
-    {
-        OnAppleLoginComplete,
-        OnAppleLoginFailed,
-    }
 }
