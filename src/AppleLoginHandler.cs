@@ -3,7 +3,6 @@ using UnityEngine;
 using System;
 using UnityEngine.UI;
 using Newtonsoft.Json;
-using UnityEngine.Rendering;
 using UnityEngine.Serialization;
 using AppleAuth.Extensions;
 

@@ -8,16 +8,13 @@ using UnityEngine.Serialization;
 using UnityEngine.UI;
 using Utility.Event;
 using QUAMEDOR;
-using Enums;
 using Lobby;
 using Utility.Extensions;
 using Logger = Utility.DebugSystem.Logger;
 using BezierCurveTransition = Utility.Other.BezierCurveTransition;
 using Utilities = Utility.Other.Utilities;
 using Utility.Localization;
-using Utility.Rewards;
 using Utility.Singleton;
-using Utility.Services;
 using Utility.UI;namespace Utility
 {
     /// <summary> 好友對戰準備畫面（2P 單人／3V3） </summary>

@@ -4,18 +4,13 @@ using UnityEngine;
 using UnityEngine.UI;
 using Utility;
 using Utility.Localization;
-using Utility.Resources;
 using Utility.Event;
-using Utility.Sound;
 using Utility.Singleton;
 using Cysharp.Threading.Tasks;
 using Lobby;
-using Payment;
 using SuperScrollView;
 using DG.Tweening;
-using RecyclableScrollRect;
 using BaseService;
-using Collection;
 
 public partial class CanvasStudentSkill : BaseUIController,
                                           IEventListener<StudentSkillEvent>,

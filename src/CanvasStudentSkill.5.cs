@@ -5,7 +5,6 @@ using Spine.Unity;
 using UnityEngine;
 using UnityEngine.UI;
 using Lobby;
-using Lobby.Enum;
 using Utility;
 using Utility.Event;
 using Utility.Localization;

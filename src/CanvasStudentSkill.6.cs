@@ -9,8 +9,6 @@ using UnityEngine.UI;
 using Utility;
 using Utility.Localization;
 using Utility.Singleton;
-using Utility.Sound;
-using Utility.Tutorial;
 using Event = Utility.Event.Event;
 
 public partial class CanvasStudentSkill : BaseUIController,

@@ -10,7 +10,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Video;
 using Utility;
-using Utility.Addressable;
 using Utility.Event;
 using Utility.Localization;
 using Utility.Singleton;

@@ -1,21 +1,15 @@
 using System;
 using Cysharp.Threading.Tasks;
-using cpCommon;
 using DG.Tweening;
 using FancyScrollView;
 using SuperScrollView;
 using UnityEngine;
 using UnityEngine.UI;
-using Utility.Spine;
 using Utility;
 using UnityEngine.U2D;
-using DG.Tweening.Core.Easing;
-using HttpProtocol;
 using Object = UnityEngine.Object;
-using UnityEngine.Rendering;
 using Spine.Unity;
 using Random = UnityEngine.Random;
-using Utility.Base;
 
 
 /// <summary>

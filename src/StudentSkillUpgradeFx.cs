@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using TALDEVAN.SkillUpgradeV24;
-using Game.Core.DataCenter;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;

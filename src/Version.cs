@@ -1,4 +1,3 @@
-using HotFix;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

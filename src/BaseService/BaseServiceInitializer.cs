@@ -3,7 +3,6 @@ using UnityEngine;
 using Cysharp.Threading.Tasks;
 using Utility;
 using Utility.Singleton;
-using Public.Tools;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.ResourceLocations;
 using UnityEngine.ResourceManagement.AsyncOperations;

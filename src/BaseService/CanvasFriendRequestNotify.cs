@@ -1,4 +1,3 @@
-using BaseService.Animation;
 using DG.Tweening;
 using Lobby;
 using System;

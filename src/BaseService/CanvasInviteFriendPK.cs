@@ -9,7 +9,6 @@ using Utility;
 using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;
-using Utility.MessageBox;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;

@@ -11,7 +11,6 @@ using Utility.FSM;
 using System;
 using Utility.Singleton;
 using Utility.Localization;
-using Utility.MessageBox;
 using UnityEngine.Purchasing;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.ResourceManagement.ResourceProviders;

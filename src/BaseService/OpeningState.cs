@@ -5,12 +5,10 @@ using Utility;
 using Utility.Event;
 using Login;
 using System.Runtime.CompilerServices;
-using Utility.CooldownPoll;
 using Utility.FSM;
 using System;
 using Utility.Singleton;
 using Utility.Localization;
-using Utility.MessageBox;
 using UnityEngine.Purchasing;
 
 namespace BaseService

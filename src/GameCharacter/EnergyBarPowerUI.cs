@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using Microlight.MicroBar;
-using TMPro;
 using UnityEngine;
 using Utility;
 using Utility.Singleton;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Utility.FSM;
-using Utility.ResKit;
 using Utility.Singleton;
 
 namespace GameNormal

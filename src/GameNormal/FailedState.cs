@@ -1,4 +1,3 @@
-using LobbyUI;
 using UnityEngine;
 using Utility;
 using Utility.FSM;

@@ -1,9 +1,6 @@
-using AOT;
 using UnityEngine;
 using Utility;
-using Utility.Ease;
 using Utility.Event;
-using Utility.ResKit;
 using Utility.ServiceLocator;
 using Utility.Singleton;
 

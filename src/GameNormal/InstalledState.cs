@@ -1,9 +1,7 @@
-using LobbyUI;
 using QUAMEDOR;
 using UnityEngine;
 using Utility;
 using Utility.FSM;
-using Utility.ResKit;
 using Utility.Singleton;
 
 namespace GameNormal

@@ -1,8 +1,6 @@
 using UnityEngine;
 using Utility;
 using Utility.FSM;
-using Utility.ObjectPool;
-using Utility.ResKit;
 using Utility.Singleton;
 
 namespace GameNormal

@@ -1,14 +1,9 @@
 using Cysharp.Threading.Tasks;
-using InGame;
 using QUAMEDOR;
 using UnityEngine;
 using Utility;
 using Utility.Event;
 using Utility.FSM;
-using Utility.KdTree;
-using Utility.PostProcessing;
-using Utility.ResKit;
-using Utility.Scene;
 using Utility.Singleton;
 
 namespace GameNormal

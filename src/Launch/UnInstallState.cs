@@ -1,8 +1,6 @@
 using UnityEngine;
 using Utility;
-using Utility.Ease;
 using Utility.FSM;
-using Utility.Resource;
 using Utility.Singleton;
 using Addressables = UnityEngine.AddressableAssets.Addressables;
 

@@ -8,11 +8,8 @@ using UnityEngine.UI;
 using Utility;
 using Utility.Extensions;
 using Utility.Localization;
-using Utility.Log;
 using Utility.Other;
-using Utility.Service;
 using Utility.Singleton;
-using Utility.Sound;
 using Utility.UI;
 using Object = UnityEngine.Object;
 

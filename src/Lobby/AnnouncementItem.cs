@@ -6,7 +6,6 @@ using UnityEngine.Events;
 using UnityEngine.UI;
 using Utility.Extensions;
 using Utility.UI;
-using Utility.User;
 
 namespace Lobby
 {

@@ -6,7 +6,6 @@ using UnityEngine.UI;
 using Utility;
 using Utility.Extensions;
 using Utility.Other;
-using Utility.Setting;
 using Utility.UI;
 
 namespace Lobby

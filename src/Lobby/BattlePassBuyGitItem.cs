@@ -8,7 +8,6 @@ using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;
 using Utility.Other;
-using Utility.Setting;
 using Utility.Singleton;
 using Utility.UI;
 

@@ -2,7 +2,6 @@ using System;
 using Newtonsoft.Json;
 using UnityEngine;
 using Utility.Event;
-using Utility.Model;
 
 namespace Lobby
 {

@@ -7,7 +7,6 @@ using Utility;
 using Utility.Event;
 using Utility.Extensions;
 using Utility.Other;
-using Utility.Setting;
 using Utility.Singleton;
 using Utility.UI;
 

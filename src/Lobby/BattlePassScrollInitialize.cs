@@ -1,7 +1,6 @@
 using DG.Tweening;
 using SuperScrollView;
 using System;
-using UI.Layout;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Serialization;

@@ -1,18 +1,13 @@
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
-using Game.AOT;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;
-using Utility.Account;
-using Utility.AssetLoader;
 using Utility.Event;
 using Utility.Localization;
-using Utility.ObjectPool;
 using Utility.Other;
 using Utility.Singleton;
-using Utility.Sound;
 using Utility.UI;
 
 namespace Lobby

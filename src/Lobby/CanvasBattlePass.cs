@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
 using Utility;
-using Utility.Data;
 using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;

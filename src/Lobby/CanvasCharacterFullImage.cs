@@ -10,7 +10,6 @@ using Utility.Localization;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;
-using Utility.UI.Element;
 
 namespace Lobby
 {

@@ -6,13 +6,11 @@ using Utility.Localization;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.Event;
-using BaseLogic;
 using DG.Tweening;
 using Utility.Extensions;
 using Utility.Other;
 using Utility.UI;
 using Cysharp.Threading.Tasks;
-using Public.Tools;
 
 namespace Lobby
 {

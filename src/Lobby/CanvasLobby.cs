@@ -8,7 +8,6 @@ using Google;
 using QUAMEDOR;
 using SuperScrollView;
 using UnityEngine;
-using UnityEngine.SocialPlatforms;
 using UnityEngine.UI;
 using Utility;
 using Utility.Event;
@@ -16,7 +15,6 @@ using Utility.Extensions;
 using Utility.Localization;
 using Utility.Other;
 using Utility.UI;
-using Utility.Util;
 
 namespace Lobby
 {

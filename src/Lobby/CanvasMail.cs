@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BaseService;
 using Cysharp.Threading.Tasks;
-using FancyScrollView.FancyGridView.GridView;
-using Public.Tools;
 using Spine.Unity;
 using UnityEngine;
 using UnityEngine.UI;

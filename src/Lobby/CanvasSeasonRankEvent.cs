@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Game.Network.NetScok;
 
 namespace Lobby
 {

@@ -3,13 +3,11 @@ using UnityEngine.UI;
 using UnityEngine.Serialization;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
-using Utility.Defines.Type;
 using Utility.Event;
 using Utility.Extensions;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;
-using Utility.Game;
 using Utility.Localization;
 using Utility;
 

@@ -6,8 +6,6 @@ using Spine.Unity;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;
-using Utility.Common;
-using Utility.Etc;
 using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;

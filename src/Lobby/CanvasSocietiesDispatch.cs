@@ -4,14 +4,12 @@ using System.Globalization;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
-using Public.Tools;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;
 using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;
-using Utility.Net.Service;
 using Utility.Singleton;
 using Utility.UI;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
-using Public.Tools;
 using Spine.Unity;
 using UnityEngine;
 using UnityEngine.UI;

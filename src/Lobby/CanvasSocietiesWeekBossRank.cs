@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Cysharp.Threading.Tasks;
-using Public.Data;
-using Public.Tools;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;

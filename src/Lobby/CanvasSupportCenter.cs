@@ -7,7 +7,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Utility;
 using Utility.Event;
-using Utility.Language;
 using Utility.UI;
 
 namespace Lobby

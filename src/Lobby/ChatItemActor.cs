@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Lobby.Service;
 using Newtonsoft.Json.Linq;
 using PolyAndCode.UI;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;

@@ -1,4 +1,3 @@
-using Lobby.Service;
 using Utility;
 using Utility.Extensions;
 using Utility.Singleton;

@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using Utility.SkSchedule;
 using Utility.Singleton;
 
 namespace Lobby

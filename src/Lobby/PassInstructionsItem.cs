@@ -6,7 +6,6 @@ using UnityEngine.UI;
 using Utility;
 using Utility.Event;
 using Utility.Extensions;
-using Utility.Data;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;

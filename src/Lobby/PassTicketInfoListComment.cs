@@ -7,7 +7,6 @@ using System.Linq;
 using Utility.Localization;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using Utility.ThemeSeasonNet;
 
 namespace Lobby
 {

@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
-using Public.Tools;
 using Utility;
 using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;
-using Utility.MessageBox;
 using Utility.Singleton;
 using Utility.UI;
 using PolyAndCode.UI;

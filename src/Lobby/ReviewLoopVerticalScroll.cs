@@ -1,6 +1,5 @@
 using PolyAndCode.UI;
 using System;
-using Game.Core.Config.Shared.Lobby.Model;
 using Utility.Singleton;
 using UnityEngine.UI;
 using UnityEngine;

@@ -1,5 +1,4 @@
 using PolyAndCode.UI;
-using Game.Core.Config.Shared.Lobby.Model;
 using Utility.Singleton;
 using UnityEngine.UI;
 using UnityEngine;

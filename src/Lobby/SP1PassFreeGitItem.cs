@@ -5,14 +5,9 @@ using Spine.Unity;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;
-using Utility.Dispatcher;
 using Utility.Event;
 using Utility.Extensions;
-using Utility.Model;
 using Utility.Other;
-using Utility.Server.Protobuf.GlobalData;
-using Utility.Server.Protobuf.LobbyServerMessage;
-using Utility.Server.Protobuf.LobbyServerMessage.Types;
 using Utility.Singleton;
 using Utility.UI;
 

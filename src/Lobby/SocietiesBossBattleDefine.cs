@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Utility.Singleton;
 using Utility.Localization;
-using Utility.Sound;
 using Utility.UI;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
-using Public.Tools;
 using UnityEngine;
 using Utility;
 using Utility.Localization;

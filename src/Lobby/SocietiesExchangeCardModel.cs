@@ -5,7 +5,6 @@ using Utility.Extensions;
 using Utility.Localization;
 using Utility.ServiceLocator;
 using Utility.Singleton;
-using Public.Tools;
 
 namespace Lobby
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Utility.Event;
-using Utility.Network;
 using Utility.Singleton;
 
 namespace Lobby

@@ -1,7 +1,6 @@
 using Utility;
 using Utility.Event;
 using Utility.Extensions;
-using Utility.Lang;
 using Utility.Other;
 using Utility.UI;
 using UnityEngine;

@@ -3,9 +3,7 @@ using PolyAndCode.UI;
 using SuperScrollView;
 using Utility;
 using Utility.Localization;
-using Utility.Mirror;
 using Utility.Singleton;
-using Utility.UGUI;
 using Utility.Other;
 
 using UnityEngine;

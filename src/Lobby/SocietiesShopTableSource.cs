@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Public.Tools;
 using Utility;
 using Utility.Singleton;
 using Utility.Localization;

@@ -1,13 +1,9 @@
 using Cysharp.Threading.Tasks;
-using Game;
-using Network;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;
-using Utility.Billing;
 using Utility.Event;
 using Utility.Localization;
-using Utility.Network;
 using Utility.UI;
 using Task = GridManager.Task;
 

@@ -1,16 +1,13 @@
 using Cysharp.Threading.Tasks;
 using Cysharp.Threading.Tasks.Triggers;
-using Game;
 using System;
 using UnityEngine;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
 using Utility;
-using Utility.AutoRank;
 using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;
-using Utility.Network;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;

@@ -5,7 +5,6 @@ using Utility.Event;
 using Utility.FSM;
 using Utility.Localization;
 using Utility.Singleton;
-using Utility.Web;
 
 namespace Login
 {

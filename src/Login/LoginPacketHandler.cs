@@ -1,18 +1,12 @@
 using System;
 using BaseService;
-using Core;
 
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Utility;
-using Utility.Application;
 using Utility.Event;
-using Utility.IO;
-using Utility.Network;
-using Utility.Service;
 using Utility.Singleton;
-using Utility.Translate;
 
 namespace Login
 {

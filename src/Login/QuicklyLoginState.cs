@@ -2,7 +2,6 @@ using Utility;
 using Utility.Event;
 using Utility.FSM;
 using Utility.Singleton;
-using Utility.Web;
 
 namespace Login
 {

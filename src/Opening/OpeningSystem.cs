@@ -2,7 +2,6 @@ using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.Networking;
 using Utility;
-using Utility.Decrypt;
 using Utility.FSM;
 
 namespace Opening

@@ -1,7 +1,6 @@
 using Utility;
 using Utility.FSM;
 using Utility.Singleton;
-using Utility.TimeEvent;
 
 namespace Opening
 {

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using QUAMEDOR.Service;
-using Purchasing.Tool;
 using UnityEngine;
 using UnityEngine.U2D;
 using UnityEngine.UI;

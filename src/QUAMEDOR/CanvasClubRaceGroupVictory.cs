@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using BaseService;
 using Cysharp.Threading.Tasks;
-using Game;
 using Spine.Unity;
 using UnityEngine;
 using UnityEngine.U2D;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;
-using Utility.Spine;
 using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;

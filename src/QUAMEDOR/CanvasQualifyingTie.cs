@@ -11,7 +11,6 @@ using Utility.Extensions;
 using Utility.Localization;
 using Utility.Other;
 using Utility.Singleton;
-using Utility.Sound;
 using Utility.UI;
 
 namespace QUAMEDOR

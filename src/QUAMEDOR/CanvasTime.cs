@@ -1,5 +1,4 @@
 using DG.Tweening;
-using Public.Tools;
 using Spine;
 using Spine.Unity;
 using System;
@@ -9,7 +8,6 @@ using UnityEngine.UI;
 using Utility;
 using Utility.Event;
 using Utility.Extensions;
-using Utility.Gameplay;
 using Utility.Localization;
 using Utility.Other;
 using Utility.Singleton;

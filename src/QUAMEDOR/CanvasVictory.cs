@@ -4,13 +4,13 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.U2D;
 using Cysharp.Threading.Tasks;
-using QUAMEDOR.Utility.Extensions;
-using QUAMEDOR.Utility.Localization;
-using QUAMEDOR.Utility.Singleton;
-using QUAMEDOR.Utility.Event;
-using QUAMEDOR.Utility.Other;
-using QUAMEDOR.Utility;
-using QUAMEDOR.Utility.UI;
+using Utility.Extensions;
+using Utility.Localization;
+using Utility.Singleton;
+using Utility.Event;
+using Utility.Other;
+using Utility;
+using Utility.UI;
 
 namespace QUAMEDOR
 {

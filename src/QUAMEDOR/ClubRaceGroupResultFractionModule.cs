@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.U2D;
 using UnityEngine.UI;
 using Utility;
-using Utility.CloseHint;
 using Utility.Event;
 using Utility.Localization;
 using Utility.Other;

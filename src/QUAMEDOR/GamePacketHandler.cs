@@ -4,9 +4,6 @@ using Newtonsoft.Json.Linq;
 using Utility;
 using Utility.Event;
 using Utility.Singleton;
-using ModelAndView.Battle;
-using ModelAndView.BattleState;
-using ModelAndView.BattleState.Gui;
 using BaseService;
 using Cysharp.Threading.Tasks;
 

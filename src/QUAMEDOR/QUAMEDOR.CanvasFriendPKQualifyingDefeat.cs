@@ -1,8 +1,5 @@
-using AbAbAb.UI;
-using Client.Protocol;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
-using QUAMEDOR.Pool;
 using Spine.Unity;
 using System;
 using System.Collections.Generic;
@@ -13,8 +10,6 @@ using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;
 using Utility.Other;
-using Utility.Pool;
-using Utility.Service;
 using Utility.Singleton;
 using Utility.UI;
 using ResourceMGR = Utility.Singleton.Singleton<Utility.Resource.ResourceMGR>;

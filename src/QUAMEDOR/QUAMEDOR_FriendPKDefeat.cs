@@ -13,8 +13,6 @@ using Utility.Extensions;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;
-using Utility.CloseHint;
-using Utility.Scene.ActionTime;
 
 namespace QUAMEDOR
 {

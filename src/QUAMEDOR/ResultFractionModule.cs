@@ -1,12 +1,10 @@
 using System;
 using UnityEngine;
-using Utility.Config;
 using Utility.Singleton;
 using Utility.Other;
 using DG.Tweening;
 using Spine;
 using Spine.Unity;
-using Utility.Cache;
 using Utility;
 using UnityEngine.UI;
 using UnityEngine.U2D;

@@ -1,14 +1,12 @@
 using System;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using Utility.Client;
 using Utility;
 using Utility.Event;
 using Utility.Singleton;
 using Utility.Localization;
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
-using Utility.Debug;
 using Lobby;
 
 

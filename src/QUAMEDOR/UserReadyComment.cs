@@ -4,8 +4,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine.UI;
 using Utility;
-using Utility.Client;
-using Utility.Debug;
 using Utility.Event;
 using Utility.Singleton;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using Utility;
 using Utility.Singleton;
-using ModelAndView.BattleState.Card.Base;
 using Lobby;
 
 namespace QUAMEDOR {

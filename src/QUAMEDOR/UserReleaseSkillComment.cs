@@ -2,8 +2,6 @@ using System;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Utility;
-using Utility.Client;
-using Utility.Debug;
 using Utility.Event;
 using Utility.Localization;
 

@@ -2,8 +2,6 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using Utility;
-using Utility.Client;
-using Utility.Debug;
 using Utility.Event;
 using Utility.Singleton;
 using GameCharacter;

@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Utility.Event;
 using Utility.Extensions;
-using Utility.Protobuf;
 using Utility.Singleton;
 
 namespace Utility

@@ -8,8 +8,6 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.ResourceManagement.Exceptions;
 using System.Collections.Generic;
 using UnityEngine.Networking;
-using Game.Sound;
-using Game.Main.Reward;
 using Utility.Event;
 using Utility.Singleton;
 using static EventEnum;

@@ -1,4 +1,3 @@
-using Core.Tool;
 using Lobby;
 using Newtonsoft.Json.Linq;
 using System;

@@ -3,12 +3,8 @@
  */
 
 
-using Game.UI;
-using PlayerData;
 using System;
 using System.Collections.Generic;
-using UI;
-using UiController;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;

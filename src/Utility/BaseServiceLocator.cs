@@ -1,5 +1,4 @@
 using QUAMEDOR;
-using UI.CanvasBase;
 using Utility.ServiceLocator;
 using UnityEngine;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
-using Game.Core.UIEngine;
 using Spine.Unity;
 using UnityEngine;
 using Utility.Event;

@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Serialization;
-using Utility.Enums;
 using Utility.Singleton;
 
 namespace Utility

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using CybeFen;
 using UnityEngine;
 using Utility.Localization;
 using Utility.Singleton;

@@ -1,5 +1,4 @@
 using System;
-using Public.Tools;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.ServiceLocator;

@@ -1,9 +1,7 @@
 using System;
-using CybeFen;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Utility.Audio;
 using Utility.Singleton;
 using static UnityEngine.AudioSettings;
 namespace Utility

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Cysharp.Threading.Tasks;
-using Game.Core.UIEngine;
 using Spine.Unity;
 using UnityEngine;
 using Utility.Event;

@@ -1,5 +1,4 @@
 using Cysharp.Threading.Tasks;
-using UI.UICell;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;

@@ -7,7 +7,6 @@ using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;
 using Utility.Other;
-using Utility.Protobuf;
 using Utility.Singleton;
 using Utility.UI;
 

@@ -5,7 +5,6 @@ using UnityEngine;
 using Utility;
 using Utility.Event;
 using Utility.Other;
-using Utility.Other.ServerProp.Data.FightLogic;
 using Utility.Singleton;
 
 namespace Utility

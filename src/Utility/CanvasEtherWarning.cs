@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using DG.Tweening;
-using Game.Core;
 using Utility.Event;
 using Utility.Localization;
 using Utility.UI;
@@ -8,7 +7,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Utility.Extensions;
 using Utility.Other;
-using Utility.Pool;
 
 namespace Utility
 {

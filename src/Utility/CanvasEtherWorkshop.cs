@@ -7,9 +7,7 @@ using Debug = UnityEngine.Debug;
 using Utility.Singleton;
 using Utility.UI;
 using Utility.Extensions;
-using Lobby.Character;
 using Utility.Other;
-using Gacha;
 using Utility.Localization;
 using Utility.Event;
 

@@ -1,4 +1,3 @@
-using FENVADEX;
 using System.Collections.Generic;
 using DG.Tweening;
 using QUAMEDOR;
@@ -7,7 +6,6 @@ using Spine.Unity;
 using UnityEngine;
 using UnityEngine.UI;
 using Newtonsoft.Json;
-using Utility.Attribute;
 using Utility.Localization;
 using Utility.UI;
 using Utility.Other;

@@ -1,7 +1,6 @@
 using Spine.Unity;
 using System.Collections.Generic;
 using UnityEngine;
-using Utility.Addressable;
 using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;

@@ -3,15 +3,12 @@ using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using Spine.Unity;
 using System;
-using Utility.Audio;
 using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;
-using Utility.Local;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;
-using Utility.Ad;
 using UnityEngine;
 using UnityEngine.UI;
 

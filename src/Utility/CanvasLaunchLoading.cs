@@ -5,7 +5,6 @@ using Utility.Singleton;
 using Utility.Other;
 using System;
 using System.Globalization;
-using Utility.Updater;
 using Utility.Event;
 using Utility.Localization;
 

@@ -4,7 +4,6 @@ using Spine.Unity;
 using Utility.Event;
 using Utility.Localization;
 using Utility.Singleton;
-using Utility.Updater;
 using UnityEngine.AddressableAssets;
 
 namespace Utility

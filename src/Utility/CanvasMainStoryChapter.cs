@@ -6,7 +6,6 @@ using Utility.UI;
 using Utility.Localization;
 using Utility.Other;
 using Utility.Singleton;
-using Google2u;
 using Lobby;
 namespace Utility
 {

@@ -6,7 +6,6 @@ using Utility.Extensions;
 using Utility.Singleton;
 using Utility.Other;
 using Utility.Localization;
-using Google2u;
 using System.Collections.Generic;
 namespace Utility
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
-using Eg.Proto;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Events;

@@ -1,12 +1,9 @@
 using System.Collections.Generic;
 using QUAMEDOR;
 using Spine.Unity;
-using Utility.Archives;
-using Utility.Character;
 using Utility.Extensions;
 using Utility.Localization;
 using Utility.Other;
-using Utility.Ranks;
 using Utility.Singleton;
 using Utility.UI;
 using UnityEngine;

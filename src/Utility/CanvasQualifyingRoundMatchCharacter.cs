@@ -12,7 +12,6 @@ using Utility;
 using Utility.Event;
 using Utility.Localization;
 using Utility.Other;
-using Utility.Scene;
 using Utility.Singleton;
 using Utility.UI;
 using QUAMEDOR;

@@ -1,16 +1,11 @@
 using System;
-using Core;
-using Manager;
 using UnityEngine;
 using UnityEngine.UI;
 using Spine.Unity;
-using Logic;
 using Utility.Other;
 using Cysharp.Threading.Tasks;
-using Battle;
 using Lobby;
 using Utility;
-using Utility.Dialog;
 using Utility.Event;
 using Vector3 = UnityEngine.Vector3;
 using Type = Utility.Dialog.Type;

@@ -1,13 +1,8 @@
 using System.Collections.Generic;
 using Lobby;
-using Network;
 using UnityEngine;
 using Utility;
-using Utility.Attribute;
 using Utility.Event;
-using Utility.Network.DTO.Client;
-using Utility.Network.Responses;
-using Utility.Network.Responses.DTO.Server;
 using Utility.Other;
 using Utility.Singleton;
 

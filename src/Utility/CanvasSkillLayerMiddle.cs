@@ -1,15 +1,10 @@
 using Cysharp.Threading.Tasks;
 using System.Collections;
 using System.Collections.Generic;
-using ui;
-using ui.Manager;
 using UnityEngine;
 using Utility;
 using Utility.Event;
-using Utility.Language;
-using Utility.Logs;
 using Utility.Other;
-using Utility.Port;
 using Utility.Singleton;
 
 namespace Utility

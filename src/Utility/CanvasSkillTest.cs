@@ -2,12 +2,10 @@ using Utility;
 using Utility.Event;
 using Utility.Singleton;
 using QUAMEDOR;
-using UI.OtherScene.Fight.Information;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections;
 using System.Collections.Generic;
-using next.logicserver.spac;
 
 namespace Utility
 {

@@ -5,7 +5,6 @@ using UnityEngine.Video;
 using Spine.Unity;
 using DG.Tweening;
 using Utility.Event;
-using Utility.Resource;
 using Utility.Singleton;
 using Utility.UI;
 using Utility.Other;

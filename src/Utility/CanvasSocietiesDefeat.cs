@@ -8,13 +8,11 @@ using Spine.Unity;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.U2D;
-using Utility.ArrayWrap;
 using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;
 using Utility.Other;
 using Utility.Singleton;
-using Utility.TableExtension;
 using Utility.UI;
 
 namespace Utility

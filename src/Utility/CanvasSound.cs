@@ -1,13 +1,10 @@
 using System;
 using System.Collections.Generic;
-using DataMGR;
-using Lobby.Gacha;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using static SoundEventType;
 using static SoundStateType;
-using Utility.Ads;
 using Utility.Event;
 using Utility.Extensions;
 

@@ -1,7 +1,6 @@
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI;
-using Utility.Animation;
 using Utility.Event;
 using Utility.Other;
 using Utility.UI;

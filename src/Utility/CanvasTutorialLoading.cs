@@ -8,7 +8,6 @@ using Utility.Event;
 using Utility.Localization;
 using Utility.Other;
 using Utility.Singleton;
-using Utility.Updater;
 
 namespace Utility
 {

@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Utility.Other;
 using Utility.Singleton;
-using Utility.SO;
 using Utility.UI;
 using Utility.Extensions;
 using Utility.Event;

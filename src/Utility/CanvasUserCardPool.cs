@@ -4,15 +4,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Utility.Data;
 using Utility.Event;
 using Utility.Singleton;
 using Random = System.Random;
 using UnityEngine.UI;
 using Utility.Other;
 using GameCharacter;
-using DarkTonic.MasterAudio;
-using I2.Loc;
 
 namespace Utility
 {

@@ -5,7 +5,6 @@ using UnityEngine.UI;
 using Utility;
 using Utility.Event;
 using Utility.Localization;
-using Utility.Object;
 using Utility.Singleton;
 
 namespace Utility

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Newtonsoft.Json;
 using System.Linq;
-using Utility.Bundle;
-using Utility.File;
 using Cysharp.Threading.Tasks;
-using Game.Core.Server;
 
 namespace Utility
 {

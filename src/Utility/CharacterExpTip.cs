@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using DG.Tweening;
-using Utility.Class;
 using Utility.Localization;
 using Utility.Singleton;
 using UnityEngine.UI;

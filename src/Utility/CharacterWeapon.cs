@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
 using UnityEngine.UI;
-using Utility.Client;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;

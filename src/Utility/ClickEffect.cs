@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Common;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using Spine;
@@ -9,7 +8,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using Spine.Unity.AttachmentTools;
 #if UNITY_EDITOR
 using UnityEditor;
 #endif

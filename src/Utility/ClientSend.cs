@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AOT;
 using AppleAuth.Enums;
 using AppleAuth.Interfaces;
 using Firebase;

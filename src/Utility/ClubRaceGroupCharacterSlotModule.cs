@@ -5,9 +5,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.Event;
-using Utility.Network;
 using Utility.Other;
-using Utility.Scene;
 using Utility.Singleton;
 using static Utility.Sound.SoundMGR;
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using Cysharp.Threading.Tasks;
 using Lobby;
-using MessageBox;
 using Utility.Singleton;
 
 namespace Utility

@@ -1,5 +1,4 @@
 using System;
-using UI;
 using Utility.Event;
 using Utility.Singleton;
 

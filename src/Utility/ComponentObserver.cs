@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using UI;
 using UnityEngine;
 using Utility.Event;
 using Utility.Other;
-using Utility.ReddotAlert;
 using Utility.Singleton;
 
 namespace Utility

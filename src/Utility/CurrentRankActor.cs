@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.U2D;
 using UnityEngine.UI;
 using Utility.Localization;
-using Utility.Protobuf;
 using Utility.Singleton;
 
 namespace Utility

@@ -5,7 +5,6 @@ using DG.Tweening;
 using SuperScrollView;
 using System;
 using Spine;
-using Event;
 using Utility.Singleton;
 using Utility.Other;
 

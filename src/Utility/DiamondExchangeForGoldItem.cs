@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using System.Linq;
-using UI.HomePageNew;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.Localization;

@@ -1,7 +1,6 @@
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using Lobby;
-using MessageBox;
 using System;
 using System.Collections.Generic;
 using System.Linq;

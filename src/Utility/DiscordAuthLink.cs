@@ -1,6 +1,5 @@
 using System;
 using Cysharp.Threading.Tasks;
-using Eg.Proto;
 using UnityEngine;
 using Utility.Event;
 using Utility.Singleton;

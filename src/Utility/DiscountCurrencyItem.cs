@@ -6,7 +6,6 @@ using spine_ptr = Spine.Unity.SkeletonGraphic;
 using Utility.Other;
 using System;
 using UnityEngine.Events;
-using Utility.Audio;
 using Lobby;
 
 namespace Utility

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using System.Collections.Generic;
 using UnityEngine;
 using Utility.Event;
-using Utility.Potion;
 using Utility.Singleton;
 
 namespace Utility

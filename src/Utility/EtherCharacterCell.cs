@@ -1,5 +1,4 @@
 using System;
-using Module.Log;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.Event;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Module.Log;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.UI;

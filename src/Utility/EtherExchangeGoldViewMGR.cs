@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.U2D;
 using UnityEngine.UI;
-using Utility.AdventureIsland.ClimbingTower;
 
 namespace Utility
 {

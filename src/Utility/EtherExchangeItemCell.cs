@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using Utility.FactorySystem;
 using Utility.Localization;
 
 namespace Utility

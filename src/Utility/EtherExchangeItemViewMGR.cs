@@ -1,11 +1,9 @@
 using Cysharp.Text;
 using System.Collections.Generic;
-using GachaswapView;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.U2D;
 using UnityEngine.UI;
-using Utility.AdventureIsland.ClimbingTower;
 using Utility.Localization;
 
 namespace Utility

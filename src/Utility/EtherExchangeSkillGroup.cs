@@ -2,15 +2,10 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using Utility.Factories;
 using Utility.Localization;
 using UnityEngine.U2D;
-using Utility.AdventureIsland.ClimbingTower;
-using GachaswapView;
 using Cysharp.Text;
 using Newtonsoft.Json;
-using Utility.FactorySystem;
-using Utility.Proto;
 
 namespace Utility
 {

@@ -2,10 +2,6 @@
  * 事件接口
  */
 using UnityEngine;
-using Domain;
-using PlayerData;
-using UI;
-using UiController.Gacha;
 using UnityEngine.UI;
 using DG.Tweening;
 using FancyScrollView;

@@ -1,11 +1,5 @@
 using System;
 using Cysharp.Threading.Tasks;
-using Domain.Misc;
-using PlayerData;
-using UI;
-using UI.Gacha;
-using UiController;
-using UiController.Gacha;
 using UnityEngine;
 using UnityEngine.UI;
 using Random = UnityEngine.Random;

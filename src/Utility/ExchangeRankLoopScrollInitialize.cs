@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Game.AOT;
 using Utility.Singleton;
 using UnityEngine.UI;
 using UnityEngine;
@@ -9,8 +8,6 @@ using Utility.Event;
 using Utility;
 using PolyAndCode.UI;
 using Utility.Localization;
-using Utility.Define;
-using Utility.Table;
 using Cysharp.Threading.Tasks;
 using static Utility.Define.PopupDefine.ContentType;
 using SuperScrollView;

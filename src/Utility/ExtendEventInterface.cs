@@ -1,8 +1,6 @@
 /*
  * 事件接口
  */
-using UI;
-using UiController;
 using UnityEngine;
 
 namespace Utility {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using Cysharp.Threading.Tasks.Triggers;
 using UnityEngine;
-using UnityEngine.Device;
 using UnityEngine.UI;
 using Utility.Event;
 using Utility.Extensions;

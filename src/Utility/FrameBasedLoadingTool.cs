@@ -1,8 +1,4 @@
 using System;
-using Assets.Core.Lobby;
-using Com.Proto;
-using Common;
-using Connection;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using Spine;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using DG.Tweening;
 using Spine.Unity;
-using UI;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.Other;

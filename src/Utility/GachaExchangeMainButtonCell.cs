@@ -1,5 +1,4 @@
 using System;
-using TableData;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.Event;

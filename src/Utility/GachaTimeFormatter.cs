@@ -1,6 +1,5 @@
 using System;
 using DG.Tweening;
-using Public.Tools;
 using Utility;
 using Utility.Localization;
 using Utility.Singleton;

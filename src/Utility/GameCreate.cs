@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
 using GameCharacter;
-using GameCreateModules;
 using GameNormal;
-using GameRank;
 using QUAMEDOR;
-using SocietyRaceGroup;
-using TutorialController;
 using UnityEngine;
-using ResourceSystem;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using Utility.Singleton;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using next.logicserver.spac.game;
 using Utility;
 using Utility.Singleton;
 using QUAMEDOR;

@@ -1,4 +1,3 @@
-using Utility.Define;
 
 namespace Utility
 {

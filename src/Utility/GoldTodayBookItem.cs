@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Lobby;
-using Lobby.Mail;
 using Spine.Unity;
 using UnityEngine;
 using UnityEngine.U2D;

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Logic;
-using Manager;
 using UnityEngine;
 using Utility;
 using Newtonsoft.Json.Linq;

@@ -2,7 +2,6 @@ using Cysharp.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 using Utility.Extensions;
-using Utility.Security;
 using Utility.Tool;
 
 namespace Utility

@@ -1,7 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using DataTable;
-using FileSystem;
 using Utility.Other;
 using UnityEngine.U2D;
 using Utility.Event;

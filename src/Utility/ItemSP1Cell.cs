@@ -7,11 +7,9 @@ using UnityEngine.UI;
 using Random = UnityEngine.Random;
 using Utility.Singleton;
 using Utility.Localization;
-using Game.Roulette.Logic;
 using PolyAndCode.UI;
 using UnityEngine.EventSystems;
 using Utility.Event;
-using Game.Roulette.Data;
 
 namespace Utility
 {

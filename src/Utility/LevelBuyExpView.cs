@@ -2,14 +2,11 @@ using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using Lobby;
-using Shared;
 using Spine.Unity;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.Extensions;
 using Utility.Other;
-using Utility.Protobuf;
-using Utility.Singleton.Client;
 using Utility.UI;
 
 namespace Utility

@@ -7,7 +7,6 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 using Utility.Event;
 using Utility.Other;
 using Utility.Singleton;
-using Utility.Sound;
 
 namespace Utility
 {

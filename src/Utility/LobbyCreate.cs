@@ -1,6 +1,4 @@
-using AddressableAssets.CanvasManager;
 using Cysharp.Threading.Tasks;
-using PVAE;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

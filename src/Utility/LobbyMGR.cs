@@ -8,7 +8,6 @@ using System;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
 
-using Y_UIComponents;
 using Lobby;
 
 namespace Utility

@@ -1,4 +1,3 @@
-using UiController;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

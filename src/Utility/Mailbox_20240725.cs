@@ -1,6 +1,4 @@
-using MEC;
 using Newtonsoft.Json.Linq;
-using Skynet;
 using System.Collections.Generic;
 using Utility;
 using Utility.Singleton;

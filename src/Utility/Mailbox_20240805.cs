@@ -1,6 +1,4 @@
-using MEC;
 using Newtonsoft.Json.Linq;
-using Skynet;
 using Utility;
 using Utility.Singleton;
 using UnityEngine;

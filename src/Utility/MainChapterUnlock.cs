@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DataTableStructure;
 using Utility.Localization;
 using Utility.Singleton;
 

@@ -2,7 +2,6 @@ using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using UnityEngine;
 using Utility.Event;
-using Utility.Sound;
 
 namespace Utility
 {

@@ -1,5 +1,3 @@
-using Data;
-using FileSystem;
 using UnityEngine;
 using Utility.Event;
 using Utility.Extensions;

@@ -1,4 +1,3 @@
-using next.logicserver.spac.game;
 using Utility.Localization;
 using Utility.Singleton;
 

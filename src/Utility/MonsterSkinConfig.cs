@@ -1,4 +1,3 @@
-using next.logicserver.spac;
 using Utility;
 using Utility.Singleton;
 

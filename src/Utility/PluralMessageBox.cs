@@ -6,7 +6,6 @@ using UnityEngine.UI;
 using Utility.Extensions;
 using Utility.Localization;
 using Utility.Other;
-using Utility.Other.Spine;
 using Utility.Singleton;
 using Utility.UI;
 

@@ -1,7 +1,6 @@
 using System;
 using Cysharp.Threading.Tasks;
 using Utility.Localization;
-using Utility.PachinPachico.Pool;
 using Utility.Singleton;
 using Utility.UI;
 

@@ -1,10 +1,8 @@
 using DG.Tweening;
-using LoopScrollRect;
 using Lobby;
 using SuperScrollView;
 using System;
 using System.Linq;
-using Utility.Data;
 using Utility.Extensions;
 using Utility.Other;
 using Utility.UI;
@@ -13,7 +11,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Spine;
 using Spine.Unity;
-using Utility.Service;
 
 namespace Utility
 {

@@ -1,7 +1,5 @@
 using System;
 using Newtonsoft.Json.Linq;
-using Utility.JsonStGame;
-using Utility.Tutorial;
 
 namespace Utility
 {

@@ -1,8 +1,6 @@
 using System;
 using UnityEngine;
-using Utility.JsonStGame;
 using Utility.Singleton;
-using Utility.Tutorial;
 
 namespace Utility
 {

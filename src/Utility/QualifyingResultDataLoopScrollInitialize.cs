@@ -1,4 +1,3 @@
-using QUAMEDOR.Model;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;

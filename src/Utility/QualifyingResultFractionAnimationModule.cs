@@ -2,7 +2,6 @@ using System;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using QUAMEDOR;
-using QUAMEDOR.Model;
 using Spine.Unity;
 using UnityEngine;
 

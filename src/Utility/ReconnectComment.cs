@@ -1,17 +1,12 @@
 using System;
 using System.Collections.Generic;
 using BaseService;
-using Block;
-using CardGame;
 using Cysharp.Threading.Tasks;
 using Lobby;
 using Login;
 using QUAMEDOR;
 using Newtonsoft.Json.Linq;
-using Tutorial;
-using UI.Canvas.Game;
 using UnityEngine;
-using Utility.ConstList;
 using Utility.Event;
 using Utility.Localization;
 using Utility.Singleton;

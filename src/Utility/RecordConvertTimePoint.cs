@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.SocialPlatforms;
-using UnityEngine.UIElements;
 using Utility.Singleton;
 using static UnityEngine.EventSystems.EventTrigger;
 using Newtonsoft.Json.Linq;

@@ -1,5 +1,4 @@
 using Cysharp.Threading.Tasks;
-using Game.AOT;
 using GameNormal;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,9 +1,7 @@
-using Game.AOT;
 using GameNormal;
 using Newtonsoft.Json.Linq;
 using System;
 using Utility;
-using Utility.Battle;
 using Utility.Singleton;
 
 namespace Utility

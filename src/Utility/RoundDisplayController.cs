@@ -1,10 +1,8 @@
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.Singleton;
-using Utility.Manager;
 using Utility.Extensions;
 using Cysharp.Threading.Tasks;
-using Utility.Audio;
 using DG.Tweening;
 
 namespace Utility

@@ -1,4 +1,3 @@
-using Game.Roulette.Data;
 using UnityEngine;
 using Utility.Event;
 

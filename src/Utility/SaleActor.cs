@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using DG.Tweening;
-using DG.Tweening.Core;
 using UnityEngine;
 using UnityEngine.U2D;
 using UnityEngine.UI;
-using Utility.Animation;
 using Utility.Localization;
 using Utility.Other;
 using Spine.Unity;

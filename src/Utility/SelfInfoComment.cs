@@ -1,7 +1,6 @@
 using BaseService;
 using Cysharp.Threading.Tasks;
 using Lobby;
-using Lobby.Socieities;
 using Login;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

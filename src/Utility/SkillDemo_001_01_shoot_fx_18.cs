@@ -7,14 +7,10 @@ using System.Linq;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.Events;
-using Utility.Data;
-using Utility.ICH.SmartList;
 using Utility.Other;
 using BGMData = Utility.Data.BGMData;
 using Image = UnityEngine.UI.Image;
 using UnityEngine.UI;
-using Utility.Action;
-using Utility.Log;
 
 namespace Utility
 {

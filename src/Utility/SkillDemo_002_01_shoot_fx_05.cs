@@ -4,14 +4,10 @@ using DG.Tweening;
 using Spine.Unity;
 using UnityEngine;
 using UnityEngine.Events;
-using Utility.Data;
-using Utility.ICH.SmartList;
 using Utility.Other;
 using BGMData = Utility.Data.BGMData;
 using Image = UnityEngine.UI.Image;
 using UnityEngine.UI;
-using Utility.Action;
-using Utility.Log;
 
 namespace Utility
 {

@@ -1,5 +1,4 @@
 using Cysharp.Threading.Tasks;
-using CyleTec.Data;
 using Spine;
 using System;
 using Utility.Other;

@@ -1,5 +1,4 @@
 using Cysharp.Threading.Tasks;
-using CyleTec.Data;
 using Spine;
 using Utility.Other;
 using Utility.Singleton;

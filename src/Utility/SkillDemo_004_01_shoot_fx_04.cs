@@ -1,9 +1,7 @@
 using Cysharp.Threading.Tasks;
-using CyleTec.Data;
 using Spine;
 using Spine.Unity;
 using System;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.Other;

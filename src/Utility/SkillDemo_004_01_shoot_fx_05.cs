@@ -1,11 +1,9 @@
 using Cysharp.Threading.Tasks;
-using CyleTec.Data;
 using Spine;
 using Spine.Unity;
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.Other;

@@ -3,8 +3,6 @@ using Cysharp.Threading.Tasks;
 using Spine.Unity;
 using System;
 using Spine;
-using Utility.Poolable;
-using Utility.SkillSystem;
 using Utility.Other;
 
 namespace Utility

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DesignPattern;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;

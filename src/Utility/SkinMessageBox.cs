@@ -8,7 +8,6 @@ using Spine.Unity;
 using System.Collections.Generic;
 using static Lobby.StoreConst;
 using DG.Tweening;
-using Utility.Animation;
 using Utility.Localization;
 using Utility.Other;
 using Utility.Singleton;

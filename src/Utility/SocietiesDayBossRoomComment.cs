@@ -1,5 +1,4 @@
 using Cysharp.Threading.Tasks;
-using Game.Net;
 using Lobby;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
-using Game.Net;
 using Lobby;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

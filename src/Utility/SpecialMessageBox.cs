@@ -8,7 +8,6 @@ using Utility.Singleton;
 using System.Collections.Generic;
 using DG.Tweening;
 using System.Linq;
-using ValdeNia.Character;
 using Lobby;
 
 namespace Utility

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using Spine;
 using Spine.Unity;
-using Public.Tools;
 using Utility.Singleton;
 using Utility.Other;
 using Utility.ServiceLocator;

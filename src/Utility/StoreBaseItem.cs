@@ -2,7 +2,6 @@ using DG.Tweening;
 using System;
 using UnityEngine;
 using Utility;
-using Utility.Const;
 using Utility.Extensions;
 using Utility.Other;
 using Utility.Singleton;

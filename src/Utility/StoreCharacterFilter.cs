@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
 using Utility;
-using Utility.Const;
 using Utility.Singleton;
 using Lobby;
 

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Lobby;
 using Newtonsoft.Json;
-using Tool;
 using System.Linq;
-using Utility.Model;
 using Utility.Singleton;
 using Task = System.Threading.Tasks.Task;
 

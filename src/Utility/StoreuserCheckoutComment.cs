@@ -1,7 +1,6 @@
 using UnityEngine;
 using Newtonsoft.Json.Linq;
 using Lobby;
-using Gacha;
 using System.Collections.Generic;
 using System.Linq;
 using Utility.Localization;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
-using DataTableStructure;
 using Utility.Singleton;
 using Utility.Localization;
 

@@ -1,6 +1,5 @@
 using UnityEngine;
 using Newtonsoft.Json.Linq;
-using Gacha;
 using Lobby;
 
 namespace Utility

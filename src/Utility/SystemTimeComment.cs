@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using Public.Tools;
 
 namespace Utility
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using Cysharp.Threading.Tasks;
-using Public.Tools;
 using Utility.ServiceLocator;
 using Utility.Singleton;
 using UnityEngine;

@@ -1,14 +1,10 @@
 using Cysharp.Threading.Tasks;
 using QUAMEDOR;
-using QUAMEDOR.Network;
-using QUAMEDOR.UI;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
-using TableTool;
 using UnityEngine;
 using UnityEngine.Localization.Settings;
-using UnityEngine.SocialPlatforms;
 using UnityEngine.UI;
 using Utility.Localization;
 using Color = UnityEngine.Color;

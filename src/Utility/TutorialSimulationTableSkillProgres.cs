@@ -1,5 +1,4 @@
 using System.Linq;
-using MotionFramework.Resource;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Utility.Singleton;

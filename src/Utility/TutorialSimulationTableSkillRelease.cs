@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using MotionFramework.Resource;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Utility.Singleton;

@@ -1,5 +1,3 @@
-using UI;
-using UI.Roguefy;
 using UnityEngine;
 
 namespace Utility {

@@ -4,11 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;
 using Utility.Extensions;
-using Utility.File;
-using Utility.Logger;
-using Utility.Manifest;
-using Utility.Resource;
-using Utility.Security;
 using Utility.Singleton;
 using static Utility.Extensions.ExtensionMethods;
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
-using GameTable.Enums;
 using Newtonsoft.Json;
 using UnityEngine;
 using UnityEngine.Localization;
