@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
+using Public.Tools;
 using Spine;
 using Spine.Unity;
 using UnityEngine;

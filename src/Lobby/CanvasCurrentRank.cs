@@ -11,6 +11,7 @@ using Utility.Extensions;
 using Utility.Other;
 using Utility.UI;
 using Cysharp.Threading.Tasks;
+using Public.Tools;
 
 namespace Lobby
 {

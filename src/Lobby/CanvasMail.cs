@@ -1,3 +1,4 @@
+using Public.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
+using Public.Tools;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
+using Public.Tools;
 using Spine.Unity;
 using UnityEngine;
 using UnityEngine.UI;

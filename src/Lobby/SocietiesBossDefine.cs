@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
+using Public.Tools;
 using UnityEngine;
 using Utility;
 using Utility.Localization;

@@ -5,6 +5,7 @@ using Utility.Extensions;
 using Utility.Localization;
 using Utility.ServiceLocator;
 using Utility.Singleton;
+using Public.Tools;
 
 namespace Lobby
 {

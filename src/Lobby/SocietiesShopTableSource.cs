@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Public.Tools;
 using Utility;
 using Utility.Singleton;
 using Utility.Localization;

@@ -1,4 +1,5 @@
 using DG.Tweening;
+using Public.Tools;
 using Spine;
 using Spine.Unity;
 using System;

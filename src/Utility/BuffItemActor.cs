@@ -1,4 +1,5 @@
 using System;
+using Public.Tools;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.ServiceLocator;

@@ -3,6 +3,7 @@ using System.Threading;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using Lobby;
+using Public.Tools;
 using Spine;
 using Spine.Unity;
 using UnityEngine;

@@ -1,5 +1,6 @@
 using System;
 using DG.Tweening;
+using Public.Tools;
 using Utility;
 using Utility.Localization;
 using Utility.Singleton;

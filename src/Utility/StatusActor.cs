@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Spine;
 using Spine.Unity;
+using Public.Tools;
 using Utility.Singleton;
 using Utility.Other;
 using Utility.ServiceLocator;

@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using UnityEngine;
+using Public.Tools;
 
 namespace Utility
 {

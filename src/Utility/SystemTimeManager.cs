@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using Cysharp.Threading.Tasks;
+using Public.Tools;
 using Utility.ServiceLocator;
 using Utility.Singleton;
 using UnityEngine;
