@@ -1,0 +1,122 @@
+// Stand-in of the game's server: HTTPS and WebSocket on 127.0.0.1 with a small per-account state in memory,
+// answering the client's requests from that state and the request (the real server is not rebuilt).
+using System;
+using System.IO;
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace GameServer
+{
+    public static class Program
+    {
+        public static int Port;
+
+        /// <summary>JSON text as sent: non-ASCII characters kept as they are.</summary>
+        public static readonly JsonSerializerOptions Json = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
+        public static async Task Main(string[] args)
+        {
+            Port = int.Parse(Option(args, "--port", "GAMESERVER_PORT", "7443"));
+            string certPath = Path.GetFullPath(Option(args, "--cert", "GAMESERVER_CERT", Path.Combine(Path.GetTempPath(), "gameserver", "cert.pem")));
+            string dataDir = Path.GetFullPath(Option(args, "--data", "GAMESERVER_DATA", Path.Combine(AppContext.BaseDirectory, "data")));
+
+            var state = new ServerState(new SpecData(dataDir));
+            X509Certificate2 cert = MakeCertificate(certPath);
+
+            var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { Args = Array.Empty<string>() });
+            builder.Logging.ClearProviders();
+            builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, Port, l => l.UseHttps(cert)));
+            var app = builder.Build();
+            app.UseWebSockets();
+
+            HttpApi.Map(app, state);
+            Support.Map(app, state);
+            app.Map("/ws", ctx => GameSocket.Accept(ctx, state));
+            // Anything else, such as /HotFix/versions.json (no hotfix is held), is not found.
+            app.MapFallback(ctx =>
+            {
+                Log($"HTTP {ctx.Request.Method} {ctx.Request.Path}{ctx.Request.QueryString} -> 404");
+                ctx.Response.StatusCode = 404;
+                return Task.CompletedTask;
+            });
+
+            await app.StartAsync();
+            Log($"certificate {certPath}, data {dataDir} ({state.Spec.TableCount} tables)");
+            Console.WriteLine($"listening https://127.0.0.1:{Port}");
+            await app.WaitForShutdownAsync();
+        }
+
+        /// <summary>A command-line option (--name value), else the environment variable, else the default.</summary>
+        private static string Option(string[] args, string name, string env, string fallback)
+        {
+            int i = Array.IndexOf(args, name);
+            if (i >= 0 && i + 1 < args.Length) return args[i + 1];
+            string value = System.Environment.GetEnvironmentVariable(env);
+            return string.IsNullOrEmpty(value) ? fallback : value;
+        }
+
+        /// <summary>Self-signed certificate for 127.0.0.1/localhost; its PEM goes to path so clients can trust it.</summary>
+        private static X509Certificate2 MakeCertificate(string path)
+        {
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var san = new SubjectAlternativeNameBuilder();
+            san.AddIpAddress(IPAddress.Loopback);
+            san.AddDnsName("localhost");
+            request.CertificateExtensions.Add(san.Build());
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, false));
+            request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, false));
+            request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
+            using X509Certificate2 made = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, made.ExportCertificatePem() + "\n");
+            return X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pkcs12), null);
+        }
+
+        private static readonly object LogLock = new object();
+
+        /// <summary>One line to standard output.</summary>
+        public static void Log(string line)
+        {
+            lock (LogLock) Console.WriteLine($"{DateTime.UtcNow:HH:mm:ss.fff} {line.Replace('\n', ' ').Replace("\r", "")}");
+        }
+
+        /// <summary>Text for a log line, cut to a readable length.</summary>
+        public static string Short(string text, int max = 400)
+        {
+            if (string.IsNullOrEmpty(text)) return "";
+            return text.Length <= max ? text : text.Substring(0, max) + $"…({text.Length} chars)";
+        }
+
+        public static long NowMs() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+
+        /// <summary>Reads the request body as text.</summary>
+        public static async Task<string> ReadBody(HttpContext ctx)
+        {
+            using var reader = new StreamReader(ctx.Request.Body, Encoding.UTF8);
+            return await reader.ReadToEndAsync();
+        }
+
+        /// <summary>Writes a JSON answer and logs the request and the answer on one line.</summary>
+        public static async Task Answer(HttpContext ctx, string requestText, int status, JsonNode body, string logBody = null)
+        {
+            string text = body?.ToJsonString(Program.Json) ?? "";
+            Log($"HTTP {ctx.Request.Method} {ctx.Request.Path}{ctx.Request.QueryString} {Short(requestText)} -> {status} {logBody ?? Short(text)}");
+            ctx.Response.StatusCode = status;
+            if (body == null) return;
+            ctx.Response.ContentType = "application/json; charset=utf-8";
+            await ctx.Response.WriteAsync(text);
+        }
+    }
+}

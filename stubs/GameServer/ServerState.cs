@@ -1,0 +1,107 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text.Json.Nodes;
+
+namespace GameServer
+{
+    /// <summary>
+    /// Everything the server holds: accounts by login identity and by token, the email accounts and the
+    /// verification codes it sent, the Discord states it issued. Callers lock on it.
+    /// </summary>
+    public class ServerState
+    {
+        public readonly SpecData Spec;
+        public readonly List<Account> Accounts = new List<Account>();
+        /// <summary>Login identity ("device:…", "cbt:…", "gmail:…", "fb:…", "apple:…", "discord:…", "email:…") → account.</summary>
+        public readonly Dictionary<string, Account> ByLogin = new Dictionary<string, Account>();
+        /// <summary>Email address → verification code sent for it (create or forgot password).</summary>
+        public readonly Dictionary<string, string> EmailCodes = new Dictionary<string, string>();
+        /// <summary>Discord OAuth states issued by /api/discord/state.</summary>
+        public readonly HashSet<string> DiscordStates = new HashSet<string>();
+        /// <summary>Support-centre session tokens issued.</summary>
+        public readonly HashSet<string> SupportSessions = new HashSet<string>();
+        public int TicketSerial;
+
+        public ServerState(SpecData spec)
+        {
+            Spec = spec;
+        }
+
+        public static string NewToken() => RandomNumberGenerator.GetHexString(32, true);
+
+        public Account ByQuicklyToken(string token) =>
+            string.IsNullOrEmpty(token) ? null : Accounts.FirstOrDefault(a => a.QuicklyToken == token);
+
+        public Account ByWsToken(string token) =>
+            string.IsNullOrEmpty(token) ? null : Accounts.FirstOrDefault(a => a.WsToken == token);
+
+        /// <summary>The account of a login identity, made on its first login.</summary>
+        public Account AccountFor(string login)
+        {
+            if (ByLogin.TryGetValue(login, out Account found)) return found;
+            Account account = NewAccount();
+            ByLogin[login] = account;
+            return account;
+        }
+
+        /// <summary>Issues a fresh WebSocket token for a login; the earlier one stops working.</summary>
+        public string IssueWsToken(Account account)
+        {
+            account.WsToken = NewToken();
+            return account.WsToken;
+        }
+
+        /// <summary>A new account with what the spec tables give a new player: the DEFAULT characters of
+        /// CharactersVersion with their skins, icons, skills and emojis, and every mission at zero.</summary>
+        private Account NewAccount()
+        {
+            int id = Accounts.Count + 1;
+            var account = new Account
+            {
+                ID = id,
+                Name = "guest" + id,
+                NickName = "Guest" + id,
+                QuicklyToken = NewToken(),
+            };
+            foreach (JsonObject setting in Spec.Settings("CharactersVersion"))
+            {
+                if (setting["CHARACTER_VER"] is not JsonArray versions) continue;
+                foreach (JsonNode ver in versions)
+                {
+                    if (ver == null || !(bool)(ver["DEFAULT"] ?? false)) continue;
+                    int characterId = (int)ver["CHARACTERS_ID"];
+                    List<int> skins = SpecData.Ints(ver["DEFAULT_SKIN_IDS"]);
+                    account.Characters.Add(new Account.OwnedCharacter { CharacterID = characterId, SkinID = skins.FirstOrDefault() });
+                    account.Skins.AddRange(skins);
+                    account.Icons.AddRange(SpecData.Ints(ver["DEFAULT_ICON_IDS"]));
+                    account.Skills[characterId] = SpecData.Ints(ver["DEFAULT_SKILL_IDS"]).ToDictionary(s => s, s => 1);
+                    if (ver["DEFAULT_EMOJI"] is JsonArray emojis)
+                        foreach (JsonNode e in emojis)
+                            account.Emojis.Add(EmojiItem((string)e));
+                }
+            }
+            if (account.Icons.Count > 0) account.Icon = account.Icons[0];
+            foreach (JsonNode row in Spec.Rows("Missions"))
+            {
+                var setting = row["Setting"];
+                if (setting == null) continue;
+                account.Missions[(int)setting["MISSION_ID"]] = new Account.MissionProgress { Category = (string)setting["CATEGORY"] ?? "" };
+            }
+            Accounts.Add(account);
+            return account;
+        }
+
+        /// <summary>Item name, prize type and target id of an emoji item, from the Items table.</summary>
+        private string[] EmojiItem(string itemName)
+        {
+            foreach (JsonNode row in Spec.Rows("Items"))
+            {
+                var s = row["Setting"];
+                if (s != null && (string)s["ITEM_NAME"] == itemName)
+                    return new[] { itemName, (string)s["PRIZE_TYPE"] ?? "", (string)s["TARGET_ID"] ?? "" };
+            }
+            return new[] { itemName, "Emoji", itemName };
+        }
+    }
+}
