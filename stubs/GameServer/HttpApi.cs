@@ -254,7 +254,7 @@ namespace GameServer
             Account account;
             lock (state) account = state.ByWsToken(ctx.Request.Query["token"]);
             string log = body.Length == 0 ? null : SpecData.Decompress(body.Trim().Trim('"'));
-            int e = account == null ? ErrUnknownToken : log == null ? ErrEmptyField : 0;
+            int e = account == null ? ErrUnknownToken : string.IsNullOrEmpty(log) ? ErrEmptyField : 0;
             string note = log == null ? "" : $" [account {account?.ID}: log of {log.Length} chars: {Program.Short(log, 200)}]";
             await Program.Answer(ctx, $"({body.Length} chars){note}", 200, new JsonObject { ["e"] = e });
         }

@@ -112,7 +112,8 @@ namespace GameServer
         public static async Task Answer(HttpContext ctx, string requestText, int status, JsonNode body, string logBody = null)
         {
             string text = body?.ToJsonString(Program.Json) ?? "";
-            Log($"HTTP {ctx.Request.Method} {ctx.Request.Path}{ctx.Request.QueryString} {Short(requestText)} -> {status} {logBody ?? Short(text)}");
+            string request = string.IsNullOrEmpty(requestText) ? "" : " " + Short(requestText);
+            Log($"HTTP {ctx.Request.Method} {ctx.Request.Path}{ctx.Request.QueryString}{request} -> {status} {logBody ?? Short(text)}");
             ctx.Response.StatusCode = status;
             if (body == null) return;
             ctx.Response.ContentType = "application/json; charset=utf-8";
