@@ -1,0 +1,26 @@
+// Stand-in of Unity's UnityEventBase: a list of runtime listeners (no persistent ones).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    [Serializable]
+    public abstract class UnityEventBase
+    {
+        [NonSerialized] readonly List<Delegate> m_Listeners = new List<Delegate>();
+
+        protected void AddDelegate(Delegate d) { if (d != null) m_Listeners.Add(d); }
+        protected void RemoveDelegate(Delegate d)
+        {
+            int i = m_Listeners.FindLastIndex(x => x.Equals(d));
+            if (i >= 0) m_Listeners.RemoveAt(i);
+        }
+
+        /// <summary>A copy of the listeners, so a listener may add or remove listeners while the event runs.</summary>
+        protected Delegate[] Snapshot() => m_Listeners.ToArray();
+
+        public void RemoveAllListeners() => m_Listeners.Clear();
+        public int GetPersistentEventCount() => 0;
+        public override string ToString() => base.ToString() + " " + GetType().FullName;
+    }
+}

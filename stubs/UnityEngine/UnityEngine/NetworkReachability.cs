@@ -1,0 +1,5 @@
+// Stand-in of Unity's NetworkReachability.
+namespace UnityEngine
+{
+    public enum NetworkReachability { NotReachable = 0, ReachableViaCarrierDataNetwork = 1, ReachableViaLocalAreaNetwork = 2 }
+}
