@@ -65,6 +65,7 @@ namespace UnityEngine
         {
             EngineRuntime.Broadcast("OnApplicationQuit", null);
             quitting?.Invoke();
+            PlayerPrefs.Save();
             isPlaying = false;
         }
     }
