@@ -8,7 +8,7 @@ namespace UnityEngine
     {
         internal static volatile bool s_QuitRequested;
 
-        public static bool isPlaying { get; internal set; }
+        public static bool isPlaying { get; internal set; } = true;
         public static bool isEditor => false;
         public static bool isMobilePlatform => false;
         public static bool isFocused { get; internal set; } = true;
@@ -51,7 +51,6 @@ namespace UnityEngine
         public static string absoluteURL { get; internal set; } = "";
 
         internal static void RaiseFocusChanged(bool focus) { isFocused = focus; focusChanged?.Invoke(focus); }
-        /// <summary>For the host: delivers a deep link as the OS would.</summary>
         internal static void RaiseDeepLink(string url) { absoluteURL = url; deepLinkActivated?.Invoke(url); }
         internal static void RaiseLowMemory() => lowMemory?.Invoke();
 

@@ -12,7 +12,11 @@ namespace UnityEngine
 
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.transform;
-        public override string name { get => m_GameObject != null ? m_GameObject.name : base.name; set { if (m_GameObject != null) m_GameObject.name = value; else base.name = value; } }
+        public override string name
+        {
+            get => !ReferenceEquals(m_GameObject, null) ? m_GameObject.name : base.name;
+            set { if (!ReferenceEquals(m_GameObject, null)) m_GameObject.name = value; else base.name = value; }
+        }
         public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
         public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
 

@@ -6,7 +6,8 @@
 // Tests drive frames by hand on their own thread, with no loop thread:
 //   Engine.Initialize();           // optional: the first Tick does it
 //   Engine.Tick();                 // one frame, real elapsed time (or Tick(1/60f) for a fixed step)
-//   Engine.RunFrames(10);          // ten frames of 1/60 s
+//   Engine.RunFrames(10);          // ten frames of 1/60 s each, back to back
+//   Engine.RunUntil(() => done);   // real-time frames until done (awaited I/O can finish), 600 at most
 //
 // Engine.OnFrame hooks run once per frame on the main thread, early in the frame (EarlyUpdate): the input pump of
 // the EventSystems stand-in reads its standard-input lines there. Engine.Post queues work to the main thread from
@@ -58,7 +59,6 @@ namespace UnityEngine
             if (s_Initialized) return;
             s_Initialized = true;
             Context.MainThreadId = Thread.CurrentThread.ManagedThreadId;
-            Application.isPlaying = true;
             RunInitializers(RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
                 RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad);
         }
@@ -139,10 +139,15 @@ namespace UnityEngine
             for (int i = 0; i < count; i++) Tick(deltaTime);
         }
 
-        /// <summary>Runs frames until the condition holds or maxFrames have run; returns the condition.</summary>
-        public static bool RunUntil(Func<bool> condition, int maxFrames = 600, float deltaTime = 1f / DefaultFrameRate)
+        /// <summary>Runs frames in real time (about 60 a second, so awaited I/O can finish) until the condition holds
+        /// or maxFrames have run; returns the condition.</summary>
+        public static bool RunUntil(Func<bool> condition, int maxFrames = 600)
         {
-            for (int i = 0; i < maxFrames && !condition(); i++) Tick(deltaTime);
+            for (int i = 0; i < maxFrames && !condition(); i++)
+            {
+                Thread.Sleep(1000 / DefaultFrameRate);
+                Tick();
+            }
             return condition();
         }
 
@@ -194,5 +199,8 @@ namespace UnityEngine
             EngineRuntime.Broadcast("OnApplicationFocus", focus);
             Application.RaiseFocusChanged(focus);
         }
+
+        /// <summary>Delivers a deep link as the OS would (Application.absoluteURL and deepLinkActivated).</summary>
+        public static void OpenDeepLink(string url) => Application.RaiseDeepLink(url);
     }
 }

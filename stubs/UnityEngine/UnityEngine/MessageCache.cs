@@ -8,31 +8,30 @@ namespace UnityEngine
 {
     internal static class MessageCache
     {
-        static readonly Dictionary<(Type, string), MethodInfo> s_Cache = new Dictionary<(Type, string), MethodInfo>();
+        static readonly Dictionary<(Type, string, bool), MethodInfo> s_Cache = new Dictionary<(Type, string, bool), MethodInfo>();
         const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
-        internal static MethodInfo Find(Type type, string name)
+        /// <summary>The nearest method of that name with no parameter (or, when withArg, one parameter).</summary>
+        internal static MethodInfo Find(Type type, string name, bool withArg)
         {
             lock (s_Cache)
             {
-                if (s_Cache.TryGetValue((type, name), out MethodInfo m)) return m;
+                if (s_Cache.TryGetValue((type, name, withArg), out MethodInfo m)) return m;
                 for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(object); t = t.BaseType)
                 {
                     foreach (MethodInfo mi in t.GetMethods(Flags))
-                        if (mi.Name == name && mi.GetParameters().Length <= 1 && !mi.IsGenericMethodDefinition) { m = mi; break; }
+                        if (mi.Name == name && mi.GetParameters().Length <= (withArg ? 1 : 0) && !mi.IsGenericMethodDefinition) { m = mi; break; }
                     if (m != null) break;
                 }
-                s_Cache[(type, name)] = m;
+                s_Cache[(type, name, withArg)] = m;
                 return m;
             }
         }
 
-        internal static bool Has(Object target, string name) => Find(target.GetType(), name) != null;
-
-        /// <summary>Calls the method; exceptions go to the caller.</summary>
+                /// <summary>Calls the method; exceptions go to the caller.</summary>
         internal static object Invoke(Object target, string name, object arg)
         {
-            MethodInfo m = Find(target.GetType(), name);
+            MethodInfo m = Find(target.GetType(), name, arg != null);
             if (m == null) return null;
             try
             {

@@ -34,7 +34,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
-            if (!isActiveAndEnabled && m_GameObject != null && !m_GameObject.activeInHierarchy)
+            if (ReferenceEquals(m_GameObject, null) || !m_GameObject.activeInHierarchy)
             {
                 Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
                 return null;
