@@ -173,7 +173,10 @@ namespace UnityEngine
                 var na = Array.CreateInstance(t.GetElementType(), a.Length);
                 map[v] = na;
                 for (int i = 0; i < a.Length; i++)
-                    if (TryCloneValue(a.GetValue(i), t.GetElementType(), map, engineOwner, out object e)) na.SetValue(e, i);
+                {
+                    if (!TryCloneValue(a.GetValue(i), t.GetElementType(), map, engineOwner, out object e)) return false;
+                    na.SetValue(e, i);
+                }
                 result = na;
                 return true;
             }
@@ -182,7 +185,10 @@ namespace UnityEngine
                 var nl = (IList)Activator.CreateInstance(t);
                 map[v] = nl;
                 foreach (object item in (IList)v)
-                    nl.Add(TryCloneValue(item, t.GetGenericArguments()[0], map, engineOwner, out object e) ? e : null);
+                {
+                    if (!TryCloneValue(item, t.GetGenericArguments()[0], map, engineOwner, out object e)) return false;
+                    nl.Add(e);
+                }
                 result = nl;
                 return true;
             }
@@ -197,7 +203,8 @@ namespace UnityEngine
                 result = boxed;
                 return true;
             }
-            bool serializable = t.IsSerializable || t.GetCustomAttribute<SerializableAttribute>() != null;
+            // UnityEvents are always copied as fresh events (runtime listeners are not serialized).
+            bool serializable = t.IsSerializable || v is Events.UnityEventBase;
             if (!serializable) return engineOwner;     // engine types share other references (e.g. a Dictionary is not cloned)
             object copy;
             try { copy = Activator.CreateInstance(t, true); }
