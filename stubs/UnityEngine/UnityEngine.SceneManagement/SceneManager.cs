@@ -184,6 +184,13 @@ namespace UnityEngine.SceneManagement
             return true;
         }
 
+        internal static void UnloadAll()
+        {
+            foreach (SceneData d in s_Scenes.ToArray()) UnloadNow(new Scene(d.Handle));
+            if (s_DontDestroy != null)
+                foreach (GameObject go in s_DontDestroy.Roots.ToArray()) EngineRuntime.DestroyNow(go);
+        }
+
         public static void LoadScene(string sceneName) => LoadSceneNow(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => LoadSceneNow(sceneName, mode);
 

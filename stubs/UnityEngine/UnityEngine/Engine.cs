@@ -6,6 +6,7 @@
 // Tests drive frames by hand on their own thread, with no loop thread:
 //   Engine.Initialize();           // optional: the first Tick does it
 //   Engine.Tick();                 // one frame, real elapsed time (or Tick(1/60f) for a fixed step)
+//   Engine.ResetWorld();           // between tests: no scene, no object left
 //   Engine.RunFrames(10);          // ten frames of 1/60 s each, back to back
 //   Engine.RunUntil(() => done);   // real-time frames until done (awaited I/O can finish), 600 at most
 //
@@ -188,6 +189,14 @@ namespace UnityEngine
             EngineRuntime.BeginAssets();
             try { return build(); }
             finally { EngineRuntime.EndAssets(); }
+        }
+
+        /// <summary>For tests: destroys every object of every scene (DontDestroyOnLoad ones too) and unloads the scenes.</summary>
+        public static void ResetWorld()
+        {
+            SceneManager.UnloadAll();
+            EngineRuntime.RunPendingDestroys(true);
+            Application.s_QuitRequested = false;
         }
 
         /// <summary>Broadcasts OnApplicationPause(paused) to every script, as when the app goes to the background.</summary>

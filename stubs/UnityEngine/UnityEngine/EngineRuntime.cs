@@ -97,10 +97,10 @@ namespace UnityEngine
             s_PendingDestroy.Add((obj, Time.timeAsDouble + delay));
         }
 
-        internal static void RunPendingDestroys()
+        internal static void RunPendingDestroys(bool all = false)
         {
             if (s_PendingDestroy.Count == 0) return;
-            double now = Time.timeAsDouble;
+            double now = all ? double.MaxValue : Time.timeAsDouble;
             var due = new List<Object>();
             s_PendingDestroy.RemoveAll(p => { if (p.time > now) return false; due.Add(p.obj); return true; });
             foreach (Object o in due) DestroyNow(o);
