@@ -23,7 +23,8 @@ namespace UnityEngine.Networking
         public const string kHttpVerbCREATE = "CREATE";
         public const string kHttpVerbDELETE = "DELETE";
 
-        static readonly HttpClient s_Client = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+        // No proxy: the game's servers are on 127.0.0.1.
+        static readonly HttpClient s_Client = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
 
         readonly Dictionary<string, string> m_RequestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         Dictionary<string, string> m_ResponseHeaders;
@@ -143,6 +144,7 @@ namespace UnityEngine.Networking
                     CertificateHandler ch = certificateHandler;
                     handler = new HttpClientHandler
                     {
+                        UseProxy = false,
                         ServerCertificateCustomValidationCallback = (msg, cert, chain, errors) =>
                             errors == SslPolicyErrors.None || cert != null && ch.Validate(cert.GetRawCertData())
                     };

@@ -98,9 +98,15 @@ namespace UnityEngine
                 Type[] types;
                 try { types = a.GetTypes(); } catch (ReflectionTypeLoadException e) { types = Array.FindAll(e.Types, t => t != null); }
                 foreach (Type t in types)
-                    foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (m.IsDefined(typeof(RuntimeInitializeOnLoadMethod), false) && m.GetParameters().Length == 0 && !m.ContainsGenericParameters)
-                            list.Add(m);
+                {
+                    try
+                    {
+                        foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                            if (m.IsDefined(typeof(RuntimeInitializeOnLoadMethod), false) && m.GetParameters().Length == 0 && !m.ContainsGenericParameters)
+                                list.Add(m);
+                    }
+                    catch (Exception) { }   // a type whose members cannot load has no initializer we can call
+                }
             }
             return s_Initializers = list;
         }

@@ -26,17 +26,17 @@ namespace UnityEngine
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
-            if (parent == m_Parent) return;
-            if (parent != null && parent.IsChildOf(this)) return;
+            if (ReferenceEquals(parent, m_Parent)) return;
+            if (!ReferenceEquals(parent, null) && parent.IsChildOf(this)) return;
             Vector3 pos = position, scale = lossyScale;
             Quaternion rot = rotation;
             bool wasActive = gameObject.activeInHierarchy;
             Transform old = m_Parent;
-            if (old != null) old.m_Children.Remove(this);
+            if (!ReferenceEquals(old, null)) old.m_Children.Remove(this);
             else SceneManagement.SceneManager.RemoveRoot(gameObject);
             m_Parent = parent;
-            if (parent != null) parent.m_Children.Add(this);
-            else SceneManagement.SceneManager.AddRoot(gameObject, old != null ? old.gameObject.scene : default);
+            if (!ReferenceEquals(parent, null)) parent.m_Children.Add(this);
+            else SceneManagement.SceneManager.AddRoot(gameObject, !ReferenceEquals(old, null) ? old.gameObject.scene : default);
             if (worldPositionStays)
             {
                 rotation = rot;
