@@ -76,7 +76,7 @@ namespace UnityEngine.SceneManagement
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
             SceneData d = GetData(scene.m_Handle);
-            if (go == null || d == null || go.transform.m_Parent != null) return;
+            if (go == null || d == null || go.m_IsAsset || !ReferenceEquals(go.transform.m_Parent, null)) return;
             RemoveRoot(go);
             go.m_Scene = scene;
             d.Roots.Add(go);
@@ -144,7 +144,8 @@ namespace UnityEngine.SceneManagement
 
         /// <summary>
         /// Loads a scene now: Single unloads every other scene (the DontDestroyOnLoad objects stay); then a new scene
-        /// is made and its registered builder (if any) makes its objects; then sceneLoaded is raised.
+        /// is made and its registered builder (if any) makes its objects, which get Awake/OnEnable once the builder has
+        /// returned (as a loaded scene's objects do, after their fields are set); then sceneLoaded is raised.
         /// The Addressables stand-in calls this for LoadSceneAsync.
         /// </summary>
         internal static Scene LoadSceneNow(string name, LoadSceneMode mode)
@@ -156,12 +157,17 @@ namespace UnityEngine.SceneManagement
             if (mode == LoadSceneMode.Single) SetActiveScene(scene);
             SceneData before = s_Loading;
             s_Loading = data;
+            EngineRuntime.BeginDeferAwake();
             try
             {
                 if (s_Builders.TryGetValue(name, out Action build)) build();
                 else Debug.LogWarning($"Scene '{name}' has no registered builder; it is loaded empty.");
             }
-            finally { s_Loading = before; }
+            finally
+            {
+                s_Loading = before;
+                EngineRuntime.EndDeferAwake();
+            }
             Time.levelLoadTime = Time.timeAsDouble;
             sceneLoaded?.Invoke(scene, mode);
             return scene;

@@ -182,7 +182,8 @@ namespace UnityEngine
 
         // ---- scenes and assets ----
 
-        /// <summary>Registers what a scene holds: the builder makes its objects when the scene is loaded.</summary>
+        /// <summary>Registers what a scene holds: the builder makes its objects when the scene is loaded. Their scripts
+        /// get Awake/OnEnable after the builder returns, so the builder may set their fields first (as a scene file would).</summary>
         public static void RegisterScene(string sceneName, Action build) => SceneManager.RegisterBuilder(sceneName, build);
 
         /// <summary>Loads a scene now (Single unloads the others, keeping DontDestroyOnLoad objects).</summary>

@@ -10,16 +10,32 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
         static readonly List<(Object obj, double time)> s_PendingDestroy = new List<(Object, double)>();
         static int s_AssetDepth;
+        static int s_DeferDepth;
+        static readonly List<MonoBehaviour> s_Deferred = new List<MonoBehaviour>();
 
         internal static bool CreatingAssets => s_AssetDepth > 0;
         internal static void BeginAssets() => s_AssetDepth++;
         internal static void EndAssets() => s_AssetDepth--;
 
+        /// <summary>While a scene is being built, Awake/OnEnable wait until the whole scene is made (as when Unity
+        /// loads a scene), so the builder can set the fields first.</summary>
+        internal static void BeginDeferAwake() => s_DeferDepth++;
+
+        internal static void EndDeferAwake()
+        {
+            if (--s_DeferDepth > 0) return;
+            MonoBehaviour[] list = s_Deferred.ToArray();
+            s_Deferred.Clear();
+            foreach (MonoBehaviour mb in list) mb.m_AwakeDeferred = false;
+            foreach (MonoBehaviour mb in list)
+                if (!mb.m_Destroyed && mb.m_GameObject.activeInHierarchy) AwakeAndEnable(mb);
+        }
+
         // ---- lifecycle ----
 
         static void AwakeAndEnable(MonoBehaviour mb)
         {
-            if (mb.m_Destroyed) return;
+            if (mb.m_Destroyed || mb.m_AwakeDeferred) return;
             if (!mb.m_Awoken)
             {
                 mb.m_Awoken = true;
@@ -43,7 +59,12 @@ namespace UnityEngine
         {
             if (c.m_GameObject.m_IsAsset || !(c is MonoBehaviour mb)) return;
             s_Behaviours.Add(mb);
-            if (c.m_GameObject.activeInHierarchy) AwakeAndEnable(mb);
+            if (s_DeferDepth > 0)
+            {
+                mb.m_AwakeDeferred = true;
+                s_Deferred.Add(mb);
+            }
+            else if (c.m_GameObject.activeInHierarchy) AwakeAndEnable(mb);
         }
 
         /// <summary>Runs Awake/OnEnable (or OnDisable) over a subtree whose activeInHierarchy has just changed.</summary>

@@ -10,6 +10,7 @@ namespace UnityEngine
         [NonSerialized] internal bool m_Awoken;
         [NonSerialized] internal bool m_Started;
         [NonSerialized] internal bool m_EnabledCalled;
+        [NonSerialized] internal bool m_AwakeDeferred;
         [NonSerialized] CancellationTokenSource m_DestroyCts;
 
         public bool useGUILayout { get; set; } = true;
