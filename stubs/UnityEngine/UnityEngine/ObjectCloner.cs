@@ -1,7 +1,8 @@
 // Engine stand-in internals: Instantiate. Clones a GameObject hierarchy with its components, copying their serialized
 // fields by reflection (Unity's rules for script types; all fields but [NonSerialized] ones for the engine's own
 // component types), deep-copying lists, arrays and [Serializable] classes, and remapping references that point
-// inside the cloned hierarchy to their clones.
+// inside the cloned hierarchy to their clones. Other values (delegates, dictionaries, classes without [Serializable])
+// are not copied: the clone keeps what its constructor and field initializers gave it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -149,12 +150,12 @@ namespace UnityEngine
             foreach (FieldInfo fi in FieldsOf(src.GetType()))
             {
                 object v = fi.GetValue(src);
-                if (TryCloneValue(v, fi.FieldType, map, IsEngineType(fi.DeclaringType), out object nv)) fi.SetValue(dst, nv);
+                if (TryCloneValue(v, fi.FieldType, map, out object nv)) fi.SetValue(dst, nv);
             }
         }
 
         /// <summary>Returns false when the value is of a kind that is not copied (the clone keeps its own initial value).</summary>
-        static bool TryCloneValue(object v, Type declared, Dictionary<object, object> map, bool engineOwner, out object result)
+        static bool TryCloneValue(object v, Type declared, Dictionary<object, object> map, out object result)
         {
             result = v;
             if (v == null) return true;
@@ -166,7 +167,7 @@ namespace UnityEngine
             Type t = v.GetType();
             if (t.IsPrimitive || t.IsEnum || v is string || v is decimal) return true;
             if (map.TryGetValue(v, out object done)) { result = done; return true; }
-            if (v is Delegate) return engineOwner;      // engine components keep their callbacks; scripts' are not serialized
+            if (v is Delegate) return false;            // callbacks are not serialized
             if (t.IsArray)
             {
                 var a = (Array)v;
@@ -174,7 +175,7 @@ namespace UnityEngine
                 map[v] = na;
                 for (int i = 0; i < a.Length; i++)
                 {
-                    if (!TryCloneValue(a.GetValue(i), t.GetElementType(), map, engineOwner, out object e)) return false;
+                    if (!TryCloneValue(a.GetValue(i), t.GetElementType(), map, out object e)) return false;
                     na.SetValue(e, i);
                 }
                 result = na;
@@ -186,7 +187,7 @@ namespace UnityEngine
                 map[v] = nl;
                 foreach (object item in (IList)v)
                 {
-                    if (!TryCloneValue(item, t.GetGenericArguments()[0], map, engineOwner, out object e)) return false;
+                    if (!TryCloneValue(item, t.GetGenericArguments()[0], map, out object e)) return false;
                     nl.Add(e);
                 }
                 result = nl;
@@ -204,8 +205,8 @@ namespace UnityEngine
                 return true;
             }
             // UnityEvents are always copied as fresh events (runtime listeners are not serialized).
-            bool serializable = t.IsSerializable || v is Events.UnityEventBase;
-            if (!serializable) return engineOwner;     // engine types share other references (e.g. a Dictionary is not cloned)
+            bool serializable = v is Events.UnityEventBase || t.IsSerializable && !IsFrameworkType(t);
+            if (!serializable) return false;           // not serialized: the clone keeps its own initial value
             object copy;
             try { copy = Activator.CreateInstance(t, true); }
             catch (MissingMethodException) { copy = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t); }
@@ -214,6 +215,9 @@ namespace UnityEngine
             result = copy;
             return true;
         }
+
+        // .NET's own [Serializable] classes (Dictionary, Tuple...) are not Unity-serializable: they are not copied.
+        static bool IsFrameworkType(Type t) => t.Assembly == typeof(object).Assembly || (t.Namespace ?? "").StartsWith("System", StringComparison.Ordinal);
 
         static bool IsPlainStruct(Type t) => IsEngineType(t) && !t.IsGenericType;   // Vector2, Color, Rect...
 
