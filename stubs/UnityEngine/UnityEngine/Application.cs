@@ -64,6 +64,7 @@ namespace UnityEngine
         {
             EngineRuntime.Broadcast("OnApplicationQuit", null);
             quitting?.Invoke();
+            SceneManagement.SceneManager.UnloadAll();   // OnDisable/OnDestroy of every object, as at shutdown
             PlayerPrefs.Save();
             isPlaying = false;
         }
