@@ -30,7 +30,7 @@ namespace UnityEngine
             string dir = Path.GetDirectoryName(full);
             if (!Directory.Exists(dir)) return null;
             string name = Path.GetFileName(full);
-            return Directory.GetFiles(dir).FirstOrDefault(f => Path.GetFileNameWithoutExtension(f) == name && !f.EndsWith(".meta", StringComparison.Ordinal));
+            return Directory.GetFiles(dir).FirstOrDefault(f => string.Equals(Path.GetFileNameWithoutExtension(f), name, StringComparison.OrdinalIgnoreCase) && !f.EndsWith(".meta", StringComparison.Ordinal));
         }
 
         /// <summary>Makes a blank object of the type (its parameterless constructor when it has one).</summary>
