@@ -1,0 +1,5 @@
+// Stand-in of Unity's UnityAction<T0, T1, T2> delegate.
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
+}
