@@ -1,0 +1,43 @@
+// Stand-in of Unity's Renderer: holds materials and sorting (nothing is drawn).
+namespace UnityEngine
+{
+    public class Renderer : Component
+    {
+        private Material _material;
+        private bool _ownsMaterial;
+
+        public bool enabled { get; set; } = true;
+        public int sortingOrder { get; set; }
+        public int sortingLayerID { get; set; }
+        public string sortingLayerName { get; set; } = "Default";
+
+        public Material sharedMaterial
+        {
+            get => _material;
+            set
+            {
+                _material = value;
+                _ownsMaterial = false;
+            }
+        }
+
+        // As in Unity, the first read makes this renderer its own copy of the shared material.
+        public Material material
+        {
+            get
+            {
+                if (!_ownsMaterial)
+                {
+                    _material = _material != null ? new Material(_material) : new Material(Shader.Find("Sprites/Default"));
+                    _ownsMaterial = true;
+                }
+                return _material;
+            }
+            set
+            {
+                _material = value;
+                _ownsMaterial = true;
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in of Unity's SpriteMeshType enum.
+namespace UnityEngine
+{
+    public enum SpriteMeshType
+    {
+        FullRect, Tight,
+    }
+}

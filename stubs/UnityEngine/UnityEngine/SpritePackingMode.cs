@@ -1,0 +1,8 @@
+// Stand-in of Unity's SpritePackingMode enum.
+namespace UnityEngine
+{
+    public enum SpritePackingMode
+    {
+        Tight, Rectangle,
+    }
+}

@@ -1,0 +1,8 @@
+// Stand-in of Unity's TextureWrapMode enum.
+namespace UnityEngine
+{
+    public enum TextureWrapMode
+    {
+        Repeat, Clamp, Mirror, MirrorOnce,
+    }
+}
