@@ -9,6 +9,8 @@ namespace UnityEngine
         private static readonly int ColorId = Shader.PropertyToID("_Color");
         private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
 
+        private Material() : this(Shader.Find("Standard")) { }
+
         public Material(Shader shader)
         {
             this.shader = shader;

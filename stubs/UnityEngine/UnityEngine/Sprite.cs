@@ -9,7 +9,14 @@ namespace UnityEngine
         private float _pixelsPerUnit;
         private Vector4 _border;
 
-        private Sprite() { }
+        // A sprite made without Create (a placeholder for a missing asset) is a blank 4x4 one.
+        private Sprite()
+        {
+            _texture = Texture2D.whiteTexture;
+            _rect = new Rect(0f, 0f, 4f, 4f);
+            _pivot = new Vector2(2f, 2f);
+            _pixelsPerUnit = 100f;
+        }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, Vector4.zero);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);

@@ -6,6 +6,9 @@ namespace UnityEngine
         private Color[] _pixels;
         private static Texture2D _white;
 
+        // A texture made without a size (a placeholder for a missing asset) is a blank 4x4 one.
+        private Texture2D() : this(4, 4) { }
+
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
