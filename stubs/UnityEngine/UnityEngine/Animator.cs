@@ -9,7 +9,17 @@ namespace UnityEngine
         private float _stateTime;
         private double _lastSample = -1;
 
-        public float speed { get; set; } = 1f;
+        private float _speed = 1f;
+
+        public float speed
+        {
+            get => _speed;
+            set
+            {
+                Sample();
+                _speed = value;
+            }
+        }
 
         // Unity's hash is CRC32 of the name; any stable hash serves here.
         public static int StringToHash(string name)
@@ -53,7 +63,7 @@ namespace UnityEngine
         private void Sample()
         {
             double now = Time.timeAsDouble;
-            if (_lastSample >= 0 && isActiveAndEnabled) _stateTime += (float)(now - _lastSample) * speed;
+            if (_lastSample >= 0 && isActiveAndEnabled) _stateTime += (float)(now - _lastSample) * _speed;
             _lastSample = now;
         }
     }

@@ -30,6 +30,7 @@ namespace UnityEngine
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0)
         {
+            _pool.RemoveAll(rt => rt == null);
             for (int i = 0; i < _pool.Count; i++)
             {
                 var rt = _pool[i];
