@@ -57,7 +57,7 @@ namespace UnityEngine
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
             Sample();
-            return new AnimatorStateInfo { m_Hash = _stateHash, m_NormalizedTime = _stateTime / StateLength, m_Length = StateLength, m_Speed = speed };
+            return new AnimatorStateInfo { m_Hash = _stateHash, m_NormalizedTime = _stateTime / StateLength };
         }
 
         private void Sample()

@@ -5,15 +5,8 @@ namespace UnityEngine
     {
         internal int m_Hash;
         internal float m_NormalizedTime;
-        internal float m_Length;
-        internal float m_Speed;
 
         public bool IsName(string name) => Animator.StringToHash(name) == m_Hash;
-        public int shortNameHash => m_Hash;
-        public int fullPathHash => m_Hash;
         public float normalizedTime => m_NormalizedTime;
-        public float length => m_Length;
-        public float speed => m_Speed;
-        public bool loop => false;
     }
 }

@@ -24,7 +24,5 @@ namespace UnityEngine
             set => m_Extents = new Vector3(value.x * 0.5f, value.y * 0.5f, value.z * 0.5f);
         }
 
-        public Vector3 min => new Vector3(m_Center.x - m_Extents.x, m_Center.y - m_Extents.y, m_Center.z - m_Extents.z);
-        public Vector3 max => new Vector3(m_Center.x + m_Extents.x, m_Center.y + m_Extents.y, m_Center.z + m_Extents.z);
     }
 }

@@ -36,8 +36,6 @@ namespace UnityEngine
                 case "white": color = Color.white; return true;
                 case "black": color = Color.black; return true;
                 case "yellow": color = Color.yellow; return true;
-                case "cyan": color = Color.cyan; return true;
-                case "magenta": color = Color.magenta; return true;
                 case "grey":
                 case "gray": color = Color.gray; return true;
                 case "clear": color = Color.clear; return true;
@@ -51,10 +49,5 @@ namespace UnityEngine
             return $"{c.r:X2}{c.g:X2}{c.b:X2}";
         }
 
-        public static string ToHtmlStringRGBA(Color color)
-        {
-            Color32 c = color;
-            return $"{c.r:X2}{c.g:X2}{c.b:X2}{c.a:X2}";
-        }
     }
 }

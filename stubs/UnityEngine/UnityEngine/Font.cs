@@ -1,4 +1,4 @@
-// Stand-in of Unity's Font: no glyph data, a plain metric (half an em for narrow characters, a full em for wide ones).
+// Stand-in of Unity's Font: no glyph data, a plain metric (0.55 em for narrow characters, 0.3 em for a space, a full em for wide ones).
 namespace UnityEngine
 {
     public sealed class Font : Object
@@ -11,18 +11,8 @@ namespace UnityEngine
         }
 
         public bool dynamic => true;
-        public int fontSize => 0;
-        public int lineHeight => 0;
-        public Material material { get; set; }
 
-        public bool HasCharacter(char c) => true;
-
-        public void RequestCharactersInTexture(string characters) { }
-        public void RequestCharactersInTexture(string characters, int size) { }
         public void RequestCharactersInTexture(string characters, int size, FontStyle style) { }
-
-        public bool GetCharacterInfo(char ch, out CharacterInfo info) => GetCharacterInfo(ch, out info, 0, FontStyle.Normal);
-        public bool GetCharacterInfo(char ch, out CharacterInfo info, int size) => GetCharacterInfo(ch, out info, size, FontStyle.Normal);
 
         public bool GetCharacterInfo(char ch, out CharacterInfo info, int size, FontStyle style)
         {

@@ -25,6 +25,5 @@ namespace UnityEngine
             _positions[index] = position;
         }
 
-        public Vector3 GetPosition(int index) => _positions[index];
     }
 }

@@ -3,9 +3,7 @@ namespace UnityEngine
 {
     public static class Random
     {
-        private static System.Random _rng = new System.Random();
-
-        public static void InitState(int seed) => _rng = new System.Random(seed);
+        private static readonly System.Random _rng = new System.Random();
 
         // Inclusive of both ends, as Unity's float Range.
         public static float Range(float minInclusive, float maxInclusive) =>

@@ -1,4 +1,4 @@
-// Stand-in of Unity's Renderer: holds materials and sorting (nothing is drawn).
+// Stand-in of Unity's Renderer: holds its material (nothing is drawn).
 namespace UnityEngine
 {
     public class Renderer : Component
@@ -7,9 +7,6 @@ namespace UnityEngine
         private bool _ownsMaterial;
 
         public bool enabled { get; set; } = true;
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
 
         public Material sharedMaterial
         {

@@ -17,8 +17,6 @@ namespace UnityEngine
             Allocate(width, height);
         }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
-
         public TextureFormat format { get; private set; }
         public bool isReadable { get; private set; } = true;
 
@@ -48,25 +46,11 @@ namespace UnityEngine
             _pixels[y * m_Width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            if (m_Width == 0 || m_Height == 0) return Color.clear;
-            x = Mathf.Clamp(x, 0, m_Width - 1);
-            y = Mathf.Clamp(y, 0, m_Height - 1);
-            return _pixels[y * m_Width + x];
-        }
-
         public void Apply() => Apply(true, false);
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable) isReadable = false;
-        }
-
-        public bool Reinitialize(int width, int height)
-        {
-            Allocate(width, height);
-            return true;
         }
 
         // Reads only the image size (PNG IHDR or JPEG SOF); the pixels stay blank.
