@@ -1,0 +1,24 @@
+// Stand-in of Unity's BaseEventData (EventSystems): data passed with an event, tied to its event system.
+namespace UnityEngine.EventSystems
+{
+    public class BaseEventData
+    {
+        protected readonly EventSystem m_EventSystem;
+
+        public BaseEventData(EventSystem eventSystem)
+        {
+            m_EventSystem = eventSystem;
+        }
+
+        public bool used { get; private set; }
+
+        public GameObject selectedObject
+        {
+            get => m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null;
+            set { if (m_EventSystem != null) m_EventSystem.SetSelectedGameObject(value, this); }
+        }
+
+        public virtual void Use() => used = true;
+        public virtual void Reset() => used = false;
+    }
+}

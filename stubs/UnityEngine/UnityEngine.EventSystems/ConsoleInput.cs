@@ -1,0 +1,242 @@
+// Stand-in of the player's touch screen (no Unity counterpart): reads commands from standard input and delivers
+// them through the EventSystem, as a touch on that object would.
+//
+// Commands, one a line:
+//   click <path>          press and release on the object at <path>: pointer enter/down/up/click/exit,
+//                         so Button.onClick, Toggle, EventTrigger and the code's own handlers run as in Unity.
+//   type <path> <text>    focus the InputField at <path> (or the first one below it), replace its text by
+//                         <text> one character at a time (onValidateInput, characterLimit, onValueChanged),
+//                         then press Enter: onSubmit (single line) and onEndEdit.
+// <path> is the names from the scene root down, '/'-separated (e.g. Canvas/Login/BtnStart); write it in double
+// quotes when a name holds a space. Lines are read on a background thread and delivered on the main thread
+// by Pump(), which the frame loop calls once a frame.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Threading;
+using UnityEngine.UI;
+
+namespace UnityEngine.EventSystems
+{
+    public static class ConsoleInput
+    {
+        private static readonly ConcurrentQueue<string> s_Lines = new ConcurrentQueue<string>();
+        private static Thread s_Reader;
+
+        // The object the pointer is on while a click is being delivered.
+        public static GameObject PointerTarget { get; private set; }
+
+        // Starts reading standard input on a background thread (once).
+        public static void StartReading()
+        {
+            if (s_Reader != null) return;
+            s_Reader = new Thread(() =>
+            {
+                string line;
+                while ((line = Console.In.ReadLine()) != null)
+                    s_Lines.Enqueue(line);
+            }) { IsBackground = true, Name = "ConsoleInput" };
+            s_Reader.Start();
+        }
+
+        // Queues a command line as if it had been read from standard input.
+        public static void Enqueue(string line) => s_Lines.Enqueue(line);
+
+        // Delivers the queued commands; main thread only.
+        public static void Pump()
+        {
+            while (s_Lines.TryDequeue(out var line))
+                Execute(line);
+        }
+
+        // Runs one command line now; false (with a warning) when it cannot be delivered.
+        public static bool Execute(string line)
+        {
+            line = line?.Trim();
+            if (string.IsNullOrEmpty(line)) return false;
+            int space = line.IndexOf(' ');
+            string verb = space < 0 ? line : line.Substring(0, space);
+            string rest = space < 0 ? "" : line.Substring(space + 1).TrimStart();
+            string path = ReadPath(rest, out string text);
+            switch (verb)
+            {
+                case "click":
+                {
+                    var go = Find(path);
+                    if (go == null) return Warn($"input: no object at '{path}'");
+                    return Click(go);
+                }
+                case "type":
+                {
+                    var go = Find(path);
+                    if (go == null) return Warn($"input: no object at '{path}'");
+                    return Type(go, text);
+                }
+                default:
+                    return Warn($"input: unknown command '{verb}' (use: click <path> | type <path> <text>)");
+            }
+        }
+
+        private static string ReadPath(string rest, out string remainder)
+        {
+            remainder = "";
+            if (rest.StartsWith("\""))
+            {
+                int end = rest.IndexOf('"', 1);
+                if (end < 0) return rest.Substring(1);
+                if (end + 1 < rest.Length) remainder = rest.Substring(end + 1).TrimStart();
+                return rest.Substring(1, end - 1);
+            }
+            int space = rest.IndexOf(' ');
+            if (space < 0) return rest;
+            remainder = rest.Substring(space + 1);
+            return rest.Substring(0, space);
+        }
+
+        private static bool Warn(string message)
+        {
+            Debug.LogWarning(message);
+            return false;
+        }
+
+        // The object at a hierarchy path; among same-named candidates an active one wins.
+        public static GameObject Find(string path)
+        {
+            path = path?.Trim('/');
+            if (string.IsNullOrEmpty(path)) return null;
+            string[] names = path.Split('/');
+            GameObject found = null;
+            foreach (var t in Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            {
+                if (t.parent != null || t.name != names[0]) continue;
+                var go = Descend(t, names, 1);
+                if (go != null && (found == null || (!found.activeInHierarchy && go.activeInHierarchy)))
+                    found = go;
+            }
+            return found;
+        }
+
+        private static GameObject Descend(Transform t, string[] names, int index)
+        {
+            if (index == names.Length) return t.gameObject;
+            GameObject found = null;
+            for (int i = 0; i < t.childCount; i++)
+            {
+                var child = t.GetChild(i);
+                if (child.name != names[index]) continue;
+                var go = Descend(child, names, index + 1);
+                if (go != null && (found == null || (!found.activeInHierarchy && go.activeInHierarchy)))
+                    found = go;
+            }
+            return found;
+        }
+
+        // Whether a touch reaches the object: active, and no CanvasGroup above it blocks raycasts.
+        public static bool ReceivesRaycasts(GameObject go)
+        {
+            if (go == null || !go.activeInHierarchy) return false;
+            for (var t = go.transform; t != null; t = t.parent)
+            {
+                foreach (var group in t.GetComponents<CanvasGroup>())
+                {
+                    if (!group.enabled) continue;
+                    if (!group.blocksRaycasts) return false;
+                    if (group.ignoreParentGroups) return true;
+                }
+            }
+            return true;
+        }
+
+        private static EventSystem GetEventSystem()
+        {
+            var es = EventSystem.current;
+            if (es != null) return es;
+            var go = new GameObject("EventSystem");
+            Object.DontDestroyOnLoad(go);
+            es = go.AddComponent<EventSystem>();
+            EventSystem.current = es;
+            return es;
+        }
+
+        private static PointerEventData NewPointer(EventSystem es, GameObject target)
+        {
+            Vector2 position = target.transform.position;
+            var hit = new RaycastResult
+            {
+                gameObject = target,
+                module = target.GetComponentInParent<BaseRaycaster>(),
+                screenPosition = position,
+                worldPosition = target.transform.position
+            };
+            return new PointerEventData(es)
+            {
+                pointerId = 0,
+                position = position,
+                pressPosition = position,
+                button = PointerEventData.InputButton.Left,
+                pointerCurrentRaycast = hit,
+                pointerPressRaycast = hit,
+                clickTime = Time.unscaledTime,
+                clickCount = 1
+            };
+        }
+
+        // A touch that goes down and up on the object, delivered as the standalone input module does.
+        public static bool Click(GameObject target)
+        {
+            if (!ReceivesRaycasts(target)) return Warn($"input: '{target.name}' is inactive or behind a CanvasGroup that blocks raycasts");
+            var es = GetEventSystem();
+            var data = NewPointer(es, target);
+            PointerTarget = target;
+            try
+            {
+                data.pointerEnter = target;
+                ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerEnterHandler);
+
+                data.eligibleForClick = true;
+                var selectHandler = ExecuteEvents.GetEventHandler<ISelectHandler>(target);
+                if (selectHandler != es.currentSelectedGameObject) es.SetSelectedGameObject(null, data);
+                var pressed = ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerDownHandler);
+                var clickHandler = ExecuteEvents.GetEventHandler<IPointerClickHandler>(target);
+                data.pointerPress = pressed ?? clickHandler;
+                data.rawPointerPress = target;
+                data.pointerClick = clickHandler;
+                data.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(target);
+                if (data.pointerDrag != null)
+                    ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.initializePotentialDrag);
+
+                ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
+                if (data.pointerClick != null && data.pointerClick == ExecuteEvents.GetEventHandler<IPointerClickHandler>(target) && data.eligibleForClick)
+                    ExecuteEvents.Execute(data.pointerClick, data, ExecuteEvents.pointerClickHandler);
+
+                data.eligibleForClick = false;
+                data.pointerPress = null;
+                data.rawPointerPress = null;
+                data.pointerClick = null;
+                data.pointerDrag = null;
+                ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerExitHandler);
+                data.pointerEnter = null;
+            }
+            finally
+            {
+                PointerTarget = null;
+            }
+            return true;
+        }
+
+        // Focuses the InputField on (or below) the object, types the text over its content, then presses Enter.
+        public static bool Type(GameObject target, string text)
+        {
+            var field = target.GetComponent<InputField>() ?? target.GetComponentInChildren<InputField>();
+            if (field == null) return Warn($"input: no InputField at '{target.name}'");
+            if (!ReceivesRaycasts(field.gameObject) || !field.IsInteractable())
+                return Warn($"input: InputField '{field.name}' cannot take input now");
+            var es = GetEventSystem();
+            es.SetSelectedGameObject(field.gameObject);
+            if (!field.isFocused) field.ActivateInputField();
+            field.TypeFromDevice(text ?? "");
+            if (es.currentSelectedGameObject == field.gameObject) es.SetSelectedGameObject(null);
+            return true;
+        }
+    }
+}
