@@ -120,7 +120,7 @@ namespace UnityEngine.AddressableAssets
             string id = s_ResourceManager.TransformInternalId(location);
             if (typeof(TObject) == typeof(GameObject) && id.StartsWith("Assets/", StringComparison.Ordinal) && id.EndsWith(".json", StringComparison.Ordinal))
             {
-                string assetsRoot = Path.GetDirectoryName(ViewLoader.ViewsRoot);
+                string assetsRoot = ViewLoader.AssetsRoot;
                 return (TObject)(object)ViewLoader.Template(k, Path.Combine(assetsRoot, id.Substring("Assets/".Length)));
             }
             return (TObject)AssetPlaceholder.Create(typeof(TObject), k);

@@ -38,15 +38,17 @@ namespace UnityEngine.AddressableAssets
         private static readonly Dictionary<string, GameObject> s_Templates = new Dictionary<string, GameObject>();
         private static readonly Dictionary<string, Type> s_Types = new Dictionary<string, Type>();
 
-        public static string ViewsRoot
+        // The Assets folder: UNITY_ASSETS_PATH, else ./Assets.
+        public static string AssetsRoot
         {
             get
             {
                 string assets = Environment.GetEnvironmentVariable("UNITY_ASSETS_PATH");
-                if (string.IsNullOrEmpty(assets)) assets = Path.Combine(Directory.GetCurrentDirectory(), "Assets");
-                return Path.Combine(assets, "Views");
+                return string.IsNullOrEmpty(assets) ? Path.Combine(Directory.GetCurrentDirectory(), "Assets") : assets;
             }
         }
+
+        public static string ViewsRoot => Path.Combine(AssetsRoot, "Views");
 
         // The file of a key's view ("Assets/Views/<key>.json"), whether or not it exists.
         public static string PathOf(string key) => Path.Combine(ViewsRoot, key.Replace('\\', '/') + ".json");

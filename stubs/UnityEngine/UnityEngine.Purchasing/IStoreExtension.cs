@@ -1,0 +1,7 @@
+// Stand-in of Unity IAP's IStoreExtension: a store-specific extension.
+namespace UnityEngine.Purchasing
+{
+    public interface IStoreExtension
+    {
+    }
+}
