@@ -6,7 +6,9 @@
 // Tests drive frames by hand on their own thread, with no loop thread:
 //   Engine.Initialize();           // optional: the first Tick does it
 //   Engine.Tick();                 // one frame, real elapsed time (or Tick(1/60f) for a fixed step)
-//   Engine.RunFrames(10);          // ten frames of 1/60 s
+//   Engine.ResetWorld();           // between tests: no scene, no object left
+//   Engine.RunFrames(10);          // ten frames of 1/60 s each, back to back
+//   Engine.RunUntil(() => done);   // real-time frames until done (awaited I/O can finish), 600 at most
 //
 // Engine.OnFrame hooks run once per frame on the main thread, early in the frame (EarlyUpdate): the input pump of
 // the EventSystems stand-in reads its standard-input lines there. Engine.Post queues work to the main thread from
@@ -58,7 +60,6 @@ namespace UnityEngine
             if (s_Initialized) return;
             s_Initialized = true;
             Context.MainThreadId = Thread.CurrentThread.ManagedThreadId;
-            Application.isPlaying = true;
             RunInitializers(RuntimeInitializeLoadType.SubsystemRegistration, RuntimeInitializeLoadType.AfterAssembliesLoaded,
                 RuntimeInitializeLoadType.BeforeSplashScreen, RuntimeInitializeLoadType.BeforeSceneLoad);
         }
@@ -97,9 +98,15 @@ namespace UnityEngine
                 Type[] types;
                 try { types = a.GetTypes(); } catch (ReflectionTypeLoadException e) { types = Array.FindAll(e.Types, t => t != null); }
                 foreach (Type t in types)
-                    foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (m.IsDefined(typeof(RuntimeInitializeOnLoadMethod), false) && m.GetParameters().Length == 0 && !m.ContainsGenericParameters)
-                            list.Add(m);
+                {
+                    try
+                    {
+                        foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                            if (m.IsDefined(typeof(RuntimeInitializeOnLoadMethod), false) && m.GetParameters().Length == 0 && !m.ContainsGenericParameters)
+                                list.Add(m);
+                    }
+                    catch (Exception) { }   // a type whose members cannot load has no initializer we can call
+                }
             }
             return s_Initializers = list;
         }
@@ -139,10 +146,15 @@ namespace UnityEngine
             for (int i = 0; i < count; i++) Tick(deltaTime);
         }
 
-        /// <summary>Runs frames until the condition holds or maxFrames have run; returns the condition.</summary>
-        public static bool RunUntil(Func<bool> condition, int maxFrames = 600, float deltaTime = 1f / DefaultFrameRate)
+        /// <summary>Runs frames in real time (about 60 a second, so awaited I/O can finish) until the condition holds
+        /// or maxFrames have run; returns the condition.</summary>
+        public static bool RunUntil(Func<bool> condition, int maxFrames = 600)
         {
-            for (int i = 0; i < maxFrames && !condition(); i++) Tick(deltaTime);
+            for (int i = 0; i < maxFrames && !condition(); i++)
+            {
+                Thread.Sleep(1000 / DefaultFrameRate);
+                Tick();
+            }
             return condition();
         }
 
@@ -170,7 +182,8 @@ namespace UnityEngine
 
         // ---- scenes and assets ----
 
-        /// <summary>Registers what a scene holds: the builder makes its objects when the scene is loaded.</summary>
+        /// <summary>Registers what a scene holds: the builder makes its objects when the scene is loaded. Their scripts
+        /// get Awake/OnEnable after the builder returns, so the builder may set their fields first (as a scene file would).</summary>
         public static void RegisterScene(string sceneName, Action build) => SceneManager.RegisterBuilder(sceneName, build);
 
         /// <summary>Loads a scene now (Single unloads the others, keeping DontDestroyOnLoad objects).</summary>
@@ -185,6 +198,14 @@ namespace UnityEngine
             finally { EngineRuntime.EndAssets(); }
         }
 
+        /// <summary>For tests: destroys every object of every scene (DontDestroyOnLoad ones too) and unloads the scenes.</summary>
+        public static void ResetWorld()
+        {
+            SceneManager.UnloadAll();
+            EngineRuntime.RunPendingDestroys(true);
+            Application.s_QuitRequested = false;
+        }
+
         /// <summary>Broadcasts OnApplicationPause(paused) to every script, as when the app goes to the background.</summary>
         public static void SetPaused(bool paused) => EngineRuntime.Broadcast("OnApplicationPause", paused);
 
@@ -194,5 +215,8 @@ namespace UnityEngine
             EngineRuntime.Broadcast("OnApplicationFocus", focus);
             Application.RaiseFocusChanged(focus);
         }
+
+        /// <summary>Delivers a deep link as the OS would (Application.absoluteURL and deepLinkActivated).</summary>
+        public static void OpenDeepLink(string url) => Application.RaiseDeepLink(url);
     }
 }

@@ -10,6 +10,7 @@ namespace UnityEngine
         [NonSerialized] internal bool m_Awoken;
         [NonSerialized] internal bool m_Started;
         [NonSerialized] internal bool m_EnabledCalled;
+        [NonSerialized] internal bool m_AwakeDeferred;
         [NonSerialized] CancellationTokenSource m_DestroyCts;
 
         public bool useGUILayout { get; set; } = true;
@@ -34,7 +35,7 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
-            if (!isActiveAndEnabled && m_GameObject != null && !m_GameObject.activeInHierarchy)
+            if (ReferenceEquals(m_GameObject, null) || !m_GameObject.activeInHierarchy)
             {
                 Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
                 return null;
