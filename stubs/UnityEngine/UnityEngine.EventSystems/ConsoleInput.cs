@@ -7,6 +7,7 @@
 //   type <path> <text>    focus the InputField at <path> (or the first one below it), replace its text by
 //                         <text> one character at a time (onValidateInput, characterLimit, onValueChanged),
 //                         then press Enter: onSubmit (single line) and onEndEdit.
+//   key <KeyCode>         press a key for one frame (Input.GetKeyDown), e.g. "key Escape" for the back button.
 // <path> is the names from the scene root down, '/'-separated (e.g. Canvas/Login/BtnStart); write it in double
 // quotes when a name holds a space. Lines are read on a background thread and delivered on the main thread
 // by Pump(), which the frame loop calls once a frame.
@@ -72,8 +73,12 @@ namespace UnityEngine.EventSystems
                     if (go == null) return Warn($"input: no object at '{path}'");
                     return Type(go, text);
                 }
+                case "key":
+                    if (!Enum.TryParse(path, true, out KeyCode key)) return Warn($"input: no key '{path}'");
+                    Input.PressKey(key);
+                    return true;
                 default:
-                    return Warn($"input: unknown command '{verb}' (use: click <path> | type <path> <text>)");
+                    return Warn($"input: unknown command '{verb}' (use: click <path> | type <path> <text> | key <KeyCode>)");
             }
         }
 
