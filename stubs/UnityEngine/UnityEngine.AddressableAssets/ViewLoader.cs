@@ -13,7 +13,8 @@
 //     ],
 //     "children": [ { "name": "BtnStart", ... }, ... ]
 //   }
-// Every node gets a RectTransform. "type" is a full type name, or a short one when only one loaded type has it.
+// Every node gets a RectTransform. "type" is a full type name, or a short one: UnityEngine's own (UnityEngine, .UI,
+// .EventSystems) first, else the only Component type of that name.
 // "fields" sets instance fields (any visibility, base classes included) or settable properties, by name:
 //   - numbers, booleans, strings, enums (by name) and JSON objects/arrays convert to the member's type (Newtonsoft.Json);
 //   - [x,y], [x,y,z], [x,y,z,w] fill Vector2/Vector3/Vector4/Quaternion, [r,g,b,a] or "#RRGGBB(AA)" a Color/Color32,
@@ -135,19 +136,25 @@ namespace UnityEngine.AddressableAssets
         private static Vector2 ToVector2(JArray a) => new Vector2(F(a, 0), F(a, 1));
         private static Vector3 ToVector3(JArray a) => new Vector3(F(a, 0), F(a, 1), F(a, 2));
 
-        // A loaded type by full name, else by its short name when that is unique.
+        // A loaded type by full name; else a short name in UnityEngine, UnityEngine.UI or UnityEngine.EventSystems; else the
+        // one Component type (or, failing that, the one type) of that short name.
         internal static Type FindType(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
             if (s_Types.TryGetValue(name, out var t)) return t;
             var assemblies = AppDomain.CurrentDomain.GetAssemblies();
             t = assemblies.Select(a => a.GetType(name, false)).FirstOrDefault(x => x != null);
+            var engine = typeof(GameObject).Assembly;
+            foreach (var ns in new[] { "UnityEngine.", "UnityEngine.UI.", "UnityEngine.EventSystems." })
+                t ??= engine.GetType(ns + name, false);
             if (t == null)
             {
                 var matches = assemblies.Where(a => !a.IsDynamic)
                     .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(x => x != null).ToArray(); } })
                     .Where(x => x.Name == name).Distinct().ToList();
-                if (matches.Count == 1) t = matches[0];
+                var components = matches.Where(x => typeof(Component).IsAssignableFrom(x)).ToList();
+                if (components.Count == 1) t = components[0];
+                else if (matches.Count == 1) t = matches[0];
             }
             s_Types[name] = t;
             return t;

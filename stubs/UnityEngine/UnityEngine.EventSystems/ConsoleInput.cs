@@ -8,9 +8,12 @@
 //                         <text> one character at a time (onValidateInput, characterLimit, onValueChanged),
 //                         then press Enter: onSubmit (single line) and onEndEdit.
 //   key <KeyCode>         press a key for one frame (Input.GetKeyDown), e.g. "key Escape" for the back button.
+//   wait <seconds>        deliver the next lines only after that much real time.
 // <path> is the names from the scene root down, '/'-separated (e.g. Canvas/Login/BtnStart); write it in double
 // quotes when a name holds a space. Lines are read on a background thread and delivered on the main thread
-// by Pump(), which the frame loop calls once a frame.
+// by Pump(), which the frame loop calls once a frame. A click or type whose object is not there (or not reachable) yet
+// is retried each frame for up to RetrySeconds before it is dropped with a warning, and the lines after it wait, so a
+// script may send its lines at once.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -43,18 +46,43 @@ namespace UnityEngine.EventSystems
         // Queues a command line as if it had been read from standard input.
         public static void Enqueue(string line) => s_Lines.Enqueue(line);
 
+        public static float RetrySeconds { get; set; } = 10f;
+
+        private static double s_HeadSince = -1;
+        private static double s_WaitUntil;
+        private static bool s_HeadWaited;
+
         // Delivers the queued commands; main thread only.
         public static void Pump()
         {
-            while (s_Lines.TryDequeue(out var line))
-                Execute(line);
+            while (s_Lines.TryPeek(out var line))
+            {
+                double now = Time.realtimeSinceStartupAsDouble;
+                if (now < s_WaitUntil) return;
+                if (s_HeadSince < 0) s_HeadSince = now;
+                bool lastTry = now - s_HeadSince >= RetrySeconds;
+                if (Execute(line, !lastTry) == Outcome.NotYet) return;
+                s_Lines.TryDequeue(out _);
+                s_HeadSince = -1;
+                s_HeadWaited = false;
+            }
+        }
+
+        private enum Outcome
+        {
+            Done,
+            Failed,
+            NotYet
         }
 
         // Runs one command line now; false (with a warning) when it cannot be delivered.
-        public static bool Execute(string line)
+        public static bool Execute(string line) => Execute(line, false) == Outcome.Done;
+
+        // retry: a missing or unreachable object gives NotYet without a warning (Pump tries again next frame).
+        private static Outcome Execute(string line, bool retry)
         {
             line = line?.Trim();
-            if (string.IsNullOrEmpty(line)) return false;
+            if (string.IsNullOrEmpty(line)) return Outcome.Done;
             int space = line.IndexOf(' ');
             string verb = space < 0 ? line : line.Substring(0, space);
             string rest = space < 0 ? "" : line.Substring(space + 1).TrimStart();
@@ -62,23 +90,35 @@ namespace UnityEngine.EventSystems
             switch (verb)
             {
                 case "click":
-                {
-                    var go = Find(path);
-                    if (go == null) return Warn($"input: no object at '{path}'");
-                    return Click(go);
-                }
                 case "type":
                 {
                     var go = Find(path);
-                    if (go == null) return Warn($"input: no object at '{path}'");
-                    return Type(go, text);
+                    if (retry && (go == null || !ReceivesRaycasts(go)))
+                    {
+                        s_HeadWaited = true;
+                        return Outcome.NotYet;
+                    }
+                    // An object that has just appeared gets one frame for its scripts to start, as a player sees it first.
+                    if (retry && s_HeadWaited)
+                    {
+                        s_HeadWaited = false;
+                        return Outcome.NotYet;
+                    }
+                    if (go == null) return Fail($"input: no object at '{path}'");
+                    bool done = verb == "click" ? Click(go) : Type(go, text);
+                    return done ? Outcome.Done : Outcome.Failed;
                 }
+                case "wait":
+                    if (!float.TryParse(path, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float seconds))
+                        return Fail($"input: wait needs seconds, not '{path}'");
+                    s_WaitUntil = Time.realtimeSinceStartupAsDouble + seconds;
+                    return Outcome.Done;
                 case "key":
-                    if (!Enum.TryParse(path, true, out KeyCode key)) return Warn($"input: no key '{path}'");
+                    if (!Enum.TryParse(path, true, out KeyCode key)) return Fail($"input: no key '{path}'");
                     Input.PressKey(key);
-                    return true;
+                    return Outcome.Done;
                 default:
-                    return Warn($"input: unknown command '{verb}' (use: click <path> | type <path> <text> | key <KeyCode>)");
+                    return Fail($"input: unknown command '{verb}' (use: click <path> | type <path> <text> | key <KeyCode> | wait <seconds>)");
             }
         }
 
@@ -96,6 +136,12 @@ namespace UnityEngine.EventSystems
             if (space < 0) return rest;
             remainder = rest.Substring(space + 1);
             return rest.Substring(0, space);
+        }
+
+        private static Outcome Fail(string message)
+        {
+            Debug.LogWarning(message);
+            return Outcome.Failed;
         }
 
         private static bool Warn(string message)
