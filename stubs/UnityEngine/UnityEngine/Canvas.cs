@@ -46,13 +46,26 @@ namespace UnityEngine
 
         public Rect pixelRect => new Rect(0, 0, Screen.width, Screen.height);
 
-        // Runs what Unity runs before the canvases render: the listeners, then the pending layout and graphic rebuilds.
+        private static bool s_Sending;
+
+        // Runs what Unity runs before the canvases render: the listeners (not again from inside one of them), then the
+        // pending layout and graphic rebuilds.
         public static void ForceUpdateCanvases()
         {
-            willRenderCanvases?.Invoke();
+            if (!s_Sending)
+            {
+                s_Sending = true;
+                try
+                {
+                    foreach (var d in willRenderCanvases?.GetInvocationList() ?? new System.Delegate[0])
+                    {
+                        try { ((WillRenderCanvases)d)(); }
+                        catch (System.Exception e) { Debug.LogException(e); }
+                    }
+                }
+                finally { s_Sending = false; }
+            }
             CanvasUpdateRegistry.PerformUpdate();
         }
-
-        internal static void SendWillRenderCanvases() => ForceUpdateCanvases();
     }
 }
