@@ -7,8 +7,8 @@ namespace UnityEngine.EventSystems
     {
         private static readonly List<EventSystem> s_Systems = new List<EventSystem>();
 
-        private GameObject _selected;
-        private bool _selecting;
+        [System.NonSerialized] private GameObject _selected;
+        [System.NonSerialized] private bool _selecting;
 
         public static EventSystem current
         {

@@ -18,9 +18,9 @@ namespace UnityEngine.UI
 
         private RectTransform _rectTransform;
         private CanvasRenderer _canvasRenderer;
-        private UnityAction _onDirtyLayout;
-        private UnityAction _onDirtyVertices;
-        private UnityAction _onDirtyMaterial;
+        [NonSerialized] private UnityAction _onDirtyLayout;
+        [NonSerialized] private UnityAction _onDirtyVertices;
+        [NonSerialized] private UnityAction _onDirtyMaterial;
 
         public static Material defaultGraphicMaterial => s_DefaultUI ??= new Material(Shader.Find("UI/Default")) { name = "Default UI Material" };
 

@@ -77,7 +77,7 @@ namespace UnityEngine.UI
         [SerializeField] private OnChangeEvent m_OnValueChanged = new OnChangeEvent();
         [SerializeField] protected string m_Text = string.Empty;
 
-        private OnValidateInput m_OnValidateInput;
+        [NonSerialized] private OnValidateInput m_OnValidateInput;
         private bool _focused;
         private int _caret;
 

@@ -17,8 +17,8 @@ namespace UnityEngine.UI
         [SerializeField] private HorizontalWrapMode m_HorizontalOverflow = HorizontalWrapMode.Wrap;
         [SerializeField] private VerticalWrapMode m_VerticalOverflow = VerticalWrapMode.Truncate;
 
-        private TextGenerator _textCache;
-        private TextGenerator _textCacheForLayout;
+        [System.NonSerialized] private TextGenerator _textCache;
+        [System.NonSerialized] private TextGenerator _textCacheForLayout;
 
         public virtual string text
         {

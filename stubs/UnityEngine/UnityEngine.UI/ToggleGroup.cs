@@ -10,7 +10,7 @@ namespace UnityEngine.UI
     {
         [SerializeField] private bool m_AllowSwitchOff;
 
-        protected readonly List<Toggle> m_Toggles = new List<Toggle>();
+        [System.NonSerialized] protected readonly List<Toggle> m_Toggles = new List<Toggle>();
 
         protected ToggleGroup() { }
 

@@ -8,9 +8,9 @@ namespace UnityEngine.Video
     {
         public delegate void EventHandler(VideoPlayer source);
 
-        public event EventHandler loopPointReached;
-        public event EventHandler prepareCompleted;
-        public event EventHandler started;
+        [field: NonSerialized] public event EventHandler loopPointReached;
+        [field: NonSerialized] public event EventHandler prepareCompleted;
+        [field: NonSerialized] public event EventHandler started;
 
         public VideoSource source { get; set; } = VideoSource.VideoClip;
         public VideoClip clip { get; set; }
