@@ -39,7 +39,6 @@ namespace UnityEngine.AddressableAssets
 
         public static ResourceManager ResourceManager => s_ResourceManager;
         public static IEnumerable<IResourceLocator> ResourceLocators => new IResourceLocator[] { s_Locator };
-        public static string RuntimePath => Path.Combine(Application.dataPath, "Views");
 
         internal static ICollection<string> SceneKeys => s_Scenes.Keys;
 
@@ -72,9 +71,6 @@ namespace UnityEngine.AddressableAssets
         public static AsyncOperationHandle<List<IResourceLocator>> UpdateCatalogs(IEnumerable<string> catalogs = null, bool autoReleaseHandle = true) =>
             AsyncOperationBase<List<IResourceLocator>>.Start("UpdateCatalogsOperation", () => new List<IResourceLocator>(), autoReleaseHandle);
 
-        public static AsyncOperationHandle<List<IResourceLocator>> UpdateCatalogs(bool autoCleanBundleCache, IEnumerable<string> catalogs = null, bool autoReleaseHandle = true) =>
-            UpdateCatalogs(catalogs, autoReleaseHandle);
-
         // ---- locations and downloads ----
 
         public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, Type type = null) =>
@@ -84,29 +80,11 @@ namespace UnityEngine.AddressableAssets
                 return locations;
             });
 
-        public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(IEnumerable keys, MergeMode mode, Type type = null) =>
-            AsyncOperationBase<IList<IResourceLocation>>.Start("LoadResourceLocations", () =>
-            {
-                var all = new List<IResourceLocation>();
-                foreach (var k in keys)
-                    if (s_Locator.Locate(k, type, out var locations)) all.AddRange(locations);
-                return all;
-            });
-
-        public static AsyncOperationHandle<long> GetDownloadSizeAsync(object key) =>
-            AsyncOperationBase<long>.Start("GetDownloadSize", () => 0L);
-
         public static AsyncOperationHandle<long> GetDownloadSizeAsync(IEnumerable keys) =>
             AsyncOperationBase<long>.Start("GetDownloadSize", () => 0L);
 
-        public static AsyncOperationHandle DownloadDependenciesAsync(object key, bool autoReleaseHandle = false) =>
-            AsyncOperationBase<object>.Start("DownloadDependencies", () => null, autoReleaseHandle);
-
         public static AsyncOperationHandle DownloadDependenciesAsync(IEnumerable keys, MergeMode mode, bool autoReleaseHandle = false) =>
             AsyncOperationBase<object>.Start("DownloadDependencies", () => null, autoReleaseHandle);
-
-        public static AsyncOperationHandle<bool> ClearDependencyCacheAsync(object key, bool autoReleaseHandle) =>
-            AsyncOperationBase<bool>.Start("ClearDependencyCache", () => true, autoReleaseHandle);
 
         // ---- assets ----
 
@@ -129,13 +107,7 @@ namespace UnityEngine.AddressableAssets
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key) =>
             AsyncOperationBase<TObject>.Start("LoadAsset " + KeyOf(key), () => LoadAsset<TObject>(key));
 
-        public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(IResourceLocation location) =>
-            AsyncOperationBase<TObject>.Start("LoadAsset " + location?.PrimaryKey, () => LoadAsset<TObject>(location));
-
         public static AsyncOperationHandle<IList<TObject>> LoadAssetsAsync<TObject>(object key, Action<TObject> callback) =>
-            LoadAssetsAsync(new[] { key }, callback, MergeMode.Union);
-
-        public static AsyncOperationHandle<IList<TObject>> LoadAssetsAsync<TObject>(object key, Action<TObject> callback, bool releaseDependenciesOnFailure) =>
             LoadAssetsAsync(new[] { key }, callback, MergeMode.Union);
 
         public static AsyncOperationHandle<IList<TObject>> LoadAssetsAsync<TObject>(IEnumerable keys, Action<TObject> callback, MergeMode mode, bool releaseDependenciesOnFailure = true) =>
@@ -151,9 +123,6 @@ namespace UnityEngine.AddressableAssets
                 return list;
             });
 
-        public static AsyncOperationHandle<IList<TObject>> LoadAssetsAsync<TObject>(IList<IResourceLocation> locations, Action<TObject> callback) =>
-            LoadAssetsAsync(locations, callback, MergeMode.Union);
-
         // ---- instances ----
 
         public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Transform parent = null, bool instantiateInWorldSpace = false, bool trackHandle = true)
@@ -163,19 +132,6 @@ namespace UnityEngine.AddressableAssets
             {
                 var template = LoadAsset<GameObject>(key);
                 var instance = Object.Instantiate(template, parent, instantiateInWorldSpace);
-                s_Instances[instance] = op;
-                return instance;
-            });
-            return new AsyncOperationHandle<GameObject>(op);
-        }
-
-        public static AsyncOperationHandle<GameObject> InstantiateAsync(object key, Vector3 position, Quaternion rotation, Transform parent = null, bool trackHandle = true)
-        {
-            AsyncOperationBase<GameObject> op = null;
-            op = new AsyncOperationBase<GameObject>("Instantiate " + KeyOf(key), () =>
-            {
-                var template = LoadAsset<GameObject>(key);
-                var instance = Object.Instantiate(template, position, rotation, parent);
                 s_Instances[instance] = op;
                 return instance;
             });
@@ -215,12 +171,6 @@ namespace UnityEngine.AddressableAssets
         }
 
         public static void Release<TObject>(AsyncOperationHandle<TObject> handle) => Release((AsyncOperationHandle)handle);
-
-        // Releasing an asset by itself: placeholders and templates hold nothing to free.
-        public static void Release<TObject>(TObject obj)
-        {
-            if (obj is GameObject go) ReleaseInstance(go);
-        }
 
         // ---- scenes ----
 
