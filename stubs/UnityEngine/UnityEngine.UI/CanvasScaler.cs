@@ -104,20 +104,8 @@ namespace UnityEngine.UI
             if (canvas == null || !canvas.isRootCanvas || canvas.renderMode == RenderMode.WorldSpace) return;
             float scale = ComputeScale();
             if (float.IsNaN(scale) || scale <= 0f) scale = 1f;
-            canvas.scaleFactor = scale;
             canvas.referencePixelsPerUnit = m_ReferencePixelsPerUnit;
-            // An overlay canvas covers the screen: world units are screen pixels.
-            var rt = (RectTransform)transform;
-            var size = new Vector2(Screen.width / scale, Screen.height / scale);
-            if (rt.sizeDelta.x != size.x || rt.sizeDelta.y != size.y)
-            {
-                rt.anchorMin = Vector2.zero;
-                rt.anchorMax = Vector2.zero;
-                rt.pivot = new Vector2(0.5f, 0.5f);
-                rt.sizeDelta = size;
-                rt.localScale = new Vector3(scale, scale, scale);
-                rt.position = new Vector3(Screen.width * 0.5f, Screen.height * 0.5f, 0f);
-            }
+            canvas.FitToScreen(scale);
         }
     }
 }
