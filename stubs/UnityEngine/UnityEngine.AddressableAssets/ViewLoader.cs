@@ -40,14 +40,7 @@ namespace UnityEngine.AddressableAssets
         private static readonly Dictionary<string, Type> s_Types = new Dictionary<string, Type>();
 
         // The Assets folder: UNITY_ASSETS_PATH, else ./Assets.
-        public static string AssetsRoot
-        {
-            get
-            {
-                string assets = Environment.GetEnvironmentVariable("UNITY_ASSETS_PATH");
-                return string.IsNullOrEmpty(assets) ? Path.Combine(Directory.GetCurrentDirectory(), "Assets") : assets;
-            }
-        }
+        public static string AssetsRoot => Resources.AssetsRoot;
 
         public static string ViewsRoot => Path.Combine(AssetsRoot, "Views");
 
