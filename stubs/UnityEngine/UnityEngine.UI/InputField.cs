@@ -182,7 +182,6 @@ namespace UnityEngine.UI
 
         public void ActivateInputField()
         {
-            if (m_TextComponent == null && m_Placeholder == null && !IsActive()) return;
             if (!IsActive() || !IsInteractable()) return;
             _focused = true;
             wasCanceled = false;
