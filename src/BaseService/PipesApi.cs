@@ -36,7 +36,7 @@ namespace BaseService {
                 var op = req.SendWebRequest();
                 while (!op.isDone) {
                     // Polls once per Update, so ct is checked every frame.
-                    await UniTask.Yield(playerLoopTiming: Cysharp.Threading.Tasks.PlayerLoopTiming.Update,
+                    await UniTask.Yield(timing: Cysharp.Threading.Tasks.PlayerLoopTiming.Update,
                                         cancellationToken: ct);
                 }
             } catch (OperationCanceledException) {

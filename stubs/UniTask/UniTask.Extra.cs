@@ -1,0 +1,21 @@
+// Members the code calls that UniTask 2.2.5 lacks, written from their callers.
+using System;
+using System.Threading;
+using UnityEngine;
+
+namespace Cysharp.Threading.Tasks
+{
+    public partial struct UniTask
+    {
+        public static UniTask WaitForSeconds(float duration, bool ignoreTimeScale = false, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default(CancellationToken))
+        {
+            return Delay(TimeSpan.FromSeconds(duration), ignoreTimeScale, delayTiming, cancellationToken);
+        }
+
+        // The end of the frame is the player loop's last step; the runner only names who waits.
+        public static UniTask WaitForEndOfFrame(MonoBehaviour coroutineRunner, CancellationToken cancellationToken = default(CancellationToken))
+        {
+            return Yield(PlayerLoopTiming.LastPostLateUpdate, cancellationToken);
+        }
+    }
+}
