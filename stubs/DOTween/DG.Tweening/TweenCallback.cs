@@ -1,0 +1,5 @@
+// Stand-in of DOTween's TweenCallback: a tween's event handler.
+namespace DG.Tweening
+{
+    public delegate void TweenCallback();
+}
