@@ -26,7 +26,7 @@ namespace DG.Tweening
 
         public static float EasedValue(float from, float to, float lifetimePercentage, Ease easeType)
         {
-            return from + (to - from) * EaseCurves.Evaluate(easeType, lifetimePercentage, 1f, EaseCurves.DefaultOvershoot, 0f);
+            return from + (to - from) * EaseCurves.Evaluate(easeType, lifetimePercentage, 1f, EaseCurves.DefaultOvershoot);
         }
     }
 }

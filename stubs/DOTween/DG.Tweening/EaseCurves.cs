@@ -7,7 +7,7 @@ namespace DG.Tweening
     {
         internal const float DefaultOvershoot = 1.70158f;
 
-        internal static float Evaluate(Ease ease, float time, float duration, float overshoot, float period)
+        internal static float Evaluate(Ease ease, float time, float duration, float overshoot)
         {
             if (duration <= 0f) return 1f;
             float t = time / duration;
@@ -28,7 +28,7 @@ namespace DG.Tweening
                 case Ease.OutExpo: return 1f - MathF.Pow(2f, -10f * t);
                 case Ease.OutElastic:
                 {
-                    float p = period > 0f ? period / duration : 0.3f;
+                    const float p = 0.3f;
                     return MathF.Pow(2f, -10f * t) * MathF.Sin((t - p / 4f) * 2f * MathF.PI / p) + 1f;
                 }
                 case Ease.InBack: return t * t * ((overshoot + 1f) * t - overshoot);

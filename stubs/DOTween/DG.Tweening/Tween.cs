@@ -24,7 +24,6 @@ namespace DG.Tweening
         internal Ease ease = Ease.OutQuad;
         internal EaseFunction customEase;
         internal float overshoot = EaseCurves.DefaultOvershoot;
-        internal float period;
         internal bool isIndependentUpdate;
         internal bool autoKill = true;
         internal GameObject linkTarget;
@@ -48,8 +47,8 @@ namespace DG.Tweening
         internal float EasedProgress(float pos)
         {
             if (duration <= 0f) return 1f;
-            if (customEase != null) return customEase(pos, duration, overshoot, period);
-            return EaseCurves.Evaluate(ease, pos, duration, overshoot, period);
+            if (customEase != null) return customEase(pos, duration, overshoot, 0f);
+            return EaseCurves.Evaluate(ease, pos, duration, overshoot);
         }
 
         // Captures start values when the tween first starts.
@@ -96,8 +95,9 @@ namespace DG.Tweening
             float pos;
             if (done)
             {
-                loop = loops;
-                pos = loopType == LoopType.Yoyo && loops % 2 == 0 ? 0f : duration;
+                // The end of the last loop.
+                loop = loops - 1;
+                pos = EndOfLoop(loop);
             }
             else if (duration <= 0f)
             {
@@ -110,14 +110,23 @@ namespace DG.Tweening
                 pos = local - loop * duration;
                 if (loopType == LoopType.Yoyo && loop % 2 == 1) pos = duration - pos;
             }
-            Render(pos, loop);
-            if (!active) return;
-            if (loop > completedLoops)
+            if (!done && loop > completedLoops)
             {
+                // Finish the loop that just ended before starting the next one.
+                Render(EndOfLoop(loop - 1), loop - 1);
+                if (!active) return;
                 completedLoops = loop;
                 Fire(onStepComplete);
+                if (!active) return;
             }
-            else if (loop < completedLoops)
+            Render(pos, loop);
+            if (!active) return;
+            if (done && completedLoops < loops)
+            {
+                completedLoops = loops;
+                Fire(onStepComplete);
+            }
+            else if (!done && loop < completedLoops)
             {
                 completedLoops = loop;
             }
@@ -138,6 +147,11 @@ namespace DG.Tweening
             {
                 isComplete = false;
             }
+        }
+
+        private float EndOfLoop(int loop)
+        {
+            return loopType == LoopType.Yoyo && loop % 2 == 1 ? 0f : duration;
         }
 
         internal void Fire(TweenCallback callback)

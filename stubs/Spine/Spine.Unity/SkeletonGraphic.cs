@@ -19,6 +19,8 @@ namespace Spine.Unity
         private Skeleton _skeleton;
         [NonSerialized]
         private AnimationState _state;
+        [NonSerialized]
+        private SkeletonDataAsset _initializedAsset;
 
         public event UpdateBonesDelegate UpdateLocal;
         public event UpdateBonesDelegate UpdateComplete;
@@ -49,7 +51,8 @@ namespace Spine.Unity
         // A graphic without a skeleton asset (the stand-in's views hold none) runs a blank skeleton.
         public void Initialize(bool overwrite)
         {
-            if (IsValid && !overwrite) return;
+            if (IsValid && !overwrite && skeletonDataAsset == _initializedAsset) return;
+            _initializedAsset = skeletonDataAsset;
             var data = skeletonDataAsset != null ? skeletonDataAsset.GetSkeletonData(false) : null;
             data ??= new SkeletonData { Name = name };
             _skeleton = new Skeleton(data);
