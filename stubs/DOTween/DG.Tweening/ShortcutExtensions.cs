@@ -55,7 +55,7 @@ namespace DG.Tweening
         public static Tweener DOLocalRotateQuaternion(this Transform target, Quaternion endValue, float duration)
         {
             return new ValueTweener<Quaternion>(() => target.localRotation, v => target.localRotation = v,
-                (s, t) => Quaternion.Slerp(s, endValue, t), duration, target);
+                (s, t) => Quaternion.SlerpUnclamped(s, endValue, t), duration, target);
         }
 
         // Swings the scale around its start and back, each swing smaller than the last.

@@ -71,6 +71,7 @@ namespace Spine.Unity
             _state = null;
         }
 
+        // The engine's Update message; declared before Update(float) so that it is the one the message lookup finds.
         public virtual void Update()
         {
             Update(Time.deltaTime);
