@@ -6,7 +6,6 @@ using Utility;
 using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;
-using Utility.MessageBox;
 using Utility.Singleton;
 using Utility.UI;
 using PolyAndCode.UI;
