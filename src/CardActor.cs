@@ -11,7 +11,6 @@ using UnityEngine.Events;
 using UnityEngine.U2D;
 using UnityEngine.UI;
 using Utility;
-using Utility.DebugLogger;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;

@@ -6,7 +6,6 @@ using Utility.Localization;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.Event;
-using BaseLogic;
 using DG.Tweening;
 using Utility.Extensions;
 using Utility.Other;

@@ -11,7 +11,6 @@ using Utility;
 using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;
-using Utility.Net.Service;
 using Utility.Singleton;
 using Utility.UI;
 

@@ -1,9 +1,8 @@
+using Public.Tools;
 using System;
 using System.Collections.Generic;
 using System.Threading;
 using Cysharp.Threading.Tasks;
-using Public.Data;
-using Public.Tools;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;
