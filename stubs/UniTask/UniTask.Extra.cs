@@ -1,4 +1,4 @@
-// Members the code calls that UniTask 2.2.5 lacks, written from their callers.
+// Stand-in of the UniTask members newer than 2.2.5 that the code calls (WaitForSeconds, WaitForEndOfFrame(MonoBehaviour)), written from their callers.
 using System;
 using System.Threading;
 using UnityEngine;
