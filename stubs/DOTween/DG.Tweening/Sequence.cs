@@ -102,6 +102,7 @@ namespace DG.Tweening
             for (int i = _children.Count - 1; i >= 0; i--) _children[i].tween.RewindState();
             _lastPos = -1f;
             _lastLoop = 0;
+            position = 0f;
             elapsed = 0f;
             completedLoops = 0;
             isComplete = false;

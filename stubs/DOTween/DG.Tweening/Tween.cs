@@ -7,6 +7,9 @@ namespace DG.Tweening
     public abstract class Tween
     {
         public float timeScale = 1f;
+
+        // Time within the current loop, delay excluded.
+        public float position { get; internal set; }
         public TweenCallback onComplete;
         public TweenCallback onKill;
         public TweenCallback onPlay;
@@ -63,6 +66,7 @@ namespace DG.Tweening
         internal virtual void RewindState()
         {
             if (started) Render(0f, 0);
+            position = 0f;
             elapsed = 0f;
             completedLoops = 0;
             isComplete = false;
@@ -119,6 +123,7 @@ namespace DG.Tweening
                 Fire(onStepComplete);
                 if (!active) return;
             }
+            position = pos;
             Render(pos, loop);
             if (!active) return;
             if (done && completedLoops < loops)
