@@ -6,6 +6,7 @@
 // Tests drive frames by hand on their own thread, with no loop thread:
 //   Engine.Initialize();           // optional: the first Tick does it
 //   Engine.Tick();                 // one frame, real elapsed time (or Tick(1/60f) for a fixed step)
+//   Engine.ResetWorld();           // between tests: no scene, no object left
 //   Engine.RunFrames(10);          // ten frames of 1/60 s each, back to back
 //   Engine.RunUntil(() => done);   // real-time frames until done (awaited I/O can finish), 600 at most
 //
@@ -97,9 +98,15 @@ namespace UnityEngine
                 Type[] types;
                 try { types = a.GetTypes(); } catch (ReflectionTypeLoadException e) { types = Array.FindAll(e.Types, t => t != null); }
                 foreach (Type t in types)
-                    foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (m.IsDefined(typeof(RuntimeInitializeOnLoadMethod), false) && m.GetParameters().Length == 0 && !m.ContainsGenericParameters)
-                            list.Add(m);
+                {
+                    try
+                    {
+                        foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                            if (m.IsDefined(typeof(RuntimeInitializeOnLoadMethod), false) && m.GetParameters().Length == 0 && !m.ContainsGenericParameters)
+                                list.Add(m);
+                    }
+                    catch (Exception) { }   // a type whose members cannot load has no initializer we can call
+                }
             }
             return s_Initializers = list;
         }
@@ -175,7 +182,8 @@ namespace UnityEngine
 
         // ---- scenes and assets ----
 
-        /// <summary>Registers what a scene holds: the builder makes its objects when the scene is loaded.</summary>
+        /// <summary>Registers what a scene holds: the builder makes its objects when the scene is loaded. Their scripts
+        /// get Awake/OnEnable after the builder returns, so the builder may set their fields first (as a scene file would).</summary>
         public static void RegisterScene(string sceneName, Action build) => SceneManager.RegisterBuilder(sceneName, build);
 
         /// <summary>Loads a scene now (Single unloads the others, keeping DontDestroyOnLoad objects).</summary>
@@ -188,6 +196,14 @@ namespace UnityEngine
             EngineRuntime.BeginAssets();
             try { return build(); }
             finally { EngineRuntime.EndAssets(); }
+        }
+
+        /// <summary>For tests: destroys every object of every scene (DontDestroyOnLoad ones too) and unloads the scenes.</summary>
+        public static void ResetWorld()
+        {
+            SceneManager.UnloadAll();
+            EngineRuntime.RunPendingDestroys(true);
+            Application.s_QuitRequested = false;
         }
 
         /// <summary>Broadcasts OnApplicationPause(paused) to every script, as when the app goes to the background.</summary>
