@@ -25,9 +25,26 @@ namespace Spine.Unity
         public event UpdateBonesDelegate UpdateLocal;
         public event UpdateBonesDelegate UpdateComplete;
 
-        public Skeleton Skeleton => _skeleton;
-        public SkeletonData SkeletonData => _skeleton?.Data;
-        public AnimationState AnimationState => _state;
+        // Read before Awake (an inactive object), they initialize the graphic first.
+        public Skeleton Skeleton
+        {
+            get
+            {
+                Initialize(false);
+                return _skeleton;
+            }
+        }
+
+        public SkeletonData SkeletonData => Skeleton.Data;
+
+        public AnimationState AnimationState
+        {
+            get
+            {
+                Initialize(false);
+                return _state;
+            }
+        }
         public bool IsValid => _skeleton != null;
         public UpdateMode UpdateMode { get; set; } = UpdateMode.FullUpdate;
 
@@ -45,7 +62,7 @@ namespace Spine.Unity
         protected override void Awake()
         {
             base.Awake();
-            Initialize(true);
+            Initialize(false);
         }
 
         // A graphic without a skeleton asset (the stand-in's views hold none) runs a blank skeleton.
