@@ -88,7 +88,7 @@ namespace Spine.Unity
             _state = null;
         }
 
-        // The engine's Update message; declared before Update(float) so that it is the one the message lookup finds.
+        // The engine's Update message.
         public virtual void Update()
         {
             Update(Time.deltaTime);
