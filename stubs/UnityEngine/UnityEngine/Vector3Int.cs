@@ -1,10 +1,10 @@
-// Stand-in of Unity's Vector3Int: three ints (UniTask 2.2.5 names the type; the game's code does not use it).
+// Stand-in of Unity's Vector3Int: three ints (named by UniTask's well-known value types).
 using System;
 
 namespace UnityEngine
 {
     [Serializable]
-    public struct Vector3Int
+    public struct Vector3Int : IEquatable<Vector3Int>
     {
         public int x;
         public int y;
@@ -14,5 +14,13 @@ namespace UnityEngine
         {
             this.x = x; this.y = y; this.z = z;
         }
+
+        public static bool operator ==(Vector3Int a, Vector3Int b) => a.x == b.x && a.y == b.y && a.z == b.z;
+        public static bool operator !=(Vector3Int a, Vector3Int b) => !(a == b);
+
+        public bool Equals(Vector3Int other) => this == other;
+        public override bool Equals(object other) => other is Vector3Int v && Equals(v);
+        public override int GetHashCode() => HashCode.Combine(x, y, z);
+        public override string ToString() => $"({x}, {y}, {z})";
     }
 }
