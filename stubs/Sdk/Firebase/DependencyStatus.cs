@@ -1,0 +1,9 @@
+// Stand-in of Firebase's DependencyStatus: the result of the dependency check.
+namespace Firebase
+{
+    public enum DependencyStatus
+    {
+        Available,
+        UnavailableOther,
+    }
+}
