@@ -1,0 +1,7 @@
+// Stand-in of RecyclableScrollRect's ICell: the marker interface of a list cell.
+namespace PolyAndCode.UI
+{
+    public interface ICell
+    {
+    }
+}
