@@ -1,7 +1,6 @@
 // Stand-in of the Loom helper script: runs actions queued from any thread on the main thread, now or after a delay.
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using UnityEngine;
 
 public class Loom : MonoBehaviour
@@ -17,12 +16,12 @@ public class Loom : MonoBehaviour
     private static Loom _current;
     private readonly List<QueuedAction> _due = new List<QueuedAction>();
 
-    /// <summary>Made on first use from the main thread (the one with the engine's synchronization context).</summary>
+    /// <summary>Made on first use from the main thread.</summary>
     public static Loom Current
     {
         get
         {
-            if (_current == null && SynchronizationContext.Current != null)
+            if (_current == null && Engine.IsMainThread)
             {
                 var go = new GameObject("Loom");
                 DontDestroyOnLoad(go);

@@ -8,7 +8,8 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
-    public abstract class LoopScrollRectBase : UIBehaviour, IDragHandler, IScrollHandler
+    public abstract class LoopScrollRectBase : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IDragHandler,
+        IEndDragHandler, IScrollHandler
     {
         public enum ScrollMode
         {
@@ -43,6 +44,7 @@ namespace UnityEngine.UI
         // How far the view is scrolled from the start of the list, along the axis.
         private float _position;
         private Vector2 _velocity;
+        private bool _dragging;
         private readonly HashSet<int> _filled = new HashSet<int>();
 
         public RectTransform content { get => m_Content; set => m_Content = value; }
@@ -478,11 +480,27 @@ namespace UnityEngine.UI
 
         #region Input
 
+        public virtual void OnInitializePotentialDrag(PointerEventData eventData)
+        {
+            _velocity = Vector2.zero;
+        }
+
+        public virtual void OnBeginDrag(PointerEventData eventData)
+        {
+            StopAllCoroutines();
+            _dragging = true;
+        }
+
         public virtual void OnDrag(PointerEventData eventData)
         {
+            if (!_dragging) return;
             float delta = IsVertical ? eventData.delta.y : -eventData.delta.x;
-            StopAllCoroutines();
             SetPosition(_position + delta);
+        }
+
+        public virtual void OnEndDrag(PointerEventData eventData)
+        {
+            _dragging = false;
         }
 
         public virtual void OnScroll(PointerEventData data)
