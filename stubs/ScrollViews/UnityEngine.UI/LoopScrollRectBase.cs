@@ -202,7 +202,8 @@ namespace UnityEngine.UI
             SetPosition(LineStart(startItem / PerLine) - PaddingStart + contentOffset);
         }
 
-        /// <summary>Fills so that the item endItem places before the last one ends at the end of the view.</summary>
+        /// <summary>Fills so that the item endItem places before the last one ends at the end of the view (or, with
+        /// alignStart, starts at the start of it).</summary>
         public void RefillCellsFromEnd(int endItem = 0, bool alignStart = false)
         {
             ReturnAllCells();
@@ -214,11 +215,12 @@ namespace UnityEngine.UI
 
             int item = Mathf.Clamp(totalCount - 1 - endItem, 0, totalCount - 1);
             int line = item / PerLine;
-            float position = alignStart
+            float Position() => alignStart
                 ? LineStart(line) - PaddingStart
                 : LineStart(line) + LineSize(line) + (line == LineCount - 1 ? PaddingEnd : 0f) - ViewSize;
-            SetPosition(position);
-            if (!alignStart) SetPosition(LineStart(line) + LineSize(line) + (line == LineCount - 1 ? PaddingEnd : 0f) - ViewSize);
+            // The second call places the item again with the sizes measured by the first.
+            SetPosition(Position());
+            SetPosition(Position());
         }
 
         /// <summary>Fills every cell in view again from the data source, after the data or totalCount changed.</summary>
