@@ -365,15 +365,13 @@ namespace UnityEngine.UI
 
                 if (_cells.Count == 0) _firstItem = first;
                 bool added = false;
-                while (_firstItem > first)
+                while (_firstItem > first && AddCell(_firstItem - 1, true))
                 {
                     _firstItem--;
-                    AddCell(_firstItem, true);
                     added = true;
                 }
-                while (_firstItem + _cells.Count < end)
+                while (_firstItem + _cells.Count < end && AddCell(_firstItem + _cells.Count, false))
                 {
-                    AddCell(_firstItem + _cells.Count, false);
                     added = true;
                 }
 
@@ -406,9 +404,11 @@ namespace UnityEngine.UI
             end = Mathf.Min(totalCount, (lastLine + 1) * PerLine);
         }
 
-        private void AddCell(int item, bool atStart)
+        // False when the prefab source has no object to give.
+        private bool AddCell(int item, bool atStart)
         {
             GameObject go = prefabSource.GetObject(item);
+            if (go == null) return false;
             Transform cell = go.transform;
             cell.SetParent(m_Content, false);
             go.SetActive(true);
@@ -426,6 +426,7 @@ namespace UnityEngine.UI
             ProvideData(cell, item);
             _filled.Add(item);
             Measure(cell, item);
+            return true;
         }
 
         private void Measure(Transform cell, int item)
