@@ -6,6 +6,9 @@ namespace UnityEngine
         private Color[] _pixels;
         private static Texture2D _white;
 
+        // A texture made without a size (a placeholder for a missing asset) is a blank 4x4 one.
+        private Texture2D() : this(4, 4) { }
+
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
@@ -13,8 +16,6 @@ namespace UnityEngine
             format = textureFormat;
             Allocate(width, height);
         }
-
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
 
         public TextureFormat format { get; private set; }
         public bool isReadable { get; private set; } = true;
@@ -45,25 +46,11 @@ namespace UnityEngine
             _pixels[y * m_Width + x] = color;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            if (m_Width == 0 || m_Height == 0) return Color.clear;
-            x = Mathf.Clamp(x, 0, m_Width - 1);
-            y = Mathf.Clamp(y, 0, m_Height - 1);
-            return _pixels[y * m_Width + x];
-        }
-
         public void Apply() => Apply(true, false);
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable) isReadable = false;
-        }
-
-        public bool Reinitialize(int width, int height)
-        {
-            Allocate(width, height);
-            return true;
         }
 
         // Reads only the image size (PNG IHDR or JPEG SOF); the pixels stay blank.
