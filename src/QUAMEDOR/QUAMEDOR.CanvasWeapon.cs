@@ -595,7 +595,7 @@ namespace QUAMEDOR
       }
     }
 
-    public override void Initialize(BaseUIController.InitializeArgs args) => base.Initialize(args);
+    public override void Initialize(InitializeArgs args) => base.Initialize(args);
 
     protected override void InitializeUI()
     {

@@ -1,0 +1,6 @@
+/// <summary>
+/// A service a ServiceLocatorBase holds, keyed by its type.
+/// </summary>
+public interface IGameService : IInitializable
+{
+}

@@ -1,0 +1,9 @@
+namespace Utility.Event
+{
+    /// <summary>
+    /// Marker for classes that take part in the event bus.
+    /// </summary>
+    public interface IEventBase
+    {
+    }
+}
