@@ -9,7 +9,6 @@ using UnityEngine.UI;
 using Utility;
 using Utility.Event;
 using Utility.Extensions;
-using Utility.Gameplay;
 using Utility.Localization;
 using Utility.Other;
 using Utility.Singleton;
