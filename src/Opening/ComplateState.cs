@@ -17,8 +17,8 @@ namespace Opening
         //    Public Methods    
         public void OnEnter( string prevState )
         {
-            State.Trigger( OpeningState.UnInstall.ToString() );
             LaunchEvent.Trigger( LaunchEventType.AddressablesService );
+            State.Trigger( OpeningState.UnInstall.ToString() );
         }
         public void OnExit( string nextState ) {}
         public void OnUpdate() {}
