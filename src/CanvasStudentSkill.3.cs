@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Utility;
+using Utility.Event;
 using Utility.Localization;
 using Utility.UI;
 using Object = UnityEngine.Object;

@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;
+using Utility.Singleton;
 
 namespace Lobby
 {

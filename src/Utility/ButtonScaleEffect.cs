@@ -1,4 +1,5 @@
 using DG.Tweening;
+using Utility.Extensions;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;

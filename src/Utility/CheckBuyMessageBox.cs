@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Utility.Extensions;
 using Utility.Localization;
+using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;
 

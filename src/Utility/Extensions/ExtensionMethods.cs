@@ -1,3 +1,7 @@
+using System;
+using DescriptionAttribute = System.ComponentModel.DescriptionAttribute;
+using System.Reflection;
+using DG.Tweening;
 using UnityEngine;
 
 namespace Utility.Extensions
@@ -26,6 +30,31 @@ namespace Utility.Extensions
             if (isNull && !string.IsNullOrEmpty(message))
                 Debug.LogWarning(message);
             return isNull;
+        }
+
+        /// <summary>Tweens the scale while keeping the rect's center in place (CenterScaleTween).</summary>
+        public static Tweener DOScaleAroundCenter(this RectTransform rect, Vector3 endValue, float duration)
+        {
+            Vector3 from = rect.localScale;
+            float progress = 0f;
+            return DOTween.To(() => progress, t =>
+            {
+                progress = t;
+                rect.SetScaleAroundCenter(from + (endValue - from) * t);
+            }, 1f, duration);
+        }
+
+        public static Tweener DOScaleAroundCenter(this RectTransform rect, float endValue, float duration)
+        {
+            return rect.DOScaleAroundCenter(new Vector3(endValue, endValue, endValue), duration);
+        }
+
+        /// <summary>The value's [Description] text, or its name when it has none.</summary>
+        public static string GetDescription(this Enum value)
+        {
+            string name = value.ToString();
+            var attribute = value.GetType().GetField(name)?.GetCustomAttribute<DescriptionAttribute>();
+            return attribute != null ? attribute.Description : name;
         }
     }
 }

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Utility.Other
 {
     /// <summary>
-    /// Node look-up for views.
+    /// Node look-up for views, also reachable as <c>cache.Select(root, path)</c>.
     /// </summary>
     public static class Utilities
     {
@@ -14,7 +14,7 @@ namespace Utility.Other
         /// cached under path, and a cached node that has been destroyed is looked up again.
         /// Returns null when nothing matches.
         /// </summary>
-        public static GameObject Select(Dictionary<string, GameObject> cache, Transform root, string path)
+        public static GameObject Select(this Dictionary<string, GameObject> cache, Transform root, string path)
         {
             if (cache != null && cache.TryGetValue(path, out var cached) && cached != null)
                 return cached;
@@ -26,6 +26,12 @@ namespace Utility.Other
             if (cache != null)
                 cache[path] = found.gameObject;
             return found.gameObject;
+        }
+
+        /// <summary>Select without a cache.</summary>
+        public static GameObject Select(Transform root, string path)
+        {
+            return Select(null, root, path);
         }
 
         /// <summary>One Select per path, in the order of paths; null when paths is null.</summary>
