@@ -13,8 +13,6 @@ using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;
 using ResourceMGR = Utility.Singleton.Singleton<Utility.Resource.ResourceMGR>;
-using SoundMGR = Utility.Sound.SoundMGR;
-using SoundMGRSoundList = Utility.Sound.SoundMGRSoundList;
 
 namespace QUAMEDOR
 {

@@ -7,7 +7,6 @@ using UnityEngine.UI;
 using Utility.Event;
 using Utility.Other;
 using Utility.Singleton;
-using static Utility.Sound.SoundMGR;
 
 namespace Utility
 {
