@@ -1,0 +1,30 @@
+using System.Collections.Generic;
+using UnityEngine.UI;
+
+namespace Lobby
+{
+    /// <summary>
+    /// 社團面板疊開時只顯示最上層面板的「點擊空白處關閉」提示：
+    /// Push 隱藏原本最上層的提示並顯示新的，Pop 移除後恢復新的最上層。
+    /// </summary>
+    public static class SocietiesCloseHintStack
+    {
+        private static readonly List<Text> _stack = new List<Text>();
+
+        public static void Push(Text hint)
+        {
+            if (hint == null) return;
+            _stack.RemoveAll(x => x == null || x == hint);
+            if (_stack.Count > 0) _stack[_stack.Count - 1].gameObject.SetActive(false);
+            _stack.Add(hint);
+            hint.gameObject.SetActive(true);
+        }
+
+        public static void Pop(Text hint)
+        {
+            if (hint == null) return;
+            _stack.RemoveAll(x => x == null || x == hint);
+            if (_stack.Count > 0) _stack[_stack.Count - 1].gameObject.SetActive(true);
+        }
+    }
+}
