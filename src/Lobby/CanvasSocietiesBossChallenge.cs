@@ -438,7 +438,7 @@ namespace Lobby
         /// 挑戰頁開啟時更新一次派遣資訊。
         private void RequestDispatchLock()
         {
-            SocietiesRefresh.DispatchInfo(nameof(LobbyCache));
+            SocietiesRefresh.DispatchInfo("LobbyCache");
         }
 
         /// 派遣資訊到來時套用鎖定：有變更才重建名單

@@ -50,7 +50,7 @@ namespace Lobby
             // Theme-season replies skip EndWaiting and all badge handling here.
             if (info.s == "ThemeSeasonPass")
             {
-                PlatformService.OnPassInfo(info);
+                ThemeSeasonNet.PlatformService.OnPassInfo(info);
                 return;
             }
 

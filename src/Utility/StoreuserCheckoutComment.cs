@@ -303,7 +303,7 @@ namespace Utility
             string word = localizationMgr.GetLocalizedString($"{messageID}");
 
             var result = await MonoSingleton<BaseServiceLocator>.Inst.GetService<CanvasMessageBox>().ShowStoreOKWindowResult("", word);
-            if (result == AssistantSupport.MessageBox.BoxResult.Confirm)
+            if (result == MessageBox.BoxResult.Confirm)
             {
                 if (messageID == 163)
                 {
