@@ -69,6 +69,7 @@ namespace Utility
                 CurrentTime = Mathf.Max(CurrentTime - step, CountdownTo);
 
             CountdownRefreshEvent.Invoke(CurrentTime);
+            OnTick(CurrentTime);
 
             if (IsDone())
             {
@@ -76,6 +77,9 @@ namespace Utility
                 CountdownCompleteEvent.Invoke();
             }
         }
+
+        /// <summary>Called after each step with the current time.</summary>
+        protected virtual void OnTick(float currentTime) { }
 
         private bool IsDone()
         {
