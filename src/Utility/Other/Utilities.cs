@@ -4,7 +4,8 @@ using UnityEngine;
 namespace Utility.Other
 {
     /// <summary>
-    /// Node look-up for views, also reachable as <c>cache.Select(root, path)</c>.
+    /// Node look-up for views (as <c>cache.Select(root, path)</c> through
+    /// <see cref="TransformCacheExtensions"/>).
     /// </summary>
     public static class Utilities
     {
@@ -14,7 +15,7 @@ namespace Utility.Other
         /// cached under path, and a cached node that has been destroyed is looked up again.
         /// Returns null when nothing matches.
         /// </summary>
-        public static GameObject Select(this Dictionary<string, GameObject> cache, Transform root, string path)
+        public static GameObject Select(Dictionary<string, GameObject> cache, Transform root, string path)
         {
             if (cache != null && cache.TryGetValue(path, out var cached) && cached != null)
                 return cached;
