@@ -20,7 +20,6 @@ namespace UnityEngine.Events
         protected Delegate[] Snapshot() => m_Listeners.ToArray();
 
         public void RemoveAllListeners() => m_Listeners.Clear();
-        public int GetPersistentEventCount() => 0;
         public override string ToString() => base.ToString() + " " + GetType().FullName;
     }
 }

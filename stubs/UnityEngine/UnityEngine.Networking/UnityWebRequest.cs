@@ -17,11 +17,8 @@ namespace UnityEngine.Networking
         public enum Result { InProgress = 0, Success = 1, ConnectionError = 2, ProtocolError = 3, DataProcessingError = 4 }
 
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
         public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
-        public const string kHttpVerbDELETE = "DELETE";
 
         // No proxy: the game's servers are on 127.0.0.1.
         static readonly HttpClient s_Client = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
@@ -49,8 +46,6 @@ namespace UnityEngine.Networking
         public string method { get; set; } = kHttpVerbGET;
         /// <summary>Seconds; 0 means no timeout.</summary>
         public int timeout { get; set; }
-        public int redirectLimit { get; set; } = 32;
-        public bool useHttpContinue { get; set; } = true;
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public CertificateHandler certificateHandler { get; set; }
@@ -62,20 +57,11 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public long responseCode { get; private set; }
         public bool isDone { get; private set; }
-        public bool isModifiable => !m_Sent;
-        public float downloadProgress => isDone ? 1f : 0f;
-        public float uploadProgress => isDone ? 1f : 0f;
-        public ulong downloadedBytes { get; private set; }
-        public ulong uploadedBytes { get; private set; }
-        [Obsolete] public bool isNetworkError => result == Result.ConnectionError;
-        [Obsolete] public bool isHttpError => result == Result.ProtocolError;
 
         // ---- factories ----
 
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
         public static UnityWebRequest Get(Uri uri) => Get(uri.AbsoluteUri);
-        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE);
-        public static UnityWebRequest Head(string uri) => new UnityWebRequest(uri, kHttpVerbHEAD);
 
         public static UnityWebRequest Put(string uri, byte[] bodyData) =>
             new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData) { contentType = "application/octet-stream" });
@@ -96,7 +82,6 @@ namespace UnityEngine.Networking
         }
 
         public static string EscapeURL(string s) => s == null ? null : Uri.EscapeDataString(s).Replace("%20", "+");
-        public static string UnEscapeURL(string s) => s == null ? null : Uri.UnescapeDataString(s.Replace('+', ' '));
 
         // ---- headers ----
 
@@ -105,8 +90,6 @@ namespace UnityEngine.Networking
             if (m_Sent) throw new InvalidOperationException("UnityWebRequest has already been sent; its request headers cannot be altered");
             m_RequestHeaders[name] = value;
         }
-
-        public string GetRequestHeader(string name) => m_RequestHeaders.TryGetValue(name, out string v) ? v : "";
 
         public string GetResponseHeader(string name) =>
             m_ResponseHeaders != null && m_ResponseHeaders.TryGetValue(name, out string v) ? v : null;
@@ -206,12 +189,7 @@ namespace UnityEngine.Networking
             responseCode = code;
             error = err;
             m_ResponseHeaders = headers;
-            if (body != null)
-            {
-                downloadedBytes = (ulong)body.Length;
-                downloadHandler?.ReceiveAll(body);
-            }
-            uploadedBytes = (ulong)(uploadHandler?.data?.Length ?? 0);
+            if (body != null) downloadHandler?.ReceiveAll(body);
             isDone = true;
             m_Operation?.Complete();
         }

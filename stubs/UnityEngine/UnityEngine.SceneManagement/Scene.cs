@@ -14,11 +14,7 @@ namespace UnityEngine.SceneManagement
 
         public int handle => m_Handle;
         public string name { get => Data?.Name; set { if (Data != null) Data.Name = value; } }
-        public string path => Data?.Path ?? "";
-        public int buildIndex => Data?.BuildIndex ?? -1;
         public bool isLoaded => Data?.IsLoaded ?? false;
-        public bool isDirty => false;
-        public int rootCount => Data?.Roots.Count ?? 0;
         public bool IsValid() => Data != null;
 
         public GameObject[] GetRootGameObjects() => Data?.Roots.ToArray() ?? Array.Empty<GameObject>();

@@ -12,8 +12,6 @@ namespace UnityEngine.SceneManagement
         {
             public int Handle;
             public string Name;
-            public string Path;
-            public int BuildIndex = -1;
             public bool IsLoaded = true;
             public readonly List<GameObject> Roots = new List<GameObject>();
         }
@@ -27,7 +25,6 @@ namespace UnityEngine.SceneManagement
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         internal static SceneData GetData(int handle)
         {
@@ -38,8 +35,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static int sceneCount => s_Scenes.Count;
-        public static int loadedSceneCount => s_Scenes.Count;
-        public static int sceneCountInBuildSettings => s_Builders.Count;
 
         public static Scene GetSceneAt(int index) => new Scene(s_Scenes[index].Handle);
 
@@ -53,9 +48,7 @@ namespace UnityEngine.SceneManagement
         {
             SceneData d = GetData(scene.m_Handle);
             if (d == null || d == s_DontDestroy) return false;
-            Scene old = s_Active != null ? new Scene(s_Active.Handle) : default;
             s_Active = d;
-            if (old != scene) activeSceneChanged?.Invoke(old, scene);
             return true;
         }
 
@@ -67,7 +60,7 @@ namespace UnityEngine.SceneManagement
 
         public static Scene CreateScene(string sceneName)
         {
-            var d = new SceneData { Handle = s_NextHandle++, Name = sceneName, Path = sceneName };
+            var d = new SceneData { Handle = s_NextHandle++, Name = sceneName };
             s_Scenes.Add(d);
             if (s_Active == null) s_Active = d;
             return new Scene(d.Handle);
@@ -168,7 +161,6 @@ namespace UnityEngine.SceneManagement
                 s_Loading = before;
                 EngineRuntime.EndDeferAwake();
             }
-            Time.levelLoadTime = Time.timeAsDouble;
             sceneLoaded?.Invoke(scene, mode);
             return scene;
         }
@@ -181,11 +173,7 @@ namespace UnityEngine.SceneManagement
             foreach (GameObject go in d.Roots.ToArray()) EngineRuntime.DestroyNow(go);
             d.IsLoaded = false;
             s_Scenes.Remove(d);
-            if (s_Active == d)
-            {
-                s_Active = s_Scenes.Count > 0 ? s_Scenes[0] : null;
-                if (s_Active != null) activeSceneChanged?.Invoke(scene, new Scene(s_Active.Handle));
-            }
+            if (s_Active == d) s_Active = s_Scenes.Count > 0 ? s_Scenes[0] : null;
             sceneUnloaded?.Invoke(scene);
             return true;
         }

@@ -11,13 +11,9 @@ namespace UnityEngine
         public static bool isPlaying { get; internal set; } = true;
         public static bool isEditor => false;
         public static bool isMobilePlatform => false;
-        public static bool isFocused { get; internal set; } = true;
         public static RuntimePlatform platform => Environment.OSVersion.Platform == PlatformID.Unix ? RuntimePlatform.LinuxPlayer : RuntimePlatform.WindowsPlayer;
         public static string version => Environment.GetEnvironmentVariable("UNITY_APP_VERSION") ?? "1.0.0";
         public static string identifier => Environment.GetEnvironmentVariable("UNITY_APP_IDENTIFIER") ?? "com.program.client";
-        public static string productName => "Program";
-        public static string companyName => "Program";
-        public static string unityVersion => "2022.3.0f1";
         public static SystemLanguage systemLanguage => SystemLanguage.English;
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; } = true;
@@ -41,17 +37,15 @@ namespace UnityEngine
 
         public static string temporaryCachePath => Directory.CreateDirectory(Path.Combine(persistentDataPath, "cache")).FullName;
         public static string dataPath => Path.Combine(Directory.GetCurrentDirectory(), "Assets");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
 
         public static event Action<string> deepLinkActivated;
         public static event Action<bool> focusChanged;
         public static event Action quitting;
         public static event LowMemoryCallback lowMemory;
         public delegate void LowMemoryCallback();
-        public static string absoluteURL { get; internal set; } = "";
 
-        internal static void RaiseFocusChanged(bool focus) { isFocused = focus; focusChanged?.Invoke(focus); }
-        internal static void RaiseDeepLink(string url) { absoluteURL = url; deepLinkActivated?.Invoke(url); }
+        internal static void RaiseFocusChanged(bool focus) => focusChanged?.Invoke(focus);
+        internal static void RaiseDeepLink(string url) => deepLinkActivated?.Invoke(url);
         internal static void RaiseLowMemory() => lowMemory?.Invoke();
 
         public static void OpenURL(string url) => Debug.Log("[Application.OpenURL] " + url);

@@ -9,7 +9,6 @@ namespace UnityEngine
 
         public static ILogger unityLogger { get; } = new Logger();
         public static bool isDebugBuild => true;
-        public static bool developerConsoleVisible { get; set; }
 
         /// <summary>Raised for every log line (message, stack trace, type), like Application.logMessageReceived.</summary>
         internal static event Action<string, string, LogType> LogWritten;
@@ -32,13 +31,10 @@ namespace UnityEngine
 
         public static void Log(object message) => Write(LogType.Log, message, null);
         public static void Log(object message, Object context) => Write(LogType.Log, message, context);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args), null);
         public static void LogWarning(object message) => Write(LogType.Warning, message, null);
         public static void LogWarning(object message, Object context) => Write(LogType.Warning, message, context);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args), null);
         public static void LogError(object message) => Write(LogType.Error, message, null);
         public static void LogError(object message, Object context) => Write(LogType.Error, message, context);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args), null);
         public static void LogAssertion(object message) => Write(LogType.Assert, message, null);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception, null);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
@@ -46,8 +42,5 @@ namespace UnityEngine
         public static void Assert(bool condition) { if (!condition) Write(LogType.Assert, "Assertion failed", null); }
         public static void Assert(bool condition, object message) { if (!condition) Write(LogType.Assert, message, null); }
         public static void Assert(bool condition, object message, Object context) { if (!condition) Write(LogType.Assert, message, context); }
-
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void Break() { }
     }
 }

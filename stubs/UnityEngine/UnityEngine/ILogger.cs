@@ -4,7 +4,6 @@ namespace UnityEngine
     public interface ILogger
     {
         bool logEnabled { get; set; }
-        LogType filterLogType { get; set; }
         void Log(object message);
         void LogWarning(string tag, object message);
         void LogError(string tag, object message);

@@ -4,7 +4,6 @@ namespace UnityEngine
     public class Logger : ILogger
     {
         public bool logEnabled { get; set; } = true;
-        public LogType filterLogType { get; set; } = LogType.Log;
         public void Log(object message) => Debug.Write(LogType.Log, message, null);
         public void LogWarning(string tag, object message) => Debug.Write(LogType.Warning, tag + ": " + message, null);
         public void LogError(string tag, object message) => Debug.Write(LogType.Error, tag + ": " + message, null);

@@ -13,8 +13,6 @@ namespace UnityEngine
         [NonSerialized] internal bool m_AwakeDeferred;
         [NonSerialized] CancellationTokenSource m_DestroyCts;
 
-        public bool useGUILayout { get; set; } = true;
-
         public CancellationToken destroyCancellationToken
         {
             get
@@ -64,7 +62,5 @@ namespace UnityEngine
         public void CancelInvoke(string methodName) => Invokes.Cancel(this, methodName);
         public bool IsInvoking() => Invokes.IsInvoking(this, null);
         public bool IsInvoking(string methodName) => Invokes.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 }

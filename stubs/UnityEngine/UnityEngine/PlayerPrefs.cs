@@ -1,4 +1,4 @@
-// Stand-in of Unity's PlayerPrefs: int/float/string values kept in memory and written to
+// Stand-in of Unity's PlayerPrefs: int/string values kept in memory and written to
 // persistentDataPath/PlayerPrefs.json on Save (and when the application quits).
 using System;
 using System.Collections.Generic;
@@ -42,11 +42,9 @@ namespace UnityEngine
         }
 
         public static void SetInt(string key, int value) => Set(key, new JValue(value));
-        public static void SetFloat(string key, float value) => Set(key, new JValue((double)value));
         public static void SetString(string key, string value) => Set(key, new JValue(value ?? ""));
 
         public static int GetInt(string key, int defaultValue = 0) => Get(key, JTokenType.Integer)?.Value<int>() ?? defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0f) => Get(key, JTokenType.Float)?.Value<float>() ?? defaultValue;
         public static string GetString(string key, string defaultValue = "") => Get(key, JTokenType.String)?.Value<string>() ?? defaultValue;
 
         public static bool HasKey(string key) { lock (s_Lock) return Values.ContainsKey(key); }

@@ -76,16 +76,6 @@ namespace UnityEngine
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
 
-        public static ResourceRequest LoadAsync(string path) => LoadAsync(path, typeof(Object));
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object => LoadAsync(path, typeof(T));
-
-        public static ResourceRequest LoadAsync(string path, Type type)
-        {
-            var r = new ResourceRequest { m_Asset = Load(path, type) };
-            r.Complete();
-            return r;
-        }
-
         public static Object[] LoadAll(string path, Type systemTypeInstance)
         {
             string dir = Path.Combine(ResourcesRoot, path);
@@ -111,11 +101,6 @@ namespace UnityEngine
         /// <summary>Loaded assets of the type, plus scene objects (inactive ones too).</summary>
         public static T[] FindObjectsOfTypeAll<T>() where T : Object =>
             s_Loaded.Values.OfType<T>().Concat(Object.FindObjectsOfType<T>(true)).Distinct().ToArray();
-
-        public static void UnloadAsset(Object assetToUnload)
-        {
-            foreach (var key in s_Loaded.Where(kv => kv.Value == (object)assetToUnload).Select(kv => kv.Key).ToList()) s_Loaded.Remove(key);
-        }
 
         public static AsyncOperation UnloadUnusedAssets()
         {

@@ -7,18 +7,10 @@ namespace UnityEngine
     {
         static int Env(string name, int fallback) => int.TryParse(Environment.GetEnvironmentVariable(name), out int v) ? v : fallback;
 
-        public static int width { get; internal set; } = Env("UNITY_SCREEN_WIDTH", 1080);
-        public static int height { get; internal set; } = Env("UNITY_SCREEN_HEIGHT", 2400);
+        public static int width { get; } = Env("UNITY_SCREEN_WIDTH", 1080);
+        public static int height { get; } = Env("UNITY_SCREEN_HEIGHT", 2400);
         public static float dpi => 440f;
         public static Rect safeArea => new Rect(0f, 0f, width, height);
         public static int sleepTimeout { get; set; } = SleepTimeout.SystemSetting;
-        public static bool fullScreen { get; set; } = true;
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = width;
-            Screen.height = height;
-            fullScreen = fullscreen;
-        }
     }
 }

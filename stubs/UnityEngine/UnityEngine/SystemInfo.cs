@@ -26,11 +26,8 @@ namespace UnityEngine
         }
 
         public static string deviceModel => "PC";
-        public static string deviceName => Environment.MachineName;
-        public static DeviceType deviceType => DeviceType.Desktop;
         public static string operatingSystem => Environment.OSVersion.ToString();
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
         public static int graphicsMemorySize => 1024;
-        public static int processorCount => Environment.ProcessorCount;
     }
 }

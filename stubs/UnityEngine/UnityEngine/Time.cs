@@ -15,14 +15,10 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float smoothDeltaTime { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        const float maximumDeltaTime = 0.3333333f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => (float)s_Clock.Elapsed.TotalSeconds;
         public static double realtimeSinceStartupAsDouble => s_Clock.Elapsed.TotalSeconds;
-        public static float timeSinceLevelLoad => (float)(timeAsDouble - levelLoadTime);
-        internal static double levelLoadTime;
 
         /// <summary>Starts a new frame: unscaledDelta is the real time since the last frame.</summary>
         internal static void Advance(float unscaledDelta)

@@ -1,5 +1,0 @@
-// Stand-in of Unity's DeviceType.
-namespace UnityEngine
-{
-    public enum DeviceType { Unknown = 0, Handheld = 1, Console = 2, Desktop = 3 }
-}
