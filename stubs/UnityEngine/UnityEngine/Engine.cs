@@ -216,7 +216,7 @@ namespace UnityEngine
             Application.RaiseFocusChanged(focus);
         }
 
-        /// <summary>Delivers a deep link as the OS would (Application.absoluteURL and deepLinkActivated).</summary>
+        /// <summary>Delivers a deep link as the OS would (Application.deepLinkActivated).</summary>
         public static void OpenDeepLink(string url) => Application.RaiseDeepLink(url);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in of Unity's ResourceRequest: the result of Resources.LoadAsync.
+// Stand-in of Unity's ResourceRequest: an AsyncOperation with an asset (UniTask has an awaiter for it).
 namespace UnityEngine
 {
     public class ResourceRequest : AsyncOperation
