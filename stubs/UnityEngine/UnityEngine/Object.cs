@@ -87,9 +87,7 @@ namespace UnityEngine
                 if (type.IsAssignableFrom(typeof(GameObject))) { yield return go; continue; }
                 foreach (Component c in go.m_Components)
                 {
-                    if (!type.IsInstanceOfType(c) || c.m_Destroyed) continue;
-                    if (!includeInactive && c is Behaviour b && !b.enabled) continue;
-                    yield return c;
+                    if (type.IsInstanceOfType(c) && !c.m_Destroyed) yield return c;
                 }
             }
         }
