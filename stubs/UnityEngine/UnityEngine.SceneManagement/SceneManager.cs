@@ -12,8 +12,6 @@ namespace UnityEngine.SceneManagement
         {
             public int Handle;
             public string Name;
-            public string Path;
-            public int BuildIndex = -1;
             public bool IsLoaded = true;
             public readonly List<GameObject> Roots = new List<GameObject>();
         }
@@ -27,7 +25,6 @@ namespace UnityEngine.SceneManagement
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
-        public static event UnityAction<Scene, Scene> activeSceneChanged;
 
         internal static SceneData GetData(int handle)
         {
@@ -38,8 +35,6 @@ namespace UnityEngine.SceneManagement
         }
 
         public static int sceneCount => s_Scenes.Count;
-        public static int loadedSceneCount => s_Scenes.Count;
-        public static int sceneCountInBuildSettings => s_Builders.Count;
 
         public static Scene GetSceneAt(int index) => new Scene(s_Scenes[index].Handle);
 
@@ -53,9 +48,7 @@ namespace UnityEngine.SceneManagement
         {
             SceneData d = GetData(scene.m_Handle);
             if (d == null || d == s_DontDestroy) return false;
-            Scene old = s_Active != null ? new Scene(s_Active.Handle) : default;
             s_Active = d;
-            if (old != scene) activeSceneChanged?.Invoke(old, scene);
             return true;
         }
 
@@ -67,7 +60,7 @@ namespace UnityEngine.SceneManagement
 
         public static Scene CreateScene(string sceneName)
         {
-            var d = new SceneData { Handle = s_NextHandle++, Name = sceneName, Path = sceneName };
+            var d = new SceneData { Handle = s_NextHandle++, Name = sceneName };
             s_Scenes.Add(d);
             if (s_Active == null) s_Active = d;
             return new Scene(d.Handle);
@@ -76,7 +69,7 @@ namespace UnityEngine.SceneManagement
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
             SceneData d = GetData(scene.m_Handle);
-            if (go == null || d == null || go.transform.m_Parent != null) return;
+            if (go == null || d == null || go.m_IsAsset || !ReferenceEquals(go.transform.m_Parent, null)) return;
             RemoveRoot(go);
             go.m_Scene = scene;
             d.Roots.Add(go);
@@ -144,7 +137,8 @@ namespace UnityEngine.SceneManagement
 
         /// <summary>
         /// Loads a scene now: Single unloads every other scene (the DontDestroyOnLoad objects stay); then a new scene
-        /// is made and its registered builder (if any) makes its objects; then sceneLoaded is raised.
+        /// is made and its registered builder (if any) makes its objects, which get Awake/OnEnable once the builder has
+        /// returned (as a loaded scene's objects do, after their fields are set); then sceneLoaded is raised.
         /// The Addressables stand-in calls this for LoadSceneAsync.
         /// </summary>
         internal static Scene LoadSceneNow(string name, LoadSceneMode mode)
@@ -156,13 +150,17 @@ namespace UnityEngine.SceneManagement
             if (mode == LoadSceneMode.Single) SetActiveScene(scene);
             SceneData before = s_Loading;
             s_Loading = data;
+            EngineRuntime.BeginDeferAwake();
             try
             {
                 if (s_Builders.TryGetValue(name, out Action build)) build();
                 else Debug.LogWarning($"Scene '{name}' has no registered builder; it is loaded empty.");
             }
-            finally { s_Loading = before; }
-            Time.levelLoadTime = Time.timeAsDouble;
+            finally
+            {
+                s_Loading = before;
+                EngineRuntime.EndDeferAwake();
+            }
             sceneLoaded?.Invoke(scene, mode);
             return scene;
         }
@@ -175,13 +173,16 @@ namespace UnityEngine.SceneManagement
             foreach (GameObject go in d.Roots.ToArray()) EngineRuntime.DestroyNow(go);
             d.IsLoaded = false;
             s_Scenes.Remove(d);
-            if (s_Active == d)
-            {
-                s_Active = s_Scenes.Count > 0 ? s_Scenes[0] : null;
-                if (s_Active != null) activeSceneChanged?.Invoke(scene, new Scene(s_Active.Handle));
-            }
+            if (s_Active == d) s_Active = s_Scenes.Count > 0 ? s_Scenes[0] : null;
             sceneUnloaded?.Invoke(scene);
             return true;
+        }
+
+        internal static void UnloadAll()
+        {
+            foreach (SceneData d in s_Scenes.ToArray()) UnloadNow(new Scene(d.Handle));
+            if (s_DontDestroy != null)
+                foreach (GameObject go in s_DontDestroy.Roots.ToArray()) EngineRuntime.DestroyNow(go);
         }
 
         public static void LoadScene(string sceneName) => LoadSceneNow(sceneName, LoadSceneMode.Single);

@@ -10,9 +10,8 @@ namespace UnityEngine
         [NonSerialized] internal bool m_Awoken;
         [NonSerialized] internal bool m_Started;
         [NonSerialized] internal bool m_EnabledCalled;
+        [NonSerialized] internal bool m_AwakeDeferred;
         [NonSerialized] CancellationTokenSource m_DestroyCts;
-
-        public bool useGUILayout { get; set; } = true;
 
         public CancellationToken destroyCancellationToken
         {
@@ -63,7 +62,5 @@ namespace UnityEngine
         public void CancelInvoke(string methodName) => Invokes.Cancel(this, methodName);
         public bool IsInvoking() => Invokes.IsInvoking(this, null);
         public bool IsInvoking(string methodName) => Invokes.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 }
