@@ -37,6 +37,7 @@ namespace DG.Tweening
         internal bool active = true;
         internal bool isPlaying = true;
         internal bool isComplete;
+        private bool completing;
         internal bool started;
         internal float elapsed;
         internal int completedLoops;
@@ -192,7 +193,10 @@ namespace DG.Tweening
         // Goes to the end; a sequence skips its inner callbacks unless asked for them.
         internal void Complete(bool withCallbacks)
         {
-            if (!active || isComplete || loops < 0) return;
+            // A callback fired by the seek below may complete the tween again (UniTask kills an
+            // awaited tween with Kill(true) from its onUpdate): the outer call finishes the job.
+            if (!active || isComplete || loops < 0 || completing) return;
+            completing = true;
             var sequence = this as Sequence;
             if (sequence != null) sequence.skipInnerCallbacks = !withCallbacks;
             try
@@ -201,6 +205,7 @@ namespace DG.Tweening
             }
             finally
             {
+                completing = false;
                 if (sequence != null) sequence.skipInnerCallbacks = false;
             }
         }
