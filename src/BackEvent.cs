@@ -1,4 +1,5 @@
 using Utility.Event;
+using Utility;
 
 public struct BackEvent
 {

@@ -18,7 +18,7 @@ public partial class CanvasStudentSkill : BaseUIController,
     IEventListener<StudentSkillEvent>,
     IEventListener<LobbyCharacterEvent>,
     IEventListener<LobbyEvent>,
-    IEventListener<Utility.BackEvent>,
+    IEventListener<BackEvent>,
     IEventListener<Lobby.StoreEvent>,
     IEventListener<BaseService.BaseServiceEvent>
 {

@@ -11,6 +11,7 @@ using UnityEngine.UI;
 using Utility;
 using Utility.Localization;
 using Object = UnityEngine.Object;
+using SkillRarity = TALDEVAN.SkillUpgradeV24.SkillRarity;
 
 /// <summary>
 /// Drives one SkillUpgradeV24View. It remembers the skill and character on screen, the icon given

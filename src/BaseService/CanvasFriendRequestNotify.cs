@@ -37,7 +37,7 @@ namespace BaseService
         private InvitingItem _invitingItem;
         private FriendFightInviteNotifyInfo _currentInviteInfo;
         private bool _isInviteShown;
-        private Utility.BackgroundCloseActor _backgroundCloseActor;
+        private BackgroundCloseActor _backgroundCloseActor;
         /// <summary>
         /// Bumped on every show and on leaving the lobby. A hide remembers the value it started
         /// with and skips its completion work if the value has changed, so an old hide never closes

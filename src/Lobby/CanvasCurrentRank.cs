@@ -381,7 +381,7 @@ namespace Lobby
             _txtTierRewardStatus = Utilities.Select(RootTransformCache, transform, "txt_TierRewardStatus")?.GetComponent<Text>();
             _txtTierRewardBack = Utilities.Select(RootTransformCache, transform, "txt_TierRewardBack")?.GetComponent<Text>();
             _txtTierRewardHint = Utilities.Select(RootTransformCache, transform, "txt_TierRewardHint")?.GetComponent<Text>();
-            Utility.CloseHintFlash.Attach(_txtTierRewardHint);
+            CloseHintFlash.Attach(_txtTierRewardHint);
 
             _tierRewardSlotTemplate = Utilities.Select(RootTransformCache, transform, "TierRewardSlot");
             // Templates start inactive so they never show. Pooled clones are activated one by one

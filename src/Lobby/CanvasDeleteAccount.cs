@@ -37,7 +37,7 @@ namespace Lobby
         [FormerlySerializedAs("character")] [SerializeField]
         private Utility.Character _character;
 
-        private Utility.BackgroundCloseActor _backgroundCloseActor;
+        private BackgroundCloseActor _backgroundCloseActor;
         private GameObject _checkmark;
         private ScrollRect _infoScrollRect;
         private CanvasGroup _confirmGroup;
@@ -68,7 +68,7 @@ namespace Lobby
                 CacheData.Inst.SetNowPosition(NowPosition.DeleteAccount);
                 ShowCanvas();
                 _backgroundCloseActor.OpenBackgroundClose();
-                Utility.AnalyticsAccountTracker.LogDeleteOpen();
+                Utility.Analytics.AnalyticsAccountTracker.LogDeleteOpen();
             }
         }
 
@@ -187,7 +187,7 @@ namespace Lobby
             _character.Initialization();
             _backgroundCloseActor =
                 RootTransformCache.Select(transform, "BackgroundCloseFullScreenScaler").GetOrAddComponent<
-                    Utility.BackgroundCloseActor>();
+                    BackgroundCloseActor>();
             _backgroundCloseActor.InitializeUI();
             _backgroundCloseActor.CloseCallback = OnClose;
         }
@@ -257,7 +257,7 @@ namespace Lobby
         private void OnClose()
         {
             // Records that the flow ended without a deletion.
-            Utility.AnalyticsAccountTracker.LogDeleteEnd(false);
+            Utility.Analytics.AnalyticsAccountTracker.LogDeleteEnd(false);
 
             QuitSelf();
             BackToAccountManage();

@@ -22,7 +22,7 @@ namespace Lobby
 
         [FormerlySerializedAs("character")] [SerializeField]
         private Utility.Character _character;
-        private Utility.BackgroundCloseActor _backgroundCloseActor;
+        private BackgroundCloseActor _backgroundCloseActor;
         
         public void OnEventTrigger(LobbyEvent events)
         {
@@ -105,7 +105,7 @@ namespace Lobby
         {
             base.InitializeUI();
             _character.Initialization();
-            _backgroundCloseActor = RootTransformCache.Select(transform, "BackgroundCloseFullScreenScaler").GetOrAddComponent<Utility.BackgroundCloseActor>();
+            _backgroundCloseActor = RootTransformCache.Select(transform, "BackgroundCloseFullScreenScaler").GetOrAddComponent<BackgroundCloseActor>();
             _backgroundCloseActor.InitializeUI();
             _backgroundCloseActor.CloseCallback = OnClose;
         }
@@ -154,7 +154,7 @@ namespace Lobby
             }
 
             // The success flag is logged before the request is sent.
-            Utility.AnalyticsAccountTracker.LogDeleteEnd(true);
+            Utility.Analytics.AnalyticsAccountTracker.LogDeleteEnd(true);
             // Starts the waiting display before the request goes out.
             WaitingEvent.Trigger(WaitingEventType.StartWaiting, false);
             ClientSend.Inst.SelfLock();
@@ -164,7 +164,7 @@ namespace Lobby
 
         private void OnClose()
         {
-            Utility.AnalyticsAccountTracker.LogDeleteEnd(false);
+            Utility.Analytics.AnalyticsAccountTracker.LogDeleteEnd(false);
 
             QuitSelf();
             // Cancelling logs a non-deletion and reopens account management after it is cloned.

@@ -21,7 +21,7 @@ namespace Lobby
         
         [FormerlySerializedAs("character")] [SerializeField]
         private Utility.Character _character;
-        private Utility.BackgroundCloseActor _backgroundCloseActor;
+        private BackgroundCloseActor _backgroundCloseActor;
         
         public void OnEventTrigger(LobbyEvent events)
         {
@@ -98,7 +98,7 @@ namespace Lobby
         {
             base.InitializeUI();
             _character.Initialization();
-            _backgroundCloseActor = RootTransformCache.Select(transform, "BackgroundCloseFullScreenScaler").GetOrAddComponent<Utility.BackgroundCloseActor>();
+            _backgroundCloseActor = RootTransformCache.Select(transform, "BackgroundCloseFullScreenScaler").GetOrAddComponent<BackgroundCloseActor>();
             _backgroundCloseActor.InitializeUI();
             _backgroundCloseActor.CloseCallback = OnClose;
         }

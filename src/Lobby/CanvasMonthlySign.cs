@@ -373,7 +373,7 @@ namespace Lobby
 
         public void OnEventTrigger(LobbyEvent events)
         {
-            if (events.Type != LobbyEventTypes.HideCurrentUI)
+            if (events.Type != LobbyEventType.HideCurrentUI)
                 return;
             Close();
         }

@@ -103,7 +103,7 @@ namespace Lobby
         // 開啟時先套快取，派遣資訊回應到來再更新。
         private long _dispatchLockCharacterID;
         // ───── 背景點擊關閉 ─────
-        private Utility.BackgroundCloseActor _backgroundCloseActor;          // 全螢幕遮罩 + 點空白關閉
+        private BackgroundCloseActor _backgroundCloseActor;          // 全螢幕遮罩 + 點空白關閉
 
         // ───── 狀態 ─────
         private SocietiesMyInfo _myInfo;

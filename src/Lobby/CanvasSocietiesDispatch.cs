@@ -733,7 +733,7 @@ namespace Lobby
             SetText(SelectText("txt_ConfirmOk"), Loc(LocKeyConfirm));
             SetText(SelectText("txt_CloseHint"),
                 SocietiesBossDefine.Msg(MsgCloseHint, TxtCloseHint));
-            Utility.CloseHintFlash.Attach(SelectText("txt_CloseHint"));
+            CloseHintFlash.Attach(SelectText("txt_CloseHint"));
         }
         #endregion
 

@@ -72,7 +72,7 @@ namespace Lobby
         private SocietiesLogItemActor _logTemplate;
         private GameObject _logEmpty;
         private Text _txtLogNote;
-        private Utility.CloseHintFlash _txtCloseHint;
+        private CloseHintFlash _txtCloseHint;
         private RectTransform _imgLogNoteClock;
         /// <summary>紀錄列表灰字與時鐘圖示的間距。</summary>
         private const float LogNoteClockGap = 20f;

@@ -6,7 +6,7 @@ using UnityEngine.AddressableAssets;
 
 namespace Lobby
 {
-    public partial class CanvasSocietiesNews : BaseUIController, Utility.Event.IEventListener<SocietiesNewsEvent>, Utility.Event.IEventListener<Utility.BackEvent>
+    public partial class CanvasSocietiesNews : BaseUIController, Utility.Event.IEventListener<SocietiesNewsEvent>, Utility.Event.IEventListener<BackEvent>
     {
         private GameObject _chatPage, _reportLockPage;
 
@@ -141,7 +141,7 @@ namespace Lobby
         /// Back closes the innermost layer first: the popup, then the sticker panel, then the whole
         /// view. It acts only while shown.
         /// </summary>
-        public void OnEventTrigger(Utility.BackEvent events)
+        public void OnEventTrigger(BackEvent events)
         {
             if (events.Type != Utility.BackEventType.CloseLeague) return;
             if (!IsShow) return;
@@ -171,7 +171,7 @@ namespace Lobby
             _blockPopup = Utility.Other.Utilities.Select(RootTransformCache, transform, "BlockPopup");
             _txtBlockTarget = SelectText("txt_BlockTarget");
             _closeHint = SelectText("txt_CloseHint")?.gameObject;
-            if (_blockPopup != null) Utility.CloseHintFlash.AttachIn(_blockPopup.transform);
+            if (_blockPopup != null) CloseHintFlash.AttachIn(_blockPopup.transform);
             InitializeChatList();
         }
 
@@ -194,14 +194,14 @@ namespace Lobby
         {
             base.RegisterEvent();
             Utility.Event.EventMGR.Subscribe<SocietiesNewsEvent>(this);
-            Utility.Event.EventMGR.Subscribe<Utility.BackEvent>(this);
+            Utility.Event.EventMGR.Subscribe<BackEvent>(this);
         }
 
         protected override void UnregisterEvent()
         {
             base.UnregisterEvent();
             Utility.Event.EventMGR.UnSubscribe<SocietiesNewsEvent>(this);
-            Utility.Event.EventMGR.UnSubscribe<Utility.BackEvent>(this);
+            Utility.Event.EventMGR.UnSubscribe<BackEvent>(this);
         }
 
         protected override void InitializeData()

@@ -689,7 +689,7 @@ namespace Lobby
             RefreshSendButton();
             SetText(SelectText("txt_NewsTitle"), TxtNewsTitle);
             SetText(SelectText("txt_CloseHint"), TxtCloseHint);
-            Utility.CloseHintFlash.Attach(SelectText("txt_CloseHint"));
+            CloseHintFlash.Attach(SelectText("txt_CloseHint"));
             SetText(SelectText(NodeReportEmpty), TxtReportEmpty);
             SetText(SelectText("txt_BlockCancel"), Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LocKeyCancel));
             SetText(SelectText("txt_BlockConfirm"), Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LocKeyConfirm));

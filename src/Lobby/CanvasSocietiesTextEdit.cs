@@ -132,7 +132,7 @@ namespace Lobby
             SetText(_txtTitle, field == Field.Intro ? TxtIntroTitle : TxtNoticeTitle);
             SetText(SelectText("txt_CloseHint"),
                 Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("825"));
-            Utility.CloseHintFlash.Attach(SelectText("txt_CloseHint"));
+            CloseHintFlash.Attach(SelectText("txt_CloseHint"));
             SetText(SelectText("txt_TextEditSubmitLabel"), TxtSave);
 
             var current = field == Field.Intro ? _myInfo.Intro : _myInfo.Notice;

@@ -119,7 +119,7 @@ namespace Lobby
 
         public void OnEventTrigger(LobbyEvent events)
         {
-            if (events.Type != LobbyEvent_Type.BACK)
+            if (events.Type != LobbyEventType.BACK)
             {
                 return;
             }

@@ -26,7 +26,7 @@ namespace Lobby
             _closeLabel = IsModal ? Select("txt_CloseView")?.GetComponent<Text>() : null;
             _tapCloseLabel = IsModal ? Select("txt_TapClose")?.GetComponent<Text>() : null;
             if (IsModal)
-                Utility.CloseHintFlash.Attach(Select("img_TapClose"));
+                CloseHintFlash.Attach(Select("img_TapClose"));
             Scroll = Select("MainScroll")?.GetComponent<ScrollRect>();
             Kit = new SocietiesRaceGroupUiKit(Select("MainContent")?.GetComponent<RectTransform>(),
                 Select("Templates")?.transform);

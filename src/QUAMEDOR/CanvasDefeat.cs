@@ -195,7 +195,7 @@ namespace QUAMEDOR
             _btnBackLobby = Utilities.Select(RootTransformCache, transform, NodeBtnBackLobby);
 
             // 返回大廳按鈕的關閉提示閃爍
-            Utility.CloseHintFlash.Attach(_btnBackLobby.transform.Find("txt_Black"));
+            CloseHintFlash.Attach(_btnBackLobby.transform.Find("txt_Black"));
 
             _btnAgain = Utilities.Select(RootTransformCache, transform, NodeBtnAgain);
             _btnResultData = Utilities.Select(RootTransformCache, transform, NodeBtnResultData);

@@ -224,7 +224,7 @@ namespace Utility {
         GetCharacterList, HideFirstReserve, GetCardGameList, LobbyMoveIn, LobbyMoveOut, ClickCharacterGoToList,
         ClickCharacterGoToInfo, ShowAnnouncement, ShowNowActivity, ShowMail, ShowSetting, ShowRankingList, ShowFriend,
         ShowLeague, ShowMission, DoLogOut, ShowTutorialPart2View, DefaultsVersion, ShowQA, SystemCondition,
-        TiroFinish, FirstReserveFinish, UpdateNickNameCost
+        TiroFinish, FirstReserveFinish, UpdateNickNameCost, HideCurrentUI, BACK
     }
 
     public enum LobbyCharacterEventType {
@@ -1317,14 +1317,5 @@ namespace Utility {
         Early, // 太早
         Dud, // 哑弹（没完全爆开）
         Dropped, // 未资格（未接住，掉落）
-    }
-
-    /// <summary> 骰子地圖事件 </summary>
-    public static partial class EventTriggerType {
-        /// <summary>骰子地圖—聚光灯创建（Game→Lobby）</summary>
-        public static SpotLightCreateEvent DiceMapTutorialSpotLightCreate = new SpotLightCreateEvent();
-
-        /// <summary>骰子地圖—规则说明显示/隱藏（Game→Lobby）</summary>
-        public static BaseEvent<GameEventBoid> DiceMapTutorialRule = new BaseEvent<GameEventBoid>();
     }
 }

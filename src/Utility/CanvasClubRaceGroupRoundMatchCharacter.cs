@@ -599,7 +599,7 @@ namespace Utility
                 }
                 if (img == null) continue;
                 // 找出自己的 player
-                QUAMEDOR.Player selfPlayer = null;
+                Player selfPlayer = null;
                 foreach (var player in tableResult.Players)
                 {
                     if (player.Account == account)

@@ -510,7 +510,7 @@ namespace Utility
             LineRenderer.positionCount = 0;
         }
 
-        public void SetResetCardPool(QUAMEDOR.ResetTableCard info)
+        public void SetResetCardPool(ResetTableCard info)
         {
             sortCardList = new List<CardInfo>();
 

@@ -89,7 +89,7 @@ namespace Utility
         /// </summary>
         public void OnEventTrigger(RecordEvent events)
         {
-            if (events.Type == RecordEVentType.OnPlayBack)
+            if (events.Type == RecordEventType.OnPlayBack)
             {
                 HideCanvas();
                 if (_tableInitPlayers != null)

@@ -7,7 +7,7 @@ using Utility.Localization;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;
-using static Utility.UI.ThemeMiniGameDefine;
+using static Utility.ThemeMiniGameDefine;
 
 namespace Utility
 {

@@ -1,7 +1,7 @@
 using System;
 using Utility.Localization;
 using Utility.Singleton;
-using static Utility.UI.ThemeMiniGameDefine;
+using static Utility.ThemeMiniGameDefine;
 
 namespace Utility
 {

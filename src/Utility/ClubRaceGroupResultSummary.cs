@@ -122,7 +122,7 @@ namespace Utility
             // instead.
             if (!_isShowing)
                 return;
-            if (events.Type == ClubResultEventType.Updated)
+            if (events.Type == ClubRaceGroupResultEventType.Received)
                 Refresh(events.Result);
         }
 

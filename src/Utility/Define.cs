@@ -273,7 +273,8 @@ namespace Utility
     {
         ResetPacket,
         ClearAllPackets,
-        Quit
+        Quit,
+        OnPlayBack
     }
 
     public enum RedPointEventType

@@ -34,8 +34,8 @@ namespace Utility
             }
             // Runs on failure too, so the waiting state always ends and the appearance reloads
             // from whatever pose is cached.
-            Lobby.WaitingEvent.Trigger(Lobby.WaitingEventType.EndWaiting);
-            Lobby.LobbyCharacterEvent.Trigger(Lobby.LobbyCharacterEventType.ReloadAppearance, 0, 0, null, null, null, null, info.CharacterID);
+            WaitingEvent.Trigger(WaitingEventType.EndWaiting);
+            LobbyCharacterEvent.Trigger(LobbyCharacterEventType.ReloadAppearance, 0, 0, null, null, null, null, info.CharacterID);
         }
     }
 }
