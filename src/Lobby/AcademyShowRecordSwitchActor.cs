@@ -111,8 +111,8 @@ namespace Lobby
 
         private static void PlaySwitchSound(bool state)
         {
-            SoundEvent.Trigger(SoundEventType.Play, clipType: SoundStateType.Sfx,
-                clipID: state ? "SwithOn" : "SwithOff", isLoop: false, isActivity: false, delayTime: 0f, startTime: 0f);
+            SoundEvent.Trigger(SoundEventType.Play, stateType: SoundStateType.Sfx,
+                id: state ? "SwithOn" : "SwithOff", loop: false);
         }
     }
 }

@@ -374,7 +374,7 @@ namespace QUAMEDOR
     /// </summary>
     private void PlayResultSound()
     {
-      SoundEvent.Trigger(SoundEventType.PlayLoopSE, soundState: SoundStateType.Play, soundName: "result");
+      SoundEvent.Trigger(SoundEventType.PlayLoopSE, stateType: SoundStateType.Play, id: "result");
     }
 
     /// <summary>

@@ -106,7 +106,7 @@ namespace QUAMEDOR
                         info.ID = events.SceneID;
                         info.Name = stopData.SCENE_BGM;
                         info.Clip = audioClip;
-                        SoundEvent.Trigger(SoundEventType.PlayBGM, SceneType.TitleScreen, SoundStateType.None, info: info);
+                        SoundEvent.Trigger(SoundEventType.PlayBGM, SceneType.TitleScreen, SoundStateType.None, clipInfo: info);
                     });
 
                     // Spine 載入失敗時不改 skeletonDataAsset / ANIMATION_STATE，依舊顯示上一場（或目前）背景。
@@ -147,7 +147,7 @@ namespace QUAMEDOR
                             info.ID = events.SceneID;
                             info.Name = data2.SCENE_BGM;
                             info.Clip = audioClip;
-                            SoundEvent.Trigger(SoundEventType.PlayBGM, SceneType.TitleScreen, SoundStateType.None, info: info);
+                            SoundEvent.Trigger(SoundEventType.PlayBGM, SceneType.TitleScreen, SoundStateType.None, clipInfo: info);
                         });
 
                         SpineCacheData.Inst.LoadData(data2.BACKGROUND_ID, (bgData) =>
@@ -356,7 +356,7 @@ namespace QUAMEDOR
                     info.ID = sceneID;
                     info.Name = ost;
                     info.Clip = audioClip;
-                    SoundEvent.Trigger(SoundEventType.Play, SceneType.BattleScreen, SoundStateType.None, info: info);
+                    SoundEvent.Trigger(SoundEventType.Play, SceneType.BattleScreen, SoundStateType.None, clipInfo: info);
                 });
             }
             if (_gameStartAnimation != "")

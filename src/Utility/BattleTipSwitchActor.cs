@@ -77,19 +77,19 @@ namespace Utility
         private void PlaySwitchSound( bool state )
         {
             SoundEvent.Trigger(
-                soundEventType: SoundEventType.PlaySingle,
-                sceneType: SceneType.Lobby,
-                soundStateType: SoundStateType.Common,
-                name: state ? "SwithOn" : "SwithOff",
-                isImportantSfx: false,
-                isStopVoice: false,
-                startTimeOffset: 0f,
-                fadeInTime: 0f,
-                isForceFadeOut: false,
-                listOverride: null,
-                isForceSceneVoice: false,
-                clipInfoOverride: null,
-                isOverrideChannel: false );
+                SoundEventType.PlaySingle,
+                SceneType.Lobby,
+                SoundStateType.Common,
+                state ? "SwithOn" : "SwithOff",
+                false,
+                false,
+                0f,
+                0f,
+                false,
+                null,
+                false,
+                null,
+                false );
         }
     }
 }

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using static SoundEventType;
-using static SoundStateType;
+using static Utility.SoundEventType;
+using static Utility.SoundStateType;
 using Utility.Event;
 using Utility.Extensions;
 

@@ -229,7 +229,7 @@ namespace Utility
 				                    if (await UniTask.Delay(1000, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) return;
 				                    _img_BgAll.SetActive(true);
 				                    SoundEvent.Trigger(SoundEventType.PlayActionSound, SceneType.BattleScene,
-					                    SoundStateType.Battle, "Aim_Caution", fadeType: FadeType.FadeOut);
+					                    SoundStateType.Battle, "Aim_Caution");
 				                    // Tip buttons and tips are paired by child index. The steps
 				                    // use 0, 1 and 2, so both lists need those children in that
 				                    // order.
@@ -546,7 +546,7 @@ namespace Utility
 				TutorialSimulationEvent.Trigger(TutorialSimulationEventType.ShowUI,null, TargetMethod.TutorialStart,false, null, null, null, null, null, 0, null, 0, null, null, 0, 0, 0, 0, 0, 0);
 				_img_BgAll.SetActive(true);
 				_tipFrameActor2.gameObject.SetActive(true);
-				SoundEvent.Trigger(SoundEventType.PlayActionSound, SceneType.BattleScene, SoundStateType.Battle,"Aim_Caution",fadeType:FadeType.FadeOut);
+				SoundEvent.Trigger(SoundEventType.PlayActionSound, SceneType.BattleScene, SoundStateType.Battle,"Aim_Caution");
 				_tipBtnList.GetChild(0).gameObject.SetActive(true);
 				_tipList.GetChild(0).gameObject.SetActive(true);
 				_battleTipTitle.SetActive(false);
@@ -562,7 +562,7 @@ namespace Utility
 				ResetTipList();
 				Step1Rank1TableCardInfo();
 				if (await UniTask.Delay(1000, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) return;
-				SoundEvent.Trigger(SoundEventType.PlayActionSound, SceneType.BattleScene, SoundStateType.Battle,"Aim_Caution",fadeType:FadeType.FadeOut);
+				SoundEvent.Trigger(SoundEventType.PlayActionSound, SceneType.BattleScene, SoundStateType.Battle,"Aim_Caution");
 				_tipFrameActor2.gameObject.SetActive(true);
 				_tipBtnList.GetChild(1).gameObject.SetActive(true);
 				_tipList.GetChild(1).gameObject.SetActive(true);

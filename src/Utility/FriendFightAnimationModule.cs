@@ -371,12 +371,12 @@ namespace Utility
             if (!string.IsNullOrEmpty(spec.ImpactSfx))
             {
                 SoundEvent.Trigger(
-                    eventType: SoundEventType.SE,
-                    sceneType: SceneType.Play,
-                    playState: SoundStateType.Loop,
-                    seCueSheetName: spec.ImpactSfx,
-                    loop_ext: false,
-                    isOverlap: false);
+                    SoundEventType.SE,
+                    SceneType.Play,
+                    SoundStateType.Loop,
+                    spec.ImpactSfx,
+                    false,
+                    false);
             }
 
             var sequence = CreateTrackedSequence();

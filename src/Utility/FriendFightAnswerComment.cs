@@ -31,7 +31,7 @@ namespace Utility
                 WaitingEvent.Trigger( WaitingEventType.EndWaiting, false );
             }
 
-            FriendListEvent.Trigger( FriendListEventType.FriendFightAnswerComplete, isVerifySuccess: accept );
+            FriendListEvent.Trigger( FriendListEventType.FriendFightAnswerComplete, IsOk: accept );
         }
     }
 

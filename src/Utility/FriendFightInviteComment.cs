@@ -45,7 +45,7 @@ namespace Utility
             // flag.
             Singleton<CacheData>.Inst.IsFriendFight = true;
             Singleton<CacheData>.Inst.SetCardGameType( info.MatchType );
-            FriendListEvent.Trigger( FriendListEventType.FriendFightInviteComplete, timeUp: info.Timeup );
+            FriendListEvent.Trigger( FriendListEventType.FriendFightInviteComplete, timeup: info.Timeup );
         }
 
         private async UniTaskVoid KickMessage( int errorCode, string errorContent = null )

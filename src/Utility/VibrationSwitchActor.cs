@@ -81,15 +81,15 @@ namespace Utility
         private void PlaySwitchSound(bool isOn)
         {
             SoundEvent.Trigger(
-                eventType: SoundEventType.SwitchButton,
-                sceneType: SceneType.All,
-                soundStateType: SoundStateType.ButtonClick,
-                clickSoundName: isOn ? "SwithOn" : "SwithOff",
-                fadeIn: false,
-                fadeOut: false,
-                fadeInDuration: 0f,
-                fadeOutDuration: 0f,
-                bypassDebounce: false
+                SoundEventType.SwitchButton,
+                SceneType.All,
+                SoundStateType.ButtonClick,
+                isOn ? "SwithOn" : "SwithOff",
+                false,
+                false,
+                0f,
+                0f,
+                false
             );
         }
     }

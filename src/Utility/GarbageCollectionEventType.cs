@@ -1,0 +1,8 @@
+namespace Utility
+{
+    /// <summary>Garbage collection requests.</summary>
+    public enum GarbageCollectionEventType
+    {
+        MemoryCleanup
+    }
+}
