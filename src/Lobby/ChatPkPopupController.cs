@@ -278,7 +278,7 @@ namespace Lobby
             {
                 // The cooldown is only set once the invite popup has loaded, so if the callback
                 // never fires there is no cooldown.
-                BaseService.InviteFriendPKEvent.Trigger(BaseService.InviteFriendPKEventType.ShowInvite, playerId, null);
+                BaseService.InviteFriendPKEvent.Trigger(BaseService.InviteFriendPKEventType.ShowInvite, playerId);
                 // 进入邀请冷却
                 FriendItem.MarkInviteCooldown(playerId);
                 Hide();

@@ -397,7 +397,7 @@ namespace QUAMEDOR
                 GameData.Inst.TableResultList.Clear();
                 BaseCreate.Inst.CloneInviteFriendPK(() =>
                 {
-                    BaseService.InviteFriendPKEvent.Trigger(BaseService.InviteFriendPKEventType.ShowInvite, GameData.Inst.EnemyPlayerData.PlayerID, null);
+                    BaseService.InviteFriendPKEvent.Trigger(BaseService.InviteFriendPKEventType.ShowInvite, GameData.Inst.EnemyPlayerData.PlayerID);
                 });
                 return;
             }

@@ -46,7 +46,7 @@ namespace Utility
             }
 
             CheckRed(sc);
-            TiroEvent.Trigger(TiroEventType.UpdateNewbieProgress, null, sc);
+            TiroEvent.Trigger(TiroEventType.UpdateNewbieProgress, sc);
         }
 
         /// <summary>
