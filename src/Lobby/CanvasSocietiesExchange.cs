@@ -701,7 +701,7 @@ namespace Lobby
         private void RefreshSlotUpgradeButton()
         {
             // Vice and higher roles may upgrade, relying on the enum order of SocietiesMemberRole.
-            var isLeader = SocietiesCache.MyInfo != null && SocietiesCache.MyInfo.MyRole >= SocietiesMemberRole.Vice;
+            var isLeader = SocietiesCache.MyInfo != null && SocietiesCache.MyInfo.MyRole >= SocietiesRole.ViceLeader;
             if (_btnSlotUpgrade == null) return;
             if (_btnSlotUpgrade.activeSelf != isLeader) _btnSlotUpgrade.SetActive(isLeader);
 
@@ -788,7 +788,7 @@ namespace Lobby
             // window leaves its submitting state instead of waiting for a reply.
             if (!IsShow) return;
             var info = SocietiesCache.MyInfo;
-            if (info == null || info.MyRole < SocietiesMemberRole.Vice)
+            if (info == null || info.MyRole < SocietiesRole.ViceLeader)
             {
                 _slotUpgradeWindow.OnSubmitFailed();
                 return;
@@ -906,7 +906,7 @@ namespace Lobby
         private bool TryOpenSlotUpgradeWindow()
         {
             var info = SocietiesCache.MyInfo;
-            if (info == null || info.MyRole < SocietiesMemberRole.Vice) return false;
+            if (info == null || info.MyRole < SocietiesRole.ViceLeader) return false;
             OnClickSlotUpgrade();
             return true;
         }

@@ -436,7 +436,7 @@ public class CanvasSocietiesRaceGroupTrackDetail
 		if ( club == null || string.IsNullOrEmpty( m.Account ) ) return string.Empty;
 		if ( !club.TryGetValue( m.Account, out SocietiesMemberInfo info ) ) return string.Empty;
 
-		if ( info.RoleValue != SocietiesRoleValue.Member )
+		if ( info.RoleValue != SocietiesRole.Member )
 			return info.RoleText;
 		return string.Empty;
 	}

@@ -97,7 +97,7 @@ namespace Lobby
             info = SocietiesCache.MyInfo;
             // This check relies on the role enum order: AssistantManager and every role above it
             // count as manager.
-            return info != null && info.HasClub && info.MyRole >= SocietiesMemberRole.AssistantManager;
+            return info != null && info.HasClub && info.MyRole >= SocietiesRole.Cadre;
         }
 
         private static long Fund(SocietiesMyInfo info)

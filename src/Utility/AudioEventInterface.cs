@@ -224,7 +224,7 @@ namespace Utility {
         GetCharacterList, HideFirstReserve, GetCardGameList, LobbyMoveIn, LobbyMoveOut, ClickCharacterGoToList,
         ClickCharacterGoToInfo, ShowAnnouncement, ShowNowActivity, ShowMail, ShowSetting, ShowRankingList, ShowFriend,
         ShowLeague, ShowMission, DoLogOut, ShowTutorialPart2View, DefaultsVersion, ShowQA, SystemCondition,
-        TiroFinish, FirstReserveFinish, UpdateNickNameCost, HideCurrentUI, BACK
+        TiroFinish, FirstReserveFinish, UpdateNickNameCost, HideCurrentUI, BACK, NormalLobby
     }
 
     public enum LobbyCharacterEventType {

@@ -452,7 +452,7 @@ namespace Utility
 
                 // A rejected name just takes the next roll. The extra draws come from the same
                 // seeded sequence, so the result stays reproducible.
-                if (Utility.Singleton.Singleton<NameValidator>.Inst.ValidateName(nickName) != ENameValidateResult.OK)
+                if (Utility.Singleton.Singleton<NameValidator>.Inst.ValidateName(nickName) != NameValidationResult.Valid)
                     continue;
 
                 // Only word indices are stored, not text. A saved combo therefore re-renders in

@@ -609,7 +609,7 @@ namespace Utility
                 
                 SoundEvent.Trigger(SoundEventType.Sfx,
                     SceneType.Tutorial,
-                    SoundStateType.Sfx.Tutorial,
+                    SoundStateType.Sfx,
                     SoundName.Sfx.Event.Aim_Caution);
                 // Child order under TipBtnList and TipList matters: children 0, 1 and 2 are shown
                 // at steps 5, 6 and 15. ResetTipList hides them all first.
@@ -633,7 +633,7 @@ namespace Utility
                     return;
                 SoundEvent.Trigger(SoundEventType.Sfx,
                     SceneType.Tutorial,
-                    SoundStateType.Sfx.Tutorial,
+                    SoundStateType.Sfx,
                     SoundName.Sfx.Event.Aim_Caution);
                 _tipFrameActor2.gameObject.SetActive(true);
                 
@@ -722,7 +722,7 @@ namespace Utility
                 _imgBgAll.SetActive(true);
                 SoundEvent.Trigger(SoundEventType.Sfx,
                     SceneType.Tutorial,
-                    SoundStateType.Sfx.Tutorial,
+                    SoundStateType.Sfx,
                     SoundName.Sfx.Event.Aim_Caution);
                 _tipBtnList.GetChild(2).gameObject.SetActive(true);
                 _tipList.GetChild(2).gameObject.SetActive(true);
@@ -752,7 +752,7 @@ namespace Utility
                 TutorialSimulationEvent.Trigger(TutorialSimulationEventType.SendPacket, null, TargetMethod.TableResult, false);
                 SoundEvent.Trigger(SoundEventType.Sfx,
                     SceneType.Tutorial,
-                    SoundStateType.Sfx.Tutorial,
+                    SoundStateType.Sfx,
                     SoundName.Sfx.Event.dissociation);
                 // The result packet is sent first, and the story UI returns 2.5 s later.
                 if (await UniTask.Delay(2500, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow())
@@ -936,7 +936,7 @@ namespace Utility
                 return;
             SoundEvent.Trigger(SoundEventType.Sfx,
                 SceneType.Tutorial,
-                SoundStateType.Sfx.Tutorial,
+                SoundStateType.Sfx,
                 SoundName.Sfx.Event.fire_ambience);
             if (await UniTask.Delay(3000, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow())
                 return;

@@ -45,7 +45,7 @@ namespace Utility
 
         public void OnEventTrigger(LobbyEvent events)
         {
-            if (events.Type == LobbyType.NormalLobby)
+            if (events.Type == LobbyEventType.NormalLobby)
             {
                 HideCanvas();
             }

@@ -1,0 +1,10 @@
+namespace Utility
+{
+    /// <summary>Card game type codes of the match rooms.</summary>
+    public enum RoomGameType
+    {
+        QualifyingRound = 2,
+        GroupMatch = 5,
+        ClubRaceGroup = 8
+    }
+}
