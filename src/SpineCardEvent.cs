@@ -1,4 +1,5 @@
 using System;
+using Utility;
 using Utility.Event;
 
 public struct SpineCardEvent

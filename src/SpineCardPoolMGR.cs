@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Spine;
 using Spine.Unity;
+using Utility;
 using Utility.Event;
 using Utility.Singleton;
 

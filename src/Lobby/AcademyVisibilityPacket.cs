@@ -1,3 +1,4 @@
+using Utility;
 using UnityEngine;
 using Newtonsoft.Json.Linq;
 

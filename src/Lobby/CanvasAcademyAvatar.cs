@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
+using Academy;
 using Utility;
 using Utility.Event;
 using Utility.Localization;

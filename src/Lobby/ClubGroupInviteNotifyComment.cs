@@ -1,3 +1,4 @@
+using Utility;
 using Newtonsoft.Json.Linq;
 
 namespace Lobby

@@ -1,3 +1,4 @@
+using Utility;
 using Lobby;
 using Newtonsoft.Json.Linq;
 using Utility.Singleton;

@@ -1,3 +1,4 @@
+using Utility;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

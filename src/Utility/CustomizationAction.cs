@@ -7,7 +7,7 @@ using System.Threading;
 using UnityEngine;
 using Utility.Other;
 using Utility.Singleton;
-using static CharacterClass;
+using static Utility.CharacterClass;
 using System.Linq;
 
 namespace Utility

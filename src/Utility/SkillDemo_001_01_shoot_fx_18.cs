@@ -8,7 +8,6 @@ using System.Threading;
 using UnityEngine;
 using UnityEngine.Events;
 using Utility.Other;
-using BGMData = Utility.Data.BGMData;
 using Image = UnityEngine.UI.Image;
 using UnityEngine.UI;
 

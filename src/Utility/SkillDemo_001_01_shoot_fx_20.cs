@@ -5,7 +5,6 @@ using Spine.Unity;
 using UnityEngine;
 using UnityEngine.Events;
 using Utility.Other;
-using BGMData = Utility.Data.BGMData;
 using Image = UnityEngine.UI.Image;
 using UnityEngine.UI;
 

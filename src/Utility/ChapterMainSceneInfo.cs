@@ -1,6 +1,6 @@
 using System;
 
-namespace Lobby
+namespace Utility
 {
     /// <summary>One scene of a main story chapter and whether it is done.</summary>
     [Serializable]

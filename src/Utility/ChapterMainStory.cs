@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Lobby
+namespace Utility
 {
     /// <summary>One main story chapter of a chapter|mainList answer, with its scenes.</summary>
     [Serializable]
