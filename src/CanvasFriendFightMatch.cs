@@ -10,8 +10,6 @@ using Utility.Event;
 using QUAMEDOR;
 using Lobby;
 using Utility.Extensions;
-using Logger = Utility.DebugSystem.Logger;
-using BezierCurveTransition = Utility.Other.BezierCurveTransition;
 using Utilities = Utility.Other.Utilities;
 using Utility.Localization;
 using Utility.Singleton;

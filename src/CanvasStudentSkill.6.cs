@@ -9,7 +9,6 @@ using UnityEngine.UI;
 using Utility;
 using Utility.Localization;
 using Utility.Singleton;
-using Event = Utility.Event.Event;
 
 public partial class CanvasStudentSkill : BaseUIController,
     Utility.Event.IEventListener<StudentSkillEvent>,

@@ -6,7 +6,6 @@ using Utility;
 using Utility.Event;
 using Utility.Other;
 using Utility.Extensions;
-using Logger = Utility.Logger;
 
 using System.Collections.Generic;
 

@@ -12,7 +12,6 @@ using Utility.Localization;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;
-using ResourceMGR = Utility.Singleton.Singleton<Utility.Resource.ResourceMGR>;
 
 namespace QUAMEDOR
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Firebase.Analytics;
 using Utility.Singleton;
-using Environment = Utility.Singleton.Environment;
+using Environment = Utility.Environment;
 
 namespace Utility
 {

@@ -8,7 +8,6 @@ using Lobby;
 using Utility;
 using Utility.Event;
 using Vector3 = UnityEngine.Vector3;
-using Type = Utility.Dialog.Type;
 using BaseService;
 
 namespace Utility

@@ -9,7 +9,6 @@ using Utility;
 using PolyAndCode.UI;
 using Utility.Localization;
 using Cysharp.Threading.Tasks;
-using static Utility.Define.PopupDefine.ContentType;
 using SuperScrollView;
 
 namespace Utility

@@ -7,7 +7,6 @@ using Utility.Other;
 using Utility.Singleton;
 using PolyAndCode.UI;
 using Spine.Unity;
-using static Utility.Define.PopupDefine.ContentType;
 
 namespace Utility
 {
