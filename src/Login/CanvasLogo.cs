@@ -5,7 +5,6 @@ using Utility;
 using Utility.Event;
 using Utility.Localization;
 using Utility.UI;
-using Task = GridManager.Task;
 
 namespace Login
 {

@@ -11,7 +11,6 @@ using Utility.Localization;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;
-using Task = GridManager.Task;
 
 namespace Login
 {

@@ -10,8 +10,6 @@ using System.Collections.Generic;
 using UnityEngine.Networking;
 using Utility.Event;
 using Utility.Singleton;
-using static EventEnum;
-using static MultiEventEnum;
 using Addressable;
 
 namespace Utility

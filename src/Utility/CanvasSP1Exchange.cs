@@ -1,8 +1,6 @@
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
-using static Game.Roulette.Data.RouletteGetter;
-using ExtensionMethods = Game.Roulette.Extensions.ExtensionMethods;
 using Random = UnityEngine.Random;
 using Utilities =Utility.Other.Utilities;
 using Utility.Event;

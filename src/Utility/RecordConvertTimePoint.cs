@@ -4,7 +4,6 @@ using Utility.Singleton;
 using static UnityEngine.EventSystems.EventTrigger;
 using Newtonsoft.Json.Linq;
 using Utility.Other;
-using static UserMatchInfoHelper;
 using Newtonsoft.Json;
 using System;
 using QUAMEDOR;

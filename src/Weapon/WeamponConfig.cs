@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Utility;
 using UnityEngine;
-using static ProtoPacket.Command.DropWeapon.Types;
 
 namespace Weapon
 {
