@@ -946,13 +946,6 @@ namespace Utility {
     }
 
     /// <summary>
-    /// 好友列表
-    /// </summary>
-    public enum FriendListEventType {
-        OpenFriendList, HideFriendList, ChoseIcon
-    }
-
-    /// <summary>
     /// 排行榜列表
     /// </summary>
     public enum RankingEventType {

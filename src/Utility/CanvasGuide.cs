@@ -38,7 +38,7 @@ namespace Utility
         public static bool ShouldDeferBattleGetCharacter()
         {
             // 教學 8338 待啟動：延後到引導 8339 播放結束後再 flush。
-            return Singleton<CacheData>.Inst.GetCardGameType() == CacheData.CardGameTypeEnum.RoomPVE
+            return Singleton<CacheData>.Inst.GetCardGameType() == CardGameTypeEnum.RoomPVE
                 && Singleton<UserEditorHandler>.Inst.GuideStatePoint == Guide8338Key;
         }
 
@@ -89,7 +89,7 @@ namespace Utility
                 return false;
 
             // 戰鬥殘留：強制回大廳再等
-            Singleton<CacheData>.Inst.SetCardGameType(CacheData.CardGameTypeEnum.None);
+            Singleton<CacheData>.Inst.SetCardGameType(CardGameTypeEnum.None);
             LobbyEvent.Trigger(LobbyEventType.GoTo, LobbyTarget.Lobby);
             Singleton<CacheData>.Inst.SetNowPosition(NowPosition.Lobby);
 
@@ -364,7 +364,7 @@ namespace Utility
                 if (_btnTouch != null) _btnTouch.SetActive(false);
                 if (_block != null) _block.SetActive(false);
                 HideTipFrameForTransition();
-                Singleton<CacheData>.Inst.SetCardGameType(CacheData.CardGameTypeEnum.None);
+                Singleton<CacheData>.Inst.SetCardGameType(CardGameTypeEnum.None);
                 LobbyEvent.Trigger(LobbyEventType.GoTo, LobbyTarget.Lobby);
                 Singleton<CacheData>.Inst.SetNowPosition(NowPosition.Lobby);
                 ShowGuide8337Async().Forget();
@@ -677,7 +677,7 @@ namespace Utility
             // still see a running guide.
             _hidingForBattle = true;
             HideCanvas();
-            Singleton<CacheData>.Inst.SetCardGameType(CacheData.CardGameTypeEnum.RoomPVE);
+            Singleton<CacheData>.Inst.SetCardGameType(CardGameTypeEnum.RoomPVE);
             var character = Singleton<CharacterTable>.Inst.FindDataByID(GuideCharacterID);
             // An unknown character falls back to an empty skill list rather than failing the
             // request.
@@ -821,7 +821,7 @@ namespace Utility
         {
             if (!IsTipClickable(_tip9)) return;
             GuideNodeUtility.SetTip(_tip9, _tipFrame9, false);
-            Singleton<CacheData>.Inst.SetCardGameType(CacheData.CardGameTypeEnum.None);
+            Singleton<CacheData>.Inst.SetCardGameType(CardGameTypeEnum.None);
             // Records whether this battle started from 8277, so the return path knows which result
             // dialogue applies.
             _tip9BattlePending = Singleton<UserEditorHandler>.Inst.GuideStatePoint == Guide8277Key;
@@ -1716,7 +1716,7 @@ namespace Utility
         /// </summary>
         private void ShowGuide8339(bool goToLobby)
         {
-            Singleton<CacheData>.Inst.SetCardGameType(CacheData.CardGameTypeEnum.None);
+            Singleton<CacheData>.Inst.SetCardGameType(CardGameTypeEnum.None);
             if (goToLobby)
             {
                 LobbyEvent.Trigger(LobbyEventType.GoTo, LobbyTarget.Lobby);

@@ -44,16 +44,16 @@ namespace Utility
                 case PlayStore:
                     SetStore(events.SceneType, events.IsStoreToLobby);
                     break;
-                case BGM:
+                case SoundEventType.BGM:
                     SetMusic(events.SceneType, events.IsStoreToLobby, events.ClipInfo);
                     break;
-                case SFX:
+                case SoundEventType.SFX:
                     SetSFX(events.SceneType, events.StateType, events.ID, events.Loop, null, events.ClipInfo, events.NewAudioSource);
                     break;
                 case SFXData:
                     SetSFX(events.SceneType, events.StateType, events.ID, events.Loop, events.CurrentSoundList);
                     break;
-                case UI:
+                case SoundEventType.UI:
                     SetUI(events.SceneType, events.StateType, events.ID, events.Loop, events.NewAudioSource);
                     break;
             }
@@ -493,7 +493,7 @@ namespace Utility
                 {
                     // A Play with newAudioSource goes out as a one-shot on the SFX track. Loop and
                     // the state switch are skipped.
-                    if(newAudioSource && stateType == Play)
+                    if(newAudioSource && stateType == SoundStateType.Play)
                     {
                         SoundMGR.Inst.PlayOneShotSfx(click.Clip, SoundMGR.SoundManagerTracks.SFX);
                         return;
@@ -508,11 +508,11 @@ namespace Utility
                     // options, then stops, pauses, resumes or disables it.
                     switch (stateType)
                     {
-                        case Play:
+                        case SoundStateType.Play:
                             SoundMGR.Inst.PlaySound(click.Clip, sfxPlayOptions);
                             break;
 
-                        case Stop:
+                        case SoundStateType.Stop:
                             var audioSourceStop = SoundMGR.Inst.PlaySound(click.Clip, sfxPlayOptions);
                             SoundMGR.Inst.StopSound(audioSourceStop);
                             break;
@@ -578,7 +578,7 @@ namespace Utility
                 if (!click.IsNull())
                 {
                     // Same one-shot path as SetSFX, but on the UI track.
-                    if (newAudioSource && stateType == Play)
+                    if (newAudioSource && stateType == SoundStateType.Play)
                     {
                         SoundMGR.Inst.PlayOneShotSfx(click.Clip, SoundMGR.SoundManagerTracks.UI);
                         return;
@@ -588,11 +588,11 @@ namespace Utility
                     sfxPlayOptions.Loop = loop;
                     switch (stateType)
                     {
-                        case Play:
+                        case SoundStateType.Play:
                             SoundMGR.Inst.PlaySound(click.Clip, sfxPlayOptions);
                             break;
 
-                        case Stop:
+                        case SoundStateType.Stop:
                             var audioSourceStop = SoundMGR.Inst.PlaySound(click.Clip, sfxPlayOptions);
                             SoundMGR.Inst.StopSound(audioSourceStop);
                             break;

@@ -13,5 +13,6 @@ namespace Utility
         public int Score;
         public int MatchEffectID;
         public int VictoryPoseID;
+        public int CardID;
     }
 }
