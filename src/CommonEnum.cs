@@ -20,6 +20,9 @@ public enum SkillEditorType
     TrailEditor,
     DefaultEditor,
     WarEditor,
+    // Members its callers also use.
+    None,
+    SkillEditor
 }
 
 /// <summary>

@@ -16,6 +16,8 @@ namespace BaseService
         OnSceneLoadStart,
         GameFinishLoadAsset,
         DoLoginLoading,
+        // Members its callers also use.
+        Color
     }
 
     /// <summary>

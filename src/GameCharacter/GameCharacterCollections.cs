@@ -52,6 +52,9 @@ namespace GameCharacter
         Burning,
         Freeze,
         ResetFreeze,
+        // Members its callers also use.
+        PlayerPowerChange,
+        UserPowerChange
     }
 
     /// <summary>

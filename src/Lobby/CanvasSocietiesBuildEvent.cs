@@ -14,6 +14,8 @@ namespace Lobby
         SetPlanUpLv,
         SetPlanRecord,
         UpLvFailed,
+        // Members its callers also use.
+        UpLvSucceeded
     }
 
     /// <summary>技能稀有度</summary>
@@ -26,6 +28,8 @@ namespace Lobby
         R = 1,
         SR = 2,
         SSR = 3,
+        // Members its callers also use.
+        None
     }
 
     /// <summary>欄位格狀態</summary>

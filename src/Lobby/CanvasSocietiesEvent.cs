@@ -173,5 +173,10 @@ namespace Lobby
         Cadre,
         ViceLeader,
         Leader,
+        // Other names the callers use: no role, an unknown role, and the two middle ranks.
+        None = -1,
+        Unknown = -1,
+        Elder = Cadre,
+        Viceroy = ViceLeader,
     }
 }

@@ -35,6 +35,8 @@ namespace Lobby
         Range,
         Grade,
         Bonus,
+        // Members its callers also use.
+        Rank
     }
 
     /// <summary>每週獎勵種類</summary>

@@ -11,6 +11,8 @@ namespace Lobby
 		Hide,
 		FriendResultStatistics,
 		FriendScoreRankStatistics,
+	    // Members its callers also use.
+	    ShowUserInfo
 	}
 
 	public struct FriendDetailEvent

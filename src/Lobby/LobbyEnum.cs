@@ -167,6 +167,17 @@ namespace Lobby
         /// 配對有問題(未在戰況觀察內的出現踢出，跳提示)
         /// </summary>
         MatchSetFail,
+        // Members its callers also use.
+        FriendFightAnswerComplete,
+        FriendFightInviteComplete,
+        FriendFightInviteNotify,
+        MatchSetFail,
+        RoomObs,
+        TableWaitMatchSet,
+        UserQuitFight,
+        UserReadyFight,
+        UserReadyFightOpponent,
+        UserReadyFightSelf
     }
 
     /// <summary>
@@ -481,6 +492,8 @@ namespace Lobby
         /// Appended last, so earlier values are unchanged.
         /// </summary>
         OpenLevelBuyExp,
+        // Members its callers also use.
+        PassticketInfo
     }
 
     /// <summary>

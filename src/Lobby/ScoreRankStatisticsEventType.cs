@@ -7,5 +7,7 @@ namespace Lobby
     {
         // 狀態機 → Canvas：統計資料就緒
         SetStatistics,
+        // Members its callers also use.
+        SetInformation
     }
 }

@@ -64,5 +64,12 @@ namespace Lobby
 
         // 交易所新交易
         ExchangeCreate = 20,
+        // Members its callers also use.
+        ActivityEnd,
+        ActivityStart,
+        BossRewardClaimed,
+        ExchangeApply,
+        ExchangeApplyResult,
+        ExchangeInviteResult
     }
 }

@@ -41,5 +41,8 @@ namespace Lobby
         OpenCheckBuy,
         StopWatting,
         StoreNewbieSelectProduct,
+        // Members its callers also use.
+        PurchaseProduct,
+        Result
     }
 }

@@ -36,6 +36,10 @@ namespace Login
         CbtLoginFailed,
         LoginSocketClosed,
         LoginAborted,
+        // Members its callers also use.
+        Default,
+        DoAgreePp,
+        DoAgreeTos
     }
 
     /// <summary>

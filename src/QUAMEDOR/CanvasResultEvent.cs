@@ -128,6 +128,8 @@ namespace QUAMEDOR
     {
         ShowCanvas,
         HideCanvas,
+        // Members its callers also use.
+        Play
     }
 
     /// <summary>平手 Canvas 事件類型</summary>

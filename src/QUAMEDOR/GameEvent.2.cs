@@ -67,6 +67,10 @@ namespace QUAMEDOR
         /// </summary>
         UserGiveupFailed,
         UserEmojiFailed,
+        // Members its callers also use.
+        Base64PacketReady,
+        ReceivePacket,
+        ReceivedMessage
     }
 
     /// <summary>離開房間後的去向</summary>
@@ -81,6 +85,10 @@ namespace QUAMEDOR
         RoleUp,
         SkillUp,
         Recruit,
+        // Members its callers also use.
+        Dissolve,
+        Kick,
+        None
     }
 
     /// <summary>技能中斷原因</summary>

@@ -107,6 +107,8 @@ namespace Utility {
         AddressablesService,
         HotFixService,
         LoadAndInstantiate,
+        // Members its callers also use.
+        ShowDefaultLanguageSelect
     }
 
     /// <summary>
@@ -190,7 +192,9 @@ namespace Utility {
         FinishStep2, ResultDetail, ResultFinish, OnTouch, OnInformation, OnBookFinish,
         OnOpenExchange, OnCloseExchange, ExchangeList, ExchangeUse, RebuildExchange,
         OnExchangeTarget, OnPrizeUpdate, OnExchangeSwitchMain, OnReconnect, SpinInfo,
-        SpinAgain, ResultReadyClose, OpenEtherWorkshop, OnPoolsUpdate, OnPoolInfoUpdate,OnCloseEtherWorkshop
+        SpinAgain, ResultReadyClose, OpenEtherWorkshop, OnPoolsUpdate, OnPoolInfoUpdate,OnCloseEtherWorkshop,
+        // Members its callers also use.
+        GachaUserSpin
     }
 
     /// <summary>
@@ -202,7 +206,11 @@ namespace Utility {
         ExchangeCharacterSelect, ExchangeSkill, ExchangeItem, ExchangeGold, DecompositionWarning, ReloadExchangeSkill, ReloadExchangeItem,
         ReloadExchangeGold, ReloadSkillList, Unwarning, OpenInfo, DecompositionSetCount, DecompositionConfirm
         , SkillDecompositionConfirm,DecompositionWarningConfirm, ShowSkillExchangeView, ShowGoldExchangeView, GoldExchangeConfirm
-        , RefreshSkillCurrency, ExchangeFail, RewardShowSkipped, ExchangeListFail
+        , RefreshSkillCurrency, ExchangeFail, RewardShowSkipped, ExchangeListFail,
+        // Members its callers also use.
+        DecompositionRequest,
+        DecompositionSkillUnSelect,
+        UpdateSelectEtherSkill
     }
 
 
@@ -224,7 +232,100 @@ namespace Utility {
         GetCharacterList, HideFirstReserve, GetCardGameList, LobbyMoveIn, LobbyMoveOut, ClickCharacterGoToList,
         ClickCharacterGoToInfo, ShowAnnouncement, ShowNowActivity, ShowMail, ShowSetting, ShowRankingList, ShowFriend,
         ShowLeague, ShowMission, DoLogOut, ShowTutorialPart2View, DefaultsVersion, ShowQA, SystemCondition,
-        TiroFinish, FirstReserveFinish, UpdateNickNameCost, HideCurrentUI, BACK, NormalLobby
+        TiroFinish, FirstReserveFinish, UpdateNickNameCost, HideCurrentUI, BACK, NormalLobby,
+        // Members its callers also use.
+        AllClosePopup,
+        BG_ANIMATION_CONTROL,
+        Back,
+        BackLogin,
+        BackToLobby,
+        BackToMainPage,
+        BaseCreateHide,
+        BeginChangeScene,
+        CanvasDisable,
+        CanvasHide,
+        CharacterPanel,
+        ClearLobbyBlackboards,
+        ClickReturn,
+        ClickStartFightButton,
+        Close,
+        CloseAll,
+        CloseAllCanvas,
+        CloseAllLobbyChirld,
+        CloseCanvas,
+        CloseCanvasSocietiesVictory,
+        CloseCurrUI,
+        CloseCurrentWindow,
+        CloseDetailStatus,
+        CloseHallInterface,
+        CloseHomeBuildingCharacter,
+        CloseLobbyAllScene,
+        CloseLobbyEvent,
+        CloseMainWindow,
+        CloseSelectMenu,
+        CloseTool,
+        CloseUI,
+        DataInitialized,
+        DestroyLobby,
+        Disconnect,
+        DoLogin,
+        EnterLobby,
+        EnterScene,
+        EnterStart,
+        EscapeButtonPress,
+        FadeOut,
+        GameEnter,
+        GoToHome,
+        GoToLobby,
+        GoToLogin,
+        Hide,
+        HideAllCanvas,
+        HideAllPanel,
+        HideAllWindowReturnLobby,
+        HideButtonTip,
+        HideCanvas,
+        HideCanvasAndMenu,
+        HideOther,
+        IconChanged,
+        Init,
+        Initial,
+        InitializeStarted,
+        LeaveGamePlayEvent,
+        LobbyIdleStart,
+        LobbyOpen,
+        LobbyStatusReset,
+        Lobby_HideInitUI,
+        LogoutComplete,
+        MaskClick,
+        OnBackLobby,
+        OnEnterLobby,
+        OnHide,
+        OnLobbyEnter,
+        OnQuit,
+        OnUpdate,
+        OpenCallback,
+        OpenGift,
+        OpenLobby,
+        OpenMainMenu,
+        QuitCanvas,
+        RemoveCanvasInLobby,
+        Removed,
+        ResetToDefault,
+        ResetUI,
+        ReturnMainView,
+        STARTMATCH,
+        SelectTab,
+        SelectType,
+        ShowCanvas,
+        StartLocal,
+        SwitchFun,
+        SwitchLobbyPanel,
+        SwitchToHome,
+        Three,
+        TransitionScene,
+        TriggerLogOut,
+        TriggerResetPage,
+        eLoadingProgressDone
     }
 
     public enum LobbyCharacterEventType {
@@ -232,12 +333,18 @@ namespace Utility {
         ReloadSkillList, SetCharacterSkin, CloseCharacterInfo, BackCharacterInfo, BackCharacterList, SetCharacterMode,
         ReloadCharacterSkin, CharacterLevelUp, PlayCharacterLevelUpStart, PlayCharacterLevelUpFinish, UpdateCharacterList, SkillLevelUp,
          SkinMoveMidder, SkinMoveDefual, CloseFullBody, SkinMoveOut, CloseSetSkinBlock, FightDeploy, FightDeployFinish,
-        SkillInfoBuffTipMessage, OpenSelectCharacterList, SelectCharacterForMatch, DeleteCharactersForMatch, PlaySkinPreviewAction, ReloadAppearance
+        SkillInfoBuffTipMessage, OpenSelectCharacterList, SelectCharacterForMatch, DeleteCharactersForMatch, PlaySkinPreviewAction, ReloadAppearance,
+        // Members its callers also use.
+        CloneSkillInfo,
+        RefreshCharacterList,
+        ResetCharacterList
     }
 
     /// <summary> 角色升級事件 </summary>
     public enum CharacterLevelUpEventType {
-        CheckCharacterLevelUpAnimation, SetCharacterLevelUpData
+        CheckCharacterLevelUpAnimation, SetCharacterLevelUpData,
+        // Members its callers also use.
+        CheckCharacterLevelUp
     }
 
     /// <summary>
@@ -258,7 +365,11 @@ namespace Utility {
         DailTopic, BranchType, Special, StudentProgress, Mail, Setting,
         Friend, Discuss, League, Announcement, OverallRanking, BattlePass, FightSetting,
         Plot, PlotDetail, MainStory, FocusMainStory, MainStoryChapter, QualifyingFightMatch, QualifyingFightMatch_CharacterSelect, FriendFightMatch,
-        Achievement, AccountUpLv, Tiro, BeginnerGift, GetCharacter, MatchFight, MatchFight_CharacterSelect, ClubRaceGroupFightMatch
+        Achievement, AccountUpLv, Tiro, BeginnerGift, GetCharacter, MatchFight, MatchFight_CharacterSelect, ClubRaceGroupFightMatch,
+        // Members its callers also use.
+        Career,
+        Mall,
+        Society
     }
 
     /// <summary>
@@ -327,12 +438,18 @@ namespace Utility {
         OnMatchOutEffect, OnGameLoadFinish, OnFightMatchAgain, OnShowTransition,
         OnSelectGroupIndex, ScreenLoadingFinish, RecordStart, LoadingFail, HideLoading,
         PlayTransition, OnShowTutorialTransition, UpdateData, ShowQuitTransition,
-        FinishQuitTransition, SetQuitProgress
+        FinishQuitTransition, SetQuitProgress,
+        // Members its callers also use.
+        CloseCanvasQualifyingFightMatch,
+        None,
+        Setting
     }
 
     /// <summary> 戰鬥提示事件 </summary>
     public enum FightTipEventType {
-        Reset
+        Reset,
+        // Members its callers also use.
+        Close
     }
 
     /// <summary>
@@ -347,6 +464,8 @@ namespace Utility {
         MainStory = 1,
         FirstReserve = 2,
         Activities7DayEvent = 3,
+        // Members its callers also use.
+        NotSource
     }
 
     public enum GetCharacterEventType {
@@ -396,21 +515,29 @@ namespace Utility {
         /// </summary>
         HideCanvas, ShowReadyCanvas, OnMatchCancel, SetGroupMatchInfo,
         StartGroupMatchCountdown, OnReady, StartTableAnimation, SetRobot,
-        MatchCancelRejected, ReadyRejected
+        MatchCancelRejected, ReadyRejected,
+        // Members its callers also use.
+        Cancel,
+        CancelFail
     }
 
     /// <summary>
     /// 特效圖層
     /// </summary>
     public enum EffectLayerEventType {
-        HideCardLayer, ShowCardLayer, HideCasting, ShowCasting, HideWaitSkill, ShowWaitSkill
+        HideCardLayer, ShowCardLayer, HideCasting, ShowCasting, HideWaitSkill, ShowWaitSkill,
+        // Members its callers also use.
+        MaskOpponentRowCards,
+        MaskOpponentWholeBoardCards
     }
 
     /// <summary>
     /// 獎勵事件
     /// </summary>
     public enum AwardEventType {
-        SetAwardsData, PlayAward, Closed, RecordReadAck
+        SetAwardsData, PlayAward, Closed, RecordReadAck,
+        // Members its callers also use.
+        CreateAward
     }
 
     /// <summary>
@@ -449,7 +576,9 @@ namespace Utility {
         /// Back and Warp are 1 and 2 here but 5 and 6 in DiceMapCellType. Convert between the two
         /// by name, not by number.
         /// </summary>
-        Walk, Back, Warp
+        Walk, Back, Warp,
+        // Members its callers also use.
+        Forward
     }
 
     /// <summary> 骰子地圖結算原因 </summary>
@@ -460,6 +589,9 @@ namespace Utility {
         Unknown = -1,
         Gained = 0,
         DailyLimit = 1,
+        // Members its callers also use.
+        Battle,
+        TodayFull
     }
 
     /// <summary>清空返回圖層事件類型</summary>
@@ -476,7 +608,11 @@ namespace Utility {
         CloseMissionGetItem, CloseMailGetItem, CloseGamePass, CloseGamePassReward, CloseGamePassInstructions,
         CloseAchievement, CloseCustomerService, CloseFAQ, ClosePrivacyPolicy, CloseTermsOfService,
         CloseAccountManage, CloseBindAccount, CloseDeleteAccount, CloseDeleteAccountTip, CloseAccountUpLv, ClosePlot, ClosePlotDetail, CloseMainStory,
-        CloseOverallRanking
+        CloseOverallRanking,
+        // Members its callers also use.
+        Back,
+        BackAction,
+        BackFromDeck
     }
 
     /// <summary>
@@ -625,13 +761,18 @@ namespace Utility {
         /// <summary>
         /// Valid is 0, so a result that was never assigned reads as Valid.
         /// </summary>
-        Valid, InvalidLength, InvalidChar, AllNumbers, SensitiveWord
+        Valid, InvalidLength, InvalidChar, AllNumbers, SensitiveWord,
+        // Members its callers also use.
+        Success
     }
 
     /// <summary> 快速提示事件 </summary>
     public enum FastTipEventType {
         Tip,
         CreateFastTip,
+        // Members its callers also use.
+        PassEXP,
+        SetExp
     }
 
     /// <summary> 每日任務進度顯示分類事件 </summary>
@@ -720,7 +861,16 @@ namespace Utility {
         ClearAll, RemoveReleaseID, Poison, Burning, UltimateCheck, UltimateEnd, PowerfulStrike, NormalStrike,
         BreakShield, PowerBuffStrike,NormalBuffStrike, HitShield,CharacterGameIn, CloneBuff, RemoveBuff,
         UpdateBuffStacked, SkillFinish,CastSkillRankSpine, CastSkillRankAudio, BuffLoadFinish, ResultClearAll,
-        ClearBuffEffect
+        ClearBuffEffect,
+        // Members its callers also use.
+        CastSkillRankFx,
+        CastingSkill,
+        ProgresStart,
+        RemoveSkill,
+        SkillHit,
+        StackBuff,
+        UltimateBack,
+        UpdateBuff
     }
 
     /// <summary>
@@ -737,7 +887,10 @@ namespace Utility {
     /// 連擊事件
     /// </summary>
     public enum ComboEventType {
-        SelectCombo, ResetCombo
+        SelectCombo, ResetCombo,
+        // Members its callers also use.
+        ComboSuccess,
+        ComboUpdate
     }
 
     /// <summary>
@@ -905,6 +1058,8 @@ namespace Utility {
     /// </summary>
     public enum FirstReserveEventType {
         OnShowFirstReserve,
+        // Members its callers also use.
+        OpenFirstReserve
     }
 
     /// <summary>

@@ -92,6 +92,8 @@ namespace Utility
         BreakAndGenerateObstacles = 902,
         LockSliding = 12,
         UnLockSliding = 13,
+        // Members its callers also use.
+        GhostCard = 903
     }
 
     /// <summary>
@@ -243,6 +245,9 @@ namespace Utility
         Miss = 17,
         BoardCover = 18,
         Taunt = 19,
+        // Members its callers also use.
+        DecreaseReduction = 21,
+        IncreaseReduction = 22
     }
 
     public static class SkillInfoExpColor
@@ -274,7 +279,28 @@ namespace Utility
         ResetPacket,
         ClearAllPackets,
         Quit,
-        OnPlayBack
+        OnPlayBack,
+        // Members its callers also use.
+        CloseAllCanvas,
+        CloseCanvasResultData,
+        CloseRecord,
+        CloseRecordRoom,
+        FilterOff,
+        GameOver,
+        Hide,
+        HideCanvas,
+        HideRecord,
+        Init,
+        NextOutCam,
+        OnEnterThirdParty,
+        OnShowResultData,
+        OnVictoryRecord,
+        OvertoryCarouselShow,
+        PracticeBattle,
+        RestartGame,
+        ShowCanvas,
+        ShowRecord,
+        StartReplayRecord
     }
 
     public enum RedPointEventType
@@ -325,7 +351,9 @@ namespace Utility
     {
         DoSequentialsPicture,
         OnSequentialsPictureComplete,
-        OnSequentialsPictureFailed
+        OnSequentialsPictureFailed,
+        // Members its callers also use.
+        OnSequentialsPictureClicked
     }
 
     // 序列号兑换通用反馈（Sub.SerialRedeem）
@@ -363,6 +391,12 @@ namespace Utility
         Logout,
         TermsOfService,
         PrivacyPolicy,
+        // Members its callers also use.
+        BindAccountSuccess,
+        BindAppleSuccess,
+        BindDiscordSuccess,
+        BindFacebookSuccess,
+        BindGoogleSuccess
     }
 
     public enum SkillDemoEventType
@@ -405,7 +439,10 @@ namespace Utility
     public enum SpineCardEventType
     {
         Hole,
-        Destory
+        Destory,
+        // Members its callers also use.
+        Dissolve,
+        TryHole
     }
 
     /// <summary>
@@ -487,14 +524,46 @@ namespace Utility
     public enum TemplateEventType
     {
         ShowCanvas,
-        HideCanvas
+        HideCanvas,
+        // Members its callers also use.
+        None
     }
 
     public enum TimeScaleEventType
     {
         UpdateTimeScale,
         StopTimeScale,
-        ResetJsonDatas
+        ResetJsonDatas,
+        // Members its callers also use.
+        AllFast,
+        AllStop,
+        BackLobby,
+        BattleTimeScale,
+        CharacterTimeScale,
+        CurrentTimeScale,
+        EmbeddedFight,
+        End,
+        FeverTime,
+        ForceSetTimeScale,
+        ForceUpdate,
+        GameTimeScaleEvent,
+        GlobalTimeScale,
+        MapTimeScaleEvent,
+        Normal,
+        NormalSpeed,
+        NormalTimeScale,
+        PausePlayIn,
+        RhythmPause,
+        RhythmResume,
+        SetTimeScale,
+        SkillCasting,
+        SkillCountdown,
+        Start,
+        StartTimeScale,
+        Stop,
+        TimeScale,
+        UltimateTimeScale,
+        Update
     }
 
     public enum TutorialLoadingEventType
@@ -545,13 +614,19 @@ namespace Utility
     public enum WaitingEventType
     {
         StartWaiting,
-        EndWaiting
+        EndWaiting,
+        // Members its callers also use.
+        End,
+        Start
     }
 
     public enum WalletEventType
     {
         WalletUpdate,
-        WalletRefresh
+        WalletRefresh,
+        // Members its callers also use.
+        Coin,
+        CurrencyUpdated
     }
 
     /// <summary>
@@ -642,7 +717,21 @@ namespace Utility
         SP1,
         Tiro,
         GetCharacter,
-        ClubRaceGroupFightMatch
+        ClubRaceGroupFightMatch,
+        // Members its callers also use.
+        Character,
+        ExchangeSkillEtherCurrencyPop,
+        Friend,
+        GachaDetail,
+        GachaResult,
+        GachaResultAppearance,
+        GachaResultList,
+        GachaResultSkillAppearance,
+        GachaSkillGacha,
+        GachaSkillResult,
+        Pass,
+        PersonnelGacha,
+        TableFinishEventPop
     }
 
     // 车轮战（relaybaton）传球状态，与 server Sub.RelayBatonState* 逐值镜像
@@ -655,6 +744,8 @@ namespace Utility
         Unknown = -1, // 客户端兜底（缓存项被清）
         Counted = 0, // 计入，出局备选角色送一枚传球
         AlreadyRanToday = 1, // 当日已有同角色次数记录，不重复计入
-        DailyFull = 2, // 当日累计已满三次
+        DailyFull = 2, // 当日累计已满三次,
+        // Members its callers also use.
+        Pass
     }
 }

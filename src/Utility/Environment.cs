@@ -49,5 +49,7 @@ namespace Utility
         Formal,
         Online,
         Live,
+        // Members its callers also use.
+        TickCount
     }
 }

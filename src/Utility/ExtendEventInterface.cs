@@ -20,6 +20,9 @@ namespace Utility {
         /// </summary>
         HideCanvas, ShowReadyCanvas, OnMatchCancel, SetGroupMatchInfo,
         StartGroupMatchCountdown, OnReady, StartTableAnimation, SetRobot,
-        MatchCancelRejected, ReadyRejected
+        MatchCancelRejected, ReadyRejected,
+        // Members its callers also use.
+        Cancel,
+        CancelFail
     }
 }

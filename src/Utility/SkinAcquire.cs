@@ -9,7 +9,9 @@ namespace Utility
         Shop,                      // 商店（购买设置页）
         ClubShop,                  // 社团商店（切 Club 商店页签）
         Navigation,                // 跳转指定界面
-        None,                      // 隐藏
+        None,                      // 隐藏,
+        // Members its callers also use.
+        Unknown
     }
 
     public enum SkinActionKind

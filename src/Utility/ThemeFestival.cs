@@ -27,6 +27,8 @@ namespace Utility
         Watermelon,
         Fireworks,
         PullPin,
+        // Members its callers also use.
+        Unknown
     }
 
     /// <summary>金币一次性奖励三档</summary>

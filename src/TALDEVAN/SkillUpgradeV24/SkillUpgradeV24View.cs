@@ -39,7 +39,10 @@ namespace TALDEVAN.SkillUpgradeV24
                 return count;
             }
         }
-        public enum PresentationMode { Idle, Main, Rapid, Complete }
+        public enum PresentationMode { Idle, Main, Rapid, Complete,
+        // Members its callers also use.
+        None
+    }
         public event Action<int> Presented;
         public event Action Settled;
         public bool Ready { get { return configured; } }
