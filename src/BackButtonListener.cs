@@ -1,3 +1,4 @@
+using Utility;
 using Utility.Localization;
 using Utility.Singleton;
 using UnityEngine;

@@ -1,3 +1,4 @@
+using Utility;
 using System.Collections.Generic;
 using DG.Tweening;
 using UnityEngine;

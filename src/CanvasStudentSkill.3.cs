@@ -1,3 +1,4 @@
+using Utility.Singleton;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

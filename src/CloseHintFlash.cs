@@ -1,3 +1,4 @@
+using Utility;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,3 +1,4 @@
+using Utility.Singleton;
 using UnityEngine;
 using Firebase.Messaging;
 using System;

@@ -1,3 +1,4 @@
+using Utility;
 using Spine.Unity;
 using UnityEngine;
 using Utility.Singleton;

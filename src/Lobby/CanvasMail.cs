@@ -1,3 +1,4 @@
+using Utility.UI;
 using Public.Tools;
 using System;
 using System.Collections.Generic;

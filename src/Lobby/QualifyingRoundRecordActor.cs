@@ -258,13 +258,13 @@ namespace Lobby
             {
                 // Confirm keeps EnterRecord and shows the waiting indicator while the review
                 // detail for this single round is requested.
-                case BoxResult.Confirm:
+                case MessageBox.BoxResult.Confirm:
                     CacheData.Inst.SetNowPosition(NowPosition.BattleRecord);
                     WaitingEvent.Trigger(WaitingEventType.StartWaiting, true);
                     ClientSend.Inst.BattleReviewDetail(new List<int> { roundID });
                     EventMGR.UnSubscribe(this);
                     break;
-                case BoxResult.Cancel:
+                case MessageBox.BoxResult.Cancel:
                     CacheData.Inst.EnterRecord = false;
                     CacheData.Inst.SetNowPosition(NowPosition.BattleRecord);
                     EventMGR.UnSubscribe(this);

@@ -1,3 +1,4 @@
+using Utility.Analytics;
 using Utility;
 using Utility.Event;
 using Utility.FSM;

@@ -1,3 +1,4 @@
+using Utility.Analytics;
 using Cysharp.Threading.Tasks;
 using Cysharp.Threading.Tasks.Triggers;
 using System;

@@ -1,3 +1,4 @@
+using Utility.Analytics;
 using System;
 using Cysharp.Threading.Tasks;
 using Utility;

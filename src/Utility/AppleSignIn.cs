@@ -1,3 +1,4 @@
+using Utility.Analytics;
 using AppleAuth;
 using AppleAuth.Enums;
 using AppleAuth.Extensions;

@@ -1,3 +1,4 @@
+using Utility.Analytics;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Collections.Generic;

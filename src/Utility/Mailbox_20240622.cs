@@ -1,3 +1,4 @@
+using Utility.Analytics;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using Newtonsoft.Json.Linq;

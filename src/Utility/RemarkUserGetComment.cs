@@ -1,3 +1,4 @@
+using Utility.Analytics;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json.Linq;

@@ -1,3 +1,4 @@
+using Utility.Analytics;
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using UnityEngine;

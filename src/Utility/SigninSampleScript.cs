@@ -1,3 +1,4 @@
+using Utility.Analytics;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
