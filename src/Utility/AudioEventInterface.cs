@@ -955,13 +955,6 @@ namespace Utility {
     }
 
     /// <summary>
-    /// 公告列表
-    /// </summary>
-    public enum AnnouncementEventType {
-        ShowAnnouncement, UpdateAnnouncement, OpenCustomerService
-    }
-
-    /// <summary>
     /// 設定事件
     /// </summary>
 
@@ -987,13 +980,6 @@ namespace Utility {
     }
 
     /// <summary>
-    /// 帳號升級
-    /// </summary>
-    public enum AccountUpLvEventType {
-        ShowAccountUpLv, SetAccountLevel, UpLv
-    }
-
-    /// <summary>
     /// 帳号等级变化类型
     /// </summary>
     public enum LevelChangeType {
@@ -1003,26 +989,6 @@ namespace Utility {
         None,
         Upgrade,
         Downgrade
-    }
-
-    /// <summary>
-    /// 玩家資訊
-    /// </summary>
-    public enum UserProfileEventType {
-        /// <summary>
-        /// UpdateNickName is 4 here but 14 in LobbyEventType. ChoseIcon is 3 here but 2 in
-        /// FriendListEventType.
-        /// </summary>
-        ShowUserProfile, HideUserProfile, UpdateUserProfile, ChoseIcon, UpdateNickName,
-        ClearNickName, ChoseIconSet, UpdateBackGround, ShowUserProfileIconSet,
-        ShowUserProfileEditorName, UpdateCharaterInfo, UpdateCharaterSwitch
-    }
-
-    /// <summary>
-    /// 戰績列表
-    /// </summary>
-    public enum BattleRecordEventType {
-        ShowBattleRecord, ClickBattleRecord, UpdateBattleRecordTab, OpenCharacterStatistics
     }
 
     /// <summary>
@@ -1121,22 +1087,6 @@ namespace Utility {
     public enum FightSettingEventType {
         OpenFightSetting, HideFightSetting, FightMatch, ShowQualifyingFightMatch, QualifyingFightMatch,
         ShowFriendFightMatch
-    }
-
-    /// <summary>
-    /// 成就
-    /// </summary>
-    public enum AchievementEventType {
-        ShowAchievement, UpdateCategory,
-        StickerCorrectFrontThoroughness, StickerCorrectBackThoroughness, StickerIncorrectFrontThoroughness,
-        StickerIncorrectBackThoroughness, StickerCorrectTransmission, StickerIncorrectrTransmission, StickerCorrectRecall,
-        AgilityCorrectFrontThoroughness, AgilityCorrectBackThoroughness, AgilityIncorrectFrontThoroughness,
-        AgilityIncorrectBackThoroughness, AgilityCorrectTransmission, AgilityIncorrectTransmission,
-        AgilityCorrectRecall, CoreCorrectFrontThoroughness, CoreCorrectBackThoroughness, CoreIncorrectFrontThoroughness,
-        CoreIncorrectBackThoroughness, CoreCorrectTransmission, CoreIncorrectTransmission, CoreCorrectRecall,
-        AuctionCorrectFrontThoroughness, AuctionPassive, SterilizeCorrect, StiffCorrectRecall,
-        OpenSkinSticker, OpenTaskSticker, OpenSkinStickerDetail, OpenTaskStickerDetail,OpenGetItem,
-        FightGroupResult
     }
 
     /// <summary>
