@@ -61,7 +61,7 @@ namespace QUAMEDOR
                 }
 
                 //主線戰鬥設定章節劇情
-                CardGameType gameType = (CardGameType)CacheData.Inst.GetCardGameType();
+                int gameType = CacheData.Inst.GetCardGameType();
                 if (gameType == CardGameType.KillBoss || gameType == CardGameType.NeverForget)
                 {
                     BattlePlotEvent.Trigger(BattlePlotEventType.SetPlot, null, 0, 0, null, null, null, info.ChapterMainKey, info.ChapterCharacterKey, info.GetChapterSceneIndex(), false);
