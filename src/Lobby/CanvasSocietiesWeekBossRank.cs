@@ -84,7 +84,7 @@ namespace Lobby
         private const int PodiumCount = 3;
         private SocietiesMyInfo _myInfo;
         private SocietiesWeekBossRankListInfo _snapshot;
-        private int _tab = SocietiesWeekBossRankDefine.TabClub;
+        private int _tab = SocietiesWeekBossRankDefine.TypeClub;
         private int _week = SocietiesWeekBossRankDefine.WeekCurrent;
         private CancellationTokenSource _clockCts;
 
@@ -244,8 +244,8 @@ namespace Lobby
             base.InitializeUIClickEvent();
             BindClick("btn_CloseView", HideCanvas, SoundType.Cancel);
             BindClick("img_Mask", HideCanvas, SoundType.Cancel);
-            BindClick("btn_RankTab_0", () => SwitchTab(SocietiesWeekBossRankDefine.TabMember));
-            BindClick("btn_RankTab_1", () => SwitchTab(SocietiesWeekBossRankDefine.TabClub));
+            BindClick("btn_RankTab_0", () => SwitchTab(SocietiesWeekBossRankDefine.TypeMember));
+            BindClick("btn_RankTab_1", () => SwitchTab(SocietiesWeekBossRankDefine.TypeClub));
             BindOptional(_weekPrevBtn, () => SwitchWeek(SocietiesWeekBossRankDefine.WeekPrevious));
             BindOptional(_weekNextBtn, () => SwitchWeek(SocietiesWeekBossRankDefine.WeekCurrent));
             BindOptional(_weekCurBtn, () => SwitchWeek(SocietiesWeekBossRankDefine.WeekCurrent));
@@ -296,7 +296,7 @@ namespace Lobby
             // Every opening starts on the current week and club tab. ShowCanvas runs before
             // SwitchTab because SetSnapshot only draws while the canvas is shown.
             _week = SocietiesWeekBossRankDefine.WeekCurrent;
-            SwitchTab(SocietiesWeekBossRankDefine.TabClub);
+            SwitchTab(SocietiesWeekBossRankDefine.TypeClub);
         }
 
         private void ApplyStaticTexts()
@@ -305,8 +305,8 @@ namespace Lobby
             // Tab texts are indexed by the tab constants, which must be 0 or 1. RefreshTabVisual
             // compares the same values with the node index, and btn_RankTab_0 selects the member
             // tab.
-            SetText(_tabTexts[SocietiesWeekBossRankDefine.TabMember], TxtTabMember);
-            SetText(_tabTexts[SocietiesWeekBossRankDefine.TabClub], TxtTabClub);
+            SetText(_tabTexts[SocietiesWeekBossRankDefine.TypeMember], TxtTabMember);
+            SetText(_tabTexts[SocietiesWeekBossRankDefine.TypeClub], TxtTabClub);
             SetText(_txtRewardTitle, TxtRewardTitle);
             SetText(SelectText(NodeCloseHint), TxtCloseHint);
         }
@@ -764,7 +764,7 @@ namespace Lobby
             return time.ToString("HH:mm");
         }
 
-        private bool IsClubTab { get { return _tab == SocietiesWeekBossRankDefine.TabClub; } }
+        private bool IsClubTab { get { return _tab == SocietiesWeekBossRankDefine.TypeClub; } }
         private bool IsPreviousWeek { get { return _week == SocietiesWeekBossRankDefine.WeekPrevious; } }
 
         private long MyClubID { get { return _myInfo != null ? _myInfo.ClubID : 0; } }

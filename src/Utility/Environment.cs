@@ -48,8 +48,6 @@ namespace Utility
         AWS_PRD,
         Formal,
         Online,
-        Live,
-        // Members its callers also use.
-        TickCount
+        Live
     }
 }

@@ -194,6 +194,13 @@ namespace Utility
         public const int StandUp_Shield = 23;
         /// <summary>背後替換 24</summary>
         public const int Recover_SwitchShields = 24;
+        // Other names the callers use for the same types.
+        public const int AttackSingle = Attack;
+        public const int MaxHpHeal = Recover;
+        public const int ShieldSingle = Shield;
+        public const int PartyAtkBuff = Raise_Shield;
+        public const int FlightStandBuff = StandUp_Shield;
+        public const int FlightWaveBuff = Recover_SwitchShields;
     }
 
     public class SkillSpecialEffect
@@ -212,6 +219,7 @@ namespace Utility
         public const int Immune_BuffHit_RateEffect = 6;
         /// <summary>無敵表演 7</summary>
         public const int Invincibility_Display = 7;
+        public const int FullHealthStandConstantHit = 8;
     }
 
     public class SkillRarity
