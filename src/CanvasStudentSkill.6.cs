@@ -692,7 +692,7 @@ public partial class CanvasStudentSkill : BaseUIController,
             bool unlocked = false;
             if (hasGame)
             {
-                foreach (SkillData owned in skillObj.Datas)
+                foreach (SkillsInfo owned in skillObj.Datas)
                 {
                     if (owned != null && owned.ID == s.SKILL_ID) { level = owned.Level; unlocked = true; break; }
                 }
