@@ -325,7 +325,10 @@ namespace Utility {
         TransitionScene,
         TriggerLogOut,
         TriggerResetPage,
-        eLoadingProgressDone
+        eLoadingProgressDone,
+        // Members its callers also use.
+        ClubRaceGroupLeave,
+        Gallery
     }
 
     public enum LobbyCharacterEventType {
@@ -909,6 +912,10 @@ namespace Utility {
         public const int Trial = 156;
         public const int WeakenedPve = 157;
         public const int Zone = 158;
+        public const int ko = 159;
+        public const int olympic = 160;
+        public const int koFinish = 161;
+        public const int QualifyingGame = 162;
     }
 
     /// <summary>

@@ -12,6 +12,6 @@ namespace Utility
         public string ErrString = "";
         public bool IsOk;
         public string ChapterCharacterKey;
-        public List<GetItemInfo> Awards = new List<GetItemInfo>();
+        public List<ChapterCharacterAwardInfo> Awards = new List<ChapterCharacterAwardInfo>();
     }
 }

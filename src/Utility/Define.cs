@@ -626,7 +626,9 @@ namespace Utility
         WalletRefresh,
         // Members its callers also use.
         Coin,
-        CurrencyUpdated
+        CurrencyUpdated,
+        // Members its callers also use.
+        Token
     }
 
     /// <summary>
