@@ -76,7 +76,7 @@ namespace Login
                             // Both modes save the quick-login token and keep the code as ModeToken
                             // for a later sign-in.
                             config.Token = events.CbtLoginResponseData.QuicklyToken;
-                            config.LoginMode = (int)LoginMode.Cbt;
+                            config.LoginMode = ServerSchedule.LoginModeCbt;
                             config.ModeToken = this._code;
                         });
 

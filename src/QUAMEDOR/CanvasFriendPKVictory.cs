@@ -314,8 +314,7 @@ namespace QUAMEDOR
             Singleton<BaseCreate>.Inst.CloneFightLoading(() =>
             {
               FightMatchCharacterEvent.Trigger(
-                FightMatchCharacterEventType.OpenFightMatchCharacter,
-                mode: FightMatchCharacterMode.NormalMatch);
+                FightMatchCharacterEventType.OpenFightMatchCharacter);
             });
           });
         });

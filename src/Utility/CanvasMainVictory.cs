@@ -51,7 +51,7 @@ namespace Utility
 
         public void OnEventTrigger(LobbyEvent events)
         {
-            if (events.Type == Logic.UI.Lobby.LobbyEventType.OpenLobby)
+            if (events.Type == LobbyEventType.OpenLobby)
             {
                 HideCanvas();
             }
@@ -135,7 +135,7 @@ namespace Utility
             _resultFraction = resultFraction;
             _resultAward = resultAward;
             _btnBackLobby = Utilities.Select(RootTransformCache, transform, NodeBtnBackLobby);
-            Logic.UI.Common.CloseHintFlash.Attach(_btnBackLobby.transform.Find("txt_Black"));
+            CloseHintFlash.Attach(_btnBackLobby.transform.Find("txt_Black"));
             _btnAgain = Utilities.Select(RootTransformCache, transform, NodeBtnAgain);
             _btnResultData = Utilities.Select(RootTransformCache, transform, NodeBtnResultData);
             // These title nodes are optional; ApplyTitleLocalization skips any that are missing.
