@@ -9,7 +9,6 @@ using UnityEngine.UI;
 using Utility;
 using Utility.Localization;
 using Utility.Singleton;
-using Event = Utility.Event.Event;
 
 public partial class CanvasStudentSkill : BaseUIController,
     Utility.Event.IEventListener<StudentSkillEvent>,
@@ -693,7 +692,7 @@ public partial class CanvasStudentSkill : BaseUIController,
             bool unlocked = false;
             if (hasGame)
             {
-                foreach (SkillData owned in skillObj.Datas)
+                foreach (SkillsInfo owned in skillObj.Datas)
                 {
                     if (owned != null && owned.ID == s.SKILL_ID) { level = owned.Level; unlocked = true; break; }
                 }

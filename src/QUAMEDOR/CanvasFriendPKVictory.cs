@@ -314,8 +314,7 @@ namespace QUAMEDOR
             Singleton<BaseCreate>.Inst.CloneFightLoading(() =>
             {
               FightMatchCharacterEvent.Trigger(
-                FightMatchCharacterEventType.OpenFightMatchCharacter,
-                mode: FightMatchCharacterMode.NormalMatch);
+                FightMatchCharacterEventType.OpenFightMatchCharacter);
             });
           });
         });
@@ -374,7 +373,7 @@ namespace QUAMEDOR
     /// </summary>
     private void PlayResultSound()
     {
-      SoundEvent.Trigger(SoundEventType.PlayLoopSE, soundState: SoundStateType.Play, soundName: "result");
+      SoundEvent.Trigger(SoundEventType.PlayLoopSE, stateType: SoundStateType.Play, id: "result");
     }
 
     /// <summary>

@@ -107,6 +107,8 @@ namespace Utility {
         AddressablesService,
         HotFixService,
         LoadAndInstantiate,
+        // Members its callers also use.
+        ShowDefaultLanguageSelect
     }
 
     /// <summary>
@@ -190,7 +192,9 @@ namespace Utility {
         FinishStep2, ResultDetail, ResultFinish, OnTouch, OnInformation, OnBookFinish,
         OnOpenExchange, OnCloseExchange, ExchangeList, ExchangeUse, RebuildExchange,
         OnExchangeTarget, OnPrizeUpdate, OnExchangeSwitchMain, OnReconnect, SpinInfo,
-        SpinAgain, ResultReadyClose, OpenEtherWorkshop, OnPoolsUpdate, OnPoolInfoUpdate,OnCloseEtherWorkshop
+        SpinAgain, ResultReadyClose, OpenEtherWorkshop, OnPoolsUpdate, OnPoolInfoUpdate,OnCloseEtherWorkshop,
+        // Members its callers also use.
+        GachaUserSpin
     }
 
     /// <summary>
@@ -202,7 +206,11 @@ namespace Utility {
         ExchangeCharacterSelect, ExchangeSkill, ExchangeItem, ExchangeGold, DecompositionWarning, ReloadExchangeSkill, ReloadExchangeItem,
         ReloadExchangeGold, ReloadSkillList, Unwarning, OpenInfo, DecompositionSetCount, DecompositionConfirm
         , SkillDecompositionConfirm,DecompositionWarningConfirm, ShowSkillExchangeView, ShowGoldExchangeView, GoldExchangeConfirm
-        , RefreshSkillCurrency, ExchangeFail, RewardShowSkipped, ExchangeListFail
+        , RefreshSkillCurrency, ExchangeFail, RewardShowSkipped, ExchangeListFail,
+        // Members its callers also use.
+        DecompositionRequest,
+        DecompositionSkillUnSelect,
+        UpdateSelectEtherSkill
     }
 
 
@@ -224,7 +232,103 @@ namespace Utility {
         GetCharacterList, HideFirstReserve, GetCardGameList, LobbyMoveIn, LobbyMoveOut, ClickCharacterGoToList,
         ClickCharacterGoToInfo, ShowAnnouncement, ShowNowActivity, ShowMail, ShowSetting, ShowRankingList, ShowFriend,
         ShowLeague, ShowMission, DoLogOut, ShowTutorialPart2View, DefaultsVersion, ShowQA, SystemCondition,
-        TiroFinish, FirstReserveFinish, UpdateNickNameCost
+        TiroFinish, FirstReserveFinish, UpdateNickNameCost, HideCurrentUI, BACK, NormalLobby,
+        // Members its callers also use.
+        AllClosePopup,
+        BG_ANIMATION_CONTROL,
+        Back,
+        BackLogin,
+        BackToLobby,
+        BackToMainPage,
+        BaseCreateHide,
+        BeginChangeScene,
+        CanvasDisable,
+        CanvasHide,
+        CharacterPanel,
+        ClearLobbyBlackboards,
+        ClickReturn,
+        ClickStartFightButton,
+        Close,
+        CloseAll,
+        CloseAllCanvas,
+        CloseAllLobbyChirld,
+        CloseCanvas,
+        CloseCanvasSocietiesVictory,
+        CloseCurrUI,
+        CloseCurrentWindow,
+        CloseDetailStatus,
+        CloseHallInterface,
+        CloseHomeBuildingCharacter,
+        CloseLobbyAllScene,
+        CloseLobbyEvent,
+        CloseMainWindow,
+        CloseSelectMenu,
+        CloseTool,
+        CloseUI,
+        DataInitialized,
+        DestroyLobby,
+        Disconnect,
+        DoLogin,
+        EnterLobby,
+        EnterScene,
+        EnterStart,
+        EscapeButtonPress,
+        FadeOut,
+        GameEnter,
+        GoToHome,
+        GoToLobby,
+        GoToLogin,
+        Hide,
+        HideAllCanvas,
+        HideAllPanel,
+        HideAllWindowReturnLobby,
+        HideButtonTip,
+        HideCanvas,
+        HideCanvasAndMenu,
+        HideOther,
+        IconChanged,
+        Init,
+        Initial,
+        InitializeStarted,
+        LeaveGamePlayEvent,
+        LobbyIdleStart,
+        LobbyOpen,
+        LobbyStatusReset,
+        Lobby_HideInitUI,
+        LogoutComplete,
+        MaskClick,
+        OnBackLobby,
+        OnEnterLobby,
+        OnHide,
+        OnLobbyEnter,
+        OnQuit,
+        OnUpdate,
+        OpenCallback,
+        OpenGift,
+        OpenLobby,
+        OpenMainMenu,
+        QuitCanvas,
+        RemoveCanvasInLobby,
+        Removed,
+        ResetToDefault,
+        ResetUI,
+        ReturnMainView,
+        STARTMATCH,
+        SelectTab,
+        SelectType,
+        ShowCanvas,
+        StartLocal,
+        SwitchFun,
+        SwitchLobbyPanel,
+        SwitchToHome,
+        Three,
+        TransitionScene,
+        TriggerLogOut,
+        TriggerResetPage,
+        eLoadingProgressDone,
+        // Members its callers also use.
+        ClubRaceGroupLeave,
+        Gallery
     }
 
     public enum LobbyCharacterEventType {
@@ -232,12 +336,18 @@ namespace Utility {
         ReloadSkillList, SetCharacterSkin, CloseCharacterInfo, BackCharacterInfo, BackCharacterList, SetCharacterMode,
         ReloadCharacterSkin, CharacterLevelUp, PlayCharacterLevelUpStart, PlayCharacterLevelUpFinish, UpdateCharacterList, SkillLevelUp,
          SkinMoveMidder, SkinMoveDefual, CloseFullBody, SkinMoveOut, CloseSetSkinBlock, FightDeploy, FightDeployFinish,
-        SkillInfoBuffTipMessage, OpenSelectCharacterList, SelectCharacterForMatch, DeleteCharactersForMatch, PlaySkinPreviewAction, ReloadAppearance
+        SkillInfoBuffTipMessage, OpenSelectCharacterList, SelectCharacterForMatch, DeleteCharactersForMatch, PlaySkinPreviewAction, ReloadAppearance,
+        // Members its callers also use.
+        CloneSkillInfo,
+        RefreshCharacterList,
+        ResetCharacterList
     }
 
     /// <summary> 角色升級事件 </summary>
     public enum CharacterLevelUpEventType {
-        CheckCharacterLevelUpAnimation, SetCharacterLevelUpData
+        CheckCharacterLevelUpAnimation, SetCharacterLevelUpData,
+        // Members its callers also use.
+        CheckCharacterLevelUp
     }
 
     /// <summary>
@@ -258,7 +368,11 @@ namespace Utility {
         DailTopic, BranchType, Special, StudentProgress, Mail, Setting,
         Friend, Discuss, League, Announcement, OverallRanking, BattlePass, FightSetting,
         Plot, PlotDetail, MainStory, FocusMainStory, MainStoryChapter, QualifyingFightMatch, QualifyingFightMatch_CharacterSelect, FriendFightMatch,
-        Achievement, AccountUpLv, Tiro, BeginnerGift, GetCharacter, MatchFight, MatchFight_CharacterSelect, ClubRaceGroupFightMatch
+        Achievement, AccountUpLv, Tiro, BeginnerGift, GetCharacter, MatchFight, MatchFight_CharacterSelect, ClubRaceGroupFightMatch,
+        // Members its callers also use.
+        Career,
+        Mall,
+        Society
     }
 
     /// <summary>
@@ -327,12 +441,18 @@ namespace Utility {
         OnMatchOutEffect, OnGameLoadFinish, OnFightMatchAgain, OnShowTransition,
         OnSelectGroupIndex, ScreenLoadingFinish, RecordStart, LoadingFail, HideLoading,
         PlayTransition, OnShowTutorialTransition, UpdateData, ShowQuitTransition,
-        FinishQuitTransition, SetQuitProgress
+        FinishQuitTransition, SetQuitProgress,
+        // Members its callers also use.
+        CloseCanvasQualifyingFightMatch,
+        None,
+        Setting
     }
 
     /// <summary> 戰鬥提示事件 </summary>
     public enum FightTipEventType {
-        Reset
+        Reset,
+        // Members its callers also use.
+        Close
     }
 
     /// <summary>
@@ -347,6 +467,8 @@ namespace Utility {
         MainStory = 1,
         FirstReserve = 2,
         Activities7DayEvent = 3,
+        // Members its callers also use.
+        NotSource
     }
 
     public enum GetCharacterEventType {
@@ -396,21 +518,29 @@ namespace Utility {
         /// </summary>
         HideCanvas, ShowReadyCanvas, OnMatchCancel, SetGroupMatchInfo,
         StartGroupMatchCountdown, OnReady, StartTableAnimation, SetRobot,
-        MatchCancelRejected, ReadyRejected
+        MatchCancelRejected, ReadyRejected,
+        // Members its callers also use.
+        Cancel,
+        CancelFail
     }
 
     /// <summary>
     /// 特效圖層
     /// </summary>
     public enum EffectLayerEventType {
-        HideCardLayer, ShowCardLayer, HideCasting, ShowCasting, HideWaitSkill, ShowWaitSkill
+        HideCardLayer, ShowCardLayer, HideCasting, ShowCasting, HideWaitSkill, ShowWaitSkill,
+        // Members its callers also use.
+        MaskOpponentRowCards,
+        MaskOpponentWholeBoardCards
     }
 
     /// <summary>
     /// 獎勵事件
     /// </summary>
     public enum AwardEventType {
-        SetAwardsData, PlayAward, Closed, RecordReadAck
+        SetAwardsData, PlayAward, Closed, RecordReadAck,
+        // Members its callers also use.
+        CreateAward
     }
 
     /// <summary>
@@ -449,7 +579,9 @@ namespace Utility {
         /// Back and Warp are 1 and 2 here but 5 and 6 in DiceMapCellType. Convert between the two
         /// by name, not by number.
         /// </summary>
-        Walk, Back, Warp
+        Walk, Back, Warp,
+        // Members its callers also use.
+        Forward
     }
 
     /// <summary> 骰子地圖結算原因 </summary>
@@ -460,6 +592,9 @@ namespace Utility {
         Unknown = -1,
         Gained = 0,
         DailyLimit = 1,
+        // Members its callers also use.
+        Battle,
+        TodayFull
     }
 
     /// <summary>清空返回圖層事件類型</summary>
@@ -476,7 +611,11 @@ namespace Utility {
         CloseMissionGetItem, CloseMailGetItem, CloseGamePass, CloseGamePassReward, CloseGamePassInstructions,
         CloseAchievement, CloseCustomerService, CloseFAQ, ClosePrivacyPolicy, CloseTermsOfService,
         CloseAccountManage, CloseBindAccount, CloseDeleteAccount, CloseDeleteAccountTip, CloseAccountUpLv, ClosePlot, ClosePlotDetail, CloseMainStory,
-        CloseOverallRanking
+        CloseOverallRanking,
+        // Members its callers also use.
+        Back,
+        BackAction,
+        BackFromDeck
     }
 
     /// <summary>
@@ -625,13 +764,18 @@ namespace Utility {
         /// <summary>
         /// Valid is 0, so a result that was never assigned reads as Valid.
         /// </summary>
-        Valid, InvalidLength, InvalidChar, AllNumbers, SensitiveWord
+        Valid, InvalidLength, InvalidChar, AllNumbers, SensitiveWord,
+        // Members its callers also use.
+        Success
     }
 
     /// <summary> 快速提示事件 </summary>
     public enum FastTipEventType {
         Tip,
         CreateFastTip,
+        // Members its callers also use.
+        PassEXP,
+        SetExp
     }
 
     /// <summary> 每日任務進度顯示分類事件 </summary>
@@ -693,12 +837,85 @@ namespace Utility {
     /// <summary>
     /// 卡牌對局事件
     /// </summary>
-    public enum CardGameType {
-        /// <summary>
-        /// Inside EventTriggerType the field named CardGameType hides this enum's name, so code
-        /// there must qualify it.
-        /// </summary>
-        GameTypePoint, GameTypeRank
+    public static class CardGameType {
+        public const int GameTypePoint = 0;
+        public const int GameTypeRank = 1;
+        // Card game type codes (CacheData.GetCardGameType) the callers compare with: 0 normal, 1 season rank, 2 qualifying,
+        // 4 story PvE, 41 story plot, 5 ranked, 6 club daily boss, 7 club week boss, 8 club race group, 9 monster test.
+        public const int Normal = 0;
+        public const int Rank = 1;
+        public const int QualifyingRound = 2;
+        public const int Pve = 4;
+        public const int PveSingle = 41;
+        public const int Ranked = 5;
+        public const int ClubDailyBoss = 6;
+        public const int WeekBoss = 7;
+        public const int ClubRaceGroupRound = 8;
+        public const int Monster = 9;
+        // Other modes the callers name, each its own code.
+        public const int AcceptBossChallenge = 100;
+        public const int Archery = 101;
+        public const int ArenaFight = 102;
+        public const int AutoChess = 103;
+        public const int BaseballComic = 104;
+        public const int BeginnerGroup = 105;
+        public const int Blackjack = 106;
+        public const int Board = 107;
+        public const int Boss = 108;
+        public const int CRG = 109;
+        public const int CasualPVE = 110;
+        public const int ClubDailyBossSingle = 111;
+        public const int ClubRaceGroup = 112;
+        public const int ConsumeRound = 113;
+        public const int DouNiu = 114;
+        public const int Eazy = 115;
+        public const int EazyGanK = 116;
+        public const int EveryShape = 117;
+        public const int ExTigerDragon = 118;
+        public const int Export = 119;
+        public const int FriendFight = 120;
+        public const int FriendPK = 121;
+        public const int FriendRank = 122;
+        public const int FriendRoomFight = 123;
+        public const int Gaming_Version_OLD_Tutorial = 124;
+        public const int Gold = 125;
+        public const int KillBoss = 126;
+        public const int L4D = 127;
+        public const int Match = 128;
+        public const int Mcrps = 129;
+        public const int Mix = 130;
+        public const int NULL = 131;
+        public const int NeverForget = 132;
+        public const int None = 133;
+        public const int NormalFight = 134;
+        public const int NormalGame = 135;
+        public const int OuterPacketRain = 136;
+        public const int PVE = 137;
+        public const int Plot1P = 138;
+        public const int Plot2P = 139;
+        public const int QuickRankedGroup = 140;
+        public const int RandomFight = 141;
+        public const int RankFight = 142;
+        public const int RankedGame = 143;
+        public const int RankedGroup = 144;
+        public const int Ranking = 145;
+        public const int Rookies = 146;
+        public const int Ror = 147;
+        public const int SOS = 148;
+        public const int Single = 149;
+        public const int SocietiesFight = 150;
+        public const int SpecialTraining = 151;
+        public const int Standard = 152;
+        public const int SuperVS = 153;
+        public const int Texas = 154;
+        public const int TigerDragon = 155;
+        public const int Trial = 156;
+        public const int WeakenedPve = 157;
+        public const int Zone = 158;
+        public const int ko = 159;
+        public const int olympic = 160;
+        public const int koFinish = 161;
+        public const int QualifyingGame = 162;
     }
 
     /// <summary>
@@ -720,7 +937,16 @@ namespace Utility {
         ClearAll, RemoveReleaseID, Poison, Burning, UltimateCheck, UltimateEnd, PowerfulStrike, NormalStrike,
         BreakShield, PowerBuffStrike,NormalBuffStrike, HitShield,CharacterGameIn, CloneBuff, RemoveBuff,
         UpdateBuffStacked, SkillFinish,CastSkillRankSpine, CastSkillRankAudio, BuffLoadFinish, ResultClearAll,
-        ClearBuffEffect
+        ClearBuffEffect,
+        // Members its callers also use.
+        CastSkillRankFx,
+        CastingSkill,
+        ProgresStart,
+        RemoveSkill,
+        SkillHit,
+        StackBuff,
+        UltimateBack,
+        UpdateBuff
     }
 
     /// <summary>
@@ -737,7 +963,10 @@ namespace Utility {
     /// 連擊事件
     /// </summary>
     public enum ComboEventType {
-        SelectCombo, ResetCombo
+        SelectCombo, ResetCombo,
+        // Members its callers also use.
+        ComboSuccess,
+        ComboUpdate
     }
 
     /// <summary>
@@ -802,13 +1031,6 @@ namespace Utility {
     }
 
     /// <summary>
-    /// 公告列表
-    /// </summary>
-    public enum AnnouncementEventType {
-        ShowAnnouncement, UpdateAnnouncement, OpenCustomerService
-    }
-
-    /// <summary>
     /// 設定事件
     /// </summary>
 
@@ -834,13 +1056,6 @@ namespace Utility {
     }
 
     /// <summary>
-    /// 帳號升級
-    /// </summary>
-    public enum AccountUpLvEventType {
-        ShowAccountUpLv, SetAccountLevel, UpLv
-    }
-
-    /// <summary>
     /// 帳号等级变化类型
     /// </summary>
     public enum LevelChangeType {
@@ -850,26 +1065,6 @@ namespace Utility {
         None,
         Upgrade,
         Downgrade
-    }
-
-    /// <summary>
-    /// 玩家資訊
-    /// </summary>
-    public enum UserProfileEventType {
-        /// <summary>
-        /// UpdateNickName is 4 here but 14 in LobbyEventType. ChoseIcon is 3 here but 2 in
-        /// FriendListEventType.
-        /// </summary>
-        ShowUserProfile, HideUserProfile, UpdateUserProfile, ChoseIcon, UpdateNickName,
-        ClearNickName, ChoseIconSet, UpdateBackGround, ShowUserProfileIconSet,
-        ShowUserProfileEditorName, UpdateCharaterInfo, UpdateCharaterSwitch
-    }
-
-    /// <summary>
-    /// 戰績列表
-    /// </summary>
-    public enum BattleRecordEventType {
-        ShowBattleRecord, ClickBattleRecord, UpdateBattleRecordTab, OpenCharacterStatistics
     }
 
     /// <summary>
@@ -905,6 +1100,8 @@ namespace Utility {
     /// </summary>
     public enum FirstReserveEventType {
         OnShowFirstReserve,
+        // Members its callers also use.
+        OpenFirstReserve
     }
 
     /// <summary>
@@ -946,13 +1143,6 @@ namespace Utility {
     }
 
     /// <summary>
-    /// 好友列表
-    /// </summary>
-    public enum FriendListEventType {
-        OpenFriendList, HideFriendList, ChoseIcon
-    }
-
-    /// <summary>
     /// 排行榜列表
     /// </summary>
     public enum RankingEventType {
@@ -973,22 +1163,6 @@ namespace Utility {
     public enum FightSettingEventType {
         OpenFightSetting, HideFightSetting, FightMatch, ShowQualifyingFightMatch, QualifyingFightMatch,
         ShowFriendFightMatch
-    }
-
-    /// <summary>
-    /// 成就
-    /// </summary>
-    public enum AchievementEventType {
-        ShowAchievement, UpdateCategory,
-        StickerCorrectFrontThoroughness, StickerCorrectBackThoroughness, StickerIncorrectFrontThoroughness,
-        StickerIncorrectBackThoroughness, StickerCorrectTransmission, StickerIncorrectrTransmission, StickerCorrectRecall,
-        AgilityCorrectFrontThoroughness, AgilityCorrectBackThoroughness, AgilityIncorrectFrontThoroughness,
-        AgilityIncorrectBackThoroughness, AgilityCorrectTransmission, AgilityIncorrectTransmission,
-        AgilityCorrectRecall, CoreCorrectFrontThoroughness, CoreCorrectBackThoroughness, CoreIncorrectFrontThoroughness,
-        CoreIncorrectBackThoroughness, CoreCorrectTransmission, CoreIncorrectTransmission, CoreCorrectRecall,
-        AuctionCorrectFrontThoroughness, AuctionPassive, SterilizeCorrect, StiffCorrectRecall,
-        OpenSkinSticker, OpenTaskSticker, OpenSkinStickerDetail, OpenTaskStickerDetail,OpenGetItem,
-        FightGroupResult
     }
 
     /// <summary>
@@ -1317,14 +1491,5 @@ namespace Utility {
         Early, // 太早
         Dud, // 哑弹（没完全爆开）
         Dropped, // 未资格（未接住，掉落）
-    }
-
-    /// <summary> 骰子地圖事件 </summary>
-    public static partial class EventTriggerType {
-        /// <summary>骰子地圖—聚光灯创建（Game→Lobby）</summary>
-        public static SpotLightCreateEvent DiceMapTutorialSpotLightCreate = new SpotLightCreateEvent();
-
-        /// <summary>骰子地圖—规则说明显示/隱藏（Game→Lobby）</summary>
-        public static BaseEvent<GameEventBoid> DiceMapTutorialRule = new BaseEvent<GameEventBoid>();
     }
 }

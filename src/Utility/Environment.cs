@@ -48,6 +48,6 @@ namespace Utility
         AWS_PRD,
         Formal,
         Online,
-        Live,
+        Live
     }
 }
