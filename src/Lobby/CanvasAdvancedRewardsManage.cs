@@ -156,7 +156,7 @@ namespace Lobby
 
         public void OnEventTrigger(BattlePassEvent events)
         {
-            if (events.Type == BattlePassType.PassticketInfo && events.BattlePassInfo != null)
+            if (events.Type == BattlePassType.SetBattlePassInfo && events.BattlePassInfo != null)
             {
                 _battlePassInfo = events.BattlePassInfo;
             }

@@ -1485,7 +1485,7 @@ namespace Lobby
         {
             // Search results show only while the applying view is active. Otherwise detail results
             // are ignored here.
-            if (events.Type == FriendDetailEventType.ShowUserInfo && _applyingView.gameObject.activeSelf)
+            if (events.Type == FriendDetailEventType.SetFriendDetailInfo && _applyingView.gameObject.activeSelf)
             {
                 FriendInfo friendInfo = new FriendInfo
                 {

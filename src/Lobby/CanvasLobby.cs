@@ -440,7 +440,7 @@ namespace Lobby
                             _bottomView.localPosition = new Vector3(0f, BottomViewShownY, 0f);
                         }
                     }
-                    else if (CacheData.Inst.QuitRoomType != QuitRoomType.None)//離開牌局
+                    else if (CacheData.Inst.QuitRoomType != QuitRoomType.Null)//離開牌局
                     {
                         // Leaving a card room resets the lobby first. Kick and Dissolve then hide
                         // the lobby layouts and open the equipped character; Recruit reopens the

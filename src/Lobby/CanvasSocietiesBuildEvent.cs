@@ -14,6 +14,7 @@ namespace Lobby
         SetPlanUpLv,
         SetPlanRecord,
         UpLvFailed,
+        UpLvSucceeded,
     }
 
     /// <summary>技能稀有度</summary>
@@ -26,6 +27,7 @@ namespace Lobby
         R = 1,
         SR = 2,
         SSR = 3,
+        None = 0,
     }
 
     /// <summary>欄位格狀態</summary>

@@ -173,5 +173,7 @@ namespace Lobby
         Cadre,
         ViceLeader,
         Leader,
+        None = -1,
+        Unknown = -1,
     }
 }

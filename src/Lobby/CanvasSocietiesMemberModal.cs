@@ -169,7 +169,7 @@ namespace Lobby
         // 主視圖切走時一併關閉
         public void OnEventTrigger(LobbyEvent events)
         {
-            if (events.Type == LobbyEvent.EventType.Gallery)
+            if (events.Type == LobbyEventType.Gallery)
             {
                 HideCanvas();
             }

@@ -908,7 +908,7 @@ namespace Lobby
             // The dialog is awaited, so the canvas may have closed and the state may have changed
             // meanwhile; every guard is checked again before sending.
             if (!confirmed || !IsShow) return;
-            if (_info == null || !_info.CanManage || _info.SignupState != SocietiesRaceGroupSignupState.NotRegistered
+            if (_info == null || !_info.CanManage || _info.SignupState != SocietiesRaceGroupSignupState.Unregistered
                 || SocietiesRaceGroupDefine.IsNextSeasonSigned(_info)) return;
             if (IsSignupInFlight) return;
             // Stamped before the send so a second confirmation cannot slip through while the reply

@@ -742,7 +742,7 @@ namespace Lobby
 
         private void ApplyRowStyle(Transform tr, SocietiesRewardPreviewRow data)
         {
-            bool rankRow = data.Style == SocietiesRewardPreviewRowStyle.Rank || data.Style == SocietiesRewardPreviewRowStyle.Range;
+            bool rankRow = data.Style == SocietiesRewardPreviewRowStyle.Medal || data.Style == SocietiesRewardPreviewRowStyle.Range;
             int order = rankRow ? data.Rank : GradeOrder(data);
             // A player row always uses the mine background. Otherwise order 1 and 2 use the first
             // two sprites, and every other order, including 0, uses the normal one. A missing
@@ -761,7 +761,7 @@ namespace Lobby
                 le.preferredHeight = rankRow ? _rankRowHeight : _evalRowHeight;
 
             // 名次在勳章圖範圍內 → 顯示勳章，否則顯示區間標籤
-            bool badged = data.Style == SocietiesRewardPreviewRowStyle.Rank && _medalSprites != null
+            bool badged = data.Style == SocietiesRewardPreviewRowStyle.Medal && _medalSprites != null
                 && data.Rank >= 1 && data.Rank <= _medalSprites.Length;
             Transform medal = tr.Find(NodeMedal);
             if (medal != null)

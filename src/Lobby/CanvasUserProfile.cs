@@ -128,7 +128,7 @@ namespace Lobby
 
         public void OnEventTrigger(ScoreRankStatisticsEvent events)
         {
-            if (events.Type == ScoreRankStatisticsEventType.SetInformation)
+            if (events.Type == ScoreRankStatisticsEventType.SetStatistics)
             {
                 SetSelfModeStatistics(events.Info);
             }

@@ -191,12 +191,12 @@ namespace Lobby
 
             ClientSend.Inst.GetCollectList(new System.Collections.Generic.List<string> { CollectTypeCharacterItemExp }, "");
 
-            ClientSend.Inst.GetCharacterList(context: ContextStartCharacter);
-            ClientSend.Inst.GetCharacterSkin(context: ContextStartCharacter);
-            ClientSend.Inst.GetCharacterCard(context: ContextStartCharacter);
+            ClientSend.Inst.GetCharacterList(key: ContextStartCharacter);
+            ClientSend.Inst.GetCharacterSkin(key: ContextStartCharacter);
+            ClientSend.Inst.GetCharacterCard(key: ContextStartCharacter);
 
-            ClientSend.Inst.IconList(context: ContextStartCharacter);
-            ClientSend.Inst.EmojiList(context: ContextStartCharacter);
+            ClientSend.Inst.IconList(key: ContextStartCharacter);
+            ClientSend.Inst.EmojiList(key: ContextStartCharacter);
             ClientSend.Inst.AnnouncementList();
             ClientSend.Inst.MissionCollectList();
             ClientSend.Inst.PassticketInfo("RedPoint");
@@ -236,7 +236,7 @@ namespace Lobby
             // Coming back from Ranking or Friend keeps that screen. Every other case goes to the
             // lobby.
             if (CacheData.Inst.GetBeforeGameState() != (int)NowPosition.Ranking &&
-                CacheData.Inst.GetBeforeGameState() != (int)NowPosition.Friend)
+                CacheData.Inst.GetBeforeGameState() != (int)NowPosition.FriendList)
             {
                 CacheData.Inst.SetNowPosition(NowPosition.Lobby);
                 LobbyEvent.Trigger(LobbyEventType.GoTo, LobbyTarget.Lobby);
@@ -264,7 +264,7 @@ namespace Lobby
         {
             // Prize types are chosen for the current server time in milliseconds.
             long serverMs = SeasonTime.NowMs();
-            int[] selectedTypes = PrizeTable.Inst.GetSelfPrizeTypes(serverMs);
+            var selectedTypes = PrizeTable.Inst.GetSelfPrizeTypes(serverMs);
             ClientSend.Inst.SelfPrizeType(selectedTypes);
         }
     }

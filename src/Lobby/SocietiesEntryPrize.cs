@@ -268,7 +268,7 @@ namespace Lobby {
             // no extra End.
             if (!on && !_masked) return;
             _masked = on;
-            WaitingEvent.Trigger(on ? WaitingEventType.Start : WaitingEventType.End, false);
+            WaitingEvent.Trigger(on ? WaitingEventType.StartWaiting : WaitingEventType.EndWaiting, false);
         }
 
         private static void Subscribe() {

@@ -101,8 +101,8 @@ namespace Lobby
 		/// These comparisons depend on the declared order of SocietiesRole. Reordering the enum
 		/// changes permissions.
 		/// </summary>
-		public bool CanEdit { get { return MyRole >= SocietiesRole.Viceroy; } }
-		public bool CanReview { get { return MyRole >= SocietiesRole.Elder; } }
+		public bool CanEdit { get { return MyRole >= SocietiesRole.ViceLeader; } }
+		public bool CanReview { get { return MyRole >= SocietiesRole.Cadre; } }
 		public string ThresholdLabel { get { return SocietiesDefine.ThresholdLabel(ScoreThreshold); } }
 
 	}

@@ -64,5 +64,17 @@ namespace Lobby
 
         // 交易所新交易
         ExchangeCreate = 20,
+
+        ExchangeApply = 21,
+
+        ExchangeApplyResult = 22,
+
+        ExchangeInviteResult = 23,
+
+        BossRewardClaimed = 24,
+
+        ActivityStart = 25,
+
+        ActivityEnd = 26,
     }
 }

@@ -81,6 +81,8 @@ namespace QUAMEDOR
         RoleUp,
         SkillUp,
         Recruit,
+        Kick,
+        Dissolve,
     }
 
     /// <summary>技能中斷原因</summary>

@@ -219,6 +219,11 @@ namespace Utility {
     /// </summary>
     public enum LobbyEventType {
         KickOut, GoTo, OpenStore, OpenMainStory, HideLobbyBottom, ShowLobbyBottom, OpenCharaterInfo,
+        BG_ANIMATION_CONTROL, BackToMainPage, CanvasHide, ClickReturn, CloseAll, CloseAllCanvas, CloseAllLobbyChirld, CloseCurrUI,
+        CloseCurrentWindow, CloseDetailStatus, CloseMainWindow, CloseSelectMenu, CloseTool, CloseUI, DataInitialized, Disconnect,
+        EscapeButtonPress, Gallery, GoToHome, GoToLobby, HideAllCanvas, HideAllWindowReturnLobby, HideButtonTip, HideCanvas, HideCanvasAndMenu,
+        IconChanged, Init, InitializeStarted, LogoutComplete, MaskClick, OnUpdate, OpenGift, OpenMainMenu, QuitCanvas,
+        RemoveCanvasInLobby, Removed, ResetUI, ReturnMainView, ShowCanvas, StartLocal, SwitchLobbyPanel, TransitionScene,
         OpenCharaterInfoToTry, OpenCharaterInfoToSkin, LobbyOpenCharaterInfo, SpinRecord, ShowLobby,
         HideLobby, UpdateIcon, UpdateNickName, DeleteAccountTip, OnCloseSetFavoriteCharacter,
         GetCharacterList, HideFirstReserve, GetCardGameList, LobbyMoveIn, LobbyMoveOut, ClickCharacterGoToList,
@@ -258,7 +263,8 @@ namespace Utility {
         DailTopic, BranchType, Special, StudentProgress, Mail, Setting,
         Friend, Discuss, League, Announcement, OverallRanking, BattlePass, FightSetting,
         Plot, PlotDetail, MainStory, FocusMainStory, MainStoryChapter, QualifyingFightMatch, QualifyingFightMatch_CharacterSelect, FriendFightMatch,
-        Achievement, AccountUpLv, Tiro, BeginnerGift, GetCharacter, MatchFight, MatchFight_CharacterSelect, ClubRaceGroupFightMatch
+        Achievement, AccountUpLv, Tiro, BeginnerGift, GetCharacter, MatchFight, MatchFight_CharacterSelect, ClubRaceGroupFightMatch,
+        Society
     }
 
     /// <summary>

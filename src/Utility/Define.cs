@@ -539,7 +539,12 @@ namespace Utility
         EndTmpShield,
         ResetTmpShield,
         HideUI,
-        ShowUI
+        ShowUI,
+        BindFacebookSuccess,
+        BindGoogleSuccess,
+        BindAppleSuccess,
+        BindAccountSuccess,
+        BindDiscordSuccess
     }
 
     public enum WaitingEventType

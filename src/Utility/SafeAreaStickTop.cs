@@ -21,6 +21,8 @@ namespace Utility
             Recenter,
 
             DesignTop,
+
+            TopFixed,
         }
 
         [Tooltip("Lift＝整塊上移；Counter＝反向抵銷父層抬升；TopEdgeOnly＝只抬上緣、下緣不動（需上下撐開錨點）；Recenter＝置中彈窗抬回畫布中心；DesignTop＝只抬回框被缺口壓縮的一半，與置中節點維持設計距離")]
