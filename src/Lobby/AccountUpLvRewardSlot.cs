@@ -172,12 +172,9 @@ namespace Lobby
                 ? _setting.ITEM_NAME
                 : ItemTable.Inst.FindDataByType(_setting.PRIZE_TYPE, _setting.TARGET_ID)?.ITEM_NAME;
             BaseCreate.Inst.ShowItemInfo(
-                prizeState: 0,
+                prizeID: 0,
                 itemName: itemName,
-                reloadCount: null, reload: null, use: null,
-                refreshGambling: false,
-                topPanelButtonState: ItemInfoButtonState.None,
-                ignoreNextLevelStatus: false);
+                buttonState: ItemInfoButtonState.None);
         }
     }
 }

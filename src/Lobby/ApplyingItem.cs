@@ -161,7 +161,7 @@ namespace Lobby
 			}
 			else
 			{
-				Singleton<ClientSend>.Inst.FriendConfirmed(_friendInfo.Account, isAgree: false);
+				Singleton<ClientSend>.Inst.FriendConfirmed(_friendInfo.Account, state: false);
 			}
 		}
 

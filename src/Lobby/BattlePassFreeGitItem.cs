@@ -126,7 +126,7 @@ namespace Lobby
                 _imgLevelIcon.color = _colorShow;
                 BattlePassItem.ApplyPassIcon(
                     _imgLevelIcon,
-                    spriteLevelIcon:    _spriteLevelIcon,
+                    passIcon:           _spriteLevelIcon,
                     itemClass:          _battlePassAwardItemInfo?.ItemClass,
                     prizeInfo:          _battlePassAwardItemInfo?.PrizeInfo
                 );

@@ -185,7 +185,7 @@ namespace Lobby
             // This class's own GoTo handler hides the canvas and clears
             // _showCanvasOnNextProgressInfo. Keep this trigger ahead of base.ShowCanvas so the
             // panel is reopened after any such hide.
-            LobbyEvent.Trigger(LobbyEventType.GoTo, LobbyTarget.Achievement, unlockPanel: true);
+            LobbyEvent.Trigger(LobbyEventType.GoTo, LobbyTarget.Achievement);
             Singleton<CacheData>.Inst.SetNowPosition(NowPosition.Achievement);
             txt_achievementTitle.text = TxtAchievementTitle;
             txt_achievementTitle.fontSize = LocalizationMGR.IsCjkLocale ? TitleFontSizeCjk : TitleFontSizeEn;
@@ -570,7 +570,7 @@ namespace Lobby
         #region External Functions
         private void CloseView()
         {
-            LobbyEvent.Trigger(LobbyEventType.GoTo, LobbyTarget.Lobby, unlockPanel: true);
+            LobbyEvent.Trigger(LobbyEventType.GoTo, LobbyTarget.Lobby);
             Singleton<CacheData>.Inst.SetNowPosition(NowPosition.Lobby);
             HideCanvas();
         }

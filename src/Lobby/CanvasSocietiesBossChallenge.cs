@@ -191,7 +191,7 @@ namespace Lobby
             _bossSpine.Bind(
                 Select("spine_ChallengeBoss")?.GetComponent<SkeletonGraphic>(),
                 Select("rect_ChallengeBossSpine")?.GetComponent<RectTransform>(),
-                artRect: null, backgroundClip: null);
+                ceilings: null, floors: null);
             _txtBossName = SelectText("txt_ChallengeBossName");
             // Records the position authored in the scene before any mode switch moves the name.
             // The daily card overwrites the position with DailyNamePos, and the week card restores
@@ -520,7 +520,7 @@ namespace Lobby
 
             // 底圖與王本體 spine 載入後同步底圖顯示
             _bossArt.Apply(tier != null ? tier.ArtKey : null, _ => SyncArtVisible());
-            _bossSpine.Apply(tier?.IdleSpineKey, loop: true, _ => SyncArtVisible());
+            _bossSpine.Apply(tier?.IdleSpineKey, _ => SyncArtVisible());
         }
 
         /// 王本體 spine 顯示中就關掉底圖

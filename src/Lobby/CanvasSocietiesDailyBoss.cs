@@ -822,7 +822,7 @@ namespace Lobby
         // 第一隻未派遣的角色
         private long FirstOwnedCharacterID()
         {
-            List<SocietiesDispatchCharacter> owned = SocietiesDispatchDefine.BuildOwnedCharacters();
+            List<SocietiesDispatchCharacter> owned = SocietiesDispatchDefine.BuildOwnedCharacters(0);
             for (int i = 0; i < owned.Count; i++)
             {
                 if (!owned[i].Dispatched)

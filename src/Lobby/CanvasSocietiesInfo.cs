@@ -650,8 +650,8 @@ namespace Lobby
         /// </summary>
         private void PrewarmBossCanvas()
         {
-            LobbyCreate.Inst.CloneSocietiesDailyBoss();
-            LobbyCreate.Inst.CloneSocietiesWeekBoss();
+            LobbyCreate.Inst.CloneSocietiesDailyBoss(null);
+            LobbyCreate.Inst.CloneSocietiesWeekBoss(null);
         }
 
         private void ShowView()

@@ -287,7 +287,7 @@ public class CanvasSocietiesRaceGroupTrackDetail
 		} );
 
 		string qualText = SocietiesRaceGroupDefine.MemberQualSummary.Format( qualified, threshold );
-		UnityEngine.UI.Text note = Kit.AddBlock( string.Empty, qualText, SocietiesRaceGroupUiKit.TintMine );
+		GameObject note = Kit.AddBlock( string.Empty, qualText, SocietiesRaceGroupUiKit.TintMine );
 		SocietiesRaceGroupUiKit.SetText( note, "t_BlockBody", qualText, SocietiesRaceGroupUiKit.ColorDark );
 
 		string selfAccount = Singleton<CacheData>.Inst?.SelfInfo?.Account;
@@ -478,7 +478,7 @@ public class CanvasSocietiesRaceGroupTrackDetail
 		bool ok = validRuns >= threshold;
 		string note = ok ? SocietiesRaceGroupSeasonDefine.RoundQualified.Format( validRuns )
 						 : SocietiesRaceGroupSeasonDefine.RoundNotQualified.Format( validRuns, threshold );
-		UnityEngine.UI.Text qualNote = Kit.AddBlock( string.Empty, note, ok ? SocietiesRaceGroupUiKit.TintMine : TintNotQualified );
+		GameObject qualNote = Kit.AddBlock( string.Empty, note, ok ? SocietiesRaceGroupUiKit.TintMine : TintNotQualified );
 		SocietiesRaceGroupUiKit.SetText( qualNote, "t_BlockBody", note, ok ? SocietiesRaceGroupUiKit.ColorGood : SocietiesRaceGroupUiKit.ColorWarn );
 
 		for ( int i = 0 ; i < thresholds.Length ; i++ )

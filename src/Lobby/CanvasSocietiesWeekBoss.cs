@@ -44,7 +44,7 @@ namespace Lobby
         private readonly List<GameObject> _tabDots = new List<GameObject>();
         private readonly SocietiesBossArt _bossArt = new SocietiesBossArt();
         private readonly SocietiesBossSpine _bossSpine = new SocietiesBossSpine(
-            compactExtraDown: 1.35f, lockBossScale: false, freezeOnPortraitRelease: true);
+            1.35f, false, true);
         private readonly List<GameObject> _recommendRows = new List<GameObject>();
         private readonly List<Text> _recommendNames = new List<Text>();
         private readonly List<Image> _recommendIcons = new List<Image>();
@@ -993,7 +993,7 @@ namespace Lobby
             var week = _week;
             LobbyCreate.Inst.CloneSocietiesBossChallenge(() =>
                 SocietiesBossChallengeEvent.Trigger(SocietiesBossChallengeEventType.OpenChallenge, info, null, 0,
-                    SocietiesBossMode.Week, week, diamondRunCost: cost));
+                    SocietiesBossMode.Week, week, confirmedDiamondCost: cost));
         }
 
         private void OpenMilestoneCanvas()

@@ -437,13 +437,13 @@ namespace Lobby
                     else if (_isSkin)
                     {
                         StoreEvent.Trigger(StoreType.OpenSkin, productsInfo: _productsInfo,
-                            specGetItemsShowTip: isShowTip);
+                            isShowTip: isShowTip);
                         Singleton<ClientSend>.Inst.StoreuserCheckout("", "", "", false, "", true);
                     }
                     else if (_productsInfo != null && _isCheckBuy == false)
                     {
                         StoreEvent.Trigger(StoreType.OpenPlural, productsInfo: _productsInfo,
-                            specGetItemsShowTip: isShowTip);
+                            isShowTip: isShowTip);
                         Singleton<ClientSend>.Inst.StoreuserCheckout("", "", "", false, "", true);
                     }
 

@@ -274,7 +274,7 @@ namespace Lobby
             // are sent.
             if (AcademyInfo.Enabled)
             {
-                CanvasAcademyInfo.OpenFromProfile();
+                CanvasAcademyInfo.OpenFromProfile(null, false);
                 return;
             }
             WaitingEvent.Trigger(WaitingEventType.StartWaiting, false);

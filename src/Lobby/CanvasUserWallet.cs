@@ -126,15 +126,15 @@ namespace Lobby
                     if (CanvasSocietiesInfo.IsOpened) HideCanvas();
                     else
                     {
-                        _goldWalletActor.Show(isGap: true);
-                        _diamondWalletActor.Show(isGap: true);
+                        _goldWalletActor.Show(canBuy: true);
+                        _diamondWalletActor.Show(canBuy: true);
                         ShowCanvas();
                     }
                     break;
 
                 case NowPosition.ShopDefault:
-                    _goldWalletActor.Show(isGap: false);
-                    _diamondWalletActor.Show(isGap: false);
+                    _goldWalletActor.Show(canBuy: false);
+                    _diamondWalletActor.Show(canBuy: false);
                     ShowCanvas();
                     break;
 
@@ -163,8 +163,8 @@ namespace Lobby
                     break;
 
                 case NowPosition.CharacterInfo:
-                    _goldWalletActor.Show(isGap: false);
-                    _diamondWalletActor.Show(isGap: false);
+                    _goldWalletActor.Show(canBuy: false);
+                    _diamondWalletActor.Show(canBuy: false);
                     ShowCanvas();
                     break;
 

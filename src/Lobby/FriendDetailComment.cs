@@ -79,7 +79,7 @@ namespace Lobby
 		private async UniTask ShowMessageBoxAsync(string content, string title)
 		{
 			var box = MonoSingleton<BaseServiceLocator>.Inst.GetService<CanvasMessageBox>().ShowOKWindow(title,
-				content, useTimer: false, isMaskEnable: true);
+				content);
 			// The box is closed only after the player answers it.
 			await box.GetReplyAsync();
 			MonoSingleton<BaseServiceLocator>.Inst.GetService<CanvasMessageBox>().Close(box);

@@ -261,7 +261,7 @@ namespace Lobby
             }
 
             // When no item is found, the prize view itself is shown.
-            BaseCreate.Inst.ShowItemInfo(prizeId);
+            BaseCreate.Inst.ShowItemInfo(prizeId, null);
         }
 
         private static ItemInfoButtonState ResolveButtonState(int state)

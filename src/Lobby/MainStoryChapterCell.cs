@@ -230,7 +230,7 @@ namespace Lobby
                 _spine.skeletonDataAsset = asset;
                 _spine.Initialize(true);
                 PlaySpineLoop();
-            }, sync: true);
+            });
         }
 
         // Loop the main-story animation on track 0.

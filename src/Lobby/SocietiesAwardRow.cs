@@ -41,7 +41,7 @@ namespace Lobby
         /// root      = 任務列 GameObject（其下找 AwardGrid）
         /// frameAtlas= 稀有度幀 atlas（system_item_box_*）
         /// </summary>
-        public void Bind(Transform root, SpriteAtlas frameAtlas)
+        public void Bind(Transform root, SpriteAtlas frameAtlas = null)
         {
             _frameAtlas = frameAtlas;
             // The search includes inactive objects and the root itself, and the first match wins.

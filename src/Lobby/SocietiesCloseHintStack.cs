@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using UnityEngine.UI;
+using UnityEngine;
 
 namespace Lobby
 {
@@ -9,9 +9,9 @@ namespace Lobby
     /// </summary>
     public static class SocietiesCloseHintStack
     {
-        private static readonly List<Text> _stack = new List<Text>();
+        private static readonly List<Component> _stack = new List<Component>();
 
-        public static void Push(Text hint)
+        public static void Push(Component hint)
         {
             if (hint == null) return;
             _stack.RemoveAll(x => x == null || x == hint);
@@ -20,7 +20,7 @@ namespace Lobby
             hint.gameObject.SetActive(true);
         }
 
-        public static void Pop(Text hint)
+        public static void Pop(Component hint)
         {
             if (hint == null) return;
             _stack.RemoveAll(x => x == null || x == hint);

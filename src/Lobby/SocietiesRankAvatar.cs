@@ -20,7 +20,7 @@ namespace Lobby
         /// <param name="image">玩家圖顯示欄</param>
         /// <param name="icon">資料中玩家玩家圖編號</param>
         /// <param name="isCurrent">非同步結果返回時此欄位是否仍綁同一列供行重用者</param>
-        public static void Apply(SocietiesFlagImage flag, Image image, int icon, Func<bool> isCurrent)
+        public static void Apply(SocietiesFlagImage flag, Image image, int icon, Func<bool> isCurrent = null)
         {
             // Clear the slot to the silhouette colour first. The slot keeps the silhouette if the
             // icon is invalid or the sprite never arrives.

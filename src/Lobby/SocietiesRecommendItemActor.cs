@@ -328,7 +328,7 @@ namespace Lobby
         {
             if (_info == null) return;
 
-            SocietiesEvent.Trigger(SocietiesEventType.ShowDetail, info: _info);
+            SocietiesEvent.Trigger(SocietiesEventType.ShowDetail, societies: _info);
         }
 
         private void OnClickDecline()
@@ -338,7 +338,7 @@ namespace Lobby
             if (_info == null || !_info.IsMyInvite) return;
 
             SocietiesEvent.Trigger(SocietiesEventType.RequestInviteReply,
-                info: _info);
+                societies: _info);
         }
 
         /// <summary>
@@ -352,7 +352,7 @@ namespace Lobby
             if (_info.IsMyInvite)
             {
                 SocietiesEvent.Trigger(SocietiesEventType.RequestInviteReply,
-                    info: _info, acceptInvite: true);
+                    societies: _info, accept: true);
                 return;
             }
 
@@ -360,7 +360,7 @@ namespace Lobby
             // ApplyState.Applied.
             if (_info.IsMyApply)
             {
-                SocietiesEvent.Trigger(SocietiesEventType.RequestCancelApply, info: _info);
+                SocietiesEvent.Trigger(SocietiesEventType.RequestCancelApply, societies: _info);
                 return;
             }
 
@@ -370,7 +370,7 @@ namespace Lobby
                 return;
             }
 
-            SocietiesEvent.Trigger(SocietiesEventType.ShowDetail, info: _info);
+            SocietiesEvent.Trigger(SocietiesEventType.ShowDetail, societies: _info);
         }
 
     }

@@ -74,7 +74,7 @@ namespace Utility
             ImgTshirt.color = color;
         }
 
-        public void SetActionButton(bool visible, string text,
+        public void SetActionButton(bool visible, string text = null,
                                     bool interactable = true, bool dimmed = false)
         {
             BtnSetSkin.SetActive(visible);

@@ -1,4 +1,4 @@
-// Stand-in of the UniTask members newer than 2.2.5 that the code calls (WaitForSeconds, WaitForEndOfFrame(MonoBehaviour)), written from their callers.
+// Stand-in of the UniTask members newer than 2.2.5 that the code calls (WaitForSeconds, WaitForEndOfFrame(MonoBehaviour), Yield/Delay with cancelImmediately), written from their callers.
 using System;
 using System.Threading;
 using UnityEngine;
@@ -16,6 +16,22 @@ namespace Cysharp.Threading.Tasks
         public static UniTask WaitForEndOfFrame(MonoBehaviour coroutineRunner, CancellationToken cancellationToken = default(CancellationToken))
         {
             return Yield(PlayerLoopTiming.LastPostLateUpdate, cancellationToken);
+        }
+
+        // cancelImmediately ends the wait as soon as the token is cancelled, not at the next step of the loop.
+        public static UniTask Yield(PlayerLoopTiming timing, CancellationToken cancellationToken, bool cancelImmediately)
+        {
+            return CancelNow(Yield(timing, cancellationToken), cancellationToken, cancelImmediately);
+        }
+
+        public static UniTask Delay(int millisecondsDelay, bool ignoreTimeScale, PlayerLoopTiming delayTiming, CancellationToken cancellationToken, bool cancelImmediately)
+        {
+            return CancelNow(Delay(millisecondsDelay, ignoreTimeScale, delayTiming, cancellationToken), cancellationToken, cancelImmediately);
+        }
+
+        static UniTask CancelNow(UniTask task, CancellationToken cancellationToken, bool cancelImmediately)
+        {
+            return cancelImmediately && cancellationToken.CanBeCanceled ? task.AttachExternalCancellation(cancellationToken) : task;
         }
     }
 }
