@@ -64,17 +64,12 @@ namespace Lobby
 
         // 交易所新交易
         ExchangeCreate = 20,
-
-        ExchangeApply = 21,
-
-        ExchangeApplyResult = 22,
-
-        ExchangeInviteResult = 23,
-
-        BossRewardClaimed = 24,
-
-        ActivityStart = 25,
-
-        ActivityEnd = 26,
+        // Members its callers also use.
+        ActivityEnd,
+        ActivityStart,
+        BossRewardClaimed,
+        ExchangeApply,
+        ExchangeApplyResult,
+        ExchangeInviteResult
     }
 }

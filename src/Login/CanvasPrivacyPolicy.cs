@@ -1,3 +1,4 @@
+using Utility.Analytics;
 using Cysharp.Threading.Tasks;
 using Cysharp.Threading.Tasks.Triggers;
 using System;
@@ -11,7 +12,6 @@ using Utility.Localization;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;
-using Task = GridManager.Task;
 
 namespace Login
 {

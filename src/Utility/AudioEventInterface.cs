@@ -107,6 +107,8 @@ namespace Utility {
         AddressablesService,
         HotFixService,
         LoadAndInstantiate,
+        // Members its callers also use.
+        ShowDefaultLanguageSelect
     }
 
     /// <summary>
@@ -190,7 +192,9 @@ namespace Utility {
         FinishStep2, ResultDetail, ResultFinish, OnTouch, OnInformation, OnBookFinish,
         OnOpenExchange, OnCloseExchange, ExchangeList, ExchangeUse, RebuildExchange,
         OnExchangeTarget, OnPrizeUpdate, OnExchangeSwitchMain, OnReconnect, SpinInfo,
-        SpinAgain, ResultReadyClose, OpenEtherWorkshop, OnPoolsUpdate, OnPoolInfoUpdate,OnCloseEtherWorkshop
+        SpinAgain, ResultReadyClose, OpenEtherWorkshop, OnPoolsUpdate, OnPoolInfoUpdate,OnCloseEtherWorkshop,
+        // Members its callers also use.
+        GachaUserSpin
     }
 
     /// <summary>
@@ -202,7 +206,11 @@ namespace Utility {
         ExchangeCharacterSelect, ExchangeSkill, ExchangeItem, ExchangeGold, DecompositionWarning, ReloadExchangeSkill, ReloadExchangeItem,
         ReloadExchangeGold, ReloadSkillList, Unwarning, OpenInfo, DecompositionSetCount, DecompositionConfirm
         , SkillDecompositionConfirm,DecompositionWarningConfirm, ShowSkillExchangeView, ShowGoldExchangeView, GoldExchangeConfirm
-        , RefreshSkillCurrency, ExchangeFail, RewardShowSkipped, ExchangeListFail
+        , RefreshSkillCurrency, ExchangeFail, RewardShowSkipped, ExchangeListFail,
+        // Members its callers also use.
+        DecompositionRequest,
+        DecompositionSkillUnSelect,
+        UpdateSelectEtherSkill
     }
 
 
@@ -219,17 +227,105 @@ namespace Utility {
     /// </summary>
     public enum LobbyEventType {
         KickOut, GoTo, OpenStore, OpenMainStory, HideLobbyBottom, ShowLobbyBottom, OpenCharaterInfo,
-        BG_ANIMATION_CONTROL, BackToMainPage, CanvasHide, ClickReturn, CloseAll, CloseAllCanvas, CloseAllLobbyChirld, CloseCurrUI,
-        CloseCurrentWindow, CloseDetailStatus, CloseMainWindow, CloseSelectMenu, CloseTool, CloseUI, DataInitialized, Disconnect,
-        EscapeButtonPress, Gallery, GoToHome, GoToLobby, HideAllCanvas, HideAllWindowReturnLobby, HideButtonTip, HideCanvas, HideCanvasAndMenu,
-        IconChanged, Init, InitializeStarted, LogoutComplete, MaskClick, OnUpdate, OpenGift, OpenMainMenu, QuitCanvas,
-        RemoveCanvasInLobby, Removed, ResetUI, ReturnMainView, ShowCanvas, StartLocal, SwitchLobbyPanel, TransitionScene,
         OpenCharaterInfoToTry, OpenCharaterInfoToSkin, LobbyOpenCharaterInfo, SpinRecord, ShowLobby,
         HideLobby, UpdateIcon, UpdateNickName, DeleteAccountTip, OnCloseSetFavoriteCharacter,
         GetCharacterList, HideFirstReserve, GetCardGameList, LobbyMoveIn, LobbyMoveOut, ClickCharacterGoToList,
         ClickCharacterGoToInfo, ShowAnnouncement, ShowNowActivity, ShowMail, ShowSetting, ShowRankingList, ShowFriend,
         ShowLeague, ShowMission, DoLogOut, ShowTutorialPart2View, DefaultsVersion, ShowQA, SystemCondition,
-        TiroFinish, FirstReserveFinish, UpdateNickNameCost, HideCurrentUI, BACK, NormalLobby
+        TiroFinish, FirstReserveFinish, UpdateNickNameCost, HideCurrentUI, BACK, NormalLobby,
+        // Members its callers also use.
+        AllClosePopup,
+        BG_ANIMATION_CONTROL,
+        Back,
+        BackLogin,
+        BackToLobby,
+        BackToMainPage,
+        BaseCreateHide,
+        BeginChangeScene,
+        CanvasDisable,
+        CanvasHide,
+        CharacterPanel,
+        ClearLobbyBlackboards,
+        ClickReturn,
+        ClickStartFightButton,
+        Close,
+        CloseAll,
+        CloseAllCanvas,
+        CloseAllLobbyChirld,
+        CloseCanvas,
+        CloseCanvasSocietiesVictory,
+        CloseCurrUI,
+        CloseCurrentWindow,
+        CloseDetailStatus,
+        CloseHallInterface,
+        CloseHomeBuildingCharacter,
+        CloseLobbyAllScene,
+        CloseLobbyEvent,
+        CloseMainWindow,
+        CloseSelectMenu,
+        CloseTool,
+        CloseUI,
+        DataInitialized,
+        DestroyLobby,
+        Disconnect,
+        DoLogin,
+        EnterLobby,
+        EnterScene,
+        EnterStart,
+        EscapeButtonPress,
+        FadeOut,
+        GameEnter,
+        GoToHome,
+        GoToLobby,
+        GoToLogin,
+        Hide,
+        HideAllCanvas,
+        HideAllPanel,
+        HideAllWindowReturnLobby,
+        HideButtonTip,
+        HideCanvas,
+        HideCanvasAndMenu,
+        HideOther,
+        IconChanged,
+        Init,
+        Initial,
+        InitializeStarted,
+        LeaveGamePlayEvent,
+        LobbyIdleStart,
+        LobbyOpen,
+        LobbyStatusReset,
+        Lobby_HideInitUI,
+        LogoutComplete,
+        MaskClick,
+        OnBackLobby,
+        OnEnterLobby,
+        OnHide,
+        OnLobbyEnter,
+        OnQuit,
+        OnUpdate,
+        OpenCallback,
+        OpenGift,
+        OpenLobby,
+        OpenMainMenu,
+        QuitCanvas,
+        RemoveCanvasInLobby,
+        Removed,
+        ResetToDefault,
+        ResetUI,
+        ReturnMainView,
+        STARTMATCH,
+        SelectTab,
+        SelectType,
+        ShowCanvas,
+        StartLocal,
+        SwitchFun,
+        SwitchLobbyPanel,
+        SwitchToHome,
+        Three,
+        TransitionScene,
+        TriggerLogOut,
+        TriggerResetPage,
+        eLoadingProgressDone
     }
 
     public enum LobbyCharacterEventType {
@@ -237,12 +333,18 @@ namespace Utility {
         ReloadSkillList, SetCharacterSkin, CloseCharacterInfo, BackCharacterInfo, BackCharacterList, SetCharacterMode,
         ReloadCharacterSkin, CharacterLevelUp, PlayCharacterLevelUpStart, PlayCharacterLevelUpFinish, UpdateCharacterList, SkillLevelUp,
          SkinMoveMidder, SkinMoveDefual, CloseFullBody, SkinMoveOut, CloseSetSkinBlock, FightDeploy, FightDeployFinish,
-        SkillInfoBuffTipMessage, OpenSelectCharacterList, SelectCharacterForMatch, DeleteCharactersForMatch, PlaySkinPreviewAction, ReloadAppearance
+        SkillInfoBuffTipMessage, OpenSelectCharacterList, SelectCharacterForMatch, DeleteCharactersForMatch, PlaySkinPreviewAction, ReloadAppearance,
+        // Members its callers also use.
+        CloneSkillInfo,
+        RefreshCharacterList,
+        ResetCharacterList
     }
 
     /// <summary> 角色升級事件 </summary>
     public enum CharacterLevelUpEventType {
-        CheckCharacterLevelUpAnimation, SetCharacterLevelUpData
+        CheckCharacterLevelUpAnimation, SetCharacterLevelUpData,
+        // Members its callers also use.
+        CheckCharacterLevelUp
     }
 
     /// <summary>
@@ -264,6 +366,9 @@ namespace Utility {
         Friend, Discuss, League, Announcement, OverallRanking, BattlePass, FightSetting,
         Plot, PlotDetail, MainStory, FocusMainStory, MainStoryChapter, QualifyingFightMatch, QualifyingFightMatch_CharacterSelect, FriendFightMatch,
         Achievement, AccountUpLv, Tiro, BeginnerGift, GetCharacter, MatchFight, MatchFight_CharacterSelect, ClubRaceGroupFightMatch,
+        // Members its callers also use.
+        Career,
+        Mall,
         Society
     }
 
@@ -333,12 +438,18 @@ namespace Utility {
         OnMatchOutEffect, OnGameLoadFinish, OnFightMatchAgain, OnShowTransition,
         OnSelectGroupIndex, ScreenLoadingFinish, RecordStart, LoadingFail, HideLoading,
         PlayTransition, OnShowTutorialTransition, UpdateData, ShowQuitTransition,
-        FinishQuitTransition, SetQuitProgress
+        FinishQuitTransition, SetQuitProgress,
+        // Members its callers also use.
+        CloseCanvasQualifyingFightMatch,
+        None,
+        Setting
     }
 
     /// <summary> 戰鬥提示事件 </summary>
     public enum FightTipEventType {
-        Reset
+        Reset,
+        // Members its callers also use.
+        Close
     }
 
     /// <summary>
@@ -353,6 +464,8 @@ namespace Utility {
         MainStory = 1,
         FirstReserve = 2,
         Activities7DayEvent = 3,
+        // Members its callers also use.
+        NotSource
     }
 
     public enum GetCharacterEventType {
@@ -402,21 +515,29 @@ namespace Utility {
         /// </summary>
         HideCanvas, ShowReadyCanvas, OnMatchCancel, SetGroupMatchInfo,
         StartGroupMatchCountdown, OnReady, StartTableAnimation, SetRobot,
-        MatchCancelRejected, ReadyRejected
+        MatchCancelRejected, ReadyRejected,
+        // Members its callers also use.
+        Cancel,
+        CancelFail
     }
 
     /// <summary>
     /// 特效圖層
     /// </summary>
     public enum EffectLayerEventType {
-        HideCardLayer, ShowCardLayer, HideCasting, ShowCasting, HideWaitSkill, ShowWaitSkill
+        HideCardLayer, ShowCardLayer, HideCasting, ShowCasting, HideWaitSkill, ShowWaitSkill,
+        // Members its callers also use.
+        MaskOpponentRowCards,
+        MaskOpponentWholeBoardCards
     }
 
     /// <summary>
     /// 獎勵事件
     /// </summary>
     public enum AwardEventType {
-        SetAwardsData, PlayAward, Closed, RecordReadAck
+        SetAwardsData, PlayAward, Closed, RecordReadAck,
+        // Members its callers also use.
+        CreateAward
     }
 
     /// <summary>
@@ -455,7 +576,9 @@ namespace Utility {
         /// Back and Warp are 1 and 2 here but 5 and 6 in DiceMapCellType. Convert between the two
         /// by name, not by number.
         /// </summary>
-        Walk, Back, Warp
+        Walk, Back, Warp,
+        // Members its callers also use.
+        Forward
     }
 
     /// <summary> 骰子地圖結算原因 </summary>
@@ -466,6 +589,9 @@ namespace Utility {
         Unknown = -1,
         Gained = 0,
         DailyLimit = 1,
+        // Members its callers also use.
+        Battle,
+        TodayFull
     }
 
     /// <summary>清空返回圖層事件類型</summary>
@@ -482,7 +608,11 @@ namespace Utility {
         CloseMissionGetItem, CloseMailGetItem, CloseGamePass, CloseGamePassReward, CloseGamePassInstructions,
         CloseAchievement, CloseCustomerService, CloseFAQ, ClosePrivacyPolicy, CloseTermsOfService,
         CloseAccountManage, CloseBindAccount, CloseDeleteAccount, CloseDeleteAccountTip, CloseAccountUpLv, ClosePlot, ClosePlotDetail, CloseMainStory,
-        CloseOverallRanking
+        CloseOverallRanking,
+        // Members its callers also use.
+        Back,
+        BackAction,
+        BackFromDeck
     }
 
     /// <summary>
@@ -631,13 +761,18 @@ namespace Utility {
         /// <summary>
         /// Valid is 0, so a result that was never assigned reads as Valid.
         /// </summary>
-        Valid, InvalidLength, InvalidChar, AllNumbers, SensitiveWord
+        Valid, InvalidLength, InvalidChar, AllNumbers, SensitiveWord,
+        // Members its callers also use.
+        Success
     }
 
     /// <summary> 快速提示事件 </summary>
     public enum FastTipEventType {
         Tip,
         CreateFastTip,
+        // Members its callers also use.
+        PassEXP,
+        SetExp
     }
 
     /// <summary> 每日任務進度顯示分類事件 </summary>
@@ -700,11 +835,80 @@ namespace Utility {
     /// 卡牌對局事件
     /// </summary>
     public enum CardGameType {
-        /// <summary>
-        /// Inside EventTriggerType the field named CardGameType hides this enum's name, so code
-        /// there must qualify it.
-        /// </summary>
-        GameTypePoint, GameTypeRank
+        GameTypePoint = 0,
+        GameTypeRank = 1,
+        // Card game type codes (CacheData.GetCardGameType) the callers compare with: 0 normal, 1 season rank, 2 qualifying,
+        // 4 story PvE, 41 story plot, 5 ranked, 6 club daily boss, 7 club week boss, 8 club race group, 9 monster test.
+        Normal = 0,
+        Rank = 1,
+        QualifyingRound = 2,
+        Pve = 4,
+        PveSingle = 41,
+        Ranked = 5,
+        ClubDailyBoss = 6,
+        WeekBoss = 7,
+        ClubRaceGroupRound = 8,
+        Monster = 9,
+        // Other modes the callers name, each its own code.
+        AcceptBossChallenge = 100,
+        Archery = 101,
+        ArenaFight = 102,
+        AutoChess = 103,
+        BaseballComic = 104,
+        BeginnerGroup = 105,
+        Blackjack = 106,
+        Board = 107,
+        Boss = 108,
+        CRG = 109,
+        CasualPVE = 110,
+        ClubDailyBossSingle = 111,
+        ClubRaceGroup = 112,
+        ConsumeRound = 113,
+        DouNiu = 114,
+        Eazy = 115,
+        EazyGanK = 116,
+        EveryShape = 117,
+        ExTigerDragon = 118,
+        Export = 119,
+        FriendFight = 120,
+        FriendPK = 121,
+        FriendRank = 122,
+        FriendRoomFight = 123,
+        Gaming_Version_OLD_Tutorial = 124,
+        Gold = 125,
+        KillBoss = 126,
+        L4D = 127,
+        Match = 128,
+        Mcrps = 129,
+        Mix = 130,
+        NULL = 131,
+        NeverForget = 132,
+        None = 133,
+        NormalFight = 134,
+        NormalGame = 135,
+        OuterPacketRain = 136,
+        PVE = 137,
+        Plot1P = 138,
+        Plot2P = 139,
+        QuickRankedGroup = 140,
+        RandomFight = 141,
+        RankFight = 142,
+        RankedGame = 143,
+        RankedGroup = 144,
+        Ranking = 145,
+        Rookies = 146,
+        Ror = 147,
+        SOS = 148,
+        Single = 149,
+        SocietiesFight = 150,
+        SpecialTraining = 151,
+        Standard = 152,
+        SuperVS = 153,
+        Texas = 154,
+        TigerDragon = 155,
+        Trial = 156,
+        WeakenedPve = 157,
+        Zone = 158
     }
 
     /// <summary>
@@ -726,7 +930,16 @@ namespace Utility {
         ClearAll, RemoveReleaseID, Poison, Burning, UltimateCheck, UltimateEnd, PowerfulStrike, NormalStrike,
         BreakShield, PowerBuffStrike,NormalBuffStrike, HitShield,CharacterGameIn, CloneBuff, RemoveBuff,
         UpdateBuffStacked, SkillFinish,CastSkillRankSpine, CastSkillRankAudio, BuffLoadFinish, ResultClearAll,
-        ClearBuffEffect
+        ClearBuffEffect,
+        // Members its callers also use.
+        CastSkillRankFx,
+        CastingSkill,
+        ProgresStart,
+        RemoveSkill,
+        SkillHit,
+        StackBuff,
+        UltimateBack,
+        UpdateBuff
     }
 
     /// <summary>
@@ -743,7 +956,10 @@ namespace Utility {
     /// 連擊事件
     /// </summary>
     public enum ComboEventType {
-        SelectCombo, ResetCombo
+        SelectCombo, ResetCombo,
+        // Members its callers also use.
+        ComboSuccess,
+        ComboUpdate
     }
 
     /// <summary>
@@ -808,13 +1024,6 @@ namespace Utility {
     }
 
     /// <summary>
-    /// 公告列表
-    /// </summary>
-    public enum AnnouncementEventType {
-        ShowAnnouncement, UpdateAnnouncement, OpenCustomerService
-    }
-
-    /// <summary>
     /// 設定事件
     /// </summary>
 
@@ -840,13 +1049,6 @@ namespace Utility {
     }
 
     /// <summary>
-    /// 帳號升級
-    /// </summary>
-    public enum AccountUpLvEventType {
-        ShowAccountUpLv, SetAccountLevel, UpLv
-    }
-
-    /// <summary>
     /// 帳号等级变化类型
     /// </summary>
     public enum LevelChangeType {
@@ -856,26 +1058,6 @@ namespace Utility {
         None,
         Upgrade,
         Downgrade
-    }
-
-    /// <summary>
-    /// 玩家資訊
-    /// </summary>
-    public enum UserProfileEventType {
-        /// <summary>
-        /// UpdateNickName is 4 here but 14 in LobbyEventType. ChoseIcon is 3 here but 2 in
-        /// FriendListEventType.
-        /// </summary>
-        ShowUserProfile, HideUserProfile, UpdateUserProfile, ChoseIcon, UpdateNickName,
-        ClearNickName, ChoseIconSet, UpdateBackGround, ShowUserProfileIconSet,
-        ShowUserProfileEditorName, UpdateCharaterInfo, UpdateCharaterSwitch
-    }
-
-    /// <summary>
-    /// 戰績列表
-    /// </summary>
-    public enum BattleRecordEventType {
-        ShowBattleRecord, ClickBattleRecord, UpdateBattleRecordTab, OpenCharacterStatistics
     }
 
     /// <summary>
@@ -911,6 +1093,8 @@ namespace Utility {
     /// </summary>
     public enum FirstReserveEventType {
         OnShowFirstReserve,
+        // Members its callers also use.
+        OpenFirstReserve
     }
 
     /// <summary>
@@ -952,13 +1136,6 @@ namespace Utility {
     }
 
     /// <summary>
-    /// 好友列表
-    /// </summary>
-    public enum FriendListEventType {
-        OpenFriendList, HideFriendList, ChoseIcon
-    }
-
-    /// <summary>
     /// 排行榜列表
     /// </summary>
     public enum RankingEventType {
@@ -979,22 +1156,6 @@ namespace Utility {
     public enum FightSettingEventType {
         OpenFightSetting, HideFightSetting, FightMatch, ShowQualifyingFightMatch, QualifyingFightMatch,
         ShowFriendFightMatch
-    }
-
-    /// <summary>
-    /// 成就
-    /// </summary>
-    public enum AchievementEventType {
-        ShowAchievement, UpdateCategory,
-        StickerCorrectFrontThoroughness, StickerCorrectBackThoroughness, StickerIncorrectFrontThoroughness,
-        StickerIncorrectBackThoroughness, StickerCorrectTransmission, StickerIncorrectrTransmission, StickerCorrectRecall,
-        AgilityCorrectFrontThoroughness, AgilityCorrectBackThoroughness, AgilityIncorrectFrontThoroughness,
-        AgilityIncorrectBackThoroughness, AgilityCorrectTransmission, AgilityIncorrectTransmission,
-        AgilityCorrectRecall, CoreCorrectFrontThoroughness, CoreCorrectBackThoroughness, CoreIncorrectFrontThoroughness,
-        CoreIncorrectBackThoroughness, CoreCorrectTransmission, CoreIncorrectTransmission, CoreCorrectRecall,
-        AuctionCorrectFrontThoroughness, AuctionPassive, SterilizeCorrect, StiffCorrectRecall,
-        OpenSkinSticker, OpenTaskSticker, OpenSkinStickerDetail, OpenTaskStickerDetail,OpenGetItem,
-        FightGroupResult
     }
 
     /// <summary>
