@@ -14,7 +14,7 @@ namespace Lobby
         /// </summary>
         public static bool JustLeft =>
             _leftAt >= 0f && UnityEngine.Time.realtimeSinceStartup - _leftAt <= JustLeftWindowSeconds;
-        public static void Apply(string tipText, bool backToInit = false)
+        public static void Apply(string tipText = null, bool backToInit = false)
         {
             // Read before CloseInfo is triggered, so it reflects the page state at the time of
             // leaving.

@@ -608,12 +608,7 @@ namespace Utility
         EndTmpShield,
         ResetTmpShield,
         HideUI,
-        ShowUI,
-        BindFacebookSuccess,
-        BindGoogleSuccess,
-        BindAppleSuccess,
-        BindAccountSuccess,
-        BindDiscordSuccess
+        ShowUI
     }
 
     public enum WaitingEventType
