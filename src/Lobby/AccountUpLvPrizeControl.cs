@@ -21,6 +21,7 @@ namespace Lobby
         private const string LocKeyTicketCanClaim = "53";
         private const string LocKeyTicketCannotClaim = "52";
 
+        protected readonly Dictionary<string, GameObject> RootTransformCache = new Dictionary<string, GameObject>();
         public AccountUpLvPrizeLoopScroll Scroll;
         private GameObject _imgPrizeOn;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using Utility;
 using Utility.Singleton;
 
 namespace Lobby

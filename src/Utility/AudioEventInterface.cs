@@ -274,6 +274,7 @@ namespace Utility {
         EnterStart,
         EscapeButtonPress,
         FadeOut,
+        Gallery,
         GameEnter,
         GoToHome,
         GoToLobby,
