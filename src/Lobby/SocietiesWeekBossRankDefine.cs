@@ -15,10 +15,6 @@ namespace Lobby
         /// <summary>排行榜類型：社團排行榜。</summary>
         public const int TypeClub = 1;
 
-        /// <summary>分頁索引：與排行榜類型相同。</summary>
-        public const int TabMember = TypeMember;
-        public const int TabClub = TypeClub;
-
         /// <summary>獎勵方式：依名次。</summary>
         public const int RewardByRank = 1;
 
