@@ -503,7 +503,7 @@ namespace Lobby
             var account = _info.Account;
             LobbyCreate.Inst.CloneUserProfile(() =>
             {
-                ClientSend.Inst.ResultStatistics(account, EnumResultStatisticsWay.Search,
+                ClientSend.Inst.ResultStatistics(account, 0,
                     ResultStatisticsSource);
             });
         }
