@@ -100,7 +100,7 @@ namespace Lobby
 
         private Action<bool> _onClosed;
         /// <summary>依 sections 組裝區段並顯示；onClosed 於玩家按確認或關閉時回呼(true=確認)。</summary>
-        public static void Open(List<SocietiesWeekPrizeSection> sections, Action<bool> onClosed)
+        public static void Open(List<SocietiesWeekPrizeSection> sections, Action<bool> onClosed = null)
         {
             LobbyCreate.Inst.CloneSocietiesWeekPrize(() =>
             {

@@ -49,8 +49,8 @@ namespace Utility
                 // The first payload is stored as sent, so its isRead values come straight from the
                 // server.
                 Singleton<LocalConfig>.Inst.UpdateAccountConfig(a => { a.AnnouncementDate = nowUnix; a.AnnouncementInfo = data.ToString(); });
-                AnnouncementListInfo newAnnouncement_List = JsonUtility.FromJson<AnnouncementListInfo>(data.ToString());
-                RedPointEvent.Trigger(RedPointEventType.Announcement_RedPoint, HasAnyUnread(newAnnouncement_List?.Announcements));
+                AnnouncementListInfo firstAnnouncement_List = JsonUtility.FromJson<AnnouncementListInfo>(data.ToString());
+                RedPointEvent.Trigger(RedPointEventType.Announcement_RedPoint, HasAnyUnread(firstAnnouncement_List?.Announcements));
                 return;
             }
             AnnouncementListInfo new_A = JsonUtility.FromJson<AnnouncementListInfo>(data.ToString());

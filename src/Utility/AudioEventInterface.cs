@@ -839,7 +839,24 @@ namespace Utility {
         /// Inside EventTriggerType the field named CardGameType hides this enum's name, so code
         /// there must qualify it.
         /// </summary>
-        GameTypePoint, GameTypeRank
+        GameTypePoint, GameTypeRank,
+        // Members its callers use, compared with CacheData.GetCardGameType(): -1 none, 0 normal
+        // (score table), 1 ranking (rank table), 2 qualifying round, 4 and 41 story/PVE, 5 group
+        // match, 6 and 7 club day and week boss, 8 club race group, 9 monster test.
+        None = -1, NULL = -1,
+        Normal = 0, NormalGame = 0, NormalFight = 0, Texas = 0, Standard = 0,
+        Ranking = 1, Rank = 1, Ranked = 1, RankedGame = 1, RankFight = 1, DouNiu = 1,
+        QualifyingRound = 2, QualifyingGame = 2,
+        Pve = 4, PVE = 4, PveSingle = 41,
+        FriendRank = 5, RankedGroup = 5,
+        ClubDailyBoss = 6, WeekBoss = 7,
+        ClubRaceGroup = 8, CRG = 8, ClubRaceGroupRound = 8,
+        Monster = 9,
+        AcceptBossChallenge = 100, Archery, ArenaFight, AutoChess, BaseballComic, BeginnerGroup, Blackjack, Board,
+        Boss, CasualPVE, ClubDailyBossSingle, ConsumeRound, Eazy, EazyGanK, EveryShape, ExTigerDragon, Export,
+        FriendFight, FriendPK, FriendRoomFight, Gaming_Version_OLD_Tutorial, Gold, KillBoss, L4D, Match, Mcrps,
+        Mix, NeverForget, OuterPacketRain, Plot1P, Plot2P, QuickRankedGroup, RandomFight, Rookies, Ror, SOS,
+        Single, SocietiesFight, SpecialTraining, SuperVS, TigerDragon, Trial, WeakenedPve, Zone, ko, koFinish, olympic
     }
 
     /// <summary>
@@ -987,13 +1004,6 @@ namespace Utility {
     }
 
     /// <summary>
-    /// 帳號升級
-    /// </summary>
-    public enum AccountUpLvEventType {
-        ShowAccountUpLv, SetAccountLevel, UpLv
-    }
-
-    /// <summary>
     /// 帳号等级变化类型
     /// </summary>
     public enum LevelChangeType {
@@ -1003,19 +1013,6 @@ namespace Utility {
         None,
         Upgrade,
         Downgrade
-    }
-
-    /// <summary>
-    /// 玩家資訊
-    /// </summary>
-    public enum UserProfileEventType {
-        /// <summary>
-        /// UpdateNickName is 4 here but 14 in LobbyEventType. ChoseIcon is 3 here but 2 in
-        /// FriendListEventType.
-        /// </summary>
-        ShowUserProfile, HideUserProfile, UpdateUserProfile, ChoseIcon, UpdateNickName,
-        ClearNickName, ChoseIconSet, UpdateBackGround, ShowUserProfileIconSet,
-        ShowUserProfileEditorName, UpdateCharaterInfo, UpdateCharaterSwitch
     }
 
     /// <summary>

@@ -239,7 +239,7 @@ namespace Utility
         /// <param name="isPicture">是否為圖片（僅用於獎勵 ID 查詢）。</param>
         /// <param name="buttonState">按鈕狀態。</param>
         /// <param name="hexShardIcon">是否顯示碎片圖示。</param>
-        public void ShowItemInfo(int prizeID, string itemName, string titleKey = null, string actionKey = null, Action onAction = null, bool isPicture = false, ItemInfoButtonState buttonState = ItemInfoButtonState.None, bool hexShardIcon = false)
+        public void ShowItemInfo(int prizeID, string itemName = null, string titleKey = null, string actionKey = null, Action onAction = null, bool isPicture = false, ItemInfoButtonState buttonState = ItemInfoButtonState.None, bool hexShardIcon = false)
         {
             // With no prize ID and no item name, nothing is shown and the canvas is not created.
             if (prizeID == 0 && string.IsNullOrEmpty(itemName)) return;

@@ -68,7 +68,7 @@ namespace Utility
             _goOn.SetActive( _state );
             _goOff.SetActive( !_state );
             PlaySwitchSound( _state );
-            Singleton<LocalConfig>.Inst.SetGameplaySettings( abilitySlot: _state );
+            Singleton<LocalConfig>.Inst.SetGameplaySettings( battleTip: _state );
         }
 
         /// <summary>

@@ -858,8 +858,8 @@ namespace Utility
         /// </summary>
         private void InitializeCosmetic()
         {
-            txt_PlayerTitle = MatchCosmeticView.EnsureTitle(txt_PlayerName, NodePlayerTitle, right: true, TitleOverlap);
-            txt_OpponentTitle = MatchCosmeticView.EnsureTitle(txt_OpponentName, NodeOpponentTitle, right: true, TitleOverlap);
+            txt_PlayerTitle = MatchCosmeticView.EnsureTitle(txt_PlayerName, NodePlayerTitle, true, TitleOverlap);
+            txt_OpponentTitle = MatchCosmeticView.EnsureTitle(txt_OpponentName, NodeOpponentTitle, true, TitleOverlap);
 
             var bgEffect = Utility.Other.Utilities.Select(RootTransformCache, transform, "spine_BG");
             if (bgEffect != null) matchEffectSource = bgEffect.GetComponent<SkeletonGraphic>();

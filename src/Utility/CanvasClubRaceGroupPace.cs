@@ -100,7 +100,7 @@ namespace Utility
 
         public void OnEventTrigger(LobbyEvent events)
         {
-            if (events.Type == LobbyEvent.LobbyEventType.ClubRaceGroupLeave)
+            if (events.Type == LobbyEventType.ClubRaceGroupLeave)
             {
                 // Leaving the group closes the popup without running either callback.
                 Dismiss();

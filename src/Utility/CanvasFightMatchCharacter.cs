@@ -111,13 +111,13 @@ namespace Utility
             // is ignored.
             switch(CacheData.Inst.GetCardGameType())
             {
-                case CardGameType.RandomFight:
-                case CardGameType.FriendFight:
-                case CardGameType.FriendPK:
-                case CardGameType.RankFight:
-                case CardGameType.SocietiesFight:
-                case CardGameType.ArenaFight:
-                case CardGameType.FriendRoomFight:
+                case (int)CardGameType.RandomFight:
+                case (int)CardGameType.FriendFight:
+                case (int)CardGameType.FriendPK:
+                case (int)CardGameType.RankFight:
+                case (int)CardGameType.SocietiesFight:
+                case (int)CardGameType.ArenaFight:
+                case (int)CardGameType.FriendRoomFight:
 
                     switch (events.Type)
                     {
@@ -134,7 +134,7 @@ namespace Utility
 
                             // Friend fights skip the animations and the delayed send; their match
                             // request goes out at once below.
-                            if(CacheData.Inst.GetCardGameType() != CardGameType.FriendFight)
+                            if(CacheData.Inst.GetCardGameType() != (int)CardGameType.FriendFight)
                             {
                                 txt_Title.text = LocalizationMGR.Inst.GetLocalizedString("442");
                                 txt_Title_back.text = LocalizationMGR.Inst.GetLocalizedString("442");
@@ -246,7 +246,7 @@ namespace Utility
                             break;
                         case FightMatchCharacterEventType.OnFightMatchAgain:
 
-                            if (CacheData.Inst.GetCardGameType() == CardGameType.NormalFight) return;
+                            if (CacheData.Inst.GetCardGameType() == (int)CardGameType.NormalFight) return;
 
                             SendPacket();
 
@@ -297,16 +297,16 @@ namespace Utility
         {
             switch (CacheData.Inst.GetCardGameType())
             {
-                case CardGameType.RandomFight:
-                case CardGameType.FriendFight:
-                case CardGameType.FriendPK:
+                case (int)CardGameType.RandomFight:
+                case (int)CardGameType.FriendFight:
+                case (int)CardGameType.FriendPK:
 
                     switch (events.Type)
                     {
                         case NormalMatchEventType.SetNormalMatchInfo:
                             // Match info is ignored during a record replay.
                             if (isRecord) return;
-                            if(CacheData.Inst.GetCardGameType() != CardGameType.FriendFight)
+                            if(CacheData.Inst.GetCardGameType() != (int)CardGameType.FriendFight)
                             {
                                 // From here on the cancel button is ignored.
                                 isMatch = true;
@@ -374,8 +374,8 @@ namespace Utility
                                 // current BGM unchanged.
                                 switch (CacheData.Inst.PrevCardGameType)
                                 {
-                                    case CardGameType.FriendPK:
-                                    case CardGameType.FriendRoomFight:
+                                    case (int)CardGameType.FriendPK:
+                                    case (int)CardGameType.FriendRoomFight:
                                         break;
                                     default:
                                         SoundEvent.Trigger(SoundEventType.ChangeBGM, SceneType.Lobby, SoundStateType.None);
@@ -835,7 +835,7 @@ namespace Utility
             if (CacheData.Inst.EnterRecord) return;
             List<int> list = skillGroupLayer.GetSelectedSkillList();
             // Skills are sent only when the layer returns a list and this is not a friend fight.
-            if (list != null && CacheData.Inst.GetCardGameType() != CardGameType.FriendFight)
+            if (list != null && CacheData.Inst.GetCardGameType() != (int)CardGameType.FriendFight)
             {
                 ClientSend.Inst.UserReady("user", list);
             }

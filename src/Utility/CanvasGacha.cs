@@ -965,7 +965,7 @@ namespace Utility
                 _poolScene.Show(GeneralPoolSuffix,
                     MonoSingleton<Localization.LocalizationMGR>.Inst.GetLocalizedString(LocKeyGeneralPoolName),
                     MonoSingleton<Localization.LocalizationMGR>.Inst.GetLocalizedString(LocKeyGeneralPoolQuote),
-                    playTransition: !_isApplyingPoolInfoUpdate);
+                    !_isApplyingPoolInfoUpdate);
                 return;
             }
 
@@ -989,7 +989,7 @@ namespace Utility
                         .GetLocalizedString($"{characterRow.GET_CHARACTER_CV_DESCRIPTION[1]}");
                 }
             }
-            _poolScene.Show(key, characterName, quote, playTransition: !_isApplyingPoolInfoUpdate);
+            _poolScene.Show(key, characterName, quote, !_isApplyingPoolInfoUpdate);
         }
 
         /// <summary>

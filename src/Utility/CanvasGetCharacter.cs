@@ -485,12 +485,12 @@ namespace Utility
                     {
                         switch (CacheData.Inst.GetCardGameType())
                         {
-                            case CardGameType.None:
+                            case (int)CardGameType.None:
                                 SoundEvent.Trigger(SoundEventType.PlayBgm, SceneType.Lobby);
                                 break;
 
-                            case CardGameType.Normal:
-                            case CardGameType.Board:
+                            case (int)CardGameType.Normal:
+                            case (int)CardGameType.Board:
                                 SoundEvent.Trigger(SoundEventType.PlayBgm, SceneType.BasicFakeLobby);
                                 break;
                         }

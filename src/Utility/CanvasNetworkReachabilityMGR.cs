@@ -445,7 +445,7 @@ namespace Utility
             if (!BaseServiceLocator.Inst.TryGetService<CanvasMessageBox>(out messageBox) || messageBox == null) return;
 
             var box = messageBox.BuildMessageBox("", TxtRetryBody, "", TxtRetryButton,
-                isShowCancelButton: false, isCloseOnBack: true);
+                true, true, false);
 
             if (box == null) return;
             _retryBox = box;

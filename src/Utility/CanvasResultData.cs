@@ -110,7 +110,7 @@ namespace Utility
                 case CanvasResultDataEventType.ShowCanvasTest:
                     // Show requests are ignored in ko games, while hide and data events still
                     // apply.
-                    if (CacheData.Inst.GetCardGameType() == CacheData.CardGameType.ko)
+                    if (CacheData.Inst.GetCardGameType() == (int)CardGameType.ko)
                         break;
                     ShowCanvas();
                     break;
@@ -289,11 +289,11 @@ namespace Utility
             _imgResultTitle.preserveAspect = false;
             switch (CacheData.Inst.GetCardGameType())
             {
-                case CacheData.CardGameType.olympic when resultType == ResultTypeTie:
+                case (int)CardGameType.olympic when resultType == ResultTypeTie:
                     // 平手視為敗北，顯示失敗ui
                     resultType = ResultTypeDefeat;
                     break;
-                case CacheData.CardGameType.koFinish:
+                case (int)CardGameType.koFinish:
                     _imgResultTitle.sprite = _gameoverAtlas.GetSprite(SpriteResultFinish);
                     _imgResultTitle.preserveAspect = true;
                     return;
@@ -438,7 +438,7 @@ namespace Utility
         private void OnBack()
         {
             HideCanvas();
-            if (CacheData.Inst.GetCardGameType() == CacheData.CardGameType.QualifyingGame)
+            if (CacheData.Inst.GetCardGameType() == (int)CardGameType.QualifyingGame)
             {
                 GameData.Inst.QuitGame();
                 GameEvent.Trigger(GameEventType.QuitRoom);

@@ -837,7 +837,7 @@ public class CanvasSkillDemo : BaseUIController,
         // Turns the callback-style load into an awaitable. TrySetResult ignores any later
         // callbacks.
         var tcs = new UniTaskCompletionSource();
-        SpineCacheData.Inst.LoadData(key, _ => tcs.TrySetResult(), attachAssetOwner: true);
+        SpineCacheData.Inst.LoadData(key, _ => tcs.TrySetResult());
         return tcs.Task;
     }
 

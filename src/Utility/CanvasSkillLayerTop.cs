@@ -471,7 +471,7 @@ namespace Utility
                 Debug.LogError("[SkillLayertop] 1p 動作節點載入失敗，本層無動作演出");
             }
 
-            yield return CharacterSkillPrefabKey.InstantiateActors<CustomizationActor>(
+            yield return CharacterSkillPrefabKey.InstantiateActors(
                 "Customization_skill.prefab", _rectSkill1p, Singleton<GameData>.Inst.SkillCloneCount,
                 actor => { _skillActor1p.Add(actor); });
 
@@ -530,7 +530,7 @@ namespace Utility
                 Debug.LogError("[SkillLayertop] 2p 動作節點載入失敗，本層無動作演出");
             }
 
-            yield return CharacterSkillPrefabKey.InstantiateActors<CustomizationActor>(
+            yield return CharacterSkillPrefabKey.InstantiateActors(
                 "Customization_skill.prefab", _rectSkill2p, Singleton<GameData>.Inst.SkillCloneCount,
                 actor => { _skillActor2p.Add(actor); });
 

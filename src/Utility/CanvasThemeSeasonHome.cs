@@ -442,7 +442,7 @@ namespace Utility
             {
                 // Locked festival events never light the festival red dot.
                 var festivalRedDot = festival.Exists(entry =>
-                    entry.State != ThemeScheduleState.Locked && HasRedDot(entry.Event.EVENT_ID));
+                    entry.State != ThemeFestivalEntryState.Preview && HasRedDot(entry.Event.EVENT_ID));
                 AddEntry(TXT_FESTIVAL, string.Empty, festivalRedDot,
                          () => OpenChild(onClose => CanvasThemeFestival.Open(
                                              0, onClose)));

@@ -73,7 +73,7 @@ namespace Utility
         public void OnEventTrigger(WalletEvent events)
         {
             // 餘額異動且頁面顯示中時重畫
-            if (events.Type == WalletEvent.WalletType.Token && IsCanvasShown)
+            if (events.Type == WalletEventType.Token && IsCanvasShown)
             {
                 Reload();
             }

@@ -238,7 +238,7 @@ namespace Utility
                 slot.Img.sprite = sprite;
                 slot.Img.gameObject.SetActive(true);
                 PlayEffect(slot, effect, seq);
-            }, cached: true);
+            });
         }
 
         private void PlayEffect(CharSlot slot, string effect, int seq)

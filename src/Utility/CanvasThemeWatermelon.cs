@@ -116,7 +116,7 @@ namespace Utility
             ClearBoard();
             // A new seed every run. The same seed and the same deltas would repeat the spawn
             // sequence.
-            _simulator = new WatermelonSimulator(level, Environment.TickCount);
+            _simulator = new WatermelonSimulator(level, System.Environment.TickCount);
             _simulator.OnSpawn += OnItemSpawn;
             _simulator.OnWhack += OnItemWhack;
 

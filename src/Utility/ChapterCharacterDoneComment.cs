@@ -62,7 +62,7 @@ public class ChapterCharacterDoneComment : IPacketHandler
 
                         // Owned lists are checked per award. The skill list is re-requested once
                         // after the loop, however many awards changed it.
-                        if (PrizeGrantHelper.RefreshOwnedList(prizeType, targetId, isClaimedTreasure: false))
+                        if (PrizeGrantHelper.RefreshOwnedList(prizeType, targetId, false))
                             bDirty = true;
                     }
 

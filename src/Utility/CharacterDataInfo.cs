@@ -12,7 +12,7 @@ namespace Utility
         public int Exp;
         public int Score;
         public int MatchEffectID;
-        public int VictoryPoseID;
+        public string VictoryPoseID;
         public int CardID;
     }
 }

@@ -342,10 +342,10 @@ namespace Utility
         /// <summary>配對中計時格式：`標籤  MM:SS`</summary>
         private const string MatchingClockFormat = "{0}  {1:00}:{2:00}";
 
-        private static readonly SocietiesRaceGroupDefine.Txt MatchingLabel = new(caId: 442, fallback: "配對中");
-        private static readonly SocietiesRaceGroupDefine.Txt MatchingCancel = new(caId: 32236, fallback: "取消配對");
-        private static readonly SocietiesRaceGroupDefine.Txt MatchTitle = new(caId: 31869, fallback: "尋找對手");
-        private static readonly SocietiesRaceGroupDefine.Txt MatchPaceHead = new(caId: 31870, fallback: "已選擇配速");
+        private static readonly SocietiesRaceGroupDefine.Txt MatchingLabel = new(id: 442, fallback: "配對中");
+        private static readonly SocietiesRaceGroupDefine.Txt MatchingCancel = new(id: 32236, fallback: "取消配對");
+        private static readonly SocietiesRaceGroupDefine.Txt MatchTitle = new(id: 31869, fallback: "尋找對手");
+        private static readonly SocietiesRaceGroupDefine.Txt MatchPaceHead = new(id: 31870, fallback: "已選擇配速");
 
         /// <summary>配對中配速文字：藍 / 綠 / 紅</summary>
         private static readonly Color[] PaceColors = {

@@ -626,7 +626,8 @@ namespace Utility
         WalletRefresh,
         // Members its callers also use.
         Coin,
-        CurrencyUpdated
+        CurrencyUpdated,
+        Token
     }
 
     /// <summary>

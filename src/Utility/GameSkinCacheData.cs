@@ -77,7 +77,7 @@ namespace Utility
         /// <summary>
         /// Returns null before the first committed LoadAsset for that side and after ReleaseAll.
         /// </summary>
-        public GameSkinInfo GetSkinInfo(bool self)
+        public GameSkinInfo GetSkinInfo(bool self = true)
         {
             return self ? _skinInfo1P : _skinInfo2P;
         }

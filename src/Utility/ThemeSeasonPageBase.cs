@@ -424,7 +424,7 @@ namespace Utility
             return label;
         }
 
-        protected GameObject AddBar(string label, float ratio, string ticks)
+        protected GameObject AddBar(string label, float ratio, string ticks = "")
         {
             var go = Spawn(_barTemplate);
             go.transform.Find("txt_BarLabel").GetComponent<UnityEngine.UI.Text>().text = label;

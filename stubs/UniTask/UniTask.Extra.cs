@@ -1,4 +1,4 @@
-// Stand-in of the UniTask members newer than 2.2.5 that the code calls (WaitForSeconds, WaitForEndOfFrame(MonoBehaviour)), written from their callers.
+// Stand-in of the UniTask members newer than 2.2.5 that the code calls (WaitForSeconds, WaitForEndOfFrame(MonoBehaviour), Yield/Delay with cancelImmediately), written from their callers.
 using System;
 using System.Threading;
 using UnityEngine;
@@ -16,6 +16,18 @@ namespace Cysharp.Threading.Tasks
         public static UniTask WaitForEndOfFrame(MonoBehaviour coroutineRunner, CancellationToken cancellationToken = default(CancellationToken))
         {
             return Yield(PlayerLoopTiming.LastPostLateUpdate, cancellationToken);
+        }
+
+        // cancelImmediately: 2.2.5's waits already check the token every frame, so a cancelled
+        // token ends them within one frame either way.
+        public static UniTask Yield(PlayerLoopTiming timing, CancellationToken cancellationToken, bool cancelImmediately)
+        {
+            return Yield(timing, cancellationToken);
+        }
+
+        public static UniTask Delay(int millisecondsDelay, bool ignoreTimeScale, PlayerLoopTiming delayTiming, CancellationToken cancellationToken, bool cancelImmediately)
+        {
+            return Delay(millisecondsDelay, ignoreTimeScale, delayTiming, cancellationToken);
         }
     }
 }

@@ -18,7 +18,7 @@ namespace Utility.Other
         /// <summary>The list being shown (the one last given to SetData).</summary>
         public List<TData> Datas { get; private set; } = new List<TData>();
 
-        public ScrollListController(LoopScrollRect loopScrollRect, GameObject itemPrefab, Action<TItem, TData, int> bind, Transform spawnTarget, int poolSize)
+        public ScrollListController(LoopScrollRect loopScrollRect, GameObject itemPrefab, Action<TItem, TData, int> bind, Transform spawnTarget, int poolSize = 0)
         {
             _loopScrollRect = loopScrollRect;
             _bind = bind;

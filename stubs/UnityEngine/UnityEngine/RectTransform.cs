@@ -14,7 +14,7 @@ namespace UnityEngine
         internal Vector2 m_SizeDelta = new Vector2(100f, 100f);
         internal Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
 
-        internal RectTransform() { }
+        public RectTransform() { }
 
         public Vector2 anchorMin { get => m_AnchorMin; set { m_AnchorMin = value; Changed(); } }
         public Vector2 anchorMax { get => m_AnchorMax; set { m_AnchorMax = value; Changed(); } }
