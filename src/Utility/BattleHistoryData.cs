@@ -192,7 +192,7 @@ namespace Utility
 
                 // Raised once per packet after the sound loop, carrying every player's entry, not
                 // just the local one.
-                GameEvent.Trigger(GameEventType.TableCardInfo, info: info);
+                GameEvent.Trigger(GameEventType.TableCardInfo, tableCardInfo: info);
             }
             else
             {
@@ -213,7 +213,7 @@ namespace Utility
                 {
                 }
 
-                GameEvent.Trigger(GameEventType.TableCardInfoPause, infoPause: info);
+                GameEvent.Trigger(GameEventType.TableCardInfoPause, tableCardInfoPause: info);
             }
             else
             {

@@ -306,7 +306,7 @@ namespace Utility
                 Singleton<CharacterEnemyStatus>.Inst.RemoveState(checkState);
                 Singleton<CharacterEnemyStatus>.Inst.AddState(CharacterState.Action_07_Finish);
             }
-            CharacterSkillEvent.Trigger(CharacterSkillEventType.Idle, customTargetLayer: targetLayer);
+            CharacterSkillEvent.Trigger(CharacterSkillEventType.Idle, target: targetLayer);
         }
 
         private void ResetActor()

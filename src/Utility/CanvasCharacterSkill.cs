@@ -124,14 +124,14 @@ namespace Utility {
 		private IEnumerator LoadPrefab1p() {
 			yield return LoadDefaultIdle(Target1P, prefab => {
 				GameData.Inst.DefaultIdle_1p = prefab;
-				CharacterSkillEvent.Trigger(CharacterSkillEventType.InitIdle, target: Target1P, prefab: GameData.Inst.DefaultIdle_1p);
+				CharacterSkillEvent.Trigger(CharacterSkillEventType.InitIdle, target: Target1P, prefabIdle: GameData.Inst.DefaultIdle_1p);
 			});
 		}
 
 		private IEnumerator LoadPrefab2p() {
 			yield return LoadDefaultIdle(Target2P, prefab => {
 				GameData.Inst.DefaultIdle_2p = prefab;
-				CharacterSkillEvent.Trigger(CharacterSkillEventType.InitIdle, target: Target2P, prefab: GameData.Inst.DefaultIdle_2p);
+				CharacterSkillEvent.Trigger(CharacterSkillEventType.InitIdle, target: Target2P, prefabIdle: GameData.Inst.DefaultIdle_2p);
 			});
 		}
 
@@ -205,7 +205,7 @@ namespace Utility {
 					UpdateCharacterState(target, skillClass);
 
 					int shieldDuration = GetShieldDuration(tsr.Players[i].SkillRelease, skillClass);
-					CharacterSkillEvent.Trigger(CharacterSkillEventType.CastingSkill, skillID: skillID, releaseID: skillReleaseId, target: target, shieldDuration: shieldDuration);
+					CharacterSkillEvent.Trigger(CharacterSkillEventType.CastingSkill, skillID: skillID, releaseID: skillReleaseId, target: target, duration: shieldDuration);
 				}
 			}
 		}
@@ -257,7 +257,7 @@ namespace Utility {
 
 		private void ProcessStackedBuff(int buffID, int releaseID, BuffClass buffData, string target, int buffStack) {
 			if (GameData.Inst.BuffStack.ContainsKey(buffID)) {
-				CharacterSkillEvent.Trigger(CharacterSkillEventType.StackBuff, releaseID: releaseID, target: target, buffData: buffData, buffStack: buffStack);
+				CharacterSkillEvent.Trigger(CharacterSkillEventType.StackBuff, releaseID: releaseID, target: target, buffClass: buffData, buffStack: buffStack);
 			}
 		}
 
@@ -287,7 +287,7 @@ namespace Utility {
 			if (updated && GameData.Inst.BuffInfo.ContainsKey(buffID)) {
 				SkeletonDataAsset spineData = GameData.Inst.BuffInfo[buffID].SkeletonDataAsset;
 				if (spineData != null) {
-					GameCharacterEvent.Trigger(GameCharacterEventType.Reflect, false, loop: false, target: target, skeletonData: spineData);
+					GameCharacterEvent.Trigger(GameCharacterEventType.Reflect, false, target: target, dataAsset: spineData);
 				}
 			}
 		}
@@ -322,7 +322,7 @@ namespace Utility {
 						ProcessBlockOrbBuff(buffID, releaseID, buffData, target, endTime);
 						break;
 					default:
-						CharacterSkillEvent.Trigger(CharacterSkillEventType.UpdateBuff, releaseID: releaseID, target: target, buffData: buffData);
+						CharacterSkillEvent.Trigger(CharacterSkillEventType.UpdateBuff, releaseID: releaseID, target: target, buffClass: buffData);
 						break;
 				}
 			}
@@ -460,7 +460,7 @@ namespace Utility {
 					GameObject Prefab = GetHitPrefab(target, th.Players[i].HitMode);
 
 					if (Prefab != null) {
-						CharacterSkillEvent.Trigger(CharacterSkillEventType.SkillHit, skillID: skillID, target: target, hitPrefab: Prefab, haveShield: haveShield);
+						CharacterSkillEvent.Trigger(CharacterSkillEventType.SkillHit, skillID: skillID, target: target, prefabHit: Prefab, hitShield: haveShield);
 					}
 				}
 			}

@@ -268,7 +268,7 @@ namespace Utility
                                 Singleton<CacheData>.Inst.SetNowPosition(NowPosition.Gacha);
                                 DefaultPos(playSound: false);
                                 LobbyEvent.Trigger(LobbyEventType.ShowLobbyBottom, LobbyTarget.None,
-                                    StoreTarget.None, isShow: true);
+                                    StoreTarget.None);
                                 // 依目前（重連後）的伺服器池資料重建畫面
                                 var connPlayer = _gachaTableFightInfo?.Player is { Count: > 0 } ? _gachaTableFightInfo.Player[0] : null;
                                 List<GachaInformationPoolInfo> connPools = connPlayer?.Pools;
@@ -860,13 +860,13 @@ namespace Utility
                     WaitingEvent.Trigger(WaitingEventType.EndWaiting, false);
                     LobbyCharacterEvent.Trigger(
                         LobbyCharacterEventType.SetCharacterList,
-                        CharacterList: Singleton<CacheData>.Inst.CharacterListInfo
+                        characterList: Singleton<CacheData>.Inst.CharacterListInfo
                     );
                     LobbyCharacterEvent.Trigger(
                         LobbyCharacterEventType.SetSkinListInfo,
-                        LobbySkinListInfo: Singleton<CacheData>.Inst.SkinListInfo
+                        skinListInfo: Singleton<CacheData>.Inst.SkinListInfo
                     );
-                    LobbyEvent.Trigger(LobbyEventType.GoTo, target: LobbyTarget.Character);
+                    LobbyEvent.Trigger(LobbyEventType.GoTo, lobbyTarget: LobbyTarget.Character);
                 });
             }
         }

@@ -698,7 +698,7 @@ namespace Utility
                 {
                     Singleton<BaseCreate>.Inst.CloneFightLoading(() =>
                     {
-                        FightMatchCharacterEvent.Trigger(FightMatchCharacterEventType.OpenFightMatchCharacter, isRePlay: true);
+                        FightMatchCharacterEvent.Trigger(FightMatchCharacterEventType.OpenFightMatchCharacter, again: true);
                     });
                 });
             });

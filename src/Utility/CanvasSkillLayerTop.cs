@@ -502,8 +502,8 @@ namespace Utility
             _isLoading1p = false; // 允許下次再生成
 
             BaseServiceEvent.Trigger(BaseServiceEventType.GameFinishLoadAsset,
-                null, target: Target1P, layerName: LayerName,
-                isLocal: false, isHit: false, isFloat: false);
+                null, target: Target1P, layer: LayerName,
+                false, false, false);
         }
 
         private IEnumerator LoadPrefab2p()
@@ -555,8 +555,8 @@ namespace Utility
             _isLoading2p = false; // 允許下次再生成
 
             BaseServiceEvent.Trigger(BaseServiceEventType.GameFinishLoadAsset,
-                null, target: Target2P, layerName: LayerName,
-                isLocal: false, isHit: false, isFloat: false);
+                null, target: Target2P, layer: LayerName,
+                false, false, false);
         }
 
         #endregion

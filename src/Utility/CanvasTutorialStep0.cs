@@ -446,8 +446,7 @@ namespace Utility
                 null,
                 null,
                 null,
-                null,
-                distanceBetweenTableAndPlayer : 0
+                null
             );
             FightMatchCharacterEvent.Trigger(FightMatchCharacterEventType.OnMatchOutEffect,
                 0,

@@ -308,9 +308,9 @@ namespace Utility
 
             LobbyCharacterEvent.Trigger(
                 LobbyCharacterEventType.OpenSelectCharacterList,
-                characterListInfo: CacheData.Inst.CharacterListInfo,
-                slot0CharacterIDs: SelectedCharacterIDs,
-                slot0CurrentDisplaySlot: _currentSelectingSlot);
+                characterList: CacheData.Inst.CharacterListInfo,
+                selectedCharacterIDs: SelectedCharacterIDs,
+                currentSelectingSlot: _currentSelectingSlot);
 
             _selectCharacterUI.transform.parent.gameObject.SetActive(true);
         }

@@ -302,7 +302,7 @@ namespace Utility
                     {
                         isShieldCasting = false;
                         HideSkill();
-                        CharacterSkillEvent.Trigger(CharacterSkillEventType.Idle, skillID: 0, audioType: 0, releaseID: GetReleaseID(), target: target, isReset: true);
+                        CharacterSkillEvent.Trigger(CharacterSkillEventType.Idle, skillID: 0, releaseID: GetReleaseID(), target: target);
                         HideCanvas();
                     }
                 };

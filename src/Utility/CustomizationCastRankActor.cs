@@ -141,7 +141,7 @@ namespace Utility
             else
             {   
                 //找不到就播待機動作,避免角色固定結束動作
-                CharacterSkillEvent.Trigger(CharacterSkillEventType.Idle, isFinish:true, target:player);
+                CharacterSkillEvent.Trigger(CharacterSkillEventType.Idle, target:player);
             }
         }
         public void SetAnimationTimeScale(float timeScale)
@@ -162,7 +162,7 @@ namespace Utility
         {   
             //找不到就播待機動作,避免角色固定結束動作
             Log("查詢不到動畫名稱 : " + animationName);
-            CharacterSkillEvent.Trigger(CharacterSkillEventType.Idle, isFinish:true, target:target);
+            CharacterSkillEvent.Trigger(CharacterSkillEventType.Idle, target:target);
         }
         //FUNC ---------------------------------------
         private void Log(string msg)

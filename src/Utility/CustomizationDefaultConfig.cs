@@ -164,7 +164,7 @@ namespace Utility
                 spine_Default.Initialize(true);
                 spine_Default.AnimationState.SetAnimation(0, playAnimation, false).Complete += delegate (Spine.TrackEntry obj)
                 {
-                    CharacterSkillEvent.Trigger(CharacterSkillEventType.Idle, isFinish: true, target: target);
+                    CharacterSkillEvent.Trigger(CharacterSkillEventType.Idle, target: target);
                 };
             }
             else
@@ -172,7 +172,7 @@ namespace Utility
                 // Without an intro animation no voice plays, and Idle is triggered at once so the
                 // match flow still moves on.
                 FailAnimation(playAnimation);
-                CharacterSkillEvent.Trigger(CharacterSkillEventType.Idle, isFinish: true, target: target);
+                CharacterSkillEvent.Trigger(CharacterSkillEventType.Idle, target: target);
             }
         }
         public virtual void Idle(string animation, string endAnimation)
@@ -269,7 +269,7 @@ namespace Utility
                 {
                     if(closeAnimationName != "")
                     {
-                        CharacterSkillEvent.Trigger(CharacterSkillEventType.Idle, isFinish: false, target: target);
+                        CharacterSkillEvent.Trigger(CharacterSkillEventType.Idle, target: target);
                     }
                 };
             }
