@@ -485,12 +485,12 @@ namespace Utility
                     {
                         switch (CacheData.Inst.GetCardGameType())
                         {
-                            case (int)CardGameType.None:
+                            case CardGameType.None:
                                 SoundEvent.Trigger(SoundEventType.PlayBgm, SceneType.Lobby);
                                 break;
 
-                            case (int)CardGameType.Normal:
-                            case (int)CardGameType.Board:
+                            case CardGameType.Normal:
+                            case CardGameType.Board:
                                 SoundEvent.Trigger(SoundEventType.PlayBgm, SceneType.BasicFakeLobby);
                                 break;
                         }

@@ -627,6 +627,7 @@ namespace Utility
         // Members its callers also use.
         Coin,
         CurrencyUpdated,
+        // Members its callers also use.
         Token
     }
 
