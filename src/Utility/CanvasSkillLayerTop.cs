@@ -471,7 +471,7 @@ namespace Utility
                 Debug.LogError("[SkillLayertop] 1p 動作節點載入失敗，本層無動作演出");
             }
 
-            yield return CharacterSkillPrefabKey.InstantiateActors<CustomizationActor>(
+            yield return CharacterSkillPrefabKey.InstantiateActors(
                 "Customization_skill.prefab", _rectSkill1p, Singleton<GameData>.Inst.SkillCloneCount,
                 actor => { _skillActor1p.Add(actor); });
 
@@ -502,8 +502,8 @@ namespace Utility
             _isLoading1p = false; // 允許下次再生成
 
             BaseServiceEvent.Trigger(BaseServiceEventType.GameFinishLoadAsset,
-                null, target: Target1P, layerName: LayerName,
-                isLocal: false, isHit: false, isFloat: false);
+                null, target: Target1P, layer: LayerName,
+                false, false, false);
         }
 
         private IEnumerator LoadPrefab2p()
@@ -530,7 +530,7 @@ namespace Utility
                 Debug.LogError("[SkillLayertop] 2p 動作節點載入失敗，本層無動作演出");
             }
 
-            yield return CharacterSkillPrefabKey.InstantiateActors<CustomizationActor>(
+            yield return CharacterSkillPrefabKey.InstantiateActors(
                 "Customization_skill.prefab", _rectSkill2p, Singleton<GameData>.Inst.SkillCloneCount,
                 actor => { _skillActor2p.Add(actor); });
 
@@ -555,8 +555,8 @@ namespace Utility
             _isLoading2p = false; // 允許下次再生成
 
             BaseServiceEvent.Trigger(BaseServiceEventType.GameFinishLoadAsset,
-                null, target: Target2P, layerName: LayerName,
-                isLocal: false, isHit: false, isFloat: false);
+                null, target: Target2P, layer: LayerName,
+                false, false, false);
         }
 
         #endregion
