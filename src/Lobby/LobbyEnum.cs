@@ -167,17 +167,6 @@ namespace Lobby
         /// 配對有問題(未在戰況觀察內的出現踢出，跳提示)
         /// </summary>
         MatchSetFail,
-        // Members its callers also use.
-        FriendFightAnswerComplete,
-        FriendFightInviteComplete,
-        FriendFightInviteNotify,
-        MatchSetFail,
-        RoomObs,
-        TableWaitMatchSet,
-        UserQuitFight,
-        UserReadyFight,
-        UserReadyFightOpponent,
-        UserReadyFightSelf
     }
 
     /// <summary>

@@ -77,9 +77,9 @@ namespace Utility
         /// <summary>
         /// Returns null before the first committed LoadAsset for that side and after ReleaseAll.
         /// </summary>
-        public GameSkinInfo GetSkinInfo(bool self)
+        public GameSkinInfo GetSkinInfo(bool isSelf = true)
         {
-            return self ? _skinInfo1P : _skinInfo2P;
+            return isSelf ? _skinInfo1P : _skinInfo2P;
         }
 
         public void GetSkinInfo(bool self, System.Action<GameSkinInfo> callback)

@@ -8,6 +8,7 @@ using Lobby;
 using UnityEngine;
 using Utility.Localization;
 using Firebase.Analytics;
+using Utility.Analytics;
 
 namespace Utility
 {

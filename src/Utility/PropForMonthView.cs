@@ -263,9 +263,9 @@ namespace Utility
             // these three sends an empty id.
             switch (StaticData.Inst.Environment)
             {
-                case Data.Environment.Production: iosProductId = Info.IosProductPrd; break;
-                case Data.Environment.Develop: iosProductId = Info.IosProductDev; break;
-                case Data.Environment.QA: iosProductId = Info.IosProductQa; break;
+                case Environment.Production: iosProductId = Info.IosProductPrd; break;
+                case Environment.Develop: iosProductId = Info.IosProductDev; break;
+                case Environment.QA: iosProductId = Info.IosProductQa; break;
             }
 
             if (prize != null)
@@ -336,9 +336,9 @@ namespace Utility
             string iosProductId = "";
             switch (StaticData.Inst.Environment)
             {
-                case Data.Environment.Production: iosProductId = Info.IosProductPrd; break;
-                case Data.Environment.Develop: iosProductId = Info.IosProductDev; break;
-                case Data.Environment.QA: iosProductId = Info.IosProductQa; break;
+                case Environment.Production: iosProductId = Info.IosProductPrd; break;
+                case Environment.Develop: iosProductId = Info.IosProductDev; break;
+                case Environment.QA: iosProductId = Info.IosProductQa; break;
             }
             StoreEvent.Trigger(
                         eventType: StoreType.StoreSelectProduct,

@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Utility;
 using Utility.Singleton;
+using Utility.Analytics;
 
 namespace Utility
 {

@@ -20,10 +20,10 @@ namespace Utility
         {
             if (string.IsNullOrEmpty(data))
             {
-                TableCheck.Inst.CheckTableList.Add(value: "Scene _ False");
+                TableCheck.Inst.CheckTableList.Add("Scene _ False");
                 return;
             }
-            TableCheck.Inst.CheckTableList.Add(value: "Scene _ True");
+            TableCheck.Inst.CheckTableList.Add("Scene _ True");
 
             // A parse exception propagates to the caller. The stored collections are replaced only
             // after parsing returns, so earlier data survives a failure.

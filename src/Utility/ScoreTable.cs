@@ -12,10 +12,10 @@ namespace Utility
         {
             if (string.IsNullOrEmpty(data))
             {
-                TableCheck.Inst.CheckTableList.Add(value: "Score _ False");
+                TableCheck.Inst.CheckTableList.Add("Score _ False");
                 return;
             }
-            TableCheck.Inst.CheckTableList.Add(value: "Score _ True");
+            TableCheck.Inst.CheckTableList.Add("Score _ True");
 
             // Parse exceptions propagate to the caller; _allScores is replaced only after parsing
             // returns.

@@ -30,7 +30,7 @@ namespace Utility
 
             if (string.IsNullOrEmpty(data))
             {
-                TableCheck.Inst.CheckTableList.Add(value: TableName + " _ Missing");
+                TableCheck.Inst.CheckTableList.Add(TableName + " _ Missing");
                 return;
             }
 
@@ -62,7 +62,7 @@ namespace Utility
                 rows.Sort(CompareByOpen);
             }
 
-            TableCheck.Inst.CheckTableList.Add(value: TableName + " _ True");
+            TableCheck.Inst.CheckTableList.Add(TableName + " _ True");
             IsFromServer = true;
             // Verify only logs; no row is removed or altered.
             Verify();

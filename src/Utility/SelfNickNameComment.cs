@@ -4,6 +4,7 @@ using UnityEngine;
 using Utility;
 using Utility.Singleton;
 using Utility.Localization;
+using Utility.Analytics;
 
 namespace Utility
 {

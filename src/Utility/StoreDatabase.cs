@@ -522,13 +522,13 @@ namespace Utility
                     // code per offer.
                     switch (Utility.Singleton.Singleton<StaticData>.Inst.Environment)
                     {
-                        case StaticData.E_Environment.Prd:
+                        case Environment.Prd:
                             uCode = products[j].IosProductPrd;
                             break;
-                        case StaticData.E_Environment.Dev:
+                        case Environment.Dev:
                             uCode = products[j].IosProductDev;
                             break;
-                        case StaticData.E_Environment.Qa:
+                        case Environment.Qa:
                             uCode = products[j].IosProductQa;
                             break;
                     }
