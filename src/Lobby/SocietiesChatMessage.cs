@@ -7,7 +7,7 @@ namespace Lobby
     {
         public long MsgID;
         public SocietiesChatMessageType Type;
-        public int SenderID;
+        public long SenderID;
         public string SenderName;
         public string SenderAvatar;
         public string SenderAccount;

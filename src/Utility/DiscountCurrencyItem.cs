@@ -228,7 +228,7 @@ namespace Utility
                        Info.AndroidProductCode,
                        iosCode,
                        Info.StoreID,
-                       selectUrl: Info.ResetTime);
+                       resetTime: Info.ResetTime);
         }
 
         public override void ShowInfo()
@@ -279,11 +279,8 @@ namespace Utility
                             info.AndroidProductCode,
                             iosCode,
                             info.StoreID,
-                            selectUrl: info.ResetTime,
-                            conditionItem: info,
-                            reqType: (int)REQ_COUPON_SPECIAL.SPECIAL,
-                            isRequestDetail: false,
-                            isGiftAction: true,
+                            resetTime: info.ResetTime,
+                            productsInfo: info,
                             specialBoxMode: SpecialBoxMode.View);
             }
             else
@@ -293,7 +290,7 @@ namespace Utility
                            info.AndroidProductCode,
                            iosCode,
                            info.StoreID,
-                           selectUrl: info.ResetTime);
+                           resetTime: info.ResetTime);
             }
         }
 

@@ -461,7 +461,7 @@ namespace Utility
                     info.AndroidProductCode, 
                     iosProductCode, 
                     info.StoreID, 
-                    0, 0, 0, info.ResetTime, null, null, null, null, null, null, null, null, info, discountForIapRecord: 1);
+                    0, 0, 0, info.ResetTime, null, null, null, null, null, null, null, null, info);
             }
             else
             {

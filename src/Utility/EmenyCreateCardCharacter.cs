@@ -332,7 +332,7 @@ namespace Utility
 					actor.SetGrayColor(false);
 					actor.CardInfoData = cardList[i];
 					actor.isSelf       = false;
-					actor.SetCardAttributes(cardList[i], false,attributeUp: false);
+					actor.SetCardAttributes(cardList[i], false);
 					cardItem.gameObject.SetActive(true);
 					cardItem.transform.localScale = new Vector3(1f,1f,1f);
 					

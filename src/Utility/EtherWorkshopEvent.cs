@@ -30,6 +30,7 @@ namespace Utility
         // 犧牲技能數量
         public int DecompositionCount;
         public bool IsFullCurrency;
+        public bool IsFinish;
 
         // 警告技能列表
         public List<EtherWarningSkillClass> EtherWarningSkillList;
@@ -55,7 +56,8 @@ namespace Utility
             EtherExchangeGoldClass exchangeGoldClass = null,
             EtherExchangeItemClass exchangeItemClass = null,
             List<EtherWarningSkillClass> etherWarningSkillList = null,
-            bool isFullCurrency = false)
+            bool isFullCurrency = false,
+            bool isFinish = false)
         {
             _event.Type = type;
             _event.EtherAmount = etherAmount;
@@ -71,6 +73,7 @@ namespace Utility
             _event.EtherExchangeItemClass = exchangeItemClass;
             _event.EtherWarningSkillList = etherWarningSkillList;
             _event.IsFullCurrency = isFullCurrency;
+            _event.IsFinish = isFinish;
             EventMGR.SendNotify<EtherWorkshopEvent>(_event);
         }
     }

@@ -58,7 +58,7 @@ namespace Utility
             SetQuantity(info.GachaExchangeClass.PRIZE_ID);
 
             // 技能名稱
-            txt_Title.text = Singleton<SkillTipTable>.Inst.FindName(skillId);
+            txt_Title.text = Singleton<SkillTipTable>.Inst.FindName(skillId, info.SkillClass.SKILL_LEVEL);
 
             var skillClass = Singleton<SkillTable>.Inst.FindDataByID(skillId);
             if (skillClass != null)

@@ -41,6 +41,7 @@ namespace Utility
         public float Progress;
 
         public List<int> SelectSkillIDs;
+        public bool IsSetOpponent;
         /// <summary>
         /// Shared by every Trigger call.
         /// </summary>
@@ -50,7 +51,7 @@ namespace Utility
         /// Every field is overwritten on each call, so omitted arguments reset to their defaults
         /// instead of keeping the previous event's values.
         /// </summary>
-        public static void Trigger(FightMatchCharacterEventType type, int matchCharacterID = 0, bool again = false, bool record = false, bool robot = false, int selectGroupIndex = 0, bool isMute = false, float progress = 0f, List<int> selectSkillIDs = null)
+        public static void Trigger(FightMatchCharacterEventType type, int matchCharacterID = 0, bool again = false, bool record = false, bool robot = false, int selectGroupIndex = 0, bool isMute = false, float progress = 0f, List<int> selectSkillIDs = null, bool isSetOpponent = false)
         {
             _event.Type = type;
             _event.MatchCharacterID = matchCharacterID;
@@ -61,6 +62,7 @@ namespace Utility
             _event.IsMute = isMute;
             _event.Progress = progress;
             _event.SelectSkillIDs = selectSkillIDs;
+            _event.IsSetOpponent = isSetOpponent;
             Event.EventMGR.SendNotify(_event);
         }
     }

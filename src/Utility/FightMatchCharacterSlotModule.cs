@@ -371,29 +371,12 @@ namespace Utility
             _currentSelectingSlot = -1;
 
             LobbyCharacterEvent.Trigger(
-                eventType: LobbyCharacterEventType.OpenSelectCharacterList,
-                currentSkin: 0,
-                currentSkill: 0,
-                data: Singleton<CacheData>.Inst.CharacterListInfo,
-                group: null,
-                Charging: null,
-                trailingEffectSkillData: null,
-                selectedCharacterCount: 0,
-                selectableMaxCharacterCount: 0,
+                type: LobbyCharacterEventType.OpenSelectCharacterList,
+                characterList: Singleton<CacheData>.Inst.CharacterListInfo,
                 characterMode: CharacterMode.None,
-                selectedIndex: 0,
                 skillEditorType: global::SkillEditorType.TrailEditor,
-                jumpToSkinModeByDefault: false,
-                isFromShop: false,
-                isMixedMatch: false,
-                selectedTeamIDs: null,
-                teamPlayerInfoList: null,
-                title: null,
                 selectedCharacterIDs: SelectedCharacterIDs,
-                selectedSlot: _currentSelectingSlot,
-                onClick: null,
-                onSkinDisplayReady: null,
-                onClose: null);
+                currentSelectingSlot: _currentSelectingSlot);
 
             _selectCharacterUI.transform.parent.gameObject.SetActive(true);
         }

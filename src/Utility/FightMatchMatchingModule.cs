@@ -44,13 +44,13 @@ namespace Utility
 
             _matchingMessageBox = MonoSingleton<BaseServiceLocator>.Inst.GetService<CanvasMessageBox>()
                 .BuildMessageBox(
-                    topic: "",
+                    title: "",
                     body: matchingMessage,
                     cancel: cancelMessage,
                     confirm: "",
-                    isShowExitBox: false,
-                    pauseTime: false,
-                    isTip: true);
+                    showBtnClose: false,
+                    showBtnConfirm: false,
+                    showBtnCancel: true);
 
             // Runs after the box is built, because both need _matchingMessageBox set.
             StartMatchingTextAnimation();

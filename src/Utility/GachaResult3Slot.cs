@@ -165,9 +165,9 @@ namespace Utility
             LobbyCreate.Inst.CloneSkillInfo(() =>
             {
                 LobbyCharacterEvent.Trigger(
-                    eventType: LobbyCharacterEventType.CloneSkillInfo,
+                    type: LobbyCharacterEventType.CloneSkillInfo,
                     skillID: _skillID,
-                    otherCharacterID: _characterID);
+                    characterID: _characterID);
             });
         }
 

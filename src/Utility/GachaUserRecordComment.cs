@@ -19,7 +19,7 @@ namespace Utility
             // appears.
             if (gachaUserRecordInfo.e == 0 && string.IsNullOrEmpty(gachaUserRecordInfo.ErrString))
             {
-                LobbyEvent.Trigger(LobbyEventType.SpinRecord, LobbyTarget.None, StoreTarget.None, recodeData:gachaUserRecordInfo);
+                LobbyEvent.Trigger(LobbyEventType.SpinRecord, LobbyTarget.None, StoreTarget.None, gachaUserRecordInfo:gachaUserRecordInfo);
             }
             else
             {

@@ -574,7 +574,7 @@ namespace Utility
                     }
                     // On Apple the JWS goes upstream in the receipt slot; on Google the
                     // purchaseToken does.
-                    IapPurchaseResultEvent.Trigger(true, _store, productId, jws, reqStoreId, reqOrderId, reqKey, "", prefetchedTransactionId: dataApple.TransactionID);
+                    IapPurchaseResultEvent.Trigger(true, _store, productId, jws, reqStoreId, reqOrderId, reqKey, "", transactionId: dataApple.TransactionID);
                     emittedGranted = true;
                 }
                 else
@@ -597,7 +597,7 @@ namespace Utility
                             // A repeated order ID overwrites the earlier token.
                             _googleTokenByOrderId[payload.orderId] = payload.purchaseToken;
                         }
-                        IapPurchaseResultEvent.Trigger(true, _store, productId, payload.purchaseToken, reqStoreId, reqOrderId, reqKey, "", prefetchedTransactionId: payload.orderId);
+                        IapPurchaseResultEvent.Trigger(true, _store, productId, payload.purchaseToken, reqStoreId, reqOrderId, reqKey, "", transactionId: payload.orderId);
                         emittedGranted = true;
                     }
                     else

@@ -21,6 +21,7 @@ namespace Utility
         public int CharacterID;
         public float HideTime;
         public bool AllUpdate;
+        public bool PlayAudio;
 
         static LobbyEvent _event;
         /// <summary>
@@ -29,7 +30,7 @@ namespace Utility
         /// </summary>
         public static void Trigger(LobbyEventType type, LobbyTarget lobbyTarget = LobbyTarget.None, StoreTarget storeTarget = StoreTarget.None
             , CardGameListInfo cardGameListInfo = null, GachaInformationInfo gachaInformationInfo = null, GachaUserRecordInfo gachaUserRecordInfo = null
-            , int characterID = 0, float hideTime = 0, List<DefaultsVersionList> defaultsVersion = null, bool allUpdate = true)
+            , int characterID = 0, float hideTime = 0, List<DefaultsVersionList> defaultsVersion = null, bool allUpdate = true, bool playAudio = false)
         {
             // ---------------------------------------------------------------
             // 有指定 lobbyTarget 時才切換頁面
@@ -80,6 +81,7 @@ namespace Utility
             _event.HideTime = hideTime;
             _event.DefaultsVersion = defaultsVersion;
             _event.AllUpdate = allUpdate;
+            _event.PlayAudio = playAudio;
             EventMGR.SendNotify(_event);
         }
     }

@@ -556,7 +556,7 @@ namespace Utility
               this._imgRankIcon.sprite = this._rankSprites.GetSprite(rankClass.RANK_ICON ?? "");
             if (allUpdate)
             {
-              BackgroundEvent.Trigger(BackgroundEventType.ChangeBackground, type: 1);
+              BackgroundEvent.Trigger(BackgroundEventType.ChangeBackground, backgroundID: 1);
               int prevCardGameType = Singleton<CacheData>.Inst.PrevCardGameType;
               if (prevCardGameType != 4 && prevCardGameType != 41)
                 SoundEvent.Trigger(SoundEventType.UIChangeB, SceneType.Lobby_Ranking, SoundStateType.Lobby);
@@ -729,7 +729,7 @@ namespace Utility
       Singleton<UICreationService>.Inst.OpenCharacter((Action) (() =>
       {
         WaitingEvent.Trigger(WaitingEventType.EndWaiting);
-        LobbyCharacterEvent.Trigger(LobbyCharacterEventType.SetCharacterList, characterDataInfoList: Singleton<CacheData>.Inst.CharacterListInfo);
+        LobbyCharacterEvent.Trigger(LobbyCharacterEventType.SetCharacterList, characterList: Singleton<CacheData>.Inst.CharacterListInfo);
         LobbyCharacterEvent.Trigger(LobbyCharacterEventType.SetSkinListInfo, skinListInfo: Singleton<CacheData>.Inst.SkinListInfo);
         LobbyEvent.Trigger(LobbyEventType.GoTo, LobbyTarget.Character);
       }));

@@ -290,61 +290,25 @@ namespace Utility
             if (prize != null)
             {
                 StoreEvent.Trigger(
-                            eventType: StoreType.StoreSelectProduct,
-                            sender: null,
-                            androidProductId: Info.AndroidProductCode,
-                            iosProductId: iosProductId,
-                            storeId: Info.StoreID,
-                            rmb: 0,
-                            diamond: 0,
-                            coinA: 0,
-                            resetTimeInSec: Info.ResetTime,
-                            itemIconName: null,
-                            itemName: null,
-                            itemDescription: null,
-                            itemPriceUnit: null,
-                            itemPrice: null,
-                            itemCostType: null,
-                            itemCost: null,
-                            specialOffer: null,
-                            itemData: Info,
-                            buyCount: 1,
-                            isNoSkinUsage: false,
-                            isMonthlyCard: false,
-                            specialBoxIsView: false,
-                            specialBoxMode: SpecialBoxMode.View,
-                            specialStoreType: 0,
-                            stateCall: null
+                            type: StoreType.StoreSelectProduct,
+                            androidProductCode: Info.AndroidProductCode,
+                            iosProductCode: iosProductId,
+                            storeID: Info.StoreID,
+                            resetTime: Info.ResetTime,
+                            productsInfo: Info,
+                            amount: 1
                         );
             }
             else
             {
                 StoreEvent.Trigger(
-                            eventType: StoreType.StoreSelectProduct,
-                            sender: null,
-                            androidProductId: Info.AndroidProductCode,
-                            iosProductId: iosProductId,
-                            storeId: Info.StoreID,
-                            rmb: 0,
-                            diamond: 0,
-                            coinA: 0,
-                            resetTimeInSec: Info.ResetTime,
-                            itemIconName: null,
-                            itemName: null,
-                            itemDescription: null,
-                            itemPriceUnit: null,
-                            itemPrice: null,
-                            itemCostType: null,
-                            itemCost: null,
-                            specialOffer: null,
-                            itemData: null,
-                            buyCount: 0,
-                            isNoSkinUsage: false,
-                            isMonthlyCard: false,
-                            specialBoxIsView: false,
-                            specialBoxMode: SpecialBoxMode.View,
-                            specialStoreType: 0,
-                            stateCall: null
+                            type: StoreType.StoreSelectProduct,
+                            androidProductCode: Info.AndroidProductCode,
+                            iosProductCode: iosProductId,
+                            storeID: Info.StoreID,
+                            resetTime: Info.ResetTime,
+                            productsInfo: null,
+                            amount: 0
                         );
             }
         }

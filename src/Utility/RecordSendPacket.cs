@@ -97,7 +97,7 @@ namespace Utility
         private void SendPacket(string tm, JObject json)
         {
             // Replayed packets go through the same event as received ones, with QuitRoomType.None.
-            QUAMEDOR.GameEvent.Trigger(QUAMEDOR.GameEventType.ReceivePacket, QUAMEDOR.QuitRoomType.None, t:tm, data:json);
+            QUAMEDOR.GameEvent.Trigger(QUAMEDOR.GameEventType.ReceivePacket, QUAMEDOR.QuitRoomType.None, tm:tm, jObject:json);
         }
 
         private void TableOverTime(JObject data)

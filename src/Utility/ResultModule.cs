@@ -125,7 +125,7 @@ namespace Utility
                 return;
             }
 
-            GameEvent.Trigger(QUAMEDOR.GameEventType.TableResult, QuitRoomType.Null, info);
+            GameEvent.Trigger(QUAMEDOR.GameEventType.TableResult, QuitRoomType.Null, tableResult: info);
             WaitAsync(info, resetVersion).Forget();
         }
 

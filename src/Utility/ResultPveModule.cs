@@ -11,7 +11,7 @@ namespace Utility
 
         public void Module(TableResult info)
         {
-            GameEvent.Trigger(GameEventType.TableResult, QuitRoomType.Null, info);
+            GameEvent.Trigger(GameEventType.TableResult, QuitRoomType.Null, tableResult: info);
             CanvasResultDataEvent.Trigger(CanvasResultDataEventType.TableResultSetData, info.Players);
 
             // On the last round (current >= max), only the result data is sent.

@@ -21,7 +21,7 @@ namespace Utility
             {
                 if (player.Account == GameData.Inst.UserPlayerData.Account)
                 {
-                    GameEvent.Trigger(GameEventType.TableResult, QuitRoomType.Null, info);
+                    GameEvent.Trigger(GameEventType.TableResult, QuitRoomType.Null, tableResult: info);
                     // The version is captured now. If records are reset before the delay ends, the
                     // table event is dropped.
                     WaitQualifyAsync(info, RecordEvent.ResetVersion).Forget();

@@ -17,7 +17,7 @@ namespace Utility
             if (skillUpLvInfo.e == 0 && string.IsNullOrEmpty(skillUpLvInfo.ErrString))
             {
                 // 先派發技能升級事件
-                LobbyCharacterEvent.Trigger(LobbyCharacterEventType.SkillLevelUp, data: skillUpLvInfo);
+                LobbyCharacterEvent.Trigger(LobbyCharacterEventType.SkillLevelUp, skillUpLvInfo: skillUpLvInfo);
                 // Requests the character list tagged "Cache" after the event, so character data is
                 // also fetched again from the server.
                 ClientSend.Inst.ChapterCharacterList(new List<string>(), "Cache");
@@ -98,7 +98,7 @@ namespace Utility
             else
             {
                 // 失敗時仍派發 SkillLevelUp 事件
-                LobbyCharacterEvent.Trigger(LobbyCharacterEventType.SkillLevelUp, data: skillUpLvInfo);
+                LobbyCharacterEvent.Trigger(LobbyCharacterEventType.SkillLevelUp, skillUpLvInfo: skillUpLvInfo);
             }
         }
     }

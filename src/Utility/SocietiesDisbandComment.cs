@@ -15,7 +15,7 @@ namespace Utility
             // Every leave-state change happens after this check, so a failed disband keeps the
             // local club data.
             if (SocietiesErrorText.ShowIfError(info.e, info.ErrString)) return;  // 失敗：modal 已彈
-            SocietiesLeaveClub.Apply(SocietiesLeaveClub.TxtDisbanded, clearSelfRecord: true);
+            SocietiesLeaveClub.Apply(SocietiesLeaveClub.TxtDisbanded, backToInit: true);
         }
     }
 }

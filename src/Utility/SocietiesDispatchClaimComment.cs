@@ -26,7 +26,7 @@ namespace Utility
             // The claim ends the active dispatch, so the countdown stops instead of restarting.
             SocietiesDispatchTimer.Stop();
             SocietiesRoom.RefreshLobbyRedDot();
-            SocietiesDispatchEvent.Trigger(SocietiesDispatchEventType.DispatchClaimed, claimResult: info);
+            SocietiesDispatchEvent.Trigger(SocietiesDispatchEventType.DispatchClaimed, claim: info);
             SocietiesRefresh.Info("");
 
             if (info.Awards == null || info.Awards.Count == 0) return;

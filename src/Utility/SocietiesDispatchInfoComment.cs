@@ -35,7 +35,7 @@ namespace Utility
             SocietiesCache.SetDispatch(info);
             SocietiesDispatchTimer.Restart();
             SocietiesRoom.RefreshLobbyRedDot();
-            SocietiesDispatchEvent.Trigger(SocietiesDispatchEventType.SetDispatchInfo, dispatchInfo: info);
+            SocietiesDispatchEvent.Trigger(SocietiesDispatchEventType.SetDispatchInfo, snapshot: info);
         }
 
         /// <summary>

@@ -16,7 +16,7 @@ namespace Utility
             // The deserialized Direction is only the fallback; the raw token is read again so a
             // text direction still resolves.
             var direction = SocietiesDispatchInfoComment.ReadDirection(data["Direction"], info.Direction);
-            SocietiesDispatchEvent.Trigger(SocietiesDispatchEventType.RecommendChanged, directionIndex: direction);
+            SocietiesDispatchEvent.Trigger(SocietiesDispatchEventType.RecommendChanged, direction: direction);
         }
     }
 }

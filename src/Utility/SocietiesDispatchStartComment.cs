@@ -21,7 +21,7 @@ namespace Utility
             // This does nothing when either the raw Slot or info.Slot is missing.
             SocietiesDispatchInfoComment.NormalizeSlot(data["Slot"] as JObject, info.Slot);
             // Listeners never receive a null slot.
-            SocietiesDispatchEvent.Trigger(SocietiesDispatchEventType.DispatchStarted, dispatchSlot: info.Slot ?? new SocietiesDispatchSlot());
+            SocietiesDispatchEvent.Trigger(SocietiesDispatchEventType.DispatchStarted, slot: info.Slot ?? new SocietiesDispatchSlot());
         }
     }
 }

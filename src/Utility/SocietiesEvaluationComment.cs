@@ -30,7 +30,7 @@ namespace Utility
             // The cache is written before the event so pages that read the cache agree with the
             // event payload.
             SocietiesCache.SetReview(review);
-            SocietiesReviewEvent.Trigger(SocietiesReviewEventType.SetReview, reviewInfo: review);
+            SocietiesReviewEvent.Trigger(SocietiesReviewEventType.SetReview, snapshot: review);
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Utility
 
             // Pieces are fetched again because the cancelled order's offered share returns to the
             // owner.
-            SocietiesRefresh.SkillPieces(reason: "SocietiesExchangeCancel");   // 碎片：掛著的 Want 那份要退回
+            SocietiesRefresh.SkillPieces(key: "SocietiesExchangeCancel");   // 碎片：掛著的 Want 那份要退回
             SocietiesNewsEvent.Trigger(SocietiesNewsEventType.ExchangeCancelled);
             Singleton<ClientSend>.Inst.ClubExchangeList();
         }

@@ -23,8 +23,8 @@ namespace Utility
 
             // Pieces are refreshed before the list request so counts and orders come from the same
             // state.
-            SocietiesRefresh.SkillPieces(reason: "SocietiesExchangeCreate");   // 碎片扣了 Want 那一疊
-            SocietiesNewsEvent.Trigger(SocietiesNewsEventType.ExchangeCreated, createInfo: info);
+            SocietiesRefresh.SkillPieces(key: "SocietiesExchangeCreate");   // 碎片扣了 Want 那一疊
+            SocietiesNewsEvent.Trigger(SocietiesNewsEventType.ExchangeCreated, exchangeCreated: info);
             Singleton<ClientSend>.Inst.ClubExchangeList();
         }
     }

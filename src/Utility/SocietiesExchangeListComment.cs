@@ -24,7 +24,7 @@ namespace Utility
             // earlier lists.
             coin.ApplyBadge(info.Badge);
            
-            SocietiesNewsEvent.Trigger(SocietiesNewsEventType.SetExchangeList, entries: info.List ?? new List<SocietiesExchangeInfo>(), coin: coin);
+            SocietiesNewsEvent.Trigger(SocietiesNewsEventType.SetExchangeList, exchangeList: info.List ?? new List<SocietiesExchangeInfo>(), exchangeCoin: coin);
         }
 
         // 算是自己的單：以自己角色 ID 比對 OwnerID。

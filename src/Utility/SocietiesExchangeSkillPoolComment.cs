@@ -16,7 +16,7 @@ namespace Utility
 
             // Rarity is sent with the pool so listeners know which rarity filter this pool
             // answers. A missing list becomes empty.
-            SocietiesNewsEvent.Trigger(SocietiesNewsEventType.SetExchangeSkillPool, pool: info.List ?? new List<SocietiesExchangeSkillInfo>(), poolRarity: info.Rarity);
+            SocietiesNewsEvent.Trigger(SocietiesNewsEventType.SetExchangeSkillPool, skillPool: info.List ?? new List<SocietiesExchangeSkillInfo>(), rarity: info.Rarity);
         }
     }
 }

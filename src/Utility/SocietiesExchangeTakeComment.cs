@@ -23,7 +23,7 @@ namespace Utility
 
             // The piece refresh and the list refetch both follow the event, so the page first
             // hears that the take succeeded.
-            SocietiesRefresh.SkillPieces(reason: "SocietiesExchangeTake");   // 碎片：接下來要的那疊扣下來了
+            SocietiesRefresh.SkillPieces(key: "SocietiesExchangeTake");   // 碎片：接下來要的那疊扣下來了
             SocietiesNewsEvent.Trigger(SocietiesNewsEventType.ExchangeTaken);
             Singleton<ClientSend>.Inst.ClubExchangeList();
         }

@@ -48,10 +48,10 @@ namespace Utility
 
             SocietiesEvent.Trigger(
                 SocietiesEventType.SetInviteResult,
-                inviteTarget: info.Info,
-                inviteHasClub: info.HasClub,
-                inviteAlreadyInvited: info.Invited,
-                inviteClubUnlocked: IsTargetLocked(data, info.Info));
+                member: info.Info,
+                hasClub: info.HasClub,
+                invited: info.Invited,
+                targetLocked: IsTargetLocked(data, info.Info));
         }
 
         /// <summary>

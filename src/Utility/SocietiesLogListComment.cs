@@ -30,7 +30,7 @@ namespace Utility
 
             SocietiesCache.SetLogList(logs);
 
-            SocietiesEvent.Trigger(SocietiesEventType.SetLogList, logs: logs, logKeepDays: info.KeepDays);
+            SocietiesEvent.Trigger(SocietiesEventType.SetLogList, logList: logs, keepDays: info.KeepDays);
         }
 
         private static void NormalizeLogs(JObject data)

@@ -65,7 +65,7 @@ namespace Utility
         /// <summary>
         /// 載入 SkeletonDataAsset
         /// </summary>
-        public void LoadData(string key, System.Action<SkeletonDataAsset> callback, bool classicFallback = true)
+        public void LoadData(string key, System.Action<SkeletonDataAsset> callback = null, bool classicFallback = true)
         {
             // A null or empty key returns without invoking the callback at all.
             if (string.IsNullOrEmpty(key)) return;

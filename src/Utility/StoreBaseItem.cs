@@ -177,9 +177,9 @@ namespace Utility
         BaseCreate.Inst.ShowItemInfo(
           infoPrizeID,
           infoItemName,
-          locKeyTitle: LocKeyBuyInfoTitle,
-          locKeyAction: LocKeyBuyAction,
-          buyAction: onBuy
+          titleKey: LocKeyBuyInfoTitle,
+          actionKey: LocKeyBuyAction,
+          onAction: onBuy
         );
       }
       else
