@@ -397,7 +397,7 @@ namespace Utility
 
     private RectTransform GetNodeRect(string nodeName)
     {
-      GameObject gameObject = this.RootTransformCache.Select<GameObject>(this.transform, nodeName);
+      GameObject gameObject = this.RootTransformCache.Select(this.transform, nodeName);
       return !((UnityEngine.Object) gameObject != (UnityEngine.Object) null) ? (RectTransform) null : gameObject.transform as RectTransform;
     }
 
@@ -576,11 +576,11 @@ namespace Utility
       // point appears on the mode button and on each item.
       bool flag = Singleton<CacheData>.Inst.GetCardGameType() == 5;
       if ((UnityEngine.Object) this._imgModeRedPoint == (UnityEngine.Object) null)
-        this._imgModeRedPoint = this.RootTransformCache.Select<GameObject>(this.transform, "img_Mode_RedPoint");
+        this._imgModeRedPoint = this.RootTransformCache.Select(this.transform, "img_Mode_RedPoint");
       if ((UnityEngine.Object) this._imgModeRedPoint != (UnityEngine.Object) null)
         this._imgModeRedPoint.SetActive(this._hasRankPrizeRedPoint && !flag);
       if ((UnityEngine.Object) this._imgCardRedPoint == (UnityEngine.Object) null)
-        this._imgCardRedPoint = this.RootTransformCache.Select<GameObject>(this.transform, "img_ModeType_RedPoint");
+        this._imgCardRedPoint = this.RootTransformCache.Select(this.transform, "img_ModeType_RedPoint");
       if ((UnityEngine.Object) this._imgCardRedPoint != (UnityEngine.Object) null)
         this._imgCardRedPoint.SetActive(this._hasRankPrizeRedPoint & flag);
       foreach (ModeTypeItem infoMode in this.infoModeList)
@@ -589,7 +589,7 @@ namespace Utility
 
     private void CacheLockSystemActor()
     {
-      GameObject gameObject = this.RootTransformCache.Select<GameObject>(this.transform, "btn_StartBattle");
+      GameObject gameObject = this.RootTransformCache.Select(this.transform, "btn_StartBattle");
       if (!((UnityEngine.Object) gameObject != (UnityEngine.Object) null))
         return;
       gameObject.TryGetComponent<LockSystemActor>(out this._lockSystemActor);
@@ -597,14 +597,14 @@ namespace Utility
 
     private void CacheModeTypeScaleEffect()
     {
-      GameObject gameObject = this.RootTransformCache.Select<GameObject>(this.transform, "btn_ModeType");
+      GameObject gameObject = this.RootTransformCache.Select(this.transform, "btn_ModeType");
       if ((UnityEngine.Object) gameObject == (UnityEngine.Object) null)
         return;
       // Adds the scale effect if the button lacks one. The effect on img_SetModeType is turned
       // off, so only the button's effect stays active.
       if (!gameObject.TryGetComponent<ButtonScaleEffect>(out this._modeTypeScaleEffect))
         this._modeTypeScaleEffect = gameObject.AddComponent<ButtonScaleEffect>();
-      GameObject selectImage = this.RootTransformCache.Select<GameObject>(this.transform, "img_SetModeType");
+      GameObject selectImage = this.RootTransformCache.Select(this.transform, "img_SetModeType");
       ButtonScaleEffect component;
       if ((UnityEngine.Object) selectImage != (UnityEngine.Object) null && selectImage.TryGetComponent<ButtonScaleEffect>(out component))
         component.enabled = false;
@@ -617,10 +617,10 @@ namespace Utility
     /// </summary>
     private void CacheModeSkinImages()
     {
-      GameObject selectImage1 = this.RootTransformCache.Select<GameObject>(this.transform, "img_SetModeType");
+      GameObject selectImage1 = this.RootTransformCache.Select(this.transform, "img_SetModeType");
       if ((UnityEngine.Object) selectImage1 != (UnityEngine.Object) null && selectImage1.TryGetComponent<Image>(out this._imgModePanel))
         this._sprModePanelPoints = this._imgModePanel.sprite;
-      GameObject selectImage2 = this.RootTransformCache.Select<GameObject>(this.transform, "img_SetMode");
+      GameObject selectImage2 = this.RootTransformCache.Select(this.transform, "img_SetMode");
       if (!((UnityEngine.Object) selectImage2 != (UnityEngine.Object) null) || !selectImage2.TryGetComponent<Image>(out this._imgSetMode))
         return;
       this._sprSetModePoints = this._imgSetMode.sprite;

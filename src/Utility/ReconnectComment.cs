@@ -174,7 +174,7 @@ namespace Utility
             WaitingEvent.Trigger(WaitingEventType.EndWaiting);
             if (Singleton<CacheData>.Inst.NowState == BaseServiceState.GameNormal)
                 GameEvent.Trigger(GameEventType.QuitRoom, QuitRoomType.Null);
-            LobbyState.ResumeBattle();
+            BaseService.LobbyState.ResumeBattle();
         }
 
         /// <summary>
@@ -209,7 +209,7 @@ namespace Utility
                             default:
                                 // From any other position, the battle is resumed only when the
                                 // state is Lobby.
-                                if (Singleton<CacheData>.Inst.NowState == BaseServiceState.Lobby) LobbyState.ResumeBattle();
+                                if (Singleton<CacheData>.Inst.NowState == BaseServiceState.Lobby) BaseService.LobbyState.ResumeBattle();
                                 break;
                         }
                         break;

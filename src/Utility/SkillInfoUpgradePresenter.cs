@@ -298,7 +298,7 @@ namespace Utility
                 _skillClassMax, _characterID, _isAtkUp, _isLevel, skillStartT,
                 () =>
                 {
-                    SkillsInfo skillObj = Singleton<CacheData>.Inst.GetSkillObj(_characterID);
+                    SkillsObj skillObj = Singleton<CacheData>.Inst.GetSkillObj(_characterID);
                     foreach (SkillsInfo skillsInfo in skillObj.Datas)
                     {
                         if (skillsInfo.ID == skillID)
@@ -352,7 +352,7 @@ namespace Utility
                     }
 
                     CheckMultipleLevel();
-                }).Forget();
+                });
         }
 
         // ── User actions ───────────────────────────────────────────────────────

@@ -194,6 +194,13 @@ namespace Utility
         public const int StandUp_Shield = 23;
         /// <summary>背後替換 24</summary>
         public const int Recover_SwitchShields = 24;
+        // The names SkillInfoView gives the same kinds.
+        public const int AttackSingle = Attack;
+        public const int MaxHpHeal = Recover;
+        public const int ShieldSingle = Shield;
+        public const int PartyAtkBuff = Raise_Shield;
+        public const int FlightStandBuff = StandUp_Shield;
+        public const int FlightWaveBuff = Recover_SwitchShields;
     }
 
     public class SkillSpecialEffect
@@ -212,6 +219,8 @@ namespace Utility
         public const int Immune_BuffHit_RateEffect = 6;
         /// <summary>無敵表演 7</summary>
         public const int Invincibility_Display = 7;
+        /// <summary>SkillInfoView's name for 7: shown as a constant hit with no count.</summary>
+        public const int FullHealthStandConstantHit = Invincibility_Display;
     }
 
     public class SkillRarity
