@@ -612,7 +612,7 @@ namespace Utility
                 return;
             }
 
-            BoxResult boxResult = result.Value;
+            MessageBox.BoxResult boxResult = result.Value;
             // If the cell now shows another product or character, the answer no longer applies to
             // it.
             if (Info == null || Info.StoreID != targetStoreID || characterID != targetCharacterID)

@@ -3,6 +3,7 @@ using DG.Tweening;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using Utility.UI;
+using Utility.Extensions;
 
 namespace Utility
 {
