@@ -194,7 +194,7 @@ namespace Utility
         public const int StandUp_Shield = 23;
         /// <summary>背後替換 24</summary>
         public const int Recover_SwitchShields = 24;
-        // The names SkillInfoView gives the same kinds.
+        // Other names the callers use for the same types.
         public const int AttackSingle = Attack;
         public const int MaxHpHeal = Recover;
         public const int ShieldSingle = Shield;
@@ -219,7 +219,7 @@ namespace Utility
         public const int Immune_BuffHit_RateEffect = 6;
         /// <summary>無敵表演 7</summary>
         public const int Invincibility_Display = 7;
-        /// <summary>SkillInfoView's name for 7: shown as a constant hit with no count.</summary>
+        /// <summary>SkillInfoView's name for 7: shown as a constant hit with no count, as CanvasStudentSkill shows 7.</summary>
         public const int FullHealthStandConstantHit = Invincibility_Display;
     }
 
