@@ -10,7 +10,6 @@ using Cysharp.Threading.Tasks;
 using System;
 using System.Threading;
 using Utility.Singleton;
-using Utility.Analytics;
 
 namespace Utility
 {

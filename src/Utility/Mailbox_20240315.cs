@@ -29,7 +29,7 @@ public class BattleReviewScoreComment : IPacketHandler
         if (info.e == 0 && string.IsNullOrEmpty(info.ErrString))
         {
             var recordList = BuildRecordList(info.Records, data);
-            BattleRecordEvent.Trigger(Lobby.BattleRecordEventType.SetRecord, recordList);
+            BattleRecordEvent.Trigger(BattleRecordEventType.SetRecord, recordList);
         }
         else
         {
@@ -191,7 +191,7 @@ public class BattleReviewDetailComment : IPacketHandler
         }
 
         BattleRecordEvent.Trigger(
-            Lobby.BattleRecordEventType.SetRecordDetail,
+            BattleRecordEventType.SetRecordDetail,
             roundId: roundID,
             jsonContent: json);
     }

@@ -35,7 +35,7 @@ public class BattleReviewScoreGroupComment : IPacketHandler
         if (info.e == 0 && string.IsNullOrEmpty(info.ErrString))
         {
             var groupList = BuildGroupRecordList(info.Records, data);
-            BattleRecordEvent.Trigger(Lobby.BattleRecordEventType.SetGroupRecord, null, groupList);
+            BattleRecordEvent.Trigger(BattleRecordEventType.SetGroupRecord, null, groupList);
         }
         else
         {

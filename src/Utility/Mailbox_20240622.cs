@@ -9,7 +9,6 @@ using Lobby;
 using UnityEngine;
 using Utility.Localization;
 using Firebase.Analytics;
-using Utility.Analytics;
 
 namespace Utility
 {

@@ -77,7 +77,7 @@ namespace Utility
             // 通知成就系統刷新
             if (sc.MissionIDs != null && sc.MissionIDs.Count > 0)
             {
-                AchievementEvent.Trigger(Lobby.AchievementEventType.MissionRewardClaimed, null, sc.MissionIDs);
+                AchievementEvent.Trigger(AchievementEventType.MissionRewardClaimed, null, sc.MissionIDs);
             }
 
             ClientSend.Inst.MissionCollectList();
@@ -98,7 +98,7 @@ namespace Utility
             });
             // The failure event fires after the tip is queued, and the list is still requested so
             // the view can recover.
-            AchievementEvent.Trigger(Lobby.AchievementEventType.MissionRewardClaimFailed);
+            AchievementEvent.Trigger(AchievementEventType.MissionRewardClaimFailed);
             ClientSend.Inst.MissionCollectList();
         }
 

@@ -5,7 +5,6 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Utility;
 using Utility.Singleton;
-using Utility.Analytics;
 
 namespace Utility
 {

@@ -5,7 +5,6 @@ using UnityEngine;
 using Utility;
 using Utility.Singleton;
 using Utility.Localization;
-using Utility.Analytics;
 
 namespace Utility
 {
