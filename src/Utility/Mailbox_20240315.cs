@@ -192,8 +192,8 @@ public class BattleReviewDetailComment : IPacketHandler
 
         BattleRecordEvent.Trigger(
             BattleRecordEventType.SetRecordDetail,
-            roundId: roundID,
-            jsonContent: json);
+            recordDetailRoundID: roundID,
+            recordDetailZip: json);
     }
 
     async private UniTaskVoid ErrorAsync()

@@ -79,13 +79,13 @@ namespace Utility
             {
                 // An empty payload returns before touching the stored lists, so data from an
                 // earlier load stays in place (null if there was none).
-                TableCheck.Inst.CheckTableList.Add(value: "Rank _ False");
+                TableCheck.Inst.CheckTableList.Add("Rank _ False");
                 return;
             }
 
             // Marked True before parsing, so a payload that then fails to parse is still listed as
             // True here.
-            TableCheck.Inst.CheckTableList.Add(value: "Rank _ True");
+            TableCheck.Inst.CheckTableList.Add("Rank _ True");
 
             try
             {

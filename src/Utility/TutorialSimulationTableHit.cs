@@ -422,7 +422,7 @@ namespace Utility
             {
                 TutorialData.Inst.UserIsWaittingHitFinish = true;
                 TutorialSimulationEvent.Trigger(TutorialSimulationEventType.UserSkillReleaseFinish, null,
-                    TargetMethod.TutorialStart, arg4: delayTime, arg7: wait.ReleaseID);
+                    TargetMethod.TutorialStart, time: delayTime, releaseID: wait.ReleaseID);
             }
 
             return step;
@@ -830,7 +830,7 @@ namespace Utility
             {
                 TutorialData.Inst.EnemyIsWaittingHitFinish = true;
                 TutorialSimulationEvent.Trigger(TutorialSimulationEventType.EnemySkillReleaseFinish, null,
-                    TargetMethod.TutorialStart, arg4: delayTime, arg7: wait.ReleaseID);
+                    TargetMethod.TutorialStart, time: delayTime, releaseID: wait.ReleaseID);
             }
 
             return step;

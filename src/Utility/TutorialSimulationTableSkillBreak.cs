@@ -93,8 +93,8 @@ namespace Utility
 
             if (item.SkillID[0] == 190103)
             {
-                TutorialSimulationEvent.Trigger(TutorialSimulationEventType.EndTmpShield, isUser: false);
-                TutorialSimulationEvent.Trigger(TutorialSimulationEventType.ResetTmpShield, isUser: false);
+                TutorialSimulationEvent.Trigger(TutorialSimulationEventType.EndTmpShield, self: false);
+                TutorialSimulationEvent.Trigger(TutorialSimulationEventType.ResetTmpShield, self: false);
             }
             TutorialData.Inst.EnemyWaittingRelease.Remove(item.ReleaseID);
             TutorialData.Inst.EnemyIsWaittingHitFinish = false;
