@@ -19,6 +19,7 @@ namespace Utility
         public int CharacterModuleID => ModuleID;
         protected bool IsInitialized; // 是否已經初始化
         protected Dictionary<string, GameObject> ebd = new Dictionary<string, GameObject>();
+        protected readonly Dictionary<string, GameObject> RootTransformCache = new Dictionary<string, GameObject>();
         protected Character Character;
 
         public virtual bool NeedsFrameUpdate => false;

@@ -278,6 +278,25 @@ namespace Utility
             return result;
         }
 
+        /// <summary>
+        /// A reply's field name in the tables' column form: "EventMissionID" gives
+        /// "EVENT_MISSION_ID"; a name already in that form stays as it is.
+        /// </summary>
+        static string TableKey(string name)
+        {
+            var key = new System.Text.StringBuilder(name.Length + 8);
+            for (int i = 0; i < name.Length; i++)
+            {
+                char c = name[i];
+                if (i > 0 && char.IsUpper(c) && name[i - 1] != '_' &&
+                    (char.IsLower(name[i - 1]) || char.IsDigit(name[i - 1]) ||
+                     (i + 1 < name.Length && char.IsLower(name[i + 1]))))
+                    key.Append('_');
+                key.Append(char.ToUpperInvariant(c));
+            }
+            return key.ToString();
+        }
+
         static JArray Wrap(JArray rows)
         {
             var array = new JArray();
