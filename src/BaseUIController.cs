@@ -358,12 +358,9 @@ public class BaseUIController : MonoBehaviour, IGameService, IInitializable
         HideCanvas();
 
         LobbyEvent.Trigger(
-            command: LobbyEventType.GoTo,
+            LobbyEventType.GoTo,
             lobbyTarget: BeforeLobbyTarget,
-            storeTarget: StoreTarget.None,
-            menuButtonTarget: null,
-            menu: null,
-            canvasGroup: null);
+            storeTarget: StoreTarget.None);
 
         Singleton<CacheData>.Inst.SetNowPosition(NowPosition.Lobby);
         // Reset so the next ShowCanvas reads the target from CacheData again.

@@ -235,14 +235,14 @@ namespace BaseService
         {
             base.InitializeUIClickEvent();
 
-            _applyingItem.Initialize();
+            _applyingItem.Initialize(null);
             // Confirm and Cancel move on to the next queued request. Detail hides without showing
             // another.
             _applyingItem.Confirm = _ => { HideNotify(); };
             _applyingItem.Cancel = _ => { HideNotify(); };
             _applyingItem.Detail = _ => { HideNotify(false); };
 
-            _invitingItem.Initialize();
+            _invitingItem.Initialize(null);
             _invitingItem.Confirm = OnInviteConfirm;
             _invitingItem.Cancel = OnInviteCancel;
         }

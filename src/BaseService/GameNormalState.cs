@@ -383,8 +383,7 @@ namespace BaseService
                             if (Singleton<TutorialData>.Inst.IsTutorial)
                             {
                                 TutorialSimulationEvent.Trigger(TutorialSimulationEventType.LoadFinish,
-                                    targetMethod: TargetMethod.TutorialStart,
-                                    isSimulationRoundStart: true);
+                                    targetMethod: TargetMethod.TutorialStart);
                             }
 
                             Singleton<CacheData>.Inst.NowState = BaseServiceState.GameNormal;
@@ -590,7 +589,7 @@ namespace BaseService
                 FightMatchCharacterEvent.Trigger(FightMatchCharacterEventType.SetQuitProgress, 0, false, false, false,
                     0, false, 0.15f);
             });
-            CavLoadingEvent.Trigger(CavLoadingEventType.SetLoadingTransition, isShowByStateWhenQuit: true);
+            CavLoadingEvent.Trigger(CavLoadingEventType.SetLoadingTransition);
             BaseServiceEvent.Trigger(BaseServiceEventType.ShowLoading, null, null, null, false, true);
         }
 

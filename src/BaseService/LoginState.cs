@@ -215,7 +215,7 @@ namespace BaseService
             MonoSingleton<LoginServiceLocator>.Inst.Unregister<CanvasLogin>();
             MonoSingleton<LoginServiceLocator>.Inst.Unregister<CanvasLogo>();
             MonoSingleton<LoginServiceLocator>.Inst.Unregister<CanvasGuestLogin>();
-            MonoSingleton<LoginServiceLocator>.Inst.Unregister<CanvasPrivacyPolicy>();
+            MonoSingleton<LoginServiceLocator>.Inst.Unregister<Login.CanvasPrivacyPolicy>();
             MonoSingleton<LoginServiceLocator>.Inst.Unregister<CanvasLoginTermsOfService>();
             MonoSingleton<LoginServiceLocator>.Inst.UnregisterSafe(typeof(CanvasLoginSelect));
             MonoSingleton<LoginServiceLocator>.Inst.UnregisterSafe(typeof(CanvasAccountLogin));

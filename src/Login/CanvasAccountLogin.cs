@@ -10,6 +10,7 @@ using Utility.Singleton;
 using Utility.UI;
 using Utility.Extensions;
 using Utility.Localization;
+using Utility.Analytics;
 
 namespace Login
 {

@@ -11,6 +11,7 @@ using Utility.Localization;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;
+using Utility.Analytics;
 
 namespace Login
 {

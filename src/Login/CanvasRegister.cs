@@ -338,7 +338,7 @@ namespace Login
 
         private void InitializeUIClickEvent()
         {
-            RootTransformCache.Select(transform, NodeBtnEnterAcademy).AddComponent<ClickEventWithSound>().OnClickCall = OnClickEnter;
+            ebd.Select(transform, NodeBtnEnterAcademy).AddComponent<ClickEventWithSound>().OnClickCall = OnClickEnter;
         }
 
         #endregion

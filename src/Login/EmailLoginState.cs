@@ -5,6 +5,7 @@ using Utility.Event;
 using Utility.FSM;
 using Utility.Localization;
 using Utility.Singleton;
+using Utility.Analytics;
 
 namespace Login
 {

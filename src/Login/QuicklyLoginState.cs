@@ -2,6 +2,7 @@ using Utility;
 using Utility.Event;
 using Utility.FSM;
 using Utility.Singleton;
+using Utility.Analytics;
 
 namespace Login
 {

@@ -65,7 +65,7 @@ namespace Utility
         }
 
         /// <summary>整輪結束。errorCode：下載錯誤號碼；成功時不送。</summary>
-        public static void Finish(bool success, long bytes, string errorCode)
+        public static void Finish(bool success, long bytes, string errorCode = null)
         {
             try
             {
