@@ -1,5 +1,6 @@
 using Utility.Localization;
 using Utility.Singleton;
+using Utility;
 using UnityEngine;
 
 public class BackButtonListener : MonoBehaviour

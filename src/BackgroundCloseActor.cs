@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI;
+using Utility;
 using Utility.Extensions;
 using Utility.Other;
 using Utility.Singleton;

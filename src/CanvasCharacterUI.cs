@@ -160,7 +160,7 @@ public class CanvasCharacterUI : BaseUIController,
         // 角色頁面的所有動畫
         var modules = character.FindModules<CharacterMovement>();
 
-        for (var i = 0; i < modules.Count; i++)
+        for (var i = 0; i < modules.Length; i++)
         {
             modules[i].DoMovement();
         }

@@ -10,6 +10,7 @@ using Utility;
 using Utility.Event;
 using Utility.Localization;
 using Utility.UI;
+using Utility.Singleton;
 using Object = UnityEngine.Object;
 
 /// <summary>

@@ -252,6 +252,9 @@ public partial class CanvasStudentSkill : BaseUIController,
     /// <summary>金幣購買確認訊息 key。</summary>
     private const string LOCALIZATION_KEY_GOLD_CONFIRM = "7156";
 
+    /// <summary>金幣不足視窗標題（空白，如其他確認視窗）。</summary>
+    private const string TITLE_STUDENT_SKILL_LEVEL_UP = "";
+
     /// <summary>出戰按鈕本地化 key。</summary>
     private const string LOC_KEY_SET_FIGHT = "8179";
 

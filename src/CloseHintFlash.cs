@@ -1,6 +1,7 @@
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI;
+using Utility;
 using Utility.Extensions;
 using Utility.Localization;
 

@@ -3,6 +3,7 @@ using Firebase.Messaging;
 using System;
 using Unity.Notifications.iOS;
 using Utility;
+using Utility.Singleton;
 
 public class FireBaseNotification : MonoBehaviour
 {

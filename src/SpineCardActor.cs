@@ -1,5 +1,6 @@
 using Spine.Unity;
 using UnityEngine;
+using Utility;
 using Utility.Singleton;
 
 public class SpineCardActor : MonoBehaviour

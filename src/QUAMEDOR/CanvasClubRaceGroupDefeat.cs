@@ -188,7 +188,7 @@ namespace QUAMEDOR
                     // Only the module whose CharacterModuleID is 1 gets data. The awards are also
                     // set only inside that branch.
                     var characterFractionList = _characterDefeat.FindModules<ClubRaceGroupResultFractionModule>();
-                    for (var i = 0; i < characterFractionList.Count; i++)
+                    for (var i = 0; i < characterFractionList.Length; i++)
                     {
                         var characterFraction = characterFractionList[i];
                         if (characterFraction.CharacterModuleID == 1)

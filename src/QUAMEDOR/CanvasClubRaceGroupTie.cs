@@ -405,7 +405,7 @@ namespace QUAMEDOR
             // Game data is cleared only once a room has been created. Cancelling leaves the result
             // intact and re-enables the buttons.
             CanvasClubRaceGroupPace.Open(
-                onRoomCreated: (roomId) =>
+                onConfirm: (roomId) =>
                 {
                     GameData.Inst.QuitGame();
                     GameData.Inst.TableResultList.Clear();
@@ -417,14 +417,13 @@ namespace QUAMEDOR
                         LobbyEvent.Trigger(
                             LobbyEventType.GoTo,
                             LobbyTarget.ClubRaceGroupFightMatch,
-                            StoreTarget.None,
-                            isForceToLobby: true);
+                            StoreTarget.None);
                     });
                 },
                 onCancel: () =>
                 {
                     _isLeaving = false;
-                }, isHost: false);
+                });
         }
         private void Refresh()
         {

@@ -404,9 +404,8 @@ namespace QUAMEDOR
                                                                                    false);
                                                                                LobbyEvent.Trigger(
                                                                                    LobbyEventType.GoTo,
-                                                                                   target: LobbyTarget
-                                                                                   .QualifyingFightMatch,
-                                                                                   playSound: true);
+                                                                                   lobbyTarget: LobbyTarget
+                                                                                   .QualifyingFightMatch);
                                                                            });
             }
         }

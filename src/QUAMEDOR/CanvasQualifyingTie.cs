@@ -226,7 +226,7 @@ namespace QUAMEDOR
                         hasAward = true;
                     }
 
-                    List<QualifyingResultFractionModule> listFractionModule = _characterTie.FindModules<QualifyingResultFractionModule>();
+                    var listFractionModule = _characterTie.FindModules<QualifyingResultFractionModule>();
                     foreach (QualifyingResultFractionModule item in listFractionModule)
                     {
                         // Module 1 is the own score slot; other fraction modules get no data on a

@@ -657,7 +657,7 @@ namespace QUAMEDOR
         {
             var tcs = new UniTaskCompletionSource<Spine.Unity.SkeletonDataAsset>();
 
-            GameSkinCacheData.Inst.LoadDataAsset(skinId, isSpecialSkin: true, onComplete: (v) =>
+            GameSkinCacheData.Inst.LoadDataAsset(skinId, self: true, onLoaded: (v) =>
             {
                 tcs.TrySetResult(v);
             });

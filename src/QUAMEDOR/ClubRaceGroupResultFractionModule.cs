@@ -138,7 +138,7 @@ namespace QUAMEDOR
             }
 
             // 積分數值套用
-            runPointActionActor.SetData(startPoint: afterPoint, endPoint: afterPoint, ratingSprites: null, rankSprites: null, scoreState: scoreState, delaySound: 0f);
+            runPointActionActor.SetData(afterPoint, afterPoint, null, null, scoreState, 0f);
 
             // ClubRace (GroupType=2) 不顯示積分
             if (Singleton<CacheData>.Inst.GetCardGameType() == (int)CardGameTypeEnum.ClubRace)

@@ -23,7 +23,7 @@ namespace QUAMEDOR
 
         private void Tip(FightTip info)
         {
-            GameEvent.Trigger(GameEventType.FightTip, QuitRoomType.Null, info:info);
+            GameEvent.Trigger(GameEventType.FightTip, QuitRoomType.Null, fightTip:info);
         }
     }
 

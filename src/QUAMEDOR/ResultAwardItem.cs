@@ -205,14 +205,9 @@ namespace QUAMEDOR
                 return;
             }
             BaseCreate.Inst.ShowItemInfo(
-                itemID: 0,
+                prizeID: 0,
                 itemName: _itemName,
-                useCallback: null,
-                soldCallback: null,
-                exchangeCallback: null,
-                playAnimation: false,
-                buttonState: ItemInfoButtonState.None,
-                fromShopProduct: false);
+                buttonState: ItemInfoButtonState.None);
         }
 
         private void Refresh()

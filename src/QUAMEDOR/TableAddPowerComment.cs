@@ -16,7 +16,7 @@ namespace QUAMEDOR
             var info = data.ToObject<TableAddPower>();
             if (info.e == 0 && info.ErrString == "")
             {
-                GameEvent.Trigger(GameEventType.TableAddPower, QuitRoomType.Null, information_table_addpower: info);
+                GameEvent.Trigger(GameEventType.TableAddPower, QuitRoomType.Null, tableAddPower: info);
                 return;
             }
             else

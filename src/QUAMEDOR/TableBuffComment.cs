@@ -18,7 +18,7 @@ namespace QUAMEDOR
             // raised; otherwise the error is shown as a fade tip.
             if (info.e == 0 && info.ErrString == "")
             {
-                GameEvent.Trigger(GameEventType.TableBuff, QuitRoomType.Null, information_table_buff: info);
+                GameEvent.Trigger(GameEventType.TableBuff, QuitRoomType.Null, tableBuff: info);
                 return;
             }
             else

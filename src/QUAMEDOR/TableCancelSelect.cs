@@ -16,7 +16,7 @@ namespace QUAMEDOR
             var info = data.ToObject<TableCancelSelect>();
             if (info.e == 0 && info.ErrString == "")
             {
-                GameEvent.Trigger(GameEventType.TableCancelSelect, QuitRoomType.Null, information_receive_cancel_select: info);
+                GameEvent.Trigger(GameEventType.TableCancelSelect, QuitRoomType.Null, tableCancelSelect: info);
                 return;
             }
             else

@@ -18,7 +18,7 @@ namespace QUAMEDOR
                 // OverTimeArgs is stored before the event fires, so TableFight listeners read the
                 // new values.
                 Utility.GameData.Inst.OverTimeArgs = info.OverTimeArgs;
-                GameEvent.Trigger(GameEventType.TableFight, QuitRoomType.Null, info_table_fight: info);
+                GameEvent.Trigger(GameEventType.TableFight, QuitRoomType.Null, tableFight: info);
                 // The appear sound is skipped while the tutorial runs. The event above still
                 // fires.
                 if (!TutorialData.Inst.IsTutorial)

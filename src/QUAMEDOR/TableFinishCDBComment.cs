@@ -119,7 +119,7 @@ namespace QUAMEDOR
                 }
             }
 
-            TableEvent.Trigger(TableEventType.TableResult,0f,information1: players);
+            TableEvent.Trigger(TableEventType.TableResult,0f,players: players);
         }
     }
 

@@ -16,7 +16,7 @@ namespace QUAMEDOR
             TableFrozen finish = data.ToObject<TableFrozen>();
             if (finish.e == 0 && finish.ErrString == "")
             {
-                GameEvent.Trigger(GameEventType.TableFrozen, QuitRoomType.Null, null, null, null, null, finish: finish);
+                GameEvent.Trigger(GameEventType.TableFrozen, QuitRoomType.Null, null, null, null, null, tableFrozen: finish);
             }
 
             return finish;

@@ -13,7 +13,7 @@ namespace QUAMEDOR
             // the code and message appears, and no hit event fires.
             if (info.e == 0 && info.ErrString == "")
             {
-                GameEvent.Trigger(GameEventType.TableHit, QuitRoomType.Null, QuameDorSocketState: null, tableHit: info);
+                GameEvent.Trigger(GameEventType.TableHit, QuitRoomType.Null, tableHit: info);
             }
             else
             {

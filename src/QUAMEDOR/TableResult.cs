@@ -78,11 +78,11 @@ namespace QUAMEDOR
                         _ResultModule0.Module(info);
                         break;
                     case (int)CardGameType.FriendPK:
-                        GameEvent.Trigger(GameEventType.TableResult, tresult: info);
+                        GameEvent.Trigger(GameEventType.TableResult, tableResult: info);
                         CanvasResultDataEvent.Trigger(CanvasResultDataEventType.TableResultSetData, info.Players);
                         break;
                     case (int)CardGameType.AcceptBossChallenge:
-                        GameEvent.Trigger(GameEventType.TableResult, tresult: info);
+                        GameEvent.Trigger(GameEventType.TableResult, tableResult: info);
                         CanvasResultDataEvent.Trigger(CanvasResultDataEventType.TableResultSetData, info.Players);
                         break;
                     case (int)CardGameType.Pve:
