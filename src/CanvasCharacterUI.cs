@@ -210,7 +210,7 @@ public class CanvasCharacterUI : BaseUIController,
         // 角色頁面的所有動畫
         var modules = character.FindModules<CharacterMovement>();
 
-        for (var i = 0; i < modules.Count; i++)
+        for (var i = 0; i < modules.Length; i++)
         {
             modules[i].ResetModule();
         }
@@ -431,7 +431,7 @@ public class CanvasCharacterUI : BaseUIController,
         // to have run first.
         _dropdownTitle.text = _sortTitleList[index];
 
-        LocalConfig.Inst.SetGameplaySettings(sortIndex: index);
+        LocalConfig.Inst.SetGameplaySettings(characterOrder: index);
 
         _currentSortIndex = index;
         SortAndDisplayCharacters();

@@ -589,7 +589,7 @@ public partial class CanvasStudentSkill : BaseUIController,
             return;
         }
 
-        await messageBox.ShowOKWindowResult(string.Empty, message, isWettingAddressables: false);
+        await messageBox.ShowOKWindowResult(string.Empty, message);
     }
 
     #endregion
@@ -858,7 +858,7 @@ public partial class CanvasStudentSkill : BaseUIController,
                 _expTip.SetName(_characterID);
                 _expTip.SetData(character.AfterExp, character.BeforeExp,
                     character.AfterLv, character.BeforeLv,
-                    isHideAttribute: character.AfterLv != character.BeforeLv,
+                    levelup: character.AfterLv != character.BeforeLv,
                     beforeLevel, afterLevel);
             }
         }

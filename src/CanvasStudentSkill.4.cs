@@ -1001,11 +1001,10 @@ public partial class CanvasStudentSkill : BaseUIController,
         CacheData.Inst.SetNowPosition(NowPosition.CharacterList);
 
         LobbyCharacterEvent.Trigger(LobbyCharacterEventType.BackCharacterList,
-                                    newCharacterID: _characterID);
+                                    characterID: _characterID);
         LobbyEvent.Trigger(LobbyEventType.ShowLobbyBottom,
                            LobbyTarget.None,
-                           StoreTarget.None,
-                           isNeedLobby: true);
+                           StoreTarget.None);
         CanvasCharacterUI characterUI;
         if (LobbyServiceLocator.Inst.TryGetService(out characterUI))
         {

@@ -692,7 +692,7 @@ public partial class CanvasStudentSkill : BaseUIController,
             bool unlocked = false;
             if (hasGame)
             {
-                foreach (SkillData owned in skillObj.Datas)
+                foreach (SkillsInfo owned in skillObj.Datas)
                 {
                     if (owned != null && owned.ID == s.SKILL_ID) { level = owned.Level; unlocked = true; break; }
                 }
@@ -739,14 +739,14 @@ public partial class CanvasStudentSkill : BaseUIController,
 
     private int GetUpgradeGoldCost(SkillEntry entry, int level)
     {
-        SkillUpLevelClass rarityCost = Singleton<SkillUpLevelTable>.Inst.FindDataByID(entry.Rarity, entry.Rank, level);
+        SkillUpLevelData rarityCost = Singleton<SkillUpLevelTable>.Inst.FindDataByID(entry.Rarity, entry.Rank, level);
         // A missing cost row counts as a cost of 0.
         return rarityCost?.GOLD ?? 0;
     }
 
     private int GetUpgradeShardCost(SkillEntry entry, int level)
     {
-        SkillUpLevelClass rarityCost = Singleton<SkillUpLevelTable>.Inst.FindDataByID(entry.Rarity, entry.Rank, level);
+        SkillUpLevelData rarityCost = Singleton<SkillUpLevelTable>.Inst.FindDataByID(entry.Rarity, entry.Rank, level);
         return rarityCost?.SKILL_CURRENCY ?? 0;
     }
 

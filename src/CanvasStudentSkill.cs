@@ -313,7 +313,7 @@ public partial class CanvasStudentSkill : BaseUIController,
     private const string LOC_KEY_GO_MAIN_STORY = "8374";
 
     /// <summary>靜態文字 staticId 與本地化 key。</summary>
-    private static readonly (string staticId, string localizationKey)[] STATIC_TEXTS =
+    private static readonly (string nodeName, string key)[] STATIC_TEXTS =
     {
         ("Text_Description", "6"),
         ("Text_Duration", LOC_KEY_TITLE_DURATION),
@@ -332,7 +332,7 @@ public partial class CanvasStudentSkill : BaseUIController,
     private const string FALLBACK_PASSIVE = "被動技能";
 
     /// <summary>新增靜態文字。</summary>
-    private static readonly (string, string, string)[] NEW_STATIC_TEXTS =
+    private static readonly (string nodeName, string key, string fallback)[] NEW_STATIC_TEXTS =
     {
         ("Text_GetFrom", LOC_KEY_GET_FROM_STORY, LOC_KEY_GET_FROM_STORY),
         ("Text_IconHint", LOC_KEY_GO_MAIN_STORY, LOC_KEY_GO_MAIN_STORY),
