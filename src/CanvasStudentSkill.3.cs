@@ -205,14 +205,7 @@ public partial class CanvasStudentSkill : BaseUIController,
             string.Empty,
             MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_PURCHASE_CONFIRM),
             string.Empty,
-            string.Empty,
-            isHasCancel: false,
-            isBottomType: false,
-            isHasTitle: false,
-            isSmallerBlock: false,
-            gameEvent: string.Empty,
-            isBackShowPlayerPropertyPanel: false,
-            isWettingAddressables: false);
+            string.Empty);
 
         // After the await the component may be destroyed; Unity's null check stops work on a dead
         // page.
@@ -467,14 +460,7 @@ public partial class CanvasStudentSkill : BaseUIController,
             MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_RESOURCE_NOT_ENOUGH),
             MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_CURRENCY_NOT_ENOUGH),
             string.Empty,
-            string.Empty,
-            isHasCancel: true,
-            isBottomType: false,
-            isHasTitle: false,
-            isSmallerBlock: true,
-            gameEvent: string.Empty,
-            isBackShowPlayerPropertyPanel: false,
-            isWettingAddressables: false);
+            string.Empty);
 
         if (this == null || result != MessageBox.BoxResult.Confirm)
         {

@@ -3,7 +3,6 @@ using Firebase.Messaging;
 using System;
 using Unity.Notifications.iOS;
 using Utility;
-using Utility.Singleton;
 
 public class FireBaseNotification : MonoBehaviour
 {
@@ -22,7 +21,7 @@ public class FireBaseNotification : MonoBehaviour
 
     private void subscribe()
     {
-        var localConfig = Singleton.Singleton<LocalConfig>.Inst.GetData();
+        var localConfig = Utility.Singleton.Singleton<LocalConfig>.Inst.GetData();
         // 未登入時本機 config 為 null，預設訂閱推播（使用者尚未關閉）
         ApplySubscription(localConfig == null || localConfig.Notification);
     }
