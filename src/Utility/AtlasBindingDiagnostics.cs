@@ -39,7 +39,7 @@ namespace Utility
         /// <summary>
         /// 延遲 delaySec 秒（不受 timeScale 影響）後掃描。root=null 掃全場景。
         /// </summary>
-        public static void ScanAndRepairDelayed(string reason, float delaySec = 0.5f, Transform root = null)
+        public static void ScanAndRepairDelayed(string reason, float delaySec = 0f, Transform root = null)
         {
             // Capture whether a root was given now. A destroyed root later compares equal to null,
             // and this flag keeps that case apart from a full-scene scan.

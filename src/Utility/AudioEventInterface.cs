@@ -839,26 +839,7 @@ namespace Utility {
         /// Inside EventTriggerType the field named CardGameType hides this enum's name, so code
         /// there must qualify it.
         /// </summary>
-        GameTypePoint, GameTypeRank,
-        // Battle modes its callers name, as NowCardGameType/MatchType codes: the codes the code
-        // compares with literally (-1 none, 0 normal, 1 rank, 2 beginner, 4 story, 41 plot,
-        // 5 qualifying, 6/7 society, 8 club race group, 9 PVE, 10 room PVE); modes no code
-        // names by number get codes of their own from 100.
-        None = -1, NULL = -1,
-        Normal = 0, NormalGame = 0, NormalFight = 0, RandomFight = 0, Zone = 0,
-        Rank = 1, Ranked = 1, Ranking = 1, RankedGame = 1, RankFight = 1,
-        Gaming_Version_OLD_Tutorial = 2, BeginnerGroup = 2,
-        KillBoss = 4, Plot1P = 4,
-        NeverForget = 41, Plot2P = 41,
-        QualifyingRound = 5, RankedGroup = 5, QuickRankedGroup = 5,
-        SocietiesFight = 6, ClubDailyBoss = 6, ClubDailyBossSingle = 7,
-        CRG = 8, ClubRaceGroup = 8, ClubRaceGroupRound = 8,
-        Pve = 9, PVE = 10, CasualPVE = 10,
-        WeekBoss = 100, SpecialTraining, Mix, ConsumeRound, FriendPK, AcceptBossChallenge, WeakenedPve,
-        Monster, PveSingle, FriendFight, ArenaFight, FriendRoomFight, Board, Texas, DouNiu, FriendRank,
-        AutoChess, L4D, SuperVS, Boss, Eazy, EazyGanK, Match, Single, Rookies, Standard, Gold, EveryShape,
-        SOS, Archery, BaseballComic, Trial, Export, Mcrps, Ror, Blackjack, TigerDragon, ExTigerDragon,
-        OuterPacketRain
+        GameTypePoint, GameTypeRank
     }
 
     /// <summary>
