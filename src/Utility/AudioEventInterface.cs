@@ -325,7 +325,10 @@ namespace Utility {
         TransitionScene,
         TriggerLogOut,
         TriggerResetPage,
-        eLoadingProgressDone
+        eLoadingProgressDone,
+        // Members its callers also use.
+        ClubRaceGroupLeave,
+        Gallery
     }
 
     public enum LobbyCharacterEventType {
@@ -834,12 +837,85 @@ namespace Utility {
     /// <summary>
     /// 卡牌對局事件
     /// </summary>
-    public enum CardGameType {
-        /// <summary>
-        /// Inside EventTriggerType the field named CardGameType hides this enum's name, so code
-        /// there must qualify it.
-        /// </summary>
-        GameTypePoint, GameTypeRank
+    public static class CardGameType {
+        public const int GameTypePoint = 0;
+        public const int GameTypeRank = 1;
+        // Card game type codes (CacheData.GetCardGameType) the callers compare with: 0 normal, 1 season rank, 2 qualifying,
+        // 4 story PvE, 41 story plot, 5 ranked, 6 club daily boss, 7 club week boss, 8 club race group, 9 monster test.
+        public const int Normal = 0;
+        public const int Rank = 1;
+        public const int QualifyingRound = 2;
+        public const int Pve = 4;
+        public const int PveSingle = 41;
+        public const int Ranked = 5;
+        public const int ClubDailyBoss = 6;
+        public const int WeekBoss = 7;
+        public const int ClubRaceGroupRound = 8;
+        public const int Monster = 9;
+        // Other modes the callers name, each its own code.
+        public const int AcceptBossChallenge = 100;
+        public const int Archery = 101;
+        public const int ArenaFight = 102;
+        public const int AutoChess = 103;
+        public const int BaseballComic = 104;
+        public const int BeginnerGroup = 105;
+        public const int Blackjack = 106;
+        public const int Board = 107;
+        public const int Boss = 108;
+        public const int CRG = 109;
+        public const int CasualPVE = 110;
+        public const int ClubDailyBossSingle = 111;
+        public const int ClubRaceGroup = 112;
+        public const int ConsumeRound = 113;
+        public const int DouNiu = 114;
+        public const int Eazy = 115;
+        public const int EazyGanK = 116;
+        public const int EveryShape = 117;
+        public const int ExTigerDragon = 118;
+        public const int Export = 119;
+        public const int FriendFight = 120;
+        public const int FriendPK = 121;
+        public const int FriendRank = 122;
+        public const int FriendRoomFight = 123;
+        public const int Gaming_Version_OLD_Tutorial = 124;
+        public const int Gold = 125;
+        public const int KillBoss = 126;
+        public const int L4D = 127;
+        public const int Match = 128;
+        public const int Mcrps = 129;
+        public const int Mix = 130;
+        public const int NULL = 131;
+        public const int NeverForget = 132;
+        public const int None = 133;
+        public const int NormalFight = 134;
+        public const int NormalGame = 135;
+        public const int OuterPacketRain = 136;
+        public const int PVE = 137;
+        public const int Plot1P = 138;
+        public const int Plot2P = 139;
+        public const int QuickRankedGroup = 140;
+        public const int RandomFight = 141;
+        public const int RankFight = 142;
+        public const int RankedGame = 143;
+        public const int RankedGroup = 144;
+        public const int Ranking = 145;
+        public const int Rookies = 146;
+        public const int Ror = 147;
+        public const int SOS = 148;
+        public const int Single = 149;
+        public const int SocietiesFight = 150;
+        public const int SpecialTraining = 151;
+        public const int Standard = 152;
+        public const int SuperVS = 153;
+        public const int Texas = 154;
+        public const int TigerDragon = 155;
+        public const int Trial = 156;
+        public const int WeakenedPve = 157;
+        public const int Zone = 158;
+        public const int ko = 159;
+        public const int olympic = 160;
+        public const int koFinish = 161;
+        public const int QualifyingGame = 162;
     }
 
     /// <summary>
@@ -955,13 +1031,6 @@ namespace Utility {
     }
 
     /// <summary>
-    /// 公告列表
-    /// </summary>
-    public enum AnnouncementEventType {
-        ShowAnnouncement, UpdateAnnouncement, OpenCustomerService
-    }
-
-    /// <summary>
     /// 設定事件
     /// </summary>
 
@@ -987,13 +1056,6 @@ namespace Utility {
     }
 
     /// <summary>
-    /// 帳號升級
-    /// </summary>
-    public enum AccountUpLvEventType {
-        ShowAccountUpLv, SetAccountLevel, UpLv
-    }
-
-    /// <summary>
     /// 帳号等级变化类型
     /// </summary>
     public enum LevelChangeType {
@@ -1003,26 +1065,6 @@ namespace Utility {
         None,
         Upgrade,
         Downgrade
-    }
-
-    /// <summary>
-    /// 玩家資訊
-    /// </summary>
-    public enum UserProfileEventType {
-        /// <summary>
-        /// UpdateNickName is 4 here but 14 in LobbyEventType. ChoseIcon is 3 here but 2 in
-        /// FriendListEventType.
-        /// </summary>
-        ShowUserProfile, HideUserProfile, UpdateUserProfile, ChoseIcon, UpdateNickName,
-        ClearNickName, ChoseIconSet, UpdateBackGround, ShowUserProfileIconSet,
-        ShowUserProfileEditorName, UpdateCharaterInfo, UpdateCharaterSwitch
-    }
-
-    /// <summary>
-    /// 戰績列表
-    /// </summary>
-    public enum BattleRecordEventType {
-        ShowBattleRecord, ClickBattleRecord, UpdateBattleRecordTab, OpenCharacterStatistics
     }
 
     /// <summary>
@@ -1121,22 +1163,6 @@ namespace Utility {
     public enum FightSettingEventType {
         OpenFightSetting, HideFightSetting, FightMatch, ShowQualifyingFightMatch, QualifyingFightMatch,
         ShowFriendFightMatch
-    }
-
-    /// <summary>
-    /// 成就
-    /// </summary>
-    public enum AchievementEventType {
-        ShowAchievement, UpdateCategory,
-        StickerCorrectFrontThoroughness, StickerCorrectBackThoroughness, StickerIncorrectFrontThoroughness,
-        StickerIncorrectBackThoroughness, StickerCorrectTransmission, StickerIncorrectrTransmission, StickerCorrectRecall,
-        AgilityCorrectFrontThoroughness, AgilityCorrectBackThoroughness, AgilityIncorrectFrontThoroughness,
-        AgilityIncorrectBackThoroughness, AgilityCorrectTransmission, AgilityIncorrectTransmission,
-        AgilityCorrectRecall, CoreCorrectFrontThoroughness, CoreCorrectBackThoroughness, CoreIncorrectFrontThoroughness,
-        CoreIncorrectBackThoroughness, CoreCorrectTransmission, CoreIncorrectTransmission, CoreCorrectRecall,
-        AuctionCorrectFrontThoroughness, AuctionPassive, SterilizeCorrect, StiffCorrectRecall,
-        OpenSkinSticker, OpenTaskSticker, OpenSkinStickerDetail, OpenTaskStickerDetail,OpenGetItem,
-        FightGroupResult
     }
 
     /// <summary>
