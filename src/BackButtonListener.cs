@@ -1,6 +1,7 @@
 using Utility;
 using Utility.Localization;
 using Utility.Singleton;
+using Utility;
 using UnityEngine;
 
 public class BackButtonListener : MonoBehaviour

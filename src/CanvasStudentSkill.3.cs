@@ -11,6 +11,7 @@ using Utility;
 using Utility.Event;
 using Utility.Localization;
 using Utility.UI;
+using Utility.Singleton;
 using Object = UnityEngine.Object;
 
 /// <summary>
@@ -205,14 +206,7 @@ public partial class CanvasStudentSkill : BaseUIController,
             string.Empty,
             MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_PURCHASE_CONFIRM),
             string.Empty,
-            string.Empty,
-            isHasCancel: false,
-            isBottomType: false,
-            isHasTitle: false,
-            isSmallerBlock: false,
-            gameEvent: string.Empty,
-            isBackShowPlayerPropertyPanel: false,
-            isWettingAddressables: false);
+            string.Empty);
 
         // After the await the component may be destroyed; Unity's null check stops work on a dead
         // page.
@@ -467,14 +461,7 @@ public partial class CanvasStudentSkill : BaseUIController,
             MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_RESOURCE_NOT_ENOUGH),
             MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_CURRENCY_NOT_ENOUGH),
             string.Empty,
-            string.Empty,
-            isHasCancel: true,
-            isBottomType: false,
-            isHasTitle: false,
-            isSmallerBlock: true,
-            gameEvent: string.Empty,
-            isBackShowPlayerPropertyPanel: false,
-            isWettingAddressables: false);
+            string.Empty);
 
         if (this == null || result != MessageBox.BoxResult.Confirm)
         {
@@ -589,7 +576,7 @@ public partial class CanvasStudentSkill : BaseUIController,
             return;
         }
 
-        await messageBox.ShowOKWindowResult(string.Empty, message, isWettingAddressables: false);
+        await messageBox.ShowOKWindowResult(string.Empty, message);
     }
 
     #endregion
@@ -858,7 +845,7 @@ public partial class CanvasStudentSkill : BaseUIController,
                 _expTip.SetName(_characterID);
                 _expTip.SetData(character.AfterExp, character.BeforeExp,
                     character.AfterLv, character.BeforeLv,
-                    isHideAttribute: character.AfterLv != character.BeforeLv,
+                    levelup: character.AfterLv != character.BeforeLv,
                     beforeLevel, afterLevel);
             }
         }

@@ -2,6 +2,7 @@ using Utility;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI;
+using Utility;
 using Utility.Extensions;
 using Utility.Localization;
 

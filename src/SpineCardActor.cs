@@ -1,6 +1,7 @@
 using Utility;
 using Spine.Unity;
 using UnityEngine;
+using Utility;
 using Utility.Singleton;
 
 public class SpineCardActor : MonoBehaviour

@@ -11,6 +11,7 @@ using Utility.Singleton;
 using Utility.UI;
 using Utility.Extensions;
 using Utility.Localization;
+using Utility.Analytics;
 
 namespace Login
 {
