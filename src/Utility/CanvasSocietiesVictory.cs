@@ -537,7 +537,7 @@ namespace Utility
             {
                 BaseCreate.Inst.CloneInviteFriendPK(() =>
                 {
-                    BaseService.InviteFriendPKEvent.Trigger(BaseService.InviteFriendPKEventType.ShowInvite, GameData.Inst.EnemyPlayerData.PlayerID, null);
+                    BaseService.InviteFriendPKEvent.Trigger(BaseService.InviteFriendPKEventType.ShowInvite, GameData.Inst.EnemyPlayerData.PlayerID);
                 });
             }
             else
