@@ -416,9 +416,9 @@ namespace Lobby
                 return product.AndroidProductCode;
             switch (Singleton<StaticData>.Inst.Environment)
             {
-                case Utility.Setting.Environment.PrdServer: return product.IosProductPrd;
-                case Utility.Setting.Environment.DevServer: return product.IosProductDev;
-                case Utility.Setting.Environment.QaServer:  return product.IosProductQa;
+                case Utility.Environment.PrdServer: return product.IosProductPrd;
+                case Utility.Environment.DevServer: return product.IosProductDev;
+                case Utility.Environment.QaServer:  return product.IosProductQa;
                 default: return string.Empty;
             }
         }

@@ -282,9 +282,9 @@ namespace Utility
             // empty id.
             switch (StaticData.Inst.Environment)
             {
-                case Data.Environment.Production: iosProductId = Info.IosProductPrd; break;
-                case Data.Environment.Develop: iosProductId = Info.IosProductDev; break;
-                case Data.Environment.QA: iosProductId = Info.IosProductQa; break;
+                case Environment.Production: iosProductId = Info.IosProductPrd; break;
+                case Environment.Develop: iosProductId = Info.IosProductDev; break;
+                case Environment.QA: iosProductId = Info.IosProductQa; break;
             }
 
             if (prize != null)
