@@ -117,7 +117,7 @@ namespace Utility
             string name = evt != null ? ThemeSeasonEvents.EventName(evt) : string.Empty;
             // Falls back to the generic title when the event row is missing or its name is empty.
             SetHeader(string.IsNullOrEmpty(name) ? TeamVsText.Title : name,
-                TeamVsText.Banner, TEV_BGM.COMMON);
+                TeamVsText.Banner, string.Empty);
 
             TeamVsInfo info = Singleton<TeamVsCache>.Inst.Get(EventId);
             if (info == null)
