@@ -274,7 +274,6 @@ namespace Utility {
         EnterStart,
         EscapeButtonPress,
         FadeOut,
-        Gallery,
         GameEnter,
         GoToHome,
         GoToLobby,
