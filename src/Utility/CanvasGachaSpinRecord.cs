@@ -7,6 +7,7 @@ using Utility.Event;
 using Utility.Extensions;
 using Utility.Localization;
 using Utility.Other;
+using static Utility.Other.Utilities;
 using Utility.Singleton;
 using Utility.UI;
 
