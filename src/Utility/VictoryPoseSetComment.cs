@@ -11,7 +11,7 @@ namespace Utility
         public string ErrString = "";
         public int CharacterID;
         public bool IsOK;
-        public int VictoryPoseID;
+        public string VictoryPoseID = "";
     }
 
     public class VictoryPoseSetComment : IPacketHandler
