@@ -254,7 +254,7 @@ namespace Utility
                 Singleton<UICreationService>.Inst.OpenQualifyingFightMatch((Action) (() =>
                 {
                   WaitingEvent.Trigger(WaitingEventType.EndWaiting);
-                  GroupMatchEvent.Trigger(GroupMatchEventType.SetRobot, (RankClass) null, (GroupMatch201Info) null, (RankClass) null);
+                  GroupMatchEvent.Trigger(GroupMatchEventType.SetRobot, null, null, null);
                   LobbyEvent.Trigger(LobbyEventType.GoTo, LobbyTarget.QualifyingFightMatch);
                 }));
               }
@@ -278,7 +278,7 @@ namespace Utility
         Singleton<UICreationService>.Inst.OpenQualifyingFightMatch((Action) (() =>
         {
           WaitingEvent.Trigger(WaitingEventType.EndWaiting);
-          GroupMatchEvent.Trigger(GroupMatchEventType.SetRobot, (RankClass) null, (GroupMatch201Info) null, (RankClass) null, true);
+          GroupMatchEvent.Trigger(GroupMatchEventType.SetRobot, null, null, null, true);
           LobbyEvent.Trigger(LobbyEventType.GoTo, LobbyTarget.QualifyingFightMatch);
         }));
       }
