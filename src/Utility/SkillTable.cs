@@ -219,7 +219,8 @@ namespace Utility
         public const int Immune_BuffHit_RateEffect = 6;
         /// <summary>無敵表演 7</summary>
         public const int Invincibility_Display = 7;
-        public const int FullHealthStandConstantHit = 8;
+        /// <summary>SkillInfoView's name for 7: shown as a constant hit with no count, as CanvasStudentSkill shows 7.</summary>
+        public const int FullHealthStandConstantHit = Invincibility_Display;
     }
 
     public class SkillRarity

@@ -14,7 +14,7 @@ namespace UnityEngine
         internal Vector2 m_SizeDelta = new Vector2(100f, 100f);
         internal Vector2 m_Pivot = new Vector2(0.5f, 0.5f);
 
-        internal RectTransform() { }
+        public RectTransform() { }
 
         public Vector2 anchorMin { get => m_AnchorMin; set { m_AnchorMin = value; Changed(); } }
         public Vector2 anchorMax { get => m_AnchorMax; set { m_AnchorMax = value; Changed(); } }
@@ -113,7 +113,7 @@ namespace UnityEngine
             sizeDelta = sd;
         }
 
-        public void GetLocalCorners(Vector3[] fourCornersArray)
+        void GetLocalCorners(Vector3[] fourCornersArray)
         {
             Rect r = rect;
             fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);
@@ -127,8 +127,6 @@ namespace UnityEngine
             GetLocalCorners(fourCornersArray);
             for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
         }
-
-        public void ForceUpdateRectTransforms() { }
 
         void Changed() { }
     }
