@@ -1,7 +1,6 @@
 using Utility;
 using Utility.Localization;
 using Utility.Singleton;
-using Utility;
 using UnityEngine;
 
 public class BackButtonListener : MonoBehaviour

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI;
-using Utility;
 using Utility.Extensions;
 using Utility.Other;
 using Utility.Singleton;

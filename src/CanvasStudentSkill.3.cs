@@ -11,7 +11,6 @@ using Utility;
 using Utility.Event;
 using Utility.Localization;
 using Utility.UI;
-using Utility.Singleton;
 using Object = UnityEngine.Object;
 
 /// <summary>

@@ -2,7 +2,6 @@ using Utility;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI;
-using Utility;
 using Utility.Extensions;
 using Utility.Localization;
 

@@ -1,7 +1,6 @@
 using Utility;
 using Spine.Unity;
 using UnityEngine;
-using Utility;
 using Utility.Singleton;
 
 public class SpineCardActor : MonoBehaviour

@@ -9,7 +9,6 @@ using UnityEngine.Networking;
 using Utility;
 using Utility.Extensions;
 using Utility.Singleton;
-using Utility.Analytics;
 using Environment = Utility.Environment;
 
 /// <summary>

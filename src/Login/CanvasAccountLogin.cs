@@ -11,7 +11,6 @@ using Utility.Singleton;
 using Utility.UI;
 using Utility.Extensions;
 using Utility.Localization;
-using Utility.Analytics;
 
 namespace Login
 {

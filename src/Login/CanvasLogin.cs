@@ -8,7 +8,6 @@ using Utility.Localization;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;
-using Utility.Analytics;
 
 namespace Login
 {

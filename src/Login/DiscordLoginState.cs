@@ -3,7 +3,6 @@ using Utility;
 using Utility.Event;
 using Utility.FSM;
 using Utility.Singleton;
-using Utility.Analytics;
 
 namespace Login
 {

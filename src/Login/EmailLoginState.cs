@@ -6,7 +6,6 @@ using Utility.Event;
 using Utility.FSM;
 using Utility.Localization;
 using Utility.Singleton;
-using Utility.Analytics;
 
 namespace Login
 {
