@@ -240,8 +240,8 @@ namespace Lobby
 
         private void ApplyStaticTexts()
         {
-            SetText(SelectText("txt_Title"), SocietiesLevelTable.Msg(LocalizationTableId.StringId.SocietiesLevelPageTitle, TxtPageTitle));
-            SetText(_txtNote, SocietiesLevelTable.Msg(LocalizationTableId.StringId.SocietiesLvDesc, LevelNote));
+            SetText(SelectText("txt_Title"), SocietiesLevelTable.Msg(SocietiesLevelTable.MsgPageTitle, TxtPageTitle));
+            SetText(_txtNote, SocietiesLevelTable.Msg(SocietiesLevelTable.MsgPageNote, LevelNote));
             SetText(SelectText("txt_CloseHint"), MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("825"));
             CloseHintFlash.Attach(SelectText("txt_CloseHint"));
         }
@@ -527,7 +527,7 @@ namespace Lobby
         {
             if (info.IsMaxLevel)
             {
-                SetText(_txtExp, SocietiesLevelTable.Msg(LocalizationTableId.StringId.SocietiesLvMaxText, TxtMaxLevel));
+                SetText(_txtExp, SocietiesLevelTable.Msg(SocietiesLevelTable.MsgMaxLevel, TxtMaxLevel));
                 if (_imgExpValue != null)
                 {
                     _imgExpValue.fillAmount = 1f;
