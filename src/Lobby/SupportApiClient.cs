@@ -489,7 +489,7 @@ namespace Lobby
             {
                 try
                 {
-                    string code = Utility.Localization.Localization.Language;
+                    string code = UnityEngine.Localization.Settings.LocalizationSettings.SelectedLocale?.Identifier.Code;
                     if (!string.IsNullOrEmpty(code) && code.StartsWith("zh"))
                     {
                         return "zh-TW";
