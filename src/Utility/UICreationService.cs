@@ -289,8 +289,8 @@ namespace Utility
             // TUTORIAL BATTLE uses the same battle scene as normal battle.
             var scardGameType = Singleton.Singleton<CacheData>.Inst.GetCardGameType();
             // Plot canvases are added only for these two card game types.
-            if (scardGameType == (int) ProtoMod.ECardGameType.DEGreenHandCardGame ||
-                scardGameType == (int) ProtoMod.ECardGameType.DEOpenPool)
+            if (scardGameType == CardGameTypeEnum.Story ||
+                scardGameType == CardGameTypeEnum.Story41)
             {
                 steps.Add(next => Singleton.Singleton<BaseCreate>.Inst.CloneBattlePlot(next));
             }
