@@ -51,7 +51,7 @@ namespace Utility
         public static void OnPurchase(StorePurchaseInfo info)
         {
             // Success needs both the OK code and an empty error string.
-            var success = info != null && info.e == ProtoMessage.ErrorCode.OK
+            var success = info != null && info.e == (int)E_ERROR_CODE.Success
                 && string.IsNullOrEmpty(info.ErrString);
 
             // The callback is taken and cleared before it is invoked, so a callback that starts a
