@@ -9,6 +9,7 @@ using Utility.Localization;
 using Utility.Other;
 using Utility.Singleton;
 using Utility.UI;
+using static Utility.Other.Utilities;
 
 namespace Utility
 {
