@@ -10,6 +10,7 @@ using Utility.Other;
 using static Utility.Other.Utilities;
 using Utility.Singleton;
 using Utility.UI;
+using static Utility.Other.Utilities;
 
 namespace Utility
 {
