@@ -261,7 +261,7 @@ namespace QUAMEDOR
         _characterVictory.FindModule<ResultAwardModule>().SetAward(_resultAwardList);
       }
 
-      var skinInfo = Singleton<GameSkinCacheData>.Inst.GetSkinInfo(self: true);
+      var skinInfo = Singleton<GameSkinCacheData>.Inst.GetSkinInfo(true);
       var localSkeletonDataAsset = skinInfo?.Character_DataAsset;
       // Without the player's own skin data the fraction modules get no skeleton data. PlaySpine
       // still runs after this.
