@@ -481,6 +481,8 @@ namespace Lobby
         /// Appended last, so earlier values are unchanged.
         /// </summary>
         OpenLevelBuyExp,
+        // Members its callers also use.
+        PassticketInfo
     }
 
     /// <summary>
