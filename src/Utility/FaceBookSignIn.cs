@@ -10,6 +10,7 @@ using Cysharp.Threading.Tasks;
 using System;
 using System.Threading;
 using Utility.Singleton;
+using Utility.Analytics;
 
 namespace Utility
 {
