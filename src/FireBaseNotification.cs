@@ -22,7 +22,7 @@ public class FireBaseNotification : MonoBehaviour
 
     private void subscribe()
     {
-        var localConfig = Singleton.Singleton<LocalConfig>.Inst.GetData();
+        var localConfig = Utility.Singleton.Singleton<LocalConfig>.Inst.GetData();
         // 未登入時本機 config 為 null，預設訂閱推播（使用者尚未關閉）
         ApplySubscription(localConfig == null || localConfig.Notification);
     }
