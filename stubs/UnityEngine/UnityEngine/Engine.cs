@@ -163,6 +163,8 @@ namespace UnityEngine
         public static void Run(Action firstScene, string firstSceneName = "BaseService")
         {
             Initialize();
+            Context.MainThreadId = Thread.CurrentThread.ManagedThreadId;   // even when Initialize ran on another thread
+            SynchronizationContext.SetSynchronizationContext(Context);
             if (firstScene != null) RegisterScene(firstSceneName, firstScene);
             SceneManager.LoadSceneNow(firstSceneName, LoadSceneMode.Single);
             AfterFirstSceneLoaded();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
@@ -9,22 +10,29 @@ using Xunit;
 namespace Program.Tests.Jobs
 {
     /// <summary>
-    /// Starts the game's server stand-in on the port the shipped EnvironmentConfig names, with its
-    /// certificate where test.runsettings points SSL_CERT_FILE, and points the engine at the
-    /// repository's Assets and at a fresh persistent-data folder.
+    /// Starts the game's server stand-in on a free port, with its certificate where
+    /// test.runsettings points SSL_CERT_FILE, and points the engine at a copy of the repository's
+    /// Assets whose EnvironmentConfig names that port, and at a fresh persistent-data folder.
     /// </summary>
     public sealed class GameServerFixture : IDisposable
     {
-        public const int Port = 7443;
+        public int Port { get; }
         public const string CertPath = "/tmp/program-tests/gameserver.pem";
 
         private readonly Process _server;
 
         public string PersistentDataPath { get; }
 
+        /// <summary>The server's log lines since it started listening, one a request or answer.</summary>
+        public ConcurrentQueue<string> ServerLog { get; } = new ConcurrentQueue<string>();
+
         public GameServerFixture()
         {
             string root = RepoRoot();
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            Port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
             Directory.CreateDirectory(Path.GetDirectoryName(CertPath));
             var start = new ProcessStartInfo("dotnet")
             {
@@ -36,18 +44,31 @@ namespace Program.Tests.Jobs
             start.ArgumentList.Add(Port.ToString());
             start.ArgumentList.Add("--cert");
             start.ArgumentList.Add(CertPath);
-            _server = Process.Start(start);
-            string line;
-            while ((line = _server.StandardOutput.ReadLine()) != null && !line.StartsWith("listening"))
+            var listening = new System.Threading.ManualResetEventSlim();
+            _server = new Process { StartInfo = start };
+            _server.OutputDataReceived += (_, e) =>
             {
-            }
-            if (line == null)
-                throw new InvalidOperationException("the server stand-in did not start");
-            _server.OutputDataReceived += (_, _) => { };
+                if (e.Data == null) return;
+                ServerLog.Enqueue(e.Data);
+                if (e.Data.StartsWith("listening")) listening.Set();
+            };
+            _server.Start();
             _server.BeginOutputReadLine();
+            if (!listening.Wait(TimeSpan.FromSeconds(60)))
+                throw new InvalidOperationException("the server stand-in did not start");
 
-            PersistentDataPath = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
-            System.Environment.SetEnvironmentVariable("UNITY_ASSETS_PATH", Path.Combine(root, "Assets"));
+            string run = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
+            PersistentDataPath = Path.Combine(run, "persistent");
+            string assets = Path.Combine(run, "Assets");
+            foreach (var file in Directory.GetFiles(Path.Combine(root, "Assets"), "*", SearchOption.AllDirectories))
+            {
+                var copy = Path.Combine(assets, Path.GetRelativePath(Path.Combine(root, "Assets"), file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            var config = Path.Combine(assets, "Resources", "EnvironmentConfig.json");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("127.0.0.1:7443", $"127.0.0.1:{Port}"));
+            System.Environment.SetEnvironmentVariable("UNITY_ASSETS_PATH", assets);
             System.Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", PersistentDataPath);
         }
 
@@ -58,7 +79,7 @@ namespace Program.Tests.Jobs
             _server.Dispose();
         }
 
-        private static string RepoRoot()
+        public static string RepoRoot()
         {
             var dir = new DirectoryInfo(AppContext.BaseDirectory);
             while (dir != null && !File.Exists(Path.Combine(dir.FullName, "Program.sln")))
@@ -67,8 +88,4 @@ namespace Program.Tests.Jobs
         }
     }
 
-    [CollectionDefinition("Game")]
-    public class GameCollection : ICollectionFixture<GameServerFixture>
-    {
-    }
 }

@@ -1,0 +1,109 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using Xunit;
+
+namespace Program.Tests.Jobs
+{
+    /// <summary>
+    /// One player's way through the game, from a first start to the lobby and a second start,
+    /// taken once: each step runs the steps before it and keeps what a test checks.
+    /// </summary>
+    public sealed class GameFixture : IDisposable
+    {
+        public GameServerFixture Server { get; } = new GameServerFixture();
+
+        private GameRun _game;
+        private readonly object _lock = new object();
+        private bool _booted, _guest, _lobby;
+
+        public GameRun Game
+        {
+            get
+            {
+                lock (_lock)
+                    return _game ??= new GameRun();
+            }
+        }
+
+        /// <summary>The first start has reached the login screen.</summary>
+        public bool Boot(Func<bool> loginScreenShown)
+        {
+            lock (_lock)
+            {
+                if (!_booted)
+                    _booted = Game.WaitFor(loginScreenShown, 120);
+                return _booted;
+            }
+        }
+
+        /// <summary>The player's input on the login screens, then the lobby.</summary>
+        public bool GuestLogin(Func<bool> loginScreenShown, string[] inputs, Func<bool> inLobby)
+        {
+            lock (_lock)
+            {
+                if (!_guest && Boot(loginScreenShown))
+                {
+                    foreach (var line in inputs)
+                        Game.Input(line);
+                    _guest = Game.WaitFor(inLobby, 120);
+                }
+                return _guest;
+            }
+        }
+
+        public bool LobbyHome(Func<bool> loginScreenShown, string[] inputs, Func<bool> inLobby, Func<bool> homeShown)
+        {
+            lock (_lock)
+            {
+                if (!_lobby && GuestLogin(loginScreenShown, inputs, inLobby))
+                    _lobby = Game.WaitFor(homeShown, 60);
+                return _lobby;
+            }
+        }
+
+        /// <summary>
+        /// Starts the program a second time, as its own process on the same saved data, and returns
+        /// its log once it has logged in and entered the lobby (or after the time-out).
+        /// </summary>
+        public string SecondStart(string untilLine, int timeoutSeconds = 120)
+        {
+            var start = new ProcessStartInfo("dotnet")
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardInput = true,
+                UseShellExecute = false,
+                WorkingDirectory = GameServerFixture.RepoRoot(),
+            };
+            start.ArgumentList.Add(typeof(Start.Program).Assembly.Location);
+            var log = new System.Text.StringBuilder();
+            using var program = Process.Start(start);
+            var seen = new ManualResetEventSlim();
+            program.OutputDataReceived += (_, e) =>
+            {
+                if (e.Data == null) return;
+                lock (log) log.AppendLine(e.Data);
+                if (e.Data.Contains(untilLine)) seen.Set();
+            };
+            program.BeginOutputReadLine();
+            seen.Wait(TimeSpan.FromSeconds(timeoutSeconds));
+            program.Kill(true);
+            program.WaitForExit();
+            lock (log) return log.ToString();
+        }
+
+        public string[] ServerLog => Server.ServerLog.ToArray();
+
+        public void Dispose()
+        {
+            _game?.Dispose();
+            Server.Dispose();
+        }
+    }
+
+    [CollectionDefinition("Game")]
+    public class GameCollection : ICollectionFixture<GameFixture>
+    {
+    }
+}

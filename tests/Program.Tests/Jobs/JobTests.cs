@@ -1,0 +1,110 @@
+using System.Linq;
+using BaseService;
+using Lobby;
+using UnityEngine;
+using UnityEngine.UI;
+using Utility;
+using Utility.Singleton;
+using Xunit;
+
+namespace Program.Tests.Jobs
+{
+    /// <summary>
+    /// The jobs a new player passes through, run by the start program against the server
+    /// stand-in: boot, guest login, lobby entry, and quick login on the next start.
+    /// </summary>
+    [Collection("Game")]
+    public class JobTests
+    {
+        // What a player does on the first start: agree to the terms and the privacy policy, then
+        // log in as a guest and confirm.
+        private static readonly string[] GuestInputs =
+        {
+            "click CanvasLoginTermsOfService/btn_Agree",
+            "click CanvasPrivacyPolicy/toggle_Agree",
+            "click CanvasPrivacyPolicy/btn_Login",
+            "click CanvasLogin/btn_GuestLogin",
+            "click CanvasGuestLogin/btn_Confirm",
+        };
+
+        private readonly GameFixture _run;
+
+        public JobTests(GameFixture run)
+        {
+            _run = run;
+        }
+
+        private static bool LoginScreenShown()
+        {
+            var login = Object.FindObjectOfType<Login.CanvasLogin>();
+            return Singleton<CacheData>.Inst.NowState == BaseServiceState.Login && login != null && login.gameObject.activeInHierarchy;
+        }
+
+        private static bool InLobby() => Singleton<CacheData>.Inst.NowState == BaseServiceState.Lobby;
+
+        private static Text Node(Component root, string name) =>
+            root.GetComponentsInChildren<Text>(true).FirstOrDefault(t => t.name == name);
+
+        private static bool HomeShown()
+        {
+            var info = Object.FindObjectOfType<CanvasUserInformation>();
+            var name = info == null ? null : Node(info, "txt_NickName");
+            return name != null && name.text == Singleton<CacheData>.Inst.SelfInfo.NickName && !string.IsNullOrEmpty(name.text);
+        }
+
+        [Fact]
+        public void Boot_reaches_the_login_screen_with_the_servers_domain_pipes_and_tables()
+        {
+            Assert.True(_run.Boot(LoginScreenShown), "the first start did not reach the login screen");
+
+            var state = _run.Game.OnMain(() => (
+                Singleton<StaticData>.Inst.Domain,
+                Singleton<StaticData>.Inst.PipesInfo != null,
+                Singleton<CharacterTable>.Inst.FindDataByID(100001) != null));
+            Assert.Equal($"127.0.0.1:{_run.Server.Port}", state.Domain);
+            Assert.True(state.Item2, "pipes were not fetched");
+            Assert.True(state.Item3, "the spec tables were not loaded");
+        }
+
+        [Fact]
+        public void Guest_login_saves_the_token_and_opens_the_game_socket()
+        {
+            Assert.True(_run.GuestLogin(LoginScreenShown, GuestInputs, InLobby), "the guest login did not reach the lobby");
+
+            var state = _run.Game.OnMain(() => (
+                LocalConfig.Inst.GetData().Token,
+                MonoSingleton<WebSocketService>.Inst.IsOpen));
+            Assert.False(string.IsNullOrEmpty(state.Token));
+            Assert.True(state.IsOpen);
+            Assert.Contains(_run.ServerLog, l => l.Contains("/api/device/login"));
+        }
+
+        [Fact]
+        public void Lobby_home_shows_the_players_name_and_gold_from_the_server()
+        {
+            Assert.True(_run.LobbyHome(LoginScreenShown, GuestInputs, InLobby, HomeShown), "the lobby home screen was not shown");
+
+            var shown = _run.Game.OnMain(() =>
+            {
+                var info = Object.FindObjectOfType<CanvasUserInformation>();
+                return (Node(info, "txt_NickName").text, Singleton<CacheData>.Inst.SelfInfo.NickName);
+            });
+            Assert.StartsWith("Guest", shown.Item1);
+            Assert.Equal(shown.NickName, shown.Item1);
+        }
+
+        [Fact]
+        public void Second_start_logs_in_with_the_saved_token_without_the_guest_button()
+        {
+            Assert.True(_run.GuestLogin(LoginScreenShown, GuestInputs, InLobby), "the first start did not log in");
+            int before = _run.ServerLog.Length;
+
+            string log = _run.SecondStart("[BigFSM] LobbyState [onEnter]");
+
+            Assert.Contains("[BigFSM] LobbyState [onEnter]", log);
+            var requests = _run.ServerLog.Skip(before).ToArray();
+            Assert.Contains(requests, l => l.Contains("/api/quickly/login"));
+            Assert.DoesNotContain(requests, l => l.Contains("/api/device/login"));
+        }
+    }
+}
