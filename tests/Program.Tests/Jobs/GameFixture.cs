@@ -12,7 +12,7 @@ namespace Program.Tests.Jobs
     /// </summary>
     public sealed class GameFixture : IDisposable
     {
-        public GameServerFixture Server { get; } = new GameServerFixture();
+        public GameServerFixture Server => GameServerFixture.Shared;
 
         private GameRun _game;
         private readonly object _lock = new object();
@@ -98,7 +98,6 @@ namespace Program.Tests.Jobs
         public void Dispose()
         {
             _game?.Dispose();
-            Server.Dispose();
         }
     }
 

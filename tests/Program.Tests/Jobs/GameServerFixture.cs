@@ -16,6 +16,19 @@ namespace Program.Tests.Jobs
     /// </summary>
     public sealed class GameServerFixture : IDisposable
     {
+        private static readonly Lazy<GameServerFixture> Instance = new Lazy<GameServerFixture>(() =>
+        {
+            var server = new GameServerFixture();
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Dispose();
+            return server;
+        });
+
+        /// <summary>
+        /// The one server of the test run: the client trusts the certificate it read first, so a
+        /// second server with a new certificate would not be trusted.
+        /// </summary>
+        public static GameServerFixture Shared => Instance.Value;
+
         public int Port { get; }
         public const string CertPath = "/tmp/program-tests/gameserver.pem";
 
@@ -26,7 +39,7 @@ namespace Program.Tests.Jobs
         /// <summary>The server's log lines since it started listening, one a request or answer.</summary>
         public ConcurrentQueue<string> ServerLog { get; } = new ConcurrentQueue<string>();
 
-        public GameServerFixture()
+        private GameServerFixture()
         {
             string root = RepoRoot();
             var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
