@@ -16,7 +16,11 @@ namespace Start
                 Make<Opening.OpeningInitializer>("OpeningInitializer");
                 Make<Utility.MessageTable>("LocalizationUpdate");
             });
-            Addressables.RegisterScene("Launch", () => Make<Launch.LaunchInitializer>("LaunchInitializer"));
+            Addressables.RegisterScene("Launch", () =>
+            {
+                Make<Launch.LaunchInitializer>("LaunchInitializer");
+                View("Launch", "CanvasSetDefaultLanguage");
+            });
             Addressables.RegisterScene("Login", () =>
             {
                 Make<Login.LoginInitializer>("LoginInitializer");
