@@ -16,14 +16,17 @@ namespace Program.Tests.Jobs
 
         private GameRun _game;
         private readonly object _lock = new object();
-        private bool _booted, _guest, _lobby;
+        private bool? _booted, _guest, _lobby;
 
         public GameRun Game
         {
             get
             {
                 lock (_lock)
+                {
+                    _ = Server;   // the server, and the settings that point the game at it, come first
                     return _game ??= new GameRun();
+                }
             }
         }
 
@@ -32,9 +35,8 @@ namespace Program.Tests.Jobs
         {
             lock (_lock)
             {
-                if (!_booted)
-                    _booted = Game.WaitFor(loginScreenShown, 120);
-                return _booted;
+                _booted ??= Game.WaitFor(loginScreenShown, 120);
+                return _booted.Value;
             }
         }
 
@@ -43,13 +45,17 @@ namespace Program.Tests.Jobs
         {
             lock (_lock)
             {
-                if (!_guest && Boot(loginScreenShown))
+                if (_guest == null)
                 {
-                    foreach (var line in inputs)
-                        Game.Input(line);
-                    _guest = Game.WaitFor(inLobby, 120);
+                    _guest = false;
+                    if (Boot(loginScreenShown))
+                    {
+                        foreach (var line in inputs)
+                            Game.Input(line);
+                        _guest = Game.WaitFor(inLobby, 120);
+                    }
                 }
-                return _guest;
+                return _guest.Value;
             }
         }
 
@@ -57,9 +63,8 @@ namespace Program.Tests.Jobs
         {
             lock (_lock)
             {
-                if (!_lobby && GuestLogin(loginScreenShown, inputs, inLobby))
-                    _lobby = Game.WaitFor(homeShown, 60);
-                return _lobby;
+                _lobby ??= GuestLogin(loginScreenShown, inputs, inLobby) && Game.WaitFor(homeShown, 60);
+                return _lobby.Value;
             }
         }
 

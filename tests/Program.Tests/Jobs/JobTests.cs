@@ -16,14 +16,17 @@ namespace Program.Tests.Jobs
     [Collection("Game")]
     public class JobTests
     {
-        // What a player does on the first start: agree to the terms and the privacy policy, then
-        // log in as a guest and confirm.
+        // What a player does on the first start: touch to start, choose the guest login, agree to
+        // the privacy policy, and confirm.
         private static readonly string[] GuestInputs =
         {
-            "click CanvasLoginTermsOfService/btn_Agree",
+            "click CanvasTouchToStart/btn_TouchToStart",
+            "wait 2",
+            "click CanvasLogin/btn_GuestLogin",
+            "wait 2",
             "click CanvasPrivacyPolicy/toggle_Agree",
             "click CanvasPrivacyPolicy/btn_Login",
-            "click CanvasLogin/btn_GuestLogin",
+            "wait 2",
             "click CanvasGuestLogin/btn_Confirm",
         };
 
@@ -36,8 +39,8 @@ namespace Program.Tests.Jobs
 
         private static bool LoginScreenShown()
         {
-            var login = Object.FindObjectOfType<Login.CanvasLogin>();
-            return Singleton<CacheData>.Inst.NowState == BaseServiceState.Login && login != null && login.gameObject.activeInHierarchy;
+            var touch = Object.FindObjectOfType<CanvasTouchToStart>();
+            return Singleton<CacheData>.Inst.NowState == BaseServiceState.Login && touch != null && touch.gameObject.activeInHierarchy;
         }
 
         private static bool InLobby() => Singleton<CacheData>.Inst.NowState == BaseServiceState.Lobby;
