@@ -72,7 +72,7 @@ namespace Program.Tests.Jobs
         /// Starts the program a second time, as its own process on the same saved data, and returns
         /// its log once it has logged in and entered the lobby (or after the time-out).
         /// </summary>
-        public string SecondStart(string untilLine, int timeoutSeconds = 120)
+        public string SecondStart(string[] inputs, string untilLine, int timeoutSeconds = 120)
         {
             var start = new ProcessStartInfo("dotnet")
             {
@@ -92,6 +92,9 @@ namespace Program.Tests.Jobs
                 if (e.Data.Contains(untilLine)) seen.Set();
             };
             program.BeginOutputReadLine();
+            foreach (var line in inputs)
+                program.StandardInput.WriteLine(line);
+            program.StandardInput.Flush();
             seen.Wait(TimeSpan.FromSeconds(timeoutSeconds));
             program.Kill(true);
             program.WaitForExit();

@@ -90,10 +90,12 @@ namespace Program.Tests.Jobs
             var shown = _run.Game.OnMain(() =>
             {
                 var info = Object.FindObjectOfType<CanvasUserInformation>();
-                return (Node(info, "txt_NickName").text, Singleton<CacheData>.Inst.SelfInfo.NickName);
+                var wallet = Object.FindObjectOfType<CanvasUserWallet>();
+                return (Node(info, "txt_NickName").text, wallet.transform.Find("_goldWalletActor/_amount").GetComponent<Text>().text);
             });
             Assert.StartsWith("Guest", shown.Item1);
-            Assert.Equal(shown.NickName, shown.Item1);
+            // A new account starts with 1000 gold on the server stand-in.
+            Assert.Equal("1000", new string(shown.Item2.Where(char.IsDigit).ToArray()));
         }
 
         [Fact]
@@ -102,7 +104,7 @@ namespace Program.Tests.Jobs
             Assert.True(_run.GuestLogin(LoginScreenShown, GuestInputs, InLobby), "the first start did not log in");
             int before = _run.ServerLog.Length;
 
-            string log = _run.SecondStart("[BigFSM] LobbyState [onEnter]");
+            string log = _run.SecondStart(new[] { "click CanvasTouchToStart/btn_TouchToStart" }, "[BigFSM] LobbyState [onEnter]");
 
             Assert.Contains("[BigFSM] LobbyState [onEnter]", log);
             var requests = _run.ServerLog.Skip(before).ToArray();
