@@ -14,7 +14,8 @@
 //     "children": [ { "name": "BtnStart", ... }, ... ]
 //   }
 // Every node gets a RectTransform. "type" is a full type name, or a short one: UnityEngine's own (UnityEngine, .UI,
-// .EventSystems) first, else the only Component type of that name.
+// .EventSystems) first, else the only Component type of that name. A script's serialized fields left null get what a
+// prefab's data would give them (empty strings, arrays and lists, new [Serializable] objects such as UnityEvents).
 // "fields" sets instance fields (any visibility, base classes included) or settable properties, by name:
 //   - numbers, booleans, strings, enums (by name) and JSON objects/arrays convert to the member's type (Newtonsoft.Json);
 //   - [x,y], [x,y,z], [x,y,z,w] fill Vector2/Vector3/Vector4/Quaternion, [r,g,b,a] or "#RRGGBB(AA)" a Color/Color32,
@@ -105,6 +106,7 @@ namespace UnityEngine.AddressableAssets
                     // One component of a type a node: one that a [RequireComponent] has already added is reused.
                     var component = type == typeof(Transform) || type == typeof(RectTransform) ? go.transform : go.GetComponent(type);
                     if (component == null || component.GetType() != type) component = go.AddComponent(type);
+                    ObjectCloner.FillSerializedDefaults(component);
                     if (c["fields"] is JObject fields) fieldsToSet.Add((component, fields));
                 }
             }

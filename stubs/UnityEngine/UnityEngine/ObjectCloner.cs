@@ -145,6 +145,31 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>A prefab's serialized data holds no null string, array, list or [Serializable] class (UnityEvents
+        /// included) in a script's fields: fills those as Unity's deserializer would, nested to its depth limit.</summary>
+        internal static void FillSerializedDefaults(object obj, int depth = 0)
+        {
+            foreach (FieldInfo fi in FieldsOf(obj.GetType()))
+            {
+                if (IsEngineType(fi.DeclaringType) || fi.GetValue(obj) != null) continue;
+                object v = SerializedDefault(fi.FieldType, depth);
+                if (v != null) fi.SetValue(obj, v);
+            }
+        }
+
+        static object SerializedDefault(Type t, int depth)
+        {
+            if (t == typeof(string)) return "";
+            if (t.IsArray && t.GetArrayRank() == 1) return Array.CreateInstance(t.GetElementType(), 0);
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(t);
+            if (depth >= 7 || !t.IsClass || t.IsAbstract || !t.IsSerializable || typeof(Object).IsAssignableFrom(t) ||
+                typeof(Delegate).IsAssignableFrom(t) || t.Assembly == typeof(object).Assembly || t.GetConstructor(Type.EmptyTypes) == null)
+                return null;
+            object o = Activator.CreateInstance(t);
+            FillSerializedDefaults(o, depth + 1);
+            return o;
+        }
+
         static void CopyFields(object src, object dst, Dictionary<object, object> map)
         {
             foreach (FieldInfo fi in FieldsOf(src.GetType()))
