@@ -1,9 +1,10 @@
 using System.Collections.Generic;
 using System.Net.WebSockets;
+using System.Text.Json.Serialization;
 
 namespace GameServer
 {
-    /// <summary>One player's state, kept in memory.</summary>
+    /// <summary>One player's state, kept in memory (and in the --state file, if given).</summary>
     public class Account
     {
         public int ID;
@@ -48,6 +49,7 @@ namespace GameServer
         public List<Ticket> Tickets = new List<Ticket>();
 
         /// <summary>The open WebSocket of this account, if any.</summary>
+        [JsonIgnore]
         public WebSocket Socket;
 
         public class OwnedCharacter

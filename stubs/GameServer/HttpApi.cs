@@ -63,7 +63,8 @@ namespace GameServer
 
         private static Task Get(HttpContext ctx, Func<JsonObject> answer) => Program.Answer(ctx, "", 200, answer());
 
-        /// <summary>A POST of a JSON object answered under the state's lock; a body that is not a JSON object gets 400.</summary>
+        /// <summary>A POST of a JSON object answered under the state's lock, which then saves the state (logins
+        /// and email accounts change it here); a body that is not a JSON object gets 400.</summary>
         private static void Post(WebApplication app, string path, ServerState state, Func<ServerState, JsonObject, JsonObject> handler)
         {
             app.MapPost(path, async ctx =>
@@ -84,7 +85,11 @@ namespace GameServer
                     return;
                 }
                 JsonObject answer;
-                lock (state) answer = handler(state, request);
+                lock (state)
+                {
+                    answer = handler(state, request);
+                    state.Save();
+                }
                 string log = path == "/api/spec" ? $"{{\"e\":0,\"c\":{{{((JsonObject)answer["c"]).Count} tables}}}}" : null;
                 await Program.Answer(ctx, text, 200, answer, log);
             });

@@ -1,4 +1,4 @@
-// Stand-in of the game's server: HTTPS and WebSocket on 127.0.0.1 with a small per-account state in memory,
+// Stand-in of the game's server: HTTPS and WebSocket on 127.0.0.1 with a small per-account state in memory (kept in a file with --state),
 // answering the client's requests from that state and the request (the real server is not rebuilt).
 using System;
 using System.IO;
@@ -31,7 +31,14 @@ namespace GameServer
             string certPath = Path.GetFullPath(Option(args, "--cert", "GAMESERVER_CERT", Path.Combine(Path.GetTempPath(), "gameserver", "cert.pem")));
             string dataDir = Path.GetFullPath(Option(args, "--data", "GAMESERVER_DATA", Path.Combine(AppContext.BaseDirectory, "data")));
 
+            string statePath = Option(args, "--state", "GAMESERVER_STATE", "");
+
             var state = new ServerState(new SpecData(dataDir));
+            if (statePath.Length > 0)
+            {
+                state.StatePath = Path.GetFullPath(statePath);
+                state.Load();
+            }
             X509Certificate2 cert = MakeCertificate(certPath);
 
             var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { Args = Array.Empty<string>() });
@@ -52,9 +59,11 @@ namespace GameServer
             });
 
             await app.StartAsync();
-            Log($"certificate {certPath}, data {dataDir} ({state.Spec.TableCount} tables)");
+            Log($"certificate {certPath}, data {dataDir} ({state.Spec.TableCount} tables)"
+                + (state.StatePath == null ? "" : $", state {state.StatePath} ({state.Accounts.Count} accounts)"));
             Console.WriteLine($"listening https://127.0.0.1:{Port}");
             await app.WaitForShutdownAsync();
+            lock (state) state.Save();
         }
 
         /// <summary>A command-line option (--name value), else the environment variable, else the default.</summary>

@@ -1,6 +1,8 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace GameServer
@@ -22,10 +24,39 @@ namespace GameServer
         /// <summary>Support-centre session tokens issued.</summary>
         public readonly HashSet<string> SupportSessions = new HashSet<string>();
         public int TicketSerial;
+        /// <summary>File the accounts are kept in across restarts (--state), or null to keep them in memory only.</summary>
+        public string StatePath;
+
+        private static readonly JsonSerializerOptions StateJson = new JsonSerializerOptions { IncludeFields = true };
 
         public ServerState(SpecData spec)
         {
             Spec = spec;
+        }
+
+        /// <summary>Reads the accounts, their login identities (saved as account ids) and the ticket serial from
+        /// StatePath, if it is set and the file exists.</summary>
+        public void Load()
+        {
+            if (StatePath == null || !File.Exists(StatePath)) return;
+            JsonNode root = JsonNode.Parse(File.ReadAllText(StatePath));
+            Accounts.AddRange(root["Accounts"].Deserialize<List<Account>>(StateJson));
+            foreach (var pair in root["ByLogin"].Deserialize<Dictionary<string, int>>(StateJson))
+                ByLogin[pair.Key] = Accounts.First(a => a.ID == pair.Value);
+            TicketSerial = (int)root["TicketSerial"];
+        }
+
+        /// <summary>Writes what Load reads to StatePath, if it is set.</summary>
+        public void Save()
+        {
+            if (StatePath == null) return;
+            var root = new JsonObject
+            {
+                ["Accounts"] = JsonSerializer.SerializeToNode(Accounts, StateJson),
+                ["ByLogin"] = JsonSerializer.SerializeToNode(ByLogin.ToDictionary(p => p.Key, p => p.Value.ID), StateJson),
+                ["TicketSerial"] = TicketSerial,
+            };
+            File.WriteAllText(StatePath, root.ToJsonString(Program.Json));
         }
 
         public static string NewToken() => RandomNumberGenerator.GetHexString(32, true);
