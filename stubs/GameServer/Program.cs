@@ -50,7 +50,9 @@ namespace GameServer
             HttpApi.Map(app, state);
             Support.Map(app, state);
             app.Map("/ws", ctx => GameSocket.Accept(ctx, state));
-            // Anything else, such as /HotFix/versions.json (no hotfix is held), is not found.
+            // The hotfix manifest names no platform: no hotfix is held.
+            app.MapGet("/HotFix/versions.json", () => "{}");
+            // Anything else is not found.
             app.MapFallback(ctx =>
             {
                 Log($"HTTP {ctx.Request.Method} {ctx.Request.Path}{ctx.Request.QueryString} -> 404");
