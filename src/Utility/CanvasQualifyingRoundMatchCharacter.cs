@@ -432,7 +432,7 @@ namespace Utility
             
             if (round1 != null)
             {
-                GameObject roundActive = Select(round1.transform, "img_RoundActive");
+                GameObject roundActive = Select(RootTransformCache, round1.transform, "img_RoundActive");
                 if (roundActive != null)
                 {
                     img_RoundActive1 = roundActive.GetComponent<Image>();
@@ -445,7 +445,7 @@ namespace Utility
             
             if (round2 != null)
             {
-                GameObject roundActive = Select(round2.transform, "img_RoundActive");
+                GameObject roundActive = Select(RootTransformCache, round2.transform, "img_RoundActive");
                 if (roundActive != null)
                 {
                     img_RoundActive2 = roundActive.GetComponent<Image>();
@@ -458,7 +458,7 @@ namespace Utility
             
             if (round3 != null)
             {
-                GameObject roundActive = Select(round3.transform, "img_RoundActive");
+                GameObject roundActive = Select(RootTransformCache, round3.transform, "img_RoundActive");
                 if (roundActive != null)
                 {
                     img_RoundActive3 = roundActive.GetComponent<Image>();

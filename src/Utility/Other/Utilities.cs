@@ -12,12 +12,13 @@ namespace Utility.Other
         /// <summary>
         /// The GameObject at path under root: first as a path from root itself, else as a path
         /// from any node below it, so a bare node name finds a node at any depth. Found nodes are
-        /// cached under path, and a cached node that has been destroyed is looked up again.
-        /// Returns null when nothing matches.
+        /// cached under path, and a cached node that has been destroyed or is not under root is looked
+        /// up again. Returns null when nothing matches.
         /// </summary>
         public static GameObject Select(Dictionary<string, GameObject> cache, Transform root, string path)
         {
-            if (cache != null && cache.TryGetValue(path, out var cached) && cached != null)
+            if (cache != null && cache.TryGetValue(path, out var cached) && cached != null &&
+                (root == null || cached.transform.IsChildOf(root)))
                 return cached;
 
             var found = root == null ? null : FindBelow(root, path);
