@@ -91,11 +91,14 @@ namespace Program.Tests.Jobs
             {
                 var info = Object.FindObjectOfType<CanvasUserInformation>();
                 var wallet = Object.FindObjectOfType<CanvasUserWallet>();
-                return (Node(info, "txt_NickName").text, wallet.transform.Find("_goldWalletActor/_amount").GetComponent<Text>().text);
+                var covering = new BaseUIController[] { Object.FindObjectOfType<CanvasLoading>(), Object.FindObjectOfType<CanvasCharacterUI>() }
+                    .Where(c => c.GetComponent<CanvasGroup>().alpha > 0).Select(c => c.name).ToArray();
+                return (Node(info, "txt_NickName").text, wallet.transform.Find("_goldWalletActor/_amount").GetComponent<Text>().text, covering);
             });
             Assert.StartsWith("Guest", shown.Item1);
             // A new account starts with 1000 gold on the server stand-in.
             Assert.Equal("1000", new string(shown.Item2.Where(char.IsDigit).ToArray()));
+            Assert.Empty(shown.covering);
         }
 
         [Fact]
