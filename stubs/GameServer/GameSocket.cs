@@ -375,12 +375,13 @@ namespace GameServer
                 .ToArray());
         }
 
-        /// <summary>The match modes this server runs; the game score is the account's.</summary>
+        /// <summary>The match modes this server runs; the game score is the account's. 40001 is the card game whose
+        /// score the client's lobby and chapter unlocks read.</summary>
         private void CardGameList(JsonObject r)
         {
             r["List"] = new JsonArray(
                 new JsonObject { ["CardgameID"] = 1, ["CardgameName"] = "Normal", ["MatchType"] = 0, ["IsRunning"] = true, ["GameScore"] = _account.RankScore },
-                new JsonObject { ["CardgameID"] = 2, ["CardgameName"] = "Ranking", ["MatchType"] = 1, ["IsRunning"] = true, ["GameScore"] = _account.RankScore });
+                new JsonObject { ["CardgameID"] = 40001, ["CardgameName"] = "Ranking", ["MatchType"] = 1, ["IsRunning"] = true, ["GameScore"] = _account.RankScore });
         }
 
         private void CollectList(JsonObject q, JsonObject r)
