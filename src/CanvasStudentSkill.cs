@@ -392,13 +392,13 @@ public partial class CanvasStudentSkill : BaseUIController,
     private const float RANK_TAB_LIFT_DURATION = 0.15f;
 
     /// <summary>升級按鈕暗色。</summary>
-    private static readonly Color LEVEL_UP_DIM_COLOR;
+    private static readonly Color LEVEL_UP_DIM_COLOR = new Color(0.5f, 0.5f, 0.5f, 1f);
 
     /// <summary>試打模式停用按鈕色調。</summary>
-    private static readonly Color TRIAL_DISABLED_TINT;
+    private static readonly Color TRIAL_DISABLED_TINT = new Color(0.5f, 0.5f, 0.5f, 1f);
 
     /// <summary>試打模式停用的按鈕。</summary>
-    private static readonly string[] TRIAL_DISABLED_BUTTONS;
+    private static readonly string[] TRIAL_DISABLED_BUTTONS = { UI_BTN_EMOJI, UI_BTN_SKIN };
 
     /// <summary>按鈕文字節點後綴。</summary>
     private const string BUTTON_LABEL_SUFFIX = "_Label";
