@@ -43,6 +43,7 @@ namespace GameServer
             ["character|list"] = (g, q, r) => g.CharacterList(q, r),
             ["skill|list"] = (g, q, r) => g.SkillList(q, r),
             ["skin|list"] = (g, q, r) => r["Skins"] = g.IdList(g._account.Skins, q, "Skins", "SKIN_ID"),
+            ["skin|set"] = (g, q, r) => g.SkinSet(q, r),
             ["card|list"] = (g, q, r) => r["Cards"] = g.IdList(g._account.Cards, q, "Cards", "CARD_ID"),
             ["icon|list"] = (g, q, r) => r["Icons"] = g.IdList(g._account.Icons, null, null, null),
             ["emoji|list"] = (g, q, r) => g.EmojiList(r),
@@ -429,6 +430,23 @@ namespace GameServer
                         ["Currency"] = Amount("SkillCurrency", s.Key.ToString()),
                     }).ToArray()),
                 }).ToArray());
+        }
+
+        /// <summary>Wears an owned skin on the owned character it belongs to (the Skins table's CHARACTER_ID).</summary>
+        private void SkinSet(JsonObject q, JsonObject r)
+        {
+            int character = Int(q, "CharacterID") ?? 0, skin = Int(q, "SkinID") ?? 0;
+            r["CharacterID"] = character;
+            r["SkinID"] = skin;
+            var owned = _account.Characters.FirstOrDefault(c => c.CharacterID == character);
+            bool ofCharacter = _state.Spec.Settings("Skins").Any(s => (int?)s["SKIN_ID"] == skin && (int?)s["CHARACTER_ID"] == character);
+            r["IsOK"] = owned != null && ofCharacter && _account.Skins.Contains(skin);
+            if (!(bool)r["IsOK"])
+            {
+                Fail(r, "skin or character not owned");
+                return;
+            }
+            owned.SkinID = skin;
         }
 
         /// <summary>Owned ids as [{ID}], only those of the character asked for (by the table's CHARACTER_ID) when one is.</summary>
