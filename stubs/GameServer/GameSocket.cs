@@ -42,6 +42,7 @@ namespace GameServer
             ["collect|list"] = (g, q, r) => g.CollectList(q, r),
             ["character|list"] = (g, q, r) => g.CharacterList(q, r),
             ["skill|list"] = (g, q, r) => g.SkillList(q, r),
+            ["skill|uplv"] = (g, q, r) => g.SkillUpLv(q, r),
             ["skin|list"] = (g, q, r) => r["Skins"] = g.IdList(g._account.Skins, q, "Skins", "SKIN_ID"),
             ["skin|set"] = (g, q, r) => g.SkinSet(q, r),
             ["card|list"] = (g, q, r) => r["Cards"] = g.IdList(g._account.Cards, q, "Cards", "CARD_ID"),
@@ -109,8 +110,16 @@ namespace GameServer
                 reconnect = Reply("room", "reconnect", "");
                 RoomReconnect(reconnect);
             }
+            JsonObject skills;
+            lock (_state)
+            {
+                // The client asks for no skill list on login (its handler is always registered): the server sends it.
+                skills = Reply("skill", "list", "");
+                SkillList(new JsonObject(), skills);
+            }
             await Send(info, "push");
             await Send(reconnect, "push");
+            await Send(skills, "push");
 
             var buffer = new byte[64 * 1024];
             var message = new List<byte>();
@@ -447,6 +456,71 @@ namespace GameServer
                 return;
             }
             owned.SkinID = skin;
+        }
+
+        /// <summary>Raises each asked skill of an owned character one level, paying the SkillUpLvs cost of its rarity (SSR) and
+        /// rank at that level (none where the table has no such row) in gold and the skill's shards; the character gains the
+        /// row's CHARACTER_EXP and the CharactersLvs level that exp reaches. Nothing changes when any step cannot be paid.</summary>
+        private void SkillUpLv(JsonObject q, JsonObject r)
+        {
+            int character = Int(q, "CharacterID") ?? 0;
+            var owned = _account.Characters.FirstOrDefault(c => c.CharacterID == character);
+            if (owned == null || !_account.Skills.TryGetValue(character, out var levels))
+            {
+                Fail(r, "character not owned");
+                return;
+            }
+            long gold = 0, exp = 0;
+            var steps = new List<(int Skill, long Shards)>();
+            foreach (JsonNode item in IntsOf(q, "UpLv"))
+            {
+                int skill = Int(item as JsonObject, "SkillID") ?? 0;
+                if (!levels.TryGetValue(skill, out int level) || level >= 10 || steps.Any(x => x.Skill == skill))
+                {
+                    Fail(r, "skill not owned or at max level");
+                    return;
+                }
+                JsonObject spec = _state.Spec.Settings("Skills").FirstOrDefault(x => (int?)x["SKILL_ID"] == skill);
+                JsonObject up = _state.Spec.Settings("SkillUpLvs").FirstOrDefault(x =>
+                    (string)x["SSR"] == (string)spec?["RARITY"] && (int?)x["RANK"] == (int?)spec?["SKILL_RANK"]);
+                JsonNode cost = (up?["DATA"] as JsonArray)?.ElementAtOrDefault(level);
+                gold += (long?)cost?["GOLD"] ?? 0;
+                exp += (long?)up?["CHARACTER_EXP"] ?? 0;
+                long shards = (long?)cost?["SKILL_CURRENCY"] ?? 0;
+                if (Amount("SkillCurrency", skill.ToString()) < shards)
+                {
+                    Fail(r, "not enough shards");
+                    return;
+                }
+                steps.Add((skill, shards));
+            }
+            if (_account.GoldCoin < gold)
+            {
+                Fail(r, "not enough gold");
+                return;
+            }
+            int beforeLv = owned.Level, beforeExp = owned.Exp;
+            _account.GoldCoin -= gold;
+            owned.Exp += (int)exp;
+            owned.Level = _state.Spec.Settings("CharactersLvs")
+                .Where(x => (int?)x["CHARACTERS_ID"] == character && ((int?)x["EXP"] ?? 0) <= owned.Exp)
+                .Select(x => (int?)x["LEVEL"] ?? 0).DefaultIfEmpty(owned.Level).Max();
+            var datas = new JsonArray();
+            foreach (var (skill, shards) in steps)
+            {
+                string key = "SkillCurrency|" + skill;
+                _account.Items[key] = Amount("SkillCurrency", skill.ToString()) - shards;
+                levels[skill]++;
+                datas.Add(new JsonObject { ["ID"] = skill, ["Level"] = levels[skill], ["Currency"] = _account.Items[key] });
+            }
+            r["IsOk"] = true;
+            r["GoldCoin"] = _account.GoldCoin;
+            r["UpdataSkills"] = new JsonObject
+            {
+                ["CharacterID"] = character,
+                ["Datas"] = datas,
+                ["Character"] = new JsonObject { ["BeforeLv"] = beforeLv, ["BeforeExp"] = beforeExp, ["AfterLv"] = owned.Level, ["AfterExp"] = owned.Exp },
+            };
         }
 
         /// <summary>Owned ids as [{ID}], only those of the character asked for (by the table's CHARACTER_ID) when one is.</summary>
