@@ -10,7 +10,8 @@
 //   key <KeyCode>         press a key for one frame (Input.GetKeyDown), e.g. "key Escape" for the back button.
 //   wait <seconds>        deliver the next lines only after that much real time.
 // <path> is the names from the scene root down, '/'-separated (e.g. Canvas/Login/BtnStart); write it in double
-// quotes when a name holds a space. Lines are read on a background thread and delivered on the main thread
+// quotes when a name holds a space; "Name[n]" picks the n-th (from 0) of same-named children. Lines are read on a
+// background thread and delivered on the main thread
 // by Pump(), which the frame loop calls once a frame. A click or type whose object is not there (or not reachable) yet
 // is retried each frame for up to RetrySeconds before it is dropped with a warning, and the lines after it wait, so a
 // script may send its lines at once.
@@ -170,11 +171,16 @@ namespace UnityEngine.EventSystems
         private static GameObject Descend(Transform t, string[] names, int index)
         {
             if (index == names.Length) return t.gameObject;
+            // "Name[n]" is the n-th (from 0) child of that name, for same-named cells of a list.
+            string name = names[index];
+            int nth = -1, open = name.LastIndexOf('[');
+            if (open > 0 && name.EndsWith("]") && int.TryParse(name.Substring(open + 1, name.Length - open - 2), out nth))
+                name = name.Substring(0, open);
             GameObject found = null;
             for (int i = 0; i < t.childCount; i++)
             {
                 var child = t.GetChild(i);
-                if (child.name != names[index]) continue;
+                if (child.name != name || (nth >= 0 && nth-- != 0)) continue;
                 var go = Descend(child, names, index + 1);
                 if (go != null && (found == null || (!found.activeInHierarchy && go.activeInHierarchy)))
                     found = go;
