@@ -47,6 +47,7 @@ namespace GameServer
         public List<string> Friends = new List<string>();
         public List<string> Blacklist = new List<string>();
         public List<Ticket> Tickets = new List<Ticket>();
+        public List<Mail> Mails = new List<Mail>();
 
         /// <summary>The open WebSocket of this account, if any.</summary>
         [JsonIgnore]
@@ -69,6 +70,20 @@ namespace GameServer
             public int Amount;
             public bool Geted;
             public bool IsLock;
+        }
+
+        public class Mail
+        {
+            public int MailID;
+            public int MailType;
+            public bool ReadState;
+            public bool GetState;
+            public long StartTime;
+            public long GetTime;
+            public string Title = "";
+            public string Content = "";
+            /// <summary>Attachments as "PrizeType|TargetID" → amount.</summary>
+            public Dictionary<string, int> Items = new Dictionary<string, int>();
         }
 
         public class Ticket

@@ -50,6 +50,11 @@ namespace GameServer
             ["passticket|info"] = (g, q, r) => g.PassTicketInfo(r),
             ["self|prizetype"] = (g, q, r) => g.SelfPrizeType(q, r),
             ["binding|list"] = (g, q, r) => g.BindingList(r),
+            ["mail|list"] = (g, q, r) => r["MailList"] = g.MailEntries(false),
+            ["mail|getrecord"] = (g, q, r) => r["MailList"] = g.MailEntries(true),
+            ["mail|read"] = (g, q, r) => g.MailsAsked(q).ForEach(m => m.ReadState = true),
+            ["mail|awardget"] = (g, q, r) => g.MailAwardGet(q, r),
+            ["mail|getrecorddetail"] = (g, q, r) => r["Prizes"] = g.MailPrizes(g._account.Mails.FirstOrDefault(m => m.MailID == Int(q, "MailID")), false),
         };
 
         private readonly ServerState _state;
@@ -498,6 +503,62 @@ namespace GameServer
                 case "IconID": return Owns(a.Icons) ? 1 : 0;
                 default: return a.Items.TryGetValue(type + "|" + target, out long n) ? n : 0;
             }
+        }
+
+        /// <summary>The unclaimed mails, or the claimed ones (the claim record).</summary>
+        private JsonArray MailEntries(bool claimed)
+        {
+            return new JsonArray(_account.Mails.Where(m => m.GetState == claimed).Select(m => (JsonNode)new JsonObject
+            {
+                ["MailType"] = m.MailType,
+                ["MailID"] = m.MailID,
+                ["ReadState"] = m.ReadState,
+                ["GetState"] = m.GetState,
+                ["IsTimeup"] = false,
+                ["StartTime"] = m.StartTime,
+                ["EndTime"] = 0,
+                ["GetTime"] = m.GetTime,
+                ["Message"] = new JsonArray(new JsonObject { ["LanguageType"] = "EN", ["Title"] = m.Title, ["Content"] = m.Content, ["ImageUrl"] = "" }),
+                ["PrizeIDs"] = new JsonArray(),
+                ["Items"] = new JsonArray(m.Items.Select(i => (JsonNode)new JsonObject
+                    { ["PrizeType"] = i.Key.Split('|')[0], ["TargetID"] = i.Key.Split('|')[1], ["Amount"] = i.Value }).ToArray()),
+            }).ToArray());
+        }
+
+        private List<Account.Mail> MailsAsked(JsonObject q)
+        {
+            var ids = new HashSet<int>(IntsOf(q, "MailIDs").Where(x => x != null).Select(x => (int)x));
+            return _account.Mails.Where(m => ids.Contains(m.MailID)).ToList();
+        }
+
+        /// <summary>A mail's attachments as prizes; with grant, added to the account first (After is the new amount).</summary>
+        private JsonArray MailPrizes(Account.Mail mail, bool grant)
+        {
+            var list = new JsonArray();
+            foreach (var item in mail?.Items ?? new Dictionary<string, int>())
+            {
+                string[] k = item.Key.Split('|');
+                if (grant)
+                {
+                    if (k[0] == "GoldCoin") _account.GoldCoin += item.Value;
+                    else _account.Items[item.Key] = Amount(k[0], k[1]) + item.Value;
+                }
+                list.Add(new JsonObject { ["PrizeID"] = 0, ["PrizeType"] = k[0], ["TargetID"] = k[1], ["Amount"] = item.Value, ["After"] = Amount(k[0], k[1]) });
+            }
+            return list;
+        }
+
+        private void MailAwardGet(JsonObject q, JsonObject r)
+        {
+            var prizes = new JsonArray();
+            foreach (Account.Mail mail in MailsAsked(q).Where(m => !m.GetState))
+            {
+                foreach (JsonNode prize in MailPrizes(mail, true)) prizes.Add(prize.DeepClone());
+                mail.ReadState = mail.GetState = true;
+                mail.GetTime = Program.NowMs();
+            }
+            r["IsOk"] = true;
+            r["Prizes"] = prizes;
         }
 
         private void BindingList(JsonObject r)

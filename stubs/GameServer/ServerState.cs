@@ -119,6 +119,11 @@ namespace GameServer
                 if (setting == null) continue;
                 account.Missions[(int)setting["MISSION_ID"]] = new Account.MissionProgress { Category = (string)setting["CATEGORY"] ?? "" };
             }
+            account.Mails.Add(new Account.Mail
+            {
+                MailID = 1, StartTime = Program.NowMs(), Title = "Welcome", Content = "A gift for your first day.",
+                Items = { ["GoldCoin|0"] = 100 },
+            });
             Accounts.Add(account);
             return account;
         }
