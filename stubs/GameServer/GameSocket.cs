@@ -50,6 +50,7 @@ namespace GameServer
             ["passticket|info"] = (g, q, r) => g.PassTicketInfo(r),
             ["self|prizetype"] = (g, q, r) => g.SelfPrizeType(q, r),
             ["binding|list"] = (g, q, r) => g.BindingList(r),
+            ["mission|newbieRewardget"] = (g, q, r) => g.MissionNewbieRewardGet(q, r),
             ["mail|list"] = (g, q, r) => r["MailList"] = g.MailEntries(false),
             ["mail|getrecord"] = (g, q, r) => r["MailList"] = g.MailEntries(true),
             ["mail|read"] = (g, q, r) => g.MailsAsked(q).ForEach(m => m.ReadState = true),
@@ -108,6 +109,7 @@ namespace GameServer
             JsonObject info, reconnect;
             lock (_state)
             {
+                MarkLoginMissions();
                 info = Reply("self", "info", "");
                 SelfInfo(info);
                 reconnect = Reply("room", "reconnect", "");
@@ -349,11 +351,11 @@ namespace GameServer
             r["IsOK"] = true;
         }
 
-        /// <summary>Progress of the account's missions of one category.</summary>
+        /// <summary>Progress of the account's missions whose category starts with the given one.</summary>
         private JsonArray Missions(string category, bool withLock)
         {
             var list = new JsonArray();
-            foreach (var pair in _account.Missions.Where(p => p.Value.Category == category).OrderBy(p => p.Key))
+            foreach (var pair in _account.Missions.Where(p => p.Value.Category.StartsWith(category)).OrderBy(p => p.Key))
             {
                 var entry = new JsonObject { ["MissionID"] = pair.Key, ["Amount"] = pair.Value.Amount, ["Geted"] = pair.Value.Geted };
                 if (withLock) entry["IsLock"] = pair.Value.IsLock;
@@ -362,10 +364,13 @@ namespace GameServer
             return list;
         }
 
+        /// <summary>Mission categories of the newbie days ("新手任務Day1"…) and stages, as the client's MissionsTable names them.</summary>
+        private const string NewbieDay = "新手任務Day", NewbieStage = "新手任務階段";
+
         private void MissionNewbieList(JsonObject r)
         {
-            r["DayList"] = Missions("NewbieDay", true);
-            r["StateList"] = Missions("NewbieState", false);
+            r["DayList"] = Missions(NewbieDay, true);
+            r["StateList"] = Missions(NewbieStage, false);
         }
 
         /// <summary>The chapters asked for (all of the table's when none is named), none of them done yet.</summary>
@@ -538,14 +543,55 @@ namespace GameServer
             foreach (var item in mail?.Items ?? new Dictionary<string, int>())
             {
                 string[] k = item.Key.Split('|');
-                if (grant)
-                {
-                    if (k[0] == "GoldCoin") _account.GoldCoin += item.Value;
-                    else _account.Items[item.Key] = Amount(k[0], k[1]) + item.Value;
-                }
+                if (grant) Grant(k[0], k[1], item.Value);
                 list.Add(new JsonObject { ["PrizeID"] = 0, ["PrizeType"] = k[0], ["TargetID"] = k[1], ["Amount"] = item.Value, ["After"] = Amount(k[0], k[1]) });
             }
             return list;
+        }
+
+        /// <summary>Adds a prize to the account: the wallet's coins, else an item amount.</summary>
+        private void Grant(string type, string target, long amount)
+        {
+            if (type == "GoldCoin") _account.GoldCoin += amount;
+            else if (type == "GammaCoin" && target == "2") _account.GammaFree += amount;
+            else if (type == "GammaCoin") _account.GammaCoin += amount;
+            else if (type == "SkinTicket") _account.SkinTicket += amount;
+            else _account.Items[type + "|" + target] = Amount(type, target) + amount;
+        }
+
+        private JsonObject MissionSpec(int id) => _state.Spec.Settings("Missions").FirstOrDefault(m => (int?)m["MISSION_ID"] == id);
+
+        /// <summary>Missions whose condition is logging in are done once the account connects.</summary>
+        private void MarkLoginMissions()
+        {
+            foreach (JsonObject spec in _state.Spec.Settings("Missions").Where(m => (string)m["CONDITION"] == "Login"))
+                if (_account.Missions.TryGetValue((int)spec["MISSION_ID"], out Account.MissionProgress p))
+                    p.Amount = Math.Max(p.Amount, (int?)spec["ACHIEVED_QUANTITY"] ?? 1);
+        }
+
+        /// <summary>Claims the asked newbie missions that are achieved and not yet claimed: each gives its ITEM_NAME
+        /// (prize type and target from the Items table) × QUANTITY; the stage missions count the claimed day missions.</summary>
+        private void MissionNewbieRewardGet(JsonObject q, JsonObject r)
+        {
+            var awards = new JsonArray();
+            foreach (JsonNode idNode in IntsOf(q, "MissionIDs"))
+            {
+                int id = (int)idNode;
+                JsonObject spec = MissionSpec(id);
+                if (spec == null || !_account.Missions.TryGetValue(id, out Account.MissionProgress p) || p.Geted
+                    || p.Amount < ((int?)spec["ACHIEVED_QUANTITY"] ?? 1)) continue;
+                JsonObject item = _state.Spec.Settings("Items").FirstOrDefault(i => (string)i["ITEM_NAME"] == (string)spec["ITEM_NAME"]);
+                string type = (string)item?["PRIZE_TYPE"] ?? (string)spec["ITEM_NAME"] ?? "";
+                string target = (string)item?["TARGET_ID"] ?? "0";
+                long amount = (long?)spec["QUANTITY"] ?? 0;
+                Grant(type, target, amount);
+                p.Geted = true;
+                awards.Add(new JsonObject { ["PrizeType"] = type, ["TargetID"] = target, ["Amount"] = amount });
+            }
+            int daysClaimed = _account.Missions.Values.Count(m => m.Category.StartsWith(NewbieDay) && m.Geted);
+            foreach (var m in _account.Missions.Values.Where(m => m.Category == NewbieStage)) m.Amount = daysClaimed;
+            if (awards.Count == 0) Fail(r, "nothing to claim");
+            r["Awards"] = awards;
         }
 
         private void MailAwardGet(JsonObject q, JsonObject r)
