@@ -51,6 +51,7 @@ namespace GameServer
             ["self|prizetype"] = (g, q, r) => g.SelfPrizeType(q, r),
             ["binding|list"] = (g, q, r) => g.BindingList(r),
             ["mission|newbieRewardget"] = (g, q, r) => g.MissionNewbieRewardGet(q, r),
+            ["fighting|dailyList"] = (g, q, r) => g.FightingDailyList(r),
             ["mail|list"] = (g, q, r) => r["MailList"] = g.MailEntries(false),
             ["mail|getrecord"] = (g, q, r) => r["MailList"] = g.MailEntries(true),
             ["mail|read"] = (g, q, r) => g.MailsAsked(q).ForEach(m => m.ReadState = true),
@@ -547,6 +548,15 @@ namespace GameServer
                 list.Add(new JsonObject { ["PrizeID"] = 0, ["PrizeType"] = k[0], ["TargetID"] = k[1], ["Amount"] = item.Value, ["After"] = Amount(k[0], k[1]) });
             }
             return list;
+        }
+
+        /// <summary>Today's battle progress, reset at the next UTC midnight. This server runs no battles, so no win
+        /// is counted, and the Missions table holds no daily battle missions.</summary>
+        private void FightingDailyList(JsonObject r)
+        {
+            r["Timeup"] = new DateTimeOffset(DateTime.UtcNow.Date.AddDays(1)).ToUnixTimeMilliseconds();
+            r["FightingWin"] = 0;
+            r["Missions"] = new JsonArray();
         }
 
         /// <summary>Adds a prize to the account: the wallet's coins, else an item amount.</summary>
