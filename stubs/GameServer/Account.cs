@@ -48,6 +48,8 @@ namespace GameServer
         public List<string> Blacklist = new List<string>();
         public List<Ticket> Tickets = new List<Ticket>();
         public List<Mail> Mails = new List<Mail>();
+        /// <summary>Account levels (AccountUpLvs SCORE_LV) whose prize was redeemed.</summary>
+        public List<int> RedeemedLvs = new List<int>();
 
         /// <summary>The open WebSocket of this account, if any.</summary>
         [JsonIgnore]

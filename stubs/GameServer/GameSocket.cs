@@ -52,6 +52,8 @@ namespace GameServer
             ["binding|list"] = (g, q, r) => g.BindingList(r),
             ["mission|newbieRewardget"] = (g, q, r) => g.MissionNewbieRewardGet(q, r),
             ["fighting|dailyList"] = (g, q, r) => g.FightingDailyList(r),
+            ["accountuplv|prizelist"] = (g, q, r) => g.AccountUpLvPrizeList(r),
+            ["accountuplv|prizeredeem"] = (g, q, r) => g.AccountUpLvPrizeRedeem(q, r),
             ["mail|list"] = (g, q, r) => r["MailList"] = g.MailEntries(false),
             ["mail|getrecord"] = (g, q, r) => r["MailList"] = g.MailEntries(true),
             ["mail|read"] = (g, q, r) => g.MailsAsked(q).ForEach(m => m.ReadState = true),
@@ -557,6 +559,50 @@ namespace GameServer
             r["Timeup"] = new DateTimeOffset(DateTime.UtcNow.Date.AddDays(1)).ToUnixTimeMilliseconds();
             r["FightingWin"] = 0;
             r["Missions"] = new JsonArray();
+        }
+
+        /// <summary>The account levels reached: those of the AccountUpLvs table whose SCORE_SUM the account's score
+        /// (its rank score, the one the lobby reads) has reached.</summary>
+        private IEnumerable<JsonObject> AccountLvsReached() =>
+            _state.Spec.Settings("AccountUpLvs").Where(l => ((int?)l["SCORE_SUM"] ?? 0) <= _account.RankScore);
+
+        private void AccountUpLvPrizeList(JsonObject r)
+        {
+            r["MaxScore"] = _account.RankScore;
+            r["CurScore"] = _account.RankScore;
+            r["List"] = new JsonArray(_state.Spec.Settings("AccountUpLvs").Select(l => (JsonNode)new JsonObject
+            {
+                ["Lv"] = (int?)l["SCORE_LV"] ?? 0,
+                ["PrizeIDs"] = new JsonArray(((int?)l["PRIZE_ID"] ?? 0) is int id && id > 0 ? new JsonNode[] { id } : new JsonNode[0]),
+                ["IsRedeem"] = _account.RedeemedLvs.Contains((int?)l["SCORE_LV"] ?? 0),
+            }).ToArray());
+        }
+
+        /// <summary>Redeems the asked levels that are reached, not yet redeemed and have a prize (the Prizes table's
+        /// PRIZE_SETTING items).</summary>
+        private void AccountUpLvPrizeRedeem(JsonObject q, JsonObject r)
+        {
+            var asked = new HashSet<int>(IntsOf(q, "PrizeredeemLvs").Where(x => x != null).Select(x => (int)x));
+            var list = new JsonArray();
+            foreach (JsonObject lv in AccountLvsReached())
+            {
+                int level = (int?)lv["SCORE_LV"] ?? 0;
+                int prizeId = (int?)lv["PRIZE_ID"] ?? 0;
+                if (!asked.Contains(level) || prizeId <= 0 || _account.RedeemedLvs.Contains(level)) continue;
+                var awards = new JsonArray();
+                JsonObject prize = _state.Spec.Settings("Prizes").FirstOrDefault(p => (int?)p["PRIZE_ID"] == prizeId);
+                foreach (JsonNode item in prize?["PRIZE_SETTING"] as JsonArray ?? new JsonArray())
+                {
+                    string type = (string)item["PRIZE_TYPE"] ?? "", target = (string)item["TARGET_ID"] ?? "0";
+                    long amount = (long?)item["QUANTITY"] ?? 0;
+                    Grant(type, target, amount);
+                    awards.Add(new JsonObject { ["PrizeID"] = prizeId, ["PrizeType"] = type, ["TargetID"] = target, ["Amount"] = amount });
+                }
+                _account.RedeemedLvs.Add(level);
+                list.Add(new JsonObject { ["PrizeredeemLv"] = level, ["Awards"] = awards });
+            }
+            r["PrizeredeemLvs"] = new JsonArray(asked.Select(x => (JsonNode)x).ToArray());
+            r["List"] = list;
         }
 
         /// <summary>Adds a prize to the account: the wallet's coins, else an item amount.</summary>
