@@ -52,6 +52,15 @@ namespace GameServer
             ["passticket|info"] = (g, q, r) => g.PassTicketInfo(r),
             ["self|prizetype"] = (g, q, r) => g.SelfPrizeType(q, r),
             ["binding|list"] = (g, q, r) => g.BindingList(r),
+            ["mission|newbieRewardget"] = (g, q, r) => g.MissionNewbieRewardGet(q, r),
+            ["fighting|dailyList"] = (g, q, r) => g.FightingDailyList(r),
+            ["accountuplv|prizelist"] = (g, q, r) => g.AccountUpLvPrizeList(r),
+            ["accountuplv|prizeredeem"] = (g, q, r) => g.AccountUpLvPrizeRedeem(q, r),
+            ["mail|list"] = (g, q, r) => r["MailList"] = g.MailEntries(false),
+            ["mail|getrecord"] = (g, q, r) => r["MailList"] = g.MailEntries(true),
+            ["mail|read"] = (g, q, r) => g.MailsAsked(q).ForEach(m => m.ReadState = true),
+            ["mail|awardget"] = (g, q, r) => g.MailAwardGet(q, r),
+            ["mail|getrecorddetail"] = (g, q, r) => r["Prizes"] = g.MailPrizes(g._account.Mails.FirstOrDefault(m => m.MailID == Int(q, "MailID")), false),
         };
 
         private readonly ServerState _state;
@@ -105,6 +114,7 @@ namespace GameServer
             JsonObject info, reconnect;
             lock (_state)
             {
+                MarkLoginMissions();
                 info = Reply("self", "info", "");
                 SelfInfo(info);
                 reconnect = Reply("room", "reconnect", "");
@@ -354,11 +364,11 @@ namespace GameServer
             r["IsOK"] = true;
         }
 
-        /// <summary>Progress of the account's missions of one category.</summary>
+        /// <summary>Progress of the account's missions whose category starts with the given one.</summary>
         private JsonArray Missions(string category, bool withLock)
         {
             var list = new JsonArray();
-            foreach (var pair in _account.Missions.Where(p => p.Value.Category == category).OrderBy(p => p.Key))
+            foreach (var pair in _account.Missions.Where(p => p.Value.Category.StartsWith(category)).OrderBy(p => p.Key))
             {
                 var entry = new JsonObject { ["MissionID"] = pair.Key, ["Amount"] = pair.Value.Amount, ["Geted"] = pair.Value.Geted };
                 if (withLock) entry["IsLock"] = pair.Value.IsLock;
@@ -367,10 +377,13 @@ namespace GameServer
             return list;
         }
 
+        /// <summary>Mission categories of the newbie days ("新手任務Day1"…) and stages, as the client's MissionsTable names them.</summary>
+        private const string NewbieDay = "新手任務Day", NewbieStage = "新手任務階段";
+
         private void MissionNewbieList(JsonObject r)
         {
-            r["DayList"] = Missions("NewbieDay", true);
-            r["StateList"] = Missions("NewbieState", false);
+            r["DayList"] = Missions(NewbieDay, true);
+            r["StateList"] = Missions(NewbieStage, false);
         }
 
         /// <summary>The chapters asked for (all of the table's when none is named), none of them done yet.</summary>
@@ -590,6 +603,156 @@ namespace GameServer
                 case "IconID": return Owns(a.Icons) ? 1 : 0;
                 default: return a.Items.TryGetValue(type + "|" + target, out long n) ? n : 0;
             }
+        }
+
+        /// <summary>The unclaimed mails, or the claimed ones (the claim record).</summary>
+        private JsonArray MailEntries(bool claimed)
+        {
+            return new JsonArray(_account.Mails.Where(m => m.GetState == claimed).Select(m => (JsonNode)new JsonObject
+            {
+                ["MailType"] = m.MailType,
+                ["MailID"] = m.MailID,
+                ["ReadState"] = m.ReadState,
+                ["GetState"] = m.GetState,
+                ["IsTimeup"] = false,
+                ["StartTime"] = m.StartTime,
+                ["EndTime"] = 0,
+                ["GetTime"] = m.GetTime,
+                ["Message"] = new JsonArray(new JsonObject { ["LanguageType"] = "EN", ["Title"] = m.Title, ["Content"] = m.Content, ["ImageUrl"] = "" }),
+                ["PrizeIDs"] = new JsonArray(),
+                ["Items"] = new JsonArray(m.Items.Select(i => (JsonNode)new JsonObject
+                    { ["PrizeType"] = i.Key.Split('|')[0], ["TargetID"] = i.Key.Split('|')[1], ["Amount"] = i.Value }).ToArray()),
+            }).ToArray());
+        }
+
+        private List<Account.Mail> MailsAsked(JsonObject q)
+        {
+            var ids = new HashSet<int>(IntsOf(q, "MailIDs").Where(x => x != null).Select(x => (int)x));
+            return _account.Mails.Where(m => ids.Contains(m.MailID)).ToList();
+        }
+
+        /// <summary>A mail's attachments as prizes; with grant, added to the account first (After is the new amount).</summary>
+        private JsonArray MailPrizes(Account.Mail mail, bool grant)
+        {
+            var list = new JsonArray();
+            foreach (var item in mail?.Items ?? new Dictionary<string, int>())
+            {
+                string[] k = item.Key.Split('|');
+                if (grant) Grant(k[0], k[1], item.Value);
+                list.Add(new JsonObject { ["PrizeID"] = 0, ["PrizeType"] = k[0], ["TargetID"] = k[1], ["Amount"] = item.Value, ["After"] = Amount(k[0], k[1]) });
+            }
+            return list;
+        }
+
+        /// <summary>Today's battle progress, reset at the next UTC midnight. This server runs no battles, so no win
+        /// is counted, and the Missions table holds no daily battle missions.</summary>
+        private void FightingDailyList(JsonObject r)
+        {
+            r["Timeup"] = new DateTimeOffset(DateTime.UtcNow.Date.AddDays(1)).ToUnixTimeMilliseconds();
+            r["FightingWin"] = 0;
+            r["Missions"] = new JsonArray();
+        }
+
+        /// <summary>The account levels reached: those of the AccountUpLvs table whose SCORE_SUM the account's score
+        /// (its rank score, the one the lobby reads) has reached.</summary>
+        private IEnumerable<JsonObject> AccountLvsReached() =>
+            _state.Spec.Settings("AccountUpLvs").Where(l => ((int?)l["SCORE_SUM"] ?? 0) <= _account.RankScore);
+
+        private void AccountUpLvPrizeList(JsonObject r)
+        {
+            r["MaxScore"] = _account.RankScore;
+            r["CurScore"] = _account.RankScore;
+            r["List"] = new JsonArray(_state.Spec.Settings("AccountUpLvs").Select(l => (JsonNode)new JsonObject
+            {
+                ["Lv"] = (int?)l["SCORE_LV"] ?? 0,
+                ["PrizeIDs"] = new JsonArray(((int?)l["PRIZE_ID"] ?? 0) is int id && id > 0 ? new JsonNode[] { id } : new JsonNode[0]),
+                ["IsRedeem"] = _account.RedeemedLvs.Contains((int?)l["SCORE_LV"] ?? 0),
+            }).ToArray());
+        }
+
+        /// <summary>Redeems the asked levels that are reached, not yet redeemed and have a prize (the Prizes table's
+        /// PRIZE_SETTING items).</summary>
+        private void AccountUpLvPrizeRedeem(JsonObject q, JsonObject r)
+        {
+            var asked = new HashSet<int>(IntsOf(q, "PrizeredeemLvs").Where(x => x != null).Select(x => (int)x));
+            var list = new JsonArray();
+            foreach (JsonObject lv in AccountLvsReached())
+            {
+                int level = (int?)lv["SCORE_LV"] ?? 0;
+                int prizeId = (int?)lv["PRIZE_ID"] ?? 0;
+                if (!asked.Contains(level) || prizeId <= 0 || _account.RedeemedLvs.Contains(level)) continue;
+                var awards = new JsonArray();
+                JsonObject prize = _state.Spec.Settings("Prizes").FirstOrDefault(p => (int?)p["PRIZE_ID"] == prizeId);
+                foreach (JsonNode item in prize?["PRIZE_SETTING"] as JsonArray ?? new JsonArray())
+                {
+                    string type = (string)item["PRIZE_TYPE"] ?? "", target = (string)item["TARGET_ID"] ?? "0";
+                    long amount = (long?)item["QUANTITY"] ?? 0;
+                    Grant(type, target, amount);
+                    awards.Add(new JsonObject { ["PrizeID"] = prizeId, ["PrizeType"] = type, ["TargetID"] = target, ["Amount"] = amount });
+                }
+                _account.RedeemedLvs.Add(level);
+                list.Add(new JsonObject { ["PrizeredeemLv"] = level, ["Awards"] = awards });
+            }
+            r["PrizeredeemLvs"] = new JsonArray(asked.Select(x => (JsonNode)x).ToArray());
+            r["List"] = list;
+        }
+
+        /// <summary>Adds a prize to the account: the wallet's coins, else an item amount.</summary>
+        private void Grant(string type, string target, long amount)
+        {
+            if (type == "GoldCoin") _account.GoldCoin += amount;
+            else if (type == "GammaCoin" && target == "2") _account.GammaFree += amount;
+            else if (type == "GammaCoin") _account.GammaCoin += amount;
+            else if (type == "SkinTicket") _account.SkinTicket += amount;
+            else _account.Items[type + "|" + target] = Amount(type, target) + amount;
+        }
+
+        private JsonObject MissionSpec(int id) => _state.Spec.Settings("Missions").FirstOrDefault(m => (int?)m["MISSION_ID"] == id);
+
+        /// <summary>Missions whose condition is logging in are done once the account connects.</summary>
+        private void MarkLoginMissions()
+        {
+            foreach (JsonObject spec in _state.Spec.Settings("Missions").Where(m => (string)m["CONDITION"] == "Login"))
+                if (_account.Missions.TryGetValue((int)spec["MISSION_ID"], out Account.MissionProgress p))
+                    p.Amount = Math.Max(p.Amount, (int?)spec["ACHIEVED_QUANTITY"] ?? 1);
+        }
+
+        /// <summary>Claims the asked newbie missions that are achieved and not yet claimed: each gives its ITEM_NAME
+        /// (prize type and target from the Items table) × QUANTITY; the stage missions count the claimed day missions.</summary>
+        private void MissionNewbieRewardGet(JsonObject q, JsonObject r)
+        {
+            var awards = new JsonArray();
+            foreach (JsonNode idNode in IntsOf(q, "MissionIDs"))
+            {
+                int id = (int)idNode;
+                JsonObject spec = MissionSpec(id);
+                if (spec == null || !_account.Missions.TryGetValue(id, out Account.MissionProgress p) || p.Geted
+                    || p.Amount < ((int?)spec["ACHIEVED_QUANTITY"] ?? 1)) continue;
+                JsonObject item = _state.Spec.Settings("Items").FirstOrDefault(i => (string)i["ITEM_NAME"] == (string)spec["ITEM_NAME"]);
+                string type = (string)item?["PRIZE_TYPE"] ?? (string)spec["ITEM_NAME"] ?? "";
+                string target = (string)item?["TARGET_ID"] ?? "0";
+                long amount = (long?)spec["QUANTITY"] ?? 0;
+                Grant(type, target, amount);
+                p.Geted = true;
+                awards.Add(new JsonObject { ["PrizeType"] = type, ["TargetID"] = target, ["Amount"] = amount });
+            }
+            int daysClaimed = _account.Missions.Values.Count(m => m.Category.StartsWith(NewbieDay) && m.Geted);
+            foreach (var m in _account.Missions.Values.Where(m => m.Category == NewbieStage)) m.Amount = daysClaimed;
+            if (awards.Count == 0) Fail(r, "nothing to claim");
+            r["Awards"] = awards;
+        }
+
+        private void MailAwardGet(JsonObject q, JsonObject r)
+        {
+            var prizes = new JsonArray();
+            foreach (Account.Mail mail in MailsAsked(q).Where(m => !m.GetState))
+            {
+                foreach (JsonNode prize in MailPrizes(mail, true)) prizes.Add(prize.DeepClone());
+                mail.ReadState = mail.GetState = true;
+                mail.GetTime = Program.NowMs();
+            }
+            r["IsOk"] = true;
+            r["Prizes"] = prizes;
         }
 
         private void BindingList(JsonObject r)
