@@ -16,7 +16,7 @@ namespace GameServer
     /// client flat {"t","m","e","ErrString","s",…}. A request this server knows is answered from the
     /// account's state; any other gets the acknowledgement built from it.
     /// </summary>
-    public class GameSocket
+    public partial class GameSocket
     {
         private delegate void Handler(GameSocket socket, JsonObject request, JsonObject reply);
 
@@ -50,12 +50,16 @@ namespace GameServer
             ["passticket|info"] = (g, q, r) => g.PassTicketInfo(r),
             ["self|prizetype"] = (g, q, r) => g.SelfPrizeType(q, r),
             ["binding|list"] = (g, q, r) => g.BindingList(r),
+            ["room|obs"] = (g, q, r) => g.MallRoomObs(r),
+            ["storeuser|select"] = (g, q, r) => g.StoreuserSelect(q, r),
         };
 
         private readonly ServerState _state;
         private readonly Account _account;
         private readonly WebSocket _socket;
         private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
+        /// <summary>Packets a handler pushes after its answer.</summary>
+        private readonly List<JsonObject> _pushes = new List<JsonObject>();
 
         private GameSocket(ServerState state, Account account, WebSocket socket)
         {
@@ -162,6 +166,14 @@ namespace GameServer
                     handler(this, request, reply);
             }
             await Send(reply, Program.Short(text));
+            JsonObject[] pushes;
+            lock (_state)
+            {
+                pushes = _pushes.ToArray();
+                _pushes.Clear();
+            }
+            foreach (JsonObject push in pushes)
+                await Send(push, "push");
         }
 
         private async Task Send(JsonObject packet, string request)

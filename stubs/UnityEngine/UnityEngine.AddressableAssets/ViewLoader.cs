@@ -23,6 +23,8 @@
 //   - "@path" refers to a node of this view: path is names from the view's root node, '/'-separated, the root's own
 //     name first ("@" or "@." is the root); it becomes the GameObject, its Transform/RectTransform, or its component of
 //     the member's type; "@path:TypeName" picks a component by type name. Arrays of these fill arrays and lists.
+//   - a UnityEvent (e.g. a Button's "onClick") takes an array of "@path:TypeName.Method": the prefab's persistent
+//     listeners, methods of no arguments of that component.
 // A key with no file gives a plain GameObject named after the key, with a RectTransform.
 // Templates are built once a key (as assets: no messages) and cloned by Addressables.InstantiateAsync.
 using System;
@@ -181,6 +183,17 @@ namespace UnityEngine.AddressableAssets
             if (value.Type == JTokenType.Null) return null;
             if (value.Type == JTokenType.String && ((string)value).StartsWith("@"))
                 return Resolve((string)value, type, root, file);
+            if (value is JArray calls && typeof(Events.UnityEventBase).IsAssignableFrom(type))
+            {
+                var unityEvent = (Events.UnityEventBase)Activator.CreateInstance(type);
+                foreach (string call in calls.Select(c => (string)c))
+                {
+                    int dot = call.LastIndexOf('.');
+                    var target = Resolve(call.Substring(0, dot), typeof(Object), root, file) as Object;
+                    unityEvent.AddPersistentCall(target, call.Substring(dot + 1));
+                }
+                return unityEvent;
+            }
             if (value is JArray array)
             {
                 if (type == typeof(Vector2)) return ToVector2(array);

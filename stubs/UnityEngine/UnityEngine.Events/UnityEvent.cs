@@ -10,6 +10,7 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction call) => RemoveDelegate(call);
         public void Invoke()
         {
+            InvokePersistent();
             foreach (Delegate d in Snapshot())
                 ((UnityAction)d)();
         }

@@ -1,4 +1,4 @@
-// Stand-in of Unity's UnityEventBase: a list of runtime listeners (no persistent ones).
+// Stand-in of Unity's UnityEventBase: the persistent listeners of the prefab's data, then a list of runtime listeners.
 using System;
 using System.Collections.Generic;
 
@@ -8,6 +8,17 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         [NonSerialized] readonly List<Delegate> m_Listeners = new List<Delegate>();
+        List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
+
+        internal void AddPersistentCall(Object target, string methodName) =>
+            m_PersistentCalls.Add(new PersistentCall { m_Target = target, m_MethodName = methodName });
+
+        /// <summary>Calls the persistent listeners (those of no arguments), as Unity does before the runtime ones.</summary>
+        protected void InvokePersistent()
+        {
+            foreach (PersistentCall call in m_PersistentCalls.ToArray())
+                call.Invoke();
+        }
 
         protected void AddDelegate(Delegate d) { if (d != null) m_Listeners.Add(d); }
         protected void RemoveDelegate(Delegate d)
