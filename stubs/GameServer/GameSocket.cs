@@ -52,6 +52,7 @@ namespace GameServer
             ["binding|list"] = (g, q, r) => g.BindingList(r),
             ["room|obs"] = (g, q, r) => g.MallRoomObs(r),
             ["storeuser|select"] = (g, q, r) => g.StoreuserSelect(q, r),
+            ["storeuser|checkout"] = (g, q, r) => g.StoreuserCheckout(q, r),
         };
 
         private readonly ServerState _state;

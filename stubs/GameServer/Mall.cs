@@ -7,6 +7,8 @@ namespace GameServer
     public partial class GameSocket
     {
         private int _orderCount;
+        /// <summary>The Stores row chosen by the last select, until its checkout.</summary>
+        private JsonObject _selected;
 
         /// <summary>Entering a mall room (s = mallStore / mallGacha) pushes that room's information after the ack.</summary>
         private void MallRoomObs(JsonObject r)
@@ -88,8 +90,96 @@ namespace GameServer
                 r["IsOk"] = false;
                 return;
             }
+            _selected = s;
             r["IsOk"] = true;
             r["OrderId"] = (string)s["PRICE_UNIT"] == "真錢" ? $"{_account.ID}-{++_orderCount}" : "";
+        }
+    
+        /// <summary>
+        /// Pays for the selected product and grants its prize. A real-money product is paid only with the
+        /// platform's receipt (ThirdPartyToken); without one, or without enough coins, the checkout is declined.
+        /// Checkout false cancels the selection.
+        /// </summary>
+        private void StoreuserCheckout(JsonObject q, JsonObject r)
+        {
+            JsonObject s = _selected;
+            _selected = null;
+            r["IsOk"] = false;
+            if (q["Checkout"] is JsonValue v && v.TryGetValue(out bool checkout) && !checkout)
+            {
+                r["IsOk"] = true;
+                return;
+            }
+            if (s == null)
+            {
+                r["e"] = 412201;
+                r["ErrString"] = "nothing selected";
+                return;
+            }
+            string unit = (string)s["PRICE_UNIT"] ?? "";
+            long price = (int?)s["ITEM_PRICE"] ?? 0;
+            Account a = _account;
+            if (unit == "真錢" && Str(q, "ThirdPartyToken").Length == 0)
+            {
+                r["e"] = 412205;
+                r["ErrString"] = "no receipt";
+                return;
+            }
+            if (unit == "鑽石")
+            {
+                if (a.GammaCoin + a.GammaFree < price)
+                {
+                    r["e"] = 412204;
+                    r["ErrString"] = "not enough GammaCoin";
+                    return;
+                }
+                long fromFree = System.Math.Min(a.GammaFree, price);
+                a.GammaFree -= fromFree;
+                a.GammaCoin -= price - fromFree;
+            }
+            else if (unit == "金幣")
+            {
+                if (a.GoldCoin < price)
+                {
+                    r["e"] = 412204;
+                    r["ErrString"] = "not enough GoldCoin";
+                    return;
+                }
+                a.GoldCoin -= price;
+            }
+            r["IsOk"] = true;
+            r["PrizeUnit"] = unit;
+            r["CoinAfter"] = unit == "金幣" ? a.GoldCoin : a.GammaCoin + a.GammaFree;
+            r["ThirdPartyProvider"] = Str(q, "ThirdPartyProvider");
+            r["ThirdPartyToken"] = Str(q, "ThirdPartyToken");
+            r["Awards"] = GrantPrize((int?)s["PRIZE_ID"] ?? 0);
+        }
+
+        /// <summary>Adds a prize of the Prizes table to the account; the awards as the client reads them.</summary>
+        private JsonArray GrantPrize(int prizeId)
+        {
+            var awards = new JsonArray();
+            JsonObject prize = _state.Spec.Settings("Prizes").FirstOrDefault(p => (int?)p["PRIZE_ID"] == prizeId);
+            foreach (JsonObject item in (prize?["PRIZE_SETTING"] as JsonArray ?? new JsonArray()).OfType<JsonObject>())
+            {
+                string type = (string)item["PRIZE_TYPE"] ?? "", target = (string)item["TARGET_ID"] ?? "0";
+                long n = (long?)item["QUANTITY"] ?? 0;
+                Account a = _account;
+                switch (type)
+                {
+                    case "GoldCoin": a.GoldCoin += n; break;
+                    case "GammaCoin": if (target == "2") a.GammaFree += n; else a.GammaCoin += n; break;
+                    case "SkinTicket": a.SkinTicket += n; break;
+                    default: a.Items[type + "|" + target] = Amount(type, target) + n; break;
+                }
+                awards.Add(new JsonObject
+                {
+                    ["PrizeCategory"] = type, ["PrizeType"] = type, ["TargetID"] = target, ["Amount"] = n,
+                    ["Args"] = new JsonObject { ["OrderID"] = "" },
+                    ["After"] = new JsonObject { ["AfterAmount"] = Amount(type, target) },
+                });
+            }
+            return awards;
         }
     }
 }
