@@ -15,7 +15,43 @@ namespace GameServer
         {
             if (Str(r, "s") == "mallStore")
                 _pushes.Add(StoreInformation());
+            else if (Str(r, "s") == "mallGacha")
+                _pushes.Add(GachaInformation());
         }
+
+        /// <summary>The general pool, of the characters that are not given to every new player, and the account's tickets.</summary>
+        private JsonObject GachaInformation()
+        {
+            long now = Program.NowMs();
+            var characters = _state.Spec.Settings("Characters").Select(c => (int?)c["CHARACTERS_ID"] ?? 0)
+                .Where(id => id != 0 && _account.Characters.All(o => o.CharacterID != id)).Select(id => (JsonNode)id).ToArray();
+            var pool = new JsonObject
+            {
+                ["ID"] = 1,
+                ["PoolType"] = "常駐池",
+                ["CharacterIDs"] = new JsonArray(characters),
+                ["OneSpinCost"] = GachaOneSpinCost,
+                ["TenSpinCost"] = GachaOneSpinCost * 10,
+                ["StartTime"] = now - 86400000L,
+                ["EndTime"] = now + 30 * 86400000L,
+                ["IsCanSpin"] = true,
+            };
+            var player = new JsonObject
+            {
+                ["Account"] = _account.Name,
+                ["GachaExchangeToken"] = Amount("SkillEther", "0"),
+                ["EventTicket"] = Amount("EventTicket", "0"),
+                ["GeneralTicket"] = Amount("GeneralTicket", "0"),
+                ["Pools"] = new JsonArray(pool),
+                ["UserData"] = new JsonArray(),
+            };
+            JsonObject push = Reply("gachapooluser", "information", "");
+            push["MaximumQuantity"] = 10;
+            push["Player"] = new JsonArray(player);
+            return push;
+        }
+
+        private const int GachaOneSpinCost = 10;
 
         private JsonObject StoreInformation()
         {
