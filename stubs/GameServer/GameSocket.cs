@@ -53,6 +53,7 @@ namespace GameServer
             ["room|obs"] = (g, q, r) => g.MallRoomObs(r),
             ["storeuser|select"] = (g, q, r) => g.StoreuserSelect(q, r),
             ["storeuser|checkout"] = (g, q, r) => g.StoreuserCheckout(q, r),
+            ["gachapooluser|spin"] = (g, q, r) => g.GachaSpin(q, r),
         };
 
         private readonly ServerState _state;

@@ -52,6 +52,60 @@ namespace GameServer
         }
 
         private const int GachaOneSpinCost = 10;
+        private const int GachaEtherPerDraw = 10;
+        private static readonly System.Random Draws = new System.Random();
+
+        /// <summary>
+        /// Draws from the general pool: the tickets asked for, the rest in GammaCoin. Each draw gives, one time in
+        /// three, a character of the pool the account lacks (its first skin comes with it), else skill ether.
+        /// </summary>
+        private void GachaSpin(JsonObject q, JsonObject r)
+        {
+            Account a = _account;
+            long count = Int(q, "SpinCount") ?? 1, tickets = Int(q, "TicketUse") ?? 0, coins = Int(q, "CoinUse") ?? 0;
+            long held = Amount("GeneralTicket", "0");
+            if (count < 1 || tickets > held || tickets > count || coins != (count - tickets) * GachaOneSpinCost || coins > a.GammaCoin + a.GammaFree)
+            {
+                r["e"] = 410207;
+                r["ErrString"] = "balance not enough";
+                return;
+            }
+            a.Items["GeneralTicket|0"] = held - tickets;
+            long fromFree = System.Math.Min(a.GammaFree, coins);
+            a.GammaFree -= fromFree;
+            a.GammaCoin -= coins - fromFree;
+            var awards = new JsonArray();
+            for (int i = 0; i < count; i++)
+            {
+                var lacking = _state.Spec.Settings("Characters")
+                    .Where(c => a.Characters.All(o => o.CharacterID != ((int?)c["CHARACTERS_ID"] ?? 0))).ToList();
+                JsonObject award;
+                if (lacking.Count > 0 && Draws.Next(3) == 0)
+                {
+                    JsonObject c = lacking[Draws.Next(lacking.Count)];
+                    int id = (int?)c["CHARACTERS_ID"] ?? 0;
+                    int skin = (c["CHARACTERS_SKINS"] as JsonArray)?.Select(x => (int?)x ?? 0).FirstOrDefault() ?? 0;
+                    a.Characters.Add(new Account.OwnedCharacter { CharacterID = id, SkinID = skin });
+                    if (skin != 0 && !a.Skins.Contains(skin)) a.Skins.Add(skin);
+                    award = new JsonObject { ["PrizeType"] = "CharacterID", ["TargetID"] = id, ["Count"] = 1, ["After"] = 1, ["IsNew"] = true };
+                }
+                else
+                {
+                    long ether = Amount("SkillEther", "0") + GachaEtherPerDraw;
+                    a.Items["SkillEther|0"] = ether;
+                    award = new JsonObject { ["PrizeType"] = "SkillEther", ["TargetID"] = 0, ["Count"] = GachaEtherPerDraw, ["After"] = ether, ["IsNew"] = false };
+                }
+                awards.Add(new JsonArray(award));
+            }
+            r["SpinCount"] = count;
+            r["SpinAwards"] = awards;
+            r["SpinResult"] = new JsonArray(
+                new JsonObject { ["PrizeType"] = "GeneralTicket", ["TargetID"] = 0, ["After"] = Amount("GeneralTicket", "0") },
+                new JsonObject { ["PrizeType"] = "GammaCoin", ["TargetID"] = 1, ["After"] = a.GammaCoin },
+                new JsonObject { ["PrizeType"] = "GammaCoin", ["TargetID"] = 2, ["After"] = a.GammaFree });
+            var pool = (JsonObject)GachaInformation()["Player"][0]["Pools"][0];
+            r["PoolsUpdate"] = new JsonArray(new JsonObject { ["ID"] = 1, ["CharacterIDs"] = pool["CharacterIDs"].DeepClone() });
+        }
 
         private JsonObject StoreInformation()
         {
