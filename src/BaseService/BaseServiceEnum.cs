@@ -16,8 +16,6 @@ namespace BaseService
         OnSceneLoadStart,
         GameFinishLoadAsset,
         DoLoginLoading,
-        // Members its callers also use.
-        Color
     }
 
     /// <summary>

@@ -26,7 +26,7 @@ namespace BaseService {
 
         public void OnEventTrigger(BaseServiceEvent events) {
             switch (events.Type) {
-                case BaseServiceEventType.Color:
+                case BaseServiceEventType.ShowLoading:
                     // With isHideLoading set, no canvas is shown, but progress still runs and
                     // LoadingFinish still fires.
                     if (!events.isHideLoading) {

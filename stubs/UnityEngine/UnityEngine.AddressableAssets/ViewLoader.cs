@@ -23,6 +23,8 @@
 //   - "@path" refers to a node of this view: path is names from the view's root node, '/'-separated, the root's own
 //     name first ("@" or "@." is the root); it becomes the GameObject, its Transform/RectTransform, or its component of
 //     the member's type; "@path:TypeName" picks a component by type name. Arrays of these fill arrays and lists.
+//     A JSON object that holds such references is filled member by member, e.g. a Button's persistent listeners:
+//     "m_OnClick": { "m_Targets": ["@LogOut:LogOutActor"], "m_Methods": ["OnLogOut"] }.
 // A key with no file gives a plain GameObject named after the key, with a RectTransform.
 // Templates are built once a key (as assets: no messages) and cloned by Addressables.InstantiateAsync.
 using System;
@@ -155,7 +157,7 @@ namespace UnityEngine.AddressableAssets
             return t;
         }
 
-        private static void SetMember(Component component, string name, JToken value, GameObject root, string file)
+        private static void SetMember(object component, string name, JToken value, GameObject root, string file)
         {
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
             for (var type = component.GetType(); type != null; type = type.BaseType)
@@ -208,6 +210,13 @@ namespace UnityEngine.AddressableAssets
             if ((type == typeof(Color) || type == typeof(Color32)) && value.Type == JTokenType.String &&
                 ColorUtility.TryParseHtmlString((string)value, out var color))
                 return type == typeof(Color) ? color : (object)(Color32)color;
+            if (value is JObject obj && !typeof(Object).IsAssignableFrom(type) &&
+                obj.Descendants().Any(v => v.Type == JTokenType.String && ((string)v).StartsWith("@")))
+            {
+                object o = Activator.CreateInstance(type, true);
+                foreach (var p in obj.Properties()) SetMember(o, p.Name, p.Value, root, file);
+                return o;
+            }
             return value.ToObject(type);
         }
 

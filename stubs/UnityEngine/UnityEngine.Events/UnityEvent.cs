@@ -1,4 +1,4 @@
-// Stand-in of Unity's UnityEvent: listeners are called in order.
+// Stand-in of Unity's UnityEvent: persistent listeners, then runtime ones, are called in order.
 using System;
 
 namespace UnityEngine.Events
@@ -10,6 +10,7 @@ namespace UnityEngine.Events
         public void RemoveListener(UnityAction call) => RemoveDelegate(call);
         public void Invoke()
         {
+            InvokePersistent();
             foreach (Delegate d in Snapshot())
                 ((UnityAction)d)();
         }

@@ -1,4 +1,4 @@
-// Stand-in of Unity's UnityEventBase: a list of runtime listeners (no persistent ones).
+// Stand-in of Unity's UnityEventBase: a list of runtime listeners, and the persistent ones a prefab sets (no argument).
 using System;
 using System.Collections.Generic;
 
@@ -8,6 +8,16 @@ namespace UnityEngine.Events
     public abstract class UnityEventBase
     {
         [NonSerialized] readonly List<Delegate> m_Listeners = new List<Delegate>();
+        // Persistent listeners: the public method named m_Methods[i] (no parameter) of m_Targets[i].
+        [SerializeField] Object[] m_Targets;
+        [SerializeField] string[] m_Methods;
+
+        protected void InvokePersistent()
+        {
+            for (int i = 0; m_Targets != null && i < m_Targets.Length; i++)
+                if (m_Targets[i] != null)
+                    ((Action)Delegate.CreateDelegate(typeof(Action), m_Targets[i], m_Methods[i]))();
+        }
 
         protected void AddDelegate(Delegate d) { if (d != null) m_Listeners.Add(d); }
         protected void RemoveDelegate(Delegate d)
