@@ -10,6 +10,7 @@ namespace GameServer
         public int ID;
         public string Name = "";
         public string NickName = "";
+        public int NickNameChangeCount;
         public string QuicklyToken = "";
         public string WsToken = "";
         public string Email = "";

@@ -50,6 +50,8 @@ namespace GameServer
             ["passticket|info"] = (g, q, r) => g.PassTicketInfo(r),
             ["self|prizetype"] = (g, q, r) => g.SelfPrizeType(q, r),
             ["binding|list"] = (g, q, r) => g.BindingList(r),
+            ["academy|info"] = (g, q, r) => g.AcademyInfo(q, r),
+            ["self|nickname"] = (g, q, r) => g.SelfNickname(q, r),
         };
 
         private readonly ServerState _state;
@@ -238,8 +240,8 @@ namespace GameServer
             r["FirstRecharged"] = false;
             r["SeasonID"] = a.SeasonID;
             r["ClientLog"] = false;
-            r["NickNameChangeCount"] = 0;
-            r["NickNameChangeCost"] = 0;
+            r["NickNameChangeCount"] = a.NickNameChangeCount;
+            r["NickNameChangeCost"] = NickNameCost(a);
             r["SystemCondition"] = new JsonObject
             {
                 ["GroupRank"] = new JsonObject { ["Characters"] = a.Characters.Count, ["GameScore"] = a.RankScore },
@@ -508,6 +510,58 @@ namespace GameServer
                 bool bound = _account.Bindings.TryGetValue(kind, out string id);
                 r[kind + "Binding"] = new JsonObject { ["IsBinding"] = bound, ["BindingID"] = bound ? id : "" };
             }
+        }
+
+        /// <summary>The first rename is free, each later one costs this many diamonds.</summary>
+        private static int NickNameCost(Account a) => a.NickNameChangeCount == 0 ? 0 : 300;
+
+        /// <summary>The academy card of the asked account (the asker's own when none is named).</summary>
+        private void AcademyInfo(JsonObject q, JsonObject r)
+        {
+            string name = Str(q, "PlayerAccount");
+            Account a = name.Length == 0 ? _account : _state.Accounts.FirstOrDefault(x => x.Name == name);
+            if (a == null)
+            {
+                Fail(r, "no such account");
+                return;
+            }
+            r["PlayerAccount"] = a.Name;
+            r["IsSelf"] = a == _account;
+            r["IsPublic"] = true;
+            r["PlayerNickname"] = a.NickName;
+            r["PlayerIcon"] = a.Icon;
+            r["Collections"] = new JsonArray(
+                new JsonObject { ["CollectionType"] = "CharacterID", ["Owned"] = a.Characters.Count, ["Total"] = _state.Spec.Rows("Characters").Count() },
+                new JsonObject { ["CollectionType"] = "SkinID", ["Owned"] = a.Skins.Count, ["Total"] = _state.Spec.Rows("Skins").Count() });
+        }
+
+        /// <summary>Renames the account, paying the rename cost from free diamonds first.</summary>
+        private void SelfNickname(JsonObject q, JsonObject r)
+        {
+            Account a = _account;
+            string name = Str(q, "NewNickname").Trim();
+            if (name.Length == 0)
+            {
+                Fail(r, "NewNickname missing");
+                return;
+            }
+            int cost = NickNameCost(a);
+            if (a.GammaFree + a.GammaCoin < cost)
+            {
+                r["e"] = 457;
+                return;
+            }
+            long free = Math.Min(a.GammaFree, cost);
+            a.GammaFree -= free;
+            a.GammaCoin -= cost - free;
+            a.NickName = name;
+            a.NickNameChangeCount++;
+            r["IsOk"] = true;
+            r["NewNickName"] = name;
+            r["NickNameChangeCount"] = a.NickNameChangeCount;
+            r["NickNameChangeCost"] = NickNameCost(a);
+            r["GammaCoin"] = a.GammaCoin;
+            r["GammaFree"] = a.GammaFree;
         }
 
         #endregion
