@@ -1,4 +1,4 @@
-// Stand-in of Unity's UnityEvent: listeners are called in order.
+// Stand-in of Unity's UnityEvent: persistent listeners, then runtime ones, are called in order.
 using System;
 
 namespace UnityEngine.Events
