@@ -22,6 +22,8 @@ namespace Lobby
             Singleton<CacheData>.Inst.FriendListInfo = info;
             RedPointEvent.Trigger(RedPointEventType.Friend_RedPoint, info.ToBeConfirmendList != null && info.ToBeConfirmendList.Count > 0);
             FriendListEvent.Trigger(FriendListEventType.SetFriendListInfo, info);
+            // The lobby's friends button asks with the source "key": its answer opens the friend list.
+            if ((string)data["s"] == "key") LobbyEvent.Trigger(LobbyEventType.GoTo, LobbyTarget.Friend);
         }
     }
 }
