@@ -14,6 +14,7 @@ namespace Program.Tests.Jobs
     /// stand-in: boot, guest login, lobby entry, and quick login on the next start.
     /// </summary>
     [Collection("Game")]
+    [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
     public class JobTests
     {
         // What a player does on the first start: touch to start, choose the guest login, agree to
@@ -99,6 +100,49 @@ namespace Program.Tests.Jobs
             // A new account starts with 1000 gold on the server stand-in.
             Assert.Equal("1000", new string(shown.Item2.Where(char.IsDigit).ToArray()));
             Assert.Empty(shown.covering);
+        }
+
+        private const string Lobby = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/RightLoopVerticalScroll/Viewport/Content/";
+        private const string Mail = "LobbyMGR/actorScript/LeftLayer/Cav_MailMessage(Clone)/";
+
+        private static string Gold() =>
+            new string(Object.FindObjectOfType<CanvasUserWallet>().transform.Find("_goldWalletActor/_amount").GetComponent<Text>().text.Where(char.IsDigit).ToArray());
+
+        [Fact]
+        public void Mail_claim_adds_the_mails_gold_to_the_wallet()
+        {
+            Assert.True(_run.LobbyHome(LoginScreenShown, GuestInputs, InLobby, HomeShown), "the lobby home screen was not shown");
+            long before = long.Parse(_run.Game.OnMain(Gold));
+
+            // A new account's welcome mail holds 100 gold on the server stand-in.
+            foreach (var line in new[]
+            {
+                "click " + Lobby + "RightIconItem(Clone)[1]",
+                "click " + Mail + "MailList/LoopVerticalScroll/Viewport/Content/MailItem(Clone)/_btnToggle",
+                "click " + Mail + "MailList/LoopVerticalScroll/Viewport/Content/MailItem(Clone)/_btnGet",
+                "click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose",
+                "click " + Mail + "BackgroundCloseFullScreenScaler/btn_BackgroundClose",
+            })
+                _run.Game.Input(line);
+
+            Assert.True(_run.Game.WaitFor(() => Gold() == (before + 100).ToString(), 60), "the wallet did not gain the mail's gold");
+            Assert.Contains(_run.ServerLog, l => l.Contains("\"m\":\"awardget\""));
+        }
+
+        [Fact]
+        public void Logout_from_the_settings_returns_to_the_login_screen_and_the_token_logs_in_again()
+        {
+            Assert.True(_run.LobbyHome(LoginScreenShown, GuestInputs, InLobby, HomeShown), "the lobby home screen was not shown");
+            int before = _run.ServerLog.Length;
+
+            _run.Game.Input("click " + Lobby + "RightIconItem(Clone)[6]");
+            _run.Game.Input("click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/btn_LogOut");
+            _run.Game.Input("click LobbyMGR/actorScript/RightLayer/LogOut(Clone)/btn_LogOut");
+            Assert.True(_run.Game.WaitFor(LoginScreenShown, 60), "the logout did not reach the login screen");
+
+            _run.Game.Input("click CanvasTouchToStart/btn_TouchToStart");
+            Assert.True(_run.Game.WaitFor(InLobby, 60), "the quick login after the logout did not reach the lobby");
+            Assert.Contains(_run.ServerLog.Skip(before), l => l.Contains("/api/quickly/login"));
         }
 
         [Fact]
