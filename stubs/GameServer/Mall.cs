@@ -254,14 +254,7 @@ namespace GameServer
             {
                 string type = (string)item["PRIZE_TYPE"] ?? "", target = (string)item["TARGET_ID"] ?? "0";
                 long n = (long?)item["QUANTITY"] ?? 0;
-                Account a = _account;
-                switch (type)
-                {
-                    case "GoldCoin": a.GoldCoin += n; break;
-                    case "GammaCoin": if (target == "2") a.GammaFree += n; else a.GammaCoin += n; break;
-                    case "SkinTicket": a.SkinTicket += n; break;
-                    default: a.Items[type + "|" + target] = Amount(type, target) + n; break;
-                }
+                Grant(type, target, n);
                 awards.Add(new JsonObject
                 {
                     ["PrizeCategory"] = type, ["PrizeType"] = type, ["TargetID"] = target, ["Amount"] = n,

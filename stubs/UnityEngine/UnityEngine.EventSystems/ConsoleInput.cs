@@ -11,10 +11,9 @@
 //   wait <seconds>        deliver the next lines only after that much real time.
 // <path> is the names from the scene root down, '/'-separated (e.g. Canvas/Login/BtnStart); write it in double
 // quotes when a name holds a space; "Name[n]" picks the n-th (from 0) of same-named children. Lines are read on a
-// background thread and delivered on the main thread
-// by Pump(), which the frame loop calls once a frame. A click or type whose object is not there (or not reachable) yet
-// is retried each frame for up to RetrySeconds before it is dropped with a warning, and the lines after it wait, so a
-// script may send its lines at once.
+// background thread and delivered on the main thread by Pump(), which the frame loop calls once a frame. A click or
+// type whose object is not there (or not reachable) yet is retried each frame for up to RetrySeconds before it is
+// dropped with a warning, and the lines after it wait, so a script may send its lines at once.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
