@@ -30,7 +30,8 @@ namespace Program.Tests.Jobs
         public static GameServerFixture Shared => Instance.Value;
 
         public int Port { get; }
-        public const string CertPath = "/tmp/program-tests/gameserver.pem";
+        /// <summary>Where test.runsettings (or another run's settings) points SSL_CERT_FILE.</summary>
+        public static readonly string CertPath = System.Environment.GetEnvironmentVariable("SSL_CERT_FILE") ?? "/tmp/program-tests/gameserver.pem";
 
         private readonly Process _server;
 

@@ -19,7 +19,7 @@ namespace Program.Tests.Jobs
     {
         // What a player does on the first start: touch to start, choose the guest login, agree to
         // the privacy policy, and confirm.
-        private static readonly string[] GuestInputs =
+        internal static readonly string[] GuestInputs =
         {
             "click CanvasTouchToStart/btn_TouchToStart",
             "wait 2",
@@ -38,18 +38,18 @@ namespace Program.Tests.Jobs
             _run = run;
         }
 
-        private static bool LoginScreenShown()
+        internal static bool LoginScreenShown()
         {
             var touch = Object.FindObjectOfType<CanvasTouchToStart>();
             return Singleton<CacheData>.Inst.NowState == BaseServiceState.Login && touch != null && touch.gameObject.activeInHierarchy;
         }
 
-        private static bool InLobby() => Singleton<CacheData>.Inst.NowState == BaseServiceState.Lobby;
+        internal static bool InLobby() => Singleton<CacheData>.Inst.NowState == BaseServiceState.Lobby;
 
-        private static Text Node(Component root, string name) =>
+        internal static Text Node(Component root, string name) =>
             root.GetComponentsInChildren<Text>(true).FirstOrDefault(t => t.name == name);
 
-        private static bool HomeShown()
+        internal static bool HomeShown()
         {
             var info = Object.FindObjectOfType<CanvasUserInformation>();
             var name = info == null ? null : Node(info, "txt_NickName");
@@ -102,10 +102,10 @@ namespace Program.Tests.Jobs
             Assert.Empty(shown.covering);
         }
 
-        private const string Lobby = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/RightLoopVerticalScroll/Viewport/Content/";
+        internal const string Lobby = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/RightLoopVerticalScroll/Viewport/Content/";
         private const string Mail = "LobbyMGR/actorScript/LeftLayer/Cav_MailMessage(Clone)/";
 
-        private static string Gold() =>
+        internal static string Gold() =>
             new string(Object.FindObjectOfType<CanvasUserWallet>().transform.Find("_goldWalletActor/_amount").GetComponent<Text>().text.Where(char.IsDigit).ToArray());
 
         [Fact]
