@@ -69,10 +69,12 @@ namespace Program.Tests.Jobs
         }
 
         /// <summary>
-        /// Starts the program a second time, as its own process on the same saved data, and returns
-        /// its log once it has logged in and entered the lobby (or after the time-out).
+        /// Starts the program a second time, as its own process on the same saved data, gives it the
+        /// inputs once its log shows readyLine (and again each time the input device reports it dropped
+        /// them because their object was not up yet), and returns its log once untilLine is seen (or
+        /// after the time-out).
         /// </summary>
-        public string SecondStart(string[] inputs, string untilLine, int timeoutSeconds = 120)
+        public string SecondStart(string[] inputs, string readyLine, string untilLine, int timeoutSeconds = 180)
         {
             var start = new ProcessStartInfo("dotnet")
             {
@@ -85,17 +87,23 @@ namespace Program.Tests.Jobs
             var log = new System.Text.StringBuilder();
             using var program = Process.Start(start);
             var seen = new ManualResetEventSlim();
+            var ready = new SemaphoreSlim(0);
             program.OutputDataReceived += (_, e) =>
             {
                 if (e.Data == null) return;
                 lock (log) log.AppendLine(e.Data);
+                if (e.Data.Contains(readyLine) || e.Data.Contains("input: ")) ready.Release();
                 if (e.Data.Contains(untilLine)) seen.Set();
             };
             program.BeginOutputReadLine();
-            foreach (var line in inputs)
-                program.StandardInput.WriteLine(line);
-            program.StandardInput.Flush();
-            seen.Wait(TimeSpan.FromSeconds(timeoutSeconds));
+            var clock = Stopwatch.StartNew();
+            while (!seen.IsSet && clock.Elapsed.TotalSeconds < timeoutSeconds)
+            {
+                if (!ready.Wait(TimeSpan.FromMilliseconds(200))) continue;
+                foreach (var line in inputs)
+                    program.StandardInput.WriteLine(line);
+                program.StandardInput.Flush();
+            }
             program.Kill(true);
             program.WaitForExit();
             lock (log) return log.ToString();

@@ -151,9 +151,10 @@ namespace Program.Tests.Jobs
             Assert.True(_run.GuestLogin(LoginScreenShown, GuestInputs, InLobby), "the first start did not log in");
             int before = _run.ServerLog.Length;
 
-            string log = _run.SecondStart(new[] { "click CanvasTouchToStart/btn_TouchToStart" }, "[BigFSM] LobbyState [onEnter]");
+            // The touch-to-start screen comes up once the login state has loaded its scene.
+            string log = _run.SecondStart(new[] { "click CanvasTouchToStart/btn_TouchToStart" }, "[BigFSM] LoginState [onEnter]", "[BigFSM] LobbyState [onEnter]");
 
-            Assert.Contains("[BigFSM] LobbyState [onEnter]", log);
+            Assert.True(log.Contains("[BigFSM] LobbyState [onEnter]"), "the second start did not enter the lobby; its log:\n" + log);
             var requests = _run.ServerLog.Skip(before).ToArray();
             Assert.Contains(requests, l => l.Contains("/api/quickly/login"));
             Assert.DoesNotContain(requests, l => l.Contains("/api/device/login"));
