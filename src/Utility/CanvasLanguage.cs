@@ -319,18 +319,16 @@ namespace Utility
             _tip.SetActive(false);
             HideCanvas();
 
-            // When not connected, the language is applied locally and loading is shown.
-            // IsChangeLanguage is cleared only on this path.
+            // The socket is closed first (a close on purpose raises no close callback, and the
+            // reconnect manager skips while logging out), so the language is applied and the
+            // loading leads back to the title screen, which logs in again by the token.
+            WebSocketService.Inst.CloseWebsocket();
             if (!WebSocketService.Inst.IsConnectWs)
             {
                 CacheData.Inst.IsChangeLanguage = false;
                 LocalizationMGR.Inst.SetLanguage(LocalConfig.Inst.GetData().Language);
                 BaseService.BaseServiceEvent.Trigger(BaseService.BaseServiceEventType.ShowLoading);
-                return;
             }
-
-            // When connected, only the socket is closed here, and the flags set above stay set.
-            WebSocketService.Inst.CloseWebsocket();
         }
     }
 }
