@@ -135,20 +135,29 @@ namespace Program.Tests.Jobs
             Assert.True(_run.LobbyHome(LoginScreenShown, GuestInputs, InLobby, HomeShown), "the lobby home screen was not shown");
             int before = _run.ServerLog.Length;
 
-            _run.Game.Input("click " + Lobby + "RightIconItem(Clone)[6]");
-            _run.Game.Input("click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/btn_LogOut");
-            _run.Game.Input("click LobbyMGR/actorScript/RightLayer/LogOut(Clone)/btn_LogOut");
-            Assert.True(_run.Game.WaitFor(LoginScreenShown, 60), "the logout did not reach the login screen");
+            LogOut();
 
             _run.Game.Input("click CanvasTouchToStart/btn_TouchToStart");
             Assert.True(_run.Game.WaitFor(InLobby, 60), "the quick login after the logout did not reach the lobby");
             Assert.Contains(_run.ServerLog.Skip(before), l => l.Contains("/api/quickly/login"));
         }
 
+        private void LogOut()
+        {
+            _run.Game.Input("click " + Lobby + "RightIconItem(Clone)[6]");
+            _run.Game.Input("click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/btn_LogOut");
+            _run.Game.Input("click LobbyMGR/actorScript/RightLayer/LogOut(Clone)/btn_LogOut");
+            Assert.True(_run.Game.WaitFor(LoginScreenShown, 60), "the logout did not reach the login screen");
+        }
+
         [Fact]
         public void Second_start_logs_in_with_the_saved_token_without_the_guest_button()
         {
-            Assert.True(_run.GuestLogin(LoginScreenShown, GuestInputs, InLobby), "the first start did not log in");
+            Assert.True(_run.LobbyHome(LoginScreenShown, GuestInputs, InLobby, HomeShown), "the lobby home screen was not shown");
+            // This game logs out first: logged in, it would take the account back from the second
+            // start (each login closes the account's other socket) and the second start would stay
+            // at the login.
+            LogOut();
             int before = _run.ServerLog.Length;
 
             // The touch-to-start screen comes up once the login state has loaded its scene.
@@ -158,6 +167,9 @@ namespace Program.Tests.Jobs
             var requests = _run.ServerLog.Skip(before).ToArray();
             Assert.Contains(requests, l => l.Contains("/api/quickly/login"));
             Assert.DoesNotContain(requests, l => l.Contains("/api/device/login"));
+
+            _run.Game.Input("click CanvasTouchToStart/btn_TouchToStart");
+            Assert.True(_run.Game.WaitFor(() => InLobby() && HomeShown(), 60), "this game did not log in again after the second start");
         }
     }
 }
