@@ -842,6 +842,7 @@ namespace Utility {
         public const int GameTypeRank = 1;
         // Card game type codes (CacheData.GetCardGameType) the callers compare with: 0 normal, 1 season rank, 2 qualifying,
         // 4 story PvE, 41 story plot, 5 ranked, 6 club daily boss, 7 club week boss, 8 club race group, 9 monster test.
+        // The match screen's random (normal) and rank fights are the server's MatchType 0 and 1, as is Ranking.
         public const int Normal = 0;
         public const int Rank = 1;
         public const int QualifyingRound = 2;
@@ -852,7 +853,7 @@ namespace Utility {
         public const int WeekBoss = 7;
         public const int ClubRaceGroupRound = 8;
         public const int Monster = 9;
-        // Other modes the callers name, each its own code.
+        // Other modes the callers name, each its own code (nothing pins these values).
         public const int AcceptBossChallenge = 100;
         public const int Archery = 101;
         public const int ArenaFight = 102;
@@ -894,11 +895,11 @@ namespace Utility {
         public const int Plot1P = 138;
         public const int Plot2P = 139;
         public const int QuickRankedGroup = 140;
-        public const int RandomFight = 141;
-        public const int RankFight = 142;
+        public const int RandomFight = 0;
+        public const int RankFight = 1;
         public const int RankedGame = 143;
         public const int RankedGroup = 144;
-        public const int Ranking = 145;
+        public const int Ranking = 1;
         public const int Rookies = 146;
         public const int Ror = 147;
         public const int SOS = 148;
