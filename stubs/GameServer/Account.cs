@@ -28,6 +28,9 @@ namespace GameServer
         public int IconFrame;
         public int RankScore;
         public int SeasonID = 1;
+        /// <summary>Normal matches won on FightingDay (UTC, yyyy-MM-dd).</summary>
+        public int FightingWin;
+        public string FightingDay = "";
 
         /// <summary>The compressed remark strings the client set, as it sent them.</summary>
         public string UserRemark = "";

@@ -67,6 +67,19 @@ namespace GameServer
             ["gachapooluser|spin"] = (g, q, r) => g.GachaSpin(q, r),
             ["academy|info"] = (g, q, r) => g.AcademyInfo(q, r),
             ["self|nickname"] = (g, q, r) => g.SelfNickname(q, r),
+            // The normal match and its battle (Battle.cs).
+            ["room|normalMatch"] = (g, q, r) => g.RoomNormalMatch(q, r),
+            ["user|normalMatchCancel"] = (g, q, r) => g.UserNormalMatchCancel(r),
+            ["user|ready"] = (g, q, r) => g.UserReady(q, r),
+            ["user|readyfight"] = (g, q, r) => g.UserReadyFight(r),
+            ["user|selectCard"] = (g, q, r) => g.UserPlay(q, r, "selectCard"),
+            ["user|unselectCard"] = (g, q, r) => g.UserPlay(q, r, "unselectCard"),
+            ["user|cancelSelect"] = (g, q, r) => g.UserPlay(q, r, "cancelSelect"),
+            ["user|releaseSkill"] = (g, q, r) => g.UserPlay(q, r, "releaseSkill"),
+            ["user|giveup"] = (g, q, r) => g.UserGiveup(r),
+            ["user|emoji"] = (g, q, r) => g.UserEmoji(q, r),
+            ["user|autofight"] = (g, q, r) => g.UserAutoFight(q, r),
+            ["user|quit"] = (g, q, r) => g.UserQuit(r),
         };
 
         private readonly ServerState _state;
@@ -660,12 +673,12 @@ namespace GameServer
             return list;
         }
 
-        /// <summary>Today's battle progress, reset at the next UTC midnight. This server runs no battles, so no win
-        /// is counted, and the Missions table holds no daily battle missions.</summary>
+        /// <summary>Today's battle progress (the normal matches won today), reset at the next UTC midnight. The
+        /// Missions table holds no daily battle missions.</summary>
         private void FightingDailyList(JsonObject r)
         {
             r["Timeup"] = new DateTimeOffset(DateTime.UtcNow.Date.AddDays(1)).ToUnixTimeMilliseconds();
-            r["FightingWin"] = 0;
+            r["FightingWin"] = _account.FightingDay == DateTime.UtcNow.Date.ToString("yyyy-MM-dd") ? _account.FightingWin : 0;
             r["Missions"] = new JsonArray();
         }
 
