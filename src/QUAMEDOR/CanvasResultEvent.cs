@@ -128,8 +128,8 @@ namespace QUAMEDOR
     {
         ShowCanvas,
         HideCanvas,
-        // Members its callers also use.
-        Play
+        // The start-fight canvas plays on the ShowCanvas its callers raise.
+        Play = ShowCanvas
     }
 
     /// <summary>平手 Canvas 事件類型</summary>

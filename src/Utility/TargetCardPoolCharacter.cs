@@ -22,9 +22,10 @@ namespace Utility
         /// <summary>
         /// The lookup runs once and is cached. Every index-taking method treats a grid position as
         /// an index into this array. SendCardGroup also assumes that child i and CardActors[i] are
-        /// the same card, so the array order must match the child order.
+        /// the same card, so the array order must match the child order. Closed (inactive) cards
+        /// count: the first use comes after CloseAllCard has closed them all.
         /// </summary>
-        private CardActor[] CardActors => _cardActors ?? (_cardActors = Character.FindModules<CardActor>());
+        private CardActor[] CardActors => _cardActors ?? (_cardActors = GetComponentsInChildren<CardActor>(true));
         public void Initialize()
         {
             for (int i = 0; i < transform.childCount; i++)

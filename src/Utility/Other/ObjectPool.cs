@@ -96,6 +96,8 @@ namespace Utility.Other
             if (data.gameObject != null)
             {
                 data.gameObject.SetActive(false);
+                // Back under the pool's parent: callers empty an animation layer by despawning its children.
+                data.gameObject.transform.SetParent(_parent, false);
                 _free.Add(data);
             }
         }

@@ -6,7 +6,8 @@
 //     empty scene with a warning.
 //   - InstantiateAsync(key, parent) clones the view of Assets/Views/<key>.json (see ViewLoader), or a plain GameObject
 //     with a RectTransform named after the key; ReleaseInstance destroys such an instance.
-//   - LoadAssetAsync/LoadAssetsAsync give the view template for GameObjects, else a blank placeholder of the type.
+//   - LoadAssetAsync/LoadAssetsAsync give the view template for GameObjects, a ScriptableObject read from
+//     Assets/Views/<key>.json when that file exists, else a blank placeholder of the type.
 //   - Catalogs: one local catalog with nothing to update; nothing is downloaded (download size 0).
 using System;
 using System.Collections;
@@ -100,6 +101,13 @@ namespace UnityEngine.AddressableAssets
             {
                 string assetsRoot = ViewLoader.AssetsRoot;
                 return (TObject)(object)ViewLoader.Template(k, Path.Combine(assetsRoot, id.Substring("Assets/".Length)));
+            }
+            // A ScriptableObject with a file Assets/Views/<key>.json gets that file's fields (JsonUtility).
+            if (typeof(ScriptableObject).IsAssignableFrom(typeof(TObject)) && ViewLoader.Exists(k))
+            {
+                var asset = ScriptableObject.CreateInstance(typeof(TObject));
+                JsonUtility.FromJsonOverwrite(File.ReadAllText(ViewLoader.PathOf(k)), asset);
+                return (TObject)(object)asset;
             }
             return (TObject)AssetPlaceholder.Create(typeof(TObject), k);
         }

@@ -8,6 +8,8 @@
 //                         <text> one character at a time (onValidateInput, characterLimit, onValueChanged),
 //                         then press Enter: onSubmit (single line) and onEndEdit.
 //   key <KeyCode>         press a key for one frame (Input.GetKeyDown), e.g. "key Escape" for the back button.
+//   drag <path> <path>... press on the first object, drag the pointer over each next object's position in turn, then
+//                         release: pointer down, begin drag, one drag per position, end drag, pointer up (no click).
 //   wait <seconds>        deliver the next lines only after that much real time.
 // <path> is the names from the scene root down, '/'-separated (e.g. Canvas/Login/BtnStart); write it in double
 // quotes when a name holds a space; "Name[n]" picks the n-th (from 0) of same-named children. Lines are read on a
@@ -108,6 +110,25 @@ namespace UnityEngine.EventSystems
                     bool done = verb == "click" ? Click(go) : Type(go, text);
                     return done ? Outcome.Done : Outcome.Failed;
                 }
+                case "drag":
+                {
+                    var go = Find(path);
+                    var over = new List<GameObject>();
+                    for (string more = text; more.Length > 0;)
+                    {
+                        string next = ReadPath(more, out more);
+                        var o = Find(next);
+                        if (o == null) return Fail($"input: no object at '{next}'");
+                        over.Add(o);
+                    }
+                    if (retry && (go == null || !ReceivesRaycasts(go)))
+                    {
+                        s_HeadWaited = true;
+                        return Outcome.NotYet;
+                    }
+                    if (go == null) return Fail($"input: no object at '{path}'");
+                    return Drag(go, over) ? Outcome.Done : Outcome.Failed;
+                }
                 case "wait":
                     if (!float.TryParse(path, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float seconds))
                         return Fail($"input: wait needs seconds, not '{path}'");
@@ -118,7 +139,7 @@ namespace UnityEngine.EventSystems
                     Input.PressKey(key);
                     return Outcome.Done;
                 default:
-                    return Fail($"input: unknown command '{verb}' (use: click <path> | type <path> <text> | key <KeyCode> | wait <seconds>)");
+                    return Fail($"input: unknown command '{verb}' (use: click <path> | type <path> <text> | drag <path> <path>... | key <KeyCode> | wait <seconds>)");
             }
         }
 
@@ -238,7 +259,12 @@ namespace UnityEngine.EventSystems
         }
 
         // A touch that goes down and up on the object, delivered as the standalone input module does.
-        public static bool Click(GameObject target)
+        public static bool Click(GameObject target) => Touch(target, null);
+
+        // A press on the object, a drag through the given objects' positions, and the release (no click), as a finger would.
+        public static bool Drag(GameObject target, List<GameObject> over) => Touch(target, over);
+
+        private static bool Touch(GameObject target, List<GameObject> dragOver)
         {
             if (!ReceivesRaycasts(target)) return Warn($"input: '{target.name}' is inactive or behind a CanvasGroup that blocks raycasts");
             var es = GetEventSystem();
@@ -260,6 +286,19 @@ namespace UnityEngine.EventSystems
                 data.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(target);
                 if (data.pointerDrag != null)
                     ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.initializePotentialDrag);
+                if (dragOver != null && data.pointerDrag != null)
+                {
+                    ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.beginDragHandler);
+                    data.dragging = true;
+                    foreach (var o in dragOver)
+                    {
+                        data.position = o.transform.position;
+                        ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.dragHandler);
+                    }
+                    ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.endDragHandler);
+                    data.dragging = false;
+                    data.eligibleForClick = false;
+                }
 
                 ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
                 if (data.pointerClick != null && data.pointerClick == ExecuteEvents.GetEventHandler<IPointerClickHandler>(target) && data.eligibleForClick)
