@@ -211,6 +211,13 @@ namespace GameServer
             if (_table.Ended) _pushes.Add(Settle(_table));
         }
 
+        private void UserCancelSkill(JsonObject q, JsonObject r)
+        {
+            r["IsOK"] = _table != null && _table.State == BattleTable.StateFighting;
+            if ((bool)r["IsOK"])
+                _table.CancelReleases(_table.User, IntsOf(q, "ReleaseIDs").Where(x => x != null).Select(x => (int)x).ToList(), Program.NowMs(), _pushes);
+        }
+
         private void UserGiveup(JsonObject r)
         {
             r["IsOK"] = _table != null && _table.State == BattleTable.StateFighting;

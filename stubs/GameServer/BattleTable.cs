@@ -482,6 +482,24 @@ namespace GameServer
             }
         }
 
+        /// <summary>The side takes back releases of its queue (its weapon's cancel): each is broken with "UserCancel".</summary>
+        public void CancelReleases(Side s, IList<int> releaseIds, long now, List<JsonObject> outbox)
+        {
+            foreach (Release r in s.Queue.Where(x => releaseIds.Contains(x.ReleaseID)).ToList())
+            {
+                s.Queue.Remove(r);
+                outbox.Add(Packet("skillBreak", new JsonObject
+                {
+                    ["Account"] = s.Account,
+                    ["BreakType"] = "UserCancel",
+                    ["RemoveReleaseID"] = r.ReleaseID,
+                    ["SkillID"] = r.SkillID,
+                }));
+            }
+            outbox.Add(Waitting(s));
+            StartNext(s, now, outbox);
+        }
+
         /// <summary>Ends the table; a give-up makes the other side the winner.</summary>
         public void End(int resultMode, Side winner)
         {

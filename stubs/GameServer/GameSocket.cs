@@ -76,6 +76,7 @@ namespace GameServer
             ["user|unselectCard"] = (g, q, r) => g.UserPlay(q, r, "unselectCard"),
             ["user|cancelSelect"] = (g, q, r) => g.UserPlay(q, r, "cancelSelect"),
             ["user|releaseSkill"] = (g, q, r) => g.UserPlay(q, r, "releaseSkill"),
+            ["user|cancelSkill"] = (g, q, r) => g.UserCancelSkill(q, r),
             ["user|giveup"] = (g, q, r) => g.UserGiveup(r),
             ["user|emoji"] = (g, q, r) => g.UserEmoji(q, r),
             ["user|autofight"] = (g, q, r) => g.UserAutoFight(q, r),
