@@ -469,29 +469,24 @@ namespace GameServer
             Release running = target.Queue.FirstOrDefault();
             if (target != s && running != null && running.IsRunning && r.Interrupt > running.AntiBreak)
             {
-                target.Queue.Remove(running);
-                outbox.Add(Packet("skillBreak", new JsonObject
-                {
-                    ["Account"] = target.Account,
-                    ["BreakType"] = "HitBreak",
-                    ["RemoveReleaseID"] = running.ReleaseID,
-                    ["SkillID"] = running.SkillID,
-                }));
-                outbox.Add(Waitting(target));
-                StartNext(target, now, outbox);
+                Break(target, new[] { running }, "HitBreak", now, outbox);
             }
         }
 
         /// <summary>The side takes back releases of its queue (its weapon's cancel): each is broken with "UserCancel".</summary>
-        public void CancelReleases(Side s, IList<int> releaseIds, long now, List<JsonObject> outbox)
+        public void CancelReleases(Side s, IList<int> releaseIds, long now, List<JsonObject> outbox) =>
+            Break(s, s.Queue.Where(x => releaseIds.Contains(x.ReleaseID)).ToList(), "UserCancel", now, outbox);
+
+        /// <summary>Takes releases off the side's queue (table|skillBreak each), then its queue and next cast.</summary>
+        private void Break(Side s, IList<Release> releases, string breakType, long now, List<JsonObject> outbox)
         {
-            foreach (Release r in s.Queue.Where(x => releaseIds.Contains(x.ReleaseID)).ToList())
+            foreach (Release r in releases)
             {
                 s.Queue.Remove(r);
                 outbox.Add(Packet("skillBreak", new JsonObject
                 {
                     ["Account"] = s.Account,
-                    ["BreakType"] = "UserCancel",
+                    ["BreakType"] = breakType,
                     ["RemoveReleaseID"] = r.ReleaseID,
                     ["SkillID"] = r.SkillID,
                 }));
