@@ -68,7 +68,7 @@ namespace GameServer
             r["ReadyDuration"] = MatchReadyMs;
             r["ReadyTimeup"] = now + MatchReadyMs;
             r["TimeDuration"] = BattleTable.FightMs;
-            r["Players"] = new JsonArray(MatchPlayer(user, owned.Score), MatchPlayer(bot, _account.RankScore));
+            r["Players"] = new JsonArray(MatchPlayer(user, _account.RankScore), MatchPlayer(bot, _account.RankScore));
         }
 
         private int FirstCard(int characterId) => _state.Spec.Settings("Cards")
