@@ -208,7 +208,6 @@ namespace GameServer
             r["IsOK"] = ok;
             r["IsOk"] = ok;
             if (m != "releaseSkill") r["PosIDs"] = new JsonArray(me.Selection.Select(x => (JsonNode)x).ToArray());
-            if (_table.Ended) _pushes.Add(Settle(_table));
         }
 
         private void UserCancelSkill(JsonObject q, JsonObject r)
