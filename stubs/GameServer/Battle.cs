@@ -24,7 +24,6 @@ namespace GameServer
         private static readonly Random Battles = new Random();
         private static long _roundSerial;
         private BattleTable _table;
-        private List<int> _matchSkills;
 
         /// <summary>Finds a bot for the asked character: another character of the Characters table (any when there is
         /// no other) with its default skills and skin, on a scene of the Scenes table that has no monster.</summary>
@@ -40,7 +39,7 @@ namespace GameServer
                 Fail(r, matchType != 0 ? "only the normal match is run here" : owned == null ? "character not owned" : scenes.Length == 0 ? "no scene" : "already in a battle");
                 return;
             }
-            _matchSkills = IntsOf(q, "SelectSkillIDs").Where(x => x != null).Select(x => (int)x).ToList();
+            List<int> asked = IntsOf(q, "SelectSkillIDs").Where(x => x != null).Select(x => (int)x).ToList();
             var characters = _state.Spec.Settings("Characters").Select(c => (int?)c["CHARACTERS_ID"] ?? 0).Where(id => id != 0).ToList();
             var others = characters.Where(id => id != characterId).ToList();
             if (others.Count == 0) others = characters;
@@ -51,7 +50,7 @@ namespace GameServer
             {
                 Account = _account.Name, NickName = _account.NickName, PlayerID = _account.ID, CharacterID = characterId,
                 CharacterLv = owned.Level, SkinID = owned.SkinID, CardID = FirstCard(characterId), Icon = _account.Icon, IconFrame = _account.IconFrame,
-                Skills = SkillsOf(characterId, _matchSkills),
+                Skills = SkillsOf(characterId, asked),
             };
             var bot = new BattleTable.Side
             {

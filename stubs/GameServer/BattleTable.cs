@@ -29,7 +29,7 @@ namespace GameServer
         public static readonly int[] InterruptionConfig = { 0, 0, 100, 200, 300, 400, 500, 600, 700, 800, 900, 1000, 1100, 1200, 1300, 1400 };
         public static readonly int[] AntiBreakConfig = { 100, 200, 300, 400, 500, 600, 700, 800, 900, 1000, 1100, 1200, 1300, 1400, 1500, 1600 };
         /// <summary>The clock (table|fight TimeArgs) and its one overtime, in ms (guessed: short enough to play out).</summary>
-        public static long FightMs = 120000;
+        public const long FightMs = 120000;
         public const long OverTimeMs = 30000;
         /// <summary>A bot (or auto fight) plays a chain this long after its last, plus up to BotJitterMs.</summary>
         public const long BotIntervalMs = 3500, BotJitterMs = 2000;
