@@ -29,7 +29,7 @@ namespace GameServer
         public static readonly int[] InterruptionConfig = { 0, 0, 100, 200, 300, 400, 500, 600, 700, 800, 900, 1000, 1100, 1200, 1300, 1400 };
         public static readonly int[] AntiBreakConfig = { 100, 200, 300, 400, 500, 600, 700, 800, 900, 1000, 1100, 1200, 1300, 1400, 1500, 1600 };
         /// <summary>The clock (table|fight TimeArgs) and its one overtime, in ms (guessed: short enough to play out).</summary>
-        public static long FightMs = 120000;
+        public const long FightMs = 120000;
         public const long OverTimeMs = 30000;
         /// <summary>A bot (or auto fight) plays a chain this long after its last, plus up to BotJitterMs.</summary>
         public const long BotIntervalMs = 3500, BotJitterMs = 2000;
@@ -469,17 +469,30 @@ namespace GameServer
             Release running = target.Queue.FirstOrDefault();
             if (target != s && running != null && running.IsRunning && r.Interrupt > running.AntiBreak)
             {
-                target.Queue.Remove(running);
+                Break(target, new[] { running }, "HitBreak", now, outbox);
+            }
+        }
+
+        /// <summary>The side takes back releases of its queue (its weapon's cancel): each is broken with "UserCancel".</summary>
+        public void CancelReleases(Side s, IList<int> releaseIds, long now, List<JsonObject> outbox) =>
+            Break(s, s.Queue.Where(x => releaseIds.Contains(x.ReleaseID)).ToList(), "UserCancel", now, outbox);
+
+        /// <summary>Takes releases off the side's queue (table|skillBreak each), then its queue and next cast.</summary>
+        private void Break(Side s, IList<Release> releases, string breakType, long now, List<JsonObject> outbox)
+        {
+            foreach (Release r in releases)
+            {
+                s.Queue.Remove(r);
                 outbox.Add(Packet("skillBreak", new JsonObject
                 {
-                    ["Account"] = target.Account,
-                    ["BreakType"] = "HitBreak",
-                    ["RemoveReleaseID"] = running.ReleaseID,
-                    ["SkillID"] = running.SkillID,
+                    ["Account"] = s.Account,
+                    ["BreakType"] = breakType,
+                    ["RemoveReleaseID"] = r.ReleaseID,
+                    ["SkillID"] = r.SkillID,
                 }));
-                outbox.Add(Waitting(target));
-                StartNext(target, now, outbox);
             }
+            outbox.Add(Waitting(s));
+            StartNext(s, now, outbox);
         }
 
         /// <summary>Ends the table; a give-up makes the other side the winner.</summary>
