@@ -52,6 +52,17 @@ namespace GameServer
         /// <summary>Account levels (AccountUpLvs SCORE_LV) whose prize was redeemed.</summary>
         public List<int> RedeemedLvs = new List<int>();
 
+        /// <summary>When the account was made (ms); the monthly sign-in counts its days from it.</summary>
+        public long CreatedAt = Program.NowMs();
+        /// <summary>Days signed in (monthly sign-in), of every month.</summary>
+        public List<SignedDay> SignedDays = new List<SignedDay>();
+        /// <summary>Serial codes this account has redeemed.</summary>
+        public List<string> SerialCodes = new List<string>();
+        /// <summary>Pass ticket id → this account's progress on it.</summary>
+        public Dictionary<int, PassProgress> Passes = new Dictionary<int, PassProgress>();
+        /// <summary>Ether workshop exchange id → times exchanged.</summary>
+        public Dictionary<int, int> Exchanges = new Dictionary<int, int>();
+
         /// <summary>The open WebSocket of this account, if any.</summary>
         [JsonIgnore]
         public WebSocket Socket;
@@ -87,6 +98,26 @@ namespace GameServer
             public string Content = "";
             /// <summary>Attachments as "PrizeType|TargetID" → amount.</summary>
             public Dictionary<string, int> Items = new Dictionary<string, int>();
+        }
+
+        public class SignedDay
+        {
+            public int MonthID;
+            public int Day;
+            /// <summary>1 signed that day, 2 free make-up, 3 paid make-up (the client's MonthlySignDefine).</summary>
+            public int Type;
+            public long Cost;
+            public long SignedAt;
+        }
+
+        public class PassProgress
+        {
+            public int Level = 1;
+            public int Exp;
+            /// <summary>PassTicketRankFree until the pass is bought (PassTicketRankBuy, PassTicketRankBuyHigh).</summary>
+            public string Rank = "PassTicketRankFree";
+            public List<int> Free = new List<int>();
+            public List<int> Buy = new List<int>();
         }
 
         public class Ticket

@@ -34,7 +34,7 @@ namespace GameServer
             ["remark|characterset"] = (g, q, r) => g.RemarkCharacterSet(q, r),
             ["fighting|recordList2"] = (g, q, r) => r["UnReads"] = new JsonArray(),
             ["mission|newbieList"] = (g, q, r) => g.MissionNewbieList(r),
-            ["mission|collectList"] = (g, q, r) => r["List"] = g.Missions("Collect", false),
+            ["mission|collectList"] = (g, q, r) => g.MissionCollectList(r),
             ["activity|list"] = (g, q, r) => r["List"] = new JsonArray(),
             ["chapter|mainList"] = (g, q, r) => g.ChapterList(q, r, "ChapterMainKeys", "ChapterMains", "CHAPTER_MAIN_KEY"),
             ["chapter|characterList"] = (g, q, r) => g.ChapterList(q, r, "ChapterCharacterKeys", "ChapterCharacters", "CHAPTER_CHARACTER_KEY"),
@@ -67,6 +67,20 @@ namespace GameServer
             ["gachapooluser|spin"] = (g, q, r) => g.GachaSpin(q, r),
             ["academy|info"] = (g, q, r) => g.AcademyInfo(q, r),
             ["self|nickname"] = (g, q, r) => g.SelfNickname(q, r),
+            // Lobby screens (LobbyScreens.cs): monthly sign-in, serial codes, achievements, battle pass, beginner gift, ether workshop
+            ["signin|signed"] = (g, q, r) => r["State"] = g.SigninState(),
+            ["signin|record"] = (g, q, r) => g.SigninRecord(q, r),
+            ["serial|redeem"] = (g, q, r) => g.SerialRedeem(q, r),
+            ["mission|collectRewardget"] = (g, q, r) => g.MissionCollectRewardGet(q, r),
+            ["passticket|redeem"] = (g, q, r) => g.PassTicketRedeem(q, r),
+            ["passticket|buyexp"] = (g, q, r) => g.PassTicketBuyExp(q, r),
+            ["store|purchaselist"] = (g, q, r) => g.StorePurchaseList(q, r),
+            ["store|purchaseselect"] = (g, q, r) => g.StorePurchaseSelect(q, r),
+            ["storeNewbie|giftList"] = (g, q, r) => g.StoreNewbieGiftList(r),
+            ["storeNewbie|giftBuy"] = (g, q, r) => g.StoreNewbieGiftBuy(q, r),
+            ["skillether|exchangelist"] = (g, q, r) => g.SkillEtherExchangeList(r),
+            ["skillether|skillfragment"] = (g, q, r) => g.SkillEtherSkillFragment(q, r),
+            ["skillether|exchangeskill"] = (g, q, r) => g.SkillEtherExchangeSkill(q, r),
         };
 
         private readonly ServerState _state;
@@ -574,21 +588,22 @@ namespace GameServer
             r["List"] = new JsonObject { ["General"] = Of("Emoji"), ["Character"] = Of("CharacterEmoji") };
         }
 
-        /// <summary>The pass tickets of the PassTickets table running now, at level 0 for this account.</summary>
+        /// <summary>The pass tickets of the PassTickets table running now, with this account's progress on each.</summary>
         private void PassTicketInfo(JsonObject r)
         {
             long now = Program.NowMs();
             r["PassTickets"] = new JsonArray(_state.Spec.Settings("PassTickets")
                 .Where(s => ((long?)s["START_TIME"] ?? 0) <= now && (((long?)s["END_TIME"] ?? 0) == 0 || now <= (long?)s["END_TIME"]))
-                .Select(s => (JsonNode)new JsonObject
+                .Select(s => (Spec: s, Progress: Pass((int?)s["PASS_TICKET_ID"] ?? 0)))
+                .Select(x => (JsonNode)new JsonObject
                 {
-                    ["PassTicketID"] = (int?)s["PASS_TICKET_ID"] ?? 0,
-                    ["PassTicketType"] = (string)s["PASS_TICKET_TYPE"] ?? "",
-                    ["CurrentLevel"] = 0,
-                    ["CurrentExp"] = 0,
-                    ["Rank"] = "",
-                    ["HasClaimable"] = false,
-                    ["LevelsRedeem"] = new JsonArray(),
+                    ["PassTicketID"] = (int?)x.Spec["PASS_TICKET_ID"] ?? 0,
+                    ["PassTicketType"] = (string)x.Spec["PASS_TICKET_TYPE"] ?? "",
+                    ["CurrentLevel"] = x.Progress.Level,
+                    ["CurrentExp"] = x.Progress.Exp,
+                    ["Rank"] = x.Progress.Rank,
+                    ["HasClaimable"] = PassLevels(x.Spec).Any(l => ((int?)l["LEVEL"] ?? 0) <= x.Progress.Level && !x.Progress.Free.Contains((int?)l["LEVEL"] ?? 0)),
+                    ["LevelsRedeem"] = LevelsRedeem(x.Progress),
                 }).ToArray());
         }
 

@@ -29,6 +29,10 @@ namespace GameServer
                 _tables[name] = JsonNode.Parse(text);
                 _compressed[name] = Compress(_tables[name].ToJsonString(Program.Json));
             }
+            // The server's own tables (serial codes, sign-in rewards): read like the others, never sent to the client.
+            string own = Path.Combine(dir, "server");
+            foreach (string file in Directory.Exists(own) ? Directory.GetFiles(own, "*.json") : new string[0])
+                _tables[Path.GetFileNameWithoutExtension(file)] = JsonNode.Parse(File.ReadAllText(file));
         }
 
         /// <summary>Gzip of the UTF-8 text, in standard Base64 (the client's Gzip.DecompressString and the spec readers).</summary>
