@@ -79,8 +79,39 @@ namespace Lobby
             LobbyCreate.Inst.CloneAchieveListInfo(() =>
             {
                 if (MonoSingleton<LobbyServiceLocator>.Inst.TryGetService<CanvasAchieveListInfo>(out var list))
-                    list.ShowWithItems(characterId, null);
+                    list.ShowWithItems(characterId, CharacterItems(characterId));
             });
+        }
+
+        /// <summary>
+        /// The character's collect missions from the last progress list, one entry each: its mission's
+        /// category picks the list page's tab, its CONDITION item (whose TARGET_ID names the character
+        /// after the '-') is what is shown.
+        /// </summary>
+        private static List<AchieveItemInfo> CharacterItems(int characterId)
+        {
+            var items = new List<AchieveItemInfo>();
+            var progress = Singleton<CacheData>.Inst.MissionCollectListInfo?.List;
+            if (progress == null) return items;
+            foreach (var mission in progress)
+            {
+                var data = Singleton<MissionsTable>.Inst.FindDataByID(mission.MissionID);
+                var item = data == null ? null : Singleton<ItemTable>.Inst.FindDataByName(data.CONDITION);
+                var target = item?.TARGET_ID?.Split('-');
+                if (target == null || target.Length < 2 || target[1] != characterId.ToString()) continue;
+                items.Add(new AchieveItemInfo
+                {
+                    category = data.CATEGORY,
+                    content = data.CONDITION,
+                    itemName = data.CONDITION,
+                    currentQuantity = mission.Amount,
+                    achievedQuantity = data.ACHIEVED_QUANTITY,
+                    missionId = characterId,
+                    realMissionId = mission.MissionID,
+                    isGeted = mission.Geted,
+                });
+            }
+            return items;
         }
     }
 }

@@ -90,6 +90,9 @@ namespace Lobby
             // The claim button is hidden in every state here.
             if (btn_Check != null && btn_Check.activeSelf)
                 btn_Check.SetActive(false);
+            // A reached entry not yet claimed shows its check, the claim button.
+            if (btn_Check != null && isCompleted && _info != null && !_info.isGeted)
+                btn_Check.SetActive(true);
 
             Color target = isCompleted ? ReceivedColor : UnReceivedColor;
             if (img_Texture != null && img_Texture.color != target)

@@ -168,6 +168,9 @@ namespace GameServer
 
         #region Achievements (collect missions)
 
+        /// <summary>Collect missions' categories (收藏外觀, 收藏貼圖, 收藏技能: the achievement list's tabs) start so.</summary>
+        private const string CollectCategory = "收藏";
+
         /// <summary>A collect mission's progress is how much the account holds of its CONDITION item (Items table).</summary>
         private long CollectAmount(JsonObject spec)
         {
@@ -179,9 +182,9 @@ namespace GameServer
 
         private void MissionCollectList(JsonObject r)
         {
-            foreach (var p in _account.Missions.Where(p => p.Value.Category.StartsWith("Collect")))
+            foreach (var p in _account.Missions.Where(p => p.Value.Category.StartsWith(CollectCategory)))
                 p.Value.Amount = (int)CollectAmount(MissionSpec(p.Key));
-            r["List"] = Missions("Collect", false);
+            r["List"] = Missions(CollectCategory, false);
         }
 
         /// <summary>Claims the asked collect missions that are reached and not claimed: ITEM_NAME × QUANTITY each.</summary>
@@ -193,7 +196,7 @@ namespace GameServer
             {
                 int id = (int)idNode;
                 JsonObject spec = MissionSpec(id);
-                if (spec == null || (string)spec["CATEGORY"] != "Collect" || !_account.Missions.TryGetValue(id, out Account.MissionProgress p)
+                if (spec == null || !((string)spec["CATEGORY"] ?? "").StartsWith(CollectCategory) || !_account.Missions.TryGetValue(id, out Account.MissionProgress p)
                     || p.Geted || CollectAmount(spec) < ((int?)spec["ACHIEVED_QUANTITY"] ?? 1)) continue;
                 JsonObject item = _state.Spec.Settings("Items").FirstOrDefault(i => (string)i["ITEM_NAME"] == (string)spec["ITEM_NAME"]);
                 string type = (string)item?["PRIZE_TYPE"] ?? "", target = (string)item?["TARGET_ID"] ?? "0";
