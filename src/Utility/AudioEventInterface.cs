@@ -772,7 +772,8 @@ namespace Utility {
     /// <summary> 快速提示事件 </summary>
     public enum FastTipEventType {
         Tip,
-        CreateFastTip,
+        // The name CanvasFastTip hears the callers' Tip under.
+        CreateFastTip = Tip,
         // Members its callers also use.
         PassEXP,
         SetExp
