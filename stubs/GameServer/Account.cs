@@ -28,6 +28,8 @@ namespace GameServer
         public int IconFrame;
         public int RankScore;
         public int SeasonID = 1;
+        /// <summary>When the requested deletion takes effect (Unix ms); 0 = none requested.</summary>
+        public long AccountDelTimeup;
 
         /// <summary>The compressed remark strings the client set, as it sent them.</summary>
         public string UserRemark = "";

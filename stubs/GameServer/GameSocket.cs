@@ -67,6 +67,8 @@ namespace GameServer
             ["gachapooluser|spin"] = (g, q, r) => g.GachaSpin(q, r),
             ["academy|info"] = (g, q, r) => g.AcademyInfo(q, r),
             ["self|nickname"] = (g, q, r) => g.SelfNickname(q, r),
+            // Ops: account deletion.
+            ["self|lock"] = (g, q, r) => g.SelfLock(q, r),
         };
 
         private readonly ServerState _state;
@@ -106,10 +108,12 @@ namespace GameServer
             }
             Program.Log($"WS account {account.ID} connected");
             if (previous != null && previous.State == WebSocketState.Open)
-                _ = previous.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "logged in elsewhere", CancellationToken.None);
+                _ = KickPrevious(previous);
 
             var session = new GameSocket(state, account, socket);
+            Sessions[socket] = session;
             await session.Run();
+            Sessions.TryRemove(socket, out _);
             lock (state)
             {
                 if (account.Socket == socket) account.Socket = null;
@@ -138,6 +142,8 @@ namespace GameServer
             await Send(info, "push");
             await Send(reconnect, "push");
             await Send(skills, "push");
+            JsonObject broadcast = MaintainBroadcast();
+            if (broadcast != null) await Send(broadcast, "push");
 
             var buffer = new byte[64 * 1024];
             var message = new List<byte>();
@@ -268,7 +274,7 @@ namespace GameServer
             r["Exp"] = a.Exp;
             r["Level"] = a.Level;
             r["ClubID"] = 0;
-            r["AccountDelTimeup"] = 0;
+            r["AccountDelTimeup"] = a.AccountDelTimeup;
             r["RankScore"] = a.RankScore;
             r["LeagueName"] = "";
             r["FirstRecharged"] = false;

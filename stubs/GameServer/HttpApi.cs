@@ -37,11 +37,7 @@ namespace GameServer
         {
             app.MapGet("/api/pipes", ctx => Get(ctx, () => Pipes(ctx)));
             app.MapGet("/health", ctx => Get(ctx, () => new JsonObject { ["status"] = "ok", ["time"] = Program.NowMs() }));
-            app.MapGet("/api/system/info", ctx => Get(ctx, () => new JsonObject
-            {
-                ["e"] = 0,
-                ["c"] = new JsonObject { ["System"] = 1, ["MaintenanceTimeup"] = 0, ["CbtStart"] = 0, ["CbtEnd"] = 0, ["ServerTime"] = Program.NowMs() },
-            }));
+            app.MapGet("/api/system/info", ctx => Get(ctx, SystemInfo));
             app.MapGet("/api/app/version", ctx => Get(ctx, () => AppVersion(ctx)));
 
             Post(app, "/api/spec", state, (s, req) => new JsonObject { ["e"] = 0, ["c"] = s.Spec.SpecList(req["ClubPlanUpLvIDs"] as JsonArray) });
@@ -108,11 +104,27 @@ namespace GameServer
             ["e"] = 0,
             ["demoPipe"] = "",
             ["pipes"] = new JsonArray(ctx.Request.Host.Value),
-            ["IsSkillTest"] = false,
+            ["version"] = Program.MasterVersion.Length == 0 ? null : new JsonObject
+            {
+                ["Master"] = new JsonObject { ["Ios"] = Program.MasterVersion, ["Android"] = Program.MasterVersion, ["AppleStore"] = "", ["GoogleStore"] = "" },
+            },
+            ["IsSkillTest"] = Program.SkillTest,
             ["legalUrl"] = "",
             ["privacyUrl"] = "",
             ["termsUrl"] = "",
         };
+
+        /// <summary>System 0 (closed) inside the maintenance window, with its end as MaintenanceTimeup.</summary>
+        private static JsonObject SystemInfo()
+        {
+            long now = Program.NowMs();
+            bool closed = Program.MaintenanceStart > 0 && now >= Program.MaintenanceStart && now < Program.MaintenanceEnd;
+            return new JsonObject
+            {
+                ["e"] = 0,
+                ["c"] = new JsonObject { ["System"] = closed ? 0 : 1, ["MaintenanceTimeup"] = closed ? Program.MaintenanceEnd : 0, ["CbtStart"] = 0, ["CbtEnd"] = 0, ["ServerTime"] = now },
+            };
+        }
 
         private static JsonObject AppVersion(HttpContext ctx)
         {

@@ -21,6 +21,12 @@ namespace GameServer
     public static class Program
     {
         public static int Port;
+        /// <summary>The maintenance window (Unix ms; 0 = none): --maintenance-start seconds after the start, --maintenance-minutes long.</summary>
+        public static long MaintenanceStart, MaintenanceEnd;
+        /// <summary>--master-version: the lowest app version the pipes allow (empty = no version section).</summary>
+        public static string MasterVersion = "";
+        /// <summary>--skill-test: the pipes' IsSkillTest.</summary>
+        public static bool SkillTest;
 
         /// <summary>JSON text as sent: non-ASCII characters kept as they are.</summary>
         public static readonly JsonSerializerOptions Json = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
@@ -32,6 +38,14 @@ namespace GameServer
             string dataDir = Path.GetFullPath(Option(args, "--data", "GAMESERVER_DATA", Path.Combine(AppContext.BaseDirectory, "data")));
 
             string statePath = Option(args, "--state", "GAMESERVER_STATE", "");
+            string maintenance = Option(args, "--maintenance-start", "GAMESERVER_MAINTENANCE_START", "");
+            if (maintenance.Length > 0)
+            {
+                MaintenanceStart = NowMs() + long.Parse(maintenance) * 1000;
+                MaintenanceEnd = MaintenanceStart + long.Parse(Option(args, "--maintenance-minutes", "GAMESERVER_MAINTENANCE_MINUTES", "60")) * 60000;
+            }
+            MasterVersion = Option(args, "--master-version", "GAMESERVER_MASTER_VERSION", "");
+            SkillTest = Array.IndexOf(args, "--skill-test") >= 0;
 
             var state = new ServerState(new SpecData(dataDir));
             if (statePath.Length > 0)
