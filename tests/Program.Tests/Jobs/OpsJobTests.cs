@@ -1,0 +1,285 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Lobby;
+using UnityEngine;
+using UnityEngine.UI;
+using Utility;
+using Utility.Singleton;
+using Xunit;
+
+namespace Program.Tests.Jobs
+{
+    /// <summary>
+    /// Maintenance, force update, account deletion, the support centre and FAQ, and the server's kick of an
+    /// account logged in elsewhere. A server started with another option runs as a second server stand-in with
+    /// its own game process (its own certificate, settings and saved data).
+    /// </summary>
+    [Collection("Game")]
+    [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
+    public class OpsJobTests
+    {
+        private const string Right = "LobbyMGR/actorScript/RightLayer/";
+        private const string Setting = Right + "Cav_Setting(Clone)/";
+        private const string Support = Right + "Cav_SupportCenter(Clone)/";
+
+        private readonly GameFixture _run;
+
+        public OpsJobTests(GameFixture run)
+        {
+            _run = run;
+        }
+
+        private void Home() =>
+            Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
+
+        private static bool Shown<T>() where T : BaseUIController
+        {
+            var canvas = UnityEngine.Object.FindObjectOfType<T>();
+            return canvas != null && canvas.IsCanvasShown;
+        }
+
+        /// <summary>The input line that clicks the confirm button of the message box on top, or null while none is open.</summary>
+        private static string ConfirmOpenBox()
+        {
+            var box = UnityEngine.Object.FindObjectsOfType<MessageBox>().FirstOrDefault(b => b.gameObject.activeInHierarchy);
+            if (box == null) return null;
+            int index = box.transform.parent.Cast<Transform>().Where(t => t.name == box.name).ToList().IndexOf(box.transform);
+            return $"click CanvasMessageBox/Content/{box.name}[{index}]/img_Frame/Bottom/Buttons/btn_Confirm";
+        }
+
+        private static string BoxText() =>
+            UnityEngine.Object.FindObjectsOfType<MessageBox>().Where(b => b.gameObject.activeInHierarchy)
+                .Select(b => JobTests.Node(b, "txt_Body")?.text).FirstOrDefault();
+
+        private static string Texts(string path) =>
+            string.Join("\n", GameObject.Find(path)?.GetComponentsInChildren<Text>(true).Select(t => t.text) ?? Array.Empty<string>());
+
+        /// <summary>Waits for the game's next frames: a button takes one click a frame.</summary>
+        private void NextFrame()
+        {
+            int frame = _run.Game.OnMain(() => Time.frameCount);
+            Assert.True(_run.Game.WaitFor(() => Time.frameCount > frame + 1, 30));
+        }
+
+        [Fact]
+        public void Maintenance_at_boot_shows_the_message_and_the_game_quits()
+        {
+            using var server = new OtherServer("--maintenance-start", "0");
+            using var game = server.StartGame();
+            Assert.True(game.WaitForLine("[Opening] Failed after Maintain"), "the opening did not stop at the maintenance check");
+            game.Input("click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm");
+            Assert.True(game.WaitForExit(), "the game did not quit after the maintenance message");
+            Assert.Contains(server.Log, l => l.Contains("/api/system/info") && l.Contains("\"System\":0"));
+        }
+
+        [Fact]
+        public void A_newer_master_version_shows_the_force_update_box_and_the_game_quits()
+        {
+            using var server = new OtherServer("--master-version", "9.0");
+            using var game = server.StartGame();
+            Assert.True(game.WaitForLine("[Opening] Failed after Version"), "the opening did not stop at the version check");
+            game.Input("click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm");
+            Assert.True(game.WaitForExit(), "the game did not quit after the force-update box");
+        }
+
+        [Fact]
+        public void The_maintenance_broadcast_kicks_the_player_when_maintenance_begins()
+        {
+            using var server = new OtherServer("--maintenance-start", "90");
+            using var game = server.StartGame();
+            Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
+            foreach (var line in JobTests.GuestInputs) game.Input(line);
+            Assert.True(game.WaitForLine("[S2C] marquee|maintainBroadcast"), "the broadcast did not arrive");
+            Assert.True(game.WaitForLine("[BigFSM] LobbyState [onExit]", 150), "maintenance did not end the lobby");
+        }
+
+        [Fact]
+        public void Delete_account_asks_for_the_deletion_and_the_next_login_withdraws_it()
+        {
+            Home();
+            _run.Game.Input("click " + JobTests.Lobby + "RightIconItem(Clone)[6]");
+            _run.Game.Input("click " + Setting + "btn_AccountDelete");
+            Assert.True(_run.Game.WaitFor(Shown<CanvasDeleteAccount>, 60), "the delete-account warning did not open");
+            // Refused until the player ticks the agreement.
+            _run.Game.Input("click " + Right + "Cav_DeleteAccount(Clone)/btn_DeleteAccount");
+            _run.Game.Input("click " + Right + "Cav_DeleteAccount(Clone)/Toggle");
+            NextFrame();
+            _run.Game.Input("click " + Right + "Cav_DeleteAccount(Clone)/btn_DeleteAccount");
+            Assert.True(_run.Game.WaitFor(Shown<CanvasDeleteAccountTip>, 60), "the tip did not open");
+            Assert.DoesNotContain(_run.ServerLog, l => l.Contains("\"m\":\"lock\""));
+            _run.Game.Input("click " + Right + "Cav_DeleteAccountTip(Clone)/btn_DeleteAccount");
+            Assert.True(_run.Game.WaitFor(() => Shown<CanvasDeleteAccountMessage>() && Singleton<CacheData>.Inst.SelfInfo.AccountDelTimeup > 0, 60), "the pending deletion was not shown");
+
+            _run.Game.Input("click LobbyMGR/actorScript/OtherLayer/Cav_DeleteAccountMessage(Clone)/btn_Close");
+            _run.Game.Input("click " + Setting + "btn_LogOut");
+            _run.Game.Input("click " + Right + "LogOut(Clone)/btn_LogOut");
+            Assert.True(_run.Game.WaitFor(JobTests.LoginScreenShown, 60), "the logout did not reach the login screen");
+            _run.Game.Input("click CanvasTouchToStart/btn_TouchToStart");
+            Assert.True(_run.Game.WaitFor(Shown<CanvasDeleteAccountMessage>, 90), "the next login did not show the pending deletion");
+            _run.Game.Input("click LobbyMGR/actorScript/OtherLayer/Cav_DeleteAccountMessage(Clone)/btn_Unlock");
+            Assert.True(_run.Game.WaitFor(() => Singleton<CacheData>.Inst.SelfInfo.AccountDelTimeup == 0 && ConfirmOpenBox() != null, 60), "the deletion was not withdrawn");
+            _run.Game.Input(_run.Game.OnMain(ConfirmOpenBox));
+            Assert.True(_run.Game.WaitFor(() => ConfirmOpenBox() == null && JobTests.HomeShown(), 60), "the lobby home did not come back");
+        }
+
+        [Fact]
+        public void Support_centre_refuses_an_empty_report_then_files_it_and_shows_it_in_the_list()
+        {
+            Home();
+            _run.Game.Input("click " + JobTests.Lobby + "RightIconItem(Clone)[6]");
+            _run.Game.Input("click " + Setting + "btn_SupportCenter");
+            Assert.True(_run.Game.WaitFor(Shown<CanvasSupportCenter>, 60), "the support centre did not open");
+            _run.Game.Input("click " + Support + "Form/btn_Category");
+            Assert.True(_run.Game.WaitFor(() => GameObject.Find(Support + "Page/Content/CategoryRow(Clone)") != null, 60), "the categories were not shown");
+            _run.Game.Input("click " + Support + "Page/Content/CategoryRow(Clone)[2]");
+            _run.Game.Input("click " + Support + "btn_Footer");
+            Assert.True(_run.Game.WaitFor(() => Texts(Support + "Page/Content").Contains("• "), 60), "an empty report was not refused");
+            Assert.DoesNotContain(_run.ServerLog, l => l.Contains("POST /support/api/v1/support/tickets"));
+
+            _run.Game.Input("click " + Support + "btn_Footer");
+            NextFrame();
+            _run.Game.Input("type " + Support + "Form/Body/input The lobby froze after a spin.");
+            _run.Game.Input("click " + Support + "btn_Footer");
+            Assert.True(_run.Game.WaitFor(() => Texts(Support + "Page/Content").Contains("#T"), 60), "the report was not filed");
+            _run.Game.Input("click " + Support + "btn_Footer");
+            Assert.True(_run.Game.WaitFor(() => GameObject.Find(Support + "List/Items/ReportCard(Clone)") != null, 60), "the list did not show the report");
+            _run.Game.Input("click " + Support + "List/Items/ReportCard(Clone)");
+            Assert.True(_run.Game.WaitFor(() => Texts(Support + "Detail/Content").Contains("The lobby froze after a spin."), 60), "the detail did not show the report");
+
+            _run.Game.Input("click " + Support + "btn_Close");
+            _run.Game.Input("click " + Setting + "btn_CloseView");
+            Assert.True(_run.Game.WaitFor(() => !Shown<CanvasSupportCenter>() && !Shown<CanvasSetting>(), 60), "the screens did not close");
+        }
+
+        [Fact]
+        public void Faq_opens_from_the_settings_and_closes()
+        {
+            Home();
+            _run.Game.Input("click " + JobTests.Lobby + "RightIconItem(Clone)[6]");
+            _run.Game.Input("click " + Setting + "btn_FAQ");
+            Assert.True(_run.Game.WaitFor(Shown<CanvasFAQ>, 60), "the FAQ did not open");
+            _run.Game.Input("click " + Right + "Cav_FAQ(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose");
+            _run.Game.Input("click " + Setting + "btn_CloseView");
+            Assert.True(_run.Game.WaitFor(() => !Shown<CanvasFAQ>() && !Shown<CanvasSetting>(), 60), "the screens did not close");
+        }
+
+        [Fact]
+        public void A_login_of_the_same_account_elsewhere_kicks_this_game_which_logs_in_again()
+        {
+            Home();
+            string log = _run.SecondStart(new[] { "click CanvasTouchToStart/btn_TouchToStart" }, "[BigFSM] LobbyState [onEnter]");
+            Assert.Contains("[BigFSM] LobbyState [onEnter]", log);
+
+            Assert.True(_run.Game.WaitFor(() => JobTests.LoginScreenShown() && ConfirmOpenBox() != null, 60), "the kick did not show its message at the login screen");
+            Assert.Contains(_run.ServerLog, l => l.Contains("\"t\":\"kick\""));
+            _run.Game.Input(_run.Game.OnMain(ConfirmOpenBox));
+            _run.Game.Input("click CanvasTouchToStart/btn_TouchToStart");
+            Assert.True(_run.Game.WaitFor(JobTests.HomeShown, 90), "the token login after the kick did not reach the lobby home");
+        }
+
+        /// <summary>
+        /// A second server stand-in with more options, with its certificate, settings (a copy of Assets naming its
+        /// port) and saved data of its own.
+        /// </summary>
+        private sealed class OtherServer : IDisposable
+        {
+            private readonly Process _server;
+            private readonly string _dir = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
+            private readonly int _port;
+            private readonly ConcurrentQueue<string> _log = new ConcurrentQueue<string>();
+
+            public string[] Log => _log.ToArray();
+
+            public OtherServer(params string[] options)
+            {
+                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                probe.Start();
+                _port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                string root = GameServerFixture.RepoRoot();
+                _server = Start(Path.Combine(root, "stubs/GameServer/bin/Debug/net10.0/GameServer.dll"), _log,
+                    new[] { "--port", _port.ToString(), "--cert", Path.Combine(_dir, "cert.pem") }.Concat(options));
+                if (!Wait(() => _log.Any(l => l.StartsWith("listening")), 60))
+                    throw new InvalidOperationException("the second server stand-in did not start");
+
+                string assets = Path.Combine(_dir, "Assets");
+                foreach (var file in Directory.GetFiles(Path.Combine(root, "Assets"), "*", SearchOption.AllDirectories))
+                {
+                    var copy = Path.Combine(assets, Path.GetRelativePath(Path.Combine(root, "Assets"), file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                    File.Copy(file, copy);
+                }
+                var config = Path.Combine(assets, "Resources", "EnvironmentConfig.json");
+                File.WriteAllText(config, File.ReadAllText(config).Replace("127.0.0.1:7443", $"127.0.0.1:{_port}"));
+            }
+
+            /// <summary>A game process pointed at this server (its own environment: settings, saved data, certificate).</summary>
+            public Game StartGame() => new Game(_dir);
+
+            internal static Process Start(string dll, ConcurrentQueue<string> log, System.Collections.Generic.IEnumerable<string> args, Action<ProcessStartInfo> setup = null)
+            {
+                var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false, WorkingDirectory = GameServerFixture.RepoRoot() };
+                start.ArgumentList.Add(dll);
+                foreach (var a in args) start.ArgumentList.Add(a);
+                setup?.Invoke(start);
+                var process = new Process { StartInfo = start };
+                process.OutputDataReceived += (_, e) => { if (e.Data != null) log.Enqueue(e.Data); };
+                process.Start();
+                process.BeginOutputReadLine();
+                return process;
+            }
+
+            internal static bool Wait(Func<bool> condition, int seconds)
+            {
+                var clock = Stopwatch.StartNew();
+                while (clock.Elapsed.TotalSeconds < seconds)
+                {
+                    if (condition()) return true;
+                    System.Threading.Thread.Sleep(100);
+                }
+                return false;
+            }
+
+            public void Dispose()
+            {
+                if (!_server.HasExited) _server.Kill(true);
+                _server.Dispose();
+            }
+        }
+
+        private sealed class Game : IDisposable
+        {
+            private readonly Process _process;
+            private readonly ConcurrentQueue<string> _log = new ConcurrentQueue<string>();
+
+            public Game(string dir)
+            {
+                _process = OtherServer.Start(typeof(Start.Program).Assembly.Location, _log, Array.Empty<string>(), start =>
+                {
+                    start.Environment["UNITY_ASSETS_PATH"] = Path.Combine(dir, "Assets");
+                    start.Environment["UNITY_PERSISTENT_DATA_PATH"] = Path.Combine(dir, "persistent");
+                    start.Environment["SSL_CERT_FILE"] = Path.Combine(dir, "cert.pem");
+                });
+            }
+
+            public bool WaitForLine(string line, int seconds = 120) => OtherServer.Wait(() => _log.Any(l => l.Contains(line)), seconds);
+
+            public bool WaitForExit(int seconds = 60) => _process.WaitForExit(seconds * 1000);
+
+            public void Input(string line)
+            {
+                _process.StandardInput.WriteLine(line);
+                _process.StandardInput.Flush();
+            }
+
+            public void Dispose()
+            {
+                if (!_process.HasExited) _process.Kill(true);
+                _process.Dispose();
+            }
+        }
+    }
+}
