@@ -73,16 +73,7 @@ namespace Program.Tests.Jobs
 
             string run = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
             PersistentDataPath = Path.Combine(run, "persistent");
-            string assets = Path.Combine(run, "Assets");
-            foreach (var file in Directory.GetFiles(Path.Combine(root, "Assets"), "*", SearchOption.AllDirectories))
-            {
-                var copy = Path.Combine(assets, Path.GetRelativePath(Path.Combine(root, "Assets"), file));
-                Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                File.Copy(file, copy);
-            }
-            var config = Path.Combine(assets, "Resources", "EnvironmentConfig.json");
-            File.WriteAllText(config, File.ReadAllText(config).Replace("127.0.0.1:7443", $"127.0.0.1:{Port}"));
-            System.Environment.SetEnvironmentVariable("UNITY_ASSETS_PATH", assets);
+            System.Environment.SetEnvironmentVariable("UNITY_ASSETS_PATH", CopyAssets(run, Port));
             System.Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", PersistentDataPath);
         }
 
@@ -91,6 +82,22 @@ namespace Program.Tests.Jobs
             if (!_server.HasExited)
                 _server.Kill(true);
             _server.Dispose();
+        }
+
+        /// <summary>A copy of the repository's Assets under run whose EnvironmentConfig names port; returns its path.</summary>
+        internal static string CopyAssets(string run, int port)
+        {
+            string root = RepoRoot();
+            string assets = Path.Combine(run, "Assets");
+            foreach (var file in Directory.GetFiles(Path.Combine(root, "Assets"), "*", SearchOption.AllDirectories))
+            {
+                var copy = Path.Combine(assets, Path.GetRelativePath(Path.Combine(root, "Assets"), file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            var config = Path.Combine(assets, "Resources", "EnvironmentConfig.json");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("127.0.0.1:7443", $"127.0.0.1:{port}"));
+            return assets;
         }
 
         public static string RepoRoot()

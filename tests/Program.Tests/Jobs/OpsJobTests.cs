@@ -180,6 +180,30 @@ namespace Program.Tests.Jobs
             Assert.True(_run.Game.WaitFor(JobTests.HomeShown, 90), "the token login after the kick did not reach the lobby home");
         }
 
+        [Fact]
+        public void Qa_tools_open_from_the_lobby_with_the_skill_test_flag_outside_local_and_open_the_student_skills()
+        {
+            // The shared game runs Local with IsSkillTest false: no QA entry.
+            Home();
+            Assert.False(_run.Game.OnMain(() => UnityEngine.Object.FindObjectOfType<CanvasLobby>().GetComponentsInChildren<Transform>(true).First(t => t.name == "btn_QA").gameObject.activeSelf));
+
+            using var server = new OtherServer("--skill-test");
+            server.UseConfig("start/EnvironmentConfig.PreProduction.json");
+            using var game = server.StartGame();
+            Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
+            foreach (var line in JobTests.GuestInputs) game.Input(line);
+            Assert.True(game.WaitForLine("[S2C] fighting|dailyList"), "the lobby did not open");
+            game.Input("click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_QA");
+            // The QA screen is built on the click: its entry is clicked again until the student skills ask the server.
+            bool opened = false;
+            for (int i = 0; i < 30 && !opened; i++)
+            {
+                game.Input("click BaseMGR/Layer/Cav_QA(Clone)/Button_StudentSkill");
+                opened = OtherServer.Wait(() => server.Log.Any(l => l.Contains("\"s\":\"StudentSkillDefault\"")), 2);
+            }
+            Assert.True(opened, "the QA entry did not open the student skills");
+        }
+
         /// <summary>
         /// A second server stand-in with more options, with its certificate, settings (a copy of Assets naming its
         /// port) and saved data of its own.
@@ -199,22 +223,18 @@ namespace Program.Tests.Jobs
                 probe.Start();
                 _port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
                 probe.Stop();
-                string root = GameServerFixture.RepoRoot();
-                _server = Start(Path.Combine(root, "stubs/GameServer/bin/Debug/net10.0/GameServer.dll"), _log,
+                _server = Start(Path.Combine(GameServerFixture.RepoRoot(), "stubs/GameServer/bin/Debug/net10.0/GameServer.dll"), _log,
                     new[] { "--port", _port.ToString(), "--cert", Path.Combine(_dir, "cert.pem") }.Concat(options));
                 if (!Wait(() => _log.Any(l => l.StartsWith("listening")), 60))
                     throw new InvalidOperationException("the second server stand-in did not start");
 
-                string assets = Path.Combine(_dir, "Assets");
-                foreach (var file in Directory.GetFiles(Path.Combine(root, "Assets"), "*", SearchOption.AllDirectories))
-                {
-                    var copy = Path.Combine(assets, Path.GetRelativePath(Path.Combine(root, "Assets"), file));
-                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
-                    File.Copy(file, copy);
-                }
-                var config = Path.Combine(assets, "Resources", "EnvironmentConfig.json");
-                File.WriteAllText(config, File.ReadAllText(config).Replace("127.0.0.1:7443", $"127.0.0.1:{_port}"));
+                GameServerFixture.CopyAssets(_dir, _port);
             }
+
+            /// <summary>The game's settings become that EnvironmentConfig (a path from the repository), naming this server.</summary>
+            public void UseConfig(string config) =>
+                File.WriteAllText(Path.Combine(_dir, "Assets", "Resources", "EnvironmentConfig.json"),
+                    File.ReadAllText(Path.Combine(GameServerFixture.RepoRoot(), config)).Replace("127.0.0.1:7443", $"127.0.0.1:{_port}"));
 
             /// <summary>A game process pointed at this server (its own environment: settings, saved data, certificate).</summary>
             public Game StartGame() => new Game(_dir);
