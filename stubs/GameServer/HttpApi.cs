@@ -30,6 +30,8 @@ namespace GameServer
         public const int ErrVerifySend = 803;
         /// <summary>CBT login: empty activation code (client's LoginSession.ErrorInvalidCode).</summary>
         public const int ErrInvalidCode = 1001;
+        /// <summary>A login inside the maintenance window (the client's E_ERROR_CODE.ServerMaintaining).</summary>
+        public const int ErrServerMaintaining = 9001;
         /// <summary>Discord login: the state was not issued here (client's DiscordAuthText.ErrorStateInvalid).</summary>
         public const int ErrStateInvalid = 1111;
 
@@ -118,7 +120,7 @@ namespace GameServer
         private static JsonObject SystemInfo()
         {
             long now = Program.NowMs();
-            bool closed = Program.MaintenanceStart > 0 && now >= Program.MaintenanceStart && now < Program.MaintenanceEnd;
+            bool closed = Program.Maintaining(now);
             return new JsonObject
             {
                 ["e"] = 0,
@@ -141,8 +143,8 @@ namespace GameServer
             };
         }
 
-        /// <summary>The answer of every login: the account's quick-login token and a new WebSocket token.</summary>
-        private static JsonObject LoggedIn(ServerState s, Account account) => new JsonObject
+        /// <summary>The answer of every login: the account's quick-login token and a new WebSocket token (none during maintenance).</summary>
+        private static JsonObject LoggedIn(ServerState s, Account account) => Program.Maintaining(Program.NowMs()) ? Error(ErrServerMaintaining) : new JsonObject
         {
             ["e"] = 0,
             ["QuicklyToken"] = account.QuicklyToken,

@@ -23,6 +23,8 @@ namespace GameServer
         public static int Port;
         /// <summary>The maintenance window (Unix ms; 0 = none): --maintenance-start seconds after the start, --maintenance-minutes long.</summary>
         public static long MaintenanceStart, MaintenanceEnd;
+        /// <summary>Whether time (Unix ms) is inside the maintenance window.</summary>
+        public static bool Maintaining(long time) => MaintenanceStart > 0 && time >= MaintenanceStart && time < MaintenanceEnd;
         /// <summary>--master-version: the lowest app version the pipes allow (empty = no version section).</summary>
         public static string MasterVersion = "";
         /// <summary>--skill-test: the pipes' IsSkillTest.</summary>
