@@ -31,6 +31,8 @@ namespace GameServer
         /// <summary>Normal matches won on FightingDay (UTC, yyyy-MM-dd).</summary>
         public int FightingWin;
         public string FightingDay = "";
+        /// <summary>When the requested deletion takes effect (Unix ms); 0 = none requested.</summary>
+        public long AccountDelTimeup;
 
         /// <summary>The compressed remark strings the client set, as it sent them.</summary>
         public string UserRemark = "";

@@ -95,6 +95,8 @@ namespace GameServer
             ["skillether|exchangelist"] = (g, q, r) => g.SkillEtherExchangeList(r),
             ["skillether|skillfragment"] = (g, q, r) => g.SkillEtherSkillFragment(q, r),
             ["skillether|exchangeskill"] = (g, q, r) => g.SkillEtherExchangeSkill(q, r),
+            // Ops: account deletion.
+            ["self|lock"] = (g, q, r) => g.SelfLock(q, r),
         };
 
         private readonly ServerState _state;
@@ -134,10 +136,12 @@ namespace GameServer
             }
             Program.Log($"WS account {account.ID} connected");
             if (previous != null && previous.State == WebSocketState.Open)
-                _ = previous.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "logged in elsewhere", CancellationToken.None);
+                _ = KickPrevious(previous);
 
             var session = new GameSocket(state, account, socket);
+            Sessions[socket] = session;
             await session.Run();
+            Sessions.TryRemove(socket, out _);
             lock (state)
             {
                 if (account.Socket == socket) account.Socket = null;
@@ -166,6 +170,8 @@ namespace GameServer
             await Send(info, "push");
             await Send(reconnect, "push");
             await Send(skills, "push");
+            JsonObject broadcast = MaintainBroadcast();
+            if (broadcast != null) await Send(broadcast, "push");
 
             var buffer = new byte[64 * 1024];
             var message = new List<byte>();
@@ -296,7 +302,7 @@ namespace GameServer
             r["Exp"] = a.Exp;
             r["Level"] = a.Level;
             r["ClubID"] = 0;
-            r["AccountDelTimeup"] = 0;
+            r["AccountDelTimeup"] = a.AccountDelTimeup;
             r["RankScore"] = a.RankScore;
             r["LeagueName"] = "";
             r["FirstRecharged"] = false;

@@ -30,6 +30,8 @@ namespace GameServer
         public const int ErrVerifySend = 803;
         /// <summary>CBT login: empty activation code (client's LoginSession.ErrorInvalidCode).</summary>
         public const int ErrInvalidCode = 1001;
+        /// <summary>A login inside the maintenance window (the client's E_ERROR_CODE.ServerMaintaining).</summary>
+        public const int ErrServerMaintaining = 9001;
         /// <summary>Discord login: the state was not issued here (client's DiscordAuthText.ErrorStateInvalid).</summary>
         public const int ErrStateInvalid = 1111;
 
@@ -37,11 +39,7 @@ namespace GameServer
         {
             app.MapGet("/api/pipes", ctx => Get(ctx, () => Pipes(ctx)));
             app.MapGet("/health", ctx => Get(ctx, () => new JsonObject { ["status"] = "ok", ["time"] = Program.NowMs() }));
-            app.MapGet("/api/system/info", ctx => Get(ctx, () => new JsonObject
-            {
-                ["e"] = 0,
-                ["c"] = new JsonObject { ["System"] = 1, ["MaintenanceTimeup"] = 0, ["CbtStart"] = 0, ["CbtEnd"] = 0, ["ServerTime"] = Program.NowMs() },
-            }));
+            app.MapGet("/api/system/info", ctx => Get(ctx, SystemInfo));
             app.MapGet("/api/app/version", ctx => Get(ctx, () => AppVersion(ctx)));
 
             Post(app, "/api/spec", state, (s, req) => new JsonObject { ["e"] = 0, ["c"] = s.Spec.SpecList(req["ClubPlanUpLvIDs"] as JsonArray) });
@@ -108,11 +106,27 @@ namespace GameServer
             ["e"] = 0,
             ["demoPipe"] = "",
             ["pipes"] = new JsonArray(ctx.Request.Host.Value),
-            ["IsSkillTest"] = false,
+            ["version"] = Program.MasterVersion.Length == 0 ? null : new JsonObject
+            {
+                ["Master"] = new JsonObject { ["Ios"] = Program.MasterVersion, ["Android"] = Program.MasterVersion, ["AppleStore"] = "", ["GoogleStore"] = "" },
+            },
+            ["IsSkillTest"] = Program.SkillTest,
             ["legalUrl"] = "",
             ["privacyUrl"] = "",
             ["termsUrl"] = "",
         };
+
+        /// <summary>System 0 (closed) inside the maintenance window, with its end as MaintenanceTimeup.</summary>
+        private static JsonObject SystemInfo()
+        {
+            long now = Program.NowMs();
+            bool closed = Program.Maintaining(now);
+            return new JsonObject
+            {
+                ["e"] = 0,
+                ["c"] = new JsonObject { ["System"] = closed ? 0 : 1, ["MaintenanceTimeup"] = closed ? Program.MaintenanceEnd : 0, ["CbtStart"] = 0, ["CbtEnd"] = 0, ["ServerTime"] = now },
+            };
+        }
 
         private static JsonObject AppVersion(HttpContext ctx)
         {
@@ -129,8 +143,8 @@ namespace GameServer
             };
         }
 
-        /// <summary>The answer of every login: the account's quick-login token and a new WebSocket token.</summary>
-        private static JsonObject LoggedIn(ServerState s, Account account) => new JsonObject
+        /// <summary>The answer of every login: the account's quick-login token and a new WebSocket token (none during maintenance).</summary>
+        private static JsonObject LoggedIn(ServerState s, Account account) => Program.Maintaining(Program.NowMs()) ? Error(ErrServerMaintaining) : new JsonObject
         {
             ["e"] = 0,
             ["QuicklyToken"] = account.QuicklyToken,
