@@ -47,6 +47,17 @@ namespace GameServer
         public Dictionary<int, MissionProgress> Missions = new Dictionary<int, MissionProgress>();
         public List<string> Friends = new List<string>();
         public List<string> Blacklist = new List<string>();
+        /// <summary>Accounts that asked this one to be friends and wait for its answer.</summary>
+        public List<string> FriendRequests = new List<string>();
+        /// <summary>When the account was made (ms); the invite bind window counts from it.</summary>
+        public long CreatedAt = Program.NowMs();
+        /// <summary>The account whose invite code this one bound ("" while unbound), and when.</summary>
+        public string InvitedBy = "";
+        public long InviteBindTime;
+        /// <summary>Inviter tiers (Lv) whose reward was redeemed.</summary>
+        public List<int> InviteRedeemed = new List<int>();
+        /// <summary>Private messages this account sent or received (each side keeps its own copy).</summary>
+        public List<ChatMessage> Chats = new List<ChatMessage>();
         public List<Ticket> Tickets = new List<Ticket>();
         public List<Mail> Mails = new List<Mail>();
         /// <summary>Account levels (AccountUpLvs SCORE_LV) whose prize was redeemed.</summary>
@@ -87,6 +98,19 @@ namespace GameServer
             public string Content = "";
             /// <summary>Attachments as "PrizeType|TargetID" → amount.</summary>
             public Dictionary<string, int> Items = new Dictionary<string, int>();
+        }
+
+        public class ChatMessage
+        {
+            public int MsgID;
+            public int SenderID;
+            public int ReceiverID;
+            public int MsgType;
+            public string MsgContent = "";
+            public string StickerName = "";
+            public long CreateTime;
+            /// <summary>The receiver has read it (only the receiver's copy is marked).</summary>
+            public bool Read;
         }
 
         public class Ticket

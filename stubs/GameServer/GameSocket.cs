@@ -67,6 +67,22 @@ namespace GameServer
             ["gachapooluser|spin"] = (g, q, r) => g.GachaSpin(q, r),
             ["academy|info"] = (g, q, r) => g.AcademyInfo(q, r),
             ["self|nickname"] = (g, q, r) => g.SelfNickname(q, r),
+            // Friends, blacklist, invites, private chat and rankings (Social.cs)
+            ["friend|detail"] = (g, q, r) => g.FriendDetail(q, r),
+            ["friend|add"] = (g, q, r) => g.FriendAdd(q, r),
+            ["friend|confirmed"] = (g, q, r) => g.FriendConfirmed(q, r),
+            ["friend|applyCancel"] = (g, q, r) => g.FriendApplyCancel(q, r),
+            ["friend|delete"] = (g, q, r) => g.FriendDelete(q, r),
+            ["blacklist|add"] = (g, q, r) => g.BlacklistAdd(q, r),
+            ["blacklist|delete"] = (g, q, r) => g.BlacklistDelete(q, r),
+            ["invite|info"] = (g, q, r) => g.InviteInfo(r),
+            ["invite|bind"] = (g, q, r) => g.InviteBind(q, r),
+            ["invite|redeem"] = (g, q, r) => g.InviteRedeem(q, r),
+            ["chat|history"] = (g, q, r) => g.ChatHistory(q, r),
+            ["chat|send"] = (g, q, r) => g.ChatSend(q, r),
+            ["chat|markread"] = (g, q, r) => g.ChatMarkRead(q, r),
+            ["characterRank|sortList"] = (g, q, r) => g.CharacterRankSortList(q, r),
+            ["groupRank|sortList"] = (g, q, r) => g.GroupRankSortList(q, r),
         };
 
         private readonly ServerState _state;
@@ -109,11 +125,13 @@ namespace GameServer
                 _ = previous.CloseOutputAsync(WebSocketCloseStatus.PolicyViolation, "logged in elsewhere", CancellationToken.None);
 
             var session = new GameSocket(state, account, socket);
+            Online[account.ID] = session;
             await session.Run();
             lock (state)
             {
                 if (account.Socket == socket) account.Socket = null;
             }
+            Online.TryRemove(new KeyValuePair<int, GameSocket>(account.ID, session));
             Program.Log($"WS account {account.ID} closed ({socket.CloseStatus})");
         }
 
@@ -313,6 +331,8 @@ namespace GameServer
             Account other = _state.Accounts.FirstOrDefault(x => x.Name == name);
             return new JsonObject
             {
+                ["PlayerID"] = other?.ID ?? 0,
+                ["IsOnline"] = other != null && Online.ContainsKey(other.ID),
                 ["Account"] = name,
                 ["AvatarUrl"] = "",
                 ["Icon"] = other?.Icon ?? 0,
@@ -326,8 +346,8 @@ namespace GameServer
         private void FriendList(JsonObject r)
         {
             r["FriendList"] = new JsonArray(_account.Friends.Select(PlayerEntry).ToArray());
-            r["ApplyingList"] = new JsonArray();
-            r["ToBeConfirmendList"] = new JsonArray();
+            r["ApplyingList"] = new JsonArray(_state.Accounts.Where(a => a.FriendRequests.Contains(_account.Name)).Select(a => PlayerEntry(a.Name)).ToArray());
+            r["ToBeConfirmendList"] = new JsonArray(_account.FriendRequests.Select(PlayerEntry).ToArray());
         }
 
         /// <summary>The season's time from the Seasons table; a rank entry for each rank of the season the score reached.</summary>

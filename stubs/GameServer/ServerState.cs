@@ -91,7 +91,7 @@ namespace GameServer
             var account = new Account
             {
                 ID = id,
-                Name = "guest" + id,
+                Name = AccountName(id),
                 NickName = "Guest" + id,
                 QuicklyToken = NewToken(),
             };
@@ -127,6 +127,9 @@ namespace GameServer
             Accounts.Add(account);
             return account;
         }
+
+        /// <summary>The account id players see and search by: the number in four groups of four digits.</summary>
+        private static string AccountName(int id) => System.Text.RegularExpressions.Regex.Replace(id.ToString("D16"), "(\\d{4})(?!$)", "$1-");
 
         /// <summary>Item name, prize type and target id of an emoji item, from the Items table.</summary>
         private string[] EmojiItem(string itemName)
