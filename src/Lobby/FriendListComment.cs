@@ -20,6 +20,7 @@ namespace Lobby
             }
 
             Singleton<CacheData>.Inst.FriendListInfo = info;
+            CanvasFriendList.ReconcilePendingAccepts(info);
             RedPointEvent.Trigger(RedPointEventType.Friend_RedPoint, info.ToBeConfirmendList != null && info.ToBeConfirmendList.Count > 0);
             FriendListEvent.Trigger(FriendListEventType.SetFriendListInfo, info);
             // The lobby's friends button asks with the source "key": its answer opens the friend list.

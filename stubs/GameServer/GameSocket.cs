@@ -69,6 +69,7 @@ namespace GameServer
             ["self|nickname"] = (g, q, r) => g.SelfNickname(q, r),
             // Friends, blacklist, invites, private chat and rankings (Social.cs)
             ["friend|detail"] = (g, q, r) => g.FriendDetail(q, r),
+            ["result|statistics"] = (g, q, r) => g.ResultStatistics(q, r),
             ["friend|add"] = (g, q, r) => g.FriendAdd(q, r),
             ["friend|confirmed"] = (g, q, r) => g.FriendConfirmed(q, r),
             ["friend|applyCancel"] = (g, q, r) => g.FriendApplyCancel(q, r),

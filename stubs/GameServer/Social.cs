@@ -79,6 +79,28 @@ namespace GameServer
             };
         }
 
+        /// <summary>A player's card for the profile the friend screens open (the account keeps no battle counts yet).</summary>
+        private void ResultStatistics(JsonObject q, JsonObject r)
+        {
+            int id = Int(q, "PlayerID") ?? 0;
+            Account a = Find(Str(q, "PlayerAccount")) ?? _state.Accounts.FirstOrDefault(x => x.ID == id && id > 0);
+            if (a == null)
+            {
+                r["e"] = ErrFriendNotExist;
+                r["ErrString"] = "no such player";
+                return;
+            }
+            r["PlayerAccount"] = a.Name;
+            r["PlayerNickname"] = a.NickName;
+            r["PlayerIcon"] = a.Icon;
+            r["Wins"] = 0;
+            r["TotalGames"] = 0;
+            r["HighestWinStreak"] = 0;
+            r["MostUseCharacterID"] = a.Characters.FirstOrDefault()?.CharacterID ?? 0;
+            r["RankScore"] = a.RankScore;
+            r["HaveSkillCount"] = a.Skills.Values.Sum(s => s.Count);
+        }
+
         /// <summary>Asks another player to be friends: the request waits in that player's list.</summary>
         private void FriendAdd(JsonObject q, JsonObject r)
         {

@@ -1,0 +1,182 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Lobby;
+using UnityEngine;
+using UnityEngine.UI;
+using Utility;
+using Utility.Localization;
+using Utility.Singleton;
+using Xunit;
+
+namespace Program.Tests.Jobs
+{
+    /// <summary>
+    /// A second player (its own game process on the same server) for the jobs between two players: a new guest in the
+    /// lobby, with the account the server gave it.
+    /// </summary>
+    public sealed class SecondPlayer : IDisposable
+    {
+        public SecondGame Game { get; } = new SecondGame();
+        public string Account { get; }
+        public string NickName { get; }
+        public int ID { get; }
+
+        public SecondPlayer()
+        {
+            int before = GameServerFixture.Shared.ServerLog.Count;
+            if (!Game.WaitForLine("[BigFSM] LoginState [onEnter]", 120))
+                throw new InvalidOperationException("the second player's game did not reach the login screen:\n" + string.Join("\n", Game.Log));
+            Game.Input(JobTests.GuestInputs);
+            if (!Game.WaitForLine("[BigFSM] LobbyState [onEnter]", 120))
+                throw new InvalidOperationException("the second player did not reach the lobby:\n" + string.Join("\n", Game.Log));
+            // The server's first packet on a new socket is the account's self|info.
+            Match info = GameServerFixture.Shared.ServerLog.Skip(before)
+                .Select(l => Regex.Match(l, "push -> \\{\"t\":\"self\",\"m\":\"info\".*?\"ID\":(\\d+),\"Account\":\"([^\"]+)\",\"NickName\":\"([^\"]+)\""))
+                .Last(m => m.Success);
+            ID = int.Parse(info.Groups[1].Value);
+            Account = info.Groups[2].Value;
+            NickName = info.Groups[3].Value;
+        }
+
+        /// <summary>Server log lines of answers and pushes to this player after the first <paramref name="from"/>.</summary>
+        public string[] Received(int from) =>
+            GameServerFixture.Shared.ServerLog.Skip(from).Where(l => l.Contains($"WS account {ID} <- ")).ToArray();
+
+        public void Dispose() => Game.Dispose();
+    }
+
+    /// <summary>
+    /// Friends, invites, private chat and rankings: the shared game's player and a second player on the same server.
+    /// </summary>
+    [Collection("Game")]
+    [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
+    public class SocialJobTests : IClassFixture<SecondPlayer>
+    {
+        private const string F = "LobbyMGR/actorScript/FriendLayer/Cav_FriendList(Clone)/";
+        private const string Applying = F + "ApplyingView/ApplyingLoopVerticalScroll/Viewport/Content/Item(Clone)/";
+        private const string Friend = F + "FriendListView/FriendListLoopVerticalScroll/Viewport/Content/Item(Clone)/";
+        private const string Review = F + "ReviewView/ReviewLoopVerticalScroll/Viewport/Content/Item(Clone)/";
+
+        private readonly GameFixture _run;
+        private readonly SecondPlayer _other;
+
+        public SocialJobTests(GameFixture run, SecondPlayer other)
+        {
+            _run = run;
+            _other = other;
+        }
+
+        private void Home() =>
+            Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
+
+        private void Input(params string[] lines)
+        {
+            foreach (var line in lines)
+                _run.Game.Input(line);
+        }
+
+        private bool Wait(Func<bool> condition) => _run.Game.WaitFor(condition, 60);
+
+        private static FriendListInfo Lists() => Singleton<CacheData>.Inst.FriendListInfo;
+
+        private static bool Lists(Func<FriendListInfo, System.Collections.Generic.List<FriendPlayerInfo>> list, string account) =>
+            list(Lists())?.Exists(p => p.Account == account) == true;
+
+        /// <summary>"click" line for the active node of that name under the first active component of type T.</summary>
+        private static string ClickIn<T>(string name) where T : Component
+        {
+            var node = UnityEngine.Object.FindObjectsOfType<T>().Where(c => c.gameObject.activeInHierarchy)
+                .SelectMany(c => c.GetComponentsInChildren<Transform>()).FirstOrDefault(t => t.name == name && t.gameObject.activeInHierarchy);
+            if (node == null) return null;
+            string path = node.name;
+            for (var t = node.parent; t != null; t = t.parent)
+                path = t.name + "/" + path;
+            return "click " + path;
+        }
+
+        private static Text ShownBox() => UnityEngine.Object.FindObjectsOfType<MessageBox>()
+            .Where(b => b.gameObject.activeInHierarchy).Select(b => JobTests.Node(b, "txt_Body")).FirstOrDefault();
+
+        private void CloseFriends()
+        {
+            Input("click " + F + "btn_CloseView");
+            Assert.True(Wait(() => UnityEngine.Object.FindObjectOfType<CanvasFriendList>().GetComponent<CanvasGroup>().alpha == 0 && JobTests.HomeShown()), "the friend screen did not close");
+        }
+
+        [Fact]
+        public void Friend_search_for_a_name_nobody_has_shows_the_not_found_box()
+        {
+            Home();
+            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]", "click " + F + "btn_Applying",
+                "type " + F + "input_AddFriend nobodyname", "click " + F + "btn_AddFriend");
+
+            string notFound = _run.Game.OnMain(() => LocalizationMGR.Inst.GetLocalizedString("8105"));
+            Assert.True(Wait(() => ShownBox()?.text == notFound), "the search for a name nobody has did not show the not-found box");
+            Input(_run.Game.OnMain(() => ClickIn<MessageBox>("btn_Confirm")));
+            Assert.True(Wait(() => ShownBox() == null), "the not-found box did not close");
+            CloseFriends();
+        }
+
+        [Fact]
+        public void Friend_request_from_the_second_player_is_accepted_then_deleted_and_both_lists_follow()
+        {
+            Home();
+            string me = _run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.Account);
+            int mark = _run.ServerLog.Length;
+            _other.Game.Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]", "click " + F + "btn_Applying",
+                "type " + F + "input_AddFriend " + me, "click " + F + "btn_AddFriend", "click " + F + "ApplyingItemPopup/btn_Apply");
+            Assert.True(Wait(() => Lists(l => l.ToBeConfirmendList, _other.Account)), "the second player's request did not reach this player's list");
+
+            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]", "click " + F + "btn_Applying", "click " + Applying + "btn_Confirm");
+            Assert.True(Wait(() => Lists(l => l.FriendList, _other.Account) && Lists().ToBeConfirmendList.Count == 0), "the accepted player is not in the friend list");
+            Assert.True(Wait(() => _other.Received(mark).Any(l => l.Contains("\"m\":\"list\"") && l.Contains("\"FriendList\":[{") && l.Contains(me))),
+                "the second player's friend list did not gain this player");
+
+            mark = _run.ServerLog.Length;
+            Input("click " + F + "btn_FriendList", "click " + Friend + "btn_Delete");
+            Assert.True(Wait(() => Lists().FriendList.Count == 0), "the deleted friend stayed in the list");
+            Assert.Contains(_other.Received(mark), l => l.Contains("\"s\":\"Delete:" + me));
+            CloseFriends();
+        }
+
+        [Fact]
+        public void Friend_request_refused_leaves_no_friend_and_no_request_on_either_side()
+        {
+            Home();
+            string me = _run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.Account);
+            _other.Game.Input("type " + F + "input_AddFriend " + me, "click " + F + "btn_AddFriend", "click " + F + "ApplyingItemPopup/btn_Apply");
+            Assert.True(Wait(() => Lists(l => l.ToBeConfirmendList, _other.Account)), "the second player's request did not reach this player's list");
+            int mark = _run.ServerLog.Length;
+
+            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]", "click " + F + "btn_Applying", "click " + Applying + "btn_Cancel");
+            Assert.True(Wait(() => Lists().ToBeConfirmendList.Count == 0 && Lists().FriendList.Count == 0), "the refused request stayed");
+            Assert.True(Wait(() => _other.Received(mark).Any(l => l.Contains("\"m\":\"list\"") && l.Contains("\"ApplyingList\":[]") && l.Contains("\"FriendList\":[]"))),
+                "the second player still sees its request");
+            CloseFriends();
+        }
+
+        [Fact]
+        public void Blacklist_from_the_searched_players_profile_refuses_its_request_until_lifted()
+        {
+            Home();
+            string me = _run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.Account);
+            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]", "click " + F + "btn_Applying",
+                "type " + F + "input_AddFriend " + _other.NickName, "click " + F + "btn_AddFriend", "click " + F + "ApplyingItemPopup/btn_Icon");
+            Assert.True(Wait(() => ClickIn<CanvasAcademyInfo>("btn_AddBlack") != null), "the searched player's profile did not open");
+            Input(_run.Game.OnMain(() => ClickIn<CanvasAcademyInfo>("btn_AddBlack")));
+            Assert.True(Wait(() => Singleton<CacheData>.Inst.BlackList?.Exists(b => b.Account == _other.Account) == true), "the player was not blacklisted");
+
+            // A blocked player's request is refused.
+            int mark = _run.ServerLog.Length;
+            _other.Game.Input("type " + F + "input_AddFriend " + me, "click " + F + "btn_AddFriend", "click " + F + "ApplyingItemPopup/btn_Apply");
+            Assert.True(Wait(() => _other.Received(mark).Any(l => l.Contains("\"m\":\"add\"") && l.Contains("blacklisted"))), "the blocked player's request was not refused");
+            _other.Game.Input("click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm");
+
+            Input("click " + F + "btn_Review", "click " + Review + "btn_Cancel");
+            Assert.True(Wait(() => Singleton<CacheData>.Inst.BlackList.Count == 0), "the blacklist was not lifted");
+            Assert.False(_run.Game.OnMain(() => Lists(l => l.ToBeConfirmendList, _other.Account)));
+            CloseFriends();
+        }
+    }
+}
