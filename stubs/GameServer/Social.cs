@@ -28,16 +28,20 @@ namespace GameServer
         /// its rank score reaches the threshold; a new account may bind a code for the first BindHours after it was made.</summary>
         private const int InviteThreshold = 0, InviteBindHours = 168;
         /// <summary>The inviter's reward tiers (valid invitees needed, Prizes row) and the invitee's welcome gift.</summary>
-        private static readonly (int Lv, int Count, int PrizeID)[] InviterTiers = { (1, 1, 1), (2, 3, 2), (3, 5, 2) };
+        private static readonly (int Lv, int Count, int PrizeID)[] InviterTiers = { (1, 1, 2), (2, 3, 2), (3, 5, 1) };
         private static readonly (int Lv, int Count, int PrizeID) InviteeGift = (0, 0, 1);
 
         private Account Find(string name) => name.Length == 0 ? null : _state.Accounts.FirstOrDefault(a => a.Name == name);
 
-        /// <summary>Sends a packet to another account's open socket (to this one's after the answer).</summary>
-        private void PushTo(Account to, JsonObject packet)
+        /// <summary>Sends packets, in order, to another account's open socket (to this one's after the answer).</summary>
+        private void PushTo(Account to, params JsonObject[] packets)
         {
-            if (to == _account) _pushes.Add(packet);
-            else if (Online.TryGetValue(to.ID, out GameSocket session)) _ = Task.Run(() => session.Send(packet, "push"));
+            if (to == _account) _pushes.AddRange(packets);
+            else if (Online.TryGetValue(to.ID, out GameSocket session))
+                _ = Task.Run(async () =>
+                {
+                    foreach (JsonObject packet in packets) await session.Send(packet, "push");
+                });
         }
 
         /// <summary>Tells another player that its friend lists changed; s says how ("Add:account" makes the client's tip).</summary>
@@ -378,8 +382,7 @@ namespace GameServer
                 StickerName = sticker, CreateTime = message.CreateTime,
             });
             ChatEntry(message, r);
-            PushTo(receiver, ChatEntry(message, Reply("chat", "receive", "")));
-            PushTo(receiver, ChatUnread(receiver));
+            PushTo(receiver, ChatEntry(message, Reply("chat", "receive", "")), ChatUnread(receiver));
         }
 
         /// <summary>Marks the messages from one player read; the new unread counts follow.</summary>

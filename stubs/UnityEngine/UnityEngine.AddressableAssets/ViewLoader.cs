@@ -16,6 +16,7 @@
 // Every node gets a RectTransform. "type" is a full type name, or a short one: UnityEngine's own (UnityEngine, .UI,
 // .EventSystems) first, else the only Component type of that name. A script's serialized fields left null get what a
 // prefab's data would give them (empty strings, arrays and lists, new [Serializable] objects such as UnityEvents).
+// A JSON object for a [Serializable] class (alone or in an array or list) fills its fields by name, "@path" included.
 // "fields" sets instance fields (any visibility, base classes included) or settable properties, by name:
 //   - numbers, booleans, strings, enums (by name) and JSON objects/arrays convert to the member's type (Newtonsoft.Json);
 //   - [x,y], [x,y,z], [x,y,z,w] fill Vector2/Vector3/Vector4/Quaternion, [r,g,b,a] or "#RRGGBB(AA)" a Color/Color32,
@@ -204,7 +205,8 @@ namespace UnityEngine.AddressableAssets
                 if (type == typeof(Color32)) return (Color32)new Color(F(array, 0), F(array, 1), F(array, 2), F(array, 3, 1f));
                 if (type == typeof(Rect)) return new Rect(F(array, 0), F(array, 1), F(array, 2), F(array, 3));
                 Type element = type.IsArray ? type.GetElementType() : type.IsGenericType ? type.GetGenericArguments()[0] : null;
-                if (element != null && (typeof(Object).IsAssignableFrom(element) || element.IsValueType && !element.IsPrimitive && !element.IsEnum))
+                if (element != null && (typeof(Object).IsAssignableFrom(element) || element.IsValueType && !element.IsPrimitive && !element.IsEnum
+                                        || IsSerializableClass(element)))
                 {
                     var items = array.Select(v => Convert(v, element, root, file)).ToList();
                     if (type.IsArray)
@@ -218,11 +220,26 @@ namespace UnityEngine.AddressableAssets
                     return list;
                 }
             }
+            // A [Serializable] class is filled field by field, so its fields may refer to nodes as well.
+            if (value is JObject fieldsOf && IsSerializableClass(type))
+            {
+                object instance = Activator.CreateInstance(type);
+                foreach (var field in fieldsOf.Properties())
+                {
+                    FieldInfo f = type.GetField(field.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                        ?? throw new InvalidDataException($"{file}: {type.Name} has no field {field.Name}");
+                    f.SetValue(instance, Convert(field.Value, f.FieldType, root, file));
+                }
+                return instance;
+            }
             if ((type == typeof(Color) || type == typeof(Color32)) && value.Type == JTokenType.String &&
                 ColorUtility.TryParseHtmlString((string)value, out var color))
                 return type == typeof(Color) ? color : (object)(Color32)color;
             return value.ToObject(type);
         }
+
+        private static bool IsSerializableClass(Type type) =>
+            type.IsClass && type != typeof(string) && !typeof(Object).IsAssignableFrom(type) && type.IsDefined(typeof(SerializableAttribute), false);
 
         private static object Resolve(string reference, Type type, GameObject root, string file)
         {

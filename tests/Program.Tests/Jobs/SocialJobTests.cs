@@ -37,6 +37,10 @@ namespace Program.Tests.Jobs
             ID = int.Parse(info.Groups[1].Value);
             Account = info.Groups[2].Value;
             NickName = info.Groups[3].Value;
+            // Its friend screen stays open: the jobs go on from there.
+            Game.Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]");
+            if (!Game.WaitForLine("前往位置[Friend]", 60))
+                throw new InvalidOperationException("the second player's friend screen did not open:\n" + string.Join("\n", Game.Log));
         }
 
         /// <summary>Server log lines of answers and pushes to this player after the first <paramref name="from"/>.</summary>
@@ -98,6 +102,9 @@ namespace Program.Tests.Jobs
         private static Text ShownBox() => UnityEngine.Object.FindObjectsOfType<MessageBox>()
             .Where(b => b.gameObject.activeInHierarchy).Select(b => JobTests.Node(b, "txt_Body")).FirstOrDefault();
 
+        private static string Diamonds() =>
+            new string(UnityEngine.Object.FindObjectOfType<CanvasUserWallet>().transform.Find("_diamondWalletActor/_amount").GetComponent<Text>().text.Where(char.IsDigit).ToArray());
+
         private void CloseFriends()
         {
             Input("click " + F + "btn_CloseView");
@@ -124,8 +131,7 @@ namespace Program.Tests.Jobs
             Home();
             string me = _run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.Account);
             int mark = _run.ServerLog.Length;
-            _other.Game.Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]", "click " + F + "btn_Applying",
-                "type " + F + "input_AddFriend " + me, "click " + F + "btn_AddFriend", "click " + F + "ApplyingItemPopup/btn_Apply");
+            _other.Game.Input("click " + F + "btn_Applying", "type " + F + "input_AddFriend " + me, "click " + F + "btn_AddFriend", "click " + F + "ApplyingItemPopup/btn_Apply");
             Assert.True(Wait(() => Lists(l => l.ToBeConfirmendList, _other.Account)), "the second player's request did not reach this player's list");
 
             Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]", "click " + F + "btn_Applying", "click " + Applying + "btn_Confirm");
@@ -177,6 +183,94 @@ namespace Program.Tests.Jobs
             Assert.True(Wait(() => Singleton<CacheData>.Inst.BlackList.Count == 0), "the blacklist was not lifted");
             Assert.False(_run.Game.OnMain(() => Lists(l => l.ToBeConfirmendList, _other.Account)));
             CloseFriends();
+        }
+        [Fact]
+        public void Invite_code_bound_by_the_second_player_lets_the_inviter_redeem_its_tier()
+        {
+            Home();
+            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]", "click " + F + "btn_Invite");
+            Assert.True(Wait(() => Singleton<CacheData>.Inst.InviteInfo?.MyCode?.Length == 5), "the invite view has no code");
+            string code = _run.Game.OnMain(() => Singleton<CacheData>.Inst.InviteInfo.MyCode);
+            long diamonds = long.Parse(_run.Game.OnMain(Diamonds));
+            int mark = _run.ServerLog.Length;
+
+            // A code nobody has is refused; this player's code binds.
+            string wrong = code == "99999" ? "99998" : "99999";
+            _other.Game.Input("click " + F + "btn_Invite", "type " + F + "InviteView/input_Code " + wrong, "click " + F + "InviteView/btn_Bind");
+            Assert.True(Wait(() => _other.Received(mark).Any(l => l.Contains("\"m\":\"bind\",\"e\":1105"))), "the wrong code was not refused");
+            _other.Game.Input("type " + F + "InviteView/input_Code " + code, "click " + F + "InviteView/btn_Bind");
+            Assert.True(Wait(() => Singleton<CacheData>.Inst.InviteInfo.BindCount == 1 && Singleton<CacheData>.Inst.InviteInfo.HasRedeemableTier()),
+                "the inviter was not told of the bind");
+
+            Input("click " + F + "InviteView/LadderContent/InviteTierItem(Clone)/btn_Claim");
+            Assert.True(Wait(() => Diamonds() == (diamonds + 10).ToString() && Singleton<CacheData>.Inst.InviteInfo.InviterTiers[0].State == 2),
+                "the first tier's reward (10 diamonds) was not redeemed");
+            Input("click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose");
+
+            // The invitee's code bound back by its inviter is refused.
+            string theirs = Regex.Match(_other.Received(mark).Last(l => l.Contains("\"MyCode\"")), "\"MyCode\":\"(\\d+)\"").Groups[1].Value;
+            string mutual = _run.Game.OnMain(() => LocalizationMGR.Inst.GetLocalizedString("9064"));
+            Input("type " + F + "InviteView/input_Code " + theirs, "click " + F + "InviteView/btn_Bind");
+            Assert.True(Wait(() => JobTests.Node(UnityEngine.Object.FindObjectOfType<InviteView>(), "txt_BindError").text == mutual), "binding the invitee's code was not refused");
+            CloseFriends();
+        }
+        [Fact]
+        public void Private_chat_text_and_sticker_reach_the_other_player_with_its_unread_count()
+        {
+            Home();
+            const string Chat = "LobbyMGR/actorScript/FriendLayer/cav_Chat(Clone)/";
+            string me = _run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.NickName);
+            int mark = _run.ServerLog.Length;
+            // No lobby screen offers a private chat (its callers are the QA chat list and the club members): the test
+            // opens it as those callers do, after the friend screen has made the chat window.
+            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]");
+            Assert.True(Wait(() => LobbyServiceLocator.Inst.TryGetService<CanvasChat>(out _)), "the friend screen did not make the chat window");
+            _run.Game.OnMain(() =>
+            {
+                LobbyServiceLocator.Inst.GetService<CanvasChat>().OpenChat(_other.ID, _other.NickName, 0, null, 20, _other.Account);
+                return true;
+            });
+            Assert.True(Wait(() => _run.ServerLog.Skip(mark).Any(l => l.Contains("\"m\":\"history\"")) && _run.ServerLog.Skip(mark).Any(l => l.Contains("\"m\":\"markread\""))),
+                "the chat did not load its history and mark it read");
+
+            Text shown() => JobTests.Node(LobbyServiceLocator.Inst.GetService<CanvasChat>(), "txt_Messages");
+            Input("click " + Chat + "BottomLayout/inputField", "type " + Chat + "BottomLayout/inputField/inputEditor hello there", "click " + Chat + "BottomLayout/btn_Send");
+            Assert.True(Wait(() => shown().text.Contains(me + ": hello there")), "the sent text is not in the chat");
+            float sent = _run.Game.OnMain(() => Time.unscaledTime);
+            Assert.True(Wait(() => Time.unscaledTime - sent > 0.5f), "the game clock stopped");   // the window's send cooldown
+            Input("click " + Chat + "BottomLayout/btn_Sticker", "click " + Chat + "StickerFrame/StickerScroll/Viewport/Content/StickerItem(Clone)");
+            Assert.True(Wait(() => Regex.IsMatch(shown().text, Regex.Escape(me) + ": \\[.+\\]")), "the sent sticker is not in the chat");
+
+            Assert.True(_other.Game.WaitForLine("[S2C] chat|receive") && _other.Game.WaitForLine("[S2C] chat|unread"), "the other player did not receive the messages");
+            Assert.True(Wait(() => _other.Received(mark).Any(l => l.Contains("\"m\":\"unread\"") && l.Contains("\"UnreadCount\":2"))), "the other player's unread count is not 2");
+            Input("click " + Chat + "btn_Close");
+            CloseFriends();
+        }
+        [Fact]
+        public void Ranking_lists_the_servers_accounts_overall_and_per_character_with_the_players_own_row()
+        {
+            Home();
+            const string Ranking = "LobbyMGR/actorScript/RightLayer/Cav_OverallRanking(Clone)/";
+            string me = _run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.NickName);
+            string[] shown(string view) => UnityEngine.Object.FindObjectOfType<CanvasOverallRanking>()?.transform.Find(view)
+                .GetComponentsInChildren<Text>().Where(t => t.name == "txt_NickName").Select(t => t.text).ToArray() ?? new string[0];
+            string myRank(string item) => JobTests.Node(UnityEngine.Object.FindObjectOfType<CanvasOverallRanking>().transform.Find(item), "txt_Ranking").text;
+            int mark = _run.ServerLog.Length;
+
+            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[3]");
+            Assert.True(Wait(() => shown("ScoreRankingView").Contains(me) && shown("ScoreRankingView").Contains(_other.NickName)),
+                "the overall ranking does not list both players");
+            Assert.Matches("^[1-9]", _run.Game.OnMain(() => myRank("ScoreRankingView/SelfScoreRankingItem")));
+
+            Input("click " + Ranking + "btn_CharacterTab");
+            Assert.True(Wait(() => shown("CharacterRankingView").Contains(me) && shown("CharacterRankingView").Contains(_other.NickName)),
+                "the character ranking does not list both players");
+            Assert.Contains(_run.ServerLog.Skip(mark), l => l.Contains("\"m\":\"sortList\",\"CharacterID\":100001"));
+            Assert.Matches("^[1-9]", _run.Game.OnMain(() => myRank("CharacterRankingView/SelfCharacterRankingItem")));
+
+            Input("click " + Ranking + "btn_CloseView");
+            Assert.True(Wait(() => UnityEngine.Object.FindObjectOfType<CanvasOverallRanking>().GetComponent<CanvasGroup>().alpha == 0 && JobTests.HomeShown()),
+                "the ranking did not close");
         }
     }
 }
