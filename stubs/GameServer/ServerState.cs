@@ -91,7 +91,7 @@ namespace GameServer
             var account = new Account
             {
                 ID = id,
-                Name = "guest" + id,
+                Name = AccountName(id),
                 NickName = "Guest" + id,
                 QuicklyToken = NewToken(),
             };
@@ -178,6 +178,8 @@ namespace GameServer
 
         /// <summary>The client's key of a finished lobby guide (CanvasGuide.GuideDoneKey).</summary>
         private const int GuideDoneKey = 8399;
+        /// <summary>The account id players see and search by: the number in four groups of four digits.</summary>
+        private static string AccountName(int id) => System.Text.RegularExpressions.Regex.Replace(id.ToString("D16"), "(\\d{4})(?!$)", "$1-");
 
         /// <summary>Item name, prize type and target id of an emoji item, from the Items table.</summary>
         private string[] EmojiItem(string itemName)

@@ -16,9 +16,9 @@
 // Every node gets a RectTransform. "type" is a full type name, or a short one: UnityEngine's own (UnityEngine, .UI,
 // .EventSystems) first, else the only Component type of that name. A script's serialized fields left null get what a
 // prefab's data would give them (empty strings, arrays and lists, new [Serializable] objects such as UnityEvents).
+// A JSON object for a [Serializable] class (alone or in an array or list) fills its fields by name, "@path" included.
 // "fields" sets instance fields (any visibility, base classes included) or settable properties, by name:
 //   - numbers, booleans, strings, enums (by name) and JSON objects/arrays convert to the member's type (Newtonsoft.Json);
-//     a JSON object for a [Serializable] class sets its fields by these same rules;
 //   - [x,y], [x,y,z], [x,y,z,w] fill Vector2/Vector3/Vector4/Quaternion, [r,g,b,a] or "#RRGGBB(AA)" a Color/Color32,
 //     [x,y,w,h] a Rect;
 //   - "@path" refers to a node of this view: path is names from the view's root node, '/'-separated, the root's own
@@ -205,7 +205,8 @@ namespace UnityEngine.AddressableAssets
                 if (type == typeof(Color32)) return (Color32)new Color(F(array, 0), F(array, 1), F(array, 2), F(array, 3, 1f));
                 if (type == typeof(Rect)) return new Rect(F(array, 0), F(array, 1), F(array, 2), F(array, 3));
                 Type element = type.IsArray ? type.GetElementType() : type.IsGenericType ? type.GetGenericArguments()[0] : null;
-                if (element != null && (typeof(Object).IsAssignableFrom(element) || element.IsValueType && !element.IsPrimitive && !element.IsEnum))
+                if (element != null && (typeof(Object).IsAssignableFrom(element) || element.IsValueType && !element.IsPrimitive && !element.IsEnum
+                                        || IsSerializableClass(element)))
                 {
                     var items = array.Select(v => Convert(v, element, root, file)).ToList();
                     if (type.IsArray)
@@ -219,15 +220,15 @@ namespace UnityEngine.AddressableAssets
                     return list;
                 }
             }
-            if (value is JObject members && type.IsClass && !typeof(Object).IsAssignableFrom(type) && type.IsSerializable)
+            // A [Serializable] class is filled field by field, so its fields may refer to nodes as well.
+            if (value is JObject fieldsOf && IsSerializableClass(type))
             {
-                // A [Serializable] class's fields, each converted as a member is (so they may refer to nodes).
-                var instance = Activator.CreateInstance(type);
-                foreach (var member in members.Properties())
+                object instance = Activator.CreateInstance(type);
+                foreach (var field in fieldsOf.Properties())
                 {
-                    var field = type.GetField(member.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    if (field == null) Debug.LogWarning($"View {file}: {type.Name} has no field '{member.Name}'");
-                    else field.SetValue(instance, Convert(member.Value, field.FieldType, root, file));
+                    FieldInfo f = type.GetField(field.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                        ?? throw new InvalidDataException($"{file}: {type.Name} has no field {field.Name}");
+                    f.SetValue(instance, Convert(field.Value, f.FieldType, root, file));
                 }
                 return instance;
             }
@@ -236,6 +237,9 @@ namespace UnityEngine.AddressableAssets
                 return type == typeof(Color) ? color : (object)(Color32)color;
             return value.ToObject(type);
         }
+
+        private static bool IsSerializableClass(Type type) =>
+            type.IsClass && type != typeof(string) && !typeof(Object).IsAssignableFrom(type) && type.IsDefined(typeof(SerializableAttribute), false);
 
         private static object Resolve(string reference, Type type, GameObject root, string file)
         {
