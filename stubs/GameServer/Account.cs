@@ -54,7 +54,7 @@ namespace GameServer
         public List<string> Blacklist = new List<string>();
         /// <summary>Accounts that asked this one to be friends and wait for its answer.</summary>
         public List<string> FriendRequests = new List<string>();
-        /// <summary>When the account was made (ms); the invite bind window counts from it.</summary>
+        /// <summary>When the account was made (ms); the invite bind window and the monthly sign-in's days count from it.</summary>
         public long CreatedAt = Program.NowMs();
         /// <summary>The account whose invite code this one bound ("" while unbound), and when.</summary>
         public string InvitedBy = "";
@@ -68,8 +68,6 @@ namespace GameServer
         /// <summary>Account levels (AccountUpLvs SCORE_LV) whose prize was redeemed.</summary>
         public List<int> RedeemedLvs = new List<int>();
 
-        /// <summary>When the account was made (ms); the monthly sign-in counts its days from it.</summary>
-        public long CreatedAt = Program.NowMs();
         /// <summary>Days signed in (monthly sign-in), of every month.</summary>
         public List<SignedDay> SignedDays = new List<SignedDay>();
         /// <summary>Serial codes this account has redeemed.</summary>
@@ -134,6 +132,8 @@ namespace GameServer
             public string Rank = "PassTicketRankFree";
             public List<int> Free = new List<int>();
             public List<int> Buy = new List<int>();
+        }
+
         public class ChatMessage
         {
             public int MsgID;

@@ -170,7 +170,7 @@ namespace Program.Tests.Jobs
         public void A_login_of_the_same_account_elsewhere_kicks_this_game_which_logs_in_again()
         {
             Home();
-            string log = _run.SecondStart(new[] { "click CanvasTouchToStart/btn_TouchToStart" }, "[BigFSM] LobbyState [onEnter]");
+            string log = _run.SecondStart(new[] { "click CanvasTouchToStart/btn_TouchToStart" }, "[BigFSM] LoginState [onEnter]", "[BigFSM] LobbyState [onEnter]");
             Assert.Contains("[BigFSM] LobbyState [onEnter]", log);
 
             Assert.True(_run.Game.WaitFor(() => JobTests.LoginScreenShown() && ConfirmOpenBox() != null, 60), "the kick did not show its message at the login screen");
