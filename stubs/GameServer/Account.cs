@@ -51,6 +51,18 @@ namespace GameServer
         public List<Mail> Mails = new List<Mail>();
         /// <summary>Account levels (AccountUpLvs SCORE_LV) whose prize was redeemed.</summary>
         public List<int> RedeemedLvs = new List<int>();
+        /// <summary>Days (yyyyMMdd at UTC+8) the account entered the lobby, for the season's login missions.</summary>
+        public List<string> SeasonLoginDays = new List<string>();
+        /// <summary>Season mission id → the day it was claimed.</summary>
+        public Dictionary<int, string> SeasonMissionClaims = new Dictionary<int, string>();
+        /// <summary>Season story key → when it was read (ms).</summary>
+        public Dictionary<string, long> StoriesRead = new Dictionary<string, long>();
+        public List<MiniGamePlay> MiniGamePlays = new List<MiniGamePlay>();
+        /// <summary>Store id → how many were bought (the season shop).</summary>
+        public Dictionary<int, int> StoreBought = new Dictionary<int, int>();
+        /// <summary>Team-vs event id → "RED" or "WHITE".</summary>
+        public Dictionary<int, string> TeamVsTeams = new Dictionary<int, string>();
+        public List<RelayBaton> RelayBatons = new List<RelayBaton>();
 
         /// <summary>The open WebSocket of this account, if any.</summary>
         [JsonIgnore]
@@ -73,6 +85,26 @@ namespace GameServer
             public int Amount;
             public bool Geted;
             public bool IsLock;
+        }
+
+        public class MiniGamePlay
+        {
+            public string StartID = "";
+            public int EventID;
+            public int LevelID;
+            public long StartedAt;
+            public long FinishedAt;
+            public int Star;
+            public int RewardCoin;
+            public bool RewardClaimed;
+        }
+
+        /// <summary>A relay baton a counted battle passed with a character.</summary>
+        public class RelayBaton
+        {
+            public int EventID;
+            public int CharacterID;
+            public long At;
         }
 
         public class Mail

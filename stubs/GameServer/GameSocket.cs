@@ -67,6 +67,22 @@ namespace GameServer
             ["gachapooluser|spin"] = (g, q, r) => g.GachaSpin(q, r),
             ["academy|info"] = (g, q, r) => g.AcademyInfo(q, r),
             ["self|nickname"] = (g, q, r) => g.SelfNickname(q, r),
+            // The theme season (Season.cs).
+            ["seasonactivity|info"] = (g, q, r) => g.SeasonActivityInfo(r),
+            ["seasonactivity|storylist"] = (g, q, r) => g.SeasonStoryList(r),
+            ["seasonactivity|storyread"] = (g, q, r) => g.SeasonStoryRead(q, r),
+            ["seasonactivity|missionlist"] = (g, q, r) => g.SeasonMissionList(q, r),
+            ["seasonactivity|milestoneinfo"] = (g, q, r) => g.SeasonMilestoneInfo(q, r),
+            ["seasonactivity|missionrewardget"] = (g, q, r) => g.SeasonMissionRewardGet(q, r),
+            ["seasonactivity|minigamelist"] = (g, q, r) => g.SeasonMiniGameList(r),
+            ["seasonactivity|minigamestart"] = (g, q, r) => g.SeasonMiniGameStart(q, r),
+            ["seasonactivity|minigamefinish"] = (g, q, r) => g.SeasonMiniGameFinish(q, r),
+            ["seasonactivity|minigamerewardget"] = (g, q, r) => g.SeasonMiniGameRewardGet(q, r),
+            ["seasonactivity|relayinfo"] = (g, q, r) => g.SeasonRelayInfo(q, r),
+            ["seasonactivity|teamvsinfo"] = (g, q, r) => g.SeasonTeamVsInfo(q, r, false),
+            ["seasonactivity|teamvsjoin"] = (g, q, r) => g.SeasonTeamVsInfo(q, r, true),
+            ["store|purchaselist"] = (g, q, r) => g.StorePurchaseList(q, r),
+            ["store|purchase"] = (g, q, r) => g.StorePurchase(q, r),
         };
 
         private readonly ServerState _state;
