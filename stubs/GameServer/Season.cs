@@ -239,7 +239,7 @@ namespace GameServer
             }).ToArray());
         }
 
-        /// <summary>A play of a level of an open event; an unfinished play of the same level named in ReuseStartID goes on.</summary>
+        /// <summary>A play of a level of an open event; the account's unfinished play named in ReuseStartID is taken for it.</summary>
         private void SeasonMiniGameStart(JsonObject q, JsonObject r)
         {
             long now = Program.NowMs();
@@ -253,16 +253,18 @@ namespace GameServer
             }
             string reuse = Str(q, "ReuseStartID");
             Account.MiniGamePlay play = _account.MiniGamePlays.FirstOrDefault(p => reuse.Length > 0 && p.StartID == reuse);
-            if (reuse.Length > 0 && (play == null || play.FinishedAt > 0 || play.LevelID != levelId))
+            if (reuse.Length > 0 && (play == null || play.FinishedAt > 0))
             {
                 Fail(r, "start not reusable");
                 return;
             }
             if (play == null)
             {
-                play = new Account.MiniGamePlay { StartID = $"{_account.ID}-{_account.MiniGamePlays.Count + 1}", EventID = eventId, LevelID = levelId };
+                play = new Account.MiniGamePlay { StartID = $"{_account.ID}-{_account.MiniGamePlays.Count + 1}" };
                 _account.MiniGamePlays.Add(play);
             }
+            play.EventID = eventId;
+            play.LevelID = levelId;
             play.StartedAt = now;
             r["StartID"] = play.StartID;
         }
