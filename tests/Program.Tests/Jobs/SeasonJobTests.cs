@@ -55,6 +55,14 @@ namespace Program.Tests.Jobs
 
         private static long SeasonCoin() => Singleton<ItemTool>.Inst.GetItem("ActivityCoin", "1");
 
+        /// <summary>At the lobby home with the season services swapped in; the season coin held.</summary>
+        private long SeasonStarted()
+        {
+            Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
+            Assert.True(_run.Game.WaitFor(() => ThemeSeasonNet.IsActive, 60), "the season services were not swapped in");
+            return _run.Game.OnMain(SeasonCoin);
+        }
+
         private void Play(params string[] lines)
         {
             foreach (string line in lines)
@@ -72,9 +80,7 @@ namespace Program.Tests.Jobs
         [Fact]
         public void Season_hub_task_list_claims_a_login_mission_in_season_coin()
         {
-            Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
-            Assert.True(_run.Game.WaitFor(() => ThemeSeasonNet.IsActive, 60), "the season services were not swapped in");
-            long before = _run.Game.OnMain(SeasonCoin);
+            long before = SeasonStarted();
 
             // Schedule, the task list (the eighth event), its login mission's claim, the award popup.
             OpenSchedule();
@@ -92,9 +98,7 @@ namespace Program.Tests.Jobs
         [Fact]
         public void Pull_pin_level_cleared_keeps_its_best_star_and_pays_its_coin()
         {
-            Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
-            Assert.True(_run.Game.WaitFor(() => ThemeSeasonNet.IsActive, 60), "the season services were not swapped in");
-            long before = _run.Game.OnMain(SeasonCoin);
+            long before = SeasonStarted();
 
             // Schedule, the pull-pin event (the fifth), its first level, the one pin that drops the box on the hero.
             OpenSchedule();
