@@ -114,6 +114,21 @@ namespace GameServer
             ["chat|markread"] = (g, q, r) => g.ChatMarkRead(q, r),
             ["characterRank|sortList"] = (g, q, r) => g.CharacterRankSortList(q, r),
             ["groupRank|sortList"] = (g, q, r) => g.GroupRankSortList(q, r),
+            // The theme season (Season.cs).
+            ["seasonactivity|info"] = (g, q, r) => g.SeasonActivityInfo(r),
+            ["seasonactivity|storylist"] = (g, q, r) => g.SeasonStoryList(r),
+            ["seasonactivity|storyread"] = (g, q, r) => g.SeasonStoryRead(q, r),
+            ["seasonactivity|missionlist"] = (g, q, r) => g.SeasonMissionList(q, r),
+            ["seasonactivity|milestoneinfo"] = (g, q, r) => g.SeasonMilestoneInfo(q, r),
+            ["seasonactivity|missionrewardget"] = (g, q, r) => g.SeasonMissionRewardGet(q, r),
+            ["seasonactivity|minigamelist"] = (g, q, r) => g.SeasonMiniGameList(r),
+            ["seasonactivity|minigamestart"] = (g, q, r) => g.SeasonMiniGameStart(q, r),
+            ["seasonactivity|minigamefinish"] = (g, q, r) => g.SeasonMiniGameFinish(q, r),
+            ["seasonactivity|minigamerewardget"] = (g, q, r) => g.SeasonMiniGameRewardGet(q, r),
+            ["seasonactivity|relayinfo"] = (g, q, r) => g.SeasonRelayInfo(q, r),
+            ["seasonactivity|teamvsinfo"] = (g, q, r) => g.SeasonTeamVsInfo(q, r, false),
+            ["seasonactivity|teamvsjoin"] = (g, q, r) => g.SeasonTeamVsInfo(q, r, true),
+            ["store|purchase"] = (g, q, r) => g.StorePurchase(q, r),
         };
 
         private readonly ServerState _state;

@@ -313,7 +313,13 @@ namespace GameServer
             string place = Str(q, "PurchaseLocation");
             r["PurchaseLocation"] = place;
             r["IsOk"] = true;
-            r["Products"] = new JsonArray(_state.Spec.Settings("Stores").Where(s => (string)s["PURCHASE_LOCATION"] == place).Select(s => (JsonNode)Product(s)).ToArray());
+            r["Products"] = new JsonArray(_state.Spec.Settings("Stores").Where(s => (string)s["PURCHASE_LOCATION"] == place).Select(s =>
+            {
+                JsonObject product = Product(s);
+                product["PurchaseCount"] = (int?)s["PURCHASE_COUNT"] ?? 0;
+                product["PurchaseMadeCount"] = _account.StoreBought.TryGetValue((int?)s["STORE_ID"] ?? 0, out int n) ? n : 0;
+                return (JsonNode)product;
+            }).ToArray());
         }
 
         /// <summary>A real-money product gets an order id for the platform's purchase; a product already bought once

@@ -153,7 +153,7 @@ namespace GameServer
             ["ItemPriceShow"] = (int?)s["ITEM_PRICE_SHOW"] ?? 0,
             ["PrizeID"] = (int?)s["PRIZE_ID"] ?? 0,
             ["ItemName"] = (string)s["ITEM_NAME"] ?? "",
-            ["ItemAmount"] = 1,
+            ["ItemAmount"] = (int?)s["ITEM_AMOUNT"] ?? 1,
             ["AndroidProductCode"] = (string)s["ANDROID_PRODUCT_CODE"] ?? "",
             ["IosProductDev"] = (string)s["IOS_PRODUCT_DEV"] ?? "",
             ["IosProductQa"] = (string)s["IOS_PRODUCT_QA"] ?? "",
