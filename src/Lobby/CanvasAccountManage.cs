@@ -127,11 +127,11 @@ namespace Lobby
                     break;
 
                 // Any successful link redraws every row from CacheData.
-                case SettingEventType.BindFacebookSuccess:
-                case SettingEventType.BindGoogleSuccess:
-                case SettingEventType.BindAppleSuccess:
-                case SettingEventType.BindAccountSuccess:
-                case SettingEventType.BindDiscordSuccess:
+                case SettingEventType.BindFacebookFinish:
+                case SettingEventType.BindGoogleFinish:
+                case SettingEventType.BindAppleFinish:
+                case SettingEventType.BindEmailFinish:
+                case SettingEventType.BindDiscordFinish:
                     RefreshData();
                     break;
             }

@@ -31,10 +31,10 @@ namespace Login
             MonoSingleton<LoginServiceLocator>.Inst.RegisterMono<CanvasPrivacyPolicy>();
             MonoSingleton<LoginServiceLocator>.Inst.RegisterMono<CanvasLoginTermsOfService>();
             
-            // These canvases are registered only in Test and Development; other environments never
-            // register them.
-            if (StaticData.Inst.Environment == Environment.Test ||
-                StaticData.Inst.Environment == Environment.Development)
+            // These canvases are registered only in the environments whose login screen wires the
+            // account login button (CanvasLogin): Master01 and Save01.
+            if (StaticData.Inst.Environment == Environment.Master01 ||
+                StaticData.Inst.Environment == Environment.Save01)
             {
                 MonoSingleton<LoginServiceLocator>.Inst.RegisterMono<CanvasLoginSelect>();
                 MonoSingleton<LoginServiceLocator>.Inst.RegisterMono<CanvasAccountLogin>();

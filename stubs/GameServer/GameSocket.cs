@@ -67,6 +67,13 @@ namespace GameServer
             ["gachapooluser|spin"] = (g, q, r) => g.GachaSpin(q, r),
             ["academy|info"] = (g, q, r) => g.AcademyInfo(q, r),
             ["self|nickname"] = (g, q, r) => g.SelfNickname(q, r),
+            // Account binding (Binding.cs)
+            ["binding|gmail"] = (g, q, r) => g.Bind(r, "Gmail", "gmail", Str(q, "UserId")),
+            ["binding|fb"] = (g, q, r) => g.Bind(r, "Fb", "fb", Str(q, "UserId")),
+            ["binding|apple"] = (g, q, r) => g.Bind(r, "Apple", "apple", Str(q, "User")),
+            ["binding|discord"] = (g, q, r) => g.BindDiscord(q, r),
+            ["binding|email"] = (g, q, r) => g.BindEmail(q, r),
+            ["binding|emailverify"] = (g, q, r) => g.BindEmailVerify(q, r),
         };
 
         private readonly ServerState _state;

@@ -40,7 +40,7 @@ namespace GameServer
             app.MapGet("/api/system/info", ctx => Get(ctx, () => new JsonObject
             {
                 ["e"] = 0,
-                ["c"] = new JsonObject { ["System"] = 1, ["MaintenanceTimeup"] = 0, ["CbtStart"] = 0, ["CbtEnd"] = 0, ["ServerTime"] = Program.NowMs() },
+                ["c"] = new JsonObject { ["System"] = 1, ["MaintenanceTimeup"] = 0, ["CbtStart"] = state.CbtStart, ["CbtEnd"] = state.CbtEnd, ["ServerTime"] = Program.NowMs() },
             }));
             app.MapGet("/api/app/version", ctx => Get(ctx, () => AppVersion(ctx)));
 
@@ -146,13 +146,15 @@ namespace GameServer
             return LoggedIn(s, account);
         }
 
-        /// <summary>The activation code comes as DeviceID; any non-empty code opens its own account.</summary>
+        /// <summary>The activation code comes as DeviceID; a code this server holds (in any grouping) opens its own account.</summary>
         private static JsonObject CbtLogin(ServerState s, JsonObject req)
         {
-            string code = string.Concat(Str(req, "DeviceID").Where(c => !char.IsWhiteSpace(c))).ToUpperInvariant();
-            if (code.Length == 0) return Error(ErrInvalidCode);
+            string code = CbtKey(Str(req, "DeviceID"));
+            if (code.Length == 0 || !s.CbtCodes.Any(held => CbtKey(held) == code)) return Error(ErrInvalidCode);
             return LoggedIn(s, s.AccountFor("cbt:" + code));
         }
+
+        private static string CbtKey(string code) => string.Concat(code.Where(char.IsLetterOrDigit)).ToUpperInvariant();
 
         private static JsonObject QuicklyLogin(ServerState s, JsonObject req)
         {
@@ -174,14 +176,14 @@ namespace GameServer
             };
         }
 
-        /// <summary>A state issued here logs in once; the account is the state's, bound to Discord.</summary>
+        /// <summary>A state issued here logs in once, as the Discord user who authorized it (the stand-in's one user).</summary>
         private static JsonObject DiscordLogin(ServerState s, JsonObject req)
         {
             string state = Str(req, "State");
             if (state.Length == 0) return Error(ErrEmptyField);
             if (!s.DiscordStates.Remove(state)) return Error(ErrStateInvalid);
-            Account account = s.AccountFor("discord:" + state);
-            account.Bindings["Discord"] = state;
+            Account account = s.AccountFor("discord:" + s.DiscordUser);
+            account.Bindings["Discord"] = s.DiscordUser;
             JsonObject answer = LoggedIn(s, account);
             answer["LoginToken"] = state;
             return answer;
@@ -245,7 +247,7 @@ namespace GameServer
         }
 
         /// <summary>No mail leaves this server: the code is written to the log for whoever plays.</summary>
-        private static void SendCode(ServerState s, string email)
+        internal static void SendCode(ServerState s, string email)
         {
             string code = RandomNumberGenerator.GetInt32(0, 1000000).ToString("D6");
             s.EmailCodes[email] = code;

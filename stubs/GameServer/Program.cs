@@ -39,6 +39,9 @@ namespace GameServer
                 state.StatePath = Path.GetFullPath(statePath);
                 state.Load();
             }
+            state.DiscordUser = Option(args, "--discord-user", "GAMESERVER_DISCORD_USER", state.DiscordUser);
+            string cbtDays = Option(args, "--cbt", "GAMESERVER_CBT", "");
+            if (cbtDays.Length > 0) state.OpenCbt(double.Parse(cbtDays, System.Globalization.CultureInfo.InvariantCulture));
             X509Certificate2 cert = MakeCertificate(certPath);
 
             var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { Args = Array.Empty<string>() });

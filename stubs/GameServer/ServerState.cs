@@ -21,6 +21,11 @@ namespace GameServer
         public readonly Dictionary<string, string> EmailCodes = new Dictionary<string, string>();
         /// <summary>Discord OAuth states issued by /api/discord/state.</summary>
         public readonly HashSet<string> DiscordStates = new HashSet<string>();
+        /// <summary>The one Discord user of this stand-in: the one signed in to Discord in the player's browser (--discord-user).</summary>
+        public string DiscordUser = "player";
+        /// <summary>The CBT window (ms; 0 = none, --cbt) and the activation codes held for it (kept in the state file).</summary>
+        public long CbtStart, CbtEnd;
+        public HashSet<string> CbtCodes = new HashSet<string>();
         /// <summary>Support-centre session tokens issued.</summary>
         public readonly HashSet<string> SupportSessions = new HashSet<string>();
         public int TicketSerial;
@@ -44,6 +49,7 @@ namespace GameServer
             foreach (var pair in root["ByLogin"].Deserialize<Dictionary<string, int>>(StateJson))
                 ByLogin[pair.Key] = Accounts.First(a => a.ID == pair.Value);
             TicketSerial = (int)root["TicketSerial"];
+            if (root["CbtCodes"] != null) CbtCodes = root["CbtCodes"].Deserialize<HashSet<string>>(StateJson);
         }
 
         /// <summary>Writes what Load reads to StatePath, if it is set.</summary>
@@ -55,6 +61,7 @@ namespace GameServer
                 ["Accounts"] = JsonSerializer.SerializeToNode(Accounts, StateJson),
                 ["ByLogin"] = JsonSerializer.SerializeToNode(ByLogin.ToDictionary(p => p.Key, p => p.Value.ID), StateJson),
                 ["TicketSerial"] = TicketSerial,
+                ["CbtCodes"] = JsonSerializer.SerializeToNode(CbtCodes, StateJson),
             };
             File.WriteAllText(StatePath, root.ToJsonString(Program.Json));
         }
@@ -74,6 +81,32 @@ namespace GameServer
             Account account = NewAccount();
             ByLogin[login] = account;
             return account;
+        }
+
+        /// <summary>Opens a CBT window from now for that many days, with three activation codes when none is held yet;
+        /// the codes go to the log for whoever runs the test.</summary>
+        public void OpenCbt(double days)
+        {
+            CbtStart = Program.NowMs();
+            CbtEnd = CbtStart + (long)(days * 86400000);
+            const string letters = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
+            while (CbtCodes.Count < 3)
+            {
+                string code = RandomNumberGenerator.GetString(letters, 13);
+                CbtCodes.Add($"{code[..5]}-{code[5..9]}-{code[9..]}");
+            }
+            Program.Log($"CBT until {System.DateTimeOffset.FromUnixTimeMilliseconds(CbtEnd):u}, codes {string.Join(" ", CbtCodes)}");
+        }
+
+        /// <summary>Binds a login identity to an account: refused (false) when another account holds that identity or
+        /// the account is bound to another id of that kind ("Gmail", "Fb", "Apple", "Email", "Discord").</summary>
+        public bool Bind(Account account, string kind, string login, string id)
+        {
+            if (ByLogin.TryGetValue(login, out Account holder) && holder != account) return false;
+            if (account.Bindings.TryGetValue(kind, out string bound) && bound != id) return false;
+            ByLogin[login] = account;
+            account.Bindings[kind] = id;
+            return true;
         }
 
         /// <summary>Issues a fresh WebSocket token for a login; the earlier one stops working.</summary>

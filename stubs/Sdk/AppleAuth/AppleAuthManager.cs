@@ -1,5 +1,5 @@
 // Stand-in of Sign in with Apple's AppleAuthManager: no Apple service here, so a login completes
-// with a local identity made from the device id, delivered on the next Update as the native
+// with a local identity made from the device id (unless the player dismissed it: Engine.TakeSignInCancel), delivered on the next Update as the native
 // callbacks are.
 using System;
 using System.Collections.Generic;
@@ -25,6 +25,13 @@ namespace AppleAuth
         public void LoginWithAppleId(AppleAuthLoginArgs loginArgs, Action<ICredential> successCallback,
             Action<IAppleError> errorCallback)
         {
+            if (Engine.TakeSignInCancel())
+            {
+                Debug.Log("[AppleAuth] cancelled by the player");
+                _pending.Enqueue(() => errorCallback?.Invoke(new AppleError
+                    { Code = (int)AuthorizationErrorCode.Canceled, LocalizedDescription = "The user canceled the authorization attempt." }));
+                return;
+            }
             string id = SystemInfo.deviceUniqueIdentifier;
             var scopes = new List<string>();
             if ((loginArgs.Options & LoginOptions.IncludeFullName) != 0) scopes.Add("name");

@@ -1,5 +1,5 @@
 // Stand-in of the Facebook SDK's FB: no Facebook service here, so a login completes with a local
-// identity made from the device id, and app events go to the log.
+// identity made from the device id (unless the player dismissed it: Engine.TakeSignInCancel), and app events go to the log.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -29,6 +29,12 @@ namespace Facebook.Unity
         public static void LogInWithReadPermissions(IEnumerable<string> permissions = null,
             FacebookDelegate<ILoginResult> callback = null)
         {
+            if (Engine.TakeSignInCancel())
+            {
+                Debug.Log("[FB] login cancelled by the player");
+                callback?.Invoke(new LoginResult { Cancelled = true });
+                return;
+            }
             string id = SystemInfo.deviceUniqueIdentifier;
             DateTime now = DateTime.UtcNow;
             _accessToken = new AccessToken(id, id, now.AddDays(60), permissions?.ToList() ?? new List<string>(),

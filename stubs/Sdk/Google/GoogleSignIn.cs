@@ -1,5 +1,5 @@
 // Stand-in of Google Sign-In: no Google service here, so a sign-in completes with a local identity
-// made from the device id.
+// made from the device id (unless the player dismissed it: Engine.TakeSignInCancel).
 using System;
 using System.Threading.Tasks;
 using UnityEngine;
@@ -33,6 +33,11 @@ namespace Google
                     new SignInException(GoogleSignInStatusCode.Error, "GoogleSignIn.Configuration is not set"));
             }
 
+            if (Engine.TakeSignInCancel())
+            {
+                Debug.Log("[GoogleSignIn] cancelled by the player");
+                return Task.FromException<GoogleSignInUser>(new SignInException(GoogleSignInStatusCode.Canceled, "Sign-in cancelled"));
+            }
             string id = SystemInfo.deviceUniqueIdentifier;
             _user = new GoogleSignInUser
             {

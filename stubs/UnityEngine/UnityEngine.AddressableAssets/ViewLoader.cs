@@ -18,6 +18,7 @@
 // prefab's data would give them (empty strings, arrays and lists, new [Serializable] objects such as UnityEvents).
 // "fields" sets instance fields (any visibility, base classes included) or settable properties, by name:
 //   - numbers, booleans, strings, enums (by name) and JSON objects/arrays convert to the member's type (Newtonsoft.Json);
+//     a JSON object for a [Serializable] class (not a collection) sets its fields by name, as here;
 //   - [x,y], [x,y,z], [x,y,z,w] fill Vector2/Vector3/Vector4/Quaternion, [r,g,b,a] or "#RRGGBB(AA)" a Color/Color32,
 //     [x,y,w,h] a Rect;
 //   - "@path" refers to a node of this view: path is names from the view's root node, '/'-separated, the root's own
@@ -217,6 +218,18 @@ namespace UnityEngine.AddressableAssets
                     foreach (var item in items) list.Add(item);
                     return list;
                 }
+            }
+            // A [Serializable] class written as an object: its fields set one by one, so "@path" references work inside.
+            if (value is JObject members && type.IsClass && type.IsSerializable && !typeof(IEnumerable).IsAssignableFrom(type))
+            {
+                var instance = Activator.CreateInstance(type);
+                foreach (var member in members.Properties())
+                {
+                    var field = type.GetField(member.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    if (field == null) Debug.LogWarning($"View {file}: {type.Name} has no field '{member.Name}'");
+                    else field.SetValue(instance, Convert(member.Value, field.FieldType, root, file));
+                }
+                return instance;
             }
             if ((type == typeof(Color) || type == typeof(Color32)) && value.Type == JTokenType.String &&
                 ColorUtility.TryParseHtmlString((string)value, out var color))

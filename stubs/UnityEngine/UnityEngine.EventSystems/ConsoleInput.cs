@@ -9,6 +9,10 @@
 //                         then press Enter: onSubmit (single line) and onEndEdit.
 //   key <KeyCode>         press a key for one frame (Input.GetKeyDown), e.g. "key Escape" for the back button.
 //   wait <seconds>        deliver the next lines only after that much real time.
+//   focus <true|false>    the app loses or regains the focus (OnApplicationFocus, Application.focusChanged), as when
+//                         the player switches to the browser and back.
+//   deeplink <url>        the OS opens the app by that link (Application.deepLinkActivated).
+//   cancel                the player dismisses the next sign-in sheet of Google, Apple or Facebook.
 // <path> is the names from the scene root down, '/'-separated (e.g. Canvas/Login/BtnStart); write it in double
 // quotes when a name holds a space; "Name[n]" picks the n-th (from 0) of same-named children. Lines are read on a
 // background thread and delivered on the main thread by Pump(), which the frame loop calls once a frame. A click or
@@ -117,8 +121,18 @@ namespace UnityEngine.EventSystems
                     if (!Enum.TryParse(path, true, out KeyCode key)) return Fail($"input: no key '{path}'");
                     Input.PressKey(key);
                     return Outcome.Done;
+                case "focus":
+                    if (!bool.TryParse(path, out bool focus)) return Fail($"input: focus needs true or false, not '{path}'");
+                    Engine.SetFocus(focus);
+                    return Outcome.Done;
+                case "deeplink":
+                    Engine.OpenDeepLink(path);
+                    return Outcome.Done;
+                case "cancel":
+                    Engine.CancelNextSignIn();
+                    return Outcome.Done;
                 default:
-                    return Fail($"input: unknown command '{verb}' (use: click <path> | type <path> <text> | key <KeyCode> | wait <seconds>)");
+                    return Fail($"input: unknown command '{verb}' (use: click <path> | type <path> <text> | key <KeyCode> | wait <seconds> | focus <true|false> | deeplink <url> | cancel)");
             }
         }
 

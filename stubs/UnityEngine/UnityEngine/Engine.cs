@@ -220,5 +220,13 @@ namespace UnityEngine
 
         /// <summary>Delivers a deep link as the OS would (Application.deepLinkActivated).</summary>
         public static void OpenDeepLink(string url) => Application.RaiseDeepLink(url);
+
+        static int s_CancelSignIn;
+
+        /// <summary>The player will dismiss the next sign-in sheet of a platform SDK (Google, Apple, Facebook).</summary>
+        public static void CancelNextSignIn() => Interlocked.Exchange(ref s_CancelSignIn, 1);
+
+        /// <summary>For the SDK stand-ins: whether this sign-in is the one the player dismisses (once).</summary>
+        public static bool TakeSignInCancel() => Interlocked.Exchange(ref s_CancelSignIn, 0) == 1;
     }
 }
