@@ -30,6 +30,9 @@ namespace Start
                 View("Login", "CanvasGuestLogin");
                 View("Login", "CanvasPrivacyPolicy");
                 View("Login", "CanvasLoginTermsOfService");
+                // The email login canvases, registered in the environments that offer that login (LoginInitializer).
+                foreach (string name in new[] { "CanvasLoginSelect", "CanvasAccountLogin", "CanvasRegister", "CanvasForgotPassword" })
+                    View("Login", name);
             });
             Addressables.RegisterScene("Lobby", () => Make<Lobby.LobbyInitializer>("LobbyInitializer"));
             Addressables.RegisterScene("GameNormal", () => Make<GameNormal.GameNormalIntializer>("GameNormalIntializer"));
