@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -69,10 +70,13 @@ namespace Program.Tests.Jobs
         }
 
         /// <summary>
-        /// Starts the program a second time, as its own process on the same saved data, and returns
-        /// its log once it has logged in and entered the lobby (or after the time-out).
+        /// Starts the program a second time, as its own process on the same saved data (or with
+        /// the environment given, such as its own UNITY_PERSISTENT_DATA_PATH), and returns its log
+        /// once it has logged in and entered the lobby (or after the time-out). Each input line is
+        /// taken from inputs when it is sent, so a line may wait for what the server logs.
         /// </summary>
-        public string SecondStart(string[] inputs, string untilLine, int timeoutSeconds = 120)
+        public string SecondStart(IEnumerable<string> inputs, string untilLine, int timeoutSeconds = 120,
+            IDictionary<string, string> environment = null)
         {
             var start = new ProcessStartInfo("dotnet")
             {
@@ -82,6 +86,8 @@ namespace Program.Tests.Jobs
                 WorkingDirectory = GameServerFixture.RepoRoot(),
             };
             start.ArgumentList.Add(typeof(Start.Program).Assembly.Location);
+            foreach (var pair in environment ?? new Dictionary<string, string>())
+                start.Environment[pair.Key] = pair.Value;
             var log = new System.Text.StringBuilder();
             using var program = Process.Start(start);
             var seen = new ManualResetEventSlim();
@@ -93,8 +99,10 @@ namespace Program.Tests.Jobs
             };
             program.BeginOutputReadLine();
             foreach (var line in inputs)
+            {
                 program.StandardInput.WriteLine(line);
-            program.StandardInput.Flush();
+                program.StandardInput.Flush();
+            }
             seen.Wait(TimeSpan.FromSeconds(timeoutSeconds));
             program.Kill(true);
             program.WaitForExit();

@@ -1,0 +1,210 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Utility;
+using Utility.Singleton;
+using Xunit;
+
+namespace Program.Tests.Jobs
+{
+    /// <summary>
+    /// The logins other than the guest's, each run by a new device (a program of its own with its own
+    /// saved data, as a new player starts it), and the account binding from the settings of the shared game.
+    /// </summary>
+    [Collection("Game")]
+    [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
+    public class LoginJobTests
+    {
+        private const string Lobby = "[BigFSM] LobbyState [onEnter]";
+        private const string Manage = "LobbyMGR/actorScript/RightLayer/Cav_AccountManage(Clone)/";
+        private const string Bind = "LobbyMGR/actorScript/RightLayer/Cav_BindAccount(Clone)/";
+
+        // A new player on the login screen, the privacy policy agreed by its toggle.
+        private static readonly string[] Agreed =
+        {
+            "click CanvasTouchToStart/btn_TouchToStart",
+            "wait 2",
+            "click CanvasLogin/Toggle_agree",
+            "click CanvasPrivacyPolicy/toggle_Agree",
+            "click CanvasPrivacyPolicy/btn_Login",
+        };
+
+        private readonly GameFixture _run;
+
+        public LoginJobTests(GameFixture run)
+        {
+            _run = run;
+        }
+
+        /// <summary>A new device: its own saved data, the shared server's Assets, or a copy in another environment.</summary>
+        private static Dictionary<string, string> NewDevice(string environment = null, string deviceId = null)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "program-tests", Path.GetRandomFileName());
+            Directory.CreateDirectory(Path.Combine(dir, "persistent"));
+            if (deviceId != null) File.WriteAllText(Path.Combine(dir, "persistent", "device-id.txt"), deviceId);
+            var env = new Dictionary<string, string> { ["UNITY_PERSISTENT_DATA_PATH"] = Path.Combine(dir, "persistent") };
+            if (environment == null) return env;
+            string assets = System.Environment.GetEnvironmentVariable("UNITY_ASSETS_PATH");
+            foreach (var file in Directory.GetFiles(assets, "*", SearchOption.AllDirectories))
+            {
+                var copy = Path.Combine(dir, "Assets", Path.GetRelativePath(assets, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            var config = Path.Combine(dir, "Assets", "Resources", "EnvironmentConfig.json");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("\"Local\"", $"\"{environment}\""));
+            env["UNITY_ASSETS_PATH"] = Path.Combine(dir, "Assets");
+            return env;
+        }
+
+        /// <summary>The newest verification code the server mailed to the address since the log line <paramref name="after"/>.</summary>
+        private string Code(string email, int after)
+        {
+            for (int i = 0; i < 600; i++, Thread.Sleep(100))
+            {
+                var line = _run.ServerLog.Skip(after).LastOrDefault(l => l.Contains($"MAIL to {email}: verification code"));
+                if (line != null) return line.Split(' ').Last();
+            }
+            return "";
+        }
+
+        /// <summary>The accounts whose game socket connected since the log line <paramref name="after"/>.</summary>
+        private int[] Connected(int after) => _run.ServerLog.Skip(after)
+            .Select(l => Regex.Match(l, @"WS account (\d+) connected")).Where(m => m.Success).Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+
+        private string Email(int after, string email)
+        {
+            var lines = new[]
+            {
+                "click CanvasTouchToStart/btn_TouchToStart",
+                "wait 2",
+                "click CanvasLogin/btn_AccountLogin",
+                "click CanvasLoginSelect/AccountLoginPage/btn_Register",
+                $"type CanvasRegister/layout_Register/inputField_Email {email}",
+                "type CanvasRegister/layout_Register/inputField_Password Abc12345",
+                "click CanvasRegister/layout_Register/btn_Register",
+                "click CanvasPrivacyPolicy/toggle_Agree",
+                "click CanvasPrivacyPolicy/btn_Login",
+            };
+            IEnumerable<string> Verify()
+            {
+                yield return "type CanvasRegister/layout_Verify/inputField_Code 000000";
+                yield return "click CanvasRegister/layout_Verify/btn_Submit";
+                yield return "wait 2";
+                yield return "type CanvasRegister/layout_Verify/inputField_Code " + Code(email, after);
+                yield return "click CanvasRegister/layout_Verify/btn_Submit";
+                yield return "click CanvasRegister/layout_Finish/btn_EnterAcademy";
+            }
+            return _run.SecondStart(lines.Concat(Verify()), Lobby, 180, NewDevice("Master01"));
+        }
+
+        [Fact]
+        public void Email_register_with_a_wrong_code_once_then_forgot_and_reset_logs_in_with_the_new_password_only()
+        {
+            int before = _run.ServerLog.Length;
+            Assert.Contains(Lobby, Email(before, "e1@mail.test"));
+            int reset = _run.ServerLog.Length;
+
+            IEnumerable<string> Forgot()
+            {
+                yield return "click CanvasTouchToStart/btn_TouchToStart";
+                yield return "wait 2";
+                yield return "click CanvasLogin/btn_AccountLogin";
+                yield return "click CanvasLoginSelect/AccountLoginPage/btn_ForgotPassword";
+                yield return "type CanvasForgotPassword/layout_Send/inputField_Email e1@mail.test";
+                yield return "click CanvasForgotPassword/layout_Send/btn_Send";
+                yield return "type CanvasForgotPassword/layout_Verify/inputField_Code " + Code("e1@mail.test", reset);
+                yield return "type CanvasForgotPassword/layout_Verify/inputField_Password New12345";
+                yield return "click CanvasForgotPassword/layout_Verify/btn_Submit";
+                yield return "type CanvasForgotPassword/layout_Finish/inputField_Email e1@mail.test";
+                yield return "type CanvasForgotPassword/layout_Finish/inputField_Password Abc12345";
+                yield return "click CanvasForgotPassword/layout_Finish/btn_EnterAcademy";
+                yield return "wait 2";
+                yield return "type CanvasForgotPassword/layout_Finish/inputField_Password New12345";
+                yield return "click CanvasForgotPassword/layout_Finish/btn_EnterAcademy";
+            }
+            Assert.Contains(Lobby, _run.SecondStart(Forgot(), Lobby, 180, NewDevice("Master01")));
+
+            var answers = _run.ServerLog.Skip(before).Where(l => l.Contains("/api/email/")).Select(l => Regex.Match(l, @"/api/email/(\w+).*-> 200 \{""e"":(\d+)").Groups)
+                .Select(g => g[1].Value + " " + g[2].Value).ToArray();
+            Assert.Equal(new[] { "create 0", "verify 802", "verify 0", "login 0", "forgotpassword 0", "forgotpasswordverify 0", "login 11", "login 0" }, answers);
+        }
+
+        [Fact]
+        public void Binding_from_the_settings_binds_each_method_to_the_guest_and_refuses_an_address_another_account_holds()
+        {
+            Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
+            int before = _run.ServerLog.Length;
+            int guest = _run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.ID);
+
+            foreach (var line in new[]
+            {
+                "click " + JobTests.Lobby + "RightIconItem(Clone)[6]",
+                "click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/btn_BindAccount",
+                "click " + Manage + "btn_BindGoogle",
+                "click " + Manage + "btn_BindFacebook",
+                "click " + Manage + "btn_BindApple",
+                "click " + Manage + "btn_BindDiscord",
+                "wait 1",
+                "focus false",
+                "focus true",
+                "wait 3",
+                "click " + Manage + "btn_SetAccount",
+                // e1 has its own account (the email test): refused; e2 is bound.
+                "type " + Bind + "layout_Register/inputField_Email e1@mail.test",
+                "type " + Bind + "layout_Register/inputField_Password Abc12345",
+                "click " + Bind + "layout_Register/toggle_Agree",
+                "click " + Bind + "layout_Register/btn_RegisterEmail",
+                "wait 1",
+                "type " + Bind + "layout_Register/inputField_Email e2@mail.test",
+                "click " + Bind + "layout_Register/btn_RegisterEmail",
+            })
+                _run.Game.Input(line);
+            _run.Game.Input("type " + Bind + "layout_Verify/inputField_Code " + Code("e2@mail.test", before));
+            _run.Game.Input("click " + Bind + "layout_Verify/btn_Submit");
+
+            Assert.True(_run.Game.WaitFor(() =>
+            {
+                var b = Singleton<CacheData>.Inst.BindListInfo;
+                return b != null && new[] { b.GmailBinding, b.FbBinding, b.AppleBinding, b.DiscordBinding, b.EmailBinding }.All(x => x != null && x.IsBinding);
+            }, 90), "binding|list does not show all five bound");
+            Assert.Contains(_run.ServerLog.Skip(before), l => l.Contains("\"m\":\"email\",\"EmailAccount\":\"e1@mail.test\"") && l.Contains("\"e\":1110"));
+            _run.Game.Input("click " + Manage + "btn_Back");
+            _run.Game.Input("click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/btn_CloseView");
+
+            Assert.True(_run.Game.WaitFor(JobTests.HomeShown, 60), "the lobby home screen was not shown again");
+        }
+
+        [Theory]
+        [InlineData("btn_GoogleLogin", "/api/gmail/login", "method=google, success=0")]
+        [InlineData("btn_FBLogin", "/api/fb/login", "method=facebook, success=0")]
+        [InlineData("btn_AppleLogin", "/api/apple/login", "method=apple, success=0")]
+        public void A_sign_in_cancelled_once_fails_then_the_next_one_makes_its_account_and_reaches_the_lobby(string button, string api, string failed)
+        {
+            int before = _run.ServerLog.Length;
+            string log = _run.SecondStart(Agreed.Concat(new[] { "cancel", "click CanvasLogin/" + button, "wait 2", "click CanvasLogin/" + button }), Lobby, 120, NewDevice());
+
+            Assert.Contains(failed, log);
+            Assert.Contains(Lobby, log);
+            Assert.Single(_run.ServerLog.Skip(before), l => l.Contains(api));
+            Assert.Single(Connected(before));
+        }
+
+        [Fact]
+        public void Discord_login_returns_by_the_focus_and_reaches_the_account_bound_to_the_discord_user()
+        {
+            int before = _run.ServerLog.Length;
+            int guest = _run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.ID);
+
+            string log = _run.SecondStart(Agreed.Concat(new[] { "click CanvasLogin/btn_DiscordLogin", "wait 1", "focus false", "focus true" }), Lobby, 120, NewDevice());
+
+            Assert.Contains("[Application.OpenURL] https://127.0.0.1", log);
+            Assert.Contains(Lobby, log);
+            Assert.Contains(_run.ServerLog.Skip(before), l => l.Contains("/api/discord/login"));
+            // The shared game, logged in as that account too, may connect again after the server closed its socket.
+            Assert.All(Connected(before), id => Assert.Equal(guest, id));
+        }
+    }
+}
