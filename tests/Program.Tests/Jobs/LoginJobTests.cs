@@ -3,15 +3,13 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Utility;
-using Utility.Singleton;
 using Xunit;
 
 namespace Program.Tests.Jobs
 {
     /// <summary>
-    /// The logins other than the guest's, each run by a new device (a program of its own with its own
-    /// saved data, as a new player starts it), and the account binding from the settings of the shared game.
+    /// The logins other than the guest's and the account binding, each run by a new device (a program of its
+    /// own with its own saved data, as a new player starts it) on the shared server.
     /// </summary>
     [Collection("Game")]
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
@@ -135,46 +133,55 @@ namespace Program.Tests.Jobs
         [Fact]
         public void Binding_from_the_settings_binds_each_method_to_the_guest_and_refuses_an_address_another_account_holds()
         {
-            Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
             int before = _run.ServerLog.Length;
-            int guest = _run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.ID);
-
-            foreach (var line in new[]
+            var device = NewDevice();
+            IEnumerable<string> Binds()
             {
-                "click " + JobTests.Lobby + "RightIconItem(Clone)[6]",
-                "click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/btn_BindAccount",
-                "click " + Manage + "btn_BindGoogle",
-                "click " + Manage + "btn_BindFacebook",
-                "click " + Manage + "btn_BindApple",
-                "click " + Manage + "btn_BindDiscord",
-                "wait 1",
-                "focus false",
-                "focus true",
-                "wait 3",
-                "click " + Manage + "btn_SetAccount",
-                // e1 has its own account (the email test): refused; e2 is bound.
-                "type " + Bind + "layout_Register/inputField_Email e1@mail.test",
-                "type " + Bind + "layout_Register/inputField_Password Abc12345",
-                "click " + Bind + "layout_Register/toggle_Agree",
-                "click " + Bind + "layout_Register/btn_RegisterEmail",
-                "wait 1",
-                "type " + Bind + "layout_Register/inputField_Email e2@mail.test",
-                "click " + Bind + "layout_Register/btn_RegisterEmail",
-            })
-                _run.Game.Input(line);
-            _run.Game.Input("type " + Bind + "layout_Verify/inputField_Code " + Code("e2@mail.test", before));
-            _run.Game.Input("click " + Bind + "layout_Verify/btn_Submit");
+                foreach (var line in JobTests.GuestInputs.Concat(new[]
+                {
+                    "wait 8",
+                    "click " + JobTests.Lobby + "RightIconItem(Clone)[6]",
+                    "click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/btn_BindAccount",
+                    "click " + Manage + "btn_BindGoogle",
+                    "click " + Manage + "btn_BindFacebook",
+                    "click " + Manage + "btn_BindApple",
+                    "click " + Manage + "btn_BindDiscord",
+                    "wait 1",
+                    "focus false",
+                    "focus true",
+                    "wait 3",
+                    "click " + Manage + "btn_SetAccount",
+                    // e1 has its own account (the email test): refused; e2 is bound.
+                    "type " + Bind + "layout_Register/inputField_Email e1@mail.test",
+                    "type " + Bind + "layout_Register/inputField_Password Abc12345",
+                    "click " + Bind + "layout_Register/toggle_Agree",
+                    "click " + Bind + "layout_Register/btn_RegisterEmail",
+                    "wait 1",
+                    "type " + Bind + "layout_Register/inputField_Email e2@mail.test",
+                    "click " + Bind + "layout_Register/btn_RegisterEmail",
+                }))
+                    yield return line;
+                yield return "type " + Bind + "layout_Verify/inputField_Code " + Code("e2@mail.test", before);
+                yield return "click " + Bind + "layout_Verify/btn_Submit";
+                for (int i = 0; i < 600 && !_run.ServerLog.Skip(before).Any(l => l.Contains("\"s\":\"BindEmailFinish\"") && l.Contains(" -> ")); i++)
+                    Thread.Sleep(100);
+            }
+            _run.SecondStart(Binds(), "\"s\":\"BindEmailFinish\"", 180, device);
 
-            Assert.True(_run.Game.WaitFor(() =>
-            {
-                var b = Singleton<CacheData>.Inst.BindListInfo;
-                return b != null && new[] { b.GmailBinding, b.FbBinding, b.AppleBinding, b.DiscordBinding, b.EmailBinding }.All(x => x != null && x.IsBinding);
-            }, 90), "binding|list does not show all five bound");
-            Assert.Contains(_run.ServerLog.Skip(before), l => l.Contains("\"m\":\"email\",\"EmailAccount\":\"e1@mail.test\"") && l.Contains("\"e\":1110"));
-            _run.Game.Input("click " + Manage + "btn_Back");
-            _run.Game.Input("click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/btn_CloseView");
+            var log = _run.ServerLog.Skip(before).ToArray();
+            var list = log.LastOrDefault(l => l.Contains("\"s\":\"BindEmailFinish\"") && l.Contains(" -> "));
+            foreach (var bind in new[] { "gmail", "fb", "apple", "discord", "emailverify" })
+                Assert.Contains(log, l => l.Contains($"{{\"t\":\"binding\",\"m\":\"{bind}\",\"e\":0,"));
+            Assert.Contains("\"IsBinding\":true", list);
+            Assert.DoesNotContain("\"IsBinding\":false", list);
+            Assert.Contains(log, l => l.Contains("\"m\":\"email\",\"EmailAccount\":\"e1@mail.test\"") && l.Contains("\"e\":1110"));
 
-            Assert.True(_run.Game.WaitFor(JobTests.HomeShown, 60), "the lobby home screen was not shown again");
+            // A later login by Google on that device reaches the same account.
+            int guest = Connected(before).First();
+            int later = _run.ServerLog.Length;
+            string id = File.ReadAllText(Path.Combine(device["UNITY_PERSISTENT_DATA_PATH"], "device-id.txt"));
+            Assert.Contains(Lobby, _run.SecondStart(Agreed.Append("click CanvasLogin/btn_GoogleLogin"), Lobby, 120, NewDevice(null, id)));
+            Assert.Equal(new[] { guest }, Connected(later));
         }
 
         [Theory]
@@ -196,15 +203,14 @@ namespace Program.Tests.Jobs
         public void Discord_login_returns_by_the_focus_and_reaches_the_account_bound_to_the_discord_user()
         {
             int before = _run.ServerLog.Length;
-            int guest = _run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.ID);
+            var bound = _run.ServerLog.Select(l => Regex.Match(l, @"WS account (\d+) <- \{""t"":""binding"",""m"":""discord""")).Last(m => m.Success);
 
             string log = _run.SecondStart(Agreed.Concat(new[] { "click CanvasLogin/btn_DiscordLogin", "wait 1", "focus false", "focus true" }), Lobby, 120, NewDevice());
 
             Assert.Contains("[Application.OpenURL] https://127.0.0.1", log);
             Assert.Contains(Lobby, log);
             Assert.Contains(_run.ServerLog.Skip(before), l => l.Contains("/api/discord/login"));
-            // The shared game, logged in as that account too, may connect again after the server closed its socket.
-            Assert.All(Connected(before), id => Assert.Equal(guest, id));
+            Assert.Equal(new[] { int.Parse(bound.Groups[1].Value) }, Connected(before));
         }
     }
 }
