@@ -34,16 +34,17 @@ namespace Program.Tests.Jobs
         public LoginJobTests(GameFixture run)
         {
             _run = run;
+            _ = run.Server;   // the shared server, and the Assets copy that names its port, come first
         }
 
         /// <summary>A new device: its own saved data, the shared server's Assets, or a copy in another environment.</summary>
-        private static Dictionary<string, string> NewDevice(string environment = null, string deviceId = null)
+        private static Dictionary<string, string> NewDevice(string environment = null, string deviceId = null, string port = null)
         {
             string dir = Path.Combine(Path.GetTempPath(), "program-tests", Path.GetRandomFileName());
             Directory.CreateDirectory(Path.Combine(dir, "persistent"));
             if (deviceId != null) File.WriteAllText(Path.Combine(dir, "persistent", "device-id.txt"), deviceId);
             var env = new Dictionary<string, string> { ["UNITY_PERSISTENT_DATA_PATH"] = Path.Combine(dir, "persistent") };
-            if (environment == null) return env;
+            if (environment == null && port == null) return env;
             string assets = System.Environment.GetEnvironmentVariable("UNITY_ASSETS_PATH");
             foreach (var file in Directory.GetFiles(assets, "*", SearchOption.AllDirectories))
             {
@@ -52,7 +53,10 @@ namespace Program.Tests.Jobs
                 File.Copy(file, copy);
             }
             var config = Path.Combine(dir, "Assets", "Resources", "EnvironmentConfig.json");
-            File.WriteAllText(config, File.ReadAllText(config).Replace("\"Local\"", $"\"{environment}\""));
+            string text = File.ReadAllText(config);
+            if (environment != null) text = text.Replace("\"Local\"", $"\"{environment}\"");
+            if (port != null) text = Regex.Replace(text, @"127\.0\.0\.1:\d+", "127.0.0.1:" + port);
+            File.WriteAllText(config, text);
             env["UNITY_ASSETS_PATH"] = Path.Combine(dir, "Assets");
             return env;
         }
@@ -211,6 +215,51 @@ namespace Program.Tests.Jobs
             Assert.Contains(Lobby, log);
             Assert.Contains(_run.ServerLog.Skip(before), l => l.Contains("/api/discord/login"));
             Assert.Equal(new[] { int.Parse(bound.Groups[1].Value) }, Connected(before));
+        }
+
+        [Fact]
+        public void Cbt_window_refuses_a_wrong_code_and_a_code_the_server_holds_logs_in()
+        {
+            // A server of its own, started with a CBT window; the device trusts its certificate and names its port.
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            string port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port.ToString();
+            probe.Stop();
+            string cert = Path.Combine(Path.GetTempPath(), "program-tests", Path.GetRandomFileName() + ".pem");
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (var arg in new[] { Path.Combine(GameServerFixture.RepoRoot(), "stubs/GameServer/bin/Debug/net10.0/GameServer.dll"), "--port", port, "--cert", cert, "--cbt", "1" })
+                start.ArgumentList.Add(arg);
+            var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            using var server = System.Diagnostics.Process.Start(start);
+            server.OutputDataReceived += (_, e) => { if (e.Data != null) log.Enqueue(e.Data); };
+            server.BeginOutputReadLine();
+            try
+            {
+                for (int i = 0; i < 600 && !log.Any(l => l.StartsWith("listening")); i++)
+                    Thread.Sleep(100);
+                string code = Regex.Match(string.Join("\n", log), @"codes (\S+)").Groups[1].Value;
+                var device = NewDevice(null, null, port);
+                device["SSL_CERT_FILE"] = cert;
+
+                string game = _run.SecondStart(Agreed.Concat(new[]
+                {
+                    "type CanvasLogin/CbtLogin/InputField_CbtCode WRONG-CODE-0000",
+                    "click CanvasLogin/CbtLogin/btn_CbtConfirm",
+                    "wait 2",
+                    "type CanvasLogin/CbtLogin/InputField_CbtCode " + code,
+                    "click CanvasLogin/CbtLogin/btn_CbtConfirm",
+                    "wait 2",
+                    "click CanvasLogin/CbtLogin/btn_CbtEnter",
+                }), Lobby, 120, device);
+
+                Assert.Contains(Lobby, game);
+                var answers = log.Where(l => l.Contains("/api/cbt/login")).Select(l => Regex.Match(l, @"-> 200 \{""e"":(\d+)").Groups[1].Value);
+                Assert.Equal(new[] { "1001", "0", "0" }, answers);
+            }
+            finally
+            {
+                server.Kill(true);
+            }
         }
     }
 }
