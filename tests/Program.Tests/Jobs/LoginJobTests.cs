@@ -180,12 +180,20 @@ namespace Program.Tests.Jobs
             Assert.DoesNotContain("\"IsBinding\":false", list);
             Assert.Contains(log, l => l.Contains("\"m\":\"email\",\"EmailAccount\":\"e1@mail.test\"") && l.Contains("\"e\":1110"));
 
-            // A later login by Google on that device reaches the same account.
+            // A later login by Google on that device, and by the email and its password anywhere, reaches the same account.
             int guest = Connected(before).First();
             int later = _run.ServerLog.Length;
             string id = File.ReadAllText(Path.Combine(device["UNITY_PERSISTENT_DATA_PATH"], "device-id.txt"));
             Assert.Contains(Lobby, _run.SecondStart(Agreed.Append("click CanvasLogin/btn_GoogleLogin"), Lobby, 120, NewDevice(null, id)));
-            Assert.Equal(new[] { guest }, Connected(later));
+            Assert.Contains(Lobby, _run.SecondStart(Agreed.Concat(new[]
+            {
+                "click CanvasLogin/btn_AccountLogin",
+                "click CanvasLoginSelect/AccountLoginPage/btn_Login",
+                "type CanvasAccountLogin/inputField_Email e2@mail.test",
+                "type CanvasAccountLogin/inputField_Password Abc12345",
+                "click CanvasAccountLogin/btn_AccountLogin",
+            }), Lobby, 120, NewDevice("Master01")));
+            Assert.Equal(new[] { guest, guest }, Connected(later));
         }
 
         [Theory]
