@@ -129,6 +129,13 @@ namespace GameServer
             ["seasonactivity|teamvsinfo"] = (g, q, r) => g.SeasonTeamVsInfo(q, r, false),
             ["seasonactivity|teamvsjoin"] = (g, q, r) => g.SeasonTeamVsInfo(q, r, true),
             ["store|purchase"] = (g, q, r) => g.StorePurchase(q, r),
+            // Account binding (Binding.cs)
+            ["binding|gmail"] = (g, q, r) => g.Bind(r, "Gmail", "gmail", Str(q, "UserId")),
+            ["binding|fb"] = (g, q, r) => g.Bind(r, "Fb", "fb", Str(q, "UserId")),
+            ["binding|apple"] = (g, q, r) => g.Bind(r, "Apple", "apple", Str(q, "User")),
+            ["binding|discord"] = (g, q, r) => g.BindDiscord(q, r),
+            ["binding|email"] = (g, q, r) => g.BindEmail(q, r),
+            ["binding|emailverify"] = (g, q, r) => g.BindEmailVerify(q, r),
         };
 
         private readonly ServerState _state;

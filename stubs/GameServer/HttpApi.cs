@@ -39,7 +39,7 @@ namespace GameServer
         {
             app.MapGet("/api/pipes", ctx => Get(ctx, () => Pipes(ctx)));
             app.MapGet("/health", ctx => Get(ctx, () => new JsonObject { ["status"] = "ok", ["time"] = Program.NowMs() }));
-            app.MapGet("/api/system/info", ctx => Get(ctx, SystemInfo));
+            app.MapGet("/api/system/info", ctx => Get(ctx, () => SystemInfo(state)));
             app.MapGet("/api/app/version", ctx => Get(ctx, () => AppVersion(ctx)));
 
             Post(app, "/api/spec", state, (s, req) => new JsonObject { ["e"] = 0, ["c"] = s.Spec.SpecList(req["ClubPlanUpLvIDs"] as JsonArray) });
@@ -117,14 +117,14 @@ namespace GameServer
         };
 
         /// <summary>System 0 (closed) inside the maintenance window, with its end as MaintenanceTimeup.</summary>
-        private static JsonObject SystemInfo()
+        private static JsonObject SystemInfo(ServerState state)
         {
             long now = Program.NowMs();
             bool closed = Program.Maintaining(now);
             return new JsonObject
             {
                 ["e"] = 0,
-                ["c"] = new JsonObject { ["System"] = closed ? 0 : 1, ["MaintenanceTimeup"] = closed ? Program.MaintenanceEnd : 0, ["CbtStart"] = 0, ["CbtEnd"] = 0, ["ServerTime"] = now },
+                ["c"] = new JsonObject { ["System"] = closed ? 0 : 1, ["MaintenanceTimeup"] = closed ? Program.MaintenanceEnd : 0, ["CbtStart"] = state.CbtStart, ["CbtEnd"] = state.CbtEnd, ["ServerTime"] = now },
             };
         }
 
@@ -160,13 +160,15 @@ namespace GameServer
             return LoggedIn(s, account);
         }
 
-        /// <summary>The activation code comes as DeviceID; any non-empty code opens its own account.</summary>
+        /// <summary>The activation code comes as DeviceID; a code this server holds (in any grouping) opens its own account.</summary>
         private static JsonObject CbtLogin(ServerState s, JsonObject req)
         {
-            string code = string.Concat(Str(req, "DeviceID").Where(c => !char.IsWhiteSpace(c))).ToUpperInvariant();
-            if (code.Length == 0) return Error(ErrInvalidCode);
+            string code = CbtKey(Str(req, "DeviceID"));
+            if (code.Length == 0 || !s.CbtCodes.Any(held => CbtKey(held) == code)) return Error(ErrInvalidCode);
             return LoggedIn(s, s.AccountFor("cbt:" + code));
         }
+
+        private static string CbtKey(string code) => string.Concat(code.Where(char.IsLetterOrDigit)).ToUpperInvariant();
 
         private static JsonObject QuicklyLogin(ServerState s, JsonObject req)
         {
@@ -188,14 +190,14 @@ namespace GameServer
             };
         }
 
-        /// <summary>A state issued here logs in once; the account is the state's, bound to Discord.</summary>
+        /// <summary>A state issued here logs in once, as the Discord user who authorized it (the stand-in's one user).</summary>
         private static JsonObject DiscordLogin(ServerState s, JsonObject req)
         {
             string state = Str(req, "State");
             if (state.Length == 0) return Error(ErrEmptyField);
             if (!s.DiscordStates.Remove(state)) return Error(ErrStateInvalid);
-            Account account = s.AccountFor("discord:" + state);
-            account.Bindings["Discord"] = state;
+            Account account = s.AccountFor("discord:" + s.DiscordUser);
+            account.Bindings["Discord"] = s.DiscordUser;
             JsonObject answer = LoggedIn(s, account);
             answer["LoginToken"] = state;
             return answer;
@@ -259,7 +261,7 @@ namespace GameServer
         }
 
         /// <summary>No mail leaves this server: the code is written to the log for whoever plays.</summary>
-        private static void SendCode(ServerState s, string email)
+        internal static void SendCode(ServerState s, string email)
         {
             string code = RandomNumberGenerator.GetInt32(0, 1000000).ToString("D6");
             s.EmailCodes[email] = code;

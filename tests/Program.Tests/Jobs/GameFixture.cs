@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
@@ -69,12 +70,15 @@ namespace Program.Tests.Jobs
         }
 
         /// <summary>
-        /// Starts the program a second time, as its own process on the same saved data, gives it the
-        /// inputs once its log shows readyLine (and again each time the input device reports it dropped
-        /// them because their object was not up yet), and returns its log once untilLine is seen (or
-        /// after the time-out).
+        /// Starts the program a second time, as its own process on the same saved data (or with
+        /// the environment given, such as its own UNITY_PERSISTENT_DATA_PATH), gives it the inputs
+        /// once its log shows readyLine, and returns its log once untilLine is seen (or after the
+        /// time-out). Each input line is taken from inputs when it is sent, so a line may wait for
+        /// what the server logs; inputs given as an array are given again each time the input
+        /// device reports it dropped them because their object was not up yet.
         /// </summary>
-        public string SecondStart(string[] inputs, string readyLine, string untilLine, int timeoutSeconds = 180)
+        public string SecondStart(IEnumerable<string> inputs, string readyLine, string untilLine, int timeoutSeconds = 180,
+            IDictionary<string, string> environment = null)
         {
             var start = new ProcessStartInfo("dotnet")
             {
@@ -84,6 +88,8 @@ namespace Program.Tests.Jobs
                 WorkingDirectory = GameServerFixture.RepoRoot(),
             };
             start.ArgumentList.Add(typeof(Start.Program).Assembly.Location);
+            foreach (var pair in environment ?? new Dictionary<string, string>())
+                start.Environment[pair.Key] = pair.Value;
             var log = new System.Text.StringBuilder();
             using var program = Process.Start(start);
             var seen = new ManualResetEventSlim();
@@ -97,12 +103,16 @@ namespace Program.Tests.Jobs
             };
             program.BeginOutputReadLine();
             var clock = Stopwatch.StartNew();
+            bool sent = false;
             while (!seen.IsSet && clock.Elapsed.TotalSeconds < timeoutSeconds)
             {
-                if (!ready.Wait(TimeSpan.FromMilliseconds(200))) continue;
+                if (!ready.Wait(TimeSpan.FromMilliseconds(200)) || (sent && !(inputs is string[]))) continue;
+                sent = true;
                 foreach (var line in inputs)
+                {
                     program.StandardInput.WriteLine(line);
-                program.StandardInput.Flush();
+                    program.StandardInput.Flush();
+                }
             }
             program.Kill(true);
             program.WaitForExit();

@@ -105,6 +105,17 @@ namespace Program.Tests.Jobs
         internal const string Lobby = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/RightLoopVerticalScroll/Viewport/Content/";
         private const string Mail = "LobbyMGR/actorScript/LeftLayer/Cav_MailMessage(Clone)/";
 
+        /// <summary>
+        /// The input path of the lobby's right-menu cell that shows an entry (a RightListName value): the pooled cells
+        /// change places as entries unlock, so a cell is found by what it shows.
+        /// </summary>
+        internal static string RightMenu(GameRun game, string entry) => game.OnMain(() =>
+        {
+            var cell = Object.FindObjectsOfType<RightIconItem>().First(c => c.gameObject.activeInHierarchy && c.CurrentName == entry).transform;
+            var same = Enumerable.Range(0, cell.parent.childCount).Select(cell.parent.GetChild).Where(t => t.name == cell.name).ToList();
+            return Lobby + $"{cell.name}[{same.IndexOf(cell)}]";
+        });
+
         internal static string Gold() =>
             new string(Object.FindObjectOfType<CanvasUserWallet>().transform.Find("_goldWalletActor/_amount").GetComponent<Text>().text.Where(char.IsDigit).ToArray());
 
@@ -117,7 +128,7 @@ namespace Program.Tests.Jobs
             // A new account's welcome mail holds 100 gold on the server stand-in.
             foreach (var line in new[]
             {
-                "click " + Lobby + "RightIconItem(Clone)[1]",
+                "click " + RightMenu(_run.Game, RightListName.Mail),
                 "click " + Mail + "MailList/LoopVerticalScroll/Viewport/Content/MailItem(Clone)/_btnToggle",
                 "click " + Mail + "MailList/LoopVerticalScroll/Viewport/Content/MailItem(Clone)/_btnGet",
                 "click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose",
@@ -144,7 +155,7 @@ namespace Program.Tests.Jobs
 
         private void LogOut()
         {
-            _run.Game.Input("click " + Lobby + "RightIconItem(Clone)[6]");
+            _run.Game.Input("click " + RightMenu(_run.Game, RightListName.Setting));
             _run.Game.Input("click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/btn_LogOut");
             _run.Game.Input("click LobbyMGR/actorScript/RightLayer/LogOut(Clone)/btn_LogOut");
             Assert.True(_run.Game.WaitFor(LoginScreenShown, 60), "the logout did not reach the login screen");

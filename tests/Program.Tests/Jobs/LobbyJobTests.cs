@@ -3,6 +3,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Localization.Settings;
 using Utility;
+using Lobby;
 using Xunit;
 
 namespace Program.Tests.Jobs
@@ -84,7 +85,7 @@ namespace Program.Tests.Jobs
         {
             int before = _run.ServerLog.Length;
             var locale = _run.Game.OnMain(() => LocalizationSettings.SelectedLocale);
-            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[6]",
+            Input("click " + JobTests.RightMenu(_run.Game, RightListName.Setting),
                 "click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/_languageSwitchActor/_btnClick");
             Assert.True(_run.Game.WaitFor(() => Shown(Language + "_content"), 60), Dump(Language));
             // The item that is not the language in use (items are languages 0 and 2).

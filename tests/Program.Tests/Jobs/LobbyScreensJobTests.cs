@@ -114,7 +114,7 @@ namespace Program.Tests.Jobs
         public void Serial_code_grants_its_prize_once_and_unknown_and_used_codes_are_refused_with_their_messages()
         {
             int from = _run.ServerLog.Length;
-            Click(JobTests.Lobby + "RightIconItem(Clone)[6]");
+            Click(JobTests.RightMenu(_run.Game, RightListName.Setting));
             Click(Setting + "btn_SerialRedeem");
             WaitShown<CanvasSerialRedeem>();
 
@@ -165,7 +165,7 @@ namespace Program.Tests.Jobs
         {
             int from = _run.ServerLog.Length;
             const string list = "LobbyMGR/actorScript/RightLayer/Cav_AchieveListInfo(Clone)/";
-            Click(JobTests.Lobby + "RightIconItem(Clone)[4]");
+            Click(JobTests.RightMenu(_run.Game, RightListName.Achievement));
             WaitShown<CanvasAchievement>();
             Click("LobbyMGR/actorScript/RightLayer/Cav_Achievement(Clone)/LoopVerticalScroll/Viewport/Content/AchieveRow(Clone)/AchieveItem");
             WaitShown<CanvasAchieveListInfo>();

@@ -100,7 +100,7 @@ namespace Program.Tests.Jobs
         public void Delete_account_asks_for_the_deletion_and_the_next_login_withdraws_it()
         {
             Home();
-            _run.Game.Input("click " + JobTests.Lobby + "RightIconItem(Clone)[6]");
+            _run.Game.Input("click " + JobTests.RightMenu(_run.Game, RightListName.Setting));
             _run.Game.Input("click " + Setting + "btn_AccountDelete");
             Assert.True(_run.Game.WaitFor(Shown<CanvasDeleteAccount>, 60), "the delete-account warning did not open");
             // Refused until the player ticks the agreement.
@@ -129,7 +129,7 @@ namespace Program.Tests.Jobs
         public void Support_centre_refuses_an_empty_report_then_files_it_and_shows_it_in_the_list()
         {
             Home();
-            _run.Game.Input("click " + JobTests.Lobby + "RightIconItem(Clone)[6]");
+            _run.Game.Input("click " + JobTests.RightMenu(_run.Game, RightListName.Setting));
             _run.Game.Input("click " + Setting + "btn_SupportCenter");
             Assert.True(_run.Game.WaitFor(Shown<CanvasSupportCenter>, 60), "the support centre did not open");
             _run.Game.Input("click " + Support + "Form/btn_Category");
@@ -158,7 +158,7 @@ namespace Program.Tests.Jobs
         public void Faq_opens_from_the_settings_and_closes()
         {
             Home();
-            _run.Game.Input("click " + JobTests.Lobby + "RightIconItem(Clone)[6]");
+            _run.Game.Input("click " + JobTests.RightMenu(_run.Game, RightListName.Setting));
             _run.Game.Input("click " + Setting + "btn_FAQ");
             Assert.True(_run.Game.WaitFor(Shown<CanvasFAQ>, 60), "the FAQ did not open");
             _run.Game.Input("click " + Right + "Cav_FAQ(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose");

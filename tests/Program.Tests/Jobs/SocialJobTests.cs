@@ -115,7 +115,7 @@ namespace Program.Tests.Jobs
         public void Friend_search_for_a_name_nobody_has_shows_the_not_found_box()
         {
             Home();
-            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]", "click " + F + "btn_Applying",
+            Input("click " + JobTests.RightMenu(_run.Game, RightListName.Friend), "click " + F + "btn_Applying",
                 "type " + F + "input_AddFriend nobodyname", "click " + F + "btn_AddFriend");
 
             string notFound = _run.Game.OnMain(() => LocalizationMGR.Inst.GetLocalizedString("8105"));
@@ -134,7 +134,7 @@ namespace Program.Tests.Jobs
             _other.Game.Input("click " + F + "btn_Applying", "type " + F + "input_AddFriend " + me, "click " + F + "btn_AddFriend", "click " + F + "ApplyingItemPopup/btn_Apply");
             Assert.True(Wait(() => Lists(l => l.ToBeConfirmendList, _other.Account)), "the second player's request did not reach this player's list");
 
-            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]", "click " + F + "btn_Applying", "click " + Applying + "btn_Confirm");
+            Input("click " + JobTests.RightMenu(_run.Game, RightListName.Friend), "click " + F + "btn_Applying", "click " + Applying + "btn_Confirm");
             Assert.True(Wait(() => Lists(l => l.FriendList, _other.Account) && Lists().ToBeConfirmendList.Count == 0), "the accepted player is not in the friend list");
             Assert.True(Wait(() => _other.Received(mark).Any(l => l.Contains("\"m\":\"list\"") && l.Contains("\"FriendList\":[{") && l.Contains(me))),
                 "the second player's friend list did not gain this player");
@@ -155,7 +155,7 @@ namespace Program.Tests.Jobs
             Assert.True(Wait(() => Lists(l => l.ToBeConfirmendList, _other.Account)), "the second player's request did not reach this player's list");
             int mark = _run.ServerLog.Length;
 
-            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]", "click " + F + "btn_Applying", "click " + Applying + "btn_Cancel");
+            Input("click " + JobTests.RightMenu(_run.Game, RightListName.Friend), "click " + F + "btn_Applying", "click " + Applying + "btn_Cancel");
             Assert.True(Wait(() => Lists().ToBeConfirmendList.Count == 0 && Lists().FriendList.Count == 0), "the refused request stayed");
             Assert.True(Wait(() => _other.Received(mark).Any(l => l.Contains("\"m\":\"list\"") && l.Contains("\"ApplyingList\":[]") && l.Contains("\"FriendList\":[]"))),
                 "the second player still sees its request");
@@ -167,7 +167,7 @@ namespace Program.Tests.Jobs
         {
             Home();
             string me = _run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.Account);
-            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]", "click " + F + "btn_Applying",
+            Input("click " + JobTests.RightMenu(_run.Game, RightListName.Friend), "click " + F + "btn_Applying",
                 "type " + F + "input_AddFriend " + _other.NickName, "click " + F + "btn_AddFriend", "click " + F + "ApplyingItemPopup/btn_Icon");
             Assert.True(Wait(() => ClickIn<CanvasAcademyInfo>("btn_AddBlack") != null), "the searched player's profile did not open");
             Input(_run.Game.OnMain(() => ClickIn<CanvasAcademyInfo>("btn_AddBlack")));
@@ -188,7 +188,7 @@ namespace Program.Tests.Jobs
         public void Invite_code_bound_by_the_second_player_lets_the_inviter_redeem_its_tier()
         {
             Home();
-            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]", "click " + F + "btn_Invite");
+            Input("click " + JobTests.RightMenu(_run.Game, RightListName.Friend), "click " + F + "btn_Invite");
             Assert.True(Wait(() => Singleton<CacheData>.Inst.InviteInfo?.MyCode?.Length == 5), "the invite view has no code");
             string code = _run.Game.OnMain(() => Singleton<CacheData>.Inst.InviteInfo.MyCode);
             long diamonds = long.Parse(_run.Game.OnMain(Diamonds));
@@ -223,7 +223,7 @@ namespace Program.Tests.Jobs
             int mark = _run.ServerLog.Length;
             // No lobby screen offers a private chat (its callers are the QA chat list and the club members): the test
             // opens it as those callers do, after the friend screen has made the chat window.
-            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]");
+            Input("click " + JobTests.RightMenu(_run.Game, RightListName.Friend));
             Assert.True(Wait(() => LobbyServiceLocator.Inst.TryGetService<CanvasChat>(out _)), "the friend screen did not make the chat window");
             _run.Game.OnMain(() =>
             {
@@ -257,7 +257,7 @@ namespace Program.Tests.Jobs
             string myRank(string item) => JobTests.Node(UnityEngine.Object.FindObjectOfType<CanvasOverallRanking>().transform.Find(item), "txt_Ranking").text;
             int mark = _run.ServerLog.Length;
 
-            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[3]");
+            Input("click " + JobTests.RightMenu(_run.Game, RightListName.OverallRankingList));
             Assert.True(Wait(() => shown("ScoreRankingView").Contains(me) && shown("ScoreRankingView").Contains(_other.NickName)),
                 "the overall ranking does not list both players");
             Assert.Matches("^[1-9]", _run.Game.OnMain(() => myRank("ScoreRankingView/SelfScoreRankingItem")));
