@@ -42,7 +42,7 @@ namespace GameServer
         /// <summary>Emoji items: item name, prize type, target id.</summary>
         public List<string[]> Emojis = new List<string[]>();
         /// <summary>"PrizeType|TargetID" → amount, for items that are not the wallet's coins; a new player has ten gacha tickets.</summary>
-        public Dictionary<string, long> Items = new Dictionary<string, long> { ["GeneralTicket|0"] = 10 };
+        public Dictionary<string, long> Items = new Dictionary<string, long> { ["GeneralTicket|0"] = 10, ["SkillCurrency|10000101"] = 10 };
         /// <summary>Mission id → progress.</summary>
         public Dictionary<int, MissionProgress> Missions = new Dictionary<int, MissionProgress>();
         public List<string> Friends = new List<string>();

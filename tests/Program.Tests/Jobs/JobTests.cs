@@ -97,8 +97,9 @@ namespace Program.Tests.Jobs
                 return (Node(info, "txt_NickName").text, wallet.transform.Find("_goldWalletActor/_amount").GetComponent<Text>().text, covering);
             });
             Assert.StartsWith("Guest", shown.Item1);
-            // A new account starts with 1000 gold on the server stand-in.
-            Assert.Equal("1000", new string(shown.Item2.Where(char.IsDigit).ToArray()));
+            // The gold the server sent at login (a new account's 1000, less what a job test of another
+            // class that ran first has spent).
+            Assert.Equal(_run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.GoldCoin).ToString(), new string(shown.Item2.Where(char.IsDigit).ToArray()));
             Assert.Empty(shown.covering);
         }
 
@@ -135,19 +136,19 @@ namespace Program.Tests.Jobs
             Assert.True(_run.LobbyHome(LoginScreenShown, GuestInputs, InLobby, HomeShown), "the lobby home screen was not shown");
             int before = _run.ServerLog.Length;
 
-            LogOut();
+            LogOut(_run.Game);
 
             _run.Game.Input("click CanvasTouchToStart/btn_TouchToStart");
             Assert.True(_run.Game.WaitFor(InLobby, 60), "the quick login after the logout did not reach the lobby");
             Assert.Contains(_run.ServerLog.Skip(before), l => l.Contains("/api/quickly/login"));
         }
 
-        private void LogOut()
+        internal static void LogOut(GameRun game)
         {
-            _run.Game.Input("click " + Lobby + "RightIconItem(Clone)[6]");
-            _run.Game.Input("click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/btn_LogOut");
-            _run.Game.Input("click LobbyMGR/actorScript/RightLayer/LogOut(Clone)/btn_LogOut");
-            Assert.True(_run.Game.WaitFor(LoginScreenShown, 60), "the logout did not reach the login screen");
+            game.Input("click " + Lobby + "RightIconItem(Clone)[6]");
+            game.Input("click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/btn_LogOut");
+            game.Input("click LobbyMGR/actorScript/RightLayer/LogOut(Clone)/btn_LogOut");
+            Assert.True(game.WaitFor(LoginScreenShown, 60), "the logout did not reach the login screen");
         }
 
         [Fact]
@@ -157,7 +158,7 @@ namespace Program.Tests.Jobs
             // This game logs out first: logged in, it would take the account back from the second
             // start (each login closes the account's other socket) and the second start would stay
             // at the login.
-            LogOut();
+            LogOut(_run.Game);
             int before = _run.ServerLog.Length;
 
             // The touch-to-start screen comes up once the login state has loaded its scene.

@@ -16,7 +16,14 @@ namespace Program.Tests.Jobs
     public class LobbyJobTests
     {
         private const string Home = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/";
-        private const string Gacha = "LobbyMGR/actorScript/GachaLayer/Cav_Gacha(Clone)/";
+        private const string GachaLayer = "LobbyMGR/actorScript/GachaLayer/";
+        private const string Gacha = GachaLayer + "Cav_Gacha(Clone)/";
+        private static readonly string[] DrawScreens =
+        {
+            GachaLayer + "Cav_GachaAnimation(Clone)/btn_Skip",
+            "BaseMGR/Layer/Cav_GetCharacter(Clone)/FullScreenScaler/btn_BackgroundClose",
+            GachaLayer + "Cav_GachaResult3(Clone)/btn_Close",
+        };
         private const string Language = "LobbyMGR/actorScript/RightLayer/Cav_Language(Clone)/";
 
         private readonly GameFixture _run;
@@ -58,13 +65,16 @@ namespace Program.Tests.Jobs
         private void BackHome()
         {
             Input("click " + Home + "btn_Lobby");
-            Assert.True(_run.Game.WaitFor(JobTests.HomeShown, 60), "not back at the lobby home");
+            // The lobby takes no other button until its move's lock (half a second) is over.
+            var locked = typeof(Lobby.CanvasLobby).GetField("_isLock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Assert.True(_run.Game.WaitFor(() => JobTests.HomeShown() && !(bool)locked.GetValue(Object.FindObjectOfType<Lobby.CanvasLobby>()), 60), "not back at the lobby home");
         }
 
         [Fact]
         public void Gacha_draw_is_paid_with_tickets()
         {
             int before = _run.ServerLog.Length;
+            Assert.True(_run.Game.WaitFor(() => Shown(Home + "btn_Gacha"), 60), Dump(Home));
             Input("click " + Home + "btn_Gacha");
             Assert.True(_run.Game.WaitFor(() => Shown(Gacha + "LayerBottom/btn_Gacha1"), 60), Dump(Gacha));
             Assert.True(_run.Game.OnMain(() => ConsoleInput.Find(Gacha).GetComponentsInChildren<GachaPoolCell>().Length > 1), Dump(Gacha));
@@ -76,7 +86,63 @@ namespace Program.Tests.Jobs
             Assert.Contains("\"TicketUse\":1", spin);
             Assert.Contains("\"CoinUse\":0", spin);
             Assert.Matches("\"e\":0.*\"SpinAwards\"", spin);
+            // Touch through the draw's screens (its animation, a new character, the result) until the pool is back.
+            Assert.True(_run.Game.WaitFor(() => DrawScreens.Any(Shown), 60), Dump(GachaLayer));
+            int skips = 0;
+            Assert.True(_run.Game.WaitFor(() =>
+            {
+                // The animation's skip button stays up behind the result: it is touched a few times only.
+                var open = DrawScreens.Reverse().FirstOrDefault(p => Shown(p) && (p != DrawScreens[0] || skips++ < 3));
+                if (open == null) return Shown(Gacha + "LayerBottom/btn_Gacha1");
+                ConsoleInput.Click(ConsoleInput.Find(open));
+                return false;
+            }, 60), Dump(GachaLayer));
             BackHome();
+        }
+
+        private const string Characters = "LobbyMGR/actorScript/CharacterLayer/";
+        private const string Skill = Characters + "Cav_StudentSkill(Clone)/";
+
+        private void OpenSkills()
+        {
+            Input("click " + Home + "btn_Character");
+            Assert.True(_run.Game.WaitFor(() => Shown(Characters + "Cav_CharacteListUI(Clone)/HavingArea/CharacterItem(Clone)/BtnCharacter"), 60), Dump(Characters));
+            // The default character 100001 (a gacha draw may have added another).
+            int index = _run.Game.OnMain(() => System.Array.FindIndex(
+                ConsoleInput.Find(Characters + "Cav_CharacteListUI(Clone)/HavingArea").GetComponentsInChildren<Lobby.CharacterItemActor>(),
+                c => ((CharacterClass)typeof(Lobby.CharacterItemActor).GetField("_info", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(c)).CHARACTERS_ID == 100001));
+            Input($"click {Characters}Cav_CharacteListUI(Clone)/HavingArea/CharacterItem(Clone)[{index}]/BtnCharacter");
+            Assert.True(_run.Game.WaitFor(() => Shown(Skill + "Content_Pool/SkillCellPrefab(Clone)"), 60), Dump(Characters));
+        }
+
+        private void CloseSkills()
+        {
+            Input("click " + Skill + "btn_CloseView");
+            BackHome();
+            Assert.True(_run.Game.WaitFor(() => !Shown(Skill + "btn_Emoji"), 60), Dump(Characters));
+        }
+
+        /// <summary>The click on the skill cell of that skill.</summary>
+        private string SkillCell(int skill) => _run.Game.OnMain(() =>
+        {
+            var cells = ConsoleInput.Find(Skill + "Content_Pool").GetComponentsInChildren<Lobby.SkillCellActor>();
+            return $"click {Skill}Content_Pool/SkillCellPrefab(Clone)[{System.Array.FindIndex(cells, c => c.SkillID == skill)}]";
+        });
+
+        [Fact]
+        public void Skill_upgrade_pays_the_tables_gold_and_shards()
+        {
+            OpenSkills();
+            long gold = long.Parse(_run.Game.OnMain(JobTests.Gold));
+            int before = _run.ServerLog.Length;
+
+            // A new account holds 10 shards of skill 10000101; level 1 to 2 of an R skill costs 200 gold
+            // and 10 shards (SkillUpLvs).
+            Input(SkillCell(10000101), "click " + Skill + "btn_LevelUp");
+            Assert.True(_run.Game.WaitFor(() => JobTests.Gold() == (gold - 200).ToString(), 60), Dump(Skill) + string.Join("\n", Answers(before, "uplv")));
+            Assert.Contains("\"e\":0", Answers(before, "\"m\":\"uplv\"")[0]);
+
+            CloseSkills();
         }
 
         [Fact]
