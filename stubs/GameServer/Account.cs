@@ -19,7 +19,7 @@ namespace GameServer
         public Dictionary<string, string> Bindings = new Dictionary<string, string>();
 
         public long GoldCoin = 1000;
-        public long GammaCoin;
+        public long GammaCoin = 100;
         public long GammaFree;
         public long SkinTicket;
         public int Level = 1;
