@@ -19,7 +19,7 @@ namespace GameServer
         public Dictionary<string, string> Bindings = new Dictionary<string, string>();
 
         public long GoldCoin = 1000;
-        public long GammaCoin;
+        public long GammaCoin = 100;
         public long GammaFree;
         public long SkinTicket;
         public int Level = 1;
@@ -47,7 +47,7 @@ namespace GameServer
         /// <summary>Emoji items: item name, prize type, target id.</summary>
         public List<string[]> Emojis = new List<string[]>();
         /// <summary>"PrizeType|TargetID" → amount, for items that are not the wallet's coins; a new player has ten gacha tickets.</summary>
-        public Dictionary<string, long> Items = new Dictionary<string, long> { ["GeneralTicket|0"] = 10 };
+        public Dictionary<string, long> Items = new Dictionary<string, long> { ["GeneralTicket|0"] = 10, ["SkillCurrency|10000101"] = 10 };
         /// <summary>Mission id → progress.</summary>
         public Dictionary<int, MissionProgress> Missions = new Dictionary<int, MissionProgress>();
         public List<string> Friends = new List<string>();
