@@ -145,7 +145,8 @@ namespace Program.Tests.Jobs
                 foreach (var line in JobTests.GuestInputs.Concat(new[]
                 {
                     "wait 8",
-                    "click " + JobTests.Lobby + "RightIconItem(Clone)[6]",
+                    // A new player's right menu in list order: the settings are the eighth entry.
+                    "click " + JobTests.Lobby + "RightIconItem(Clone)[7]",
                     "click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/btn_BindAccount",
                     "click " + Manage + "btn_BindGoogle",
                     "click " + Manage + "btn_BindFacebook",
