@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using Lobby;
 using Xunit;
 
 namespace Program.Tests.Jobs
@@ -63,9 +64,27 @@ namespace Program.Tests.Jobs
         {
             lock (_lock)
             {
-                _lobby ??= GuestLogin(loginScreenShown, inputs, inLobby) && Game.WaitFor(homeShown, 60);
+                _lobby ??= GuestLogin(loginScreenShown, inputs, inLobby) && Game.WaitFor(homeShown, 60) && CloseEntrySignIn();
                 return _lobby.Value;
             }
+        }
+
+        /// <summary>
+        /// The monthly sign-in the lobby opens at entry signs today and shows its prizes: a player closes the prizes,
+        /// then the sign-in page.
+        /// </summary>
+        private bool CloseEntrySignIn()
+        {
+            const string Page = "LobbyMGR/actorScript/RightLayer/Cav_MonthlySign(Clone)/btn_CloseView";
+            static bool Shown<T>() where T : BaseUIController => UnityEngine.Object.FindObjectOfType<T>() is T c && c.IsCanvasShown;
+            if (!Game.WaitFor(() => !LobbyLoginPopupQueue.IsBusy || Shown<Utility.CanvasItem>(), 60)) return false;
+            if (Game.OnMain(Shown<Utility.CanvasItem>))
+            {
+                Game.Input("click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose");
+                if (!Game.WaitFor(() => !Shown<Utility.CanvasItem>(), 60)) return false;
+            }
+            if (Game.OnMain(() => CanvasMonthlySign.IsOpened)) Game.Input("click " + Page);
+            return Game.WaitFor(() => !CanvasMonthlySign.IsOpened && !LobbyLoginPopupQueue.IsBusy, 60);
         }
 
         /// <summary>

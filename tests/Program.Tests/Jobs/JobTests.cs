@@ -105,6 +105,13 @@ namespace Program.Tests.Jobs
         internal const string Lobby = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/RightLoopVerticalScroll/Viewport/Content/";
         private const string Mail = "LobbyMGR/actorScript/LeftLayer/Cav_MailMessage(Clone)/";
 
+        /// <summary>The input path of the right menu's cell of an entry (a RightListName): cells shift as entries unlock.</summary>
+        internal static string RightCell(GameRun game, string name) => game.OnMain(() =>
+        {
+            Transform cell = Object.FindObjectsOfType<RightIconItem>().First(i => i.gameObject.activeInHierarchy && i.CurrentName == name).transform;
+            return Lobby + $"RightIconItem(Clone)[{Enumerable.Range(0, cell.GetSiblingIndex()).Count(i => cell.parent.GetChild(i).name == cell.name)}]";
+        });
+
         internal static string Gold() =>
             new string(Object.FindObjectOfType<CanvasUserWallet>().transform.Find("_goldWalletActor/_amount").GetComponent<Text>().text.Where(char.IsDigit).ToArray());
 
@@ -117,7 +124,7 @@ namespace Program.Tests.Jobs
             // A new account's welcome mail holds 100 gold on the server stand-in.
             foreach (var line in new[]
             {
-                "click " + Lobby + "RightIconItem(Clone)[1]",
+                "click " + RightCell(_run.Game, RightListName.Mail),
                 "click " + Mail + "MailList/LoopVerticalScroll/Viewport/Content/MailItem(Clone)/_btnToggle",
                 "click " + Mail + "MailList/LoopVerticalScroll/Viewport/Content/MailItem(Clone)/_btnGet",
                 "click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose",
@@ -144,7 +151,7 @@ namespace Program.Tests.Jobs
 
         private void LogOut()
         {
-            _run.Game.Input("click " + Lobby + "RightIconItem(Clone)[6]");
+            _run.Game.Input("click " + RightCell(_run.Game, RightListName.Setting));
             _run.Game.Input("click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/btn_LogOut");
             _run.Game.Input("click LobbyMGR/actorScript/RightLayer/LogOut(Clone)/btn_LogOut");
             Assert.True(_run.Game.WaitFor(LoginScreenShown, 60), "the logout did not reach the login screen");

@@ -84,7 +84,7 @@ namespace Program.Tests.Jobs
         {
             int before = _run.ServerLog.Length;
             var locale = _run.Game.OnMain(() => LocalizationSettings.SelectedLocale);
-            Input("click " + JobTests.Lobby + "RightIconItem(Clone)[6]",
+            Input("click " + JobTests.RightCell(_run.Game, Lobby.RightListName.Setting),
                 "click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/_languageSwitchActor/_btnClick");
             Assert.True(_run.Game.WaitFor(() => Shown(Language + "_content"), 60), Dump(Language));
             // The item that is not the language in use (items are languages 0 and 2).

@@ -9,7 +9,7 @@ namespace Program.Tests.Jobs
 {
     /// <summary>
     /// The lobby's own screens, through the start program as a player uses them: battle pass, serial code,
-    /// achievements, beginner gift, item info and currency hint, and the monthly sign-in behind its guide point.
+    /// achievements, beginner gift, item info and currency hint.
     /// </summary>
     [Collection("Game")]
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
@@ -114,7 +114,7 @@ namespace Program.Tests.Jobs
         public void Serial_code_grants_its_prize_once_and_unknown_and_used_codes_are_refused_with_their_messages()
         {
             int from = _run.ServerLog.Length;
-            Click(JobTests.Lobby + "RightIconItem(Clone)[6]");
+            Click(JobTests.RightCell(_run.Game, RightListName.Setting));
             Click(Setting + "btn_SerialRedeem");
             WaitShown<CanvasSerialRedeem>();
 
@@ -165,7 +165,7 @@ namespace Program.Tests.Jobs
         {
             int from = _run.ServerLog.Length;
             const string list = "LobbyMGR/actorScript/RightLayer/Cav_AchieveListInfo(Clone)/";
-            Click(JobTests.Lobby + "RightIconItem(Clone)[4]");
+            Click(JobTests.RightCell(_run.Game, RightListName.Achievement));
             WaitShown<CanvasAchievement>();
             Click("LobbyMGR/actorScript/RightLayer/Cav_Achievement(Clone)/LoopVerticalScroll/Viewport/Content/AchieveRow(Clone)/AchieveItem");
             WaitShown<CanvasAchieveListInfo>();
@@ -202,27 +202,6 @@ namespace Program.Tests.Jobs
             WaitShown<CanvasCurrencyHint>();
             Click("BaseMGR/Layer/Cav_CurrencyHint(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose");
             WaitShown<CanvasCurrencyHint>(false);
-        }
-
-        [Fact]
-        public void Monthly_sign_in_waits_for_the_guide_point_and_the_server_signs_a_day_once()
-        {
-            // A new player has not passed the guide point, so the check-in entry and the automatic sign-in stay off;
-            // the lobby asked for the month's state on entry.
-            Assert.False(_run.Game.OnMain(() => MonthlySignEntry.Available));
-            Assert.Contains(_run.ServerLog, l => l.Contains("\"m\":\"signed\"") && l.Contains("\"State\":{\"Enable\":true"));
-
-            MonthlySignRecordResult first = null, second = null;
-            _run.Game.OnMain(() => MonthlySignSource.Inst.Record(0, r => first = r));
-            Assert.True(_run.Game.WaitFor(() => first != null, 60));
-            Assert.Equal(MonthlySignRecordError.None, first.Error);
-            Assert.True(first.HasAwards);
-            Assert.True(_run.Game.OnMain(() => MonthlySignSource.Inst.Info.IsSigned(MonthlySignSource.Inst.Info.Today)));
-
-            _run.Game.OnMain(() => MonthlySignSource.Inst.Record(0, r => second = r));
-            Assert.True(_run.Game.WaitFor(() => second != null, 60));
-            Assert.NotEqual(MonthlySignRecordError.None, second.Error);
-            Assert.Contains("already signed", second.ErrString);
         }
     }
 }
