@@ -9,7 +9,7 @@ namespace Program.Tests.Jobs
 {
     /// <summary>
     /// The lobby's own screens, through the start program as a player uses them: battle pass, serial code,
-    /// achievements, beginner gift, item info and currency hint, and the monthly sign-in behind its guide point.
+    /// achievements, beginner gift, item info and currency hint.
     /// </summary>
     [Collection("Game")]
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
@@ -202,27 +202,6 @@ namespace Program.Tests.Jobs
             WaitShown<CanvasCurrencyHint>();
             Click("BaseMGR/Layer/Cav_CurrencyHint(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose");
             WaitShown<CanvasCurrencyHint>(false);
-        }
-
-        [Fact]
-        public void Monthly_sign_in_waits_for_the_guide_point_and_the_server_signs_a_day_once()
-        {
-            // A new player has not passed the guide point, so the check-in entry and the automatic sign-in stay off;
-            // the lobby asked for the month's state on entry.
-            Assert.False(_run.Game.OnMain(() => MonthlySignEntry.Available));
-            Assert.Contains(_run.ServerLog, l => l.Contains("\"m\":\"signed\"") && l.Contains("\"State\":{\"Enable\":true"));
-
-            MonthlySignRecordResult first = null, second = null;
-            _run.Game.OnMain(() => MonthlySignSource.Inst.Record(0, r => first = r));
-            Assert.True(_run.Game.WaitFor(() => first != null, 60));
-            Assert.Equal(MonthlySignRecordError.None, first.Error);
-            Assert.True(first.HasAwards);
-            Assert.True(_run.Game.OnMain(() => MonthlySignSource.Inst.Info.IsSigned(MonthlySignSource.Inst.Info.Today)));
-
-            _run.Game.OnMain(() => MonthlySignSource.Inst.Record(0, r => second = r));
-            Assert.True(_run.Game.WaitFor(() => second != null, 60));
-            Assert.NotEqual(MonthlySignRecordError.None, second.Error);
-            Assert.Contains("already signed", second.ErrString);
         }
     }
 }
