@@ -567,7 +567,8 @@ namespace GameServer
                 ["Attack"] = r.Attack,
                 ["AddHP"] = r.AddHP,
                 ["AntiBreak"] = r.AntiBreak,
-                ["InterruptionValue"] = new JsonArray(r.Interrupt),
+                // [the hit's interruption, a channelling hit's] as CanvasWeapon reads them; no spec skill channels.
+                ["InterruptionValue"] = new JsonArray(r.Interrupt, 0),
                 ["IsRunning"] = r.IsRunning,
                 ["IsProgresEnd"] = false,
             }).ToArray()),
