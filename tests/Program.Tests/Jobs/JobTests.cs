@@ -117,6 +117,15 @@ namespace Program.Tests.Jobs
             return Lobby + $"{cell.name}[{same.IndexOf(cell)}]";
         });
 
+        /// <summary>The buttons' path of the message box on screen, or null.</summary>
+        internal static string OpenBox()
+        {
+            var box = Object.FindObjectsOfType<MessageBox>().FirstOrDefault(b => b.gameObject.activeInHierarchy);
+            if (box == null) return null;
+            int index = box.transform.parent.Cast<Transform>().Where(t => t.name == box.name).ToList().IndexOf(box.transform);
+            return $"CanvasMessageBox/Content/{box.name}[{index}]/img_Frame/Bottom/Buttons/";
+        }
+
         internal static string Gold() =>
             new string(Object.FindObjectOfType<CanvasUserWallet>().transform.Find("_goldWalletActor/_amount").GetComponent<Text>().text.Where(char.IsDigit).ToArray());
 

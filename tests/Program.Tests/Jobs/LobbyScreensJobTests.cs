@@ -98,6 +98,10 @@ namespace Program.Tests.Jobs
             Click(Pass + "BattlePassView/img_TitleInfo/btn_GoToMission");
             WaitShown<CanvasAdvancedRewardsManage>();
             Click(rewards + "AdvancedRewardsManage/btn_BuyStep1");
+            // A guest's first real-money purchase is held by the reminder to bind the account; its cancel goes on.
+            Assert.True(_run.Game.WaitFor(() => JobTests.OpenBox() != null || _run.ServerLog.Skip(from).Any(l => l.Contains("\"m\":\"purchaseselect\"")), 60), "nothing answered the buy");
+            string box = _run.Game.OnMain(JobTests.OpenBox);
+            if (box != null) Click(box + "btn_Cancel");
             int first = _run.ServerLog.Length;
             WaitAnswer(from, "\"m\":\"purchaseselect\"", "\"StoreID\":102", "\"IsOK\":true");
             Click(rewards + "AdvancedRewardsManage/btn_BuyStep1");

@@ -42,13 +42,7 @@ namespace Program.Tests.Jobs
         }
 
         /// <summary>The input line that clicks the confirm button of the message box on top, or null while none is open.</summary>
-        private static string ConfirmOpenBox()
-        {
-            var box = UnityEngine.Object.FindObjectsOfType<MessageBox>().FirstOrDefault(b => b.gameObject.activeInHierarchy);
-            if (box == null) return null;
-            int index = box.transform.parent.Cast<Transform>().Where(t => t.name == box.name).ToList().IndexOf(box.transform);
-            return $"click CanvasMessageBox/Content/{box.name}[{index}]/img_Frame/Bottom/Buttons/btn_Confirm";
-        }
+        private static string ConfirmOpenBox() => JobTests.OpenBox() is string box ? "click " + box + "btn_Confirm" : null;
 
         private static string BoxText() =>
             UnityEngine.Object.FindObjectsOfType<MessageBox>().Where(b => b.gameObject.activeInHierarchy)
@@ -193,13 +187,17 @@ namespace Program.Tests.Jobs
             Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
             foreach (var line in JobTests.GuestInputs) game.Input(line);
             Assert.True(game.WaitForLine("[S2C] fighting|dailyList"), "the lobby did not open");
+            Assert.True(game.WaitForLine("[S2C] signin|record"), "the lobby entry's sign-in did not run");
+            game.Input("click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose");
+            game.Input("click LobbyMGR/actorScript/RightLayer/Cav_MonthlySign(Clone)/btn_CloseView");
             game.Input("click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_QA");
             // The QA screen is built on the click: its entry is clicked again until the student skills ask the server.
             bool opened = false;
             for (int i = 0; i < 30 && !opened; i++)
             {
                 game.Input("click BaseMGR/Layer/Cav_QA(Clone)/Button_StudentSkill");
-                opened = OtherServer.Wait(() => server.Log.Any(l => l.Contains("\"s\":\"StudentSkillDefault\"")), 2);
+                // The page asks for the character's remark, or, holding it already, loads its skills' icons.
+                opened = OtherServer.Wait(() => server.Log.Any(l => l.Contains("\"s\":\"StudentSkillDefault\"")), 2) || game.WaitForLine("[SkillTextureCacheData]", 1);
             }
             Assert.True(opened, "the QA entry did not open the student skills");
         }
