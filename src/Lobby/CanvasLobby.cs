@@ -1090,6 +1090,7 @@ namespace Lobby
                 UICreationService.Inst.OpenMainStory(() =>
                 {
                     MainStoryEvent.Trigger(MainStoryEventType.ShowMainStory);
+                    LobbyEvent.Trigger(LobbyEventType.GoTo, LobbyTarget.MainStory);
                     OnLock();
                 });
                 

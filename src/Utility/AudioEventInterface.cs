@@ -893,8 +893,8 @@ namespace Utility {
         public const int NormalGame = 135;
         public const int OuterPacketRain = 136;
         public const int PVE = 137;
-        public const int Plot1P = 138;
-        public const int Plot2P = 139;
+        public const int Plot1P = 4;
+        public const int Plot2P = 41;
         public const int QuickRankedGroup = 140;
         public const int RandomFight = 0;
         public const int RankFight = 1;

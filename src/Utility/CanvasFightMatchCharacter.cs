@@ -118,6 +118,8 @@ namespace Utility
                 case CardGameType.SocietiesFight:
                 case CardGameType.ArenaFight:
                 case CardGameType.FriendRoomFight:
+                case CardGameType.Plot1P:
+                case CardGameType.Plot2P:
 
                     switch (events.Type)
                     {

@@ -52,6 +52,13 @@ namespace GameServer
         public List<string> Blacklist = new List<string>();
         public List<Ticket> Tickets = new List<Ticket>();
         public List<Mail> Mails = new List<Mail>();
+        /// <summary>Story chapter key (ChapterMains or ChapterCharacters) → the stages cleared (1-based column order).</summary>
+        public Dictionary<string, List<int>> ClearedStages = new Dictionary<string, List<int>>();
+        /// <summary>Story chapter keys whose chapter reward (chapter|mainDone / characterDone) was claimed.</summary>
+        public List<string> ClaimedChapters = new List<string>();
+        /// <summary>The last main-story stage cleared: chapter key and stage (self|info ChapterMain).</summary>
+        public string LastMainKey = "";
+        public int LastMainStage;
         /// <summary>Account levels (AccountUpLvs SCORE_LV) whose prize was redeemed.</summary>
         public List<int> RedeemedLvs = new List<int>();
 

@@ -59,6 +59,7 @@ namespace GameServer
                 Skills = SpecData.Ints(botSpec["CHARACTERS_DEFAULT_SKILLS"]).Select(id => new[] { id, 1 }).ToList(),
             };
             _table = new BattleTable(_state.Spec, round, scenes[Battles.Next(scenes.Length)], user, bot, Battles);
+            _story = null;
             long now = Program.NowMs();
             r["MatchType"] = matchType;
             r["State"] = _table.State;
@@ -176,7 +177,7 @@ namespace GameServer
                 lock (_state)
                 {
                     if (_table != table || table.Ended) return;
-                    if (table.Tick(Program.NowMs(), outbox)) outbox.Add(Settle(table));
+                    if (table.Tick(Program.NowMs(), outbox)) outbox.AddRange(Settled(table));
                 }
                 foreach (JsonObject packet in outbox) await Send(packet, "push");
                 if (table.Ended) return;
@@ -225,7 +226,7 @@ namespace GameServer
                 return;
             }
             _table.End(BattleTable.ResultModeGiveup, _table.Bot);
-            _pushes.Add(Settle(_table));
+            _pushes.AddRange(Settled(_table));
         }
 
         /// <summary>An emoji the account holds is shown to both sides of the running table.</summary>
@@ -258,13 +259,23 @@ namespace GameServer
                 Settle(_table);
             }
             _table = null;
+            _story = null;
             r["IsOK"] = true;
+        }
+
+        /// <summary>The packets an ended table sends: its result, and a story stage's finish after its last round.</summary>
+        private IEnumerable<JsonObject> Settled(BattleTable table)
+        {
+            JsonObject result = Settle(table);
+            JsonObject finish = _story?.Finish;
+            return finish == null ? new[] { result } : new[] { result, finish };
         }
 
         /// <summary>table|result of an ended table: the player's score moves by the result, a victory adds the prize of
         /// VictoryPrizeID and counts toward today's wins; all of it is written to the account.</summary>
         private JsonObject Settle(BattleTable table)
         {
+            if (_story != null) return StorySettle(table);
             Account a = _account;
             int type = table.ResultTypeOf(table.User);
             int before = a.RankScore;

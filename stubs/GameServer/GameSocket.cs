@@ -81,6 +81,11 @@ namespace GameServer
             ["user|emoji"] = (g, q, r) => g.UserEmoji(q, r),
             ["user|autofight"] = (g, q, r) => g.UserAutoFight(q, r),
             ["user|quit"] = (g, q, r) => g.UserQuit(r),
+            // The main and student story (Story.cs).
+            ["room|pVE"] = (g, q, r) => g.RoomPVE(q, r),
+            ["user|next"] = (g, q, r) => g.UserNext(r),
+            ["chapter|mainDone"] = (g, q, r) => g.ChapterDone(q, r, "ChapterMains", "CHAPTER_MAIN_KEY", "ChapterMainKey"),
+            ["chapter|characterDone"] = (g, q, r) => g.ChapterDone(q, r, "ChapterCharacters", "CHAPTER_CHARACTER_KEY", "ChapterCharacterKey"),
             // Lobby screens (LobbyScreens.cs): monthly sign-in, serial codes, achievements, battle pass, beginner gift, ether workshop
             ["signin|signed"] = (g, q, r) => r["State"] = g.SigninState(),
             ["signin|record"] = (g, q, r) => g.SigninRecord(q, r),
@@ -304,6 +309,7 @@ namespace GameServer
             r["ClientLog"] = false;
             r["NickNameChangeCount"] = a.NickNameChangeCount;
             r["NickNameChangeCost"] = NickNameCost(a);
+            r["ChapterMain"] = ChapterMainInfo();
             r["SystemCondition"] = new JsonObject
             {
                 ["GroupRank"] = new JsonObject { ["Characters"] = a.Characters.Count, ["GameScore"] = a.RankScore },
@@ -428,18 +434,6 @@ namespace GameServer
         {
             r["DayList"] = Missions(NewbieDay, true);
             r["StateList"] = Missions(NewbieStage, false);
-        }
-
-        /// <summary>The chapters asked for (all of the table's when none is named), none of them done yet.</summary>
-        private void ChapterList(JsonObject q, JsonObject r, string keysField, string table, string keyField)
-        {
-            var asked = new HashSet<string>((q[keysField] as JsonArray ?? new JsonArray()).Where(k => k != null).Select(k => (string)k));
-            r[keysField] = new JsonArray(asked.Select(k => (JsonNode)k).ToArray());
-            r["List"] = new JsonArray(_state.Spec.Settings(table)
-                .Select(s => (string)s[keyField])
-                .Where(k => k != null && (asked.Count == 0 || asked.Contains(k)))
-                .Select(k => (JsonNode)new JsonObject { [keyField == "CHAPTER_MAIN_KEY" ? "ChapterMainKey" : "ChapterCharacterKey"] = k, ["IsDone"] = false })
-                .ToArray());
         }
 
         /// <summary>The match modes this server runs; the game score is the account's. 40001 is the card game whose
