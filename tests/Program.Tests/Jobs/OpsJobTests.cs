@@ -235,14 +235,17 @@ namespace Program.Tests.Jobs
                     File.ReadAllText(Path.Combine(GameServerFixture.RepoRoot(), config)).Replace("127.0.0.1:7443", $"127.0.0.1:{_port}"));
 
             /// <summary>A game process pointed at this server (its own environment: settings, saved data, certificate).</summary>
-            public Game StartGame() => new Game(_dir);
+            public SecondGame StartGame() => new SecondGame(Path.Combine(_dir, "persistent"), new System.Collections.Generic.Dictionary<string, string>
+            {
+                ["UNITY_ASSETS_PATH"] = Path.Combine(_dir, "Assets"),
+                ["SSL_CERT_FILE"] = Path.Combine(_dir, "cert.pem"),
+            });
 
-            internal static Process Start(string dll, ConcurrentQueue<string> log, System.Collections.Generic.IEnumerable<string> args, Action<ProcessStartInfo> setup = null)
+            internal static Process Start(string dll, ConcurrentQueue<string> log, System.Collections.Generic.IEnumerable<string> args)
             {
                 var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false, WorkingDirectory = GameServerFixture.RepoRoot() };
                 start.ArgumentList.Add(dll);
                 foreach (var a in args) start.ArgumentList.Add(a);
-                setup?.Invoke(start);
                 var process = new Process { StartInfo = start };
                 process.OutputDataReceived += (_, e) => { if (e.Data != null) log.Enqueue(e.Data); };
                 process.Start();
@@ -265,38 +268,6 @@ namespace Program.Tests.Jobs
             {
                 if (!_server.HasExited) _server.Kill(true);
                 _server.Dispose();
-            }
-        }
-
-        private sealed class Game : IDisposable
-        {
-            private readonly Process _process;
-            private readonly ConcurrentQueue<string> _log = new ConcurrentQueue<string>();
-
-            public Game(string dir)
-            {
-                _process = OtherServer.Start(typeof(Start.Program).Assembly.Location, _log, Array.Empty<string>(), start =>
-                {
-                    start.Environment["UNITY_ASSETS_PATH"] = Path.Combine(dir, "Assets");
-                    start.Environment["UNITY_PERSISTENT_DATA_PATH"] = Path.Combine(dir, "persistent");
-                    start.Environment["SSL_CERT_FILE"] = Path.Combine(dir, "cert.pem");
-                });
-            }
-
-            public bool WaitForLine(string line, int seconds = 120) => OtherServer.Wait(() => _log.Any(l => l.Contains(line)), seconds);
-
-            public bool WaitForExit(int seconds = 60) => _process.WaitForExit(seconds * 1000);
-
-            public void Input(string line)
-            {
-                _process.StandardInput.WriteLine(line);
-                _process.StandardInput.Flush();
-            }
-
-            public void Dispose()
-            {
-                if (!_process.HasExited) _process.Kill(true);
-                _process.Dispose();
             }
         }
     }

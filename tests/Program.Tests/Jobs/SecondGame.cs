@@ -19,7 +19,7 @@ namespace Program.Tests.Jobs
 
         public string PersistentDataPath { get; }
 
-        public SecondGame(string persistentDataPath = null)
+        public SecondGame(string persistentDataPath = null, IDictionary<string, string> environment = null)
         {
             _ = GameServerFixture.Shared;   // the server, and the settings that point a game at it
             PersistentDataPath = persistentDataPath
@@ -33,6 +33,8 @@ namespace Program.Tests.Jobs
             };
             start.ArgumentList.Add(typeof(Start.Program).Assembly.Location);
             start.Environment["UNITY_PERSISTENT_DATA_PATH"] = PersistentDataPath;
+            foreach (var pair in environment ?? new Dictionary<string, string>())
+                start.Environment[pair.Key] = pair.Value;
             _program = Process.Start(start);
             _program.OutputDataReceived += (_, e) =>
             {
@@ -61,7 +63,7 @@ namespace Program.Tests.Jobs
         }
 
         /// <summary>Waits for a log line after the first <paramref name="from"/> lines that contains the text.</summary>
-        public bool WaitForLine(string text, int timeoutSeconds = 60, int from = 0)
+        public bool WaitForLine(string text, int timeoutSeconds = 120, int from = 0)
         {
             var clock = Stopwatch.StartNew();
             lock (_log)
@@ -75,6 +77,8 @@ namespace Program.Tests.Jobs
                 return true;
             }
         }
+
+        public bool WaitForExit(int seconds = 60) => _program.WaitForExit(seconds * 1000);
 
         public void Dispose()
         {
