@@ -208,9 +208,11 @@ namespace Utility {
         , SkillDecompositionConfirm,DecompositionWarningConfirm, ShowSkillExchangeView, ShowGoldExchangeView, GoldExchangeConfirm
         , RefreshSkillCurrency, ExchangeFail, RewardShowSkipped, ExchangeListFail,
         // Members its callers also use.
-        DecompositionRequest,
         DecompositionSkillUnSelect,
-        UpdateSelectEtherSkill
+        UpdateSelectEtherSkill,
+        // The decomposition dialog raises the count the workshop and its skill cells hear as DecompositionSkillCount
+        // (the form the ether guide raises).
+        DecompositionRequest = DecompositionSkillCount
     }
 
 

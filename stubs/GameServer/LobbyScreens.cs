@@ -382,8 +382,10 @@ namespace GameServer
             }).ToArray());
         }
 
-        /// <summary>Skill shards given up become ether, EtherPerShard each; a skill asked for more than it holds is refused.</summary>
-        private const int EtherPerShard = 1;
+        /// <summary>Skill shards given up become ether, the SELL_PRICE of the shard's item row ("skill-character") each
+        /// (the total the client's warning shows); a skill asked for more than it holds is refused.</summary>
+        private long EtherPerShard(JsonObject f) => (long?)_state.Spec.Settings("Items").FirstOrDefault(i => (string)i["PRIZE_TYPE"] == "SkillCurrency"
+            && (string)i["TARGET_ID"] == $"{Int(f, "SkillID") ?? 0}-{Int(f, "CharacterID") ?? 0}")?["SELL_PRICE"] ?? 0;
 
         private void SkillEtherSkillFragment(JsonObject q, JsonObject r)
         {
@@ -401,12 +403,12 @@ namespace GameServer
                 int use = Int(f, "UseCurrency") ?? 0;
                 long before = Amount("SkillCurrency", skill);
                 _account.Items["SkillCurrency|" + skill] = before - use;
-                Grant("SkillEther", "0", (long)use * EtherPerShard);
+                Grant("SkillEther", "0", use * EtherPerShard(f));
                 results.Add(new JsonObject
                 {
                     ["CharacterID"] = Int(f, "CharacterID") ?? 0, ["SkillID"] = Int(f, "SkillID") ?? 0,
                     ["BeforeSkillCurrency"] = before, ["AfterSkillCurrency"] = before - use,
-                    ["GetPrizeType"] = "SkillEther", ["GetPrizeTargetID"] = "0", ["GetPrizeAmount"] = (long)use * EtherPerShard,
+                    ["GetPrizeType"] = "SkillEther", ["GetPrizeTargetID"] = "0", ["GetPrizeAmount"] = use * EtherPerShard(f),
                 });
             }
             r["ResultSkillFragmentlist"] = results;

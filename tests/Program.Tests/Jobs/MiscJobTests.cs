@@ -1,0 +1,125 @@
+using System.Linq;
+using Lobby;
+using UnityEngine;
+using UnityEngine.UI;
+using Utility;
+using Utility.Localization;
+using Utility.Singleton;
+using Xunit;
+
+namespace Program.Tests.Jobs
+{
+    /// <summary>
+    /// Left-overs of the lobby and social issues, through the start program as a player uses them: the ether workshop.
+    /// </summary>
+    [Collection("Game")]
+    [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
+    public class MiscJobTests
+    {
+        private const string Home = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/";
+        private const string Gacha = "LobbyMGR/actorScript/GachaLayer/Cav_Gacha(Clone)/";
+        private const string Workshop = "LobbyMGR/actorScript/OtherLayer/Cav_EtherWorkshop(Clone)/";
+        private const string Other = "LobbyMGR/actorScript/OtherLayer/";
+
+        private readonly GameFixture _run;
+
+        public MiscJobTests(GameFixture run)
+        {
+            _run = run;
+            Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
+        }
+
+        private void Click(string path) => _run.Game.Input("click " + path);
+
+        private void WaitShown<T>(bool shown = true) where T : BaseUIController =>
+            Assert.True(_run.Game.WaitFor(() => Object.FindObjectOfType<T>() is T c && c.IsCanvasShown == shown, 60), typeof(T).Name + (shown ? " was not shown" : " stayed open"));
+
+        /// <summary>Waits for the server's answer to a request holding `request` whose line holds every part.</summary>
+        private string WaitAnswer(int from, string request, params string[] parts)
+        {
+            string line = null;
+            Assert.True(_run.Game.WaitFor(() => (line = _run.ServerLog.Skip(from).FirstOrDefault(l => l.Contains(request) && l.Contains(" -> ") && parts.All(l.Contains))) != null, 60),
+                $"no answer to {request} with {string.Join(", ", parts)}");
+            return line;
+        }
+
+        /// <summary>The input path of an object; same-named siblings get their index.</summary>
+        private static string PathOf(Transform t)
+        {
+            string path = "";
+            for (; t != null; t = t.parent)
+            {
+                string name = t.name;
+                if (t.parent != null && Enumerable.Range(0, t.parent.childCount).Count(i => t.parent.GetChild(i).name == name) > 1)
+                    name += $"[{Enumerable.Range(0, t.GetSiblingIndex()).Count(i => t.parent.GetChild(i).name == t.name)}]";
+                path = path.Length == 0 ? name : name + "/" + path;
+            }
+            return path;
+        }
+
+        private void BackHome()
+        {
+            Click(Home + "btn_Lobby");
+            var locked = typeof(CanvasLobby).GetField("_isLock", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Assert.True(_run.Game.WaitFor(() => JobTests.HomeShown() && !(bool)locked.GetValue(Object.FindObjectOfType<CanvasLobby>()), 60), "not back at the lobby home");
+        }
+
+        private static long Ether() => Singleton<ItemTool>.Inst.GetItem("SkillEther", "0");
+
+        [Fact]
+        public void Ether_workshop_decomposes_shards_after_the_warning_and_exchanges_ether_until_it_runs_short()
+        {
+            int from = _run.ServerLog.Length;
+            Click(Home + "btn_Gacha");
+            WaitShown<CanvasGacha>();
+            Click(Gacha + "btn_Exchange");
+            WaitShown<CanvasEtherWorkshop>();
+
+            // The first character's first skill: the shards a new player holds (fewer once another job upgraded it).
+            string skill = null;
+            Assert.True(_run.Game.WaitFor(() => (skill = Object.FindObjectsOfType<DecompositionSkillActor>()
+                .Where(a => a.gameObject.activeInHierarchy && a.SkillID == 10000101).Select(a => PathOf(a.transform)).FirstOrDefault()) != null, 60), "the skill list was not shown");
+            long shards = _run.Game.OnMain(() => Singleton<ItemTool>.Inst.GetItem("SkillCurrency", "10000101-100001"));
+            long ether = _run.Game.OnMain(Ether);
+            Assert.True(shards > 0, "no shards to decompose");
+            Click(skill + "/btn_Click");
+            WaitShown<CanvasEtherDecomposition>();
+            Click(Other + "Cav_EtherDecomposition(Clone)/img_frame/btn_Max");
+            Click(Other + "Cav_EtherDecomposition(Clone)/img_frame/btn_OK");
+            WaitShown<CanvasEtherDecomposition>(false);
+
+            // A skill under level 10 is given up only past the warning.
+            Click(Workshop + "btn_SkillDecomposition");
+            WaitShown<CanvasEtherWarning>();
+            Click(Other + "Cav_EtherWarning(Clone)/img_frame/btn_OK");
+            WaitAnswer(from, "\"m\":\"skillfragment\"", "\"e\":0", $"\"UseCurrency\":{shards}", $"\"GetPrizeAmount\":{shards * 10}");
+            Assert.True(_run.Game.WaitFor(() => Ether() == ether + shards * 10, 60), "the ether was not counted");
+
+            // The gold exchanges: the first is paid in ether; the second costs more than is held and is refused by its tip.
+            Click(Workshop + "btn_GoldTag");
+            string[] cells = null;
+            Assert.True(_run.Game.WaitFor(() => (cells = Object.FindObjectsOfType<EtherExchangeGoldCell>()
+                .Where(c => c.gameObject.activeInHierarchy).OrderBy(c => c.ExchangeID).Select(c => PathOf(c.transform)).ToArray()).Length == 2, 60), "the exchange list was not shown");
+            Click(cells[0] + "/btn_Buy");
+            WaitShown<CanvasEtherExchange>();
+            Click(Other + "Cav_EtherExchange(Clone)/img_frame/btn_OK");
+            WaitAnswer(from, "\"m\":\"exchangeskill\"", "\"IsOK\":true", "\"ExchangeID\":1");
+            // The prize popup is closed once its prizes play (a moment after it opens).
+            Assert.True(_run.Game.WaitFor(() => Object.FindObjectsOfType<ItemActor>().Any(a => a.gameObject.activeInHierarchy), 60), "the exchange's prize was not shown");
+            Click("BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose");
+            WaitShown<CanvasItem>(false);
+            string tip = _run.Game.OnMain(() => LocalizationMGR.Inst.GetLocalizedString("7128"));
+            Click(cells[1] + "/btn_Buy");
+            Assert.True(_run.Game.WaitFor(() => Object.FindObjectsOfType<Text>().Any(t => t.text == tip && t.gameObject.activeInHierarchy), 60), "the short exchange showed no tip");
+            Assert.DoesNotContain(_run.ServerLog.Skip(from), l => l.Contains("\"m\":\"exchangeskill\"") && l.Contains("\"ExchangeID\":2"));
+
+            Click(Workshop + "img_shop_icon_hint3");
+            WaitShown<CanvasEtherInfo>();
+            Click(Other + "Cav_EtherInfo(Clone)/img_frame/btn_OK");
+            WaitShown<CanvasEtherInfo>(false);
+            Click(Workshop + "btn_CloseView");
+            WaitShown<CanvasEtherWorkshop>(false);
+            BackHome();
+        }
+    }
+}
