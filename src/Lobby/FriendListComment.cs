@@ -23,6 +23,9 @@ namespace Lobby
             CanvasFriendList.ReconcilePendingAccepts(info);
             RedPointEvent.Trigger(RedPointEventType.Friend_RedPoint, info.ToBeConfirmendList != null && info.ToBeConfirmendList.Count > 0);
             FriendListEvent.Trigger(FriendListEventType.SetFriendListInfo, info);
+            // A request another player sent ("Add:<account>", queued by friend|infoUpdate) pops up once this list holds it.
+            foreach (string tip in FriendInfoUpdateComment.TakePendingAddTips())
+                Singleton<BaseCreate>.Inst.CloneFriendRequestNotify(() => FriendListEvent.Trigger(FriendListEventType.AddTip, info, s: tip));
             // The lobby's friends button asks with the source "key": its answer opens the friend list.
             if ((string)data["s"] == "key") LobbyEvent.Trigger(LobbyEventType.GoTo, LobbyTarget.Friend);
         }

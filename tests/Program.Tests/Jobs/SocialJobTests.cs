@@ -111,6 +111,23 @@ namespace Program.Tests.Jobs
             Assert.True(Wait(() => UnityEngine.Object.FindObjectOfType<CanvasFriendList>().GetComponent<CanvasGroup>().alpha == 0 && JobTests.HomeShown()), "the friend screen did not close");
         }
 
+        private const string Notify = "BaseMGR/Layer/Cav_FriendRequestNotify(Clone)/";
+
+        private static CanvasGroup RequestPopup() => UnityEngine.Object.FindObjectOfType<BaseService.CanvasFriendRequestNotify>()?.GetComponent<CanvasGroup>();
+
+        /// <summary>The second player's request popped up on this player's lobby and takes input.</summary>
+        private bool RequestPoppedUp(string nickName) => Wait(() => RequestPopup()?.blocksRaycasts == true
+            && RequestPopup().transform.Find("ApplyingItem/txt_Name").GetComponent<Text>().text == nickName
+            && Time.unscaledTime > RequestPopup().GetComponentInChildren<ApplyingItem>().InputUnlockTime);
+
+        /// <summary>A tap beside the request's pop-up closes it; the request stays on the Applying tab.</summary>
+        private void DismissRequestPopup()
+        {
+            Assert.True(RequestPoppedUp(_other.NickName), "the request did not pop up");
+            Input("click " + Notify + "BackgroundCloseFullScreenScaler/btn_BackgroundClose");
+            Assert.True(Wait(() => !RequestPopup().blocksRaycasts), "the request's pop-up stayed");
+        }
+
         [Fact]
         public void Friend_search_for_a_name_nobody_has_shows_the_not_found_box()
         {
@@ -133,6 +150,7 @@ namespace Program.Tests.Jobs
             int mark = _run.ServerLog.Length;
             _other.Game.Input("click " + F + "btn_Applying", "type " + F + "input_AddFriend " + me, "click " + F + "btn_AddFriend", "click " + F + "ApplyingItemPopup/btn_Apply");
             Assert.True(Wait(() => Lists(l => l.ToBeConfirmendList, _other.Account)), "the second player's request did not reach this player's list");
+            DismissRequestPopup();
 
             Input("click " + JobTests.RightMenu(_run.Game, RightListName.Friend), "click " + F + "btn_Applying", "click " + Applying + "btn_Confirm");
             Assert.True(Wait(() => Lists(l => l.FriendList, _other.Account) && Lists().ToBeConfirmendList.Count == 0), "the accepted player is not in the friend list");
@@ -153,6 +171,7 @@ namespace Program.Tests.Jobs
             string me = _run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.Account);
             _other.Game.Input("type " + F + "input_AddFriend " + me, "click " + F + "btn_AddFriend", "click " + F + "ApplyingItemPopup/btn_Apply");
             Assert.True(Wait(() => Lists(l => l.ToBeConfirmendList, _other.Account)), "the second player's request did not reach this player's list");
+            DismissRequestPopup();
             int mark = _run.ServerLog.Length;
 
             Input("click " + JobTests.RightMenu(_run.Game, RightListName.Friend), "click " + F + "btn_Applying", "click " + Applying + "btn_Cancel");
@@ -271,6 +290,26 @@ namespace Program.Tests.Jobs
             Input("click " + Ranking + "btn_CloseView");
             Assert.True(Wait(() => UnityEngine.Object.FindObjectOfType<CanvasOverallRanking>().GetComponent<CanvasGroup>().alpha == 0 && JobTests.HomeShown()),
                 "the ranking did not close");
+        }
+
+        [Fact]
+        public void Friend_request_pops_up_on_the_other_players_lobby_and_is_refused_there()
+        {
+            Home();
+            string me = _run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.Account);
+            if (_run.Game.OnMain(() => Lists(l => l.FriendList, _other.Account)))
+            {
+                // The invite made the two friends: only a stranger's request is one.
+                Input("click " + JobTests.RightMenu(_run.Game, RightListName.Friend), "click " + F + "btn_FriendList", "click " + Friend + "btn_Delete");
+                Assert.True(Wait(() => Lists().FriendList.Count == 0), "the friend was not deleted");
+                CloseFriends();
+            }
+            _other.Game.Input("click " + F + "btn_Applying", "type " + F + "input_AddFriend " + me, "click " + F + "btn_AddFriend", "click " + F + "ApplyingItemPopup/btn_Apply");
+            Assert.True(RequestPoppedUp(_other.NickName), "the request did not pop up");
+
+            Input("click " + Notify + "ApplyingItem/btn_Cancel");
+            Assert.True(Wait(() => !RequestPopup().blocksRaycasts && Lists().ToBeConfirmendList.Count == 0 && Lists().FriendList.Count == 0),
+                "the request refused from the pop-up stayed");
         }
     }
 }
