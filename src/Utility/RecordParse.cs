@@ -89,12 +89,13 @@ namespace Utility
             }
 
             // The open event is raised only after both clone steps have called back, with
-            // qualifying characters cloned first.
+            // qualifying characters cloned first. It is a replay's open: the match screen skips
+            // its matching (no room|normalMatch) and goes to the fight loading.
             Singleton<BaseCreate>.Inst.CloneQualifyingRoundMatchCharacter(() =>
             {
                 Singleton<BaseCreate>.Inst.CloneFightMatchCharacter(() =>
                 {
-                    FightMatchCharacterEvent.Trigger(FightMatchCharacterEventType.OpenFightMatchCharacter);
+                    FightMatchCharacterEvent.Trigger(FightMatchCharacterEventType.OpenFightMatchCharacter, record: true);
 
                 });
             });

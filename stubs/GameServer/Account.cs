@@ -63,6 +63,8 @@ namespace GameServer
         public List<int> InviteRedeemed = new List<int>();
         /// <summary>Private messages this account sent or received (each side keeps its own copy).</summary>
         public List<ChatMessage> Chats = new List<ChatMessage>();
+        /// <summary>Finished normal matches, newest first (Records.cs).</summary>
+        public List<BattleRecord> BattleRecords = new List<BattleRecord>();
         public List<Ticket> Tickets = new List<Ticket>();
         public List<Mail> Mails = new List<Mail>();
         /// <summary>Story chapter key (ChapterMains or ChapterCharacters) → the stages cleared (1-based column order).</summary>
@@ -184,6 +186,30 @@ namespace GameServer
             public long CreateTime;
             /// <summary>The receiver has read it (only the receiver's copy is marked).</summary>
             public bool Read;
+        }
+
+        /// <summary>A finished normal match as the record screen lists it; Zip holds its packets for the replay.</summary>
+        public class BattleRecord
+        {
+            public long RoundID;
+            public long StartTime;
+            public long ResultTime;
+            public List<RecordPlayer> Players = new List<RecordPlayer>();
+            public string Zip = "";
+        }
+
+        public class RecordPlayer
+        {
+            public int PlayerID;
+            public string Account = "";
+            public string NickName = "";
+            public int CharacterID;
+            public int CharacterSkinID;
+            public int CharacterScore;
+            public int CharacterScoreBefore;
+            public int ResultType;
+            /// <summary>The player's skills and levels as table|init sent them (JSON).</summary>
+            public string SkillIDs = "[]";
         }
 
         public class Ticket

@@ -141,6 +141,10 @@ namespace GameServer
             ["binding|discord"] = (g, q, r) => g.BindDiscord(q, r),
             ["binding|email"] = (g, q, r) => g.BindEmail(q, r),
             ["binding|emailverify"] = (g, q, r) => g.BindEmailVerify(q, r),
+            // Battle records (Records.cs)
+            ["battlereview|score"] = (g, q, r) => g.BattleReviewScore(r),
+            ["battlereview|scoregroup"] = (g, q, r) => BattleReviewScoreGroup(r),
+            ["battlereview|detail"] = (g, q, r) => g.BattleReviewDetail(q, r),
         };
 
         private readonly ServerState _state;
@@ -282,6 +286,7 @@ namespace GameServer
 
         private async Task Send(JsonObject packet, string request)
         {
+            KeepTablePacket(packet);
             string text = packet.ToJsonString(Program.Json);
             Program.Log($"WS account {_account.ID} <- {request} -> {Program.Short(text)}");
             await _sendLock.WaitAsync();

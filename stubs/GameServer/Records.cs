@@ -1,0 +1,91 @@
+// Part of the game-server stand-in: battle records. Every packet a normal match's table sends is kept with its time;
+// when the table's result goes out, the battle becomes a record of the account (its players from table|init and
+// table|result, and the packets as the replay reads them: gzip + URL-safe Base64 of [{Timestamp, S2CMsg:{Send}}]).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+
+namespace GameServer
+{
+    public partial class GameSocket
+    {
+        /// <summary>How many records an account keeps (the record screen shows at most 30).</summary>
+        private const int KeptRecords = 30;
+
+        private BattleTable _loggedTable;
+        private JsonArray _tableLog = new JsonArray();
+
+        /// <summary>Called for every packet sent: a normal match's table packets are logged, its result files the record.</summary>
+        private void KeepTablePacket(JsonObject packet)
+        {
+            lock (_state) KeepTablePacketLocked(packet);
+        }
+
+        private void KeepTablePacketLocked(JsonObject packet)
+        {
+            if (_table == null || _story != null || (string)packet["t"] is not ("table" or "user")) return;
+            if (_loggedTable != _table)
+            {
+                _loggedTable = _table;
+                _tableLog = new JsonArray();
+            }
+            _tableLog.Add(new JsonObject
+            {
+                ["Timestamp"] = Program.NowMs(),
+                ["S2CMsg"] = new JsonObject { ["Send"] = packet.DeepClone() },
+            });
+            if ((string)packet["m"] != "result") return;
+            JsonArray init = _tableLog.Select(x => x["S2CMsg"]["Send"]).FirstOrDefault(x => (string)x["m"] == "init")?["Players"] as JsonArray;
+            var players = (packet["Players"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Select(p =>
+            {
+                JsonNode i = init?.FirstOrDefault(x => (string)x["Account"] == (string)p["Account"]);
+                return new Account.RecordPlayer
+                {
+                    PlayerID = (int?)i?["PlayerID"] ?? 0, Account = (string)p["Account"], NickName = (string)p["NickName"],
+                    CharacterID = (int?)p["CharacterID"] ?? 0, CharacterSkinID = (int?)i?["CharacterSkinID"] ?? 0,
+                    CharacterScoreBefore = (int?)p["BeforeScore"] ?? 0, CharacterScore = (int?)p["AfterScore"] ?? 0,
+                    ResultType = (int?)p["ResultType"] ?? 0, SkillIDs = i?["SkillIDs"]?.ToJsonString() ?? "[]",
+                };
+            }).ToList();
+            _account.BattleRecords.Insert(0, new Account.BattleRecord
+            {
+                RoundID = _table.RoundID, StartTime = (long?)_tableLog[0]["Timestamp"] ?? 0, ResultTime = Program.NowMs(), Players = players,
+                Zip = SpecData.Compress(_tableLog.ToJsonString(Program.Json)).Replace('+', '-').Replace('/', '_').TrimEnd('='),
+            });
+            if (_account.BattleRecords.Count > KeptRecords) _account.BattleRecords.RemoveRange(KeptRecords, _account.BattleRecords.Count - KeptRecords);
+            _state.Save();
+        }
+
+        /// <summary>battlereview|score: the account's records, newest first.</summary>
+        private void BattleReviewScore(JsonObject r)
+        {
+            r["Records"] = new JsonArray(_account.BattleRecords.Select(b => (JsonNode)new JsonObject
+            {
+                ["RoundID"] = b.RoundID, ["StartTime"] = b.StartTime, ["ResultTime"] = b.ResultTime,
+                ["Players"] = new JsonArray(b.Players.Select(p => (JsonNode)new JsonObject
+                {
+                    ["PlayerID"] = p.PlayerID, ["Account"] = p.Account, ["NickName"] = p.NickName, ["CharacterID"] = p.CharacterID,
+                    ["CharacterSkinID"] = p.CharacterSkinID, ["CharacterScore"] = p.CharacterScore,
+                    ["CharacterScoreBefore"] = p.CharacterScoreBefore, ["ResultType"] = p.ResultType, ["SkillIDs"] = JsonNode.Parse(p.SkillIDs),
+                }).ToArray()),
+            }).ToArray());
+        }
+
+        /// <summary>battlereview|scoregroup: team (3v3) records; the stand-in plays no team matches, so there are none.</summary>
+        private static void BattleReviewScoreGroup(JsonObject r) => r["Records"] = new JsonArray();
+
+        /// <summary>battlereview|detail {RoundIDs}: each asked record of the account with its packets; an unknown round is refused.</summary>
+        private void BattleReviewDetail(JsonObject q, JsonObject r)
+        {
+            var asked = IntsOf(q, "RoundIDs").Where(x => x != null).Select(x => (long)x).ToList();
+            var found = _account.BattleRecords.Where(b => asked.Contains(b.RoundID)).ToList();
+            if (asked.Count == 0 || found.Count < asked.Count)
+            {
+                Fail(r, "record not found");
+                return;
+            }
+            r["Records"] = new JsonArray(found.Select(b => (JsonNode)new JsonObject { ["RoundID"] = b.RoundID, ["Zip"] = b.Zip }).ToArray());
+        }
+    }
+}
