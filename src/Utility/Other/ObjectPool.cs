@@ -126,10 +126,11 @@ namespace Utility.Other
             var go = UnityEngine.Object.Instantiate(_prefab, _parent);
             if (!string.IsNullOrEmpty(_name))
                 go.name = _name;
-            go.SetActive(false);
 
+            // onCreated sees the new instance still active (its parent lookups reach it); then it waits hidden.
             var data = new PoolObjectData { typeObj = go.GetComponent<T>(), gameObject = go };
             _onCreated?.Invoke(data.typeObj);
+            go.SetActive(false);
             return data;
         }
     }
