@@ -10,7 +10,8 @@ using Xunit;
 namespace Program.Tests.Jobs
 {
     /// <summary>
-    /// Left-overs of the lobby and social issues, through the start program as a player uses them: the ether workshop.
+    /// Left-overs of the lobby and social issues, through the start program as a player uses them: the ether workshop
+    /// and the battle records.
     /// </summary>
     [Collection("Game")]
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
@@ -120,6 +121,44 @@ namespace Program.Tests.Jobs
             Click(Workshop + "btn_CloseView");
             WaitShown<CanvasEtherWorkshop>(false);
             BackHome();
+        }
+
+        [Fact]
+        public void Battle_record_lists_a_given_up_match_with_both_players_and_offers_its_replay()
+        {
+            const string L = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/";
+            const string G = "GameNormalMGR/actorScript/PublicLayer/";
+            const string Record = "LobbyMGR/actorScript/RightLayer/Cav_BattleRecord(Clone)/";
+            int from = _run.ServerLog.Length;
+            Click(L + "btn_SetMode");
+            Click(L + "_lobbyFightSettingActor/_content/ModeTypeItem(Clone)[0]");
+            Assert.True(_run.Game.WaitFor(() => Singleton<CacheData>.Inst.GetCardGameType() == 0, 30), "the normal mode was not picked");
+            Click(L + "_lobbyFightSettingActor/btn_StartBattle");
+            Assert.True(_run.Game.WaitFor(() => Object.FindObjectOfType<CanvasUserCardPool>() is CanvasUserCardPool p && p.cardList.Any(c => c != null && c.SkillID > 0), 120), "the battle did not start");
+            Click(G + "Cav_GameSetting(Clone)/btn_Return");
+            WaitShown<QUAMEDOR.CanvasDefeat>();
+            string round = WaitAnswer(from, "\"m\":\"init\"");
+            round = System.Text.RegularExpressions.Regex.Match(round, "\"RoundID\":(\\d+)").Groups[1].Value;
+            Click(G + "Cav_Defeat(Clone)/btn_BackLobby");
+            Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && JobTests.HomeShown(), 120), "the defeat did not return to the lobby");
+
+            // The newest row is the match just given up: this player lost to the bot.
+            Click(JobTests.RightMenu(_run.Game, RightListName.BattleRecord));
+            WaitAnswer(from, "\"m\":\"score\"", $"\"RoundID\":{round}");
+            WaitShown<CanvasBattleRecord>();
+            string me = _run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.NickName);
+            Assert.True(_run.Game.WaitFor(() => Object.FindObjectsOfType<RoundRecordActor>().Any(a => a.gameObject.activeInHierarchy
+                && a.transform.Find("user/txt_NickName").GetComponent<Text>().text == me && a.transform.Find("img_lose").gameObject.activeSelf
+                && a.transform.Find("enemy").gameObject.activeSelf), 60), "the record row was not shown");
+
+            // Its play icon asks before the replay; cancelled, the list stays.
+            Click(Record + "LoopVerticalScroll/Viewport/Content/RoundRecordItem(Clone)[0]/img_play/img_playIconTip");
+            Assert.True(_run.Game.WaitFor(() => JobTests.OpenBox() != null, 60), "the replay was not offered");
+            Click(_run.Game.OnMain(JobTests.OpenBox) + "btn_Cancel");
+            Assert.True(_run.Game.WaitFor(() => JobTests.OpenBox() == null, 60), "the replay box stayed");
+            Click(Record + "btn_CloseView");
+            WaitShown<CanvasBattleRecord>(false);
+            Assert.True(_run.Game.WaitFor(JobTests.HomeShown, 60), "not back at the lobby home");
         }
     }
 }
