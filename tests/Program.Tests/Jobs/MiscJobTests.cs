@@ -76,16 +76,16 @@ namespace Program.Tests.Jobs
             Click(Gacha + "btn_Exchange");
             WaitShown<CanvasEtherWorkshop>();
 
-            // The first character's first skill: the shards a new player holds (fewer once another job upgraded it).
+            // The first character's first skill: two of the shards a new player holds (ten once another job upgraded it).
             string skill = null;
             Assert.True(_run.Game.WaitFor(() => (skill = Object.FindObjectsOfType<DecompositionSkillActor>()
                 .Where(a => a.gameObject.activeInHierarchy && a.SkillID == 10000101).Select(a => PathOf(a.transform)).FirstOrDefault()) != null, 60), "the skill list was not shown");
-            long shards = _run.Game.OnMain(() => Singleton<ItemTool>.Inst.GetItem("SkillCurrency", "10000101-100001"));
             long ether = _run.Game.OnMain(Ether);
-            Assert.True(shards > 0, "no shards to decompose");
+            const int shards = 2;
             Click(skill + "/btn_Click");
             WaitShown<CanvasEtherDecomposition>();
-            Click(Other + "Cav_EtherDecomposition(Clone)/img_frame/btn_Max");
+            Click(Other + "Cav_EtherDecomposition(Clone)/img_frame/btn_add");
+            Assert.True(_run.Game.WaitFor(() => JobTests.Node(Object.FindObjectOfType<CanvasEtherDecomposition>(), "txt_Total").text.StartsWith($"{shards} /"), 60), "the count did not rise");
             Click(Other + "Cav_EtherDecomposition(Clone)/img_frame/btn_OK");
             WaitShown<CanvasEtherDecomposition>(false);
 
@@ -105,10 +105,13 @@ namespace Program.Tests.Jobs
             WaitShown<CanvasEtherExchange>();
             Click(Other + "Cav_EtherExchange(Clone)/img_frame/btn_OK");
             WaitAnswer(from, "\"m\":\"exchangeskill\"", "\"IsOK\":true", "\"ExchangeID\":1");
-            // The prize popup is closed once its prizes play (a moment after it opens).
+            // The prize popup: its prizes play a moment after it opens (and may open it again), so it is tapped until it stays closed.
             Assert.True(_run.Game.WaitFor(() => Object.FindObjectsOfType<ItemActor>().Any(a => a.gameObject.activeInHierarchy), 60), "the exchange's prize was not shown");
-            Click("BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose");
-            WaitShown<CanvasItem>(false);
+            Assert.True(Enumerable.Range(0, 12).Any(_ =>
+            {
+                Click("BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose");
+                return _run.Game.WaitFor(() => !Object.FindObjectOfType<CanvasItem>().IsCanvasShown, 5);
+            }), "the prize popup stayed open");
             string tip = _run.Game.OnMain(() => LocalizationMGR.Inst.GetLocalizedString("7128"));
             Click(cells[1] + "/btn_Buy");
             Assert.True(_run.Game.WaitFor(() => Object.FindObjectsOfType<Text>().Any(t => t.text == tip && t.gameObject.activeInHierarchy), 60), "the short exchange showed no tip");
