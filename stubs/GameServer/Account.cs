@@ -95,6 +95,8 @@ namespace GameServer
         public Dictionary<int, PassProgress> Passes = new Dictionary<int, PassProgress>();
         /// <summary>Ether workshop exchange id → times exchanged.</summary>
         public Dictionary<int, int> Exchanges = new Dictionary<int, int>();
+        /// <summary>The club this account is a member of (ServerState.Clubs), 0 = none.</summary>
+        public int ClubID;
 
         /// <summary>The open WebSocket of this account, if any.</summary>
         [JsonIgnore]

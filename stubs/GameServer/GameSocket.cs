@@ -61,7 +61,7 @@ namespace GameServer
             ["mail|read"] = (g, q, r) => g.MailsAsked(q).ForEach(m => m.ReadState = true),
             ["mail|awardget"] = (g, q, r) => g.MailAwardGet(q, r),
             ["mail|getrecorddetail"] = (g, q, r) => r["Prizes"] = g.MailPrizes(g._account.Mails.FirstOrDefault(m => m.MailID == Int(q, "MailID")), false),
-            ["room|obs"] = (g, q, r) => g.MallRoomObs(r),
+            ["room|obs"] = (g, q, r) => { if (Int(q, "RoomID") == ClubRoomID) g.ClubRoomObs(q, r); else g.MallRoomObs(r); },
             ["storeuser|select"] = (g, q, r) => g.StoreuserSelect(q, r),
             ["storeuser|checkout"] = (g, q, r) => g.StoreuserCheckout(q, r),
             ["gachapooluser|spin"] = (g, q, r) => g.GachaSpin(q, r),
@@ -141,6 +141,20 @@ namespace GameServer
             ["binding|discord"] = (g, q, r) => g.BindDiscord(q, r),
             ["binding|email"] = (g, q, r) => g.BindEmail(q, r),
             ["binding|emailverify"] = (g, q, r) => g.BindEmailVerify(q, r),
+            // Clubs: find, create, join, the club room, info, members, leave (Club.cs)
+            ["clubgroup|recommendlist"] = (g, q, r) => g.ClubRecommendList(q, r),
+            ["clubgroup|search"] = (g, q, r) => g.ClubSearch(q, r),
+            ["clubgroup|detail"] = (g, q, r) => g.ClubDetail(q, r),
+            ["clubgroup|create"] = (g, q, r) => g.ClubCreate(q, r),
+            ["clubgroup|apply"] = (g, q, r) => g.ClubApply(q, r),
+            ["clubgroup|quickjoin"] = (g, q, r) => g.ClubQuickJoin(r),
+            ["clubgroup|applylist"] = (g, q, r) => g.ClubMyApplies(r),
+            ["clubgroup|applycancel"] = (g, q, r) => g.ClubApplyCancel(q, r),
+            ["clubgroup|invitelist"] = (g, q, r) => r["List"] = new JsonArray(),
+            ["club|info"] = (g, q, r) => g.ClubInfo(r),
+            ["club|memberlist"] = (g, q, r) => g.ClubMemberList(r),
+            ["club|leave"] = (g, q, r) => g.ClubLeave(r),
+            ["club|disband"] = (g, q, r) => g.ClubDisband(r),
         };
 
         private readonly ServerState _state;
@@ -347,7 +361,7 @@ namespace GameServer
             r["SkinTicket"] = a.SkinTicket;
             r["Exp"] = a.Exp;
             r["Level"] = a.Level;
-            r["ClubID"] = 0;
+            r["ClubID"] = a.ClubID;
             r["AccountDelTimeup"] = a.AccountDelTimeup;
             r["RankScore"] = a.RankScore;
             r["LeagueName"] = "";

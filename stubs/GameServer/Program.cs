@@ -55,6 +55,8 @@ namespace GameServer
                 state.StatePath = Path.GetFullPath(statePath);
                 state.Load();
             }
+            string newAccount = Option(args, "--new-account", "GAMESERVER_NEW_ACCOUNT", "");
+            if (newAccount.Length > 0) state.NewAccountFields = JsonNode.Parse(newAccount).AsObject();
             state.DiscordUser = Option(args, "--discord-user", "GAMESERVER_DISCORD_USER", state.DiscordUser);
             string cbtDays = Option(args, "--cbt", "GAMESERVER_CBT", "");
             if (cbtDays.Length > 0) state.OpenCbt(double.Parse(cbtDays, System.Globalization.CultureInfo.InvariantCulture));

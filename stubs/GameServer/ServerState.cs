@@ -29,6 +29,12 @@ namespace GameServer
         /// <summary>Support-centre session tokens issued.</summary>
         public readonly HashSet<string> SupportSessions = new HashSet<string>();
         public int TicketSerial;
+        /// <summary>The clubs, and the last club id given.</summary>
+        public List<Club> Clubs = new List<Club>();
+        public int ClubSerial;
+        /// <summary>Account fields every new account starts with (--new-account: a JSON object by field name), such as a
+        /// story stage cleared and a rank score; empty for none.</summary>
+        public JsonObject NewAccountFields = new JsonObject();
         /// <summary>File the accounts are kept in across restarts (--state), or null to keep them in memory only.</summary>
         public string StatePath;
 
@@ -50,6 +56,8 @@ namespace GameServer
                 ByLogin[pair.Key] = Accounts.First(a => a.ID == pair.Value);
             TicketSerial = (int)root["TicketSerial"];
             if (root["CbtCodes"] != null) CbtCodes = root["CbtCodes"].Deserialize<HashSet<string>>(StateJson);
+            if (root["Clubs"] != null) Clubs = root["Clubs"].Deserialize<List<Club>>(StateJson);
+            ClubSerial = Clubs.Select(c => c.ClubID).DefaultIfEmpty().Max();
         }
 
         /// <summary>Writes what Load reads to StatePath, if it is set.</summary>
@@ -62,6 +70,7 @@ namespace GameServer
                 ["ByLogin"] = JsonSerializer.SerializeToNode(ByLogin.ToDictionary(p => p.Key, p => p.Value.ID), StateJson),
                 ["TicketSerial"] = TicketSerial,
                 ["CbtCodes"] = JsonSerializer.SerializeToNode(CbtCodes, StateJson),
+                ["Clubs"] = JsonSerializer.SerializeToNode(Clubs, StateJson),
             };
             File.WriteAllText(StatePath, root.ToJsonString(Program.Json));
         }
@@ -158,6 +167,12 @@ namespace GameServer
                 MailID = 1, StartTime = Program.NowMs(), Title = "Welcome", Content = "A gift for your first day.",
                 Items = { ["GoldCoin|0"] = 100 },
             });
+            if (NewAccountFields.Count > 0)
+            {
+                JsonObject fields = JsonSerializer.SerializeToNode(account, StateJson).AsObject();
+                foreach (var pair in NewAccountFields) fields[pair.Key] = pair.Value?.DeepClone();
+                account = fields.Deserialize<Account>(StateJson);
+            }
             Accounts.Add(account);
             return account;
         }

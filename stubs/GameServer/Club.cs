@@ -1,0 +1,336 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+
+namespace GameServer
+{
+    /// <summary>A club the server stand-in holds (kept in the --state file): its settings, members and applications.</summary>
+    public class Club
+    {
+        public int ClubID;
+        public string Name = "";
+        public int BadgeID;
+        /// <summary>0 free, 1 review, 2 closed (the client's SocietiesJoinType).</summary>
+        public int JoinType;
+        public long ScoreThreshold;
+        public string Intro = "";
+        public string Notice = "";
+        public int Level = 1;
+        public long Exp;
+        public long Fund;
+        public long CreatedAt = Program.NowMs();
+        public List<Member> Members = new List<Member>();
+        /// <summary>Accounts that applied and wait for a review, with when.</summary>
+        public Dictionary<int, long> Applies = new Dictionary<int, long>();
+        public List<Log> Logs = new List<Log>();
+
+        public class Member
+        {
+            public int AccountID;
+            /// <summary>0 member, 1 cadre, 2 vice leader, 3 leader (the client's SocietiesRole).</summary>
+            public int Role;
+            public long JoinTime = Program.NowMs();
+            public long Contribution;
+        }
+
+        public class Log
+        {
+            public string Nickname = "";
+            /// <summary>1 join, 2 leave, 3 kick (the client's log list).</summary>
+            public int Action;
+            public long Time = Program.NowMs();
+        }
+
+        public Member Leader => Members.FirstOrDefault(m => m.Role == 3);
+    }
+
+    /// <summary>
+    /// Part of the game server stand-in: clubs. Finding, creating, applying to, joining and leaving a club
+    /// (clubgroup|…), the club room (room|obs 42000) and the club's own packets (club|…), answered from the clubs
+    /// and accounts the server holds. What one member does that another must see is pushed to that member.
+    /// </summary>
+    public partial class GameSocket
+    {
+        /// <summary>The club room's id (ClientSend.ClubRoomID).</summary>
+        private const int ClubRoomID = 42000;
+        /// <summary>The diamonds a club costs (SocietiesDefine.CreateCostDiamond) and the members it holds (guessed;
+        /// the client falls back to 30 when none is sent).</summary>
+        public const int ClubCreateCost = 300, ClubMemberMax = 30;
+        /// <summary>Error codes of the client's SocietiesErrorText, by the text each shows.</summary>
+        public const int ErrClubNotFound = 420102, ErrClubName = 420103, ErrClubDiamond = 420104, ErrClubJoined = 420105,
+            ErrClubFull = 420106, ErrClubScore = 420107, ErrClubNameTaken = 420108, ErrClubClosed = 420109, ErrClubRight = 420111;
+
+        private Club MyClub => _state.Clubs.FirstOrDefault(c => c.ClubID == _account.ClubID && _account.ClubID > 0);
+
+        private Account AccountOf(int id) => _state.Accounts.FirstOrDefault(a => a.ID == id);
+
+        /// <summary>Why this account may not join (or apply to) the club, or 0: the club's join type, its room and the
+        /// score it asks for.</summary>
+        public static int JoinRefusal(Club club, Account account)
+        {
+            if (club == null) return ErrClubNotFound;
+            if (account.ClubID > 0) return ErrClubJoined;
+            if (club.JoinType == 2) return ErrClubClosed;
+            if (club.Members.Count >= ClubMemberMax) return ErrClubFull;
+            if (club.ScoreThreshold > 0 && account.RankScore < club.ScoreThreshold) return ErrClubScore;
+            return 0;
+        }
+
+        /// <summary>Whether a member of that role may act on another's: only a higher role may, and a kick or a
+        /// review needs at least a cadre.</summary>
+        public static bool MayManage(Club.Member actor, Club.Member target) =>
+            actor != null && actor.Role >= 1 && (target == null || actor.Role > target.Role);
+
+        private static void ClubError(JsonObject r, int error)
+        {
+            r["e"] = error;
+            r["ErrString"] = "";
+        }
+
+        /// <summary>The Club shape of the lists, search and detail.</summary>
+        private JsonObject ClubEntry(Club club)
+        {
+            return new JsonObject
+            {
+                ["ClubID"] = club.ClubID,
+                ["Name"] = club.Name,
+                ["BadgeID"] = club.BadgeID,
+                ["Level"] = club.Level,
+                ["MemberCount"] = club.Members.Count,
+                ["MemberMax"] = ClubMemberMax,
+                ["ClubScore"] = club.Members.Sum(m => (long)(AccountOf(m.AccountID)?.RankScore ?? 0)),
+                ["ClubPower"] = club.Members.Count,
+                ["JoinType"] = club.JoinType,
+                ["ScoreThreshold"] = club.ScoreThreshold,
+                ["MasterNickname"] = AccountOf(club.Leader?.AccountID ?? 0)?.NickName ?? "",
+                ["ApplyState"] = club.Applies.ContainsKey(_account.ID) ? "1" : "0",
+                ["Intro"] = club.Intro,
+            };
+        }
+
+        /// <summary>clubgroup|recommendlist {SortType}: 2 free clubs, 3 review clubs, else every club open to joining.</summary>
+        private void ClubRecommendList(JsonObject q, JsonObject r)
+        {
+            int sort = Int(q, "SortType") ?? 4;
+            r["SortType"] = sort;
+            r["List"] = new JsonArray(_state.Clubs
+                .Where(c => sort == 2 ? c.JoinType == 0 : sort == 3 ? c.JoinType == 1 : c.JoinType != 2)
+                .OrderByDescending(c => c.Members.Count).Take(20).Select(c => (JsonNode)ClubEntry(c)).ToArray());
+        }
+
+        /// <summary>clubgroup|search {Name}: the club of that name, or its id.</summary>
+        private void ClubSearch(JsonObject q, JsonObject r)
+        {
+            string name = Str(q, "Name").Trim();
+            Club club = _state.Clubs.FirstOrDefault(c => c.Name == name || c.ClubID.ToString() == name);
+            r["Name"] = name;
+            if (club == null) ClubError(r, ErrClubNotFound);
+            else r["Info"] = ClubEntry(club);
+        }
+
+        private void ClubDetail(JsonObject q, JsonObject r)
+        {
+            Club club = _state.Clubs.FirstOrDefault(c => c.ClubID == (Int(q, "ClubID") ?? 0));
+            if (club == null)
+            {
+                ClubError(r, ErrClubNotFound);
+                return;
+            }
+            r["ClubID"] = club.ClubID;
+            r["Info"] = ClubEntry(club);
+            r["Intro"] = club.Intro;
+            r["Notice"] = club.Notice;
+        }
+
+        /// <summary>clubgroup|create: a name no other club holds, 1 to 16 wide (the client checks the same), for the
+        /// diamonds the client shows; the creator leads it.</summary>
+        private void ClubCreate(JsonObject q, JsonObject r)
+        {
+            string name = Str(q, "Name").Trim();
+            if (_account.ClubID > 0) { ClubError(r, ErrClubJoined); return; }
+            if (name.Length == 0 || name.Length > 16) { ClubError(r, ErrClubName); return; }
+            if (_state.Clubs.Any(c => c.Name == name)) { ClubError(r, ErrClubNameTaken); return; }
+            if (_account.GammaCoin < ClubCreateCost) { ClubError(r, ErrClubDiamond); return; }
+            _account.GammaCoin -= ClubCreateCost;
+            var club = new Club
+            {
+                ClubID = ++_state.ClubSerial,
+                Name = name,
+                BadgeID = Int(q, "BadgeID") ?? 0,
+                JoinType = Math.Clamp(Int(q, "JoinType") ?? 0, 0, 2),
+                ScoreThreshold = Int(q, "ScoreThreshold") ?? 0,
+                Intro = Str(q, "Intro"),
+            };
+            _state.Clubs.Add(club);
+            JoinClub(club, _account, 3);
+            r["Name"] = club.Name;
+            r["BadgeID"] = club.BadgeID;
+            r["JoinType"] = club.JoinType;
+            r["ScoreThreshold"] = club.ScoreThreshold;
+            r["Intro"] = club.Intro;
+            r["ClubID"] = club.ClubID;
+            r["Cost"] = ClubCreateCost;
+        }
+
+        private void JoinClub(Club club, Account account, int role)
+        {
+            foreach (Club other in _state.Clubs) other.Applies.Remove(account.ID);
+            club.Members.Add(new Club.Member { AccountID = account.ID, Role = role });
+            club.Logs.Add(new Club.Log { Nickname = account.NickName, Action = 1 });
+            account.ClubID = club.ClubID;
+        }
+
+        /// <summary>clubgroup|apply {ClubID}: a free club is joined at once, a review club keeps the application for its
+        /// managers (told by tableclub|notify NewApply).</summary>
+        private void ClubApply(JsonObject q, JsonObject r)
+        {
+            Club club = _state.Clubs.FirstOrDefault(c => c.ClubID == (Int(q, "ClubID") ?? 0));
+            int refusal = JoinRefusal(club, _account);
+            if (refusal != 0) { ClubError(r, refusal); return; }
+            r["ClubID"] = club.ClubID;
+            if (club.JoinType == 0)
+            {
+                JoinClub(club, _account, 0);
+                r["Joined"] = true;
+                return;
+            }
+            club.Applies[_account.ID] = Program.NowMs();
+            r["Joined"] = false;
+            NotifyClub(club, 6, 0, "", m => m.Role >= 1);
+        }
+
+        /// <summary>clubgroup|quickjoin: the free club with the most members that takes this player.</summary>
+        private void ClubQuickJoin(JsonObject r)
+        {
+            Club club = _state.Clubs.Where(c => c.JoinType == 0 && JoinRefusal(c, _account) == 0)
+                .OrderByDescending(c => c.Members.Count).FirstOrDefault();
+            if (club == null) { ClubError(r, _account.ClubID > 0 ? ErrClubJoined : ErrClubNotFound); return; }
+            JoinClub(club, _account, 0);
+            r["ClubID"] = club.ClubID;
+            r["Name"] = club.Name;
+        }
+
+        /// <summary>clubgroup|applylist: the clubs this player applied to.</summary>
+        private void ClubMyApplies(JsonObject r)
+        {
+            r["Applies"] = new JsonArray(_state.Clubs.Where(c => c.Applies.ContainsKey(_account.ID)).Select(c =>
+            {
+                JsonObject entry = ClubEntry(c);
+                entry["ApplyTime"] = c.Applies[_account.ID];
+                return (JsonNode)entry;
+            }).ToArray());
+        }
+
+        private void ClubApplyCancel(JsonObject q, JsonObject r)
+        {
+            Club club = _state.Clubs.FirstOrDefault(c => c.ClubID == (Int(q, "ClubID") ?? 0));
+            if (club == null || !club.Applies.Remove(_account.ID)) { ClubError(r, ErrClubNotFound); return; }
+            r["ClubID"] = club.ClubID;
+        }
+
+        /// <summary>room|obs of the club room: a member enters its club's table and gets the club's info with it (the
+        /// client's info page waits for that first snapshot and asks for none while the room is being entered).</summary>
+        private void ClubRoomObs(JsonObject q, JsonObject r)
+        {
+            Club club = MyClub;
+            r["RoomID"] = ClubRoomID;
+            r["TableID"] = Int(q, "TableID") ?? 0;
+            if (club == null || club.ClubID != (Int(q, "TableID") ?? 0)) { ClubError(r, ErrClubNotFound); return; }
+            var info = Reply("club", "info", "");
+            ClubInfo(info);
+            _pushes.Add(info);
+        }
+
+        /// <summary>club|info: the player's club as SocietiesMyInfo reads it (HasClub false without one).</summary>
+        private void ClubInfo(JsonObject r)
+        {
+            Club club = MyClub;
+            r["Unlocked"] = true;
+            r["HasClub"] = club != null;
+            if (club == null) return;
+            Club.Member me = club.Members.First(m => m.AccountID == _account.ID);
+            Account leader = AccountOf(club.Leader?.AccountID ?? 0);
+            JsonObject entry = ClubEntry(club);
+            foreach (string field in new[] { "ClubID", "Name", "BadgeID", "Level", "MemberCount", "MemberMax", "ClubScore", "ClubPower", "JoinType", "ScoreThreshold", "MasterNickname", "Intro" })
+                r[field] = entry[field]?.DeepClone();
+            r["Exp"] = club.Exp;
+            r["ExpNext"] = 0;
+            r["MasterID"] = leader?.ID ?? 0;
+            r["Notice"] = club.Notice;
+            r["MyRole"] = me.Role;
+            r["Fund"] = club.Fund;
+            r["RedDot"] = new JsonObject { ["Info"] = club.Applies.Count > 0 && me.Role >= 1 };
+        }
+
+        /// <summary>club|memberlist: the members, leader first (the client sorts them again).</summary>
+        private void ClubMemberList(JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            string[] powers = { "Normal", "Manager", "Vice", "Master" };
+            r["List"] = new JsonArray(club.Members.OrderByDescending(m => m.Role).Select(m =>
+            {
+                Account a = AccountOf(m.AccountID);
+                return (JsonNode)new JsonObject
+                {
+                    ["PlayerID"] = a.ID,
+                    ["Account"] = a.Name,
+                    ["NickName"] = a.NickName,
+                    ["AvatarUrl"] = "",
+                    ["Icon"] = a.Icon,
+                    ["IconFrame"] = a.IconFrame,
+                    ["CharacterID"] = a.Characters.FirstOrDefault()?.CharacterID ?? 0,
+                    ["CharacterSkinID"] = a.Characters.FirstOrDefault()?.SkinID ?? 0,
+                    ["Level"] = a.Level,
+                    ["Power"] = powers[m.Role],
+                    ["GameScore"] = a.RankScore,
+                    ["Contribution"] = m.Contribution,
+                    ["IsOnline"] = Online.ContainsKey(a.ID),
+                    ["JoinTime"] = m.JoinTime,
+                    ["IsFriend"] = _account.Friends.Contains(a.Name),
+                };
+            }).ToArray());
+        }
+
+        /// <summary>club|leave: a member leaves (a leader must hand the club on first, as the client tells it).</summary>
+        private void ClubLeave(JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            Club.Member me = club.Members.First(m => m.AccountID == _account.ID);
+            if (me.Role == 3 && club.Members.Count > 1) { ClubError(r, ErrClubRight); return; }
+            club.Members.Remove(me);
+            club.Logs.Add(new Club.Log { Nickname = _account.NickName, Action = 2 });
+            _account.ClubID = 0;
+            if (club.Members.Count == 0) _state.Clubs.Remove(club);
+        }
+
+        /// <summary>club|disband: the leader of a club it alone is left in ends it (the client asks only then).</summary>
+        private void ClubDisband(JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            if (club.Members.Count > 1 || club.Leader?.AccountID != _account.ID) { ClubError(r, ErrClubRight); return; }
+            _state.Clubs.Remove(club);
+            _account.ClubID = 0;
+            r["DisbandAt"] = Program.NowMs();
+        }
+
+        /// <summary>tableclub|notify {Type,ClubID,IntVal,StrVal,Time} to the club's members (those the filter picks),
+        /// other than this player.</summary>
+        private void NotifyClub(Club club, int type, long intVal, string strVal, Func<Club.Member, bool> to = null)
+        {
+            foreach (Club.Member m in club.Members.Where(m => m.AccountID != _account.ID && (to == null || to(m))))
+            {
+                JsonObject packet = Reply("tableclub", "notify", "");
+                packet["Type"] = type;
+                packet["ClubID"] = club.ClubID;
+                packet["IntVal"] = intVal;
+                packet["StrVal"] = strVal;
+                packet["Time"] = Program.NowMs();
+                PushTo(AccountOf(m.AccountID), packet);
+            }
+        }
+    }
+}
