@@ -306,6 +306,125 @@ namespace GameServer
             if (club.Members.Count == 0) _state.Clubs.Remove(club);
         }
 
+        private Club.Member MemberOf(Club club, int accountId) => club?.Members.FirstOrDefault(m => m.AccountID == accountId);
+
+        /// <summary>club|appoint {PlayerID,Role}: a higher role sets a lower member's role below its own; the leader
+        /// naming another leader hands the club on and takes that member's former role.</summary>
+        private void ClubAppoint(JsonObject q, JsonObject r)
+        {
+            Club club = MyClub;
+            Club.Member me = MemberOf(club, _account.ID), target = MemberOf(club, Int(q, "PlayerID") ?? 0);
+            int role = Math.Clamp(Int(q, "Role") ?? 0, 0, 3);
+            if (target == null) { ClubError(r, ErrClubNotFound); return; }
+            if (!MayManage(me, target) || (role >= me.Role && me.Role != 3)) { ClubError(r, ErrClubRight); return; }
+            if (role == 3) me.Role = target.Role;
+            target.Role = role;
+            r["PlayerID"] = target.AccountID;
+            r["Role"] = role;
+            JsonObject push = Reply("tableclub", "appoint", "");
+            push["PlayerID"] = target.AccountID;
+            push["Role"] = role;
+            PushTo(AccountOf(target.AccountID), push);
+        }
+
+        /// <summary>club|kick {PlayerID}: a cadre or higher removes a member of a lower role, who is told.</summary>
+        private void ClubKick(JsonObject q, JsonObject r)
+        {
+            Club club = MyClub;
+            Club.Member target = MemberOf(club, Int(q, "PlayerID") ?? 0);
+            if (target == null) { ClubError(r, ErrClubNotFound); return; }
+            if (!MayManage(MemberOf(club, _account.ID), target)) { ClubError(r, ErrClubRight); return; }
+            Account kicked = AccountOf(target.AccountID);
+            club.Members.Remove(target);
+            club.Logs.Add(new Club.Log { Nickname = kicked.NickName, Action = 3 });
+            kicked.ClubID = 0;
+            r["PlayerID"] = kicked.ID;
+            JsonObject push = Reply("tableclub", "kick", "");
+            push["PlayerID"] = kicked.ID;
+            PushTo(kicked, push);
+        }
+
+        /// <summary>club|applylist: the players waiting for the club's review (for a cadre or higher).</summary>
+        private void ClubApplyList(JsonObject r)
+        {
+            Club club = MyClub;
+            if (!MayManage(MemberOf(club, _account.ID), null)) { ClubError(r, ErrClubRight); return; }
+            r["List"] = new JsonArray(club.Applies.Select(p =>
+            {
+                Account a = AccountOf(p.Key);
+                return (JsonNode)new JsonObject
+                {
+                    ["PlayerID"] = a.ID, ["Account"] = a.Name, ["NickName"] = a.NickName, ["AvatarUrl"] = "", ["Icon"] = a.Icon,
+                    ["IconFrame"] = a.IconFrame, ["Level"] = a.Level, ["GameScore"] = a.RankScore, ["JoinTime"] = p.Value,
+                    ["LoginTime"] = p.Value,
+                };
+            }).ToArray());
+        }
+
+        /// <summary>club|applyreview {ApplyID,Accept}: a cadre or higher takes (if the club still may) or refuses an
+        /// application; the applicant is told.</summary>
+        private void ClubApplyReview(JsonObject q, JsonObject r)
+        {
+            Club club = MyClub;
+            int id = Int(q, "ApplyID") ?? 0;
+            bool accept = q["Accept"] is JsonValue v && v.TryGetValue(out bool b) && b;
+            if (!MayManage(MemberOf(club, _account.ID), null)) { ClubError(r, ErrClubRight); return; }
+            Account applicant = AccountOf(id);
+            if (applicant == null || !club.Applies.Remove(id)) { ClubError(r, ErrClubNotFound); return; }
+            if (accept)
+            {
+                int refusal = applicant.ClubID > 0 ? ErrClubJoined : club.Members.Count >= ClubMemberMax ? ErrClubFull : 0;
+                if (refusal != 0) { ClubError(r, refusal); return; }
+                JoinClub(club, applicant, 0);
+            }
+            r["ApplyID"] = id;
+            r["Accept"] = accept;
+            JsonObject push = Reply("tableclub", "applyreview", "");
+            push["ApplyID"] = id;
+            push["Accept"] = accept;
+            push["ClubID"] = club.ClubID;
+            PushTo(applicant, push);
+        }
+
+        /// <summary>club|recruitset, textset, badgeset: a vice leader or the leader changes how the club recruits, its
+        /// texts or its badge.</summary>
+        private void ClubSet(JsonObject q, JsonObject r, string what)
+        {
+            Club club = MyClub;
+            Club.Member me = MemberOf(club, _account.ID);
+            if (me == null || me.Role < 2) { ClubError(r, ErrClubRight); return; }
+            if (what == "recruit")
+            {
+                club.ScoreThreshold = Int(q, "ScoreThreshold") ?? club.ScoreThreshold;
+                club.JoinType = Math.Clamp(Int(q, "JoinType") ?? club.JoinType, 0, 2);
+                r["ScoreThreshold"] = club.ScoreThreshold;
+                r["JoinType"] = club.JoinType;
+            }
+            else if (what == "text")
+            {
+                if (q["Intro"] != null) club.Intro = Str(q, "Intro");
+                if (q["Notice"] != null) club.Notice = Str(q, "Notice");
+                r["Intro"] = club.Intro;
+                r["Notice"] = club.Notice;
+            }
+            else
+            {
+                club.BadgeID = Int(q, "BadgeID") ?? club.BadgeID;
+                r["BadgeID"] = club.BadgeID;
+            }
+        }
+
+        /// <summary>club|loglist: who joined, left or was kicked (kept 7 days: guessed).</summary>
+        private void ClubLogList(JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            long since = Program.NowMs() - 7 * 86400000L;
+            r["List"] = new JsonArray(club.Logs.Where(l => l.Time >= since).OrderByDescending(l => l.Time)
+                .Select(l => (JsonNode)new JsonObject { ["Nickname"] = l.Nickname, ["Action"] = l.Action, ["Time"] = l.Time }).ToArray());
+            r["KeepDays"] = 7;
+        }
+
         /// <summary>club|disband: the leader of a club it alone is left in ends it (the client asks only then).</summary>
         private void ClubDisband(JsonObject r)
         {

@@ -155,6 +155,14 @@ namespace GameServer
             ["club|memberlist"] = (g, q, r) => g.ClubMemberList(r),
             ["club|leave"] = (g, q, r) => g.ClubLeave(r),
             ["club|disband"] = (g, q, r) => g.ClubDisband(r),
+            ["club|appoint"] = (g, q, r) => g.ClubAppoint(q, r),
+            ["club|kick"] = (g, q, r) => g.ClubKick(q, r),
+            ["club|applylist"] = (g, q, r) => g.ClubApplyList(r),
+            ["club|applyreview"] = (g, q, r) => g.ClubApplyReview(q, r),
+            ["club|recruitset"] = (g, q, r) => g.ClubSet(q, r, "recruit"),
+            ["club|textset"] = (g, q, r) => g.ClubSet(q, r, "text"),
+            ["club|badgeset"] = (g, q, r) => g.ClubSet(q, r, "badge"),
+            ["club|loglist"] = (g, q, r) => g.ClubLogList(r),
         };
 
         private readonly ServerState _state;

@@ -206,7 +206,7 @@ namespace Program.Tests.Jobs
         /// A second server stand-in with more options, with its certificate, settings (a copy of Assets naming its
         /// port) and saved data of its own.
         /// </summary>
-        private sealed class OtherServer : IDisposable
+        internal sealed class OtherServer : IDisposable
         {
             private readonly Process _server;
             private readonly string _dir = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
@@ -234,8 +234,9 @@ namespace Program.Tests.Jobs
                 File.WriteAllText(Path.Combine(_dir, "Assets", "Resources", "EnvironmentConfig.json"),
                     File.ReadAllText(Path.Combine(GameServerFixture.RepoRoot(), config)).Replace("127.0.0.1:7443", $"127.0.0.1:{_port}"));
 
-            /// <summary>A game process pointed at this server (its own environment: settings, saved data, certificate).</summary>
-            public SecondGame StartGame() => new SecondGame(Path.Combine(_dir, "persistent"), new System.Collections.Generic.Dictionary<string, string>
+            /// <summary>A game process pointed at this server (its own environment: settings, saved data, certificate);
+            /// another saved-data folder is another player.</summary>
+            public SecondGame StartGame(string data = "persistent") => new SecondGame(Path.Combine(_dir, data), new System.Collections.Generic.Dictionary<string, string>
             {
                 ["UNITY_ASSETS_PATH"] = Path.Combine(_dir, "Assets"),
                 ["SSL_CERT_FILE"] = Path.Combine(_dir, "cert.pem"),

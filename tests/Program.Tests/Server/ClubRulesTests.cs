@@ -1,0 +1,44 @@
+using System.Linq;
+using GameServer;
+using Xunit;
+
+namespace Program.Tests.Server
+{
+    /// <summary>The server stand-in's club rules the join and management screens rest on.</summary>
+    public class ClubRulesTests
+    {
+        private static Club ClubOf(int joinType, int members, long threshold = 0) => new Club
+        {
+            ClubID = 1, JoinType = joinType, ScoreThreshold = threshold,
+            Members = Enumerable.Range(1, members).Select(i => new Club.Member { AccountID = 100 + i, Role = i == 1 ? 3 : 0 }).ToList(),
+        };
+
+        [Fact]
+        public void A_full_closed_or_too_high_club_and_a_second_club_are_refused()
+        {
+            var player = new Account { ID = 1, RankScore = 150 };
+            Assert.Equal(0, GameSocket.JoinRefusal(ClubOf(0, 1), player));
+            Assert.Equal(0, GameSocket.JoinRefusal(ClubOf(1, 1, 150), player));
+            Assert.Equal(GameSocket.ErrClubNotFound, GameSocket.JoinRefusal(null, player));
+            Assert.Equal(GameSocket.ErrClubClosed, GameSocket.JoinRefusal(ClubOf(2, 1), player));
+            Assert.Equal(GameSocket.ErrClubFull, GameSocket.JoinRefusal(ClubOf(0, GameSocket.ClubMemberMax), player));
+            Assert.Equal(GameSocket.ErrClubScore, GameSocket.JoinRefusal(ClubOf(0, 1, 200), player));
+            player.ClubID = 7;
+            Assert.Equal(GameSocket.ErrClubJoined, GameSocket.JoinRefusal(ClubOf(0, 1), player));
+        }
+
+        [Fact]
+        public void Only_a_cadre_or_higher_manages_and_only_members_below_it()
+        {
+            Club.Member Role(int role) => new Club.Member { Role = role };
+            Assert.False(GameSocket.MayManage(Role(0), Role(0)));   // a member may not kick
+            Assert.False(GameSocket.MayManage(Role(0), null));      // nor review applications
+            Assert.True(GameSocket.MayManage(Role(1), null));
+            Assert.True(GameSocket.MayManage(Role(1), Role(0)));
+            Assert.False(GameSocket.MayManage(Role(2), Role(2)));   // not an equal
+            Assert.False(GameSocket.MayManage(Role(2), Role(3)));   // nor the leader
+            Assert.True(GameSocket.MayManage(Role(3), Role(2)));
+            Assert.False(GameSocket.MayManage(null, Role(0)));
+        }
+    }
+}
