@@ -112,6 +112,8 @@ namespace GameServer
         /// <summary>clubgroup|recommendlist {SortType}: 2 free clubs, 3 review clubs, else every club open to joining.</summary>
         private void ClubRecommendList(JsonObject q, JsonObject r)
         {
+            // A member asking for clubs to join is told it has one (the client then rechecks self|info and enters it).
+            if (_account.ClubID > 0) { ClubError(r, ErrClubJoined); return; }
             int sort = Int(q, "SortType") ?? 4;
             r["SortType"] = sort;
             r["List"] = new JsonArray(_state.Clubs
@@ -362,7 +364,7 @@ namespace GameServer
         }
 
         /// <summary>club|applyreview {ApplyID,Accept}: a cadre or higher takes (if the club still may) or refuses an
-        /// application; the applicant is told.</summary>
+        /// application; the other members are told (the applicant finds its club when it next asks for clubs to join).</summary>
         private void ClubApplyReview(JsonObject q, JsonObject r)
         {
             Club club = MyClub;
@@ -379,11 +381,13 @@ namespace GameServer
             }
             r["ApplyID"] = id;
             r["Accept"] = accept;
-            JsonObject push = Reply("tableclub", "applyreview", "");
-            push["ApplyID"] = id;
-            push["Accept"] = accept;
-            push["ClubID"] = club.ClubID;
-            PushTo(applicant, push);
+            foreach (Club.Member m in club.Members.Where(m => m.AccountID != _account.ID && m.AccountID != id))
+            {
+                JsonObject push = Reply("tableclub", "applyreview", "");
+                push["ApplyID"] = id;
+                push["Accept"] = accept;
+                PushTo(AccountOf(m.AccountID), push);
+            }
         }
 
         /// <summary>club|recruitset, textset, badgeset: a vice leader or the leader changes how the club recruits, its

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Xunit;
 using OtherServer = Program.Tests.Jobs.OpsJobTests.OtherServer;
@@ -25,12 +26,27 @@ namespace Program.Tests.Jobs
         private static bool Until(SecondGame game, string line, params string[] input)
         {
             int from = game.Log.Length;
+            return Until(game, () => game.WaitForLine(line, 6, from), input);
+        }
+
+        private static bool Until(SecondGame game, Func<bool> done, params string[] input)
+        {
             for (int i = 0; i < 20; i++)
             {
                 game.Input(input);
-                if (game.WaitForLine(line, 6, from)) return true;
+                if (done()) return true;
             }
             return false;
+        }
+
+        /// <summary>The first listed club's card, its detail from the server, then its apply button; true once the server
+        /// answered one more application.</summary>
+        private static bool Apply(SecondGame game, OtherServer server)
+        {
+            int applied = server.Log.Count(l => l.Contains("\"m\":\"apply\""));
+            return Until(game, "[S2C] clubgroup|detail", "click " + Init + "InitPage/LoopVerticalScroll/Viewport/Content/Item(Clone)/btn_Card")
+                && Until(game, () => OpsJobTests.OtherServer.Wait(() => server.Log.Count(l => l.Contains("\"m\":\"apply\"")) > applied, 6),
+                    "click " + Init + "ModalLayer/DetailModal/btn_DetailApply");
         }
 
         /// <summary>A new guest's way to the lobby, then the club button.</summary>
@@ -60,9 +76,7 @@ namespace Program.Tests.Jobs
             ToClub(joiner, "[S2C] clubgroup|recommendlist");
             Assert.True(Until(joiner, "[S2C] clubgroup|search", "type " + Init + "InitPage/SearchRow/input_Search Alpha",
                 "click " + Init + "InitPage/SearchRow/btn_Search"));
-            Assert.True(Until(joiner, "[S2C] club|info",
-                "click " + Init + "InitPage/LoopVerticalScroll/Viewport/Content/Item(Clone)/btn_Card",
-                "click " + Init + "ModalLayer/DetailModal/btn_DetailApply"), "the second player did not join");
+            Assert.True(Apply(joiner, server) && joiner.WaitForLine("[S2C] club|info"), "the second player did not join");
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"apply\"") && l.Contains("\"Joined\":true"));
 
             // The member list holds both, leader first; the second player leaves from its own row.
@@ -75,6 +89,47 @@ namespace Program.Tests.Jobs
             Assert.True(Until(leader, "[S2C] club|disband", "click " + Cell + "/obj_Leave/btn_Leave",
                 "click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm"), "the club was not disbanded");
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"disband\"") && l.Contains("\"DisbandAt\""));
+            Assert.DoesNotContain(leader.Log.Concat(joiner.Log), l => l.StartsWith("[Exception]"));
+        }
+    
+        [Fact]
+        public void A_review_club_refuses_then_takes_an_application_appoints_and_kicks_the_member()
+        {
+            const string Modal = Right + "Cav_SocietiesMemberModal(Clone)/ReviewPanel/ApplyContent/ApplyItem_00/";
+            using var server = new OtherServer("--new-account", ClubReady);
+            using var leader = server.StartGame("leader");
+            ToClub(leader, "[S2C] clubgroup|recommendlist");
+            leader.Input("click " + Init + "InitPage/btn_Create", "click " + Init + "ModalLayer/CreateModal/btn_Join_1");
+            Assert.True(Until(leader, "[S2C] club|info", "type " + Init + "ModalLayer/CreateModal/input_Name Beta",
+                "click " + Init + "ModalLayer/CreateModal/btn_Submit"), "the club was not created");
+            Assert.Contains(leader.Log, l => l.Contains("\"m\":\"create\"") && l.Contains("\"JoinType\":1"));
+
+            using var joiner = server.StartGame("joiner");
+            ToClub(joiner, "[S2C] clubgroup|recommendlist");
+            Assert.True(Apply(joiner, server), "the application was not sent");
+            // The leader is told of the application, refuses it, and takes the next one.
+            Assert.True(leader.WaitForLine("[S2C] tableclub|notify"), "the leader was not told of the application");
+            Assert.True(Until(leader, "[S2C] club|applylist", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Member", "click " + Member + "btn_Review"));
+            Assert.True(Until(leader, "[S2C] club|applyreview", "click " + Modal + "btn_Reject"));
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"applyreview\"") && l.Contains("\"Accept\":false") && l.Contains("\"e\":0"));
+            Assert.True(Apply(joiner, server), "the second application was not sent");
+            Assert.True(Until(leader, "[S2C] club|applyreview", "click " + Member + "btn_Review", "click " + Modal + "btn_Accept"));
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"applyreview\"") && l.Contains("\"Accept\":true") && l.Contains("\"e\":0"));
+
+            // The taken player, asking for clubs again, is told it has one and enters it.
+            joiner.Input("click " + Init + "InitPage/btn_CloseView");
+            Assert.True(Until(joiner, "[S2C] club|info", "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_club"), "the member did not enter its club");
+
+            // The leader names it vice leader, then removes it; it is told and leaves the club home.
+            leader.Input("click " + Right + "Cav_SocietiesMemberModal(Clone)/ReviewPanel/btn_ReviewClose");
+            Assert.True(Until(leader, "[S2C] club|appoint", "click " + Cell + "[1]/obj_Appoint/btn_Appoint",
+                "click " + Right + "Cav_SocietiesAppoint(Clone)/btn_Role_01", "click " + Right + "Cav_SocietiesAppoint(Clone)/btn_Submit"));
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"appoint\"") && l.Contains("\"Role\":2") && l.Contains("\"e\":0"));
+            Assert.True(joiner.WaitForLine("[S2C] tableclub|appoint"), "the member was not told of its new role");
+            Assert.True(Until(leader, "[S2C] club|kick", "click " + Cell + "[1]/obj_Kick/btn_Kick",
+                "click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm"));
+            Assert.True(joiner.WaitForLine("[S2C] tableclub|kick"), "the kicked member was not told");
+            Assert.DoesNotContain(leader.Log.Concat(joiner.Log), l => l.StartsWith("[Exception]"));
         }
     }
 }
