@@ -24,6 +24,8 @@ namespace GameServer
         /// <summary>Accounts that applied and wait for a review, with when.</summary>
         public Dictionary<int, long> Applies = new Dictionary<int, long>();
         public List<Log> Logs = new List<Log>();
+        /// <summary>The club chat, oldest first.</summary>
+        public List<Chat> Chats = new List<Chat>();
 
         public class Member
         {
@@ -39,6 +41,16 @@ namespace GameServer
             public string Nickname = "";
             /// <summary>1 join, 2 leave, 3 kick (the client's log list).</summary>
             public int Action;
+            public long Time = Program.NowMs();
+        }
+
+        public class Chat
+        {
+            public long MsgID;
+            public int PlayerID;
+            /// <summary>1 text, 2 sticker (the client's chat send).</summary>
+            public int MsgType;
+            public string Content = "";
             public long Time = Program.NowMs();
         }
 
@@ -427,6 +439,43 @@ namespace GameServer
             r["List"] = new JsonArray(club.Logs.Where(l => l.Time >= since).OrderByDescending(l => l.Time)
                 .Select(l => (JsonNode)new JsonObject { ["Nickname"] = l.Nickname, ["Action"] = l.Action, ["Time"] = l.Time }).ToArray());
             r["KeepDays"] = 7;
+        }
+
+        /// <summary>The chat row the client reads, with the sender's name and role as they are now.</summary>
+        private JsonObject ChatEntry(Club club, Club.Chat chat, JsonObject into)
+        {
+            Account sender = AccountOf(chat.PlayerID);
+            into["MsgID"] = chat.MsgID;
+            into["PlayerID"] = chat.PlayerID;
+            into["Nickname"] = sender?.NickName ?? "";
+            into["Avatar"] = "";
+            into["Role"] = MemberOf(club, chat.PlayerID)?.Role ?? 0;
+            into["MsgType"] = chat.MsgType;
+            into["Content"] = chat.Content;
+            into["Time"] = chat.Time;
+            return into;
+        }
+
+        /// <summary>club|chathistory: the club's last 100 messages.</summary>
+        private void ClubChatHistory(JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            r["List"] = new JsonArray(club.Chats.Skip(Math.Max(0, club.Chats.Count - 100)).Select(c => (JsonNode)ChatEntry(club, c, new JsonObject())).ToArray());
+        }
+
+        /// <summary>club|chatsend {MsgType,Content}: kept in the club and pushed to the other members (tableclub|chatsend).</summary>
+        private void ClubChatSend(JsonObject q, JsonObject r)
+        {
+            Club club = MyClub;
+            string content = Str(q, "Content");
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            if (content.Length == 0) { ClubError(r, ErrClubName); return; }
+            var chat = new Club.Chat { MsgID = club.Chats.Select(c => c.MsgID).DefaultIfEmpty().Max() + 1, PlayerID = _account.ID, MsgType = Int(q, "MsgType") ?? 1, Content = content };
+            club.Chats.Add(chat);
+            ChatEntry(club, chat, r);
+            foreach (Club.Member m in club.Members.Where(m => m.AccountID != _account.ID))
+                PushTo(AccountOf(m.AccountID), ChatEntry(club, chat, Reply("tableclub", "chatsend", "")));
         }
 
         /// <summary>club|disband: the leader of a club it alone is left in ends it (the client asks only then).</summary>

@@ -163,6 +163,9 @@ namespace GameServer
             ["club|textset"] = (g, q, r) => g.ClubSet(q, r, "text"),
             ["club|badgeset"] = (g, q, r) => g.ClubSet(q, r, "badge"),
             ["club|loglist"] = (g, q, r) => g.ClubLogList(r),
+            ["club|chathistory"] = (g, q, r) => g.ClubChatHistory(r),
+            ["club|chatsend"] = (g, q, r) => g.ClubChatSend(q, r),
+            ["club|reportlist"] = (g, q, r) => r["List"] = new JsonArray(),
         };
 
         private readonly ServerState _state;

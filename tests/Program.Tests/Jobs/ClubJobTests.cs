@@ -58,19 +58,24 @@ namespace Program.Tests.Jobs
             Assert.True(Until(game, expect, "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_club"), "the club button did not open " + expect);
         }
 
+        /// <summary>The leader's club: the create form after a click on it (a submit with no name is kept from the server
+        /// by the code's own check), then the name; the club home opens.</summary>
+        private static void Create(SecondGame leader, string name, string form)
+        {
+            leader.Input("click " + Init + "InitPage/btn_Create", "click " + Init + "ModalLayer/CreateModal/" + form);
+            Assert.True(Until(leader, "[S2C] club|info", "type " + Init + "ModalLayer/CreateModal/input_Name " + name,
+                "click " + Init + "ModalLayer/CreateModal/btn_Submit"), "the club was not created and entered");
+            Assert.Single(leader.Log, l => l.Contains("\"m\":\"create\""));
+            Assert.True(leader.WaitForLine("前往位置[League]"), "the club home did not open");
+        }
+
         [Fact]
         public void A_club_is_created_joined_by_a_second_player_left_and_disbanded()
         {
             using var server = new OtherServer("--new-account", ClubReady);
             using var leader = server.StartGame("leader");
             ToClub(leader, "[S2C] clubgroup|recommendlist");
-
-            // The code's own name check: an empty name sends nothing.
-            leader.Input("click " + Init + "InitPage/btn_Create", "click " + Init + "ModalLayer/CreateModal/btn_Submit");
-            Assert.True(Until(leader, "[S2C] club|info", "type " + Init + "ModalLayer/CreateModal/input_Name Alpha",
-                "click " + Init + "ModalLayer/CreateModal/btn_Submit"), "the club was not created and entered");
-            Assert.Single(leader.Log, l => l.Contains("\"m\":\"create\""));
-            Assert.True(leader.WaitForLine("前往位置[League]"), "the club home did not open");
+            Create(leader, "Alpha", "btn_Submit");
 
             using var joiner = server.StartGame("joiner");
             ToClub(joiner, "[S2C] clubgroup|recommendlist");
@@ -99,9 +104,7 @@ namespace Program.Tests.Jobs
             using var server = new OtherServer("--new-account", ClubReady);
             using var leader = server.StartGame("leader");
             ToClub(leader, "[S2C] clubgroup|recommendlist");
-            leader.Input("click " + Init + "InitPage/btn_Create", "click " + Init + "ModalLayer/CreateModal/btn_Join_1");
-            Assert.True(Until(leader, "[S2C] club|info", "type " + Init + "ModalLayer/CreateModal/input_Name Beta",
-                "click " + Init + "ModalLayer/CreateModal/btn_Submit"), "the club was not created");
+            Create(leader, "Beta", "btn_Join_1");
             Assert.Contains(leader.Log, l => l.Contains("\"m\":\"create\"") && l.Contains("\"JoinType\":1"));
 
             using var joiner = server.StartGame("joiner");
