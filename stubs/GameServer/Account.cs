@@ -97,6 +97,18 @@ namespace GameServer
         public Dictionary<int, int> Exchanges = new Dictionary<int, int>();
         /// <summary>The club this account is a member of (ServerState.Clubs), 0 = none.</summary>
         public int ClubID;
+        /// <summary>This account's club dispatch: the direction out (its name; "" = none), the character and its times.</summary>
+        public DispatchSlot Dispatch = new DispatchSlot();
+
+        public class DispatchSlot
+        {
+            public string Direction = "";
+            public int CharacterID;
+            public long StartTime;
+            public long EndTime;
+            /// <summary>Dispatches claimed so far.</summary>
+            public int Claimed;
+        }
 
         /// <summary>The open WebSocket of this account, if any.</summary>
         [JsonIgnore]

@@ -19,11 +19,18 @@ namespace GameServer
         public int Level = 1;
         public long Exp;
         public long Fund;
+        public long Train;
         public long CreatedAt = Program.NowMs();
         public List<Member> Members = new List<Member>();
         /// <summary>Accounts that applied and wait for a review, with when.</summary>
         public Dictionary<int, long> Applies = new Dictionary<int, long>();
         public List<Log> Logs = new List<Log>();
+        /// <summary>The club's plan level (ClubPlanUpLvs CLUB_PLAN_LEVEL), and the plan bought this week, by whom.</summary>
+        public int PlanLevel = 1;
+        public long PlanWeek;
+        public int PlanBought;
+        public string PlanActivator = "";
+        public long PlanActivateTime;
         /// <summary>The club chat, oldest first.</summary>
         public List<Chat> Chats = new List<Chat>();
 
@@ -71,7 +78,9 @@ namespace GameServer
         public const int ClubCreateCost = 300, ClubMemberMax = 30;
         /// <summary>Error codes of the client's SocietiesErrorText, by the text each shows.</summary>
         public const int ErrClubNotFound = 420102, ErrClubName = 420103, ErrClubDiamond = 420104, ErrClubJoined = 420105,
-            ErrClubFull = 420106, ErrClubScore = 420107, ErrClubNameTaken = 420108, ErrClubClosed = 420109, ErrClubRight = 420111;
+            ErrClubFull = 420106, ErrClubScore = 420107, ErrClubNameTaken = 420108, ErrClubClosed = 420109, ErrClubRight = 420111,
+            ErrPlanFund = 420401, ErrShopCoin = 420501, ErrShopSoldOut = 420502, ErrDispatchBad = 420801, ErrDispatchBusy = 420802,
+            ErrDispatchNoClub = 420806;
 
         private Club MyClub => _state.Clubs.FirstOrDefault(c => c.ClubID == _account.ClubID && _account.ClubID > 0);
 
@@ -268,12 +277,17 @@ namespace GameServer
             JsonObject entry = ClubEntry(club);
             foreach (string field in new[] { "ClubID", "Name", "BadgeID", "Level", "MemberCount", "MemberMax", "ClubScore", "ClubPower", "JoinType", "ScoreThreshold", "MasterNickname", "Intro" })
                 r[field] = entry[field]?.DeepClone();
+            r["Level"] = ClubLevel(club).Level;
             r["Exp"] = club.Exp;
-            r["ExpNext"] = 0;
+            r["ExpNext"] = ClubLevel(club).Next;
             r["MasterID"] = leader?.ID ?? 0;
             r["Notice"] = club.Notice;
             r["MyRole"] = me.Role;
             r["Fund"] = club.Fund;
+            r["TrainValue"] = club.Train;
+            r["CosmeticCoin"] = ClubCoin;
+            r["PlanLevel"] = club.PlanLevel;
+            r["UnlockShop"] = true;
             r["RedDot"] = new JsonObject { ["Info"] = club.Applies.Count > 0 && me.Role >= 1 };
         }
 
@@ -476,6 +490,258 @@ namespace GameServer
             ChatEntry(club, chat, r);
             foreach (Club.Member m in club.Members.Where(m => m.AccountID != _account.ID))
                 PushTo(AccountOf(m.AccountID), ChatEntry(club, chat, Reply("tableclub", "chatsend", "")));
+        }
+
+        /// <summary>The week a club's plan runs in: whole weeks since the Unix epoch's Thursday, as a number.</summary>
+        private static long WeekID(long ms) => ms / (7 * 86400000L);
+
+        /// <summary>The club level its experience reaches (ClubUpLvs EXP_TOTAL), and that level's row after it.</summary>
+        private (int Level, long Next) ClubLevel(Club club)
+        {
+            var rows = _state.Spec.Settings("ClubUpLvs").OrderBy(r => (int?)r["CLUB_LEVEL"] ?? 0).ToList();
+            int level = rows.Where(r => ((long?)r["EXP_TOTAL"] ?? 0) <= club.Exp).Select(r => (int?)r["CLUB_LEVEL"] ?? 1).DefaultIfEmpty(1).Max();
+            long next = rows.Where(r => ((int?)r["CLUB_LEVEL"] ?? 0) == level + 1).Select(r => (long?)r["EXP_TOTAL"] ?? 0).FirstOrDefault();
+            return (level, next);
+        }
+
+        /// <summary>club|levelinfo: the club's level and experience, and each level of ClubUpLvs, reached or not.</summary>
+        private void ClubLevelInfo(JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            var (level, next) = ClubLevel(club);
+            r["Level"] = level;
+            r["Exp"] = club.Exp;
+            r["ExpNext"] = next;
+            r["List"] = new JsonArray(_state.Spec.Settings("ClubUpLvs").Select(row => (JsonNode)new JsonObject
+            {
+                ["Level"] = (int?)row["CLUB_LEVEL"] ?? 0,
+                ["DescMsgID"] = (int?)row["SUBTITLE_MSG_ID"] ?? 0,
+                ["Unlocked"] = ((int?)row["CLUB_LEVEL"] ?? 0) <= level,
+            }).ToArray());
+        }
+
+        /// <summary>The dispatch directions the server offers (data/server/ClubDispatches), with the club-coin prize
+        /// of ClubPrizes' DISPATCH_COIN group.</summary>
+        private JsonArray DispatchDirections()
+        {
+            int coinPrize = _state.Spec.Settings("ClubPrizes").Where(p => (string)p["REWARD_GROUP"] == "DISPATCH_COIN")
+                .Select(p => (int?)p["PRIZE_ID"] ?? 0).FirstOrDefault();
+            return new JsonArray(_state.Spec.Settings("ClubDispatches").Select(d => (JsonNode)new JsonObject
+            {
+                ["Direction"] = (string)d["DIRECTION"] ?? "",
+                ["ResourceType"] = (int?)d["RESOURCE_TYPE"] ?? 0,
+                ["ResourceAmount"] = (long?)d["RESOURCE_AMOUNT"] ?? 0,
+                ["DurationMs"] = (long?)d["DURATION_MS"] ?? 0,
+                ["Awards"] = PrizeAwards(coinPrize),
+                ["Recommended"] = false,
+            }).ToArray());
+        }
+
+        /// <summary>A Prizes row as awards, without granting it.</summary>
+        private JsonArray PrizeAwards(int prizeId)
+        {
+            JsonObject prize = _state.Spec.Settings("Prizes").FirstOrDefault(p => (int?)p["PRIZE_ID"] == prizeId);
+            return new JsonArray((prize?["PRIZE_SETTING"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Select(i => (JsonNode)new JsonObject
+            {
+                ["PrizeType"] = (string)i["PRIZE_TYPE"] ?? "", ["TargetID"] = (string)i["TARGET_ID"] ?? "0", ["Amount"] = (long?)i["QUANTITY"] ?? 0,
+            }).ToArray());
+        }
+
+        /// <summary>The account's dispatch slot: idle, running until its end, or done.</summary>
+        private JsonObject DispatchSlot()
+        {
+            Account.DispatchSlot d = _account.Dispatch;
+            int state = d.Direction.Length == 0 ? 0 : Program.NowMs() < d.EndTime ? 1 : 2;
+            return new JsonObject { ["State"] = state, ["Direction"] = d.Direction, ["CharacterID"] = d.CharacterID, ["StartTime"] = d.StartTime, ["EndTime"] = d.EndTime };
+        }
+
+        private void ClubValues(Club club, JsonObject r)
+        {
+            r["ClubFund"] = club.Fund;
+            r["ClubExp"] = club.Exp;
+            r["TrainValue"] = club.Train;
+            r["TrainBonus"] = 0;
+        }
+
+        /// <summary>club|dispatchinfo: the directions, the player's slot and the club's values.</summary>
+        private void ClubDispatchInfo(JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrDispatchNoClub); return; }
+            r["WeekID"] = WeekID(Program.NowMs());
+            r["ServerNow"] = Program.NowMs();
+            r["Slot"] = DispatchSlot();
+            r["DirList"] = DispatchDirections();
+            r["RecommendDirection"] = 0;
+            r["CanSetRecommend"] = MemberOf(club, _account.ID).Role >= 2;
+            ClubValues(club, r);
+            r["TrainNextValue"] = 0;
+            r["ClaimedCount"] = _account.Dispatch.Claimed;
+        }
+
+        /// <summary>club|dispatchstart {Direction,CharacterID}: an owned character goes out one direction while the slot is
+        /// free.</summary>
+        private void ClubDispatchStart(JsonObject q, JsonObject r)
+        {
+            Club club = MyClub;
+            string direction = Str(q, "Direction");
+            int character = Int(q, "CharacterID") ?? 0;
+            JsonObject dir = _state.Spec.Settings("ClubDispatches").FirstOrDefault(d => (string)d["DIRECTION"] == direction);
+            if (club == null) { ClubError(r, ErrDispatchNoClub); return; }
+            if (dir == null || _account.Characters.All(c => c.CharacterID != character)) { ClubError(r, ErrDispatchBad); return; }
+            if (_account.Dispatch.Direction.Length > 0) { ClubError(r, ErrDispatchBusy); return; }
+            long now = Program.NowMs();
+            _account.Dispatch = new Account.DispatchSlot
+            {
+                Direction = direction, CharacterID = character, StartTime = now, EndTime = now + ((long?)dir["DURATION_MS"] ?? 0), Claimed = _account.Dispatch.Claimed,
+            };
+            r["Direction"] = direction;
+            r["CharacterID"] = character;
+            r["Slot"] = DispatchSlot();
+        }
+
+        /// <summary>club|dispatchclaim: a finished dispatch adds its resource to the club (fund, experience or training)
+        /// and gives the player the club-coin prize; the slot is free again.</summary>
+        private void ClubDispatchClaim(JsonObject r)
+        {
+            Club club = MyClub;
+            Account.DispatchSlot d = _account.Dispatch;
+            if (club == null) { ClubError(r, ErrDispatchNoClub); return; }
+            if (d.Direction.Length == 0 || Program.NowMs() < d.EndTime) { ClubError(r, ErrDispatchBusy); return; }
+            JsonObject dir = _state.Spec.Settings("ClubDispatches").First(x => (string)x["DIRECTION"] == d.Direction);
+            int type = (int?)dir["RESOURCE_TYPE"] ?? 0;
+            long amount = (long?)dir["RESOURCE_AMOUNT"] ?? 0;
+            if (type == 1) club.Fund += amount;
+            else if (type == 2) club.Exp += amount;
+            else club.Train += amount;
+            MemberOf(club, _account.ID).Contribution += amount;
+            r["Direction"] = d.Direction;
+            r["CharacterID"] = d.CharacterID;
+            r["Awards"] = GrantPrize(_state.Spec.Settings("ClubPrizes").Where(p => (string)p["REWARD_GROUP"] == "DISPATCH_COIN")
+                .Select(p => (int?)p["PRIZE_ID"] ?? 0).FirstOrDefault());
+            r["ResourceType"] = type;
+            r["ResourceAmount"] = amount;
+            ClubValues(club, r);
+            _account.Dispatch = new Account.DispatchSlot { Claimed = d.Claimed + 1 };
+            r["Slot"] = DispatchSlot();
+        }
+
+        /// <summary>The club coin a member holds (the club shop's currency).</summary>
+        private long ClubCoin => Amount("ClubMedal", "0");
+
+        /// <summary>The club shop's shelves: the Stores rows of the club shop screen, with what this player bought.</summary>
+        private IEnumerable<JsonObject> ClubShelves() =>
+            _state.Spec.Settings("Stores").Where(s => (string)s["PURCHASE_LOCATION"] == "社團商店介面" && ((int?)s["ON_SALE"] ?? 1) != 0);
+
+        /// <summary>club|shoplist: the shelves, their price in club coin and the purchases left.</summary>
+        private void ClubShopList(JsonObject r)
+        {
+            if (MyClub == null) { ClubError(r, ErrClubNotFound); return; }
+            r["SkinCoin"] = ClubCoin;
+            r["ServerNow"] = Program.NowMs();
+            r["FixedSlot"] = ClubShelves().Count();
+            r["RotateSlot"] = 0;
+            r["List"] = new JsonArray(ClubShelves().Select(s =>
+            {
+                int id = (int?)s["STORE_ID"] ?? 0, limit = (int?)s["PURCHASE_COUNT"] ?? 0;
+                _account.StoreBought.TryGetValue(id, out int bought);
+                return (JsonNode)new JsonObject
+                {
+                    ["ShelfID"] = id, ["SlotType"] = 1, ["Price"] = (long?)s["ITEM_PRICE"] ?? 0, ["PrizeID"] = (int?)s["PRIZE_ID"] ?? 0,
+                    ["LimitTotal"] = limit, ["LimitCount"] = limit > 0 ? limit - bought : -1, ["LimitMax"] = limit, ["Bought"] = limit > 0 && bought >= limit,
+                    ["ItemType"] = (string)s["ITEM_TYPE"] ?? "",
+                };
+            }).ToArray());
+        }
+
+        /// <summary>club|shopbuy {ShelfID,Count}: the shelf's prize for its price in club coin, within its limit.</summary>
+        private void ClubShopBuy(JsonObject q, JsonObject r)
+        {
+            int id = Int(q, "ShelfID") ?? 0, count = Math.Max(1, Int(q, "Count") ?? 1);
+            JsonObject shelf = ClubShelves().FirstOrDefault(s => (int?)s["STORE_ID"] == id);
+            if (MyClub == null || shelf == null) { ClubError(r, ErrClubNotFound); return; }
+            int limit = (int?)shelf["PURCHASE_COUNT"] ?? 0;
+            _account.StoreBought.TryGetValue(id, out int bought);
+            long price = ((long?)shelf["ITEM_PRICE"] ?? 0) * count;
+            if (limit > 0 && bought + count > limit) { ClubError(r, ErrShopSoldOut); return; }
+            if (ClubCoin < price) { ClubError(r, ErrShopCoin); return; }
+            Grant("ClubMedal", "0", -price);
+            _account.StoreBought[id] = bought + count;
+            var awards = new JsonArray();
+            for (int i = 0; i < count; i++)
+                foreach (JsonNode a in GrantPrize((int?)shelf["PRIZE_ID"] ?? 0)) awards.Add(a);
+            r["ShelfID"] = id;
+            r["Amount"] = count;
+            r["Price"] = price;
+            r["SkinCoin"] = ClubCoin;
+            r["BoughtCount"] = bought + count;
+            r["Awards"] = awards;
+        }
+
+        /// <summary>club|planlist: the plan levels (ClubPlanUpLvs) up to the club's, the one bought this week and the fund.</summary>
+        private void ClubPlanList(JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            long week = WeekID(Program.NowMs());
+            bool bought = club.PlanWeek == week;
+            r["WeekID"] = week;
+            r["ServerNow"] = Program.NowMs();
+            r["ResetTime"] = (week + 1) * 7 * 86400000L;
+            r["ClubFund"] = club.Fund;
+            r["PlanLevel"] = club.PlanLevel;
+            r["SelectedPlanLevel"] = bought ? club.PlanBought : 0;
+            r["CanManage"] = MemberOf(club, _account.ID).Role >= 2;
+            r["ActivateTime"] = bought ? club.PlanActivateTime : 0;
+            r["ActivatorName"] = bought ? club.PlanActivator : "";
+            r["List"] = new JsonArray(_state.Spec.Settings("ClubPlanUpLvs").Select(p => (JsonNode)new JsonObject
+            {
+                ["PlanLevel"] = (int?)p["CLUB_PLAN_LEVEL"] ?? 0,
+                ["PlanCost"] = (long?)p["PLAN_COST"] ?? 0,
+                ["PlanPrizeID"] = (int?)p["PLAN_PRIZE_ID"] ?? 0,
+                ["Unlocked"] = ((int?)p["CLUB_PLAN_LEVEL"] ?? 0) <= club.PlanLevel,
+                ["Selected"] = bought && club.PlanBought == ((int?)p["CLUB_PLAN_LEVEL"] ?? 0),
+            }).ToArray());
+        }
+
+        private JsonObject PlanRow(int level) => _state.Spec.Settings("ClubPlanUpLvs").FirstOrDefault(p => (int?)p["CLUB_PLAN_LEVEL"] == level);
+
+        /// <summary>club|planbuy {PlanLevel}: a vice leader or the leader spends the fund on one unlocked plan a week.</summary>
+        private void ClubPlanBuy(JsonObject q, JsonObject r)
+        {
+            Club club = MyClub;
+            int level = Int(q, "PlanLevel") ?? 0;
+            JsonObject row = PlanRow(level);
+            if (club == null || row == null || level > club.PlanLevel) { ClubError(r, ErrClubNotFound); return; }
+            if (MemberOf(club, _account.ID).Role < 2) { ClubError(r, ErrClubRight); return; }
+            long week = WeekID(Program.NowMs()), cost = (long?)row["PLAN_COST"] ?? 0;
+            if (club.PlanWeek == week || club.Fund < cost) { ClubError(r, ErrPlanFund); return; }
+            club.Fund -= cost;
+            club.PlanWeek = week;
+            club.PlanBought = level;
+            club.PlanActivator = _account.NickName;
+            club.PlanActivateTime = Program.NowMs();
+            r["WeekID"] = week;
+            r["PlanPrizeID"] = (int?)row["PLAN_PRIZE_ID"] ?? 0;
+            r["ClubFund"] = club.Fund;
+        }
+
+        /// <summary>club|planuplv: a vice leader or the leader raises the plan level for its PLAN_UPGRADE_COST, up to the
+        /// club level the next row asks.</summary>
+        private void ClubPlanUpLv(JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            if (MemberOf(club, _account.ID).Role < 2) { ClubError(r, ErrClubRight); return; }
+            JsonObject current = PlanRow(club.PlanLevel), next = PlanRow(club.PlanLevel + 1);
+            long cost = (long?)current?["PLAN_UPGRADE_COST"] ?? 0;
+            if (next == null || ClubLevel(club).Level < ((int?)next["CLUB_LEVEL"] ?? 0) || club.Fund < cost) { ClubError(r, ErrPlanFund); return; }
+            club.Fund -= cost;
+            club.PlanLevel++;
+            r["PlanLevel"] = club.PlanLevel;
+            r["ClubFund"] = club.Fund;
+            NotifyClub(club, 12, club.PlanLevel, "");
         }
 
         /// <summary>club|disband: the leader of a club it alone is left in ends it (the client asks only then).</summary>

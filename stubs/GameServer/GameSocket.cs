@@ -166,6 +166,15 @@ namespace GameServer
             ["club|chathistory"] = (g, q, r) => g.ClubChatHistory(r),
             ["club|chatsend"] = (g, q, r) => g.ClubChatSend(q, r),
             ["club|reportlist"] = (g, q, r) => r["List"] = new JsonArray(),
+            ["club|levelinfo"] = (g, q, r) => g.ClubLevelInfo(r),
+            ["club|dispatchinfo"] = (g, q, r) => g.ClubDispatchInfo(r),
+            ["club|dispatchstart"] = (g, q, r) => g.ClubDispatchStart(q, r),
+            ["club|dispatchclaim"] = (g, q, r) => g.ClubDispatchClaim(r),
+            ["club|shoplist"] = (g, q, r) => g.ClubShopList(r),
+            ["club|shopbuy"] = (g, q, r) => g.ClubShopBuy(q, r),
+            ["club|planlist"] = (g, q, r) => g.ClubPlanList(r),
+            ["club|planbuy"] = (g, q, r) => g.ClubPlanBuy(q, r),
+            ["club|planuplv"] = (g, q, r) => g.ClubPlanUpLv(r),
         };
 
         private readonly ServerState _state;
