@@ -670,7 +670,7 @@ namespace GameServer
             _account.StoreBought[id] = bought + count;
             var awards = new JsonArray();
             for (int i = 0; i < count; i++)
-                foreach (JsonNode a in GrantPrize((int?)shelf["PRIZE_ID"] ?? 0)) awards.Add(a);
+                foreach (JsonNode a in GrantPrize((int?)shelf["PRIZE_ID"] ?? 0)) awards.Add(a.DeepClone());
             r["ShelfID"] = id;
             r["Amount"] = count;
             r["Price"] = price;
