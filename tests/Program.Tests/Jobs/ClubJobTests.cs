@@ -134,5 +134,30 @@ namespace Program.Tests.Jobs
             Assert.True(joiner.WaitForLine("[S2C] tableclub|kick"), "the kicked member was not told");
             Assert.DoesNotContain(leader.Log.Concat(joiner.Log), l => l.StartsWith("[Exception]"));
         }
-    }
+            [Fact]
+        public void A_dispatch_brings_the_club_fund_and_club_coin_the_club_shop_takes()
+        {
+            const string Dispatch = Right + "Cav_SocietiesDispatch(Clone)/";
+            const string Shop = Right + "Cav_SocietiesShop(Clone)/";
+            using var server = new OtherServer("--new-account", ClubReady);
+            using var leader = server.StartGame("leader");
+            ToClub(leader, "[S2C] clubgroup|recommendlist");
+            Create(leader, "Gamma", "btn_Submit");
+
+            // A direction, a student, the confirm; the finished dispatch is claimed.
+            Assert.True(Until(leader, "[S2C] club|dispatchstart", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Dispatch",
+                "click " + Dispatch + "PhaseDir/DirItem0", "click " + Dispatch + "PhaseStudent/CharacterLoopScroll/Viewport/Content/Item(Clone)",
+                "click " + Dispatch + "PhaseStudent/btn_Dispatch", "click " + Dispatch + "ConfirmPopup/btn_ConfirmOk"));
+            Assert.True(Until(leader, "[S2C] club|dispatchclaim", "click " + Dispatch + "PhaseDone/btn_Claim"), "the dispatch was not claimed");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"dispatchclaim\"") && l.Contains("\"ClubMedal\"") && l.Contains("\"ClubFund\":100"));
+
+            // The club coin buys a shelf of the club shop.
+            leader.Input("click " + Dispatch + "btn_CloseView");
+            Assert.True(Until(leader, "[S2C] club|shopbuy", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Shop",
+                "click " + Shop + "ShopSections/ShopFixedBlock/LoopVerticalScrollFixed/Viewport/Content/Item(Clone)",
+                "click " + Shop + "ExchangePopup/btn_ExchangeConfirm"), "nothing was bought");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"shopbuy\"") && l.Contains("\"SkinCoin\":30") && l.Contains("\"e\":0"));
+            Assert.DoesNotContain(leader.Log, l => l.StartsWith("[Exception]"));
+        }
+}
 }
