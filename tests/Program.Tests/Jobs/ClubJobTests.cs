@@ -135,7 +135,7 @@ namespace Program.Tests.Jobs
             Assert.DoesNotContain(leader.Log.Concat(joiner.Log), l => l.StartsWith("[Exception]"));
         }
             [Fact]
-        public void A_dispatch_brings_the_club_fund_and_club_coin_the_club_shop_takes()
+        public void A_dispatch_brings_the_club_fund_and_club_coin_the_plan_and_the_club_shop_take()
         {
             const string Dispatch = Right + "Cav_SocietiesDispatch(Clone)/";
             const string Shop = Right + "Cav_SocietiesShop(Clone)/";
@@ -157,6 +157,14 @@ namespace Program.Tests.Jobs
                 "click " + Shop + "ShopSections/ShopFixedBlock/LoopVerticalScrollFixed/Viewport/Content/Item(Clone)",
                 "click " + Shop + "ExchangePopup/btn_ExchangeConfirm"), "nothing was bought");
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"shopbuy\"") && l.Contains("\"SkinCoin\":30") && l.Contains("\"e\":0"));
+
+            // The fund buys the week's plan (ClubPlanUpLvs level 1 costs 10).
+            const string Plan = Right + "Cav_SocietiesPlan(Clone)/";
+            leader.Input("click " + Shop + "btn_CloseView");
+            Assert.True(Until(leader, "[S2C] club|planbuy", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Menu",
+                "click " + Right + "Cav_SocietiesInfo(Clone)/MenuPanel/btn_MenuPlan", "click " + Plan + "LoopVerticalScroll/Viewport/Content/Item(Clone)/obj_Activate",
+                "click " + Plan + "PlanConfirmModal/btn_ConfirmSubmit"), "the plan was not bought");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"planbuy\"") && l.Contains("\"ClubFund\":90"));
             Assert.DoesNotContain(leader.Log, l => l.StartsWith("[Exception]"));
         }
 }
