@@ -31,6 +31,11 @@ namespace GameServer
         public int PlanBought;
         public string PlanActivator = "";
         public long PlanActivateTime;
+        /// <summary>The fund spent on plans in the week CostWeek, and the days (yyyyMMdd) each member entered the club
+        /// room: the weekly evaluation's inputs.</summary>
+        public long CostWeek;
+        public long WeekCost;
+        public Dictionary<int, List<string>> ActiveDays = new Dictionary<int, List<string>>();
         /// <summary>The club chat, oldest first.</summary>
         public List<Chat> Chats = new List<Chat>();
 
@@ -260,6 +265,9 @@ namespace GameServer
             r["RoomID"] = ClubRoomID;
             r["TableID"] = Int(q, "TableID") ?? 0;
             if (club == null || club.ClubID != (Int(q, "TableID") ?? 0)) { ClubError(r, ErrClubNotFound); return; }
+            string today = DateTime.UtcNow.ToString("yyyyMMdd");
+            if (!club.ActiveDays.TryGetValue(_account.ID, out List<string> days)) club.ActiveDays[_account.ID] = days = new List<string>();
+            if (!days.Contains(today)) days.Add(today);
             var info = Reply("club", "info", "");
             ClubInfo(info);
             _pushes.Add(info);
@@ -718,6 +726,7 @@ namespace GameServer
             long week = WeekID(Program.NowMs()), cost = (long?)row["PLAN_COST"] ?? 0;
             if (club.PlanWeek == week || club.Fund < cost) { ClubError(r, ErrPlanFund); return; }
             club.Fund -= cost;
+            SpendOnConstruction(club, cost);
             club.PlanWeek = week;
             club.PlanBought = level;
             club.PlanActivator = _account.NickName;
@@ -738,10 +747,85 @@ namespace GameServer
             long cost = (long?)current?["PLAN_UPGRADE_COST"] ?? 0;
             if (next == null || ClubLevel(club).Level < ((int?)next["CLUB_LEVEL"] ?? 0) || club.Fund < cost) { ClubError(r, ErrPlanFund); return; }
             club.Fund -= cost;
+            SpendOnConstruction(club, cost);
             club.PlanLevel++;
             r["PlanLevel"] = club.PlanLevel;
             r["ClubFund"] = club.Fund;
             NotifyClub(club, 12, club.PlanLevel, "");
+        }
+
+        private static void SpendOnConstruction(Club club, long cost)
+        {
+            long week = WeekID(Program.NowMs());
+            if (club.CostWeek != week) { club.CostWeek = week; club.WeekCost = 0; }
+            club.WeekCost += cost;
+        }
+
+        /// <summary>This week's evaluation of a club: four parts of 25 points, each its share of a goal (guessed: 500
+        /// experience, 100 fund spent on construction, every member's days in the club this week entered, every member
+        /// holding an exchange), graded S 80, A 60, B 40, C 20, else D.</summary>
+        public static JsonObject Evaluation(Club club, long now)
+        {
+            long weekStart = WeekID(now) * 7 * 86400000L;
+            var week = Enumerable.Range(0, 7).Select(d => DateTimeOffset.FromUnixTimeMilliseconds(weekStart + d * 86400000L).UtcDateTime.ToString("yyyyMMdd")).ToList();
+            long memberDays = club.Members.Sum(m => (long)Math.Clamp((now - Math.Max(m.JoinTime, weekStart)) / 86400000L + 1, 1, 7));
+            long activeDays = club.Members.Sum(m => (long)(club.ActiveDays.TryGetValue(m.AccountID, out var d) ? d.Count(week.Contains) : 0));
+            long cost = club.CostWeek == WeekID(now) ? club.WeekCost : 0;
+            (string Name, double Num, double Den)[] parts = { ("Exp", club.Exp, 500), ("Construction", cost, 100), ("Attendance", activeDays, memberDays), ("Exchange", 0, club.Members.Count) };
+            var list = new JsonArray();
+            double total = 0;
+            foreach (var (name, num, den) in parts)
+            {
+                double score = den <= 0 ? 0 : Math.Round(Math.Min(1, num / den) * 25, 1);
+                total += score;
+                list.Add(new JsonObject { ["Numerator"] = num, ["Denominator"] = den, ["Score"] = score, ["MaxScore"] = 25, ["Name"] = name });
+            }
+            return new JsonObject
+            {
+                ["TotalScore"] = total,
+                ["HasMemberDays"] = memberDays > 0,
+                ["Input"] = new JsonObject { ["Exp"] = club.Exp, ["ConstructionCost"] = cost, ["MemberDays"] = memberDays, ["ActiveMemberDays"] = activeDays, ["ActiveMembers"] = club.ActiveDays.Count(p => p.Value.Any(week.Contains)), ["ExchangeMembers"] = 0, ["ExchangeCount"] = 0 },
+                ["Parts"] = list,
+                ["Grade"] = total >= 80 ? "S" : total >= 60 ? "A" : total >= 40 ? "B" : total >= 20 ? "C" : "D",
+            };
+        }
+
+        /// <summary>The clubs ranked by this week's evaluation score.</summary>
+        private List<(Club Club, double Score)> EvaluationRanking(long now) =>
+            _state.Clubs.Select(c => (c, (double)Evaluation(c, now)["TotalScore"])).OrderByDescending(x => x.Item2).ToList();
+
+        /// <summary>club|evaluationinfo: this week's evaluation of the player's club, with its rank.</summary>
+        private void ClubEvaluationInfo(JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            long now = Program.NowMs(), week = WeekID(now);
+            var ranking = EvaluationRanking(now);
+            string today = DateTime.UtcNow.ToString("yyyyMMdd");
+            r["ClubEvaluationInfo"] = new JsonArray(new JsonObject
+            {
+                ["WeekID"] = week, ["ServerNow"] = now, ["WeekEnd"] = (week + 1) * 7 * 86400000L, ["IsFinal"] = false,
+                ["ActiveDays"] = club.ActiveDays.TryGetValue(_account.ID, out var days) ? days.Count : 0,
+                ["ActiveToday"] = days?.Contains(today) ?? false, ["ExchangedThisWeek"] = false,
+                ["Rank"] = ranking.FindIndex(x => x.Club == club) + 1, ["ClubTotal"] = ranking.Count, ["Claimed"] = false,
+                ["Evaluation"] = Evaluation(club, now),
+            });
+        }
+
+        /// <summary>club|evaluationrank: every club by this week's score.</summary>
+        private void ClubEvaluationRank(JsonObject r)
+        {
+            long now = Program.NowMs();
+            var ranking = EvaluationRanking(now);
+            int mine = ranking.FindIndex(x => x.Club == MyClub);
+            r["MyRank"] = mine + 1;
+            r["MyTotalScore"] = mine >= 0 ? ranking[mine].Score : 0;
+            r["ClubTotal"] = ranking.Count;
+            r["List"] = new JsonArray(ranking.Select((x, i) => (JsonNode)new JsonObject
+            {
+                ["Rank"] = i + 1, ["ClubID"] = x.Club.ClubID, ["BadgeID"] = x.Club.BadgeID, ["Level"] = ClubLevel(x.Club).Level,
+                ["TotalScore"] = x.Score, ["Percent"] = (i + 1) * 100 / ranking.Count, ["Name"] = x.Club.Name, ["Grade"] = (string)Evaluation(x.Club, now)["Grade"],
+            }).ToArray());
         }
 
         /// <summary>club|disband: the leader of a club it alone is left in ends it (the client asks only then).</summary>

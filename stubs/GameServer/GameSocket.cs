@@ -175,6 +175,8 @@ namespace GameServer
             ["club|planlist"] = (g, q, r) => g.ClubPlanList(r),
             ["club|planbuy"] = (g, q, r) => g.ClubPlanBuy(q, r),
             ["club|planuplv"] = (g, q, r) => g.ClubPlanUpLv(r),
+            ["club|evaluationinfo"] = (g, q, r) => g.ClubEvaluationInfo(r),
+            ["club|evaluationrank"] = (g, q, r) => g.ClubEvaluationRank(r),
         };
 
         private readonly ServerState _state;

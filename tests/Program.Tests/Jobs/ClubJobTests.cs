@@ -135,7 +135,7 @@ namespace Program.Tests.Jobs
             Assert.DoesNotContain(leader.Log.Concat(joiner.Log), l => l.StartsWith("[Exception]"));
         }
             [Fact]
-        public void A_dispatch_brings_the_club_fund_and_club_coin_the_plan_and_the_club_shop_take()
+        public void A_dispatch_brings_the_club_fund_and_club_coin_the_plan_the_club_shop_and_the_review_take()
         {
             const string Dispatch = Right + "Cav_SocietiesDispatch(Clone)/";
             const string Shop = Right + "Cav_SocietiesShop(Clone)/";
@@ -165,6 +165,12 @@ namespace Program.Tests.Jobs
                 "click " + Right + "Cav_SocietiesInfo(Clone)/MenuPanel/btn_MenuPlan", "click " + Plan + "LoopVerticalScroll/Viewport/Content/Item(Clone)/obj_Activate",
                 "click " + Plan + "PlanConfirmModal/btn_ConfirmSubmit"), "the plan was not bought");
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"planbuy\"") && l.Contains("\"ClubFund\":90"));
+
+            // The week's review counts the construction (2.5 of 25) and the day the leader entered the club room (25).
+            leader.Input("click " + Plan + "btn_CloseView");
+            Assert.True(Until(leader, "[S2C] club|evaluationinfo", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Menu",
+                "click " + Right + "Cav_SocietiesInfo(Clone)/MenuPanel/btn_MenuReview"), "the review did not open");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"evaluationinfo\"") && l.Contains("\"TotalScore\":27.5"));
             Assert.DoesNotContain(leader.Log, l => l.StartsWith("[Exception]"));
         }
 }

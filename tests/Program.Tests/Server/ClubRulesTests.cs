@@ -40,5 +40,21 @@ namespace Program.Tests.Server
             Assert.True(GameSocket.MayManage(Role(3), Role(2)));
             Assert.False(GameSocket.MayManage(null, Role(0)));
         }
+
+        [Fact]
+        public void The_weeks_evaluation_grades_the_share_of_each_goal()
+        {
+            long now = GameServer.Program.NowMs();
+            var club = ClubOf(0, 2);
+            club.Exp = 250;                                                     // half of 500: 12.5
+            club.CostWeek = now / (7 * 86400000L);
+            club.WeekCost = 150;                                                // capped at the goal: 25
+            club.ActiveDays[101] = new System.Collections.Generic.List<string> { System.DateTime.UtcNow.ToString("yyyyMMdd") };
+            var evaluation = GameSocket.Evaluation(club, now);                  // one of two members' days: 12.5
+            Assert.Equal(50.0, (double)evaluation["TotalScore"]);
+            Assert.Equal("B", (string)evaluation["Grade"]);
+            club.CostWeek--;                                                    // last week's spending counts no more
+            Assert.Equal("C", (string)GameSocket.Evaluation(club, now)["Grade"]);
+        }
     }
 }
