@@ -112,8 +112,8 @@ namespace Program.Tests.Jobs
             Assert.True(Apply(joiner, server), "the application was not sent");
             // The leader is told of the application, refuses it, and takes the next one.
             Assert.True(leader.WaitForLine("[S2C] tableclub|notify"), "the leader was not told of the application");
-            Assert.True(Until(leader, "[S2C] club|applylist", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Member", "click " + Member + "btn_Review"));
-            Assert.True(Until(leader, "[S2C] club|applyreview", "click " + Modal + "btn_Reject"));
+            Assert.True(Until(leader, "[S2C] club|applyreview", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Member", "click " + Member + "btn_Review",
+                "click " + Modal + "btn_Reject"), "the application was not refused");
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"applyreview\"") && l.Contains("\"Accept\":false") && l.Contains("\"e\":0"));
             Assert.True(Apply(joiner, server), "the second application was not sent");
             Assert.True(Until(leader, "[S2C] club|applyreview", "click " + Member + "btn_Review", "click " + Modal + "btn_Accept"));
