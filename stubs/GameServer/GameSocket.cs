@@ -61,7 +61,7 @@ namespace GameServer
             ["mail|read"] = (g, q, r) => g.MailsAsked(q).ForEach(m => m.ReadState = true),
             ["mail|awardget"] = (g, q, r) => g.MailAwardGet(q, r),
             ["mail|getrecorddetail"] = (g, q, r) => r["Prizes"] = g.MailPrizes(g._account.Mails.FirstOrDefault(m => m.MailID == Int(q, "MailID")), false),
-            ["room|obs"] = (g, q, r) => g.MallRoomObs(r),
+            ["room|obs"] = (g, q, r) => { if (Int(q, "RoomID") == ClubRoomID) g.ClubRoomObs(q, r); else g.MallRoomObs(r); },
             ["storeuser|select"] = (g, q, r) => g.StoreuserSelect(q, r),
             ["storeuser|checkout"] = (g, q, r) => g.StoreuserCheckout(q, r),
             ["gachapooluser|spin"] = (g, q, r) => g.GachaSpin(q, r),
@@ -145,6 +145,42 @@ namespace GameServer
             ["battlereview|score"] = (g, q, r) => g.BattleReviewScore(r),
             ["battlereview|scoregroup"] = (g, q, r) => BattleReviewScoreGroup(r),
             ["battlereview|detail"] = (g, q, r) => g.BattleReviewDetail(q, r),
+            // Clubs: find, create, join, the club room, info, members, leave (Club.cs)
+            ["clubgroup|recommendlist"] = (g, q, r) => g.ClubRecommendList(q, r),
+            ["clubgroup|search"] = (g, q, r) => g.ClubSearch(q, r),
+            ["clubgroup|detail"] = (g, q, r) => g.ClubDetail(q, r),
+            ["clubgroup|create"] = (g, q, r) => g.ClubCreate(q, r),
+            ["clubgroup|apply"] = (g, q, r) => g.ClubApply(q, r),
+            ["clubgroup|quickjoin"] = (g, q, r) => g.ClubQuickJoin(r),
+            ["clubgroup|applylist"] = (g, q, r) => g.ClubMyApplies(r),
+            ["clubgroup|applycancel"] = (g, q, r) => g.ClubApplyCancel(q, r),
+            ["clubgroup|invitelist"] = (g, q, r) => r["List"] = new JsonArray(),
+            ["club|info"] = (g, q, r) => g.ClubInfo(r),
+            ["club|memberlist"] = (g, q, r) => g.ClubMemberList(r),
+            ["club|leave"] = (g, q, r) => g.ClubLeave(r),
+            ["club|disband"] = (g, q, r) => g.ClubDisband(r),
+            ["club|appoint"] = (g, q, r) => g.ClubAppoint(q, r),
+            ["club|kick"] = (g, q, r) => g.ClubKick(q, r),
+            ["club|applylist"] = (g, q, r) => g.ClubApplyList(r),
+            ["club|applyreview"] = (g, q, r) => g.ClubApplyReview(q, r),
+            ["club|recruitset"] = (g, q, r) => g.ClubSet(q, r, "recruit"),
+            ["club|textset"] = (g, q, r) => g.ClubSet(q, r, "text"),
+            ["club|badgeset"] = (g, q, r) => g.ClubSet(q, r, "badge"),
+            ["club|loglist"] = (g, q, r) => g.ClubLogList(r),
+            ["club|chathistory"] = (g, q, r) => g.ClubChatHistory(r),
+            ["club|chatsend"] = (g, q, r) => g.ClubChatSend(q, r),
+            ["club|reportlist"] = (g, q, r) => r["List"] = new JsonArray(),
+            ["club|levelinfo"] = (g, q, r) => g.ClubLevelInfo(r),
+            ["club|dispatchinfo"] = (g, q, r) => g.ClubDispatchInfo(r),
+            ["club|dispatchstart"] = (g, q, r) => g.ClubDispatchStart(q, r),
+            ["club|dispatchclaim"] = (g, q, r) => g.ClubDispatchClaim(r),
+            ["club|shoplist"] = (g, q, r) => g.ClubShopList(r),
+            ["club|shopbuy"] = (g, q, r) => g.ClubShopBuy(q, r),
+            ["club|planlist"] = (g, q, r) => g.ClubPlanList(r),
+            ["club|planbuy"] = (g, q, r) => g.ClubPlanBuy(q, r),
+            ["club|planuplv"] = (g, q, r) => g.ClubPlanUpLv(r),
+            ["club|evaluationinfo"] = (g, q, r) => g.ClubEvaluationInfo(r),
+            ["club|evaluationrank"] = (g, q, r) => g.ClubEvaluationRank(r),
         };
 
         private readonly ServerState _state;
@@ -352,7 +388,7 @@ namespace GameServer
             r["SkinTicket"] = a.SkinTicket;
             r["Exp"] = a.Exp;
             r["Level"] = a.Level;
-            r["ClubID"] = 0;
+            r["ClubID"] = a.ClubID;
             r["AccountDelTimeup"] = a.AccountDelTimeup;
             r["RankScore"] = a.RankScore;
             r["LeagueName"] = "";

@@ -1,0 +1,177 @@
+using System;
+using System.Linq;
+using Xunit;
+using OtherServer = Program.Tests.Jobs.OpsJobTests.OtherServer;
+
+namespace Program.Tests.Jobs
+{
+    /// <summary>
+    /// Clubs, played by two players on a server whose new accounts have cleared the story stage and earned the rank
+    /// score the club gate asks (--new-account), with the diamonds a club costs: each player is a game process of its
+    /// own, read through its log.
+    /// </summary>
+    [Collection("Game")]
+    [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
+    public class ClubJobTests
+    {
+        private const string ClubReady = "{\"RankScore\":200,\"GammaCoin\":500,\"LastMainKey\":\"S1C02\",\"LastMainStage\":1,"
+            + "\"ClearedStages\":{\"S1C01\":[1],\"S1C02\":[1]}}";
+        private const string Right = "LobbyMGR/actorScript/RightLayer/";
+        private const string Init = Right + "Cav_SocietiesInit(Clone)/";
+        private const string Member = Right + "Cav_SocietiesMember(Clone)/";
+        private const string Cell = Member + "LoopVerticalScroll/Viewport/Content/Item(Clone)";
+
+        /// <summary>Gives the input again every few seconds until the log shows the line (the screen it needs may
+        /// still be on its way).</summary>
+        private static bool Until(SecondGame game, string line, params string[] input)
+        {
+            int from = game.Log.Length;
+            return Until(game, () => game.WaitForLine(line, 6, from), input);
+        }
+
+        private static bool Until(SecondGame game, Func<bool> done, params string[] input)
+        {
+            for (int i = 0; i < 20; i++)
+            {
+                game.Input(input);
+                if (done()) return true;
+            }
+            return false;
+        }
+
+        /// <summary>The first listed club's card, its detail from the server, then its apply button; true once the server
+        /// answered one more application.</summary>
+        private static bool Apply(SecondGame game, OtherServer server)
+        {
+            int applied = server.Log.Count(l => l.Contains("\"m\":\"apply\""));
+            return Until(game, "[S2C] clubgroup|detail", "click " + Init + "InitPage/LoopVerticalScroll/Viewport/Content/Item(Clone)/btn_Card")
+                && Until(game, () => OpsJobTests.OtherServer.Wait(() => server.Log.Count(l => l.Contains("\"m\":\"apply\"")) > applied, 6),
+                    "click " + Init + "ModalLayer/DetailModal/btn_DetailApply");
+        }
+
+        /// <summary>A new guest's way to the lobby, then the club button.</summary>
+        private static void ToClub(SecondGame game, string expect)
+        {
+            Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]", 180), "the game did not reach the login screen");
+            game.Input(JobTests.GuestInputs);
+            Assert.True(game.WaitForLine("[BigFSM] LobbyState [onEnter]", 120), "the guest did not reach the lobby");
+            Assert.True(Until(game, expect, "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_club"), "the club button did not open " + expect);
+        }
+
+        /// <summary>The leader's club: the create form after a click on it (a submit with no name is kept from the server
+        /// by the code's own check), then the name; the club home opens.</summary>
+        private static void Create(SecondGame leader, string name, string form)
+        {
+            leader.Input("click " + Init + "InitPage/btn_Create", "click " + Init + "ModalLayer/CreateModal/" + form);
+            Assert.True(Until(leader, "[S2C] club|info", "type " + Init + "ModalLayer/CreateModal/input_Name " + name,
+                "click " + Init + "ModalLayer/CreateModal/btn_Submit"), "the club was not created and entered");
+            Assert.Single(leader.Log, l => l.Contains("\"m\":\"create\""));
+            Assert.True(leader.WaitForLine("前往位置[League]"), "the club home did not open");
+        }
+
+        [Fact]
+        public void A_club_is_created_joined_by_a_second_player_left_and_disbanded()
+        {
+            using var server = new OtherServer("--new-account", ClubReady);
+            using var leader = server.StartGame("leader");
+            ToClub(leader, "[S2C] clubgroup|recommendlist");
+            Create(leader, "Alpha", "btn_Submit");
+
+            using var joiner = server.StartGame("joiner");
+            ToClub(joiner, "[S2C] clubgroup|recommendlist");
+            Assert.True(Until(joiner, "[S2C] clubgroup|search", "type " + Init + "InitPage/SearchRow/input_Search Alpha",
+                "click " + Init + "InitPage/SearchRow/btn_Search"));
+            Assert.True(Apply(joiner, server) && joiner.WaitForLine("[S2C] club|info"), "the second player did not join");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"apply\"") && l.Contains("\"Joined\":true"));
+
+            // The member list holds both, leader first; the second player leaves from its own row.
+            Assert.True(Until(joiner, "[S2C] club|memberlist", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Member"));
+            Assert.True(Until(joiner, "[S2C] club|leave", "click " + Cell + "[1]/obj_Leave/btn_Leave", "click " + Member + "LeaveConfirm/btn_LeaveConfirm"),
+                "the member did not leave");
+
+            // The leader, alone now, ends the club.
+            Assert.True(Until(leader, "[S2C] club|memberlist", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Member"));
+            Assert.True(Until(leader, "[S2C] club|disband", "click " + Cell + "/obj_Leave/btn_Leave",
+                "click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm"), "the club was not disbanded");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"disband\"") && l.Contains("\"DisbandAt\""));
+            Assert.DoesNotContain(leader.Log.Concat(joiner.Log), l => l.StartsWith("[Exception]"));
+        }
+    
+        [Fact]
+        public void A_review_club_refuses_then_takes_an_application_appoints_and_kicks_the_member()
+        {
+            const string Modal = Right + "Cav_SocietiesMemberModal(Clone)/ReviewPanel/ApplyContent/ApplyItem_00/";
+            using var server = new OtherServer("--new-account", ClubReady);
+            using var leader = server.StartGame("leader");
+            ToClub(leader, "[S2C] clubgroup|recommendlist");
+            Create(leader, "Beta", "btn_Join_1");
+            Assert.Contains(leader.Log, l => l.Contains("\"m\":\"create\"") && l.Contains("\"JoinType\":1"));
+
+            using var joiner = server.StartGame("joiner");
+            ToClub(joiner, "[S2C] clubgroup|recommendlist");
+            Assert.True(Apply(joiner, server), "the application was not sent");
+            // The leader is told of the application, refuses it, and takes the next one.
+            Assert.True(leader.WaitForLine("[S2C] tableclub|notify"), "the leader was not told of the application");
+            Assert.True(Until(leader, "[S2C] club|applyreview", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Member", "click " + Member + "btn_Review",
+                "click " + Modal + "btn_Reject"), "the application was not refused");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"applyreview\"") && l.Contains("\"Accept\":false") && l.Contains("\"e\":0"));
+            Assert.True(Apply(joiner, server), "the second application was not sent");
+            Assert.True(Until(leader, "[S2C] club|applyreview", "click " + Member + "btn_Review", "click " + Modal + "btn_Accept"));
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"applyreview\"") && l.Contains("\"Accept\":true") && l.Contains("\"e\":0"));
+
+            // The taken player, asking for clubs again, is told it has one and enters it.
+            joiner.Input("click " + Init + "InitPage/btn_CloseView");
+            Assert.True(Until(joiner, "[S2C] club|info", "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_club"), "the member did not enter its club");
+
+            // The leader names it vice leader, then removes it; it is told and leaves the club home.
+            leader.Input("click " + Right + "Cav_SocietiesMemberModal(Clone)/ReviewPanel/btn_ReviewClose");
+            Assert.True(Until(leader, "[S2C] club|appoint", "click " + Cell + "[1]/obj_Appoint/btn_Appoint",
+                "click " + Right + "Cav_SocietiesAppoint(Clone)/btn_Role_01", "click " + Right + "Cav_SocietiesAppoint(Clone)/btn_Submit"));
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"appoint\"") && l.Contains("\"Role\":2") && l.Contains("\"e\":0"));
+            Assert.True(joiner.WaitForLine("[S2C] tableclub|appoint"), "the member was not told of its new role");
+            Assert.True(Until(leader, "[S2C] club|kick", "click " + Cell + "[1]/obj_Kick/btn_Kick",
+                "click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm"));
+            Assert.True(joiner.WaitForLine("[S2C] tableclub|kick"), "the kicked member was not told");
+            Assert.DoesNotContain(leader.Log.Concat(joiner.Log), l => l.StartsWith("[Exception]"));
+        }
+            [Fact]
+        public void A_dispatch_brings_the_club_fund_and_club_coin_the_plan_the_club_shop_and_the_review_take()
+        {
+            const string Dispatch = Right + "Cav_SocietiesDispatch(Clone)/";
+            const string Shop = Right + "Cav_SocietiesShop(Clone)/";
+            using var server = new OtherServer("--new-account", ClubReady);
+            using var leader = server.StartGame("leader");
+            ToClub(leader, "[S2C] clubgroup|recommendlist");
+            Create(leader, "Gamma", "btn_Submit");
+
+            // A direction, a student, the confirm; the finished dispatch is claimed.
+            Assert.True(Until(leader, "[S2C] club|dispatchstart", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Dispatch",
+                "click " + Dispatch + "PhaseDir/DirItem0", "click " + Dispatch + "PhaseStudent/CharacterLoopScroll/Viewport/Content/Item(Clone)",
+                "click " + Dispatch + "PhaseStudent/btn_Dispatch", "click " + Dispatch + "ConfirmPopup/btn_ConfirmOk"));
+            Assert.True(Until(leader, "[S2C] club|dispatchclaim", "click " + Dispatch + "PhaseDone/btn_Claim"), "the dispatch was not claimed");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"dispatchclaim\"") && l.Contains("\"ClubMedal\"") && l.Contains("\"ClubFund\":100"));
+
+            // The club coin buys a shelf of the club shop.
+            leader.Input("click " + Dispatch + "btn_CloseView");
+            Assert.True(Until(leader, "[S2C] club|shopbuy", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Shop",
+                "click " + Shop + "ShopSections/ShopFixedBlock/LoopVerticalScrollFixed/Viewport/Content/Item(Clone)",
+                "click " + Shop + "ExchangePopup/btn_ExchangeConfirm"), "nothing was bought");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"shopbuy\"") && l.Contains("\"SkinCoin\":30") && l.Contains("\"e\":0"));
+
+            // The fund buys the week's plan (ClubPlanUpLvs level 1 costs 10).
+            const string Plan = Right + "Cav_SocietiesPlan(Clone)/";
+            leader.Input("click " + Shop + "btn_CloseView");
+            Assert.True(Until(leader, "[S2C] club|planbuy", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Menu",
+                "click " + Right + "Cav_SocietiesInfo(Clone)/MenuPanel/btn_MenuPlan", "click " + Plan + "LoopVerticalScroll/Viewport/Content/Item(Clone)/obj_Activate",
+                "click " + Plan + "PlanConfirmModal/btn_ConfirmSubmit"), "the plan was not bought");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"planbuy\"") && l.Contains("\"ClubFund\":90"));
+
+            // The week's review counts the construction (2.5 of 25) and the day the leader entered the club room (25).
+            leader.Input("click " + Plan + "btn_CloseView");
+            Assert.True(Until(leader, "[S2C] club|evaluationinfo", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Menu",
+                "click " + Right + "Cav_SocietiesInfo(Clone)/MenuPanel/btn_MenuReview"), "the review did not open");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"evaluationinfo\"") && l.Contains("\"TotalScore\":27.5"));
+            Assert.DoesNotContain(leader.Log, l => l.StartsWith("[Exception]"));
+        }
+}
+}
