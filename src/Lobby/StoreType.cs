@@ -42,7 +42,6 @@ namespace Lobby
         StopWatting,
         StoreNewbieSelectProduct,
         // Members its callers also use.
-        PurchaseProduct,
         Result
     }
 }

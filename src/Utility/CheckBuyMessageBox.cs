@@ -214,8 +214,8 @@ namespace Utility {
                     break;
             }
 
-            StoreEvent.Trigger(StoreType.PurchaseProduct, null, Info.AndroidProductCode, sku, Info.StoreID, 0, 0, 0,
-                Info.ResetTime, null, null, null, null, null, null, null, null, Info, _count);
+            StoreEvent.Trigger(StoreType.StoreSelectProduct, null, Info.AndroidProductCode, sku, Info.StoreID, 0, 0, 0,
+                Info.ResetTime, null, null, null, null, null, null, null, null, Info, _count, isCheckBuy: true);
             // Confirm stays disabled after the purchase event. Only SetData or ResetButtonStatus
             // enables it again.
             btn_Confirm.GetComponent<Button>().interactable = false;

@@ -166,7 +166,7 @@ namespace GameServer
         /// The remarks the client keeps on the server, as a player who has finished the tutorial and the lobby guide has
         /// them (the client never builds them itself outside the tutorial): the user remark names the first character as
         /// the fight character; each character's remark holds its fight deck in use, the CHARACTERS_DEFAULT_SKILLS in
-        /// SKILL_RANK order (as the client's NewCharacterTool builds it), and its default emojis.
+        /// SKILL_RANK order (as the client's NewCharacterTool builds it), and its first emoji layout.
         /// </summary>
         private void GiveRemarks(Account account)
         {
@@ -188,7 +188,9 @@ namespace GameServer
                     .Select(id => (id, rank: (int?)Spec.Settings("Skills").FirstOrDefault(k => (int?)k["SKILL_ID"] == id)?["SKILL_RANK"] ?? 0))
                     .Where(x => x.rank >= 1 && x.rank <= 4).OrderBy(x => x.rank).Select(x => (JsonNode)x.id).ToArray();
                 int nameCode = (int?)spec["PAGE_1_NAME"] ?? 0;
-                JsonNode[] Emojis(string type) => account.Emojis.Where(e => e[1] == type)
+                // The first layout places at most four of each kind, as the client's own default layout does
+                // (CanvasEmojiSetting DEFAULT_SHARED_COUNT, DEFAULT_CHARACTER_COUNT); the others stay free to place.
+                JsonNode[] Emojis(string type) => account.Emojis.Where(e => e[1] == type).Take(4)
                     .Select(e => (JsonNode)new JsonObject { ["ItemName"] = e[0], ["PrizeType"] = e[1], ["TargetID"] = e[2] }).ToArray();
                 var remark = new JsonObject
                 {
