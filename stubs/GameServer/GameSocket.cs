@@ -48,7 +48,6 @@ namespace GameServer
             ["card|list"] = (g, q, r) => r["Cards"] = g.IdList(g._account.Cards, q, "Cards", "CARD_ID"),
             ["icon|list"] = (g, q, r) => r["Icons"] = g.IdList(g._account.Icons, null, null, null),
             ["emoji|list"] = (g, q, r) => g.EmojiList(r),
-            ["announcement|list"] = (g, q, r) => r["Announcements"] = new JsonArray(),
             ["passticket|info"] = (g, q, r) => g.PassTicketInfo(r),
             ["self|prizetype"] = (g, q, r) => g.SelfPrizeType(q, r),
             ["binding|list"] = (g, q, r) => g.BindingList(r),
@@ -134,6 +133,8 @@ namespace GameServer
             ["seasonactivity|teamvsinfo"] = (g, q, r) => g.SeasonTeamVsInfo(q, r, false),
             ["seasonactivity|teamvsjoin"] = (g, q, r) => g.SeasonTeamVsInfo(q, r, true),
             ["store|purchase"] = (g, q, r) => g.StorePurchase(q, r),
+            // Lobby jobs (LobbyJobs.cs): announcements
+            ["announcement|list"] = (g, q, r) => g.AnnouncementList(r),
             // Account binding (Binding.cs)
             ["binding|gmail"] = (g, q, r) => g.Bind(r, "Gmail", "gmail", Str(q, "UserId")),
             ["binding|fb"] = (g, q, r) => g.Bind(r, "Fb", "fb", Str(q, "UserId")),

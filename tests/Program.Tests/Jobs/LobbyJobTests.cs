@@ -4,6 +4,7 @@ using UnityEngine.EventSystems;
 using UnityEngine.Localization.Settings;
 using Utility;
 using Lobby;
+using Utility.Singleton;
 using Xunit;
 
 namespace Program.Tests.Jobs
@@ -118,9 +119,15 @@ namespace Program.Tests.Jobs
 
         private void CloseSkills()
         {
-            Input("click " + Skill + "btn_CloseView");
+            // Back leaves a mode the screen is in (a skin or emoji screen may leave one) before it leaves the screen.
+            int frames = 0;
+            Assert.True(_run.Game.WaitFor(() =>
+            {
+                if (!Shown(Skill + "btn_Emoji")) return true;
+                if (frames++ % 20 == 0 && Shown(Skill + "btn_CloseView")) ConsoleInput.Click(ConsoleInput.Find(Skill + "btn_CloseView"));
+                return false;
+            }, 60), Dump(Characters));
             BackHome();
-            Assert.True(_run.Game.WaitFor(() => !Shown(Skill + "btn_Emoji"), 60), Dump(Characters));
         }
 
         /// <summary>The click on the skill cell of that skill.</summary>
@@ -144,6 +151,193 @@ namespace Program.Tests.Jobs
             Assert.Contains("\"e\":0", Answers(before, "\"m\":\"uplv\"")[0]);
 
             CloseSkills();
+        }
+
+        [Fact]
+        public void Character_details_list_its_skills_and_a_skin_change_is_saved()
+        {
+            OpenSkills();
+            // The roster's character 100001 opens with its eight default skills.
+            Assert.Equal(8, _run.Game.OnMain(() => ConsoleInput.Find(Skill + "Content_Pool").GetComponentsInChildren<Lobby.SkillCellActor>().Length));
+            int before = _run.ServerLog.Length;
+
+            // Its second default skin (100102) is put on.
+            const string SetSkin = Characters + "Cav_SetSkin(Clone)/";
+            Input("click " + Skill + "btn_Skin");
+            Assert.True(_run.Game.WaitFor(() => Shown(SetSkin + "WardrobeScrollView/Viewport/Content/SkinItem2"), 60), Dump(Characters));
+            Input("click " + SetSkin + "WardrobeScrollView/Viewport/Content/SkinItem2", "click " + SetSkin + "btn_SetSkin");
+            Assert.True(_run.Game.WaitFor(() => Answers(before, "\"t\":\"skin\",\"m\":\"set\"").Length > 0, 60), Dump(SetSkin));
+            Assert.Matches("\"e\":0.*\"SkinID\":100102", Answers(before, "\"t\":\"skin\",\"m\":\"set\"")[0]);
+            Input("click " + SetSkin + "btn_CloseView");
+            Assert.True(_run.Game.WaitFor(() => !Shown(SetSkin + "btn_CloseView") && Shown(Skill + "btn_CloseView"), 60), Dump(Characters));
+            CloseSkills();
+        }
+
+        private const string Emoji = "LobbyMGR/actorScript/OtherLayer/Cav_EmojiSetting(Clone)/";
+
+        /// <summary>The emoji each slot of the loadout on screen shows (main thread).</summary>
+        private static string[] Slots() =>
+            ConsoleInput.Find(Emoji).GetComponentsInChildren<AlreadySelectedEmojiActor>().Select(s => s.GetData()?.ItemName ?? "").ToArray();
+
+        /// <summary>The index among the loadout screen's emoji cells of the first whose emoji `pick` takes.</summary>
+        private int EmojiCell(System.Func<string, bool> pick) => _run.Game.OnMain(() => System.Array.FindIndex(
+            ConsoleInput.Find(Emoji + "CharacterScrollView/Viewport/Content").GetComponentsInChildren<EmojiSettingActor>(),
+            e => pick(((EmojiSettingClass)typeof(EmojiSettingActor).GetField("_emojiClass", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(e)).ItemName)));
+
+        [Fact]
+        public void Emoji_loadout_refuses_a_placed_emoji_saves_a_change_and_shows_it_after_a_new_start()
+        {
+            OpenSkills();
+            Input("click " + Skill + "btn_Emoji");
+            Assert.True(_run.Game.WaitFor(() => Shown(Emoji + "btn_select_1") && Slots().Skip(1).Any(n => n != ""), 60), Dump(Emoji));
+            var placed = _run.Game.OnMain(Slots);
+            int before = _run.ServerLog.Length;
+
+            // An emoji another slot holds is refused (the code's fade tip) and slot 1 keeps its own.
+            Input("click " + Emoji + "btn_select_1", $"click {Emoji}CharacterScrollView/Viewport/Content/btn_Emoji_1(Clone)[{EmojiCell(n => n == placed.Skip(1).First(p => p != ""))}]");
+            Assert.True(_run.Game.WaitFor(() => Object.FindObjectOfType<FadeTipActor>().CanvasGroup.alpha > 0, 60), "no tip for a placed emoji");
+            Assert.Equal(placed, _run.Game.OnMain(Slots));
+
+            // An owned emoji that the default loadout left out goes into slot 1.
+            Input($"click {Emoji}CharacterScrollView/Viewport/Content/btn_Emoji_1(Clone)[{EmojiCell(n => !placed.Contains(n))}]");
+            Assert.True(_run.Game.WaitFor(() => !placed.Contains(Slots()[0]), 60), string.Join(",", placed) + "\n" + Dump(Emoji));
+            string chosen = _run.Game.OnMain(Slots)[0];
+            Assert.True(_run.Game.WaitFor(() => Answers(before, "\"m\":\"userset\"").Length > 0, 60), "the loadout was not saved");
+            Input("click " + Emoji + "btn_CloseView");
+            Assert.True(_run.Game.WaitFor(() => !Shown(Emoji + "btn_select_1"), 60), Dump(Emoji));
+            CloseSkills();
+
+            JobTests.LogOut(_run.Game);
+            Input("click CanvasTouchToStart/btn_TouchToStart");
+            Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && JobTests.HomeShown(), 60), "the quick login did not reach the lobby home");
+            OpenSkills();
+            Input("click " + Skill + "btn_Emoji");
+            Assert.True(_run.Game.WaitFor(() => Shown(Emoji + "btn_select_1") && Slots()[0] == chosen, 60), chosen + " not shown: " + string.Join(",", _run.Game.OnMain(Slots)));
+            Input("click " + Emoji + "btn_CloseView");
+            Assert.True(_run.Game.WaitFor(() => !Shown(Emoji + "btn_select_1"), 60), Dump(Emoji));
+            CloseSkills();
+        }
+
+        private const string StoreLayer = "LobbyMGR/actorScript/StoreLayer/";
+
+        /// <summary>The input path of an object: the names from the root, each with its index among same-named siblings.</summary>
+        private static string PathOf(Transform t)
+        {
+            var names = new System.Collections.Generic.List<string>();
+            for (; t != null; t = t.parent)
+            {
+                var same = t.parent == null ? new System.Collections.Generic.List<Transform> { t } : t.parent.Cast<Transform>().Where(c => c.name == t.name).ToList();
+                names.Insert(0, same.Count > 1 ? $"{t.name}[{same.IndexOf(t)}]" : t.name);
+            }
+            return string.Join("/", names);
+        }
+
+        [Fact]
+        public void Store_sells_gold_for_diamonds_and_declines_a_real_money_product_without_a_receipt()
+        {
+            long gold = long.Parse(_run.Game.OnMain(JobTests.Gold));
+            int before = _run.ServerLog.Length;
+            Input("click " + Home + "btn_Mall", "click " + StoreLayer + "Cav_Store(Clone)/btn_Money");
+            // Store 4: 10 diamonds (a new account holds 100) for prize 1, 100 gold; its cell opens the item's buy dialog,
+            // whose action opens the store's confirmation.
+            string coin = null;
+            Assert.True(_run.Game.WaitFor(() => (coin = Object.FindObjectsOfType<DiamondExchangeForGoldItem>().Where(c => c.ID == 4)
+                .Select(c => PathOf(c.transform) + "/img_BG").FirstOrDefault(Shown)) != null, 60), Dump(StoreLayer));
+            Input("click " + coin, "click BaseMGR/Layer/Cav_ItemInfo(Clone)/img_InfoFrame/btn_Action",
+                "click " + StoreLayer + "Cav_StoreMessageBox(Clone)/MessageBox/btn_Confirm");
+            Assert.True(_run.Game.WaitFor(() => JobTests.Gold() == (gold + 100).ToString(), 60), Dump(StoreLayer + "Cav_StoreMessageBox(Clone)") + string.Join("\n", Answers(before, "storeuser")));
+            Assert.Matches("\"m\":\"checkout\".*\"e\":0.*\"PrizeUnit\":\"鑽石\"", Answers(before, "\"m\":\"checkout\"")[0]);
+
+            // Store 3, real money: with no platform receipt the server declines its checkout.
+            int from = _run.ServerLog.Length;
+            string buy = _run.Game.OnMain(() => PathOf(Object.FindObjectsOfType<DiscountCurrencyItem>().First(c => c.gameObject.activeInHierarchy).transform) + "/btn_BuyTodayBook");
+            Input("click " + buy);
+            // A guest's first real-money purchase is held by the reminder to bind the account; its cancel goes on.
+            Assert.True(_run.Game.WaitFor(() => JobTests.OpenBox() != null, 60), Dump(StoreLayer));
+            if (Answers(from, "\"m\":\"select\"").Length == 0) Input("click " + _run.Game.OnMain(JobTests.OpenBox) + "btn_Cancel");
+            Assert.True(_run.Game.WaitFor(() => Answers(from, "\"m\":\"select\"").Length > 0 && JobTests.OpenBox() != null, 60), string.Join("\n", Answers(from, "storeuser")));
+            Input("click " + _run.Game.OnMain(JobTests.OpenBox) + "btn_Confirm");
+            Assert.True(_run.Game.WaitFor(() => Answers(from, "\"m\":\"checkout\"").Length > 0, 60), string.Join("\n", Answers(from, "storeuser")));
+            Assert.Contains("\"e\":412205", Answers(from, "\"m\":\"checkout\"")[0]);
+            Assert.Equal((gold + 100).ToString(), _run.Game.OnMain(JobTests.Gold));
+            Assert.True(_run.Game.WaitFor(() =>
+            {
+                var box = JobTests.OpenBox();
+                if (box != null) ConsoleInput.Click(ConsoleInput.Find(box + "btn_Confirm"));
+                return box == null;
+            }, 60), "a box stays open");
+            BackHome();
+        }
+
+        /// <summary>The input path of the active object of that name under an active T, or null (main thread).</summary>
+        private static string PathIn<T>(string name) where T : Component =>
+            Object.FindObjectsOfType<T>().Where(c => c.gameObject.activeInHierarchy).SelectMany(c => c.GetComponentsInChildren<Transform>())
+                .Where(t => t.name == name && t.gameObject.activeInHierarchy).Select(PathOf).FirstOrDefault();
+
+        [Fact]
+        public void Profile_rename_refuses_an_empty_name_then_renames_the_player()
+        {
+            Input("click " + _run.Game.OnMain(() => PathIn<CanvasUserInformation>("UserFrame")));
+            Assert.True(_run.Game.WaitFor(() => PathIn<CanvasAcademyInfo>("btn_Rename") is string p && Shown(p), 60), "the profile has no rename button");
+            Input("click " + _run.Game.OnMain(() => PathIn<CanvasAcademyInfo>("btn_Rename")));
+            Assert.True(_run.Game.WaitFor(() => PathIn<CanvasAcademyRename>("input_NickName") is string p && Shown(p), 60), "the rename dialog did not open");
+            string dialog = _run.Game.OnMain(() => PathOf(Object.FindObjectOfType<CanvasAcademyRename>().transform)) + "/";
+            int before = _run.ServerLog.Length;
+
+            // An empty name: the dialog's own check answers with its message box and nothing is sent.
+            Input($"type {dialog}input_NickName ", "click " + dialog + "btn_Confirm");
+            Assert.True(_run.Game.WaitFor(() => JobTests.OpenBox() != null, 60), "no message for an empty name");
+            Input("click " + _run.Game.OnMain(JobTests.OpenBox) + "btn_Confirm");
+            Assert.True(_run.Game.WaitFor(() => JobTests.OpenBox() == null, 60), "the message box stayed");
+            Assert.Empty(Answers(before, "\"m\":\"nickname\""));
+
+            // A new name, confirmed (a first rename is free): the server renames the player and the lobby shows it. The name
+            // is the guest's with another last letter: as long, so the home's name label shows it whole, and still a guest's.
+            string old = _run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.NickName);
+            string name = old.Substring(0, old.Length - 1) + (old.EndsWith("0") ? "1" : "0");
+            Input($"type {dialog}input_NickName {name}", "click " + dialog + "btn_Confirm");
+            Assert.True(_run.Game.WaitFor(() => JobTests.OpenBox() != null, 60), "the rename was not asked to be confirmed");
+            Input("click " + _run.Game.OnMain(JobTests.OpenBox) + "btn_Confirm");
+            Assert.True(_run.Game.WaitFor(() => Singleton<CacheData>.Inst.SelfInfo.NickName == name, 60), string.Join("\n", Answers(before, "nickname")));
+            Assert.Contains("\"e\":0", Answers(before, "\"m\":\"nickname\"")[0]);
+            Input("click " + _run.Game.OnMain(() => PathIn<CanvasAcademyInfo>("btn_CloseView")));
+            Assert.True(_run.Game.WaitFor(() => !(PathIn<CanvasAcademyInfo>("btn_CloseView") is string p && Shown(p)), 60), "the profile stayed open");
+            Assert.True(_run.Game.WaitFor(JobTests.HomeShown, 60), "the lobby home does not show the new name: " + _run.Game.OnMain(() => JobTests.Node(Object.FindObjectOfType<CanvasUserInformation>(), "txt_NickName").text));
+        }
+
+        [Fact]
+        public void Announcements_list_the_servers_announcement()
+        {
+            const string Board = "LobbyMGR/actorScript/RightLayer/Cav_Announcement(Clone)/";
+            Input("click " + JobTests.RightMenu(_run.Game, RightListName.Announcement));
+            // The server's one announcement (data/server/Announcements.json), titled "Welcome" in every language.
+            Assert.True(_run.Game.WaitFor(() => Object.FindObjectsOfType<AnnouncementItem>()
+                .Any(a => a.gameObject.activeInHierarchy && JobTests.Node(a, "_txtTitle").text == "Welcome"), 60), Dump(Board));
+            Input("click " + Board + "BackgroundCloseFullScreenScaler/btn_BackgroundClose");
+            Assert.True(_run.Game.WaitFor(() => !Shown(Board + "BackgroundCloseFullScreenScaler/btn_BackgroundClose") && JobTests.HomeShown(), 60), Dump(Board));
+        }
+
+        [Fact]
+        public void Newbie_missions_claim_the_reached_login_reward()
+        {
+            const string Tiro = "LobbyMGR/actorScript/OtherLayer/Cav_TiroFrame(Clone)/";
+            long gold = long.Parse(_run.Game.OnMain(JobTests.Gold));
+            int before = _run.ServerLog.Length;
+            Input("click " + Home + "btn_Tiro");
+            // Day 1's login mission (100 gold) is reached at the first login; its claim goes through the claim-all button.
+            Assert.True(_run.Game.WaitFor(() => Shown(Tiro + "btn_ClaimAll"), 60), Dump(Tiro));
+            Input("click " + Tiro + "btn_ClaimAll");
+            Assert.True(_run.Game.WaitFor(() => JobTests.Gold() == (gold + 100).ToString(), 60), string.Join("\n", Answers(before, "newbie")));
+            Assert.Matches("\"e\":0.*\"Awards\":\\[\\{\"PrizeType\":\"GoldCoin\"", Answers(before, "\"m\":\"newbieRewardget\"")[0]);
+            // The prize popup, if one shows, is closed; the claim-all button then gives way.
+            const string Prize = "BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose";
+            Assert.True(_run.Game.WaitFor(() =>
+            {
+                if (Shown(Prize)) ConsoleInput.Click(ConsoleInput.Find(Prize));
+                return !Shown(Prize) && !Shown(Tiro + "btn_ClaimAll");
+            }, 60), Dump(Tiro));
+            Input("click " + Tiro + "btn_CloseView");
+            Assert.True(_run.Game.WaitFor(() => !Shown(Tiro + "btn_CloseView") && JobTests.HomeShown(), 60), Dump(Tiro));
         }
 
         [Fact]
