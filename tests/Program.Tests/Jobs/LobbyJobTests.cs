@@ -163,8 +163,15 @@ namespace Program.Tests.Jobs
 
             // Its second default skin (100102) is put on.
             const string SetSkin = Characters + "Cav_SetSkin(Clone)/";
-            Input("click " + Skill + "btn_Skin");
-            Assert.True(_run.Game.WaitFor(() => Shown(SetSkin + "WardrobeScrollView/Viewport/Content/SkinItem2"), 60), Dump(Characters));
+            // The skins button is touched again while the skin page is not up (a touch on a busy machine may come before
+            // the screen takes it).
+            int frames = 0;
+            Assert.True(_run.Game.WaitFor(() =>
+            {
+                if (Shown(SetSkin + "WardrobeScrollView/Viewport/Content/SkinItem2")) return true;
+                if (frames++ % 30 == 0 && Shown(Skill + "btn_Skin")) ConsoleInput.Click(ConsoleInput.Find(Skill + "btn_Skin"));
+                return false;
+            }, 60), Dump(Characters));
             Input("click " + SetSkin + "WardrobeScrollView/Viewport/Content/SkinItem2", "click " + SetSkin + "btn_SetSkin");
             Assert.True(_run.Game.WaitFor(() => Answers(before, "\"t\":\"skin\",\"m\":\"set\"").Length > 0, 60), Dump(SetSkin));
             Assert.Matches("\"e\":0.*\"SkinID\":100102", Answers(before, "\"t\":\"skin\",\"m\":\"set\"")[0]);
@@ -202,7 +209,7 @@ namespace Program.Tests.Jobs
             Input($"click {Emoji}CharacterScrollView/Viewport/Content/btn_Emoji_1(Clone)[{EmojiCell(n => !placed.Contains(n))}]");
             Assert.True(_run.Game.WaitFor(() => !placed.Contains(Slots()[0]), 60), string.Join(",", placed) + "\n" + Dump(Emoji));
             string chosen = _run.Game.OnMain(Slots)[0];
-            Assert.True(_run.Game.WaitFor(() => Answers(before, "\"m\":\"userset\"").Length > 0, 60), "the loadout was not saved");
+            Assert.True(_run.Game.WaitFor(() => Answers(before, "\"m\":\"userset\"").Length > 0, 60), "the loadout was not sent");
             Input("click " + Emoji + "btn_CloseView");
             Assert.True(_run.Game.WaitFor(() => !Shown(Emoji + "btn_select_1"), 60), Dump(Emoji));
             CloseSkills();
