@@ -881,13 +881,13 @@ namespace Utility {
         public const int FriendRoomFight = 123;
         public const int Gaming_Version_OLD_Tutorial = 124;
         public const int Gold = 125;
-        public const int KillBoss = 126;
+        public const int KillBoss = 4;
         public const int L4D = 127;
         public const int Match = 128;
         public const int Mcrps = 129;
         public const int Mix = 130;
         public const int NULL = 131;
-        public const int NeverForget = 132;
+        public const int NeverForget = 41;
         public const int None = 133;
         public const int NormalFight = 134;
         public const int NormalGame = 135;
