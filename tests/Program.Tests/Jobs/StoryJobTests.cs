@@ -27,7 +27,13 @@ namespace Program.Tests.Jobs
             Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
         }
 
-        private static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
+        /// <summary>The input path of t: `Name[n]` where siblings share its name.</summary>
+        private static string PathOf(Transform t)
+        {
+            if (t.parent == null) return t.name;
+            var same = Enumerable.Range(0, t.parent.childCount).Select(t.parent.GetChild).Where(c => c.name == t.name).ToList();
+            return PathOf(t.parent) + "/" + t.name + (same.Count > 1 ? $"[{same.IndexOf(t)}]" : "");
+        }
 
         private static bool Shown<T>() where T : BaseUIController => Object.FindObjectOfType<T>() is { IsCanvasShown: true };
 
@@ -100,11 +106,22 @@ namespace Program.Tests.Jobs
         [Fact]
         public void A_main_story_stage_is_won_against_its_monster_and_marked_done_on_the_map()
         {
-            string stage = null;
-            Tap(LobbyView + "btn_Battle", () => Shown<CanvasMainStoryMap>()
-                && (stage = Object.FindObjectsOfType<MainStoryItemActor>().Where(a => a.gameObject.activeInHierarchy).Select(a => PathOf(a.transform)).FirstOrDefault()) != null, "the story map showed no stage");
+            string stage = null, locked = null;
+            static bool InfoShown() => Object.FindObjectOfType<LevelInfoActor>() is { } info && info.gameObject.activeInHierarchy;
+            string Stage(bool isLocked) => Object.FindObjectsOfType<MainStoryItemActor>()
+                .Where(a => a.gameObject.activeInHierarchy && a.transform.Find("img_lock").gameObject.activeSelf == isLocked).Select(a => PathOf(a.transform)).FirstOrDefault();
+            Tap(LobbyView + "btn_Battle", Shown<CanvasMainStoryMap>, "the story map not shown");
+            Assert.True(_run.Game.WaitFor(() => (stage = Stage(false)) != null && (locked = Stage(true)) != null, 60), "the story map showed no open and locked stage");
+
+            // The stage after the current one is not open yet: its tip shows, no battle is asked for.
+            int tried = _run.ServerLog.Length;
+            Click(locked + "/img_back");
+            Assert.True(_run.Game.WaitFor(Shown<CanvasTip>, 30), "the locked stage's tip did not show");
+            Assert.False(_run.Game.OnMain(InfoShown), "the locked stage's info opened");
+            Assert.DoesNotContain(_run.ServerLog.Skip(tried), l => l.Contains("\"m\":\"pVE\""));
+
             Click(stage + "/img_back");
-            Assert.True(_run.Game.WaitFor(() => Object.FindObjectOfType<LevelInfoActor>() is { } info && info.gameObject.activeInHierarchy, 60), "the stage's info not shown");
+            Assert.True(_run.Game.WaitFor(InfoShown, 60), "the stage's info not shown");
             int before = _run.ServerLog.Length;
             Click(_run.Game.OnMain(() => PathOf(Object.FindObjectOfType<LevelInfoActor>().transform)) + "/btn_Enter");
 
