@@ -107,6 +107,7 @@ namespace BaseService
                     {
                         Singleton<TutorialData>.Inst.TutorialStep = 0;
                         Singleton<GameData>.Inst.SceneID          = 2;
+                        TutorialPart2Event.Trigger(TutorialPart2Type.StartTutorialStep0, null, null, false, null);
                     }
                         break;
                     case (int)TutorialPart2Status.HallDoneGuideStep1:

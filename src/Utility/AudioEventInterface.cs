@@ -765,8 +765,8 @@ namespace Utility {
         /// Valid is 0, so a result that was never assigned reads as Valid.
         /// </summary>
         Valid, InvalidLength, InvalidChar, AllNumbers, SensitiveWord,
-        // Members its callers also use.
-        Success
+        // The nickname step's name for a valid result (NameValidator answers Valid).
+        Success = Valid
     }
 
     /// <summary> 快速提示事件 </summary>

@@ -54,6 +54,10 @@ namespace GameServer
         public List<string> Blacklist = new List<string>();
         /// <summary>Accounts that asked this one to be friends and wait for its answer.</summary>
         public List<string> FriendRequests = new List<string>();
+        /// <summary>The lobby guide's free draw has been made.</summary>
+        public bool GuideGachaDone;
+        /// <summary>The guides ("s" of guide|rewardget) whose reward the account has taken.</summary>
+        public List<string> GuideRewards = new List<string>();
         /// <summary>When the account was made (ms); the invite bind window and the monthly sign-in's days count from it.</summary>
         public long CreatedAt = Program.NowMs();
         /// <summary>The account whose invite code this one bound ("" while unbound), and when.</summary>

@@ -141,6 +141,10 @@ namespace GameServer
             ["binding|discord"] = (g, q, r) => g.BindDiscord(q, r),
             ["binding|email"] = (g, q, r) => g.BindEmail(q, r),
             ["binding|emailverify"] = (g, q, r) => g.BindEmailVerify(q, r),
+            // The tutorial's starting character and the lobby guides' rewards (Tutorial.cs).
+            ["character|defaultVersion"] = (g, q, r) => g.CharacterDefaultVersion(r),
+            ["guide|gachaspin"] = (g, q, r) => g.GuideGachaspin(r),
+            ["guide|rewardget"] = (g, q, r) => g.GuideRewardget(q, r),
         };
 
         private readonly ServerState _state;

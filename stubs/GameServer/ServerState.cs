@@ -163,54 +163,23 @@ namespace GameServer
         }
 
         /// <summary>
-        /// The remarks the client keeps on the server, as a player who has finished the tutorial and the lobby guide has
-        /// them (the client never builds them itself outside the tutorial): the user remark names the first character as
-        /// the fight character; each character's remark holds its fight deck in use, the CHARACTERS_DEFAULT_SKILLS in
-        /// SKILL_RANK order (as the client's NewCharacterTool builds it), and its default emojis.
+        /// The user remark of a new player, as the client's RemarkUserGetClass starts one: the tutorial not yet begun
+        /// (TutorialStatus -1, which the client turns into its first step and saves), no lobby guide point, the ranking
+        /// and ether guides never started (-1). No character remark: the client writes a character's decks itself
+        /// (NewCharacterTool, when the tutorial hands over the starting character).
         /// </summary>
-        private void GiveRemarks(Account account)
+        private static void GiveRemarks(Account account)
         {
-            if (account.Characters.Count == 0) return;
             var user = new JsonObject
             {
-                ["TutorialStatus"] = 0,
-                ["GuideStatePoint"] = GuideDoneKey,
-                ["RankingGuideStatePoint"] = 0,
-                ["EsterGuideStatePoint"] = 0,
-                ["UsingFightCharacter"] = account.Characters[0].CharacterID,
+                ["TutorialStatus"] = -1,
+                ["GuideStatePoint"] = 0,
+                ["RankingGuideStatePoint"] = -1,
+                ["EsterGuideStatePoint"] = -1,
             };
             account.UserRemark = SpecData.Compress(user.ToJsonString());
-            foreach (Account.OwnedCharacter owned in account.Characters)
-            {
-                JsonObject spec = Spec.Settings("Characters").FirstOrDefault(c => (int?)c["CHARACTERS_ID"] == owned.CharacterID);
-                if (spec == null) continue;
-                var skills = SpecData.Ints(spec["CHARACTERS_DEFAULT_SKILLS"])
-                    .Select(id => (id, rank: (int?)Spec.Settings("Skills").FirstOrDefault(k => (int?)k["SKILL_ID"] == id)?["SKILL_RANK"] ?? 0))
-                    .Where(x => x.rank >= 1 && x.rank <= 4).OrderBy(x => x.rank).Select(x => (JsonNode)x.id).ToArray();
-                int nameCode = (int?)spec["PAGE_1_NAME"] ?? 0;
-                JsonNode[] Emojis(string type) => account.Emojis.Where(e => e[1] == type)
-                    .Select(e => (JsonNode)new JsonObject { ["ItemName"] = e[0], ["PrizeType"] = e[1], ["TargetID"] = e[2] }).ToArray();
-                var remark = new JsonObject
-                {
-                    ["SkillDatas"] = new JsonArray(new JsonObject
-                    {
-                        ["Index"] = 0,
-                        ["Name"] = "",
-                        ["NameCode"] = nameCode > 0 ? nameCode : 5,
-                        ["SkillList"] = new JsonArray(skills),
-                        ["isUsing"] = true,
-                    }),
-                    ["TrySkillDatas"] = new JsonArray(),
-                    ["EmojiDatas"] = new JsonArray(Emojis("Emoji")),
-                    ["CharacterEmojiDatas"] = new JsonArray(Emojis("CharacterEmoji")),
-                    ["DateTime"] = Program.NowMs(),
-                };
-                account.CharacterRemarks[owned.CharacterID] = SpecData.Compress(remark.ToJsonString());
-            }
         }
 
-        /// <summary>The client's key of a finished lobby guide (CanvasGuide.GuideDoneKey).</summary>
-        private const int GuideDoneKey = 8399;
         /// <summary>The account id players see and search by: the number in four groups of four digits.</summary>
         private static string AccountName(int id) => System.Text.RegularExpressions.Regex.Replace(id.ToString("D16"), "(\\d{4})(?!$)", "$1-");
 

@@ -54,7 +54,8 @@ namespace Program.Tests.Jobs
                     {
                         foreach (var line in inputs)
                             Game.Input(line);
-                        _guest = Game.WaitFor(inLobby, 120);
+                        // A new account plays the tutorial on its way (JobTests.TutorialInputs).
+                        _guest = Game.WaitFor(inLobby, 180) && Game.WaitFor(JobTests.TutorialPlayed, 120);
                     }
                 }
                 return _guest.Value;

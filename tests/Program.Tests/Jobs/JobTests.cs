@@ -18,8 +18,8 @@ namespace Program.Tests.Jobs
     public class JobTests
     {
         // What a player does on the first start: touch to start, choose the guest login, agree to
-        // the privacy policy, and confirm.
-        internal static readonly string[] GuestInputs =
+        // the privacy policy, and confirm; a new account then plays the tutorial (TutorialInputs).
+        internal static string[] GuestInputs => new[]
         {
             "click CanvasTouchToStart/btn_TouchToStart",
             "wait 2",
@@ -29,7 +29,49 @@ namespace Program.Tests.Jobs
             "click CanvasPrivacyPolicy/btn_Login",
             "wait 2",
             "click CanvasGuestLogin/btn_Confirm",
+        }.Concat(TutorialInputs("N" + System.Random.Shared.Next(10000, 99999))).ToArray();
+
+        private const string Game = "GameNormalMGR/actorScript/PublicLayer/";
+        private const string Nick = Game + "Cav_TutorialNickNameStep0(Clone)/";
+
+        /// <summary>
+        /// A new player's way through the tutorial, short: both tutorial battles skipped by their skip buttons, the
+        /// end-of-tutorial touch, the nickname step (the name given), the starting character's screen, the lobby guide
+        /// skipped, and the starting character set as the fight character on its page (which returns to the home).
+        /// </summary>
+        internal static string[] TutorialInputs(string name) => new[]
+        {
+            "wait 10",
+            "click " + Game + "Cav_BattleTutorialStep0(Clone)/btn_skip",
+            "wait 15",
+            "click " + Game + "Cav_BattleTutorialStep2(Clone)/btn_skip",
+            "click " + Game + "cav_Table(Clone)/EndTutorial",
+        }.Concat(NicknameInputs(name)).Concat(new[]
+        {
+            "click BaseMGR/Layer/Cav_GetCharacter(Clone)/FullScreenScaler/btn_BackgroundClose",
+            "click BaseMGR/Layer/Cav_Guide(Clone)/btn_skip",
+            "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_Character",
+            "click LobbyMGR/actorScript/CharacterLayer/Cav_CharacteListUI(Clone)/HavingArea/CharacterItem(Clone)/BtnCharacter",
+            "click LobbyMGR/actorScript/CharacterLayer/Cav_StudentSkill(Clone)/btn_SetFight",
+        }).ToArray();
+
+        /// <summary>The nickname step: two touches through its lines, the name on the plaque, then the touch that ends it.</summary>
+        internal static string[] NicknameInputs(string name) => new[]
+        {
+            "click " + Nick + "btn_touch",
+            "wait 1",
+            "click " + Nick + "btn_touch",
+            "wait 2",
+            "type " + Nick + "InputField " + name,
+            "click " + Nick + "btn_Enter",
+            "wait 2",
+            "click " + Nick + "btn_touch",
         };
+
+        /// <summary>The tutorial's play-through has ended at the lobby home: tutorial and guide done, a fight character set.</summary>
+        internal static bool TutorialPlayed() =>
+            Singleton<UserEditorHandler>.Inst.TutorialStatus == 0 && Singleton<UserEditorHandler>.Inst.GuideStatePoint == CanvasGuide.GuideDoneKey
+            && Singleton<UserEditorHandler>.Inst.FightCharacterID != 0 && Singleton<CacheData>.Inst.GetNowPosition() == NowPosition.Lobby;
 
         private readonly GameFixture _run;
 
@@ -96,7 +138,7 @@ namespace Program.Tests.Jobs
                     .Where(c => c.GetComponent<CanvasGroup>().alpha > 0).Select(c => c.name).ToArray();
                 return (Node(info, "txt_NickName").text, wallet.transform.Find("_goldWalletActor/_amount").GetComponent<Text>().text, covering);
             });
-            Assert.StartsWith("Guest", shown.Item1);
+            Assert.Equal(_run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.NickName), shown.Item1);
             // The gold the server sent at login (a new account's 1000, less what a job test of another
             // class that ran first has spent).
             Assert.Equal(_run.Game.OnMain(() => Singleton<CacheData>.Inst.SelfInfo.GoldCoin).ToString(), new string(shown.Item2.Where(char.IsDigit).ToArray()));

@@ -36,7 +36,8 @@ namespace Program.Tests.Jobs
                 .Last(m => m.Success);
             ID = int.Parse(info.Groups[1].Value);
             Account = info.Groups[2].Value;
-            NickName = info.Groups[3].Value;
+            // The tutorial's nickname step renames the new player.
+            NickName = Game.Log.Select(l => Regex.Match(l, "\"NewNickname\":\"([^\"]+)\"")).LastOrDefault(m => m.Success)?.Groups[1].Value ?? info.Groups[3].Value;
             // Its friend screen stays open: the jobs go on from there.
             Game.Input("click " + JobTests.Lobby + "RightIconItem(Clone)[2]");
             if (!Game.WaitForLine("前往位置[Friend]", 60))
