@@ -182,6 +182,10 @@ namespace GameServer
             ["club|planuplv"] = (g, q, r) => g.ClubPlanUpLv(r),
             ["club|evaluationinfo"] = (g, q, r) => g.ClubEvaluationInfo(r),
             ["club|evaluationrank"] = (g, q, r) => g.ClubEvaluationRank(r),
+            // The tutorial's starting character and the lobby guides' rewards (Tutorial.cs).
+            ["character|defaultVersion"] = (g, q, r) => g.CharacterDefaultVersion(r),
+            ["guide|gachaspin"] = (g, q, r) => g.GuideGachaspin(r),
+            ["guide|rewardget"] = (g, q, r) => g.GuideRewardget(q, r),
         };
 
         private readonly ServerState _state;
