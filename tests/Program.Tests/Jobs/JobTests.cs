@@ -68,6 +68,9 @@ namespace Program.Tests.Jobs
             "click " + Nick + "btn_touch",
         };
 
+        /// <summary>The game's log line when the tutorial's last step (the fight character's page) has gone back to the lobby.</summary>
+        internal const string TutorialPlayedLine = "[CharacterEditorSkill]  >>>>>  前往位置[Lobby]";
+
         /// <summary>The tutorial's play-through has ended at the lobby home: tutorial and guide done, a fight character set.</summary>
         internal static bool TutorialPlayed() =>
             Singleton<UserEditorHandler>.Inst.TutorialStatus == 0 && Singleton<UserEditorHandler>.Inst.GuideStatePoint == CanvasGuide.GuideDoneKey

@@ -28,7 +28,8 @@ namespace Program.Tests.Jobs
             if (!Game.WaitForLine("[BigFSM] LoginState [onEnter]", 120))
                 throw new InvalidOperationException("the second player's game did not reach the login screen:\n" + string.Join("\n", Game.Log));
             Game.Input(JobTests.GuestInputs);
-            if (!Game.WaitForLine("[BigFSM] LobbyState [onEnter]", 120))
+            // The tutorial ends on the fight character's page, whose deploy returns to the lobby by itself.
+            if (!Game.WaitForLine(JobTests.TutorialPlayedLine, 180))
                 throw new InvalidOperationException("the second player did not reach the lobby:\n" + string.Join("\n", Game.Log));
             // The server's first packet on a new socket is the account's self|info.
             Match info = GameServerFixture.Shared.ServerLog.Skip(before)
