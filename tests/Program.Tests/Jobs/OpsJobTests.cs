@@ -186,8 +186,9 @@ namespace Program.Tests.Jobs
             using var game = server.StartGame();
             Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
             foreach (var line in JobTests.GuestInputs) game.Input(line);
-            Assert.True(game.WaitForLine("[S2C] fighting|dailyList"), "the lobby did not open");
-            Assert.True(game.WaitForLine("[S2C] signin|record"), "the lobby entry's sign-in did not run");
+            // A new account plays the tutorial first; its last step returns to the lobby.
+            Assert.True(game.WaitForLine(JobTests.TutorialPlayedLine, 240), "the lobby did not open");
+            Assert.True(game.WaitForLine("[S2C] signin|record"), "the lobby's sign-in did not run");
             game.Input("click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose");
             game.Input("click LobbyMGR/actorScript/RightLayer/Cav_MonthlySign(Clone)/btn_CloseView");
             game.Input("click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_QA");
