@@ -100,7 +100,8 @@ namespace Program.Tests.Jobs
                 yield return "click CanvasRegister/layout_Verify/btn_Submit";
                 yield return "click CanvasRegister/layout_Finish/btn_EnterAcademy";
             }
-            return _run.SecondStart(lines.Concat(Verify()), LoginReady, Lobby, 180, NewDevice("Master01"));
+            // The new account plays the tutorial before the lobby.
+            return _run.SecondStart(lines.Concat(Verify()).Concat(JobTests.TutorialInputs("N" + Random.Shared.Next(10000, 99999))), LoginReady, Lobby, 240, NewDevice("Master01"));
         }
 
         [Fact]
