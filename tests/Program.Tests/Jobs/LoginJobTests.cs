@@ -101,7 +101,7 @@ namespace Program.Tests.Jobs
                 yield return "click CanvasRegister/layout_Finish/btn_EnterAcademy";
             }
             // The new account plays the tutorial before the lobby.
-            return _run.SecondStart(lines.Concat(Verify()).Concat(JobTests.TutorialInputs("N" + Random.Shared.Next(10000, 99999))), LoginReady, Lobby, 240, NewDevice("Master01"));
+            return _run.SecondStart(lines.Concat(Verify()).Concat(JobTests.TutorialInputs("N" + System.Random.Shared.Next(10000, 99999))), LoginReady, Lobby, 240, NewDevice("Master01"));
         }
 
         [Fact]
