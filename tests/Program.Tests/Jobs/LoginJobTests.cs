@@ -206,7 +206,8 @@ namespace Program.Tests.Jobs
         public void A_sign_in_cancelled_once_fails_then_the_next_one_makes_its_account_and_reaches_the_lobby(string button, string api, string failed)
         {
             int before = _run.ServerLog.Length;
-            string log = _run.SecondStart(Agreed.Concat(new[] { "cancel", "click CanvasLogin/" + button, "wait 2", "click CanvasLogin/" + button }), LoginReady, Lobby, 120, NewDevice());
+            string log = _run.SecondStart(Agreed.Concat(new[] { "cancel", "click CanvasLogin/" + button, "wait 2", "click CanvasLogin/" + button })
+                .Concat(JobTests.TutorialInputs("N" + System.Random.Shared.Next(10000, 99999))), LoginReady, Lobby, 240, NewDevice());
 
             Assert.Contains(failed, log);
             Assert.Contains(Lobby, log);
