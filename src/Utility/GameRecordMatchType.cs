@@ -1,8 +1,8 @@
 namespace Utility
 {
-    /// <summary>MatchType of a card game list entry: 1 is the rank battle.</summary>
+    /// <summary>MatchType of a card game list entry: 5 is the ranked battle (the type the fight setting and the prize list compare).</summary>
     public enum GameRecordMatchType
     {
-        BattleRank = 1
+        BattleRank = 5
     }
 }

@@ -37,7 +37,7 @@ namespace Utility
                             int gameScore = Singleton<CacheData>.Inst.CardGameListInfo.List.Find(x => x.MatchType == (int)GameRecordMatchType.BattleRank).GameScore;
                             // The last argument is true only for "Open", so a "GetPrize" refresh
                             // is told apart from a fresh open.
-                            Lobby.CurrentRankEvent.Trigger(Lobby.CurrentRankEventType.ShowCurrentRank, info.StartTime, info.EndTime, nowTime, gameScore, info.SeasonID, info.RankScoreMax, info.List, info.s == "Open");
+                            Lobby.CurrentRankEvent.Trigger(Lobby.CurrentRankEventType.UpdateRankData, info.StartTime, info.EndTime, nowTime, gameScore, info.SeasonID, info.RankScoreMax, info.List, info.s == "Open");
                         });
                         break;
                     case "Cache":

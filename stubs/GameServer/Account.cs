@@ -95,6 +95,8 @@ namespace GameServer
         public Dictionary<int, PassProgress> Passes = new Dictionary<int, PassProgress>();
         /// <summary>Ether workshop exchange id → times exchanged.</summary>
         public Dictionary<int, int> Exchanges = new Dictionary<int, int>();
+        /// <summary>Ranked season id → this account's score in it, its highest, and the ranks whose reward was claimed.</summary>
+        public Dictionary<int, RankedSeason> RankedSeasons = new Dictionary<int, RankedSeason>();
 
         /// <summary>The open WebSocket of this account, if any.</summary>
         [JsonIgnore]
@@ -109,6 +111,13 @@ namespace GameServer
             public int Score;
             public int MatchEffectID;
             public int VictoryPoseID;
+        }
+
+        public class RankedSeason
+        {
+            public int Score;
+            public int ScoreMax;
+            public List<int> Claimed = new List<int>();
         }
 
         public class MissionProgress

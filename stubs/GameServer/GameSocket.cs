@@ -141,6 +141,8 @@ namespace GameServer
             ["binding|discord"] = (g, q, r) => g.BindDiscord(q, r),
             ["binding|email"] = (g, q, r) => g.BindEmail(q, r),
             ["binding|emailverify"] = (g, q, r) => g.BindEmailVerify(q, r),
+            // The ranked season and match (Ranked.cs).
+            ["groupRank|prizeGet"] = (g, q, r) => g.GroupRankPrizeGet(q, r),
         };
 
         private readonly ServerState _state;
@@ -414,19 +416,6 @@ namespace GameServer
         }
 
         /// <summary>The season's time from the Seasons table; a rank entry for each rank of the season the score reached.</summary>
-        private void GroupRankPrizeList(JsonObject q, JsonObject r)
-        {
-            int seasonId = Int(q, "SeasonID") ?? _account.SeasonID;
-            JsonObject season = _state.Spec.Settings("Seasons").FirstOrDefault(s => (int?)s["SEASON_ID"] == seasonId);
-            r["SeasonID"] = seasonId;
-            r["StartTime"] = (long?)season?["START_TIME"] ?? 0;
-            r["EndTime"] = (long?)season?["END_TIME"] ?? 0;
-            r["RankScoreMax"] = _account.RankScore;
-            r["List"] = new JsonArray(_state.Spec.Settings("Ranks")
-                .Where(x => (int?)x["SEASON_ID"] == seasonId && ((int?)x["RANK_START"] ?? 0) <= _account.RankScore)
-                .Select(x => (JsonNode)new JsonObject { ["RankID"] = (int?)x["RANK_ID"] ?? 0, ["IsRewardGet"] = false }).ToArray());
-        }
-
         private void RemarkUserSet(JsonObject q, JsonObject r)
         {
             if (q["Remark"] == null)
@@ -491,7 +480,7 @@ namespace GameServer
         {
             r["List"] = new JsonArray(
                 new JsonObject { ["CardgameID"] = 1, ["CardgameName"] = "Normal", ["MatchType"] = 0, ["IsRunning"] = true, ["GameScore"] = _account.RankScore },
-                new JsonObject { ["CardgameID"] = 40001, ["CardgameName"] = "Ranking", ["MatchType"] = 1, ["IsRunning"] = true, ["GameScore"] = _account.RankScore });
+                new JsonObject { ["CardgameID"] = 40001, ["CardgameName"] = "Ranking", ["MatchType"] = MatchTypeRanked, ["IsRunning"] = true, ["GameScore"] = RankedSeason(_account.SeasonID).Score });
         }
 
         private void CollectList(JsonObject q, JsonObject r)

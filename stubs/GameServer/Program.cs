@@ -29,6 +29,8 @@ namespace GameServer
         public static string MasterVersion = "";
         /// <summary>--skill-test: the pipes' IsSkillTest.</summary>
         public static bool SkillTest;
+        /// <summary>--ranked-start-score: the score an account starts a ranked season with (default 0).</summary>
+        public static int RankedStartScore;
 
         /// <summary>JSON text as sent: non-ASCII characters kept as they are.</summary>
         public static readonly JsonSerializerOptions Json = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
@@ -48,6 +50,7 @@ namespace GameServer
             }
             MasterVersion = Option(args, "--master-version", "GAMESERVER_MASTER_VERSION", "");
             SkillTest = Array.IndexOf(args, "--skill-test") >= 0;
+            RankedStartScore = int.Parse(Option(args, "--ranked-start-score", "GAMESERVER_RANKED_START_SCORE", "0"));
 
             var state = new ServerState(new SpecData(dataDir));
             if (statePath.Length > 0)

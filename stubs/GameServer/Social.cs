@@ -428,7 +428,7 @@ namespace GameServer
         {
             int season = Int(q, "SeasonID") ?? _account.SeasonID;
             r["SeasonID"] = season;
-            SortList(r, _state.Accounts.Where(a => a.SeasonID == season).Select(a => (a, a.RankScore)),
+            SortList(r, _state.Accounts.Where(a => a.RankedSeasons.ContainsKey(season)).Select(a => (a, a.RankedSeasons[season].Score)),
                 (a, score, sort) => new JsonObject
                 {
                     ["SortID"] = sort, ["Account"] = a.Name, ["Nickname"] = a.NickName, ["Icon"] = a.Icon, ["RankScore"] = score,

@@ -206,7 +206,7 @@ namespace Program.Tests.Jobs
         /// A second server stand-in with more options, with its certificate, settings (a copy of Assets naming its
         /// port) and saved data of its own.
         /// </summary>
-        private sealed class OtherServer : IDisposable
+        internal sealed class OtherServer : IDisposable
         {
             private readonly Process _server;
             private readonly string _dir = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));

@@ -1,0 +1,54 @@
+using System.Linq;
+using Xunit;
+
+namespace Program.Tests.Jobs
+{
+    /// <summary>
+    /// The ranked (qualifying) mode: the season's current-rank screen with its tier rewards.
+    /// </summary>
+    [Collection("Game")]
+    [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
+    public class RankedJobTests
+    {
+        private const string Setting = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/_lobbyFightSettingActor/";
+        private const string Rank = "LobbyMGR/actorScript/OtherLayer/Cav_CurrentRank(Clone)/";
+
+        private readonly GameFixture _run;
+
+        public RankedJobTests(GameFixture run)
+        {
+            _run = run;
+            Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
+        }
+
+        [Fact]
+        public void The_ranked_mode_card_opens_the_current_rank_whose_reached_tier_is_claimed_once()
+        {
+            // A server whose accounts enter the season with 150 points: the tier from 100 (the second node) is reached.
+            using var server = new OpsJobTests.OtherServer("--ranked-start-score", "150");
+            using var game = server.StartGame();
+            Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
+            foreach (var line in JobTests.GuestInputs) game.Input(line);
+            Assert.True(game.WaitForLine("[S2C] signin|record"), "the lobby did not open");
+            game.Input("click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose",
+                "click LobbyMGR/actorScript/RightLayer/Cav_MonthlySign(Clone)/btn_CloseView",
+                "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_SetMode",
+                "click " + Setting + "_content/ModeTypeItem(Clone)[1]",
+                "click " + Setting + "btn_ModeType");
+            Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Any(l => l.Contains("\"s\":\"Open\"") && l.Contains("\"RankScoreMax\":150")), 120), "the mode card did not ask for the season's tiers");
+
+            game.Input("click " + Rank + "ScoreLayout/Item(Clone)[1]/btn_Click");
+            Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Any(l => l.Contains("\"s\":\"GetPrize\"") && l.Contains("{\"RankID\":102,\"IsRewardGet\":true}")), 120), "the tier was not claimed");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"prizeGet\"") && l.Contains("\"Awards\":[{\"PrizeType\":\"GammaCoin\""));
+
+            // Tapped again, the claimed tier shows its reward and asks nothing; the screen opens again from the card.
+            game.Input("click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose",
+                "click " + Rank + "ScoreLayout/Item(Clone)[1]/btn_Click",
+                "click " + Rank + "TierRewardPopup/btn_TierRewardDim",
+                "click " + Rank + "btn_Back",
+                "click " + Setting + "btn_ModeType");
+            Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Count(l => l.Contains("\"s\":\"Open\"")) == 2, 120), "the screen did not open again");
+            Assert.Single(server.Log, l => l.Contains("\"m\":\"prizeGet\""));
+        }
+    }
+}
