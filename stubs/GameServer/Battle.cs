@@ -121,13 +121,19 @@ namespace GameServer
             _table.State = BattleTable.StateReady;
             r["IsOK"] = true;
             r["UseSkills"] = new JsonArray(_table.User.Skills.Select(x => (JsonNode)new JsonArray(x[0], x[1])).ToArray());
+            _pushes.Add(TableInit());
+        }
+
+        /// <summary>The table as table|init describes it: both sides as they stand now, the scene and settings.</summary>
+        private JsonObject TableInit()
+        {
             JsonObject init = BattleTable.Packet("init", BattleTable.InitPlayer(_table.User), BattleTable.InitPlayer(_table.Bot));
             init["RoundID"] = _table.RoundID;
             init["SceneID"] = _table.SceneID;
             init["CurRoundCount"] = 1;
             init["FriendInviterAccount"] = "";
             init["SpacConf"] = SpacConf();
-            _pushes.Add(init);
+            return init;
         }
 
         /// <summary>The table's settings; BuffConf lists the Buffs table's ids, gzip + URL-safe Base64 as BuffTool reads it.</summary>

@@ -143,6 +143,8 @@ namespace GameServer
             ["binding|emailverify"] = (g, q, r) => g.BindEmailVerify(q, r),
             // The ranked season and match (Ranked.cs).
             ["groupRank|prizeGet"] = (g, q, r) => g.GroupRankPrizeGet(q, r),
+            // Back into a battle after a new login (Reconnect.cs).
+            ["room|reconnect"] = (g, q, r) => g.ResumeTable(r),
         };
 
         private readonly ServerState _state;
@@ -192,6 +194,7 @@ namespace GameServer
             lock (state)
             {
                 if (account.Socket == socket) account.Socket = null;
+                session.SuspendTable();
             }
             Online.TryRemove(new KeyValuePair<int, GameSocket>(account.ID, session));
             Program.Log($"WS account {account.ID} closed ({socket.CloseStatus})");
@@ -367,10 +370,10 @@ namespace GameServer
 
         private void RoomReconnect(JsonObject r)
         {
-            // No battle is ever in progress on this server.
-            r["Reconnect"] = false;
-            r["GameID"] = 0;
-            r["List"] = new JsonArray();
+            bool battle = Suspended.ContainsKey(_account.ID);
+            r["Reconnect"] = battle;
+            r["GameID"] = battle ? GameIdBattle : 0;
+            r["List"] = battle ? new JsonArray(new JsonObject { ["GameID"] = GameIdBattle }) : new JsonArray();
             r["LoginData"] = new JsonObject
             {
                 ["Account"] = _account.Name,

@@ -1,10 +1,13 @@
+using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
 namespace Program.Tests.Jobs
 {
     /// <summary>
-    /// The ranked (qualifying) mode: the season's current-rank screen with its tier rewards.
+    /// The ranked (qualifying) mode: the season's current-rank screen with its tier rewards; a game stopped in a battle
+    /// is put back into it when it starts again.
     /// </summary>
     [Collection("Game")]
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
@@ -49,6 +52,31 @@ namespace Program.Tests.Jobs
                 "click " + Setting + "btn_ModeType");
             Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Count(l => l.Contains("\"s\":\"Open\"")) == 2, 120), "the screen did not open again");
             Assert.Single(server.Log, l => l.Contains("\"m\":\"prizeGet\""));
+        }
+
+        [Fact]
+        public void A_game_stopped_in_a_battle_is_put_back_into_it_when_it_starts_again()
+        {
+            string saved = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"), "persistent");
+            using (var first = new SecondGame(saved))
+            {
+                Assert.True(first.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
+                foreach (var line in JobTests.GuestInputs) first.Input(line);
+                Assert.True(first.WaitForLine("[S2C] signin|record"), "the lobby did not open");
+                first.Input("click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose",
+                    "click LobbyMGR/actorScript/RightLayer/Cav_MonthlySign(Clone)/btn_CloseView",
+                    "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_SetMode",
+                    "click " + Setting + "_content/ModeTypeItem(Clone)[0]",
+                    "click " + Setting + "btn_StartBattle");
+                Assert.True(first.WaitForLine("[S2C] table|fight", 180), "the battle did not start");
+            }   // the game stops in the battle
+
+            using var again = new SecondGame(saved);
+            Assert.True(again.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not start again");
+            again.Input("click CanvasTouchToStart/btn_TouchToStart");
+            Assert.True(again.WaitForLine("[BigFSM] GameNormalState [onEnter]", 180), "the login did not go back to the battle");
+            Assert.True(again.WaitForLine("[S2C] user|reset", 120), "the battle was not reset to its table");
+            Assert.Contains(_run.ServerLog, l => l.Contains("{\"t\":\"room\",\"m\":\"reconnect\",\"Reconnect\":true} -> {\"t\":\"user\",\"m\":\"reset\",\"e\":0"));
         }
     }
 }
