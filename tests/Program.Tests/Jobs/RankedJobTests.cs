@@ -24,20 +24,25 @@ namespace Program.Tests.Jobs
             Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
         }
 
+        /// <summary>A new guest of a game process to the lobby home (the entry's prizes and sign-in closed), its mode list open, then the lines.</summary>
+        private static void GuestToLobby(SecondGame game, params string[] then)
+        {
+            Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
+            foreach (var line in JobTests.GuestInputs) game.Input(line);
+            Assert.True(game.WaitForLine("[S2C] signin|record"), "the lobby did not open");
+            game.Input("click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose",
+                "click LobbyMGR/actorScript/RightLayer/Cav_MonthlySign(Clone)/btn_CloseView",
+                "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_SetMode");
+            game.Input(then);
+        }
+
         [Fact]
         public void The_ranked_mode_card_opens_the_current_rank_whose_reached_tier_is_claimed_once()
         {
             // A server whose accounts enter the season with 150 points: the tier from 100 (the second node) is reached.
             using var server = new OpsJobTests.OtherServer("--ranked-start-score", "150");
             using var game = server.StartGame();
-            Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
-            foreach (var line in JobTests.GuestInputs) game.Input(line);
-            Assert.True(game.WaitForLine("[S2C] signin|record"), "the lobby did not open");
-            game.Input("click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose",
-                "click LobbyMGR/actorScript/RightLayer/Cav_MonthlySign(Clone)/btn_CloseView",
-                "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_SetMode",
-                "click " + Setting + "_content/ModeTypeItem(Clone)[1]",
-                "click " + Setting + "btn_ModeType");
+            GuestToLobby(game, "click " + Setting + "_content/ModeTypeItem(Clone)[1]", "click " + Setting + "btn_ModeType");
             Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Any(l => l.Contains("\"s\":\"Open\"") && l.Contains("\"RankScoreMax\":150")), 120), "the mode card did not ask for the season's tiers");
 
             game.Input("click " + Rank + "ScoreLayout/Item(Clone)[1]/btn_Click");
@@ -60,14 +65,7 @@ namespace Program.Tests.Jobs
             string saved = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"), "persistent");
             using (var first = new SecondGame(saved))
             {
-                Assert.True(first.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
-                foreach (var line in JobTests.GuestInputs) first.Input(line);
-                Assert.True(first.WaitForLine("[S2C] signin|record"), "the lobby did not open");
-                first.Input("click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose",
-                    "click LobbyMGR/actorScript/RightLayer/Cav_MonthlySign(Clone)/btn_CloseView",
-                    "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_SetMode",
-                    "click " + Setting + "_content/ModeTypeItem(Clone)[0]",
-                    "click " + Setting + "btn_StartBattle");
+                GuestToLobby(first, "click " + Setting + "_content/ModeTypeItem(Clone)[0]", "click " + Setting + "btn_StartBattle");
                 Assert.True(first.WaitForLine("[S2C] table|fight", 180), "the battle did not start");
             }   // the game stops in the battle
 
