@@ -6,7 +6,7 @@ using Xunit;
 namespace Program.Tests.Jobs
 {
     /// <summary>
-    /// The ranked (qualifying) mode: the season's current-rank screen with its tier rewards; a game stopped in a battle
+    /// The ranked (qualifying) mode: the season's current-rank screen with its tier rewards and ranking; a game stopped in a battle
     /// is put back into it when it starts again.
     /// </summary>
     [Collection("Game")]
@@ -57,6 +57,9 @@ namespace Program.Tests.Jobs
                 "click " + Setting + "btn_ModeType");
             Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Count(l => l.Contains("\"s\":\"Open\"")) == 2, 120), "the screen did not open again");
             Assert.Single(server.Log, l => l.Contains("\"m\":\"prizeGet\""));
+            // Its ranking button lists the season's players by their season score.
+            game.Input("click " + Rank + "btn_Rank");
+            Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Any(l => l.Contains("\"m\":\"sortList\"") && l.Contains("\"RankScore\":150")), 120), "the season ranking was not asked for");
         }
 
         [Fact]
