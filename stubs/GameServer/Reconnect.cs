@@ -44,7 +44,11 @@ namespace GameServer
             // Not a state the client names (round init, round end, waiting): the table is rebuilt as it stands.
             r["TableState"] = "TableFight";
             r["AutoFight"] = table.User.AutoFight;
-            r["TableInit"] = TableInit();
+            // UserResetComment takes a ChapterMainKey or ChapterCharacterKey other than "" (absent included) for a story table.
+            JsonObject init = TableInit();
+            init["ChapterMainKey"] ??= "";
+            init["ChapterCharacterKey"] ??= "";
+            r["TableInit"] = init;
             JsonObject fight = BattleTable.Packet("fight", BattleTable.CardInfo(table.User, "Add", null, now), BattleTable.CardInfo(table.Bot, "Add", null, now));
             fight["TimeArgs"] = BattleTable.Times(table.FightEnd - BattleTable.FightMs, BattleTable.FightMs);
             fight["OverTimeArgs"] = new JsonArray(BattleTable.Times(table.FightEnd, BattleTable.OverTimeMs));

@@ -7,7 +7,7 @@ namespace Program.Tests.Jobs
 {
     /// <summary>
     /// The ranked (qualifying) mode: the season's current-rank screen with its tier rewards and ranking; a game stopped in a battle
-    /// is put back into it when it starts again.
+    /// is put back into it when it starts again and plays it to its result.
     /// </summary>
     [Collection("Game")]
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
@@ -78,6 +78,15 @@ namespace Program.Tests.Jobs
             Assert.True(again.WaitForLine("[BigFSM] GameNormalState [onEnter]", 180), "the login did not go back to the battle");
             Assert.True(again.WaitForLine("[S2C] user|reset", 120), "the battle was not reset to its table");
             Assert.Contains(_run.ServerLog, l => l.Contains("{\"t\":\"room\",\"m\":\"reconnect\",\"Reconnect\":true} -> {\"t\":\"user\",\"m\":\"reset\",\"e\":0"));
+            // The passive player loses the battle to the bot; the defeat screen's back button leads to the lobby.
+            Assert.True(again.WaitForLine("[S2C] table|result", 240), "the battle did not end");
+            bool back = false;
+            for (int i = 0; i < 30 && !back; i++)
+            {
+                again.Input("click GameNormalMGR/actorScript/PublicLayer/Cav_Defeat(Clone)/btn_BackLobby");
+                back = again.WaitForLine("[BigFSM] LobbyState [onEnter]", 2);
+            }
+            Assert.True(back, "the result screen did not lead back to the lobby");
         }
     }
 }
