@@ -145,6 +145,10 @@ namespace GameServer
             ["groupRank|prizeGet"] = (g, q, r) => g.GroupRankPrizeGet(q, r),
             // Back into a battle after a new login (Reconnect.cs).
             ["room|reconnect"] = (g, q, r) => g.ResumeTable(r),
+            // The tutorial's starting character and the lobby guides' rewards (Tutorial.cs).
+            ["character|defaultVersion"] = (g, q, r) => g.CharacterDefaultVersion(r),
+            ["guide|gachaspin"] = (g, q, r) => g.GuideGachaspin(r),
+            ["guide|rewardget"] = (g, q, r) => g.GuideRewardget(q, r),
         };
 
         private readonly ServerState _state;
