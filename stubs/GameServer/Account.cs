@@ -115,6 +115,8 @@ namespace GameServer
             /// <summary>Dispatches claimed so far.</summary>
             public int Claimed;
         }
+        /// <summary>Ranked season id → this account's score in it, its highest, and the ranks whose reward was claimed.</summary>
+        public Dictionary<int, RankedSeason> RankedSeasons = new Dictionary<int, RankedSeason>();
 
         /// <summary>The open WebSocket of this account, if any.</summary>
         [JsonIgnore]
@@ -129,6 +131,13 @@ namespace GameServer
             public int Score;
             public int MatchEffectID;
             public int VictoryPoseID;
+        }
+
+        public class RankedSeason
+        {
+            public int Score;
+            public int ScoreMax;
+            public List<int> Claimed = new List<int>();
         }
 
         public class MissionProgress

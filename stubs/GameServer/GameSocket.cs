@@ -182,6 +182,10 @@ namespace GameServer
             ["club|planuplv"] = (g, q, r) => g.ClubPlanUpLv(r),
             ["club|evaluationinfo"] = (g, q, r) => g.ClubEvaluationInfo(r),
             ["club|evaluationrank"] = (g, q, r) => g.ClubEvaluationRank(r),
+            // The ranked season and match (Ranked.cs).
+            ["groupRank|prizeGet"] = (g, q, r) => g.GroupRankPrizeGet(q, r),
+            // Back into a battle after a new login (Reconnect.cs).
+            ["room|reconnect"] = (g, q, r) => g.ResumeTable(r),
             // The tutorial's starting character and the lobby guides' rewards (Tutorial.cs).
             ["character|defaultVersion"] = (g, q, r) => g.CharacterDefaultVersion(r),
             ["guide|gachaspin"] = (g, q, r) => g.GuideGachaspin(r),
@@ -235,6 +239,7 @@ namespace GameServer
             lock (state)
             {
                 if (account.Socket == socket) account.Socket = null;
+                session.SuspendTable();
             }
             Online.TryRemove(new KeyValuePair<int, GameSocket>(account.ID, session));
             Program.Log($"WS account {account.ID} closed ({socket.CloseStatus})");
@@ -411,10 +416,10 @@ namespace GameServer
 
         private void RoomReconnect(JsonObject r)
         {
-            // No battle is ever in progress on this server.
-            r["Reconnect"] = false;
-            r["GameID"] = 0;
-            r["List"] = new JsonArray();
+            bool battle = Suspended.ContainsKey(_account.ID);
+            r["Reconnect"] = battle;
+            r["GameID"] = battle ? GameIdBattle : 0;
+            r["List"] = battle ? new JsonArray(new JsonObject { ["GameID"] = GameIdBattle }) : new JsonArray();
             r["LoginData"] = new JsonObject
             {
                 ["Account"] = _account.Name,
@@ -460,19 +465,6 @@ namespace GameServer
         }
 
         /// <summary>The season's time from the Seasons table; a rank entry for each rank of the season the score reached.</summary>
-        private void GroupRankPrizeList(JsonObject q, JsonObject r)
-        {
-            int seasonId = Int(q, "SeasonID") ?? _account.SeasonID;
-            JsonObject season = _state.Spec.Settings("Seasons").FirstOrDefault(s => (int?)s["SEASON_ID"] == seasonId);
-            r["SeasonID"] = seasonId;
-            r["StartTime"] = (long?)season?["START_TIME"] ?? 0;
-            r["EndTime"] = (long?)season?["END_TIME"] ?? 0;
-            r["RankScoreMax"] = _account.RankScore;
-            r["List"] = new JsonArray(_state.Spec.Settings("Ranks")
-                .Where(x => (int?)x["SEASON_ID"] == seasonId && ((int?)x["RANK_START"] ?? 0) <= _account.RankScore)
-                .Select(x => (JsonNode)new JsonObject { ["RankID"] = (int?)x["RANK_ID"] ?? 0, ["IsRewardGet"] = false }).ToArray());
-        }
-
         private void RemarkUserSet(JsonObject q, JsonObject r)
         {
             if (q["Remark"] == null)
@@ -537,7 +529,7 @@ namespace GameServer
         {
             r["List"] = new JsonArray(
                 new JsonObject { ["CardgameID"] = 1, ["CardgameName"] = "Normal", ["MatchType"] = 0, ["IsRunning"] = true, ["GameScore"] = _account.RankScore },
-                new JsonObject { ["CardgameID"] = 40001, ["CardgameName"] = "Ranking", ["MatchType"] = 1, ["IsRunning"] = true, ["GameScore"] = _account.RankScore });
+                new JsonObject { ["CardgameID"] = 40001, ["CardgameName"] = "Ranking", ["MatchType"] = MatchTypeRanked, ["IsRunning"] = true, ["GameScore"] = RankedSeason(_account.SeasonID).Score });
         }
 
         private void CollectList(JsonObject q, JsonObject r)
