@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Utility;
 using Utility.Singleton;
 using Xunit;
@@ -110,6 +112,93 @@ namespace Program.Tests.Jobs
             Assert.True(_run.Game.WaitFor(() => SeasonCoin() == before + 160, 90), "the level's coin was not paid");
             Assert.Contains(_run.ServerLog, l => l.Contains("\"m\":\"minigamefinish\"") && l.Contains("\"BestStar\":3"));
             Assert.Contains(_run.ServerLog, l => l.Contains("\"m\":\"minigamerewardget\"") && l.Contains("\"Amount\":160"));
+
+            Step("click " + Select + "img_ResultDim/btn_Select", () => !Object.FindObjectOfType<CanvasThemeMiniGameSelect>().transform.Find("img_ResultDim").gameObject.activeSelf);
+            Step("click " + Select + "btn_Back", Shown<CanvasThemeSeasonHome>);
+            Assert.True(BackHome(), "the hub did not close back to the lobby home");
+        }
+
+        private static Transform Game(string name) => ConsoleInput.Find(Right + name + "(Clone)")?.transform;
+
+        /// <summary>A tap on the tap area once the swinging crane is over the stack's centre (x 195 of the 390-wide world).</summary>
+        private static void StackLuggage(Transform game)
+        {
+            var crane = (RectTransform)game.Find("PlayArea/LuggageWorld/Crane");
+            if (crane.gameObject.activeInHierarchy && Mathf.Abs(crane.anchoredPosition.x - 195f) < 12f)
+                ConsoleInput.Click(game.Find("img_TapArea").gameObject);
+        }
+
+        /// <summary>The thrower dragged under the lowest target (the one nearest the base line).</summary>
+        private static void AimBall(Transform game)
+        {
+            var lowest = game.Find("FieldArea/BallField/ElementLayer").Cast<Transform>().Where(t => t.gameObject.activeSelf)
+                .OrderBy(t => ((RectTransform)t).anchoredPosition.y).FirstOrDefault();
+            if (lowest != null)
+                ConsoleInput.Drag(game.Find("img_TapArea").gameObject, new List<GameObject> { lowest.gameObject });
+        }
+
+        /// <summary>A tap on each hole showing a watermelon (not a bomb).</summary>
+        private static void WhackMelons(Transform game)
+        {
+            foreach (Transform hole in game.Find("Holes"))
+            {
+                var item = hole.Find("img_Item");
+                if (item.gameObject.activeSelf && item.Find("txt_Item").GetComponent<UnityEngine.UI.Text>().text != ThemeSeasonEvents.Msg(40119, "炸彈"))
+                    ConsoleInput.Click(hole.gameObject);
+            }
+        }
+
+        private static readonly Dictionary<Transform, float> RocketY = new Dictionary<Transform, float>();
+
+        /// <summary>
+        /// A tap on each rocket at its top: near it a rocket is drawn larger, and it is at the top once it stops rising
+        /// between two looks.
+        /// </summary>
+        private static void BurstRockets(Transform game)
+        {
+            foreach (var rocket in game.Find("img_TapArea/PlayArea/FireworksLayer").Cast<RectTransform>().Where(t => t.name == "item_Rocket(Clone)").ToList())
+            {
+                float y = rocket.anchoredPosition.y;
+                bool near = rocket.gameObject.activeSelf && rocket.Find("img_Dot").localScale.x > 1f && !rocket.Find("txt_Dud").gameObject.activeSelf;
+                if (near && RocketY.TryGetValue(rocket, out float last) && y - last < 8f)
+                    ConsoleInput.Click(rocket.gameObject);
+                RocketY[rocket] = y;
+            }
+        }
+
+        private static readonly Dictionary<string, System.Action<Transform>> Players = new Dictionary<string, System.Action<Transform>>
+        {
+            ["Cav_ThemeLuggage"] = StackLuggage, ["Cav_ThemeBall"] = AimBall, ["Cav_ThemeWatermelon"] = WhackMelons, ["Cav_ThemeFireworks"] = BurstRockets,
+        };
+
+        /// <summary>
+        /// The timing games, played as a player watching the screen does (the crane's position, the lowest target, what
+        /// pops out of a hole, a rocket at its apex mark), to their first level's clear: the server pays its coin.
+        /// </summary>
+        [Theory]
+        [InlineData(0, "Cav_ThemeLuggage")]
+        [InlineData(1, "Cav_ThemeBall")]
+        [InlineData(2, "Cav_ThemeWatermelon")]
+        [InlineData(3, "Cav_ThemeFireworks")]
+        public void Timing_mini_game_won_from_what_its_screen_shows_pays_its_coin(int entry, string game)
+        {
+            long before = SeasonStarted();
+            OpenSchedule();
+            Play("click " + Entry + "[" + entry + "]");
+            // An event with a story shows it on the first entry.
+            Assert.True(_run.Game.WaitFor(() => Shown<CanvasThemeMiniGameSelect>() || Shown<CanvasThemeStory>(), 60), "the mini-game select did not open");
+            if (_run.Game.OnMain(Shown<CanvasThemeStory>))
+                _run.Game.OnMain(() => ConsoleInput.Click(Object.FindObjectOfType<CanvasThemeStory>().transform.Find("btn_Skip").gameObject));
+            Step("click " + Select + "LevelGrid/item_Level1", () => Game(game)?.gameObject.activeInHierarchy == true);
+
+            Assert.True(_run.Game.WaitFor(() =>
+            {
+                if (Game(game)?.gameObject.activeInHierarchy == true) Players[game](Game(game));
+                return SeasonCoin() > before;
+            }, 120), "the level was not won");
+            long paid = _run.Game.OnMain(SeasonCoin) - before;
+            Assert.True(paid >= 100, "a clear pays at least CLEAR_COIN");
+            Assert.Contains(_run.ServerLog, l => l.Contains("\"m\":\"minigamerewardget\"") && l.Contains("\"Amount\":" + paid));
 
             Step("click " + Select + "img_ResultDim/btn_Select", () => !Object.FindObjectOfType<CanvasThemeMiniGameSelect>().transform.Find("img_ResultDim").gameObject.activeSelf);
             Step("click " + Select + "btn_Back", Shown<CanvasThemeSeasonHome>);
