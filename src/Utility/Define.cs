@@ -747,7 +747,7 @@ namespace Utility
         Counted = 0, // 计入，出局备选角色送一枚传球
         AlreadyRanToday = 1, // 当日已有同角色次数记录，不重复计入
         DailyFull = 2, // 当日累计已满三次,
-        // Members its callers also use.
-        Pass
+        // The result tip's name for a counted baton (a pass of the baton).
+        Pass = Counted
     }
 }

@@ -86,6 +86,10 @@ namespace GameServer
         /// <summary>Team-vs event id → "RED" or "WHITE".</summary>
         public Dictionary<int, string> TeamVsTeams = new Dictionary<int, string>();
         public List<RelayBaton> RelayBatons = new List<RelayBaton>();
+        /// <summary>When the account's valid battles (not given up) ended, for the season's battle missions.</summary>
+        public List<long> ValidBattles = new List<long>();
+        /// <summary>The team-vs points the account's PvP battles counted after it joined a team.</summary>
+        public List<TeamVsGame> TeamVsGames = new List<TeamVsGame>();
 
         /// <summary>Days signed in (monthly sign-in), of every month.</summary>
         public List<SignedDay> SignedDays = new List<SignedDay>();
@@ -137,6 +141,13 @@ namespace GameServer
             public int EventID;
             public int CharacterID;
             public long At;
+        }
+
+        public class TeamVsGame
+        {
+            public int EventID;
+            public long At;
+            public int Added;
         }
 
         public class Mail

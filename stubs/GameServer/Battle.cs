@@ -263,12 +263,13 @@ namespace GameServer
             r["IsOK"] = true;
         }
 
-        /// <summary>The packets an ended table sends: its result, and a story stage's finish after its last round.</summary>
+        /// <summary>The packets an ended table sends: its result, a story stage's finish after its last round, and the
+        /// theme season's settlements of a valid battle.</summary>
         private IEnumerable<JsonObject> Settled(BattleTable table)
         {
             JsonObject result = Settle(table);
             JsonObject finish = _story?.Finish;
-            return finish == null ? new[] { result } : new[] { result, finish };
+            return (finish == null ? new[] { result } : new[] { result, finish }).Concat(SeasonBattleSettled(table, _story == null)).ToList();
         }
 
         /// <summary>table|result of an ended table: the player's score moves by the result, a victory adds the prize of

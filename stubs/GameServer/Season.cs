@@ -8,7 +8,7 @@ namespace GameServer
     /// <summary>
     /// The theme season (seasonactivity|*): the running season's tables, its missions and their claims, story reads,
     /// the mini-game plays with their stars and coin, the season shop, and the relay and team-vs states. Progress is
-    /// counted from what this server keeps of the account; conditions it never sees (battles, club bosses) stay at 0.
+    /// counted from what this server keeps of the account; conditions it never sees (club bosses, the dice map's local laps) stay at 0.
     /// </summary>
     public partial class GameSocket
     {
@@ -77,7 +77,8 @@ namespace GameServer
 
         /// <summary>
         /// A mission's progress (all of it, and today's part) from what the server keeps: lobby login days, story reads,
-        /// finished mini-game plays, milestone points and done sibling missions. A "DISTINCT_DAY" mission counts days.
+        /// finished mini-game plays, valid battles, relay laps, team-vs points, milestone points and done sibling
+        /// missions. A "DISTINCT_DAY" mission counts days.
         /// </summary>
         private (int amount, int today) MissionProgress(JsonObject m, long now)
         {
@@ -87,6 +88,12 @@ namespace GameServer
             bool InEvent(long t) => t >= open && (end == 0 || t < end);
             string today = SeasonDay(now), param = m["CONDITION_PARAM"]?.ToString() ?? "";
             bool byDay = (string)m["COUNT_MODE"] == "DISTINCT_DAY";
+            (int, int) Count(IEnumerable<long> times)
+            {
+                var days = times.Where(InEvent).Select(SeasonDay).ToList();
+                int ofToday = days.Count(d => d == today);
+                return byDay ? (days.Distinct().Count(), Math.Min(1, ofToday)) : (days.Count, ofToday);
+            }
             switch ((string)m["CONDITION"])
             {
                 case "登入":
@@ -96,12 +103,17 @@ namespace GameServer
                     string story = param.Length > 0 ? param : (string)ev?["STORY_KEY"] ?? "";
                     return _account.StoriesRead.TryGetValue(story, out long at) ? (1, SeasonDay(at) == today ? 1 : 0) : (0, 0);
                 case "小遊戲遊玩":
-                    var plays = _account.MiniGamePlays.Where(p => p.FinishedAt > 0 && InEvent(p.FinishedAt)).Select(p => SeasonDay(p.FinishedAt)).ToList();
-                    int all = byDay ? plays.Distinct().Count() : plays.Count, ofToday = plays.Count(d => d == today);
-                    return (all, byDay ? Math.Min(1, ofToday) : ofToday);
+                    return Count(_account.MiniGamePlays.Where(p => p.FinishedAt > 0).Select(p => p.FinishedAt));
+                case "有效戰鬥":
+                    return Count(_account.ValidBattles);
+                case "接力圈數":
+                    return (_account.RelayBatons.Count(b => b.EventID == eventId) / RelayDailyBatons, 0);
+                case "紅白積分":
+                    var points = _account.TeamVsGames.Where(g => g.EventID == eventId).ToList();
+                    return (points.Sum(g => g.Added), points.Where(g => SeasonDay(g.At) == today).Sum(g => g.Added));
                 case "活動里程個人點數":
-                    var points = MilestonePoints(eventId, now);
-                    return (points.total, points.today);
+                    var milestone = MilestonePoints(eventId, now);
+                    return (milestone.total, milestone.today);
                 case "活動任務完成數":
                     var ids = param.Split(';').Where(s => int.TryParse(s, out _)).Select(int.Parse).ToList();
                     var children = ids.Count > 0
@@ -115,7 +127,8 @@ namespace GameServer
 
         /// <summary>
         /// Personal milestone points: each day, each source of the EventMilestones row that this server sees (a finished
-        /// mini-game play, "小遊戲遊玩") gives its POINT up to DAILY_COUNT times, and the day's points stop at DAILY_POINT_CAP.
+        /// mini-game play "小遊戲遊玩", a valid battle "有效戰鬥") gives its POINT up to DAILY_COUNT times, and the day's
+        /// points stop at DAILY_POINT_CAP.
         /// </summary>
         private (int total, int today) MilestonePoints(int eventId, long now)
         {
@@ -124,18 +137,23 @@ namespace GameServer
             JsonObject ev = SeasonEvent(eventId);
             long open = (long?)ev?["OPEN_TIME"] ?? 0;
             int cap = (int?)row["DAILY_POINT_CAP"] ?? 0, total = 0, today = 0;
-            foreach (var day in _account.MiniGamePlays.Where(p => p.FinishedAt >= open).GroupBy(p => SeasonDay(p.FinishedAt)))
+            var sources = new Dictionary<string, List<string>>
+            {
+                ["小遊戲遊玩"] = _account.MiniGamePlays.Where(p => p.FinishedAt >= open).Select(p => SeasonDay(p.FinishedAt)).ToList(),
+                ["有效戰鬥"] = _account.ValidBattles.Where(t => t >= open).Select(SeasonDay).ToList(),
+            };
+            foreach (string day in sources.Values.SelectMany(d => d).Distinct())
             {
                 int points = 0;
                 for (int i = 1; row["SRC" + i + "_CONDITION"] != null; i++)
                 {
-                    if ((string)row["SRC" + i + "_CONDITION"] != "小遊戲遊玩") continue;
-                    int limit = (int?)row["SRC" + i + "_DAILY_COUNT"] ?? 0;
-                    points += (limit > 0 ? Math.Min(limit, day.Count()) : day.Count()) * ((int?)row["SRC" + i + "_POINT"] ?? 0);
+                    if (!sources.TryGetValue((string)row["SRC" + i + "_CONDITION"], out var days)) continue;
+                    int limit = (int?)row["SRC" + i + "_DAILY_COUNT"] ?? 0, count = days.Count(d => d == day);
+                    points += (limit > 0 ? Math.Min(limit, count) : count) * ((int?)row["SRC" + i + "_POINT"] ?? 0);
                 }
                 if (cap > 0) points = Math.Min(cap, points);
                 total += points;
-                if (day.Key == SeasonDay(now)) today = points;
+                if (day == SeasonDay(now)) today = points;
             }
             return (total, today);
         }
@@ -369,7 +387,7 @@ namespace GameServer
                 new JsonObject { ["PrizeType"] = type, ["TargetID"] = target, ["Amount"] = amount, ["After"] = new JsonObject { ["AfterAmount"] = Amount(type, target) } });
         }
 
-        /// <summary>The relay batons the account's counted battles passed (this server runs no battles, so none yet).</summary>
+        /// <summary>The relay batons the account's valid battles passed (SeasonBattle.cs).</summary>
         private void SeasonRelayInfo(JsonObject q, JsonObject r)
         {
             int eventId = Int(q, "EventID") ?? 0;
@@ -378,6 +396,11 @@ namespace GameServer
                 Fail(r, "not a relay event");
                 return;
             }
+            SeasonRelayProgress(eventId, r);
+        }
+
+        private void SeasonRelayProgress(int eventId, JsonObject r)
+        {
             var batons = _account.RelayBatons.Where(b => b.EventID == eventId).ToList();
             string today = SeasonDay(Program.NowMs());
             r["EventID"] = eventId;
@@ -389,42 +412,66 @@ namespace GameServer
         private const int TeamVsDailyGames = 5;
 
         /// <summary>
-        /// The account's team-vs state and the weeks since the event opened, with each team's players (the accounts that
-        /// joined it). Joining needs the main story's stage 1-10 cleared; this server keeps no stage clears, so no account
-        /// is eligible yet.
+        /// The account's team-vs state (its points from SeasonBattle.cs) and the weeks since the event opened: each team's
+        /// points, the players who scored and the average (×100); a finished week goes to the higher average, the season
+        /// to the team with more weeks. Joining needs the main story's stage 1-10 cleared, or a stage of a
+        /// later main chapter (as the client's own check reads it).
         /// </summary>
         private JsonObject TeamVsInfo(int eventId, JsonObject ev)
         {
             long now = Program.NowMs(), open = (long?)ev["OPEN_TIME"] ?? 0, end = (long?)ev["END_TIME"] ?? 0;
             _account.TeamVsTeams.TryGetValue(eventId, out string team);
             var weeks = new JsonArray();
+            var mine = new JsonObject();
+            int redWins = 0, whiteWins = 0;
             for (int w = 1; open + (w - 1) * 7 * DayMs <= now; w++)
             {
-                long weekEnd = open + w * 7 * DayMs;
-                long Players(string t) => _state.Accounts.Count(a => a.TeamVsTeams.TryGetValue(eventId, out string x) && x == t);
+                long weekStart = open + (w - 1) * 7 * DayMs, weekEnd = weekStart + 7 * DayMs;
+                // A team's week: its players' points in the week, and how many of them scored (the average's divisor).
+                (long score, long players) Week(string t)
+                {
+                    var points = _state.Accounts.Where(a => a.TeamVsTeams.TryGetValue(eventId, out string x) && x == t)
+                        .Select(a => a.TeamVsGames.Where(g => g.EventID == eventId && g.At >= weekStart && g.At < weekEnd).Sum(g => g.Added))
+                        .Where(p => p > 0).ToList();
+                    return (points.Sum(), points.Count);
+                }
+                var (red, white) = (Week("RED"), Week("WHITE"));
+                long redAverage = red.players > 0 ? red.score * 100 / red.players : 0, whiteAverage = white.players > 0 ? white.score * 100 / white.players : 0;
+                string winner = weekEnd > now || redAverage == whiteAverage ? "" : redAverage > whiteAverage ? "RED" : "WHITE";
+                redWins += winner == "RED" ? 1 : 0;
+                whiteWins += winner == "WHITE" ? 1 : 0;
+                if (_account.TeamVsGames.Any(g => g.EventID == eventId && g.At >= weekStart && g.At < weekEnd)) mine[w.ToString()] = true;
                 weeks.Add(new JsonObject
                 {
-                    ["Week"] = w, ["RedScore"] = 0, ["WhiteScore"] = 0, ["RedPlayers"] = Players("RED"), ["WhitePlayers"] = Players("WHITE"),
-                    ["RedAverage"] = 0, ["WhiteAverage"] = 0, ["Finished"] = weekEnd <= now, ["Winner"] = "",
+                    ["Week"] = w, ["RedScore"] = red.score, ["WhiteScore"] = white.score, ["RedPlayers"] = red.players, ["WhitePlayers"] = white.players,
+                    ["RedAverage"] = redAverage, ["WhiteAverage"] = whiteAverage, ["Finished"] = weekEnd <= now, ["Winner"] = winner,
                 });
             }
+            bool finished = end > 0 && end <= now;
             return new JsonObject
             {
                 ["EventID"] = eventId,
                 ["Team"] = team ?? "",
                 ["JoinedAt"] = 0,
-                ["Score"] = 0,
+                ["Score"] = _account.TeamVsGames.Where(g => g.EventID == eventId).Sum(g => g.Added),
                 ["DayID"] = long.Parse(SeasonDay(now)),
-                ["TodayGames"] = 0,
+                ["TodayGames"] = _account.TeamVsGames.Count(g => g.EventID == eventId && SeasonDay(g.At) == SeasonDay(now)),
                 ["TodayLimit"] = TeamVsDailyGames,
                 ["ExtraDayID"] = 0,
-                ["TeamEligible"] = false,
-                ["ParticipatedWeeks"] = new JsonObject(),
-                ["TeamWeeks"] = new JsonObject(),
+                ["TeamEligible"] = TeamVsEligible(),
+                ["ParticipatedWeeks"] = mine,
+                ["TeamWeeks"] = mine.DeepClone(),
                 ["Weeks"] = weeks,
-                ["SeasonFinished"] = end > 0 && end <= now,
-                ["SeasonWinner"] = "",
+                ["SeasonFinished"] = finished,
+                ["SeasonWinner"] = !finished || redWins == whiteWins ? "" : redWins > whiteWins ? "RED" : "WHITE",
             };
+        }
+
+        private bool TeamVsEligible()
+        {
+            var mains = _state.Spec.Settings("ChapterMains").Select(c => (string)c["CHAPTER_MAIN_KEY"]).ToList();
+            return _account.ClearedStages.TryGetValue("S1C01", out var stages) && stages.Contains(10)
+                || _account.ClearedStages.Keys.Any(k => mains.IndexOf(k) > mains.IndexOf("S1C01"));
         }
 
         private void SeasonTeamVsInfo(JsonObject q, JsonObject r, bool join)
@@ -436,13 +483,18 @@ namespace GameServer
                 Fail(r, "not a team-vs event");
                 return;
             }
-            JsonObject info = TeamVsInfo(eventId, ev);
-            if (join && (_account.TeamVsTeams.ContainsKey(eventId) || !(bool)info["TeamEligible"]))
+            if (join && (_account.TeamVsTeams.ContainsKey(eventId) || !TeamVsEligible()))
             {
                 Fail(r, "not eligible to join");
                 return;
             }
-            r["Info"] = info;
+            // A joining account goes to the team with fewer players (red on a tie), for the whole season.
+            if (join)
+            {
+                int red = _state.Accounts.Count(a => a.TeamVsTeams.TryGetValue(eventId, out string t) && t == "RED");
+                _account.TeamVsTeams[eventId] = red <= _state.Accounts.Count(a => a.TeamVsTeams.ContainsKey(eventId)) - red ? "RED" : "WHITE";
+            }
+            r["Info"] = TeamVsInfo(eventId, ev);
         }
     }
 }
