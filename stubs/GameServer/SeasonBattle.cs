@@ -19,7 +19,8 @@ namespace GameServer
 
         private IEnumerable<JsonObject> SeasonBattleSettled(BattleTable table, bool pvp)
         {
-            if (table.ResultMode == BattleTable.ResultModeGiveup) yield break;
+            // A story stage counts once, when its last round has ended (its finish is made).
+            if (table.ResultMode == BattleTable.ResultModeGiveup || _story is { Finish: null }) yield break;
             long now = Program.NowMs();
             string today = SeasonDay(now);
             _account.ValidBattles.Add(now);
