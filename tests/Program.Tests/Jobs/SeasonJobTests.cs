@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
+using QUAMEDOR;
 using Utility;
 using Utility.Singleton;
 using Xunit;
@@ -203,6 +204,37 @@ namespace Program.Tests.Jobs
             Step("click " + Select + "img_ResultDim/btn_Select", () => !Object.FindObjectOfType<CanvasThemeMiniGameSelect>().transform.Find("img_ResultDim").gameObject.activeSelf);
             Step("click " + Select + "btn_Back", Shown<CanvasThemeSeasonHome>);
             Assert.True(BackHome(), "the hub did not close back to the lobby home");
+        }
+
+        private const string Lobby = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/";
+
+        private static bool Fighting() => Singleton<CacheData>.Inst.NowState == BaseService.BaseServiceState.GameNormal
+            && Object.FindObjectOfType<CanvasUserCardPool>()?.cardList.Any(c => c != null && c.SkillID > 0) == true;
+
+        private static bool RelayTipShown() =>
+            Object.FindObjectOfType<CanvasRelayResultTip>()?.transform.Find("img_Panel/txt_Title").GetComponent<UnityEngine.UI.Text>().text == RelayText.Gain(1);
+
+        /// <summary>
+        /// A normal match played to its end on auto fight is a valid battle for the season: after its result the relay
+        /// settlement passes a baton for the fight character (its tip shows unless that character ran today already).
+        /// </summary>
+        [Fact]
+        public void Season_battle_played_to_its_end_passes_a_relay_baton_after_its_result()
+        {
+            SeasonStarted();
+            Play("click " + Lobby + "btn_SetMode", "click " + Lobby + "_lobbyFightSettingActor/_content/ModeTypeItem(Clone)[0]");
+            Assert.True(_run.Game.WaitFor(() => Singleton<CacheData>.Inst.GetCardGameType() == 0, 30), "the normal mode was not picked");
+            Step("click " + Lobby + "_lobbyFightSettingActor/btn_StartBattle", Fighting);
+            _run.Game.OnMain(() => ConsoleInput.Click(Object.FindObjectOfType<CanvasAutoFight>().transform.Find("btn_Auto").gameObject));
+
+            Assert.True(_run.Game.WaitFor(() => Singleton<RelayCache>.Inst.Get(114).TodayCharacterIDs.Count > 0
+                && (RelayTipShown() || _run.ServerLog.Any(l => l.Contains("seasonactivityRelaysettlement") && l.Contains("ALREADY_TODAY"))), 300),
+                "the relay settlement did not follow the battle's result");
+
+            var back = _run.Game.OnMain(() => new BaseUIController[] { Object.FindObjectOfType<CanvasVictory>(), Object.FindObjectOfType<CanvasDefeat>(), Object.FindObjectOfType<CanvasTie>() }
+                .First(c => c != null && c.IsCanvasShown).transform.Find("btn_BackLobby").gameObject);
+            _run.Game.OnMain(() => ConsoleInput.Click(back));
+            Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && JobTests.HomeShown(), 120), "the result did not return to the lobby home");
         }
     }
 }
