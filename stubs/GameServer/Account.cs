@@ -11,6 +11,8 @@ namespace GameServer
         public string Name = "";
         public string NickName = "";
         public int NickNameChangeCount;
+        /// <summary>Whether the player has named the account (the tutorial's nickname step); that first name is no change.</summary>
+        public bool Named;
         public string QuicklyToken = "";
         public string WsToken = "";
         public string Email = "";

@@ -914,7 +914,7 @@ namespace GameServer
                 new JsonObject { ["CollectionType"] = "SkinID", ["Owned"] = a.Skins.Count, ["Total"] = _state.Spec.Rows("Skins").Count() });
         }
 
-        /// <summary>Renames the account, paying the rename cost from free diamonds first.</summary>
+        /// <summary>Names or renames the account; a rename pays its cost from free diamonds first.</summary>
         private void SelfNickname(JsonObject q, JsonObject r)
         {
             Account a = _account;
@@ -924,7 +924,7 @@ namespace GameServer
                 Fail(r, "NewNickname missing");
                 return;
             }
-            int cost = NickNameCost(a);
+            int cost = a.Named ? NickNameCost(a) : 0;
             if (a.GammaFree + a.GammaCoin < cost)
             {
                 r["e"] = 457;
@@ -934,7 +934,8 @@ namespace GameServer
             a.GammaFree -= free;
             a.GammaCoin -= cost - free;
             a.NickName = name;
-            a.NickNameChangeCount++;
+            if (a.Named) a.NickNameChangeCount++;
+            a.Named = true;
             r["IsOk"] = true;
             r["NewNickName"] = name;
             r["NickNameChangeCount"] = a.NickNameChangeCount;

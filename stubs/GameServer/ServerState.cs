@@ -152,6 +152,11 @@ namespace GameServer
                     if (ver["DEFAULT_EMOJI"] is JsonArray emojis)
                         foreach (JsonNode e in emojis)
                             account.Emojis.Add(EmojiItem((string)e));
+                    // A character comes with all its character emojis; the client's first loadout places its DEFAULT_EMOJI.
+                    foreach (JsonNode item in Spec.Rows("Items"))
+                        if ((string)item["Setting"]?["PRIZE_TYPE"] == "CharacterEmoji" && ((string)item["Setting"]["TARGET_ID"])?.EndsWith("-" + characterId) == true
+                            && !account.Emojis.Any(e => e[0] == (string)item["Setting"]["ITEM_NAME"]))
+                            account.Emojis.Add(EmojiItem((string)item["Setting"]["ITEM_NAME"]));
                 }
             }
             if (account.Icons.Count > 0) account.Icon = account.Icons[0];

@@ -222,17 +222,19 @@ namespace Program.Tests.Jobs
         public void Season_battle_played_to_its_end_passes_a_relay_baton_after_its_result()
         {
             SeasonStarted();
+            int from = _run.ServerLog.Length;
             Play("click " + Lobby + "btn_SetMode", "click " + Lobby + "_lobbyFightSettingActor/_content/ModeTypeItem(Clone)[0]");
             Assert.True(_run.Game.WaitFor(() => Singleton<CacheData>.Inst.GetCardGameType() == 0, 30), "the normal mode was not picked");
             Step("click " + Lobby + "_lobbyFightSettingActor/btn_StartBattle", Fighting);
             _run.Game.OnMain(() => ConsoleInput.Click(Object.FindObjectOfType<CanvasAutoFight>().transform.Find("btn_Auto").gameObject));
 
             Assert.True(_run.Game.WaitFor(() => Singleton<RelayCache>.Inst.Get(114).TodayCharacterIDs.Count > 0
-                && (RelayTipShown() || _run.ServerLog.Any(l => l.Contains("seasonactivityRelaysettlement") && l.Contains("ALREADY_TODAY"))), 300),
+                && (RelayTipShown() || _run.ServerLog.Skip(from).Any(l => l.Contains("seasonactivityRelaysettlement") && l.Contains("ALREADY_TODAY"))), 300),
                 "the relay settlement did not follow the battle's result");
 
-            var back = _run.Game.OnMain(() => new BaseUIController[] { Object.FindObjectOfType<CanvasVictory>(), Object.FindObjectOfType<CanvasDefeat>(), Object.FindObjectOfType<CanvasTie>() }
-                .First(c => c != null && c.IsCanvasShown).transform.Find("btn_BackLobby").gameObject);
+            GameObject back = null;
+            Assert.True(_run.Game.WaitFor(() => (back = new BaseUIController[] { Object.FindObjectOfType<CanvasVictory>(), Object.FindObjectOfType<CanvasDefeat>(), Object.FindObjectOfType<CanvasTie>() }
+                .FirstOrDefault(c => c != null && c.IsCanvasShown)?.transform.Find("btn_BackLobby").gameObject) != null, 120), "no result screen");
             _run.Game.OnMain(() => ConsoleInput.Click(back));
             Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && JobTests.HomeShown(), 120), "the result did not return to the lobby home");
         }

@@ -39,7 +39,7 @@ namespace Program.Tests.Server
             var table = (BattleTable)typeof(GameSocket).GetField("_table", Own).GetValue(_socket);
             table.End(table.ResultMode, table.User);
             var packets = (System.Collections.Generic.IEnumerable<JsonObject>)typeof(GameSocket).GetMethod("Settled", Own).Invoke(_socket, new object[] { table });
-            return packets.Last();
+            return packets.Last(p => (string)p["m"] == "finishPVE");
         }
 
         [Fact]
