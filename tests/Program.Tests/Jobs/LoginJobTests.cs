@@ -143,7 +143,12 @@ namespace Program.Tests.Jobs
             var device = NewDevice();
             IEnumerable<string> Binds()
             {
-                foreach (var line in JobTests.GuestInputs.Concat(new[]
+                foreach (var line in JobTests.GuestInputs)
+                    yield return line;
+                // The tutorial's last step returns to the lobby, whose entry signs today: the settings open after it.
+                for (int i = 0; i < 1800 && !_run.ServerLog.Skip(before).Any(l => l.Contains("\"m\":\"signed\"")); i++)
+                    Thread.Sleep(100);
+                foreach (var line in new[]
                 {
                     "wait 8",
                     // A new player's right menu in list order: the settings are the eighth entry.
@@ -166,7 +171,7 @@ namespace Program.Tests.Jobs
                     "wait 1",
                     "type " + Bind + "layout_Register/inputField_Email e2@mail.test",
                     "click " + Bind + "layout_Register/btn_RegisterEmail",
-                }))
+                })
                     yield return line;
                 yield return "type " + Bind + "layout_Verify/inputField_Code " + Code("e2@mail.test", before);
                 yield return "click " + Bind + "layout_Verify/btn_Submit";
