@@ -16,6 +16,7 @@ namespace Program.Tests.Jobs
     public class LoginJobTests
     {
         private const string Lobby = "[BigFSM] LobbyState [onEnter]";
+        private const string Tutorial = "[BigFSM] GameNormalState [onEnter]";
         private const string LoginReady = "[BigFSM] LoginState [onEnter]";
         private const string Manage = "LobbyMGR/actorScript/RightLayer/Cav_AccountManage(Clone)/";
         private const string Bind = "LobbyMGR/actorScript/RightLayer/Cav_BindAccount(Clone)/";
@@ -267,9 +268,10 @@ namespace Program.Tests.Jobs
                     "click CanvasLogin/CbtLogin/btn_CbtConfirm",
                     "wait 2",
                     "click CanvasLogin/CbtLogin/btn_CbtEnter",
-                }), LoginReady, Lobby, 120, device);
+                }), LoginReady, Tutorial, 120, device);
 
-                Assert.Contains(Lobby, game);
+                // A new account goes from the login to the tutorial's battle scene.
+                Assert.Contains(Tutorial, game);
                 var answers = log.Where(l => l.Contains("/api/cbt/login")).Select(l => Regex.Match(l, @"-> 200 \{""e"":(\d+)").Groups[1].Value);
                 Assert.Equal(new[] { "1001", "0", "0" }, answers);
             }
