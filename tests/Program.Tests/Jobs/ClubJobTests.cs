@@ -54,7 +54,7 @@ namespace Program.Tests.Jobs
         {
             Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]", 180), "the game did not reach the login screen");
             game.Input(JobTests.GuestInputs);
-            Assert.True(game.WaitForLine("[BigFSM] LobbyState [onEnter]", 120), "the guest did not reach the lobby");
+            Assert.True(game.WaitForLine(JobTests.TutorialPlayedLine, 240), "the guest did not reach the lobby");
             Assert.True(Until(game, expect, "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_club"), "the club button did not open " + expect);
         }
 
@@ -72,7 +72,7 @@ namespace Program.Tests.Jobs
         [Fact]
         public void A_club_is_created_joined_by_a_second_player_left_and_disbanded()
         {
-            using var server = new OtherServer("--new-account", ClubReady);
+            using var server = new OtherServer("--new-account", ClubReady, "--ranked-start-score", "200");
             using var leader = server.StartGame("leader");
             ToClub(leader, "[S2C] clubgroup|recommendlist");
             Create(leader, "Alpha", "btn_Submit");
@@ -101,7 +101,7 @@ namespace Program.Tests.Jobs
         public void A_review_club_refuses_then_takes_an_application_appoints_and_kicks_the_member()
         {
             const string Modal = Right + "Cav_SocietiesMemberModal(Clone)/ReviewPanel/ApplyContent/ApplyItem_00/";
-            using var server = new OtherServer("--new-account", ClubReady);
+            using var server = new OtherServer("--new-account", ClubReady, "--ranked-start-score", "200");
             using var leader = server.StartGame("leader");
             ToClub(leader, "[S2C] clubgroup|recommendlist");
             Create(leader, "Beta", "btn_Join_1");
@@ -139,7 +139,7 @@ namespace Program.Tests.Jobs
         {
             const string Dispatch = Right + "Cav_SocietiesDispatch(Clone)/";
             const string Shop = Right + "Cav_SocietiesShop(Clone)/";
-            using var server = new OtherServer("--new-account", ClubReady);
+            using var server = new OtherServer("--new-account", ClubReady, "--ranked-start-score", "200");
             using var leader = server.StartGame("leader");
             ToClub(leader, "[S2C] clubgroup|recommendlist");
             Create(leader, "Gamma", "btn_Submit");

@@ -107,8 +107,15 @@ namespace Program.Tests.Jobs
 
         private void OpenSkills()
         {
+            // The lobby drops a press in its lock after a return (or under an entry popup): pressed again until the list opens.
+            var press = System.Diagnostics.Stopwatch.StartNew();
             Input("click " + Home + "btn_Character");
-            Assert.True(_run.Game.WaitFor(() => Shown(Characters + "Cav_CharacteListUI(Clone)/HavingArea/CharacterItem(Clone)/BtnCharacter"), 60), Dump(Characters));
+            Assert.True(_run.Game.WaitFor(() =>
+            {
+                if (Shown(Characters + "Cav_CharacteListUI(Clone)/HavingArea/CharacterItem(Clone)/BtnCharacter")) return true;
+                if (press.Elapsed.TotalSeconds > 5 && Shown(Home + "btn_Character")) { press.Restart(); ConsoleInput.Click(ConsoleInput.Find(Home + "btn_Character")); }
+                return false;
+            }, 60), Dump(Characters));
             // The default character 100001 (a gacha draw may have added another).
             int index = _run.Game.OnMain(() => System.Array.FindIndex(
                 ConsoleInput.Find(Characters + "Cav_CharacteListUI(Clone)/HavingArea").GetComponentsInChildren<Lobby.CharacterItemActor>(),
@@ -123,7 +130,8 @@ namespace Program.Tests.Jobs
             int frames = 0;
             Assert.True(_run.Game.WaitFor(() =>
             {
-                if (!Shown(Skill + "btn_Emoji")) return true;
+                // Until the screen is gone, not only covered (an upgrade's effect or tip may lie over it for a while).
+                if (!(Object.FindObjectOfType<CanvasStudentSkill>() is CanvasStudentSkill c && c.IsCanvasShown)) return true;
                 if (frames++ % 20 == 0 && Shown(Skill + "btn_CloseView")) ConsoleInput.Click(ConsoleInput.Find(Skill + "btn_CloseView"));
                 return false;
             }, 60), Dump(Characters));
