@@ -11,6 +11,8 @@
 //   drag <path> <path>... press on the first object, drag the pointer over each next object's position in turn, then
 //                         release: pointer down, begin drag, one drag per position, end drag, pointer up (no click).
 //   wait <seconds>        deliver the next lines only after that much real time.
+//   waitfor <path> [s]    deliver the next lines only once the object at <path> is there and takes a touch (as a click
+//                         would need), for up to s seconds (120 by default); then a warning and the next lines.
 //   focus <true|false>    the app loses or regains the focus (OnApplicationFocus, Application.focusChanged), as when
 //                         the player switches to the browser and back.
 //   deeplink <url>        the OS opens the app by that link (Application.deepLinkActivated).
@@ -66,8 +68,8 @@ namespace UnityEngine.EventSystems
                 double now = Time.realtimeSinceStartupAsDouble;
                 if (now < s_WaitUntil) return;
                 if (s_HeadSince < 0) s_HeadSince = now;
-                bool lastTry = now - s_HeadSince >= RetrySeconds;
-                if (Execute(line, !lastTry) == Outcome.NotYet) return;
+                double waited = now - s_HeadSince;
+                if (Execute(line, waited < RetrySeconds, waited) == Outcome.NotYet) return;
                 s_Lines.TryDequeue(out _);
                 s_HeadSince = -1;
                 s_HeadWaited = false;
@@ -82,10 +84,11 @@ namespace UnityEngine.EventSystems
         }
 
         // Runs one command line now; false (with a warning) when it cannot be delivered.
-        public static bool Execute(string line) => Execute(line, false) == Outcome.Done;
+        public static bool Execute(string line) => Execute(line, false, double.MaxValue) == Outcome.Done;
 
-        // retry: a missing or unreachable object gives NotYet without a warning (Pump tries again next frame).
-        private static Outcome Execute(string line, bool retry)
+        // retry: a missing or unreachable object gives NotYet without a warning (Pump tries again next frame);
+        // waited: the seconds this line has been at the head of the queue.
+        private static Outcome Execute(string line, bool retry, double waited)
         {
             line = line?.Trim();
             if (string.IsNullOrEmpty(line)) return Outcome.Done;
@@ -133,6 +136,24 @@ namespace UnityEngine.EventSystems
                     if (go == null) return Fail($"input: no object at '{path}'");
                     return Drag(go, over) ? Outcome.Done : Outcome.Failed;
                 }
+                case "waitfor":
+                {
+                    float limit = 120f;
+                    if (text.Length > 0 && !float.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out limit))
+                        return Fail($"input: waitfor needs seconds, not '{text}'");
+                    if (!ReceivesRaycasts(Find(path)))
+                    {
+                        if (waited >= limit) return Fail($"input: no object at '{path}' within {limit} s");
+                        s_HeadWaited = true;
+                        return Outcome.NotYet;
+                    }
+                    if (s_HeadWaited && waited < limit)
+                    {
+                        s_HeadWaited = false;
+                        return Outcome.NotYet;
+                    }
+                    return Outcome.Done;
+                }
                 case "wait":
                     if (!float.TryParse(path, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float seconds))
                         return Fail($"input: wait needs seconds, not '{path}'");
@@ -153,7 +174,7 @@ namespace UnityEngine.EventSystems
                     Engine.CancelNextSignIn();
                     return Outcome.Done;
                 default:
-                    return Fail($"input: unknown command '{verb}' (use: click <path> | type <path> <text> | drag <path> <path>... | key <KeyCode> | wait <seconds> | focus <true|false> | deeplink <url> | cancel)");
+                    return Fail($"input: unknown command '{verb}' (use: click <path> | type <path> <text> | drag <path> <path>... | key <KeyCode> | wait <seconds> | waitfor <path> [seconds] | focus <true|false> | deeplink <url> | cancel)");
             }
         }
 

@@ -38,35 +38,32 @@ namespace Program.Tests.Jobs
         /// A new player's way through the tutorial, short: both tutorial battles skipped by their skip buttons, the
         /// end-of-tutorial touch, the nickname step (the name given), the starting character's screen, the lobby guide
         /// skipped, and the starting character set as the fight character on its page (which returns to the home).
+        /// Each touch first waits for its object to show (Tap), not for a fixed time: a busy machine loads slowly.
         /// </summary>
-        internal static string[] TutorialInputs(string name) => new[]
-        {
-            "wait 10",
-            "click " + Game + "Cav_BattleTutorialStep0(Clone)/btn_skip",
-            "wait 15",
-            "click " + Game + "Cav_BattleTutorialStep2(Clone)/btn_skip",
-            "click " + Game + "cav_Table(Clone)/EndTutorial",
-        }.Concat(NicknameInputs(name)).Concat(new[]
-        {
-            "click BaseMGR/Layer/Cav_GetCharacter(Clone)/FullScreenScaler/btn_BackgroundClose",
-            "click BaseMGR/Layer/Cav_Guide(Clone)/btn_skip",
-            "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_Character",
-            "click LobbyMGR/actorScript/CharacterLayer/Cav_CharacteListUI(Clone)/HavingArea/CharacterItem(Clone)/BtnCharacter",
-            "click LobbyMGR/actorScript/CharacterLayer/Cav_StudentSkill(Clone)/btn_SetFight",
-        }).ToArray();
+        internal static string[] TutorialInputs(string name) => Tap(Game + "Cav_BattleTutorialStep0(Clone)/btn_skip")
+            .Concat(Tap(Game + "Cav_BattleTutorialStep2(Clone)/btn_skip"))
+            .Concat(Tap(Game + "cav_Table(Clone)/EndTutorial"))
+            .Concat(NicknameInputs(name))
+            .Concat(Tap("BaseMGR/Layer/Cav_GetCharacter(Clone)/FullScreenScaler/btn_BackgroundClose"))
+            .Concat(Tap("BaseMGR/Layer/Cav_Guide(Clone)/btn_skip"))
+            .Concat(Tap("LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_Character"))
+            .Concat(Tap("LobbyMGR/actorScript/CharacterLayer/Cav_CharacteListUI(Clone)/HavingArea/CharacterItem(Clone)/BtnCharacter"))
+            .Concat(Tap("LobbyMGR/actorScript/CharacterLayer/Cav_StudentSkill(Clone)/btn_SetFight"))
+            .ToArray();
 
-        /// <summary>The nickname step: two touches through its lines, the name on the plaque, then the touch that ends it.</summary>
-        internal static string[] NicknameInputs(string name) => new[]
-        {
-            "click " + Nick + "btn_touch",
-            "wait 1",
-            "click " + Nick + "btn_touch",
-            "wait 2",
-            "type " + Nick + "InputField " + name,
-            "click " + Nick + "btn_Enter",
-            "wait 2",
-            "click " + Nick + "btn_touch",
-        };
+        /// <summary>
+        /// The nickname step: two touches through its lines (the touch button hides between them), the name on the
+        /// plaque, then the touch that ends it (shown once the server has taken the name).
+        /// </summary>
+        internal static string[] NicknameInputs(string name) => Tap(Nick + "btn_touch")
+            .Concat(Tap(Nick + "btn_touch"))
+            .Concat(new[] { "waitfor " + Nick + "InputField 180", "type " + Nick + "InputField " + name })
+            .Concat(Tap(Nick + "btn_Enter"))
+            .Concat(Tap(Nick + "btn_touch"))
+            .ToArray();
+
+        /// <summary>A touch on an object once it shows and takes touches (the input device's waitfor, 180 s at most).</summary>
+        internal static string[] Tap(string path) => new[] { "waitfor " + path + " 180", "click " + path };
 
         /// <summary>The game's log line when the tutorial's last step (the fight character's page) has gone back to the lobby.</summary>
         internal const string TutorialPlayedLine = "[CharacterEditorSkill]  >>>>>  前往位置[Lobby]";

@@ -58,13 +58,14 @@ namespace Program.Tests.Jobs
             using var again = new SecondGame(persistent);
             Assert.True(again.WaitForLine("[BigFSM] LoginState [onEnter]"), "the second start did not reach the login screen");
             string nick = "GameNormalMGR/actorScript/PublicLayer/Cav_TutorialNickNameStep0(Clone)/";
-            const string Box = "click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm";
-            again.Input("click CanvasTouchToStart/btn_TouchToStart",
-                "click " + nick + "btn_touch", "wait 1", "click " + nick + "btn_touch", "wait 2",
-                "click " + nick + "btn_Enter", Box, "wait 3",
-                "type " + nick + "InputField admin1", "click " + nick + "btn_Enter", Box, "wait 3",
-                "type " + nick + "InputField Resumed1", "click " + nick + "btn_Enter", "wait 2", "click " + nick + "btn_touch",
-                "click BaseMGR/Layer/Cav_GetCharacter(Clone)/FullScreenScaler/btn_BackgroundClose");
+            const string Box = "CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm";
+            // "wait 3": a name press locks the button for 3 s (CanvasTutorialNickNameStep0.Unlock), a game rule.
+            again.Input(new[] { "click CanvasTouchToStart/btn_TouchToStart" }
+                .Concat(JobTests.Tap(nick + "btn_touch")).Concat(JobTests.Tap(nick + "btn_touch"))
+                .Concat(JobTests.Tap(nick + "btn_Enter")).Concat(JobTests.Tap(Box)).Append("wait 3")
+                .Append("type " + nick + "InputField admin1").Concat(JobTests.Tap(nick + "btn_Enter")).Concat(JobTests.Tap(Box)).Append("wait 3")
+                .Append("type " + nick + "InputField Resumed1").Concat(JobTests.Tap(nick + "btn_Enter")).Concat(JobTests.Tap(nick + "btn_touch"))
+                .Concat(JobTests.Tap("BaseMGR/Layer/Cav_GetCharacter(Clone)/FullScreenScaler/btn_BackgroundClose")).ToArray());
             Assert.True(again.WaitForLine("[BigFSM] LobbyState [onEnter]", 180), "the resumed tutorial did not reach the lobby:\n" + string.Join("\n", again.Log));
             var log = again.Log;
             // Resumed at the nickname step: no tutorial battle in this start.
