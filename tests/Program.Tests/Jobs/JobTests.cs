@@ -53,11 +53,11 @@ namespace Program.Tests.Jobs
 
         /// <summary>
         /// The nickname step: two touches through its lines (the touch button hides between them), the name on the
-        /// plaque, then the touch that ends it (shown once the server has taken the name).
+        /// plaque once it shows (SetNickname), then the touch that ends it (shown once the server has taken the name).
         /// </summary>
         internal static string[] NicknameInputs(string name) => Tap(Nick + "btn_touch")
             .Concat(Tap(Nick + "btn_touch"))
-            .Concat(new[] { "waitfor " + Nick + "InputField 180", "type " + Nick + "InputField " + name })
+            .Concat(new[] { "waitfor " + Nick + "SetNickname 180", "type " + Nick + "InputField " + name })
             .Concat(Tap(Nick + "btn_Enter"))
             .Concat(Tap(Nick + "btn_touch"))
             .ToArray();

@@ -61,7 +61,7 @@ namespace Program.Tests.Jobs
             const string Box = "CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm";
             // "wait 3": a name press locks the button for 3 s (CanvasTutorialNickNameStep0.Unlock), a game rule.
             again.Input(new[] { "click CanvasTouchToStart/btn_TouchToStart" }
-                .Concat(JobTests.Tap(nick + "btn_touch")).Concat(JobTests.Tap(nick + "btn_touch"))
+                .Concat(JobTests.Tap(nick + "btn_touch")).Concat(JobTests.Tap(nick + "btn_touch")).Append("waitfor " + nick + "SetNickname 180")
                 .Concat(JobTests.Tap(nick + "btn_Enter")).Concat(JobTests.Tap(Box)).Append("wait 3")
                 .Append("type " + nick + "InputField admin1").Concat(JobTests.Tap(nick + "btn_Enter")).Concat(JobTests.Tap(Box)).Append("wait 3")
                 .Append("type " + nick + "InputField Resumed1").Concat(JobTests.Tap(nick + "btn_Enter")).Concat(JobTests.Tap(nick + "btn_touch"))
