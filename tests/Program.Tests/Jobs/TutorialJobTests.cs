@@ -78,22 +78,93 @@ namespace Program.Tests.Jobs
             Assert.Single(log, l => l.Contains("[C2S] {\"t\":\"self\",\"m\":\"nickname\""));
         }
 
-        /// <summary>Waits until the game saves the tutorial status given in its user remark (gzip + Base64 JSON).</summary>
-        private static bool WaitForStatus(SecondGame game, int status)
+        /// <summary>Waits until the game saves a user remark (gzip + Base64 JSON) that holds what is asked for.</summary>
+        private static bool WaitForRemark(SecondGame game, Func<JObject, bool> holds, int seconds = 120)
         {
             var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (clock.Elapsed.TotalSeconds < 120)
+            while (clock.Elapsed.TotalSeconds < seconds)
             {
                 foreach (string line in game.Log.Where(l => l.StartsWith("[C2S] {\"t\":\"remark\",\"m\":\"userset\"")))
                 {
                     string remark = ((string)JObject.Parse(line.Substring(6))["Remark"]).Replace('-', '+').Replace('_', '/');
                     remark += new string('=', (4 - remark.Length % 4) % 4);
                     using var zip = new GZipStream(new MemoryStream(Convert.FromBase64String(remark)), CompressionMode.Decompress);
-                    if ((int?)JObject.Parse(new StreamReader(zip).ReadToEnd())["TutorialStatus"] == status) return true;
+                    if (holds(JObject.Parse(new StreamReader(zip).ReadToEnd()))) return true;
                 }
                 System.Threading.Thread.Sleep(500);
             }
             return false;
+        }
+
+        private static bool WaitForStatus(SecondGame game, int status) => WaitForRemark(game, r => (int?)r["TutorialStatus"] == status);
+
+        /// <summary>
+        /// Taps a guide button once it shows, again while the guide drops the tap (a tap while its dialogue frame still
+        /// bounces in does nothing, as for a player), until the game logs what the tap leads to.
+        /// </summary>
+        private static void TapUntil(SecondGame game, string path, string line, string failure)
+        {
+            int from = game.Log.Length;
+            for (int tap = 0; tap == 0 || !game.WaitForLine(line, 5, from); tap++)
+            {
+                Assert.True(tap < 30, failure);
+                game.Input(JobTests.Tap(path));
+            }
+        }
+
+        [Fact]
+        public void A_new_guest_who_follows_the_lobby_guide_fights_its_story_battle_and_the_guide_answers_the_loss()
+        {
+            const string Guide = "BaseMGR/Layer/Cav_Guide(Clone)/", Battle = "GameNormalMGR/actorScript/PublicLayer/";
+            using var game = new SecondGame();
+            Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
+            // The tutorial as the shared start plays it, but the lobby guide is followed, not skipped.
+            game.Input(JobTests.GuestInputs.TakeWhile(l => !l.Contains("Cav_Guide(Clone)/btn_skip")).ToArray());
+            Assert.True(game.WaitForLine("[BigFSM] LobbyState [onEnter]", 300), "the tutorial did not reach the lobby");
+            Assert.True(WaitForRemark(game, r => (int?)r["GuideStatePoint"] == 8270), "the lobby guide did not start");
+
+            // Its opening line, the story's entry (the map opens), then the first stage: the guide's battle.
+            TapUntil(game, Guide + "btn_touch", "[C2S] {\"t\":\"system\",\"m\":\"condition\"}", "the guide's line did not move on");
+            TapUntil(game, Guide + "Tip1/btn_Tip", "前往位置[MainStory]", "the guide did not open the story map");
+            TapUntil(game, Guide + "Tip2/btn_Tip", "\"m\":\"pVE\"", "the guide did not enter its battle");
+            Assert.Contains(game.Log, l => l.Contains("\"m\":\"pVE\",\"ChapterMainKey\":\"S1C01\"") && l.Contains("\"ChapterSceneID\":1,\"SelectCharacterID\":100001"));
+            // A story battle: its rule tip, then the fight; the player plays no card, so the monster wins.
+            game.Input(JobTests.Tap(Battle + "Cav_GameRuleTip(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose"));
+            Assert.True(game.WaitForLine("[S2C] table|fight", 180), "the guide's battle did not start");
+            Assert.True(game.WaitForLine("[S2C] table|finishPVE", 400), "the guide's battle did not end");
+            game.Input(JobTests.Tap(Battle + "Cav_MainDefeat(Clone)/btn_BackLobby"));
+            // Back from the first loss the guide shows its result hint (8335) and saves it, once.
+            Assert.True(WaitForRemark(game, r => (int?)r["GuideStatePoint"] == 8335 && (int?)r["Guide8335Shown"] == 1, 180),
+                "the guide did not answer the lost battle:\n" + string.Join("\n", game.Log.TakeLast(80)));
+            Assert.DoesNotContain(game.Log, l => l.Contains("Exception"));
+        }
+
+        [Fact]
+        public void The_help_entry_opens_the_tutorial_book_whose_cards_read_in_the_tutorial_stay_marked()
+        {
+            Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
+            const string Book = "LobbyMGR/actorScript/RightLayer/Cav_TutorialBook(Clone)/", Card = "BaseMGR/Layer/Cav_TutorialCard(Clone)/";
+            static bool Shown<T>() where T : BaseUIController => UnityEngine.Object.FindObjectOfType<T>() is { IsCanvasShown: true };
+            // The cards the book lists, each with its title and whether its red point (unread) shows.
+            static (string, bool)[] Items() => UnityEngine.Object.FindObjectOfType<CanvasTutorialBook>().transform.Find("Content")
+                .GetComponentsInChildren<UnityEngine.Transform>().Where(t => t.name == "item(Clone)")
+                .Select(t => (t.Find("txt_Title").GetComponent<UnityEngine.UI.Text>().text, t.Find("img_RedPoint").gameObject.activeSelf)).ToArray();
+
+            _run.Game.Input("click " + JobTests.RightMenu(_run.Game, RightListName.TutorialBook));
+            Assert.True(_run.Game.WaitFor(() => Shown<CanvasTutorialBook>() && Items().Length == 3, 60), "the tutorial book did not list its three cards");
+            // The tutorial's end marked every card read (its remark's TutorialCardRead): no red point.
+            Assert.All(_run.Game.OnMain(Items), i => Assert.False(i.Item2, i.Item1 + " shows as unread"));
+
+            _run.Game.Input("click " + Book + "Content/item(Clone)[1]");
+            Assert.True(_run.Game.WaitFor(Shown<CanvasTutorialCard>, 60), "the card did not open");
+            Assert.Equal(_run.Game.OnMain(Items)[1].Item1, _run.Game.OnMain(() => JobTests.Node(UnityEngine.Object.FindObjectOfType<CanvasTutorialCard>(), "txt_TutorialCardTitle").text));
+            _run.Game.Input("click " + Card + "btn_TutorialCardClose");
+            Assert.True(_run.Game.WaitFor(() => !Shown<CanvasTutorialCard>() && Items().Length == 3, 60), "the card did not close back to the book");
+            Assert.All(_run.Game.OnMain(Items), i => Assert.False(i.Item2, i.Item1 + " shows as unread"));
+            Assert.Equal("1001,1002,1003", _run.Game.OnMain(() => Singleton<UserEditorHandler>.Inst.TutorialCardRead));
+
+            _run.Game.Input("click " + Book + "btn_Close");
+            Assert.True(_run.Game.WaitFor(() => !Shown<CanvasTutorialBook>(), 60), "the book did not close");
         }
     }
 }
