@@ -3,7 +3,7 @@ namespace Utility
     /// <summary>Card game type codes of the match rooms.</summary>
     public enum RoomGameType
     {
-        QualifyingRound = 2,
+        QualifyingRound = 5,
         GroupMatch = 5,
         ClubRaceGroup = 8
     }

@@ -130,7 +130,7 @@ namespace GameServer
             JsonObject init = BattleTable.Packet("init", BattleTable.InitPlayer(_table.User), BattleTable.InitPlayer(_table.Bot));
             init["RoundID"] = _table.RoundID;
             init["SceneID"] = _table.SceneID;
-            init["CurRoundCount"] = 1;
+            init["CurRoundCount"] = _ranked?.Table == _table ? _ranked.Round : 1;
             init["FriendInviterAccount"] = "";
             init["SpacConf"] = SpacConf();
             return init;
@@ -274,7 +274,7 @@ namespace GameServer
         private IEnumerable<JsonObject> Settled(BattleTable table)
         {
             JsonObject result = Settle(table);
-            JsonObject finish = _story?.Finish;
+            JsonObject finish = _story?.Finish ?? (_ranked?.Table == table ? _ranked.Finish : null);
             return (finish == null ? new[] { result } : new[] { result, finish }).Concat(SeasonBattleSettled(table, _story == null)).ToList();
         }
 
@@ -283,6 +283,7 @@ namespace GameServer
         private JsonObject Settle(BattleTable table)
         {
             if (_story != null) return StorySettle(table);
+            if (_ranked?.Table == table) return RankedSettle(table);
             Account a = _account;
             int type = table.ResultTypeOf(table.User);
             int before = a.RankScore;

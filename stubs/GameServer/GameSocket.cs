@@ -184,6 +184,10 @@ namespace GameServer
             ["club|evaluationrank"] = (g, q, r) => g.ClubEvaluationRank(r),
             // The ranked season and match (Ranked.cs).
             ["groupRank|prizeGet"] = (g, q, r) => g.GroupRankPrizeGet(q, r),
+            // The ranked match (RankedMatch.cs).
+            ["room|groupMatch"] = (g, q, r) => g.RoomGroupMatch(q, r),
+            ["user|groupMatchCancel"] = (g, q, r) => g.UserGroupMatchCancel(r),
+            ["user|readyGroup"] = (g, q, r) => g.UserReadyGroup(q, r),
             // Back into a battle after a new login (Reconnect.cs).
             ["room|reconnect"] = (g, q, r) => g.ResumeTable(r),
             // The tutorial's starting character and the lobby guides' rewards (Tutorial.cs).
@@ -319,7 +323,7 @@ namespace GameServer
                 if (Handlers.TryGetValue(t + "|" + m, out Handler handler))
                     handler(this, request, reply);
             }
-            await Send(reply, Program.Short(text));
+            if (reply.Count > 0) await Send(reply, Program.Short(text));   // a handler that answers later clears it
             JsonObject[] pushes;
             lock (_state)
             {

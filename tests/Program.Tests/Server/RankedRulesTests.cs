@@ -25,5 +25,34 @@ namespace Program.Tests.Server
             season.Claimed.AddRange(Due(season));
             Assert.Empty(Due(season));                                   // a claimed reward is refused the second time
         }
+
+        [Fact]
+        public void A_ranked_match_is_decided_by_two_rounds_or_after_three_and_moves_the_score_by_its_result()
+        {
+            const int W = BattleTable.ResultVictory, L = BattleTable.ResultDefeat, T = BattleTable.ResultTie;
+            var match = new GameSocket.RankedMatch();
+            match.Results.AddRange(new[] { W, T });
+            Assert.False(match.Decided);                                 // a tied round counts for nobody
+            match.Results.Add(L);
+            Assert.True(match.Decided);                                  // three rounds played: one each, a tie
+            Assert.Equal(T, match.FinalResult);
+            match.Results.Clear();
+            match.Results.AddRange(new[] { L, L });
+            Assert.True(match.Decided);
+            Assert.Equal(L, match.FinalResult);
+            Assert.Equal(130, GameSocket.RankedScoreAfter(100, W));
+            Assert.Equal(0, GameSocket.RankedScoreAfter(10, L));         // never below 0
+            Assert.Equal(100, GameSocket.RankedScoreAfter(100, T));
+        }
+
+        [Fact]
+        public void A_ranked_order_names_each_picked_character_once()
+        {
+            var picked = new System.Collections.Generic.List<int> { 1, 2, 3 };
+            Assert.True(GameSocket.RankedOrderValid(picked, new() { 3, 1, 2 }));
+            Assert.False(GameSocket.RankedOrderValid(picked, new() { 1, 1, 2 }));
+            Assert.False(GameSocket.RankedOrderValid(picked, new() { 1, 2 }));
+            Assert.False(GameSocket.RankedOrderValid(picked, new() { 1, 2, 4 }));
+        }
     }
 }
