@@ -63,6 +63,48 @@ namespace Program.Tests.Jobs
         }
 
         [Fact]
+        public void A_ranked_match_with_three_characters_is_played_to_its_finish_and_moves_the_season_score()
+        {
+            // New accounts of this server own the three characters of the spec (with their skills) and enter the season with 100 points.
+            string owned = "{\"Characters\":[{\"CharacterID\":100001,\"SkinID\":100101},{\"CharacterID\":100002,\"SkinID\":100201},{\"CharacterID\":100003,\"SkinID\":100301}],"
+                + "\"Skins\":[100101,100201,100301],\"Skills\":{" + string.Join(",", new[] { 1, 2, 3 }.Select(c =>
+                    $"\"10000{c}\":{{" + string.Join(",", Enumerable.Range(1, 8).Select(k => $"\"10000{c}0{k}\":1")) + "}")) + "}}";
+            using var server = new OpsJobTests.OtherServer("--new-account", owned, "--ranked-start-score", "100");
+            using var game = server.StartGame();
+            const string Q = "BaseMGR/Layer/Cav_QualifyingFightMatch(Clone)/SafeAreaRoot/ScaledContentWrapper/";
+            const string Pick = Q + "MatchPrepare/SelectCharacterUI/ScrollView/Viewport/Content/HavingArea/CharacterItem(Clone)";
+            GuestToLobby(game, "click " + Setting + "_content/ModeTypeItem(Clone)[1]", "click " + Setting + "btn_StartBattle");
+            Assert.True(game.WaitForLine("前往位置[QualifyingFightMatch]"), "the ranked match screen did not open");
+            game.Input("click " + Pick + "[0]/BtnCharacter", "click " + Pick + "[1]/BtnCharacter", "click " + Pick + "[2]/BtnCharacter", "click " + Q + "MatchPrepare/btn_Match");
+            // Cancelled while matching (the server pairs its bot only after a wait), then matched again.
+            Assert.True(game.WaitForLine("[C2S] {\"t\":\"room\",\"m\":\"groupMatch\""), "no match was asked for");
+            game.Input("click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Cancel");
+            Assert.True(game.WaitForLine("[S2C] user|groupMatchCancel"), "the cancel was not answered");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"groupMatchCancel\"") && l.Contains("\"IsOk\":true"));
+            game.Input("click " + Q + "MatchPrepare/btn_Match");
+            Assert.True(game.WaitForLine("[S2C] room|groupMatch"), "no bot was paired");
+            // The order: the third character first.
+            game.Input("click " + Q + "MatchReady/PlayMatchLayer/mask_3pMatch", "click " + Q + "MatchReady/PlayMatchLayer/mask_1pMatch",
+                "click " + Q + "MatchReady/PlayMatchLayer/mask_2pMatch", "click " + Q + "MatchReady/btn_Ready");
+            Assert.True(game.WaitForLine("[S2C] table|animation"), "the order screen did not lead on");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"readyGroup\",\"s\":\"readyGroup\",\"CharacterSortID\":[100003,100001,100002]"));
+            // The passive player loses each round to the bot: the match ends after two, with the defeat screen and 15 points less.
+            Assert.True(game.WaitForLine("[S2C] table|finish", 600), "the match did not finish");
+            Assert.Equal(2, server.Log.Count(l => l.Contains("{\"t\":\"table\",\"m\":\"result\"")));
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"finish\"") && l.Contains("\"ResultType\":0,\"BeforeScore\":100,\"AfterScore\":85"));
+            bool back = false;
+            for (int i = 0; i < 30 && !back; i++)
+            {
+                game.Input("click GameNormalMGR/actorScript/PublicLayer/Cav_QualifyingDefeat(Clone)/SafeAreaRoot/ScaledContentWrapper/btn_BackLobby");
+                back = game.WaitForLine("[C2S] {\"t\":\"user\",\"m\":\"quit\"}", 2);
+            }
+            Assert.True(back, "the defeat screen did not lead back to the lobby");
+            // The lobby's mode list shows the season score the match left.
+            Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Any(l => l.Contains("\"CardgameName\":\"Ranking\",\"MatchType\":5,\"IsRunning\":true,\"GameScore\":85")), 120), "the lobby did not show the new score");
+            Assert.False(game.WaitForLine("[Exception]", 1), "the game logged an exception");
+        }
+
+        [Fact]
         public void A_game_stopped_in_a_battle_is_put_back_into_it_when_it_starts_again()
         {
             string saved = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"), "persistent");
