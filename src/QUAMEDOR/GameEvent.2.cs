@@ -67,10 +67,11 @@ namespace QUAMEDOR
         /// </summary>
         UserGiveupFailed,
         UserEmojiFailed,
-        // Members its callers also use.
+        // Members its callers also use. One meaning under three names: a packet handed to the packet handlers
+        // (the replay raises ReceivePacket; the game and base-service handlers hear the other two).
         Base64PacketReady,
-        ReceivePacket,
-        ReceivedMessage
+        ReceivePacket = Base64PacketReady,
+        ReceivedMessage = Base64PacketReady
     }
 
     /// <summary>離開房間後的去向</summary>

@@ -127,7 +127,7 @@ namespace Program.Tests.Jobs
         }
 
         [Fact]
-        public void Battle_record_lists_a_given_up_match_with_both_players_and_offers_its_replay()
+        public void Battle_record_lists_a_given_up_match_with_both_players_and_replays_it_to_its_defeat()
         {
             const string L = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/";
             const string G = "GameNormalMGR/actorScript/PublicLayer/";
@@ -154,14 +154,17 @@ namespace Program.Tests.Jobs
                 && a.transform.Find("user/txt_NickName").GetComponent<Text>().text == me && a.transform.Find("img_lose").gameObject.activeSelf
                 && a.transform.Find("enemy").gameObject.activeSelf), 60), "the record row was not shown");
 
-            // Its play icon asks before the replay; cancelled, the list stays.
+            // Its play icon asks before the replay; confirmed, the kept packets play through the battle screens to the
+            // same defeat (no new match is asked for), whose only button returns to the lobby.
             Click(Record + "LoopVerticalScroll/Viewport/Content/RoundRecordItem(Clone)[0]/img_play/img_playIconTip");
             Assert.True(_run.Game.WaitFor(() => JobTests.OpenBox() != null, 60), "the replay was not offered");
-            Click(_run.Game.OnMain(JobTests.OpenBox) + "btn_Cancel");
-            Assert.True(_run.Game.WaitFor(() => JobTests.OpenBox() == null, 60), "the replay box stayed");
-            Click(Record + "btn_CloseView");
-            WaitShown<CanvasBattleRecord>(false);
-            Assert.True(_run.Game.WaitFor(JobTests.HomeShown, 60), "not back at the lobby home");
+            int replay = _run.ServerLog.Length;
+            Click(_run.Game.OnMain(JobTests.OpenBox) + "btn_Confirm");
+            WaitAnswer(replay, "\"m\":\"detail\"", $"\"RoundID\":{round}");
+            Assert.True(_run.Game.WaitFor(() => Object.FindObjectOfType<QUAMEDOR.CanvasDefeat>() is { IsCanvasShown: true } && Singleton<CacheData>.Inst.EnterRecord, 120), "the replay did not play to its defeat");
+            Assert.DoesNotContain(_run.ServerLog.Skip(replay), l => l.Contains("\"m\":\"normalMatch\"") || l.Contains("\"m\":\"ready\""));
+            Click(G + "Cav_Defeat(Clone)/btn_BackLobby");
+            Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && JobTests.HomeShown() && !Singleton<CacheData>.Inst.EnterRecord, 120), "the replay did not return to the lobby");
         }
     }
 }
