@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Lobby;
 using UnityEngine;
@@ -7,7 +8,8 @@ namespace Program.Tests.Jobs
 {
     /// <summary>
     /// The monthly sign-in: the automatic sign-in at lobby entry signs today, the right menu's check-in entry shows
-    /// today signed and signs nothing again, and the server refuses the same day a second time.
+    /// today signed and signs nothing again, and the server refuses the same day a second time. A past day is made up
+    /// once, paid in diamonds; the next make-up, which the diamonds left do not cover, sends the player to the store.
     /// </summary>
     [Collection("Game")]
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
@@ -45,6 +47,33 @@ namespace Program.Tests.Jobs
 
             _run.Game.Input("click " + Page + "btn_CloseView");
             Assert.True(_run.Game.WaitFor(() => !CanvasMonthlySign.IsOpened, 60), "the sign-in page stayed open");
+        }
+
+        [Fact]
+        public void A_past_day_is_made_up_for_30_diamonds_and_the_next_one_unpaid_goes_to_the_store()
+        {
+            // A new account three days old (so this month's past days since then are open) holding 30 diamonds.
+            int today = DateTime.UtcNow.Day;
+            if (today < 3) return;   // the month's first two days have not two past days to make up
+            long created = DateTimeOffset.UtcNow.AddDays(-3).ToUnixTimeMilliseconds();
+            using var server = new OpsJobTests.OtherServer("--new-account", $"{{\"CreatedAt\":{created},\"GammaCoin\":30,\"GammaFree\":0}}");
+            using var game = server.StartGame();
+            Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]", 180), "the game did not reach the login screen");
+            game.Input(JobTests.GuestInputs);
+            Assert.True(game.WaitForLine("[S2C] signin|record", 300), "the lobby's sign-in did not run");
+            const string Prize = "click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose";
+
+            // Yesterday's cell offers the make-up; confirmed, the server signs it for the first price.
+            game.Input(Prize, "wait 1", "click " + Page + "Grid/Cell" + (today - 1), "wait 1", "click " + Page + "MakeupPanel/btn_MakeupOk");
+            Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Any(l => l.Contains($"\"m\":\"record\",\"Day\":{today - 1}}} -> ")
+                && l.Contains("\"e\":0") && l.Contains($"{{\"Day\":{today - 1},\"Type\":3,\"Cost\":30")), 60), "the make-up was not signed for 30 diamonds");
+
+            // The next make-up costs 60 with none left: its confirm goes to the store and sends nothing.
+            int from = game.Log.Length;
+            game.Input(Prize, "wait 1", "click " + Page + "Grid/Cell" + (today - 2), "wait 1", "click " + Page + "MakeupPanel/btn_MakeupOk");
+            Assert.True(game.WaitForLine("前往位置[Shop]", 60, from), "the unpaid make-up did not go to the store");
+            Assert.DoesNotContain(server.Log, l => l.Contains($"\"Day\":{today - 2}}} -> "));
+            Assert.DoesNotContain(game.Log, l => l.StartsWith("[Exception]"));
         }
     }
 }
