@@ -80,7 +80,7 @@ namespace Program.Tests.Jobs
         }
 
         [Fact]
-        public void The_maintenance_broadcast_kicks_the_player_when_maintenance_begins()
+        public void The_maintenance_broadcast_kicks_the_player_when_maintenance_begins_and_the_next_login_is_refused_with_9001()
         {
             using var server = new OtherServer("--maintenance-start", "90");
             using var game = server.StartGame();
@@ -88,6 +88,17 @@ namespace Program.Tests.Jobs
             foreach (var line in JobTests.GuestInputs) game.Input(line);
             Assert.True(game.WaitForLine("[S2C] marquee|maintainBroadcast"), "the broadcast did not arrive");
             Assert.True(game.WaitForLine("[BigFSM] LobbyState [onExit]", 150), "maintenance did not end the lobby");
+            // Back at the login screen, the maintenance box confirmed, the touch to start's token login is refused with
+            // 9001. The box comes a moment after the lobby ends (earlier input finds it, or the touch, not yet shown), so
+            // the input is given again until the refusal comes.
+            bool refused = false;
+            for (int i = 0; i < 20 && !refused; i++)
+            {
+                game.Input("click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm", "wait 1", "click CanvasTouchToStart/btn_TouchToStart");
+                refused = OtherServer.Wait(() => server.Log.Any(l => l.Contains("/api/quickly/login") && l.Contains("{\"e\":9001}")), 6);
+            }
+            Assert.True(refused, "the login during maintenance was not refused with 9001");
+            Assert.True(game.WaitForLine("error_code=9001"), "the game did not take the refusal");
         }
 
         [Fact]
