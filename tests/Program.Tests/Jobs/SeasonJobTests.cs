@@ -7,6 +7,7 @@ using Utility;
 using Utility.Singleton;
 using Xunit;
 using Object = UnityEngine.Object;
+using OtherServer = Program.Tests.Jobs.OpsJobTests.OtherServer;
 
 namespace Program.Tests.Jobs
 {
@@ -237,6 +238,69 @@ namespace Program.Tests.Jobs
                 .FirstOrDefault(c => c != null && c.IsCanvasShown)?.transform.Find("btn_BackLobby").gameObject) != null, 120), "no result screen");
             _run.Game.OnMain(() => ConsoleInput.Click(back));
             Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && JobTests.HomeShown(), 120), "the result did not return to the lobby home");
+        }
+
+        /// <summary>New accounts of a server given them (--new-account) have cleared main-story stage S1C02-1, the team-vs
+        /// join condition (a stage of a chapter after S1C01).</summary>
+        private const string TeamVsReady = "{\"LastMainKey\":\"S1C02\",\"LastMainStage\":1,\"ClearedStages\":{\"S1C01\":[1],\"S1C02\":[1]}}";
+
+        /// <summary>The input lines, then true once the log shows the line they lead to.</summary>
+        private static bool Then(SecondGame game, string line, int seconds, params string[] input)
+        {
+            int from = game.Log.Length;
+            game.Input(input);
+            return game.WaitForLine(line, seconds, from);
+        }
+
+        /// <summary>
+        /// An eligible player (its own game process and server, read through the log) joins the team-vs event from its
+        /// page, plays a normal match on auto fight to its end: the team-vs settlement follows the result, and the page
+        /// opened again shows the points.
+        /// </summary>
+        [Fact]
+        public void Team_vs_member_scores_points_from_a_normal_match_and_its_page_shows_them()
+        {
+            const string TeamVs = Right + "Cav_SeasonTeamVs(Clone)/";
+            string[] toTeamVs =
+            {
+                "click " + Character + "Cav_CharacteListUI(Clone)/HavingArea/CharacterItem(Clone)/BtnCharacter", "wait 2",
+                "click " + Character + "Cav_StudentSkill(Clone)/btn_Skin", "wait 2", "click " + Character + "Cav_SetSkin(Clone)/WardrobeScrollView/Viewport/Content/SkinItem3",
+                "click " + Character + "Cav_SetSkin(Clone)/btn_SetSkin", "wait 3", "click " + Entry + "[0]", "wait 2", "click " + Entry + "[9]",
+            };
+            using var server = new OtherServer("--new-account", TeamVsReady);
+            using var game = server.StartGame();
+            // The lobby takes its buttons once its entry popups are through: the character button is pressed again until it leads on.
+            bool ToTeamVs()
+            {
+                for (int i = 0; i < 20 && !Then(game, "前往位置[Character]", 5, "click " + Lobby + "btn_Character"); i++) { }
+                return Then(game, "[S2C] seasonactivity|teamvsinfo", 120, toTeamVs);
+            }
+            Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]", 180), "the game did not reach the login screen");
+            game.Input(JobTests.GuestInputs);
+            Assert.True(game.WaitForLine(JobTests.TutorialPlayedLine, 300), "the new player did not reach the lobby");
+
+            Assert.True(ToTeamVs(), "the team-vs page did not open");
+            Assert.True(Then(game, "[S2C] seasonactivity|teamvsjoin", 60, "wait 1", "click " + TeamVs + "Scroll/Viewport/Content/item_Entry(Clone)"), "no join");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"teamvsjoin\"") && l.Contains("\"e\":0") && l.Contains("\"Team\":\"RED\""));
+
+            // Out of the page and the hub, a normal match on auto fight.
+            Assert.True(Then(game, "[S2C] table|init", 120, "click " + TeamVs + "img_HintDim/btn_HintOk", "click " + TeamVs + "btn_Back", "wait 2", "click " + Hub + "btn_Back",
+                "wait 2", "click " + Hub + "btn_Back", "wait 3", "click " + Lobby + "btn_SetMode", "wait 1",
+                "click " + Lobby + "_lobbyFightSettingActor/_content/ModeTypeItem(Clone)[0]", "wait 1", "click " + Lobby + "_lobbyFightSettingActor/btn_StartBattle"),
+                "the match did not start");
+            for (int i = 0; i < 3 && !Then(game, "\"m\":\"autofight\",\"AutoFight\":true", 10, "wait 3", "click GameNormalMGR/actorScript/PublicLayer/Cav_AutoFight(Clone)/btn_Auto"); i++) { }
+            Assert.True(game.WaitForLine("[S2C] table|seasonactivityTeamvssettlement", 300), "no team-vs settlement after the match");
+            Assert.Contains(server.Log, l => l.Contains("seasonactivityTeamvssettlement") && l.Contains("\"Team\":\"RED\"") && l.Contains("\"Reason\":\"COUNTED\""));
+            string score = server.Log.Last(l => l.Contains("seasonactivityTeamvssettlement")).Split("\"Score\":")[1].Split(',')[0];
+            Assert.NotEqual("0", score);
+
+            // The result's way back (victory, defeat or tie), then the page again: its info carries the points.
+            int back = game.Log.Length;
+            game.Input(new[] { "Cav_Victory", "Cav_Defeat", "Cav_Tie" }.Select(r => "click GameNormalMGR/actorScript/PublicLayer/" + r + "(Clone)/btn_BackLobby").ToArray());
+            Assert.True(game.WaitForLine("[BigFSM] LobbyState [onEnter]", 120, back), "the result did not return to the lobby");
+            Assert.True(ToTeamVs(), "the team-vs page did not open again");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"teamvsinfo\"") && l.Contains("\"Team\":\"RED\",\"JoinedAt\":0,\"Score\":" + score + ","));
+            Assert.DoesNotContain(game.Log, l => l.StartsWith("[Exception]"));
         }
     }
 }
