@@ -254,8 +254,8 @@ namespace Program.Tests.Jobs
 
         /// <summary>
         /// An eligible player (its own game process and server, read through the log) joins the team-vs event from its
-        /// page, plays a normal match on auto fight to its end: the team-vs settlement follows the result, and the page
-        /// opened again shows the points.
+        /// page, plays a normal match on auto fight to its end: the team-vs settlement follows the result, the lobby entry
+        /// after it offers the season's login bonus, and the page opened again shows the points.
         /// </summary>
         [Fact]
         public void Team_vs_member_scores_points_from_a_normal_match_and_its_page_shows_them()
@@ -298,6 +298,14 @@ namespace Program.Tests.Jobs
             int back = game.Log.Length;
             game.Input(new[] { "Cav_Victory", "Cav_Defeat", "Cav_Tie" }.Select(r => "click GameNormalMGR/actorScript/PublicLayer/" + r + "(Clone)/btn_BackLobby").ToArray());
             Assert.True(game.WaitForLine("[BigFSM] LobbyState [onEnter]", 120, back), "the result did not return to the lobby");
+            // This is the first lobby entry past the lobby guide: the season's login bonus opens by itself, its login
+            // mission is claimed and the page closed.
+            const string Bonus = Right + "Cav_ThemeLoginBonus(Clone)/";
+            Assert.True(game.WaitForLine("\"m\":\"missionlist\",\"s\":\"113\"", 120, back), "the login bonus was not looked up at lobby entry");
+            Assert.True(Then(game, "[S2C] seasonactivity|missionrewardget", 60, "wait 2", "click " + Bonus + "Scroll/Viewport/Content/item_Mission(Clone)[0]/btn_Claim"),
+                "the login bonus did not open at lobby entry");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"missionrewardget\"") && l.Contains("\"MissionID\":11301") && l.Contains("\"Amount\":50"));
+            game.Input("click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose", "wait 1", "click " + Bonus + "btn_Back", "wait 2");
             Assert.True(ToTeamVs(), "the team-vs page did not open again");
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"teamvsinfo\"") && l.Contains("\"Team\":\"RED\",\"JoinedAt\":0,\"Score\":" + score + ","));
             Assert.DoesNotContain(game.Log, l => l.StartsWith("[Exception]"));
