@@ -907,7 +907,7 @@ namespace Utility {
         public const int Ror = 147;
         public const int SOS = 148;
         public const int Single = 149;
-        public const int SocietiesFight = 150;
+        public const int SocietiesFight = 6;
         public const int SpecialTraining = 151;
         public const int Standard = 152;
         public const int SuperVS = 153;

@@ -60,6 +60,7 @@ namespace GameServer
             };
             _table = new BattleTable(_state.Spec, round, scenes[Battles.Next(scenes.Length)], user, bot, Battles);
             _story = null;
+            _clubFight = null;
             long now = Program.NowMs();
             r["MatchType"] = matchType;
             r["State"] = _table.State;
@@ -266,6 +267,7 @@ namespace GameServer
             }
             _table = null;
             _story = null;
+            _clubFight = null;
             r["IsOK"] = true;
         }
 
@@ -274,8 +276,8 @@ namespace GameServer
         private IEnumerable<JsonObject> Settled(BattleTable table)
         {
             JsonObject result = Settle(table);
-            JsonObject finish = _story?.Finish;
-            return (finish == null ? new[] { result } : new[] { result, finish }).Concat(SeasonBattleSettled(table, _story == null)).ToList();
+            JsonObject finish = _story?.Finish ?? _clubFight?.Finish;
+            return (finish == null ? new[] { result } : new[] { result, finish }).Concat(SeasonBattleSettled(table, _story == null && _clubFight == null)).ToList();
         }
 
         /// <summary>table|result of an ended table: the player's score moves by the result, a victory adds the prize of
@@ -283,6 +285,7 @@ namespace GameServer
         private JsonObject Settle(BattleTable table)
         {
             if (_story != null) return StorySettle(table);
+            if (_clubFight != null) return ClubFightSettle(table);
             Account a = _account;
             int type = table.ResultTypeOf(table.User);
             int before = a.RankScore;

@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 namespace GameServer
 {
     /// <summary>A club the server stand-in holds (kept in the --state file): its settings, members and applications.</summary>
-    public class Club
+    public partial class Club
     {
         public int ClubID;
         public string Name = "";

@@ -190,6 +190,9 @@ namespace GameServer
             ["character|defaultVersion"] = (g, q, r) => g.CharacterDefaultVersion(r),
             ["guide|gachaspin"] = (g, q, r) => g.GuideGachaspin(r),
             ["guide|rewardget"] = (g, q, r) => g.GuideRewardget(q, r),
+            // Club battles: the daily boss (ClubBattle.cs).
+            ["club|dailybossinfo"] = (g, q, r) => g.ClubDailyBossInfo(r),
+            ["room|cDB"] = (g, q, r) => g.RoomClubDayBoss(q, r),
         };
 
         private readonly ServerState _state;

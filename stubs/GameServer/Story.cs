@@ -117,6 +117,7 @@ namespace GameServer
             (story.Scenes, story.Reward) = stages[story.Stage - 1];
             story.Skills = SkillsOf(story.CharacterID, IntsOf(q, "SelectSkillIDs").Where(x => x != null).Select(x => (int)x).ToList());
             _story = story;
+            _clubFight = null;
             StoryRound(r);
         }
 
@@ -141,28 +142,7 @@ namespace GameServer
             int sceneId = story.Scenes[story.Round];
             story.Round++;
             JsonObject scene = _state.Spec.Settings("Scenes").FirstOrDefault(s => (int?)s["SCENE_ID"] == sceneId);
-            int monsterId = (int?)scene?["SCENE_MONSTER"] ?? 0;
-            JsonObject monster = _state.Spec.Settings("Monsters").FirstOrDefault(m => (int?)m["MONSTER_ID"] == monsterId);
-            Account.OwnedCharacter owned = _account.Characters.First(c => c.CharacterID == story.CharacterID);
-            long round = System.Threading.Interlocked.Increment(ref _roundSerial);
-            var user = new BattleTable.Side
-            {
-                Account = _account.Name, NickName = _account.NickName, PlayerID = _account.ID, CharacterID = story.CharacterID,
-                CharacterLv = owned.Level, SkinID = owned.SkinID, CardID = FirstCard(story.CharacterID), Icon = _account.Icon, IconFrame = _account.IconFrame,
-                Skills = story.Skills,
-            };
-            var skills = SpecData.Ints(monster?["MONSTER_SKILLS"]);
-            var levels = SpecData.Ints(monster?["MONSTER_SKILLS_LV"]);
-            var foe = new BattleTable.Side
-            {
-                Account = "Monster", NickName = (string)monster?["MONSTER_NAME"] ?? "", CharacterID = monsterId, IsBot = true,
-                SkinID = (int?)monster?["SKIN_ID"] ?? 0,
-                Skills = skills.Select((id, i) => new[] { id, i < levels.Count ? levels[i] : 1 }).ToList(),
-            };
-            _table = new BattleTable(_state.Spec, round, sceneId, user, foe, Battles);
-            foe.MaxHP = foe.HP = (int?)monster?["MONSTER_HP"] ?? 1;
-            foe.Attack = (int?)monster?["MONSTER_ATTACK"] ?? 0;
-            foe.Healing = (int?)monster?["MONSTER_HEAL"] ?? 0;
+            (BattleTable.Side user, BattleTable.Side foe) = NewMonsterTable(story.CharacterID, story.Skills, sceneId, (int?)scene?["SCENE_MONSTER"] ?? 0);
             _table.State = BattleTable.StateReady;
             if (story.Round == 1)
             {
@@ -185,6 +165,35 @@ namespace GameServer
             init["FriendInviterAccount"] = "";
             init["SpacConf"] = SpacConf();
             _pushes.Add(init);
+        }
+
+        /// <summary>A new table of the account's character (with those skills) against a monster of the Monsters table
+        /// on the scene; it waits for the player's readyfight.</summary>
+        private (BattleTable.Side User, BattleTable.Side Foe) NewMonsterTable(int characterId, List<int[]> userSkills, int sceneId, int monsterId)
+        {
+            JsonObject monster = _state.Spec.Settings("Monsters").FirstOrDefault(m => (int?)m["MONSTER_ID"] == monsterId);
+            Account.OwnedCharacter owned = _account.Characters.First(c => c.CharacterID == characterId);
+            long round = System.Threading.Interlocked.Increment(ref _roundSerial);
+            var user = new BattleTable.Side
+            {
+                Account = _account.Name, NickName = _account.NickName, PlayerID = _account.ID, CharacterID = characterId,
+                CharacterLv = owned.Level, SkinID = owned.SkinID, CardID = FirstCard(characterId), Icon = _account.Icon, IconFrame = _account.IconFrame,
+                Skills = userSkills,
+            };
+            var skills = SpecData.Ints(monster?["MONSTER_SKILLS"]);
+            var levels = SpecData.Ints(monster?["MONSTER_SKILLS_LV"]);
+            var foe = new BattleTable.Side
+            {
+                Account = "Monster", NickName = (string)monster?["MONSTER_NAME"] ?? "", CharacterID = monsterId, IsBot = true,
+                SkinID = (int?)monster?["SKIN_ID"] ?? 0,
+                Skills = skills.Select((id, i) => new[] { id, i < levels.Count ? levels[i] : 1 }).ToList(),
+            };
+            _table = new BattleTable(_state.Spec, round, sceneId, user, foe, Battles);
+            foe.MaxHP = foe.HP = (int?)monster?["MONSTER_HP"] ?? 1;
+            foe.Attack = (int?)monster?["MONSTER_ATTACK"] ?? 0;
+            foe.Healing = (int?)monster?["MONSTER_HEAL"] ?? 0;
+            _table.State = BattleTable.StateReady;
+            return (user, foe);
         }
 
         /// <summary>user|next: the round after a won round of the stage.</summary>

@@ -1,0 +1,77 @@
+using System;
+using System.Linq;
+using Xunit;
+using OtherServer = Program.Tests.Jobs.OpsJobTests.OtherServer;
+
+namespace Program.Tests.Jobs
+{
+    /// <summary>
+    /// Club battles, played by a club leader of its own game process on a server whose new accounts meet the club gate
+    /// (--new-account: the story stage and the ranked score it asks, the diamonds a club costs), read through its log.
+    /// </summary>
+    [Collection("Game")]
+    [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
+    public class ClubBattleJobTests
+    {
+        private const string ClubReady = "{\"GammaCoin\":500,\"LastMainKey\":\"S1C02\",\"LastMainStage\":1,"
+            + "\"ClearedStages\":{\"S1C01\":[1],\"S1C02\":[1]},\"RankedSeasons\":{\"1\":{\"Score\":200,\"ScoreMax\":200}}}";
+        private const string Right = "LobbyMGR/actorScript/RightLayer/";
+        private const string Challenge = Right + "Cav_SocietiesBossChallenge(Clone)/PickPanel/";
+
+        public ClubBattleJobTests(GameFixture run)
+        {
+            Assert.True(run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
+        }
+
+        /// <summary>Gives the input again every few seconds until the log shows the line.</summary>
+        private static bool Until(SecondGame game, string line, params string[] input)
+        {
+            int from = game.Log.Length;
+            for (int i = 0; i < 20; i++)
+            {
+                game.Input(input);
+                if (game.WaitForLine(line, 6, from)) return true;
+            }
+            return false;
+        }
+
+        /// <summary>A new guest's way to the lobby, a club of its own, and the club home.</summary>
+        private static void ToClubHome(SecondGame game)
+        {
+            Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]", 180), "the game did not reach the login screen");
+            game.Input(JobTests.GuestInputs);
+            Assert.True(game.WaitForLine(JobTests.TutorialPlayedLine, 300), "the guest did not reach the lobby");
+            Assert.True(Until(game, "[S2C] clubgroup|recommendlist", "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_club"), "the club screen did not open");
+            const string Create = Right + "Cav_SocietiesInit(Clone)/";
+            Assert.True(Until(game, "[S2C] club|info", "click " + Create + "InitPage/btn_Create", "type " + Create + "ModalLayer/CreateModal/input_Name Bosses",
+                "click " + Create + "ModalLayer/CreateModal/btn_Submit"), "the club was not created and entered");
+        }
+
+        [Fact]
+        public void A_daily_boss_is_challenged_to_its_result_and_a_second_challenge_of_the_day_is_not_offered()
+        {
+            using var server = new OtherServer("--new-account", ClubReady);
+            using var game = server.StartGame("boss");
+            ToClubHome(game);
+            Assert.True(Until(game, "[S2C] club|dailybossinfo", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Boss"), "the daily boss did not open");
+
+            // A character picked, the challenge starts the battle with today's boss; the battle is left to the boss.
+            Assert.True(Until(game, "[S2C] room|cDB", "click " + Right + "Cav_SocietiesDailyBoss(Clone)/btn_DailyRun",
+                "click " + Challenge + "LoopVerticalScroll/Viewport/Content/Item(Clone)", "click " + Challenge + "btn_ChallengeStart"), "the challenge was not sent");
+            Assert.True(game.WaitForLine("[BigFSM] GameNormalState [onEnter]"), "the battle scene did not open");
+            Assert.True(game.WaitForLine("[S2C] table|finishCDB", 300), "the battle did not finish");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"finishCDB\"") && l.Contains("\"Damage\":"));
+
+            // Its result screen leads back to the daily boss, which counts the run: no free challenge is left today.
+            int back = game.Log.Length;
+            Assert.True(Until(game, "[BigFSM] LobbyState [onEnter]", "click GameNormalMGR/actorScript/PublicLayer/Cav_SocietiesDefeat(Clone)/btn_BlankClose"),
+                "the result screen did not lead back");
+            Assert.True(game.WaitForLine("[S2C] club|dailybossinfo", 120, back), "the daily boss did not reopen");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"dailybossinfo\"") && l.Contains("\"Grade\":\"\"") && l.Contains("\"StartTime\":1"));
+            game.Input("click " + Right + "Cav_SocietiesDailyBoss(Clone)/btn_DailyRun", "click " + Challenge + "btn_ChallengeStart");
+            Assert.True(game.WaitForLine("input: 'btn_ChallengeStart' is inactive", 120, back), "the challenge opened with no run left");
+            Assert.Single(server.Log, l => l.Contains("\"m\":\"cDB\""));
+            Assert.DoesNotContain(game.Log, l => l.StartsWith("[Exception]"));
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using GameServer;
+using Xunit;
+
+namespace Program.Tests.Server
+{
+    /// <summary>The server stand-in's club battle rules: the daily boss's grade by the HP it is left with, its prize, and
+    /// the day's free challenges.</summary>
+    public class ClubBattleRulesTests
+    {
+        private const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
+        private readonly GameSocket _socket;
+
+        public ClubBattleRulesTests()
+        {
+            var state = new ServerState(new SpecData(Path.Combine(AppContext.BaseDirectory, "data")));
+            Account account = state.AccountFor("club-battle-rules");
+            account.ClubID = 1;
+            state.Clubs.Add(new Club { ClubID = 1, Members = { new Club.Member { AccountID = account.ID, Role = 3 } } });
+            _socket = (GameSocket)Activator.CreateInstance(typeof(GameSocket), Own, null, new object[] { state, account, null }, null);
+        }
+
+        /// <summary>A request through the server's own handler.</summary>
+        private JsonObject Ask(string key, JsonObject q)
+        {
+            var handlers = (IDictionary)typeof(GameSocket).GetField("Handlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var r = new JsonObject { ["e"] = 0 };
+            ((Delegate)handlers[key]).DynamicInvoke(_socket, q, r);
+            return r;
+        }
+
+        /// <summary>Ends the table with the boss left at that share of its HP; the packets that follow.</summary>
+        private List<JsonObject> EndWithBossAt(float share)
+        {
+            var table = (BattleTable)typeof(GameSocket).GetField("_table", Own).GetValue(_socket);
+            table.Bot.HP = table.Bot.MaxHP * share;
+            table.End(table.ResultMode, share > 0 ? table.Bot : table.User);
+            return ((IEnumerable<JsonObject>)typeof(GameSocket).GetMethod("Settled", Own).Invoke(_socket, new object[] { table })).ToList();
+        }
+
+        [Fact]
+        public void A_daily_boss_run_is_graded_by_the_hp_left_and_a_second_run_of_the_day_is_refused()
+        {
+            JsonArray today = Ask("club|dailybossinfo", new JsonObject())["List"].AsArray();
+            Assert.NotEmpty(today);
+            Assert.All(today, b => Assert.Equal("0", b["StartTime"].ToJsonString()));
+            var challenge = new JsonObject { ["ClubDayBossID"] = (int)today[0]["DayBossID"], ["SelectCharacterID"] = 100001 };
+
+            JsonObject room = Ask("room|cDB", challenge);
+            Assert.True((bool)room["IsOk"]);
+            List<JsonObject> packets = EndWithBossAt(0.4f);                   // at or below 50%: grade B
+            JsonObject finish = packets.Single(p => (string)p["m"] == "finishCDB");
+            Assert.Equal("B", (string)packets.Single(p => (string)p["m"] == "result")["Players"][0]["ClubDailyBoss"]["Grade"]);
+            Assert.Equal(20, (long)finish["Players"][0]["Awards"][0]["Amount"]);   // PRIZE_B: 20 club coin
+            Assert.True((int)finish["Damage"] >= 0);
+
+            JsonObject run = Ask("club|dailybossinfo", new JsonObject())["List"].AsArray().OfType<JsonObject>().Single(b => b["StartTime"].ToJsonString() != "0");
+            Assert.Equal("B", (string)run["Grade"]);
+
+            JsonObject again = Ask("room|cDB", challenge);                    // MINOR_DAILY_FREE 1: used up
+            Assert.Equal(GameSocket.ErrDayBossRuns, (int)again["e"]);
+            Assert.Null(again["IsOk"]);
+        }
+    }
+}
