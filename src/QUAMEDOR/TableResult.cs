@@ -65,6 +65,9 @@ namespace QUAMEDOR
                         Singleton<GameData>.Inst.TableResultList.Add(info);
                         ResultRankModule _ResultRankModule = new ResultRankModule();
                         _ResultRankModule.Module(info);
+                        // A week boss round with rounds still to come asks for the next one.
+                        if (info.MatchType == (int)CardGameType.WeekBoss && info.CurRoundCount < info.MaxRoundCount)
+                            SendWeekBossUserNextAsync(info).Forget();
                         break;
                     case (int)CardGameType.Normal:
                     case (int)CardGameType.SpecialTraining:

@@ -859,7 +859,7 @@ namespace Utility {
         // Other modes the callers name, each its own code (nothing pins these values).
         public const int AcceptBossChallenge = 100;
         public const int Archery = 101;
-        public const int ArenaFight = 102;
+        public const int ArenaFight = 7;
         public const int AutoChess = 103;
         public const int BaseballComic = 104;
         public const int BeginnerGroup = 105;

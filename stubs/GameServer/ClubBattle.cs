@@ -1,7 +1,10 @@
 // Server stand-in (no counterpart in the client): club battles. K7 daily boss: the bosses of today's rotation day
 // (ClubDayBosses rows), a challenge (room|cDB) fought on the normal match's table against the row's monster and scene,
 // then table|finishCDB with the damage, the grade the boss's HP left reaches and that grade's prize; a member has
-// MinorDailyFree challenges a day. The runs are kept per club.
+// MinorDailyFree challenges a day. K8 weekly boss: the club's boss of the week (ClubWeekBosses rows of season 1 in
+// level order) has one HP pool the members' runs wear down; a run (room|cWB) is fought round by round (user|next after
+// a round that fells the boss, against the next level), then table|finishCWB with the run's damage. The runs, damage,
+// boss level and HP are kept per club.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,6 +16,12 @@ namespace GameServer
     {
         /// <summary>The members' daily boss runs (all days; a day's are those of its date).</summary>
         public List<BossRun> DayBossRuns = new List<BossRun>();
+        /// <summary>The week (WeekID) the week boss state is of, its level (index in the season's rows), its HP left and
+        /// the members' runs of that week (Day is unused; StartTime is the run's RoundID order).</summary>
+        public long BossWeek;
+        public int WeekBossLevel;
+        public long WeekBossHp = -1;
+        public List<BossRun> WeekBossRuns = new List<BossRun>();
 
         public class BossRun
         {
@@ -28,7 +37,9 @@ namespace GameServer
 
     public partial class GameSocket
     {
-        private const int MatchDayBoss = 6;
+        private const int MatchDayBoss = 6, MatchWeekBoss = 7;
+        /// <summary>A member's week boss runs a week, and the rounds a run may go on to (guessed).</summary>
+        private const int WeekBossFree = 1, WeekBossRounds = 3;
         /// <summary>ClubSetting MINOR_DAILY_FREE and MINOR_GRADE_DMG_PCT as the client's defaults have them: a day's free
         /// daily boss runs, and the boss's HP left (in ten-thousandths) at or below which grades C, B, A, S are reached.</summary>
         private const int MinorDailyFree = 1;
@@ -45,6 +56,9 @@ namespace GameServer
             public int Mode;
             public JsonObject Boss;
             public JsonObject Finish;
+            public int CharacterID, Round;
+            public List<int[]> Skills;
+            public long Damage;
         }
 
         private ClubFight _clubFight;
@@ -132,6 +146,7 @@ namespace GameServer
         {
             ClubFight fight = _clubFight;
             Club club = MyClub;
+            if (fight.Mode == MatchWeekBoss) return WeekBossSettle(table, fight, club);
             string grade = GradeOf(table.Bot.HP, table.Bot.MaxHP);
             int prizeId = grade == "" ? 0 : (int?)fight.Boss["PRIZE_" + grade] ?? 0;
             JsonArray awards = GrantPrize(prizeId);
@@ -166,6 +181,150 @@ namespace GameServer
             finish["TableID"] = table.RoundID;
             finish["TableRoundCount"] = 1;
             finish["Damage"] = table.User.DamageDealt;
+            fight.Finish = finish;
+            return result;
+        }
+
+        private static long WeekNow => WeekID(Program.NowMs());
+
+        private List<JsonObject> WeekBosses() => _state.Spec.Settings("ClubWeekBosses").Where(b => (int?)b["SEASON"] == 1 && (int?)b["ENABLED"] == 1)
+            .OrderBy(b => (int?)b["WEEK_BOSS_ID"] ?? 0).ToList();
+
+        private static long MonsterHp(ServerState state, JsonObject boss) => state.Spec.Settings("Monsters")
+            .Where(m => (int?)m["MONSTER_ID"] == (int?)boss?["MONSTER_ID"]).Select(m => (long?)m["MONSTER_HP"] ?? 1).FirstOrDefault();
+
+        /// <summary>The club's week boss of this week: a new week starts again at the first level with full HP.</summary>
+        private JsonObject WeekBossOf(Club club)
+        {
+            var bosses = WeekBosses();
+            if (bosses.Count == 0) return null;
+            if (club.BossWeek != WeekNow)
+            {
+                club.BossWeek = WeekNow;
+                club.WeekBossLevel = 0;
+                club.WeekBossRuns.Clear();
+                club.WeekBossHp = MonsterHp(_state, bosses[0]);
+            }
+            return bosses[Math.Min(club.WeekBossLevel, bosses.Count - 1)];
+        }
+
+        private List<Club.BossRun> MyWeekRuns(Club club) => club.WeekBossRuns.Where(x => x.AccountID == _account.ID).ToList();
+
+        /// <summary>club|weekbossinfo: this week's boss, its HP left, the member's runs left and its runs' damage.</summary>
+        private void ClubWeekBossInfo(JsonObject r)
+        {
+            Club club = MyClub;
+            JsonObject boss = club == null ? null : WeekBossOf(club);
+            if (boss == null) { ClubError(r, ErrClubNotFound); return; }
+            const long Week = 7 * 86400000L;
+            r["StartTime"] = WeekNow * Week;
+            r["EndTime"] = (WeekNow + 1) * Week;
+            r["WeekID"] = WeekNow;
+            r["SeasonID"] = 1;
+            r["WeekBossID"] = (int?)boss["WEEK_BOSS_ID"] ?? 0;
+            r["BossHp"] = club.WeekBossHp;
+            r["WeekTicket"] = new JsonObject
+            {
+                ["PeriodLeft"] = Math.Max(0, WeekBossFree - MyWeekRuns(club).Count), ["CompensateLeft"] = 0, ["DiamondUsed"] = 0, ["DiamondMax"] = 0, ["DiamondCost"] = 0,
+            };
+            r["Historys"] = new JsonArray(MyWeekRuns(club).Select(x => (JsonNode)new JsonObject
+            {
+                ["RoundID"] = x.StartTime, ["WeekBossID"] = x.BossID, ["TotalDamage"] = x.Damage,
+            }).ToArray());
+        }
+
+        /// <summary>room|cWB: a run against the club's week boss while the member has runs left this week.</summary>
+        private void RoomClubWeekBoss(JsonObject q, JsonObject r)
+        {
+            Club club = MyClub;
+            int characterId = Int(q, "SelectCharacterID") ?? 0;
+            JsonObject boss = club == null ? null : WeekBossOf(club);
+            if (boss == null || !_account.Characters.Any(c => c.CharacterID == characterId) || _table is { Ended: false, State: not BattleTable.StateMatched })
+            {
+                Fail(r, "boss not open");
+                return;
+            }
+            if (MyWeekRuns(club).Count >= WeekBossFree)
+            {
+                r["e"] = ErrDayBossRuns;
+                r["ErrString"] = "no runs left this week";
+                return;
+            }
+            _story = null;
+            _clubFight = new ClubFight
+            {
+                Mode = MatchWeekBoss, CharacterID = characterId,
+                Skills = SkillsOf(characterId, IntsOf(q, "SelectSkillIDs").Where(x => x != null).Select(x => (int)x).ToList()),
+            };
+            club.WeekBossRuns.Add(new Club.BossRun { AccountID = _account.ID, BossID = (int?)boss["WEEK_BOSS_ID"] ?? 0, StartTime = Program.NowMs() });
+            WeekBossRound(club, boss, r);
+        }
+
+        /// <summary>A round of the run against the club's boss, which starts with the HP the club has left it.</summary>
+        private void WeekBossRound(Club club, JsonObject boss, JsonObject r)
+        {
+            ClubFight fight = _clubFight;
+            fight.Boss = boss;
+            fight.Round++;
+            int sceneId = (int?)boss["SCENE_ID"] ?? 0;
+            (_, BattleTable.Side foe) = NewMonsterTable(fight.CharacterID, fight.Skills, sceneId, (int?)boss["MONSTER_ID"] ?? 0);
+            foe.HP = Math.Min(foe.MaxHP, club.WeekBossHp);
+            _state.Save();
+            r["State"] = "Success";
+            r["IsOk"] = true;
+            r["SceneID"] = sceneId;
+            _pushes.Add(TableInit());
+        }
+
+        /// <summary>user|next of a week boss run: the next round, after a round that felled the boss.</summary>
+        private bool WeekBossNext(JsonObject r)
+        {
+            ClubFight fight = _clubFight;
+            if (fight is not { Mode: MatchWeekBoss } || fight.Finish != null || _table == null || !_table.Ended) return false;
+            r["IsOk"] = true;
+            var room = new JsonObject { ["t"] = "room", ["m"] = "cWB", ["e"] = 0, ["ErrString"] = "" };
+            WeekBossRound(MyClub, WeekBossOf(MyClub), room);
+            _pushes.Insert(0, room);
+            return true;
+        }
+
+        /// <summary>A week boss round's result: its damage comes off the club's boss; a boss felled moves the club to the
+        /// next level and the run on to its next round, else the run ends with table|finishCWB.</summary>
+        private JsonObject WeekBossSettle(BattleTable table, ClubFight fight, Club club)
+        {
+            long before = Math.Min(club.WeekBossHp, (long)table.Bot.MaxHP);
+            long damage = Math.Max(0, before - (long)Math.Max(0, table.Bot.HP));
+            fight.Damage += damage;
+            club.WeekBossHp -= damage;
+            bool felled = club.WeekBossHp <= 0;
+            var bosses = WeekBosses();
+            if (felled && club.WeekBossLevel + 1 < bosses.Count)
+            {
+                club.WeekBossLevel++;
+                club.WeekBossHp = MonsterHp(_state, bosses[club.WeekBossLevel]);
+            }
+            Club.BossRun run = club.WeekBossRuns.LastOrDefault(x => x.AccountID == _account.ID);
+            if (run != null) run.Damage = fight.Damage;
+            bool more = felled && fight.Round < WeekBossRounds && club.WeekBossHp > 0;
+            _state.Save();
+            JsonObject Player(BattleTable.Side s) => new JsonObject
+            {
+                ["Account"] = s.Account, ["NickName"] = s.NickName, ["CharacterID"] = s.CharacterID, ["Icon"] = s.Icon, ["IconFrame"] = s.IconFrame,
+                ["HP"] = s.HP, ["ResultType"] = table.ResultTypeOf(s), ["Awards"] = new JsonArray(),
+                ["StatisticsTotalDmgAtkValue"] = s.DamageDealt, ["StatisticsTotalDefAtkValue"] = table.Other(s).DamageDealt,
+            };
+            JsonObject result = BattleTable.Packet("result", Player(table.User), Player(table.Bot));
+            result["MatchType"] = MatchWeekBoss;
+            result["ResultMode"] = table.ResultMode;
+            result["CurRoundCount"] = fight.Round;
+            result["MaxRoundCount"] = more ? WeekBossRounds : fight.Round;
+            if (more) return result;
+            JsonObject finish = BattleTable.Packet("finishCWB",
+                new JsonObject { ["Account"] = table.User.Account, ["ResultType"] = table.ResultTypeOf(table.User), ["Awards"] = new JsonArray() },
+                new JsonObject { ["Account"] = table.Bot.Account, ["ResultType"] = table.ResultTypeOf(table.Bot), ["Awards"] = new JsonArray() });
+            finish["TableID"] = table.RoundID;
+            finish["TableRoundCount"] = fight.Round;
+            finish["Damage"] = fight.Damage;
             fight.Finish = finish;
             return result;
         }

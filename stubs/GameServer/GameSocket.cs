@@ -193,6 +193,8 @@ namespace GameServer
             // Club battles: the daily boss (ClubBattle.cs).
             ["club|dailybossinfo"] = (g, q, r) => g.ClubDailyBossInfo(r),
             ["room|cDB"] = (g, q, r) => g.RoomClubDayBoss(q, r),
+            ["club|weekbossinfo"] = (g, q, r) => g.ClubWeekBossInfo(r),
+            ["room|cWB"] = (g, q, r) => g.RoomClubWeekBoss(q, r),
         };
 
         private readonly ServerState _state;

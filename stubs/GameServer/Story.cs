@@ -199,6 +199,7 @@ namespace GameServer
         /// <summary>user|next: the round after a won round of the stage.</summary>
         private void UserNext(JsonObject r)
         {
+            if (WeekBossNext(r)) return;
             if (_story == null || _story.Finish != null || _table == null || _table.ResultTypeOf(_table.User) != BattleTable.ResultVictory
                 || _story.Round >= _story.Scenes.Count)
             {

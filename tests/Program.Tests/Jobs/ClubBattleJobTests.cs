@@ -73,5 +73,26 @@ namespace Program.Tests.Jobs
             Assert.Single(server.Log, l => l.Contains("\"m\":\"cDB\""));
             Assert.DoesNotContain(game.Log, l => l.StartsWith("[Exception]"));
         }
+
+        [Fact]
+        public void A_week_boss_run_is_fought_to_its_finish_and_its_damage_kept_for_the_club()
+        {
+            using var server = new OtherServer("--new-account", ClubReady);
+            using var game = server.StartGame("week");
+            ToClubHome(game);
+            Assert.True(Until(game, "[S2C] club|weekbossinfo", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Boss",
+                "click " + Right + "Cav_SocietiesDailyBoss(Clone)/btn_BossTab_1"), "the week boss did not open");
+            Assert.True(Until(game, "[S2C] room|cWB", "click " + Right + "Cav_SocietiesWeekBoss(Clone)/btn_WeekRun",
+                "click " + Challenge + "LoopVerticalScroll/Viewport/Content/Item(Clone)", "click " + Challenge + "btn_ChallengeStart"), "the run was not sent");
+            Assert.True(game.WaitForLine("[S2C] table|finishCWB", 300), "the run did not finish");
+
+            // Back at the week boss, the run is in the member's history and its week's free run is used.
+            int back = game.Log.Length;
+            Assert.True(Until(game, "[S2C] club|weekbossinfo", "click GameNormalMGR/actorScript/PublicLayer/Cav_SocietiesDefeat(Clone)/btn_BlankClose"),
+                "the result screen did not lead back to the week boss");
+            Assert.Contains(server.Log.SkipWhile(l => !l.Contains("finishCWB")), l => l.Contains("\"m\":\"weekbossinfo\"")
+                && l.Contains("\"PeriodLeft\":0") && l.Contains("\"Historys\":[{\"RoundID\""));
+            Assert.DoesNotContain(game.Log, l => l.StartsWith("[Exception]"));
+        }
     }
 }

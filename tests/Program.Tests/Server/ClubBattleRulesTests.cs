@@ -11,7 +11,7 @@ using Xunit;
 namespace Program.Tests.Server
 {
     /// <summary>The server stand-in's club battle rules: the daily boss's grade by the HP it is left with, its prize, and
-    /// the day's free challenges.</summary>
+    /// the day's free challenges; the week boss's HP shared by the club's runs, its levels and a run's rounds.</summary>
     public class ClubBattleRulesTests
     {
         private const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -66,6 +66,27 @@ namespace Program.Tests.Server
             JsonObject again = Ask("room|cDB", challenge);                    // MINOR_DAILY_FREE 1: used up
             Assert.Equal(GameSocket.ErrDayBossRuns, (int)again["e"]);
             Assert.Null(again["IsOk"]);
+        }
+
+        [Fact]
+        public void A_felled_week_boss_moves_the_club_to_its_next_level_and_the_run_on_while_a_lost_round_ends_it()
+        {
+            Assert.True((bool)Ask("room|cWB", new JsonObject { ["SelectCharacterID"] = 100001 })["IsOk"]);
+            long fullHp = (long)Ask("club|weekbossinfo", new JsonObject())["BossHp"];
+            JsonObject felled = EndWithBossAt(0).Single(p => (string)p["m"] == "result"); // the boss falls: a next round follows
+            Assert.True((int)felled["CurRoundCount"] < (int)felled["MaxRoundCount"]);
+            JsonObject next = Ask("user|next", new JsonObject());
+            Assert.True((bool)next["IsOk"]);
+            JsonObject week = Ask("club|weekbossinfo", new JsonObject());
+            Assert.Equal(102, (int)week["WeekBossID"]);                         // the club's boss is at its next level
+
+            List<JsonObject> lost = EndWithBossAt(0.5f);                        // the next round is lost: the run ends
+            JsonObject finish = lost.Single(p => (string)p["m"] == "finishCWB");
+            Assert.Equal(fullHp + fullHp / 2, (long)finish["Damage"]);
+            week = Ask("club|weekbossinfo", new JsonObject());
+            Assert.Equal(fullHp / 2, (long)week["BossHp"]);                     // the club's boss keeps the HP it was left
+            Assert.Equal(0, (int)week["WeekTicket"]["PeriodLeft"]);
+            Assert.NotEqual(0, (int)Ask("room|cWB", new JsonObject { ["SelectCharacterID"] = 100001 })["e"]);
         }
     }
 }
