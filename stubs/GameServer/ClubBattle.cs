@@ -4,7 +4,8 @@
 // MinorDailyFree challenges a day. K8 weekly boss: the club's boss of the week (ClubWeekBosses rows of season 1 in
 // level order) has one HP pool the members' runs wear down; a run (room|cWB) is fought round by round (user|next after
 // a round that fells the boss, against the next level), then table|finishCWB with the run's damage. The runs, damage,
-// boss level and HP are kept per club.
+// boss level and HP are kept per club. K9 race group: seasons of four rounds of three race days (each a whole server
+// day); a manager signs the club up; its group is the club and the ClubRaceNpcs clubs, whose meters grow by the hour.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,6 +23,9 @@ namespace GameServer
         public int WeekBossLevel;
         public long WeekBossHp = -1;
         public List<BossRun> WeekBossRuns = new List<BossRun>();
+        /// <summary>The race season the club signed up for (-1: none), and its meters by round ("season:round").</summary>
+        public long RaceSeason = -1;
+        public Dictionary<string, long> RaceMeters = new Dictionary<string, long>();
 
         public class BossRun
         {
@@ -327,6 +331,76 @@ namespace GameServer
             finish["Damage"] = fight.Damage;
             fight.Finish = finish;
             return result;
+        }
+
+        /// <summary>Race rounds a season, race days a round, runs a member a race day, and each NPC club's meters an hour
+        /// (40 m, 10 m more for each NPC after the first); all guessed.</summary>
+        private const int RaceRounds = 4, RaceDays = 3, RaceRunsDaily = 3, RaceNpcMeters = 40;
+
+        /// <summary>The race calendar of now: season, round (1..4), race day (1..3) and the day's window.</summary>
+        private static (long Season, int Round, int Day, long DayStart) RaceNow()
+        {
+            DateTimeOffset now = ServerNow;
+            long dayNo = (long)(now - DateTimeOffset.UnixEpoch.ToOffset(ServerOffset)).TotalDays;
+            long start = new DateTimeOffset(now.Date, ServerOffset).ToUnixTimeMilliseconds();
+            return (dayNo / (RaceRounds * RaceDays), (int)(dayNo % (RaceRounds * RaceDays)) / RaceDays + 1, (int)(dayNo % RaceDays) + 1, start);
+        }
+
+        /// <summary>club|racegroupinfo: the race calendar, the club's sign-up and its group (the club and the NPC clubs,
+        /// ranked by this round's meters).</summary>
+        private void ClubRaceGroupInfo(JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            var (season, round, day, dayStart) = RaceNow();
+            long roundStart = dayStart - (day - 1) * 86400000L;
+            bool signed = club.RaceSeason == season;
+            long hours = (Program.NowMs() - roundStart) / 3600000L;
+            var group = new List<JsonObject>
+            {
+                new JsonObject
+                {
+                    ["ClubID"] = club.ClubID, ["IsNPC"] = false, ["Name"] = club.Name, ["Badge"] = club.BadgeID, ["IsMine"] = true,
+                    ["RoundM"] = club.RaceMeters.TryGetValue($"{season}:{round}", out long m) ? m : 0,
+                },
+            };
+            if (signed)
+                group.AddRange(_state.Spec.Settings("ClubRaceNpcs").Where(n => (int?)n["ENABLED"] == 1).Take(7).Select((n, i) => new JsonObject
+                {
+                    ["ClubID"] = -((long?)n["NPC_ID"] ?? 0), ["IsNPC"] = true, ["Name"] = "NPC " + (long?)n["NPC_ID"], ["NameMsgID"] = (int?)n["NPC_NAME_MSG_ID"] ?? 0, ["IsMine"] = false,
+                    ["RoundM"] = hours * (RaceNpcMeters + 10 * i),
+                }));
+            var ranked = group.OrderByDescending(g => (long)g["RoundM"]).ToList();
+            for (int i = 0; i < ranked.Count; i++) ranked[i]["Rank"] = i + 1;
+            Club.Member me = MemberOf(club, _account.ID);
+            r["ServerNow"] = Program.NowMs();
+            r["SeasonID"] = season;
+            r["Round"] = round;
+            r["Day"] = day;
+            r["OpenAt"] = dayStart;
+            r["CloseAt"] = dayStart + 86400000L;
+            r["SignupState"] = signed ? 2 : 1;
+            r["SignupEndAt"] = roundStart + RaceDays * 86400000L;
+            r["CanManage"] = me != null && me.Role >= 2;
+            r["JoinFromRound"] = signed ? 1 : round;
+            r["InRoster"] = signed;
+            r["RosterState"] = signed ? 1 : 0;
+            r["RunsLeft"] = signed ? RaceRunsDaily : 0;
+            r["MyRank"] = (int)ranked.First(g => (bool)g["IsMine"])["Rank"];
+            r["MyRoundM"] = (long)group[0]["RoundM"];
+            r["Group"] = new JsonArray(ranked.Select(g => (JsonNode)g).ToArray());
+        }
+
+        /// <summary>club|racegroupsignup: a vice leader or the leader signs the club up for this season.</summary>
+        private void ClubRaceGroupSignup(JsonObject r)
+        {
+            Club club = MyClub;
+            Club.Member me = club == null ? null : MemberOf(club, _account.ID);
+            if (me == null || me.Role < 2) { ClubError(r, ErrClubRight); return; }
+            club.RaceSeason = RaceNow().Season;
+            _state.Save();
+            r["SeasonID"] = club.RaceSeason;
+            r["SignupState"] = 2;
         }
     }
 }

@@ -195,6 +195,8 @@ namespace GameServer
             ["room|cDB"] = (g, q, r) => g.RoomClubDayBoss(q, r),
             ["club|weekbossinfo"] = (g, q, r) => g.ClubWeekBossInfo(r),
             ["room|cWB"] = (g, q, r) => g.RoomClubWeekBoss(q, r),
+            ["club|racegroupinfo"] = (g, q, r) => g.ClubRaceGroupInfo(r),
+            ["club|racegroupsignup"] = (g, q, r) => g.ClubRaceGroupSignup(r),
         };
 
         private readonly ServerState _state;
