@@ -75,7 +75,7 @@ namespace Program.Tests.Jobs
         }
 
         [Fact]
-        public void A_week_boss_run_is_fought_to_its_finish_and_its_damage_kept_for_the_club()
+        public void A_week_boss_run_is_fought_to_its_finish_and_the_club_signs_up_for_the_race_group()
         {
             using var server = new OtherServer("--new-account", ClubReady);
             using var game = server.StartGame("week");
@@ -92,6 +92,15 @@ namespace Program.Tests.Jobs
                 "the result screen did not lead back to the week boss");
             Assert.Contains(server.Log.SkipWhile(l => !l.Contains("finishCWB")), l => l.Contains("\"m\":\"weekbossinfo\"")
                 && l.Contains("\"PeriodLeft\":0") && l.Contains("\"Historys\":[{\"RoundID\""));
+
+            // The leader signs the club up for the race group, whose group then holds the NPC clubs.
+            const string Race = Right + "Cav_SocietiesRaceGroup(Clone)/HomePanel/";
+            Assert.True(Until(game, "[S2C] club|racegroupinfo", "click " + Right + "Cav_SocietiesWeekBoss(Clone)/btn_CloseView",
+                "click " + Right + "Cav_SocietiesInfo(Clone)/btn_RaceGroup"), "the race group did not open");
+            Assert.True(Until(game, "[S2C] club|racegroupsignup", "click " + Race + "img_SignupCardHome/btn_SignupNow",
+                "click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm"), "the club was not signed up");
+            Assert.True(Until(game, "[S2C] club|racegroupinfo", "click " + Race + "btn_EntryTrack"), "the track did not open");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"racegroupinfo\"") && l.Contains("\"SignupState\":2") && l.Contains("\"IsNPC\":true"));
             Assert.DoesNotContain(game.Log, l => l.StartsWith("[Exception]"));
         }
     }

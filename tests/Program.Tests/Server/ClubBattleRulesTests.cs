@@ -11,7 +11,7 @@ using Xunit;
 namespace Program.Tests.Server
 {
     /// <summary>The server stand-in's club battle rules: the daily boss's grade by the HP it is left with, its prize, and
-    /// the day's free challenges; the week boss's HP shared by the club's runs, its levels and a run's rounds.</summary>
+    /// the day's free challenges; the week boss's HP shared by the club's runs, its levels and a run's rounds; the race group's sign-up.</summary>
     public class ClubBattleRulesTests
     {
         private const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -87,6 +87,25 @@ namespace Program.Tests.Server
             Assert.Equal(fullHp / 2, (long)week["BossHp"]);                     // the club's boss keeps the HP it was left
             Assert.Equal(0, (int)week["WeekTicket"]["PeriodLeft"]);
             Assert.NotEqual(0, (int)Ask("room|cWB", new JsonObject { ["SelectCharacterID"] = 100001 })["e"]);
+        }
+
+        [Fact]
+        public void Only_a_vice_leader_or_the_leader_signs_the_club_up_and_its_race_group_then_holds_the_npc_clubs()
+        {
+            var state = (ServerState)typeof(GameSocket).GetField("_state", Own).GetValue(_socket);
+            Club.Member me = state.Clubs[0].Members[0];
+            me.Role = 1;                                                        // a cadre may not
+            Assert.Equal(GameSocket.ErrClubRight, (int)Ask("club|racegroupsignup", new JsonObject())["e"]);
+            JsonObject info = Ask("club|racegroupinfo", new JsonObject());
+            Assert.Equal(1, (int)info["SignupState"]);
+            Assert.Single(info["Group"].AsArray());
+
+            me.Role = 2;
+            Assert.Equal(2, (int)Ask("club|racegroupsignup", new JsonObject())["SignupState"]);
+            info = Ask("club|racegroupinfo", new JsonObject());
+            Assert.Equal(2, (int)info["SignupState"]);
+            Assert.Equal(8, info["Group"].AsArray().Count);                     // the club and seven NPC clubs, ranked
+            Assert.Equal(Enumerable.Range(1, 8), info["Group"].AsArray().Select(g => (int)g["Rank"]));
         }
     }
 }
