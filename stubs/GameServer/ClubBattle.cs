@@ -367,7 +367,7 @@ namespace GameServer
             if (signed)
                 group.AddRange(_state.Spec.Settings("ClubRaceNpcs").Where(n => (int?)n["ENABLED"] == 1).Take(7).Select((n, i) => new JsonObject
                 {
-                    ["ClubID"] = -((long?)n["NPC_ID"] ?? 0), ["IsNPC"] = true, ["Name"] = "NPC " + (long?)n["NPC_ID"], ["NameMsgID"] = (int?)n["NPC_NAME_MSG_ID"] ?? 0, ["IsMine"] = false,
+                    ["ClubID"] = -((long?)n["NPC_ID"] ?? 0), ["IsNPC"] = true, ["NameMsgID"] = (int?)n["NPC_NAME_MSG_ID"] ?? 0, ["IsMine"] = false,
                     ["RoundM"] = hours * (RaceNpcMeters + 10 * i),
                 }));
             var ranked = group.OrderByDescending(g => (long)g["RoundM"]).ToList();
