@@ -859,7 +859,7 @@ namespace Utility {
         // Other modes the callers name, each its own code (nothing pins these values).
         public const int AcceptBossChallenge = 100;
         public const int Archery = 101;
-        public const int ArenaFight = 102;
+        public const int ArenaFight = 7;
         public const int AutoChess = 103;
         public const int BaseballComic = 104;
         public const int BeginnerGroup = 105;
@@ -907,7 +907,7 @@ namespace Utility {
         public const int Ror = 147;
         public const int SOS = 148;
         public const int Single = 149;
-        public const int SocietiesFight = 150;
+        public const int SocietiesFight = 6;
         public const int SpecialTraining = 151;
         public const int Standard = 152;
         public const int SuperVS = 153;

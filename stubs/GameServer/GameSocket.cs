@@ -194,6 +194,13 @@ namespace GameServer
             ["character|defaultVersion"] = (g, q, r) => g.CharacterDefaultVersion(r),
             ["guide|gachaspin"] = (g, q, r) => g.GuideGachaspin(r),
             ["guide|rewardget"] = (g, q, r) => g.GuideRewardget(q, r),
+            // Club battles: the daily boss (ClubBattle.cs).
+            ["club|dailybossinfo"] = (g, q, r) => g.ClubDailyBossInfo(r),
+            ["room|cDB"] = (g, q, r) => g.RoomClubDayBoss(q, r),
+            ["club|weekbossinfo"] = (g, q, r) => g.ClubWeekBossInfo(r),
+            ["room|cWB"] = (g, q, r) => g.RoomClubWeekBoss(q, r),
+            ["club|racegroupinfo"] = (g, q, r) => g.ClubRaceGroupInfo(r),
+            ["club|racegroupsignup"] = (g, q, r) => g.ClubRaceGroupSignup(r),
         };
 
         private readonly ServerState _state;

@@ -1,0 +1,111 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json.Nodes;
+using GameServer;
+using Xunit;
+
+namespace Program.Tests.Server
+{
+    /// <summary>The server stand-in's club battle rules: the daily boss's grade by the HP it is left with, its prize, and
+    /// the day's free challenges; the week boss's HP shared by the club's runs, its levels and a run's rounds; the race group's sign-up.</summary>
+    public class ClubBattleRulesTests
+    {
+        private const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
+        private readonly GameSocket _socket;
+
+        public ClubBattleRulesTests()
+        {
+            var state = new ServerState(new SpecData(Path.Combine(AppContext.BaseDirectory, "data")));
+            Account account = state.AccountFor("club-battle-rules");
+            account.ClubID = 1;
+            state.Clubs.Add(new Club { ClubID = 1, Members = { new Club.Member { AccountID = account.ID, Role = 3 } } });
+            _socket = (GameSocket)Activator.CreateInstance(typeof(GameSocket), Own, null, new object[] { state, account, null }, null);
+        }
+
+        /// <summary>A request through the server's own handler.</summary>
+        private JsonObject Ask(string key, JsonObject q)
+        {
+            var handlers = (IDictionary)typeof(GameSocket).GetField("Handlers", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var r = new JsonObject { ["e"] = 0 };
+            ((Delegate)handlers[key]).DynamicInvoke(_socket, q, r);
+            return r;
+        }
+
+        /// <summary>Ends the table with the boss left at that share of its HP; the packets that follow.</summary>
+        private List<JsonObject> EndWithBossAt(float share)
+        {
+            var table = (BattleTable)typeof(GameSocket).GetField("_table", Own).GetValue(_socket);
+            table.Bot.HP = table.Bot.MaxHP * share;
+            table.End(table.ResultMode, share > 0 ? table.Bot : table.User);
+            return ((IEnumerable<JsonObject>)typeof(GameSocket).GetMethod("Settled", Own).Invoke(_socket, new object[] { table })).ToList();
+        }
+
+        [Fact]
+        public void A_daily_boss_run_is_graded_by_the_hp_left_and_a_second_run_of_the_day_is_refused()
+        {
+            JsonArray today = Ask("club|dailybossinfo", new JsonObject())["List"].AsArray();
+            Assert.NotEmpty(today);
+            Assert.All(today, b => Assert.Equal("0", b["StartTime"].ToJsonString()));
+            var challenge = new JsonObject { ["ClubDayBossID"] = (int)today[0]["DayBossID"], ["SelectCharacterID"] = 100001 };
+
+            JsonObject room = Ask("room|cDB", challenge);
+            Assert.True((bool)room["IsOk"]);
+            List<JsonObject> packets = EndWithBossAt(0.4f);                   // at or below 50%: grade B
+            JsonObject finish = packets.Single(p => (string)p["m"] == "finishCDB");
+            Assert.Equal("B", (string)packets.Single(p => (string)p["m"] == "result")["Players"][0]["ClubDailyBoss"]["Grade"]);
+            Assert.Equal(20, (long)finish["Players"][0]["Awards"][0]["Amount"]);   // PRIZE_B: 20 club coin
+            Assert.True((int)finish["Damage"] >= 0);
+
+            JsonObject run = Ask("club|dailybossinfo", new JsonObject())["List"].AsArray().OfType<JsonObject>().Single(b => b["StartTime"].ToJsonString() != "0");
+            Assert.Equal("B", (string)run["Grade"]);
+
+            JsonObject again = Ask("room|cDB", challenge);                    // MINOR_DAILY_FREE 1: used up
+            Assert.Equal(GameSocket.ErrDayBossRuns, (int)again["e"]);
+            Assert.Null(again["IsOk"]);
+        }
+
+        [Fact]
+        public void A_felled_week_boss_moves_the_club_to_its_next_level_and_the_run_on_while_a_lost_round_ends_it()
+        {
+            Assert.True((bool)Ask("room|cWB", new JsonObject { ["SelectCharacterID"] = 100001 })["IsOk"]);
+            long fullHp = (long)Ask("club|weekbossinfo", new JsonObject())["BossHp"];
+            JsonObject felled = EndWithBossAt(0).Single(p => (string)p["m"] == "result"); // the boss falls: a next round follows
+            Assert.True((int)felled["CurRoundCount"] < (int)felled["MaxRoundCount"]);
+            JsonObject next = Ask("user|next", new JsonObject());
+            Assert.True((bool)next["IsOk"]);
+            JsonObject week = Ask("club|weekbossinfo", new JsonObject());
+            Assert.Equal(102, (int)week["WeekBossID"]);                         // the club's boss is at its next level
+
+            List<JsonObject> lost = EndWithBossAt(0.5f);                        // the next round is lost: the run ends
+            JsonObject finish = lost.Single(p => (string)p["m"] == "finishCWB");
+            Assert.Equal(fullHp + fullHp / 2, (long)finish["Damage"]);
+            week = Ask("club|weekbossinfo", new JsonObject());
+            Assert.Equal(fullHp / 2, (long)week["BossHp"]);                     // the club's boss keeps the HP it was left
+            Assert.Equal(0, (int)week["WeekTicket"]["PeriodLeft"]);
+            Assert.NotEqual(0, (int)Ask("room|cWB", new JsonObject { ["SelectCharacterID"] = 100001 })["e"]);
+        }
+
+        [Fact]
+        public void Only_a_vice_leader_or_the_leader_signs_the_club_up_and_its_race_group_then_holds_the_npc_clubs()
+        {
+            var state = (ServerState)typeof(GameSocket).GetField("_state", Own).GetValue(_socket);
+            Club.Member me = state.Clubs[0].Members[0];
+            me.Role = 1;                                                        // a cadre may not
+            Assert.Equal(GameSocket.ErrClubRight, (int)Ask("club|racegroupsignup", new JsonObject())["e"]);
+            JsonObject info = Ask("club|racegroupinfo", new JsonObject());
+            Assert.Equal(1, (int)info["SignupState"]);
+            Assert.Single(info["Group"].AsArray());
+
+            me.Role = 2;
+            Assert.Equal(2, (int)Ask("club|racegroupsignup", new JsonObject())["SignupState"]);
+            info = Ask("club|racegroupinfo", new JsonObject());
+            Assert.Equal(2, (int)info["SignupState"]);
+            Assert.Equal(8, info["Group"].AsArray().Count);                     // the club and seven NPC clubs, ranked
+            Assert.Equal(Enumerable.Range(1, 8), info["Group"].AsArray().Select(g => (int)g["Rank"]));
+        }
+    }
+}
