@@ -190,7 +190,7 @@ namespace Utility
             {
                 // Deselecting raises the same event as selecting. The cell does not change its own
                 // state here; it waits for SetAlreadySelected or ConfigureCell.
-                LobbyCharacterEvent.Trigger(LobbyCharacterEventType.SelectCharacterForMatch, characterID);
+                LobbyCharacterEvent.Trigger(LobbyCharacterEventType.SelectCharacterForMatch, characterID: characterID);
                 return;
             }
 
@@ -200,7 +200,7 @@ namespace Utility
                 // This matches the table's ENABLED text exactly. Any value outside these cases
                 // does nothing, like the hidden case.
                 case "啟用":
-                    LobbyCharacterEvent.Trigger(LobbyCharacterEventType.SelectCharacterForMatch, characterID);
+                    LobbyCharacterEvent.Trigger(LobbyCharacterEventType.SelectCharacterForMatch, characterID: characterID);
                     break;
                 case "未啟用":
                     TipEvent.Trigger(TipEventType.Fade, MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("54"));

@@ -111,6 +111,11 @@ namespace GameServer
         /// <summary>The player is ready with the skills the match screen shows: table|init follows.</summary>
         private void UserReady(JsonObject q, JsonObject r)
         {
+            if (_pk?.Table != null && _pk.Table == _table && _table.State == BattleTable.StateMatched)
+            {
+                PkReady(q, r);
+                return;
+            }
             if (_table == null || _table.State != BattleTable.StateMatched)
             {
                 Fail(r, "no match waiting");
@@ -164,6 +169,11 @@ namespace GameServer
         /// <summary>The battle scene has loaded: the clock starts, both boards are dealt and the table's loop runs.</summary>
         private void UserReadyFight(JsonObject r)
         {
+            if (_pk?.Table != null && _pk.Table == _table && _table.State is BattleTable.StateMatched or BattleTable.StateReady)
+            {
+                PkReadyFight(r);
+                return;
+            }
             if (_table == null || _table.State != BattleTable.StateReady)
             {
                 Fail(r, "no table ready");
@@ -185,7 +195,7 @@ namespace GameServer
                     if (_table != table || table.Ended) return;
                     if (table.Tick(Program.NowMs(), outbox)) outbox.AddRange(Settled(table));
                 }
-                foreach (JsonObject packet in outbox) await Send(packet, "push");
+                foreach (JsonObject packet in outbox) await SendTable(packet);
                 if (table.Ended) return;
             }
         }
@@ -198,7 +208,7 @@ namespace GameServer
                 Fail(r, "no battle running");
                 return;
             }
-            BattleTable.Side me = _table.User;
+            BattleTable.Side me = Me;
             List<int> posIds = IntsOf(q, "PosIDs").Where(x => x != null).Select(x => (int)x).ToList();
             bool ok = m switch
             {
@@ -220,7 +230,7 @@ namespace GameServer
         {
             r["IsOK"] = _table != null && _table.State == BattleTable.StateFighting;
             if ((bool)r["IsOK"])
-                _table.CancelReleases(_table.User, IntsOf(q, "ReleaseIDs").Where(x => x != null).Select(x => (int)x).ToList(), Program.NowMs(), _pushes);
+                _table.CancelReleases(Me, IntsOf(q, "ReleaseIDs").Where(x => x != null).Select(x => (int)x).ToList(), Program.NowMs(), _pushes);
         }
 
         private void UserGiveup(JsonObject r)
@@ -231,7 +241,7 @@ namespace GameServer
                 Fail(r, "no battle running");
                 return;
             }
-            _table.End(BattleTable.ResultModeGiveup, _table.Bot);
+            _table.End(BattleTable.ResultModeGiveup, _table.Other(Me));
             _pushes.AddRange(Settled(_table));
         }
 
@@ -252,8 +262,8 @@ namespace GameServer
             r["AutoFight"] = on;
             r["IsOk"] = _table != null && _table.State == BattleTable.StateFighting;
             if (!(bool)r["IsOk"]) return;
-            _table.User.AutoFight = on;
-            _table.User.NextPlay = on ? Program.NowMs() : long.MaxValue;
+            Me.AutoFight = on;
+            Me.NextPlay = on ? Program.NowMs() : long.MaxValue;
         }
 
         /// <summary>Leaving the room: a battle still running is lost as a give-up (its result is not sent).</summary>
@@ -261,9 +271,10 @@ namespace GameServer
         {
             if (_table is { State: BattleTable.StateFighting })
             {
-                _table.End(BattleTable.ResultModeGiveup, _table.Bot);
+                _table.End(BattleTable.ResultModeGiveup, _table.Other(Me));
                 Settle(_table);
             }
+            PkLeave();
             _table = null;
             _story = null;
             r["IsOK"] = true;
@@ -273,6 +284,7 @@ namespace GameServer
         /// theme season's settlements of a valid battle.</summary>
         private IEnumerable<JsonObject> Settled(BattleTable table)
         {
+            if (_pk?.Table == table) return PkSettled(table);
             JsonObject result = Settle(table);
             JsonObject finish = _story?.Finish;
             return (finish == null ? new[] { result } : new[] { result, finish }).Concat(SeasonBattleSettled(table, _story == null)).ToList();
@@ -284,10 +296,12 @@ namespace GameServer
         {
             if (_story != null) return StorySettle(table);
             Account a = _account;
-            int type = table.ResultTypeOf(table.User);
+            BattleTable.Side mine = MineOf(table);
+            bool friendly = _pk?.Table == table;
+            int type = table.ResultTypeOf(mine);
             int before = a.RankScore;
-            a.RankScore = Math.Max(0, before + (type == BattleTable.ResultVictory ? ScoreVictory : type == BattleTable.ResultDefeat ? ScoreDefeat : 0));
-            Account.OwnedCharacter owned = a.Characters.FirstOrDefault(c => c.CharacterID == table.User.CharacterID);
+            if (!friendly) a.RankScore = Math.Max(0, before + (type == BattleTable.ResultVictory ? ScoreVictory : type == BattleTable.ResultDefeat ? ScoreDefeat : 0));
+            Account.OwnedCharacter owned = a.Characters.FirstOrDefault(c => c.CharacterID == mine.CharacterID);
             if (owned != null) owned.Score = a.RankScore;
             var today = DateTime.UtcNow.Date;
             if (a.FightingDay != today.ToString("yyyy-MM-dd"))
@@ -296,7 +310,7 @@ namespace GameServer
                 a.FightingWin = 0;
             }
             var awards = new JsonArray();
-            if (type == BattleTable.ResultVictory)
+            if (type == BattleTable.ResultVictory && !friendly)
             {
                 a.FightingWin++;
                 JsonObject prize = _state.Spec.Settings("Prizes").FirstOrDefault(p => (int?)p["PRIZE_ID"] == VictoryPrizeID);
@@ -336,7 +350,7 @@ namespace GameServer
                 ["StatisticsTotalDmgAtkValue"] = s.DamageDealt,
                 ["StatisticsTotalDefAtkValue"] = table.Other(s).DamageDealt,
             };
-            JsonObject result = BattleTable.Packet("result", Result(table.User, true), Result(table.Bot, false));
+            JsonObject result = BattleTable.Packet("result", Result(mine, true), Result(table.Other(mine), false));
             result["MatchType"] = 0;
             result["ResultMode"] = table.ResultMode;
             result["CurRoundCount"] = 1;

@@ -190,6 +190,10 @@ namespace GameServer
             ["character|defaultVersion"] = (g, q, r) => g.CharacterDefaultVersion(r),
             ["guide|gachaspin"] = (g, q, r) => g.GuideGachaspin(r),
             ["guide|rewardget"] = (g, q, r) => g.GuideRewardget(q, r),
+            // The friend PK: invite, answer, both characters set, then the normal match's table (FriendPk.cs).
+            ["friendFight|invite"] = (g, q, r) => g.FriendFightInvite(q, r),
+            ["friendFight|inviteAnswer"] = (g, q, r) => g.FriendFightAnswer(q, r),
+            ["user|normalMatchSet"] = (g, q, r) => g.UserNormalMatchSet(q, r),
         };
 
         private readonly ServerState _state;
@@ -327,7 +331,7 @@ namespace GameServer
                 _pushes.Clear();
             }
             foreach (JsonObject push in pushes)
-                await Send(push, "push");
+                await SendTable(push);
         }
 
         private async Task Send(JsonObject packet, string request)
