@@ -1,0 +1,109 @@
+using System;
+using System.Linq;
+using Xunit;
+using OtherServer = Program.Tests.Jobs.OpsJobTests.OtherServer;
+
+namespace Program.Tests.Jobs
+{
+    /// <summary>
+    /// The friend PK between two players, each a game process of its own on a server whose new accounts may open clubs
+    /// (the entry the code offers is a club friend's spar button): friends through the friend request, one club, then
+    /// an invite refused and an invite played to its result on both sides.
+    /// </summary>
+    [Collection("Game")]
+    [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
+    public class FriendPkJobTests
+    {
+        private const string ClubReady = "{\"RankScore\":200,\"GammaCoin\":500,\"LastMainKey\":\"S1C02\",\"LastMainStage\":1,"
+            + "\"ClearedStages\":{\"S1C01\":[1],\"S1C02\":[1]}}";
+        private const string Lobby = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/";
+        /// <summary>The right menu's friends entry of a new account (announcement, mail, friends, ...).</summary>
+        private const string Friends = Lobby + "RightLoopVerticalScroll/Viewport/Content/RightIconItem(Clone)[2]";
+        private const string F = "LobbyMGR/actorScript/FriendLayer/Cav_FriendList(Clone)/";
+        private const string Right = "LobbyMGR/actorScript/RightLayer/";
+        private const string Init = Right + "Cav_SocietiesInit(Clone)/";
+        private const string Spar = Right + "Cav_SocietiesMember(Clone)/LoopVerticalScroll/Viewport/Content/Item(Clone)[0]/obj_Spar/btn_Spar";
+        private const string Invite = "BaseMGR/Layer/Cav_InviteFriendPK(Clone)/";
+        private const string Notify = "BaseMGR/Layer/Cav_FriendRequestNotify(Clone)/InvitingItem/";
+        private const string Match = "BaseMGR/Layer/Cav_FriendFightMatch(Clone)/MatchPrepare/";
+        private const string Game = "GameNormalMGR/actorScript/PublicLayer/";
+
+        /// <summary>Gives the input again every few seconds until a log line after it holds the text.</summary>
+        private static bool Until(SecondGame game, string line, params string[] input)
+        {
+            for (int i = 0; i < 15; i++)
+            {
+                int from = game.Log.Length;
+                game.Input(input);
+                if (game.WaitForLine(line, 8, from)) return true;
+            }
+            return false;
+        }
+
+        private static SecondGame Guest(OtherServer server, string name)
+        {
+            SecondGame game = server.StartGame(name);
+            Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]", 180), name + " did not reach the login screen");
+            game.Input(JobTests.GuestInputs.TakeWhile(l => l != "wait 10").Concat(JobTests.TutorialInputs(name)).ToArray());
+            Assert.True(game.WaitForLine(JobTests.TutorialPlayedLine, 240), name + " did not reach the lobby");
+            return game;
+        }
+
+        /// <summary>The inviter's spar button on its club's member list (the friend's row, the inviter's own being last)
+        /// opens the invite; 1V1 and confirm send it, and the friend is told.</summary>
+        private static void InviteFromClub(SecondGame inviter, SecondGame friend)
+        {
+            int told = friend.Log.Length;
+            Assert.True(Until(inviter, "[S2C] friendFight|invite", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Member", "wait 2",
+                "click " + Spar, "click " + Invite + "PKSelectMode/btn_1V1", "click " + Invite + "btn_Confirm"), "the invite was not sent");
+            Assert.True(friend.WaitForLine("[S2C] friendFight|inviteNotify", 30, told), "the friend was not told of the invite");
+        }
+
+        [Fact]
+        public void A_friend_refuses_a_PK_then_accepts_one_played_to_the_results_of_both()
+        {
+            using var server = new OtherServer("--ranked-start-score", "200", "--new-account", ClubReady);
+            using var inviter = Guest(server, "PkHost");
+            using var friend = Guest(server, "PkGuest");
+
+            // Friends through the game's own friend request: asked by name, confirmed on the applying tab.
+            Assert.True(Until(friend, "[S2C] friend|add", "click " + Friends, "wait 2", "click " + F + "btn_Applying",
+                "type " + F + "input_AddFriend PkHost", "click " + F + "btn_AddFriend", "wait 2", "click " + F + "ApplyingItemPopup/btn_Apply"));
+            friend.Input("click " + F + "btn_CloseView");
+            Assert.True(Until(inviter, "[S2C] friend|confirmed", "click " + Friends, "wait 2", "click " + F + "btn_Applying",
+                "wait 1", "click " + F + "ApplyingView/ApplyingLoopVerticalScroll/Viewport/Content/Item(Clone)/btn_Confirm"));
+            inviter.Input("click " + F + "btn_CloseView");
+
+            // One club: the inviter makes it, the friend joins it and goes back to the lobby home (an invite reaching a
+            // player anywhere else is refused as busy).
+            Assert.True(Until(inviter, "[S2C] club|info", "click " + Lobby + "btn_club", "wait 2", "click " + Init + "InitPage/btn_Create",
+                "type " + Init + "ModalLayer/CreateModal/input_Name PkClub", "click " + Init + "ModalLayer/CreateModal/btn_Submit"));
+            Assert.True(Until(friend, "[S2C] club|info", "click " + Lobby + "btn_club", "wait 2", "type " + Init + "InitPage/SearchRow/input_Search PkClub",
+                "click " + Init + "InitPage/SearchRow/btn_Search", "wait 2", "click " + Init + "InitPage/LoopVerticalScroll/Viewport/Content/Item(Clone)/btn_Card",
+                "wait 2", "click " + Init + "ModalLayer/DetailModal/btn_DetailApply"));
+            Assert.True(Until(friend, "前往位置[Lobby]", "click " + Lobby + "btn_Lobby"));
+
+            // Refused: the inviter is told why (user|quit "FriendRejectFight", the code's message box).
+            InviteFromClub(inviter, friend);
+            int before = inviter.Log.Length;
+            friend.Input("click " + Notify + "btn_Cancel");
+            Assert.True(inviter.WaitForLine("[S2C] user|quit", 30, before), "the inviter was not told of the refusal");
+            Assert.Contains(server.Log, l => l.Contains("\"s\":\"FriendRejectFight\""));
+            inviter.Input("click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm", "wait 4");
+
+            // Accepted: both set their character, the table is played (the inviter gives up) to each side's result screen.
+            InviteFromClub(inviter, friend);
+            friend.Input("click " + Notify + "btn_Confirm");
+            foreach (SecondGame side in new[] { inviter, friend })
+                Assert.True(Until(side, "[S2C] user|normalMatchSet", "click " + Match + "SelectCharacterUI/ScrollView/Viewport/Content/HavingArea/CharacterItem(Clone)/BtnCharacter",
+                    "click " + Match + "btn_Match"), "the character was not set");
+            Assert.True(inviter.WaitForLine("[S2C] table|fight", 60) && friend.WaitForLine("[S2C] table|fight", 60), "the PK did not start");
+            Assert.True(Until(inviter, "[S2C] table|result", "click " + Game + "Cav_GameSetting(Clone)/btn_Return"), "the give-up ended nothing");
+            Assert.True(friend.WaitForLine("[S2C] table|result", 30), "the friend got no result");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"result\"") && l.Contains("\"ResultType\":1") && l.Contains("\"AfterScore\":200"));
+            Assert.True(Until(inviter, "[S2C] user|quit", "click " + Game + "Cav_FriendPK_Defeat(Clone)/btn_BackLobby"), "the defeat screen did not lead back");
+            Assert.True(Until(friend, "[S2C] user|quit", "click " + Game + "Cav_FriendPK_Victory(Clone)/btn_BackLobby"), "the victory screen did not lead back");
+            Assert.DoesNotContain(inviter.Log.Concat(friend.Log), l => l.StartsWith("[Exception]"));
+        }
+    }
+}
