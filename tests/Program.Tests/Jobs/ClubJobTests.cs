@@ -14,7 +14,7 @@ namespace Program.Tests.Jobs
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
     public class ClubJobTests
     {
-        private const string ClubReady = "{\"RankScore\":200,\"GammaCoin\":500,\"LastMainKey\":\"S1C02\",\"LastMainStage\":1,"
+        internal const string ClubReady = "{\"RankScore\":200,\"GammaCoin\":500,\"LastMainKey\":\"S1C02\",\"LastMainStage\":1,"
             + "\"ClearedStages\":{\"S1C01\":[1],\"S1C02\":[1]}}";
         private const string Right = "LobbyMGR/actorScript/RightLayer/";
         private const string Init = Right + "Cav_SocietiesInit(Clone)/";

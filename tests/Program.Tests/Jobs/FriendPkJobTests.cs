@@ -14,8 +14,6 @@ namespace Program.Tests.Jobs
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
     public class FriendPkJobTests
     {
-        private const string ClubReady = "{\"RankScore\":200,\"GammaCoin\":500,\"LastMainKey\":\"S1C02\",\"LastMainStage\":1,"
-            + "\"ClearedStages\":{\"S1C01\":[1],\"S1C02\":[1]}}";
         private const string Lobby = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/";
         /// <summary>The right menu's friends entry of a new account (announcement, mail, friends, ...).</summary>
         private const string Friends = Lobby + "RightLoopVerticalScroll/Viewport/Content/RightIconItem(Clone)[2]";
@@ -62,7 +60,7 @@ namespace Program.Tests.Jobs
         [Fact]
         public void A_friend_refuses_a_PK_then_accepts_one_played_to_the_results_of_both()
         {
-            using var server = new OtherServer("--ranked-start-score", "200", "--new-account", ClubReady);
+            using var server = new OtherServer("--ranked-start-score", "200", "--new-account", ClubJobTests.ClubReady);
             using var inviter = Guest(server, "PkHost");
             using var friend = Guest(server, "PkGuest");
 
