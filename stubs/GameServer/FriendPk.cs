@@ -47,7 +47,9 @@ namespace GameServer
 
         private BattleTable.Side MineOf(BattleTable table) => table.Bot.Account == _account.Name ? table.Bot : table.User;
 
-        private PkRoom PkOf(Account a) => PkRooms.FirstOrDefault(p => (p.Inviter == a || p.Invitee == a) && (p.Table == null || !p.Table.Ended));
+        /// <summary>The account's PK still on: an invite, a setting within its time, or a table not ended.</summary>
+        private PkRoom PkOf(Account a) => PkRooms.FirstOrDefault(p => (p.Inviter == a || p.Invitee == a)
+            && (p.Table != null ? !p.Table.Ended : !p.Accepted || p.Timeup > Program.NowMs()));
 
         /// <summary>An invite of an online friend to a 1v1 PK (the 3v3 is not run here).</summary>
         private void FriendFightInvite(JsonObject q, JsonObject r)
