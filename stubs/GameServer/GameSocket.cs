@@ -201,6 +201,10 @@ namespace GameServer
             ["room|cWB"] = (g, q, r) => g.RoomClubWeekBoss(q, r),
             ["club|racegroupinfo"] = (g, q, r) => g.ClubRaceGroupInfo(r),
             ["club|racegroupsignup"] = (g, q, r) => g.ClubRaceGroupSignup(r),
+            // The friend PK: invite, answer, both characters set, then the normal match's table (FriendPk.cs).
+            ["friendFight|invite"] = (g, q, r) => g.FriendFightInvite(q, r),
+            ["friendFight|inviteAnswer"] = (g, q, r) => g.FriendFightAnswer(q, r),
+            ["user|normalMatchSet"] = (g, q, r) => g.UserNormalMatchSet(q, r),
         };
 
         private readonly ServerState _state;
@@ -338,7 +342,7 @@ namespace GameServer
                 _pushes.Clear();
             }
             foreach (JsonObject push in pushes)
-                await Send(push, "push");
+                await SendTable(push);
         }
 
         private async Task Send(JsonObject packet, string request)
