@@ -38,6 +38,10 @@ namespace GameServer
         public Dictionary<int, List<string>> ActiveDays = new Dictionary<int, List<string>>();
         /// <summary>The club chat, oldest first.</summary>
         public List<Chat> Chats = new List<Chat>();
+        /// <summary>The skill-card exchange's orders (ClubExchange.cs), the last order id, and the slots bought.</summary>
+        public List<ExchangeOrder> Exchanges = new List<ExchangeOrder>();
+        public long ExchangeSerial;
+        public int ExchangeSlotLevel;
 
         public class Member
         {
@@ -295,6 +299,8 @@ namespace GameServer
             r["TrainValue"] = club.Train;
             r["CosmeticCoin"] = ClubCoin;
             r["PlanLevel"] = club.PlanLevel;
+            r["ExchangeSlotLevel"] = club.ExchangeSlotLevel;
+            r["ExchangeSlots"] = ExchangeSlotsDefault + club.ExchangeSlotLevel;
             r["UnlockShop"] = true;
             r["RedDot"] = new JsonObject { ["Info"] = club.Applies.Count > 0 && me.Role >= 1 };
         }
@@ -763,7 +769,7 @@ namespace GameServer
 
         /// <summary>This week's evaluation of a club: four parts of 25 points, each its share of a goal (guessed: 500
         /// experience, 100 fund spent on construction, every member's days in the club this week entered, every member
-        /// holding an exchange), graded S 80, A 60, B 40, C 20, else D.</summary>
+        /// in an exchange completed this week), graded S 80, A 60, B 40, C 20, else D.</summary>
         public static JsonObject Evaluation(Club club, long now)
         {
             long weekStart = WeekID(now) * 7 * 86400000L;
@@ -771,7 +777,9 @@ namespace GameServer
             long memberDays = club.Members.Sum(m => (long)Math.Clamp((now - Math.Max(m.JoinTime, weekStart)) / 86400000L + 1, 1, 7));
             long activeDays = club.Members.Sum(m => (long)(club.ActiveDays.TryGetValue(m.AccountID, out var d) ? d.Count(week.Contains) : 0));
             long cost = club.CostWeek == WeekID(now) ? club.WeekCost : 0;
-            (string Name, double Num, double Den)[] parts = { ("Exp", club.Exp, 500), ("Construction", cost, 100), ("Attendance", activeDays, memberDays), ("Exchange", 0, club.Members.Count) };
+            var trades = club.Exchanges.Where(o => o.Status == "completed" && WeekID(o.DoneTime) == WeekID(now)).ToList();
+            int traders = trades.SelectMany(o => new[] { o.OwnerID, o.TakerID }).Distinct().Count(id => club.Members.Any(m => m.AccountID == id));
+            (string Name, double Num, double Den)[] parts = { ("Exp", club.Exp, 500), ("Construction", cost, 100), ("Attendance", activeDays, memberDays), ("Exchange", traders, club.Members.Count) };
             var list = new JsonArray();
             double total = 0;
             foreach (var (name, num, den) in parts)
@@ -784,7 +792,7 @@ namespace GameServer
             {
                 ["TotalScore"] = total,
                 ["HasMemberDays"] = memberDays > 0,
-                ["Input"] = new JsonObject { ["Exp"] = club.Exp, ["ConstructionCost"] = cost, ["MemberDays"] = memberDays, ["ActiveMemberDays"] = activeDays, ["ActiveMembers"] = club.ActiveDays.Count(p => p.Value.Any(week.Contains)), ["ExchangeMembers"] = 0, ["ExchangeCount"] = 0 },
+                ["Input"] = new JsonObject { ["Exp"] = club.Exp, ["ConstructionCost"] = cost, ["MemberDays"] = memberDays, ["ActiveMemberDays"] = activeDays, ["ActiveMembers"] = club.ActiveDays.Count(p => p.Value.Any(week.Contains)), ["ExchangeMembers"] = traders, ["ExchangeCount"] = trades.Count },
                 ["Parts"] = list,
                 ["Grade"] = total >= 80 ? "S" : total >= 60 ? "A" : total >= 40 ? "B" : total >= 20 ? "C" : "D",
             };
@@ -806,7 +814,7 @@ namespace GameServer
             {
                 ["WeekID"] = week, ["ServerNow"] = now, ["WeekEnd"] = (week + 1) * 7 * 86400000L, ["IsFinal"] = false,
                 ["ActiveDays"] = club.ActiveDays.TryGetValue(_account.ID, out var days) ? days.Count : 0,
-                ["ActiveToday"] = days?.Contains(today) ?? false, ["ExchangedThisWeek"] = false,
+                ["ActiveToday"] = days?.Contains(today) ?? false, ["ExchangedThisWeek"] = club.Exchanges.Any(o => o.Status == "completed" && WeekID(o.DoneTime) == week && (o.OwnerID == _account.ID || o.TakerID == _account.ID)),
                 ["Rank"] = ranking.FindIndex(x => x.Club == club) + 1, ["ClubTotal"] = ranking.Count, ["Claimed"] = false,
                 ["Evaluation"] = Evaluation(club, now),
             });

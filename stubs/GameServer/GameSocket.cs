@@ -190,6 +190,12 @@ namespace GameServer
             ["character|defaultVersion"] = (g, q, r) => g.CharacterDefaultVersion(r),
             ["guide|gachaspin"] = (g, q, r) => g.GuideGachaspin(r),
             ["guide|rewardget"] = (g, q, r) => g.GuideRewardget(q, r),
+            // Clubs: the skill-card exchange (ClubExchange.cs)
+            ["club|exchangelist"] = (g, q, r) => g.ClubExchangeList(r),
+            ["club|exchangecreate"] = (g, q, r) => g.ClubExchangeCreate(q, r),
+            ["club|exchangetake"] = (g, q, r) => g.ClubExchangeTake(q, r),
+            ["club|exchangecancel"] = (g, q, r) => g.ClubExchangeCancel(q, r),
+            ["club|exchangeslotuplv"] = (g, q, r) => g.ClubExchangeSlotUpLv(r),
         };
 
         private readonly ServerState _state;
