@@ -32,10 +32,10 @@ namespace GameServer
     /// </summary>
     public partial class GameSocket
     {
-        /// <summary>The client's ClubSetting defaults (no ClubSetting row is served): pieces and vouchers a trade takes by
-        /// rarity R/SR/SSR, the offers an order may hold, its lifetime, the slots a member starts with and each slot
-        /// upgrade's fund and club level.</summary>
-        public static readonly int[] ExchangePieces = { 10, 5, 1 }, ExchangeBadges = { 50, 10, 1 };
+        /// <summary>The client's ClubSetting values when none is served: pieces and vouchers a trade takes by rarity R/SR/SSR
+        /// (both fall back to EXCHANGE_PIECE_R/SR/SSR), the offers an order may hold, its lifetime, the slots a member starts
+        /// with and each slot upgrade's fund and club level.</summary>
+        public static readonly int[] ExchangePieces = { 50, 10, 1 }, ExchangeBadges = { 50, 10, 1 };
         public const int ExchangeOptions = 4, ExchangeSlotsDefault = 3;
         public const long ExchangeLifetimeMs = 172800000;
         public static readonly int[][] ExchangeSlotCost = { new[] { 60000, 4 }, new[] { 140000, 7 } };

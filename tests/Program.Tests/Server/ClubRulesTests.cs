@@ -63,8 +63,8 @@ namespace Program.Tests.Server
             (int, int) Skill(int id) => (id < 20 ? 1 : 2, 100001);                      // 1x R, 2x SR
             var owner = new Account { ID = 101 };
             var taker = new Account { ID = 102 };
-            owner.Items = new() { ["SkillCurrency|11"] = 10, ["ClubSkillExchangeVoucher|1"] = 50 };
-            taker.Items = new() { ["SkillCurrency|10"] = 10, ["ClubSkillExchangeVoucher|1"] = 50 };
+            owner.Items = new() { ["SkillCurrency|11"] = 50, ["ClubSkillExchangeVoucher|1"] = 50 };
+            taker.Items = new() { ["SkillCurrency|10"] = 50, ["ClubSkillExchangeVoucher|1"] = 50 };
             var club = ClubOf(0, 2);
             Assert.Equal(GameSocket.ErrExchangePieces, GameSocket.ExchangeCreateRefusal(club, owner, 10, new() { 12 }, Skill));   // no card to give
             Assert.Equal(GameSocket.ErrExchangeSkill, GameSocket.ExchangeCreateRefusal(club, owner, 10, new() { 21 }, Skill));    // another rarity
@@ -74,10 +74,10 @@ namespace Program.Tests.Server
             Assert.Equal(GameSocket.ErrExchangeOffer, GameSocket.ExchangeTakeRefusal(order, taker, 13));
             Assert.Equal(0, GameSocket.ExchangeTakeRefusal(order, taker, 11));
             GameSocket.ExchangeTrade(order, owner, taker, 11, 0);
-            Assert.Equal(10, owner.Items["SkillCurrency|10"]);                  // the asked pieces
-            Assert.Equal(10, owner.Items["SkillCurrency|12"]);                  // the offer not taken comes back
-            Assert.Equal((10, 0), (taker.Items["SkillCurrency|11"], taker.Items["SkillCurrency|10"]));
-            taker.Items["SkillCurrency|10"] = 10;
+            Assert.Equal(50, owner.Items["SkillCurrency|10"]);                  // the asked pieces
+            Assert.Equal(50, owner.Items["SkillCurrency|12"]);                  // the offer not taken comes back
+            Assert.Equal((50, 0), (taker.Items["SkillCurrency|11"], taker.Items["SkillCurrency|10"]));
+            taker.Items["SkillCurrency|10"] = 50;
             Assert.Equal(GameSocket.ErrExchangeClosed, GameSocket.ExchangeTakeRefusal(order, taker, 12));   // a second give
             Assert.Equal(GameSocket.ErrExchangeClosed, GameSocket.ExchangeTakeRefusal(null, taker, 12));
         }
