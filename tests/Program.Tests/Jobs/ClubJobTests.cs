@@ -199,12 +199,12 @@ namespace Program.Tests.Jobs
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"exchangecreate\"") && l.Contains("\"WantSkillID\":10000105") && l.Contains("\"e\":0"));
             Assert.True(member.WaitForLine("[S2C] tableclub|notify"), "the member was not told of the exchange");
 
-            // The member gives its 10000105 pieces for the offer (picked already: the only one), confirmed twice.
+            // The member gives its 10000105 pieces for the offer (picked already: the only one), confirmed twice (a second apart: a button takes no second click at once).
             Assert.True(Until(member, "[S2C] club|exchangelist", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Exchange"));
             Assert.True(Until(member, "[S2C] club|exchangetake", "click " + Ex + "ExchangePage/ExchangeLoopScroll/Viewport/Content/Item(Clone)/btn_Action",
-                "click " + Ex + "TakeBoardModal/btn_TakeConfirm", "click " + Ex + "TakeBoardModal/btn_TakeConfirm"), "the exchange was not given");
+                "click " + Ex + "TakeBoardModal/btn_TakeConfirm", "wait 1", "click " + Ex + "TakeBoardModal/btn_TakeConfirm"), "the exchange was not given");
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"exchangetake\"") && l.Contains("\"TakeSkillID\":10000101") && l.Contains("\"e\":0"));
-            Assert.True(leader.WaitForLine("\"Type\":5"), "the asking member was not told of the trade");
+            Assert.True(leader.WaitForLine("[S2C] tableclub|notify"), "the asking member was not told of the trade");
             Assert.DoesNotContain(leader.Log.Concat(member.Log), l => l.StartsWith("[Exception]"));
         }
 }
