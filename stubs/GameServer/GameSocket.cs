@@ -205,6 +205,12 @@ namespace GameServer
             ["friendFight|invite"] = (g, q, r) => g.FriendFightInvite(q, r),
             ["friendFight|inviteAnswer"] = (g, q, r) => g.FriendFightAnswer(q, r),
             ["user|normalMatchSet"] = (g, q, r) => g.UserNormalMatchSet(q, r),
+            // Clubs: the skill-card exchange (ClubExchange.cs)
+            ["club|exchangelist"] = (g, q, r) => g.ClubExchangeList(r),
+            ["club|exchangecreate"] = (g, q, r) => g.ClubExchangeCreate(q, r),
+            ["club|exchangetake"] = (g, q, r) => g.ClubExchangeTake(q, r),
+            ["club|exchangecancel"] = (g, q, r) => g.ClubExchangeCancel(q, r),
+            ["club|exchangeslotuplv"] = (g, q, r) => g.ClubExchangeSlotUpLv(r),
         };
 
         private readonly ServerState _state;
