@@ -42,7 +42,7 @@ namespace Program.Tests.Jobs
         {
             SecondGame game = server.StartGame(name);
             Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]", 180), name + " did not reach the login screen");
-            game.Input(JobTests.GuestInputs.TakeWhile(l => l != "wait 10").Concat(JobTests.TutorialInputs(name)).ToArray());
+            game.Input(JobTests.GuestInputs.TakeWhile(l => !l.Contains("Cav_BattleTutorialStep0")).Concat(JobTests.TutorialInputs(name)).ToArray());
             Assert.True(game.WaitForLine(JobTests.TutorialPlayedLine, 240), name + " did not reach the lobby");
             return game;
         }
