@@ -774,11 +774,10 @@ namespace Utility {
     /// <summary> 快速提示事件 </summary>
     public enum FastTipEventType {
         Tip,
-        // The name CanvasFastTip hears the callers' Tip under.
+        // The names CanvasFastTip hears and the result screens raise the callers' Tip under.
         CreateFastTip = Tip,
-        // Members its callers also use.
-        PassEXP,
-        SetExp
+        PassEXP = Tip,
+        SetExp = Tip
     }
 
     /// <summary> 每日任務進度顯示分類事件 </summary>

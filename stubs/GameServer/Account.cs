@@ -213,6 +213,9 @@ namespace GameServer
             public string Rank = "PassTicketRankFree";
             public List<int> Free = new List<int>();
             public List<int> Buy = new List<int>();
+            /// <summary>Pass exp battles granted on ExpDay (UTC, yyyy-MM-dd), held under the row's DAY_LIMIT.</summary>
+            public string ExpDay = "";
+            public int ExpToday;
         }
 
         public class ChatMessage

@@ -326,6 +326,7 @@ namespace GameServer
                     awards.Add(new JsonObject { ["TypeKey"] = "Victory", ["PrizeType"] = prizeType, ["TargetID"] = target, ["Amount"] = amount, ["After"] = Amount(prizeType, target) });
                 }
             }
+            JsonArray passExp = friendly ? null : BattlePassExp(type == BattleTable.ResultVictory);
             _state.Save();
             JsonObject Result(BattleTable.Side s, bool self) => new JsonObject
             {
@@ -351,6 +352,7 @@ namespace GameServer
                 {
                     ["BeforeLv"] = owned?.Level ?? 1, ["AfterLv"] = owned?.Level ?? 1, ["BeforeExp"] = owned?.Exp ?? 0, ["AfterExp"] = owned?.Exp ?? 0,
                 } : null,
+                ["NormalPassTicket"] = self ? passExp : null,
                 ["StatisticsTotalDmgAtkValue"] = s.DamageDealt,
                 ["StatisticsTotalDefAtkValue"] = table.Other(s).DamageDealt,
             };

@@ -293,12 +293,7 @@ namespace GameServer
             long free = Math.Min(_account.GammaFree, cost);
             _account.GammaFree -= free;
             _account.GammaCoin -= cost - free;
-            p.Exp += amount;
-            while (p.Level < maxLevel && NeedAt(p.Level) > 0 && p.Exp >= NeedAt(p.Level))
-            {
-                p.Exp -= NeedAt(p.Level);
-                p.Level++;
-            }
+            AddPassExp(spec, p, amount);
             r["PassTicketID"] = id;
             r["Amount"] = amount;
             r["CurrentLevel"] = p.Level;
