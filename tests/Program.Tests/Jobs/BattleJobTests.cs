@@ -1,5 +1,7 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using BaseService;
+using Lobby;
 using QUAMEDOR;
 using Utility;
 using Utility.Singleton;
@@ -22,6 +24,7 @@ namespace Program.Tests.Jobs
         public BattleJobTests(GameFixture run)
         {
             _run = run;
+            Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
         }
 
         private static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
@@ -74,7 +77,6 @@ namespace Program.Tests.Jobs
         // Starts a normal match from the lobby home; returns the gold the wallet showed before.
         private long StartNormalMatch()
         {
-            Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
             long gold = long.Parse(_run.Game.OnMain(JobTests.Gold));
             _run.Game.Input("click " + Lobby + "btn_SetMode");
             _run.Game.Input("click " + Lobby + "_lobbyFightSettingActor/_content/ModeTypeItem(Clone)[0]");
@@ -95,9 +97,24 @@ namespace Program.Tests.Jobs
             return self;
         }
 
+        // Opens the battle pass, waits until its title shows the exp the server answered, closes it; returns that exp.
+        private int PassExp()
+        {
+            int from = _run.ServerLog.Length;
+            _run.Game.Input("click " + Lobby + "btn_BattlePass");
+            string line = null;
+            Assert.True(_run.Game.WaitFor(() => (line = _run.ServerLog.Skip(from).FirstOrDefault(l => l.Contains("\"m\":\"info\",") && l.Contains("\"CurrentExp\""))) != null, 60), "the pass info was not answered");
+            int exp = int.Parse(Regex.Match(line, "\"CurrentExp\":(\\d+)").Groups[1].Value);
+            Assert.True(_run.Game.WaitFor(() => Shown<CanvasBattlePass>() && JobTests.Node(Object.FindObjectOfType<CanvasBattlePass>(), "txt_PassIconExperience").text.StartsWith(exp + "/"), 60), "the pass screen did not show its exp");
+            _run.Game.Input("click LobbyMGR/actorScript/TopLayer/Cav_BattlePass(Clone)/BattlePassView/btn_CloseView");
+            Assert.True(_run.Game.WaitFor(() => !Shown<CanvasBattlePass>(), 60), "the pass screen stayed open");
+            return exp;
+        }
+
         [Fact]
         public void Normal_match_is_played_from_the_lobby_to_its_result_and_back()
         {
+            int passExp = PassExp();
             long gold = StartNormalMatch();
 
             // A chain of one card is taken back, never released.
@@ -122,7 +139,12 @@ namespace Program.Tests.Jobs
 
             Assert.Contains(ServerLogSince(from), l => l.Contains("\"m\":\"releaseSkill\""));
             Assert.Equal(0, _run.Game.OnMain(() => GameData.Inst.TableResultInfo.ResultMode));
+            // The pass exp of the result shows in the fast tip: the day's exp of its limit.
+            var ticket = _run.Game.OnMain(() => GameData.Inst.TableResultInfo.Players.First(p => p.Account == GameData.Inst.UserPlayerData.Account).FindNormalPassTicket());
+            Assert.True(_run.Game.WaitFor(() => Object.FindObjectOfType<CanvasFastTip>() is CanvasFastTip tip && JobTests.Node(tip, "txt_msg").text == $"{ticket.ExpGained}/{ticket.ExpDailyMax}", 60), "the pass exp tip was not shown");
             var self = BackToLobby();
+            // The pass screen shows the exp the match gave (the PassTickets row: 20 a victory, else 10; no level is crossed).
+            Assert.Equal(passExp + (self.ResultType == 1 ? 20 : 10), PassExp());
             // A victory raises the score and pays its awards into the wallet; a defeat pays nothing.
             Assert.Equal(self.ResultType == 1, self.AfterScore > self.BeforeScore);
             Assert.Equal(gold + self.Awards.Where(a => a.PrizeType == "GoldCoin").Sum(a => a.Amount), long.Parse(_run.Game.OnMain(JobTests.Gold)));
