@@ -1401,7 +1401,10 @@ namespace Utility
 				100902,
 				190201);
 
-			// TableFight comes back as a GameEvent that arms the skip button.
+			// TableFight comes back as a GameEvent that arms the skip button. It waits as the
+			// simulation's own TableInit does: on a resume the battle scene's packet handler
+			// registers a frame after LoadFinish, and a fight sent at once is dropped.
+			await UniTask.Delay(300);
 			TutorialSimulationEvent.Trigger(TutorialSimulationEventType.SendPacket, null, TargetMethod.TableFight);
 		}
 		#endregion
