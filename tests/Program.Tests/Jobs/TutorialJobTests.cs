@@ -44,19 +44,29 @@ namespace Program.Tests.Jobs
         }
 
         [Fact]
-        public void A_player_who_stops_after_the_tutorial_battles_starts_again_at_the_nickname_where_an_empty_or_refused_name_is_answered()
+        public void A_player_who_stops_in_the_second_tutorial_battle_starts_again_there_then_at_the_nickname_where_an_empty_or_refused_name_is_answered()
         {
             string persistent;
             using (var first = new SecondGame())
             {
                 persistent = first.PersistentDataPath;
                 Assert.True(first.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
-                first.Input(JobTests.GuestInputs.TakeWhile(l => !l.Contains("EndTutorial")).ToArray());
-                // The battles done, the step that follows is saved (TutorialStatus 99, the nickname): the player stops there.
-                Assert.True(WaitForStatus(first, 99), "the end of the tutorial battles was not saved");
+                first.Input(JobTests.GuestInputs.TakeWhile(l => !l.Contains("Cav_BattleTutorialStep2")).ToArray());
+                // The second battle begun (TutorialStatus 3), the player stops in it.
+                Assert.True(WaitForStatus(first, 3), "the second tutorial battle was not saved");
+            }
+            using (var second = new SecondGame(persistent))
+            {
+                Assert.True(second.WaitForLine("[BigFSM] LoginState [onEnter]"), "the second start did not reach the login screen");
+                // It starts again in that battle, whose skip shows once its fight has begun. The battles done, the step
+                // that follows is saved (TutorialStatus 99, the nickname): the player stops there.
+                second.Input(new[] { "click CanvasTouchToStart/btn_TouchToStart" }
+                    .Concat(JobTests.Tap("GameNormalMGR/actorScript/PublicLayer/Cav_BattleTutorialStep2(Clone)/btn_skip")).ToArray());
+                Assert.True(WaitForStatus(second, 99), "the resumed battle did not end");
+                Assert.DoesNotContain(second.Log, l => l.Contains("tutorial_battle_start"));
             }
             using var again = new SecondGame(persistent);
-            Assert.True(again.WaitForLine("[BigFSM] LoginState [onEnter]"), "the second start did not reach the login screen");
+            Assert.True(again.WaitForLine("[BigFSM] LoginState [onEnter]"), "the third start did not reach the login screen");
             string nick = "GameNormalMGR/actorScript/PublicLayer/Cav_TutorialNickNameStep0(Clone)/";
             const string Box = "CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm";
             // "wait 3": a name press locks the button for 3 s (CanvasTutorialNickNameStep0.Unlock), a game rule.
