@@ -109,8 +109,8 @@ namespace Program.Tests.Jobs
         private static bool WaitForStatus(SecondGame game, int status) => WaitForRemark(game, r => (int?)r["TutorialStatus"] == status);
 
         /// <summary>
-        /// Taps a guide button once it shows, again while the guide drops the tap (a tap while its dialogue frame still
-        /// bounces in does nothing, as for a player), until the game logs what the tap leads to.
+        /// Taps a button once it shows, again while the game drops the tap (a guide's while its dialogue frame still
+        /// bounces in, the lobby's while it settles, as for a player), until the game logs what the tap leads to.
         /// </summary>
         private static void TapUntil(SecondGame game, string path, string line, string failure)
         {
@@ -146,6 +146,38 @@ namespace Program.Tests.Jobs
             // Back from the first loss the guide shows its result hint (8335) and saves it, once.
             Assert.True(WaitForRemark(game, r => (int?)r["GuideStatePoint"] == 8335 && (int?)r["Guide8335Shown"] == 1, 180),
                 "the guide did not answer the lost battle:\n" + string.Join("\n", game.Log.TakeLast(80)));
+            Assert.DoesNotContain(game.Log, l => l.Contains("Exception"));
+        }
+
+        [Fact]
+        public void A_new_guest_of_score_600_gets_the_ranking_guide_then_the_ether_guide_whose_reward_the_server_grants()
+        {
+            const string Ranking = "BaseMGR/Layer/Cav_RankingGuide(Clone)/", Ether = "BaseMGR/Layer/Cav_EsterGuide(Clone)/";
+            using var server = new OpsJobTests.OtherServer("--new-account", "{\"RankScore\":600}");
+            using var game = server.StartGame();
+            Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
+            game.Input(JobTests.GuestInputs);
+            Assert.True(game.WaitForLine(JobTests.TutorialPlayedLine, 300), "the tutorial did not reach the lobby");
+            // A score of 600 starts the ranking guide at the lobby (8300). Its touches and tips lead through the mode list to
+            // the ranked mode, the current rank and the start button; the last one ends it (0). "wait 1": the guide drops
+            // a touch within half a second of its last (GuideClickCooldown), a game rule.
+            Assert.True(WaitForRemark(game, r => (int?)r["RankingGuideStatePoint"] == 8300), "the ranking guide did not start");
+            game.Input(JobTests.Tap(Ranking + "btn_touch").Append("wait 1").Concat(JobTests.Tap(Ranking + "btn_touch"))
+                .Concat(new[] { 1, 2, 3 }.SelectMany(n => JobTests.Tap(Ranking + $"Tip{n}/btn_Tip"))).Append("wait 1")
+                .Concat(JobTests.Tap(Ranking + "btn_touch")).Concat(JobTests.Tap(Ranking + "Tip4/btn_Tip")).ToArray());
+            Assert.True(WaitForRemark(game, r => (int?)r["RankingGuideStatePoint"] == 0), "the ranking guide did not end:\n" + string.Join("\n", game.Log.TakeLast(60)));
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"prizeList\"") && l.Contains("\"s\":\"Open\"}"));
+
+            // The workshop's first opening starts the ether guide (8307); its first touch is the reward step (8308). The lobby
+            // takes no press while it is still settling, so the gacha's is given again until the gacha opens.
+            TapUntil(game, "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_Gacha", "前往位置[Gacha]", "the gacha did not open");
+            game.Input(JobTests.Tap("LobbyMGR/actorScript/GachaLayer/Cav_Gacha(Clone)/btn_Exchange")
+                .Concat(JobTests.Tap(Ether + "btn_touch")).ToArray());
+            Assert.True(game.WaitForLine("[S2C] guide|rewardget", 180), "the guide's reward was not asked for");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"rewardget\"") && l.Contains("\"s\":\"ester\",\"IsOK\":true,\"Awards\":[{\"PrizeType\":\"SkillCurrency\",\"TargetID\":\"100102-100001\",\"Amount\":10}]"));
+            // The reward popup's tip closes it and leads on to the decomposition (8309), saved.
+            game.Input(JobTests.Tap(Ether + "Tip1/btn_Tip"));
+            Assert.True(WaitForRemark(game, r => (int?)r["EsterGuideStatePoint"] == 8309, 180), "the guide did not move on past its reward");
             Assert.DoesNotContain(game.Log, l => l.Contains("Exception"));
         }
 
