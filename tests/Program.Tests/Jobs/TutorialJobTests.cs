@@ -44,19 +44,29 @@ namespace Program.Tests.Jobs
         }
 
         [Fact]
-        public void A_player_who_stops_after_the_tutorial_battles_starts_again_at_the_nickname_where_an_empty_or_refused_name_is_answered()
+        public void A_player_who_stops_in_the_second_tutorial_battle_starts_again_there_then_at_the_nickname_where_an_empty_or_refused_name_is_answered()
         {
             string persistent;
             using (var first = new SecondGame())
             {
                 persistent = first.PersistentDataPath;
                 Assert.True(first.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
-                first.Input(JobTests.GuestInputs.TakeWhile(l => !l.Contains("EndTutorial")).ToArray());
-                // The battles done, the step that follows is saved (TutorialStatus 99, the nickname): the player stops there.
-                Assert.True(WaitForStatus(first, 99), "the end of the tutorial battles was not saved");
+                first.Input(JobTests.GuestInputs.TakeWhile(l => !l.Contains("Cav_BattleTutorialStep2")).ToArray());
+                // The second battle begun (TutorialStatus 3), the player stops in it.
+                Assert.True(WaitForStatus(first, 3), "the second tutorial battle was not saved");
+            }
+            using (var second = new SecondGame(persistent))
+            {
+                Assert.True(second.WaitForLine("[BigFSM] LoginState [onEnter]"), "the second start did not reach the login screen");
+                // It starts again in that battle, whose skip shows once its fight has begun. The battles done, the step
+                // that follows is saved (TutorialStatus 99, the nickname): the player stops there.
+                second.Input(new[] { "click CanvasTouchToStart/btn_TouchToStart" }
+                    .Concat(JobTests.Tap("GameNormalMGR/actorScript/PublicLayer/Cav_BattleTutorialStep2(Clone)/btn_skip")).ToArray());
+                Assert.True(WaitForStatus(second, 99), "the resumed battle did not end");
+                Assert.DoesNotContain(second.Log, l => l.Contains("tutorial_battle_start"));
             }
             using var again = new SecondGame(persistent);
-            Assert.True(again.WaitForLine("[BigFSM] LoginState [onEnter]"), "the second start did not reach the login screen");
+            Assert.True(again.WaitForLine("[BigFSM] LoginState [onEnter]"), "the third start did not reach the login screen");
             string nick = "GameNormalMGR/actorScript/PublicLayer/Cav_TutorialNickNameStep0(Clone)/";
             const string Box = "CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm";
             // "wait 3": a name press locks the button for 3 s (CanvasTutorialNickNameStep0.Unlock), a game rule.
@@ -99,8 +109,8 @@ namespace Program.Tests.Jobs
         private static bool WaitForStatus(SecondGame game, int status) => WaitForRemark(game, r => (int?)r["TutorialStatus"] == status);
 
         /// <summary>
-        /// Taps a guide button once it shows, again while the guide drops the tap (a tap while its dialogue frame still
-        /// bounces in does nothing, as for a player), until the game logs what the tap leads to.
+        /// Taps a button once it shows, again while the game drops the tap (a guide's while its dialogue frame still
+        /// bounces in, the lobby's while it settles, as for a player), until the game logs what the tap leads to.
         /// </summary>
         private static void TapUntil(SecondGame game, string path, string line, string failure)
         {
@@ -136,6 +146,38 @@ namespace Program.Tests.Jobs
             // Back from the first loss the guide shows its result hint (8335) and saves it, once.
             Assert.True(WaitForRemark(game, r => (int?)r["GuideStatePoint"] == 8335 && (int?)r["Guide8335Shown"] == 1, 180),
                 "the guide did not answer the lost battle:\n" + string.Join("\n", game.Log.TakeLast(80)));
+            Assert.DoesNotContain(game.Log, l => l.Contains("Exception"));
+        }
+
+        [Fact]
+        public void A_new_guest_of_score_600_gets_the_ranking_guide_then_the_ether_guide_whose_reward_the_server_grants()
+        {
+            const string Ranking = "BaseMGR/Layer/Cav_RankingGuide(Clone)/", Ether = "BaseMGR/Layer/Cav_EsterGuide(Clone)/";
+            using var server = new OpsJobTests.OtherServer("--new-account", "{\"RankScore\":600}");
+            using var game = server.StartGame();
+            Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
+            game.Input(JobTests.GuestInputs);
+            Assert.True(game.WaitForLine(JobTests.TutorialPlayedLine, 300), "the tutorial did not reach the lobby");
+            // A score of 600 starts the ranking guide at the lobby (8300). Its touches and tips lead through the mode list to
+            // the ranked mode, the current rank and the start button; the last one ends it (0). "wait 1": the guide drops
+            // a touch within half a second of its last (GuideClickCooldown), a game rule.
+            Assert.True(WaitForRemark(game, r => (int?)r["RankingGuideStatePoint"] == 8300), "the ranking guide did not start");
+            game.Input(JobTests.Tap(Ranking + "btn_touch").Append("wait 1").Concat(JobTests.Tap(Ranking + "btn_touch"))
+                .Concat(new[] { 1, 2, 3 }.SelectMany(n => JobTests.Tap(Ranking + $"Tip{n}/btn_Tip"))).Append("wait 1")
+                .Concat(JobTests.Tap(Ranking + "btn_touch")).Concat(JobTests.Tap(Ranking + "Tip4/btn_Tip")).ToArray());
+            Assert.True(WaitForRemark(game, r => (int?)r["RankingGuideStatePoint"] == 0), "the ranking guide did not end:\n" + string.Join("\n", game.Log.TakeLast(60)));
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"prizeList\"") && l.Contains("\"s\":\"Open\"}"));
+
+            // The workshop's first opening starts the ether guide (8307); its first touch is the reward step (8308). The lobby
+            // takes no press while it is still settling, so the gacha's is given again until the gacha opens.
+            TapUntil(game, "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_Gacha", "前往位置[Gacha]", "the gacha did not open");
+            game.Input(JobTests.Tap("LobbyMGR/actorScript/GachaLayer/Cav_Gacha(Clone)/btn_Exchange")
+                .Concat(JobTests.Tap(Ether + "btn_touch")).ToArray());
+            Assert.True(game.WaitForLine("[S2C] guide|rewardget", 180), "the guide's reward was not asked for");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"rewardget\"") && l.Contains("\"s\":\"ester\",\"IsOK\":true,\"Awards\":[{\"PrizeType\":\"SkillCurrency\",\"TargetID\":\"100102-100001\",\"Amount\":10}]"));
+            // The reward popup's tip closes it and leads on to the decomposition (8309), saved.
+            game.Input(JobTests.Tap(Ether + "Tip1/btn_Tip"));
+            Assert.True(WaitForRemark(game, r => (int?)r["EsterGuideStatePoint"] == 8309, 180), "the guide did not move on past its reward");
             Assert.DoesNotContain(game.Log, l => l.Contains("Exception"));
         }
 
