@@ -15,8 +15,9 @@ namespace AppleAuth
     {
         private readonly Queue<Action> _pending = new Queue<Action>();
 
-        /// <summary>The local identity works on every platform.</summary>
-        public static bool IsCurrentPlatformSupported => true;
+        /// <summary>As the library: only on Apple platforms (iOS, tvOS, macOS players).</summary>
+        public static bool IsCurrentPlatformSupported =>
+            Application.platform == RuntimePlatform.IPhonePlayer || Application.platform == RuntimePlatform.OSXPlayer;
 
         public AppleAuthManager(IPayloadDeserializer payloadDeserializer)
         {

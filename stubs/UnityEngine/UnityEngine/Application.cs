@@ -11,7 +11,10 @@ namespace UnityEngine
         public static bool isPlaying { get; internal set; } = true;
         public static bool isEditor => false;
         public static bool isMobilePlatform => false;
-        public static RuntimePlatform platform => Environment.OSVersion.Platform == PlatformID.Unix ? RuntimePlatform.LinuxPlayer : RuntimePlatform.WindowsPlayer;
+        /// <summary>UNITY_PLATFORM (a RuntimePlatform name, e.g. OSXPlayer), else the host's player.</summary>
+        public static RuntimePlatform platform =>
+            Enum.TryParse(Environment.GetEnvironmentVariable("UNITY_PLATFORM"), out RuntimePlatform p) ? p
+            : Environment.OSVersion.Platform == PlatformID.Unix ? RuntimePlatform.LinuxPlayer : RuntimePlatform.WindowsPlayer;
         public static string version => Environment.GetEnvironmentVariable("UNITY_APP_VERSION") ?? "1.0.0";
         public static string identifier => Environment.GetEnvironmentVariable("UNITY_APP_IDENTIFIER") ?? "com.program.client";
         public static SystemLanguage systemLanguage => SystemLanguage.English;

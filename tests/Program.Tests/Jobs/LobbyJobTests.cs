@@ -248,7 +248,7 @@ namespace Program.Tests.Jobs
         }
 
         [Fact]
-        public void Store_sells_gold_for_diamonds_and_declines_a_real_money_product_without_a_receipt()
+        public void Store_sells_gold_for_diamonds_and_a_real_money_product_is_declined_by_the_billing_service()
         {
             long gold = long.Parse(_run.Game.OnMain(JobTests.Gold));
             int before = _run.ServerLog.Length;
@@ -263,17 +263,20 @@ namespace Program.Tests.Jobs
             Assert.True(_run.Game.WaitFor(() => JobTests.Gold() == (gold + 100).ToString(), 60), Dump(StoreLayer + "Cav_StoreMessageBox(Clone)") + string.Join("\n", Answers(before, "storeuser")));
             Assert.Matches("\"m\":\"checkout\".*\"e\":0.*\"PrizeUnit\":\"鑽石\"", Answers(before, "\"m\":\"checkout\"")[0]);
 
-            // Store 3, real money: with no platform receipt the server declines its checkout.
+            // Store 3, real money: its Android code goes to the billing stand-in with the server's order id; the stand-in
+            // declines, the game cancels the checkout and tells the player, and nothing is granted.
             int from = _run.ServerLog.Length;
+            using var log = new GameLog();
             string buy = _run.Game.OnMain(() => PathOf(Object.FindObjectsOfType<DiscountCurrencyItem>().First(c => c.gameObject.activeInHierarchy).transform) + "/btn_BuyTodayBook");
             Input("click " + buy);
             // A guest's first real-money purchase is held by the reminder to bind the account; its cancel goes on.
-            Assert.True(_run.Game.WaitFor(() => JobTests.OpenBox() != null, 60), Dump(StoreLayer));
+            Assert.True(_run.Game.WaitFor(() => JobTests.OpenBox() != null || Answers(from, "\"m\":\"select\"").Length > 0, 60), Dump(StoreLayer));
             if (Answers(from, "\"m\":\"select\"").Length == 0) Input("click " + _run.Game.OnMain(JobTests.OpenBox) + "btn_Cancel");
-            Assert.True(_run.Game.WaitFor(() => Answers(from, "\"m\":\"select\"").Length > 0 && JobTests.OpenBox() != null, 60), string.Join("\n", Answers(from, "storeuser")));
-            Input("click " + _run.Game.OnMain(JobTests.OpenBox) + "btn_Confirm");
-            Assert.True(_run.Game.WaitFor(() => Answers(from, "\"m\":\"checkout\"").Length > 0, 60), string.Join("\n", Answers(from, "storeuser")));
-            Assert.Contains("\"e\":412205", Answers(from, "\"m\":\"checkout\"")[0]);
+            Assert.True(_run.Game.WaitFor(() => log.Has("[IAP stand-in] purchase of gamma_10 declined"), 60), string.Join("\n", Answers(from, "storeuser")));
+            Assert.Matches("\"m\":\"select\".*\"OrderId\":\"[^\"]+\"", Answers(from, "\"m\":\"select\"")[0]);
+            string fail = _run.Game.OnMain(() => StoreConst.PromptPurchaseFail);
+            Assert.True(_run.Game.WaitFor(() => GameObject.Find("CanvasTip/fadeTipActor/TxtMessage")?.GetComponent<UnityEngine.UI.Text>().text == fail, 60), "the failed purchase was not told");
+            Assert.DoesNotContain(Answers(from, "\"m\":\"checkout\""), l => l.Contains("\"e\":0"));
             Assert.Equal((gold + 100).ToString(), _run.Game.OnMain(JobTests.Gold));
             Assert.True(_run.Game.WaitFor(() =>
             {

@@ -93,7 +93,9 @@ namespace Program.Tests.Jobs
             Click("LobbyMGR/actorScript/TopLayer/Cav_PassInstructions(Clone)/PassInstructionsView/btn_Confirm");
             WaitShown<CanvasPassInstructions>(false);
 
-            // The advanced pass: an order is asked for; the purchase does not go through, and the buy button works again.
+            // The advanced pass: an order is asked for and its Android code goes to the billing stand-in, which declines;
+            // the buy button works again.
+            using var log = new GameLog();
             const string rewards = "LobbyMGR/actorScript/TopLayer/Cav_AdvancedRewardsManage(Clone)/";
             Click(Pass + "BattlePassView/img_TitleInfo/btn_GoToMission");
             WaitShown<CanvasAdvancedRewardsManage>();
@@ -104,6 +106,8 @@ namespace Program.Tests.Jobs
             if (box != null) Click(box + "btn_Cancel");
             int first = _run.ServerLog.Length;
             WaitAnswer(from, "\"m\":\"purchaseselect\"", "\"StoreID\":102", "\"IsOK\":true");
+            Assert.True(_run.Game.WaitFor(() => log.Has("[IAP stand-in] purchase of pass_basic declined"), 60), "the purchase did not reach the billing stand-in");
+            first = _run.ServerLog.Length;
             Click(rewards + "AdvancedRewardsManage/btn_BuyStep1");
             WaitAnswer(first, "\"m\":\"purchaseselect\"", "\"StoreID\":102");
             Click(rewards + "BackgroundCloseFullScreenScaler/btn_BackgroundClose");
@@ -183,17 +187,19 @@ namespace Program.Tests.Jobs
         }
 
         [Fact]
-        public void Beginner_gift_lists_the_first_recharge_whose_purchase_ends_without_a_product_code_here()
+        public void Beginner_gift_lists_the_first_recharge_whose_purchase_the_billing_service_declines()
         {
             int from = _run.ServerLog.Length;
             const string gift = "LobbyMGR/actorScript/StoreLayer/Cav_BeginnerGift(Clone)/";
+            using var log = new GameLog();
             Click(LobbyView + "btn_FirstReserve");
             WaitAnswer(from, "\"m\":\"giftList\"", "\"FirstRecharged\":false");
             WaitShown<CanvasBeginnerGift>();
             Click(gift + "FirstRechargeController/btn_Buy");
             WaitAnswer(from, "\"m\":\"purchaseselect\"", "\"StoreID\":101", "\"IsOK\":true");
-            // This environment (Local) names no store product code, so the purchase ends at the code's own tip.
-            string tip = _run.Game.OnMain(() => BeginnerGiftConst.TipPurchaseFailNoProductCode);
+            // The gift's Android code goes to the billing stand-in, which declines: the purchase ends at the code's own tip.
+            Assert.True(_run.Game.WaitFor(() => log.Has("[IAP stand-in] purchase of first_recharge declined"), 60), "the purchase did not reach the billing stand-in");
+            string tip = _run.Game.OnMain(() => BeginnerGiftConst.TipPurchaseFail);
             Assert.True(_run.Game.WaitFor(() => GameObject.Find("CanvasTip/fadeTipActor/TxtMessage")?.GetComponent<Text>().text == tip, 60), "the purchase did not end");
             Click(gift + "btn_CloseView");
             WaitShown<CanvasBeginnerGift>(false);

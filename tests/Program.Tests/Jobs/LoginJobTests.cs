@@ -39,13 +39,14 @@ namespace Program.Tests.Jobs
             _ = run.Server;   // the shared server, and the Assets copy that names its port, come first
         }
 
-        /// <summary>A new device: its own saved data, the shared server's Assets, or a copy in another environment.</summary>
-        private static Dictionary<string, string> NewDevice(string environment = null, string deviceId = null, string port = null)
+        /// <summary>A new device: its own saved data, the shared server's Assets, or a copy in another environment; an Apple one (macOS player) signs in with Apple.</summary>
+        private static Dictionary<string, string> NewDevice(string environment = null, string deviceId = null, string port = null, bool apple = false)
         {
             string dir = Path.Combine(Path.GetTempPath(), "program-tests", Path.GetRandomFileName());
             Directory.CreateDirectory(Path.Combine(dir, "persistent"));
             if (deviceId != null) File.WriteAllText(Path.Combine(dir, "persistent", "device-id.txt"), deviceId);
             var env = new Dictionary<string, string> { ["UNITY_PERSISTENT_DATA_PATH"] = Path.Combine(dir, "persistent") };
+            if (apple) env["UNITY_PLATFORM"] = "OSXPlayer";
             if (environment == null && port == null) return env;
             string assets = System.Environment.GetEnvironmentVariable("UNITY_ASSETS_PATH");
             foreach (var file in Directory.GetFiles(assets, "*", SearchOption.AllDirectories))
@@ -141,7 +142,7 @@ namespace Program.Tests.Jobs
         public void Binding_from_the_settings_binds_each_method_to_the_guest_and_refuses_an_address_another_account_holds()
         {
             int before = _run.ServerLog.Length;
-            var device = NewDevice();
+            var device = NewDevice(apple: true);
             IEnumerable<string> Binds()
             {
                 foreach (var line in JobTests.GuestInputs)
@@ -213,7 +214,7 @@ namespace Program.Tests.Jobs
         {
             int before = _run.ServerLog.Length;
             string log = _run.SecondStart(Agreed.Concat(new[] { "cancel", "click CanvasLogin/" + button, "wait 2", "click CanvasLogin/" + button })
-                .Concat(JobTests.TutorialInputs("N" + System.Random.Shared.Next(10000, 99999))), LoginReady, Lobby, 240, NewDevice());
+                .Concat(JobTests.TutorialInputs("N" + System.Random.Shared.Next(10000, 99999))), LoginReady, Lobby, 240, NewDevice(apple: button == "btn_AppleLogin"));
 
             Assert.Contains(failed, log);
             Assert.Contains(Lobby, log);
