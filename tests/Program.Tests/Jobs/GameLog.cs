@@ -19,6 +19,8 @@ namespace Program.Tests.Jobs
             Written.AddMethod.Invoke(null, new object[] { _handler });
         }
 
+        public string[] Lines => _lines.ToArray();
+
         public bool Has(string part) => _lines.Any(l => l.Contains(part));
 
         public void Dispose() => Written.RemoveMethod.Invoke(null, new object[] { _handler });
