@@ -21,8 +21,8 @@ namespace Utility {
         HideCanvas, ShowReadyCanvas, OnMatchCancel, SetGroupMatchInfo,
         StartGroupMatchCountdown, OnReady, StartTableAnimation, SetRobot,
         MatchCancelRejected, ReadyRejected,
-        // Members its callers also use.
-        Cancel,
-        CancelFail
+        // The names the cancel reply's handler raises, for the members the match screen hears.
+        Cancel = OnMatchCancel,
+        CancelFail = MatchCancelRejected
     }
 }

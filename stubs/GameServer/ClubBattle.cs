@@ -42,12 +42,14 @@ namespace GameServer
     public partial class GameSocket
     {
         private const int MatchDayBoss = 6, MatchWeekBoss = 7;
-        /// <summary>A member's week boss runs a week, and the rounds a run may go on to (guessed).</summary>
-        private const int WeekBossFree = 1, WeekBossRounds = 3;
-        /// <summary>ClubSetting MINOR_DAILY_FREE and MINOR_GRADE_DMG_PCT as the client's defaults have them: a day's free
-        /// daily boss runs, and the boss's HP left (in ten-thousandths) at or below which grades C, B, A, S are reached.</summary>
-        private const int MinorDailyFree = 1;
-        private static readonly int[] MinorGradeDmgPct = { 7500, 5000, 2500, 0 };
+        /// <summary>The rounds a week boss run may go on to (guessed).</summary>
+        private const int WeekBossRounds = 3;
+        /// <summary>ClubSetting (ClubSetting.json, the client's KeySetting): a member's free week boss runs a week
+        /// (TICKET_WEEKLY_FREE), a day's free daily boss runs (MINOR_DAILY_FREE), and the boss's HP left (in
+        /// ten-thousandths) at or below which grades C, B, A, S are reached (MINOR_GRADE_DMG_PCT).</summary>
+        private int WeekBossFree => (int)ClubSetting("TICKET_WEEKLY_FREE");
+        private int MinorDailyFree => (int)ClubSetting("MINOR_DAILY_FREE");
+        private int[] MinorGradeDmgPct => SpecData.Ints(ClubSetting("MINOR_GRADE_DMG_PCT")).ToArray();
         private static readonly string[] Grades = { "C", "B", "A", "S" };
         /// <summary>The day's runs are used up (a guess; the client shows the server's text for it).</summary>
         public const int ErrDayBossRuns = 420701;
@@ -135,12 +137,13 @@ namespace GameServer
         }
 
         /// <summary>The grade the boss's HP left reaches (the last threshold it is at or below), or "".</summary>
-        private static string GradeOf(float hpLeft, float hpMax)
+        private string GradeOf(float hpLeft, float hpMax)
         {
             long pct = hpMax <= 0 ? 10000 : (long)(Math.Max(0, hpLeft) * 10000 / hpMax);
             string grade = "";
-            for (int i = 0; i < MinorGradeDmgPct.Length; i++)
-                if (pct <= MinorGradeDmgPct[i]) grade = Grades[i];
+            int[] thresholds = MinorGradeDmgPct;
+            for (int i = 0; i < thresholds.Length && i < Grades.Length; i++)
+                if (pct <= thresholds[i]) grade = Grades[i];
             return grade;
         }
 
@@ -248,6 +251,11 @@ namespace GameServer
                 Fail(r, "boss not open");
                 return;
             }
+            if (!WeekBossOpenDay(ServerNow.DayOfWeek))
+            {
+                Fail(r, "the week boss is closed today");
+                return;
+            }
             if (MyWeekRuns(club).Count >= WeekBossFree)
             {
                 r["e"] = ErrDayBossRuns;
@@ -333,9 +341,12 @@ namespace GameServer
             return result;
         }
 
-        /// <summary>Race rounds a season, race days a round, runs a member a race day, and each NPC club's meters an hour
-        /// (40 m, 10 m more for each NPC after the first); all guessed.</summary>
-        private const int RaceRounds = 4, RaceDays = 3, RaceRunsDaily = 3, RaceNpcMeters = 40;
+        /// <summary>Race rounds a season, race days a round, and each NPC club's meters an hour (40 m, 10 m more for each
+        /// NPC after the first); all guessed. ClubSetting: a member's runs a round (CLUB_RACE_ROUND_RUN) and each pace's
+        /// win and lose meters (CLUB_RACE_PACE_M).</summary>
+        private const int RaceRounds = 4, RaceDays = 3, RaceNpcMeters = 40;
+        private int RaceRoundRuns => (int)ClubSetting("CLUB_RACE_ROUND_RUN");
+        private List<List<int>> RacePaceM => ClubSetting("CLUB_RACE_PACE_M").AsArray().Select(SpecData.Ints).ToList();
 
         /// <summary>The race calendar of now: season, round (1..4), race day (1..3) and the day's window.</summary>
         private static (long Season, int Round, int Day, long DayStart) RaceNow()
@@ -352,6 +363,36 @@ namespace GameServer
         {
             Club club = MyClub;
             if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            var (season, round, day, dayStart) = RaceNow();
+            long roundStart = dayStart - (day - 1) * 86400000L;
+            bool signed = club.RaceSeason == season;
+            var ranked = RaceGroupOf(club);
+            Club.RaceRunner runner = RunnerOf(club);
+            Club.Member me = MemberOf(club, _account.ID);
+            r["ServerNow"] = Program.NowMs();
+            r["SeasonID"] = season;
+            r["Round"] = round;
+            r["Day"] = day;
+            r["OpenAt"] = dayStart;
+            r["CloseAt"] = dayStart + 86400000L;
+            r["SignupState"] = signed ? 2 : 1;
+            r["SignupEndAt"] = roundStart + RaceDays * 86400000L;
+            r["CanManage"] = me != null && me.Role >= 2;
+            r["JoinFromRound"] = signed ? 1 : round;
+            r["InRoster"] = signed;
+            r["RosterState"] = signed ? 1 : 0;
+            r["RunsLeft"] = signed ? RaceRunsLeft(club) : 0;
+            r["RoundNetM"] = runner.NetM;
+            r["RoundContribM"] = runner.ContribM;
+            r["GapAheadM"] = GapAhead(ranked);
+            r["MyRank"] = (int)ranked.First(g => (bool)g["IsMine"])["Rank"];
+            r["MyRoundM"] = (long)ranked.First(g => (bool)g["IsMine"])["RoundM"];
+            r["Group"] = new JsonArray(ranked.Select(g => (JsonNode)g).ToArray());
+        }
+
+        /// <summary>The club's race group of this round: the club and, once signed up, the NPC clubs, ranked by meters.</summary>
+        private List<JsonObject> RaceGroupOf(Club club)
+        {
             var (season, round, day, dayStart) = RaceNow();
             long roundStart = dayStart - (day - 1) * 86400000L;
             bool signed = club.RaceSeason == season;
@@ -372,23 +413,7 @@ namespace GameServer
                 }));
             var ranked = group.OrderByDescending(g => (long)g["RoundM"]).ToList();
             for (int i = 0; i < ranked.Count; i++) ranked[i]["Rank"] = i + 1;
-            Club.Member me = MemberOf(club, _account.ID);
-            r["ServerNow"] = Program.NowMs();
-            r["SeasonID"] = season;
-            r["Round"] = round;
-            r["Day"] = day;
-            r["OpenAt"] = dayStart;
-            r["CloseAt"] = dayStart + 86400000L;
-            r["SignupState"] = signed ? 2 : 1;
-            r["SignupEndAt"] = roundStart + RaceDays * 86400000L;
-            r["CanManage"] = me != null && me.Role >= 2;
-            r["JoinFromRound"] = signed ? 1 : round;
-            r["InRoster"] = signed;
-            r["RosterState"] = signed ? 1 : 0;
-            r["RunsLeft"] = signed ? RaceRunsDaily : 0;
-            r["MyRank"] = (int)ranked.First(g => (bool)g["IsMine"])["Rank"];
-            r["MyRoundM"] = (long)group[0]["RoundM"];
-            r["Group"] = new JsonArray(ranked.Select(g => (JsonNode)g).ToArray());
+            return ranked;
         }
 
         /// <summary>club|racegroupsignup: a vice leader or the leader signs the club up for this season.</summary>

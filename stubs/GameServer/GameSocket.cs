@@ -211,6 +211,9 @@ namespace GameServer
             ["club|exchangetake"] = (g, q, r) => g.ClubExchangeTake(q, r),
             ["club|exchangecancel"] = (g, q, r) => g.ClubExchangeCancel(q, r),
             ["club|exchangeslotuplv"] = (g, q, r) => g.ClubExchangeSlotUpLv(r),
+            // The club race group's runs, played as the ranked match against an NPC club's player (ClubRace.cs).
+            ["club|racegroupentryinfo"] = (g, q, r) => g.ClubRaceGroupEntryInfo(r),
+            ["room|cRG"] = (g, q, r) => g.RoomClubRace(q, r),
         };
 
         private readonly ServerState _state;

@@ -25,6 +25,10 @@ namespace GameServer
         {
             public const string Matching = "Matching", Ordering = "Ordering", Rounds = "Rounds";
             public string Phase = Matching;
+            /// <summary>The rounds' MatchType: a ranked match, or a club race (ClubRace.cs) whose foe is an NPC club's player.</summary>
+            public int MatchType = MatchTypeRanked;
+            public string Foe;
+            public int Pace;
             public long TableID;
             public int SceneID;
             public List<BattleTable.Side> User = new List<BattleTable.Side>();
@@ -53,7 +57,9 @@ namespace GameServer
         private RankedMatch _ranked;
 
         /// <summary>room|groupMatch: three distinct owned characters; answered once the bot is paired (the reply waits).</summary>
-        private void RoomGroupMatch(JsonObject q, JsonObject r)
+        private void RoomGroupMatch(JsonObject q, JsonObject r) => StartGroupMatch(q, r, new RankedMatch());
+
+        private bool StartGroupMatch(JsonObject q, JsonObject r, RankedMatch match)
         {
             var selects = (q["Selects"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().ToList();
             var ids = selects.Select(s => Int(s, "CharacterID") ?? 0).ToList();
@@ -61,9 +67,9 @@ namespace GameServer
                 || _table is { Ended: false, State: not BattleTable.StateMatched })
             {
                 Fail(r, _table is { Ended: false } ? "already in a battle" : "three owned characters are needed");
-                return;
+                return false;
             }
-            var match = new RankedMatch { TableID = System.Threading.Interlocked.Increment(ref _roundSerial) };
+            match.TableID = System.Threading.Interlocked.Increment(ref _roundSerial);
             foreach (JsonObject s in selects)
             {
                 int id = Int(s, "CharacterID") ?? 0;
@@ -79,6 +85,7 @@ namespace GameServer
             var reply = (JsonObject)r.DeepClone();
             r.Clear();   // answered when paired
             _ = PairRanked(match, reply);
+            return true;
         }
 
         /// <summary>No other player came: the bot is paired with three characters of the spec, and the order screen's
@@ -90,7 +97,7 @@ namespace GameServer
             {
                 if (_ranked != match || match.Phase != RankedMatch.Matching) return;
                 var characters = _state.Spec.Settings("Characters").OrderBy(_ => Battles.Next()).ToList();
-                string bot = "bot" + match.TableID;
+                string bot = match.Foe ?? "bot" + match.TableID;
                 foreach (JsonObject c in characters.Concat(characters).Concat(characters).Take(3))
                     match.Bot.Add(new BattleTable.Side
                     {
@@ -201,7 +208,7 @@ namespace GameServer
                 room = new JsonObject
                 {
                     ["t"] = "room", ["m"] = "normalMatch", ["e"] = 0, ["ErrString"] = "", ["s"] = "",
-                    ["MatchType"] = MatchTypeRanked, ["State"] = _table.State, ["SceneID"] = match.SceneID,
+                    ["MatchType"] = match.MatchType, ["State"] = _table.State, ["SceneID"] = match.SceneID,
                     ["CurRoundCount"] = match.Round - 1, ["MaxRoundCount"] = 3,
                     ["ReadyDuration"] = MatchReadyMs, ["ReadyTimeup"] = now + MatchReadyMs, ["TimeDuration"] = BattleTable.FightMs,
                     ["Players"] = new JsonArray(MatchPlayer(user, score), MatchPlayer(bot, score)),
@@ -221,17 +228,22 @@ namespace GameServer
                 ["Account"] = s.Account, ["NickName"] = s.NickName, ["AvatarUrl"] = "", ["CharacterID"] = s.CharacterID, ["Icon"] = s.Icon,
                 ["IconFrame"] = s.IconFrame, ["HP"] = s.HP, ["ResultType"] = table.ResultTypeOf(s), ["Awards"] = new JsonArray(),
                 ["StatisticsTotalDmgAtkValue"] = s.DamageDealt, ["StatisticsTotalDefAtkValue"] = table.Other(s).DamageDealt,
-                ["Statistics"] = new JsonArray(),
+                ["Statistics"] = new JsonArray(), ["ResultCharacterExpUp"] = s == table.User ? CharacterExpUp(s.CharacterID) : null,
             };
             JsonObject result = BattleTable.Packet("result", Player(table.User), Player(table.Bot));
-            result["MatchType"] = MatchTypeRanked;
+            result["MatchType"] = match.MatchType;
             result["ResultMode"] = table.ResultMode;
             result["CurRoundCount"] = match.Round;
             result["MaxRoundCount"] = 3;
-            match.TableResults.Add(new JsonObject { ["MatchType"] = MatchTypeRanked, ["ResultMode"] = table.ResultMode, ["Players"] = result["Players"].DeepClone() });
+            match.TableResults.Add(new JsonObject { ["MatchType"] = match.MatchType, ["ResultMode"] = table.ResultMode, ["Players"] = result["Players"].DeepClone() });
             if (!match.Decided)
             {
                 _ = NextRankedRound(match, table, RankedRoundGapMs);
+                return result;
+            }
+            if (match.MatchType == MatchTypeRace)
+            {
+                match.Finish = RaceFinish(match, table);
                 return result;
             }
 
@@ -254,6 +266,13 @@ namespace GameServer
             match.Finish["TableRoundCount"] = match.Round;
             match.Finish["TableResults"] = match.TableResults.DeepClone();
             return result;
+        }
+
+        /// <summary>A round's character exp of the player's side: the owned character's level and exp (no exp is given).</summary>
+        private JsonObject CharacterExpUp(int characterId)
+        {
+            Account.OwnedCharacter owned = _account.Characters.FirstOrDefault(c => c.CharacterID == characterId);
+            return new JsonObject { ["BeforeLv"] = owned?.Level ?? 1, ["AfterLv"] = owned?.Level ?? 1, ["BeforeExp"] = owned?.Exp ?? 0, ["AfterExp"] = owned?.Exp ?? 0 };
         }
 
         /// <summary>The season score after a match of that result: up on a victory, down on a defeat, never below 0.</summary>

@@ -107,5 +107,36 @@ namespace Program.Tests.Server
             Assert.Equal(8, info["Group"].AsArray().Count);                     // the club and seven NPC clubs, ranked
             Assert.Equal(Enumerable.Range(1, 8), info["Group"].AsArray().Select(g => (int)g["Rank"]));
         }
+
+        [Fact]
+        public void A_race_run_moves_the_members_net_by_its_pace_and_the_club_by_the_contribution_it_adds_while_runs_are_left()
+        {
+            var selects = new JsonArray(new[] { 100001, 100002, 100003 }.Select(id => (JsonNode)new JsonObject { ["CharacterID"] = id }).ToArray());
+            Assert.Equal(GameSocket.ErrRaceNotInRoster, (int)Ask("room|cRG", new JsonObject { ["Selects"] = selects.DeepClone() })["e"]);   // not signed up
+            Ask("club|racegroupsignup", new JsonObject());
+            JsonObject entry = Ask("club|racegroupentryinfo", new JsonObject());
+            Assert.Equal(new[] { 300, -50 }, entry["Paces"][1].AsObject().Select(p => (int)p.Value));   // CLUB_RACE_PACE_M's second pace
+
+            var state = (ServerState)typeof(GameSocket).GetField("_state", Own).GetValue(_socket);
+            var side = new BattleTable.Side { Account = state.Clubs[0].Members[0].AccountID.ToString() };
+            var table = new BattleTable(state.Spec, 1, 3, side, new BattleTable.Side { Account = "npc1", IsBot = true }, new Random(1));
+            JsonObject Run(int pace, params int[] rounds)
+            {
+                var match = new GameSocket.RankedMatch { Pace = pace, Round = rounds.Length };
+                match.Results.AddRange(rounds);
+                return (JsonObject)typeof(GameSocket).GetMethod("RaceFinish", Own).Invoke(_socket, new object[] { match, table });
+            }
+            const int W = BattleTable.ResultVictory, L = BattleTable.ResultDefeat;
+            JsonObject lost = Run(2, L, L)["Players"][0].AsObject();             // a loss below zero adds nothing to the club
+            Assert.Equal((-150L, 0L, 0L), ((long)lost["RoundNetAfter"], (long)lost["ContribDelta"], (long)lost["ClubRoundM"]));
+            JsonObject won = Run(1, W, L, W)["Players"][0].AsObject();          // a win counts only what lifts the net above zero
+            Assert.Equal((150L, 150L, 150L), ((long)won["RoundNetAfter"], (long)won["ContribDelta"], (long)won["ClubRoundM"]));
+            JsonObject again = Run(2, L, L)["Players"][0].AsObject();            // a loss takes back what it drops of the counted net
+            Assert.Equal((0L, -150L, 0L), ((long)again["RoundNetAfter"], (long)again["ContribDelta"], (long)again["ClubRoundM"]));
+            Assert.Equal(6, (int)again["RunsLeft"]);
+
+            state.Clubs[0].RaceRunners.Values.Single().Runs = 9;                 // CLUB_RACE_ROUND_RUN used up
+            Assert.Equal(GameSocket.ErrRaceNoRuns, (int)Ask("room|cRG", new JsonObject { ["Selects"] = selects.DeepClone() })["e"]);
+        }
     }
 }
