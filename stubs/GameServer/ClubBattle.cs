@@ -390,13 +390,19 @@ namespace GameServer
             r["Group"] = new JsonArray(ranked.Select(g => (JsonNode)g).ToArray());
         }
 
-        /// <summary>The club's race group of this round: the club and, once signed up, the NPC clubs, ranked by meters.</summary>
-        private List<JsonObject> RaceGroupOf(Club club)
+        /// <summary>The club's race group of a round (this one by default): the club and, once signed up for the season,
+        /// the NPC clubs (whose meters run the round's hours so far), ranked by meters, with the points of their rank
+        /// (CLUB_RACE_ROUND_POINT).</summary>
+        private List<JsonObject> RaceGroupOf(Club club, long season = -1, int round = 0)
         {
-            var (season, round, day, dayStart) = RaceNow();
+            var (nowSeason, nowRound, day, dayStart) = RaceNow();
+            if (season < 0) (season, round) = (nowSeason, nowRound);
             long roundStart = dayStart - (day - 1) * 86400000L;
             bool signed = club.RaceSeason == season;
-            long hours = (Program.NowMs() - roundStart) / 3600000L;
+            long hours = (season, round).CompareTo((nowSeason, nowRound)) switch
+            {
+                < 0 => RaceDays * 24, 0 => (Program.NowMs() - roundStart) / 3600000L, _ => 0,
+            };
             var group = new List<JsonObject>
             {
                 new JsonObject
@@ -412,7 +418,12 @@ namespace GameServer
                     ["RoundM"] = hours * (RaceNpcMeters + 10 * i),
                 }));
             var ranked = group.OrderByDescending(g => (long)g["RoundM"]).ToList();
-            for (int i = 0; i < ranked.Count; i++) ranked[i]["Rank"] = i + 1;
+            var points = SpecData.Ints(ClubSetting("CLUB_RACE_ROUND_POINT"));
+            for (int i = 0; i < ranked.Count; i++)
+            {
+                ranked[i]["Rank"] = i + 1;
+                ranked[i]["Point"] = i < points.Count ? points[i] : 0;
+            }
             return ranked;
         }
 

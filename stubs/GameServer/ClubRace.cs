@@ -74,6 +74,86 @@ namespace GameServer
             r["LastSelects"] = new JsonArray();
         }
 
+        /// <summary>club|racegroupmemberlist: the members with their runs and counted meters of this round (the whole club
+        /// is in the roster once it is signed up).</summary>
+        private void ClubRaceGroupMemberList(JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            var (season, round, _, _) = RaceNow();
+            bool signed = club.RaceSeason == season;
+            r["RosterCount"] = signed ? club.Members.Count : 0;
+            r["List"] = new JsonArray(club.Members.Select(m =>
+            {
+                Account a = AccountOf(m.AccountID);
+                Club.RaceRunner run = club.RaceRunners.TryGetValue(m.AccountID, out var x) && x.Round == $"{season}:{round}" ? x : new Club.RaceRunner();
+                return (JsonNode)new JsonObject
+                {
+                    ["Icon"] = a.Icon, ["InRoster"] = signed, ["RosterState"] = signed ? 1 : 0, ["RoundRuns"] = run.Runs,
+                    ["RoundContribM"] = run.ContribM, ["Account"] = a.Name, ["NickName"] = a.NickName, ["ValidRuns"] = run.Runs,
+                };
+            }).ToArray());
+        }
+
+        /// <summary>club|racegrouproundresult: the group of a round of this season (Round 0: this round), final once the
+        /// round is over.</summary>
+        private void ClubRaceGroupRoundResult(JsonObject q, JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            var (season, now, _, _) = RaceNow();
+            int round = Int(q, "Round") is int n and > 0 ? n : now;
+            var group = RaceGroupOf(club, season, round);
+            JsonObject mine = group.First(g => (bool)g["IsMine"]);
+            r["SeasonID"] = season;
+            r["Round"] = round;
+            r["IsFinal"] = round < now;
+            r["MyRank"] = (int)mine["Rank"];
+            r["MyPoint"] = (int)mine["Point"];
+            r["MyRoundM"] = (long)mine["RoundM"];
+            r["List"] = new JsonArray(group.Select(g => (JsonNode)g.DeepClone()).ToArray());
+            r["PrevRounds"] = new JsonArray(Enumerable.Range(1, round - 1).Select(x => RaceGroupOf(club, season, x).First(g => (bool)g["IsMine"]))
+                .Select((g, i) => (JsonNode)new JsonObject { ["Round"] = i + 1, ["Rank"] = g["Rank"].DeepClone(), ["Point"] = g["Point"].DeepClone(), ["RoundM"] = g["RoundM"].DeepClone() }).ToArray());
+        }
+
+        /// <summary>An NPC club's name for the board, which shows names as they come: its name message in English.</summary>
+        private string NpcName(int messageId) => _state.Spec.Settings("Messages").Where(m => (string)m["MESSAGE_ID"] == messageId.ToString())
+            .Select(m => (string)m["LANGUAGE_TYPE_EN"]).FirstOrDefault() ?? "";
+
+        /// <summary>club|racegroupseasonrank: this season's (Which 0) or the last one's (Which 1) rounds of the club and the
+        /// group's board: the points of the rounds over so far, summed and ranked.</summary>
+        private void ClubRaceGroupSeasonRank(JsonObject q, JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            var (now, nowRound, _, _) = RaceNow();
+            long season = now - (Int(q, "Which") ?? 0);
+            int settled = season < now ? RaceRounds : nowRound - 1;
+            var rounds = Enumerable.Range(1, RaceRounds).Select(x => RaceGroupOf(club, season, x)).ToList();
+            var board = rounds[0].Select(g => new JsonObject
+            {
+                ["ClubID"] = g["ClubID"].DeepClone(), ["Name"] = g["Name"]?.DeepClone() ?? NpcName((int)g["NameMsgID"]), ["Badge"] = g["Badge"]?.DeepClone() ?? 0, ["IsMine"] = g["IsMine"].DeepClone(),
+                ["RoundPoints"] = new JsonArray(rounds.Take(settled).Select(rg => (JsonNode)(int)rg.First(x => x["ClubID"].ToJsonString() == g["ClubID"].ToJsonString())["Point"]).ToArray()),
+            }).ToList();
+            foreach (JsonObject b in board) b["TotalPoint"] = b["RoundPoints"].AsArray().Sum(x => (int)x);
+            board = board.OrderByDescending(b => (int)b["TotalPoint"]).ToList();
+            for (int i = 0; i < board.Count; i++) board[i]["Rank"] = i + 1;
+            JsonObject me = board.First(b => (bool)b["IsMine"]);
+            r["SeasonID"] = season;
+            r["TotalPoint"] = me["TotalPoint"].DeepClone();
+            r["SeasonRank"] = me["Rank"].DeepClone();
+            r["Rounds"] = new JsonArray(rounds.Select((rg, i) =>
+            {
+                JsonObject mine = rg.First(g => (bool)g["IsMine"]);
+                return (JsonNode)new JsonObject
+                {
+                    ["Round"] = i + 1, ["Rank"] = mine["Rank"].DeepClone(), ["Point"] = mine["Point"].DeepClone(), ["RoundM"] = mine["RoundM"].DeepClone(),
+                    ["State"] = i < settled ? 2 : i == settled && season == now ? 1 : 0,
+                };
+            }).ToArray());
+            r["Board"] = new JsonArray(board.Select(b => (JsonNode)b).ToArray());
+        }
+
         /// <summary>room|cRG: a member of a club signed up this season, with runs left, races at its pace against a
         /// player of an NPC club.</summary>
         private void RoomClubRace(JsonObject q, JsonObject r)

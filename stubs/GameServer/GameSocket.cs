@@ -214,6 +214,9 @@ namespace GameServer
             // The club race group's runs, played as the ranked match against an NPC club's player (ClubRace.cs).
             ["club|racegroupentryinfo"] = (g, q, r) => g.ClubRaceGroupEntryInfo(r),
             ["room|cRG"] = (g, q, r) => g.RoomClubRace(q, r),
+            ["club|racegroupmemberlist"] = (g, q, r) => g.ClubRaceGroupMemberList(r),
+            ["club|racegrouproundresult"] = (g, q, r) => g.ClubRaceGroupRoundResult(q, r),
+            ["club|racegroupseasonrank"] = (g, q, r) => g.ClubRaceGroupSeasonRank(q, r),
         };
 
         private readonly ServerState _state;

@@ -13,8 +13,11 @@ namespace Program.Tests.Jobs
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
     public class ClubBattleJobTests
     {
-        private const string ClubReady = "{\"GammaCoin\":500,\"LastMainKey\":\"S1C02\",\"LastMainStage\":1,"
-            + "\"ClearedStages\":{\"S1C01\":[1],\"S1C02\":[1]},\"RankedSeasons\":{\"1\":{\"Score\":200,\"ScoreMax\":200}}}";
+        private static readonly string ClubReady = "{\"GammaCoin\":500,\"LastMainKey\":\"S1C02\",\"LastMainStage\":1,"
+            + "\"ClearedStages\":{\"S1C01\":[1],\"S1C02\":[1]},\"RankedSeasons\":{\"1\":{\"Score\":200,\"ScoreMax\":200}},"
+            + "\"Characters\":[{\"CharacterID\":100001,\"SkinID\":100101},{\"CharacterID\":100002,\"SkinID\":100201},{\"CharacterID\":100003,\"SkinID\":100301}],"
+            + "\"Skins\":[100101,100201,100301],\"Skills\":{" + string.Join(",", new[] { 1, 2, 3 }.Select(c =>
+                $"\"10000{c}\":{{" + string.Join(",", Enumerable.Range(1, 8).Select(k => $"\"10000{c}0{k}\":1")) + "}")) + "}}";
         private const string Right = "LobbyMGR/actorScript/RightLayer/";
         private const string Challenge = Right + "Cav_SocietiesBossChallenge(Clone)/PickPanel/";
 
@@ -75,7 +78,7 @@ namespace Program.Tests.Jobs
         }
 
         [Fact]
-        public void A_week_boss_run_is_fought_to_its_finish_and_the_club_signs_up_for_the_race_group()
+        public void A_week_boss_run_is_fought_to_its_finish_and_the_club_signs_up_for_the_race_group_and_races_an_npc_club()
         {
             using var server = new OtherServer("--new-account", ClubReady);
             using var game = server.StartGame("week");
@@ -101,6 +104,22 @@ namespace Program.Tests.Jobs
                 "click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm"), "the club was not signed up");
             Assert.True(Until(game, "[S2C] club|racegroupinfo", "click " + Race + "btn_EntryTrack"), "the track did not open");
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"racegroupinfo\"") && l.Contains("\"SignupState\":2") && l.Contains("\"IsNPC\":true"));
+
+            // A race run at the second pace with the three characters, against an NPC club's player, to its finish; lost, it
+            // takes the pace's lose meters off the member's net and gives the club nothing; back at the race group.
+            const string Pace = "BaseMGR/Layer/Cav_ClubRaceGroupPace(Clone)/", Match = "BaseMGR/Layer/Cav_ClubRaceGroupFightMatch(Clone)/SafeAreaRoot/ScaledContentWrapper/";
+            const string Pick = Match + "MatchPrepare/SelectCharacterUI/ScrollView/Viewport/Content/HavingArea/CharacterItem(Clone)";
+            Assert.True(Until(game, "[S2C] club|racegroupentryinfo", "click " + Right + "Cav_SocietiesRaceGroup(Clone)/TrackPanel/btn_TrackCta"), "the pace did not open");
+            Assert.True(Until(game, "前往位置[ClubRaceGroupFightMatch]", "click " + Pace + "opt_Pace1", "click " + Pace + "btn_Confirm"), "the race match screen did not open");
+            Assert.True(Until(game, "[C2S] {\"t\":\"room\",\"m\":\"cRG\"", "click " + Pick + "[0]/BtnCharacter", "click " + Pick + "[1]/BtnCharacter", "click " + Pick + "[2]/BtnCharacter",
+                "click " + Match + "MatchPrepare/btn_Match"), "no race match was found");
+            Assert.True(Until(game, "[S2C] table|animation", "click " + Match + "MatchReady/PlayMatchLayer/mask_1pMatch", "click " + Match + "MatchReady/PlayMatchLayer/mask_2pMatch",
+                "click " + Match + "MatchReady/PlayMatchLayer/mask_3pMatch", "click " + Match + "MatchReady/btn_Ready"), "the order was not set");
+            Assert.True(game.WaitForLine("[S2C] table|finishCRG", 600), "the race match did not finish: " + string.Join("\n", game.Log.TakeLast(40)));
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"finishCRG\"") && l.Contains("\"Pace\":1,\"MatchM\":-50,\"ContribDelta\":0,\"RoundNetBefore\":0,\"RoundNetAfter\":-50"));
+            Assert.True(Until(game, "[S2C] club|racegroupinfo", "click GameNormalMGR/actorScript/PublicLayer/Cav_ClubRaceGroupDefeat(Clone)/SafeAreaRoot/ScaledContentWrapper/btn_BackLobby"),
+                "the result screen did not lead back to the race group");
+            Assert.Contains(server.Log.SkipWhile(l => !l.Contains("finishCRG")), l => l.Contains("\"m\":\"racegroupinfo\"") && l.Contains("\"RunsLeft\":8,\"RoundNetM\":-50"));
             Assert.DoesNotContain(game.Log, l => l.StartsWith("[Exception]"));
         }
     }

@@ -134,6 +134,8 @@ namespace Program.Tests.Server
             JsonObject again = Run(2, L, L)["Players"][0].AsObject();            // a loss takes back what it drops of the counted net
             Assert.Equal((0L, -150L, 0L), ((long)again["RoundNetAfter"], (long)again["ContribDelta"], (long)again["ClubRoundM"]));
             Assert.Equal(6, (int)again["RunsLeft"]);
+            JsonObject round = Ask("club|racegrouproundresult", new JsonObject { ["Round"] = 0 });   // this round, points by rank (CLUB_RACE_ROUND_POINT)
+            Assert.Equal(9 - (int)round["MyRank"], (int)round["MyPoint"]);
 
             state.Clubs[0].RaceRunners.Values.Single().Runs = 9;                 // CLUB_RACE_ROUND_RUN used up
             Assert.Equal(GameSocket.ErrRaceNoRuns, (int)Ask("room|cRG", new JsonObject { ["Selects"] = selects.DeepClone() })["e"]);
