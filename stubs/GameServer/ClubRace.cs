@@ -121,13 +121,15 @@ namespace GameServer
             .Select(m => (string)m["LANGUAGE_TYPE_EN"]).FirstOrDefault() ?? "";
 
         /// <summary>club|racegroupseasonrank: this season's (Which 0) or the last one's (Which 1) rounds of the club and the
-        /// group's board: the points of the rounds over so far, summed and ranked.</summary>
+        /// group's board: the points of the rounds over so far, summed and ranked (nothing for a season it was not in).</summary>
         private void ClubRaceGroupSeasonRank(JsonObject q, JsonObject r)
         {
             Club club = MyClub;
             if (club == null) { ClubError(r, ErrClubNotFound); return; }
             var (now, nowRound, _, _) = RaceNow();
             long season = now - (Int(q, "Which") ?? 0);
+            r["SeasonID"] = season;
+            if (club.RaceSeason != season) return;                              // not in that season's race
             int settled = season < now ? RaceRounds : nowRound - 1;
             var rounds = Enumerable.Range(1, RaceRounds).Select(x => RaceGroupOf(club, season, x)).ToList();
             var board = rounds[0].Select(g => new JsonObject
@@ -139,7 +141,6 @@ namespace GameServer
             board = board.OrderByDescending(b => (int)b["TotalPoint"]).ToList();
             for (int i = 0; i < board.Count; i++) board[i]["Rank"] = i + 1;
             JsonObject me = board.First(b => (bool)b["IsMine"]);
-            r["SeasonID"] = season;
             r["TotalPoint"] = me["TotalPoint"].DeepClone();
             r["SeasonRank"] = me["Rank"].DeepClone();
             r["Rounds"] = new JsonArray(rounds.Select((rg, i) =>
