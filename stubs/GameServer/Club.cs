@@ -626,10 +626,13 @@ namespace GameServer
             JsonObject dir = _state.Spec.Settings("ClubDispatches").First(x => (string)x["DIRECTION"] == d.Direction);
             int type = (int?)dir["RESOURCE_TYPE"] ?? 0;
             long amount = (long?)dir["RESOURCE_AMOUNT"] ?? 0;
+            int level = ClubLevel(club).Level;
             if (type == 1) club.Fund += amount;
             else if (type == 2) club.Exp += amount;
             else club.Train += amount;
             MemberOf(club, _account.ID).Contribution += amount;
+            // Experience that reaches a new level (ClubUpLvs) is told to the other members (ClubLevelUp).
+            if (ClubLevel(club).Level > level) NotifyClub(club, 3, ClubLevel(club).Level, "");
             r["Direction"] = d.Direction;
             r["CharacterID"] = d.CharacterID;
             r["Awards"] = GrantPrize(_state.Spec.Settings("ClubPrizes").Where(p => (string)p["REWARD_GROUP"] == "DISPATCH_COIN")

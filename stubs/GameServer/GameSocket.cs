@@ -211,6 +211,9 @@ namespace GameServer
             ["club|exchangetake"] = (g, q, r) => g.ClubExchangeTake(q, r),
             ["club|exchangecancel"] = (g, q, r) => g.ClubExchangeCancel(q, r),
             ["club|exchangeslotuplv"] = (g, q, r) => g.ClubExchangeSlotUpLv(r),
+            // Clubs: the ranking's week-boss tabs (ClubRanking.cs)
+            ["club|weekbossclubrank"] = (g, q, r) => g.ClubWeekBossClubRank(r),
+            ["club|weekbosspersonalrank"] = (g, q, r) => g.ClubWeekBossPersonalRank(r),
         };
 
         private readonly ServerState _state;

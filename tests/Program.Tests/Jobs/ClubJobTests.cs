@@ -207,5 +207,27 @@ namespace Program.Tests.Jobs
             Assert.True(leader.WaitForLine("[S2C] tableclub|notify"), "the asking member was not told of the trade");
             Assert.DoesNotContain(leader.Log.Concat(member.Log), l => l.StartsWith("[Exception]"));
         }
+
+        [Fact]
+        public void The_club_ranking_tabs_and_the_club_level_are_shown_from_the_clubs_the_server_holds()
+        {
+            const string Info = Right + "Cav_SocietiesInfo(Clone)/", Rank = Right + "Cav_SocietiesRank(Clone)/";
+            using var server = new OtherServer("--new-account", ClubReady);
+            using var leader = server.StartGame("leader");
+            ToClub(leader, "[S2C] clubgroup|recommendlist");
+            Create(leader, "Epsilon", "btn_Submit");
+
+            // The ranking opens on the clubs' week-boss tab; the members' and the evaluation's tabs ask for theirs.
+            Assert.True(Until(leader, "[S2C] club|weekbossclubrank", "click " + Info + "btn_Level"), "the ranking did not open");
+            Assert.True(Until(leader, "[S2C] club|weekbosspersonalrank", "click " + Rank + "btn_RankTab_1"));
+            Assert.True(Until(leader, "[S2C] club|evaluationrank", "click " + Rank + "btn_RankTab_2"));
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"evaluationrank\"") && l.Contains("\"Name\":\"Epsilon\"") && l.Contains("\"MyRank\":1"));
+
+            // The level page, from the menu: level 1 of the ClubUpLvs rows, 100 experience to the next.
+            leader.Input("click " + Rank + "btn_CloseView");
+            Assert.True(Until(leader, "[S2C] club|levelinfo", "click " + Info + "btn_Menu", "click " + Info + "MenuPanel/btn_MenuRanking"), "the level page did not open");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"levelinfo\"") && l.Contains("\"Level\":1,\"Exp\":0,\"ExpNext\":100"));
+            Assert.DoesNotContain(leader.Log, l => l.StartsWith("[Exception]"));
+        }
 }
 }

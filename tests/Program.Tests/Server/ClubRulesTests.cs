@@ -81,5 +81,17 @@ namespace Program.Tests.Server
             Assert.Equal(GameSocket.ErrExchangeClosed, GameSocket.ExchangeTakeRefusal(order, taker, 12));   // a second give
             Assert.Equal(GameSocket.ErrExchangeClosed, GameSocket.ExchangeTakeRefusal(null, taker, 12));
         }
+
+        [Fact]
+        public void The_week_boss_ranking_counts_this_weeks_runs_only_most_damage_first()
+        {
+            long week = GameServer.Program.NowMs() / (7 * 86400000L);
+            Club Ran(int id, long bossWeek, params long[] damage) => new Club
+            {
+                ClubID = id, BossWeek = bossWeek, WeekBossRuns = damage.Select(d => new Club.BossRun { AccountID = id, Damage = d }).ToList(),
+            };
+            var clubs = new[] { Ran(1, week, 300, 200), Ran(2, week, 800), Ran(3, week - 1, 900), Ran(4, week) };
+            Assert.Equal(new[] { 2, 1 }, GameSocket.WeekBossClubRanking(clubs).Select(c => c.ClubID));   // last week's and no runs: out
+        }
     }
 }
