@@ -155,7 +155,7 @@ namespace GameServer
             ["clubgroup|quickjoin"] = (g, q, r) => g.ClubQuickJoin(r),
             ["clubgroup|applylist"] = (g, q, r) => g.ClubMyApplies(r),
             ["clubgroup|applycancel"] = (g, q, r) => g.ClubApplyCancel(q, r),
-            ["clubgroup|invitelist"] = (g, q, r) => r["List"] = new JsonArray(),
+            ["clubgroup|invitelist"] = (g, q, r) => g.ClubInviteList(r),
             ["club|info"] = (g, q, r) => g.ClubInfo(r),
             ["club|memberlist"] = (g, q, r) => g.ClubMemberList(r),
             ["club|leave"] = (g, q, r) => g.ClubLeave(r),
@@ -214,6 +214,10 @@ namespace GameServer
             // Clubs: the ranking's week-boss tabs (ClubRanking.cs)
             ["club|weekbossclubrank"] = (g, q, r) => g.ClubWeekBossClubRank(r),
             ["club|weekbosspersonalrank"] = (g, q, r) => g.ClubWeekBossPersonalRank(r),
+            // Clubs: invites (ClubInvite.cs)
+            ["club|invitesearch"] = (g, q, r) => g.ClubInviteSearch(q, r),
+            ["club|invite"] = (g, q, r) => g.ClubInvite(q, r),
+            ["clubgroup|invitereply"] = (g, q, r) => g.ClubInviteReply(q, r),
         };
 
         private readonly ServerState _state;

@@ -229,5 +229,30 @@ namespace Program.Tests.Jobs
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"levelinfo\"") && l.Contains("\"Level\":1,\"Exp\":0,\"ExpNext\":100"));
             Assert.DoesNotContain(leader.Log, l => l.StartsWith("[Exception]"));
         }
+
+        [Fact]
+        public void A_member_invites_a_player_found_by_search_who_joins_by_the_invite()
+        {
+            const string Invite = Right + "Cav_SocietiesMemberModal(Clone)/InvitePanel/";
+            using var server = new OtherServer("--new-account", ClubReady);
+            using var leader = server.StartGame("leader");
+            ToClub(leader, "[S2C] clubgroup|recommendlist");
+            Create(leader, "Zeta", "btn_Submit");
+            using var player = server.StartGame("player");
+            ToClub(player, "[S2C] clubgroup|recommendlist");
+
+            // The leader finds the second account the new server made by its account name and invites it.
+            Assert.True(Until(leader, "[S2C] club|invitesearch", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Member", "click " + Member + "btn_Invite",
+                "type " + Invite + "input_InvitePlayerID 0000-0000-0000-0002", "click " + Invite + "btn_InviteSearch"), "the player was not found");
+            Assert.True(Until(leader, () => OtherServer.Wait(() => server.Log.Any(l => l.Contains("\"m\":\"invite\"") && l.Contains("\"e\":0")), 6),
+                "click " + Invite + "InviteResult/btn_InviteSend"), "the invite was not sent");
+
+            // The player is told, sees the club's invite and takes it.
+            Assert.True(player.WaitForLine("[S2C] clubgroup|invitenotify"), "the player was not told of the invite");
+            Assert.True(Until(player, "[S2C] clubgroup|invitereply", "click " + Init + "ModalLayer/InviteModal/btn_InviteAccept"), "the invite was not answered");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"invitereply\"") && l.Contains("\"Joined\":true"));
+            Assert.True(player.WaitForLine("[S2C] club|info"), "the player did not enter the club");
+            Assert.DoesNotContain(leader.Log.Concat(player.Log), l => l.StartsWith("[Exception]"));
+        }
 }
 }

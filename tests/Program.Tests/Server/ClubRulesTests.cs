@@ -93,5 +93,24 @@ namespace Program.Tests.Server
             var clubs = new[] { Ran(1, week, 300, 200), Ran(2, week, 800), Ran(3, week - 1, 900), Ran(4, week) };
             Assert.Equal(new[] { 2, 1 }, GameSocket.WeekBossClubRanking(clubs).Select(c => c.ClubID));   // last week's and no runs: out
         }
+
+        [Fact]
+        public void Only_a_cadre_invites_a_player_with_no_club_who_answers_a_live_invite_once()
+        {
+            var club = ClubOf(0, 2);
+            var player = new Account { ID = 7 };
+            Assert.Equal(GameSocket.ErrClubRight, GameSocket.InviteRefusal(club, club.Members[1], player));      // a plain member
+            Assert.Equal(GameSocket.ErrInvitePlayer, GameSocket.InviteRefusal(club, club.Members[0], null));
+            Assert.Equal(0, GameSocket.InviteRefusal(club, club.Members[0], player));
+            long now = GameServer.Program.NowMs();
+            Assert.Equal(GameSocket.ErrInviteMissing, GameSocket.InviteReplyRefusal(club, player, now));          // never invited
+            club.Invites.Add(new Club.Invitation { AccountID = 7, Time = now - GameSocket.InviteLifeMs });
+            Assert.Equal(GameSocket.ErrInviteMissing, GameSocket.InviteReplyRefusal(club, player, now));          // expired
+            club.Invites[0].Time = now;
+            Assert.Equal(0, GameSocket.InviteReplyRefusal(club, player, now));
+            player.ClubID = 9;
+            Assert.Equal(GameSocket.ErrClubJoined, GameSocket.InviteReplyRefusal(club, player, now));
+            Assert.Equal(GameSocket.ErrClubJoined, GameSocket.InviteRefusal(club, club.Members[0], player));
+        }
     }
 }
