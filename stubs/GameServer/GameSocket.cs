@@ -170,7 +170,7 @@ namespace GameServer
             ["club|loglist"] = (g, q, r) => g.ClubLogList(r),
             ["club|chathistory"] = (g, q, r) => g.ClubChatHistory(r),
             ["club|chatsend"] = (g, q, r) => g.ClubChatSend(q, r),
-            ["club|reportlist"] = (g, q, r) => r["List"] = new JsonArray(),
+            ["club|reportlist"] = (g, q, r) => g.ClubReportList(r),
             ["club|levelinfo"] = (g, q, r) => g.ClubLevelInfo(r),
             ["club|dispatchinfo"] = (g, q, r) => g.ClubDispatchInfo(r),
             ["club|dispatchstart"] = (g, q, r) => g.ClubDispatchStart(q, r),
@@ -218,6 +218,8 @@ namespace GameServer
             ["club|invitesearch"] = (g, q, r) => g.ClubInviteSearch(q, r),
             ["club|invite"] = (g, q, r) => g.ClubInvite(q, r),
             ["clubgroup|invitereply"] = (g, q, r) => g.ClubInviteReply(q, r),
+            // Clubs: battle reports shared into the club's news (ClubReport.cs)
+            ["club|reportshare"] = (g, q, r) => g.ClubReportShare(q, r),
         };
 
         private readonly ServerState _state;

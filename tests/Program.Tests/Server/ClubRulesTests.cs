@@ -112,5 +112,17 @@ namespace Program.Tests.Server
             Assert.Equal(GameSocket.ErrClubJoined, GameSocket.InviteReplyRefusal(club, player, now));
             Assert.Equal(GameSocket.ErrClubJoined, GameSocket.InviteRefusal(club, club.Members[0], player));
         }
+
+        [Fact]
+        public void A_member_shares_only_its_own_battle_record_and_only_once()
+        {
+            var club = ClubOf(0, 1);
+            var player = new Account { ID = 101, BattleRecords = { new Account.BattleRecord { RoundID = 5 } } };
+            Assert.Equal(GameSocket.ErrClubNotFound, GameSocket.ReportShareRefusal(club, player, 6));       // not its record
+            Assert.Equal(GameSocket.ErrClubNotFound, GameSocket.ReportShareRefusal(null, player, 5));       // no club
+            Assert.Equal(0, GameSocket.ReportShareRefusal(club, player, 5));
+            club.Reports.Add(new Club.Report { SharePlayerID = 101, Record = player.BattleRecords[0] });
+            Assert.Equal(GameSocket.ErrReportShared, GameSocket.ReportShareRefusal(club, player, 5));
+        }
     }
 }
