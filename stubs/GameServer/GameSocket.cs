@@ -155,7 +155,7 @@ namespace GameServer
             ["clubgroup|quickjoin"] = (g, q, r) => g.ClubQuickJoin(r),
             ["clubgroup|applylist"] = (g, q, r) => g.ClubMyApplies(r),
             ["clubgroup|applycancel"] = (g, q, r) => g.ClubApplyCancel(q, r),
-            ["clubgroup|invitelist"] = (g, q, r) => r["List"] = new JsonArray(),
+            ["clubgroup|invitelist"] = (g, q, r) => g.ClubInviteList(r),
             ["club|info"] = (g, q, r) => g.ClubInfo(r),
             ["club|memberlist"] = (g, q, r) => g.ClubMemberList(r),
             ["club|leave"] = (g, q, r) => g.ClubLeave(r),
@@ -170,7 +170,7 @@ namespace GameServer
             ["club|loglist"] = (g, q, r) => g.ClubLogList(r),
             ["club|chathistory"] = (g, q, r) => g.ClubChatHistory(r),
             ["club|chatsend"] = (g, q, r) => g.ClubChatSend(q, r),
-            ["club|reportlist"] = (g, q, r) => r["List"] = new JsonArray(),
+            ["club|reportlist"] = (g, q, r) => g.ClubReportList(r),
             ["club|levelinfo"] = (g, q, r) => g.ClubLevelInfo(r),
             ["club|dispatchinfo"] = (g, q, r) => g.ClubDispatchInfo(r),
             ["club|dispatchstart"] = (g, q, r) => g.ClubDispatchStart(q, r),
@@ -217,6 +217,15 @@ namespace GameServer
             ["club|racegroupmemberlist"] = (g, q, r) => g.ClubRaceGroupMemberList(r),
             ["club|racegrouproundresult"] = (g, q, r) => g.ClubRaceGroupRoundResult(q, r),
             ["club|racegroupseasonrank"] = (g, q, r) => g.ClubRaceGroupSeasonRank(q, r),
+            // Clubs: the ranking's week-boss tabs (ClubRanking.cs)
+            ["club|weekbossclubrank"] = (g, q, r) => g.ClubWeekBossClubRank(r),
+            ["club|weekbosspersonalrank"] = (g, q, r) => g.ClubWeekBossPersonalRank(r),
+            // Clubs: invites (ClubInvite.cs)
+            ["club|invitesearch"] = (g, q, r) => g.ClubInviteSearch(q, r),
+            ["club|invite"] = (g, q, r) => g.ClubInvite(q, r),
+            ["clubgroup|invitereply"] = (g, q, r) => g.ClubInviteReply(q, r),
+            // Clubs: battle reports shared into the club's news (ClubReport.cs)
+            ["club|reportshare"] = (g, q, r) => g.ClubReportShare(q, r),
         };
 
         private readonly ServerState _state;

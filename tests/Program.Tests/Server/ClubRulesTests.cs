@@ -81,5 +81,48 @@ namespace Program.Tests.Server
             Assert.Equal(GameSocket.ErrExchangeClosed, GameSocket.ExchangeTakeRefusal(order, taker, 12));   // a second give
             Assert.Equal(GameSocket.ErrExchangeClosed, GameSocket.ExchangeTakeRefusal(null, taker, 12));
         }
+
+        [Fact]
+        public void The_week_boss_ranking_counts_this_weeks_runs_only_most_damage_first()
+        {
+            long week = GameServer.Program.NowMs() / (7 * 86400000L);
+            Club Ran(int id, long bossWeek, params long[] damage) => new Club
+            {
+                ClubID = id, BossWeek = bossWeek, WeekBossRuns = damage.Select(d => new Club.BossRun { AccountID = id, Damage = d }).ToList(),
+            };
+            var clubs = new[] { Ran(1, week, 300, 200), Ran(2, week, 800), Ran(3, week - 1, 900), Ran(4, week) };
+            Assert.Equal(new[] { 2, 1 }, GameSocket.WeekBossClubRanking(clubs).Select(c => c.ClubID));   // last week's and no runs: out
+        }
+
+        [Fact]
+        public void Only_a_cadre_invites_a_player_with_no_club_who_answers_a_live_invite_once()
+        {
+            var club = ClubOf(0, 2);
+            var player = new Account { ID = 7 };
+            Assert.Equal(GameSocket.ErrClubRight, GameSocket.InviteRefusal(club, club.Members[1], player));      // a plain member
+            Assert.Equal(GameSocket.ErrInvitePlayer, GameSocket.InviteRefusal(club, club.Members[0], null));
+            Assert.Equal(0, GameSocket.InviteRefusal(club, club.Members[0], player));
+            long now = GameServer.Program.NowMs();
+            Assert.Equal(GameSocket.ErrInviteMissing, GameSocket.InviteReplyRefusal(club, player, now));          // never invited
+            club.Invites.Add(new Club.Invitation { AccountID = 7, Time = now - GameSocket.InviteLifeMs });
+            Assert.Equal(GameSocket.ErrInviteMissing, GameSocket.InviteReplyRefusal(club, player, now));          // expired
+            club.Invites[0].Time = now;
+            Assert.Equal(0, GameSocket.InviteReplyRefusal(club, player, now));
+            player.ClubID = 9;
+            Assert.Equal(GameSocket.ErrClubJoined, GameSocket.InviteReplyRefusal(club, player, now));
+            Assert.Equal(GameSocket.ErrClubJoined, GameSocket.InviteRefusal(club, club.Members[0], player));
+        }
+
+        [Fact]
+        public void A_member_shares_only_its_own_battle_record_and_only_once()
+        {
+            var club = ClubOf(0, 1);
+            var player = new Account { ID = 101, BattleRecords = { new Account.BattleRecord { RoundID = 5 } } };
+            Assert.Equal(GameSocket.ErrClubNotFound, GameSocket.ReportShareRefusal(club, player, 6));       // not its record
+            Assert.Equal(GameSocket.ErrClubNotFound, GameSocket.ReportShareRefusal(null, player, 5));       // no club
+            Assert.Equal(0, GameSocket.ReportShareRefusal(club, player, 5));
+            club.Reports.Add(new Club.Report { SharePlayerID = 101, Record = player.BattleRecords[0] });
+            Assert.Equal(GameSocket.ErrReportShared, GameSocket.ReportShareRefusal(club, player, 5));
+        }
     }
 }
