@@ -637,12 +637,21 @@ namespace GameServer
             r["CharacterID"] = d.CharacterID;
             r["Awards"] = GrantPrize(_state.Spec.Settings("ClubPrizes").Where(p => (string)p["REWARD_GROUP"] == "DISPATCH_COIN")
                 .Select(p => (int?)p["PRIZE_ID"] ?? 0).FirstOrDefault());
+            // Every EXCHANGE_R_PER_DISPATCH-th claim (the client's 3: the dispatch screen's voucher progress) brings an R
+            // exchange voucher (one: guessed).
+            if ((d.Claimed + 1) % ExchangeRPerDispatch == 0)
+            {
+                Grant("ClubSkillExchangeVoucher", "1", 1);
+                ((JsonArray)r["Awards"]).Add(new JsonObject { ["PrizeType"] = "ClubSkillExchangeVoucher", ["TargetID"] = "1", ["Amount"] = 1 });
+            }
             r["ResourceType"] = type;
             r["ResourceAmount"] = amount;
             ClubValues(club, r);
             _account.Dispatch = new Account.DispatchSlot { Claimed = d.Claimed + 1 };
             r["Slot"] = DispatchSlot();
         }
+
+        private const int ExchangeRPerDispatch = 3;
 
         /// <summary>The club coin a member holds (the club shop's currency).</summary>
         private long ClubCoin => Amount("ClubMedal", "0");
