@@ -109,6 +109,8 @@ namespace GameServer
         public Dictionary<int, int> Exchanges = new Dictionary<int, int>();
         /// <summary>The club this account is a member of (ServerState.Clubs), 0 = none.</summary>
         public int ClubID;
+        /// <summary>The club race prizes taken ("season:source:round:prize", ClubRacePrize.cs).</summary>
+        public List<string> RacePrizes = new List<string>();
         /// <summary>This account's club dispatch: the direction out (its name; "" = none), the character and its times.</summary>
         public DispatchSlot Dispatch = new DispatchSlot();
 

@@ -365,7 +365,7 @@ namespace GameServer
             if (club == null) { ClubError(r, ErrClubNotFound); return; }
             var (season, round, day, dayStart) = RaceNow();
             long roundStart = dayStart - (day - 1) * 86400000L;
-            bool signed = club.RaceSeason == season;
+            bool signed = AutoSignedUp(club);
             var ranked = RaceGroupOf(club);
             Club.RaceRunner runner = RunnerOf(club);
             Club.Member me = MemberOf(club, _account.ID);
@@ -376,6 +376,7 @@ namespace GameServer
             r["OpenAt"] = dayStart;
             r["CloseAt"] = dayStart + 86400000L;
             r["SignupState"] = signed ? 2 : 1;
+            r["AutoSignup"] = club.RaceAutoSignup;
             r["SignupEndAt"] = roundStart + RaceDays * 86400000L;
             r["CanManage"] = me != null && me.Role >= 2;
             r["JoinFromRound"] = signed ? 1 : round;
@@ -398,7 +399,7 @@ namespace GameServer
             var (nowSeason, nowRound, day, dayStart) = RaceNow();
             if (season < 0) (season, round) = (nowSeason, nowRound);
             long roundStart = dayStart - (day - 1) * 86400000L;
-            bool signed = club.RaceSeason == season;
+            bool signed = club.RaceSeason == season || club.RacePrevSeason == season;
             long hours = (season, round).CompareTo((nowSeason, nowRound)) switch
             {
                 < 0 => RaceDays * 24, 0 => (Program.NowMs() - roundStart) / 3600000L, _ => 0,
@@ -433,7 +434,7 @@ namespace GameServer
             Club club = MyClub;
             Club.Member me = club == null ? null : MemberOf(club, _account.ID);
             if (me == null || me.Role < 2) { ClubError(r, ErrClubRight); return; }
-            club.RaceSeason = RaceNow().Season;
+            SignUpRace(club);
             _state.Save();
             r["SeasonID"] = club.RaceSeason;
             r["SignupState"] = 2;

@@ -24,6 +24,12 @@ namespace GameServer
             public long ContribM;
             public int LastPace;
         }
+
+        /// <summary>The season the club raced in before RaceSeason (-1: none), whether it signs up by itself, and each
+        /// member's runs by round ("account:season:round"): the race prizes' inputs (ClubRacePrize.cs).</summary>
+        public long RacePrevSeason = -1;
+        public bool RaceAutoSignup;
+        public Dictionary<string, int> RaceRuns = new Dictionary<string, int>();
     }
 
     public partial class GameSocket
@@ -129,7 +135,7 @@ namespace GameServer
             var (now, nowRound, _, _) = RaceNow();
             long season = now - (Int(q, "Which") ?? 0);
             r["SeasonID"] = season;
-            if (club.RaceSeason != season) return;                              // not in that season's race
+            if (club.RaceSeason != season && club.RacePrevSeason != season) return;   // not in that season's race
             int settled = season < now ? RaceRounds : nowRound - 1;
             var rounds = Enumerable.Range(1, RaceRounds).Select(x => RaceGroupOf(club, season, x)).ToList();
             var board = rounds[0].Select(g => new JsonObject
@@ -160,7 +166,7 @@ namespace GameServer
         private void RoomClubRace(JsonObject q, JsonObject r)
         {
             Club club = MyClub;
-            if (club == null || club.RaceSeason != RaceNow().Season) { ClubError(r, ErrRaceNotInRoster); return; }
+            if (club == null || !AutoSignedUp(club)) { ClubError(r, ErrRaceNotInRoster); return; }
             if (RaceRunsLeft(club) <= 0) { ClubError(r, ErrRaceNoRuns); return; }
             int pace = Math.Clamp(Int(q, "Pace") ?? 0, 0, RacePaceM.Count - 1);
             var npcs = _state.Spec.Settings("ClubRaceNpcs").Where(n => (int?)n["ENABLED"] == 1).ToList();
@@ -190,6 +196,7 @@ namespace GameServer
             me.ContribM += delta;
             me.Runs++;
             string key = $"{season}:{round}";
+            club.RaceRuns[$"{_account.ID}:{key}"] = me.Runs;
             club.RaceMeters[key] = (club.RaceMeters.TryGetValue(key, out long m) ? m : 0) + delta;
             _state.Save();
             JsonObject Final(BattleTable.Side s, bool self) => new JsonObject

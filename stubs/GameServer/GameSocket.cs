@@ -217,6 +217,11 @@ namespace GameServer
             ["club|racegroupmemberlist"] = (g, q, r) => g.ClubRaceGroupMemberList(r),
             ["club|racegrouproundresult"] = (g, q, r) => g.ClubRaceGroupRoundResult(q, r),
             ["club|racegroupseasonrank"] = (g, q, r) => g.ClubRaceGroupSeasonRank(q, r),
+            // The club race group's prizes by round and season rank, taken once, and the auto sign-up (ClubRacePrize.cs).
+            ["club|racegroupprizeinfo"] = (g, q, r) => g.ClubRaceGroupPrizeInfo(r),
+            ["club|racegroupprizegetrecord"] = (g, q, r) => g.ClubRaceGroupPrizeRecord(r),
+            ["club|racegroupprizeget"] = (g, q, r) => g.ClubRaceGroupPrizeGet(q, r),
+            ["club|racegroupautosignup"] = (g, q, r) => g.ClubRaceGroupAutoSignup(q, r),
             // Clubs: the ranking's week-boss tabs (ClubRanking.cs)
             ["club|weekbossclubrank"] = (g, q, r) => g.ClubWeekBossClubRank(r),
             ["club|weekbosspersonalrank"] = (g, q, r) => g.ClubWeekBossPersonalRank(r),

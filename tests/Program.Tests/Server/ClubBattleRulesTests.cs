@@ -140,5 +140,27 @@ namespace Program.Tests.Server
             state.Clubs[0].RaceRunners.Values.Single().Runs = 9;                 // CLUB_RACE_ROUND_RUN used up
             Assert.Equal(GameSocket.ErrRaceNoRuns, (int)Ask("room|cRG", new JsonObject { ["Selects"] = selects.DeepClone() })["e"]);
         }
+
+        [Fact]
+        public void A_race_prize_the_club_earned_goes_once_to_a_member_who_ran_enough_in_its_round()
+        {
+            var state = (ServerState)typeof(GameSocket).GetField("_state", Own).GetValue(_socket);
+            var account = (Account)typeof(GameSocket).GetField("_account", Own).GetValue(_socket);
+            long last = (long)Ask("club|racegroupprizeinfo", new JsonObject())["SeasonID"] - 1;
+            state.Clubs[0].RaceSeason = last;                                    // the last season is over
+            state.Clubs[0].RaceRuns[$"{account.ID}:{last}:1"] = 3;               // CLUB_RACE_QUAL_RUN_ROUND runs in round 1 only
+            JsonArray Records() => Ask("club|racegroupprizegetrecord", new JsonObject())["Records"].AsArray();
+            Assert.Equal(new[] { "1", "3", "3", "3", "3" }, Records().Select(x => (string)x["State"]));   // rounds 1-4, then the season (2 rounds needed)
+            JsonObject Get(JsonNode record) => Ask("club|racegroupprizeget", new JsonObject
+            {
+                ["SeasonID"] = record["SeasonID"].DeepClone(), ["Source"] = int.Parse((string)record["Source"]), ["Round"] = record["Round"].DeepClone(), ["PrizeID"] = record["PrizeID"].DeepClone(),
+            });
+            long gold = account.GoldCoin;
+            Assert.Equal(0, (int)Get(Records()[0])["e"]);                          // rank 8 of 8: 60725, the Prizes row of 100 gold
+            Assert.Equal((gold + 100, "2"), (account.GoldCoin, (string)Records()[0]["State"]));
+            Assert.Equal(GameSocket.ErrRacePrizeNone, (int)Get(Records()[0])["e"]);   // taken already
+            Assert.Equal(GameSocket.ErrRacePrizeNone, (int)Get(Records()[1])["e"]);   // not qualified
+            Assert.Equal(gold + 100, account.GoldCoin);
+        }
     }
 }

@@ -1,0 +1,128 @@
+// Server stand-in (no counterpart in the client): the club race group's prizes (K9). A settled round of a season the
+// club raced in earns the member the prize of the club's rank in it (ClubSetting CLUB_RACE_ROUND_PRIZE_ID) once the
+// member ran CLUB_RACE_QUAL_RUN_ROUND runs in it; a season over earns the prize of the club's season rank (its points
+// summed; CLUB_RACE_SEASON_TOP_PRIZE_ID, past them CLUB_RACE_SEASON_JOIN_PRIZE_ID) once the member qualified for
+// CLUB_RACE_QUAL_ROUND_SEASON rounds. The ids are ClubPrizes rows; a prize is taken once into the account. A club set
+// to sign up by itself is signed up for each new season when it is first looked at.
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+
+namespace GameServer
+{
+    public partial class GameSocket
+    {
+        private int RaceRunsIn(Club club, long season, int round) => club.RaceRuns.GetValueOrDefault($"{_account.ID}:{season}:{round}");
+
+        /// <summary>A race prize not earned or taken already (guessed: the client's text tables name no code for it).</summary>
+        public const int ErrRacePrizeNone = 420821;
+
+        private int RaceQualRuns => (int)ClubSetting("CLUB_RACE_QUAL_RUN_ROUND");
+
+        /// <summary>Signs the club up for this season, keeping the season it raced in before.</summary>
+        private static void SignUpRace(Club club)
+        {
+            long season = RaceNow().Season;
+            if (club.RaceSeason != season) (club.RacePrevSeason, club.RaceSeason) = (club.RaceSeason, season);
+        }
+
+        /// <summary>Whether the club is in this season's race, after signing it up if it signs up by itself.</summary>
+        private bool AutoSignedUp(Club club)
+        {
+            if (club.RaceAutoSignup && club.RaceSeason != RaceNow().Season) { SignUpRace(club); _state.Save(); }
+            return club.RaceSeason == RaceNow().Season;
+        }
+
+        /// <summary>The member's race prize records of the club's seasons, with their keys: State 1 earned, 2 taken,
+        /// 3 not qualified (the client's claim states).</summary>
+        private List<(string Key, JsonObject Row)> RaceRecords(Club club)
+        {
+            var (now, nowRound, _, _) = RaceNow();
+            var roundPrizes = SpecData.Ints(ClubSetting("CLUB_RACE_ROUND_PRIZE_ID"));
+            var seasonPrizes = SpecData.Ints(ClubSetting("CLUB_RACE_SEASON_TOP_PRIZE_ID"));
+            var records = new List<(string, JsonObject)>();
+            void Add(long season, int source, int round, int prize, bool qualified)
+            {
+                string key = $"{season}:{source}:{round}:{prize}";
+                records.Add((key, new JsonObject
+                {
+                    ["SeasonID"] = season, ["Round"] = round, ["PrizeID"] = prize, ["ClubID"] = club.ClubID, ["Source"] = source.ToString(),
+                    ["State"] = _account.RacePrizes.Contains(key) ? "2" : qualified ? "1" : "3",
+                }));
+            }
+            foreach (long season in new[] { club.RacePrevSeason, club.RaceSeason }.Where(s => s >= 0).Distinct())
+            {
+                var points = new Dictionary<string, int>();
+                int qualified = 0, settled = season < now ? RaceRounds : nowRound - 1;
+                for (int round = 1; round <= settled; round++)
+                {
+                    var group = RaceGroupOf(club, season, round);
+                    foreach (JsonObject g in group) points[g["ClubID"].ToJsonString()] = points.GetValueOrDefault(g["ClubID"].ToJsonString()) + (int)g["Point"];
+                    int rank = (int)group.First(g => (bool)g["IsMine"])["Rank"];
+                    bool qual = RaceRunsIn(club, season, round) >= RaceQualRuns;
+                    if (qual) qualified++;
+                    if (rank <= roundPrizes.Count) Add(season, 2, round, roundPrizes[rank - 1], qual);
+                }
+                if (season == now) continue;
+                int mine = points.GetValueOrDefault(club.ClubID.ToString()), seasonRank = 1 + points.Values.Count(p => p > mine);
+                Add(season, 3, 0, seasonRank <= seasonPrizes.Count ? seasonPrizes[seasonRank - 1] : (int)ClubSetting("CLUB_RACE_SEASON_JOIN_PRIZE_ID"),
+                    qualified >= (int)ClubSetting("CLUB_RACE_QUAL_ROUND_SEASON"));
+            }
+            return records;
+        }
+
+        /// <summary>club|racegroupprizeinfo: the member's runs and qualified rounds of this season and its rounds' claims.</summary>
+        private void ClubRaceGroupPrizeInfo(JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            var (season, round, _, _) = RaceNow();
+            var qual = Enumerable.Range(1, RaceRounds).Select(x => RaceRunsIn(club, season, x) >= RaceQualRuns).ToList();
+            r["SeasonID"] = season;
+            r["Round"] = round;
+            r["MyValidRuns"] = RaceRunsIn(club, season, round);
+            r["QualNeed"] = RaceQualRuns;
+            r["QualRounds"] = new JsonArray(qual.Select(x => (JsonNode)x).ToArray());
+            r["SeasonQualified"] = qual.Count(x => x) >= (int)ClubSetting("CLUB_RACE_QUAL_ROUND_SEASON");
+            r["SeasonClubName"] = club.Name;
+            r["SeasonClubLocked"] = club.RaceSeason == season;
+            r["RoundClaims"] = new JsonArray(RaceRecords(club).Select(x => x.Row).Where(x => (long)x["SeasonID"] == season && (string)x["Source"] == "2")
+                .Select(x => (JsonNode)new JsonObject { ["Round"] = x["Round"].DeepClone(), ["State"] = int.Parse((string)x["State"]) }).ToArray());
+        }
+
+        /// <summary>club|racegroupprizegetrecord: the member's race prize records.</summary>
+        private void ClubRaceGroupPrizeRecord(JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            r["SeasonID"] = RaceNow().Season;
+            r["Records"] = new JsonArray(RaceRecords(club).Select(x => (JsonNode)x.Row).ToArray());
+        }
+
+        /// <summary>club|racegroupprizeget: an earned race prize not taken yet goes into the account.</summary>
+        private void ClubRaceGroupPrizeGet(JsonObject q, JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            string key = string.Join(":", new[] { "SeasonID", "Source", "Round", "PrizeID" }.Select(n => q[n]?.ToJsonString()));
+            if ((string)RaceRecords(club).FirstOrDefault(x => x.Key == key).Row?["State"] != "1") { ClubError(r, ErrRacePrizeNone); return; }
+            _account.RacePrizes.Add(key);
+            int prizeId = _state.Spec.Settings("ClubPrizes").Where(p => (int?)p["CLUB_PRIZE_ID"] == Int(q, "PrizeID")).Select(p => (int?)p["PRIZE_ID"] ?? 0).FirstOrDefault();
+            JsonArray awards = GrantPrize(prizeId);
+            foreach (JsonObject a in awards.OfType<JsonObject>()) a["After"] = Amount((string)a["PrizeType"], (string)a["TargetID"]);
+            _state.Save();
+            r["Awards"] = awards;
+        }
+
+        /// <summary>club|racegroupautosignup: a vice leader or the leader sets the club to sign up by itself.</summary>
+        private void ClubRaceGroupAutoSignup(JsonObject q, JsonObject r)
+        {
+            Club club = MyClub;
+            Club.Member me = MemberOf(club, _account.ID);
+            if (me == null || me.Role < 2) { ClubError(r, ErrClubRight); return; }
+            club.RaceAutoSignup = q["Enable"] is JsonValue v && v.TryGetValue(out bool on) && on;
+            _state.Save();
+            r["AutoSignup"] = club.RaceAutoSignup;
+        }
+    }
+}
