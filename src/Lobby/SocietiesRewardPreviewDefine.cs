@@ -41,7 +41,7 @@ namespace Lobby
             var gradeRows = new List<SocietiesRewardPreviewRow>();
             foreach (ClubPrizeClass row in ClubPrizeTable.Inst.FindByGroup(ClubPrizeTable.GroupEval))
             {
-                string badge = row.TIER >= 0 && row.TIER < Grades.Length ? Grades[row.TIER] : row.TIER.ToString();
+                string badge = row.TIER >= 1 && row.TIER <= Grades.Length ? Grades[row.TIER - 1] : row.TIER.ToString();
                 gradeRows.Add(new SocietiesRewardPreviewRow
                 {
                     Style = SocietiesRewardPreviewRowStyle.Grade,
