@@ -388,6 +388,7 @@ namespace GameServer
             r["GapAheadM"] = GapAhead(ranked);
             r["MyRank"] = (int)ranked.First(g => (bool)g["IsMine"])["Rank"];
             r["MyRoundM"] = (long)ranked.First(g => (bool)g["IsMine"])["RoundM"];
+            r["NextMilestoneM"] = RaceMilestones().Select(x => x.M).FirstOrDefault(x => x > (long)r["MyRoundM"]);
             r["Group"] = new JsonArray(ranked.Select(g => (JsonNode)g).ToArray());
         }
 

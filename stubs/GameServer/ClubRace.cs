@@ -3,7 +3,8 @@
 // a player of one of the ClubRaceNpcs clubs and the match is played as the ranked match (RankedMatch.cs: order screen,
 // user|readyGroup, table|animation, best of three rounds, MatchType 8). Its table|finishCRG moves the member's net
 // meters of the round by the pace's meters, and the club's race meters by what that adds to the member's counted
-// contribution (the client's ContribDelta: max(0, net after) minus what was counted before).
+// contribution (the client's ContribDelta: max(0, net after) minus what was counted before), and grants the run's prize
+// (RaceRunAwards, ClubRacePrize.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -198,6 +199,7 @@ namespace GameServer
             string key = $"{season}:{round}";
             club.RaceRuns[$"{_account.ID}:{key}"] = me.Runs;
             club.RaceMeters[key] = (club.RaceMeters.TryGetValue(key, out long m) ? m : 0) + delta;
+            JsonArray runAwards = RaceRunAwards(final);
             _state.Save();
             JsonObject Final(BattleTable.Side s, bool self) => new JsonObject
             {
@@ -205,6 +207,7 @@ namespace GameServer
                 ["ResultType"] = self ? final : final == BattleTable.ResultTie ? final : 1 - final, ["Awards"] = new JsonArray(),
             };
             JsonObject mine = Final(table.User, true);
+            mine["Awards"] = runAwards;
             mine["Pace"] = match.Pace;
             mine["MatchM"] = matchM;
             mine["ContribDelta"] = delta;

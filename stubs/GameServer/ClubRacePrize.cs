@@ -2,8 +2,11 @@
 // club raced in earns the member the prize of the club's rank in it (ClubSetting CLUB_RACE_ROUND_PRIZE_ID) once the
 // member ran CLUB_RACE_QUAL_RUN_ROUND runs in it; a season over earns the prize of the club's season rank (its points
 // summed; CLUB_RACE_SEASON_TOP_PRIZE_ID, past them CLUB_RACE_SEASON_JOIN_PRIZE_ID) once the member qualified for
-// CLUB_RACE_QUAL_ROUND_SEASON rounds. The ids are ClubPrizes rows; a prize is taken once into the account. A club set
-// to sign up by itself is signed up for each new season when it is first looked at.
+// CLUB_RACE_QUAL_ROUND_SEASON rounds. A settled round also earns a qualified member one milestone prize (RACE_MILESTONE,
+// by tier) for each CLUB_RACE_MILESTONE_M the club's meters of the round reached, and qualifying for the season earns the
+// season-qualify prize (CLUB_RACE_SEASON_JOIN_PRIZE_ID). The ids are ClubPrizes rows; a prize is taken once into the
+// account. Each run's own prize (RACE_RUN, WIN or LOSE for a defeat or tie) is granted at its finish. A club set to sign
+// up by itself is signed up for each new season when it is first looked at.
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -18,6 +21,22 @@ namespace GameServer
         public const int ErrRacePrizeNone = 420821;
 
         private int RaceQualRuns => (int)ClubSetting("CLUB_RACE_QUAL_RUN_ROUND");
+
+        /// <summary>The ClubPrizes row of a group's tier (and variant).</summary>
+        private JsonObject RacePrizeRow(string group, int tier, string variant = "") => _state.Spec.Settings("ClubPrizes")
+            .FirstOrDefault(p => (string)p["REWARD_GROUP"] == group && (int?)p["TIER"] == tier && ((string)p["VARIANT"] ?? "") == variant);
+
+        /// <summary>The milestones (CLUB_RACE_MILESTONE_M) with their prize (the RACE_MILESTONE row of their tier).</summary>
+        private List<(long M, int Prize)> RaceMilestones() => SpecData.Ints(ClubSetting("CLUB_RACE_MILESTONE_M"))
+            .Select((m, i) => ((long)m, (int?)RacePrizeRow("RACE_MILESTONE", i + 1)?["CLUB_PRIZE_ID"] ?? 0)).ToList();
+
+        /// <summary>A race run's own prize, granted at its finish: RACE_RUN WIN for a victory, LOSE for a defeat or tie.</summary>
+        private JsonArray RaceRunAwards(int result)
+        {
+            JsonArray awards = GrantPrize((int?)RacePrizeRow("RACE_RUN", 1, result == BattleTable.ResultVictory ? "WIN" : "LOSE")?["PRIZE_ID"] ?? 0);
+            foreach (JsonObject a in awards.OfType<JsonObject>()) a["After"] = Amount((string)a["PrizeType"], (string)a["TargetID"]);
+            return awards;
+        }
 
         /// <summary>Signs the club up for this season, keeping the season it raced in before.</summary>
         private static void SignUpRace(Club club)
@@ -62,11 +81,15 @@ namespace GameServer
                     bool qual = RaceRunsIn(club, season, round) >= RaceQualRuns;
                     if (qual) qualified++;
                     if (rank <= roundPrizes.Count) Add(season, 2, round, roundPrizes[rank - 1], qual);
+                    long roundM = (long)group.First(g => (bool)g["IsMine"])["RoundM"];
+                    foreach (var (m, prize) in RaceMilestones().Where(x => x.Prize > 0 && roundM >= x.M)) Add(season, 1, round, prize, qual);
                 }
+                bool seasonQual = qualified >= (int)ClubSetting("CLUB_RACE_QUAL_ROUND_SEASON");
+                if (seasonQual) Add(season, 4, 0, (int)ClubSetting("CLUB_RACE_SEASON_JOIN_PRIZE_ID"), true);
                 if (season == now) continue;
                 int mine = points.GetValueOrDefault(club.ClubID.ToString()), seasonRank = 1 + points.Values.Count(p => p > mine);
                 Add(season, 3, 0, seasonRank <= seasonPrizes.Count ? seasonPrizes[seasonRank - 1] : (int)ClubSetting("CLUB_RACE_SEASON_JOIN_PRIZE_ID"),
-                    qualified >= (int)ClubSetting("CLUB_RACE_QUAL_ROUND_SEASON"));
+                    seasonQual);
             }
             return records;
         }
@@ -84,6 +107,9 @@ namespace GameServer
             r["QualNeed"] = RaceQualRuns;
             r["QualRounds"] = new JsonArray(qual.Select(x => (JsonNode)x).ToArray());
             r["SeasonQualified"] = qual.Count(x => x) >= (int)ClubSetting("CLUB_RACE_QUAL_ROUND_SEASON");
+            long roundM = (long)RaceGroupOf(club).First(g => (bool)g["IsMine"])["RoundM"];
+            r["Milestones"] = new JsonArray(RaceMilestones().Select(x => (JsonNode)new JsonObject { ["M"] = x.M, ["State"] = roundM >= x.M ? 1 : 0 }).ToArray());
+            r["RunPrizeCount"] = Enumerable.Range(1, RaceRounds).Sum(x => RaceRunsIn(club, season, x));
             r["SeasonClubName"] = club.Name;
             r["SeasonClubLocked"] = club.RaceSeason == season;
             r["RoundClaims"] = new JsonArray(RaceRecords(club).Select(x => x.Row).Where(x => (long)x["SeasonID"] == season && (string)x["Source"] == "2")

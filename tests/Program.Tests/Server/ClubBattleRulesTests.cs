@@ -44,6 +44,17 @@ namespace Program.Tests.Server
             return ((IEnumerable<JsonObject>)typeof(GameSocket).GetMethod("Settled", Own).Invoke(_socket, new object[] { table })).ToList();
         }
 
+        /// <summary>The table|finishCRG of a race run at that pace with those round results.</summary>
+        private JsonObject Run(int pace, params int[] rounds)
+        {
+            var state = (ServerState)typeof(GameSocket).GetField("_state", Own).GetValue(_socket);
+            var side = new BattleTable.Side { Account = state.Clubs[0].Members[0].AccountID.ToString() };
+            var table = new BattleTable(state.Spec, 1, 3, side, new BattleTable.Side { Account = "npc1", IsBot = true }, new Random(1));
+            var match = new GameSocket.RankedMatch { Pace = pace, Round = rounds.Length };
+            match.Results.AddRange(rounds);
+            return (JsonObject)typeof(GameSocket).GetMethod("RaceFinish", Own).Invoke(_socket, new object[] { match, table });
+        }
+
         [Fact]
         public void A_daily_boss_run_is_graded_by_the_hp_left_and_a_second_run_of_the_day_is_refused()
         {
@@ -118,14 +129,6 @@ namespace Program.Tests.Server
             Assert.Equal(new[] { 300, -50 }, entry["Paces"][1].AsObject().Select(p => (int)p.Value));   // CLUB_RACE_PACE_M's second pace
 
             var state = (ServerState)typeof(GameSocket).GetField("_state", Own).GetValue(_socket);
-            var side = new BattleTable.Side { Account = state.Clubs[0].Members[0].AccountID.ToString() };
-            var table = new BattleTable(state.Spec, 1, 3, side, new BattleTable.Side { Account = "npc1", IsBot = true }, new Random(1));
-            JsonObject Run(int pace, params int[] rounds)
-            {
-                var match = new GameSocket.RankedMatch { Pace = pace, Round = rounds.Length };
-                match.Results.AddRange(rounds);
-                return (JsonObject)typeof(GameSocket).GetMethod("RaceFinish", Own).Invoke(_socket, new object[] { match, table });
-            }
             const int W = BattleTable.ResultVictory, L = BattleTable.ResultDefeat;
             JsonObject lost = Run(2, L, L)["Players"][0].AsObject();             // a loss below zero adds nothing to the club
             Assert.Equal((-150L, 0L, 0L), ((long)lost["RoundNetAfter"], (long)lost["ContribDelta"], (long)lost["ClubRoundM"]));
@@ -161,6 +164,32 @@ namespace Program.Tests.Server
             Assert.Equal(GameSocket.ErrRacePrizeNone, (int)Get(Records()[0])["e"]);   // taken already
             Assert.Equal(GameSocket.ErrRacePrizeNone, (int)Get(Records()[1])["e"]);   // not qualified
             Assert.Equal(gold + 100, account.GoldCoin);
+        }
+
+        [Fact]
+        public void Milestones_the_club_reached_the_season_qualification_and_each_run_earn_their_prizes_once()
+        {
+            var state = (ServerState)typeof(GameSocket).GetField("_state", Own).GetValue(_socket);
+            var account = (Account)typeof(GameSocket).GetField("_account", Own).GetValue(_socket);
+            Club club = state.Clubs[0];
+            long last = (long)Ask("club|racegroupprizeinfo", new JsonObject())["SeasonID"] - 1;
+            club.RaceSeason = last;
+            club.RaceRuns[$"{account.ID}:{last}:1"] = club.RaceRuns[$"{account.ID}:{last}:2"] = 3;   // two qualified rounds: the season's
+            club.RaceMeters[$"{last}:1"] = 9000;                                                       // round 1 reached 6000 and 9000 m
+            List<JsonNode> Earned() => Ask("club|racegroupprizegetrecord", new JsonObject())["Records"].AsArray().Where(x => (string)x["Source"] is "1" or "4").ToList();
+            Assert.Equal(new[] { "1:1:60711:1", "1:1:60712:1", "4:0:60757:1" }, Earned().Select(x => $"{x["Source"]}:{x["Round"]}:{x["PrizeID"]}:{x["State"]}"));
+            JsonObject Get(JsonNode record) => Ask("club|racegroupprizeget", new JsonObject
+            {
+                ["SeasonID"] = record["SeasonID"].DeepClone(), ["Source"] = int.Parse((string)record["Source"]), ["Round"] = record["Round"].DeepClone(), ["PrizeID"] = record["PrizeID"].DeepClone(),
+            });
+            Assert.Equal(new[] { 10L, 20L, 100L }, Earned().Select(x => (long)Get(x)["Awards"][0]["Amount"]));   // tiers 1-2 in club medals, the qualify prize in gold
+            Assert.All(Earned(), x => Assert.Equal("2", (string)x["State"]));
+            Assert.Equal(GameSocket.ErrRacePrizeNone, (int)Get(Earned()[0])["e"]);
+
+            Ask("club|racegroupsignup", new JsonObject());                      // a run's prize comes with its finish: WIN, LOSE for a tie
+            Assert.Equal(20L, (long)Run(0, BattleTable.ResultVictory)["Players"][0]["Awards"][0]["Amount"]);
+            Assert.Equal(10L, (long)Run(0, BattleTable.ResultTie)["Players"][0]["Awards"][0]["Amount"]);
+            Assert.Equal(2, (int)Ask("club|racegroupprizeinfo", new JsonObject())["RunPrizeCount"]);
         }
     }
 }
