@@ -376,7 +376,6 @@ namespace GameServer
             r["OpenAt"] = dayStart;
             r["CloseAt"] = dayStart + 86400000L;
             r["SignupState"] = signed ? 2 : 1;
-            r["AutoSignup"] = club.RaceAutoSignup;
             r["SignupEndAt"] = roundStart + RaceDays * 86400000L;
             r["CanManage"] = me != null && me.Role >= 2;
             r["JoinFromRound"] = signed ? 1 : round;
@@ -388,8 +387,9 @@ namespace GameServer
             r["GapAheadM"] = GapAhead(ranked);
             r["MyRank"] = (int)ranked.First(g => (bool)g["IsMine"])["Rank"];
             r["MyRoundM"] = (long)ranked.First(g => (bool)g["IsMine"])["RoundM"];
-            r["NextMilestoneM"] = RaceMilestones().Select(x => x.M).FirstOrDefault(x => x > (long)r["MyRoundM"]);
             r["Group"] = new JsonArray(ranked.Select(g => (JsonNode)g).ToArray());
+            r["AutoSignup"] = club.RaceAutoSignup;
+            r["NextMilestoneM"] = RaceMilestones().Select(x => x.M).FirstOrDefault(x => x > (long)r["MyRoundM"]);
         }
 
         /// <summary>The club's race group of a round (this one by default): the club and, once signed up for the season,
