@@ -48,6 +48,13 @@ namespace Program.Tests.Jobs
             return go != null && ConsoleInput.ReceivesRaycasts(go);
         }
 
+        /// <summary>A touch on the object once it shows (a screen that loads may take longer than the input device waits).</summary>
+        private void Tap(string path)
+        {
+            Assert.True(_run.Game.WaitFor(() => Shown(path), 60), "not shown: " + path);
+            Input("click " + path);
+        }
+
         /// <summary>The active objects under path, for a failure message.</summary>
         private string Dump(string path) => _run.Game.OnMain(() =>
         {
@@ -247,19 +254,28 @@ namespace Program.Tests.Jobs
             return string.Join("/", names);
         }
 
+        /// <summary>The page the lobby is on, whether the store shows, and the store room's traffic since line `since`.</summary>
+        private string StoreState(int since) => _run.Game.OnMain(() => $"page {Singleton<CacheData>.Inst.NowLobbyTarget}, store shown "
+            + (Object.FindObjectOfType<CanvasStore>()?.IsCanvasShown.ToString() ?? "none") + "\n")
+            + string.Join("\n", _run.ServerLog.Skip(since).Where(l => l.Contains("mallStore") || l.Contains("storeuser")).Select(l => l.Length > 300 ? l.Substring(0, 300) : l)) + "\n";
+
         [Fact]
         public void Store_sells_gold_for_diamonds_and_a_real_money_product_is_declined_by_the_billing_service()
         {
             long gold = long.Parse(_run.Game.OnMain(JobTests.Gold));
             int before = _run.ServerLog.Length;
-            Input("click " + Home + "btn_Mall", "click " + StoreLayer + "Cav_Store(Clone)/btn_Money");
+            // The store shows once the server's product list has come; its tabs are touched from then on.
+            Input("click " + Home + "btn_Mall");
+            Assert.True(_run.Game.WaitFor(() => Object.FindObjectOfType<CanvasStore>() is CanvasStore s && s.IsCanvasShown, 60), StoreState(before));
+            Tap(StoreLayer + "Cav_Store(Clone)/btn_Money");
             // Store 4: 10 diamonds (a new account holds 100) for prize 1, 100 gold; its cell opens the item's buy dialog,
             // whose action opens the store's confirmation.
             string coin = null;
             Assert.True(_run.Game.WaitFor(() => (coin = Object.FindObjectsOfType<DiamondExchangeForGoldItem>().Where(c => c.ID == 4)
-                .Select(c => PathOf(c.transform) + "/img_BG").FirstOrDefault(Shown)) != null, 60), Dump(StoreLayer));
-            Input("click " + coin, "click BaseMGR/Layer/Cav_ItemInfo(Clone)/img_InfoFrame/btn_Action",
-                "click " + StoreLayer + "Cav_StoreMessageBox(Clone)/MessageBox/btn_Confirm");
+                .Select(c => PathOf(c.transform) + "/img_BG").FirstOrDefault(Shown)) != null, 60), StoreState(before) + Dump(StoreLayer));
+            Input("click " + coin);
+            Tap("BaseMGR/Layer/Cav_ItemInfo(Clone)/img_InfoFrame/btn_Action");
+            Tap(StoreLayer + "Cav_StoreMessageBox(Clone)/MessageBox/btn_Confirm");
             Assert.True(_run.Game.WaitFor(() => JobTests.Gold() == (gold + 100).ToString(), 60), Dump(StoreLayer + "Cav_StoreMessageBox(Clone)") + string.Join("\n", Answers(before, "storeuser")));
             Assert.Matches("\"m\":\"checkout\".*\"e\":0.*\"PrizeUnit\":\"鑽石\"", Answers(before, "\"m\":\"checkout\"")[0]);
 
