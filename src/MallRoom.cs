@@ -178,6 +178,8 @@ public static class MallRoom
 
     public static void OnStoreInformation()
     {
+        // The list of a seat being left is stale: the player's tap re-enters once the quit is answered.
+        if (_store.Seat == Seat.Leaving) return;
         _store.Seat = Seat.In;
         _store.Navigate = false;
     }
