@@ -160,7 +160,7 @@ namespace GameServer
                 }
             }
             if (account.Icons.Count > 0) account.Icon = account.Icons[0];
-            GiveRemarks(account);
+            GiveRemarks(account, NewAccountFields["UserRemark"] as JsonObject);
             foreach (JsonNode row in Spec.Rows("Missions"))
             {
                 var setting = row["Setting"];
@@ -175,7 +175,8 @@ namespace GameServer
             if (NewAccountFields.Count > 0)
             {
                 JsonObject fields = JsonSerializer.SerializeToNode(account, StateJson).AsObject();
-                foreach (var pair in NewAccountFields) fields[pair.Key] = pair.Value?.DeepClone();
+                foreach (var pair in NewAccountFields)
+                    if (pair.Value is not JsonObject || pair.Key != nameof(Account.UserRemark)) fields[pair.Key] = pair.Value?.DeepClone();
                 account = fields.Deserialize<Account>(StateJson);
             }
             Accounts.Add(account);
@@ -186,9 +187,10 @@ namespace GameServer
         /// The user remark of a new player, as the client's RemarkUserGetClass starts one: the tutorial not yet begun
         /// (TutorialStatus -1, which the client turns into its first step and saves), no lobby guide point, the ranking
         /// and ether guides never started (-1). No character remark: the client writes a character's decks itself
-        /// (NewCharacterTool, when the tutorial hands over the starting character).
+        /// (NewCharacterTool, when the tutorial hands over the starting character). A remark given as plain JSON in
+        /// --new-account ("UserRemark":{"GuideStatePoint":8342}) is written over these keys.
         /// </summary>
-        private static void GiveRemarks(Account account)
+        private static void GiveRemarks(Account account, JsonObject given)
         {
             var user = new JsonObject
             {
@@ -197,6 +199,7 @@ namespace GameServer
                 ["RankingGuideStatePoint"] = -1,
                 ["EsterGuideStatePoint"] = -1,
             };
+            foreach (var pair in given ?? new JsonObject()) user[pair.Key] = pair.Value?.DeepClone();
             account.UserRemark = SpecData.Compress(user.ToJsonString());
         }
 

@@ -182,6 +182,34 @@ namespace Program.Tests.Jobs
         }
 
         [Fact]
+        public void A_guide_point_saved_at_its_draw_resumes_at_the_next_start_where_the_draw_grants_a_character_the_account_lacks()
+        {
+            const string Guide = "BaseMGR/Layer/Cav_Guide(Clone)/";
+            // New accounts whose remark holds the guide's gacha step (8342, past its battles) and a score past its gate (40).
+            using var server = new OpsJobTests.OtherServer("--new-account", "{\"RankScore\":100,\"UserRemark\":{\"GuideStatePoint\":8342}}");
+            using (var first = server.StartGame("player"))
+            {
+                Assert.True(first.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
+                first.Input(JobTests.GuestInputs.TakeWhile(l => !l.Contains("Cav_Guide(Clone)/btn_skip")).ToArray());
+                // The tutorial played to the lobby keeps the saved guide point.
+                Assert.True(WaitForRemark(first, r => (int?)r["TutorialStatus"] == 0 && (int?)r["GuideStatePoint"] == 8342, 300), "the tutorial did not end");
+            }
+            // The next start resumes there: the gacha entry's tip opens the mall, its library tab the gacha, where the
+            // draw's tip (8344) asks the server for the guide's draw.
+            using var game = server.StartGame("player");
+            Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]"), "the second start did not reach the login screen");
+            game.Input("click CanvasTouchToStart/btn_TouchToStart");
+            TapUntil(game, Guide + "Tip13/btn_Tip", "前往位置[Shop]", "the guide did not resume at its gacha entry");
+            TapUntil(game, Guide + "Tip13/btn_Tip", "前往位置[Gacha]", "the guide did not open the gacha");
+            TapUntil(game, Guide + "Tip14/btn_Tip", "[S2C] guide|gachaspin", "the guide did not draw");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"gachaspin\",\"e\":0") && l.Contains("\"SpinAwards\":[[{\"PrizeType\":\"CharacterID\",\"TargetID\":\"100002\""));
+            // The game asks for the drawn character, which the account now holds.
+            Assert.True(game.WaitForLine("[S2C] character|list", 60, Array.FindIndex(game.Log, l => l.Contains("[S2C] guide|gachaspin"))), "the drawn character was not asked for");
+            Assert.Contains(server.Log, l => l.Contains("\"s\":\"GuideGacha\",\"Characters\":[{\"CharacterID\":100002"));
+            Assert.DoesNotContain(game.Log, l => l.Contains("Exception"));
+        }
+
+        [Fact]
         public void The_help_entry_opens_the_tutorial_book_whose_cards_read_in_the_tutorial_stay_marked()
         {
             Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
