@@ -182,23 +182,27 @@ namespace Program.Tests.Jobs
         }
 
         [Fact]
-        public void A_guide_point_saved_at_its_draw_resumes_at_the_next_start_where_the_draw_grants_a_character_the_account_lacks()
+        public void Guide_points_saved_at_the_lobby_guides_draw_and_the_ranking_guides_last_tip_resume_at_the_next_start_where_the_draw_grants_a_character_the_account_lacks()
         {
-            const string Guide = "BaseMGR/Layer/Cav_Guide(Clone)/";
-            // New accounts whose remark holds the guide's gacha step (8342, past its battles) and a score past its gate (40).
-            using var server = new OpsJobTests.OtherServer("--new-account", "{\"RankScore\":100,\"UserRemark\":{\"GuideStatePoint\":8342}}");
+            const string Guide = "BaseMGR/Layer/Cav_Guide(Clone)/", Ranking = "BaseMGR/Layer/Cav_RankingGuide(Clone)/";
+            // New accounts whose remark holds the lobby guide's gacha step (8342, past its battles) with a score past its
+            // gate (40), and the ranking guide's last tip (8306).
+            using var server = new OpsJobTests.OtherServer("--new-account",
+                "{\"RankScore\":100,\"UserRemark\":{\"GuideStatePoint\":8342,\"RankingGuideStatePoint\":8306}}");
             using (var first = server.StartGame("player"))
             {
                 Assert.True(first.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
                 first.Input(JobTests.GuestInputs.TakeWhile(l => !l.Contains("Cav_Guide(Clone)/btn_skip")).ToArray());
-                // The tutorial played to the lobby keeps the saved guide point.
-                Assert.True(WaitForRemark(first, r => (int?)r["TutorialStatus"] == 0 && (int?)r["GuideStatePoint"] == 8342, 300), "the tutorial did not end");
+                // The tutorial played to the lobby keeps the saved guide points.
+                Assert.True(WaitForRemark(first, r => (int?)r["TutorialStatus"] == 0 && (int?)r["GuideStatePoint"] == 8342
+                    && (int?)r["RankingGuideStatePoint"] == 8306, 300), "the tutorial did not end");
             }
-            // The next start resumes there: the gacha entry's tip opens the mall, its library tab the gacha, where the
-            // draw's tip (8344) asks the server for the guide's draw.
+            // The next start resumes both: the ranking guide's last tip ends it (0); the lobby guide's gacha entry tip opens
+            // the mall, its library tab the gacha, where the draw's tip (8344) asks the server for the guide's draw.
             using var game = server.StartGame("player");
             Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]"), "the second start did not reach the login screen");
-            game.Input("click CanvasTouchToStart/btn_TouchToStart");
+            game.Input(new[] { "click CanvasTouchToStart/btn_TouchToStart" }.Concat(JobTests.Tap(Ranking + "Tip4/btn_Tip")).ToArray());
+            Assert.True(WaitForRemark(game, r => (int?)r["RankingGuideStatePoint"] == 0), "the ranking guide did not resume at its last tip");
             TapUntil(game, Guide + "Tip13/btn_Tip", "前往位置[Shop]", "the guide did not resume at its gacha entry");
             TapUntil(game, Guide + "Tip13/btn_Tip", "前往位置[Gacha]", "the guide did not open the gacha");
             TapUntil(game, Guide + "Tip14/btn_Tip", "[S2C] guide|gachaspin", "the guide did not draw");
