@@ -210,6 +210,12 @@ namespace Program.Tests.Jobs
             // The game asks for the drawn character, which the account now holds.
             Assert.True(game.WaitForLine("[S2C] character|list", 60, Array.FindIndex(game.Log, l => l.Contains("[S2C] guide|gachaspin"))), "the drawn character was not asked for");
             Assert.Contains(server.Log, l => l.Contains("\"s\":\"GuideGacha\",\"Characters\":[{\"CharacterID\":100002"));
+            // Through the draw's screens (its animation, the new character) the guide goes on (8298), then to the frost
+            // skill's pass through the character page (8362, which asks for the skills).
+            game.Input(JobTests.Tap("LobbyMGR/actorScript/GachaLayer/Cav_GachaAnimation(Clone)/btn_Skip")
+                .Concat(JobTests.Tap("BaseMGR/Layer/Cav_GetCharacter(Clone)/FullScreenScaler/btn_BackgroundClose")).ToArray());
+            TapUntil(game, Guide + "btn_touch", "\"s\":\"GuideFrost\"", "the guide did not go on past its draw");
+            Assert.True(WaitForRemark(game, r => (int?)r["GuideStatePoint"] == 8362), "the guide did not save its next step");
             Assert.DoesNotContain(game.Log, l => l.Contains("Exception"));
         }
 
