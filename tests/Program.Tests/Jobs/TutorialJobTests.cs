@@ -182,6 +182,44 @@ namespace Program.Tests.Jobs
         }
 
         [Fact]
+        public void Guide_points_saved_at_the_lobby_guides_draw_and_the_ranking_guides_last_tip_resume_at_the_next_start_where_the_draw_grants_a_character_the_account_lacks()
+        {
+            const string Guide = "BaseMGR/Layer/Cav_Guide(Clone)/", Ranking = "BaseMGR/Layer/Cav_RankingGuide(Clone)/";
+            // New accounts whose remark holds the lobby guide's gacha step (8342, past its battles) with a score past its
+            // gate (40), and the ranking guide's last tip (8306).
+            using var server = new OpsJobTests.OtherServer("--new-account",
+                "{\"RankScore\":100,\"UserRemark\":{\"GuideStatePoint\":8342,\"RankingGuideStatePoint\":8306}}");
+            using (var first = server.StartGame("player"))
+            {
+                Assert.True(first.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
+                first.Input(JobTests.GuestInputs.TakeWhile(l => !l.Contains("Cav_Guide(Clone)/btn_skip")).ToArray());
+                // The tutorial played to the lobby keeps the saved guide points.
+                Assert.True(WaitForRemark(first, r => (int?)r["TutorialStatus"] == 0 && (int?)r["GuideStatePoint"] == 8342
+                    && (int?)r["RankingGuideStatePoint"] == 8306, 300), "the tutorial did not end");
+            }
+            // The next start resumes both: the ranking guide's last tip ends it (0); the lobby guide's gacha entry tip opens
+            // the mall, its library tab the gacha, where the draw's tip (8344) asks the server for the guide's draw.
+            using var game = server.StartGame("player");
+            Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]"), "the second start did not reach the login screen");
+            game.Input(new[] { "click CanvasTouchToStart/btn_TouchToStart" }.Concat(JobTests.Tap(Ranking + "Tip4/btn_Tip")).ToArray());
+            Assert.True(WaitForRemark(game, r => (int?)r["RankingGuideStatePoint"] == 0), "the ranking guide did not resume at its last tip");
+            TapUntil(game, Guide + "Tip13/btn_Tip", "前往位置[Shop]", "the guide did not resume at its gacha entry");
+            TapUntil(game, Guide + "Tip13/btn_Tip", "前往位置[Gacha]", "the guide did not open the gacha");
+            TapUntil(game, Guide + "Tip14/btn_Tip", "[S2C] guide|gachaspin", "the guide did not draw");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"gachaspin\",\"e\":0") && l.Contains("\"SpinAwards\":[[{\"PrizeType\":\"CharacterID\",\"TargetID\":\"100002\""));
+            // The game asks for the drawn character, which the account now holds.
+            Assert.True(game.WaitForLine("[S2C] character|list", 60, Array.FindIndex(game.Log, l => l.Contains("[S2C] guide|gachaspin"))), "the drawn character was not asked for");
+            Assert.Contains(server.Log, l => l.Contains("\"s\":\"GuideGacha\",\"Characters\":[{\"CharacterID\":100002"));
+            // Through the draw's screens (its animation, the new character) the guide goes on (8298), then to the frost
+            // skill's pass through the character page (8362, which asks for the skills).
+            game.Input(JobTests.Tap("LobbyMGR/actorScript/GachaLayer/Cav_GachaAnimation(Clone)/btn_Skip")
+                .Concat(JobTests.Tap("BaseMGR/Layer/Cav_GetCharacter(Clone)/FullScreenScaler/btn_BackgroundClose")).ToArray());
+            TapUntil(game, Guide + "btn_touch", "\"s\":\"GuideFrost\"", "the guide did not go on past its draw");
+            Assert.True(WaitForRemark(game, r => (int?)r["GuideStatePoint"] == 8362), "the guide did not save its next step");
+            Assert.DoesNotContain(game.Log, l => l.Contains("Exception"));
+        }
+
+        [Fact]
         public void The_help_entry_opens_the_tutorial_book_whose_cards_read_in_the_tutorial_stay_marked()
         {
             Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
