@@ -209,6 +209,7 @@ namespace GameServer
             {
                 club.BossWeek = WeekNow;
                 club.WeekBossLevel = 0;
+                if (club.WeekBossRuns.Count > 0) club.PrevWeekBossRuns = club.WeekBossRuns.ToList();   // for its prizes (ClubWeekBossPrize.cs)
                 club.WeekBossRuns.Clear();
                 club.WeekBossHp = MonsterHp(_state, bosses[0]);
             }

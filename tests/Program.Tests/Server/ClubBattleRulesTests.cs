@@ -167,6 +167,24 @@ namespace Program.Tests.Server
         }
 
         [Fact]
+        public void A_past_weeks_club_rank_prize_goes_once_to_a_member_who_fought_in_it()
+        {
+            var state = (ServerState)typeof(GameSocket).GetField("_state", Own).GetValue(_socket);
+            var account = (Account)typeof(GameSocket).GetField("_account", Own).GetValue(_socket);
+            long last = (long)Ask("club|weekbossinfo", new JsonObject())["WeekID"] - 1, at = last * 7 * 86400000L + 1;
+            state.Clubs[0].BossWeek = last;                                       // last week's runs: 500 here, 900 by another club
+            state.Clubs[0].WeekBossRuns.Add(new Club.BossRun { AccountID = account.ID, StartTime = at, Damage = 500 });
+            state.Clubs.Add(new Club { ClubID = 2, BossWeek = last, WeekBossRuns = { new Club.BossRun { AccountID = 99, StartTime = at, Damage = 900 } } });
+            Ask("club|weekbossinfo", new JsonObject());                           // this week starts; last week's runs stay for the prize
+            JsonNode Record() => Ask("club|weekbossclubrankprizegetrecord", new JsonObject())["Records"].AsArray().Single();
+            Assert.Equal((last, 2, 60302, true, false), ((long)Record()["WeekID"], (int)Record()["Rank"], (int)Record()["PrizeID"], (bool)Record()["IsDone"], (bool)Record()["IsGeted"]));
+            JsonObject Get() => Ask("club|weekbossclubrankprizeget", new JsonObject { ["WeekID"] = last });
+            Assert.Equal(30L, (long)Get()["Awards"][0]["Amount"]);              // rank 2: 60302, the Prizes row of 30 club medals
+            Assert.True((bool)Record()["IsGeted"]);
+            Assert.Equal(GameSocket.ErrRacePrizeNone, (int)Get()["e"]);          // taken already
+        }
+
+        [Fact]
         public void Milestones_the_club_reached_the_season_qualification_and_each_run_earn_their_prizes_once()
         {
             var state = (ServerState)typeof(GameSocket).GetField("_state", Own).GetValue(_socket);
