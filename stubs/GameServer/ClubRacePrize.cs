@@ -30,13 +30,17 @@ namespace GameServer
         private List<(long M, int Prize)> RaceMilestones() => SpecData.Ints(ClubSetting("CLUB_RACE_MILESTONE_M"))
             .Select((m, i) => ((long)m, (int?)RacePrizeRow("RACE_MILESTONE", i + 1)?["CLUB_PRIZE_ID"] ?? 0)).ToList();
 
-        /// <summary>A race run's own prize, granted at its finish: RACE_RUN WIN for a victory, LOSE for a defeat or tie.</summary>
-        private JsonArray RaceRunAwards(int result)
+        /// <summary>Grants a ClubPrizes row's prize (its Prizes row); the awards with their new balances.</summary>
+        private JsonArray GrantClubPrize(int clubPrizeId)
         {
-            JsonArray awards = GrantPrize((int?)RacePrizeRow("RACE_RUN", 1, result == BattleTable.ResultVictory ? "WIN" : "LOSE")?["PRIZE_ID"] ?? 0);
+            JsonArray awards = GrantPrize(_state.Spec.Settings("ClubPrizes").Where(p => (int?)p["CLUB_PRIZE_ID"] == clubPrizeId).Select(p => (int?)p["PRIZE_ID"] ?? 0).FirstOrDefault());
             foreach (JsonObject a in awards.OfType<JsonObject>()) a["After"] = Amount((string)a["PrizeType"], (string)a["TargetID"]);
             return awards;
         }
+
+        /// <summary>A race run's own prize, granted at its finish: RACE_RUN WIN for a victory, LOSE for a defeat or tie.</summary>
+        private JsonArray RaceRunAwards(int result) =>
+            GrantClubPrize((int?)RacePrizeRow("RACE_RUN", 1, result == BattleTable.ResultVictory ? "WIN" : "LOSE")?["CLUB_PRIZE_ID"] ?? 0);
 
         /// <summary>Signs the club up for this season, keeping the season it raced in before.</summary>
         private static void SignUpRace(Club club)
@@ -133,11 +137,8 @@ namespace GameServer
             string key = string.Join(":", new[] { "SeasonID", "Source", "Round", "PrizeID" }.Select(n => q[n]?.ToJsonString()));
             if ((string)RaceRecords(club).FirstOrDefault(x => x.Key == key).Row?["State"] != "1") { ClubError(r, ErrRacePrizeNone); return; }
             _account.RacePrizes.Add(key);
-            int prizeId = _state.Spec.Settings("ClubPrizes").Where(p => (int?)p["CLUB_PRIZE_ID"] == Int(q, "PrizeID")).Select(p => (int?)p["PRIZE_ID"] ?? 0).FirstOrDefault();
-            JsonArray awards = GrantPrize(prizeId);
-            foreach (JsonObject a in awards.OfType<JsonObject>()) a["After"] = Amount((string)a["PrizeType"], (string)a["TargetID"]);
+            r["Awards"] = GrantClubPrize(Int(q, "PrizeID") ?? 0);
             _state.Save();
-            r["Awards"] = awards;
         }
 
         /// <summary>club|racegroupautosignup: a vice leader or the leader sets the club to sign up by itself.</summary>

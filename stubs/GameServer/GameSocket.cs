@@ -225,11 +225,11 @@ namespace GameServer
             // Clubs: the ranking's week-boss tabs (ClubRanking.cs)
             ["club|weekbossclubrank"] = (g, q, r) => g.ClubWeekBossClubRank(r),
             ["club|weekbosspersonalrank"] = (g, q, r) => g.ClubWeekBossPersonalRank(r),
-            // Clubs: the week boss's club rank and milestone prizes of past weeks, taken once (ClubWeekBossPrize.cs)
+            // Clubs: the week boss prizes of past weeks: the club rank prize, taken once; milestone records of dates only (ClubWeekBossPrize.cs)
             ["club|weekbossclubrankprizegetrecord"] = (g, q, r) => g.ClubWeekBossRankPrizeRecord(r),
             ["club|weekbossclubrankprizeget"] = (g, q, r) => g.ClubWeekBossRankPrizeGet(q, r),
             ["club|weekbossprizegetrecord"] = (g, q, r) => g.ClubWeekBossPrizeRecord(r),
-            ["club|weekbossprizeget"] = (g, q, r) => g.ClubWeekBossPrizeGet(q, r),
+            ["club|weekbossprizeget"] = (g, q, r) => g.ClubWeekBossPrizeGet(r),
             // Clubs: invites (ClubInvite.cs)
             ["club|invitesearch"] = (g, q, r) => g.ClubInviteSearch(q, r),
             ["club|invite"] = (g, q, r) => g.ClubInvite(q, r),

@@ -91,7 +91,7 @@ namespace Program.Tests.Server
                 ClubID = id, BossWeek = bossWeek, WeekBossRuns = damage.Select(d => new Club.BossRun { AccountID = id, Damage = d }).ToList(),
             };
             var clubs = new[] { Ran(1, week, 300, 200), Ran(2, week, 800), Ran(3, week - 1, 900), Ran(4, week) };
-            Assert.Equal(new[] { 2, 1 }, GameSocket.WeekBossClubRanking(clubs).Select(c => c.ClubID));   // last week's and no runs: out
+            Assert.Equal(new[] { 2, 1 }, GameSocket.WeekBossClubRanking(clubs, week).Select(c => c.ClubID));   // last week's and no runs: out
         }
 
         [Fact]
