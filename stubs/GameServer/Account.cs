@@ -49,7 +49,7 @@ namespace GameServer
         /// <summary>Emoji items: item name, prize type, target id.</summary>
         public List<string[]> Emojis = new List<string[]>();
         /// <summary>"PrizeType|TargetID" → amount, for items that are not the wallet's coins; a new player has ten gacha tickets and 20 shards of its first skill (guessed).</summary>
-        public Dictionary<string, long> Items = new Dictionary<string, long> { ["GeneralTicket|0"] = 10, ["SkillCurrency|10000101"] = 20 };
+        public Dictionary<string, long> Items = new Dictionary<string, long> { ["GeneralTicket|0"] = 10, ["SkillCurrency|100101"] = 20 };
         /// <summary>Mission id → progress.</summary>
         public Dictionary<int, MissionProgress> Missions = new Dictionary<int, MissionProgress>();
         public List<string> Friends = new List<string>();

@@ -180,8 +180,8 @@ namespace Program.Tests.Jobs
             const string Ex = Right + "Cav_SocietiesExchange(Clone)/";
             const string Cards = Ex + "ExchangeCreateModal/ExPickerBoard/ExBlockScroll/Viewport/Content/Row(Clone)";
             // Both hold pieces of two R skills of the starting character and the R vouchers a trade takes.
-            using var server = new OtherServer("--new-account", ClubReady[..^1] + ",\"Items\":{\"SkillCurrency|10000101\":50,"
-                + "\"SkillCurrency|10000105\":50,\"ClubSkillExchangeVoucher|1\":100}}");
+            using var server = new OtherServer("--new-account", ClubReady[..^1] + ",\"Items\":{\"SkillCurrency|100101\":50,"
+                + "\"SkillCurrency|100105\":50,\"ClubSkillExchangeVoucher|1\":100}}");
             using var leader = server.StartGame("leader");
             ToClub(leader, "[S2C] clubgroup|recommendlist");
             Create(leader, "Delta", "btn_Submit");
@@ -189,21 +189,21 @@ namespace Program.Tests.Jobs
             ToClub(member, "[S2C] clubgroup|recommendlist");
             Assert.True(Apply(member, server) && member.WaitForLine("[S2C] club|info"), "the second player did not join");
 
-            // The leader asks for skill 10000105 (the R row's third card), offering 10000101 (the only R card it may give).
+            // The leader asks for skill 100105 (the R row's third card), offering 100101 (the only R card it may give).
             Assert.True(Until(leader, "[S2C] club|exchangelist", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Exchange"));
             leader.Input("click " + Ex + "btn_StartExchange", "click " + Ex + "SlotBoardModal/SlotBoardGrid/SlotBoardCell_0", "wait 1",
                 "click " + Cards + "[5]/ExRowCards/ExCardSlot_2", "click " + Ex + "ExchangeCreateModal/btn_ExNext", "wait 1",
                 "click " + Cards + "[1]/ExRowCards/ExCardSlot_0", "click " + Ex + "ExchangeCreateModal/btn_ExNext", "wait 1",
                 "click " + Ex + "ExchangeCreateModal/ExConfirmBoard/btn_ExConfirmSubmit");
             Assert.True(leader.WaitForLine("[S2C] club|exchangecreate", 30), "the exchange was not asked");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"exchangecreate\"") && l.Contains("\"WantSkillID\":10000105") && l.Contains("\"e\":0"));
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"exchangecreate\"") && l.Contains("\"WantSkillID\":100105") && l.Contains("\"e\":0"));
             Assert.True(member.WaitForLine("[S2C] tableclub|notify"), "the member was not told of the exchange");
 
-            // The member gives its 10000105 pieces for the offer (picked already: the only one), confirmed twice (a second apart: a button takes no second click at once).
+            // The member gives its 100105 pieces for the offer (picked already: the only one), confirmed twice (a second apart: a button takes no second click at once).
             Assert.True(Until(member, "[S2C] club|exchangelist", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Exchange"));
             Assert.True(Until(member, "[S2C] club|exchangetake", "click " + Ex + "ExchangePage/ExchangeLoopScroll/Viewport/Content/Item(Clone)/btn_Action",
                 "click " + Ex + "TakeBoardModal/btn_TakeConfirm", "wait 1", "click " + Ex + "TakeBoardModal/btn_TakeConfirm"), "the exchange was not given");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"exchangetake\"") && l.Contains("\"TakeSkillID\":10000101") && l.Contains("\"e\":0"));
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"exchangetake\"") && l.Contains("\"TakeSkillID\":100101") && l.Contains("\"e\":0"));
             Assert.True(leader.WaitForLine("[S2C] tableclub|notify"), "the asking member was not told of the trade");
             Assert.DoesNotContain(leader.Log.Concat(member.Log), l => l.StartsWith("[Exception]"));
         }

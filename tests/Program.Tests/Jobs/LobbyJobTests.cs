@@ -159,9 +159,9 @@ namespace Program.Tests.Jobs
             long gold = long.Parse(_run.Game.OnMain(JobTests.Gold));
             int before = _run.ServerLog.Length;
 
-            // A new account holds 20 shards of skill 10000101; level 1 to 2 of an R skill costs 200 gold
+            // A new account holds 20 shards of skill 100101; level 1 to 2 of an R skill costs 200 gold
             // and 10 shards (SkillUpLvs).
-            Input(SkillCell(10000101), "click " + Skill + "btn_LevelUp");
+            Input(SkillCell(100101), "click " + Skill + "btn_LevelUp");
             Assert.True(_run.Game.WaitFor(() => JobTests.Gold() == (gold - 200).ToString(), 60), Dump(Skill) + string.Join("\n", Answers(before, "uplv")));
             Assert.Contains("\"e\":0", Answers(before, "\"m\":\"uplv\"")[0]);
 

@@ -79,7 +79,7 @@ namespace Program.Tests.Jobs
             // The first character's first skill: two of the shards a new player holds (ten once another job upgraded it).
             string skill = null;
             Assert.True(_run.Game.WaitFor(() => (skill = Object.FindObjectsOfType<DecompositionSkillActor>()
-                .Where(a => a.gameObject.activeInHierarchy && a.SkillID == 10000101).Select(a => PathOf(a.transform)).FirstOrDefault()) != null, 60), "the skill list was not shown");
+                .Where(a => a.gameObject.activeInHierarchy && a.SkillID == 100101).Select(a => PathOf(a.transform)).FirstOrDefault()) != null, 60), "the skill list was not shown");
             long ether = _run.Game.OnMain(Ether);
             const int shards = 2;
             Click(skill + "/btn_Click");

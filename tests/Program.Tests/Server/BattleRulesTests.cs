@@ -17,7 +17,7 @@ namespace Program.Tests.Server
         private static BattleTable.Card[] Board(Action<BattleTable.Card[]> change = null)
         {
             var board = Enumerable.Range(0, BattleTable.BoardSize)
-                .Select(_ => new BattleTable.Card { SkillID = 10000101, AttributesType = 0 }).ToArray();
+                .Select(_ => new BattleTable.Card { SkillID = 100101, AttributesType = 0 }).ToArray();
             change?.Invoke(board);
             return board;
         }
@@ -46,7 +46,7 @@ namespace Program.Tests.Server
         [Fact]
         public void AnAttackThatTakesTheLastHpEndsTheTableWithItsCasterTheWinner()
         {
-            var user = new BattleTable.Side { Account = "u", CharacterID = 100001, Skills = { new[] { 10000101, 1 } } };
+            var user = new BattleTable.Side { Account = "u", CharacterID = 100001, Skills = { new[] { 100101, 1 } } };
             var bot = new BattleTable.Side { Account = "b", CharacterID = 100002, IsBot = true };
             var table = new BattleTable(Spec, 1, 1, user, bot, new Random(1));
             var outbox = new List<JsonObject>();

@@ -46,12 +46,12 @@ namespace Program.Tests.Server
             JsonObject Reward() => Send("guide|rewardget", new JsonObject
             {
                 ["s"] = "ester",
-                ["Awards"] = new JsonArray(new JsonObject { ["PrizeType"] = "SkillCurrency", ["TargetID"] = "10000101-100001", ["Amount"] = 10L }),
+                ["Awards"] = new JsonArray(new JsonObject { ["PrizeType"] = "SkillCurrency", ["TargetID"] = "100101-100001", ["Amount"] = 10L }),
             });
             Assert.True((bool)Reward()["IsOK"]);
-            Assert.Equal(10, _account.Items["SkillCurrency|10000101-100001"]);
+            Assert.Equal(10, _account.Items["SkillCurrency|100101-100001"]);
             Assert.False((bool)Reward()["IsOK"]);   // taken before: nothing again
-            Assert.Equal(10, _account.Items["SkillCurrency|10000101-100001"]);
+            Assert.Equal(10, _account.Items["SkillCurrency|100101-100001"]);
         }
     }
 }
