@@ -122,6 +122,17 @@ namespace Program.Tests.Jobs
             }
         }
 
+        /// <summary>Taps a guide button once it shows (a tap dropped while the dialogue frame bounces in is given again) until the
+        /// guide saves the point it leads to.</summary>
+        private static void GuideStep(SecondGame game, string path, int point)
+        {
+            for (int tap = 0; !WaitForRemark(game, r => (int?)r["GuideStatePoint"] == point, tap == 0 ? 0 : 15); tap++)
+            {
+                Assert.True(tap < 8, "the guide did not reach " + point + " from " + path);
+                game.Input("waitfor " + path + " 60", "wait 1", "click " + path);
+            }
+        }
+
         [Fact]
         public void A_new_guest_who_follows_the_lobby_guide_fights_its_story_battle_and_the_guide_answers_the_loss()
         {
@@ -188,7 +199,7 @@ namespace Program.Tests.Jobs
             // New accounts whose remark holds the lobby guide's gacha step (8342, past its battles) with a score past its
             // gate (40), and the ranking guide's last tip (8306).
             using var server = new OpsJobTests.OtherServer("--new-account",
-                "{\"RankScore\":100,\"UserRemark\":{\"GuideStatePoint\":8342,\"RankingGuideStatePoint\":8306}}");
+                "{\"RankScore\":100,\"Items\":{\"SkillCurrency|100103\":20},\"UserRemark\":{\"GuideStatePoint\":8342,\"RankingGuideStatePoint\":8306}}");
             using (var first = server.StartGame("player"))
             {
                 Assert.True(first.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
@@ -216,6 +227,17 @@ namespace Program.Tests.Jobs
                 .Concat(JobTests.Tap("BaseMGR/Layer/Cav_GetCharacter(Clone)/FullScreenScaler/btn_BackgroundClose")).ToArray());
             TapUntil(game, Guide + "btn_touch", "\"s\":\"GuideFrost\"", "the guide did not go on past its draw");
             Assert.True(WaitForRemark(game, r => (int?)r["GuideStatePoint"] == 8362), "the guide did not save its next step");
+            // The frost pass (GuideFrostSegment 1) on the character page: the character (8282), its frost skill (8286), the upgrade
+            // tip (8287), whose skill|uplv the server pays from the account's shards (8288), the character's level (8289); back at
+            // the lobby the pass steps (8364, 8371, 8372), the pass window (8365) and its claim-all (8293 to 8368).
+            foreach (var (tip, point) in new[] { ("btn_touch", 8281), ("Tip5/btn_Tip", 8282), ("Tip6/btn_Tip", 8286), ("Tip15/btn_Tip", 8287),
+                ("Tip8/btn_Tip", 8288), ("btn_touch", 8289), ("btn_touch", 8364), ("btn_touch", 8371), ("btn_touch", 8372),
+                ("Tip16/btn_Tip", 8365), ("btn_touch", 8293), ("Tip17/btn_Tip", 8368) })
+                GuideStep(game, Guide + tip, point);
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"uplv\",\"e\":0") && l.Contains("{\"ID\":100103,\"Level\":2,"));
+            // The claimed reward's window closes to the last line, whose touch ends the guide (its done key, saved).
+            game.Input(JobTests.Tap("BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose"));
+            GuideStep(game, Guide + "btn_touch", 8399);
             Assert.DoesNotContain(game.Log, l => l.Contains("Exception"));
         }
 
