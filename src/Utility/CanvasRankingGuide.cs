@@ -64,6 +64,12 @@ namespace Utility
                         RestoreToKey(Utility.Singleton.Singleton<UserEditorHandler>.Inst.RankingGuideStatePoint);
                     }
                     break;
+                // The loading's progress done (LoadingService's bar at 100%, a match's loading), which the LobbyEvent
+                // eLoadingProgressDone below means; nothing raises that one.
+                case CavLoadingEventType.LoadingFinish:
+                    CloseAllTips();
+                    HideCanvas();
+                    break;
             }
         }
 
