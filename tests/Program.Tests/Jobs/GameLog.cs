@@ -13,9 +13,10 @@ namespace Program.Tests.Jobs
         private readonly ConcurrentQueue<string> _lines = new ConcurrentQueue<string>();
         private readonly Action<string, string, LogType> _handler;
 
-        public GameLog()
+        /// <param name="keep">Which lines to keep (all when null).</param>
+        public GameLog(Func<string, bool> keep = null)
         {
-            _handler = (message, _, _) => _lines.Enqueue(message);
+            _handler = (message, _, _) => { if (keep == null || keep(message)) _lines.Enqueue(message); };
             Written.AddMethod.Invoke(null, new object[] { _handler });
         }
 

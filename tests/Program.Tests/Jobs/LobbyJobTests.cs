@@ -29,6 +29,10 @@ namespace Program.Tests.Jobs
         private const string Language = "LobbyMGR/actorScript/RightLayer/Cav_Language(Clone)/";
 
         private readonly GameFixture _run;
+        /// <summary>The pages the shared game's lobby went to since the class began ("現在位置[..] >>>>> 前往位置[..]"), for a failure message.</summary>
+        private static readonly GameLog _pages;
+
+        static LobbyJobTests() => _pages = new GameLog(l => l.Contains("前往位置"));
 
         public LobbyJobTests(GameFixture run)
         {
@@ -229,9 +233,20 @@ namespace Program.Tests.Jobs
             Assert.True(_run.Game.WaitFor(() => !Shown(Emoji + "btn_select_1"), 60), Dump(Emoji));
             CloseSkills();
 
+            // The ether guide that the workshop's first opening starts (MiscJobTests, on this shared game) resumes after a login,
+            // once its loading is gone, by opening the gacha page and the workshop by itself: that page is waited for and closed.
+            bool etherGuide = _run.Game.OnMain(() => CanvasEsterGuide.IsInProgress);
             JobTests.LogOut(_run.Game);
             Input("click CanvasTouchToStart/btn_TouchToStart");
             Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && JobTests.HomeShown(), 60), "the quick login did not reach the lobby home");
+            if (etherGuide)
+            {
+                const string Workshop = "LobbyMGR/actorScript/OtherLayer/Cav_EtherWorkshop(Clone)/";
+                Assert.True(_run.Game.WaitFor(() => Shown(Workshop + "btn_CloseView"), 60), "the ether guide did not resume");
+                Input("click " + Workshop + "btn_CloseView");
+                Assert.True(_run.Game.WaitFor(() => !Object.FindObjectOfType<CanvasEtherWorkshop>().IsCanvasShown, 60), "the workshop stayed open");
+                BackHome();
+            }
             OpenSkills();
             Input("click " + Skill + "btn_Emoji");
             Assert.True(_run.Game.WaitFor(() => Shown(Emoji + "btn_select_1") && Slots()[0] == chosen, 60), chosen + " not shown: " + string.Join(",", _run.Game.OnMain(Slots)));
@@ -254,9 +269,11 @@ namespace Program.Tests.Jobs
             return string.Join("/", names);
         }
 
-        /// <summary>The page the lobby is on, whether the store shows, and the store room's traffic since line `since`.</summary>
+        /// <summary>The page the lobby is on (and the pages it went to), whether the store shows, and the store room's traffic since line `since`.</summary>
         private string StoreState(int since) => _run.Game.OnMain(() => $"page {Singleton<CacheData>.Inst.NowLobbyTarget}, store shown "
-            + (Object.FindObjectOfType<CanvasStore>()?.IsCanvasShown.ToString() ?? "none") + "\n")
+            + (Object.FindObjectOfType<CanvasStore>()?.IsCanvasShown.ToString() ?? "none")
+            + $", store entry pending {Singleton<CacheData>.Inst.PendingStoreEnter}, gacha entry pending {Singleton<CacheData>.Inst.PendingGachaEnter}\n")
+            + string.Join("\n", _pages.Lines.TakeLast(12)) + "\n"
             + string.Join("\n", _run.ServerLog.Skip(since).Where(l => l.Contains("mallStore") || l.Contains("storeuser")).Select(l => l.Length > 300 ? l.Substring(0, 300) : l)) + "\n";
 
         [Fact]
