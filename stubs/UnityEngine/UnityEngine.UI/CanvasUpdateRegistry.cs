@@ -20,9 +20,6 @@ namespace UnityEngine.UI
             if (graphic != null && !s_Graphics.Contains(graphic)) s_Graphics.Add(graphic);
         }
 
-        public static bool IsRebuildingLayout() => s_Updating;
-        public static bool IsRebuildingGraphics() => s_Updating;
-
         // Runs the pending layout rebuilds, then the pending mesh rebuilds; an exception is logged, as Unity does.
         internal static void PerformUpdate()
         {

@@ -40,10 +40,6 @@ namespace UnityEngine.UI
         protected Dropdown() { }
 
         public RectTransform template { get => m_Template; set => m_Template = value; }
-        public Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
-        public Image captionImage { get => m_CaptionImage; set { m_CaptionImage = value; RefreshShownValue(); } }
-        public Text itemText { get => m_ItemText; set => m_ItemText = value; }
-        public Image itemImage { get => m_ItemImage; set => m_ItemImage = value; }
         public List<OptionData> options { get => m_Options; set { m_Options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
 
@@ -90,13 +86,6 @@ namespace UnityEngine.UI
         public void AddOptions(List<Sprite> options)
         {
             foreach (var o in options) m_Options.Add(new OptionData(o));
-            RefreshShownValue();
-        }
-
-        public void ClearOptions()
-        {
-            m_Options.Clear();
-            m_Value = 0;
             RefreshShownValue();
         }
 

@@ -36,7 +36,6 @@ namespace UnityEngine.UI
         }
 
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
-        public Vector4 raycastPadding { get; set; }
         public int depth => -1;
 
         public RectTransform rectTransform => _rectTransform != null ? _rectTransform : (_rectTransform = GetComponent<RectTransform>());
@@ -188,8 +187,6 @@ namespace UnityEngine.UI
 
         public virtual void CrossFadeColor(Color targetColor, float duration, bool ignoreTimeScale, bool useAlpha, bool useRGB) =>
             CrossFadeColor(targetColor, duration, ignoreTimeScale, useAlpha);
-
-        public virtual void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) => canvasRenderer.SetAlpha(alpha);
 
         public override string ToString() => name + " (" + GetType().Name + ")";
     }

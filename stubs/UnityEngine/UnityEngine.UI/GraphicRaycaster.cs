@@ -19,9 +19,6 @@ namespace UnityEngine.UI
 
         protected GraphicRaycaster() { }
 
-        public bool ignoreReversedGraphics { get => m_IgnoreReversedGraphics; set => m_IgnoreReversedGraphics = value; }
-        public BlockingObjects blockingObjects { get => m_BlockingObjects; set => m_BlockingObjects = value; }
-
         public override Camera eventCamera
         {
             get

@@ -43,38 +43,13 @@ namespace UnityEngine.UI
             }
         }
 
-        public Sprite overrideSprite
-        {
-            get => activeSprite;
-            set
-            {
-                if (_overrideSprite == value) return;
-                _overrideSprite = value;
-                SetAllDirty();
-            }
-        }
-
         private Sprite activeSprite => _overrideSprite != null ? _overrideSprite : m_Sprite;
 
         public Type type { get => m_Type; set { if (m_Type != value) { m_Type = value; SetVerticesDirty(); } } }
         public bool preserveAspect { get => m_PreserveAspect; set { m_PreserveAspect = value; SetVerticesDirty(); } }
         public bool fillCenter { get => m_FillCenter; set { m_FillCenter = value; SetVerticesDirty(); } }
-        public FillMethod fillMethod { get => m_FillMethod; set { m_FillMethod = value; SetVerticesDirty(); } }
         public float fillAmount { get => m_FillAmount; set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
-        public bool fillClockwise { get => m_FillClockwise; set { m_FillClockwise = value; SetVerticesDirty(); } }
-        public int fillOrigin { get => m_FillOrigin; set { m_FillOrigin = value; SetVerticesDirty(); } }
-        public bool useSpriteMesh { get; set; }
-        public float alphaHitTestMinimumThreshold { get; set; }
         public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); }
-
-        public bool hasBorder
-        {
-            get
-            {
-                var s = activeSprite;
-                return s != null && s.border.sqrMagnitude > 0f;
-            }
-        }
 
         public float pixelsPerUnit
         {

@@ -85,25 +85,17 @@ namespace UnityEngine.UI
 
         public Text textComponent { get => m_TextComponent; set { m_TextComponent = value; UpdateLabel(); } }
         public Graphic placeholder { get => m_Placeholder; set { m_Placeholder = value; UpdateLabel(); } }
-        public char asteriskChar { get => m_AsteriskChar; set { m_AsteriskChar = value; UpdateLabel(); } }
         public int characterLimit { get => m_CharacterLimit; set { m_CharacterLimit = Math.Max(0, value); if (m_CharacterLimit > 0 && m_Text.Length > m_CharacterLimit) text = m_Text.Substring(0, m_CharacterLimit); } }
-        public bool readOnly { get => m_ReadOnly; set => m_ReadOnly = value; }
         public LineType lineType { get => m_LineType; set => m_LineType = value; }
-        public bool multiLine => m_LineType != LineType.SingleLine;
-        public InputType inputType { get => m_InputType; set => m_InputType = value; }
-        public CharacterValidation characterValidation { get => m_CharacterValidation; set => m_CharacterValidation = value; }
         public EndEditEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
         public SubmitEvent onSubmit { get => m_OnSubmit; set => m_OnSubmit = value; }
         public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public OnValidateInput onValidateInput { get => m_OnValidateInput; set => m_OnValidateInput = value; }
         public bool isFocused => _focused;
         public bool wasCanceled { get; private set; }
-        public bool shouldHideMobileInput { get; set; }
         public bool shouldActivateOnSelect { get; set; } = true;
 
         public int caretPosition { get => _caret; set => _caret = Mathf.Clamp(value, 0, m_Text.Length); }
-        public int selectionAnchorPosition { get => _caret; set => caretPosition = value; }
-        public int selectionFocusPosition { get => _caret; set => caretPosition = value; }
 
         // Setting the content type sets the line, input and validation kinds as Unity does.
         public ContentType contentType
@@ -169,8 +161,6 @@ namespace UnityEngine.UI
             _focused = false;
             base.OnDisable();
         }
-
-        public void ForceLabelUpdate() => UpdateLabel();
 
         protected void UpdateLabel()
         {

@@ -69,8 +69,6 @@ namespace UnityEngine.UI
 
         protected override void OnRectTransformDimensionsChange() => SetDirty();
 
-        protected virtual void OnTransformChildrenChanged() => SetDirty();
-
         protected void SetDirty()
         {
             if (!IsActive()) return;

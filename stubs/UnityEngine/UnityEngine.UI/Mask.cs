@@ -27,8 +27,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual bool MaskEnabled() => IsActive() && graphic != null;
-
         public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
     }
 }

@@ -15,9 +15,6 @@ namespace UnityEngine.UI
 
         protected bool m_ShouldRecalculateStencil = true;
         protected Material m_MaskMaterial;
-        protected int m_StencilValue;
-
-        public CullStateChangedEvent onCullStateChanged { get; set; } = new CullStateChangedEvent();
 
         public bool maskable
         {
@@ -30,8 +27,6 @@ namespace UnityEngine.UI
                 SetMaterialDirty();
             }
         }
-
-        public bool isMaskingGraphic { get; set; }
 
         // No stencil here: the base material passes through (m_MaskMaterial stays as the subclass leaves it).
         public virtual Material GetModifiedMaterial(Material baseMaterial) => baseMaterial;
@@ -46,14 +41,6 @@ namespace UnityEngine.UI
         {
             base.OnDisable();
             m_ShouldRecalculateStencil = true;
-        }
-
-        public virtual void RecalculateClipping() { }
-
-        public virtual void RecalculateMasking()
-        {
-            m_ShouldRecalculateStencil = true;
-            SetMaterialDirty();
         }
     }
 }

@@ -17,13 +17,6 @@ namespace UnityEngine.UI
             Clamped
         }
 
-        public enum ScrollbarVisibility
-        {
-            Permanent,
-            AutoHide,
-            AutoHideAndExpandViewport
-        }
-
         [Serializable]
         public class ScrollRectEvent : UnityEvent<Vector2>
         {
@@ -54,33 +47,10 @@ namespace UnityEngine.UI
         public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
         public float elasticity { get => m_Elasticity; set => m_Elasticity = value; }
         public bool inertia { get => m_Inertia; set => m_Inertia = value; }
-        public float decelerationRate { get => m_DecelerationRate; set => m_DecelerationRate = value; }
         public float scrollSensitivity { get => m_ScrollSensitivity; set => m_ScrollSensitivity = value; }
         public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
         public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public Vector2 velocity { get => _velocity; set => _velocity = value; }
-
-        public Scrollbar horizontalScrollbar
-        {
-            get => m_HorizontalScrollbar;
-            set
-            {
-                if (m_HorizontalScrollbar != null) m_HorizontalScrollbar.onValueChanged.RemoveListener(SetHorizontalNormalizedPosition);
-                m_HorizontalScrollbar = value;
-                if (m_HorizontalScrollbar != null) m_HorizontalScrollbar.onValueChanged.AddListener(SetHorizontalNormalizedPosition);
-            }
-        }
-
-        public Scrollbar verticalScrollbar
-        {
-            get => m_VerticalScrollbar;
-            set
-            {
-                if (m_VerticalScrollbar != null) m_VerticalScrollbar.onValueChanged.RemoveListener(SetVerticalNormalizedPosition);
-                m_VerticalScrollbar = value;
-                if (m_VerticalScrollbar != null) m_VerticalScrollbar.onValueChanged.AddListener(SetVerticalNormalizedPosition);
-            }
-        }
 
         protected RectTransform viewRect => m_Viewport != null ? m_Viewport : (RectTransform)transform;
 
@@ -155,13 +125,6 @@ namespace UnityEngine.UI
                 if (parent != null) d = parent.InverseTransformVector(d);
             }
             m_Content.anchoredPosition = m_Content.anchoredPosition + new Vector2(d.x, d.y);
-        }
-
-        protected virtual void SetContentAnchoredPosition(Vector2 position)
-        {
-            if (!m_Horizontal) position.x = m_Content.anchoredPosition.x;
-            if (!m_Vertical) position.y = m_Content.anchoredPosition.y;
-            m_Content.anchoredPosition = position;
         }
 
         public virtual void StopMovement() => _velocity = Vector2.zero;

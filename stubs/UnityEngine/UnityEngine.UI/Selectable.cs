@@ -57,10 +57,6 @@ namespace UnityEngine.UI
             return true;
         }
 
-        protected bool IsPressed() => IsActive() && isPointerDown;
-
-        protected bool IsHighlighted() => IsActive() && IsInteractable() && isPointerInside && !isPointerDown && !hasSelection;
-
         public virtual void Select()
         {
             if (EventSystem.current == null || EventSystem.current.alreadySelecting) return;

@@ -10,7 +10,6 @@ namespace UnityEngine.UI
         private readonly List<int> _indices = new List<int>();
 
         public int currentVertCount => _verts.Count;
-        public int currentIndexCount => _indices.Count;
 
         public void Clear()
         {
@@ -40,22 +39,6 @@ namespace UnityEngine.UI
             _indices.Add(idx0);
             _indices.Add(idx1);
             _indices.Add(idx2);
-        }
-
-        public void AddUIVertexQuad(UIVertex[] verts)
-        {
-            int start = currentVertCount;
-            for (int i = 0; i < 4; i++) AddVert(verts[i]);
-            AddTriangle(start, start + 1, start + 2);
-            AddTriangle(start + 2, start + 3, start);
-        }
-
-        public void AddUIVertexStream(List<UIVertex> verts, List<int> indices)
-        {
-            int start = currentVertCount;
-            if (verts != null) _verts.AddRange(verts);
-            if (indices != null)
-                foreach (var i in indices) _indices.Add(start + i);
         }
 
         public void AddUIVertexTriangleStream(List<UIVertex> verts)
