@@ -35,8 +35,6 @@ namespace FancyScrollView
 
         public bool Draggable { get => draggable; set => draggable = value; }
 
-        public float ScrollSensitivity { get => scrollSensitivity; set => scrollSensitivity = value; }
-
         public float Position
         {
             get => _position;

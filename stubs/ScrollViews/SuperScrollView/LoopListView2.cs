@@ -26,15 +26,11 @@ namespace SuperScrollView
 
         public bool mListViewInited { get; private set; }
 
-        public List<ItemPrefabConfData> ItemPrefabDataList => mItemPrefabDataList;
-
         public ScrollRect ScrollRect => _scrollRect != null ? _scrollRect : _scrollRect = GetComponent<ScrollRect>();
 
         public RectTransform ContainerTrans => ScrollRect != null ? ScrollRect.content : null;
 
         public bool IsDraging { get; private set; }
-
-        public int ItemTotalCount => _sizes.Count;
 
         public List<LoopListViewItem2> ItemList => _shown;
 

@@ -31,7 +31,6 @@ namespace Spine
         public float WorldX { get; private set; }
         public float WorldY { get; private set; }
         public float WorldScaleX => MathF.Sqrt(A * A + C * C);
-        public float WorldScaleY => MathF.Sqrt(B * B + D * D);
 
         public void SetToSetupPose()
         {

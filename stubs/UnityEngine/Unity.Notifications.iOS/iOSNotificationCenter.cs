@@ -21,10 +21,6 @@ namespace Unity.Notifications.iOS
             s_Scheduled.Add(notification);
         }
 
-        public static iOSNotification[] GetScheduledNotifications() => s_Scheduled.ToArray();
-        public static void RemoveScheduledNotification(string identifier) => s_Scheduled.RemoveAll(n => n.Identifier == identifier);
-        public static void RemoveAllScheduledNotifications() => s_Scheduled.Clear();
         public static iOSNotificationSettings GetNotificationSettings() => new iOSNotificationSettings { AuthorizationStatus = Status };
-        public static int ApplicationBadge { get; set; }
     }
 }

@@ -12,12 +12,6 @@ namespace UnityEngine.EventSystems
 
         public bool used { get; private set; }
 
-        public GameObject selectedObject
-        {
-            get => m_EventSystem != null ? m_EventSystem.currentSelectedGameObject : null;
-            set { if (m_EventSystem != null) m_EventSystem.SetSelectedGameObject(value, this); }
-        }
-
         public virtual void Use() => used = true;
         public virtual void Reset() => used = false;
     }

@@ -21,9 +21,6 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        public bool sendNavigationEvents { get; set; } = true;
-        public int pixelDragThreshold { get; set; } = 10;
-        public GameObject firstSelectedGameObject { get; set; }
         public GameObject currentSelectedGameObject => _selected;
         public bool alreadySelecting => _selecting;
         public bool isFocused => true;

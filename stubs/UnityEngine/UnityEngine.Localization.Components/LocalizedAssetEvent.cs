@@ -13,7 +13,6 @@ namespace UnityEngine.Localization.Components
         [SerializeField] private TReference m_LocalizedAssetReference = new TReference();
         [SerializeField] private TEvent m_UpdateAsset = new TEvent();
 
-        public TReference AssetReference { get => m_LocalizedAssetReference; set { m_LocalizedAssetReference = value; Refresh(); } }
         public TEvent OnUpdateAsset { get => m_UpdateAsset; set => m_UpdateAsset = value; }
 
         protected virtual void UpdateAsset(TObject localizedAsset) => m_UpdateAsset.Invoke(localizedAsset);

@@ -76,9 +76,6 @@ namespace UnityEngine.Localization.Settings
         public static LocalizedStringDatabase StringDatabase => s_StringDatabase;
         public static LocalizedAssetDatabase AssetDatabase => s_AssetDatabase;
 
-        public static Locale GetSelectedLocale() => SelectedLocale;
         public static void SetSelectedLocale(Locale locale) => SelectedLocale = locale;
-        public static AsyncOperationHandle<Locale> SelectedLocaleAsync =>
-            AsyncOperationBase<Locale>.Start("SelectedLocale", () => SelectedLocale);
     }
 }

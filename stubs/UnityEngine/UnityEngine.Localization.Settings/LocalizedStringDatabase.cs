@@ -22,8 +22,5 @@ namespace UnityEngine.Localization.Settings
 
         public string GetLocalizedString(string tableReference, string tableEntryReference, Locale locale = null) =>
             GetTable(tableReference, locale).GetEntry(tableEntryReference)?.GetLocalizedString();
-
-        public AsyncOperationHandle<string> GetLocalizedStringAsync(string tableReference, string tableEntryReference, Locale locale = null) =>
-            AsyncOperationBase<string>.Start("GetLocalizedString " + tableEntryReference, () => GetLocalizedString(tableReference, tableEntryReference, locale));
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine.Localization.Tables
         public StringTable Table { get; }
         public string Key { get; }
         public string Value { get; set; }
-        public string LocalizedValue => Value;
 
         public string GetLocalizedString() => Value;
 

@@ -17,6 +17,5 @@ namespace UnityEngine.Purchasing
         public HashSet<Product> set => new HashSet<Product>(_products);
 
         public Product WithID(string id) => _products.FirstOrDefault(p => p.definition.id == id);
-        public Product WithStoreSpecificID(string id) => _products.FirstOrDefault(p => p.definition.storeSpecificId == id);
     }
 }

@@ -15,7 +15,6 @@ namespace UnityEngine.ResourceManagement.ResourceProviders
         public Scene Scene { get => m_Scene; internal set => m_Scene = value; }
 
         // Scenes are active as soon as they are made.
-        public AsyncOperation ActivateAsync() => null;
 
         public override int GetHashCode() => Scene.GetHashCode();
         public override bool Equals(object obj) => obj is SceneInstance s && s.Scene.Equals(Scene);

@@ -133,7 +133,6 @@ namespace UnityEngine.SceneManagement
         // ---- loading ----
 
         internal static void RegisterBuilder(string name, Action build) => s_Builders[name] = build;
-        internal static bool HasBuilder(string name) => s_Builders.ContainsKey(name);
 
         /// <summary>
         /// Loads a scene now: Single unloads every other scene (the DontDestroyOnLoad objects stay); then a new scene

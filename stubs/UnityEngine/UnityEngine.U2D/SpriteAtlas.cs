@@ -7,9 +7,7 @@ namespace UnityEngine.U2D
     {
         private readonly Dictionary<string, Sprite> _sprites = new Dictionary<string, Sprite>();
 
-        public bool isVariant => false;
         public string tag => name;
-        public int spriteCount => _sprites.Count;
 
         public Sprite GetSprite(string name)
         {

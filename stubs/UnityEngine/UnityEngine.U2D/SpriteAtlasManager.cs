@@ -6,6 +6,5 @@ namespace UnityEngine.U2D
     public static class SpriteAtlasManager
     {
         public static event Action<string, Action<SpriteAtlas>> atlasRequested;
-        public static event Action<SpriteAtlas> atlasRegistered;
     }
 }

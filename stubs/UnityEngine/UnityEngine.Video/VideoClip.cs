@@ -9,6 +9,5 @@ namespace UnityEngine.Video
         public ulong frameCount { get; set; }
         public double frameRate { get; set; }
         public ushort audioTrackCount { get; set; }
-        public string originalPath { get; set; }
     }
 }

@@ -18,7 +18,6 @@ namespace UnityEngine.Video
         public bool playOnAwake { get; set; } = true;
         public bool isLooping { get; set; }
         public bool waitForFirstFrame { get; set; } = true;
-        public bool skipOnDrop { get; set; } = true;
         public VideoRenderMode renderMode { get; set; } = VideoRenderMode.MaterialOverride;
         public RenderTexture targetTexture { get; set; }
         public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.Direct;
@@ -39,8 +38,6 @@ namespace UnityEngine.Video
             if (trackIndex >= _audioTracks.Length) Array.Resize(ref _audioTracks, trackIndex + 1);
             _audioTracks[trackIndex] = enabled;
         }
-
-        public bool IsAudioTrackEnabled(ushort trackIndex) => trackIndex < _audioTracks.Length && _audioTracks[trackIndex];
 
         public void Prepare()
         {

@@ -49,7 +49,6 @@ namespace UnityEngine
 
         internal static void RaiseFocusChanged(bool focus) => focusChanged?.Invoke(focus);
         internal static void RaiseDeepLink(string url) => deepLinkActivated?.Invoke(url);
-        internal static void RaiseLowMemory() => lowMemory?.Invoke();
 
         public static void OpenURL(string url) => Debug.Log("[Application.OpenURL] " + url);
 

@@ -11,7 +11,6 @@ namespace UnityEngine
         public bool isDone => m_IsDone;
         public virtual float progress => m_IsDone ? 1f : 0f;
         public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
 
         /// <summary>Called at once if the operation is already done (as Unity does).</summary>
         public event Action<AsyncOperation> completed

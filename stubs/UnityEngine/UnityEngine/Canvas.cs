@@ -22,12 +22,8 @@ namespace UnityEngine
         public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public bool overrideSorting { get; set; }
-        public float planeDistance { get; set; } = 100f;
         public float referencePixelsPerUnit { get; set; } = 100f;
         public float scaleFactor { get; set; } = 1f;
-        public bool pixelPerfect { get; set; }
 
         public bool isRootCanvas
         {
@@ -52,8 +48,6 @@ namespace UnityEngine
                 return root;
             }
         }
-
-        public Rect pixelRect => new Rect(0, 0, Screen.width, Screen.height);
 
         private static bool s_Sending;
 

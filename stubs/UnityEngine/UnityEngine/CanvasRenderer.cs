@@ -6,7 +6,6 @@ namespace UnityEngine
         private Color _color = Color.white;
 
         public bool cullTransparentMesh { get; set; }
-        public bool cull { get; set; }
         public int vertexCount { get; internal set; }
         public Material material { get; set; }
 

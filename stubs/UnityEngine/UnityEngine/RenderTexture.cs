@@ -15,7 +15,6 @@ namespace UnityEngine
         }
 
         public int depth { get; set; }
-        public bool IsCreated() => _created;
         private bool _created;
 
         public static RenderTexture active { get; set; }

@@ -8,16 +8,6 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
 
-        public Material sharedMaterial
-        {
-            get => _material;
-            set
-            {
-                _material = value;
-                _ownsMaterial = false;
-            }
-        }
-
         // As in Unity, the first read makes this renderer its own copy of the shared material.
         public Material material
         {

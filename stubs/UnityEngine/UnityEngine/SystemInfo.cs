@@ -6,7 +6,6 @@ namespace UnityEngine
 {
     public static class SystemInfo
     {
-        public const string unsupportedIdentifier = "n/a";
         static string s_DeviceId;
 
         public static string deviceUniqueIdentifier

@@ -13,7 +13,6 @@ namespace UnityEngine
 
         public string text => Encoding.UTF8.GetString(m_Bytes);
         public byte[] bytes => m_Bytes;
-        public long dataSize => m_Bytes.Length;
         public override string ToString() => text;
     }
 }

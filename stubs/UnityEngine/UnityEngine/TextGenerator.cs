@@ -20,10 +20,6 @@ namespace UnityEngine
         public IList<UIVertex> verts => _verts;
         public int vertexCount => _verts.Count;
         public int lineCount => _lineCount;
-        public int characterCount => _characterCount;
-        public int characterCountVisible => _characterCount;
-        public Rect rectExtents => _rectExtents;
-        public int fontSizeUsedForBestFit => _fontSizeUsedForBestFit;
 
         public void Invalidate()
         {
@@ -47,8 +43,6 @@ namespace UnityEngine
             var lines = Layout(Visible(str, settings.richText), size, WrapWidth(settings));
             return Height(lines.Count, size, settings.lineSpacing);
         }
-
-        public bool PopulateWithErrors(string str, TextGenerationSettings settings, GameObject context) => Populate(str, settings);
 
         public bool Populate(string str, TextGenerationSettings settings)
         {
