@@ -17,7 +17,7 @@ namespace GameServer
         public const string StateMatched = "Matched", StateReady = "Ready", StateFighting = "Fighting", StateEnded = "Ended";
         public const int ResultModeNormal = 0, ResultModeGiveup = 2;
         public const int ResultDefeat = 0, ResultVictory = 1, ResultTie = 2;
-        private const int SkillAttack = 10, SkillHeal = 20, SkillShield = 21, SkillDodge = 22, SkillReflect = 23, SkillRevival = 24;
+        private const int SkillAttack = 10, SkillShield = 21, SkillDodge = 22, SkillReflect = 23;
         /// <summary>CanvasCombo's divisor of the 10^4 scales.</summary>
         private const int StatDivisor = 10000;
 

@@ -44,10 +44,6 @@ namespace Program.Tests.Jobs
         /// <summary>The input line that clicks the confirm button of the message box on top, or null while none is open.</summary>
         private static string ConfirmOpenBox() => JobTests.OpenBox() is string box ? "click " + box + "btn_Confirm" : null;
 
-        private static string BoxText() =>
-            UnityEngine.Object.FindObjectsOfType<MessageBox>().Where(b => b.gameObject.activeInHierarchy)
-                .Select(b => JobTests.Node(b, "txt_Body")?.text).FirstOrDefault();
-
         private static string Texts(string path) =>
             string.Join("\n", GameObject.Find(path)?.GetComponentsInChildren<Text>(true).Select(t => t.text) ?? Array.Empty<string>());
 
