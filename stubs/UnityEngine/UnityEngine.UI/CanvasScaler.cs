@@ -38,8 +38,6 @@ namespace UnityEngine.UI
         [SerializeField] protected float m_MatchWidthOrHeight;
         [SerializeField] protected Unit m_PhysicalUnit = Unit.Points;
         [SerializeField] protected float m_FallbackScreenDPI = 96f;
-        [SerializeField] protected float m_DefaultSpriteDPI = 96f;
-        [SerializeField] protected float m_DynamicPixelsPerUnit = 1f;
 
         protected CanvasScaler() { }
 

@@ -10,7 +10,6 @@ namespace UnityEngine.UI
         [SerializeField] protected bool m_ChildControlHeight = true;
         [SerializeField] protected bool m_ChildScaleWidth;
         [SerializeField] protected bool m_ChildScaleHeight;
-        [SerializeField] protected bool m_ReverseArrangement;
 
         public float spacing { get => m_Spacing; set => SetProperty(ref m_Spacing, value); }
         public bool childForceExpandWidth { get => m_ChildForceExpandWidth; set => SetProperty(ref m_ChildForceExpandWidth, value); }

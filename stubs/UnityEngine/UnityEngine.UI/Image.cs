@@ -11,26 +11,12 @@ namespace UnityEngine.UI
             Filled = 3
         }
 
-        public enum FillMethod
-        {
-            Horizontal = 0,
-            Vertical = 1,
-            Radial90 = 2,
-            Radial180 = 3,
-            Radial360 = 4
-        }
-
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private Type m_Type = Type.Simple;
         [SerializeField] private bool m_PreserveAspect;
         [SerializeField] private bool m_FillCenter = true;
-        [SerializeField] private FillMethod m_FillMethod = FillMethod.Radial360;
         [SerializeField] private float m_FillAmount = 1f;
-        [SerializeField] private bool m_FillClockwise = true;
-        [SerializeField] private int m_FillOrigin;
         [SerializeField] private float m_PixelsPerUnitMultiplier = 1f;
-
-        private Sprite _overrideSprite;
 
         public Sprite sprite
         {
@@ -43,7 +29,7 @@ namespace UnityEngine.UI
             }
         }
 
-        private Sprite activeSprite => _overrideSprite != null ? _overrideSprite : m_Sprite;
+        private Sprite activeSprite => m_Sprite;
 
         public Type type { get => m_Type; set { if (m_Type != value) { m_Type = value; SetVerticesDirty(); } } }
         public bool preserveAspect { get => m_PreserveAspect; set { m_PreserveAspect = value; SetVerticesDirty(); } }

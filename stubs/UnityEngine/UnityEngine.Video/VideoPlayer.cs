@@ -31,13 +31,7 @@ namespace UnityEngine.Video
         public double length => clip != null ? clip.length : 0;
         public long frame => clip == null || clip.frameRate <= 0 ? 0 : (long)(time * clip.frameRate);
 
-        private bool[] _audioTracks = new bool[0];
-
-        public void EnableAudioTrack(ushort trackIndex, bool enabled)
-        {
-            if (trackIndex >= _audioTracks.Length) Array.Resize(ref _audioTracks, trackIndex + 1);
-            _audioTracks[trackIndex] = enabled;
-        }
+        public void EnableAudioTrack(ushort trackIndex, bool enabled) { }
 
         public void Prepare()
         {

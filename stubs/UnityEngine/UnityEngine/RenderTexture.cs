@@ -15,17 +15,12 @@ namespace UnityEngine
         }
 
         public int depth { get; set; }
-        private bool _created;
 
         public static RenderTexture active { get; set; }
 
-        public bool Create()
-        {
-            _created = true;
-            return true;
-        }
+        public bool Create() => true;
 
-        public void Release() => _created = false;
+        public void Release() { }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0)
         {

@@ -10,9 +10,6 @@ namespace UnityEngine
 
         private readonly List<UIVertex> _verts = new List<UIVertex>();
         private int _lineCount;
-        private int _characterCount;
-        private Rect _rectExtents;
-        private int _fontSizeUsedForBestFit;
 
         public TextGenerator() { }
         public TextGenerator(int initialCapacity) { }
@@ -25,7 +22,6 @@ namespace UnityEngine
         {
             _verts.Clear();
             _lineCount = 0;
-            _characterCount = 0;
         }
 
         public float GetPreferredWidth(string str, TextGenerationSettings settings)
@@ -66,7 +62,6 @@ namespace UnityEngine
                     fontSize--;
                 }
             }
-            _fontSizeUsedForBestFit = fontSize;
 
             float size = PixelSize(settings, fontSize);
             var lines = Layout(text, size, wrap);
@@ -85,7 +80,6 @@ namespace UnityEngine
             int anchor = (int)settings.textAnchor;
             int column = anchor % 3, row = anchor / 3;
             float y = row == 0 ? top : row == 1 ? top - (boxH - total) * 0.5f : top - (boxH - total);
-            float maxW = 0f;
             Color32 color = settings.color;
             foreach (var line in lines)
             {
@@ -94,15 +88,12 @@ namespace UnityEngine
                 foreach (char c in line.Text)
                 {
                     float adv = Font.Advance(c, size);
-                    _characterCount++;
                     if (!char.IsWhiteSpace(c) && adv > 0f)
                         AddQuad(x, baseline - size * 0.2f, x + adv, baseline + size * 0.8f, color);
                     x += adv;
                 }
-                maxW = Mathf.Max(maxW, line.Width);
                 y -= lineStep;
             }
-            _rectExtents = new Rect(left, top - total, maxW, total);
             return true;
         }
 
