@@ -17,8 +17,6 @@ namespace UnityEngine.Localization.Components
         [SerializeField] private string m_TableEntryReference;
         [SerializeField] private StringUnityEvent m_UpdateString = new StringUnityEvent();
 
-        public string TableReference { get => m_TableReference; set { m_TableReference = value; RefreshString(); } }
-        public string TableEntryReference { get => m_TableEntryReference; set { m_TableEntryReference = value; RefreshString(); } }
         public StringUnityEvent OnUpdateString { get => m_UpdateString; set => m_UpdateString = value; }
 
         public void RefreshString()

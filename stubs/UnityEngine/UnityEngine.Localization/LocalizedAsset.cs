@@ -11,8 +11,6 @@ namespace UnityEngine.Localization
         [SerializeField] private string m_TableReference;
         [SerializeField] private string m_TableEntryReference;
 
-        public string TableReference { get => m_TableReference; set => m_TableReference = value; }
-        public string TableEntryReference { get => m_TableEntryReference; set => m_TableEntryReference = value; }
         public bool IsEmpty => string.IsNullOrEmpty(m_TableReference) || string.IsNullOrEmpty(m_TableEntryReference);
 
         public AsyncOperationHandle<TObject> LoadAssetAsync() =>

@@ -9,11 +9,9 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
         string InternalId { get; }
         string ProviderId { get; }
         IList<IResourceLocation> Dependencies { get; }
-        bool HasDependencies { get; }
         object Data { get; }
         string PrimaryKey { get; }
         Type ResourceType { get; }
-        int DependencyHashCode { get; }
         int Hash(Type resultType);
     }
 }

@@ -17,11 +17,9 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
         public string InternalId { get; }
         public string ProviderId { get; }
         public IList<IResourceLocation> Dependencies { get; } = new List<IResourceLocation>();
-        public bool HasDependencies => Dependencies.Count > 0;
         public object Data { get; set; }
         public string PrimaryKey { get; }
         public Type ResourceType { get; }
-        public int DependencyHashCode => 0;
         public int Hash(Type resultType) => (PrimaryKey?.GetHashCode() ?? 0) * 31 + (resultType?.GetHashCode() ?? 0);
 
         public override string ToString() => InternalId;

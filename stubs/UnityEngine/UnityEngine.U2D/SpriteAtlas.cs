@@ -19,24 +19,6 @@ namespace UnityEngine.U2D
             return sprite;
         }
 
-        public int GetSprites(Sprite[] sprites)
-        {
-            int n = 0;
-            foreach (var s in _sprites.Values)
-            {
-                if (n >= sprites.Length) break;
-                sprites[n++] = s;
-            }
-            return n;
-        }
-
-        public int GetSprites(Sprite[] sprites, string name)
-        {
-            if (sprites.Length == 0) return 0;
-            sprites[0] = GetSprite(name);
-            return 1;
-        }
-
         public bool CanBindTo(Sprite sprite) => sprite != null && _sprites.ContainsValue(sprite);
     }
 }

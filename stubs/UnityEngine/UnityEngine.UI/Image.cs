@@ -68,8 +68,6 @@ namespace UnityEngine.UI
             SetAllDirty();
         }
 
-        public virtual void CalculateLayoutInputHorizontal() { }
-        public virtual void CalculateLayoutInputVertical() { }
         public virtual float minWidth => 0f;
         public virtual float preferredWidth => activeSprite == null ? 0f : activeSprite.rect.width / pixelsPerUnit;
         public virtual float flexibleWidth => -1f;

@@ -37,9 +37,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual void CalculateLayoutInputHorizontal() { }
-        public virtual void CalculateLayoutInputVertical() { }
-
         // Sizes along an axis (0: horizontal, 1: vertical).
         protected abstract float GetTotalMinSize(int axis);
         protected abstract float GetTotalPreferredSize(int axis);

@@ -87,8 +87,6 @@ namespace UnityEngine.UI
         // No glyphs are drawn: the mesh stays empty.
         protected override void OnPopulateMesh(VertexHelper toFill) => toFill.Clear();
 
-        public virtual void CalculateLayoutInputHorizontal() { }
-        public virtual void CalculateLayoutInputVertical() { }
         public virtual float minWidth => 0f;
         public virtual float preferredWidth => cachedTextGeneratorForLayout.GetPreferredWidth(m_Text, GetGenerationSettings(Vector2.zero)) / pixelsPerUnit;
         public virtual float flexibleWidth => -1f;
