@@ -1,6 +1,5 @@
 // Stand-in of Addressables' IResourceLocation (ResourceManagement): where a key's asset lives.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine.ResourceManagement.ResourceLocations
 {
@@ -8,7 +7,6 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
     {
         string InternalId { get; }
         string ProviderId { get; }
-        IList<IResourceLocation> Dependencies { get; }
         object Data { get; }
         string PrimaryKey { get; }
         Type ResourceType { get; }

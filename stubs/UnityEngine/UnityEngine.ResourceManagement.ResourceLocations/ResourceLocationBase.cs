@@ -1,6 +1,5 @@
 // Stand-in of Addressables' ResourceLocationBase (ResourceManagement): a plain location of a key in Assets/.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine.ResourceManagement.ResourceLocations
 {
@@ -16,7 +15,6 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
 
         public string InternalId { get; }
         public string ProviderId { get; }
-        public IList<IResourceLocation> Dependencies { get; } = new List<IResourceLocation>();
         public object Data { get; set; }
         public string PrimaryKey { get; }
         public Type ResourceType { get; }

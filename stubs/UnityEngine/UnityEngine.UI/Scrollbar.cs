@@ -20,7 +20,6 @@ namespace UnityEngine.UI
         {
         }
 
-        [SerializeField] private RectTransform m_HandleRect;
         [SerializeField] private Direction m_Direction = Direction.LeftToRight;
         [SerializeField] private float m_Value;
         [SerializeField] private float m_Size = 0.2f;
