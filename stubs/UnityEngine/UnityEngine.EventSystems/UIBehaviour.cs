@@ -12,9 +12,6 @@ namespace UnityEngine.EventSystems
         protected virtual void OnDestroy() { }
         protected virtual void OnRectTransformDimensionsChange() { }
         protected virtual void OnTransformParentChanged() { }
-        protected virtual void OnDidApplyAnimationProperties() { }
-        protected virtual void OnValidate() { }
-        protected virtual void Reset() { }
 
         public virtual bool IsActive() => isActiveAndEnabled;
     }

@@ -106,8 +106,6 @@ namespace UnityEngine.UI
             }
         }
 
-        protected override void OnDidApplyAnimationProperties() => SetAllDirty();
-
         public virtual void SetAllDirty()
         {
             SetLayoutDirty();
