@@ -7,9 +7,7 @@ namespace UnityEngine.U2D
     {
         private readonly Dictionary<string, Sprite> _sprites = new Dictionary<string, Sprite>();
 
-        public bool isVariant => false;
         public string tag => name;
-        public int spriteCount => _sprites.Count;
 
         public Sprite GetSprite(string name)
         {
@@ -19,24 +17,6 @@ namespace UnityEngine.U2D
             sprite.name = name;
             _sprites[name] = sprite;
             return sprite;
-        }
-
-        public int GetSprites(Sprite[] sprites)
-        {
-            int n = 0;
-            foreach (var s in _sprites.Values)
-            {
-                if (n >= sprites.Length) break;
-                sprites[n++] = s;
-            }
-            return n;
-        }
-
-        public int GetSprites(Sprite[] sprites, string name)
-        {
-            if (sprites.Length == 0) return 0;
-            sprites[0] = GetSprite(name);
-            return 1;
         }
 
         public bool CanBindTo(Sprite sprite) => sprite != null && _sprites.ContainsValue(sprite);

@@ -3,20 +3,6 @@ namespace UnityEngine.UI
 {
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Corner
-        {
-            UpperLeft = 0,
-            UpperRight = 1,
-            LowerLeft = 2,
-            LowerRight = 3
-        }
-
-        public enum Axis
-        {
-            Horizontal = 0,
-            Vertical = 1
-        }
-
         public enum Constraint
         {
             Flexible = 0,
@@ -24,8 +10,6 @@ namespace UnityEngine.UI
             FixedRowCount = 2
         }
 
-        [SerializeField] protected Corner m_StartCorner = Corner.UpperLeft;
-        [SerializeField] protected Axis m_StartAxis = Axis.Horizontal;
         [SerializeField] protected Vector2 m_CellSize = new Vector2(100f, 100f);
         [SerializeField] protected Vector2 m_Spacing = Vector2.zero;
         [SerializeField] protected Constraint m_Constraint = Constraint.Flexible;
@@ -33,8 +17,6 @@ namespace UnityEngine.UI
 
         protected GridLayoutGroup() { }
 
-        public Corner startCorner { get => m_StartCorner; set => SetProperty(ref m_StartCorner, value); }
-        public Axis startAxis { get => m_StartAxis; set => SetProperty(ref m_StartAxis, value); }
         public Vector2 cellSize { get => m_CellSize; set => SetProperty(ref m_CellSize, value); }
         public Vector2 spacing { get => m_Spacing; set => SetProperty(ref m_Spacing, value); }
         public Constraint constraint { get => m_Constraint; set => SetProperty(ref m_Constraint, value); }

@@ -11,26 +11,12 @@ namespace UnityEngine.UI
             Filled = 3
         }
 
-        public enum FillMethod
-        {
-            Horizontal = 0,
-            Vertical = 1,
-            Radial90 = 2,
-            Radial180 = 3,
-            Radial360 = 4
-        }
-
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private Type m_Type = Type.Simple;
         [SerializeField] private bool m_PreserveAspect;
         [SerializeField] private bool m_FillCenter = true;
-        [SerializeField] private FillMethod m_FillMethod = FillMethod.Radial360;
         [SerializeField] private float m_FillAmount = 1f;
-        [SerializeField] private bool m_FillClockwise = true;
-        [SerializeField] private int m_FillOrigin;
         [SerializeField] private float m_PixelsPerUnitMultiplier = 1f;
-
-        private Sprite _overrideSprite;
 
         public Sprite sprite
         {
@@ -43,38 +29,13 @@ namespace UnityEngine.UI
             }
         }
 
-        public Sprite overrideSprite
-        {
-            get => activeSprite;
-            set
-            {
-                if (_overrideSprite == value) return;
-                _overrideSprite = value;
-                SetAllDirty();
-            }
-        }
-
-        private Sprite activeSprite => _overrideSprite != null ? _overrideSprite : m_Sprite;
+        private Sprite activeSprite => m_Sprite;
 
         public Type type { get => m_Type; set { if (m_Type != value) { m_Type = value; SetVerticesDirty(); } } }
         public bool preserveAspect { get => m_PreserveAspect; set { m_PreserveAspect = value; SetVerticesDirty(); } }
         public bool fillCenter { get => m_FillCenter; set { m_FillCenter = value; SetVerticesDirty(); } }
-        public FillMethod fillMethod { get => m_FillMethod; set { m_FillMethod = value; SetVerticesDirty(); } }
         public float fillAmount { get => m_FillAmount; set { m_FillAmount = Mathf.Clamp01(value); SetVerticesDirty(); } }
-        public bool fillClockwise { get => m_FillClockwise; set { m_FillClockwise = value; SetVerticesDirty(); } }
-        public int fillOrigin { get => m_FillOrigin; set { m_FillOrigin = value; SetVerticesDirty(); } }
-        public bool useSpriteMesh { get; set; }
-        public float alphaHitTestMinimumThreshold { get; set; }
         public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); }
-
-        public bool hasBorder
-        {
-            get
-            {
-                var s = activeSprite;
-                return s != null && s.border.sqrMagnitude > 0f;
-            }
-        }
 
         public float pixelsPerUnit
         {
@@ -107,8 +68,6 @@ namespace UnityEngine.UI
             SetAllDirty();
         }
 
-        public virtual void CalculateLayoutInputHorizontal() { }
-        public virtual void CalculateLayoutInputVertical() { }
         public virtual float minWidth => 0f;
         public virtual float preferredWidth => activeSprite == null ? 0f : activeSprite.rect.width / pixelsPerUnit;
         public virtual float flexibleWidth => -1f;

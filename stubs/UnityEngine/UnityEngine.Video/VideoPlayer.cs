@@ -18,7 +18,6 @@ namespace UnityEngine.Video
         public bool playOnAwake { get; set; } = true;
         public bool isLooping { get; set; }
         public bool waitForFirstFrame { get; set; } = true;
-        public bool skipOnDrop { get; set; } = true;
         public VideoRenderMode renderMode { get; set; } = VideoRenderMode.MaterialOverride;
         public RenderTexture targetTexture { get; set; }
         public VideoAudioOutputMode audioOutputMode { get; set; } = VideoAudioOutputMode.Direct;
@@ -32,15 +31,7 @@ namespace UnityEngine.Video
         public double length => clip != null ? clip.length : 0;
         public long frame => clip == null || clip.frameRate <= 0 ? 0 : (long)(time * clip.frameRate);
 
-        private bool[] _audioTracks = new bool[0];
-
-        public void EnableAudioTrack(ushort trackIndex, bool enabled)
-        {
-            if (trackIndex >= _audioTracks.Length) Array.Resize(ref _audioTracks, trackIndex + 1);
-            _audioTracks[trackIndex] = enabled;
-        }
-
-        public bool IsAudioTrackEnabled(ushort trackIndex) => trackIndex < _audioTracks.Length && _audioTracks[trackIndex];
+        public void EnableAudioTrack(ushort trackIndex, bool enabled) { }
 
         public void Prepare()
         {
