@@ -876,6 +876,8 @@ namespace GameServer
             else if (type == "GammaCoin" && target == "2") _account.GammaFree += amount;
             else if (type == "GammaCoin") _account.GammaCoin += amount;
             else if (type == "SkinTicket") _account.SkinTicket += amount;
+            // A prize's shards name "skill-character" (the client's item key); the account keeps them by skill.
+            else if (type == "SkillCurrency" && target.Contains('-')) Grant(type, target.Split('-')[0], amount);
             else _account.Items[type + "|" + target] = Amount(type, target) + amount;
         }
 
