@@ -1,5 +1,8 @@
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using Lobby;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility;
@@ -68,50 +71,64 @@ namespace Program.Tests.Jobs
         private static long Ether() => Singleton<ItemTool>.Inst.GetItem("SkillEther", "0");
 
         [Fact]
-        public void Ether_workshop_decomposes_shards_after_the_warning_and_exchanges_ether_until_it_runs_short()
+        public void Ether_workshop_guide_decomposes_its_shards_after_the_warning_and_exchanges_ether_to_its_end_then_a_short_exchange_is_refused()
         {
+            const string Guide = "BaseMGR/Layer/Cav_EsterGuide(Clone)/", Popup = "BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose";
             int from = _run.ServerLog.Length;
+            long ether = _run.Game.OnMain(Ether);
+            using var exceptions = new GameLog(l => l.Contains("Exception"));
+            using var remarks = new GameLog(l => l.StartsWith("[C2S] {\"t\":\"remark\",\"m\":\"userset\""));
             Click(Home + "btn_Gacha");
             WaitShown<CanvasGacha>();
             Click(Gacha + "btn_Exchange");
             WaitShown<CanvasEtherWorkshop>();
 
-            // The first character's first skill: two of the shards a new player holds (ten once another job upgraded it).
-            string skill = null;
-            Assert.True(_run.Game.WaitFor(() => (skill = Object.FindObjectsOfType<DecompositionSkillActor>()
-                .Where(a => a.gameObject.activeInHierarchy && a.SkillID == 100101).Select(a => PathOf(a.transform)).FirstOrDefault()) != null, 60), "the skill list was not shown");
-            long ether = _run.Game.OnMain(Ether);
-            const int shards = 2;
-            Click(skill + "/btn_Click");
-            WaitShown<CanvasEtherDecomposition>();
-            Click(Other + "Cav_EtherDecomposition(Clone)/img_frame/btn_add");
-            Assert.True(_run.Game.WaitFor(() => JobTests.Node(Object.FindObjectOfType<CanvasEtherDecomposition>(), "txt_Total").text.StartsWith($"{shards} /"), 60), "the count did not rise");
-            Click(Other + "Cav_EtherDecomposition(Clone)/img_frame/btn_OK");
-            WaitShown<CanvasEtherDecomposition>(false);
+            // The first opening starts the ether guide (8307). Its shown button (the touch or a tip) is tapped, and the prize
+            // popups of its decomposition and exchange closed, until it saves its end (0): reward, skill, count, confirm,
+            // decomposition past the warning, the exchange tab, the gold tab, the guide's exchange.
+            int Point() => Singleton<UserEditorHandler>.Inst.EsterGuideStatePoint;
+            Assert.True(_run.Game.WaitFor(() => Point() == 8307, 60), "the ether guide did not start");
+            string Shown()
+            {
+                var guide = Object.FindObjectOfType<CanvasEsterGuide>();
+                if (guide == null || !guide.IsCanvasShown) return null;
+                if (guide.transform.Find("btn_touch")?.gameObject.activeInHierarchy == true) return "btn_touch";
+                int tip = Enumerable.Range(1, 10).FirstOrDefault(n => guide.transform.Find($"Tip{n}/btn_Tip")?.gameObject.activeInHierarchy == true);
+                return tip > 0 ? $"Tip{tip}/btn_Tip" : null;
+            }
+            // A prize popup is the player's to close where the guide waits for it: after its decomposition (8313) and exchange (8318).
+            bool PopupShown() => Object.FindObjectOfType<CanvasItem>() is CanvasItem c && c.IsCanvasShown;
+            for (int tap = 0; _run.Game.OnMain(Point) != 0; tap++)
+            {
+                Assert.True(tap < 60, $"the ether guide stopped at {_run.Game.OnMain(Point)}");
+                string button = null;
+                Assert.True(_run.Game.WaitFor(() => (button = Shown()) != null || PopupShown() && Point() is 8313 or 8318 || Point() == 0, 60), $"the ether guide showed nothing at {_run.Game.OnMain(Point)}");
+                int point = _run.Game.OnMain(Point);
+                if (button == null && point == 0) break;
+                Click(button != null ? Guide + button : Popup);
+                _run.Game.WaitFor(() => Point() != point || Shown() != button, 3);
+            }
+            // The end is saved: the last user remark the game sent holds it.
+            int? Sent()
+            {
+                string line = remarks.Lines.LastOrDefault();
+                if (line == null) return null;
+                using var zip = new GZipStream(new MemoryStream(System.Convert.FromBase64String(JObject.Parse(line.Substring(6))["Remark"].ToString())), CompressionMode.Decompress);
+                return (int?)JObject.Parse(new StreamReader(zip).ReadToEnd())["EsterGuideStatePoint"];
+            }
+            Assert.True(_run.Game.WaitFor(() => Sent() == 0, 60), $"the guide's end was not sent ({Sent()})");
+            WaitAnswer(from, "\"m\":\"rewardget\"", "\"IsOK\":true", "\"TargetID\":\"100102-100001\",\"Amount\":10");
+            WaitAnswer(from, "\"m\":\"skillfragment\"", "\"e\":0", "\"UseCurrency\":10", "\"GetPrizeAmount\":100");
+            WaitAnswer(from, "\"m\":\"exchangeskill\"", "\"IsOK\":true", "\"ExchangeID\":1");
+            Assert.True(_run.Game.WaitFor(() => Ether() == ether + 100 - 20, 60), "the ether was not counted");
+            // The exchange's prizes play a moment after its popup opens and may open it again.
+            for (int tap = 0; tap < 12 && !_run.Game.WaitFor(() => !PopupShown(), 2); tap++)
+                Click(Popup);
 
-            // A skill under level 10 is given up only past the warning.
-            Click(Workshop + "btn_SkillDecomposition");
-            WaitShown<CanvasEtherWarning>();
-            Click(Other + "Cav_EtherWarning(Clone)/img_frame/btn_OK");
-            WaitAnswer(from, "\"m\":\"skillfragment\"", "\"e\":0", $"\"UseCurrency\":{shards}", $"\"GetPrizeAmount\":{shards * 10}");
-            Assert.True(_run.Game.WaitFor(() => Ether() == ether + shards * 10, 60), "the ether was not counted");
-
-            // The gold exchanges: the first is paid in ether; the second costs more than is held and is refused by its tip.
-            Click(Workshop + "btn_GoldTag");
+            // The second gold exchange costs more than is left and is refused by its tip.
             string[] cells = null;
             Assert.True(_run.Game.WaitFor(() => (cells = Object.FindObjectsOfType<EtherExchangeGoldCell>()
                 .Where(c => c.gameObject.activeInHierarchy).OrderBy(c => c.ExchangeID).Select(c => PathOf(c.transform)).ToArray()).Length == 2, 60), "the exchange list was not shown");
-            Click(cells[0] + "/btn_Buy");
-            WaitShown<CanvasEtherExchange>();
-            Click(Other + "Cav_EtherExchange(Clone)/img_frame/btn_OK");
-            WaitAnswer(from, "\"m\":\"exchangeskill\"", "\"IsOK\":true", "\"ExchangeID\":1");
-            // The prize popup: its prizes play a moment after it opens (and may open it again), so it is tapped until it stays closed.
-            Assert.True(_run.Game.WaitFor(() => Object.FindObjectsOfType<ItemActor>().Any(a => a.gameObject.activeInHierarchy), 60), "the exchange's prize was not shown");
-            Assert.True(Enumerable.Range(0, 12).Any(_ =>
-            {
-                Click("BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose");
-                return _run.Game.WaitFor(() => !Object.FindObjectOfType<CanvasItem>().IsCanvasShown, 5);
-            }), "the prize popup stayed open");
             string tip = _run.Game.OnMain(() => LocalizationMGR.Inst.GetLocalizedString("7128"));
             Click(cells[1] + "/btn_Buy");
             Assert.True(_run.Game.WaitFor(() => Object.FindObjectsOfType<Text>().Any(t => t.text == tip && t.gameObject.activeInHierarchy), 60), "the short exchange showed no tip");
@@ -124,6 +141,7 @@ namespace Program.Tests.Jobs
             Click(Workshop + "btn_CloseView");
             WaitShown<CanvasEtherWorkshop>(false);
             BackHome();
+            Assert.Empty(exceptions.Lines);
         }
 
         [Fact]
