@@ -1,3 +1,4 @@
+// Part of the game server stand-in (stubs/GameServer; the real server is not rebuilt).
 using System;
 using System.Collections.Generic;
 using System.Linq;

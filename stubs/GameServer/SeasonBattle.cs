@@ -1,3 +1,4 @@
+// Part of the game server stand-in (stubs/GameServer; the real server is not rebuilt).
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
