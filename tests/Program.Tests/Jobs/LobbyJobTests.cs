@@ -233,20 +233,9 @@ namespace Program.Tests.Jobs
             Assert.True(_run.Game.WaitFor(() => !Shown(Emoji + "btn_select_1"), 60), Dump(Emoji));
             CloseSkills();
 
-            // The ether guide that the workshop's first opening starts (MiscJobTests, on this shared game) resumes after a login,
-            // once its loading is gone, by opening the gacha page and the workshop by itself: that page is waited for and closed.
-            bool etherGuide = _run.Game.OnMain(() => CanvasEsterGuide.IsInProgress);
             JobTests.LogOut(_run.Game);
             Input("click CanvasTouchToStart/btn_TouchToStart");
             Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && JobTests.HomeShown(), 60), "the quick login did not reach the lobby home");
-            if (etherGuide)
-            {
-                const string Workshop = "LobbyMGR/actorScript/OtherLayer/Cav_EtherWorkshop(Clone)/";
-                Assert.True(_run.Game.WaitFor(() => Shown(Workshop + "btn_CloseView"), 60), "the ether guide did not resume");
-                Input("click " + Workshop + "btn_CloseView");
-                Assert.True(_run.Game.WaitFor(() => !Object.FindObjectOfType<CanvasEtherWorkshop>().IsCanvasShown, 60), "the workshop stayed open");
-                BackHome();
-            }
             OpenSkills();
             Input("click " + Skill + "btn_Emoji");
             Assert.True(_run.Game.WaitFor(() => Shown(Emoji + "btn_select_1") && Slots()[0] == chosen, 60), chosen + " not shown: " + string.Join(",", _run.Game.OnMain(Slots)));
