@@ -43,15 +43,17 @@ namespace Program.Tests.Server
             Assert.NotEqual(0, (int)Send("guide|gachaspin", new JsonObject())["e"]);   // the free draw is used
             Assert.Equal(owned + 1, _account.Characters.Count);
 
+            // A prize's shards (the client's "skill-character" key) are kept under the skill.
+            _account.Items.TryGetValue("SkillCurrency|100101", out long shards);
             JsonObject Reward() => Send("guide|rewardget", new JsonObject
             {
                 ["s"] = "ester",
                 ["Awards"] = new JsonArray(new JsonObject { ["PrizeType"] = "SkillCurrency", ["TargetID"] = "100101-100001", ["Amount"] = 10L }),
             });
             Assert.True((bool)Reward()["IsOK"]);
-            Assert.Equal(10, _account.Items["SkillCurrency|100101-100001"]);
+            Assert.Equal(shards + 10, _account.Items["SkillCurrency|100101"]);
             Assert.False((bool)Reward()["IsOK"]);   // taken before: nothing again
-            Assert.Equal(10, _account.Items["SkillCurrency|100101-100001"]);
+            Assert.Equal(shards + 10, _account.Items["SkillCurrency|100101"]);
         }
     }
 }
