@@ -32,6 +32,8 @@ namespace GameServer
         public int PlanBought;
         public string PlanActivator = "";
         public long PlanActivateTime;
+        /// <summary>The dispatch direction recommended to the members: its place in ClubDispatches from 1, 0 none.</summary>
+        public int RecommendDirection;
         /// <summary>The fund spent on plans in the week CostWeek, and the days (yyyyMMdd) each member entered the club
         /// room: the weekly evaluation's inputs.</summary>
         public long CostWeek;
@@ -588,7 +590,7 @@ namespace GameServer
             r["ServerNow"] = Program.NowMs();
             r["Slot"] = DispatchSlot();
             r["DirList"] = DispatchDirections();
-            r["RecommendDirection"] = 0;
+            r["RecommendDirection"] = club.RecommendDirection;
             r["CanSetRecommend"] = MemberOf(club, _account.ID).Role >= 2;
             ClubValues(club, r);
             r["TrainNextValue"] = 0;
@@ -614,6 +616,21 @@ namespace GameServer
             r["Direction"] = direction;
             r["CharacterID"] = character;
             r["Slot"] = DispatchSlot();
+        }
+
+        /// <summary>club|dispatchrecommend {Direction}: a vice leader or the leader recommends a direction to the club (an
+        /// empty one withdraws it); the other members are told.</summary>
+        private void ClubDispatchRecommend(JsonObject q, JsonObject r)
+        {
+            Club club = MyClub;
+            string direction = Str(q, "Direction");
+            int place = _state.Spec.Settings("ClubDispatches").ToList().FindIndex(d => (string)d["DIRECTION"] == direction) + 1;
+            if (club == null) { ClubError(r, ErrDispatchNoClub); return; }
+            if (MemberOf(club, _account.ID).Role < 2) { ClubError(r, ErrClubRight); return; }
+            if (place == 0 && direction.Length > 0) { ClubError(r, ErrDispatchBad); return; }
+            club.RecommendDirection = place;
+            r["Direction"] = place;
+            NotifyClub(club, 18, place, direction);
         }
 
         /// <summary>club|dispatchclaim: a finished dispatch adds its resource to the club (fund, experience or training)
@@ -755,22 +772,40 @@ namespace GameServer
             r["ClubFund"] = club.Fund;
         }
 
-        /// <summary>club|planuplv: a vice leader or the leader raises the plan level for its PLAN_UPGRADE_COST, up to the
-        /// club level the next row asks.</summary>
+        /// <summary>club|planuplv: a vice leader or the leader raises the plan level for the next row's PLAN_UPGRADE_COST
+        /// (the cost of reaching that level), up to the club level the next row asks.</summary>
         private void ClubPlanUpLv(JsonObject r)
         {
             Club club = MyClub;
             if (club == null) { ClubError(r, ErrClubNotFound); return; }
             if (MemberOf(club, _account.ID).Role < 2) { ClubError(r, ErrClubRight); return; }
-            JsonObject current = PlanRow(club.PlanLevel), next = PlanRow(club.PlanLevel + 1);
-            long cost = (long?)current?["PLAN_UPGRADE_COST"] ?? 0;
-            if (next == null || ClubLevel(club).Level < ((int?)next["CLUB_LEVEL"] ?? 0) || club.Fund < cost) { ClubError(r, ErrPlanFund); return; }
+            JsonObject next = PlanRow(club.PlanLevel + 1);
+            if (PlanUpLvRefusal(club, ClubLevel(club).Level, next) != 0) { ClubError(r, ErrPlanFund); return; }
+            long cost = (long?)next["PLAN_UPGRADE_COST"] ?? 0;
             club.Fund -= cost;
             SpendOnConstruction(club, cost);
             club.PlanLevel++;
             r["PlanLevel"] = club.PlanLevel;
             r["ClubFund"] = club.Fund;
             NotifyClub(club, 12, club.PlanLevel, "");
+        }
+
+        /// <summary>Why club|planuplv is refused (0: it is not): no next plan row, a club level below its CLUB_LEVEL or a
+        /// fund below its PLAN_UPGRADE_COST.</summary>
+        public static int PlanUpLvRefusal(Club club, int clubLevel, JsonObject next) =>
+            next == null || clubLevel < ((int?)next["CLUB_LEVEL"] ?? 0) || club.Fund < ((long?)next["PLAN_UPGRADE_COST"] ?? 0) ? ErrPlanFund : 0;
+
+        /// <summary>club|planactivation: the plan records; the server keeps the club's latest plan bought.</summary>
+        private void ClubPlanRecord(JsonObject r)
+        {
+            Club club = MyClub;
+            if (club == null) { ClubError(r, ErrClubNotFound); return; }
+            JsonObject row = PlanRow(club.PlanBought);
+            r["Records"] = row == null ? new JsonArray() : new JsonArray(new JsonObject
+            {
+                ["WeekID"] = club.PlanWeek, ["PlanLevel"] = club.PlanBought, ["PlanPrizeID"] = (int?)row["PLAN_PRIZE_ID"] ?? 0,
+                ["PlanActivateTime"] = club.PlanActivateTime, ["PlanActivatorName"] = club.PlanActivator,
+            });
         }
 
         private static void SpendOnConstruction(Club club, long cost)

@@ -176,11 +176,13 @@ namespace GameServer
             ["club|dispatchinfo"] = (g, q, r) => g.ClubDispatchInfo(r),
             ["club|dispatchstart"] = (g, q, r) => g.ClubDispatchStart(q, r),
             ["club|dispatchclaim"] = (g, q, r) => g.ClubDispatchClaim(r),
+            ["club|dispatchrecommend"] = (g, q, r) => g.ClubDispatchRecommend(q, r),
             ["club|shoplist"] = (g, q, r) => g.ClubShopList(r),
             ["club|shopbuy"] = (g, q, r) => g.ClubShopBuy(q, r),
             ["club|planlist"] = (g, q, r) => g.ClubPlanList(r),
             ["club|planbuy"] = (g, q, r) => g.ClubPlanBuy(q, r),
             ["club|planuplv"] = (g, q, r) => g.ClubPlanUpLv(r),
+            ["club|planactivation"] = (g, q, r) => g.ClubPlanRecord(r),
             ["club|evaluationinfo"] = (g, q, r) => g.ClubEvaluationInfo(r),
             ["club|evaluationrank"] = (g, q, r) => g.ClubEvaluationRank(r),
             // The ranked season and match (Ranked.cs).

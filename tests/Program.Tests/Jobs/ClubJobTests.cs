@@ -135,7 +135,7 @@ namespace Program.Tests.Jobs
             Assert.DoesNotContain(leader.Log.Concat(joiner.Log), l => l.StartsWith("[Exception]"));
         }
             [Fact]
-        public void A_dispatch_brings_the_club_fund_and_club_coin_the_plan_the_club_shop_and_the_review_take()
+        public void A_dispatch_brings_the_club_fund_and_club_coin_the_plan_the_club_shop_the_review_and_the_plan_upgrade_take()
         {
             const string Dispatch = Right + "Cav_SocietiesDispatch(Clone)/";
             const string Shop = Right + "Cav_SocietiesShop(Clone)/";
@@ -144,7 +144,11 @@ namespace Program.Tests.Jobs
             ToClub(leader, "[S2C] clubgroup|recommendlist");
             Create(leader, "Gamma", "btn_Submit");
 
-            // A direction, a student, the confirm; the finished dispatch is claimed.
+            // The leader recommends the first direction to the club (its place, 1, on the server); then a student, the
+            // confirm; the finished dispatch is claimed.
+            Assert.True(Until(leader, "[S2C] club|dispatchrecommend", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Dispatch",
+                "click " + Dispatch + "PhaseDir/DirItem0", "click " + Dispatch + "PhaseStudent/btn_Recommend"), "the direction was not recommended");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"dispatchrecommend\"") && l.Contains("\"Direction\":1") && l.Contains("\"e\":0"));
             Assert.True(Until(leader, "[S2C] club|dispatchstart", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Dispatch",
                 "click " + Dispatch + "PhaseDir/DirItem0", "click " + Dispatch + "PhaseStudent/CharacterLoopScroll/Viewport/Content/Item(Clone)",
                 "click " + Dispatch + "PhaseStudent/btn_Dispatch", "click " + Dispatch + "ConfirmPopup/btn_ConfirmOk"));
@@ -171,6 +175,16 @@ namespace Program.Tests.Jobs
             Assert.True(Until(leader, "[S2C] club|evaluationinfo", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Menu",
                 "click " + Right + "Cav_SocietiesInfo(Clone)/MenuPanel/btn_MenuReview"), "the review did not open");
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"evaluationinfo\"") && l.Contains("\"TotalScore\":27.5"));
+
+            // The rest of the fund raises the plan to level 2 (ClubPlanUpLvs level 2 costs 50), and the plan is listed again;
+            // the record shows the leader's plan bought.
+            Assert.True(Until(leader, "[S2C] club|planuplv", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Menu",
+                "click " + Right + "Cav_SocietiesInfo(Clone)/MenuPanel/btn_MenuPlan", "click " + Plan + "btn_PlanUpgrade",
+                "click " + Plan + "UpgradeModal/btn_UpgradeSubmit"), "the plan was not upgraded");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"planuplv\"") && l.Contains("\"PlanLevel\":2,\"ClubFund\":40"));
+            Assert.True(leader.WaitForLine("[S2C] club|planlist", 30, Array.FindLastIndex(leader.Log, l => l.Contains("[S2C] club|planuplv"))));
+            Assert.True(Until(leader, "[S2C] club|planactivation", "click " + Plan + "btn_PlanRecord"), "the plan record did not open");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"planactivation\"") && l.Contains("\"PlanLevel\":1,\"PlanPrizeID\":1"));
             Assert.DoesNotContain(leader.Log, l => l.StartsWith("[Exception]"));
         }
 
@@ -209,7 +223,7 @@ namespace Program.Tests.Jobs
         }
 
         [Fact]
-        public void The_club_ranking_tabs_and_the_club_level_are_shown_from_the_clubs_the_server_holds()
+        public void The_club_ranking_tabs_the_club_level_and_the_detail_are_shown_from_the_clubs_the_server_holds()
         {
             const string Info = Right + "Cav_SocietiesInfo(Clone)/", Rank = Right + "Cav_SocietiesRank(Clone)/";
             using var server = new OtherServer("--new-account", ClubReady);
@@ -227,6 +241,13 @@ namespace Program.Tests.Jobs
             leader.Input("click " + Rank + "btn_CloseView");
             Assert.True(Until(leader, "[S2C] club|levelinfo", "click " + Info + "btn_Menu", "click " + Info + "MenuPanel/btn_MenuRanking"), "the level page did not open");
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"levelinfo\"") && l.Contains("\"Level\":1,\"Exp\":0,\"ExpNext\":100"));
+
+            // The club's detail, from its button: the leader edits the notice, which the server keeps.
+            leader.Input("click " + Right + "Cav_SocietiesLevel(Clone)/btn_CloseView");
+            Assert.True(Until(leader, "[S2C] club|textset", "click " + Info + "btn_ClubDetail", "click " + Right + "Cav_SocietiesClubInfo(Clone)/btn_NoticeEdit",
+                "type " + Right + "Cav_SocietiesTextEdit(Clone)/input_TextEditContent Welcome", "click " + Right + "Cav_SocietiesTextEdit(Clone)/btn_TextEditSubmit"),
+                "the notice was not sent");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"textset\"") && l.Contains("\"Notice\":\"Welcome\"") && l.Contains("\"e\":0"));
             Assert.DoesNotContain(leader.Log, l => l.StartsWith("[Exception]"));
         }
 

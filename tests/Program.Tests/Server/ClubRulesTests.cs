@@ -42,6 +42,18 @@ namespace Program.Tests.Server
         }
 
         [Fact]
+        public void A_plan_upgrade_needs_the_next_rows_club_level_and_fund()
+        {
+            var next = new System.Text.Json.Nodes.JsonObject { ["CLUB_LEVEL"] = 2, ["PLAN_UPGRADE_COST"] = 50L };
+            var club = new Club { Fund = 49 };
+            Assert.Equal(GameSocket.ErrPlanFund, GameSocket.PlanUpLvRefusal(club, 2, next));     // the fund falls short
+            club.Fund = 50;
+            Assert.Equal(GameSocket.ErrPlanFund, GameSocket.PlanUpLvRefusal(club, 1, next));     // the club level too
+            Assert.Equal(GameSocket.ErrPlanFund, GameSocket.PlanUpLvRefusal(club, 2, null));     // no level above
+            Assert.Equal(0, GameSocket.PlanUpLvRefusal(club, 2, next));
+        }
+
+        [Fact]
         public void The_weeks_evaluation_grades_the_share_of_each_goal()
         {
             long now = GameServer.Program.NowMs();
