@@ -3,6 +3,7 @@ using BaseService;
 using Lobby;
 using QUAMEDOR;
 using Utility;
+using Utility.Localization;
 using Utility.Singleton;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -11,8 +12,8 @@ using Transform = UnityEngine.Transform;
 namespace Program.Tests.Jobs
 {
     /// <summary>
-    /// The main story through the start program: a stage of the story map fought against its monster, won, and
-    /// marked done on the map the battle returns to.
+    /// The main story through the start program: the stages of the story map's first chapter fought against their
+    /// monsters, won, and marked done on the map the battle returns to, which then opens the next chapter.
     /// </summary>
     [Collection("Game")]
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
@@ -104,30 +105,52 @@ namespace Program.Tests.Jobs
         private void BackHome() => Tap(LobbyView + "btn_Lobby", () => Singleton<CacheData>.Inst.NowLobbyTarget == LobbyTarget.Lobby && JobTests.HomeShown(), "not back at the lobby home");
 
         [Fact]
-        public void A_main_story_stage_is_won_against_its_monster_and_marked_done_on_the_map()
+        public void A_main_story_chapter_is_won_stage_by_stage_and_the_next_chapter_opens_on_the_map()
         {
-            string stage = null, locked = null;
             static bool InfoShown() => Object.FindObjectOfType<LevelInfoActor>() is { } info && info.gameObject.activeInHierarchy;
-            string Stage(bool isLocked) => Object.FindObjectsOfType<MainStoryItemActor>()
-                .Where(a => a.gameObject.activeInHierarchy && a.transform.Find("img_lock").gameObject.activeSelf == isLocked).Select(a => PathOf(a.transform)).FirstOrDefault();
+            static MainStoryItemActor Level(string chapter, int stage) => Object.FindObjectsOfType<MainStoryChapterCell>()
+                .FirstOrDefault(c => c.ChapterKey == chapter && c.gameObject.activeInHierarchy)?.GetLevelActor(stage);
+            static bool Open(string chapter, int stage, bool open = true) => Level(chapter, stage) is { } a && a.gameObject.activeInHierarchy
+                && a.transform.Find("img_lock").gameObject.activeSelf != open;
+            string Node(string chapter, int stage) => _run.Game.OnMain(() => PathOf(Level(chapter, stage).transform)) + "/img_back";
+            void Win(int stage)
+            {
+                Tap(Node("S1C01", stage), InfoShown, "the stage's info not shown");
+                int before = _run.ServerLog.Length;
+                Click(_run.Game.OnMain(() => PathOf(Object.FindObjectOfType<LevelInfoActor>().transform)) + "/btn_Enter");
+                WinTheBattle(before);
+                // The return reopens the story map and asks for its progress.
+                Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && MainChapterUnlock.IsStageCleared("S1C01", stage), 180), "the stage was not marked done on return");
+            }
+            // The lobby's own start may show its home over the map the battle returned to: the map is opened again.
+            void Map(System.Func<bool> shown)
+            {
+                _run.Game.WaitFor(() => Shown<CanvasMainStoryMap>() && shown() || Singleton<CacheData>.Inst.NowLobbyTarget == LobbyTarget.Lobby, 30);
+                if (!_run.Game.OnMain(Shown<CanvasMainStoryMap>)) Tap(LobbyView + "btn_Battle", Shown<CanvasMainStoryMap>, "the story map not shown");
+            }
             Tap(LobbyView + "btn_Battle", Shown<CanvasMainStoryMap>, "the story map not shown");
-            Assert.True(_run.Game.WaitFor(() => (stage = Stage(false)) != null && (locked = Stage(true)) != null, 60), "the story map showed no open and locked stage");
+            Assert.True(_run.Game.WaitFor(() => Open("S1C01", 1) && Open("S1C01", 2, false), 60), "the story map showed no open and locked stage");
 
             // The stage after the current one is not open yet: its tip shows, no battle is asked for.
             int tried = _run.ServerLog.Length;
-            Click(locked + "/img_back");
-            Assert.True(_run.Game.WaitFor(Shown<CanvasTip>, 30), "the locked stage's tip did not show");
+            string tip = _run.Game.OnMain(() => LocalizationMGR.Inst.GetLocalizedString("8352"));
+            Click(Node("S1C01", 2));
+            Assert.True(_run.Game.WaitFor(() => Shown<CanvasTip>() && Object.FindObjectOfType<CanvasTip>().fadeTipActor.TxtMessage.text == tip, 30), "the locked stage's tip did not show");
             Assert.False(_run.Game.OnMain(InfoShown), "the locked stage's info opened");
             Assert.DoesNotContain(_run.ServerLog.Skip(tried), l => l.Contains("\"m\":\"pVE\""));
 
-            Click(stage + "/img_back");
-            Assert.True(_run.Game.WaitFor(InfoShown, 60), "the stage's info not shown");
-            int before = _run.ServerLog.Length;
-            Click(_run.Game.OnMain(() => PathOf(Object.FindObjectOfType<LevelInfoActor>().transform)) + "/btn_Enter");
-
-            WinTheBattle(before);
-            // The return reopens the story map and asks for its progress; the lobby's own start then shows its home.
-            Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && MainChapterUnlock.IsStageCleared("S1C01", 1), 180), "the stage was not marked done on return");
+            Win(1);
+            using var exceptions = new GameLog(l => l.Contains("Exception"));
+            Map(() => Open("S1C01", 2));
+            Assert.True(_run.Game.WaitFor(() => Open("S1C01", 2), 60), "the next stage did not open");
+            // The last stage clears the chapter: its clouds part and the next chapter's first stage opens, the
+            // walking character on it.
+            Win(2);
+            static bool NextOpen() => Open("S1C02", 1) && Object.FindObjectsOfType<MainStoryChapterCell>().First(c => c.ChapterKey == "S1C02")
+                .transform.Find("LevelContainer/spine_character").gameObject.activeSelf;
+            Map(NextOpen);
+            Assert.True(_run.Game.WaitFor(NextOpen, 60), "the next chapter did not open on the map");
+            Assert.Empty(exceptions.Lines);
 
             BackHome();
             Assert.True(_run.Game.WaitFor(() => !Shown<CanvasMainStoryMap>(), 60), "the story map stayed open");
