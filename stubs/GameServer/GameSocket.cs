@@ -644,8 +644,9 @@ namespace GameServer
         }
 
         /// <summary>Raises each asked skill of an owned character one level, paying the SkillUpLvs cost of its rarity (SSR) and
-        /// rank at that level (none where the table has no such row) in gold and the skill's shards; the character gains the
-        /// row's CHARACTER_EXP and the CharactersLvs level that exp reaches. Nothing changes when any step cannot be paid.</summary>
+        /// rank at that level in gold and the skill's shards; the character gains the
+        /// row's CHARACTER_EXP and the CharactersLvs level that exp reaches. Nothing changes when any step cannot be paid
+        /// or its skill is at the row's MAX (or has no cost there).</summary>
         private void SkillUpLv(JsonObject q, JsonObject r)
         {
             int character = Int(q, "CharacterID") ?? 0;
@@ -660,7 +661,7 @@ namespace GameServer
             foreach (JsonNode item in IntsOf(q, "UpLv"))
             {
                 int skill = Int(item as JsonObject, "SkillID") ?? 0;
-                if (!levels.TryGetValue(skill, out int level) || level >= 10 || steps.Any(x => x.Skill == skill))
+                if (!levels.TryGetValue(skill, out int level) || steps.Any(x => x.Skill == skill))
                 {
                     Fail(r, "skill not owned or at max level");
                     return;
@@ -669,6 +670,11 @@ namespace GameServer
                 JsonObject up = _state.Spec.Settings("SkillUpLvs").FirstOrDefault(x =>
                     (string)x["SSR"] == (string)spec?["RARITY"] && (int?)x["RANK"] == (int?)spec?["SKILL_RANK"]);
                 JsonNode cost = (up?["DATA"] as JsonArray)?.ElementAtOrDefault(level);
+                if (cost == null || level >= ((int?)up["MAX"] ?? 0))
+                {
+                    Fail(r, "skill at its max level");
+                    return;
+                }
                 gold += (long?)cost?["GOLD"] ?? 0;
                 exp += (long?)up?["CHARACTER_EXP"] ?? 0;
                 long shards = (long?)cost?["SKILL_CURRENCY"] ?? 0;
