@@ -102,6 +102,8 @@ namespace GameServer
 
         /// <summary>Days signed in (monthly sign-in), of every month.</summary>
         public List<SignedDay> SignedDays = new List<SignedDay>();
+        /// <summary>The gacha draws' awards, oldest first (gachapooluser|record).</summary>
+        public List<GachaDraw> GachaDraws = new List<GachaDraw>();
         /// <summary>Serial codes this account has redeemed.</summary>
         public List<string> SerialCodes = new List<string>();
         /// <summary>Pass ticket id → this account's progress on it.</summary>
@@ -258,6 +260,14 @@ namespace GameServer
             public int ResultType;
             /// <summary>The player's skills and levels as table|init sent them (JSON).</summary>
             public string SkillIDs = "[]";
+        }
+
+        public class GachaDraw
+        {
+            public string PrizeType = "";
+            public int TargetID;
+            public long Count;
+            public long Time;
         }
 
         public class Ticket

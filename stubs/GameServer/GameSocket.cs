@@ -65,6 +65,7 @@ namespace GameServer
             ["storeuser|select"] = (g, q, r) => g.StoreuserSelect(q, r),
             ["storeuser|checkout"] = (g, q, r) => g.StoreuserCheckout(q, r),
             ["gachapooluser|spin"] = (g, q, r) => g.GachaSpin(q, r),
+            ["gachapooluser|record"] = (g, q, r) => g.GachaRecord(r),
             ["academy|info"] = (g, q, r) => g.AcademyInfo(q, r),
             ["self|nickname"] = (g, q, r) => g.SelfNickname(q, r),
             // The normal match and its battle (Battle.cs).
@@ -876,13 +877,14 @@ namespace GameServer
             r["List"] = list;
         }
 
-        /// <summary>Adds a prize to the account: the wallet's coins, else an item amount.</summary>
+        /// <summary>Adds a prize to the account: the wallet's coins, a character, else an item amount.</summary>
         private void Grant(string type, string target, long amount)
         {
             if (type == "GoldCoin") _account.GoldCoin += amount;
             else if (type == "GammaCoin" && target == "2") _account.GammaFree += amount;
             else if (type == "GammaCoin") _account.GammaCoin += amount;
             else if (type == "SkinTicket") _account.SkinTicket += amount;
+            else if (type == "CharacterID" && _state.Spec.Settings("Characters").FirstOrDefault(c => c["CHARACTERS_ID"]?.ToString() == target) is JsonObject c) GiveCharacter(c);
             // A prize's shards name "skill-character" (the client's item key); the account keeps them by skill.
             else if (type == "SkillCurrency" && target.Contains('-')) Grant(type, target.Split('-')[0], amount);
             else _account.Items[type + "|" + target] = Amount(type, target) + amount;

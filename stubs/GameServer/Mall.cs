@@ -83,11 +83,7 @@ namespace GameServer
                 JsonObject award;
                 if (lacking.Count > 0 && Draws.Next(3) == 0)
                 {
-                    JsonObject c = lacking[Draws.Next(lacking.Count)];
-                    int id = (int?)c["CHARACTERS_ID"] ?? 0;
-                    int skin = (c["CHARACTERS_SKINS"] as JsonArray)?.Select(x => (int?)x ?? 0).FirstOrDefault() ?? 0;
-                    a.Characters.Add(new Account.OwnedCharacter { CharacterID = id, SkinID = skin });
-                    if (skin != 0 && !a.Skins.Contains(skin)) a.Skins.Add(skin);
+                    int id = GiveCharacter(lacking[Draws.Next(lacking.Count)]);
                     award = new JsonObject { ["PrizeType"] = "CharacterID", ["TargetID"] = id, ["Count"] = 1, ["After"] = 1, ["IsNew"] = true };
                 }
                 else
@@ -97,6 +93,7 @@ namespace GameServer
                     award = new JsonObject { ["PrizeType"] = "SkillEther", ["TargetID"] = 0, ["Count"] = GachaEtherPerDraw, ["After"] = ether, ["IsNew"] = false };
                 }
                 awards.Add(new JsonArray(award));
+                RecordDraw(award);
             }
             r["SpinCount"] = count;
             r["SpinAwards"] = awards;
@@ -107,6 +104,28 @@ namespace GameServer
             var pool = (JsonObject)GachaInformation()["Player"][0]["Pools"][0];
             r["PoolsUpdate"] = new JsonArray(new JsonObject { ["ID"] = 1, ["CharacterIDs"] = pool["CharacterIDs"].DeepClone() });
         }
+
+        /// <summary>Gives the account a Characters row's character, with its first skin, unless it holds it; its id.</summary>
+        private int GiveCharacter(JsonObject c)
+        {
+            int id = (int?)c["CHARACTERS_ID"] ?? 0;
+            int skin = (c["CHARACTERS_SKINS"] as JsonArray)?.Select(x => (int?)x ?? 0).FirstOrDefault() ?? 0;
+            if (_account.Characters.All(o => o.CharacterID != id)) _account.Characters.Add(new Account.OwnedCharacter { CharacterID = id, SkinID = skin });
+            if (skin != 0 && !_account.Skins.Contains(skin)) _account.Skins.Add(skin);
+            return id;
+        }
+
+        /// <summary>Keeps a draw's award for the account's gacha record.</summary>
+        private void RecordDraw(JsonObject award) => _account.GachaDraws.Add(new Account.GachaDraw
+        {
+            PrizeType = (string)award["PrizeType"], TargetID = int.Parse(award["TargetID"].ToString()), Count = long.Parse(award["Count"].ToString()), Time = Program.NowMs(),
+        });
+
+        /// <summary>The account's draws, newest first.</summary>
+        private void GachaRecord(JsonObject r) => r["SpinRecord"] = new JsonArray(_account.GachaDraws.Select((d, i) => (JsonNode)new JsonObject
+        {
+            ["ID"] = i + 1, ["PrizeType"] = d.PrizeType, ["TargetID"] = d.TargetID, ["Count"] = d.Count, ["Time"] = d.Time,
+        }).Reverse().ToArray());
 
         private JsonObject StoreInformation()
         {

@@ -37,10 +37,7 @@ namespace GameServer
             JsonObject award;
             if (lacking != null)
             {
-                int id = (int?)lacking["CHARACTERS_ID"] ?? 0;
-                int skin = (lacking["CHARACTERS_SKINS"] as JsonArray)?.Select(x => (int?)x ?? 0).FirstOrDefault() ?? 0;
-                a.Characters.Add(new Account.OwnedCharacter { CharacterID = id, SkinID = skin });
-                if (skin != 0 && !a.Skins.Contains(skin)) a.Skins.Add(skin);
+                int id = GiveCharacter(lacking);
                 award = new JsonObject { ["PrizeType"] = "CharacterID", ["TargetID"] = id.ToString(), ["Count"] = 1, ["After"] = 1, ["IsNew"] = true };
             }
             else
@@ -50,6 +47,7 @@ namespace GameServer
                 award = new JsonObject { ["PrizeType"] = "SkillEther", ["TargetID"] = "0", ["Count"] = GachaEtherPerDraw, ["After"] = ether, ["IsNew"] = false };
             }
             r["IsOK"] = true;
+            RecordDraw(award);
             r["SpinAwards"] = new JsonArray(new JsonArray(award));
         }
 

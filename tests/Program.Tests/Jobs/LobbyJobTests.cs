@@ -110,6 +110,16 @@ namespace Program.Tests.Jobs
                 ConsoleInput.Click(ConsoleInput.Find(open));
                 return false;
             }, 60), Dump(GachaLayer));
+
+            // The record lists the account's draws, the newest (this one's award) first.
+            const string Record = GachaLayer + "Cav_GachaSpinRecord(Clone)/";
+            string prize = System.Text.RegularExpressions.Regex.Match(spin, "\"PrizeType\":\"(\\w+)\"").Groups[1].Value;
+            Input("click " + Gacha + "btn_Record");
+            Assert.True(_run.Game.WaitFor(() => Object.FindObjectOfType<CanvasGachaSpinRecord>() is CanvasGachaSpinRecord r && r.IsCanvasShown
+                && r.transform.Find("RecordLayout/SpinRecordItem (0)/txt_name").GetComponent<UnityEngine.UI.Text>().text != "", 60), Dump(GachaLayer) + string.Join("\n", Answers(before, "record")));
+            Assert.Matches("\"e\":0.*\"SpinRecord\":\\[\\{\"ID\":\\d+,\"PrizeType\":\"" + prize, Answers(before, "\"m\":\"record\"")[0]);
+            Tap(Record + "BackgroundCloseFullScreenScaler/btn_BackgroundClose");
+            Assert.True(_run.Game.WaitFor(() => !Object.FindObjectOfType<CanvasGachaSpinRecord>().IsCanvasShown, 60), Dump(Record));
             BackHome();
         }
 
@@ -306,6 +316,40 @@ namespace Program.Tests.Jobs
                 if (box != null) ConsoleInput.Click(ConsoleInput.Find(box + "btn_Confirm"));
                 return box == null;
             }, 60), "a box stays open");
+
+            // The resources tab's gold products: store 2 (character 100002, 500 gold) is bought; store 5 (50000 gold) is refused
+            // by the confirmation with its message, and nothing is sent.
+            Tap(StoreLayer + "Cav_Store(Clone)/btn_Resources");
+            var info = typeof(GoldTodayBookItem).GetField("Info", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            void Buy(int id)
+            {
+                string cell = null;
+                Assert.True(_run.Game.WaitFor(() => (cell = Object.FindObjectsOfType<GoldTodayBookItem>().Where(c => ((ProductsInfo)info.GetValue(c))?.StoreID == id)
+                    .Select(c => PathOf(c.transform) + "/img_BG").FirstOrDefault(Shown)) != null, 60), StoreState(from) + Dump(StoreLayer));
+                Input("click " + cell);
+                Tap("BaseMGR/Layer/Cav_ItemInfo(Clone)/img_InfoFrame/btn_Action");
+                Tap(StoreLayer + "Cav_StoreMessageBox(Clone)/MessageBox/btn_Confirm");
+            }
+            from = _run.ServerLog.Length;
+            gold = long.Parse(_run.Game.OnMain(JobTests.Gold));
+            Buy(2);
+            Assert.True(_run.Game.WaitFor(() => JobTests.Gold() == (gold - 500).ToString(), 60), StoreState(from));
+            Assert.Matches("\"m\":\"checkout\".*\"e\":0.*\"PrizeUnit\":\"金幣\"", Answers(from, "\"m\":\"checkout\"")[0]);
+            // The character is the account's: the game asks for it to show it.
+            Assert.True(_run.Game.WaitFor(() => Answers(from, "StoreGetCharacter").Any(l => l.Contains("\"Characters\":[{\"CharacterID\":100002")), 60), StoreState(from));
+            Assert.True(_run.Game.WaitFor(() =>
+            {
+                if (Shown(DrawScreens[1])) ConsoleInput.Click(ConsoleInput.Find(DrawScreens[1]));
+                return Object.FindObjectsOfType<GoldTodayBookItem>().Any(c => ((ProductsInfo)info.GetValue(c))?.StoreID == 5 && Shown(PathOf(c.transform) + "/img_BG"));
+            }, 60), StoreState(from));
+            from = _run.ServerLog.Length;
+            string notEnough = _run.Game.OnMain(() => Utility.Localization.LocalizationMGR.Inst.GetLocalizedString("163"));
+            Buy(5);
+            Assert.True(_run.Game.WaitFor(() => JobTests.OpenBox() != null, 60), StoreState(from));
+            Assert.Contains(notEnough, _run.Game.OnMain(() => string.Join(" ", Object.FindObjectsOfType<MessageBox>().First(b => b.gameObject.activeInHierarchy).GetComponentsInChildren<UnityEngine.UI.Text>().Select(t => t.text))));
+            Input("click " + _run.Game.OnMain(JobTests.OpenBox) + "btn_Confirm");
+            Assert.Empty(Answers(from, "\"m\":\"select\""));
+            Assert.Equal((gold - 500).ToString(), _run.Game.OnMain(JobTests.Gold));
             BackHome();
         }
 

@@ -135,6 +135,9 @@ namespace Program.Tests.Jobs
             Click(Serial + "btn_Confirm");
             WaitAnswer(from, "\"m\":\"redeem\"", "\"IsOk\":true", "\"Amount\":200");
             WaitShown<CanvasSerialRedeem>(false);
+            // The prize's two items (diamonds and ether) each get a cell.
+            Assert.True(_run.Game.WaitFor(() => UnityEngine.EventSystems.ConsoleInput.Find("BaseMGR/Layer/Cav_GetItem(Clone)/obj_RewardPanel/Scroll View/Viewport/ScrollContent/_prefab(Clone)[1]") is GameObject c
+                && c.activeInHierarchy, 60), "the prize's second item was not shown");
             CloseGetItem();
 
             string used = _run.Game.OnMain(() => SerialRedeemComment.ErrorMessage(1002));
