@@ -65,6 +65,7 @@ namespace GameServer
             ["storeuser|select"] = (g, q, r) => g.StoreuserSelect(q, r),
             ["storeuser|checkout"] = (g, q, r) => g.StoreuserCheckout(q, r),
             ["gachapooluser|spin"] = (g, q, r) => g.GachaSpin(q, r),
+            ["gachapooluser|record"] = (g, q, r) => g.GachaRecord(r),
             ["academy|info"] = (g, q, r) => g.AcademyInfo(q, r),
             ["self|nickname"] = (g, q, r) => g.SelfNickname(q, r),
             // The normal match and its battle (Battle.cs).
@@ -646,8 +647,9 @@ namespace GameServer
         }
 
         /// <summary>Raises each asked skill of an owned character one level, paying the SkillUpLvs cost of its rarity (SSR) and
-        /// rank at that level (none where the table has no such row) in gold and the skill's shards; the character gains the
-        /// row's CHARACTER_EXP and the CharactersLvs level that exp reaches. Nothing changes when any step cannot be paid.</summary>
+        /// rank at that level in gold and the skill's shards; the character gains the
+        /// row's CHARACTER_EXP and the CharactersLvs level that exp reaches. Nothing changes when any step cannot be paid
+        /// or its skill is at the row's MAX (or has no cost there).</summary>
         private void SkillUpLv(JsonObject q, JsonObject r)
         {
             int character = Int(q, "CharacterID") ?? 0;
@@ -662,7 +664,7 @@ namespace GameServer
             foreach (JsonNode item in IntsOf(q, "UpLv"))
             {
                 int skill = Int(item as JsonObject, "SkillID") ?? 0;
-                if (!levels.TryGetValue(skill, out int level) || level >= 10 || steps.Any(x => x.Skill == skill))
+                if (!levels.TryGetValue(skill, out int level) || steps.Any(x => x.Skill == skill))
                 {
                     Fail(r, "skill not owned or at max level");
                     return;
@@ -671,6 +673,11 @@ namespace GameServer
                 JsonObject up = _state.Spec.Settings("SkillUpLvs").FirstOrDefault(x =>
                     (string)x["SSR"] == (string)spec?["RARITY"] && (int?)x["RANK"] == (int?)spec?["SKILL_RANK"]);
                 JsonNode cost = (up?["DATA"] as JsonArray)?.ElementAtOrDefault(level);
+                if (cost == null || level >= ((int?)up["MAX"] ?? 0))
+                {
+                    Fail(r, "skill at its max level");
+                    return;
+                }
                 gold += (long?)cost?["GOLD"] ?? 0;
                 exp += (long?)up?["CHARACTER_EXP"] ?? 0;
                 long shards = (long?)cost?["SKILL_CURRENCY"] ?? 0;
@@ -872,13 +879,14 @@ namespace GameServer
             r["List"] = list;
         }
 
-        /// <summary>Adds a prize to the account: the wallet's coins, else an item amount.</summary>
+        /// <summary>Adds a prize to the account: the wallet's coins, a character, else an item amount.</summary>
         private void Grant(string type, string target, long amount)
         {
             if (type == "GoldCoin") _account.GoldCoin += amount;
             else if (type == "GammaCoin" && target == "2") _account.GammaFree += amount;
             else if (type == "GammaCoin") _account.GammaCoin += amount;
             else if (type == "SkinTicket") _account.SkinTicket += amount;
+            else if (type == "CharacterID" && _state.Spec.Settings("Characters").FirstOrDefault(c => c["CHARACTERS_ID"]?.ToString() == target) is JsonObject c) GiveCharacter(c);
             // A prize's shards name "skill-character" (the client's item key); the account keeps them by skill.
             else if (type == "SkillCurrency" && target.Contains('-')) Grant(type, target.Split('-')[0], amount);
             else _account.Items[type + "|" + target] = Amount(type, target) + amount;
