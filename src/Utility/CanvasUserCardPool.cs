@@ -543,7 +543,7 @@ namespace Utility
                     _currentSelectCardIndexList = new List<int>();
                     _selectCardCharacter.ResetSelectIndexList();
                     _targetCardPoolCharacter.ResetCardSelect();
-                    _selectCardCharacter.ResetPointUp();
+                    _selectCardCharacter.ResetPointUp(false);
                     break;
                 case GameEventType.TableCancelSelect:
                     if (!IsServerDrivenSelect())
@@ -1225,7 +1225,7 @@ namespace Utility
             _checkSelectCardIndexList = new List<int>();
 
             _userCreateCardCharacter.ResetCardList();
-            _selectCardCharacter.ResetPointUp();
+            _selectCardCharacter.ResetPointUp(false);
             _selectCardCharacter.ResetAllBlockCard();
             _targetCardPoolCharacter.ResetCardSelect();
             _targetCardPoolCharacter.ResetCardColor();

@@ -1,5 +1,6 @@
 // Part of the game server stand-in (stubs/GameServer; the real server is not rebuilt).
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Text.Json.Nodes;
 
 namespace GameServer
@@ -49,6 +50,13 @@ namespace GameServer
             JsonObject init = TableInit();
             init["ChapterMainKey"] ??= "";
             init["ChapterCharacterKey"] ??= "";
+            // The client rebuilds each board from its player in the init: the cards and the selection as they stand.
+            BattleTable.Side[] sides = { table.User, table.Bot };
+            for (int i = 0; i < sides.Length; i++)
+            {
+                init["Players"][i]["CardInfo"] = BattleTable.CardInfo(sides[i], "Add", null, now)["CardInfo"].DeepClone();
+                init["Players"][i]["PosIDs"] = new JsonArray(sides[i].Selection.Select(x => (JsonNode)x).ToArray());
+            }
             r["TableInit"] = init;
             JsonObject fight = BattleTable.Packet("fight", BattleTable.CardInfo(table.User, "Add", null, now), BattleTable.CardInfo(table.Bot, "Add", null, now));
             fight["TimeArgs"] = BattleTable.Times(table.FightEnd - BattleTable.FightMs, BattleTable.FightMs);

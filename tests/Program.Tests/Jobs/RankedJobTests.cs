@@ -1,13 +1,14 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Program.Tests.Jobs
 {
     /// <summary>
     /// The ranked (qualifying) mode: the season's current-rank screen with its tier rewards and ranking; a game stopped in a battle
-    /// is put back into it when it starts again and plays it to its result.
+    /// is put back into it when it starts again, plays chains on its board and ends it with its result.
     /// </summary>
     [Collection("Game")]
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
@@ -15,6 +16,7 @@ namespace Program.Tests.Jobs
     {
         private const string Setting = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/_lobbyFightSettingActor/";
         private const string Rank = "LobbyMGR/actorScript/OtherLayer/Cav_CurrentRank(Clone)/";
+        private const string Pool = "GameNormalMGR/actorScript/CenterLayer/cav_UserCardPool(Clone)/";
 
         private readonly GameFixture _run;
 
@@ -120,7 +122,20 @@ namespace Program.Tests.Jobs
             Assert.True(again.WaitForLine("[BigFSM] GameNormalState [onEnter]", 180), "the login did not go back to the battle");
             Assert.True(again.WaitForLine("[S2C] user|reset", 120), "the battle was not reset to its table");
             Assert.Contains(_run.ServerLog, l => l.Contains("{\"t\":\"room\",\"m\":\"reconnect\",\"Reconnect\":true} -> {\"t\":\"user\",\"m\":\"reset\",\"e\":0"));
-            // The passive player loses the battle to the bot; the defeat screen's back button leads to the lobby.
+            // The board takes touches again: side-by-side cells are dragged until a released chain damages the bot.
+            string ws = Regex.Match(_run.ServerLog.Last(l => l.Contains("\"m\":\"reconnect\",\"Reconnect\":true} -> ")), @"WS account \d+ ").Value;
+            bool Damaged() => _run.ServerLog.Any(l => l.Contains(ws + "<- push -> {\"t\":\"table\",\"m\":\"hit\"") && l.Contains("[{\"Account\":\"bot")
+                && l.Contains("\"HitMode\":\"Damage\"") && !l.Contains("\"ReleaseAccount\":\"bot"));
+            var pairs = Enumerable.Range(0, 16).SelectMany(i => new[] { i % 4 == 3 ? 16 : i + 1, i + 4 }.Where(j => j < 16).Select(j => (i, j))).ToArray();
+            for (int k = 0; !Damaged(); k++)
+            {
+                Assert.False(k == 3 * pairs.Length || again.Log.Contains("[S2C] table|result"), "no dragged chain damaged the bot");
+                int seen = again.Log.Length;
+                again.Input($"drag \"{Pool}selectCard/Trigger ({pairs[k % pairs.Length].i})\" \"{Pool}targetCardPool/Card ({pairs[k % pairs.Length].j})\"");
+                OpsJobTests.OtherServer.Wait(() => Damaged() || again.Log.Skip(seen).Any(l => l.Contains("\"m\":\"releaseSkill\"}") || l.Contains("\"m\":\"unselectCard\"")), 5);
+            }
+            Assert.True(again.Log.Count(l => l == "[C2S] {\"t\":\"user\",\"m\":\"cancelSelect\"}") < 10, "the selection was cancelled again and again");
+            // Playing on no more, the player loses the battle to the bot; the defeat screen's back button leads to the lobby.
             Assert.True(again.WaitForLine("[S2C] table|result", 240), "the battle did not end");
             bool back = false;
             for (int i = 0; i < 30 && !back; i++)
