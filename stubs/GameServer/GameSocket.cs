@@ -117,6 +117,7 @@ namespace GameServer
             ["chat|history"] = (g, q, r) => g.ChatHistory(q, r),
             ["chat|send"] = (g, q, r) => g.ChatSend(q, r),
             ["chat|markread"] = (g, q, r) => g.ChatMarkRead(q, r),
+            ["friend|messagelist"] = (g, q, r) => g.FriendMessageList(r),
             ["characterRank|sortList"] = (g, q, r) => g.CharacterRankSortList(q, r),
             ["groupRank|sortList"] = (g, q, r) => g.GroupRankSortList(q, r),
             // The theme season (Season.cs).

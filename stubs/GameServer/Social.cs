@@ -396,6 +396,24 @@ namespace GameServer
             PushTo(_account, ChatUnread(_account));
         }
 
+        /// <summary>The players this account has chatted with, newest conversation first, each with its last message
+        /// (a sticker as the chat window shows it) and the unread count.</summary>
+        private void FriendMessageList(JsonObject r)
+        {
+            r["ChatRoomInfoList"] = new JsonArray(_account.Chats
+                .GroupBy(m => m.SenderID == _account.ID ? m.ReceiverID : m.SenderID)
+                .Select(g => (Other: _state.Accounts.FirstOrDefault(a => a.ID == g.Key), Last: g.OrderBy(m => m.MsgID).Last(),
+                    Unread: g.Count(m => m.ReceiverID == _account.ID && !m.Read)))
+                .Where(x => x.Other != null).OrderByDescending(x => x.Last.MsgID)
+                .Select(x => (JsonNode)new JsonObject
+                {
+                    ["PlayerID"] = x.Other.ID, ["Account"] = x.Other.Name, ["AvatarUrl"] = "", ["Icon"] = x.Other.Icon,
+                    ["IconFrame"] = x.Other.IconFrame, ["NickName"] = x.Other.NickName, ["LastTime"] = x.Last.CreateTime / 1000,
+                    ["LastMessage"] = x.Last.MsgType == 2 ? $"[{x.Last.StickerName}]" : x.Last.MsgContent,
+                    ["UnreadCount"] = x.Unread, ["IsOnline"] = Online.ContainsKey(x.Other.ID),
+                }).ToArray());
+        }
+
         #endregion
 
         #region Rankings

@@ -8,19 +8,45 @@ namespace Program.Tests.Jobs
     /// <summary>
     /// The friend PK between two players, each a game process of its own on a server whose new accounts may open clubs
     /// (the entry the code offers is a club friend's spar button): friends through the friend request, one club, then
-    /// an invite refused and an invite played to its result on both sides.
+    /// an invite refused and an invite played to its result on both sides; then a private chat from the member row.
     /// </summary>
     [Collection("Game")]
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
-    public class FriendPkJobTests
+    public class FriendPkJobTests : IClassFixture<FriendPkJobTests.Pair>
     {
+        /// <summary>The server and the two players the tests share (made friends in one club by the first test).</summary>
+        public sealed class Pair : IDisposable
+        {
+            internal OtherServer Server { get; } = new OtherServer("--ranked-start-score", "200", "--new-account", ClubJobTests.ClubReady);
+            internal SecondGame Inviter { get; }
+            internal SecondGame Friend { get; }
+
+            public Pair()
+            {
+                Inviter = Guest(Server, "PkHost");
+                Friend = Guest(Server, "PkGuest");
+            }
+
+            public void Dispose()
+            {
+                Inviter.Dispose();
+                Friend.Dispose();
+                Server.Dispose();
+            }
+        }
+
+        private readonly Pair _pair;
+
+        public FriendPkJobTests(Pair pair) => _pair = pair;
+
         private const string Lobby = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/";
         /// <summary>The right menu's friends entry of a new account (announcement, mail, friends, ...).</summary>
         private const string Friends = Lobby + "RightLoopVerticalScroll/Viewport/Content/RightIconItem(Clone)[2]";
         private const string F = "LobbyMGR/actorScript/FriendLayer/Cav_FriendList(Clone)/";
         private const string Right = "LobbyMGR/actorScript/RightLayer/";
         private const string Init = Right + "Cav_SocietiesInit(Clone)/";
-        private const string Spar = Right + "Cav_SocietiesMember(Clone)/LoopVerticalScroll/Viewport/Content/Item(Clone)[0]/obj_Spar/btn_Spar";
+        private const string Row = Right + "Cav_SocietiesMember(Clone)/LoopVerticalScroll/Viewport/Content/Item(Clone)[0]/";
+        private const string Spar = Row + "obj_Spar/btn_Spar";
         private const string Invite = "BaseMGR/Layer/Cav_InviteFriendPK(Clone)/";
         private const string Notify = "BaseMGR/Layer/Cav_FriendRequestNotify(Clone)/InvitingItem/";
         private const string Match = "BaseMGR/Layer/Cav_FriendFightMatch(Clone)/MatchPrepare/";
@@ -60,9 +86,8 @@ namespace Program.Tests.Jobs
         [Fact]
         public void A_friend_refuses_a_PK_then_accepts_one_played_to_the_results_of_both()
         {
-            using var server = new OtherServer("--ranked-start-score", "200", "--new-account", ClubJobTests.ClubReady);
-            using var inviter = Guest(server, "PkHost");
-            using var friend = Guest(server, "PkGuest");
+            OtherServer server = _pair.Server;
+            SecondGame inviter = _pair.Inviter, friend = _pair.Friend;
 
             // Friends through the game's own friend request: asked by name, confirmed on the applying tab.
             Assert.True(Until(friend, "[S2C] friend|add", "click " + Friends, "wait 2", "click " + F + "btn_Applying",
@@ -101,6 +126,25 @@ namespace Program.Tests.Jobs
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"result\"") && l.Contains("\"ResultType\":1") && l.Contains("\"AfterScore\":200"));
             Assert.True(Until(inviter, "[S2C] user|quit", "click " + Game + "Cav_FriendPK_Defeat(Clone)/btn_BackLobby"), "the defeat screen did not lead back");
             Assert.True(Until(friend, "[S2C] user|quit", "click " + Game + "Cav_FriendPK_Victory(Clone)/btn_BackLobby"), "the victory screen did not lead back");
+            Assert.DoesNotContain(inviter.Log.Concat(friend.Log), l => l.StartsWith("[Exception]"));
+        }
+
+        [Fact]
+        public void A_club_friend_chats_privately_from_the_member_row_and_finds_the_message_again_on_reopening()
+        {
+            const string Chat = "LobbyMGR/actorScript/FriendLayer/cav_Chat(Clone)/";
+            SecondGame inviter = _pair.Inviter, friend = _pair.Friend;
+            int told = friend.Log.Length, mark = _pair.Server.Log.Length;
+            Assert.True(Until(inviter, "[S2C] chat|history", "click " + Lobby + "btn_club", "wait 2", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Member",
+                "wait 2", "click " + Row + "obj_Chat/btn_Chat"), "the member row did not open the chat");
+            Assert.True(Until(inviter, "[S2C] chat|send", "click " + Chat + "BottomLayout/inputField", "type " + Chat + "BottomLayout/inputField/inputEditor hello club",
+                "click " + Chat + "BottomLayout/btn_Send"), "the message was not sent");
+            Assert.True(friend.WaitForLine("[S2C] chat|receive", 30, told), "the friend did not receive the message");
+            // Closed and opened again, the chat's history holds the message.
+            inviter.Input("click " + Chat + "btn_Close");
+            Assert.True(Until(inviter, "[S2C] chat|history", "click " + Row + "obj_Chat/btn_Chat"));
+            Assert.True(OtherServer.Wait(() => _pair.Server.Log.Skip(mark).Count(l => l.Contains("\"m\":\"history\"") && l.Contains("hello club")) > 0, 30),
+                "the reopened chat's history lacks the message");
             Assert.DoesNotContain(inviter.Log.Concat(friend.Log), l => l.StartsWith("[Exception]"));
         }
     }
