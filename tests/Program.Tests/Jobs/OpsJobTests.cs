@@ -199,7 +199,16 @@ namespace Program.Tests.Jobs
             game.Input("click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose");
             game.Input("click LobbyMGR/actorScript/RightLayer/Cav_MonthlySign(Clone)/btn_CloseView");
             game.Input("click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_QA");
-            // The QA screen is built on the click: its entry is clicked again until the student skills ask the server.
+            // The QA screen is built on the click: its chat entry opens the chat list, which asks for the player's conversations; closed, the QA screen opens again.
+            bool listed = false;
+            for (int i = 0; i < 20 && !listed; i++)
+            {
+                game.Input("click BaseMGR/Layer/Cav_QA(Clone)/Button_Chat");
+                listed = OtherServer.Wait(() => server.Log.Any(l => l.Contains("\"m\":\"messagelist\",\"e\":0")), 5);
+            }
+            Assert.True(listed, "the QA chat entry did not open the chat list");
+            game.Input("click LobbyMGR/actorScript/LobbyLayer/Cav_ChatList(Clone)/btn_Close", "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_QA");
+            // Its student-skill entry is clicked again until the student skills ask the server.
             bool opened = false;
             for (int i = 0; i < 30 && !opened; i++)
             {

@@ -265,6 +265,21 @@ namespace Program.Tests.Jobs
             Assert.True(_other.Game.WaitForLine("[S2C] chat|receive") && _other.Game.WaitForLine("[S2C] chat|unread"), "the other player did not receive the messages");
             Assert.True(Wait(() => _other.Received(mark).Any(l => l.Contains("\"m\":\"unread\"") && l.Contains("\"UnreadCount\":2"))), "the other player's unread count is not 2");
             Input("click " + Chat + "btn_Close");
+
+            // The chat list (opened as its QA entry does) lists the conversation; its row opens the chat again.
+            const string List = "LobbyMGR/actorScript/LobbyLayer/Cav_ChatList(Clone)/";
+            _run.Game.OnMain(() =>
+            {
+                LobbyCreate.Inst.CloneChatList(() => LobbyServiceLocator.Inst.GetService<CanvasChatList>().ShowCanvas());
+                return true;
+            });
+            Assert.True(Wait(() => UnityEngine.Object.FindObjectsOfType<ChatItemActor>().Any(c => c.gameObject.activeInHierarchy && c.txt_NickName.text == _other.NickName)),
+                "the chat list does not list the conversation");
+            int listed = _run.ServerLog.Length;
+            Input("click " + List + "Scroll/Viewport/Content/Item(Clone)/btn_Touch");
+            Assert.True(Wait(() => _run.ServerLog.Skip(listed).Any(l => l.Contains("\"m\":\"history\"")) && LobbyServiceLocator.Inst.GetService<CanvasChat>().IsCanvasShown),
+                "the chat list's row did not open the chat");
+            Input("click " + Chat + "btn_Close", "click " + List + "btn_Close");
             CloseFriends();
         }
         [Fact]
