@@ -12,6 +12,9 @@ namespace GameServer
     /// reason), an accept opens the character setting on both sides (table|waitMatchSet). Once both have set a
     /// character (user|normalMatchSet, each side's choice relayed to the other), both get room|normalMatch and play one
     /// table by the normal match's rules (Battle.cs), each socket playing its own side; every table packet goes to both.
+    /// The 3v3 PK (MatchType 5) is played as the ranked match (RankedMatch.cs) between the two: each side sets its three
+    /// characters (user|groupMatchSet), both get room|groupMatch and set their order, then each round is one table of the
+    /// two sides' characters of that round, and each side gets its own table|finish.
     /// A friendly match moves no score and gives no prize.
     /// </summary>
     public partial class GameSocket
@@ -31,6 +34,8 @@ namespace GameServer
             public long Timeup;
             /// <summary>The sides set so far, by account name; then the ready and fighting ones.</summary>
             public readonly Dictionary<string, BattleTable.Side> Sides = new Dictionary<string, BattleTable.Side>();
+            /// <summary>A 3v3 PK's match of each side (its picks, then its order), by account name.</summary>
+            public readonly Dictionary<string, RankedMatch> Groups = new Dictionary<string, RankedMatch>();
             public readonly HashSet<string> Ready = new HashSet<string>();
             public readonly HashSet<string> Fighting = new HashSet<string>();
             public BattleTable Table;
@@ -52,7 +57,12 @@ namespace GameServer
         private PkRoom PkOf(Account a) => PkRooms.FirstOrDefault(p => (p.Inviter == a || p.Invitee == a)
             && (p.Table != null ? !p.Table.Ended : !p.Accepted || p.Timeup > Program.NowMs()));
 
-        /// <summary>An invite of an online friend to a 1v1 PK (the 3v3 is not run here).</summary>
+        /// <summary>This socket's running match is its side of a 3v3 PK.</summary>
+        private bool PkGroup => _pk != null && _pk.Groups.TryGetValue(_account.Name, out RankedMatch m) && m == _ranked;
+
+        private GameSocket SessionOf(Account a) => a == _account ? this : Online.TryGetValue(a.ID, out GameSocket s) ? s : null;
+
+        /// <summary>An invite of an online friend to a 1v1 (MatchType 0) or 3v3 (MatchType 5) PK.</summary>
         private void FriendFightInvite(JsonObject q, JsonObject r)
         {
             int playerId = Int(q, "PlayerID") ?? 0;
@@ -69,7 +79,7 @@ namespace GameServer
                 Fail(r, "Not Timeup ReInvite");
             else if (!Online.ContainsKey(friend.ID))
                 Fail(r, "Friend Not Onlive");
-            else if (matchType != 0 || mine != null || PkOf(friend) != null)
+            else if (matchType is not (0 or MatchTypeRanked) || mine != null || PkOf(friend) != null)
                 Fail(r, "Friend Cant Join Your Game");
             if (Str(r, "ErrString").Length > 0) return;
             PkRooms.RemoveAll(p => p.Inviter == _account && !p.Accepted);
@@ -174,14 +184,12 @@ namespace GameServer
                 return;
             }
 
-            int[] scenes = _state.Spec.Settings("Scenes").Where(s => (string)s["MONSTER_INFORMATION"] != "是")
-                .Select(s => (int?)s["SCENE_ID"] ?? 0).ToArray();
-            room.Table = new BattleTable(_state.Spec, System.Threading.Interlocked.Increment(ref _roundSerial), scenes[Battles.Next(scenes.Length)],
+            room.Table = new BattleTable(_state.Spec, System.Threading.Interlocked.Increment(ref _roundSerial), RandomScene(),
                 room.Sides[room.Inviter.Name], room.Sides[room.Invitee.Name], Battles);
             long now = Program.NowMs();
             foreach (Account a in new[] { room.Inviter, room.Invitee })
             {
-                GameSocket session = a == _account ? this : Online.TryGetValue(a.ID, out GameSocket s) ? s : null;
+                GameSocket session = SessionOf(a);
                 if (session == null) continue;
                 session._table = room.Table;
                 session._story = null;
@@ -198,6 +206,78 @@ namespace GameServer
                 if (a == _account) PushTo(a, match);
                 else PushTo(a, told, match);
             }
+        }
+
+        /// <summary>A side's three characters for a 3v3 PK: told to both; once both are set, each side gets room|groupMatch
+        /// (its own picks first) and sets its order as in the ranked match.</summary>
+        private void UserGroupMatchSet(JsonObject q, JsonObject r)
+        {
+            PkRoom room = PkOf(_account);
+            if (room is not { Accepted: true, Table: null, MatchType: MatchTypeRanked })
+            {
+                Fail(r, "no 3v3 friend PK to set");
+                return;
+            }
+            List<BattleTable.Side> sides = GroupSides(q, r);
+            if (sides == null) return;
+            room.Groups[_account.Name] = new RankedMatch { User = sides };
+            r["Account"] = _account.Name;
+            r["IsOk"] = true;
+            r["Selects"] = q["Selects"]?.DeepClone();
+            JsonObject told = Reply("user", "groupMatchSet", "");
+            foreach (var field in new[] { "Account", "IsOk", "Selects" }) told[field] = r[field]?.DeepClone();
+            if (room.Groups.Count < 2)
+            {
+                PushTo(room.Other(_account), told);
+                return;
+            }
+
+            long tableId = System.Threading.Interlocked.Increment(ref _roundSerial);
+            int sceneId = RandomScene();
+            foreach (Account a in new[] { room.Inviter, room.Invitee })
+            {
+                GameSocket session = SessionOf(a);
+                if (session == null) continue;
+                RankedMatch match = room.Groups[a.Name];
+                match.TableID = tableId;
+                match.SceneID = sceneId;
+                match.Bot = room.Groups[room.Other(a).Name].User;
+                session._ranked = match;
+                session._pk = room;
+                JsonObject matched = session.GroupMatched(match, Reply("room", "groupMatch", ""));
+                if (a == _account) PushTo(a, matched);
+                else PushTo(a, told, matched);
+            }
+        }
+
+        /// <summary>A 3v3 PK side's order is set: once both are, each side's foes take the other's order and each side gets
+        /// table|animation; the inviter's socket then opens each round for both (PkRound).</summary>
+        private void PkOrderSet()
+        {
+            _pk.Ready.Add(_account.Name);
+            if (_pk.Ready.Count < 2) return;
+            _pk.Ready.Clear();
+            foreach (Account a in new[] { _pk.Inviter, _pk.Invitee })
+            {
+                _pk.Groups[a.Name].Bot = _pk.Groups[_pk.Other(a).Name].User;
+                GameSocket session = SessionOf(a);
+                if (session != null) PushTo(a, session.RankedAnimation(_pk.Groups[a.Name]));
+            }
+        }
+
+        /// <summary>A 3v3 PK round opened on the inviter's socket: the friend's socket plays the same table as its own round
+        /// and gets the same room|normalMatch.</summary>
+        private void PkRound(RankedMatch match, JsonObject room)
+        {
+            _pk.Table = match.Table;
+            _pk.Ready.Clear();
+            _pk.Fighting.Clear();
+            GameSocket friend = SessionOf(_pk.Invitee);
+            if (friend?._ranked == null) return;
+            friend._table = friend._ranked.Table = match.Table;
+            friend._ranked.Round = match.Round;
+            friend._story = null;
+            PushTo(_pk.Invitee, room);
         }
 
         /// <summary>user|quit: an invite not yet answered is withdrawn; a PK left before its table is dismissed and the
@@ -242,17 +322,24 @@ namespace GameServer
         {
             await Send(packet, "push");
             PkRoom room = _pk;
-            if (room?.Table == null || (string)packet["t"] != "table" || (string)packet["m"] is "result" or "init") return;
+            if (room?.Table == null || (string)packet["t"] != "table" || (string)packet["m"] is "result" or "init" or "finish") return;
             if (Online.TryGetValue(room.Other(_account).ID, out GameSocket friend)) await friend.Send(packet, "push");
         }
 
-        /// <summary>The results of an ended PK: each side's own table|result, the friend's sent to its socket.</summary>
+        /// <summary>The results of an ended PK: each side's own table|result (and table|finish when a 3v3 PK is decided), the
+        /// friend's sent to its socket.</summary>
         private IEnumerable<JsonObject> PkSettled(BattleTable table)
         {
             Account other = _pk.Other(_account);
             if (Online.TryGetValue(other.ID, out GameSocket friend) && friend._table == table)
-                PushTo(other, friend.Settle(table));
-            return new[] { Settle(table) };
+                PushTo(other, friend.PkResults(table));
+            return PkResults(table);
+        }
+
+        private JsonObject[] PkResults(BattleTable table)
+        {
+            JsonObject result = Settle(table);
+            return _ranked?.Table == table && _ranked.Finish != null ? new[] { result, _ranked.Finish } : new[] { result };
         }
     }
 }

@@ -206,6 +206,7 @@ namespace GameServer
             ["friendFight|invite"] = (g, q, r) => g.FriendFightInvite(q, r),
             ["friendFight|inviteAnswer"] = (g, q, r) => g.FriendFightAnswer(q, r),
             ["user|normalMatchSet"] = (g, q, r) => g.UserNormalMatchSet(q, r),
+            ["user|groupMatchSet"] = (g, q, r) => g.UserGroupMatchSet(q, r),
             // Clubs: the skill-card exchange (ClubExchange.cs)
             ["club|exchangelist"] = (g, q, r) => g.ClubExchangeList(r),
             ["club|exchangecreate"] = (g, q, r) => g.ClubExchangeCreate(q, r),

@@ -62,31 +62,39 @@ namespace GameServer
 
         private bool StartGroupMatch(JsonObject q, JsonObject r, RankedMatch match)
         {
+            List<BattleTable.Side> sides = GroupSides(q, r);
+            if (sides == null) return false;
+            match.TableID = System.Threading.Interlocked.Increment(ref _roundSerial);
+            match.User = sides;
+            _ranked = match;
+            var reply = (JsonObject)r.DeepClone();
+            r.Clear();   // answered when paired
+            _ = PairRanked(match, reply);
+            return true;
+        }
+
+        /// <summary>The Selects of q as a side each: three distinct owned characters with their skills; else null (r failed).</summary>
+        private List<BattleTable.Side> GroupSides(JsonObject q, JsonObject r)
+        {
             var selects = (q["Selects"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().ToList();
             var ids = selects.Select(s => Int(s, "CharacterID") ?? 0).ToList();
             if (ids.Count != 3 || ids.Distinct().Count() != 3 || ids.Any(id => _account.Characters.All(c => c.CharacterID != id))
                 || _table is { Ended: false, State: not BattleTable.StateMatched })
             {
                 Fail(r, _table is { Ended: false } ? "already in a battle" : "three owned characters are needed");
-                return false;
+                return null;
             }
-            match.TableID = System.Threading.Interlocked.Increment(ref _roundSerial);
-            foreach (JsonObject s in selects)
+            return selects.Select(s =>
             {
                 int id = Int(s, "CharacterID") ?? 0;
                 Account.OwnedCharacter owned = _account.Characters.First(c => c.CharacterID == id);
-                match.User.Add(new BattleTable.Side
+                return new BattleTable.Side
                 {
                     Account = _account.Name, NickName = _account.NickName, PlayerID = _account.ID, CharacterID = id, CharacterLv = owned.Level,
                     SkinID = owned.SkinID, CardID = FirstCard(id), Icon = _account.Icon, IconFrame = _account.IconFrame,
                     Skills = SkillsOf(id, IntsOf(s, "SkillIDs").Where(x => x != null).Select(x => (int)x).ToList()),
-                });
-            }
-            _ranked = match;
-            var reply = (JsonObject)r.DeepClone();
-            r.Clear();   // answered when paired
-            _ = PairRanked(match, reply);
-            return true;
+                };
+            }).ToList();
         }
 
         /// <summary>No other player came: the bot is paired with three characters of the spec, and the order screen's
@@ -106,17 +114,8 @@ namespace GameServer
                         SkinID = SpecData.Ints(c["CHARACTERS_SKINS"]).FirstOrDefault(), CardID = FirstCard((int?)c["CHARACTERS_ID"] ?? 0),
                         Skills = SpecData.Ints(c["CHARACTERS_DEFAULT_SKILLS"]).Select(id => new[] { id, 1 }).ToList(),
                     });
-                int[] scenes = _state.Spec.Settings("Scenes").Where(s => (string)s["MONSTER_INFORMATION"] != "是").Select(s => (int?)s["SCENE_ID"] ?? 0).ToArray();
-                match.SceneID = scenes.Length > 0 ? scenes[Battles.Next(scenes.Length)] : 0;
-                match.Phase = RankedMatch.Ordering;
-                long now = Program.NowMs();
-                reply["State"] = BattleTable.StateMatched;
-                reply["TableID"] = match.TableID;
-                reply["SceneID"] = match.SceneID;
-                reply["ReadyDuration"] = RankedReadyMs;
-                reply["ReadyTimeup"] = now + RankedReadyMs;
-                reply["TimeDuration"] = BattleTable.FightMs;
-                reply["Players"] = new JsonArray(GroupPlayer(match.User), GroupPlayer(match.Bot));
+                match.SceneID = RandomScene();
+                GroupMatched(match, reply);
             }
             await Send(reply, "paired");
             await Task.Delay(RankedReadyMs);
@@ -127,6 +126,28 @@ namespace GameServer
                 animation = RankedAnimation(match);
             }
             await Send(animation, "push");
+        }
+
+        /// <summary>A paired match's room|groupMatch: both sides' picks (the player's first); the order screen's clock starts.</summary>
+        private JsonObject GroupMatched(RankedMatch match, JsonObject reply)
+        {
+            match.Phase = RankedMatch.Ordering;
+            long now = Program.NowMs();
+            reply["State"] = BattleTable.StateMatched;
+            reply["TableID"] = match.TableID;
+            reply["SceneID"] = match.SceneID;
+            reply["ReadyDuration"] = RankedReadyMs;
+            reply["ReadyTimeup"] = now + RankedReadyMs;
+            reply["TimeDuration"] = BattleTable.FightMs;
+            reply["Players"] = new JsonArray(GroupPlayer(match.User), GroupPlayer(match.Bot));
+            return reply;
+        }
+
+        /// <summary>A scene of the Scenes table without a monster (0 when there is none).</summary>
+        private int RandomScene()
+        {
+            int[] scenes = _state.Spec.Settings("Scenes").Where(s => (string)s["MONSTER_INFORMATION"] != "是").Select(s => (int?)s["SCENE_ID"] ?? 0).ToArray();
+            return scenes.Length > 0 ? scenes[Battles.Next(scenes.Length)] : 0;
         }
 
         /// <summary>A side as RoomGroupPlayerInfo: its characters in their order, with the season score.</summary>
@@ -173,7 +194,8 @@ namespace GameServer
             r["IsOk"] = true;
             r["CharacterSortIDs"] = new JsonArray(order.Select(x => (JsonNode)x).ToArray());
             r["FinalSortID"] = new JsonArray(order.Select(x => (JsonNode)x).ToArray());
-            _pushes.Add(RankedAnimation(match));
+            if (PkGroup) PkOrderSet();
+            else _pushes.Add(RankedAnimation(match));
         }
 
         /// <summary>An order names each picked character exactly once.</summary>
@@ -199,7 +221,7 @@ namespace GameServer
             JsonObject room;
             lock (_state)
             {
-                if (_ranked != match || match.Table != last || (last != null && _table != last)) return;
+                if (_ranked != match || match.Table != last || (last != null && _table != last) || (PkGroup && _account != _pk.Inviter)) return;
                 match.Round++;
                 BattleTable.Side user = match.User[match.Round - 1], bot = match.Bot[match.Round - 1];
                 _table = match.Table = new BattleTable(_state.Spec, System.Threading.Interlocked.Increment(ref _roundSerial), match.SceneID, user, bot, Battles);
@@ -214,6 +236,7 @@ namespace GameServer
                     ["ReadyDuration"] = MatchReadyMs, ["ReadyTimeup"] = now + MatchReadyMs, ["TimeDuration"] = BattleTable.FightMs,
                     ["Players"] = new JsonArray(MatchPlayer(user, score), MatchPlayer(bot, score)),
                 };
+                if (PkGroup) PkRound(match, room);
             }
             await Send(room, "push");
         }
@@ -223,15 +246,16 @@ namespace GameServer
         private JsonObject RankedSettle(BattleTable table)
         {
             RankedMatch match = _ranked;
-            match.Results.Add(table.ResultTypeOf(table.User));
+            BattleTable.Side mine = MineOf(table), foe = table.Other(mine);
+            match.Results.Add(table.ResultTypeOf(mine));
             JsonObject Player(BattleTable.Side s) => new JsonObject
             {
                 ["Account"] = s.Account, ["NickName"] = s.NickName, ["AvatarUrl"] = "", ["CharacterID"] = s.CharacterID, ["Icon"] = s.Icon,
                 ["IconFrame"] = s.IconFrame, ["HP"] = s.HP, ["ResultType"] = table.ResultTypeOf(s), ["Awards"] = new JsonArray(),
                 ["StatisticsTotalDmgAtkValue"] = s.DamageDealt, ["StatisticsTotalDefAtkValue"] = table.Other(s).DamageDealt,
-                ["Statistics"] = new JsonArray(), ["ResultCharacterExpUp"] = s == table.User ? CharacterExpUp(s.CharacterID) : null,
+                ["Statistics"] = new JsonArray(), ["ResultCharacterExpUp"] = s == mine ? CharacterExpUp(s.CharacterID) : null,
             };
-            JsonObject result = BattleTable.Packet("result", Player(table.User), Player(table.Bot));
+            JsonObject result = BattleTable.Packet("result", Player(mine), Player(foe));
             result["MatchType"] = match.MatchType;
             result["ResultMode"] = table.ResultMode;
             result["CurRoundCount"] = match.Round;
@@ -250,16 +274,19 @@ namespace GameServer
 
             var season = RankedSeason(_account.SeasonID);
             int final = match.FinalResult, before = season.Score;
-            season.Score = RankedScoreAfter(before, final);
-            season.ScoreMax = Math.Max(season.ScoreMax, season.Score);
-            _state.Save();
+            if (_pk?.Table != table)   // a friend PK moves no score
+            {
+                season.Score = RankedScoreAfter(before, final);
+                season.ScoreMax = Math.Max(season.ScoreMax, season.Score);
+                _state.Save();
+            }
             JsonObject Final(BattleTable.Side s, bool self) => new JsonObject
             {
                 ["Account"] = s.Account, ["NickName"] = s.NickName, ["AvatarUrl"] = "", ["CharacterID"] = s.CharacterID, ["Icon"] = s.Icon,
                 ["ResultType"] = self ? final : final == BattleTable.ResultTie ? final : 1 - final,
                 ["BeforeScore"] = self ? before : 0, ["AfterScore"] = self ? season.Score : 0, ["Awards"] = new JsonArray(),
             };
-            match.Finish = BattleTable.Packet("finish", Final(table.User, true), Final(table.Bot, false));
+            match.Finish = BattleTable.Packet("finish", Final(mine, true), Final(foe, false));
             match.Finish["MatchType"] = MatchTypeRanked;
             match.Finish["ResultMode"] = table.ResultMode;
             match.Finish["TableID"] = match.TableID;

@@ -8,7 +8,7 @@ namespace Program.Tests.Jobs
     /// <summary>
     /// The friend PK between two players, each a game process of its own on a server whose new accounts may open clubs
     /// (the entry the code offers is a club friend's spar button): friends through the friend request, one club, then
-    /// an invite refused and an invite played to its result on both sides.
+    /// an invite refused, a 1v1 invite and a 3v3 invite each played to the results of both sides.
     /// </summary>
     [Collection("Game")]
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
@@ -48,19 +48,33 @@ namespace Program.Tests.Jobs
         }
 
         /// <summary>The inviter's spar button on its club's member list (the friend's row, the inviter's own being last)
-        /// opens the invite; 1V1 and confirm send it, and the friend is told.</summary>
-        private static void InviteFromClub(SecondGame inviter, SecondGame friend)
+        /// opens the invite; the mode and confirm send it, and the friend is told.</summary>
+        private static void InviteFromClub(SecondGame inviter, SecondGame friend, string mode = "btn_1V1")
         {
             int told = friend.Log.Length;
             Assert.True(Until(inviter, "[S2C] friendFight|invite", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Member", "wait 2",
-                "click " + Spar, "click " + Invite + "PKSelectMode/btn_1V1", "click " + Invite + "btn_Confirm"), "the invite was not sent");
+                "click " + Spar, "click " + Invite + "PKSelectMode/" + mode, "click " + Invite + "btn_Confirm"), "the invite was not sent");
             Assert.True(friend.WaitForLine("[S2C] friendFight|inviteNotify", 30, told), "the friend was not told of the invite");
         }
 
         [Fact]
-        public void A_friend_refuses_a_PK_then_accepts_one_played_to_the_results_of_both()
+        public void A_friend_refuses_a_PK_then_accepts_a_1v1_and_a_3v3_played_to_the_results_of_both()
         {
-            using var server = new OtherServer("--ranked-start-score", "200", "--new-account", ClubJobTests.ClubReady);
+            // New accounts also own the spec's three characters, the other two with their eight skills as their deck in use
+            // (the character remark the 3v3's deck check reads, gzip + Base64 as the client keeps it).
+            static string Skills(int c) => string.Join(",", Enumerable.Range(1, 8).Select(k => $"100{c}0{k}"));
+            static string Deck(int c)
+            {
+                using var zipped = new System.IO.MemoryStream();
+                using (var gzip = new System.IO.Compression.GZipStream(zipped, System.IO.Compression.CompressionLevel.Fastest))
+                    gzip.Write(System.Text.Encoding.UTF8.GetBytes($"{{\"SkillDatas\":[{{\"Index\":0,\"SkillList\":[{Skills(c)}],\"isUsing\":true}}]}}"));
+                return Convert.ToBase64String(zipped.ToArray());
+            }
+            string owned = ClubJobTests.ClubReady[..^1] + ",\"Characters\":[{\"CharacterID\":100001,\"SkinID\":100101},{\"CharacterID\":100002,\"SkinID\":100201},"
+                + "{\"CharacterID\":100003,\"SkinID\":100301}],\"Skins\":[100101,100201,100301],\"Skills\":{" + string.Join(",", new[] { 1, 2, 3 }.Select(c =>
+                    $"\"10000{c}\":{{" + string.Join(",", Skills(c).Split(',').Select(id => $"\"{id}\":1")) + "}"))
+                + $"}},\"CharacterRemarks\":{{\"100002\":\"{Deck(2)}\",\"100003\":\"{Deck(3)}\"}}}}";
+            using var server = new OtherServer("--ranked-start-score", "200", "--new-account", owned);
             using var inviter = Guest(server, "PkHost");
             using var friend = Guest(server, "PkGuest");
 
@@ -101,6 +115,35 @@ namespace Program.Tests.Jobs
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"result\"") && l.Contains("\"ResultType\":1") && l.Contains("\"AfterScore\":200"));
             Assert.True(Until(inviter, "[S2C] user|quit", "click " + Game + "Cav_FriendPK_Defeat(Clone)/btn_BackLobby"), "the defeat screen did not lead back");
             Assert.True(Until(friend, "[S2C] user|quit", "click " + Game + "Cav_FriendPK_Victory(Clone)/btn_BackLobby"), "the victory screen did not lead back");
+
+            // The 3v3: both set three characters (user|groupMatchSet) and their order, the inviter gives up two rounds; each
+            // side gets its finish and its friend-PK result screen.
+            var sides = new[] { (Game: inviter, From: inviter.Log.Length), (Game: friend, From: friend.Log.Length) };
+            inviter.Input("click " + Lobby + "btn_club", "wait 2");
+            InviteFromClub(inviter, friend, "btn_3V3");
+            friend.Input("click " + Notify + "btn_Confirm");
+            const string Pick = Match + "SelectCharacterUI/ScrollView/Viewport/Content/HavingArea/CharacterItem(Clone)";
+            const string Ready = "BaseMGR/Layer/Cav_FriendFightMatch(Clone)/MatchReady/";
+            foreach (var (side, from) in sides)
+            {
+                Assert.True(side.WaitForLine("前往位置[FriendFightMatch]", 60, from), "the PK screen did not open");
+                side.Input("wait 2", "click " + Pick + "[0]/BtnCharacter", "click " + Pick + "[1]/BtnCharacter", "click " + Pick + "[2]/BtnCharacter", "click " + Match + "btn_Match");
+            }
+            Assert.True(inviter.WaitForLine("[S2C] room|groupMatch", 60) && friend.WaitForLine("[S2C] room|groupMatch", 60), "the sides were not matched");
+            foreach (SecondGame side in new[] { inviter, friend })
+                side.Input("click " + Ready + "3p_PlayerMatch/mask_3pMatch", "click " + Ready + "1p_PlayerMatch/mask_1pMatch", "click " + Ready + "2p_PlayerMatch/mask_2pMatch", "click " + Ready + "btn_Ready");
+            Assert.True(inviter.WaitForLine("[S2C] table|animation", 60) && friend.WaitForLine("[S2C] table|animation", 60), "the orders did not lead on");
+            for (int round = 0; round < 2; round++)
+            {
+                int a = inviter.Log.Length, b = friend.Log.Length;
+                Assert.True(inviter.WaitForLine("[S2C] table|fight", 90, a) && friend.WaitForLine("[S2C] table|fight", 90, b), "round " + (round + 1) + " did not start");
+                Assert.True(Until(inviter, "[S2C] table|result", "click " + Game + "Cav_GameSetting(Clone)/btn_Return"), "the give-up ended nothing");
+            }
+            Assert.True(inviter.WaitForLine("[S2C] table|finish", 30) && friend.WaitForLine("[S2C] table|finish", 30), "the PK did not finish");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"finish\"") && l.Contains("\"ResultType\":1,\"BeforeScore\":200,\"AfterScore\":200"));
+            const string Wrapper = "(Clone)/SafeAreaRoot/ScaledContentWrapper/btn_BackLobby";
+            Assert.True(Until(inviter, "[S2C] user|quit", "click " + Game + "Cav_FriendPK_QualifyingDefeat" + Wrapper), "the 3v3 defeat screen did not lead back");
+            Assert.True(Until(friend, "[S2C] user|quit", "click " + Game + "Cav_FriendPK_QualifyingVictory" + Wrapper), "the 3v3 victory screen did not lead back");
             Assert.DoesNotContain(inviter.Log.Concat(friend.Log), l => l.StartsWith("[Exception]"));
         }
     }
