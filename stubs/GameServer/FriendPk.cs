@@ -248,6 +248,18 @@ namespace GameServer
                 if (a == _account) PushTo(a, matched);
                 else PushTo(a, told, matched);
             }
+            _ = PkOrderClock(room);
+        }
+
+        /// <summary>At the end of the order screen's clock a side not yet ready takes its picked order, as in the ranked match
+        /// (its own pushes go out with its next answer, the heartbeat's at the latest).</summary>
+        private async Task PkOrderClock(PkRoom room)
+        {
+            await Task.Delay(RankedReadyMs);
+            lock (_state)
+                foreach (Account a in new[] { room.Inviter, room.Invitee })
+                    if (room.Groups[a.Name].Phase == RankedMatch.Ordering && !room.Ready.Contains(a.Name) && SessionOf(a) is { } s && s._pk == room)
+                        s.PkOrderSet();
         }
 
         /// <summary>A 3v3 PK side's order is set: once both are, each side's foes take the other's order and each side gets
