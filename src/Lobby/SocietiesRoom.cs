@@ -48,11 +48,12 @@ namespace Lobby
         /// <summary>The entry got no answer: forget it and enter again; a late ack of the old one is dropped.</summary>
         public static void ForceEnter()
         {
+            // Left for a battle: the lobby's return rechecks the club and enters again.
+            if (_leftForBattle) return;
             var cache = Singleton<CacheData>.Inst;
             cache.PendingClubEnter = false;
             cache.ClubObsTableID = 0L;
             cache.ClubObsLateAckDeadline = Time.realtimeSinceStartup + LateAckWindowSeconds;
-            _leftForBattle = false;
             long clubID = ClubID;
             if (clubID <= 0) return;
             Singleton<ClientSend>.Inst.ClubRoomObs(clubID);
