@@ -50,6 +50,12 @@ namespace Program.Tests.Jobs
                 "click " + Create + "ModalLayer/CreateModal/btn_Submit"), "the club was not created and entered");
         }
 
+        /// <summary>Left for a battle, the club room is not entered again before the lobby is back (that entry's club|info
+        /// would take the result's return to the boss screen).</summary>
+        private static void StaysOutOfTheClubRoom(SecondGame game, int from) =>
+            Assert.DoesNotContain(game.Log.Skip(from).SkipWhile(l => !l.Contains("{\"t\":\"club\",\"m\":\"quit\"}"))
+                .TakeWhile(l => !l.Contains("[BigFSM] LobbyState [onEnter]")), l => l.Contains("\"m\":\"obs\",\"RoomID\":42000"));
+
         [Fact]
         public void A_daily_boss_is_challenged_to_its_result_and_a_second_challenge_of_the_day_is_not_offered()
         {
@@ -59,9 +65,10 @@ namespace Program.Tests.Jobs
             Assert.True(Until(game, "[S2C] club|dailybossinfo", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Boss"), "the daily boss did not open");
 
             // A character picked, the challenge starts the battle with today's boss; the battle is left to the boss.
+            int fight = game.Log.Length;
             Assert.True(Until(game, "[S2C] room|cDB", "click " + Right + "Cav_SocietiesDailyBoss(Clone)/btn_DailyRun",
                 "click " + Challenge + "LoopVerticalScroll/Viewport/Content/Item(Clone)", "click " + Challenge + "btn_ChallengeStart"), "the challenge was not sent");
-            Assert.True(game.WaitForLine("[BigFSM] GameNormalState [onEnter]"), "the battle scene did not open");
+            Assert.True(game.WaitForLine("[BigFSM] GameNormalState [onEnter]", 120, fight), "the battle scene did not open");
             Assert.True(game.WaitForLine("[S2C] table|finishCDB", 300), "the battle did not finish");
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"finishCDB\"") && l.Contains("\"Damage\":"));
 
@@ -69,6 +76,7 @@ namespace Program.Tests.Jobs
             int back = game.Log.Length;
             Assert.True(Until(game, "[BigFSM] LobbyState [onEnter]", "click GameNormalMGR/actorScript/PublicLayer/Cav_SocietiesDefeat(Clone)/btn_BlankClose"),
                 "the result screen did not lead back");
+            StaysOutOfTheClubRoom(game, fight);
             Assert.True(game.WaitForLine("[S2C] club|dailybossinfo", 120, back), "the daily boss did not reopen");
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"dailybossinfo\"") && l.Contains("\"Grade\":\"\"") && l.Contains("\"StartTime\":1"));
             game.Input("click " + Right + "Cav_SocietiesDailyBoss(Clone)/btn_DailyRun", "click " + Challenge + "btn_ChallengeStart");
@@ -83,6 +91,7 @@ namespace Program.Tests.Jobs
             using var server = new OtherServer("--new-account", ClubReady);
             using var game = server.StartGame("week");
             ToClubHome(game);
+            int fight = game.Log.Length;
             Assert.True(Until(game, "[S2C] club|weekbossinfo", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Boss",
                 "click " + Right + "Cav_SocietiesDailyBoss(Clone)/btn_BossTab_1"), "the week boss did not open");
             Assert.True(Until(game, "[S2C] room|cWB", "click " + Right + "Cav_SocietiesWeekBoss(Clone)/btn_WeekRun",
@@ -93,6 +102,7 @@ namespace Program.Tests.Jobs
             int back = game.Log.Length;
             Assert.True(Until(game, "[S2C] club|weekbossinfo", "click GameNormalMGR/actorScript/PublicLayer/Cav_SocietiesDefeat(Clone)/btn_BlankClose"),
                 "the result screen did not lead back to the week boss");
+            StaysOutOfTheClubRoom(game, fight);
             Assert.Contains(server.Log.SkipWhile(l => !l.Contains("finishCWB")), l => l.Contains("\"m\":\"weekbossinfo\"")
                 && l.Contains("\"PeriodLeft\":0") && l.Contains("\"Historys\":[{\"RoundID\""));
 
