@@ -203,11 +203,11 @@ namespace Utility
 
         public void OnEventTrigger(TutorialSimulationEvent events)
         {
-            // Reopens the canvas only while the simulated battle is at step 0 and this tutorial
-            // owns the status.
+            // Reopens the canvas only while it is hidden, the simulated battle is at step 0 and this
+            // tutorial owns the status (its own step 5 sends ShowUI while it is shown).
             if (events.Type == TutorialSimulationEventType.ShowUI)
             {
-                if (Singleton.Singleton<TutorialData>.Inst.TutorialStep == 0 &&
+                if (Singleton.Singleton<TutorialData>.Inst.TutorialStep == 0 && !IsShow &&
                     Singleton.Singleton<CacheData>.Inst.TutorialPart2Status == Status)
                     ShowCanvas();
             }

@@ -70,7 +70,7 @@ namespace Utility
                 Attack = skill != null && isAttack ? skill.BASE_VALUE : -1,
                 AddHP = skill != null && !isAttack ? skill.BASE_VALUE : -1,
                 AntiBreak = skill != null ? skill.ANTI_BREAK_VALUE : -1,
-                InterruptionValue = skill != null ? new List<int> { skill.INTERRUPTION_VALUE } : new List<int>(),
+                InterruptionValue = skill != null ? new List<int> { skill.INTERRUPTION_VALUE, 0 } : new List<int>(),
             };
         }
 
