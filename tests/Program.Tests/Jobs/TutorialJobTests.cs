@@ -51,9 +51,12 @@ namespace Program.Tests.Jobs
             {
                 persistent = first.PersistentDataPath;
                 Assert.True(first.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
-                first.Input(JobTests.GuestInputs.TakeWhile(l => !l.Contains("Cav_BattleTutorialStep2")).ToArray());
+                // The first battle played, not skipped: its lines tapped on, its guided chains dragged as its finger shows.
+                first.Input(JobTests.GuestInputs.TakeWhile(l => !l.Contains("Cav_BattleTutorialStep0")).Concat(FirstBattle()).ToArray());
                 // The second battle begun (TutorialStatus 3), the player stops in it.
-                Assert.True(WaitForStatus(first, 3), "the second tutorial battle was not saved");
+                Assert.True(WaitForStatus(first, 3, 300), "the second tutorial battle was not saved:\n" + string.Join("\n", first.Log.TakeLast(40)));
+                Assert.Contains(first.Log, l => l.Contains("step_id=t_a_06"));
+                Assert.DoesNotContain(first.Log, l => l.Contains("Exception"));
             }
             using (var second = new SecondGame(persistent))
             {
@@ -106,7 +109,21 @@ namespace Program.Tests.Jobs
             return false;
         }
 
-        private static bool WaitForStatus(SecondGame game, int status) => WaitForRemark(game, r => (int?)r["TutorialStatus"] == status);
+        private static bool WaitForStatus(SecondGame game, int status, int seconds = 120) => WaitForRemark(game, r => (int?)r["TutorialStatus"] == status, seconds);
+
+        /// <summary>
+        /// The first tutorial battle played (README): a tap is given once its button shows, past the half-second block; each
+        /// guided chain once its cells take a touch, from the first cell over the next.
+        /// </summary>
+        private static string[] FirstBattle()
+        {
+            const string Tap = "GameNormalMGR/actorScript/PublicLayer/Cav_BattleTutorialStep0(Clone)/Btn_Click";
+            const string Pool = "GameNormalMGR/actorScript/CenterLayer/cav_UserCardPool(Clone)/";
+            string[] Taps(int n) => Enumerable.Repeat(new[] { "waitfor " + Tap + " 180", "wait 1", "click " + Tap }, n).SelectMany(t => t).ToArray();
+            string[] Chain(params int[] cells) => new[] { "wait 4", "drag " + string.Join(" ", cells.Select((c, i) => "\"" + Pool + (i == 0 ? $"selectCard/Trigger ({c})" : $"targetCardPool/Card ({c})") + "\"")) };
+            return Taps(6).Concat(Chain(5, 1, 2)).Concat(Chain(0, 4, 5, 6, 2)).Concat(Taps(1)).Concat(Chain(11, 7, 3)).Append("wait 4").Concat(Chain(13, 9, 5))
+                .Append("wait 4").Concat(Taps(1)).Concat(Chain(7, 3, 2)).Concat(Taps(8)).ToArray();
+        }
 
         /// <summary>
         /// Taps a button once it shows, again while the game drops the tap (a guide's while its dialogue frame still
