@@ -113,7 +113,7 @@ namespace GameServer
                     var points = _account.TeamVsGames.Where(g => g.EventID == eventId).ToList();
                     return (points.Sum(g => g.Added), points.Where(g => SeasonDay(g.At) == today).Sum(g => g.Added));
                 case "活動里程個人點數":
-                    var milestone = MilestonePoints(eventId, now);
+                    var milestone = MilestonePoints(_account, eventId, now);
                     return (milestone.total, milestone.today);
                 case "活動任務完成數":
                     var ids = param.Split(';').Where(s => int.TryParse(s, out _)).Select(int.Parse).ToList();
@@ -131,7 +131,7 @@ namespace GameServer
         /// mini-game play "小遊戲遊玩", a valid battle "有效戰鬥") gives its POINT up to DAILY_COUNT times, and the day's
         /// points stop at DAILY_POINT_CAP.
         /// </summary>
-        private (int total, int today) MilestonePoints(int eventId, long now)
+        private (int total, int today) MilestonePoints(Account account, int eventId, long now)
         {
             JsonObject row = _state.Spec.Settings("EventMilestones").FirstOrDefault(x => (int?)x["EVENT_ID"] == eventId);
             if (row == null) return (0, 0);
@@ -140,8 +140,8 @@ namespace GameServer
             int cap = (int?)row["DAILY_POINT_CAP"] ?? 0, total = 0, today = 0;
             var sources = new Dictionary<string, List<string>>
             {
-                ["小遊戲遊玩"] = _account.MiniGamePlays.Where(p => p.FinishedAt >= open).Select(p => SeasonDay(p.FinishedAt)).ToList(),
-                ["有效戰鬥"] = _account.ValidBattles.Where(t => t >= open).Select(SeasonDay).ToList(),
+                ["小遊戲遊玩"] = account.MiniGamePlays.Where(p => p.FinishedAt >= open).Select(p => SeasonDay(p.FinishedAt)).ToList(),
+                ["有效戰鬥"] = account.ValidBattles.Where(t => t >= open).Select(SeasonDay).ToList(),
             };
             foreach (string day in sources.Values.SelectMany(d => d).Distinct())
             {
@@ -194,18 +194,27 @@ namespace GameServer
             }).ToArray());
         }
 
-        /// <summary>The account's points; this server runs no clubs, so the club's are 0 and the account is in none.</summary>
+        /// <summary>
+        /// The account's points and its club's (0s with no club): the members' points summed, and a target of the
+        /// milestone row's TARGET_PER_MEMBER for each active member, one who entered the club room on a day since the
+        /// event opened (guessed).
+        /// </summary>
         private void SeasonMilestoneInfo(JsonObject q, JsonObject r)
         {
+            long now = Program.NowMs();
             int eventId = Int(q, "EventID") ?? 0;
-            var (total, today) = MilestonePoints(eventId, Program.NowMs());
+            var (total, today) = MilestonePoints(_account, eventId, now);
+            Club club = MyClub;
+            string openDay = DateTimeOffset.FromUnixTimeMilliseconds((long?)SeasonEvent(eventId)?["OPEN_TIME"] ?? 0).UtcDateTime.ToString("yyyyMMdd");
+            int active = club?.Members.Count(m => club.ActiveDays.TryGetValue(m.AccountID, out var days) && days.Any(d => string.CompareOrdinal(d, openDay) >= 0)) ?? 0;
+            JsonObject row = _state.Spec.Settings("EventMilestones").FirstOrDefault(x => (int?)x["EVENT_ID"] == eventId);
             r["EventID"] = eventId;
             r["PersonalPoint"] = total;
             r["TodayPersonalPoint"] = today;
-            r["ClubID"] = 0;
-            r["ClubPoint"] = 0;
-            r["ClubTarget"] = 0;
-            r["ActiveMemberCount"] = 0;
+            r["ClubID"] = club?.ClubID ?? 0;
+            r["ClubPoint"] = club?.Members.Select(m => AccountOf(m.AccountID)).Where(a => a != null).Sum(a => MilestonePoints(a, eventId, now).total) ?? 0;
+            r["ClubTarget"] = active * ((int?)row?["TARGET_PER_MEMBER"] ?? 0);
+            r["ActiveMemberCount"] = active;
             r["Advances"] = new JsonArray();
         }
 
