@@ -9,7 +9,7 @@ namespace Program.Tests.Jobs
     /// The friend PK between two players, each a game process of its own on a server whose new accounts may open clubs
     /// (the entry the code offers is a club friend's spar button): friends through the friend request, one club, then
     /// an invite refused, a 1v1 invite and a 3v3 invite each played to the results of both sides; then a private chat
-    /// from the member row.
+    /// from the member row, and the club's side of the season milestone page.
     /// </summary>
     [Collection("Game")]
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
@@ -31,7 +31,8 @@ namespace Program.Tests.Jobs
             private static string Owned()
             {
                 // New accounts also own the spec's three characters, the other two with their eight skills as their deck in use
-                // (the character remark the 3v3's deck check reads, gzip + Base64 as the client keeps it).
+                // (the character remark the 3v3's deck check reads, gzip + Base64 as the client keeps it), and have played a
+                // valid battle on the season milestone's second day (10 of its points).
                 static string Skills(int c) => string.Join(",", Enumerable.Range(1, 8).Select(k => $"100{c}0{k}"));
                 static string Deck(int c)
                 {
@@ -43,7 +44,7 @@ namespace Program.Tests.Jobs
                 return ClubJobTests.ClubReady[..^1] + ",\"Characters\":[{\"CharacterID\":100001,\"SkinID\":100101},{\"CharacterID\":100002,\"SkinID\":100201},"
                     + "{\"CharacterID\":100003,\"SkinID\":100301}],\"Skins\":[100101,100201,100301],\"Skills\":{" + string.Join(",", new[] { 1, 2, 3 }.Select(c =>
                         $"\"10000{c}\":{{" + string.Join(",", Skills(c).Split(',').Select(id => $"\"{id}\":1")) + "}"))
-                    + $"}},\"CharacterRemarks\":{{\"100002\":\"{Deck(2)}\",\"100003\":\"{Deck(3)}\"}}}}";
+                    + $"}},\"CharacterRemarks\":{{\"100002\":\"{Deck(2)}\",\"100003\":\"{Deck(3)}\"}},\"ValidBattles\":[1767312000000]}}";
             }
 
             public void Dispose()
@@ -194,6 +195,34 @@ namespace Program.Tests.Jobs
             Assert.True(OtherServer.Wait(() => _pair.Server.Log.Skip(mark).Count(l => l.Contains("\"m\":\"history\"") && l.Contains("hello club")) > 0, 30),
                 "the reopened chat's history lacks the message");
             Assert.DoesNotContain(inviter.Log.Concat(friend.Log), l => l.StartsWith("[Exception]"));
+        }
+
+        /// <summary>
+        /// The club's inviter opens the season milestone page (from its character's season skin, the hub's schedule): the
+        /// club side is both members' points against the target per member by the two active members, and the join-a-club
+        /// screen stays down.
+        /// </summary>
+        [Fact]
+        public void A_club_member_sees_the_clubs_milestone_points_and_target_with_no_join_screen()
+        {
+            const string Character = "LobbyMGR/actorScript/CharacterLayer/";
+            const string Entry = Right + "Cav_ThemeSeasonHome(Clone)/Scroll/Viewport/Content/item_Entry(Clone)";
+            const string Join = Right + "Cav_ThemeMilestone(Clone)/img_ClubDim/btn_ClubJoin";
+            SecondGame inviter = _pair.Inviter;
+            inviter.Input("click LobbyMGR/actorScript/FriendLayer/cav_Chat(Clone)/btn_Close");
+            Assert.True(Until(inviter, "前往位置[Lobby]", "click " + Lobby + "btn_Lobby"));
+            Assert.True(Until(inviter, "前往位置[Character]", "click " + Lobby + "btn_Character"));
+            int from = inviter.Log.Length;
+            inviter.Input("click " + Character + "Cav_CharacteListUI(Clone)/HavingArea/CharacterItem(Clone)/BtnCharacter", "click " + Character + "Cav_StudentSkill(Clone)/btn_Skin",
+                "click " + Character + "Cav_SetSkin(Clone)/WardrobeScrollView/Viewport/Content/SkinItem3", "click " + Character + "Cav_SetSkin(Clone)/btn_SetSkin",
+                "click " + Entry + "[0]", "wait 2", "click " + Entry + "[5]");
+            Assert.True(inviter.WaitForLine("[S2C] seasonactivity|milestoneinfo", 120, from), "the milestone page did not open");
+            Assert.Contains(_pair.Server.Log, l => l.Contains("\"PersonalPoint\":10,") && l.Contains("\"ClubPoint\":20,\"ClubTarget\":2000,\"ActiveMemberCount\":2"));
+            from = inviter.Log.Length;
+            inviter.Input("waitfor " + Right + "Cav_ThemeMilestone(Clone)/btn_Back 30", "waitfor " + Join + " 1");
+            Assert.True(inviter.WaitForLine("input: no object at '" + Join + "' within 1 s", 60, from), "the join-a-club screen covers the page");
+            Assert.DoesNotContain(inviter.Log.Skip(from), l => l.Contains("btn_Back' within"));
+            Assert.DoesNotContain(inviter.Log, l => l.StartsWith("[Exception]"));
         }
     }
 }
