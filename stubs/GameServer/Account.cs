@@ -72,6 +72,8 @@ namespace GameServer
         public List<ChatMessage> Chats = new List<ChatMessage>();
         /// <summary>Finished normal matches, newest first (Records.cs).</summary>
         public List<BattleRecord> BattleRecords = new List<BattleRecord>();
+        /// <summary>Finished ranked (3v3) matches, newest first; their rounds are the battle records of their TableID.</summary>
+        public List<GroupRecord> GroupRecords = new List<GroupRecord>();
         public List<Ticket> Tickets = new List<Ticket>();
         public List<Mail> Mails = new List<Mail>();
         /// <summary>Story chapter key (ChapterMains or ChapterCharacters) → the stages cleared (1-based column order).</summary>
@@ -246,6 +248,17 @@ namespace GameServer
             public long ResultTime;
             public List<RecordPlayer> Players = new List<RecordPlayer>();
             public string Zip = "";
+            /// <summary>The ranked match the battle was a round of (0: a single battle).</summary>
+            public long TableID;
+        }
+
+        public class GroupRecord
+        {
+            public long TableID;
+            public int SeasonID;
+            public long ResultTime;
+            /// <summary>Each side's season score before and after, as table|finish sent it (JSON).</summary>
+            public string Scores = "[]";
         }
 
         public class RecordPlayer

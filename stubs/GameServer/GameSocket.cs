@@ -147,7 +147,7 @@ namespace GameServer
             ["binding|emailverify"] = (g, q, r) => g.BindEmailVerify(q, r),
             // Battle records (Records.cs)
             ["battlereview|score"] = (g, q, r) => g.BattleReviewScore(r),
-            ["battlereview|scoregroup"] = (g, q, r) => BattleReviewScoreGroup(r),
+            ["battlereview|scoregroup"] = (g, q, r) => g.BattleReviewScoreGroup(r),
             ["battlereview|detail"] = (g, q, r) => g.BattleReviewDetail(q, r),
             // Clubs: find, create, join, the club room, info, members, leave (Club.cs)
             ["clubgroup|recommendlist"] = (g, q, r) => g.ClubRecommendList(q, r),

@@ -1,6 +1,7 @@
 // Part of the game-server stand-in: battle records. Every packet a normal match's table sends is kept with its time;
 // when the table's result goes out, the battle becomes a record of the account (its players from table|init and
-// table|result, and the packets as the replay reads them: gzip + URL-safe Base64 of [{Timestamp, S2CMsg:{Send}}]).
+// table|result, and the packets as the replay reads them: gzip + URL-safe Base64 of [{Timestamp, S2CMsg:{Send}}]);
+// a ranked match's table|finish files its group record (its rounds are the records of its TableID).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,6 +36,7 @@ namespace GameServer
                 ["Timestamp"] = Program.NowMs(),
                 ["S2CMsg"] = new JsonObject { ["Send"] = packet.DeepClone() },
             });
+            if ((string)packet["m"] == "finish" && (int?)packet["MatchType"] == MatchTypeRanked) KeepGroupRecord(packet);
             if ((string)packet["m"] != "result") return;
             JsonArray init = _tableLog.Select(x => x["S2CMsg"]["Send"]).FirstOrDefault(x => (string)x["m"] == "init")?["Players"] as JsonArray;
             var players = (packet["Players"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Select(p =>
@@ -50,30 +52,58 @@ namespace GameServer
             }).ToList();
             _account.BattleRecords.Insert(0, new Account.BattleRecord
             {
-                RoundID = _table.RoundID, StartTime = (long?)_tableLog[0]["Timestamp"] ?? 0, ResultTime = Program.NowMs(), Players = players,
+                RoundID = _table.RoundID, TableID = _ranked?.Table == _table && _ranked.MatchType == MatchTypeRanked ? _ranked.TableID : 0,
+                StartTime = (long?)_tableLog[0]["Timestamp"] ?? 0, ResultTime = Program.NowMs(), Players = players,
                 Zip = SpecData.Compress(_tableLog.ToJsonString(Program.Json)).Replace('+', '-').Replace('/', '_').TrimEnd('='),
             });
             if (_account.BattleRecords.Count > KeptRecords) _account.BattleRecords.RemoveRange(KeptRecords, _account.BattleRecords.Count - KeptRecords);
             _state.Save();
         }
 
-        /// <summary>battlereview|score: the account's records, newest first.</summary>
-        private void BattleReviewScore(JsonObject r)
+        /// <summary>A ranked match's table|finish files it as a group record of its rounds, with each side's score move.</summary>
+        private void KeepGroupRecord(JsonObject finish)
         {
-            r["Records"] = new JsonArray(_account.BattleRecords.Select(b => (JsonNode)new JsonObject
+            var scores = (finish["Players"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Select(p => new JsonObject
             {
-                ["RoundID"] = b.RoundID, ["StartTime"] = b.StartTime, ["ResultTime"] = b.ResultTime,
-                ["Players"] = new JsonArray(b.Players.Select(p => (JsonNode)new JsonObject
-                {
-                    ["PlayerID"] = p.PlayerID, ["Account"] = p.Account, ["NickName"] = p.NickName, ["CharacterID"] = p.CharacterID,
-                    ["CharacterSkinID"] = p.CharacterSkinID, ["CharacterScore"] = p.CharacterScore,
-                    ["CharacterScoreBefore"] = p.CharacterScoreBefore, ["ResultType"] = p.ResultType, ["SkillIDs"] = JsonNode.Parse(p.SkillIDs),
-                }).ToArray()),
-            }).ToArray());
+                ["PlayerID"] = _account.BattleRecords.SelectMany(b => b.Players).FirstOrDefault(x => x.Account == (string)p["Account"])?.PlayerID ?? 0,
+                ["Account"] = (string)p["Account"], ["ResultType"] = (int?)p["ResultType"] ?? 0, ["BeforeScore"] = (int?)p["BeforeScore"] ?? 0,
+                ["AfterScore"] = (int?)p["AfterScore"] ?? 0, ["AddScore"] = ((int?)p["AfterScore"] ?? 0) - ((int?)p["BeforeScore"] ?? 0),
+            });
+            _account.GroupRecords.Insert(0, new Account.GroupRecord
+            {
+                TableID = (long?)finish["TableID"] ?? 0, SeasonID = (int?)finish["SeasonID"] ?? 0, ResultTime = Program.NowMs(),
+                Scores = new JsonArray(scores.ToArray<JsonNode>()).ToJsonString(),
+            });
+            if (_account.GroupRecords.Count > KeptRecords) _account.GroupRecords.RemoveRange(KeptRecords, _account.GroupRecords.Count - KeptRecords);
+            _state.Save();
         }
 
-        /// <summary>battlereview|scoregroup: team (3v3) records; the stand-in plays no team matches, so there are none.</summary>
-        private static void BattleReviewScoreGroup(JsonObject r) => r["Records"] = new JsonArray();
+        private static JsonObject RecordEntry(Account.BattleRecord b) => new JsonObject
+        {
+            ["RoundID"] = b.RoundID, ["StartTime"] = b.StartTime, ["ResultTime"] = b.ResultTime,
+            ["Players"] = new JsonArray(b.Players.Select(p => (JsonNode)new JsonObject
+            {
+                ["PlayerID"] = p.PlayerID, ["Account"] = p.Account, ["NickName"] = p.NickName, ["CharacterID"] = p.CharacterID,
+                ["CharacterSkinID"] = p.CharacterSkinID, ["CharacterScore"] = p.CharacterScore,
+                ["CharacterScoreBefore"] = p.CharacterScoreBefore, ["ResultType"] = p.ResultType, ["SkillIDs"] = JsonNode.Parse(p.SkillIDs),
+            }).ToArray()),
+        };
+
+        /// <summary>battlereview|score: the account's records, newest first.</summary>
+        private void BattleReviewScore(JsonObject r) => r["Records"] = new JsonArray(_account.BattleRecords.Select(b => (JsonNode)RecordEntry(b)).ToArray());
+
+        /// <summary>battlereview|scoregroup: the account's ranked matches, newest first, each with its kept rounds in order
+        /// and both sides' score moves.</summary>
+        private void BattleReviewScoreGroup(JsonObject r) => r["Records"] = new JsonArray(_account.GroupRecords.Select(g =>
+        {
+            var rounds = _account.BattleRecords.Where(b => b.TableID == g.TableID).Reverse().ToList();
+            return (JsonNode)new JsonObject
+            {
+                ["TableID"] = g.TableID, ["SeasonID"] = g.SeasonID, ["StartTime"] = rounds.FirstOrDefault()?.StartTime ?? g.ResultTime,
+                ["ResultTime"] = g.ResultTime, ["Rounds"] = new JsonArray(rounds.Select(b => (JsonNode)RecordEntry(b)).ToArray()),
+                ["Scores"] = JsonNode.Parse(g.Scores),
+            };
+        }).ToArray());
 
         /// <summary>battlereview|detail {RoundIDs}: each asked record of the account with its packets; an unknown round is refused.</summary>
         private void BattleReviewDetail(JsonObject q, JsonObject r)

@@ -80,11 +80,17 @@ namespace GameServer
             r["Detail"] = new JsonObject
             {
                 ["Account"] = a.Name, ["AvatarUrl"] = "", ["Icon"] = a.Icon, ["IconFrame"] = a.IconFrame,
-                ["NickName"] = a.NickName, ["GuildName"] = "", ["Win"] = 0, ["Lose"] = 0,
+                ["NickName"] = a.NickName, ["GuildName"] = "", ["Win"] = Own(a).Count(p => p.ResultType == BattleTable.ResultVictory),
+                ["Lose"] = Own(a).Count(p => p.ResultType == BattleTable.ResultDefeat),
             };
         }
 
-        /// <summary>A player's card for the profile the friend screens open (the account keeps no battle counts yet).</summary>
+        /// <summary>The account's own side of each battle record it keeps, oldest first.</summary>
+        private static List<Account.RecordPlayer> Own(Account a) =>
+            a.BattleRecords.AsEnumerable().Reverse().Select(b => b.Players.FirstOrDefault(p => p.Account == a.Name)).Where(p => p != null).ToList();
+
+        /// <summary>A player's card for the profile the friend screens open: its counts over the battles the server keeps
+        /// for its records, its most played character (the first owned one before any battle).</summary>
         private void ResultStatistics(JsonObject q, JsonObject r)
         {
             int id = Int(q, "PlayerID") ?? 0;
@@ -98,10 +104,13 @@ namespace GameServer
             r["PlayerAccount"] = a.Name;
             r["PlayerNickname"] = a.NickName;
             r["PlayerIcon"] = a.Icon;
-            r["Wins"] = 0;
-            r["TotalGames"] = 0;
-            r["HighestWinStreak"] = 0;
-            r["MostUseCharacterID"] = a.Characters.FirstOrDefault()?.CharacterID ?? 0;
+            List<Account.RecordPlayer> own = Own(a);
+            int streak = 0;
+            r["Wins"] = own.Count(p => p.ResultType == BattleTable.ResultVictory);
+            r["TotalGames"] = own.Count;
+            r["HighestWinStreak"] = own.Select(p => streak = p.ResultType == BattleTable.ResultVictory ? streak + 1 : 0).DefaultIfEmpty(0).Max();
+            r["MostUseCharacterID"] = own.GroupBy(p => p.CharacterID).OrderByDescending(g => g.Count()).ThenByDescending(g => own.LastIndexOf(g.Last()))
+                .Select(g => g.Key).FirstOrDefault(a.Characters.FirstOrDefault()?.CharacterID ?? 0);
             r["RankScore"] = a.RankScore;
             r["HaveSkillCount"] = a.Skills.Values.Sum(s => s.Count);
         }
