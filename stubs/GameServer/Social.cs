@@ -109,7 +109,7 @@ namespace GameServer
             r["Wins"] = own.Count(p => p.ResultType == BattleTable.ResultVictory);
             r["TotalGames"] = own.Count;
             r["HighestWinStreak"] = own.Select(p => streak = p.ResultType == BattleTable.ResultVictory ? streak + 1 : 0).DefaultIfEmpty(0).Max();
-            r["MostUseCharacterID"] = own.GroupBy(p => p.CharacterID).OrderByDescending(g => g.Count()).ThenByDescending(g => own.LastIndexOf(g.Last()))
+            r["MostUseCharacterID"] = own.GroupBy(p => p.CharacterID).OrderByDescending(g => g.Count()).ThenByDescending(g => own.IndexOf(g.Last()))
                 .Select(g => g.Key).FirstOrDefault(a.Characters.FirstOrDefault()?.CharacterID ?? 0);
             r["RankScore"] = a.RankScore;
             r["HaveSkillCount"] = a.Skills.Values.Sum(s => s.Count);

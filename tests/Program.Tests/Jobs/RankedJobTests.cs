@@ -103,6 +103,16 @@ namespace Program.Tests.Jobs
             Assert.True(back, "the defeat screen did not lead back to the lobby");
             // The lobby's mode list shows the season score the match left.
             Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Any(l => l.Contains("\"CardgameName\":\"Ranking\",\"MatchType\":5,\"IsRunning\":true,\"GameScore\":85")), 120), "the lobby did not show the new score");
+            // The record screen's 3V3 tab lists the match: its second round shows the player's side; the screen closes.
+            const string Record = "LobbyMGR/actorScript/RightLayer/Cav_BattleRecord(Clone)/";
+            game.Input("click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/RightLoopVerticalScroll/Viewport/Content/RightIconItem(Clone)[5]",
+                "waitfor " + Record + "Btn3V3", "click " + Record + "Btn3V3");
+            Assert.True(game.WaitForLine("[S2C] battlereview|scoregroup"), "the 3V3 tab did not ask for the ranked records");
+            Assert.Contains(server.Log, l => l.Contains("\"m\":\"scoregroup\"") && Regex.IsMatch(l, "\"Records\":\\[\\{\"TableID\":\\d+,\"SeasonID\":1,.*\"Rounds\":\\[\\{\"RoundID\""));
+            int shown = game.Log.Length;
+            game.Input("waitfor " + Record + "QualifyingLoopVerticalScroll/Viewport/Content/QualifyingRecordItem(Clone)/Round2/User 60", "click " + Record + "btn_CloseView");
+            Assert.True(game.WaitForLine("前往位置[Lobby]", 120, shown), "the record screen did not close");
+            Assert.DoesNotContain(game.Log, l => l.Contains("input: no object"));
             Assert.False(game.WaitForLine("[Exception]", 1), "the game logged an exception");
         }
 
