@@ -159,7 +159,7 @@ namespace Lobby
             switch (events.Type)
             {
                 // 換頭貼或改暱稱：以本機資料同步名片並重畫。
-                case LobbyEventType.IconChanged:
+                case LobbyEventType.UpdateIcon:
                 case LobbyEventType.UpdateNickName:
                     var self = CacheData.Inst.SelfInfo;
                     _reply.Card.NickName = self.NickName;

@@ -130,6 +130,10 @@ namespace GameServer
         }
         /// <summary>Ranked season id → this account's score in it, its highest, and the ranks whose reward was claimed.</summary>
         public Dictionary<int, RankedSeason> RankedSeasons = new Dictionary<int, RankedSeason>();
+        /// <summary>Whether the academy card shows its sections to other players (academy|visibility).</summary>
+        public bool AcademyPublic = true;
+        /// <summary>The academy card's match records by CardRoomType (0 normal matches, 5 ranked matches).</summary>
+        public Dictionary<int, MatchTally> Tallies = new Dictionary<int, MatchTally>();
 
         /// <summary>The open WebSocket of this account, if any.</summary>
         [JsonIgnore]
@@ -151,6 +155,15 @@ namespace GameServer
             public int Score;
             public int ScoreMax;
             public List<int> Claimed = new List<int>();
+        }
+
+        public class MatchTally
+        {
+            public int Wins;
+            public int TotalGames;
+            public int WinStreak;
+            public int HighestWinStreak;
+            public int ScoreMax;
         }
 
         public class MissionProgress

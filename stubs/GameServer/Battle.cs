@@ -294,7 +294,8 @@ namespace GameServer
         }
 
         /// <summary>table|result of an ended table: the player's score moves by the result, a victory adds the prize of
-        /// VictoryPrizeID and counts toward today's wins; all of it is written to the account.</summary>
+        /// VictoryPrizeID and counts toward today's wins, the match counts in the academy card's records (Academy.cs); all of it
+        /// is written to the account.</summary>
         private JsonObject Settle(BattleTable table)
         {
             if (_story != null) return StorySettle(table);
@@ -306,6 +307,7 @@ namespace GameServer
             int type = table.ResultTypeOf(mine);
             int before = a.RankScore;
             if (!friendly) a.RankScore = Math.Max(0, before + (type == BattleTable.ResultVictory ? ScoreVictory : type == BattleTable.ResultDefeat ? ScoreDefeat : 0));
+            if (!friendly) Tally(a, RecordDuel, type, a.RankScore);
             Account.OwnedCharacter owned = a.Characters.FirstOrDefault(c => c.CharacterID == mine.CharacterID);
             if (owned != null) owned.Score = a.RankScore;
             var today = DateTime.UtcNow.Date;

@@ -67,6 +67,8 @@ namespace GameServer
             ["gachapooluser|spin"] = (g, q, r) => g.GachaSpin(q, r),
             ["gachapooluser|record"] = (g, q, r) => g.GachaRecord(r),
             ["academy|info"] = (g, q, r) => g.AcademyInfo(q, r),
+            ["academy|visibility"] = (g, q, r) => g.AcademyVisibility(q, r),
+            ["self|icon"] = (g, q, r) => g.SelfIcon(q, r),
             ["self|nickname"] = (g, q, r) => g.SelfNickname(q, r),
             // The normal match and its battle (Battle.cs).
             ["room|normalMatch"] = (g, q, r) => g.RoomNormalMatch(q, r),
@@ -955,7 +957,8 @@ namespace GameServer
         /// <summary>The first rename is free, each later one costs this many diamonds.</summary>
         private static int NickNameCost(Account a) => a.NickNameChangeCount == 0 ? 0 : 300;
 
-        /// <summary>The academy card of the asked account (the asker's own when none is named).</summary>
+        /// <summary>The academy card of the asked account (the asker's own when none is named), with its sections
+        /// (Academy.cs) unless another player's card is hidden.</summary>
         private void AcademyInfo(JsonObject q, JsonObject r)
         {
             string name = Str(q, "PlayerAccount");
@@ -967,9 +970,11 @@ namespace GameServer
             }
             r["PlayerAccount"] = a.Name;
             r["IsSelf"] = a == _account;
-            r["IsPublic"] = true;
+            r["IsPublic"] = a.AcademyPublic;
             r["PlayerNickname"] = a.NickName;
             r["PlayerIcon"] = a.Icon;
+            if (!a.AcademyPublic && a != _account) return;   // another player's hidden card: the name card only
+            AcademySections(a, r);
             r["Collections"] = new JsonArray(
                 new JsonObject { ["CollectionType"] = "CharacterID", ["Owned"] = a.Characters.Count, ["Total"] = _state.Spec.Rows("Characters").Count() },
                 new JsonObject { ["CollectionType"] = "SkinID", ["Owned"] = a.Skins.Count, ["Total"] = _state.Spec.Rows("Skins").Count() });

@@ -278,6 +278,7 @@ namespace GameServer
             {
                 season.Score = RankedScoreAfter(before, final);
                 season.ScoreMax = Math.Max(season.ScoreMax, season.Score);
+                Tally(_account, RecordGroup, final, season.Score);
                 _state.Save();
             }
             JsonObject Final(BattleTable.Side s, bool self) => new JsonObject
