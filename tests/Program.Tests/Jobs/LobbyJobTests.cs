@@ -390,6 +390,47 @@ namespace Program.Tests.Jobs
         }
 
         [Fact]
+        public void Academy_card_shows_the_accounts_records_saves_the_avatar_and_keeps_the_visibility_switch()
+        {
+            const string Switch = "LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/_academyShowRecordSwitchActor/";
+            int before = _run.ServerLog.Length;
+            Input("click " + _run.Game.OnMain(() => PathIn<CanvasUserInformation>("UserFrame")));
+            // The normal-match row shows the wins and games the server counted for the account.
+            Assert.True(_run.Game.WaitFor(() => PathIn<CanvasAcademyInfo>("item_Match(Clone)") != null, 60), "the card shows no match records");
+            var counted = System.Text.RegularExpressions.Regex.Match(Answers(before, "\"m\":\"info\"")[0], "\"CardRoomType\":0,\"Wins\":(\\d+),\"TotalGames\":(\\d+)");
+            Assert.True(counted.Success, Answers(before, "\"m\":\"info\"")[0]);
+            Assert.Equal(new[] { counted.Groups[1].Value, counted.Groups[2].Value }, _run.Game.OnMain(() => new[] { "cell0", "cell1" }
+                .Select(c => ConsoleInput.Find(PathIn<CanvasAcademyInfo>("item_Match(Clone)") + "/" + c + "/txt_Value").GetComponent<UnityEngine.UI.Text>().text).ToArray()));
+
+            // The avatar screen: another owned avatar, confirmed, becomes the player's icon on the server.
+            Input("click " + _run.Game.OnMain(() => PathIn<CanvasAcademyInfo>("btn_Avatar")));
+            string cell = null;
+            Assert.True(_run.Game.WaitFor(() => (cell = Object.FindObjectsOfType<Academy.AcademyAvatarCell>()
+                .Where(c => c.gameObject.activeInHierarchy && c.name != Singleton<CacheData>.Inst.SelfInfo.Icon.ToString())
+                .Select(c => PathOf(c.transform)).FirstOrDefault(Shown)) != null, 60), "the avatar screen shows no other avatar");
+            Input("click " + cell, "click " + _run.Game.OnMain(() => PathIn<CanvasAcademyAvatar>("btn_Confirm")));
+            Assert.True(_run.Game.WaitFor(() => Singleton<CacheData>.Inst.SelfInfo.Icon.ToString() == cell.Split('/').Last(), 60), string.Join("\n", Answers(before, "\"m\":\"icon\"")));
+            Input("click " + _run.Game.OnMain(() => PathIn<CanvasAcademyInfo>("btn_CloseView")));
+            Assert.True(_run.Game.WaitFor(JobTests.HomeShown, 60), "the card stayed open");
+
+            // The settings' switch turns the card private; the server keeps it and the next visit reads it back; it is turned public again.
+            var waiting = typeof(AcademyShowRecordSwitchActor).GetField("_isWaiting", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            foreach (bool toPublic in new[] { false, true })
+            {
+                int visit = _run.ServerLog.Length;
+                Input("click " + JobTests.RightMenu(_run.Game, RightListName.Setting));
+                // The switch takes touches once the server's setting has come back.
+                Assert.True(_run.Game.WaitFor(() => Shown(Switch + "_btnClick") && Answers(visit, "\"s\":\"AcademySetting\"").Length > 0
+                    && !(bool)waiting.GetValue(Object.FindObjectOfType<AcademyShowRecordSwitchActor>()), 60), Dump(Switch.TrimEnd('/')));
+                Assert.Contains($"\"IsPublic\":{(!toPublic).ToString().ToLower()}", Answers(before, "\"s\":\"AcademySetting\"").Last());
+                Input("click " + Switch + "_btnClick");
+                Assert.True(_run.Game.WaitFor(() => Shown(Switch + (toPublic ? "_goOn" : "_goOff")), 60), string.Join("\n", Answers(before, "visibility")));
+                Input("click LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/btn_CloseView");
+                Assert.True(_run.Game.WaitFor(JobTests.HomeShown, 60), "the settings stayed open");
+            }
+        }
+
+        [Fact]
         public void Announcements_list_the_servers_announcement()
         {
             const string Board = "LobbyMGR/actorScript/RightLayer/Cav_Announcement(Clone)/";
