@@ -763,6 +763,7 @@ namespace GameServer
             if (club.PlanWeek == week || club.Fund < cost) { ClubError(r, ErrPlanFund); return; }
             club.Fund -= cost;
             SpendOnConstruction(club, cost);
+            (club.PrevPlanWeek, club.PrevPlanBought, club.PrevPlanActivateTime) = (club.PlanWeek, club.PlanBought, club.PlanActivateTime);
             club.PlanWeek = week;
             club.PlanBought = level;
             club.PlanActivator = _account.NickName;
@@ -811,20 +812,21 @@ namespace GameServer
         private static void SpendOnConstruction(Club club, long cost)
         {
             long week = WeekID(Program.NowMs());
-            if (club.CostWeek != week) { club.CostWeek = week; club.WeekCost = 0; }
+            if (club.CostWeek != week) (club.PrevCostWeek, club.PrevWeekCost, club.CostWeek, club.WeekCost) = (club.CostWeek, club.WeekCost, week, 0);
             club.WeekCost += cost;
         }
 
         /// <summary>This week's evaluation of a club: four parts of 25 points, each its share of a goal (guessed: 500
         /// experience, 100 fund spent on construction, every member's days in the club this week entered, every member
-        /// in an exchange completed this week), graded S 80, A 60, B 40, C 20, else D.</summary>
-        public static JsonObject Evaluation(Club club, long now)
+        /// in an exchange completed this week), graded by its share of the most in thousandths (the EVAL_WEIGHTS add up to
+        /// 1000) against the S, A, B and C minimums (EVAL_GRADE_MIN), else D.</summary>
+        public static JsonObject Evaluation(Club club, long now, List<int> gradeMin)
         {
             long weekStart = WeekID(now) * 7 * 86400000L;
             var week = Enumerable.Range(0, 7).Select(d => DateTimeOffset.FromUnixTimeMilliseconds(weekStart + d * 86400000L).UtcDateTime.ToString("yyyyMMdd")).ToList();
             long memberDays = club.Members.Sum(m => (long)Math.Clamp((now - Math.Max(m.JoinTime, weekStart)) / 86400000L + 1, 1, 7));
             long activeDays = club.Members.Sum(m => (long)(club.ActiveDays.TryGetValue(m.AccountID, out var d) ? d.Count(week.Contains) : 0));
-            long cost = club.CostWeek == WeekID(now) ? club.WeekCost : 0;
+            long cost = club.CostWeek == WeekID(now) ? club.WeekCost : club.PrevCostWeek == WeekID(now) ? club.PrevWeekCost : 0;
             var trades = club.Exchanges.Where(o => o.Status == "completed" && WeekID(o.DoneTime) == WeekID(now)).ToList();
             int traders = trades.SelectMany(o => new[] { o.OwnerID, o.TakerID }).Distinct().Count(id => club.Members.Any(m => m.AccountID == id));
             (string Name, double Num, double Den)[] parts = { ("Exp", club.Exp, 500), ("Construction", cost, 100), ("Attendance", activeDays, memberDays), ("Exchange", traders, club.Members.Count) };
@@ -842,13 +844,16 @@ namespace GameServer
                 ["HasMemberDays"] = memberDays > 0,
                 ["Input"] = new JsonObject { ["Exp"] = club.Exp, ["ConstructionCost"] = cost, ["MemberDays"] = memberDays, ["ActiveMemberDays"] = activeDays, ["ActiveMembers"] = club.ActiveDays.Count(p => p.Value.Any(week.Contains)), ["ExchangeMembers"] = traders, ["ExchangeCount"] = trades.Count },
                 ["Parts"] = list,
-                ["Grade"] = total >= 80 ? "S" : total >= 60 ? "A" : total >= 40 ? "B" : total >= 20 ? "C" : "D",
+                ["Grade"] = new[] { "S", "A", "B", "C" }.Zip(gradeMin).Where(g => total * 10 >= g.Second).Select(g => g.First).FirstOrDefault() ?? "D",
             };
         }
 
-        /// <summary>The clubs ranked by this week's evaluation score.</summary>
+        /// <summary>A club's evaluation of the week of that time, graded by the spec's EVAL_GRADE_MIN.</summary>
+        private JsonObject EvaluationOf(Club club, long now) => Evaluation(club, now, SpecData.Ints(ClubSetting("EVAL_GRADE_MIN")));
+
+        /// <summary>The clubs ranked by the evaluation score of the week of that time.</summary>
         private List<(Club Club, double Score)> EvaluationRanking(long now) =>
-            _state.Clubs.Select(c => (c, (double)Evaluation(c, now)["TotalScore"])).OrderByDescending(x => x.Item2).ToList();
+            _state.Clubs.Select(c => (c, (double)EvaluationOf(c, now)["TotalScore"])).OrderByDescending(x => x.Item2).ToList();
 
         /// <summary>club|evaluationinfo: this week's evaluation of the player's club, with its rank.</summary>
         private void ClubEvaluationInfo(JsonObject r)
@@ -864,7 +869,7 @@ namespace GameServer
                 ["ActiveDays"] = club.ActiveDays.TryGetValue(_account.ID, out var days) ? days.Count : 0,
                 ["ActiveToday"] = days?.Contains(today) ?? false, ["ExchangedThisWeek"] = club.Exchanges.Any(o => o.Status == "completed" && WeekID(o.DoneTime) == week && (o.OwnerID == _account.ID || o.TakerID == _account.ID)),
                 ["Rank"] = ranking.FindIndex(x => x.Club == club) + 1, ["ClubTotal"] = ranking.Count, ["Claimed"] = false,
-                ["Evaluation"] = Evaluation(club, now),
+                ["Evaluation"] = EvaluationOf(club, now),
             });
         }
 
@@ -880,7 +885,7 @@ namespace GameServer
             r["List"] = new JsonArray(ranking.Select((x, i) => (JsonNode)new JsonObject
             {
                 ["Rank"] = i + 1, ["ClubID"] = x.Club.ClubID, ["BadgeID"] = x.Club.BadgeID, ["Level"] = ClubLevel(x.Club).Level,
-                ["TotalScore"] = x.Score, ["Percent"] = (i + 1) * 100 / ranking.Count, ["Name"] = x.Club.Name, ["Grade"] = (string)Evaluation(x.Club, now)["Grade"],
+                ["TotalScore"] = x.Score, ["Percent"] = (i + 1) * 100 / ranking.Count, ["Name"] = x.Club.Name, ["Grade"] = (string)EvaluationOf(x.Club, now)["Grade"],
             }).ToArray());
         }
 

@@ -31,9 +31,13 @@ namespace GameServer
             .Select((m, i) => ((long)m, (int?)RacePrizeRow("RACE_MILESTONE", i + 1)?["CLUB_PRIZE_ID"] ?? 0)).ToList();
 
         /// <summary>Grants a ClubPrizes row's prize (its Prizes row); the awards with their new balances.</summary>
-        private JsonArray GrantClubPrize(int clubPrizeId)
+        private JsonArray GrantClubPrize(int clubPrizeId) =>
+            GrantWithBalances(_state.Spec.Settings("ClubPrizes").Where(p => (int?)p["CLUB_PRIZE_ID"] == clubPrizeId).Select(p => (int?)p["PRIZE_ID"] ?? 0).FirstOrDefault());
+
+        /// <summary>Grants a Prizes row; the awards with their new balances.</summary>
+        private JsonArray GrantWithBalances(int prizeId)
         {
-            JsonArray awards = GrantPrize(_state.Spec.Settings("ClubPrizes").Where(p => (int?)p["CLUB_PRIZE_ID"] == clubPrizeId).Select(p => (int?)p["PRIZE_ID"] ?? 0).FirstOrDefault());
+            JsonArray awards = GrantPrize(prizeId);
             foreach (JsonObject a in awards.OfType<JsonObject>()) a["After"] = Amount((string)a["PrizeType"], (string)a["TargetID"]);
             return awards;
         }

@@ -3,6 +3,7 @@
 // (ClubSetting BOSS_RANK_CLUB_TOP_PRIZE_ID by rank, past them BOSS_RANK_CLUB_JOIN_PRIZE_ID), a ClubPrizes row taken once
 // into the account (Account.WeekBossPrizes). The member's milestone records give a past week's dates only: no milestone
 // prize exists (ClubSetting MILESTONE_D is empty), so none is earned.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -38,25 +39,33 @@ namespace GameServer
             }).ToList();
         }
 
-        /// <summary>club|weekbossclubrankprizegetrecord: the member's club rank prizes of past weeks.</summary>
-        private void ClubWeekBossRankPrizeRecord(JsonObject r)
+        /// <summary>A week prize's records of the member's club ({WeekID,…,IsDone,IsGeted}, one a past week).</summary>
+        private void WeekPrizeRecords(JsonObject r, Func<Club, List<JsonObject>> records)
         {
             Club club = MyClub;
             if (club == null) { ClubError(r, ErrClubNotFound); return; }
-            r["Records"] = new JsonArray(WeekRankPrizeRecords(club).Select(x => (JsonNode)x).ToArray());
+            r["Records"] = new JsonArray(records(club).Select(x => (JsonNode)x).ToArray());
         }
 
-        /// <summary>club|weekbossclubrankprizeget: a week's earned club rank prize not taken yet goes into the account.</summary>
-        private void ClubWeekBossRankPrizeGet(JsonObject q, JsonObject r)
+        /// <summary>A week's earned prize not taken yet goes into the account (kept under its kind and week); a second get
+        /// is refused.</summary>
+        private void TakeWeekPrize(JsonObject q, JsonObject r, string kind, Func<Club, List<JsonObject>> records, Func<JsonObject, JsonArray> grant)
         {
             Club club = MyClub;
             if (club == null) { ClubError(r, ErrClubNotFound); return; }
-            JsonObject record = WeekRankPrizeRecords(club).FirstOrDefault(x => (long)x["WeekID"] == (long?)q["WeekID"]);
+            JsonObject record = records(club).FirstOrDefault(x => (long)x["WeekID"] == (long?)q["WeekID"]);
             if (record == null || !(bool)record["IsDone"] || (bool)record["IsGeted"]) { ClubError(r, ErrRacePrizeNone); return; }
-            _account.WeekBossPrizes.Add($"rank:{record["WeekID"]}");
-            r["Awards"] = GrantClubPrize((int)record["PrizeID"]);
+            _account.WeekBossPrizes.Add($"{kind}:{record["WeekID"]}");
+            r["Awards"] = grant(record);
             _state.Save();
         }
+
+        /// <summary>club|weekbossclubrankprizegetrecord: the member's club rank prizes of past weeks.</summary>
+        private void ClubWeekBossRankPrizeRecord(JsonObject r) => WeekPrizeRecords(r, WeekRankPrizeRecords);
+
+        /// <summary>club|weekbossclubrankprizeget: a week's earned club rank prize not taken yet goes into the account.</summary>
+        private void ClubWeekBossRankPrizeGet(JsonObject q, JsonObject r) =>
+            TakeWeekPrize(q, r, "rank", WeekRankPrizeRecords, x => GrantClubPrize((int)x["PrizeID"]));
 
         /// <summary>club|weekbossprizegetrecord: a past week the member ran in, with its dates (the client's claim popup
         /// dates its sections by them) and no milestone prize.</summary>

@@ -236,6 +236,11 @@ namespace GameServer
             ["club|weekbossclubrankprizeget"] = (g, q, r) => g.ClubWeekBossRankPrizeGet(q, r),
             ["club|weekbossprizegetrecord"] = (g, q, r) => g.ClubWeekBossPrizeRecord(r),
             ["club|weekbossprizeget"] = (g, q, r) => g.ClubWeekBossPrizeGet(r),
+            // Clubs: the evaluation's and the plan's prizes of past weeks, taken once (ClubWeekPrize.cs)
+            ["club|evaluationprizegetrecord"] = (g, q, r) => g.ClubEvaluationPrizeRecord(r),
+            ["club|evaluationprizeget"] = (g, q, r) => g.ClubEvaluationPrizeGet(q, r),
+            ["club|planprizegetrecord"] = (g, q, r) => g.ClubPlanPrizeRecord(r),
+            ["club|planprizeget"] = (g, q, r) => g.ClubPlanPrizeGet(q, r),
             // Clubs: invites (ClubInvite.cs)
             ["club|invitesearch"] = (g, q, r) => g.ClubInviteSearch(q, r),
             ["club|invite"] = (g, q, r) => g.ClubInvite(q, r),

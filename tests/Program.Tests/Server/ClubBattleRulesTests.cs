@@ -185,6 +185,42 @@ namespace Program.Tests.Server
         }
 
         [Fact]
+        public void A_past_weeks_evaluation_and_plan_prizes_go_once_to_a_member_active_in_it()
+        {
+            var state = (ServerState)typeof(GameSocket).GetField("_state", Own).GetValue(_socket);
+            var account = (Account)typeof(GameSocket).GetField("_account", Own).GetValue(_socket);
+            Club club = state.Clubs[0];
+            long last = (long)Ask("club|weekbossinfo", new JsonObject())["WeekID"] - 1, at = last * 7 * 86400000L + 1;
+            club.Members[0].JoinTime = at;
+            (club.PlanWeek, club.PlanBought, club.PlanActivateTime, club.CostWeek, club.WeekCost, club.Exp) = (last, 1, at, last, 100, 500);
+            JsonNode Plan() => Ask("club|planprizegetrecord", new JsonObject())["Records"].AsArray().Single();
+            JsonArray Evals() => Ask("club|evaluationprizegetrecord", new JsonObject())["Records"].AsArray();
+            Assert.False((bool)Plan()["IsDone"]);                                 // not active in last week: nothing earned
+            Assert.Empty(Evals());
+            club.ActiveDays[account.ID] = Enumerable.Range(0, 7).Select(d => DateTimeOffset.FromUnixTimeMilliseconds(at + d * 86400000L).UtcDateTime.ToString("yyyyMMdd")).ToList();
+
+            // Last week: experience, construction and every day entered, 75 of 100: 750 reaches A (700), EVAL tier 4
+            // (CLUB_PRIZE_ID 8, 50 medals); rank 1 of 1: EVAL_RANK 9 (20 medals).
+            JsonNode eval = Evals().Single();
+            Assert.Equal(("A", 8, 9, true, false), ((string)eval["Grade"], (int)eval["GradePrizeID"], (int)eval["RankPrizeID"], (bool)eval["IsDone"], (bool)eval["IsGeted"]));
+            JsonObject GetEval() => Ask("club|evaluationprizeget", new JsonObject { ["WeekID"] = last });
+            Assert.Equal(new[] { 50L, 20L }, GetEval()["Awards"].AsArray().Select(a => (long)a["Amount"]));
+            Assert.True((bool)Evals().Single()["IsGeted"]);
+            Assert.Equal(GameSocket.ErrRacePrizeNone, (int)GetEval()["e"]);      // taken already
+
+            // This week's plan bought keeps last week's on record (this week's is not offered yet); its PLAN_PRIZE_ID 1 is 100 gold.
+            club.Fund = 10;
+            Assert.Equal(0, (int)Ask("club|planbuy", new JsonObject { ["PlanLevel"] = 1 })["e"]);
+            Assert.Equal((last, true), ((long)Plan()["WeekID"], (bool)Plan()["IsDone"]));
+            long gold = account.GoldCoin;
+            JsonObject GetPlan() => Ask("club|planprizeget", new JsonObject { ["WeekID"] = last });
+            Assert.Equal(0, (int)GetPlan()["e"]);
+            Assert.Equal((gold + 100, true), (account.GoldCoin, (bool)Plan()["IsGeted"]));
+            Assert.Equal(GameSocket.ErrRacePrizeNone, (int)GetPlan()["e"]);
+            Assert.Equal(gold + 100, account.GoldCoin);
+        }
+
+        [Fact]
         public void Milestones_the_club_reached_the_season_qualification_and_each_run_earn_their_prizes_once()
         {
             var state = (ServerState)typeof(GameSocket).GetField("_state", Own).GetValue(_socket);

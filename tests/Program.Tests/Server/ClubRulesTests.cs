@@ -62,11 +62,12 @@ namespace Program.Tests.Server
             club.CostWeek = now / (7 * 86400000L);
             club.WeekCost = 150;                                                // capped at the goal: 25
             club.ActiveDays[101] = new System.Collections.Generic.List<string> { System.DateTime.UtcNow.ToString("yyyyMMdd") };
-            var evaluation = GameSocket.Evaluation(club, now);                  // one of two members' days: 12.5
+            var gradeMin = new System.Collections.Generic.List<int> { 850, 700, 550, 400 };   // EVAL_GRADE_MIN, in thousandths
+            var evaluation = GameSocket.Evaluation(club, now, gradeMin);        // one of two members' days: 12.5
             Assert.Equal(50.0, (double)evaluation["TotalScore"]);
-            Assert.Equal("B", (string)evaluation["Grade"]);
+            Assert.Equal("C", (string)evaluation["Grade"]);
             club.CostWeek--;                                                    // last week's spending counts no more
-            Assert.Equal("C", (string)GameSocket.Evaluation(club, now)["Grade"]);
+            Assert.Equal("D", (string)GameSocket.Evaluation(club, now, gradeMin)["Grade"]);
         }
 
         [Fact]
