@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 using OtherServer = Program.Tests.Jobs.OpsJobTests.OtherServer;
@@ -222,17 +223,41 @@ namespace Program.Tests.Jobs
             Assert.DoesNotContain(leader.Log.Concat(member.Log), l => l.StartsWith("[Exception]"));
         }
 
+        /// <summary>A state file holding the club Epsilon of the first account, its leader since last week, who entered it
+        /// last week under that week's plan (level 1).</summary>
+        private static string HeldClub()
+        {
+            const long Week = 7 * 86400000L;
+            long at = (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / Week - 1) * Week + 1;
+            string path = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N") + ".json");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "{\"Accounts\":[],\"ByLogin\":{},\"TicketSerial\":0,\"Clubs\":[{\"ClubID\":1,\"Name\":\"Epsilon\",\"Members\":[{\"AccountID\":1,\"Role\":3,"
+                + $"\"JoinTime\":{at}}}],\"PlanWeek\":{at / Week},\"PlanBought\":1,\"PlanActivateTime\":{at},\"ActiveDays\":{{\"1\":[\"{DateTimeOffset.FromUnixTimeMilliseconds(at):yyyyMMdd}\"]}}}}]}}");
+            return path;
+        }
+
         [Fact]
         public void The_club_ranking_tabs_the_club_level_and_the_detail_are_shown_from_the_clubs_the_server_holds()
         {
             const string Info = Right + "Cav_SocietiesInfo(Clone)/", Rank = Right + "Cav_SocietiesRank(Clone)/";
-            using var server = new OtherServer("--new-account", ClubReady);
+            using var server = new OtherServer("--state", HeldClub(), "--new-account", ClubReady[..^1] + ",\"ClubID\":1}");
             using var leader = server.StartGame("leader");
-            ToClub(leader, "[S2C] clubgroup|recommendlist");
-            Create(leader, "Epsilon", "btn_Submit");
+            ToClub(leader, "[S2C] club|info");
+
+            // Entering it claims last week's prizes once: the evaluation's (grade D: EVAL tier 1, CLUB_PRIZE_ID 5; rank 1:
+            // EVAL_RANK 9) and the plan's (PLAN_PRIZE_ID 1: 100 gold); the week prize popup shows them, then the get-item screen.
+            // The popup waits for the lobby's login popups: the sign-in page the first lobby entry opened is closed first.
+            Assert.True(leader.WaitForLine("[S2C] club|evaluationprizeget") && leader.WaitForLine("[S2C] club|planprizeget"), "the prizes were not claimed");
+            int shown = leader.Log.Length;
+            leader.Input("click " + Right + "Cav_MonthlySign(Clone)/btn_CloseView", "waitfor " + Right + "Cav_SocietiesWeekPrize(Clone)/img_Card/btn_Confirm 60", "click " + Right + "Cav_SocietiesWeekPrize(Clone)/img_Card/btn_Confirm",
+                "waitfor BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose 60",
+                "click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose");
 
             // The ranking opens on the clubs' week-boss tab; the members' and the evaluation's tabs ask for theirs.
             Assert.True(Until(leader, "[S2C] club|weekbossclubrank", "click " + Info + "btn_Level"), "the ranking did not open");
+            Assert.DoesNotContain(leader.Log.Skip(shown), l => l.Contains("input: no object at"));
+            Assert.Single(server.Log, l => l.Contains("\"m\":\"evaluationprizeget\"") && l.Contains("\"e\":0") && l.Contains("\"GradePrizeID\":5,\"RankPrizeID\":9"));
+            Assert.Single(server.Log, l => l.Contains("\"m\":\"planprizeget\"") && l.Contains("\"e\":0") && l.Contains("\"PrizeType\":\"GoldCoin\""));
             Assert.True(Until(leader, "[S2C] club|weekbosspersonalrank", "click " + Rank + "btn_RankTab_1"));
             Assert.True(Until(leader, "[S2C] club|evaluationrank", "click " + Rank + "btn_RankTab_2"));
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"evaluationrank\"") && l.Contains("\"Name\":\"Epsilon\"") && l.Contains("\"MyRank\":1"));
