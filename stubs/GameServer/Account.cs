@@ -114,7 +114,8 @@ namespace GameServer
         public int ClubID;
         /// <summary>The club race prizes taken ("season:source:round:prize", ClubRacePrize.cs).</summary>
         public List<string> RacePrizes = new List<string>();
-        /// <summary>The week boss prizes taken ("rank:week", "milestone:week:clubPrize", ClubWeekBossPrize.cs).</summary>
+        /// <summary>The club week prizes taken ("rank:week", "milestone:week:clubPrize", ClubWeekBossPrize.cs; "eval:week",
+        /// "plan:week", ClubWeekPrize.cs).</summary>
         public List<string> WeekBossPrizes = new List<string>();
         /// <summary>This account's club dispatch: the direction out (its name; "" = none), the character and its times.</summary>
         public DispatchSlot Dispatch = new DispatchSlot();
