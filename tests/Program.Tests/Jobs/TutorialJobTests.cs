@@ -44,7 +44,7 @@ namespace Program.Tests.Jobs
         }
 
         [Fact]
-        public void A_player_who_stops_in_the_second_tutorial_battle_starts_again_there_then_at_the_nickname_where_an_empty_or_refused_name_is_answered()
+        public void A_player_who_plays_both_tutorial_battles_stopping_in_the_second_starts_again_there_then_at_the_nickname_where_an_empty_or_refused_name_is_answered()
         {
             string persistent;
             using (var first = new SecondGame())
@@ -61,12 +61,22 @@ namespace Program.Tests.Jobs
             using (var second = new SecondGame(persistent))
             {
                 Assert.True(second.WaitForLine("[BigFSM] LoginState [onEnter]"), "the second start did not reach the login screen");
-                // It starts again in that battle, whose skip shows once its fight has begun. The battles done, the step
-                // that follows is saved (TutorialStatus 99, the nickname): the player stops there.
-                second.Input(new[] { "click CanvasTouchToStart/btn_TouchToStart" }
-                    .Concat(JobTests.Tap("GameNormalMGR/actorScript/PublicLayer/Cav_BattleTutorialStep2(Clone)/btn_skip")).ToArray());
+                // It starts again in that battle, played through its guided steps (README). The chain after the 4-0 is
+                // dragged once the game marks the player idle: its hit must land after the monster's attack window
+                // (4.5 s, CanvasTutorialStep2's _b2EnemyReleasing), a game rule.
+                second.Input(new[] { "click CanvasTouchToStart/btn_TouchToStart" }.Concat(SecondBattle(0)).ToArray());
+                Assert.True(second.WaitForLine("step_id=t_b_03, idle_ms=", 300), "the second battle did not reach its third chain:\n" + string.Join("\n", second.Log.TakeLast(40)));
+                second.Input(SecondBattle(1));
+                // Its last guided step taken (t_b_06 done: the free fight begins after its 1-second pause, a game rule), the
+                // player skips that fight. The battles done, the step that follows is saved (TutorialStatus 99, the nickname):
+                // past the end touch the player stops there.
+                Assert.True(second.WaitForLine("step_id=t_b_06", 300), "the second battle did not reach its last step:\n" + string.Join("\n", second.Log.TakeLast(40)));
+                Assert.True(second.WaitForLine("tutorial_step_complete", 120, Array.FindIndex(second.Log, l => l.Contains("step_id=t_b_06"))), "its last step was not taken");
+                second.Input(new[] { "wait 2" }.Concat(JobTests.Tap(Battle + "Cav_BattleTutorialStep2(Clone)/btn_skip")).Concat(JobTests.Tap(Battle + "cav_Table(Clone)/EndTutorial")).ToArray());
                 Assert.True(WaitForStatus(second, 99), "the resumed battle did not end");
                 Assert.DoesNotContain(second.Log, l => l.Contains("tutorial_battle_start"));
+                Assert.Single(second.Log, l => l.Contains("tutorial_step_complete") && l.Contains("step_id=t_b_06"));
+                Assert.DoesNotContain(second.Log, l => l.Contains("Exception"));
             }
             using var again = new SecondGame(persistent);
             Assert.True(again.WaitForLine("[BigFSM] LoginState [onEnter]"), "the third start did not reach the login screen");
@@ -111,18 +121,40 @@ namespace Program.Tests.Jobs
 
         private static bool WaitForStatus(SecondGame game, int status, int seconds = 120) => WaitForRemark(game, r => (int?)r["TutorialStatus"] == status, seconds);
 
+        private const string Battle = "GameNormalMGR/actorScript/PublicLayer/";
+
         /// <summary>
-        /// The first tutorial battle played (README): a tap is given once its button shows, past the half-second block; each
-        /// guided chain once its cells take a touch, from the first cell over the next.
+        /// A battle's tap once its button shows, past the half-second block; a guided chain once its finger's arrow shows,
+        /// dragged from the first cell over the next.
         /// </summary>
+        private static string[] Taps(string view, int n) =>
+            Enumerable.Repeat(new[] { "waitfor " + Battle + view + "/Btn_Click 180", "wait 1", "click " + Battle + view + "/Btn_Click" }, n).SelectMany(t => t).ToArray();
+
+        private static string[] Chain(string view, int arrow, params int[] cells)
+        {
+            const string Pool = "GameNormalMGR/actorScript/CenterLayer/cav_UserCardPool(Clone)/";
+            return new[] { "waitfor " + Battle + view + "/arrow_" + arrow + " 180",
+                "drag " + string.Join(" ", cells.Select((c, i) => "\"" + Pool + (i == 0 ? $"selectCard/Trigger ({c})" : $"targetCardPool/Card ({c})") + "\"")) };
+        }
+
+        /// <summary>The first tutorial battle played (README): its taps and guided chains.</summary>
         private static string[] FirstBattle()
         {
-            const string Tap = "GameNormalMGR/actorScript/PublicLayer/Cav_BattleTutorialStep0(Clone)/Btn_Click";
-            const string Pool = "GameNormalMGR/actorScript/CenterLayer/cav_UserCardPool(Clone)/";
-            string[] Taps(int n) => Enumerable.Repeat(new[] { "waitfor " + Tap + " 180", "wait 1", "click " + Tap }, n).SelectMany(t => t).ToArray();
-            string[] Chain(params int[] cells) => new[] { "wait 4", "drag " + string.Join(" ", cells.Select((c, i) => "\"" + Pool + (i == 0 ? $"selectCard/Trigger ({c})" : $"targetCardPool/Card ({c})") + "\"")) };
-            return Taps(6).Concat(Chain(5, 1, 2)).Concat(Chain(0, 4, 5, 6, 2)).Concat(Taps(1)).Concat(Chain(11, 7, 3)).Append("wait 4").Concat(Chain(13, 9, 5))
-                .Append("wait 4").Concat(Taps(1)).Concat(Chain(7, 3, 2)).Concat(Taps(8)).ToArray();
+            const string View = "Cav_BattleTutorialStep0(Clone)";
+            return Taps(View, 6).Concat(Chain(View, 0, 5, 1, 2)).Concat(Chain(View, 1, 0, 4, 5, 6, 2)).Concat(Taps(View, 1)).Concat(Chain(View, 2, 11, 7, 3))
+                .Concat(Chain(View, 3, 13, 9, 5)).Concat(Taps(View, 1)).Concat(Chain(View, 4, 7, 3, 2)).Concat(Taps(View, 8)).ToArray();
+        }
+
+        /// <summary>The second tutorial battle's guided steps (README), up to its third chain (part 0) and on to its last tap (part 1).</summary>
+        private static string[] SecondBattle(int part)
+        {
+            const string View = "Cav_BattleTutorialStep2(Clone)", Card = "BaseMGR/Layer/Cav_TutorialCard(Clone)/";
+            var next = JobTests.Tap(Card + "btn_TutorialCardNext");
+            var main = JobTests.Tap(Card + "btn_TutorialCardMain");
+            return part == 0
+                ? Taps(View, 5).Concat(Chain(View, 1, 5, 1)).Concat(Taps(View, 1)).Concat(next).Concat(main).Concat(Taps(View, 1)).Concat(Chain(View, 2, 4, 0)).ToArray()
+                : Chain(View, 3, 11, 7, 3, 2, 6).Concat(next).Concat(main).Concat(Taps(View, 1)).Concat(Chain(View, 5, 4, 0, 1)).Concat(main)
+                    .Concat(Chain(View, 4, 1, 0, 4)).Concat(Taps(View, 1)).ToArray();
         }
 
         /// <summary>
