@@ -89,12 +89,7 @@ namespace Utility
                 var target = TargetMethod.TableCardInfo;
                 // 16 equals the cell count of the 4x4 enemy grid. At that count a hit packet is
                 // sent instead of a card-info update.
-                if (TutorialData.Inst.EnemyCardInfo.Count == 16)
-                {
-                    // The hit is built from the head of the release queue: with none waiting, nothing is sent.
-                    if (TutorialData.Inst.EnemyWaittingRelease.Count == 0) return;
-                    target = TargetMethod.TableHit;
-                }
+                if (TutorialData.Inst.EnemyCardInfo.Count == 16) target = TargetMethod.TableHit;
                 TutorialSimulationEvent.Trigger(TutorialSimulationEventType.SendPacket, null, target);
             }
             catch (OperationCanceledException)

@@ -65,12 +65,7 @@ namespace Utility
             {
                 await UniTask.Delay(100, cancellationToken: this.GetCancellationTokenOnDestroy());
                 var target = TargetMethod.TableCardInfo;
-                if (TutorialData.Inst.UserCardInfo.Count == 16)
-                {
-                    // The hit is built from the head of the release queue: with none waiting, nothing is sent.
-                    if (TutorialData.Inst.UserWaittingRelease.Count == 0) return;
-                    target = TargetMethod.TableHit;
-                }
+                if (TutorialData.Inst.UserCardInfo.Count == 16) target = TargetMethod.TableHit;
                 TutorialSimulationEvent.Trigger(TutorialSimulationEventType.SendPacket, null, target, true);
             }
             catch (OperationCanceledException)
