@@ -27,7 +27,7 @@ namespace Utility
                 if (player.Account == GameData.Inst.UserPlayerData.Account &&
                     player.ResultType != ResultTypeDefeat)
                 {
-                    BattlePlotEvent.Trigger(BattlePlotEventType.CheckEndCondition);
+                    BattlePlotEvent.Trigger(BattlePlotEventType.CheckEndCondition, isWaitToNext: true);
                     return;
                 }
             }

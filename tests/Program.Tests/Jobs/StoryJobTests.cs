@@ -13,7 +13,8 @@ namespace Program.Tests.Jobs
 {
     /// <summary>
     /// The main story through the start program: the stages of the story map's first chapter fought against their
-    /// monsters, won, and marked done on the map the battle returns to, which then opens the next chapter.
+    /// monsters, won, and marked done on the map the battle returns to, which then opens the next chapter, whose stage of
+    /// two rounds is won round by round.
     /// </summary>
     [Collection("Game")]
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
@@ -67,18 +68,25 @@ namespace Program.Tests.Jobs
             return null;
         }
 
-        /// <summary>From the scene's rule tip to the victory's way back: closing the tip starts the fight, chains of two
-        /// are played until the monster falls, and the stage's finish (with its awards) reaches the client.</summary>
+        /// <summary>From the scene's rule tip to the victory's way back: closing the tip starts the fight (each round of
+        /// the stage opens with its tip), chains of two are played until the monster falls, and the stage's finish (with
+        /// its awards) reaches the client.</summary>
         private void WinTheBattle(int before)
         {
             // The scene's rule tip opens before the fight; closing it starts the fight.
             string close = null;
-            Assert.True(_run.Game.WaitFor(() => Shown<CanvasGameRuleTip>() && (close = Active<CanvasGameRuleTip>("btn_BackgroundClose")) != null, 180), "the rule tip did not show");
-            Click(close);
+            bool Tip() => Shown<CanvasGameRuleTip>() && (close = Active<CanvasGameRuleTip>("btn_BackgroundClose")) != null;
+            Assert.True(_run.Game.WaitFor(Tip, 180), "the rule tip did not show");
             var clock = System.Diagnostics.Stopwatch.StartNew();
             while (!_run.Game.OnMain(Shown<CanvasMainVictory>))
             {
-                Assert.True(clock.Elapsed.TotalSeconds < 300, "the stage was not won");
+                if (_run.Game.OnMain(Tip))
+                {
+                    Click(close);
+                    _run.Game.WaitFor(() => !Shown<CanvasGameRuleTip>(), 30);
+                    clock.Restart();
+                }
+                Assert.True(clock.Elapsed.TotalSeconds < 300, "the round was not won");
                 Assert.False(_run.Game.OnMain(Shown<CanvasMainDefeat>), "the monster won");
                 string chain = _run.Game.OnMain(Chain);
                 if (chain != null) _run.Game.Input(chain);
@@ -113,14 +121,14 @@ namespace Program.Tests.Jobs
             static bool Open(string chapter, int stage, bool open = true) => Level(chapter, stage) is { } a && a.gameObject.activeInHierarchy
                 && a.transform.Find("img_lock").gameObject.activeSelf != open;
             string Node(string chapter, int stage) => _run.Game.OnMain(() => PathOf(Level(chapter, stage).transform)) + "/img_back";
-            void Win(int stage)
+            void Win(string chapter, int stage)
             {
-                Tap(Node("S1C01", stage), InfoShown, "the stage's info not shown");
+                Tap(Node(chapter, stage), InfoShown, "the stage's info not shown");
                 int before = _run.ServerLog.Length;
                 Click(_run.Game.OnMain(() => PathOf(Object.FindObjectOfType<LevelInfoActor>().transform)) + "/btn_Enter");
                 WinTheBattle(before);
                 // The return reopens the story map and asks for its progress.
-                Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && MainChapterUnlock.IsStageCleared("S1C01", stage), 180), "the stage was not marked done on return");
+                Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && MainChapterUnlock.IsStageCleared(chapter, stage), 180), "the stage was not marked done on return");
             }
             // The lobby's own start may show its home over the map the battle returned to: the map is opened again.
             void Map(System.Func<bool> shown)
@@ -139,17 +147,26 @@ namespace Program.Tests.Jobs
             Assert.False(_run.Game.OnMain(InfoShown), "the locked stage's info opened");
             Assert.DoesNotContain(_run.ServerLog.Skip(tried), l => l.Contains("\"m\":\"pVE\""));
 
-            Win(1);
+            Win("S1C01", 1);
             using var exceptions = new GameLog(l => l.Contains("Exception"));
             Map(() => Open("S1C01", 2));
             Assert.True(_run.Game.WaitFor(() => Open("S1C01", 2), 60), "the next stage did not open");
             // The last stage clears the chapter: its clouds part and the next chapter's first stage opens, the
             // walking character on it.
-            Win(2);
+            Win("S1C01", 2);
             static bool NextOpen() => Open("S1C02", 1) && Object.FindObjectsOfType<MainStoryChapterCell>().First(c => c.ChapterKey == "S1C02")
                 .transform.Find("LevelContainer/spine_character").gameObject.activeSelf;
             Map(NextOpen);
             Assert.True(_run.Game.WaitFor(NextOpen, 60), "the next chapter did not open on the map");
+
+            // S1C02's stage has two rounds (scenes): the won first round's end asks for the next (user|next), whose
+            // table then plays to the stage's victory.
+            int rounds = _run.ServerLog.Length;
+            Win("S1C02", 1);
+            Assert.Contains(_run.ServerLog.Skip(rounds), l => l.Contains("{\"t\":\"user\",\"m\":\"next\"}") && l.Contains("\"IsOk\":true"));
+            static bool Cleared() => Level("S1C02", 1) is { } a && a.gameObject.activeInHierarchy && a.transform.Find("img_clear").gameObject.activeSelf;
+            Map(Cleared);
+            Assert.True(_run.Game.WaitFor(Cleared, 60), "the two-round stage was not marked done on the map");
             Assert.Empty(exceptions.Lines);
 
             BackHome();
