@@ -846,7 +846,8 @@ namespace Utility {
         // 4 story PvE, 41 story plot, 5 ranked, 6 club daily boss, 7 club week boss, 8 club race group, 9 monster test.
         // The match screen's random (normal) and rank fights are the server's MatchType 0 and 1, as is Ranking.
         public const int Normal = 0;
-        public const int Rank = 1;
+        // A ranked match's round result (TableResultComment: kept in TableResultList, the round banner of ResultRankModule).
+        public const int Rank = 5;
         public const int QualifyingRound = 2;
         public const int Pve = 4;
         public const int PveSingle = 41;

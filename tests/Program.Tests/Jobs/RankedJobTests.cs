@@ -90,7 +90,18 @@ namespace Program.Tests.Jobs
                 "click " + Q + "MatchReady/PlayMatchLayer/mask_2pMatch", "click " + Q + "MatchReady/btn_Ready");
             Assert.True(game.WaitForLine("[S2C] table|animation"), "the order screen did not lead on");
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"readyGroup\",\"s\":\"readyGroup\",\"CharacterSortID\":[100003,100001,100002]"));
-            // The passive player loses each round to the bot: the match ends after two, with the defeat screen and 15 points less.
+            // Auto fight switched on in round 1 stays on into round 2: the client asks for it again as the round starts and the
+            // server plays the player's chains there (of skills the spec lacks, so they hurt no one).
+            const string Auto = "GameNormalMGR/actorScript/PublicLayer/Cav_AutoFight(Clone)/btn_Auto";
+            const string AutoOn = "{\"t\":\"user\",\"m\":\"autofight\",\"AutoFight\":true} -> {\"t\":\"user\",\"m\":\"autofight\",\"e\":0,\"ErrString\":\"\",\"s\":\"\",\"AutoFight\":true,\"IsOk\":true}";
+            game.Input("waitfor " + Auto + " 180", "click " + Auto);
+            Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Any(l => l.Contains(AutoOn)), 240), "auto fight was not switched on");
+            Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Count(l => l.Contains(AutoOn)) == 2, 300), "auto fight was not kept into round 2");
+            int kept = Array.FindLastIndex(server.Log, l => l.Contains(AutoOn));
+            Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Skip(kept).Any(l => l.Contains("push -> {\"t\":\"table\",\"m\":\"selectCard\"")
+                && !l.Contains("\"Players\":[{\"Account\":\"bot")), 60), "no chain of the player's was played in round 2");
+            Assert.Single(server.Log.Take(kept), l => l.Contains("{\"t\":\"table\",\"m\":\"result\""));
+            // The player loses each round to the bot: the match ends after two, with the defeat screen and 15 points less.
             Assert.True(game.WaitForLine("[S2C] table|finish", 600), "the match did not finish");
             Assert.Equal(2, server.Log.Count(l => l.Contains("{\"t\":\"table\",\"m\":\"result\"")));
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"finish\"") && l.Contains("\"ResultType\":0,\"BeforeScore\":100,\"AfterScore\":85"));
