@@ -467,9 +467,11 @@ namespace GameServer
             r["NickNameChangeCount"] = a.NickNameChangeCount;
             r["NickNameChangeCost"] = NickNameCost(a);
             r["ChapterMain"] = ChapterMainInfo();
+            // What the ranked mode needs (data/server/GroupRankConditions.json, guessed), the same for every player.
+            JsonObject need = _state.Spec.Settings("GroupRankConditions").FirstOrDefault();
             r["SystemCondition"] = new JsonObject
             {
-                ["GroupRank"] = new JsonObject { ["Characters"] = a.Characters.Count, ["GameScore"] = a.RankScore },
+                ["GroupRank"] = new JsonObject { ["Characters"] = (int?)need?["CHARACTERS"] ?? 0, ["GameScore"] = (int?)need?["GAME_SCORE"] ?? 0 },
             };
         }
 

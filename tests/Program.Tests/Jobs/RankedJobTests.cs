@@ -26,6 +26,14 @@ namespace Program.Tests.Jobs
             Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
         }
 
+        /// <summary>What new accounts of a server are given (--new-account) to meet what the ranked mode needs
+        /// (data/server/GroupRankConditions.json: three characters, a normal score of 600): the spec's three characters with their
+        /// skills and a score of 620; the ranking guide that score starts is marked done.</summary>
+        private static readonly string RankedReady = "{\"Characters\":[{\"CharacterID\":100001,\"SkinID\":100101},{\"CharacterID\":100002,\"SkinID\":100201},{\"CharacterID\":100003,\"SkinID\":100301}],"
+            + "\"Skins\":[100101,100201,100301],\"Skills\":{" + string.Join(",", new[] { 1, 2, 3 }.Select(c =>
+                $"\"10000{c}\":{{" + string.Join(",", Enumerable.Range(1, 8).Select(k => $"\"10000{c}0{k}\":1")) + "}")) + "},"
+            + "\"RankScore\":620,\"UserRemark\":{\"RankingGuideStatePoint\":0}}";
+
         /// <summary>A new guest of a game process to the lobby home (the entry's prizes and sign-in closed), its mode list open, then the lines.</summary>
         private static void GuestToLobby(SecondGame game, params string[] then)
         {
@@ -42,7 +50,7 @@ namespace Program.Tests.Jobs
         public void The_ranked_mode_card_opens_the_current_rank_whose_reached_tier_is_claimed_once()
         {
             // A server whose accounts enter the season with 150 points: the tier from 100 (the second node) is reached.
-            using var server = new OpsJobTests.OtherServer("--ranked-start-score", "150");
+            using var server = new OpsJobTests.OtherServer("--new-account", RankedReady, "--ranked-start-score", "150");
             using var game = server.StartGame();
             GuestToLobby(game, "click " + Setting + "_content/ModeTypeItem(Clone)[1]", "click " + Setting + "btn_ModeType");
             Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Any(l => l.Contains("\"s\":\"Open\"") && l.Contains("\"RankScoreMax\":150")), 120), "the mode card did not ask for the season's tiers");
@@ -67,15 +75,22 @@ namespace Program.Tests.Jobs
         [Fact]
         public void A_ranked_match_with_three_characters_is_played_to_its_finish_and_moves_the_season_score()
         {
-            // New accounts of this server own the three characters of the spec (with their skills) and enter the season with 100 points.
-            string owned = "{\"Characters\":[{\"CharacterID\":100001,\"SkinID\":100101},{\"CharacterID\":100002,\"SkinID\":100201},{\"CharacterID\":100003,\"SkinID\":100301}],"
-                + "\"Skins\":[100101,100201,100301],\"Skills\":{" + string.Join(",", new[] { 1, 2, 3 }.Select(c =>
-                    $"\"10000{c}\":{{" + string.Join(",", Enumerable.Range(1, 8).Select(k => $"\"10000{c}0{k}\":1")) + "}")) + "}}";
-            using var server = new OpsJobTests.OtherServer("--new-account", owned, "--ranked-start-score", "100");
+            // New accounts of this server meet what the ranked mode needs and enter the season with 100 points.
+            using var server = new OpsJobTests.OtherServer("--new-account", RankedReady, "--ranked-start-score", "100");
             using var game = server.StartGame();
             const string Q = "BaseMGR/Layer/Cav_QualifyingFightMatch(Clone)/SafeAreaRoot/ScaledContentWrapper/";
             const string Pick = Q + "MatchPrepare/SelectCharacterUI/ScrollView/Viewport/Content/HavingArea/CharacterItem(Clone)";
-            GuestToLobby(game, "click " + Setting + "_content/ModeTypeItem(Clone)[1]", "click " + Setting + "btn_StartBattle");
+            // A normal match given up first: its loss leaves the normal score at 610, still over the ranked mode's 600.
+            GuestToLobby(game, "click " + Setting + "_content/ModeTypeItem(Clone)[0]", "click " + Setting + "btn_StartBattle");
+            Assert.True(game.WaitForLine("[S2C] table|fight", 180), "the normal match did not start");
+            int lost = game.Log.Length;
+            game.Input("waitfor \"" + Pool + "selectCard/Trigger (0)\" 180", "click GameNormalMGR/actorScript/PublicLayer/Cav_GameSetting(Clone)/btn_Return",
+                "waitfor GameNormalMGR/actorScript/PublicLayer/Cav_Defeat(Clone)/btn_BackLobby 180", "click GameNormalMGR/actorScript/PublicLayer/Cav_Defeat(Clone)/btn_BackLobby");
+            Assert.True(game.WaitForLine("[S2C] cardgame|list", 240, lost), "the defeat screen did not lead back to the lobby");
+            Assert.Contains(server.Log, l => l.Contains("\"CardgameName\":\"Normal\",\"MatchType\":0,\"IsRunning\":true,\"GameScore\":610"));
+            int entered = game.Log.Length, rounds = server.Log.Length;
+            game.Input("waitfor LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_SetMode 180", "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_SetMode",
+                "click " + Setting + "_content/ModeTypeItem(Clone)[1]", "click " + Setting + "btn_StartBattle");
             Assert.True(game.WaitForLine("前往位置[QualifyingFightMatch]"), "the ranked match screen did not open");
             game.Input("click " + Pick + "[0]/BtnCharacter", "click " + Pick + "[1]/BtnCharacter", "click " + Pick + "[2]/BtnCharacter", "click " + Q + "MatchPrepare/btn_Match");
             // Cancelled while matching (the server pairs its bot only after a wait), then matched again.
@@ -92,13 +107,13 @@ namespace Program.Tests.Jobs
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"readyGroup\",\"s\":\"readyGroup\",\"CharacterSortID\":[100003,100001,100002]"));
             // The passive player loses each round to the bot: the match ends after two, with the defeat screen and 15 points less.
             Assert.True(game.WaitForLine("[S2C] table|finish", 600), "the match did not finish");
-            Assert.Equal(2, server.Log.Count(l => l.Contains("{\"t\":\"table\",\"m\":\"result\"")));
+            Assert.Equal(2, server.Log.Skip(rounds).Count(l => l.Contains("{\"t\":\"table\",\"m\":\"result\"")));
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"finish\"") && l.Contains("\"ResultType\":0,\"BeforeScore\":100,\"AfterScore\":85"));
             bool back = false;
             for (int i = 0; i < 30 && !back; i++)
             {
                 game.Input("click GameNormalMGR/actorScript/PublicLayer/Cav_QualifyingDefeat(Clone)/SafeAreaRoot/ScaledContentWrapper/btn_BackLobby");
-                back = game.WaitForLine("[C2S] {\"t\":\"user\",\"m\":\"quit\"}", 2);
+                back = game.WaitForLine("[C2S] {\"t\":\"user\",\"m\":\"quit\"}", 2, entered);
             }
             Assert.True(back, "the defeat screen did not lead back to the lobby");
             // The lobby's mode list shows the season score the match left.

@@ -46,6 +46,24 @@ namespace Program.Tests.Server
         }
 
         [Fact]
+        public void The_ranked_requirement_sent_is_the_modes_own_to_a_player_over_it_and_to_one_under_it()
+        {
+            var state = new ServerState(new SpecData(Path.Combine(AppContext.BaseDirectory, "data")));
+            Account over = state.AccountFor("ranked-over"), under = state.AccountFor("ranked-under");
+            over.Characters.AddRange(new[] { 100002, 100003 }.Select(id => new Account.OwnedCharacter { CharacterID = id }));
+            over.RankScore = 610;                                        // 620 less a normal loss: still over 600
+            under.RankScore = 590;
+            const System.Reflection.BindingFlags Own = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var handlers = (System.Collections.IDictionary)typeof(GameSocket).GetField("Handlers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            foreach (Account a in new[] { over, under })
+            {
+                var r = new JsonObject();
+                ((Delegate)handlers["self|info"]).DynamicInvoke(Activator.CreateInstance(typeof(GameSocket), Own, null, new object[] { state, a, null }, null), new JsonObject(), r);
+                Assert.Equal("{\"Characters\":3,\"GameScore\":600}", r["SystemCondition"]["GroupRank"].ToJsonString());
+            }
+        }
+
+        [Fact]
         public void A_ranked_order_names_each_picked_character_once()
         {
             var picked = new System.Collections.Generic.List<int> { 1, 2, 3 };
