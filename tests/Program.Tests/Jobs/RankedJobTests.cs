@@ -115,7 +115,7 @@ namespace Program.Tests.Jobs
             int kept = Array.FindLastIndex(server.Log, l => l.Contains(AutoOn));
             Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Skip(kept).Any(l => l.Contains("push -> {\"t\":\"table\",\"m\":\"selectCard\"")
                 && !l.Contains("\"Players\":[{\"Account\":\"bot")), 60), "no chain of the player's was played in round 2");
-            Assert.Single(server.Log.Take(kept), l => l.Contains("{\"t\":\"table\",\"m\":\"result\""));
+            Assert.Single(server.Log.Take(kept).Skip(rounds), l => l.Contains("{\"t\":\"table\",\"m\":\"result\""));
             // The player loses each round to the bot: the match ends after two, with the defeat screen and 15 points less.
             Assert.True(game.WaitForLine("[S2C] table|finish", 600), "the match did not finish");
             Assert.Equal(2, server.Log.Skip(rounds).Count(l => l.Contains("{\"t\":\"table\",\"m\":\"result\"")));
