@@ -844,7 +844,7 @@ namespace Utility {
         public const int GameTypeRank = 1;
         // Card game type codes (CacheData.GetCardGameType) the callers compare with: 0 normal, 1 season rank, 2 qualifying,
         // 4 story PvE, 41 story plot, 5 ranked, 6 club daily boss, 7 club week boss, 8 club race group, 9 monster test.
-        // The match screen's random (normal) and rank fights are the server's MatchType 0 and 1, as is Ranking.
+        // The match screen's random (normal) and rank fights (RankFight) are the server's MatchType 0 and 1, as is Ranking.
         public const int Normal = 0;
         // A ranked match's round result (TableResultComment: kept in TableResultList, the round banner of ResultRankModule).
         public const int Rank = 5;
