@@ -87,9 +87,9 @@ namespace Utility
                 var ct = this.GetCancellationTokenOnDestroy();
                 await UniTask.Delay(100, cancellationToken: ct);
                 var target = TargetMethod.TableCardInfo;
-                // 16 equals the cell count of the 4x4 enemy grid. At that count a hit packet is
+                // 16 equals the cell count of the 4x4 enemy grid. At that count a full-pause packet is
                 // sent instead of a card-info update.
-                if (TutorialData.Inst.EnemyCardInfo.Count == 16) target = TargetMethod.TableHit;
+                if (TutorialData.Inst.EnemyCardInfo.Count == 16) target = TargetMethod.TableCardInfoPause;
                 TutorialSimulationEvent.Trigger(TutorialSimulationEventType.SendPacket, null, target);
             }
             catch (OperationCanceledException)

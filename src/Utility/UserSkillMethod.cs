@@ -56,7 +56,7 @@ namespace Utility
         }
 
         /// <summary>
-        /// 100 ms after the user's time-up: a full 4x4 grid sends a hit, otherwise a card-info
+        /// 100 ms after the user's time-up: a full 4x4 grid sends a full pause, otherwise a card-info
         /// update for the user side.
         /// </summary>
         public async UniTaskVoid WattingUpdateCard()
@@ -65,7 +65,7 @@ namespace Utility
             {
                 await UniTask.Delay(100, cancellationToken: this.GetCancellationTokenOnDestroy());
                 var target = TargetMethod.TableCardInfo;
-                if (TutorialData.Inst.UserCardInfo.Count == 16) target = TargetMethod.TableHit;
+                if (TutorialData.Inst.UserCardInfo.Count == 16) target = TargetMethod.TableCardInfoPause;
                 TutorialSimulationEvent.Trigger(TutorialSimulationEventType.SendPacket, null, target, true);
             }
             catch (OperationCanceledException)

@@ -68,12 +68,17 @@ namespace Program.Tests.Jobs
                 Assert.True(second.WaitForLine("step_id=t_b_03, idle_ms=", 300), "the second battle did not reach its third chain:\n" + string.Join("\n", second.Log.TakeLast(40)));
                 second.Input(SecondBattle(1));
                 // Its last guided step taken (t_b_06 done: the free fight begins after its 1-second pause, a game rule), the
-                // player skips that fight. The battles done, the step that follows is saved (TutorialStatus 99, the nickname):
-                // past the end touch the player stops there.
+                // free fight deals both sides cards; the idle player's board fills and its deal pauses (the drop countdown's
+                // block shows), as does the monster's once it stops picking; then the player skips that fight. The battles
+                // done, the step that follows is saved (TutorialStatus 99, the nickname): past the end touch the player stops there.
                 Assert.True(second.WaitForLine("step_id=t_b_06", 300), "the second battle did not reach its last step:\n" + string.Join("\n", second.Log.TakeLast(40)));
                 Assert.True(second.WaitForLine("tutorial_step_complete", 120, Array.FindIndex(second.Log, l => l.Contains("step_id=t_b_06"))), "its last step was not taken");
-                second.Input(new[] { "wait 2" }.Concat(JobTests.Tap(Battle + "Cav_BattleTutorialStep2(Clone)/btn_skip")).Concat(JobTests.Tap(Battle + "cav_Table(Clone)/EndTutorial")).ToArray());
-                Assert.True(WaitForStatus(second, 99), "the resumed battle did not end");
+                const string Block = "(Clone)/CharacterPlayer/img_BackgroundBlock", Layers = "GameNormalMGR/actorScript/";
+                string[] blocks = { Layers + "BottomLayer/cav_UserFloatingWord" + Block, Layers + "TopLayer/cav_PlayerFloatingWord" + Block };
+                second.Input(blocks.Select(b => "waitfor " + b + " 300").Concat(JobTests.Tap(Battle + "Cav_BattleTutorialStep2(Clone)/btn_skip"))
+                    .Concat(JobTests.Tap(Battle + "cav_Table(Clone)/EndTutorial")).ToArray());
+                Assert.True(WaitForStatus(second, 99, 720), "the resumed battle did not end");
+                Assert.DoesNotContain(second.Log, l => blocks.Any(b => l.Contains("no object at '" + b)));
                 Assert.DoesNotContain(second.Log, l => l.Contains("tutorial_battle_start"));
                 Assert.Single(second.Log, l => l.Contains("tutorial_step_complete") && l.Contains("step_id=t_b_06"));
                 Assert.DoesNotContain(second.Log, l => l.Contains("Exception"));
