@@ -26,13 +26,15 @@ namespace Program.Tests.Jobs
             Assert.True(_run.LobbyHome(JobTests.LoginScreenShown, JobTests.GuestInputs, JobTests.InLobby, JobTests.HomeShown), "the lobby home screen was not shown");
         }
 
-        /// <summary>What new accounts of a server are given (--new-account) to meet what the ranked mode needs
-        /// (data/server/GroupRankConditions.json: three characters, a normal score of 600): the spec's three characters with their
-        /// skills and a score of 620; the ranking guide that score starts is marked done.</summary>
-        private static readonly string RankedReady = "{\"Characters\":[{\"CharacterID\":100001,\"SkinID\":100101},{\"CharacterID\":100002,\"SkinID\":100201},{\"CharacterID\":100003,\"SkinID\":100301}],"
+        /// <summary>Account fields (--new-account) of the three characters the ranked mode needs (data/server/GroupRankConditions.json:
+        /// three characters, a normal score of 600): the spec's three characters with their skills.</summary>
+        internal static readonly string ThreeCharacters = "\"Characters\":[{\"CharacterID\":100001,\"SkinID\":100101},{\"CharacterID\":100002,\"SkinID\":100201},{\"CharacterID\":100003,\"SkinID\":100301}],"
             + "\"Skins\":[100101,100201,100301],\"Skills\":{" + string.Join(",", new[] { 1, 2, 3 }.Select(c =>
-                $"\"10000{c}\":{{" + string.Join(",", Enumerable.Range(1, 8).Select(k => $"\"10000{c}0{k}\":1")) + "}")) + "},"
-            + "\"RankScore\":620,\"UserRemark\":{\"RankingGuideStatePoint\":0}}";
+                $"\"10000{c}\":{{" + string.Join(",", Enumerable.Range(1, 8).Select(k => $"\"10000{c}0{k}\":1")) + "}")) + "}";
+
+        /// <summary>What new accounts of a server are given to meet what the ranked mode needs: the three characters and a score
+        /// of 620; the ranking guide that score starts is marked done.</summary>
+        private static readonly string RankedReady = "{" + ThreeCharacters + ",\"RankScore\":620,\"UserRemark\":{\"RankingGuideStatePoint\":0}}";
 
         /// <summary>A new guest of a game process to the lobby home (the entry's prizes and sign-in closed), its mode list open, then the lines.</summary>
         private static void GuestToLobby(SecondGame game, params string[] then)

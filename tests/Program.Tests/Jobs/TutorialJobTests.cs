@@ -218,13 +218,13 @@ namespace Program.Tests.Jobs
         public void A_new_guest_of_score_600_gets_the_ranking_guide_then_the_ether_guide_whose_reward_the_server_grants()
         {
             const string Ranking = "BaseMGR/Layer/Cav_RankingGuide(Clone)/", Ether = "BaseMGR/Layer/Cav_EsterGuide(Clone)/";
-            using var server = new OpsJobTests.OtherServer("--new-account", "{\"RankScore\":600}");
+            using var server = new OpsJobTests.OtherServer("--new-account", "{" + RankedJobTests.ThreeCharacters + ",\"RankScore\":600}");
             using var game = server.StartGame();
             Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
             game.Input(JobTests.GuestInputs);
             Assert.True(game.WaitForLine(JobTests.TutorialPlayedLine, 300), "the tutorial did not reach the lobby");
             // A score of 600 starts the ranking guide at the lobby (8300). Its touches and tips lead through the mode list to
-            // the ranked mode, the current rank and the start button; the last one ends it (0). "wait 1": the guide drops
+            // the ranked mode (the account owns the three characters it needs), the current rank and the start button; the last one ends it (0). "wait 1": the guide drops
             // a touch within half a second of its last (GuideClickCooldown), a game rule.
             Assert.True(WaitForRemark(game, r => (int?)r["RankingGuideStatePoint"] == 8300), "the ranking guide did not start");
             game.Input(JobTests.Tap(Ranking + "btn_touch").Append("wait 1").Concat(JobTests.Tap(Ranking + "btn_touch"))
