@@ -161,17 +161,18 @@ namespace Program.Tests.Jobs
             Assert.True(again.WaitForLine("[BigFSM] GameNormalState [onEnter]", 180), "the login did not go back to the battle");
             Assert.True(again.WaitForLine("[S2C] user|reset", 120), "the battle was not reset to its table");
             Assert.Contains(_run.ServerLog, l => l.Contains("{\"t\":\"room\",\"m\":\"reconnect\",\"Reconnect\":true} -> {\"t\":\"user\",\"m\":\"reset\",\"e\":0"));
-            // The board takes touches again: side-by-side cells are dragged until a released chain damages the bot.
-            string ws = Regex.Match(_run.ServerLog.Last(l => l.Contains("\"m\":\"reconnect\",\"Reconnect\":true} -> ")), @"WS account \d+ ").Value;
-            bool Damaged() => _run.ServerLog.Any(l => l.Contains(ws + "<- push -> {\"t\":\"table\",\"m\":\"hit\"") && l.Contains("[{\"Account\":\"bot")
-                && l.Contains("\"HitMode\":\"Damage\"") && !l.Contains("\"ReleaseAccount\":\"bot"));
+            // The board takes touches again: side-by-side cells are dragged until the server releases a chain of them (the bot
+            // kills an idle player in a few hits, so a drag from a blank card, which sends nothing, is given a second only).
+            int reset = Array.FindLastIndex(_run.ServerLog, l => l.Contains("\"m\":\"reconnect\",\"Reconnect\":true} -> "));
+            string ws = Regex.Match(_run.ServerLog[reset], @"WS account \d+ ").Value;
+            bool Released() => _run.ServerLog.Skip(reset).Any(l => l.Contains(ws + "<- {\"t\":\"user\",\"m\":\"releaseSkill\"} -> ") && l.Contains("\"IsOk\":true"));
             var pairs = Enumerable.Range(0, 16).SelectMany(i => new[] { i % 4 == 3 ? 16 : i + 1, i + 4 }.Where(j => j < 16).Select(j => (i, j))).ToArray();
-            for (int k = 0; !Damaged(); k++)
+            for (int k = 0; !Released(); k++)
             {
-                Assert.False(k == 3 * pairs.Length || again.Log.Contains("[S2C] table|result"), "no dragged chain damaged the bot");
+                Assert.False(k == 3 * pairs.Length || again.Log.Contains("[S2C] table|result"), "no dragged chain was released");
                 int seen = again.Log.Length;
                 again.Input($"drag \"{Pool}selectCard/Trigger ({pairs[k % pairs.Length].i})\" \"{Pool}targetCardPool/Card ({pairs[k % pairs.Length].j})\"");
-                OpsJobTests.OtherServer.Wait(() => Damaged() || again.Log.Skip(seen).Any(l => l.Contains("\"m\":\"releaseSkill\"}") || l.Contains("\"m\":\"unselectCard\"")), 5);
+                OpsJobTests.OtherServer.Wait(() => Released() || again.Log.Skip(seen).Any(l => l.Contains("\"m\":\"unselectCard\"")), 1);
             }
             Assert.True(again.Log.Count(l => l == "[C2S] {\"t\":\"user\",\"m\":\"cancelSelect\"}") < 10, "the selection was cancelled again and again");
             // Playing on no more, the player loses the battle to the bot; the defeat screen's back button leads to the lobby.
