@@ -108,8 +108,8 @@ namespace Program.Tests.Jobs
             }
             Assert.True(Until("[S2C] accountuplv|prizelist", "click " + Home + "btn_AccountUpLv"), "the account level did not open");
             Assert.True(Until("[S2C] accountuplv|prizeredeem", "click " + Level + "btn_AllGet"), "nothing was claimed");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"prizeredeem\"") && l.Contains("\"PrizeredeemLvs\":[2]")
-                && Regex.IsMatch(l, "\"List\":\\[\\{\"PrizeredeemLv\":2,\"Awards\":\\[\\{\"PrizeID\":1,\"PrizeType\":\"GoldCoin\",\"TargetID\":\"0\",\"Amount\":100"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"prizeredeem\"") && l.Contains("\"PrizeredeemLvs\":[2]")
+                && Regex.IsMatch(l, "\"List\":\\[\\{\"PrizeredeemLv\":2,\"Awards\":\\[\\{\"PrizeID\":1,\"PrizeType\":\"GoldCoin\",\"TargetID\":\"0\",\"Amount\":100")), "the server's answer was not logged");
             Assert.DoesNotContain(game.Log, l => l.StartsWith("[Exception]"));
         }
     }

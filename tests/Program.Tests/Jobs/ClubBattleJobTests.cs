@@ -70,7 +70,7 @@ namespace Program.Tests.Jobs
                 "click " + Challenge + "LoopVerticalScroll/Viewport/Content/Item(Clone)", "click " + Challenge + "btn_ChallengeStart"), "the challenge was not sent");
             Assert.True(game.WaitForLine("[BigFSM] GameNormalState [onEnter]", 120, fight), "the battle scene did not open");
             Assert.True(game.WaitForLine("[S2C] table|finishCDB", 300), "the battle did not finish");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"finishCDB\"") && l.Contains("\"Damage\":"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"finishCDB\"") && l.Contains("\"Damage\":")), "the server's answer was not logged");
 
             // Its result screen leads back to the daily boss, which counts the run: no free challenge is left today.
             int back = game.Log.Length;
@@ -78,7 +78,7 @@ namespace Program.Tests.Jobs
                 "the result screen did not lead back");
             StaysOutOfTheClubRoom(game, fight);
             Assert.True(game.WaitForLine("[S2C] club|dailybossinfo", 120, back), "the daily boss did not reopen");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"dailybossinfo\"") && l.Contains("\"Grade\":\"\"") && l.Contains("\"StartTime\":1"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"dailybossinfo\"") && l.Contains("\"Grade\":\"\"") && l.Contains("\"StartTime\":1")), "the server's answer was not logged");
             game.Input("click " + Right + "Cav_SocietiesDailyBoss(Clone)/btn_DailyRun", "click " + Challenge + "btn_ChallengeStart");
             Assert.True(game.WaitForLine("input: 'btn_ChallengeStart' is inactive", 120, back), "the challenge opened with no run left");
             Assert.Single(server.Log, l => l.Contains("\"m\":\"cDB\""));
@@ -113,7 +113,7 @@ namespace Program.Tests.Jobs
             Assert.True(Until(game, "[S2C] club|racegroupsignup", "click " + Race + "img_SignupCardHome/btn_SignupNow",
                 "click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm"), "the club was not signed up");
             Assert.True(Until(game, "[S2C] club|racegroupinfo", "click " + Race + "btn_EntryTrack"), "the track did not open");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"racegroupinfo\"") && l.Contains("\"SignupState\":2") && l.Contains("\"IsNPC\":true"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"racegroupinfo\"") && l.Contains("\"SignupState\":2") && l.Contains("\"IsNPC\":true")), "the server's answer was not logged");
 
             // A race run at the second pace with the three characters, against an NPC club's player, to its finish; lost, it
             // takes the pace's lose meters off the member's net and gives the club nothing; back at the race group.
@@ -126,7 +126,7 @@ namespace Program.Tests.Jobs
             Assert.True(Until(game, "[S2C] table|animation", "click " + Match + "MatchReady/PlayMatchLayer/mask_1pMatch", "click " + Match + "MatchReady/PlayMatchLayer/mask_2pMatch",
                 "click " + Match + "MatchReady/PlayMatchLayer/mask_3pMatch", "click " + Match + "MatchReady/btn_Ready"), "the order was not set");
             Assert.True(game.WaitForLine("[S2C] table|finishCRG", 600), "the race match did not finish: " + string.Join("\n", game.Log.TakeLast(40)));
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"finishCRG\"") && l.Contains("\"Pace\":1,\"MatchM\":-50,\"ContribDelta\":0,\"RoundNetBefore\":0,\"RoundNetAfter\":-50"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"finishCRG\"") && l.Contains("\"Pace\":1,\"MatchM\":-50,\"ContribDelta\":0,\"RoundNetBefore\":0,\"RoundNetAfter\":-50")), "the server's answer was not logged");
             Assert.True(Until(game, "[S2C] club|racegroupinfo", "click GameNormalMGR/actorScript/PublicLayer/Cav_ClubRaceGroupDefeat(Clone)/SafeAreaRoot/ScaledContentWrapper/btn_BackLobby"),
                 "the result screen did not lead back to the race group");
             Assert.Contains(server.Log.SkipWhile(l => !l.Contains("finishCRG")), l => l.Contains("\"m\":\"racegroupinfo\"") && l.Contains("\"RunsLeft\":8,\"RoundNetM\":-50"));

@@ -83,7 +83,7 @@ namespace Program.Tests.Jobs
             Assert.True(Until(joiner, "[S2C] clubgroup|search", "type " + Init + "InitPage/SearchRow/input_Search Alpha",
                 "click " + Init + "InitPage/SearchRow/btn_Search"));
             Assert.True(Apply(joiner, server) && joiner.WaitForLine("[S2C] club|info"), "the second player did not join");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"apply\"") && l.Contains("\"Joined\":true"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"apply\"") && l.Contains("\"Joined\":true")), "the server's answer was not logged");
 
             // The member list holds both, leader first; the second player leaves from its own row.
             Assert.True(Until(joiner, "[S2C] club|memberlist", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Member"));
@@ -118,7 +118,7 @@ namespace Program.Tests.Jobs
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"applyreview\"") && l.Contains("\"Accept\":false") && l.Contains("\"e\":0"));
             Assert.True(Apply(joiner, server), "the second application was not sent");
             Assert.True(Until(leader, "[S2C] club|applyreview", "click " + Member + "btn_Review", "click " + Modal + "btn_Accept"));
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"applyreview\"") && l.Contains("\"Accept\":true") && l.Contains("\"e\":0"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"applyreview\"") && l.Contains("\"Accept\":true") && l.Contains("\"e\":0")), "the server's answer was not logged");
 
             // The taken player, asking for clubs again, is told it has one and enters it.
             joiner.Input("click " + Init + "InitPage/btn_CloseView");
@@ -154,7 +154,7 @@ namespace Program.Tests.Jobs
                 "click " + Dispatch + "PhaseDir/DirItem0", "click " + Dispatch + "PhaseStudent/CharacterLoopScroll/Viewport/Content/Item(Clone)",
                 "click " + Dispatch + "PhaseStudent/btn_Dispatch", "click " + Dispatch + "ConfirmPopup/btn_ConfirmOk"));
             Assert.True(Until(leader, "[S2C] club|dispatchclaim", "click " + Dispatch + "PhaseDone/btn_Claim"), "the dispatch was not claimed");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"dispatchclaim\"") && l.Contains("\"ClubMedal\"") && l.Contains("\"ClubFund\":100"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"dispatchclaim\"") && l.Contains("\"ClubMedal\"") && l.Contains("\"ClubFund\":100")), "the server's answer was not logged");
 
             // The club coin buys a shelf of the club shop.
             leader.Input("click " + Dispatch + "btn_CloseView");
@@ -185,7 +185,7 @@ namespace Program.Tests.Jobs
             Assert.Contains(server.Log, l => l.Contains("\"m\":\"planuplv\"") && l.Contains("\"PlanLevel\":2,\"ClubFund\":40"));
             Assert.True(leader.WaitForLine("[S2C] club|planlist", 30, Array.FindLastIndex(leader.Log, l => l.Contains("[S2C] club|planuplv"))));
             Assert.True(Until(leader, "[S2C] club|planactivation", "click " + Plan + "btn_PlanRecord"), "the plan record did not open");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"planactivation\"") && l.Contains("\"PlanLevel\":1,\"PlanPrizeID\":1"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"planactivation\"") && l.Contains("\"PlanLevel\":1,\"PlanPrizeID\":1")), "the server's answer was not logged");
             Assert.DoesNotContain(leader.Log, l => l.StartsWith("[Exception]"));
         }
 
@@ -211,7 +211,7 @@ namespace Program.Tests.Jobs
                 "click " + Cards + "[1]/ExRowCards/ExCardSlot_0", "click " + Ex + "ExchangeCreateModal/btn_ExNext", "wait 1",
                 "click " + Ex + "ExchangeCreateModal/ExConfirmBoard/btn_ExConfirmSubmit");
             Assert.True(leader.WaitForLine("[S2C] club|exchangecreate", 30), "the exchange was not asked");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"exchangecreate\"") && l.Contains("\"WantSkillID\":100105") && l.Contains("\"e\":0"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"exchangecreate\"") && l.Contains("\"WantSkillID\":100105") && l.Contains("\"e\":0")), "the server's answer was not logged");
             Assert.True(member.WaitForLine("[S2C] tableclub|notify"), "the member was not told of the exchange");
 
             // The member gives its 100105 pieces for the offer (picked already: the only one), confirmed twice (a second apart: a button takes no second click at once).
@@ -260,12 +260,12 @@ namespace Program.Tests.Jobs
             Assert.Single(server.Log, l => l.Contains("\"m\":\"planprizeget\"") && l.Contains("\"e\":0") && l.Contains("\"PrizeType\":\"GoldCoin\""));
             Assert.True(Until(leader, "[S2C] club|weekbosspersonalrank", "click " + Rank + "btn_RankTab_1"));
             Assert.True(Until(leader, "[S2C] club|evaluationrank", "click " + Rank + "btn_RankTab_2"));
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"evaluationrank\"") && l.Contains("\"Name\":\"Epsilon\"") && l.Contains("\"MyRank\":1"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"evaluationrank\"") && l.Contains("\"Name\":\"Epsilon\"") && l.Contains("\"MyRank\":1")), "the server's answer was not logged");
 
             // The level page, from the menu: level 1 of the ClubUpLvs rows, 100 experience to the next.
             leader.Input("click " + Rank + "btn_CloseView");
             Assert.True(Until(leader, "[S2C] club|levelinfo", "click " + Info + "btn_Menu", "click " + Info + "MenuPanel/btn_MenuRanking"), "the level page did not open");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"levelinfo\"") && l.Contains("\"Level\":1,\"Exp\":0,\"ExpNext\":100"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"levelinfo\"") && l.Contains("\"Level\":1,\"Exp\":0,\"ExpNext\":100")), "the server's answer was not logged");
 
             // The club's detail, from its button: the leader edits the notice, which the server keeps.
             leader.Input("click " + Right + "Cav_SocietiesLevel(Clone)/btn_CloseView");
@@ -296,7 +296,7 @@ namespace Program.Tests.Jobs
             // The player is told, sees the club's invite and takes it.
             Assert.True(player.WaitForLine("[S2C] clubgroup|invitenotify"), "the player was not told of the invite");
             Assert.True(Until(player, "[S2C] clubgroup|invitereply", "click " + Init + "ModalLayer/InviteModal/btn_InviteAccept"), "the invite was not answered");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"invitereply\"") && l.Contains("\"Joined\":true"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"invitereply\"") && l.Contains("\"Joined\":true")), "the server's answer was not logged");
             Assert.True(player.WaitForLine("[S2C] club|info"), "the player did not enter the club");
             Assert.DoesNotContain(leader.Log.Concat(player.Log), l => l.StartsWith("[Exception]"));
         }

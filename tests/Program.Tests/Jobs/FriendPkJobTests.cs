@@ -131,7 +131,7 @@ namespace Program.Tests.Jobs
             int before = inviter.Log.Length;
             friend.Input("click " + Notify + "btn_Cancel");
             Assert.True(inviter.WaitForLine("[S2C] user|quit", 30, before), "the inviter was not told of the refusal");
-            Assert.Contains(server.Log, l => l.Contains("\"s\":\"FriendRejectFight\""));
+            Assert.True(server.Logged(l => l.Contains("\"s\":\"FriendRejectFight\"")), "the server's answer was not logged");
             inviter.Input("click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm", "wait 4");
 
             // Accepted: both set their character, the table is played (the inviter gives up) to each side's result screen.
@@ -143,7 +143,7 @@ namespace Program.Tests.Jobs
             Assert.True(inviter.WaitForLine("[S2C] table|fight", 60) && friend.WaitForLine("[S2C] table|fight", 60), "the PK did not start");
             Assert.True(Until(inviter, "[S2C] table|result", "click " + Game + "Cav_GameSetting(Clone)/btn_Return"), "the give-up ended nothing");
             Assert.True(friend.WaitForLine("[S2C] table|result", 30), "the friend got no result");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"result\"") && l.Contains("\"ResultType\":1") && l.Contains("\"AfterScore\":200"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"result\"") && l.Contains("\"ResultType\":1") && l.Contains("\"AfterScore\":200")), "the server's answer was not logged");
             Assert.True(Until(inviter, "[S2C] user|quit", "click " + Game + "Cav_FriendPK_Defeat(Clone)/btn_BackLobby"), "the defeat screen did not lead back");
             Assert.True(Until(friend, "[S2C] user|quit", "click " + Game + "Cav_FriendPK_Victory(Clone)/btn_BackLobby"), "the victory screen did not lead back");
 
@@ -171,7 +171,7 @@ namespace Program.Tests.Jobs
                 Assert.True(Until(inviter, "[S2C] table|result", "click " + Game + "Cav_GameSetting(Clone)/btn_Return"), "the give-up ended nothing");
             }
             Assert.True(inviter.WaitForLine("[S2C] table|finish", 30) && friend.WaitForLine("[S2C] table|finish", 30), "the PK did not finish");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"finish\"") && l.Contains("\"ResultType\":1,\"BeforeScore\":200,\"AfterScore\":200"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"finish\"") && l.Contains("\"ResultType\":1,\"BeforeScore\":200,\"AfterScore\":200")), "the server's answer was not logged");
             const string Wrapper = "(Clone)/SafeAreaRoot/ScaledContentWrapper/btn_BackLobby";
             Assert.True(Until(inviter, "[S2C] user|quit", "click " + Game + "Cav_FriendPK_QualifyingDefeat" + Wrapper), "the 3v3 defeat screen did not lead back");
             Assert.True(Until(friend, "[S2C] user|quit", "click " + Game + "Cav_FriendPK_QualifyingVictory" + Wrapper), "the 3v3 victory screen did not lead back");

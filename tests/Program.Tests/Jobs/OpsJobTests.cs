@@ -232,6 +232,10 @@ namespace Program.Tests.Jobs
 
             public string[] Log => _log.ToArray();
 
+            /// <summary>Whether a line that holds is in the log within a minute: the server's output reaches the test apart from a
+            /// game's, so the answer to a packet a game has just shown may come a moment later.</summary>
+            public bool Logged(Func<string, bool> line) => Wait(() => _log.Any(line), 60);
+
             public OtherServer(params string[] options)
             {
                 var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);

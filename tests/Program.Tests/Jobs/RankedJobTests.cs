@@ -89,7 +89,7 @@ namespace Program.Tests.Jobs
             game.Input("waitfor \"" + Pool + "selectCard/Trigger (0)\" 180", "click GameNormalMGR/actorScript/PublicLayer/Cav_GameSetting(Clone)/btn_Return",
                 "waitfor GameNormalMGR/actorScript/PublicLayer/Cav_Defeat(Clone)/btn_BackLobby 180", "click GameNormalMGR/actorScript/PublicLayer/Cav_Defeat(Clone)/btn_BackLobby");
             Assert.True(game.WaitForLine("[S2C] cardgame|list", 240, lost), "the defeat screen did not lead back to the lobby");
-            Assert.Contains(server.Log, l => l.Contains("\"CardgameName\":\"Normal\",\"MatchType\":0,\"IsRunning\":true,\"GameScore\":610"));
+            Assert.True(server.Logged(l => l.Contains("\"CardgameName\":\"Normal\",\"MatchType\":0,\"IsRunning\":true,\"GameScore\":610")), "the server's answer was not logged");
             int entered = game.Log.Length, rounds = server.Log.Length;
             game.Input("waitfor LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_SetMode 180", "click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/btn_SetMode",
                 "click " + Setting + "_content/ModeTypeItem(Clone)[1]", "click " + Setting + "btn_StartBattle");
@@ -99,14 +99,14 @@ namespace Program.Tests.Jobs
             Assert.True(game.WaitForLine("[C2S] {\"t\":\"room\",\"m\":\"groupMatch\""), "no match was asked for");
             game.Input("click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Cancel");
             Assert.True(game.WaitForLine("[S2C] user|groupMatchCancel"), "the cancel was not answered");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"groupMatchCancel\"") && l.Contains("\"IsOk\":true"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"groupMatchCancel\"") && l.Contains("\"IsOk\":true")), "the server's answer was not logged");
             game.Input("click " + Q + "MatchPrepare/btn_Match");
             Assert.True(game.WaitForLine("[S2C] room|groupMatch"), "no bot was paired");
             // The order: the third character first.
             game.Input("click " + Q + "MatchReady/PlayMatchLayer/mask_3pMatch", "click " + Q + "MatchReady/PlayMatchLayer/mask_1pMatch",
                 "click " + Q + "MatchReady/PlayMatchLayer/mask_2pMatch", "click " + Q + "MatchReady/btn_Ready");
             Assert.True(game.WaitForLine("[S2C] table|animation"), "the order screen did not lead on");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"readyGroup\",\"s\":\"readyGroup\",\"CharacterSortID\":[100003,100001,100002]"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"readyGroup\",\"s\":\"readyGroup\",\"CharacterSortID\":[100003,100001,100002]")), "the server's answer was not logged");
             // Auto fight switched on in round 1 stays on into round 2: the client asks for it again as the round starts and the
             // server plays the player's chains there (of skills the spec lacks, so they hurt no one).
             const string Auto = "GameNormalMGR/actorScript/PublicLayer/Cav_AutoFight(Clone)/btn_Auto";
@@ -137,7 +137,7 @@ namespace Program.Tests.Jobs
             game.Input("click LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/RightLoopVerticalScroll/Viewport/Content/RightIconItem(Clone)[5]",
                 "waitfor " + Record + "Btn3V3", "click " + Record + "Btn3V3");
             Assert.True(game.WaitForLine("[S2C] battlereview|scoregroup"), "the 3V3 tab did not ask for the ranked records");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"scoregroup\"") && Regex.IsMatch(l, "\"Records\":\\[\\{\"TableID\":\\d+,\"SeasonID\":1,.*\"Rounds\":\\[\\{\"RoundID\""));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"scoregroup\"") && Regex.IsMatch(l, "\"Records\":\\[\\{\"TableID\":\\d+,\"SeasonID\":1,.*\"Rounds\":\\[\\{\"RoundID\"")), "the server's answer was not logged");
             int shown = game.Log.Length;
             game.Input("waitfor " + Record + "QualifyingLoopVerticalScroll/Viewport/Content/QualifyingRecordItem(Clone)/Round2/User 60", "click " + Record + "btn_CloseView");
             Assert.True(game.WaitForLine("前往位置[Lobby]", 120, shown), "the record screen did not close");
@@ -160,7 +160,8 @@ namespace Program.Tests.Jobs
             again.Input("click CanvasTouchToStart/btn_TouchToStart");
             Assert.True(again.WaitForLine("[BigFSM] GameNormalState [onEnter]", 180), "the login did not go back to the battle");
             Assert.True(again.WaitForLine("[S2C] user|reset", 120), "the battle was not reset to its table");
-            Assert.Contains(_run.ServerLog, l => l.Contains("{\"t\":\"room\",\"m\":\"reconnect\",\"Reconnect\":true} -> {\"t\":\"user\",\"m\":\"reset\",\"e\":0"));
+            Assert.True(OpsJobTests.OtherServer.Wait(() => _run.ServerLog.Any(l => l.Contains("{\"t\":\"room\",\"m\":\"reconnect\",\"Reconnect\":true} -> {\"t\":\"user\",\"m\":\"reset\",\"e\":0")), 60),
+                "the server's answer was not logged");
             // The board takes touches again: side-by-side cells are dragged until the server releases a chain of them (the bot
             // kills an idle player in a few hits, so a drag from a blank card, which sends nothing, is given a second only).
             int reset = Array.FindLastIndex(_run.ServerLog, l => l.Contains("\"m\":\"reconnect\",\"Reconnect\":true} -> "));

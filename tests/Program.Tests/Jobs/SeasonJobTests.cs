@@ -290,7 +290,7 @@ namespace Program.Tests.Jobs
                 "the match did not start");
             for (int i = 0; i < 3 && !Then(game, "\"m\":\"autofight\",\"AutoFight\":true", 10, "wait 3", "click GameNormalMGR/actorScript/PublicLayer/Cav_AutoFight(Clone)/btn_Auto"); i++) { }
             Assert.True(game.WaitForLine("[S2C] table|seasonactivityTeamvssettlement", 300), "no team-vs settlement after the match");
-            Assert.Contains(server.Log, l => l.Contains("seasonactivityTeamvssettlement") && l.Contains("\"Team\":\"RED\"") && l.Contains("\"Reason\":\"COUNTED\""));
+            Assert.True(server.Logged(l => l.Contains("seasonactivityTeamvssettlement") && l.Contains("\"Team\":\"RED\"") && l.Contains("\"Reason\":\"COUNTED\"")), "the server's answer was not logged");
             string score = server.Log.Last(l => l.Contains("seasonactivityTeamvssettlement")).Split("\"Score\":")[1].Split(',')[0];
             Assert.NotEqual("0", score);
 

@@ -239,7 +239,7 @@ namespace Program.Tests.Jobs
             game.Input(JobTests.Tap("LobbyMGR/actorScript/GachaLayer/Cav_Gacha(Clone)/btn_Exchange")
                 .Concat(JobTests.Tap(Ether + "btn_touch")).ToArray());
             Assert.True(game.WaitForLine("[S2C] guide|rewardget", 180), "the guide's reward was not asked for");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"rewardget\"") && l.Contains("\"s\":\"ester\",\"IsOK\":true,\"Awards\":[{\"PrizeType\":\"SkillCurrency\",\"TargetID\":\"100102-100001\",\"Amount\":10}]"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"rewardget\"") && l.Contains("\"s\":\"ester\",\"IsOK\":true,\"Awards\":[{\"PrizeType\":\"SkillCurrency\",\"TargetID\":\"100102-100001\",\"Amount\":10}]")), "the server's answer was not logged");
             // The reward popup's tip closes it and leads on to the decomposition (8309), saved.
             game.Input(JobTests.Tap(Ether + "Tip1/btn_Tip"));
             Assert.True(WaitForRemark(game, r => (int?)r["EsterGuideStatePoint"] == 8309, 180), "the guide did not move on past its reward");
@@ -271,10 +271,10 @@ namespace Program.Tests.Jobs
             TapUntil(game, Guide + "Tip13/btn_Tip", "前往位置[Shop]", "the guide did not resume at its gacha entry");
             TapUntil(game, Guide + "Tip13/btn_Tip", "前往位置[Gacha]", "the guide did not open the gacha");
             TapUntil(game, Guide + "Tip14/btn_Tip", "[S2C] guide|gachaspin", "the guide did not draw");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"gachaspin\",\"e\":0") && l.Contains("\"SpinAwards\":[[{\"PrizeType\":\"CharacterID\",\"TargetID\":\"100002\""));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"gachaspin\",\"e\":0") && l.Contains("\"SpinAwards\":[[{\"PrizeType\":\"CharacterID\",\"TargetID\":\"100002\"")), "the server's answer was not logged");
             // The game asks for the drawn character, which the account now holds.
             Assert.True(game.WaitForLine("[S2C] character|list", 60, Array.FindIndex(game.Log, l => l.Contains("[S2C] guide|gachaspin"))), "the drawn character was not asked for");
-            Assert.Contains(server.Log, l => l.Contains("\"s\":\"GuideGacha\",\"Characters\":[{\"CharacterID\":100002"));
+            Assert.True(server.Logged(l => l.Contains("\"s\":\"GuideGacha\",\"Characters\":[{\"CharacterID\":100002")), "the server's answer was not logged");
             // Through the draw's screens (its animation, the new character) the guide goes on (8298), then to the frost
             // skill's pass through the character page (8362, which asks for the skills).
             game.Input(JobTests.Tap("LobbyMGR/actorScript/GachaLayer/Cav_GachaAnimation(Clone)/btn_Skip")
