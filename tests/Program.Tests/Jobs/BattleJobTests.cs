@@ -137,7 +137,7 @@ namespace Program.Tests.Jobs
                 _run.Game.WaitFor(ResultShown, 2);
             }
 
-            Assert.Contains(ServerLogSince(from), l => l.Contains("\"m\":\"releaseSkill\""));
+            Assert.True(_run.ServerLogged(l => l.Contains("\"m\":\"releaseSkill\""), from), "the server's answer was not logged");
             Assert.Equal(0, _run.Game.OnMain(() => GameData.Inst.TableResultInfo.ResultMode));
             // The pass exp of the result shows in the fast tip: the day's exp of its limit.
             var ticket = _run.Game.OnMain(() => GameData.Inst.TableResultInfo.Players.First(p => p.Account == GameData.Inst.UserPlayerData.Account).FindNormalPassTicket());
@@ -166,7 +166,7 @@ namespace Program.Tests.Jobs
 
             _run.Game.Input("click " + Setting + "btn_Return");
             Assert.True(_run.Game.WaitFor(Shown<CanvasDefeat>, 60), "the give-up did not show the defeat screen");
-            Assert.Contains(ServerLogSince(from), l => l.Contains("\"m\":\"giveup\""));
+            Assert.True(_run.ServerLogged(l => l.Contains("\"m\":\"giveup\""), from), "the server's answer was not logged");
             Assert.Equal(2, _run.Game.OnMain(() => GameData.Inst.TableResultInfo.ResultMode));
             Assert.Equal(0, BackToLobby().ResultType);
         }

@@ -129,7 +129,7 @@ namespace Program.Tests.Jobs
             Assert.True(server.Logged(l => l.Contains("\"m\":\"finishCRG\"") && l.Contains("\"Pace\":1,\"MatchM\":-50,\"ContribDelta\":0,\"RoundNetBefore\":0,\"RoundNetAfter\":-50")), "the server's answer was not logged");
             Assert.True(Until(game, "[S2C] club|racegroupinfo", "click GameNormalMGR/actorScript/PublicLayer/Cav_ClubRaceGroupDefeat(Clone)/SafeAreaRoot/ScaledContentWrapper/btn_BackLobby"),
                 "the result screen did not lead back to the race group");
-            Assert.Contains(server.Log.SkipWhile(l => !l.Contains("finishCRG")), l => l.Contains("\"m\":\"racegroupinfo\"") && l.Contains("\"RunsLeft\":8,\"RoundNetM\":-50"));
+            Assert.True(OtherServer.Wait(() => server.Log.SkipWhile(l => !l.Contains("finishCRG")).Any(l => l.Contains("\"m\":\"racegroupinfo\"") && l.Contains("\"RunsLeft\":8,\"RoundNetM\":-50")), 60), "the server's answer was not logged");
             Assert.DoesNotContain(game.Log, l => l.StartsWith("[Exception]"));
         }
     }

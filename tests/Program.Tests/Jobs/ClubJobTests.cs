@@ -94,7 +94,7 @@ namespace Program.Tests.Jobs
             Assert.True(Until(leader, "[S2C] club|memberlist", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Member"));
             Assert.True(Until(leader, "[S2C] club|disband", "click " + Cell + "/obj_Leave/btn_Leave",
                 "click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm"), "the club was not disbanded");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"disband\"") && l.Contains("\"DisbandAt\""));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"disband\"") && l.Contains("\"DisbandAt\"")), "the server's answer was not logged");
             Assert.DoesNotContain(leader.Log.Concat(joiner.Log), l => l.StartsWith("[Exception]"));
         }
     
@@ -115,7 +115,7 @@ namespace Program.Tests.Jobs
             Assert.True(leader.WaitForLine("[S2C] tableclub|notify"), "the leader was not told of the application");
             Assert.True(Until(leader, "[S2C] club|applyreview", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Member", "click " + Member + "btn_Review",
                 "click " + Modal + "btn_Reject"), "the application was not refused");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"applyreview\"") && l.Contains("\"Accept\":false") && l.Contains("\"e\":0"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"applyreview\"") && l.Contains("\"Accept\":false") && l.Contains("\"e\":0")), "the server's answer was not logged");
             Assert.True(Apply(joiner, server), "the second application was not sent");
             Assert.True(Until(leader, "[S2C] club|applyreview", "click " + Member + "btn_Review", "click " + Modal + "btn_Accept"));
             Assert.True(server.Logged(l => l.Contains("\"m\":\"applyreview\"") && l.Contains("\"Accept\":true") && l.Contains("\"e\":0")), "the server's answer was not logged");
@@ -128,7 +128,7 @@ namespace Program.Tests.Jobs
             leader.Input("click " + Right + "Cav_SocietiesMemberModal(Clone)/ReviewPanel/btn_ReviewClose");
             Assert.True(Until(leader, "[S2C] club|appoint", "click " + Cell + "[1]/obj_Appoint/btn_Appoint",
                 "click " + Right + "Cav_SocietiesAppoint(Clone)/btn_Role_01", "click " + Right + "Cav_SocietiesAppoint(Clone)/btn_Submit"));
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"appoint\"") && l.Contains("\"Role\":2") && l.Contains("\"e\":0"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"appoint\"") && l.Contains("\"Role\":2") && l.Contains("\"e\":0")), "the server's answer was not logged");
             Assert.True(joiner.WaitForLine("[S2C] tableclub|appoint"), "the member was not told of its new role");
             Assert.True(Until(leader, "[S2C] club|kick", "click " + Cell + "[1]/obj_Kick/btn_Kick",
                 "click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm"));
@@ -149,7 +149,7 @@ namespace Program.Tests.Jobs
             // confirm; the finished dispatch is claimed.
             Assert.True(Until(leader, "[S2C] club|dispatchrecommend", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Dispatch",
                 "click " + Dispatch + "PhaseDir/DirItem0", "click " + Dispatch + "PhaseStudent/btn_Recommend"), "the direction was not recommended");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"dispatchrecommend\"") && l.Contains("\"Direction\":1") && l.Contains("\"e\":0"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"dispatchrecommend\"") && l.Contains("\"Direction\":1") && l.Contains("\"e\":0")), "the server's answer was not logged");
             Assert.True(Until(leader, "[S2C] club|dispatchstart", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Dispatch",
                 "click " + Dispatch + "PhaseDir/DirItem0", "click " + Dispatch + "PhaseStudent/CharacterLoopScroll/Viewport/Content/Item(Clone)",
                 "click " + Dispatch + "PhaseStudent/btn_Dispatch", "click " + Dispatch + "ConfirmPopup/btn_ConfirmOk"));
@@ -161,7 +161,7 @@ namespace Program.Tests.Jobs
             Assert.True(Until(leader, "[S2C] club|shopbuy", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Shop",
                 "click " + Shop + "ShopSections/ShopFixedBlock/LoopVerticalScrollFixed/Viewport/Content/Item(Clone)",
                 "click " + Shop + "ExchangePopup/btn_ExchangeConfirm"), "nothing was bought");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"shopbuy\"") && l.Contains("\"SkinCoin\":30") && l.Contains("\"e\":0"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"shopbuy\"") && l.Contains("\"SkinCoin\":30") && l.Contains("\"e\":0")), "the server's answer was not logged");
 
             // The fund buys the week's plan (ClubPlanUpLvs level 1 costs 10).
             const string Plan = Right + "Cav_SocietiesPlan(Clone)/";
@@ -169,20 +169,20 @@ namespace Program.Tests.Jobs
             Assert.True(Until(leader, "[S2C] club|planbuy", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Menu",
                 "click " + Right + "Cav_SocietiesInfo(Clone)/MenuPanel/btn_MenuPlan", "click " + Plan + "LoopVerticalScroll/Viewport/Content/Item(Clone)/obj_Activate",
                 "click " + Plan + "PlanConfirmModal/btn_ConfirmSubmit"), "the plan was not bought");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"planbuy\"") && l.Contains("\"ClubFund\":90"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"planbuy\"") && l.Contains("\"ClubFund\":90")), "the server's answer was not logged");
 
             // The week's review counts the construction (2.5 of 25) and the day the leader entered the club room (25).
             leader.Input("click " + Plan + "btn_CloseView");
             Assert.True(Until(leader, "[S2C] club|evaluationinfo", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Menu",
                 "click " + Right + "Cav_SocietiesInfo(Clone)/MenuPanel/btn_MenuReview"), "the review did not open");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"evaluationinfo\"") && l.Contains("\"TotalScore\":27.5"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"evaluationinfo\"") && l.Contains("\"TotalScore\":27.5")), "the server's answer was not logged");
 
             // The rest of the fund raises the plan to level 2 (ClubPlanUpLvs level 2 costs 50), and the plan is listed again;
             // the record shows the leader's plan bought.
             Assert.True(Until(leader, "[S2C] club|planuplv", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Menu",
                 "click " + Right + "Cav_SocietiesInfo(Clone)/MenuPanel/btn_MenuPlan", "click " + Plan + "btn_PlanUpgrade",
                 "click " + Plan + "UpgradeModal/btn_UpgradeSubmit"), "the plan was not upgraded");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"planuplv\"") && l.Contains("\"PlanLevel\":2,\"ClubFund\":40"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"planuplv\"") && l.Contains("\"PlanLevel\":2,\"ClubFund\":40")), "the server's answer was not logged");
             Assert.True(leader.WaitForLine("[S2C] club|planlist", 30, Array.FindLastIndex(leader.Log, l => l.Contains("[S2C] club|planuplv"))));
             Assert.True(Until(leader, "[S2C] club|planactivation", "click " + Plan + "btn_PlanRecord"), "the plan record did not open");
             Assert.True(server.Logged(l => l.Contains("\"m\":\"planactivation\"") && l.Contains("\"PlanLevel\":1,\"PlanPrizeID\":1")), "the server's answer was not logged");
@@ -218,7 +218,7 @@ namespace Program.Tests.Jobs
             Assert.True(Until(member, "[S2C] club|exchangelist", "click " + Right + "Cav_SocietiesInfo(Clone)/btn_Exchange"));
             Assert.True(Until(member, "[S2C] club|exchangetake", "click " + Ex + "ExchangePage/ExchangeLoopScroll/Viewport/Content/Item(Clone)/btn_Action",
                 "click " + Ex + "TakeBoardModal/btn_TakeConfirm", "wait 1", "click " + Ex + "TakeBoardModal/btn_TakeConfirm"), "the exchange was not given");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"exchangetake\"") && l.Contains("\"TakeSkillID\":100101") && l.Contains("\"e\":0"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"exchangetake\"") && l.Contains("\"TakeSkillID\":100101") && l.Contains("\"e\":0")), "the server's answer was not logged");
             Assert.True(leader.WaitForLine("[S2C] tableclub|notify"), "the asking member was not told of the trade");
             Assert.DoesNotContain(leader.Log.Concat(member.Log), l => l.StartsWith("[Exception]"));
         }
@@ -272,7 +272,7 @@ namespace Program.Tests.Jobs
             Assert.True(Until(leader, "[S2C] club|textset", "click " + Info + "btn_ClubDetail", "click " + Right + "Cav_SocietiesClubInfo(Clone)/btn_NoticeEdit",
                 "type " + Right + "Cav_SocietiesTextEdit(Clone)/input_TextEditContent Welcome", "click " + Right + "Cav_SocietiesTextEdit(Clone)/btn_TextEditSubmit"),
                 "the notice was not sent");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"textset\"") && l.Contains("\"Notice\":\"Welcome\"") && l.Contains("\"e\":0"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"textset\"") && l.Contains("\"Notice\":\"Welcome\"") && l.Contains("\"e\":0")), "the server's answer was not logged");
             Assert.DoesNotContain(leader.Log, l => l.StartsWith("[Exception]"));
         }
 

@@ -141,6 +141,10 @@ namespace Program.Tests.Jobs
 
         public string[] ServerLog => Server.ServerLog.ToArray();
 
+        /// <summary>Whether a server line after the first `since` that holds is read within a minute: the server's output reaches
+        /// the test through its own pipe, apart from the game, so its answer to a packet the game has just shown may come a moment later.</summary>
+        public bool ServerLogged(Func<string, bool> line, int since = 0) => OpsJobTests.OtherServer.Wait(() => Server.ServerLog.Skip(since).Any(line), 60);
+
         public void Dispose()
         {
             _game?.Dispose();

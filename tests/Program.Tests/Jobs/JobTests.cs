@@ -122,7 +122,7 @@ namespace Program.Tests.Jobs
                 MonoSingleton<WebSocketService>.Inst.IsOpen));
             Assert.False(string.IsNullOrEmpty(state.Token));
             Assert.True(state.IsOpen);
-            Assert.Contains(_run.ServerLog, l => l.Contains("/api/device/login"));
+            Assert.True(_run.ServerLogged(l => l.Contains("/api/device/login")), "the server's answer was not logged");
         }
 
         [Fact]
@@ -189,7 +189,7 @@ namespace Program.Tests.Jobs
                 _run.Game.Input(line);
 
             Assert.True(_run.Game.WaitFor(() => Gold() == (before + 100).ToString(), 60), "the wallet did not gain the mail's gold");
-            Assert.Contains(_run.ServerLog, l => l.Contains("\"m\":\"awardget\""));
+            Assert.True(_run.ServerLogged(l => l.Contains("\"m\":\"awardget\"")), "the server's answer was not logged");
         }
 
         [Fact]
@@ -202,7 +202,7 @@ namespace Program.Tests.Jobs
 
             _run.Game.Input("click CanvasTouchToStart/btn_TouchToStart");
             Assert.True(_run.Game.WaitFor(InLobby, 60), "the quick login after the logout did not reach the lobby");
-            Assert.Contains(_run.ServerLog.Skip(before), l => l.Contains("/api/quickly/login"));
+            Assert.True(_run.ServerLogged(l => l.Contains("/api/quickly/login"), before), "the server's answer was not logged");
         }
 
         internal static void LogOut(GameRun game)

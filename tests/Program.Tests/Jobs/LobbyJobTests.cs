@@ -75,6 +75,10 @@ namespace Program.Tests.Jobs
         private string[] Answers(int since, string request) =>
             _run.ServerLog.Skip(since).Where(l => l.Contains(request) && l.Contains(" -> ")).ToArray();
 
+        /// <summary>The first of those answers, waited for (GameFixture.ServerLogged).</summary>
+        private string Answer(int since, string request) =>
+            _run.ServerLogged(l => l.Contains(request) && l.Contains(" -> "), since) ? Answers(since, request)[0] : "no answer to " + request;
+
         private void BackHome()
         {
             Input("click " + Home + "btn_Lobby");
@@ -117,7 +121,7 @@ namespace Program.Tests.Jobs
             Input("click " + Gacha + "btn_Record");
             Assert.True(_run.Game.WaitFor(() => Object.FindObjectOfType<CanvasGachaSpinRecord>() is CanvasGachaSpinRecord r && r.IsCanvasShown
                 && r.transform.Find("RecordLayout/SpinRecordItem (0)/txt_name").GetComponent<UnityEngine.UI.Text>().text != "", 60), Dump(GachaLayer) + string.Join("\n", Answers(before, "record")));
-            Assert.Matches("\"e\":0.*\"SpinRecord\":\\[\\{\"ID\":\\d+,\"PrizeType\":\"" + prize, Answers(before, "\"m\":\"record\"")[0]);
+            Assert.Matches("\"e\":0.*\"SpinRecord\":\\[\\{\"ID\":\\d+,\"PrizeType\":\"" + prize, Answer(before, "\"m\":\"record\""));
             Tap(Record + "BackgroundCloseFullScreenScaler/btn_BackgroundClose");
             Assert.True(_run.Game.WaitFor(() => !Object.FindObjectOfType<CanvasGachaSpinRecord>().IsCanvasShown, 60), Dump(Record));
             BackHome();
@@ -177,7 +181,7 @@ namespace Program.Tests.Jobs
             // and 10 shards (SkillUpLvs).
             Input(SkillCell(100101), "click " + Skill + "btn_LevelUp");
             Assert.True(_run.Game.WaitFor(() => JobTests.Gold() == (gold - 200).ToString(), 60), Dump(Skill) + string.Join("\n", Answers(before, "uplv")));
-            Assert.Contains("\"e\":0", Answers(before, "\"m\":\"uplv\"")[0]);
+            Assert.Contains("\"e\":0", Answer(before, "\"m\":\"uplv\""));
 
             CloseSkills();
         }
@@ -293,7 +297,7 @@ namespace Program.Tests.Jobs
             Tap("BaseMGR/Layer/Cav_ItemInfo(Clone)/img_InfoFrame/btn_Action");
             Tap(StoreLayer + "Cav_StoreMessageBox(Clone)/MessageBox/btn_Confirm");
             Assert.True(_run.Game.WaitFor(() => JobTests.Gold() == (gold + 100).ToString(), 60), Dump(StoreLayer + "Cav_StoreMessageBox(Clone)") + string.Join("\n", Answers(before, "storeuser")));
-            Assert.Matches("\"m\":\"checkout\".*\"e\":0.*\"PrizeUnit\":\"鑽石\"", Answers(before, "\"m\":\"checkout\"")[0]);
+            Assert.Matches("\"m\":\"checkout\".*\"e\":0.*\"PrizeUnit\":\"鑽石\"", Answer(before, "\"m\":\"checkout\""));
 
             // Store 3, real money: its Android code goes to the billing stand-in with the server's order id; the stand-in
             // declines, the game cancels the checkout and tells the player, and nothing is granted.
@@ -305,7 +309,7 @@ namespace Program.Tests.Jobs
             Assert.True(_run.Game.WaitFor(() => JobTests.OpenBox() != null || Answers(from, "\"m\":\"select\"").Length > 0, 60), Dump(StoreLayer));
             if (Answers(from, "\"m\":\"select\"").Length == 0) Input("click " + _run.Game.OnMain(JobTests.OpenBox) + "btn_Cancel");
             Assert.True(_run.Game.WaitFor(() => log.Has("[IAP stand-in] purchase of gamma_10 declined"), 60), string.Join("\n", Answers(from, "storeuser")));
-            Assert.Matches("\"m\":\"select\".*\"OrderId\":\"[^\"]+\"", Answers(from, "\"m\":\"select\"")[0]);
+            Assert.Matches("\"m\":\"select\".*\"OrderId\":\"[^\"]+\"", Answer(from, "\"m\":\"select\""));
             string fail = _run.Game.OnMain(() => StoreConst.PromptPurchaseFail);
             Assert.True(_run.Game.WaitFor(() => GameObject.Find("CanvasTip/fadeTipActor/TxtMessage")?.GetComponent<UnityEngine.UI.Text>().text == fail, 60), "the failed purchase was not told");
             Assert.DoesNotContain(Answers(from, "\"m\":\"checkout\""), l => l.Contains("\"e\":0"));
@@ -334,7 +338,7 @@ namespace Program.Tests.Jobs
             gold = long.Parse(_run.Game.OnMain(JobTests.Gold));
             Buy(2);
             Assert.True(_run.Game.WaitFor(() => JobTests.Gold() == (gold - 500).ToString(), 60), StoreState(from));
-            Assert.Matches("\"m\":\"checkout\".*\"e\":0.*\"PrizeUnit\":\"金幣\"", Answers(from, "\"m\":\"checkout\"")[0]);
+            Assert.Matches("\"m\":\"checkout\".*\"e\":0.*\"PrizeUnit\":\"金幣\"", Answer(from, "\"m\":\"checkout\""));
             // The character is the account's: the game asks for it to show it.
             Assert.True(_run.Game.WaitFor(() => Answers(from, "StoreGetCharacter").Any(l => l.Contains("\"Characters\":[{\"CharacterID\":100002")), 60), StoreState(from));
             Assert.True(_run.Game.WaitFor(() =>
@@ -383,7 +387,7 @@ namespace Program.Tests.Jobs
             Assert.True(_run.Game.WaitFor(() => JobTests.OpenBox() != null, 60), "the rename was not asked to be confirmed");
             Input("click " + _run.Game.OnMain(JobTests.OpenBox) + "btn_Confirm");
             Assert.True(_run.Game.WaitFor(() => Singleton<CacheData>.Inst.SelfInfo.NickName == name, 60), string.Join("\n", Answers(before, "nickname")));
-            Assert.Contains("\"e\":0", Answers(before, "\"m\":\"nickname\"")[0]);
+            Assert.Contains("\"e\":0", Answer(before, "\"m\":\"nickname\""));
             Input("click " + _run.Game.OnMain(() => PathIn<CanvasAcademyInfo>("btn_CloseView")));
             Assert.True(_run.Game.WaitFor(() => !(PathIn<CanvasAcademyInfo>("btn_CloseView") is string p && Shown(p)), 60), "the profile stayed open");
             Assert.True(_run.Game.WaitFor(JobTests.HomeShown, 60), "the lobby home does not show the new name: " + _run.Game.OnMain(() => JobTests.Node(Object.FindObjectOfType<CanvasUserInformation>(), "txt_NickName").text));
@@ -395,12 +399,15 @@ namespace Program.Tests.Jobs
             const string Switch = "LobbyMGR/actorScript/RightLayer/Cav_Setting(Clone)/_academyShowRecordSwitchActor/";
             int before = _run.ServerLog.Length;
             Input("click " + _run.Game.OnMain(() => PathIn<CanvasUserInformation>("UserFrame")));
-            // The normal-match row shows the wins and games the server counted for the account.
-            Assert.True(_run.Game.WaitFor(() => PathIn<CanvasAcademyInfo>("item_Match(Clone)") != null, 60), "the card shows no match records");
-            var counted = System.Text.RegularExpressions.Regex.Match(Answers(before, "\"m\":\"info\"")[0], "\"CardRoomType\":0,\"Wins\":(\\d+),\"TotalGames\":(\\d+)");
-            Assert.True(counted.Success, Answers(before, "\"m\":\"info\"")[0]);
-            Assert.Equal(new[] { counted.Groups[1].Value, counted.Groups[2].Value }, _run.Game.OnMain(() => new[] { "cell0", "cell1" }
-                .Select(c => ConsoleInput.Find(PathIn<CanvasAcademyInfo>("item_Match(Clone)") + "/" + c + "/txt_Value").GetComponent<UnityEngine.UI.Text>().text).ToArray()));
+            // The normal-match row shows the wins and games the server counted for the account. The rows of an earlier visit stay
+            // under the card's hidden canvas: the row is read once this visit's answer has come, while the card shows.
+            string info = Answer(before, "\"m\":\"info\"");
+            var counted = System.Text.RegularExpressions.Regex.Match(info, "\"CardRoomType\":0,\"Wins\":(\\d+),\"TotalGames\":(\\d+)");
+            Assert.True(counted.Success, info);
+            string[] cells = null;
+            Assert.True(_run.Game.WaitFor(() => Object.FindObjectOfType<CanvasAcademyInfo>().IsCanvasShown && PathIn<CanvasAcademyInfo>("item_Match(Clone)") is string row
+                && (cells = new[] { "cell0", "cell1" }.Select(c => ConsoleInput.Find(row + "/" + c + "/txt_Value").GetComponent<UnityEngine.UI.Text>().text).ToArray())
+                    .SequenceEqual(new[] { counted.Groups[1].Value, counted.Groups[2].Value }), 60), "the card's normal-match row shows " + string.Join("/", cells ?? new string[0]));
 
             // The avatar screen: another owned avatar, confirmed, becomes the player's icon on the server.
             Input("click " + _run.Game.OnMain(() => PathIn<CanvasAcademyInfo>("btn_Avatar")));
@@ -453,7 +460,7 @@ namespace Program.Tests.Jobs
             Assert.True(_run.Game.WaitFor(() => Shown(Tiro + "btn_ClaimAll"), 60), Dump(Tiro));
             Input("click " + Tiro + "btn_ClaimAll");
             Assert.True(_run.Game.WaitFor(() => JobTests.Gold() == (gold + 100).ToString(), 60), string.Join("\n", Answers(before, "newbie")));
-            Assert.Matches("\"e\":0.*\"Awards\":\\[\\{\"PrizeType\":\"GoldCoin\"", Answers(before, "\"m\":\"newbieRewardget\"")[0]);
+            Assert.Matches("\"e\":0.*\"Awards\":\\[\\{\"PrizeType\":\"GoldCoin\"", Answer(before, "\"m\":\"newbieRewardget\""));
             // The prize popup, if one shows, is closed; the claim-all button then gives way.
             const string Prize = "BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose";
             Assert.True(_run.Game.WaitFor(() =>
@@ -481,7 +488,7 @@ namespace Program.Tests.Jobs
 
             Input("click CanvasTouchToStart/btn_TouchToStart");
             Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && JobTests.HomeShown(), 60), "the quick login after the language change did not reach the lobby home");
-            Assert.Contains(_run.ServerLog.Skip(before), l => l.Contains("/api/quickly/login"));
+            Assert.True(_run.ServerLogged(l => l.Contains("/api/quickly/login"), before), "the server's answer was not logged");
         }
     }
 }

@@ -232,7 +232,7 @@ namespace Program.Tests.Jobs
 
             Assert.Contains("[Application.OpenURL] https://127.0.0.1", log);
             Assert.Contains(Lobby, log);
-            Assert.Contains(_run.ServerLog.Skip(before), l => l.Contains("/api/discord/login"));
+            Assert.True(_run.ServerLogged(l => l.Contains("/api/discord/login"), before), "the server's answer was not logged");
             Assert.Equal(new[] { int.Parse(bound.Groups[1].Value) }, Connected(before));
         }
 

@@ -29,7 +29,7 @@ namespace Program.Tests.Jobs
         public void Lobby_entry_signs_today_the_check_in_entry_shows_it_signed_and_the_same_day_again_is_refused()
         {
             // The sign-in page the lobby opened at entry asked for today (Day 0) and the server signed it.
-            Assert.Contains(_run.ServerLog, l => l.Contains("{\"t\":\"signin\",\"m\":\"record\",\"Day\":0} -> {\"t\":\"signin\",\"m\":\"record\",\"e\":0"));
+            Assert.True(_run.ServerLogged(l => l.Contains("{\"t\":\"signin\",\"m\":\"record\",\"Day\":0} -> {\"t\":\"signin\",\"m\":\"record\",\"e\":0")), "the server's answer was not logged");
             int before = _run.ServerLog.Length;
 
             _run.Game.Input("click " + JobTests.RightMenu(_run.Game, RightListName.MonthlySign));
@@ -42,6 +42,7 @@ namespace Program.Tests.Jobs
             Assert.True(_run.Game.WaitFor(() => again != null, 60));
             Assert.Equal(MonthlySignRecordError.Other, again.Error);
             Assert.Contains("already signed", again.ErrString);
+            Assert.True(_run.ServerLogged(l => l.Contains("\"m\":\"record\""), before), "the server's answer was not logged");
             // Opening the page sent no record of its own: the one above is the only one since.
             Assert.Single(_run.ServerLog.Skip(before), l => l.Contains("\"m\":\"record\""));
 

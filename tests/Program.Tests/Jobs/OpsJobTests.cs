@@ -62,7 +62,7 @@ namespace Program.Tests.Jobs
             Assert.True(game.WaitForLine("[Opening] Failed after Maintain"), "the opening did not stop at the maintenance check");
             game.Input("click CanvasMessageBox/Content/_messageBox(Clone)/img_Frame/Bottom/Buttons/btn_Confirm");
             Assert.True(game.WaitForExit(), "the game did not quit after the maintenance message");
-            Assert.Contains(server.Log, l => l.Contains("/api/system/info") && l.Contains("\"System\":0"));
+            Assert.True(server.Logged(l => l.Contains("/api/system/info") && l.Contains("\"System\":0")), "the server's answer was not logged");
         }
 
         [Fact]
@@ -175,7 +175,7 @@ namespace Program.Tests.Jobs
             Assert.Contains("[BigFSM] LobbyState [onEnter]", log);
 
             Assert.True(_run.Game.WaitFor(() => JobTests.LoginScreenShown() && ConfirmOpenBox() != null, 60), "the kick did not show its message at the login screen");
-            Assert.Contains(_run.ServerLog, l => l.Contains("\"t\":\"kick\""));
+            Assert.True(_run.ServerLogged(l => l.Contains("\"t\":\"kick\"")), "the server's answer was not logged");
             _run.Game.Input(_run.Game.OnMain(ConfirmOpenBox));
             _run.Game.Input("click CanvasTouchToStart/btn_TouchToStart");
             Assert.True(_run.Game.WaitFor(JobTests.HomeShown, 90), "the token login after the kick did not reach the lobby home");

@@ -59,7 +59,7 @@ namespace Program.Tests.Jobs
 
             game.Input("click " + Rank + "ScoreLayout/Item(Clone)[1]/btn_Click");
             Assert.True(OpsJobTests.OtherServer.Wait(() => server.Log.Any(l => l.Contains("\"s\":\"GetPrize\"") && l.Contains("{\"RankID\":102,\"IsRewardGet\":true}")), 120), "the tier was not claimed");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"prizeGet\"") && l.Contains("\"Awards\":[{\"PrizeType\":\"GammaCoin\""));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"prizeGet\"") && l.Contains("\"Awards\":[{\"PrizeType\":\"GammaCoin\"")), "the server's answer was not logged");
 
             // Tapped again, the claimed tier shows its reward and asks nothing; the screen opens again from the card.
             game.Input("click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose",
@@ -121,8 +121,8 @@ namespace Program.Tests.Jobs
             // The player loses to the bot: the match ends after two rounds (three where one is not lost, seen once on a loaded
             // machine), with the defeat screen and 15 points less.
             Assert.True(game.WaitForLine("[S2C] table|finish", 600), "the match did not finish");
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"finish\"") && l.Contains("\"ResultType\":0,\"BeforeScore\":100,\"AfterScore\":85")), "the server's answer was not logged");
             Assert.InRange(server.Log.Skip(rounds).Count(l => l.Contains("{\"t\":\"table\",\"m\":\"result\"")), 2, 3);
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"finish\"") && l.Contains("\"ResultType\":0,\"BeforeScore\":100,\"AfterScore\":85"));
             bool back = false;
             for (int i = 0; i < 30 && !back; i++)
             {

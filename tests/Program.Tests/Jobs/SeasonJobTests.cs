@@ -95,7 +95,7 @@ namespace Program.Tests.Jobs
 
             // The task list's login mission pays 50 season coins.
             Assert.True(_run.Game.WaitFor(() => SeasonCoin() == before + 50, 90), "the season coin did not grow by the mission's reward");
-            Assert.Contains(_run.ServerLog, l => l.Contains("\"m\":\"missionrewardget\"") && l.Contains("\"Amount\":50"));
+            Assert.True(_run.ServerLogged(l => l.Contains("\"m\":\"missionrewardget\"") && l.Contains("\"Amount\":50")), "the server's answer was not logged");
             Assert.True(BackHome(), "the hub did not close back to the lobby home");
         }
 
@@ -112,8 +112,8 @@ namespace Program.Tests.Jobs
 
             // A first clear with three stars pays CLEAR_COIN + STAR2_COIN + STAR3_COIN = 160.
             Assert.True(_run.Game.WaitFor(() => SeasonCoin() == before + 160, 90), "the level's coin was not paid");
-            Assert.Contains(_run.ServerLog, l => l.Contains("\"m\":\"minigamefinish\"") && l.Contains("\"BestStar\":3"));
-            Assert.Contains(_run.ServerLog, l => l.Contains("\"m\":\"minigamerewardget\"") && l.Contains("\"Amount\":160"));
+            Assert.True(_run.ServerLogged(l => l.Contains("\"m\":\"minigamefinish\"") && l.Contains("\"BestStar\":3")), "the server's answer was not logged");
+            Assert.True(_run.ServerLogged(l => l.Contains("\"m\":\"minigamerewardget\"") && l.Contains("\"Amount\":160")), "the server's answer was not logged");
 
             Step("click " + Select + "img_ResultDim/btn_Select", () => !Object.FindObjectOfType<CanvasThemeMiniGameSelect>().transform.Find("img_ResultDim").gameObject.activeSelf);
             Step("click " + Select + "btn_Back", Shown<CanvasThemeSeasonHome>);
@@ -200,7 +200,7 @@ namespace Program.Tests.Jobs
             }, 120), "the level was not won");
             long paid = _run.Game.OnMain(SeasonCoin) - before;
             Assert.True(paid >= 100, "a clear pays at least CLEAR_COIN");
-            Assert.Contains(_run.ServerLog, l => l.Contains("\"m\":\"minigamerewardget\"") && l.Contains("\"Amount\":" + paid));
+            Assert.True(_run.ServerLogged(l => l.Contains("\"m\":\"minigamerewardget\"") && l.Contains("\"Amount\":" + paid)), "the server's answer was not logged");
 
             Step("click " + Select + "img_ResultDim/btn_Select", () => !Object.FindObjectOfType<CanvasThemeMiniGameSelect>().transform.Find("img_ResultDim").gameObject.activeSelf);
             Step("click " + Select + "btn_Back", Shown<CanvasThemeSeasonHome>);
@@ -281,7 +281,7 @@ namespace Program.Tests.Jobs
 
             Assert.True(ToTeamVs(), "the team-vs page did not open");
             Assert.True(Then(game, "[S2C] seasonactivity|teamvsjoin", 60, "wait 1", "click " + TeamVs + "Scroll/Viewport/Content/item_Entry(Clone)"), "no join");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"teamvsjoin\"") && l.Contains("\"e\":0") && l.Contains("\"Team\":\"RED\""));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"teamvsjoin\"") && l.Contains("\"e\":0") && l.Contains("\"Team\":\"RED\"")), "the server's answer was not logged");
 
             // Out of the page and the hub, a normal match on auto fight.
             Assert.True(Then(game, "[S2C] table|init", 120, "click " + TeamVs + "img_HintDim/btn_HintOk", "click " + TeamVs + "btn_Back", "wait 2", "click " + Hub + "btn_Back",
@@ -304,10 +304,10 @@ namespace Program.Tests.Jobs
             Assert.True(game.WaitForLine("\"m\":\"missionlist\",\"s\":\"113\"", 120, back), "the login bonus was not looked up at lobby entry");
             Assert.True(Then(game, "[S2C] seasonactivity|missionrewardget", 60, "wait 2", "click " + Bonus + "Scroll/Viewport/Content/item_Mission(Clone)[0]/btn_Claim"),
                 "the login bonus did not open at lobby entry");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"missionrewardget\"") && l.Contains("\"MissionID\":11301") && l.Contains("\"Amount\":50"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"missionrewardget\"") && l.Contains("\"MissionID\":11301") && l.Contains("\"Amount\":50")), "the server's answer was not logged");
             game.Input("click BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose", "wait 1", "click " + Bonus + "btn_Back", "wait 2");
             Assert.True(ToTeamVs(), "the team-vs page did not open again");
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"teamvsinfo\"") && l.Contains("\"Team\":\"RED\",\"JoinedAt\":0,\"Score\":" + score + ","));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"teamvsinfo\"") && l.Contains("\"Team\":\"RED\",\"JoinedAt\":0,\"Score\":" + score + ",")), "the server's answer was not logged");
             Assert.DoesNotContain(game.Log, l => l.StartsWith("[Exception]"));
         }
     }

@@ -301,7 +301,7 @@ namespace Program.Tests.Jobs
             Input("click " + Ranking + "btn_CharacterTab");
             Assert.True(Wait(() => shown("CharacterRankingView").Contains(me) && shown("CharacterRankingView").Contains(_other.NickName)),
                 "the character ranking does not list both players");
-            Assert.Contains(_run.ServerLog.Skip(mark), l => l.Contains("\"m\":\"sortList\",\"CharacterID\":100001"));
+            Assert.True(_run.ServerLogged(l => l.Contains("\"m\":\"sortList\",\"CharacterID\":100001"), mark), "the server's answer was not logged");
             Assert.Matches("^[1-9]", _run.Game.OnMain(() => myRank("CharacterRankingView/SelfCharacterRankingItem")));
 
             Input("click " + Ranking + "btn_CloseView");

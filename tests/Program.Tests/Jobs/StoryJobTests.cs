@@ -92,7 +92,7 @@ namespace Program.Tests.Jobs
                 if (chain != null) _run.Game.Input(chain);
                 _run.Game.WaitFor(Shown<CanvasMainVictory>, 2);
             }
-            Assert.Contains(_run.ServerLog.Skip(before), l => l.Contains("\"m\":\"finishPVE\"") && l.Contains("\"PrizeType\":\"CharacterItemExp\""));
+            Assert.True(_run.ServerLogged(l => l.Contains("\"m\":\"finishPVE\"") && l.Contains("\"PrizeType\":\"CharacterItemExp\""), before), "the server's answer was not logged");
 
             string back = null;
             Assert.True(_run.Game.WaitFor(() => (back = Active<CanvasMainVictory>("btn_BackLobby")) != null, 120), "the victory had no way back");
@@ -163,7 +163,7 @@ namespace Program.Tests.Jobs
             // table then plays to the stage's victory.
             int rounds = _run.ServerLog.Length;
             Win("S1C02", 1);
-            Assert.Contains(_run.ServerLog.Skip(rounds), l => l.Contains("{\"t\":\"user\",\"m\":\"next\"}") && l.Contains("\"IsOk\":true"));
+            Assert.True(_run.ServerLogged(l => l.Contains("{\"t\":\"user\",\"m\":\"next\"}") && l.Contains("\"IsOk\":true"), rounds), "the server's answer was not logged");
             static bool Cleared() => Level("S1C02", 1) is { } a && a.gameObject.activeInHierarchy && a.transform.Find("img_clear").gameObject.activeSelf;
             Map(Cleared);
             Assert.True(_run.Game.WaitFor(Cleared, 60), "the two-round stage was not marked done on the map");

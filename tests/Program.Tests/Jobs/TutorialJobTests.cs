@@ -39,7 +39,7 @@ namespace Program.Tests.Jobs
             });
             Assert.Equal(0, state.TutorialStatus);
             // The name the nickname step sent is the one the server gave back and the lobby shows (HomeShown).
-            Assert.Contains(_run.ServerLog, l => l.Contains("\"m\":\"nickname\"") && l.Contains("\"NewNickName\":\"" + state.NickName + "\"") && l.Contains("\"IsOk\":true"));
+            Assert.True(_run.ServerLogged(l => l.Contains("\"m\":\"nickname\"") && l.Contains("\"NewNickName\":\"" + state.NickName + "\"") && l.Contains("\"IsOk\":true")), "the server's answer was not logged");
             Assert.Equal(8, state.Item3);
         }
 
@@ -231,7 +231,7 @@ namespace Program.Tests.Jobs
                 .Concat(new[] { 1, 2, 3 }.SelectMany(n => JobTests.Tap(Ranking + $"Tip{n}/btn_Tip"))).Append("wait 1")
                 .Concat(JobTests.Tap(Ranking + "btn_touch")).Concat(JobTests.Tap(Ranking + "Tip4/btn_Tip")).ToArray());
             Assert.True(WaitForRemark(game, r => (int?)r["RankingGuideStatePoint"] == 0), "the ranking guide did not end:\n" + string.Join("\n", game.Log.TakeLast(60)));
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"prizeList\"") && l.Contains("\"s\":\"Open\"}"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"prizeList\"") && l.Contains("\"s\":\"Open\"}")), "the server's answer was not logged");
 
             // The workshop's first opening starts the ether guide (8307); its first touch is the reward step (8308). The lobby
             // takes no press while it is still settling, so the gacha's is given again until the gacha opens.
@@ -288,7 +288,7 @@ namespace Program.Tests.Jobs
                 ("Tip8/btn_Tip", 8288), ("btn_touch", 8289), ("btn_touch", 8364), ("btn_touch", 8371), ("btn_touch", 8372),
                 ("Tip16/btn_Tip", 8365), ("btn_touch", 8293), ("Tip17/btn_Tip", 8368) })
                 GuideStep(game, Guide + tip, point);
-            Assert.Contains(server.Log, l => l.Contains("\"m\":\"uplv\",\"e\":0") && l.Contains("{\"ID\":100103,\"Level\":2,"));
+            Assert.True(server.Logged(l => l.Contains("\"m\":\"uplv\",\"e\":0") && l.Contains("{\"ID\":100103,\"Level\":2,")), "the server's answer was not logged");
             // The claimed reward's window closes to the last line, whose touch ends the guide (its done key, saved).
             game.Input(JobTests.Tap("BaseMGR/Layer/Cav_GetItem(Clone)/BackgroundCloseFullScreenScaler/btn_BackgroundClose"));
             GuideStep(game, Guide + "btn_touch", 8399);
