@@ -160,7 +160,7 @@ namespace Program.Tests.Jobs
             again.Input("click CanvasTouchToStart/btn_TouchToStart");
             Assert.True(again.WaitForLine("[BigFSM] GameNormalState [onEnter]", 180), "the login did not go back to the battle");
             Assert.True(again.WaitForLine("[S2C] user|reset", 120), "the battle was not reset to its table");
-            Assert.True(OpsJobTests.OtherServer.Wait(() => _run.ServerLog.Any(l => l.Contains("{\"t\":\"room\",\"m\":\"reconnect\",\"Reconnect\":true} -> {\"t\":\"user\",\"m\":\"reset\",\"e\":0")), 60),
+            Assert.True(_run.ServerLogged(l => l.Contains("{\"t\":\"room\",\"m\":\"reconnect\",\"Reconnect\":true} -> {\"t\":\"user\",\"m\":\"reset\",\"e\":0")),
                 "the server's answer was not logged");
             // The board takes touches again: side-by-side cells are dragged until the server releases a chain of them (the bot
             // kills an idle player in a few hits, so a drag from a blank card, which sends nothing, is given a second only).
