@@ -30,6 +30,9 @@ namespace GameServer
         public int Icon;
         public int IconFrame;
         public int RankScore;
+        /// <summary>The highest normal score the account had before a settled match (Battle.cs's Settle); with the current
+        /// score, the highest it has reached (the account level's MaxScore).</summary>
+        public int RankScoreMax;
         public int SeasonID = 1;
         /// <summary>Normal matches won on FightingDay (UTC, yyyy-MM-dd).</summary>
         public int FightingWin;

@@ -306,6 +306,7 @@ namespace GameServer
             bool friendly = _pk?.Table == table;
             int type = table.ResultTypeOf(mine);
             int before = a.RankScore;
+            a.RankScoreMax = Math.Max(a.RankScoreMax, before);
             if (!friendly) a.RankScore = Math.Max(0, before + (type == BattleTable.ResultVictory ? ScoreVictory : type == BattleTable.ResultDefeat ? ScoreDefeat : 0));
             if (!friendly) Tally(a, RecordDuel, type, a.RankScore);
             Account.OwnedCharacter owned = a.Characters.FirstOrDefault(c => c.CharacterID == mine.CharacterID);

@@ -846,14 +846,14 @@ namespace GameServer
             r["Missions"] = new JsonArray();
         }
 
-        /// <summary>The account levels reached: those of the AccountUpLvs table whose SCORE_SUM the account's score
-        /// (its rank score, the one the lobby reads) has reached.</summary>
+        /// <summary>The account levels reached: those of the AccountUpLvs table whose SCORE_SUM the account's highest
+        /// score (its rank score, the one the lobby reads) has reached; a level stays reached when the score falls.</summary>
         private IEnumerable<JsonObject> AccountLvsReached() =>
-            _state.Spec.Settings("AccountUpLvs").Where(l => ((int?)l["SCORE_SUM"] ?? 0) <= _account.RankScore);
+            _state.Spec.Settings("AccountUpLvs").Where(l => ((int?)l["SCORE_SUM"] ?? 0) <= Math.Max(_account.RankScoreMax, _account.RankScore));
 
         private void AccountUpLvPrizeList(JsonObject r)
         {
-            r["MaxScore"] = _account.RankScore;
+            r["MaxScore"] = Math.Max(_account.RankScoreMax, _account.RankScore);
             r["CurScore"] = _account.RankScore;
             r["List"] = new JsonArray(_state.Spec.Settings("AccountUpLvs").Select(l => (JsonNode)new JsonObject
             {

@@ -10,7 +10,8 @@ using Xunit;
 namespace Program.Tests.Server
 {
     /// <summary>The server stand-in's academy card rules: its sections from the account's matches, story and club boss
-    /// runs; a hidden card shows another player its name only; the avatar saved only when owned.</summary>
+    /// runs; a hidden card shows another player its name only; the avatar saved only when owned; an account level reached
+    /// by the normal score stays redeemable after a loss.</summary>
     public class AcademyRulesTests
     {
         private const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -67,6 +68,25 @@ namespace Program.Tests.Server
             JsonObject own = Ask(_me, "academy|info", new JsonObject { ["PlayerAccount"] = "" });
             Assert.False((bool)own["IsPublic"]);
             Assert.NotNull(own["Battles"]);
+        }
+
+        [Fact]
+        public void AnAccountLevelReachedStaysRedeemableAfterANormalLossTakesTheScoreBelowIt()
+        {
+            _me.RankScore = 100;                                                         // level 2's SCORE_SUM
+            var user = new BattleTable.Side { Account = _me.Name, CharacterID = _me.Characters[0].CharacterID };
+            var table = new BattleTable(_state.Spec, 1, 1, user, new BattleTable.Side { Account = "bot", IsBot = true }, new Random(1));
+            table.Winner = table.Bot;
+            var socket = (GameSocket)Activator.CreateInstance(typeof(GameSocket), Own, null, new object[] { _state, _me, null }, null);
+            typeof(GameSocket).GetMethod("Settle", Own).Invoke(socket, new object[] { table });
+            Assert.Equal(90, _me.RankScore);
+
+            JsonObject list = Ask(_me, "accountuplv|prizelist", new JsonObject());
+            Assert.Equal((100, 90), ((int)list["MaxScore"], (int)list["CurScore"]));
+            long gold = _me.GoldCoin;
+            JsonObject redeem = Ask(_me, "accountuplv|prizeredeem", new JsonObject { ["PrizeredeemLvs"] = new JsonArray(2, 3) });
+            Assert.Equal(2, (int)redeem["List"].AsArray().Single()["PrizeredeemLv"]);   // level 3 (200) was never reached
+            Assert.Equal(gold + 100, _me.GoldCoin);
         }
 
         [Fact]
