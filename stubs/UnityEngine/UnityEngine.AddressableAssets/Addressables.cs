@@ -1,5 +1,5 @@
 // Stand-in of Unity's Addressables (AddressableAssets): loads from Assets/ and from what the start program registered.
-// Every operation completes on the main thread at the next frame (WaitForCompletion: at once).
+// Every operation completes on the main thread at the next frame (a scene load a frame later; WaitForCompletion: at once).
 //   - Scenes: the start registers what each scene key holds with Addressables.RegisterScene(key, build) (stand-in only;
 //     the same registry as Engine.RegisterScene, under the key's file name as the scene name). LoadSceneAsync(key, mode)
 //     makes that scene (Single first unloads the others; DontDestroyOnLoad objects stay); an unregistered key loads an
@@ -191,7 +191,7 @@ namespace UnityEngine.AddressableAssets
                 if (string.IsNullOrEmpty(k)) throw new InvalidKeyException(key, typeof(SceneInstance));
                 string sceneName = s_Scenes.TryGetValue(k, out var n) ? n : Path.GetFileNameWithoutExtension(k);
                 return new SceneInstance(SceneManager.LoadSceneNow(sceneName, loadMode));
-            });
+            }, completeNextFrame: true);
         }
 
         public static AsyncOperationHandle<SceneInstance> UnloadSceneAsync(SceneInstance scene, bool autoReleaseHandle = true) =>

@@ -1,6 +1,7 @@
 // Stand-in of Addressables' operation behind a handle (ResourceManagement internals): its work runs on the main thread
 // at the next frame (or at once on WaitForCompletion); Completed callbacks run on the main thread, a late subscriber's
-// at the next frame.
+// at the next frame. A scene load completes a frame after its work, once the scene's objects have had Start (Addressables
+// completes it from its update hook, which runs after the frame's Start calls).
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -51,17 +52,19 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         }
 
         private readonly bool _autoRelease;
+        private readonly bool _completeNextFrame;
 
-        internal AsyncOperationBase(string debugName, Func<TObject> work, bool autoRelease = false)
+        internal AsyncOperationBase(string debugName, Func<TObject> work, bool autoRelease = false, bool completeNextFrame = false)
         {
             DebugName = debugName;
             _work = work;
             _autoRelease = autoRelease;
+            _completeNextFrame = completeNextFrame;
             Engine.Post(Execute);
         }
 
-        internal static AsyncOperationHandle<TObject> Start(string debugName, Func<TObject> work, bool autoRelease = false) =>
-            new AsyncOperationHandle<TObject>(new AsyncOperationBase<TObject>(debugName, work, autoRelease));
+        internal static AsyncOperationHandle<TObject> Start(string debugName, Func<TObject> work, bool autoRelease = false, bool completeNextFrame = false) =>
+            new AsyncOperationHandle<TObject>(new AsyncOperationBase<TObject>(debugName, work, autoRelease, completeNextFrame));
 
         // Runs the work once; its exception fails the operation and goes to ResourceManager.ExceptionHandler.
         internal void Execute()
@@ -79,6 +82,12 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
                 OperationException = e;
                 Status = AsyncOperationStatus.Failed;
             }
+            if (_completeNextFrame) Engine.Post(Complete);
+            else Complete();
+        }
+
+        private void Complete()
+        {
             IsDone = true;
             var handle = new AsyncOperationHandle<TObject>(this);
             if (Status == AsyncOperationStatus.Failed) ResourceManager.ExceptionHandler?.Invoke(handle, OperationException);

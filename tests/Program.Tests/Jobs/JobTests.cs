@@ -223,8 +223,8 @@ namespace Program.Tests.Jobs
             LogOut(_run.Game);
             int before = _run.ServerLog.Length;
 
-            // The touch-to-start screen comes up once the login state has loaded its scene.
-            string log = _run.SecondStart(new[] { "click CanvasTouchToStart/btn_TouchToStart" }, "[BigFSM] LoginState [onEnter]", "[BigFSM] LobbyState [onEnter]");
+            // With a saved token the login state logs in by itself once its scene has loaded: no touch is given.
+            string log = _run.SecondStart(new string[0], "[BigFSM] LoginState [onEnter]", "[BigFSM] LobbyState [onEnter]");
 
             Assert.True(log.Contains("[BigFSM] LobbyState [onEnter]"), "the second start did not enter the lobby; its log:\n" + log);
             var requests = _run.ServerLog.Skip(before).ToArray();
