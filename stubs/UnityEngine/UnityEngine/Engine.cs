@@ -10,9 +10,10 @@
 //   Engine.RunFrames(10);          // ten frames of 1/60 s each, back to back
 //   Engine.RunUntil(() => done);   // real-time frames until done (awaited I/O can finish), 600 at most
 //
-// Engine.OnFrame hooks run once per frame on the main thread, early in the frame (EarlyUpdate): the input pump of
-// the EventSystems stand-in reads its standard-input lines there. Engine.Post queues work to the main thread from
-// any thread. Engine.BuildAsset makes template objects (prefabs) that belong to no scene and get no messages.
+// Engine.OnFrame hooks run once per frame on the main thread, early in the frame (EarlyUpdate), after the pending Start
+// calls of new scripts: the input pump of the EventSystems stand-in reads its standard-input lines there. Engine.Post
+// queues work to the main thread from any thread. Engine.BuildAsset makes template objects (prefabs) that belong to no
+// scene and get no messages.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

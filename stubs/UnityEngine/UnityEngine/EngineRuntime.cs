@@ -183,15 +183,24 @@ namespace UnityEngine
 
         // ---- frame steps (called from the player loop) ----
 
-        internal static void RunStartAndUpdate()
+        /// <summary>Start of the scripts that have not had it: before the frame's input, as Unity runs a new scene's pending
+        /// Start calls before any Update (the EventSystem's, which dispatches touches, too).</summary>
+        internal static void RunPendingStarts() => RunStarts(s_Behaviours.ToArray());
+
+        static void RunStarts(MonoBehaviour[] behaviours)
         {
-            MonoBehaviour[] snapshot = s_Behaviours.ToArray();
-            foreach (MonoBehaviour mb in snapshot)
+            foreach (MonoBehaviour mb in behaviours)
                 if (!mb.m_Started && mb.isActiveAndEnabled && mb.m_Awoken)
                 {
                     mb.m_Started = true;
                     MessageCache.Call(mb, "Start", null);
                 }
+        }
+
+        internal static void RunStartAndUpdate()
+        {
+            MonoBehaviour[] snapshot = s_Behaviours.ToArray();
+            RunStarts(snapshot);
             foreach (MonoBehaviour mb in snapshot)
                 if (mb.m_Started && mb.isActiveAndEnabled) MessageCache.Call(mb, "Update", null);
         }

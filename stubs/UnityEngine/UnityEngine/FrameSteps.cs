@@ -3,7 +3,11 @@ namespace UnityEngine
 {
     internal static class FrameSteps
     {
-        internal static void InputPump() => Engine.RaiseOnFrame();
+        internal static void InputPump()
+        {
+            EngineRuntime.RunPendingStarts();
+            Engine.RaiseOnFrame();
+        }
 
         internal static void RunDelayed()
         {

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Lobby;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Utility;
 using Utility.Singleton;
@@ -171,14 +172,28 @@ namespace Program.Tests.Jobs
         public void A_login_of_the_same_account_elsewhere_kicks_this_game_which_logs_in_again()
         {
             Home();
-            string log = _run.SecondStart(new[] { "click CanvasTouchToStart/btn_TouchToStart" }, "[BigFSM] LoginState [onEnter]", "[BigFSM] LobbyState [onEnter]");
-            Assert.Contains("[BigFSM] LobbyState [onEnter]", log);
-
-            Assert.True(_run.Game.WaitFor(() => JobTests.LoginScreenShown() && ConfirmOpenBox() != null, 60), "the kick did not show its message at the login screen");
-            Assert.True(_run.ServerLogged(l => l.Contains("\"t\":\"kick\"")), "the server's answer was not logged");
-            _run.Game.Input(_run.Game.OnMain(ConfirmOpenBox));
-            _run.Game.Input("click CanvasTouchToStart/btn_TouchToStart");
-            Assert.True(_run.Game.WaitFor(JobTests.HomeShown, 90), "the token login after the kick did not reach the lobby home");
+            // As a player may, the kick's message is confirmed as soon as it takes a touch, and then Touch-to-Start is
+            // touched in the first frame it takes one.
+            bool confirmed = false, touched = false;
+            Action touch = () =>
+            {
+                string box = JobTests.OpenBox();
+                var button = ConsoleInput.Find(box != null ? box + "btn_Confirm" : "CanvasTouchToStart/btn_TouchToStart");
+                if ((box == null && !confirmed) || touched || !ConsoleInput.ReceivesRaycasts(button)) return;
+                ConsoleInput.Click(button);
+                confirmed = true;
+                touched = box == null;
+            };
+            Engine.OnFrame += touch;
+            try
+            {
+                string log = _run.SecondStart(new[] { "click CanvasTouchToStart/btn_TouchToStart" }, "[BigFSM] LoginState [onEnter]", "[BigFSM] LobbyState [onEnter]");
+                Assert.Contains("[BigFSM] LobbyState [onEnter]", log);
+                Assert.True(_run.ServerLogged(l => l.Contains("\"t\":\"kick\"")), "the server's answer was not logged");
+                Assert.True(_run.Game.WaitFor(() => touched, 60), "the kick's message and then the login screen did not take a touch");
+                Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && JobTests.HomeShown(), 90), "the token login after the kick did not reach the lobby home");
+            }
+            finally { Engine.OnFrame -= touch; }
         }
 
         [Fact]
