@@ -47,15 +47,18 @@ public static class AddressablesMonitorHelper
         bytes = 0L;
 
         // Walks backwards so RemoveAt does not skip the next entry. Handles still loading are
-        // dropped too and are not counted later.
+        // kept but skipped until they finish.
         for (int i = handles.Count - 1; i >= 0; i--)
         {
             var h = handles[i];
-            if (!h.IsValid() || !h.IsDone)
+            if (!h.IsValid())
             {
                 handles.RemoveAt(i);
                 continue;
             }
+
+            if (!h.IsDone)
+                continue;
 
             count++;
 
