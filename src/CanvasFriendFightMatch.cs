@@ -395,7 +395,7 @@ using Utility.UI;namespace Utility
         {
             switch (events.Type)
             {
-                case FightMatchCharacterEventType.None:
+                case FightMatchCharacterEventType.OpenFightMatchCharacter:
                 case FightMatchCharacterEventType.OnShowTransition:
                     HideCanvas();
                     break;
