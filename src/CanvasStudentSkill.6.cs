@@ -180,8 +180,8 @@ public partial class CanvasStudentSkill : BaseUIController,
             if (channelingCount > 0 && next.CHANNELING_SKILL != null
                                     && next.CHANNELING_SKILL.Count == channelingCount)
             {
-                deltaTime = (next.CHANNELING_SKILL[channelingCount - 1][2]
-                             - now.CHANNELING_SKILL[channelingCount - 1][2]) / MS_TO_SECOND;
+                deltaTime = (next.CHANNELING_SKILL[channelingCount - 1][1]
+                             - now.CHANNELING_SKILL[channelingCount - 1][1]) / MS_TO_SECOND;
             }
         }
         SetText(UI_STAT_CAST, WithDelta(valueText, deltaTime, SECOND_NUMBER_FORMAT, true));
