@@ -37,7 +37,7 @@ public class CanvasTimeScale : BaseUIController, IEventListener<TimeScaleEvent>
     /// Screen.width is an int, so the halving truncates. A width of 1080 gives -615, and the
     /// expanded position is -465.
     /// </summary>
-    private float downLocalPos = (Screen.width / 2) * -1 - 75;
+    private float downLocalPos;
 
     public void OnEventTrigger(TimeScaleEvent events)
     {
@@ -51,6 +51,7 @@ public class CanvasTimeScale : BaseUIController, IEventListener<TimeScaleEvent>
     {
         base.InitializeUI();
 
+        downLocalPos = (Screen.width / 2) * -1 - 75;
         img_Up = RootTransformCache.Select(transform, "img_up");
         img_Down = RootTransformCache.Select(transform, "img_down");
         layer = RootTransformCache.Select(transform, "Layer").GetComponent<RectTransform>();
