@@ -81,6 +81,7 @@ namespace GameCharacter
         /// </summary>
         public void DoPlay(float timescale)
         {
+            GetCharacterCountDown(TotalDamageItemType.TotalTime).CountdownSpeed = timescale;
             if (_isOnComplete == false)
             {
                 if (_damage <= 0)
@@ -90,7 +91,6 @@ namespace GameCharacter
                 GetCharacterScale(TotalDamageItemType.Img)?.SetDuration(0.1f / timescale);
                 GetCharacterScale(TotalDamageItemType.Img)?.DoScale();
             }
-            GetCharacterCountDown(TotalDamageItemType.TotalTime).CountdownSpeed = timescale;
         }
 
         /// <summary>
@@ -198,6 +198,7 @@ namespace GameCharacter
         {
             if (Authorized == false || _damage <= 0) return;
             _isShowRecycleImg = false;
+            _isShowRecycleTxt = false;
             _isOnComplete = false;
 
             UniTaskExtension.RefreshToken(ref _cts);
