@@ -432,10 +432,10 @@ namespace Lobby
                 img_avatar_box_1.color = received ? Color.white : IconLockedTint;
             }
 
-            // 再利用された要素に前回のチェックマークが残らないよう毎回隠す
-            if (btn_Check != null && btn_Check.activeSelf)
+            // 再利用された要素に前回の状態が残らないよう毎回設定する（達成済みかつ未受取のみ表示）
+            if (btn_Check != null)
             {
-                btn_Check.SetActive(false);
+                btn_Check.SetActive(received && !row.isGeted);
             }
         }
 
