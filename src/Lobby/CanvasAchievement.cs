@@ -212,7 +212,8 @@ namespace Lobby
                 return false;
 
             // Only "收藏角色" missions decide the result. Entries that are null, absent from the table
-            // or in another category are skipped. If every entry is skipped, this returns true.
+            // or in another category are skipped. If every entry is skipped, this returns false.
+            bool anyCollectMission = false;
             for (int i = 0; i < chapterList.Count; i++)
             {
                 var info = chapterList[i];
@@ -223,13 +224,14 @@ namespace Lobby
                     continue;
                 if (missionData.CATEGORY != "收藏角色")
                     continue;
+                anyCollectMission = true;
                 // A target of zero or less counts as not collected, never as trivially met.
                 if (missionData.ACHIEVED_QUANTITY <= 0)
                     return false;
                 if (info.Amount < missionData.ACHIEVED_QUANTITY)
                     return false;
             }
-            return true;
+            return anyCollectMission;
         }
 
         /// <summary>依語系套用標題 / 列 / 提示圖的在地化圖片，並調整 img_line 的長度與位置。</summary>
