@@ -856,7 +856,13 @@ namespace Lobby
             {
                 BeginnerGiftProductInfo p = _currentProducts[i];
                 bool isFirstRecharge = IsFirstRechargeProduct(p);
-                if (!isFirstRecharge) continue;
+                if (!isFirstRecharge)
+                {
+                    // Featured means a topic bundle, the same filter TopicGiftController lists.
+                    if (StoreTable.Inst.FindDataByID(p.StoreID)?.ITEM_TARGET == "主題禮包")
+                        _hasFeaturedCached = true;
+                    continue;
+                }
                 // Only the first first-recharge product in list order is kept; later ones are
                 // ignored.
                 if (_firstRechargeProductCached == null)
