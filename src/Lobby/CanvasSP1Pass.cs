@@ -64,8 +64,8 @@ namespace Lobby
                     {
                         _battlePassInfo = events.BattlePassInfo;
 
-                        // A Reload updates the data without reopening the inner view, but the
-                        // outer canvas is still shown.
+                        // A Reload updates the data without reopening the inner view or the
+                        // outer canvas.
                         if (events.BattlePassInfo.Type != BattlePassTypeReload)
                         {
                             _battlePassView.ShowCanvas();
@@ -73,7 +73,10 @@ namespace Lobby
 
                         _battlePassView.SetData(events.BattlePassInfo);
                         _battlePassView.Refresh();
-                        ShowCanvas();
+                        if (events.BattlePassInfo.Type != BattlePassTypeReload)
+                        {
+                            ShowCanvas();
+                        }
                     }
 
                     break;
