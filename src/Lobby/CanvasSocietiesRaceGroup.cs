@@ -807,8 +807,10 @@ namespace Lobby
 
         private void OnClickTrackCta()
         {
-            // The checks run in the same order as the CTA text: roster, open window, runs left,
-            // then character count.
+            // The checks run in the same order as the CTA text: registration, roster, open window,
+            // runs left, then character count.
+            if (_info == null || _info.SignupState != SocietiesRaceGroupSignupState.Registered)
+                { ShowTipText(SocietiesRaceGroupDefine.CtaUnregistered.Get()); return; }
             if (_info != null && _info.SignupState == SocietiesRaceGroupSignupState.Registered
                 && SocietiesRaceGroupDefine.IsRosterBlocked(_info))
                 { ShowTipText(SocietiesRaceGroupDefine.CtaNotInRoster.Get()); return; }
