@@ -105,7 +105,7 @@ namespace Lobby
                 SocietiesRaceGroupDefine.RoundRunCount,
                 SocietiesRaceGroupDefine.QualRunRound,
                 SocietiesRaceGroupDefine.SeasonRound,
-                SocietiesRaceGroupDefine.QualRoundSeason).Split(LineBreaks, StringSplitOptions.RemoveEmptyEntries);
+                SocietiesRaceGroupDefine.QualRoundSeason).Split(new[] {"\r\n\r\n", "\n\n"}, StringSplitOptions.RemoveEmptyEntries);
             var blocks = new List<string>(parts.Length);
             for (int i = 0; i < parts.Length; i++) {
                 string part = parts[i].Trim();
