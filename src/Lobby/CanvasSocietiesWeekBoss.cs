@@ -916,6 +916,15 @@ namespace Lobby
                 return;
             }
 
+            // A week that is not open cannot be challenged; the closed-week text is shown if any.
+            if (!_week.IsOpen)
+            {
+                string closedText = SocietiesBossDefine.WeekClosedText(_week);
+                if (!string.IsNullOrEmpty(closedText))
+                    ShowTipText(closedText);
+                return;
+            }
+
             // While a room request is pending, a second click is refused so a challenge is not
             // opened twice.
             if (SocietiesBossDefine.IsRoomRequestPending())
