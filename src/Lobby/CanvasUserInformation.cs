@@ -70,6 +70,7 @@ namespace Lobby
                     break;
 
                 case LobbyEventType.HideLobby:
+                    HideCanvas();
                     break;
             }
         }
