@@ -40,11 +40,19 @@ namespace Lobby
 
     public void Handle(string target, JObject data)
     {
-      // An unknown target is dropped silently. Exceptions from Process are not caught here and
-      // reach the event caller.
+      // An unknown target is dropped silently. Exceptions from Process are caught here and passed
+      // to the error routine.
       if (handlers.TryGetValue(target, out var packetHandler))
       {
-        packetHandler.Process(data);
+        try
+        {
+          packetHandler.Process(data);
+        }
+        catch (System.Exception ex)
+        {
+          Debug.LogException(ex);
+          HandlePacketErrorAsync(target, data, ex).Forget();
+        }
       }
     }
 
