@@ -600,6 +600,21 @@ namespace Lobby
             for (int i = 0; i < count; i++)
             {
                 ChapterMainSceneInfo scene = chapterScenes[i];
+                if (scene == null)
+                {
+                    // An empty slot gets no node; hide any pooled node left in it. A new slot is
+                    // padded with null so later nodes keep their index.
+                    if (i >= _levelNodes.Count)
+                    {
+                        _levelNodes.Add(null);
+                        _levelActors.Add(null);
+                    }
+                    else if (_levelNodes[i] != null)
+                    {
+                        _levelNodes[i].SetActive(false);
+                    }
+                    continue;
+                }
 
                 // Scene data lives at index ID - 1; a missing entry yields null.
                 int dataIndex = scene.ID - 1;
