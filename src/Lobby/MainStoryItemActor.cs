@@ -440,8 +440,11 @@ namespace Lobby
             }
 
             // Both layers use the same sprite; img_color only adds the locked or cleared tint.
-            TextureCacheData.Inst.LoadData(_data.BackgroundImageKey, sprite =>
+            string key = _data.BackgroundImageKey;
+            TextureCacheData.Inst.LoadData(key, sprite =>
             {
+                // A late load for a level this cell no longer shows is ignored.
+                if (key != _data.BackgroundImageKey) return;
                 if (img_back != null && sprite != null)
                 {
                     img_back.sprite = sprite;
