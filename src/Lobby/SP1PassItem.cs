@@ -336,6 +336,7 @@ namespace Lobby
                 _amount = battlePassItemInfo.TotalExp - battlePassItemInfo.CurrentExp;
                 _passTicketID = battlePassItemInfo.PassTicketID;
                 _txtLevelCount.text = $"{battlePassItemInfo.GetLevelUpCost(_amount)}";
+                _objLevel.SetActive(true);
             }
         }
 
