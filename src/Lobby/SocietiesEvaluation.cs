@@ -156,7 +156,7 @@ namespace Lobby {
             }
             dst.This = ToWeek(thisWeek);
             dst.Last = ToWeek(lastWeek);
-            dst.MemberDays = thisWeek != null ? thisWeek.Evaluation.Input.MemberDays : 0;
+            dst.MemberDays = thisWeek != null && thisWeek.Evaluation != null && thisWeek.Evaluation.Input != null ? thisWeek.Evaluation.Input.MemberDays : 0;
             // ActiveDays is a long, narrowed here to int.
             dst.MyActiveDays = thisWeek != null ? (int)thisWeek.ActiveDays : 0;
             // One active day is enough to qualify.
