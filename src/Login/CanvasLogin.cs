@@ -261,7 +261,9 @@ namespace Login
                 btnAccountLogin.AddComponent<ClickEventWithSound>().OnClickCall = DoAccountLogin;
                 btnAccountLogin.SetActive(StaticData.Inst.Environment == Environment.Master01 || StaticData.Inst.Environment == Environment.Save01);
             }
-            Utilities.Select(RootTransformCache, transform, NodeBtnGuestLogin).AddComponent<ClickEventWithSound>().OnClickCall = DoGuestLogin;
+            var btnGuestLogin = Utilities.Select(RootTransformCache, transform, NodeBtnGuestLogin);
+            if(btnGuestLogin != null)
+                btnGuestLogin.AddComponent<ClickEventWithSound>().OnClickCall = DoGuestLogin;
             Utilities.Select(RootTransformCache, transform, NodeBtnCbtConfirm).AddComponent<ClickEventWithSound>().OnClickCall = DoCbtVerify;
             Utilities.Select(RootTransformCache, transform, NodeBtnCbtEnter).AddComponent<ClickEventWithSound>().OnClickCall = DoCbtEnter;
             _toggleAgree.onValueChanged.AddListener(OnPrivacyPolicy);
