@@ -117,6 +117,7 @@ namespace Login
             if (emailLoginResponseData.e != 0)
             {
                 AnalyticsAccountTracker.LogLoginResult("email", false, emailLoginResponseData.e);
+                LoginSession.LastErrorCode = emailLoginResponseData.e;
                 State.Trigger(LoginState.Failed.ToString());
                 return;
             }
