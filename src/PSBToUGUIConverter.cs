@@ -44,7 +44,10 @@ public class PSBToUGUIConverter : MonoBehaviour
             Quaternion savedRotation = go.transform.localRotation;
             Vector3 savedScale = go.transform.localScale;
 
-            Destroy(sr);
+            if (Application.isPlaying)
+                Destroy(sr);
+            else
+                DestroyImmediate(sr);
 
             var image = go.AddComponent<Image>();
             image.raycastTarget = false;
