@@ -37,6 +37,7 @@ namespace QUAMEDOR
         private GameObject btn_ResultData;
         
         private bool _isLeaving;
+        private int _showVersion;
         
         private Image[] _rounds;
         private Image _imgRound1;
@@ -76,6 +77,7 @@ namespace QUAMEDOR
         public override void HideCanvas()
         {
             base.HideCanvas();
+            _showVersion++;
             if (_resultAward != null)
             {
                 _resultAward.SetActive(false);
@@ -96,8 +98,8 @@ namespace QUAMEDOR
 
         /// <summary>
         /// Async void, so nothing awaits this handler. The canvas is shown before the skin load,
-        /// and everything after the await runs once the skins arrive, even if a hide event came in
-        /// meanwhile.
+        /// and everything after the await runs once the skins arrive, unless a hide or a newer show
+        /// came in meanwhile.
         /// </summary>
         public async void OnEventTrigger(ClubRaceGroupDefeatEvent events)
         {
@@ -115,7 +117,9 @@ namespace QUAMEDOR
                     var expBonus = events.PlayerResult.ResultCharacterExpUp.ExpUpStateValue;
                     // Rounds, scores and awards are filled only after every skin of the local
                     // player has loaded.
+                    var showVersion = ++_showVersion;
                     var skins = await LoadSkin();
+                    if (showVersion != _showVersion) break;
 
                     var games = GameData.Inst.TableFinishInfo.TableResults;
                     var roundList = new List<int>();
