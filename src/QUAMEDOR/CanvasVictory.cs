@@ -592,15 +592,15 @@ namespace QUAMEDOR
                 }
             }
 
-            if (showResultDataButton)
+            if (showResultDataButton && !Singleton<TutorialData>.Inst.IsTutorial && !Singleton<CacheData>.Inst.EnterRecord)
             {
                 _btnAgain.SetActive(false);
                 _btnResultData.SetActive(true);
             }
             else
             {
-                // When the score branch above is taken, this is skipped, and so is its tutorial
-                // HideBlock event.
+                // Tutorial and record results always come here, so their button rules and the
+                // tutorial HideBlock event apply.
                 SetButtonVisibilityForSpine();
             }
 
