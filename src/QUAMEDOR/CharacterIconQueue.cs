@@ -179,6 +179,12 @@ namespace QUAMEDOR
                 if (c.GetReleaseID() == id)
                 {
                     c.ResetIcon();
+                    _characterIcons.Remove(c);
+                    _cacheWaitList.RemoveAll(x => x.ReleaseID == id);
+                    if (_cacheWaitList.Count == 0)
+                    {
+                        Close();
+                    }
                     return;
                 }
             }
