@@ -90,6 +90,7 @@ namespace QUAMEDOR
         {
             gameObject.SetActive(false);
             _spine.AnimationState.Complete -= onComplete;
+            OnCompleteAction?.Invoke();
         }
 
         private void onTrackEntryEvent(TrackEntry trackEntry, Spine.Event e)
