@@ -69,6 +69,7 @@ namespace QUAMEDOR
             if (_txtNickName != null)
             {
                 _txtNickName.text = _nickName;
+                _txtNickNameBlack.text = _nickName;
             }
 
             if (_txtLevel != null)
