@@ -166,7 +166,7 @@ namespace QUAMEDOR
             }
 
             _isAnimating = true;
-            _animationSequence = DOTween.Sequence();
+            _animationSequence = DOTween.Sequence().SetUpdate(true);
 
             // The mode methods append their tween to the sequence created above. An unknown mode
             // falls back to ChangeOnly.
