@@ -90,7 +90,7 @@ namespace QUAMEDOR
                     if (info.MatchType == 8)
                         CacheData.Inst.ClubRaceGroupBattleStarted = true;
 
-                    if (info.TableInit.FriendInviterAccount != "")
+                    if (info.TableInit != null && info.TableInit.FriendInviterAccount != "")
                     {
                         GameData.Inst.IsFriendPK = true;
                     }
@@ -101,8 +101,8 @@ namespace QUAMEDOR
 
                     // Chapter keys override MatchType. A main chapter is set to 4 and a character
                     // chapter to 41, checked in that order.
-                    if (info.TableInit.ChapterMainKey != "") CacheData.Inst.SetCardGameType(4);         //戰役
-                    else if (info.TableInit.ChapterCharacterKey != "") CacheData.Inst.SetCardGameType(41);    //戰役角色  
+                    if (info.TableInit != null && info.TableInit.ChapterMainKey != "") CacheData.Inst.SetCardGameType(4);         //戰役
+                    else if (info.TableInit != null && info.TableInit.ChapterCharacterKey != "") CacheData.Inst.SetCardGameType(41);    //戰役角色  
 
                     else CacheData.Inst.SetCardGameType(info.MatchType);
 
@@ -120,7 +120,7 @@ namespace QUAMEDOR
 
                     // If the game scene has not finished creating, the state above is stored but
                     // no reset events are raised.
-                    if (GameCreate.Inst.IsCreateFinish)
+                    if (GameCreate.Inst.IsCreateFinish && info.TableInit != null)
                     {
                         GameData.Inst.SetTableInfo(info.TableInit, () =>
                         {
