@@ -84,7 +84,7 @@ namespace TALDEVAN.SkillUpgradeV24
             foreach (var motion in motions)
             {
                 if (now < motion.start) break;
-                float u=Ease((now-motion.start)/(motion.end-motion.start));
+                float u=motion.end>motion.start?Ease((now-motion.start)/(motion.end-motion.start)):1f;
                 Current = Mathf.Lerp(motion.from, motion.to, u);
                 Visible = Mathf.Lerp(motion.a, motion.b, u);
                 Level = motion.level; Capacity=motion.capacity; Phase = now<motion.end?motion.phase:0;
@@ -118,8 +118,9 @@ namespace TALDEVAN.SkillUpgradeV24
                 int firstLevel=Level;
                 // The fast path folds the jump into a new baseline. It adds a pulse now for each
                 // level crossed, and a 0.06 s phase-1 motion.
+                int targetLevel=LevelAt(Target);
                 initial=Current=Target;
-                Level=LevelAt(Target);Capacity=CapacityOf(Level);Visible=Target-StartOf(Level);Phase=0;
+                Level=targetLevel;Capacity=CapacityOf(Level);Visible=Target-StartOf(Level);Phase=0;
                 motions.Clear();
                 pulses.RemoveAll(p=>p.time>now);
                 for(int l=firstLevel;l<Level;l++)pulses.Add(new LevelPulse{time=now,before=l,after=l+1});
