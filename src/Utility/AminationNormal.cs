@@ -38,7 +38,7 @@ namespace Utility
                 Initialization();
                 return;
             }
-            _cts = cts;
+            _cts = cts ?? new CancellationTokenSource();
             // A fresh config restarts from step 0.
             _config = new NormalConfig();
             Show().Forget();
