@@ -103,14 +103,15 @@ namespace Utility
             // anywhere here or in AssignHp changes every level's layout and HP.
             var random = CreateRandom((uint)(SEED_BASE + level * SEED_STEP));
             var crateAt = new Dictionary<int, BallCrateRow>();
-            foreach (var crate in data.Crates) { crateAt[crate.Row] = crate; }
+            int lastCrate = -1;
+            foreach (var crate in data.Crates) { crateAt[crate.Row] = crate; lastCrate = Math.Max(lastCrate, crate.Row); }
             int remaining = data.Count;
             int ramp = 0;
             var used = new HashSet<int>();
 
             // The loop keeps going after targets run out if a crate is still scheduled for this
-            // row index, so late crates still get their own row.
-            while (remaining > 0 || crateAt.ContainsKey(ramp))
+            // or a later row index, so late crates still get their own row.
+            while (remaining > 0 || ramp <= lastCrate)
             {
                 var row = new BallWaveRow { Time = FIRST_ROW_TIME + ramp * data.Gap };
                 used.Clear();
