@@ -86,7 +86,7 @@ namespace Utility
                 }
                 else
                 {
-                    PlayBounce(() => { });
+                    PlayBounce(cb);
                 }
             };
         }
