@@ -393,6 +393,7 @@ namespace Utility
             RoomGroupMatch = null;
             TableAnimation = null;
             this.ClubRaceGroupResult = null;
+            _acceptedClubRaceGroupResultIDs.Clear();
             ClubRaceGroupBattleStarted = false;
             // BindListInfo = 綁定管理是否有待處理
             this.BindListInfo = null;
@@ -477,8 +478,8 @@ namespace Utility
         /// </summary>
         public bool TryAcceptClubRaceGroupResult(ClubRaceGroupResult result)
         {
-            // HashSet.Add returns false for a ResultID seen before. The set is not cleared by
-            // ResetData or ResetPacketData, so an ID accepted before logout is still refused
+            // HashSet.Add returns false for a ResultID seen before. The set is cleared by
+            // ResetPacketData, so an ID accepted before logout or reconnect is accepted again
             // afterwards.
             if (!_acceptedClubRaceGroupResultIDs.Add(result.ResultID))
                 return false;
