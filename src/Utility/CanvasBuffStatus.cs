@@ -345,7 +345,7 @@ namespace Utility
 
                 // An icon needs a non-empty name that is not the no-display value, and the buff
                 // flag must not contain the hide-icon mark.
-                if (buffData.BUFF_ICON != "" && !buffData.BUFF_FLAG.Contains(BuffFlagHideIcon) && buffData.BUFF_ICON != BuffIconNoDisplayValue)
+                if (buffData.BUFF_ICON != "" && !buffData.BUFF_FLAG.Contains(BuffFlagHideIcon) && buffData.BUFF_ICON != BuffIconNoDisplayValue && (removeIds == null || !removeIds.Contains(buffInfo.BuffReleaseID)))
                 {
                     // An existing slot with the same release ID is reused, so repeat updates
                     // refresh that icon instead of taking a second slot.
@@ -357,10 +357,9 @@ namespace Utility
                     if (actor == null)
                     {
                         Debug.LogWarning($"[CanvasBuffStatus] Buff 圖示槽位已滿，略過 BuffID:{buffInfo.BuffID} ReleaseID:{buffInfo.BuffReleaseID}");
-                        // This continue also skips keep-buff registration and status effects for
-                        // this buff.
-                        continue;
                     }
+                    else
+                    {
                     // The release ID is written to the slot right away, without a sprite, so the
                     // check in the load callback can match it.
                     actor.SetData(buffInfo);
@@ -377,6 +376,7 @@ namespace Utility
                         }
                         actor.SetData(buffInfo, sprite, hideDuration);
                     });
+                    }
                 }
 
                 // Registration runs for icon-less buffs too. An empty target means _account
