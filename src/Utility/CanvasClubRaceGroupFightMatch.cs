@@ -786,6 +786,11 @@ namespace Utility
                 var str1 = LocalizationMGR.Inst.GetLocalizedString($"{530}");
                 TipEvent.Trigger(TipEventType.Fade, str1);
             }
+            else
+            {
+                RestoreMatchButtons();
+                TipEvent.Trigger(TipEventType.Fade, LocalizationMGR.Inst.GetLocalizedString($"{530}"));
+            }
         }
 
         /// <summary> Shows the back and match buttons again </summary>
