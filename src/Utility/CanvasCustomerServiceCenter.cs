@@ -153,6 +153,8 @@ namespace Utility
                 data.Reset();
                 data.Hide();
             }
+            textureData.Clear();
+            setTextureCount = 0;
             UploadTextureList[0].Show();
 
             // This is not awaited, so the text and dropdown are cleared while the scale-out is
