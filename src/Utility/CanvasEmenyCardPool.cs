@@ -456,7 +456,7 @@ namespace Utility
             // Whenever an empty slot has a card directly below it, that card moves up one row and
             // the scan restarts from slot 0 (i = -1 then i++). The loop ends when no empty slot
             // sits above a card.
-            for (int i = 0; i + 4 < 16; i++)
+            for (int i = 0; i + 4 < cardList.Count; i++)
             {
                 if (cardList[i] == null && cardList[i + 4] != null)  //補位
                 {
