@@ -240,9 +240,9 @@ namespace Utility
             {
                 long etherOwned = Singleton<ItemTool>.Inst.GetItem("SkillEther", "0");
                 long etherMax = etherOwned / gachaInfo.EXCHANGE_PRICE;
-                // The integer division drops any remainder (550 / 100 = 5). Only a positive count
-                // smaller than the current limit replaces it.
-                if (etherMax > 0 && etherMax < maxCount)
+                // The integer division drops any remainder (550 / 100 = 5). Any count smaller
+                // than the current limit replaces it, including 0.
+                if (etherMax < maxCount)
                     maxCount = etherMax;
             }
 
