@@ -59,6 +59,10 @@ namespace Utility
         /// Set while a cancel request awaits the server's reply.
         /// </summary>
         private bool isCancelPending = false;
+        /// <summary>
+        /// Set while this screen raises its own lobby GoTo from ShowCanvas.
+        /// </summary>
+        private bool isOpening = false;
         private CancellationTokenSource cancelToken = new CancellationTokenSource();
         /// <summary>
         /// Peak scale of the pop animations. Each half lasts scale_time, so one pop takes 0.2 s.
@@ -410,6 +414,7 @@ namespace Utility
             switch (events.Type)
             {
                 case LobbyEventType.GoTo:
+                    if (isOpening) break;
                     Reset();
                     HideCanvas();
 
@@ -421,7 +426,9 @@ namespace Utility
         {
             txt_cancel.text = LocalizationMGR.Inst.GetLocalizedString("14");
             base.ShowCanvas();
+            isOpening = true;
             LobbyEvent.Trigger(LobbyEventType.GoTo, LobbyTarget.MatchFight);
+            isOpening = false;
             CacheData.Inst.SetNowPosition(NowPosition.MatchFight);
             BaseServiceLocator.Inst.GetService<CanvasGuide>()?.HideForMatch();
 
