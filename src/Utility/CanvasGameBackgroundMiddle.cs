@@ -55,7 +55,7 @@ namespace Utility
                     ShowCanvas();
                     // The start clip chains to the end-game loop clip when it completes.
                     _spineBg.AnimationState.SetAnimation(0, ANIM_END_GAME_START, false).Complete += (v) => {
-                        _spineBg.AnimationState.SetAnimation(0, ANIM_END_GAME_LOOP, false);
+                        _spineBg.AnimationState.SetAnimation(0, ANIM_END_GAME_LOOP, true);
                     };
                     break;
                 case TableEventType.TableInit:
