@@ -145,7 +145,7 @@ namespace Utility
                             {
                                 var data = datasFight.Players[i];
 
-                                sortCardList.Clear();
+                                sortCardList = new List<CardInfo>();
 
                                 // This builds a fixed 16-slot list indexed by PosID. A slot with
                                 // no card stays null, because FindIndex returns -1.
