@@ -835,6 +835,15 @@ namespace Utility
                     TipEvent.Trigger(TipEventType.Fade, warningMessage);
                 }
             }
+            else
+            {
+                btn_back.gameObject.SetActive(true);
+                btn_match.gameObject.SetActive(true);
+                btn_ready.gameObject.SetActive(false);
+
+                string warningMessage = LocalizationMGR.Inst.GetLocalizedString(string.Format("{0}", 530));
+                TipEvent.Trigger(TipEventType.Fade, warningMessage);
+            }
         }
         #endregion
 
