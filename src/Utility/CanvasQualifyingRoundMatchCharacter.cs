@@ -133,8 +133,8 @@ namespace Utility
                         }
                         characterInformationLayer.SetMode();
                         skillGroupLayer.SetMode();
-                        // Reset clears isMatch, so its value is saved and put back. A screen
-                        // reopened after a match was found then keeps ignoring the cancel button
+                        // Reset clears isMatch, so its value is saved and put back. If match info
+                        // came before the open, the screen then keeps ignoring the cancel button
                         // and skips moving the bottom layer in.
                         bool matchState = isMatch;
                         Reset();
@@ -216,6 +216,7 @@ namespace Utility
                         // that gap finds nothing to cancel, and the flag makes the later tick
                         // return at once. Only new match info clears the flag again.
                         isCountCanceled = true;
+                        isMatch = false;
                         if (IsInvoking("CountTime") == true)
                             CancelInvoke("CountTime");
                         HideCanvas();
@@ -230,6 +231,7 @@ namespace Utility
                         break;
                     case FightMatchCharacterEventType.LoadingFail:
                         isCountCanceled = true;
+                        isMatch = false;
                         if (IsInvoking("CountTime") == true)
                             CancelInvoke("CountTime");
                         txt_Title_back.DOKill();
