@@ -202,7 +202,7 @@ namespace Utility
                     customizationActor.SetSkillID(skillList[index]);
                     customizationActor.InitializeSkillUI(skillList[index], LayerName, target);
 
-                    skillActors.Add(customizationActor);
+                    (target == Target1P ? _skillActor1p : _skillActor2p).Add(customizationActor);
                     index++;
                 });
 
