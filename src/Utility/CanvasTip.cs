@@ -123,6 +123,7 @@ namespace Utility
             // Renews the shared source before the new tip starts; a tip still running keeps the
             // source it was handed earlier.
             UniTaskExtension.RefreshToken(ref _cts);
+            var cts = _cts;
             if (_tipCharacter.TryGetValue(type, out var character))
             {
                 character.FindModule<CharacterTipUIMoudle>().SetMessage(msg);
@@ -133,13 +134,13 @@ namespace Utility
                 switch (type)
                 {
                     case TipType.Normal:
-                        character.FindModule<AminationNormal>().Play(_cts);
+                        character.FindModule<AminationNormal>().Play(cts);
                         break;
                     case TipType.Fade:
-                        character.FindModule<AnimationFadeModule>().Play(_cts);
+                        character.FindModule<AnimationFadeModule>().Play(cts);
                         break;
                     case TipType.TopToBottom:
-                        character.FindModule<AnimationTopToBottomModule>().Play(_cts);
+                        character.FindModule<AnimationTopToBottomModule>().Play(cts);
                         break;
                 }
             }
