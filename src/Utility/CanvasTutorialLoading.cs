@@ -156,12 +156,16 @@ namespace Utility
                     // Passing true also raises the looping background canvas. The login Spine is
                     // swapped for the game-start Spine.
                     ShowCanvasLoading(true);
+                    _imgBackGround.SetActive(true);
+                    _imgBackGroundBlock.SetActive(true);
                     _spineLoading.gameObject.SetActive(false);
                     _spineLoadingGame.gameObject.SetActive(true);
                     break;
                 case TutorialLoadingEventType.ShowTutorialTransition:
                     // Sets the tip and shows the canvas without the loop background, then runs the
                     // long tutorial sequence.
+                    _imgBackGround.SetActive(true);
+                    _imgBackGroundBlock.SetActive(true);
                     ShowCanvas();
                     ShowTutorialLoading().Forget();
                     break;
