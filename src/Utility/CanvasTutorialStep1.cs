@@ -51,6 +51,7 @@ namespace Utility
         private int _nFingerStatus;
         private GameObject _btn_skip;
         private int _n_rank4HitCount;
+        private bool _isOpeningStarted;
         
         private GameObject _arrow_0;
         private GameObject _arrow_1;
@@ -320,9 +321,10 @@ namespace Utility
 	        switch (events.Type)
 	        {
 		        case TutorialSimulationEventType.SendPacket:
-			        // Runs the same opening as ShowCanvas when the tutorial is on step 1.
-			        if (Singleton<TutorialData>.Inst.TutorialStep == 1)
+			        // Runs the same opening as ShowCanvas, once, when the tutorial is on step 1.
+			        if (Singleton<TutorialData>.Inst.TutorialStep == 1 && !_isOpeningStarted)
 			        {
+				        _isOpeningStarted = true;
 				        TableInit();
 				        if (await UniTask.Delay(3000, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) return;
 				        _tipObj.SetActive(true);
@@ -358,6 +360,7 @@ namespace Utility
             _n_rank4HitCount = 0;
             _currentIndex = 0;
             _stepCurrentStatus = 0;
+            _isOpeningStarted = false;
             _nFingerStatus = 0;
             ButtonClick(false);
             _battleTipTitle.gameObject.SetActive(false);
@@ -410,6 +413,7 @@ namespace Utility
             // event instead. The flag is cleared so this path runs once.
             if (Singleton<TutorialData>.Inst.IsShowTutorialLoading && Singleton<TutorialData>.Inst.TutorialStep == 1)
             {
+	            _isOpeningStarted = true;
 	            TableInit();
 	            if (await UniTask.Delay(3000, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) return;
 	            _tipObj.SetActive(true);
