@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using QUAMEDOR;
@@ -52,6 +53,7 @@ namespace Utility
 		private TutorialTipFrameActor _tipFrameActor;
 		private TutorialTipFrameActor _tipFrameActorP2;
 		private bool _isClick;
+		private CancellationTokenSource _stepCts;
 
 		private GameObject _iconLeft;
 		private GameObject _iconRight;
@@ -396,6 +398,7 @@ namespace Utility
 		public override void HideCanvas()
 		{
 			base.HideCanvas();
+			CancelSteps();
         	// 第二步被迫中斷（被下一步蓋掉或強制關畫面）→ 送中斷事件 + 調校樣本
         	if (CacheData.Inst.TutorialPart2Status == Status) { TutorialAnalytics.StopStepTracking(); }
 			/// 關閉敵方雙時段技能進度條暴露
@@ -501,6 +504,20 @@ namespace Utility
 			OnClickEnterAsync().Forget();
 		}
 
+		private CancellationToken StepToken()
+		{
+			if (_stepCts == null) { _stepCts = CancellationTokenSource.CreateLinkedTokenSource(SafeGetDestroyToken()); }
+			return _stepCts.Token;
+		}
+
+		private void CancelSteps()
+		{
+			if (_stepCts == null) { return; }
+			_stepCts.Cancel();
+			_stepCts.Dispose();
+			_stepCts = null;
+		}
+
 		/// <summary>
 		/// Runs one step of the scripted flow, chosen by _index, then increments _index once at the
 		/// end. _isClick blocks re-entry until a branch clears it, so repeated taps or events
@@ -518,6 +535,7 @@ namespace Utility
 			}
 			
 			_isClick = true;
+			var stepToken = StepToken();
 			// 第二步逐步提示 → 推進到個別步驟追蹤表
 			if (STEP_COMPLETE_ON_ENTER_INDEX.TryGetValue(_index, out string stepCompleteId))
 			{
@@ -590,7 +608,7 @@ namespace Utility
 				// OnClickEnter, whose index-5 branch runs up to its first await. This branch then
 				// returns early, so the trailing increment is skipped and _index advances only
 				// once more, when the index-5 branch finishes.
-				if (await UniTask.Delay(500, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) { return; }
+				if (await UniTask.Delay(500, cancellationToken: stepToken).SuppressCancellationThrow()) { return; }
 					
 				_isClick = false;
 				_index++;
@@ -602,10 +620,10 @@ namespace Utility
 			{
 				_battleTipTitle.SetActive(false);
 				
-				if (await UniTask.Delay(300, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) { return; }
+				if (await UniTask.Delay(300, cancellationToken: stepToken).SuppressCancellationThrow()) { return; }
 
 				OnCardInfo1();
-				if (await UniTask.Delay(1000, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) { return; }
+				if (await UniTask.Delay(1000, cancellationToken: stepToken).SuppressCancellationThrow()) { return; }
 
 				_isClick = false;
 				_btnClick.SetActive(true);
@@ -632,10 +650,10 @@ namespace Utility
 			{
 				ResetFinger();
 				OnCardInfo2();
-				if (await UniTask.Delay(1000, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) { return; }
+				if (await UniTask.Delay(1000, cancellationToken: stepToken).SuppressCancellationThrow()) { return; }
 				/// 敵方 Heavy SUPPORT 板面先穩定塞牌，再讓面板與卡片一起亮相
 				EnemySelect1Part1();
-				if (await UniTask.Delay(500, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) { return; }
+				if (await UniTask.Delay(500, cancellationToken: stepToken).SuppressCancellationThrow()) { return; }
 				_imgBgAll.SetActive(true);
 				SoundEvent.Trigger(SoundEventType.PlaySound,
 						SceneType.Battle,
@@ -683,7 +701,7 @@ namespace Utility
 			{
 				ResetFinger();
 				OnCardInfo3();
-				if (await UniTask.Delay(DELAY_BEFORE_INTERRUPT_CARD, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) { return; }
+				if (await UniTask.Delay(DELAY_BEFORE_INTERRUPT_CARD, cancellationToken: stepToken).SuppressCancellationThrow()) { return; }
 				_isClick = false;
 				SetBattleTipText(_startKeyP2, _currentStatusP2);
 				_tipFrameActorP2.SetTipImgList(_currentStatusP2);
@@ -695,10 +713,11 @@ namespace Utility
 			} 
 			else if (_index == 12)
 			{
-				if (await UniTask.Delay(DELAY_BEFORE_INTERRUPT_CARD, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) { return; }
+				if (await UniTask.Delay(DELAY_BEFORE_INTERRUPT_CARD, cancellationToken: stepToken).SuppressCancellationThrow()) { return; }
 				await ShowTutorialCardAsync(1002);
+				if (stepToken.IsCancellationRequested) { return; }
 				OnCardInfo5();
-				if (await UniTask.Delay(1000, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) { return; }
+				if (await UniTask.Delay(1000, cancellationToken: stepToken).SuppressCancellationThrow()) { return; }
 				_imgBgAll.SetActive(true);
 				_tipBtnList.Find("Tip3").gameObject.SetActive(true);
 				_tipList.Find("Tip3").gameObject.SetActive(true);
@@ -706,7 +725,7 @@ namespace Utility
 				_tipFrameActorP2.SetTipImgList(3);
 				_tipFrameActorP2.gameObject.SetActive(true);
 				
-				if (await UniTask.Delay(500, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) { return; }
+				if (await UniTask.Delay(500, cancellationToken: stepToken).SuppressCancellationThrow()) { return; }
 
 				_isClick = false;
 				_btnClick.SetActive(true);
@@ -721,23 +740,24 @@ namespace Utility
 			} 
 			else if (_index == 18)
 			{
-				if (await UniTask.Delay(DELAY_BEFORE_INTERRUPT_CARD, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) { return; }
+				if (await UniTask.Delay(DELAY_BEFORE_INTERRUPT_CARD, cancellationToken: stepToken).SuppressCancellationThrow()) { return; }
 				await ShowTutorialCardAsync(1003);
+				if (stepToken.IsCancellationRequested) { return; }
 				ResetFinger();
 				OnCardInfo4();
-				if (await UniTask.Delay(1000, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) { return; }
+				if (await UniTask.Delay(1000, cancellationToken: stepToken).SuppressCancellationThrow()) { return; }
 				SetBattleTipText(_startKeyP2, _currentStatusP2);
 				_tipFrameActorP2.SetTipImgList(4);
 				_tipFrameActorP2.gameObject.SetActive(true);
 				_currentStatusP2++;
-				if (await UniTask.Delay(500, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) { return; }
+				if (await UniTask.Delay(500, cancellationToken: stepToken).SuppressCancellationThrow()) { return; }
 				_isClick = false;
 				StartFingerLoop("OnPlayFingerRank4", 0.5f, 2f);
 				BlockAsync();
 			} 
 			else if (_index == 19)
 			{
-				if (await UniTask.Delay(1000, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) { return; }
+				if (await UniTask.Delay(1000, cancellationToken: stepToken).SuppressCancellationThrow()) { return; }
 				_imgBgAll.SetActive(true);
 				SetBattleTipText(_startKeyP2, _currentStatusP2);
 				_tipFrameActorP2.gameObject.SetActive(true);
@@ -748,7 +768,7 @@ namespace Utility
 			} 
 			else if (_index == 20)
 			{
-				if (await UniTask.Delay(1000, cancellationToken: SafeGetDestroyToken()).SuppressCancellationThrow()) { return; }
+				if (await UniTask.Delay(1000, cancellationToken: stepToken).SuppressCancellationThrow()) { return; }
 				TutorialData.Inst.CurrentSelectCounts = 0;
 				_tipFrameActorP2.gameObject.SetActive(false);
 				// HideCanvas sets both flags back to false.
@@ -778,6 +798,7 @@ namespace Utility
 
 		public void StartTutorial()
 		{
+			CancelSteps();
 			_currentStatus = 0;
 			_currentStatusP2 = 0;
 			_index = 0;
@@ -1302,7 +1323,7 @@ namespace Utility
 
 			/// 等敵方放技時間結束，再送玩家解放（沒抓到值才退回 0.8 秒）
 			await UniTask.Delay(_b2EnemyCastTime > 0 ? _b2EnemyCastTime : 800,
-				cancellationToken: this.GetCancellationTokenOnDestroy());
+				cancellationToken: StepToken());
 
 			/// 主線：送出解放
 			_b2Advanced = false;
@@ -1310,7 +1331,7 @@ namespace Utility
 			TutorialSimulationEvent.Trigger(TutorialSimulationEventType.SendPacket, null, TargetMethod.TableSkillRelease);
 			/// 等敵方 Heavy ATTACK 的攻擊卡牌傷害結果到齊（由 TableHit 事件推進），
 			/// 逾時後結束等待
-			await UniTask.Delay(4500, cancellationToken: this.GetCancellationTokenOnDestroy());
+			await UniTask.Delay(4500, cancellationToken: StepToken());
 			_b2EnemyReleasing = false;
 		}
 
