@@ -62,8 +62,8 @@ namespace Utility
         return;
       }
 
-      // If the lists differ but no slot is new, no animation starts and the callback is never
-      // invoked.
+      // If the lists differ but no slot is new, no animation starts and the callback runs at
+      // once after the loop.
       for (var i = 0; i < cardList.Count; i++)
       {
         if (cardList[i] == null)
@@ -132,6 +132,11 @@ namespace Utility
           });
           
         }
+      }
+
+      if (openCardList.Count == 0)
+      {
+        callback?.Invoke();
       }
     }
 
