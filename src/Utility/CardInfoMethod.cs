@@ -198,7 +198,13 @@ namespace Utility
                                         Taken = true;
                                     }
                                     else
+                                    {
                                         skillID = GetRandomAttributesTypeSkill(Singleton<TutorialData>.Inst.EnemyPowerLevel, Singleton<TutorialData>.Inst.EnemySkillList, type, Singleton<TutorialData>.Inst.IsEnemyUpLevel);
+                                        if (skillID == -2)
+                                            skillID = GetRandomAttributesTypeSkill(1, Singleton<TutorialData>.Inst.EnemySkillList, type, Singleton<TutorialData>.Inst.IsEnemyUpLevel);
+                                        if (skillID < 0)
+                                            skillID = 0;
+                                    }
                                 }
 
                                 // The user's up-level flag clears after the first redraw. For the
@@ -243,13 +249,13 @@ namespace Utility
         {
             List<int> rankCodes = data.Where(code => code / 100000 == rank).ToList();
 
+            if (rankCodes.Contains(290102))
+                rankCodes.Remove(290102);
+            if (rankCodes.Contains(390102))
+                rankCodes.Remove(390102);
+
             if (rankCodes.Count > 0)
             {
-                if (rankCodes.Contains(290102))
-                    rankCodes.Remove(290102);
-                if (rankCodes.Contains(390102))
-                    rankCodes.Remove(390102);
-
                 return rankCodes[UnityEngine.Random.Range(0, rankCodes.Count)];
             }
             else
