@@ -227,6 +227,7 @@ namespace Utility
         /// </summary>
         public virtual void ResetCharacter()
         {
+            UnregisterEvent();
             foreach (var module in CharacterModules)
             {
                 if (module.enabled)
