@@ -172,10 +172,10 @@ public class CharacterExpTip : MonoBehaviour
 
     private void FadeIn()
     {
-        // A FadeOut is scheduled, so the tip is still on screen. The new gain replays at fast
-        // speed and the slide-out is cancelled. _isMoveOut is still true, so there is no second
-        // slide-in.
-        if (IsInvoking("FadeOut"))
+        // A FadeOut is scheduled or the bar is still animating, so the tip is still on screen. The
+        // new gain replays at fast speed and the slide-out is cancelled. _isMoveOut is still true,
+        // so there is no second slide-in.
+        if (IsInvoking("FadeOut") || (_currentSeq != null && _currentSeq.IsActive()))
         {
             _expGained = _runExpInfo.ExpGained;
             RunExp2();
