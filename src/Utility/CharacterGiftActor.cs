@@ -130,7 +130,14 @@ namespace Utility
             // While inactive, OnEnable starts the countdown instead.
             if (isActiveAndEnabled)
             {
-                RestartCountdown();
+                if (_endTime > 0)
+                {
+                    RestartCountdown();
+                }
+                else
+                {
+                    StopCountdown();
+                }
             }
         }
 
