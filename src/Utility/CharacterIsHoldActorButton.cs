@@ -40,6 +40,12 @@ namespace Utility
 
         public override void OnPointerDown(PointerEventData eventData)
         {
+            if (IsInvoking(InvokeClickCallback))
+            {
+                CancelInvoke(InvokeClickCallback);
+                OnClickCallBack();
+            }
+
             _isHold = false;
 
             if (OnHoldCallback != null)
