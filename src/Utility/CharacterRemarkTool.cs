@@ -487,7 +487,7 @@ namespace Utility
         {
             var remarkData = GetCharacterRemarkSafe(characterID);
 
-            // Only the payload is emptied; the cached SkillDatas is left as it is. No sticker keys
+            // The payload and the cached SkillDatas are both emptied. No sticker keys
             // are sent.
             var json = new JObject
             {
@@ -495,6 +495,7 @@ namespace Utility
                 ["TrySkillDatas"] = JArray.FromObject(remarkData.TrySkillDatas),
                 ["DateTime"] = DateTime.UtcNow,
             };
+            remarkData.SkillDatas = new List<RemarkShortCutData>();
 
             Send(characterID, json.ToString(), "");
         }
@@ -503,7 +504,7 @@ namespace Utility
         {
             var remarkData = GetCharacterRemarkSafe(characterID);
 
-            // Only the payload is emptied; the cached TrySkillDatas is left as it is. No sticker
+            // The payload and the cached TrySkillDatas are both emptied. No sticker
             // keys are sent.
             var json = new JObject
             {
@@ -511,6 +512,7 @@ namespace Utility
                 ["TrySkillDatas"] = new JArray(),
                 ["DateTime"] = DateTime.UtcNow,
             };
+            remarkData.TrySkillDatas = new List<RemarkShortCutData>();
 
             Send(characterID, json.ToString(), "");
         }
