@@ -61,7 +61,7 @@ namespace Utility
         public override void ResetModule()
         {
             base.ResetModule();
-            RectTransform.rotation = new Quaternion(OriginalPoint.x, OriginalPoint.y, OriginalPoint.z, 0);
+            RectTransform.localRotation = Quaternion.Euler(OriginalPoint.x, OriginalPoint.y, OriginalPoint.z);
         }
     }
 }
