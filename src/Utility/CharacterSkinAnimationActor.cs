@@ -493,7 +493,7 @@ namespace Utility
                     PlaySpine();
                 };
             }
-            else
+            else if (HasAnimation($"{ANIM_IDLE_PREFIX}{_idleIndex % IDLE_ANIM_CYCLE_MAX + 1}"))
             {
                 // A missing idle name moves on to the next index through PlaySpine.
                 PlaySpine();
