@@ -94,6 +94,7 @@ namespace Utility
             IsLoop = _isLoop;
             LoopTimes = _loopTimes;
             LoopType = _loopType;
+            Tween?.Kill();
             Tween = null;
             CharacterAnimationState.ChangeState(AnimationStatus.Idle);
         }
