@@ -85,8 +85,8 @@ namespace Utility
                     if (module.CharacterModuleID == 6)
                     {
                         module.transform.Find("spine_Vs").gameObject.SetActive(true);
-                        _txtPlayerScore.transform.parent.gameObject.SetActive(true);
-                        _txtOpponentScore.transform.parent.gameObject.SetActive(true);
+                        if (_txtPlayerScore != null) _txtPlayerScore.transform.parent.gameObject.SetActive(true);
+                        if (_txtOpponentScore != null) _txtOpponentScore.transform.parent.gameObject.SetActive(true);
                         
                         _loopInfo1p.transform.localPosition = new Vector3(0, 675, 0);
                         _loopInfo2p.transform.localPosition = new Vector3(0, 675, 0);
@@ -340,8 +340,8 @@ namespace Utility
                 if (module.CharacterModuleID == 6)
                 {
                     module.transform.Find("spine_Vs").gameObject.SetActive(false);
-                    _txtPlayerScore.transform.parent.gameObject.SetActive(false);
-                    _txtOpponentScore.transform.parent.gameObject.SetActive(false);
+                    if (_txtPlayerScore != null) _txtPlayerScore.transform.parent.gameObject.SetActive(false);
+                    if (_txtOpponentScore != null) _txtOpponentScore.transform.parent.gameObject.SetActive(false);
                     
                     // Both loop-info panels start at zero scale at y -925. They are shown and
                     // grown from there.
