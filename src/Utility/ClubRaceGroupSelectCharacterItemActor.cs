@@ -108,6 +108,10 @@ namespace Utility
                 // Needs at least one entry in bg_sprites.
                 img_Frame.sprite = bg_sprites[0];
                 txt_Score.text = string.Empty;
+                foreach (Transform tagChild in tagLayout.transform) tagChild.gameObject.SetActive(false);
+                info = null;
+                characterID = 0;
+                isAlreadySelected = false;
                 ApplySelectState(false);
             }
         }
@@ -171,6 +175,9 @@ namespace Utility
 
         public void OnClickCharacterItem()
         {
+            // An empty cell has no character to select.
+            if (info == null) return;
+
             // The sound follows the current state: unselect for a picked cell, select otherwise.
             SoundEvent.Trigger(SoundEventType.Play
             , SceneType.Global
