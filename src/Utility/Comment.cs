@@ -16,11 +16,11 @@ namespace Utility
             // Checks for null before reading e.
             if (info != null && info.e == 0 && string.IsNullOrEmpty(info.ErrString))
             {
-                // The achievement red point is cleared on every successful list, without calling
+                // The achievement red point is set on every successful list from
                 // HasAnyClaimable.
                 Singleton<CacheData>.Inst.MissionCollectListInfo = info;
                 Lobby.AchievementEvent.Trigger(Lobby.AchievementEventType.SetAchievementProgressInfo, info.List);
-                RedPointEvent.Trigger(RedPointEventType.Achievement_RedPoint, false);
+                RedPointEvent.Trigger(RedPointEventType.Achievement_RedPoint, HasAnyClaimable(info));
             }
             else
             {
