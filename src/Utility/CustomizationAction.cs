@@ -60,6 +60,7 @@ namespace Utility
         private bool isSkillCasting = false;
         private bool isShieldCasting = false;
         private bool isLoop = false;
+        private int loopVersion = 0;
         private bool isActPlaying = false;
         private TrackEntry actEntry = null;
         private bool actionStarted = false;
@@ -82,6 +83,7 @@ namespace Utility
             actionStarted = false;
 
             isCasting = true;
+            loopVersion++;
             isSkillCasting = false;
             isShieldCasting = false;
 
@@ -134,6 +136,7 @@ namespace Utility
             actionStarted = false;
             isCasting = false;
             isSkillCasting = true;
+            loopVersion++;
             isShieldCasting = false;
 
             this.target = target;
@@ -237,6 +240,7 @@ namespace Utility
             isCasting = false;
             isSkillCasting = false;
             isShieldCasting = true;
+            loopVersion++;
 
             string shoot_act = "";
             // A target that is still null from no earlier call falls into the 2P branch.
@@ -375,6 +379,7 @@ namespace Utility
         {
             // Set before the empty check, so an empty list still leaves isLoop true.
             isLoop = true;
+            int version = ++loopVersion;
 
             CancellationToken ct = this.GetCancellationTokenOnDestroy();
 
@@ -395,7 +400,7 @@ namespace Utility
                 previousDuration = currentDuration;
                 // A Reset or busy act during the wait sets isLoop false and skips the rest. Only
                 // the last step auto-ends and raises Idle.
-                if (isLoop)
+                if (isLoop && version == loopVersion)
                 {
                     bool isFinalAction = index == durations.Count - 1;
                     ActionAtk(animation, isFinalAction);
@@ -416,11 +421,11 @@ namespace Utility
                 ShowCanvas();
 
                 actionStarted = true;
+                // An attack takes over, cancelling a pending shield end.
+                endShieldTimer.Stop();
                 if (markBusy)
                 {
-                    // A busy act takes over, cancelling a pending shield end and any loop
-                    // sequence.
-                    endShieldTimer.Stop();
+                    // A busy act also cancels any loop sequence.
                     isLoop = false;
                 }
 
