@@ -287,7 +287,7 @@ namespace Utility
             return true;
         }
 
-        private void SubscribeAnimationComplete(AnimationState.TrackEntryDelegate callback)
+        private void SubscribeAnimationComplete(Spine.AnimationState.TrackEntryDelegate callback)
         {
             if (_currentTrackEntry != null)
             {
