@@ -51,8 +51,8 @@ namespace Utility
                 castingSound.mute = !enabled;
                 castingSound.volume = volumeDB;
 
-                castingSound.loop = false;
-                castingSound.clip = castingClip;
+                castingSound.loop = loop;
+                castingSound.clip = loop && castingClip_loop != null ? castingClip_loop : castingClip;
                 castingSound.Play();
             }
         }
