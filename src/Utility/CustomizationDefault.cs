@@ -209,7 +209,7 @@ namespace Utility
                 finishAnimation = target+"_wait03_finish";
             }
 
-            if(finishAnimation != ""){
+            if(finishAnimation != "" && HasAnimation(finishAnimation)){
                 if (HasAnimation(playAnimation))
                 {
                     spine_Default.gameObject.SetActive(true);
