@@ -290,9 +290,9 @@ namespace Utility
                 ResetDefault();
                 spine_Default.AnimationState.SetAnimation(0, animation, false).Complete += delegate (Spine.TrackEntry obj)
                 {
-                    // When the shield-hit animation ends, this whole GameObject is destroyed, so
-                    // this component cannot be used afterward.
-                    Destroy(gameObject);
+                    // When the shield-hit animation ends, the side named before the first
+                    // underscore returns to idle, as after a hit.
+                    CharacterSkillEvent.Trigger(CharacterSkillEventType.Idle, target: animation.Split('_')[0]);
                 };
             }
             else
