@@ -132,6 +132,12 @@ namespace Utility
             _saleEndTime = 0;
             img_Time.SetActive(false);
 
+            // Hides every item row; the prize loop below shows the ones it fills.
+            foreach (Transform child in ItemGroup.transform)
+            {
+                child.gameObject.SetActive(false);
+            }
+
             //獎勵包
             if (info.PrizeID != 0)
             {
@@ -306,6 +312,13 @@ namespace Utility
                     _saleStartTime = store.START_TIME.GetValueOrDefault();
                     _saleEndTime = store.END_TIME.GetValueOrDefault();
                 }
+            }
+            else
+            {
+                img_Background.sprite = showSpriteAtlas.GetSprite("shop_000gif_card");
+                btnTouch.GetComponent<Image>().sprite = img_Background.sprite;
+                img_Block.sprite = img_Background.sprite;
+                ApplyCharacterParts("", version);
             }
             
             
