@@ -508,7 +508,7 @@ namespace Utility
 									DOTween.Kill(cardItem.transform);
 									cardItem.transform.SetParent(_cardAniActiveList.transform);
 									cardItem.transform.localPosition = childLocalPosition;
-									CheckHide(_actor.CardInfoData.PosID, _actor);
+									CheckHide(cardList[index].PosID, _actor);
 									// isCardCreating switches SetSortCard to the creation drop
 									// timings.
 									SetSortCard(cardItem, index, i, MoveCardList, isMoveCardList, cardList, TargetPool, isCardCreating, callback);
@@ -528,7 +528,7 @@ namespace Utility
 								DOTween.Kill(cardItem.transform);
 								cardItem.transform.SetParent(_cardAniActiveList.transform);
 								cardItem.transform.localPosition = TargetPool.transform.GetChild(isMoveCardList[i]).localPosition;
-								CheckHide(actor.CardInfoData.PosID, actor);
+								CheckHide(cardList[index].PosID, actor);
 								SetSortCard(cardItem, index, i, MoveCardList, isMoveCardList, cardList, TargetPool, false, callback);
 							}
 						}
@@ -553,7 +553,7 @@ namespace Utility
 							DOTween.Kill(cardItem.transform);
 							cardItem.transform.SetParent(_cardAniActiveList.transform);
 							cardItem.transform.localPosition = TargetPool.transform.GetChild(isMoveCardList[i]).localPosition;
-							CheckHide(actor.CardInfoData.PosID, actor);
+							CheckHide(cardList[index].PosID, actor);
 							SetSortCard(cardItem, index, i, MoveCardList, isMoveCardList, cardList, TargetPool, false, callback);
 						}
 					}
