@@ -202,6 +202,7 @@ namespace Utility
                                 TargetMethod.TableHit);
                     }
 
+                    if (WaittingHitCount == -1) break;
                     WaittingHitCount++;
                     // After the last hit the counter is parked at -1.
                     if (WaittingHitCount >= hitTime.Count) WaittingHitCount = -1;
@@ -259,7 +260,12 @@ namespace Utility
         /// </summary>
         private void Robot()
         {
-            if (TutorialData.Inst.UserHP < TutorialData.Inst.UserHPMax / 2) return;
+            if (TutorialData.Inst.UserHP < TutorialData.Inst.UserHPMax / 2)
+            {
+                if (TutorialData.Inst.IsTutorial)
+                    Invoke("Robot", 5);
+                return;
+            }
             var randomInt = random.Next(0, 2);
             switch (randomInt)
             {
