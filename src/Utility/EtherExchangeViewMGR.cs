@@ -51,7 +51,9 @@ namespace Utility
                     // tab.
                     foreach (var prize in prizeInfo.PRIZE_SETTING)
                     {
-                        string item_TYPE = ItemTable.Inst.FindDataByName(prize.ITEM_NAME).ITEM_TYPE;
+                        ItemClass prizeItemClass = ItemTable.Inst.FindDataByName(prize.ITEM_NAME);
+                        if (prizeItemClass == null) { continue; }
+                        string item_TYPE = prizeItemClass.ITEM_TYPE;
                         // Item types not listed here add the offer to no tab.
                         switch (item_TYPE)
                         {
