@@ -161,7 +161,7 @@ namespace Utility
             apiData.TokenString = token.TokenString;
             apiData.UserId = token.UserId;
             // Null permissions are sent as null rather than as text.
-            apiData.Permissions = token.Permissions != null ? token.Permissions.ToString() : null;
+            apiData.Permissions = token.Permissions != null ? string.Join(",", token.Permissions) : null;
             apiData.LastRefresh = token.LastRefresh.ToString();
             apiData.GraphDomain = token.GraphDomain;
             apiData.ExpirationTime = token.ExpirationTime.ToString();
