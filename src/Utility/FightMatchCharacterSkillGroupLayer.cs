@@ -290,13 +290,14 @@ namespace Utility
             {
                 item.SetSelect(index);
             }
-            onSelectIndex = index;
             
             // If no deck has this Index, the previous selectedSkillList is kept.
-            var sd = Utility.Singleton.Singleton<CharacterRemarkTool>.Inst.GetCharacterRemarkData(characterID)?.SkillDatas?.Find(x => x.Index == index);
+            var skillDatas = Utility.Singleton.Singleton<CharacterRemarkTool>.Inst.GetCharacterRemarkData(characterID)?.SkillDatas;
+            var sd = skillDatas?.Find(x => x.Index == index);
             if (sd != null)
             {
                 selectedSkillList = sd.SkillList;
+                onSelectIndex = skillDatas.IndexOf(sd);
             }
             
             // The cache stores the deck Index, while the event carries onSelectIndex.
