@@ -246,7 +246,7 @@ namespace Utility
 			// 1개일 때: 단일 페이드인 (루프 없이)
 			if (_imageCharacterIDs.Count == 1)
 			{
-				int characterID = _imageCharacterIDs[_fadeCharacterIndex];
+				int characterID = _imageCharacterIDs[0];
 				string firstSkin = GetFirstSkinKey(characterID);
 
 				_isLoop = false;
