@@ -283,14 +283,14 @@ namespace Utility
                 buffAssetsReady = false;
                 boardAssetsReady = true;
 
-                Singleton<BuffTool>.Inst.LoadBuff(info.SpacConf.BuffConf, () =>
+                Singleton<BuffTool>.Inst.LoadBuff(info.SpacConf?.BuffConf, () =>
                 {
                     buffAssetsReady = true;
                     TryRunFinalCallback();
                 });
 
                 // BoardIds 為空或為 null 時直接視為完成，避免阻塞 TableInit/final callback
-                if (info.SpacConf.BoardIds != null && info.SpacConf.BoardIds.Count > 0)
+                if (info.SpacConf?.BoardIds != null && info.SpacConf.BoardIds.Count > 0)
                 {
                     boardAssetsReady = false;
                     Singleton<BoardTool>.Inst.LoadData(info.SpacConf.BoardIds, () =>
