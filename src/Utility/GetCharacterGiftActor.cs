@@ -115,6 +115,7 @@ namespace Utility
                     TrackEntry startEntry = _spineCharacter.AnimationState.SetAnimation(0, anim, false);
                     startEntry.Complete += (TrackEntry _) =>
                     {
+                        if (version != _playVersion) return;
                         // The loop animation repeats while the object slides. Hiding and returning
                         // to the start point happen before the callback.
                         _spineCharacter.AnimationState.SetAnimation(0, spriteName + "_loop", true);
