@@ -60,6 +60,8 @@ namespace Utility
             // immediately.
             isRunning = true;
 
+            firstURL = null;
+
             var tasks = new List<UniTask>();
 
             //開始同時呼叫每一個域名
