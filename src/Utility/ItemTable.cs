@@ -54,6 +54,8 @@ namespace Utility
             _itemDictByName = new Dictionary<string, ItemClass>(count);
             _itemDictByTypeID = new Dictionary<string, ItemClass>(count);
             _victoryPoseList = new List<ItemClass>();
+            _emojiList = new List<ItemClass>();
+            _characterEmojiList = new List<ItemClass>();
 
             foreach (var item in parsedList)
             {
