@@ -43,6 +43,7 @@ namespace Utility
         
         private int _amount;
         private int _passTicketID;
+        private int _visibilityVersion;
         
         // 隱藏動畫延遲時間（毫秒）
         private const int HideAnimationDelayMs = 200;
@@ -125,6 +126,7 @@ namespace Utility
             {
                 module.DoScale();
             }
+            _visibilityVersion++;
             _canvasGroup.alpha = 1;
             _canvasGroup.blocksRaycasts = true;
             _canvasGroup.interactable = true;
@@ -143,7 +145,9 @@ namespace Utility
             }
             
             // 等待 DOTween 動畫完成
+            var hideVersion = ++_visibilityVersion;
             await UniTask.Delay(HideAnimationDelayMs);
+            if (hideVersion != _visibilityVersion) return;
             
             _canvasGroup.alpha = 0;
             _canvasGroup.blocksRaycasts = false;
