@@ -47,20 +47,31 @@ namespace Utility
             if (checkFlag && GetLoadFlag(flagKey))
             {
                 // Also reached while an earlier load is still pending, because the flag is set
-                // before loading starts; cb then runs before the asset is assigned.
+                // before loading starts; cb then waits for that load to complete.
+                if (_pendingCallbacks.ContainsKey(flagKey))
+                {
+                    _pendingCallbacks[flagKey] += cb;
+                    return;
+                }
                 cb?.Invoke();
                 return;
             }
 
             // 設置載入標記
             SetLoadFlag(flagKey, true);
+            Action pending;
+            _pendingCallbacks.TryGetValue(flagKey, out pending);
+            _pendingCallbacks[flagKey] = pending + cb;
 
             // 使用通用方法進行資源加載
             Addressables.LoadAssetAsync<T>(addressKey).Completed += (handle) => {
+                Action waiting;
+                _pendingCallbacks.TryGetValue(flagKey, out waiting);
+                _pendingCallbacks.Remove(flagKey);
                 if (handle.Status == AsyncOperationStatus.Succeeded)
                 {
                     onSuccess?.Invoke(handle.Result);
-                    cb?.Invoke();
+                    waiting?.Invoke();
                 }
                 else
                 {
@@ -69,7 +80,7 @@ namespace Utility
                     Debug.LogError(string.Format("[LoadScriptableObject] Failed to load {0}: {1}", addressKey, handle.OperationException));
                     // 重置載入標記
                     SetLoadFlag(flagKey, false);
-                    cb?.Invoke();
+                    waiting?.Invoke();
                 }
             };
         }
@@ -78,6 +89,7 @@ namespace Utility
         
         #region 載入圖集資源
         private readonly System.Collections.Generic.Dictionary<string, bool> _loadFlags = new System.Collections.Generic.Dictionary<string, bool>();
+        private readonly System.Collections.Generic.Dictionary<string, Action> _pendingCallbacks = new System.Collections.Generic.Dictionary<string, Action>();
         
         public void LoadRankAtlas(Action cb)
         {
