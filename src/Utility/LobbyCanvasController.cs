@@ -201,6 +201,8 @@ namespace Utility
                 // object is destroyed while loading.
                 addressableHandles.Add(handle);
                 await handle.Task;
+                if (handle.Status != AsyncOperationStatus.Succeeded)
+                    throw handle.OperationException ?? new System.Exception(key);
                 // Registration and counting happen only on success. A failure is logged and does
                 // not stop the other loads.
                 onCompleted?.Invoke();
