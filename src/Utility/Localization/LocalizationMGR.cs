@@ -686,6 +686,13 @@ namespace Utility.Localization
         {
             if (obj.Status == AsyncOperationStatus.Succeeded && obj.Result != null)
             {
+                // 舊請求的回呼不可蓋掉已換成新語系的 _currentAssetTable。
+                var current = LocalizationSettings.SelectedLocale;
+                if (current != null && obj.Result.LocaleIdentifier != current.Identifier)
+                {
+                    return;
+                }
+
                 _currentAssetTable = obj.Result;
             }
         }
