@@ -100,6 +100,11 @@ namespace Utility
                         }
                     }
                 }
+
+                if (openCardList.Count == 0 && callback != null)
+                {
+                    callback();
+                }
             }
         }
 
@@ -172,6 +177,11 @@ namespace Utility
                             });
                         }
                     }
+                }
+
+                if (openCardList.Count == 0 && callback != null)
+                {
+                    callback();
                 }
             }
         }
