@@ -117,7 +117,8 @@ namespace Utility
                         else
                         {
                             resetJsonDatas.Add(item);
-                            count1++;
+                            if (count1 < timePoint.Count)
+                                count1++;
                         }
                     }
                 }
