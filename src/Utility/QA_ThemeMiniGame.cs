@@ -234,7 +234,8 @@ namespace Utility
         {
             for (var i = 0; i < Games.Length; i++)
             {
-                _gameTabs[i].text = Games[i].Type == _type ? $"【{Games[i].Title}】" : Games[i].Title;
+                if (_gameTabs[i] != null)
+                    _gameTabs[i].text = Games[i].Type == _type ? $"【{Games[i].Title}】" : Games[i].Title;
             }
 
             _title.text = "主題季小遊戲（DEV 假框架）｜" + Label(_type) + "｜挑戰次數與星數存本機";
@@ -243,6 +244,7 @@ namespace Utility
             // button.
             for (var level = 1; level <= _levelLabels.Count; level++)
             {
+                if (_levelLabels[level - 1] == null) continue;
                 var tries = GetTries(_type, level);
                 _levelLabels[level - 1].text = $"{level}\n{ThemeMiniGameDefine.StarText(GetStars(_type, level))}"
                                                + (tries > 0 ? $"\n{tries} 次" : "");
