@@ -119,6 +119,7 @@ public class RecordConvertTimePoint : Singleton<RecordConvertTimePoint>
                     // RoundID must fit in the int range to parse.
                     resetJsonData.RoundID = Int32.Parse(data.Data["S2CMsg"]["Send"]["RoundID"].ToString());
 
+                    playerDefaultDatas.Clear();
                     foreach (var temp in tableInit.Players)
                     {
                         PlayerDefaultData playerTurnData = new PlayerDefaultData();
