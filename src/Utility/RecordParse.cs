@@ -311,10 +311,10 @@ namespace Utility
         //拖条到指定秒，再接著播（不原點重來，也不用濾前半段 WaitTime）
         private void SeekTo(double playbackSec)
         {
-            // Negative targets clamp to 0. A seek also clears _isPaused, but not _isStop.
+            // Negative targets clamp to 0. A seek clears _isPaused unless playback is stopped.
             _pausedPlaybackSec = Math.Max(0.0, playbackSec);
             _anchorRealSec = NowRealSec();
-            _isPaused = false;
+            _isPaused = _isStop;
         }
         
         private void StartPlaybackLoop()
