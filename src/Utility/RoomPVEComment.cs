@@ -55,7 +55,8 @@ namespace Utility
             Singleton<GameData>.Inst.SceneID = info.SceneID;
             Singleton<CacheData>.Inst.GoGameNormal = true;
             SceneClass data1 = Singleton<SceneTable>.Inst.FindDataByID(info.SceneID);
-            Singleton<SpineCacheData>.Inst.LoadData(data1.BACKGROUND_ID);
+            if (data1 != null)
+                Singleton<SpineCacheData>.Inst.LoadData(data1.BACKGROUND_ID);
             Singleton<BaseCreate>.Inst.CloneFightMatchCharacter(() =>
             {
                 Singleton<BaseCreate>.Inst.CloneFightLoading(() =>
