@@ -112,6 +112,8 @@ namespace Utility
         public void SetData(int beforeExp, int afterExp, int beforeLevel, int afterLevel, int dayCurrentExp, int dayLimitExp, float expState, float expBonus, int characterID = 0)
         {
             _playVersion++;
+            _fillTween?.Kill();
+            _fillTween = null;
             // A characterID of 0 means the player's own character.
             _characterId = characterID != 0 ? characterID : GameData.Inst.UserPlayerData.CharacterID;
 
@@ -122,6 +124,7 @@ namespace Utility
             if (beforeLevel == maxLevel && afterLevel == maxLevel)
             {
                 SetMaxLevelDisplay(afterLevel);
+                ExpFinishCallback?.Invoke();
             }
             else
             {
