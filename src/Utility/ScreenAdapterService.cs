@@ -16,6 +16,8 @@ namespace Utility
         private static readonly Rect FullRect = new Rect(0f, 0f, 1f, 1f);
         private Camera _camera;
         private Camera _clearCamera;
+        // Frame in which any adapter saw ScreenMetrics.Poll() return true; shared so every camera re-applies.
+        private static int _changedFrame = -1;
 
         private void Awake()
         {
@@ -25,8 +27,9 @@ namespace Utility
 
         private void Update()
         {
-            // Re-applies only when ScreenMetrics.Poll() returns true, not every frame.
-            if (ScreenMetrics.Poll()) Apply();
+            // Re-applies only in a frame where ScreenMetrics.Poll() returned true, not every frame.
+            if (ScreenMetrics.Poll()) _changedFrame = Time.frameCount;
+            if (_changedFrame == Time.frameCount) Apply();
         }
 
         private void Apply()
