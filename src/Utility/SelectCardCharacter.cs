@@ -636,7 +636,7 @@ namespace Utility
 									{
 
 										// 检查卡片类型是否与第一张卡片相同
-										if (_currentCardList[i].AttributesType == _currentCardList[_selectIndexList[0]].AttributesType
+										if (_currentCardList[i] != null && _currentCardList[i].AttributesType == _currentCardList[_selectIndexList[0]].AttributesType
 											&& _currentCardList[i].IsNormal)
 										{
 											// 添加卡片并播放选择效果
@@ -660,7 +660,7 @@ namespace Utility
 								}
 
 								// 处理不在标准四方向，途径可以拉长为4,i為現在所選的卡牌
-								if (isOpenCardCorrection && _selectIndexList.Count >= 2 &&
+								if (isOpenCardCorrection && _selectIndexList.Count >= 2 && _currentCardList[i] != null &&
 									_currentCardList[i].AttributesType == _currentCardList[_selectIndexList[0]].AttributesType &&
 									_currentCardList[i].IsNormal)
 								{
