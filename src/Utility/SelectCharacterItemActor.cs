@@ -117,6 +117,9 @@ namespace Utility
 
             // ID 0 is an empty cell: blank texts, a hidden icon and the first frame, which
             // requires bg_sprites to be non-empty.
+            info = null;
+            characterID = 0;
+            isAlreadySelected = false;
             TxtName.text = string.Empty;
             txt_Level.text = string.Empty;
             ImgIconPic.gameObject.SetActive(false);
@@ -179,6 +182,11 @@ namespace Utility
 
         public void OnClickCharacterItem()
         {
+            if (info == null)
+            {
+                return;
+            }
+
             // 播放按鈕音效
             SoundEvent.Trigger(SoundEventType.GET_TRIGGER_TWICE,
                 SceneType.CHARACTER,
