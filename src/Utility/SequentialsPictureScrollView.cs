@@ -214,12 +214,13 @@ namespace Utility
 
         /// <summary>
         /// Reached from SelectCell and from the scroller's selection callback; the early return
-        /// avoids a second refresh and timer restart for the same index.
+        /// avoids a second refresh for the same index but still restarts the countdown.
         /// </summary>
         void UpdateSelection(int index)
         {
             if (Context.SelectedIndex == index)
             {
+                AutoPlayChangePage();
                 return;
             }
 
