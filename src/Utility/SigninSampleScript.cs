@@ -180,6 +180,8 @@ namespace Utility
             }
             else
             {
+                UniTask.Post(() =>
+                {
                 AddStatusText("Welcome: " + task.Result.DisplayName + "!");
                 AddStatusText("AuthCode: " + task.Result.Email + "!");
 
@@ -200,6 +202,7 @@ namespace Utility
                     callback?.Invoke(request);
                 else
                     GoogleLoginRequestEvent.Trigger(GoogleLoginRequestEventType.DoGoogleLoginAPI, request);
+                });
             }
         }
 
