@@ -278,6 +278,7 @@ namespace Utility
 			isCasting = false;
 			isSkillCasting = true;
 			isShieldCasting = false;
+			CancelInvoke("EndShield");
 
 			this.target = target;
 			// Only this local copy is replaced by the fallback; the stored tag stays unchanged.
@@ -347,6 +348,7 @@ namespace Utility
 			isCasting = false;
 			isSkillCasting = false;
 			isShieldCasting = true;
+			CancelInvoke("EndShield");
 			string ShootAct = _shootActTag;
 			SetSkillID(skillID);
 			SetReleaseID(releaseID);
