@@ -20,6 +20,8 @@ namespace Utility
 
         private string endShieldAnimation = null;
 
+        private Coroutine shieldCoroutine = null;
+
         /// <summary>
         /// OnEventTrigger sets this flag. While it is true the shield timer stops counting, but
         /// frames keep passing.
@@ -94,7 +96,8 @@ namespace Utility
                 // duration is in milliseconds, so 2500 becomes 2.5 seconds. The timer starts
                 // together with the start clip, so a duration shorter than that clip ends the
                 // shield before the loop begins.
-                StartCoroutine(DelayedMethod(duration / 1000f));
+                if (shieldCoroutine != null) StopCoroutine(shieldCoroutine);
+                shieldCoroutine = StartCoroutine(DelayedMethod(duration / 1000f));
             }
             else
             {
@@ -131,6 +134,11 @@ namespace Utility
                 {
                     CancelInvoke("EndShield");
                 }
+                if (shieldCoroutine != null)
+                {
+                    StopCoroutine(shieldCoroutine);
+                    shieldCoroutine = null;
+                }
                 OnDestroyEvent();
             }
         }
@@ -140,6 +148,11 @@ namespace Utility
             if (IsInvoking("EndShield"))
             {
                 CancelInvoke("EndShield");
+            }
+            if (shieldCoroutine != null)
+            {
+                StopCoroutine(shieldCoroutine);
+                shieldCoroutine = null;
             }
 
             ResetConfig();
