@@ -28,6 +28,17 @@ namespace Utility
         /// </summary>
         private bool isPaused = false;
 
+        private Coroutine shieldCoroutine = null;
+
+        private void StopShieldTimer()
+        {
+            if (shieldCoroutine != null)
+            {
+                StopCoroutine(shieldCoroutine);
+                shieldCoroutine = null;
+            }
+        }
+
         public void OnEventTrigger(TimeScaleEvent events)
         {
             switch (events.Type)
@@ -96,7 +107,7 @@ namespace Utility
                 // duration is in milliseconds, so 2500 becomes 2.5 seconds. The timer starts
                 // together with the start clip, so a duration shorter than that clip ends the
                 // shield before the loop begins.
-                StartCoroutine(DelayedMethod(duration / 1000f));
+                shieldCoroutine = StartCoroutine(DelayedMethod(duration / 1000f));
             }
             else
             {
@@ -129,6 +140,7 @@ namespace Utility
             if (GetReleaseID() == releaseID)
             {
                 if (cb != null) cb();
+                StopShieldTimer();
                 if (IsInvoking("EndShield"))
                 {
                     CancelInvoke("EndShield");
@@ -139,6 +151,7 @@ namespace Utility
 
         public void Reset()
         {
+            StopShieldTimer();
             if (IsInvoking("EndShield"))
             {
                 CancelInvoke("EndShield");
