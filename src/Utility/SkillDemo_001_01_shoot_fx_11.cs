@@ -95,6 +95,7 @@ namespace Utility
 
                 // Duration is in milliseconds: 2500 gives 2.5 s. The timer starts with the start
                 // phase, so that phase counts toward the duration.
+                StopShieldCoroutine();
                 shieldCoroutine = StartCoroutine(DelayedMethod((float)duration / 1000));
             }
             else
