@@ -151,7 +151,7 @@ namespace Utility
                 };
             }
             // Top also runs the timed steps alongside its main animation.
-            if(layer == "top" || layer == "middle")
+            if(layer == "top")
             {
                 List<int> _skillChannelingTime = new List<int>();
                 foreach (var s in skillClass.CHANNELING_SKILL)
