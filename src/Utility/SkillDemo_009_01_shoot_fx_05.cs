@@ -17,6 +17,7 @@ namespace Utility
         private string endShieldAnimation;
 
         private bool isPaused;
+        private Coroutine shieldTimer;
 
         /// <summary>
         /// StopTimeScale freezes the shield timer and UpdateTimeScale resumes it; other event types
@@ -103,7 +104,7 @@ namespace Utility
 
                 // Milliseconds to seconds; the float cast keeps 2500 as 2.5, not 2. The start
                 // animation's time counts toward the duration.
-                StartCoroutine(DelayedMethod((float)duration / 1000));
+                shieldTimer = StartCoroutine(DelayedMethod((float)duration / 1000));
             }
             else
             {
@@ -142,6 +143,11 @@ namespace Utility
 
                 if (this.IsInvoking("EndShield"))
                     this.CancelInvoke("EndShield");
+                if (shieldTimer != null)
+                {
+                    StopCoroutine(shieldTimer);
+                    shieldTimer = null;
+                }
 
 
                 OnDestroyEvent();
