@@ -18,6 +18,8 @@ namespace Utility
 
         private bool isPaused;
 
+        private Coroutine shieldTimer;
+
         /// <summary>
         /// StopTimeScale freezes the shield timer and UpdateTimeScale resumes it; other event types
         /// leave it unchanged.
@@ -103,7 +105,7 @@ namespace Utility
 
                 // Milliseconds to seconds; the float cast keeps 2500 as 2.5, not 2. The start
                 // animation's time counts toward the duration.
-                StartCoroutine(DelayedMethod((float)duration / 1000));
+                shieldTimer = StartCoroutine(DelayedMethod((float)duration / 1000));
             }
             else
             {
@@ -143,6 +145,11 @@ namespace Utility
                 if (this.IsInvoking("EndShield"))
                     this.CancelInvoke("EndShield");
 
+                if (shieldTimer != null)
+                {
+                    StopCoroutine(shieldTimer);
+                    shieldTimer = null;
+                }
 
                 OnDestroyEvent();
             }
@@ -152,6 +159,12 @@ namespace Utility
         {
             if (this.IsInvoking("EndShield"))
                 this.CancelInvoke("EndShield");
+
+            if (shieldTimer != null)
+            {
+                StopCoroutine(shieldTimer);
+                shieldTimer = null;
+            }
 
             ResetConfig();
         }
