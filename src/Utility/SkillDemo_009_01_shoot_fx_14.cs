@@ -18,6 +18,7 @@ public class SkillDemo_009_01_shoot_fx_14 : SkillDemoSkillBase, SkillDemoSkillIn
   public AudioClip shieldEndClip;
   private string _animationName;
   private string endShieldAnimation;
+  private Coroutine shieldCoroutine;
   /// <summary>
   /// Set by time-scale events. While true, the shield timer in DelayedMethod stops counting.
   /// </summary>
@@ -82,7 +83,7 @@ public class SkillDemo_009_01_shoot_fx_14 : SkillDemoSkillBase, SkillDemoSkillIn
           this.FailAnimation(loopAnimation);
       });
       // duration is in milliseconds, so 1500 gives a 1.5 s wait before EndShield runs.
-      this.StartCoroutine(this.DelayedMethod((float) duration / 1000f));
+      this.shieldCoroutine = this.StartCoroutine(this.DelayedMethod((float) duration / 1000f));
     }
     else
       this.FailAnimation(startAnimation);
@@ -123,6 +124,11 @@ public class SkillDemo_009_01_shoot_fx_14 : SkillDemoSkillBase, SkillDemoSkillIn
       cb();
     if (this.IsInvoking("EndShield"))
       this.CancelInvoke("EndShield");
+    if (this.shieldCoroutine != null)
+    {
+      this.StopCoroutine(this.shieldCoroutine);
+      this.shieldCoroutine = null;
+    }
     this.OnDestroyEvent();
   }
 
@@ -132,6 +138,11 @@ public class SkillDemo_009_01_shoot_fx_14 : SkillDemoSkillBase, SkillDemoSkillIn
   {
     if (this.IsInvoking("EndShield"))
       this.CancelInvoke("EndShield");
+    if (this.shieldCoroutine != null)
+    {
+      this.StopCoroutine(this.shieldCoroutine);
+      this.shieldCoroutine = null;
+    }
     this.ResetConfig();
   }
 
