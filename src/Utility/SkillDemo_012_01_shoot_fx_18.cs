@@ -246,8 +246,8 @@ namespace Utility
             try
             {
                 await UniTask.Delay(totalTime, cancellationToken: startToken.Token);
-                // After a break, DestroyByReleaseID handles the finish instead.
-                if(isBreak)
+                // After a break, DestroyByReleaseID handles the "top" and "bottom" finish instead.
+                if(isBreak && (Layer == "top" || Layer == "bottom"))
                     return;
                 GetSpineDefault().AnimationState.SetAnimation(0, animation_end, false).Complete += delegate (TrackEntry v)
                 {
