@@ -108,6 +108,8 @@ namespace Utility
                 {
                     PlaySkillSource(false);
                 }
+                // Stops and hides any earlier sequence that is still waiting or playing.
+                EndAll();
                 ShowCanvas();
                 List<int> durationList = new List<int>();
                 // Element [1] of each entry is used as a stage start time in milliseconds. At
