@@ -115,6 +115,7 @@ namespace Utility
 
         public void Skill(int skillID, int releaseID, bool isAudio, string layer, string target)
         {
+            EndAll();
             // Cleared on every cast so a break from the previous release does not end this one
             // early.
             isBreak = false;
