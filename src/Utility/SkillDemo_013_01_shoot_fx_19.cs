@@ -69,6 +69,7 @@ namespace Utility
                 };
 
                 //Destroy Shield Time
+                CancelInvoke("EndShield");
                 Invoke("EndShield", duration / 1000f);
             }
             else
