@@ -62,7 +62,7 @@ namespace Utility
                 // the 2nd entry gets Direction 2, and the text goes to DirectionText.
                 d.Direction = ReadInt(jo["Direction"], i + 1);
                 d.DirectionText = ReadText(jo["Direction"]);
-                d.ResourceType = ReadInt(jo["ResourceType"], i + 1);
+                d.ResourceType = ReadResourceType(jo["ResourceType"], d.ResourceType);
                 d.ResourceText = ReadText(jo["ResourceType"]);
             }
             // Runs after the raw RecommendDirection is read, so an entry flagged Recommended
