@@ -785,7 +785,7 @@ namespace Utility
 
                 Step(0);
                 seq.Insert(WeekDamageRunDelay, DOVirtual.Float(0f, 1f, WeekDamageRunDuration,
-                    t => Step((long)Math.Round(target * t))).SetEase(Ease.OutCubic));
+                    t => Step(t >= 1f ? target : (long)Math.Round((double)target * t))).SetEase(Ease.OutCubic));
                 return WeekDamageRunDelay + WeekDamageRunDuration;
             }
 
