@@ -358,11 +358,11 @@ namespace Utility
             double antiBreakDelta = Math.Floor(antiBreakNext) - Math.Floor(antiBreak);
             double interruptDelta = Math.Floor(interruptNext) - Math.Floor(interrupt);
             int channelCount = now.CHANNELING_SKILL.Count;
-            // With channeling, the cast gain compares index 2 of the last entry and the duration
-            // gain compares index 1 of the first entry.
+            // With channeling, the cast gain compares index 1 of the last entry, as the cast shows,
+            // and the duration gain compares index 1 of the first entry.
             if (channelCount > 0)
             {
-                castDelta = next.CHANNELING_SKILL[channelCount - 1][2] / 1000f - now.CHANNELING_SKILL[channelCount - 1][2] / 1000f;
+                castDelta = next.CHANNELING_SKILL[channelCount - 1][1] / 1000f - now.CHANNELING_SKILL[channelCount - 1][1] / 1000f;
                 statDelta = next.CHANNELING_SKILL[0][1] / 1000f - now.CHANNELING_SKILL[0][1] / 1000f;
             }
 
