@@ -36,6 +36,7 @@ namespace QUAMEDOR
         private GameObject btn_ResultData;
         private List<ResultAward> _resultAwardList = new List<ResultAward>();
         private bool _isLeaving;
+        private int _showVersion;
         private Image[] _rounds;
         private Image _imgRound1, _imgRound2, _imgRound3;
 
@@ -79,6 +80,7 @@ namespace QUAMEDOR
         public override void HideCanvas()
         {
             base.HideCanvas();
+            _showVersion++;
             if (_resultAward != null)
             {
                 _resultAward.SetActive(false);
@@ -120,7 +122,9 @@ namespace QUAMEDOR
 
                     // Awaited before the screen is filled in, so the fraction module gets the
                     // loaded skeleton assets in the same order as the player's SkinID list.
+                    var showVersion = ++_showVersion;
                     var _characterList = await LoadSkin();
+                    if (showVersion != _showVersion) break;
 
                     List<TableResultInfo> tableResults = GameData.Inst.TableFinishInfo.TableResults;
                     // One ResultType per table result that contains this account, in table order.

@@ -49,6 +49,7 @@ namespace QUAMEDOR
         /// and when the club race pace dialog is cancelled.
         /// </summary>
         private bool _isLeaving = false;
+        private int _showVersion;
 
         /// <summary>
         /// Round slots in display order: index 0 is Round1, index 2 is Round3.
@@ -82,6 +83,7 @@ namespace QUAMEDOR
         public override void HideCanvas()
         {
             base.HideCanvas();
+            _showVersion++;
             if (_raceSummary != null)
             {
                 _raceSummary.Hide();
@@ -116,7 +118,9 @@ namespace QUAMEDOR
                     float scoreBonus = events.PlayerResult.ScoreAddStateValue;
                     float expBonus = events.PlayerResult.ResultCharacterExpUp.ExpUpStateValue;
                     // Skins must finish loading before SetData, which receives the loaded assets.
+                    var showVersion = ++_showVersion;
                     var list = await LoadSkin();
+                    if (showVersion != _showVersion) break;
                     var playerResults = GameData.Inst.TableFinishInfo.TableResults;
                     List<int> _results = new List<int>();
                     // Each table result adds the own player's ResultType in table order. The
