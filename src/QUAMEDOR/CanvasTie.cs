@@ -438,8 +438,8 @@ namespace QUAMEDOR
             }
 
             // When that check passes, the result-data button is shown and SetButtonVisibility is
-            // skipped, including its EnterRecord check.
-            if (hasScore)
+            // skipped; a record always goes to SetButtonVisibility and its EnterRecord check.
+            if (hasScore && !Singleton<CacheData>.Inst.EnterRecord)
             {
                 _btnAgain.SetActive(false);
                 _btnResultData.SetActive(true);
