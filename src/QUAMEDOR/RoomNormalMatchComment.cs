@@ -44,7 +44,8 @@ public class RoomNormalMatchComment : IPacketHandler {
         CacheData.Inst.GoGameNormal = true;
         RankTable.Inst.SetCurrentSeasonID(CacheData.Inst.SeasonID);
         var sceneData = SceneTable.Inst.FindDataByID(roomNormalMatch.SceneID);
-        SpineCacheData.Inst.LoadData(sceneData.BACKGROUND_ID, null);
+        if (sceneData != null)
+            SpineCacheData.Inst.LoadData(sceneData.BACKGROUND_ID, null);
         NormalMatchEvent.Trigger(NormalMatchEventType.SetNormalMatchInfo, roomNormalMatch);
         BaseTutorialEvent.Trigger(BaseTutorialType.StartTrio, null);
 
