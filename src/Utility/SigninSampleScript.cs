@@ -97,10 +97,11 @@ namespace Utility
 
         private void NotifyGoogleLoginFailed(bool isCancelled = false)
         {
-            // Plain login failures, cancelled or not, all raise the same failed event.
+            // Plain login failures, cancelled or not, all raise the same failed event, posted back
+            // to the main thread as the bind reporting below is.
             if (!isBind)
             {
-                GoogleLoginResponseEvent.Trigger(GoogleLoginResponseEventType.OnGoogleLoginFailed, null);
+                UniTask.Post(() => { GoogleLoginResponseEvent.Trigger(GoogleLoginResponseEventType.OnGoogleLoginFailed, null); });
                 return;
             }
 
