@@ -123,6 +123,7 @@ namespace Utility
                                 TargetMethod.TableHit, true);
                     }
 
+                    if (WaittingHitCount == -1) break;
                     WaittingHitCount++;
                     if (WaittingHitCount >= hitTime.Count) WaittingHitCount = -1;
                 }
