@@ -872,9 +872,10 @@ namespace Utility
 		private async UniTaskVoid Tip0()
 		{
 			var ct = this.GetCancellationTokenOnDestroy();
+			var stepToken = StepToken();
 			await UniTask.Delay(100, cancellationToken: ct);
 			TutorialLoadingController.Hide();
-			await UniTask.Delay(2400, cancellationToken: ct);
+			if (await UniTask.Delay(2400, cancellationToken: stepToken).SuppressCancellationThrow()) { return; }
 			// Unity's overloaded equality makes this true once the component has been destroyed.
 			if (this == null) 
 			{
