@@ -230,6 +230,11 @@ namespace Utility
           
         }
       }
+
+      if (openCardList.Count == 0)
+      {
+        callback?.Invoke();
+      }
     }
 
     /// <summary>

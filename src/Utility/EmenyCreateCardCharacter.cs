@@ -270,6 +270,12 @@ namespace Utility
 					openCardList.Remove(_openIndex);
 				});
 			}
+
+			if (openCardList.Count == 0)
+			{
+				this.isPlaySkillCreateCard = false;
+				callback?.Invoke();
+			}
 		}
 
 		/// <summary>
@@ -421,6 +427,12 @@ namespace Utility
 						targetPool.CloseOneCard(actor.index);
 					}
 				}
+			}
+
+			if (openCardList.Count == 0)
+			{
+				isPlayCreateCard = false;
+				callback?.Invoke();
 			}
 		}
 		

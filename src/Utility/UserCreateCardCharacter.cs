@@ -324,6 +324,12 @@ namespace Utility
 
                     }
                 }
+
+                if (openCardList.Count == 0)
+                {
+                    isPlaySkillCreateCard = false;
+                    callback?.Invoke();
+                }
             }
         }
 
@@ -522,6 +528,12 @@ namespace Utility
                             }
                         }
                     }
+                }
+
+                if (openCardList.Count == 0)
+                {
+                    isPlayCreateCard = false;
+                    callback?.Invoke();
                 }
             }
         }
