@@ -66,6 +66,15 @@ namespace Utility
             {
                 txt_Round.text = $"Round {currentRound}";
             }
+
+            // ラウンドマーカーを更新
+            for (int i = 0; i < roundActiveImages.Length; i++)
+            {
+                if (roundActiveImages[i] != null)
+                {
+                    roundActiveImages[i].SetActive(i == currentRound - 1);
+                }
+            }
         }
 
         /// <summary>
