@@ -125,6 +125,7 @@ namespace Utility
             ImgIconPic.gameObject.SetActive(false);
             img_Frame.sprite = bg_sprites[0];
             txt_Score.text = string.Empty;
+            foreach (Transform tagChild in tagLayout.transform) tagChild.gameObject.SetActive(false);
             ApplySelectState(false);
         }
 
