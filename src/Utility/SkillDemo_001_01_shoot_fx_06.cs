@@ -107,6 +107,7 @@ namespace Utility
                 // duration is in milliseconds, so 2500 becomes 2.5 seconds. The timer starts
                 // together with the start clip, so a duration shorter than that clip ends the
                 // shield before the loop begins.
+                StopShieldTimer();
                 shieldCoroutine = StartCoroutine(DelayedMethod(duration / 1000f));
             }
             else

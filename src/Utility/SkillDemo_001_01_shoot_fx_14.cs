@@ -66,6 +66,7 @@ namespace Utility
 
                 // Invoke runs on scaled time: 1500 ms gives 1.5 s, and it is stretched by
                 // Time.timeScale. It does not listen for pause events.
+                CancelInvoke("EndShield");
                 Invoke("EndShield", (float)duration / 1000);
             }
             else

@@ -84,6 +84,7 @@ namespace Utility
 
                 // duration is in ms, so 1500 gives 1.5 s. Invoke runs on scaled time and finds the
                 // method by name, so renaming EndShield breaks this silently.
+                CancelInvoke("EndShield");
                 Invoke("EndShield", duration / 1000f);
             }
             else

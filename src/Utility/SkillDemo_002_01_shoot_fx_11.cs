@@ -114,6 +114,7 @@ namespace Utility
                 // where integer division would give 1. The timer starts now, so the start
                 // animation counts toward the duration. The string must match the EndShield method
                 // name.
+                CancelInvoke("EndShield");
                 Invoke("EndShield", duration / 1000f);
             }
             else

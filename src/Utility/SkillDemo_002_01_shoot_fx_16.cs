@@ -117,6 +117,7 @@ namespace Utility
                 // Duration is in milliseconds: 2000 gives 2 s. The 1000f keeps fractions such as
                 // 1.5 s for 1500. The timer starts now, so the start animation counts toward the
                 // duration. The string must match the EndShield method name.
+                CancelInvoke("EndShield");
                 Invoke("EndShield", duration / 1000f);
             }
             else

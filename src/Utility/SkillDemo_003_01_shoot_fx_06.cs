@@ -67,6 +67,7 @@ namespace Utility
                 // Float division turns milliseconds into seconds, so 1500 gives 1.5, not 1. The
                 // timer starts with the start animation. Invoke finds EndShield by name, so
                 // renaming that method stops the shield from ending.
+                CancelInvoke("EndShield");
                 Invoke("EndShield",duration / 1000f);
             }
             else { FailAnimation(startAnimation); }

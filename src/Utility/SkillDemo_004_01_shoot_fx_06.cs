@@ -73,6 +73,7 @@ namespace Utility
                 // Duration is in milliseconds, and float division keeps the fraction, so 1500
                 // schedules EndShield 1.5 seconds later. The timer counts from this call, not from
                 // the end of the start stage.
+                CancelInvoke(nameof(EndShield));
                 Invoke(nameof(EndShield), duration / 1000f);
             }
             else

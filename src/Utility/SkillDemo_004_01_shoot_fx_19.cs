@@ -76,6 +76,7 @@ namespace Utility
 
                 // duration is in milliseconds and Invoke takes seconds, so 2500 becomes 2.5; the
                 // 1000f keeps the division in floating point.
+                CancelInvoke("EndShield");
                 Invoke("EndShield", duration / 1000f);
             }
             else

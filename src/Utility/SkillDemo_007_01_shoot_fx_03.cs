@@ -75,6 +75,7 @@ namespace Utility
 
                 // Milliseconds to seconds for Invoke, so 1500 becomes 1.5. The timer starts with
                 // the start animation, not after it.
+                CancelInvoke("EndShield");
                 Invoke("EndShield", duration / 1000f);
             }
             else

@@ -74,6 +74,7 @@ namespace Utility
                 };
 
                 // duration is in milliseconds; 3000 becomes 3 seconds for Invoke.
+                CancelInvoke("EndShield");
                 Invoke("EndShield", duration / 1000f);
             }
             else

@@ -68,6 +68,7 @@ namespace Utility
                 // duration is in milliseconds, so 2500 becomes 2.5 seconds. The timer starts with
                 // the start animation, not after it, so a short duration cuts in early. Invoke
                 // finds EndShield by name, so renaming it breaks the timer.
+                CancelInvoke("EndShield");
                 Invoke("EndShield", duration / 1000.0f);
             }
             else

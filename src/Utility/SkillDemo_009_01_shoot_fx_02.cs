@@ -94,6 +94,7 @@ namespace Utility
 
                 // Milliseconds to seconds; the float cast keeps 2500 as 2.5, not 2. The start
                 // animation's time counts toward the duration.
+                if (shieldTimer != null) StopCoroutine(shieldTimer);
                 shieldTimer = StartCoroutine(DelayedMethod((float)duration / 1000));
             }
             else

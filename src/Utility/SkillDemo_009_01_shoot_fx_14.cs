@@ -83,6 +83,7 @@ public class SkillDemo_009_01_shoot_fx_14 : SkillDemoSkillBase, SkillDemoSkillIn
           this.FailAnimation(loopAnimation);
       });
       // duration is in milliseconds, so 1500 gives a 1.5 s wait before EndShield runs.
+      if (this.shieldCoroutine != null) this.StopCoroutine(this.shieldCoroutine);
       this.shieldCoroutine = this.StartCoroutine(this.DelayedMethod((float) duration / 1000f));
     }
     else

@@ -64,6 +64,7 @@ public class SkillDemo_012_01_shoot_fx_02 : SkillDemoSkillBase, SkillDemoSkillIn
           this.FailAnimation(loopAnimation);
       });
       // duration is in milliseconds, so 2000 gives 2 s. Invoke follows Time.timeScale.
+      this.CancelInvoke(nameof (EndShield));
       this.Invoke(nameof (EndShield), (float) duration / 1000f);
     }
     else

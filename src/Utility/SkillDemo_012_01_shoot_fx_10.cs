@@ -72,6 +72,7 @@ namespace Utility
                 // duration is in ms and Invoke takes seconds, so 3000 gives EndShield after 3 s.
                 // The time counts from now, not from the end of the start animation, and Invoke
                 // follows Time.timeScale.
+                CancelInvoke(nameof(EndShield));
                 Invoke(nameof(EndShield), duration / 1000f);
             }
             else

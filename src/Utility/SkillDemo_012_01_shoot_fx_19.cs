@@ -71,6 +71,7 @@ namespace Utility
                 };
                 // EndShield is found by name, so renaming the method silently breaks the timer.
                 // duration is in milliseconds: 2500 gives 2.5 seconds.
+                CancelInvoke("EndShield");
                 Invoke("EndShield", (float)duration / 1000f);
             }
             else

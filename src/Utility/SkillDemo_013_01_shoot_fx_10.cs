@@ -71,6 +71,7 @@ namespace Utility
                 };
                 // Invoke goes by method name, so renaming EndShield silently breaks this timer and
                 // the IsInvoking/CancelInvoke checks.
+                CancelInvoke("EndShield");
                 Invoke("EndShield", (float)duration / 1000);
             }
             else

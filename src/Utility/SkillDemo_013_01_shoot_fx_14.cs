@@ -73,6 +73,7 @@ namespace Utility
 
                 // duration is in milliseconds, e.g. 2500 schedules EndShield after 2.5 seconds.
                 // The timer counts from this call, not from the start of the loop.
+                CancelInvoke("EndShield");
                 Invoke("EndShield", duration / 1000f);
             }
             else
