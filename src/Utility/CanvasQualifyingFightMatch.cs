@@ -837,12 +837,8 @@ namespace Utility
             }
             else
             {
-                btn_back.gameObject.SetActive(true);
-                btn_match.gameObject.SetActive(true);
-                btn_ready.gameObject.SetActive(false);
-
-                string warningMessage = LocalizationMGR.Inst.GetLocalizedString(string.Format("{0}", 530));
-                TipEvent.Trigger(TipEventType.Fade, warningMessage);
+                RestoreMatchButtons();
+                TipEvent.Trigger(TipEventType.Fade, LocalizationMGR.Inst.GetLocalizedString(string.Format("{0}", 530)));
             }
         }
         #endregion
