@@ -105,9 +105,8 @@ namespace Utility
                 {
                     if (_togglesInfo.Count < _limitCount)
                     {
-                        // IDs start again at 0 for each entry, since i is the index within that
-                        // entry's pictures.
-                        _togglesInfo.Add(new ToggleInfo(i, _toggleGroup));
+                        // IDs run on across entries, so each toggle's ID matches its page index.
+                        _togglesInfo.Add(new ToggleInfo(_togglesInfo.Count, _toggleGroup));
                     }
                 }
             }
