@@ -276,7 +276,7 @@ namespace Utility
                     TargetMethod.TableSkillProgres, true);
             }
 
-            if (EnemyWaittingRelease.Count > 0 && !EnemyIsRunningSkill)
+            if (EnemyWaittingRelease.Count > 0 && EnemySelectCard.Count == 0 && !EnemyIsRunningSkill)
             {
                 EnemyIsRunningSkill = true;
                 EnemyWaittingRelease.ElementAt(0).Value.IsRunning = true;
