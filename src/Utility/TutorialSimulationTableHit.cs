@@ -292,8 +292,8 @@ namespace Utility
 
                         hit["AffterHP"] = hp;
                         hit["AffterShield"] = shield;
-                        hit["AffterPowerLevel"] = powerLevel;
-                        hit["AffterPowerPercent"] = powerPercent;
+                        hit["AffterPowerLevel"] = TutorialData.Inst.UserPowerLevel;
+                        hit["AffterPowerPercent"] = TutorialData.Inst.UserPowerPercent;
                         hit["AffterTmpShield"] = tmpShield;
                         break;
                     }
@@ -506,9 +506,9 @@ namespace Utility
                                     powerLevel = 1;
                                     powerPercent = 0;
                                 }
-                                TutorialData.Inst.UserPowerLevel = powerLevel;
-                                TutorialData.Inst.UserPowerPercent = powerPercent;
                             }
+                            TutorialData.Inst.UserPowerLevel = powerLevel;
+                            TutorialData.Inst.UserPowerPercent = powerPercent;
                         }
                         // This uses the same absorb and spill rules as the player's attack on the
                         // monster, with the player's stats instead.
