@@ -37,6 +37,9 @@ namespace Utility.UI
             Component[] ExistScriptArray = GetComponents<Component>();
             for (int i = 0; i < ExistScriptArray.Length; i++)
             {
+                // Only copies listed before this one are removed, so the last copy is kept.
+                if (ExistScriptArray[i] == this)
+                    break;
                 // Only components whose type name matches exactly are removed, so a subclass such
                 // as ClickEventWithSound can sit beside a plain ClickEvent.
                 if (ExistScriptArray[i].GetType().ToString() == GetType().ToString() && ExistScriptArray[i].GetHashCode() != GetHashCode())
