@@ -89,7 +89,7 @@ namespace Utility.UI
         public virtual void DoFading(float initAlpha, float endAlpha, float duration)
         {
             // A request made while a fade is running is dropped, not queued. isFading is cleared
-            // only in DisableFader.
+            // when the fade completes.
             if (isFading) return;
 
             isFading = true;
@@ -171,11 +171,12 @@ namespace Utility.UI
         /// <summary>
         /// 結束動畫 => 停止 Animation
         /// 不可見時關閉效果 : isFading=false<br></br>
-        /// 可見時 : isFading=true
+        /// 可見時 : 保持效果, isFading=false
         /// </summary>
         protected virtual void StopFading()
         {
             canvasGroup.alpha = targetAlpha;
+            isFading = false;
 
             // This uses exact float equality: the fader turns off only when endAlpha matches
             // InactiveAlpha exactly, for example 0 and 0.
