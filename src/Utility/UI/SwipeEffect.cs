@@ -137,6 +137,7 @@ namespace Utility.UI
                     // raises OnEndDragEvent, but the item does not move because isSwiped is
                     // already set.
                     OnEndDrag(eventData);
+                    isDraging = true;
                 }
             }
         }
@@ -211,10 +212,10 @@ namespace Utility.UI
                     {
                         MoveItem();
                     }
-                    // Unity's input module sends OnPointerUp before OnEndDrag, so the click
-                    // callback still sees isDraging as true for a drag release.
-                    isDraging = false;
                 }
+                // Unity's input module sends OnPointerUp before OnEndDrag, so the click
+                // callback still sees isDraging as true for a drag release.
+                isDraging = false;
             }
             routeToParent = false;
         }
