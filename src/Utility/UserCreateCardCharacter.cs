@@ -508,6 +508,12 @@ namespace Utility
                                             scale?.OnComplete.RemoveAllListeners();
                                             ReturnObject(cardItem.transform);
                                             targetPool.CloseOneCard(actor.index);
+                                            if (openCardList.Count == 1)
+                                            {
+                                                _selectCardCharacter.OpenSelectStatus(cardList);
+                                                callback?.Invoke();
+                                            }
+                                            openCardList.Remove(actor.index);
                                         }
 
                                     }
