@@ -94,7 +94,12 @@ namespace Utility
         public void SetUserRemark(RemarkUserGetInfo remarkInfo)
         {
             if (remarkInfo == null) return;
-            if (string.IsNullOrEmpty(remarkInfo.Remark)) return;
+            if (string.IsNullOrEmpty(remarkInfo.Remark))
+            {
+                _hasLoadedRemarkFromServer = true;
+                FirstLoadRetryCount = 0;
+                return;
+            }
 
             try
             {
