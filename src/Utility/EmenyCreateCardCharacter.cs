@@ -409,6 +409,11 @@ namespace Utility
 									scale?.OnComplete.RemoveAllListeners();
 									ReturnObject(cardItem.transform);
 									targetPool.CloseOneCard(actor.index);
+									if (openCardList.Count == 1)
+									{
+										callback?.Invoke();
+									}
+									openCardList.Remove(actor.index);
 								}
 							}
 							catch (System.Exception e)
