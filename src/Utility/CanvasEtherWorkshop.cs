@@ -488,16 +488,16 @@ namespace Utility
                     // path.
                     if (info.Level < 10)
                     {
-                        EtherWarningSkillClass class1 = new EtherWarningSkillClass();
-                        class1.CharacterID = info.CharacterID;
-                        class1.SkillID = info.SkillID;
-                        class1.Currency = info.Currency;
-                        class1.Level = info.Level;
-                        class1.LockCurrency = info.LockCurrency;
-                        class1.DecompositionCount = info.DecompositionCount;
-                        class1.SkillClass = info.SkillClass;
-                        class1.MoreCurrency = info.MoreCurrency;
-                        etherWarningSkillClasses.Add(class1);
+                        EtherWarningSkillClass warningSkill = new EtherWarningSkillClass();
+                        warningSkill.CharacterID = info.CharacterID;
+                        warningSkill.SkillID = info.SkillID;
+                        warningSkill.Currency = info.Currency;
+                        warningSkill.Level = info.Level;
+                        warningSkill.LockCurrency = info.LockCurrency;
+                        warningSkill.DecompositionCount = info.DecompositionCount;
+                        warningSkill.SkillClass = info.SkillClass;
+                        warningSkill.MoreCurrency = info.MoreCurrency;
+                        etherWarningSkillClasses.Add(warningSkill);
                     }
                 }
             }
@@ -666,13 +666,13 @@ namespace Utility
             }
             if (!isFind)
             {
-                EtherSkillClass class1 = new EtherSkillClass();
-                class1.CharacterID = characterID;
-                class1.SkillID = skillID;
-                class1.Level = etherSkillClass.Level;
-                class1.DecompositionCount = count;
-                class1.SkillClass = etherSkillClass.SkillClass;
-                decompositionAll.Add(class1);
+                EtherSkillClass newEntry = new EtherSkillClass();
+                newEntry.CharacterID = characterID;
+                newEntry.SkillID = skillID;
+                newEntry.Level = etherSkillClass.Level;
+                newEntry.DecompositionCount = count;
+                newEntry.SkillClass = etherSkillClass.SkillClass;
+                decompositionAll.Add(newEntry);
             }
 
             etherDecompositionViewMGR.UpdateDic(characterID, skillID, count);
