@@ -620,32 +620,32 @@ namespace Utility
             else
             {
                 List<DecompositionSkillCurrency> decCurrencys = new List<DecompositionSkillCurrency>();
-                DecompositionSkillCurrency decCurrencys1 = new DecompositionSkillCurrency();
-                decCurrencys1.SkillID = skillID;
+                DecompositionSkillCurrency decCurrency = new DecompositionSkillCurrency();
+                decCurrency.SkillID = skillID;
                 switch (skillClass.RARITY)
                 {
                     case "R":
                         {
-                            decCurrencys1.SelectCount_R = count;
-                            decCurrencys1.DecompositionCount_R = itemClass.SELL_PRICE * count;
+                            decCurrency.SelectCount_R = count;
+                            decCurrency.DecompositionCount_R = itemClass.SELL_PRICE * count;
                         }
                         break;
                     case "SR":
                         {
-                            decCurrencys1.SelectCount_SR = count;
-                            decCurrencys1.DecompositionCount_SR = itemClass.SELL_PRICE * count;
+                            decCurrency.SelectCount_SR = count;
+                            decCurrency.DecompositionCount_SR = itemClass.SELL_PRICE * count;
                         }
                         break;
                     case "SSR":
                         {
-                            decCurrencys1.SelectCount_SSR = count;
-                            decCurrencys1.DecompositionCount_SSR = itemClass.SELL_PRICE * count;
+                            decCurrency.SelectCount_SSR = count;
+                            decCurrency.DecompositionCount_SSR = itemClass.SELL_PRICE * count;
                         }
                         break;
                     default:
                         break;
                 }
-                decCurrencys.Add(decCurrencys1);
+                decCurrencys.Add(decCurrency);
 
                 _decCurrencyDic.Add(characterID, decCurrencys);
             }
@@ -673,8 +673,8 @@ namespace Utility
                 // MoreCurrency.
                 if (etherSkillClass.DecompositionCount != 0 | isMore)
                 {
-                    SkillClass skillClass1 = SkillTable.Inst.FindDataByID(etherSkillClass.SkillID);
-                    ItemClass itemClass1 = ItemTable.Inst.FindDataByType("SkillCurrency", $"{etherSkillClass.SkillID}-{etherSkillClass.CharacterID}");
+                    SkillClass skillClass = SkillTable.Inst.FindDataByID(etherSkillClass.SkillID);
+                    ItemClass itemClass = ItemTable.Inst.FindDataByType("SkillCurrency", $"{etherSkillClass.SkillID}-{etherSkillClass.CharacterID}");
                     int count = 0;
                     if (isMore)
                     {
@@ -686,38 +686,38 @@ namespace Utility
                     }
                     // Cards with no skill row or no SkillCurrency item row are left out, so they
                     // add nothing to any total.
-                    if (skillClass1 != null && itemClass1 != null)
+                    if (skillClass != null && itemClass != null)
                     {
-                        DecompositionSkillCurrency decCurrencys1 = new DecompositionSkillCurrency();
-                        decCurrencys1.SkillID = etherSkillClass.SkillID;
+                        DecompositionSkillCurrency decCurrency = new DecompositionSkillCurrency();
+                        decCurrency.SkillID = etherSkillClass.SkillID;
                         if (isFullAll)
                         {
-                            decCurrencys1.Full = true;
+                            decCurrency.Full = true;
                         }
-                        switch (skillClass1.RARITY)
+                        switch (skillClass.RARITY)
                         {
                             case "R":
                                 {
-                                    decCurrencys1.SelectCount_R = count;
-                                    decCurrencys1.DecompositionCount_R = itemClass1.SELL_PRICE * count;
+                                    decCurrency.SelectCount_R = count;
+                                    decCurrency.DecompositionCount_R = itemClass.SELL_PRICE * count;
                                 }
                                 break;
                             case "SR":
                                 {
-                                    decCurrencys1.SelectCount_SR = count;
-                                    decCurrencys1.DecompositionCount_SR = itemClass1.SELL_PRICE * count;
+                                    decCurrency.SelectCount_SR = count;
+                                    decCurrency.DecompositionCount_SR = itemClass.SELL_PRICE * count;
                                 }
                                 break;
                             case "SSR":
                                 {
-                                    decCurrencys1.SelectCount_SSR = count;
-                                    decCurrencys1.DecompositionCount_SSR = itemClass1.SELL_PRICE * count;
+                                    decCurrency.SelectCount_SSR = count;
+                                    decCurrency.DecompositionCount_SSR = itemClass.SELL_PRICE * count;
                                 }
                                 break;
                             default:
                                 break;
                         }
-                        decCurrencysList.Add(decCurrencys1);
+                        decCurrencysList.Add(decCurrency);
                     }
                 }
             }
@@ -733,14 +733,14 @@ namespace Utility
             }
             foreach (KeyValuePair<int, List<DecompositionSkillCurrency>> decCurrencys in _decCurrencyDic)
             {
-                foreach (DecompositionSkillCurrency decCurrencys1 in decCurrencys.Value)
+                foreach (DecompositionSkillCurrency decCurrency in decCurrencys.Value)
                 {
-                    SelectCount_R += decCurrencys1.SelectCount_R;
-                    SelectCount_SR += decCurrencys1.SelectCount_SR;
-                    SelectCount_SSR += decCurrencys1.SelectCount_SSR;
-                    DecompositionCount_R += decCurrencys1.DecompositionCount_R;
-                    DecompositionCount_SR += decCurrencys1.DecompositionCount_SR;
-                    DecompositionCount_SSR += decCurrencys1.DecompositionCount_SSR;
+                    SelectCount_R += decCurrency.SelectCount_R;
+                    SelectCount_SR += decCurrency.SelectCount_SR;
+                    SelectCount_SSR += decCurrency.SelectCount_SSR;
+                    DecompositionCount_R += decCurrency.DecompositionCount_R;
+                    DecompositionCount_SR += decCurrency.DecompositionCount_SR;
+                    DecompositionCount_SSR += decCurrency.DecompositionCount_SSR;
                 }
             }
             // The labels are refreshed from the new totals before the panel decides whether to
