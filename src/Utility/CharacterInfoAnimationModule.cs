@@ -322,10 +322,10 @@ namespace Utility
             // Example: _intTimer 15 and time 6 give stride 0.6, and a fill of 0.2 + 0.65 × 0.6 =
             // 0.59. A time of 0 gives stride 1, which is skipped.
             float dropcardnumber = _cardTimeup * time;
-            float stride = 1 - (float) dropcardnumber / (float) _intTimer;
+            float stride = 1 - dropcardnumber / _intTimer;
             if (stride < 1)
             {
-                RefishTxtTimer((float) stride);
+                RefishTxtTimer(stride);
             }
         }
 

@@ -481,13 +481,13 @@ namespace Utility
                                 decompositionAll.Add(etherSkillClass);
 
                                 // 通知下層寫入選取的爆靈卡
-                                EtherWorkshopEvent.Trigger(EtherWorkshopEventType.UpdateSelectEtherSkill, 0, etherSkillClass.CharacterID, etherSkillClass.SkillID, null, (int)etherSkillClass.MoreCurrency, etherSkillClass, isFinish: true);
+                                EtherWorkshopEvent.Trigger(EtherWorkshopEventType.UpdateSelectEtherSkill, 0, etherSkillClass.CharacterID, etherSkillClass.SkillID, null, etherSkillClass.MoreCurrency, etherSkillClass, isFinish: true);
                             }
                             else
                             {
                                 etherSkillClass.DecompositionCount = 0;
                                 // 通知下層清除選取的爆靈卡
-                                EtherWorkshopEvent.Trigger(EtherWorkshopEventType.UpdateSelectEtherSkill, 0, etherSkillClass.CharacterID, etherSkillClass.SkillID, null, (int)0, etherSkillClass, isFinish: true);
+                                EtherWorkshopEvent.Trigger(EtherWorkshopEventType.UpdateSelectEtherSkill, 0, etherSkillClass.CharacterID, etherSkillClass.SkillID, null, 0, etherSkillClass, isFinish: true);
                             }
                         }
                         else
@@ -500,7 +500,7 @@ namespace Utility
                                 }
                             }
                             // 通知下層清除選取的爆靈卡
-                            EtherWorkshopEvent.Trigger(EtherWorkshopEventType.UpdateSelectEtherSkill, 0, etherSkillClass.CharacterID, etherSkillClass.SkillID, null, (int)0, etherSkillClass, isFinish: true);
+                            EtherWorkshopEvent.Trigger(EtherWorkshopEventType.UpdateSelectEtherSkill, 0, etherSkillClass.CharacterID, etherSkillClass.SkillID, null, 0, etherSkillClass, isFinish: true);
                         }
                     }
                     else
@@ -513,7 +513,7 @@ namespace Utility
                             }
                         }
                         // 通知下層清除選取的爆靈卡
-                        EtherWorkshopEvent.Trigger(EtherWorkshopEventType.UpdateSelectEtherSkill, 0, etherSkillClass.CharacterID, etherSkillClass.SkillID, null, (int)0, etherSkillClass, isFinish: true);
+                        EtherWorkshopEvent.Trigger(EtherWorkshopEventType.UpdateSelectEtherSkill, 0, etherSkillClass.CharacterID, etherSkillClass.SkillID, null, 0, etherSkillClass, isFinish: true);
                     }
                 }
             }
