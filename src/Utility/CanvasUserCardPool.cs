@@ -464,8 +464,8 @@ namespace Utility
                     break;
 
                 case GameEventType.UserUnselectCard:
-                    var isCloseCardData3 = events.UserUnselectCard;
-                    _checkSelectCardIndexList = new List<int>(isCloseCardData3.PosIDs ?? new List<int>());
+                    var unselectData = events.UserUnselectCard;
+                    _checkSelectCardIndexList = new List<int>(unselectData.PosIDs ?? new List<int>());
                     _currentSelectCardIndexList = GetLocalSelectIndexList(_checkSelectCardIndexList);
 
                     // With nothing selected, the global index is reset to -1, which makes
