@@ -79,10 +79,10 @@ namespace Utility
                 // scroll offset is reset below.
                 LayoutRebuilder.ForceRebuildLayoutImmediate(
                     Utilities.Select(RootTransformCache, transform, "Scroll View").GetComponent<RectTransform>());
-                Transform transform1 = Utilities.Select(RootTransformCache, transform, "Content").GetComponent<RectTransform>();
+                Transform content = Utilities.Select(RootTransformCache, transform, "Content").GetComponent<RectTransform>();
                 // Sets the content's local y back to 0 and keeps x, so every open starts at the
                 // same scroll offset.
-                transform1.localPosition = new Vector3(transform1.localPosition.x, 0f, 0f);
+                content.localPosition = new Vector3(content.localPosition.x, 0f, 0f);
             }
         }
 
