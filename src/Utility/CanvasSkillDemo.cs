@@ -325,10 +325,10 @@ public class CanvasSkillDemo : BaseUIController,
             return;
         }
 
-        SkillDemoAction dca = node.AddComponent<SkillDemoAction>();
-        dca.SetShootActTag(shootAct);
-        dca.Initialize(_characterID, target);
-        _activeActions.Add((layer, target, dca));
+        SkillDemoAction action = node.AddComponent<SkillDemoAction>();
+        action.SetShootActTag(shootAct);
+        action.Initialize(_characterID, target);
+        _activeActions.Add((layer, target, action));
     }
 
     private void SpawnCast(GameObject node, string layer, string target)
