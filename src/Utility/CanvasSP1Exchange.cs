@@ -273,9 +273,9 @@ namespace Utility
             {
                 // TARGET_ID must look like "skillId-index". int.Parse throws on anything else. The
                 // sprite arrives through the callback, possibly after this method returns.
-                string[] temp = info.ItemClass.TARGET_ID.Split("-");
-                int index= int.Parse(temp[1]);
-                int skillId = int.Parse(temp[0]);
+                string[] targetIdParts = info.ItemClass.TARGET_ID.Split("-");
+                int index= int.Parse(targetIdParts[1]);
+                int skillId = int.Parse(targetIdParts[0]);
                 SkillTextureCacheData.Inst.LoadSkillLeftSprite(index, skillId, spr =>
                 {
                     Img_Icon.sprite = spr;

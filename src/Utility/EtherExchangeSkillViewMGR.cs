@@ -108,9 +108,9 @@ namespace Utility
                 // integers, because int.Parse throws otherwise.
                 if (itemClass.TARGET_ID.Contains("-") == false) { continue; }
 
-                string[] t1 = itemClass.TARGET_ID.Split("-");
-                int skillID = int.Parse(t1[0]);
-                int SkillOfCharacter = int.Parse(t1[1]);
+                string[] targetIdParts = itemClass.TARGET_ID.Split("-");
+                int skillID = int.Parse(targetIdParts[0]);
+                int SkillOfCharacter = int.Parse(targetIdParts[1]);
                 if (characterID != SkillOfCharacter) { continue; }
 
                 ExchangeSkillGroup group = new ExchangeSkillGroup();
