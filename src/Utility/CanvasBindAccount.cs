@@ -382,8 +382,8 @@ namespace Utility
             System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("^[+*/_-]+$");
             // After letters and digits are stripped, an empty remainder means no symbols were
             // used.
-            string temp = System.Text.RegularExpressions.Regex.Replace(str, "[a-zA-Z0-9]", "");
-            bool isExist = temp == string.Empty || regex.IsMatch(temp);
+            string symbols = System.Text.RegularExpressions.Regex.Replace(str, "[a-zA-Z0-9]", "");
+            bool isExist = symbols == string.Empty || regex.IsMatch(symbols);
             return contains && isExist;
         }
 
