@@ -718,7 +718,7 @@ namespace Utility
 			float endY = poolSlot.localPosition.y;
 			// The first leg overshoots below the slot and the second rebounds onto it. For slot y
 			// = 100: 100 → 85, then back to 100.
-			float endY2 = endY - exceedY;
+			float overshootY = endY - exceedY;
 			DOTween.Kill(cardItem.transform);
 
 			if (_currentCardList[idx] != null)
@@ -733,14 +733,14 @@ namespace Utility
 				cardItem.transform.localScale = new Vector3(0, 0, 0);
 			}
 
-			var endYLoc = poolSlot.localPosition.x;
+			var endX = poolSlot.localPosition.x;
 			DOTween.Sequence()
 				.SetTarget(cardItem.transform)
 				.SetAutoKill()
 				.SetUpdate(UpdateType.Normal, true)
 				.SetLink(cardItem, LinkBehaviour.PlayOnEnable)
-				.Append(cardItem.transform.DOLocalMove(new Vector3(endYLoc, endY2, 0f), Mathf.Max(dropTime2, 0.01f)))
-				.Append(cardItem.transform.DOLocalMove(new Vector3(endYLoc, endY, 0f), Mathf.Max(ReboundTime, 0.01f)))
+				.Append(cardItem.transform.DOLocalMove(new Vector3(endX, overshootY, 0f), Mathf.Max(dropTime2, 0.01f)))
+				.Append(cardItem.transform.DOLocalMove(new Vector3(endX, endY, 0f), Mathf.Max(ReboundTime, 0.01f)))
 				.OnComplete(() =>
 				{
 					if (isResetCardList)
