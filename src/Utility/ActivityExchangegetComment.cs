@@ -29,8 +29,7 @@ namespace Utility
                     // SP1: 使用道具 ActivityCoin id=1
                     if (info.s == "SP1")
                     {
-                        var a1 = new PrizesTypeItemInput() { PrizeType = "ActivityCoin", TargetID = "1" };
-                        aInfo.Add(a1);
+                        aInfo.Add(new PrizesTypeItemInput() { PrizeType = "ActivityCoin", TargetID = "1" });
                     }
 
                     // 背景 refresh（不關 Waiting）+ 背包使用道具

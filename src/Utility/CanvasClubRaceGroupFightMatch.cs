@@ -783,8 +783,7 @@ namespace Utility
                 }
 
                 RestoreMatchButtons();
-                var str1 = LocalizationMGR.Inst.GetLocalizedString($"{530}");
-                TipEvent.Trigger(TipEventType.Fade, str1);
+                TipEvent.Trigger(TipEventType.Fade, LocalizationMGR.Inst.GetLocalizedString($"{530}"));
             }
             else
             {
