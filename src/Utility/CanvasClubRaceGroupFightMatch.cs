@@ -651,7 +651,7 @@ namespace Utility
         {
             // Ready is sent only when all three slots have an order. Otherwise the click does
             // nothing and the buttons stay as they are.
-            if (orderModule.ClickOrder.Count == 3)
+            if (orderModule.ClickOrder.Count == MatchSlotCount)
             {
                 ((Component)btn_back).gameObject.SetActive(false);
                 ((Component)btn_ready).gameObject.SetActive(false);
@@ -765,14 +765,14 @@ namespace Utility
                 }
 
                 // Race closed and not forced to join
-                if (selects.Count == 3 && !ClubRaceGroupPaceDefine.ForceJoin && SocietiesRaceGroupDefine.BlockIfRaceClosed())
+                if (selects.Count == MatchSlotCount && !ClubRaceGroupPaceDefine.ForceJoin && SocietiesRaceGroupDefine.BlockIfRaceClosed())
                 {
                     RestoreMatchButtons();
                     return;
                 }
 
                 // Open match panel
-                if (selects.Count == 3)
+                if (selects.Count == MatchSlotCount)
                 {
                     // The panel is opened before the request is sent and gets OnClickCancel as its
                     // cancel action.

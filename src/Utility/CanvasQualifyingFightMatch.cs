@@ -669,7 +669,7 @@ namespace Utility
         {
             // ClickOrder must hold exactly three entries. With fewer, the click does nothing and
             // every button stays as it is.
-            if (orderModule.ClickOrder.Count == 3)
+            if (orderModule.ClickOrder.Count == MatchSlotCount)
             {
                 btn_back.gameObject.SetActive(false);
                 btn_ready.gameObject.SetActive(false);
@@ -810,7 +810,7 @@ namespace Utility
                     }
                 }
                 
-                if(selectedCharactersInfo.Count == 3)
+                if(selectedCharactersInfo.Count == MatchSlotCount)
                 {
                     matchingModule.ShowMatchingMessageBox(OnClickCancel);
                     // isRobot is set only by the SetRobot event and is cleared on HideCanvas and
