@@ -141,7 +141,7 @@ namespace Utility
         {
             var ids = new List<int>();
             var sceneData = Singleton<ChapterMainsTable>.Inst
-                .FindSceneByKeyAndID(GuideChapterKey, 5);
+                .FindSceneByKeyAndID(GuideChapterKey, Guide15SceneId);
             if (sceneData?.Reward == null) return ids;
 
             foreach (var reward in sceneData.Reward)
@@ -2030,7 +2030,7 @@ namespace Utility
                 case Guide8338Key:
                     // Without a server clear of scene 5 nothing is shown. The player is still in
                     // free play and the battle-return path continues from there.
-                    if (HasServerClearedScene(5)) RestoreGuide8339WithBattleGetCharacter().Forget();
+                    if (HasServerClearedScene(Guide15SceneId)) RestoreGuide8339WithBattleGetCharacter().Forget();
                     break;
                 case Guide8339Key:
                     ShowGuide8339(false);
