@@ -672,10 +672,10 @@ namespace Utility
             VerifyArrayLength(nameof(ClubSettingClass.EVAL_WEIGHTS),   _setting.EVAL_WEIGHTS?.Length   ?? 0, 6, "評分六項權重");
 
             int weekDays = _setting.CLUB_WEEK_DAYS?.Length ?? 0;
-            VerifyArrayLength(nameof(ClubSettingClass.CLUB_WEEK_DAYS), weekDays, 7, "週王開放星期（index 0＝週一）");
+            VerifyArrayLength(nameof(ClubSettingClass.CLUB_WEEK_DAYS), weekDays, WeekDayCount, "週王開放星期（index 0＝週一）");
             // The all-zero check runs only on a 7-cell array sent by the server; the length
             // mismatch is reported above.
-            if (IsServerProvided(nameof(ClubSettingClass.CLUB_WEEK_DAYS)) && weekDays == 7)
+            if (IsServerProvided(nameof(ClubSettingClass.CLUB_WEEK_DAYS)) && weekDays == WeekDayCount)
             {
                 bool anyDay = false;
                 for (int i = 0; i < weekDays; i++)
