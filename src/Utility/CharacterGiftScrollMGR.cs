@@ -248,7 +248,7 @@ namespace Utility
             _imgHint.SetActive(false);
             _rectArrow.localScale = new Vector3(1, -1, 1);
             _rectArrow.localPosition = _arrowEndPos;
-            _rectView.sizeDelta = new Vector2(300, 675);
+            _rectView.sizeDelta = new Vector2(300, VIEW_FULL_HEIGHT);
             _scrollRect.verticalNormalizedPosition = 1f;
             _scrollRect.enabled = true;
         }
