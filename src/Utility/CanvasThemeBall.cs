@@ -544,7 +544,7 @@ namespace Utility
             _scale = Mathf.Min(full.width / 390f, full.height / 560f);
             _field.sizeDelta = new Vector2(390f * _scale, 560f * _scale);
             // 40 matches PLAYER_SIZE in simulation units.
-            _player.sizeDelta = new Vector2(40f * _scale, 40f * _scale);
+            _player.sizeDelta = new Vector2(PLAYER_SIZE * _scale, PLAYER_SIZE * _scale);
         }
 
         void UpdatePlayer()
