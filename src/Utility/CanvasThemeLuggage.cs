@@ -380,8 +380,8 @@ namespace Utility
             {
                 // The bottom block rests on the base, whose centre and width are the same values
                 // as CENTER_X and BASE_WIDTH.
-                float under = i == 0 ? 195f : _blocks[i - 1].X;
-                float width = i == 0 ? 130f : _blocks[i - 1].Width;
+                float under = i == 0 ? CENTER_X : _blocks[i - 1].X;
+                float width = i == 0 ? LuggageLevelTable.BASE_WIDTH : _blocks[i - 1].Width;
                 float sum = 0f;
                 for (int j = i; j < _blocks.Count; j++) sum += _blocks[j].X;
                 float cog = sum / (_blocks.Count - i);
