@@ -504,7 +504,7 @@ namespace Utility
                 if (token.IsCancellationRequested) return;
                 // 以建立步數為分母映射到 0~0.95，且只增不減
                 int totalSteps = Mathf.Max(1, UICreationService.Inst.GameCreateTotalSteps);
-                float loadPercentage = (Mathf.Clamp01(percentage / totalSteps)) * 0.95f;
+                float loadPercentage = (Mathf.Clamp01(percentage / totalSteps)) * FillProgressTarget;
                 // Max keeps late or out-of-order reports from moving the bar backwards.
                 _imgValue.fillAmount = Mathf.Max(_imgValue.fillAmount, loadPercentage);
             });
