@@ -158,9 +158,9 @@ namespace Utility
         /// </summary>
         public void UpdateData()
         {
-            float tg = scrollRect.verticalNormalizedPosition;
+            float savedPosition = scrollRect.verticalNormalizedPosition;
             SetExchangeCharacterID(characterID);
-            scrollRect.verticalNormalizedPosition = tg;
+            scrollRect.verticalNormalizedPosition = savedPosition;
         }
 
 
