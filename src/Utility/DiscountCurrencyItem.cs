@@ -2,7 +2,7 @@ using Cysharp.Text;
 using UnityEngine;
 using UnityEngine.UI;
 using Utility.Localization;
-using spine_ptr = Spine.Unity.SkeletonGraphic;
+using Spine.Unity;
 using Utility.Other;
 using System;
 using UnityEngine.Events;
@@ -28,7 +28,7 @@ namespace Utility
         [SerializeField] private Text txt_NameCurrent;
         [SerializeField] private StoreOriginalPriceActor txt_OriginalPrice;
         [SerializeField] private RectTransform layout_Today;
-        [SerializeField] private spine_ptr spine_ProductFrame;
+        [SerializeField] private SkeletonGraphic spine_ProductFrame;
         public System.Action<int> ProductIDCallback;
         private ProductsInfo Info;
         private bool isFullPurchaseCount;
@@ -52,7 +52,7 @@ namespace Utility
             txt_Count = Utilities.Select(RootTransformCache, this.transform, "txt_Count").GetComponent<Text>(); ;
             txt_NameCurrent = Utilities.Select(RootTransformCache, this.transform, "txt_NameCurrent").GetComponent<Text>();
             layout_Today = Utilities.Select(RootTransformCache, this.transform, "layout_Today").GetComponent<RectTransform>();
-            spine_ProductFrame = Utilities.Select(RootTransformCache, this.transform, "spine_ProductFrame").GetComponent<spine_ptr>();
+            spine_ProductFrame = Utilities.Select(RootTransformCache, this.transform, "spine_ProductFrame").GetComponent<SkeletonGraphic>();
             txt_OriginalPrice = Utilities.Select(RootTransformCache, this.transform, "txt_OriginalPrice").GetComponent<StoreOriginalPriceActor>();
             GameObject btnBuy = Utilities.Select(RootTransformCache, this.transform, UiNameBtnBuy);
             _buyScaleEffect = btnBuy != null ? btnBuy.GetComponent<ButtonScaleEffect>() : null;
