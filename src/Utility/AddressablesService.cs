@@ -36,7 +36,7 @@ namespace Utility
         /// <summary>下載因網路中斷失敗時重試前的等待時間。</summary>
         private const int NetworkRetryDelayMs = 2000;
 
-        /// <summary>最近一次下載結果，供 Analytics downloadify 回報。</summary>
+        /// <summary>最近一次下載結果，供 Analytics asset_download_result 回報。</summary>
         private long _lastDownloadBytes;
         private string _lastDownloadErrorCode;
 
