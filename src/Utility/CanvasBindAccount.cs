@@ -395,8 +395,7 @@ namespace Utility
         private bool CheckEmailString(string str)
         {
             string pattern = @"^[^@\s]+@[^@\s]+\.[^@\s]+$";
-            bool isValid = System.Text.RegularExpressions.Regex.IsMatch(str, pattern);
-            return isValid;
+            return System.Text.RegularExpressions.Regex.IsMatch(str, pattern);
         }
 
         #region 倒數秒數
