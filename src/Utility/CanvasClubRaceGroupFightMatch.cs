@@ -343,8 +343,8 @@ namespace Utility
             ClearCancelPending();
             animationModule.KillAllDOTweens();
             animationModule.SetVsStartActive(false);
-            ((Component)btn_back).gameObject.SetActive(true);
-            ((Component)btn_match).gameObject.SetActive(true);
+            btn_back.gameObject.SetActive(true);
+            btn_match.gameObject.SetActive(true);
             characterSlotModule.HideAllSlotMasks();
             matchingModule.Cleanup();
             orderModule.HideAllPlayerHitLights();
@@ -494,7 +494,7 @@ namespace Utility
 
                     MatchPrepare.SetActive(false);
 
-                    ((Component)btn_ready).gameObject.SetActive(true);
+                    btn_ready.gameObject.SetActive(true);
 
                     // Reset order initial status
                     orderModule.SetReadyButtonInitialState();
@@ -517,7 +517,7 @@ namespace Utility
                 case ClubRaceGroupMatchEventType.OnReady:
                     animationModule.HideTip();
 
-                    ((Component)btn_cancel).gameObject.SetActive(false);
+                    btn_cancel.gameObject.SetActive(false);
 
                     animationModule.DoOutMovementForMatchReady(8);
                     break;
@@ -545,7 +545,7 @@ namespace Utility
                     SoundEvent.Trigger(SoundEventType.PlaySoundEffect, SceneType.Launch, SoundStateType.SinglePlayer, "VS_transition01", false);
 
                     animationModule.SetMatchEntranceAnimation(orderModule.CharacterHitLightList, orderModule.PlayerHitLightList);
-                    ((Component)btn_ready).gameObject.SetActive(false);
+                    btn_ready.gameObject.SetActive(false);
 
 
                     orderModule.SetReadyMatchOrderBtnStatus(false);
@@ -596,7 +596,7 @@ namespace Utility
                     if (IsShow && hasUserReady && !isTableStarted && MatchReady.activeSelf)
                     {
                         hasUserReady = false;
-                        ((Component)btn_ready).gameObject.SetActive(true);
+                        btn_ready.gameObject.SetActive(true);
                         orderModule.SetReadyMatchOrderBtnStatus(true);
                     }
                     break;
@@ -653,9 +653,9 @@ namespace Utility
             // nothing and the buttons stay as they are.
             if (orderModule.ClickOrder.Count == MatchSlotCount)
             {
-                ((Component)btn_back).gameObject.SetActive(false);
-                ((Component)btn_ready).gameObject.SetActive(false);
-                ((Component)btn_match).gameObject.SetActive(false);
+                btn_back.gameObject.SetActive(false);
+                btn_ready.gameObject.SetActive(false);
+                btn_match.gameObject.SetActive(false);
 
                 var actualOrder = new List<int>();
                 orderModule.SetReadyMatchOrderBtnStatus(false);
@@ -690,11 +690,11 @@ namespace Utility
             // the timeout all act only while this flag is true.
             isCancelPending = true;
 
-            ((Component)btn_back).gameObject.SetActive(false);
-            ((Component)btn_match).gameObject.SetActive(false);
+            btn_back.gameObject.SetActive(false);
+            btn_match.gameObject.SetActive(false);
             // On the ready view the ready button keeps its state. It is hidden only while still on
             // the prepare view.
-            if (!MatchReady.activeSelf) ((Component)btn_ready).gameObject.SetActive(false);
+            if (!MatchReady.activeSelf) btn_ready.gameObject.SetActive(false);
 
             ClientSend.Inst.UserGroupMatchCancel("groupMatchCancel");
 
@@ -732,10 +732,10 @@ namespace Utility
         /// <summary>Sends the selected characters and opens the matching panel</summary>
         private void OnClickMatch()
         {
-            ((Component)btn_back).gameObject.SetActive(false);
-            ((Component)btn_match).gameObject.SetActive(false);
-            ((Component)btn_ready).gameObject.SetActive(false);
-            ((Component)btn_cancel).gameObject.SetActive(false);
+            btn_back.gameObject.SetActive(false);
+            btn_match.gameObject.SetActive(false);
+            btn_ready.gameObject.SetActive(false);
+            btn_cancel.gameObject.SetActive(false);
             // The match button is wired through onClick, not ClickEventWithSound, so its sound is
             // played here.
             SoundEvent.Trigger(SoundEventType.PlaySoundEffect, SceneType.Launch, SoundStateType.SinglePlayer, "battle_button01", false);
@@ -795,9 +795,9 @@ namespace Utility
         /// <summary> Shows the back and match buttons again </summary>
         private void RestoreMatchButtons()
         {
-            ((Component)btn_back).gameObject.SetActive(true);
-            ((Component)btn_match).gameObject.SetActive(true);
-            ((Component)btn_ready).gameObject.SetActive(false);
+            btn_back.gameObject.SetActive(true);
+            btn_match.gameObject.SetActive(true);
+            btn_ready.gameObject.SetActive(false);
         }
         #endregion
 

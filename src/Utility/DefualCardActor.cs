@@ -61,16 +61,16 @@ namespace Utility
 				{
 					if (_activityCoin.Count > 0)
 					{
-						((Component)_imgActivity).gameObject.SetActive(true);
+						_imgActivity.gameObject.SetActive(true);
 					}
 					else
 					{
-						((Component)_imgActivity).gameObject.SetActive(false);
+						_imgActivity.gameObject.SetActive(false);
 					}
 				}
 				else
 				{
-					((Component)_imgActivity).gameObject.SetActive(false);
+					_imgActivity.gameObject.SetActive(false);
 				}
 			}
 			_isSelf = isSelf;
@@ -80,7 +80,7 @@ namespace Utility
 			defualUser2.SetActive(value: false);
 			if (_isSelf)
 			{
-				((Component)img_Card).GetComponent<RectTransform>().sizeDelta = new Vector2(232f, 232f);
+				img_Card.GetComponent<RectTransform>().sizeDelta = new Vector2(232f, 232f);
 			}
 			if (_isSelf)
 			{
@@ -90,8 +90,8 @@ namespace Utility
 			{
 				if (_isSelf)
 				{
-					((Component)img_Card).gameObject.SetActive(true);
-					((Component)img_Card_Frame).gameObject.SetActive(true);
+					img_Card.gameObject.SetActive(true);
+					img_Card_Frame.gameObject.SetActive(true);
 				}
 				GameSkinInfo skinInfo = GameSkinCacheData.Inst.GetSkinInfo(isSelf);
 				if (skinInfo == null || skinInfo.SkillSkeletonInfo == null)
@@ -111,23 +111,23 @@ namespace Utility
 						img_Card.sprite = item.Icon_User;
 						if (item.Icon_User == null)
 						{
-							((Behaviour)img_Card).enabled = false;
+							img_Card.enabled = false;
 							// With no user icon the image is disabled and the skill ID is shown as
 							// text instead. This overwrites the text CharacterEnable set.
 							_txtID.text = string.Format("{0}", skillID);
 						}
 						else
 						{
-							((Behaviour)img_Card).enabled = true;
+							img_Card.enabled = true;
 							_txtID.text = "";
 						}
 						if (item.Icon_Frame == null)
 						{
-							((Behaviour)img_Card_Frame).enabled = false;
+							img_Card_Frame.enabled = false;
 						}
 						else
 						{
-							((Behaviour)img_Card_Frame).enabled = true;
+							img_Card_Frame.enabled = true;
 						}
 						img_Card_Frame.sprite = item.Icon_Frame;
 						SkillClass skillClass = SkillTable.Inst.FindDataByID(skillID);
@@ -148,7 +148,7 @@ namespace Utility
 					else
 					{
 						img_Card.sprite = item.Icon_Player;
-						((Component)img_Card).gameObject.SetActive(true);
+						img_Card.gameObject.SetActive(true);
 					}
 					break;
 				}
@@ -159,8 +159,8 @@ namespace Utility
 			}
 			if (_isSelf)
 			{
-				((Component)img_Card).gameObject.SetActive(false);
-				((Component)img_Card_Frame).gameObject.SetActive(false);
+				img_Card.gameObject.SetActive(false);
+				img_Card_Frame.gameObject.SetActive(false);
 				SetSpineActive(active: false);
 				Symbol.SetActive(true);
 				SetGrayColor(active: false);
@@ -193,7 +193,7 @@ namespace Utility
 				else
 				{
 					GameSkinInfo skinInfo2 = GameSkinCacheData.Inst.GetSkinInfo();
-					((Component)img_Card).gameObject.SetActive(true);
+					img_Card.gameObject.SetActive(true);
 					if (skinInfo2 != null)
 					{
 						if (skinInfo2.atk_mini != null)
@@ -232,7 +232,7 @@ namespace Utility
 				else
 				{
 					GameSkinInfo skinInfo4 = GameSkinCacheData.Inst.GetSkinInfo();
-					((Component)img_Card).gameObject.SetActive(true);
+					img_Card.gameObject.SetActive(true);
 					if (skinInfo4 != null)
 					{
 						if (skinInfo4.def_mini != null)
@@ -256,7 +256,7 @@ namespace Utility
 				}
 				else
 				{
-					((Component)img_Card).gameObject.SetActive(false);
+					img_Card.gameObject.SetActive(false);
 				}
 				break;
 			case 3:
@@ -299,12 +299,12 @@ namespace Utility
 
 		public void Hide()
 		{
-			((Component)this).gameObject.SetActive(false);
+			gameObject.SetActive(false);
 		}
 
 		public void Show()
 		{
-			((Component)this).gameObject.SetActive(true);
+			gameObject.SetActive(true);
 		}
 
 		/// <summary>
@@ -312,13 +312,13 @@ namespace Utility
 		/// </summary>
 		private void SetColor(Color32 color, Material material)
 		{
-			((Graphic)img_BG).color = color;
-			((Graphic)img_Card).color = color;
-			((Graphic)img_SymbolCard).color = color;
-			((Graphic)img_Card_Frame).color = color;
-			((Graphic)spine_bottom).material = material;
-			((Graphic)spine_middle).material = material;
-			((Graphic)spine_top).material = material;
+			img_BG.color = color;
+			img_Card.color = color;
+			img_SymbolCard.color = color;
+			img_Card_Frame.color = color;
+			spine_bottom.material = material;
+			spine_middle.material = material;
+			spine_top.material = material;
 		}
 
 		private void SetSpineActive(bool active)
@@ -335,12 +335,12 @@ namespace Utility
 			spine_bottom.updateWhenInvisible = updateMode;
 			spine_middle.updateWhenInvisible = updateMode;
 			spine_top.updateWhenInvisible = updateMode;
-			((Component)spine_bottom).gameObject.SetActive(active);
-			((Component)spine_middle).gameObject.SetActive(active);
-			((Component)spine_top).gameObject.SetActive(active);
-			((Behaviour)spine_bottom).enabled = active;
-			((Behaviour)spine_middle).enabled = active;
-			((Behaviour)spine_top).enabled = active;
+			spine_bottom.gameObject.SetActive(active);
+			spine_middle.gameObject.SetActive(active);
+			spine_top.gameObject.SetActive(active);
+			spine_bottom.enabled = active;
+			spine_middle.enabled = active;
+			spine_top.enabled = active;
 		}
 
 		private void CharacterEnable(bool isSelf, int skillID)
