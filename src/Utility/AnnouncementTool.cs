@@ -25,16 +25,16 @@ namespace Utility
             var read = oldAnnouncement_List.Find(x => x.ID == id);
             // An ID not in the stored list leaves it unchanged, but the list is still rewritten.
             if (read != null) read.isRead = true;
-            JObject list_A = new JObject();
-            list_A["t"] = "announcement";
-            list_A["m"] = "list";
+            JObject listPacket = new JObject();
+            listPacket["t"] = "announcement";
+            listPacket["m"] = "list";
             List<AnnouncementInfo> ann = new List<AnnouncementInfo>();
             foreach (var item in oldAnnouncement_List)
             {
                 ann.Add(item);
             }
-            list_A["Announcements"] = JArray.FromObject(ann.ToArray());
-            Singleton<LocalConfig>.Inst.UpdateAccountConfig(a => a.AnnouncementInfo = list_A.ToString());
+            listPacket["Announcements"] = JArray.FromObject(ann.ToArray());
+            Singleton<LocalConfig>.Inst.UpdateAccountConfig(a => a.AnnouncementInfo = listPacket.ToString());
         }
         /// <summary>
         /// 寫入公告
@@ -58,9 +58,9 @@ namespace Utility
             List<AnnouncementInfo> newAnnouncement_List = new_A?.Announcements ?? new List<AnnouncementInfo>();
             List<AnnouncementInfo> oldAnnouncement_List = old_A?.Announcements ?? new List<AnnouncementInfo>();
 
-            JObject list_A = new JObject();
-            list_A["t"] = "announcement";
-            list_A["m"] = "list";
+            JObject listPacket = new JObject();
+            listPacket["t"] = "announcement";
+            listPacket["m"] = "list";
             List<AnnouncementInfo> ann = new List<AnnouncementInfo>();
             // Only IDs in the new payload survive. For example, stored {1 read, 2 unread} merged
             // with new {2, 3} stores {2 unread, 3 as sent}, dropping 1.
@@ -73,8 +73,8 @@ namespace Utility
                 ann.Add(item);
             }
 
-            list_A["Announcements"] = JArray.FromObject(ann.ToArray());
-            Singleton<LocalConfig>.Inst.UpdateAccountConfig(a => { a.AnnouncementDate = nowUnix; a.AnnouncementInfo = list_A.ToString(); });
+            listPacket["Announcements"] = JArray.FromObject(ann.ToArray());
+            Singleton<LocalConfig>.Inst.UpdateAccountConfig(a => { a.AnnouncementDate = nowUnix; a.AnnouncementInfo = listPacket.ToString(); });
             RedPointEvent.Trigger(RedPointEventType.Announcement_RedPoint, HasAnyUnread(ann));
         }
         private bool HasAnyUnread(List<AnnouncementInfo> list)
