@@ -95,11 +95,11 @@ namespace Utility
             }
             else
             {
-                long remainingPurchases = info.SkilletherExchange != null ? info.SkilletherExchange.ExchangeGet : 0;
-                _txtLimit.text = string.Format("{0}/{1}", remainingPurchases, info.GachaExchangeClass.EXCHANGE_COUNT);
+                long usedTimes = info.SkilletherExchange != null ? info.SkilletherExchange.ExchangeGet : 0;
+                _txtLimit.text = string.Format("{0}/{1}", usedTimes, info.GachaExchangeClass.EXCHANGE_COUNT);
                 // The offer is sold out once ExchangeGet reaches EXCHANGE_COUNT. With no purchase
                 // record this counts as 0, e.g. "0/5" and still buyable.
-                if (remainingPurchases >= info.GachaExchangeClass.EXCHANGE_COUNT)
+                if (usedTimes >= info.GachaExchangeClass.EXCHANGE_COUNT)
                 {
                     btn_Buy.SetActive(false);
                     img_block.SetActive(true);

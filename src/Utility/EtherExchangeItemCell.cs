@@ -65,12 +65,12 @@ namespace Utility
             }
             else
             {
-                long remainingPurchases =info.SkilletherExchange != null ?info.SkilletherExchange.ExchangeGet:0;
-                txt_Count.text = string.Format("{0}/{1}", remainingPurchases,
+                long usedTimes =info.SkilletherExchange != null ?info.SkilletherExchange.ExchangeGet:0;
+                txt_Count.text = string.Format("{0}/{1}", usedTimes,
                     info.GachaExchangeClass.EXCHANGE_COUNT);
                 // Same rule as the gold card: the offer is sold out once ExchangeGet reaches
                 // EXCHANGE_COUNT.
-                if (remainingPurchases >= info.GachaExchangeClass.EXCHANGE_COUNT)
+                if (usedTimes >= info.GachaExchangeClass.EXCHANGE_COUNT)
                 {
                     btn_Buy.SetActive(false);
                     img_block.SetActive(true);
