@@ -151,7 +151,7 @@ namespace Utility
                 var item_t = Singleton.Singleton<ItemTable>.Inst.FindDataByName(prizeSetting.ITEM_NAME);
                 if (item_t != null)
                 {
-                    var skilletherAsset = new EtherExchangeGoldClass
+                    var etherExchangeClass = new EtherExchangeGoldClass
                     {
                         GachaExchangeClass = item,
                         ItemClass = item_t,
@@ -159,10 +159,10 @@ namespace Utility
                     };
                     if (Singleton.Singleton<CacheData>.Inst.SkilletherExchangelistnfo != null)
                     {
-                        skilletherAsset.SkilletherExchange = Singleton.Singleton<CacheData>.Inst
+                        etherExchangeClass.SkilletherExchange = Singleton.Singleton<CacheData>.Inst
                            .SkilletherExchangelistnfo.List.Find(x => x.ExchangeID == item.EXCHANGE_ID);
                     }
-                    return skilletherAsset;
+                    return etherExchangeClass;
                 }
             }
             return null;
