@@ -295,28 +295,28 @@ public class CanvasEsterGuide : BaseUIController, IEventListener<CavLoadingEvent
     private void ApplyRectFrameStyle(int index)
     {
         const int templateIndex = RectFrameTemplateIndex;
-        var source = _tipFrameSpines[index];
+        var frame = _tipFrameSpines[index];
         var template = _tipFrameSpines[templateIndex];
-        if (source == null || template == null)
+        if (frame == null || template == null)
             return;
 
-        source.localRotation = template.localRotation;
-        source.localPosition = template.localPosition;
+        frame.localRotation = template.localRotation;
+        frame.localPosition = template.localPosition;
         _tipBtnBaseSizes[index] = _tipBtnBaseSizes[templateIndex];
         _tipFrameSpineBaseScales[index] = _tipFrameSpineBaseScales[templateIndex];
         _tipFrameOffsets[index] = _tipFrameOffsets[templateIndex];
 
-        var sourceGraphic = source.GetComponent<SkeletonGraphic>();
+        var frameGraphic = frame.GetComponent<SkeletonGraphic>();
         var templateGraphic = template.GetComponent<SkeletonGraphic>();
         // The animation changes only when it differs from the template's. If AnimationState
         // already exists it restarts on track 0 right away; otherwise only startingAnimation is
         // changed.
-        if (sourceGraphic == null || templateGraphic == null || sourceGraphic.startingAnimation == templateGraphic.startingAnimation)
+        if (frameGraphic == null || templateGraphic == null || frameGraphic.startingAnimation == templateGraphic.startingAnimation)
             return;
 
-        sourceGraphic.startingAnimation = templateGraphic.startingAnimation;
-        if (sourceGraphic.AnimationState != null)
-            sourceGraphic.AnimationState.SetAnimation(0, sourceGraphic.startingAnimation, sourceGraphic.startingLoop);
+        frameGraphic.startingAnimation = templateGraphic.startingAnimation;
+        if (frameGraphic.AnimationState != null)
+            frameGraphic.AnimationState.SetAnimation(0, frameGraphic.startingAnimation, frameGraphic.startingLoop);
     }
 
     /// <summary>框組內名稱以 FrameAni 開頭的子節點。</summary>
