@@ -85,14 +85,14 @@ namespace Utility
         {
             // Both events are broadcast to every listener, so this screen reacts only while the
             // card game type is ClubRaceGroupRound.
-            if (CacheData.Inst.GetCardGameType() != (int)CardGameType.ClubRaceGroupRound)
+            if (CacheData.Inst.GetCardGameType() != CardGameType.ClubRaceGroupRound)
                 return;
             switch (events.Type)
             {
                 case FightMatchCharacterEventType.OpenFightMatchCharacter:
                     #region 開啟場景
                     // The opening is ignored until TableAnimation exists.
-                    if (CacheData.Inst.GetCardGameType() != (int)CardGameType.ClubRaceGroupRound || CacheData.Inst.TableAnimation == null)
+                    if (CacheData.Inst.GetCardGameType() != CardGameType.ClubRaceGroupRound || CacheData.Inst.TableAnimation == null)
                         return;
                     isRecord = events.Record;
                     if (events.Record)
@@ -118,7 +118,7 @@ namespace Utility
                         isRobot = events.Robot;
 
                         // UI: 開場比對動畫
-                        if (CacheData.Inst.GetCardGameType() != (int)CardGameType.OuterPacketRain)
+                        if (CacheData.Inst.GetCardGameType() != CardGameType.OuterPacketRain)
                         {
                             // UI: 標題
                             txt_Title.text = txt_Title_back.text = LocalizationMGR.Inst.GetLocalizedString("442");
@@ -214,7 +214,7 @@ namespace Utility
 
         public void OnEventTrigger(NormalMatchEvent events)
         {
-            if (CacheData.Inst.GetCardGameType() != (int)CardGameType.ClubRaceGroupRound)
+            if (CacheData.Inst.GetCardGameType() != CardGameType.ClubRaceGroupRound)
                 return;
             switch (events.Type)
             {
@@ -223,12 +223,12 @@ namespace Utility
                     // A replay already has its players, so the match reply is ignored.
                     if (isRecord)
                         break;
-                    if (CacheData.Inst.GetCardGameType() == (int)CardGameType.ClubRaceGroupRound)
+                    if (CacheData.Inst.GetCardGameType() == CardGameType.ClubRaceGroupRound)
                     {
                         skillGroupLayer.OnMoveIn();
                         bottomLayer.MoveOut();
                     }
-                    if (CacheData.Inst.GetCardGameType() != (int)CardGameType.OuterPacketRain)
+                    if (CacheData.Inst.GetCardGameType() != CardGameType.OuterPacketRain)
                     {
                         // isMatch makes OnClose ignore the cancel button from here on. Clearing
                         // isCountCanceled lets the new countdown run.
@@ -890,7 +890,7 @@ namespace Utility
             if (!CacheData.Inst.EnterRecord)
             {
                 // With no skill selection, the ready packet is sent with a null skill list.
-                if (skillList is { } && CacheData.Inst.GetCardGameType() != (int)CardGameType.OuterPacketRain)
+                if (skillList is { } && CacheData.Inst.GetCardGameType() != CardGameType.OuterPacketRain)
                 {
                     ClientSend.Inst.UserReady("user", skillList);
                 }

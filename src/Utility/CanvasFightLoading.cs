@@ -433,15 +433,15 @@ namespace Utility
 
             switch (gameType)
             {
-                case (int)CardGameType.Export:
-                case (int)CardGameType.Mcrps:
-                case (int)CardGameType.Ror:
-                case (int)CardGameType.Blackjack:
+                case CardGameType.Export:
+                case CardGameType.Mcrps:
+                case CardGameType.Ror:
+                case CardGameType.Blackjack:
                     _txtValue.text = LocalizationMGR.Inst.GetLocalizedString(LocalizationKeyLoading);
                     _txtValueBack.text = LocalizationMGR.Inst.GetLocalizedString(LocalizationKeyLoading);
                     break;
                 default:
-                    if (CacheData.Inst.RoomNormalMatch != null && gameType != (int)CardGameType.TigerDragon)
+                    if (CacheData.Inst.RoomNormalMatch != null && gameType != CardGameType.TigerDragon)
                     {
                         _txtValue.text = LocalizationMGR.Inst.GetLocalizedString(LocalizationKeyLoading);
                         _txtValueBack.text = LocalizationMGR.Inst.GetLocalizedString(LocalizationKeyLoading);
@@ -483,12 +483,12 @@ namespace Utility
 
                     switch (gameType)
                     {
-                        case (int)CardGameType.TigerDragon:
-                        case (int)CardGameType.Export:
-                        case (int)CardGameType.ExTigerDragon:
-                        case (int)CardGameType.Mcrps:
-                        case (int)CardGameType.Ror:
-                        case (int)CardGameType.Blackjack:
+                        case CardGameType.TigerDragon:
+                        case CardGameType.Export:
+                        case CardGameType.ExTigerDragon:
+                        case CardGameType.Mcrps:
+                        case CardGameType.Ror:
+                        case CardGameType.Blackjack:
                             ClientSend.Inst.UserReady("user", null);
                             break;
                     }

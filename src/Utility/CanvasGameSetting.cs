@@ -416,8 +416,8 @@ namespace Utility
             // 僅在實際有規則資料時才顯示。
             switch (CacheData.Inst.GetCardGameType())
             {
-                case (int)CardGameType.Eazy:
-                case (int)CardGameType.EazyGanK:
+                case CardGameType.Eazy:
+                case CardGameType.EazyGanK:
                     // Only these two game types show the rules button, and only when the scene has
                     // at least one rule.
                     return SceneTable.Inst.GetRules(GameData.Inst.SceneID).Count > 0;
@@ -456,17 +456,17 @@ namespace Utility
             // Outside Prod the return button always shows. In Prod it shows only for the listed
             // cases.
             return StaticData.Inst.Environment != Environment.Prod
-                || CacheData.Inst.GetCardGameType() == (int)CardGameType.Match
+                || CacheData.Inst.GetCardGameType() == CardGameType.Match
                 || GameData.Inst.IsFriendPK
                 || IsProdReturnPveRoom(CacheData.Inst.GetCardGameType());
         }
 
         private static bool IsProdReturnPveRoom(int gameType)
         {
-            return (gameType == (int)CardGameType.PVE
-                || gameType == (int)CardGameType.EazyGanK
-                || gameType == (int)CardGameType.CasualPVE
-                || gameType == (int)CardGameType.Eazy)
+            return (gameType == CardGameType.PVE
+                || gameType == CardGameType.EazyGanK
+                || gameType == CardGameType.CasualPVE
+                || gameType == CardGameType.Eazy)
                 && !CacheData.Inst.IsGuideRunning;
         }
 
@@ -504,13 +504,13 @@ namespace Utility
         {
             int gameType = CacheData.Inst.GetCardGameType();
 
-            return gameType == (int)CardGameType.PVE
-                || gameType == (int)CardGameType.EazyGanK
-                || gameType == (int)CardGameType.CasualPVE
-                || gameType == (int)CardGameType.Eazy
-                || gameType == (int)CardGameType.Match
-                || gameType == (int)CardGameType.Single
-                || gameType == (int)CardGameType.Rookies;
+            return gameType == CardGameType.PVE
+                || gameType == CardGameType.EazyGanK
+                || gameType == CardGameType.CasualPVE
+                || gameType == CardGameType.Eazy
+                || gameType == CardGameType.Match
+                || gameType == CardGameType.Single
+                || gameType == CardGameType.Rookies;
         }
         #endregion
 

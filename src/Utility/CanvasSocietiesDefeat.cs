@@ -267,10 +267,10 @@ namespace Utility
             // Friend matches, PVE activity and club practice modes only show rewards. Every other
             // mode goes through the ranked path, which also fills in score and experience.
             var result = GameData.Inst.IsFriendPK
-                      || CacheData.Inst.GetCardGameType() == (int)CardGameModeType.PveActivity
-                      || CacheData.Inst.GetCardGameType() == (int)CardGameModeType.PveActivityHalf6
-                      || CacheData.Inst.GetCardGameType() == (int)CardGameModeType.ClubPracticeBoss
-                      || CacheData.Inst.GetCardGameType() == (int)CardGameModeType.ClubPractice;
+                      || CacheData.Inst.GetCardGameType() == CardGameModeType.PveActivity
+                      || CacheData.Inst.GetCardGameType() == CardGameModeType.PveActivityHalf6
+                      || CacheData.Inst.GetCardGameType() == CardGameModeType.ClubPracticeBoss
+                      || CacheData.Inst.GetCardGameType() == CardGameModeType.ClubPractice;
             if (result)
             {
                 HandleFriendOrStoryResult(playerResult);
@@ -335,8 +335,8 @@ namespace Utility
         /// </summary>
         private List<ResultAward> GetStoryAwards(Player playerResult)
         {
-            if (CacheData.Inst.GetCardGameType() == (int)CardGameModeType.ClubPracticeBoss
-                || CacheData.Inst.GetCardGameType() == (int)CardGameModeType.ClubPractice)
+            if (CacheData.Inst.GetCardGameType() == CardGameModeType.ClubPracticeBoss
+                || CacheData.Inst.GetCardGameType() == CardGameModeType.ClubPractice)
             {
                 // Club practice awards are looked up in this order: the club daily boss awards
                 // from the self result (falling back to playerResult), then this account's entry
@@ -368,8 +368,8 @@ namespace Utility
                 return playerResult.Awards;
             }
 
-            var isStoryPK = CacheData.Inst.GetCardGameType() == (int)CardGameModeType.PveActivity
-                         || CacheData.Inst.GetCardGameType() == (int)CardGameModeType.PveActivityHalf6;
+            var isStoryPK = CacheData.Inst.GetCardGameType() == CardGameModeType.PveActivity
+                         || CacheData.Inst.GetCardGameType() == CardGameModeType.PveActivityHalf6;
 
             if (!isStoryPK)
             {
@@ -590,20 +590,20 @@ namespace Utility
         {
             switch (CacheData.Inst.GetCardGameType())
             {
-                case (int)CardGameModeType.DuelCode30:
-                case (int)CardGameModeType.DuelCode10:
+                case CardGameModeType.DuelCode30:
+                case CardGameModeType.DuelCode10:
                     // In duel modes replay is offered only outside friend matches. Result data is
                     // shown in every mode except PVE activity.
                     _btnAgain.SetActive(!GameData.Inst.IsFriendPK);
                     _btnResultData.SetActive(true);
                     break;
-                case (int)CardGameModeType.PveActivity:
-                case (int)CardGameModeType.PveActivityHalf6:
+                case CardGameModeType.PveActivity:
+                case CardGameModeType.PveActivityHalf6:
                     _btnAgain.SetActive(false);
                     _btnResultData.SetActive(false);
                     break;
-                case (int)CardGameModeType.ClubPracticeBoss:
-                case (int)CardGameModeType.ClubPractice:
+                case CardGameModeType.ClubPracticeBoss:
+                case CardGameModeType.ClubPractice:
                     _btnAgain.SetActive(false);
                     _btnResultData.SetActive(true);
                     break;
@@ -628,8 +628,8 @@ namespace Utility
         {
             switch (CacheData.Inst.GetCardGameType())
             {
-                case (int)CardGameModeType.ClubPracticeBoss:
-                case (int)CardGameModeType.ClubPractice:
+                case CardGameModeType.ClubPracticeBoss:
+                case CardGameModeType.ClubPractice:
                     _resultAward.SetActive(true);
                     _characterDefeat.FindModule<ResultAwardModule>().ShowModule();
                     _characterDefeat.FindModule<ResultAwardAnimationModule>().PlayAnimation();
@@ -638,10 +638,10 @@ namespace Utility
                     // PlaySpine already enabled it once before the animation.
                     _daily.EnableInput(transform);
                     break;
-                case (int)CardGameModeType.DuelCode30:
-                case (int)CardGameModeType.DuelCode10:
-                case (int)CardGameModeType.PveActivity:
-                case (int)CardGameModeType.PveActivityHalf6:
+                case CardGameModeType.DuelCode30:
+                case CardGameModeType.DuelCode10:
+                case CardGameModeType.PveActivity:
+                case CardGameModeType.PveActivityHalf6:
                     if (_resultAwardList.Count > 0)
                     {
                         _resultAward.SetActive(true);
@@ -667,7 +667,7 @@ namespace Utility
         /// </summary>
         private Sprite GetSpriteScore(int score)
         {
-            if (CacheData.Inst.GetCardGameType() == (int)CardGameModeType.DuelCode30 && _scoreSprites != null)
+            if (CacheData.Inst.GetCardGameType() == CardGameModeType.DuelCode30 && _scoreSprites != null)
             {
                 return _scoreSprites.GetSprite(ScoreTable.Inst.FindDataByScore(score)?.SCORE_ICON ?? "");
             }

@@ -266,10 +266,10 @@ namespace Utility
             _daily.Apply();
 
             bool isFriendOrStory = GameData.Inst.IsFriendPK
-                || CacheData.Inst.GetCardGameType() == (int)CardGameType.Pve
-                || CacheData.Inst.GetCardGameType() == (int)CardGameType.PveSingle
-                || CacheData.Inst.GetCardGameType() == (int)CardGameType.ClubDailyBoss
-                || CacheData.Inst.GetCardGameType() == (int)CardGameType.ClubDailyBossSingle;
+                || CacheData.Inst.GetCardGameType() == CardGameType.Pve
+                || CacheData.Inst.GetCardGameType() == CardGameType.PveSingle
+                || CacheData.Inst.GetCardGameType() == CardGameType.ClubDailyBoss
+                || CacheData.Inst.GetCardGameType() == CardGameType.ClubDailyBossSingle;
 
             if (isFriendOrStory)
             {
@@ -361,8 +361,8 @@ namespace Utility
 
         private List<ResultAward> GetStoryAwards(Player playerResult)
         {
-            if (CacheData.Inst.GetCardGameType() == (int)CardGameType.ClubDailyBoss ||
-                CacheData.Inst.GetCardGameType() == (int)CardGameType.ClubDailyBossSingle)
+            if (CacheData.Inst.GetCardGameType() == CardGameType.ClubDailyBoss ||
+                CacheData.Inst.GetCardGameType() == CardGameType.ClubDailyBossSingle)
             {
                 // Club boss awards are looked up in this order: the own daily result, falling back
                 // to playerResult, then the TableFinishCDB entry matching the own account, then
@@ -393,7 +393,7 @@ namespace Utility
 
             // Friend PK lands here and uses playerResult.Awards directly. Only Pve and PveSingle
             // go on to search TableFinishPve.
-            if (CacheData.Inst.GetCardGameType() != (int)CardGameType.Pve && CacheData.Inst.GetCardGameType() != (int)CardGameType.PveSingle)
+            if (CacheData.Inst.GetCardGameType() != CardGameType.Pve && CacheData.Inst.GetCardGameType() != CardGameType.PveSingle)
             {
                 return playerResult.Awards;
             }
@@ -676,21 +676,21 @@ namespace Utility
 
             switch (CacheData.Inst.GetCardGameType())
             {
-                case (int)CardGameType.Ranked:
-                case (int)CardGameType.QualifyingRound:
+                case CardGameType.Ranked:
+                case CardGameType.QualifyingRound:
                     // A friend PK in these modes shows the data button but no rematch.
                     _btnAgain.SetActive(!GameData.Inst.IsFriendPK);
                     _btnResultData.SetActive(true);
                     break;
 
-                case (int)CardGameType.Pve:
-                case (int)CardGameType.PveSingle:
+                case CardGameType.Pve:
+                case CardGameType.PveSingle:
                     _btnAgain.SetActive(false);
                     _btnResultData.SetActive(false);
                     break;
 
-                case (int)CardGameType.ClubDailyBoss:
-                case (int)CardGameType.ClubDailyBossSingle:
+                case CardGameType.ClubDailyBoss:
+                case CardGameType.ClubDailyBossSingle:
                     _btnAgain.SetActive(false);
                     _btnResultData.SetActive(true);
                     break;
@@ -724,8 +724,8 @@ namespace Utility
             {
                 // Club boss types always show the award area and the daily tally board, even with
                 // an empty award list.
-                case (int)CardGameType.ClubDailyBoss:
-                case (int)CardGameType.ClubDailyBossSingle:
+                case CardGameType.ClubDailyBoss:
+                case CardGameType.ClubDailyBossSingle:
                     _resultAward.SetActive(true);
                     _characterVictory.FindModule<ResultAwardModule>().ShowModule();
                     _characterVictory.FindModule<ResultAwardAnimationModule>().PlayAnimation();
@@ -733,10 +733,10 @@ namespace Utility
                     _daily.EnableInput(transform);
                     break;
 
-                case (int)CardGameType.Ranked:
-                case (int)CardGameType.QualifyingRound:
-                case (int)CardGameType.Pve:
-                case (int)CardGameType.PveSingle:
+                case CardGameType.Ranked:
+                case CardGameType.QualifyingRound:
+                case CardGameType.Pve:
+                case CardGameType.PveSingle:
                     // Ranked and story types show the award area only when there is at least one
                     // award.
                     if (_resultAwardList.Count > 0)
@@ -766,7 +766,7 @@ namespace Utility
         {
             // Only Ranked with an assigned atlas yields a score sprite. QualifyingRound and all
             // other types get null.
-            if (CacheData.Inst.GetCardGameType() == (int)CardGameType.Ranked && _scoreSprites != null)
+            if (CacheData.Inst.GetCardGameType() == CardGameType.Ranked && _scoreSprites != null)
             {
                 return _scoreSprites.GetSprite(ScoreTable.Inst.FindDataByScore(score)?.SCORE_ICON ?? "");
             }
