@@ -19,7 +19,7 @@ namespace Utility
     private const char TargetIdSeparator = '-';
 
     /// <summary>
-    /// DD-104：TARGET_ID 解析結果。
+    /// TARGET_ID 解析結果。
     /// Invalid 與跳過的 PrizeType 在決策前就分開，絕不用預設值混成「非角色相關」。
     /// </summary>
     private enum TargetParseResult
@@ -61,7 +61,7 @@ namespace Utility
     private static readonly HashSet<int> _bundleCharacterIds = new();
 
     /// <summary>
-    /// DD-94：不動原清單，回傳一份連商品清單一起複製的拷貝再過濾。
+    /// 不動原清單，回傳一份連商品清單一起複製的拷貝再過濾。
     /// 過濾關閉或清單為空時直接回傳原清單。
     /// </summary>
     public static List<StoreInformationInfo> CreateFilteredCopy(List<StoreInformationInfo> players)

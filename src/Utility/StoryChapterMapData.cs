@@ -23,7 +23,7 @@ namespace Utility
         public int SemesterId;
         public string BossName;
         public bool HasRedPoint;
-        /// <summary>章節解鎖判定（#2909）— ChapterMains.PREREQUISITE 欄</summary>
+        /// <summary>章節解鎖判定 — ChapterMains.PREREQUISITE 欄</summary>
         public MainChapterLockReason LockReason;
         public int RequiredScore;
         public string ScoreHint;

@@ -8,18 +8,18 @@ using Utility.Singleton;
 namespace Utility
 {
     /// <summary>
-    /// 資料表 JSON 解析工具（Phase 8-14，CD-3）。
+    /// 資料表 JSON 解析工具。
     /// 改成 Newtonsoft.Json 後「容錯」不再是免費贈品 —— JsonUtility/JsonReader 原本會回報
     /// 未知欄位並跳過、欄位不齊也不會掛，但 Newtonsoft 預設是嚴格的（abort on unknown member /
     /// missing ctor param）。因此每一個資料表解析都必須經過這裡：
     /// 伺服器回傳一份與前一版模型不符的舊資料時，只有那一張表會壞、而且會被記錄，
-    /// 不能讓整個靜態資料庫一起垮掉（關鍵路徑，CD-2）。
+    /// 不能讓整個靜態資料庫一起垮掉（關鍵路徑）。
     /// </summary>
     public static class TableJson
     {
         /// <summary>
         /// 將 JSON 填入既有的資料表物件（取代 JsonReader.ParseTempJson 的用法）。
-        /// 遇到單一欄位解析失敗也整表保留、不再 TempJson.Clear() 把遊戲清空（Phase 8-14，CD-3）。
+        /// 遇到單一欄位解析失敗也整表保留、不再 TempJson.Clear() 把遊戲清空。
         /// </summary>
         public static bool PopulateObject(string json, object target, string tableName)
         {
@@ -40,7 +40,7 @@ namespace Utility
                 {
                     fieldErrorCount++;
                     Debug.LogError($"[TableJson] {tableName} 欄位解析失敗已略過：{args.ErrorContext.Path} / {args.ErrorContext.Error.Message}");
-                    args.ErrorContext.Handled = true;  // 單一欄位失敗不能讓整表被刪（CD-3）
+                    args.ErrorContext.Handled = true;  // 單一欄位失敗不能讓整表被刪
                 }
             };
 
@@ -93,7 +93,7 @@ namespace Utility
             {
                 // A JSON null literal deserializes to null, hence the fallback to an empty list.
                 var result = JsonConvert.DeserializeObject<List<T>>(data, settings) ?? new List<T>();
-                // 單一元素解析失敗時會留下 null 元素，當場剔除（CD-3）。
+                // 單一元素解析失敗時會留下 null 元素，當場剔除。
                 result.RemoveAll(item => item == null);
                 if (fieldErrorCount > 0)
                 {

@@ -337,7 +337,7 @@ namespace Utility.Localization
         /// </summary>
         /// <param name="key"></param>
         /// <returns></returns>
-        [Obsolete("#1894：WaitForCompletion 會同步阻塞主執行緒，遠端 bundle 未就緒時開面板當場凍住、console 一行錯誤都沒有。請改用 GetLocalizedAssetAsync。", error: true)]
+        [Obsolete("WaitForCompletion 會同步阻塞主執行緒，遠端 bundle 未就緒時開面板當場凍住、console 一行錯誤都沒有。請改用 GetLocalizedAssetAsync。", error: true)]
         public TObject GetLocalizedAsset<TObject>(string key) where TObject : Object
         {
             return GetLocalizedAsset<TObject>(key, _currentAssetTable);
@@ -350,7 +350,7 @@ namespace Utility.Localization
         /// <param name="key"></param>
         /// <param name="table"></param>
         /// <returns></returns>
-        [Obsolete("#1894：WaitForCompletion 會同步阻塞主執行緒，遠端 bundle 未就緒時開面板當場凍住、console 一行錯誤都沒有。請改用 GetLocalizedAssetAsync。", error: true)]
+        [Obsolete("WaitForCompletion 會同步阻塞主執行緒，遠端 bundle 未就緒時開面板當場凍住、console 一行錯誤都沒有。請改用 GetLocalizedAssetAsync。", error: true)]
         public TObject GetLocalizedAsset<TObject>(string key, AssetTable table) where TObject : Object
         {
             if (table == null)
@@ -488,7 +488,7 @@ namespace Utility.Localization
         /// </summary>
         /// <param name="name"> 字串表 名稱 </param>
         /// <returns></returns>
-        [Obsolete("#1894：WaitForCompletion 會同步阻塞主執行緒（症狀同 GetLocalizedAsset）。取單筆字串請用 GetLocalizedString；真的需要整張表請走 LocalizationSettings.StringDatabase.GetTableAsync(name).Completed 回呼。", error: true)]
+        [Obsolete("WaitForCompletion 會同步阻塞主執行緒（症狀同 GetLocalizedAsset）。取單筆字串請用 GetLocalizedString；真的需要整張表請走 LocalizationSettings.StringDatabase.GetTableAsync(name).Completed 回呼。", error: true)]
         public StringTable GetStringTable(string name)
         {
             return LocalizationSettings.StringDatabase
@@ -500,7 +500,7 @@ namespace Utility.Localization
         /// </summary>
         /// <param name="key"> 資產表 名稱 </param>
         /// <returns></returns>
-        [Obsolete("#1894：WaitForCompletion 會同步阻塞主執行緒（症狀同 GetLocalizedAsset）。取單筆資產請用 GetLocalizedAssetAsync；真的需要整張表請走 LocalizationSettings.AssetDatabase.GetTableAsync(key).Completed 回呼。", error: true)]
+        [Obsolete("WaitForCompletion 會同步阻塞主執行緒（症狀同 GetLocalizedAsset）。取單筆資產請用 GetLocalizedAssetAsync；真的需要整張表請走 LocalizationSettings.AssetDatabase.GetTableAsync(key).Completed 回呼。", error: true)]
         public AssetTable GetAssetTable(string key)
         {
             return LocalizationSettings.AssetDatabase
