@@ -635,8 +635,7 @@ namespace Utility.Localization
 
             if (!string.IsNullOrEmpty(languageItem))
             {
-                var result = GetLocalizedString(languageItem);
-                return result;
+                return GetLocalizedString(languageItem);
             }
 
             return "";
