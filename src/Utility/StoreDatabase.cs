@@ -180,14 +180,14 @@ namespace Utility
             productsInfosList.Add(list);
             #endregion
 
-            var list2 = new List<string>();
-            list2.AddRange(SortProductCodeList(discountCommodityMoney));
-            list2.AddRange(SortProductCodeList(gammaCrystals));
+            var productCodeList = new List<string>();
+            productCodeList.AddRange(SortProductCodeList(discountCommodityMoney));
+            productCodeList.AddRange(SortProductCodeList(gammaCrystals));
 
             // Either callback may be null; a null callback is skipped.
             productsCallBack?.Invoke(productsInfosList);
 
-            productCodeListCallBack?.Invoke(list2);
+            productCodeListCallBack?.Invoke(productCodeList);
         }
 
         #region SD_Method
@@ -208,20 +208,20 @@ namespace Utility
             List<ProductsInfo> list = new List<ProductsInfo>();
 
             //返回鑽石商品
-            List<ProductsInfo> tempList1 = GetBuyTypeList(GammaCoinList, type);
+            List<ProductsInfo> gammaCoinOffers = GetBuyTypeList(GammaCoinList, type);
 
             //返回真錢商品
-            List<ProductsInfo> tempList2 = GetBuyTypeList(MoneyList, type);
+            List<ProductsInfo> moneyOffers = GetBuyTypeList(MoneyList, type);
 
             
 
-            if (tempList2.Count > 0)
+            if (moneyOffers.Count > 0)
             {
-                list.AddRange(tempList2);
+                list.AddRange(moneyOffers);
             }
             else
             {
-                list.AddRange(tempList1);
+                list.AddRange(gammaCoinOffers);
             }
             
             return list;
@@ -413,25 +413,25 @@ namespace Utility
         {
             List<ProductsInfo> productsInfos = new List<ProductsInfo>();
 
-            var tmpList1 = GetProductsInfoTarget(GammaCoinList, itemTarget);
-            var tmpList2 = GetProductsInfoTarget(GoldCoinList, itemTarget);
-            var tmpList3 = GetProductsInfoTarget(MoneyList, itemTarget);
-            var tmpList4 = GetProductsInfoTarget(SkinTicketList, itemTarget);
+            var gammaCoinOffers = GetProductsInfoTarget(GammaCoinList, itemTarget);
+            var goldCoinOffers = GetProductsInfoTarget(GoldCoinList, itemTarget);
+            var moneyOffers = GetProductsInfoTarget(MoneyList, itemTarget);
+            var skinTicketOffers = GetProductsInfoTarget(SkinTicketList, itemTarget);
 
             #region 欄位排版
 
             //標記各清單中最高價的商品為大欄位
-            SetProductsInfosMax(tmpList1);
-            SetProductsInfosMax(tmpList2);
-            SetProductsInfosMax(tmpList3);
-            SetProductsInfosMax(tmpList4);
+            SetProductsInfosMax(gammaCoinOffers);
+            SetProductsInfosMax(goldCoinOffers);
+            SetProductsInfosMax(moneyOffers);
+            SetProductsInfosMax(skinTicketOffers);
 
             #endregion
 
-            productsInfos.AddRange(tmpList1);
-            productsInfos.AddRange(tmpList2);
-            productsInfos.AddRange(tmpList3);
-            productsInfos.AddRange(tmpList4);
+            productsInfos.AddRange(gammaCoinOffers);
+            productsInfos.AddRange(goldCoinOffers);
+            productsInfos.AddRange(moneyOffers);
+            productsInfos.AddRange(skinTicketOffers);
 
             if (productsInfos.Count > 0)
             {
