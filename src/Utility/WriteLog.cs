@@ -38,15 +38,15 @@ namespace Utility
         public void CheckLog()
         {
             string path = Application.persistentDataPath + "/" + FILE_NAME;
-            FileInfo t = new FileInfo(path);
-            if (!t.Exists)
+            FileInfo info = new FileInfo(path);
+            if (!info.Exists)
             {
-                FileStream fs1 = new FileStream(path, FileMode.Create, FileAccess.Write);
-                StreamWriter sw = new StreamWriter(fs1);
+                FileStream fs = new FileStream(path, FileMode.Create, FileAccess.Write);
+                StreamWriter sw = new StreamWriter(fs);
                 sw.Write("");
                 sw.Flush();
                 sw.Close();
-                fs1.Close();
+                fs.Close();
             }
         }
 
@@ -330,8 +330,8 @@ namespace Utility
         {
             var fileName = Application.persistentDataPath + "/" + "WriteEditLog" + 1.ToString() + ".txt";
             string outText;
-            FileInfo t = new FileInfo(fileName);
-            if (t.Exists)
+            FileInfo info = new FileInfo(fileName);
+            if (info.Exists)
             {
                 FileStream fs = new FileStream(fileName, FileMode.Open);
                 StreamReader sr = new StreamReader(fs);
@@ -348,8 +348,8 @@ namespace Utility
         public void DeleteLog()
         {
             var fileName = Application.persistentDataPath + "/" + "WriteEditLog" + 1.ToString() + ".txt";
-            FileInfo t = new FileInfo(fileName);
-            if (t.Exists)
+            FileInfo info = new FileInfo(fileName);
+            if (info.Exists)
             {
                 File.Delete(fileName);
             }
@@ -361,14 +361,14 @@ namespace Utility
         public bool CheckLogExists()
         {
             var fineName = Application.persistentDataPath + "/WriteEditLog.txt";
-            FileInfo t2 = new FileInfo(fineName);
-            return t2.Exists;
+            FileInfo info = new FileInfo(fineName);
+            return info.Exists;
         }
         public bool CheckSendLogExists()
         {
             var fileName = Application.persistentDataPath + "/" + "WriteEditLog" + 1.ToString() + ".txt";
-            FileInfo t2 = new FileInfo(fileName);
-            return t2.Exists;
+            FileInfo info = new FileInfo(fileName);
+            return info.Exists;
         }
     }
 }
