@@ -25,15 +25,15 @@ namespace Utility
         {
             SetReleaseID(releaseID);
 
-            var skeletonAnimation1 = layer + "_" + target + "_1";
-            if (HasAnimation(skeletonAnimation1))
+            var skillAnimation1 = layer + "_" + target + "_1";
+            if (HasAnimation(skillAnimation1))
             {
                 if (isAudio) PlaySkillSource(false);
                 ShowDefault();
                 ShowCanvas();
                 ResetDefault();
 
-                GetSpineDefault().AnimationState.SetAnimation(0, skeletonAnimation1, false).Complete += delegate (TrackEntry v)
+                GetSpineDefault().AnimationState.SetAnimation(0, skillAnimation1, false).Complete += delegate (TrackEntry v)
                 {
                     // Layer and target are passed along because the second-stage name is built
                     // from them.
@@ -42,7 +42,7 @@ namespace Utility
             }
             else
             {
-                FailAnimation(skeletonAnimation1);
+                FailAnimation(skillAnimation1);
             }
         }
 
@@ -52,17 +52,17 @@ namespace Utility
         /// </summary>
         private void EndSkillEffect(string layer, string target)
         {
-            var skeletonAnimation2 = layer + "_" + target + "_2";
-            if (HasAnimation(skeletonAnimation2))
+            var skillAnimation2 = layer + "_" + target + "_2";
+            if (HasAnimation(skillAnimation2))
             {
-                GetSpineDefault().AnimationState.SetAnimation(0, skeletonAnimation2, false).Complete += delegate (TrackEntry v)
+                GetSpineDefault().AnimationState.SetAnimation(0, skillAnimation2, false).Complete += delegate (TrackEntry v)
                 {
                     HideCanvas();
                 };
             }
             else
             {
-                FailAnimation(skeletonAnimation2);
+                FailAnimation(skillAnimation2);
             }
         }
         #endregion

@@ -25,28 +25,28 @@ namespace Utility
         {
             SetReleaseID(releaseID);
 
-            var skeletonAnimation1 = layer + "_" + target + "_1";
+            var skillAnimation1 = layer + "_" + target + "_1";
 
             // The layer overrides the caller's isAudio: "middle" is always silent, "bottom" always
             // has sound, and other layers keep the passed value.
             if (layer == "middle") isAudio = false;
             if (layer == "bottom") isAudio = true;
 
-            if (HasAnimation(skeletonAnimation1))
+            if (HasAnimation(skillAnimation1))
             {
                 if (isAudio) PlaySkillSource(false); 
                 ShowDefault();
                 ShowCanvas();
                 ResetDefault();
 
-                GetSpineDefault().AnimationState.SetAnimation(0, skeletonAnimation1, false).Complete += delegate (TrackEntry v)
+                GetSpineDefault().AnimationState.SetAnimation(0, skillAnimation1, false).Complete += delegate (TrackEntry v)
                 {
                     EndSkillEffect(layer, target);
                 };
             }
             else
             {
-                FailAnimation(skeletonAnimation1);
+                FailAnimation(skillAnimation1);
             }
         }
 
@@ -56,17 +56,17 @@ namespace Utility
         /// </summary>
         private void EndSkillEffect(string layer, string target)
         {
-            var skeletonAnimation2 = layer + "_" + target + "_2";
-            if (HasAnimation(skeletonAnimation2))
+            var skillAnimation2 = layer + "_" + target + "_2";
+            if (HasAnimation(skillAnimation2))
             {
-                GetSpineDefault().AnimationState.SetAnimation(0, skeletonAnimation2, false).Complete += delegate (TrackEntry v)
+                GetSpineDefault().AnimationState.SetAnimation(0, skillAnimation2, false).Complete += delegate (TrackEntry v)
                 {
                     HideCanvas();
                 };
             }
             else
             {
-                FailAnimation(skeletonAnimation2);
+                FailAnimation(skillAnimation2);
             }
         }
         #endregion
