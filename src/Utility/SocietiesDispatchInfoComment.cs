@@ -52,8 +52,8 @@ namespace Utility
             // JSON entries are paired with DirList by index up to the shorter length; extra
             // entries on either side are ignored.
             if (!(data["DirList"] is JArray dirs) || info.DirList == null) return;
-            var c = Mathf.Min(dirs.Count, info.DirList.Count);
-            for (var i = 0; i < c; i++)
+            var pairCount = Mathf.Min(dirs.Count, info.DirList.Count);
+            for (var i = 0; i < pairCount; i++)
             {
                 var d = info.DirList[i];
                 if (d == null) continue;
