@@ -51,12 +51,12 @@ namespace Utility
             // Always breaks the first waiting entry. An empty queue makes ElementAt throw.
             var item = TutorialData.Inst.UserWaittingRelease.ElementAt(0).Value;
 
-            JObject temp = new JObject();
-            temp["Account"] = CacheData.Inst.SelfInfo.Account;
+            JObject player = new JObject();
+            player["Account"] = CacheData.Inst.SelfInfo.Account;
             // Only the first skill ID of the entry is reported.
-            temp["SkillID"] = item.SkillID[0];
-            temp["RemoveReleaseID"] = item.ReleaseID;
-            temp["BreakType"] = breakType;
+            player["SkillID"] = item.SkillID[0];
+            player["RemoveReleaseID"] = item.ReleaseID;
+            player["BreakType"] = breakType;
 
             // For skill 190103 the temporary shield is ended and then reset, in that order, before
             // the entry is removed.
@@ -75,7 +75,7 @@ namespace Utility
                 TutorialData.Inst.UserIsProgres = false;
             }
            
-            return temp;
+            return player;
         }
 
         private JObject EnemyData(string breakType = SkillBreakResultType.HitBreak)
@@ -85,11 +85,11 @@ namespace Utility
             // Mirrors UserData for the opponent, raising the shield events with isUser false.
             var item = TutorialData.Inst.EnemyWaittingRelease.ElementAt(0).Value;
 
-            JObject temp = new JObject();
-            temp["Account"] = "Faker";
-            temp["SkillID"] = item.SkillID[0];
-            temp["RemoveReleaseID"] = item.ReleaseID;
-            temp["BreakType"] = breakType;
+            JObject player = new JObject();
+            player["Account"] = "Faker";
+            player["SkillID"] = item.SkillID[0];
+            player["RemoveReleaseID"] = item.ReleaseID;
+            player["BreakType"] = breakType;
 
             if (item.SkillID[0] == 190103)
             {
@@ -103,7 +103,7 @@ namespace Utility
                 TutorialData.Inst.EnemyIsRunningSkill = false;
                 TutorialData.Inst.EnemyIsProgres = false;
             }
-            return temp;
+            return player;
         }
 
     }
