@@ -76,8 +76,7 @@ namespace Utility
             {
                 foreach (var item in TutorialData.Inst.UserSkillList)
                 {
-                    JArray tmp = new JArray { item, TutorialData.Inst.SkillLevel, };
-                    skillIDsList.Add(tmp);
+                    skillIDsList.Add(new JArray { item, TutorialData.Inst.SkillLevel, });
                 }
             }
 
@@ -140,8 +139,7 @@ namespace Utility
             {
                 foreach (var item in TutorialData.Inst.EnemySkillList)
                 {
-                    JArray tmp = new JArray { item, TutorialData.Inst.SkillLevel, };
-                    skillIDsList.Add(tmp);
+                    skillIDsList.Add(new JArray { item, TutorialData.Inst.SkillLevel, });
                 }
             }
 
