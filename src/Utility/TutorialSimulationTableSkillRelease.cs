@@ -116,8 +116,8 @@ namespace Utility
                     // entry divided by 100. For example, SelectCount 3 gives 1.5, and with a gain
                     // of 2 that adds (int)3.0 = 3 percent.
                     int[] fluctuations = { 0, 1, 100, 150, 200, 250, 300, 350, 400, 450, 500, 550, 600, 650, 700, 750, 800 };
-                    float selectCount = ((float)(fluctuations[release.SelectCount] / 100f));
-                    percent = Singleton<TutorialData>.Inst.UserPowerPercent + (int)((float)fluctuation * selectCount);
+                    float selectCount = fluctuations[release.SelectCount] / 100f;
+                    percent = Singleton<TutorialData>.Inst.UserPowerPercent + (int)(fluctuation * selectCount);
                     level = Singleton<TutorialData>.Inst.UserPowerLevel;
                     // At level 4 the percent is held at 100. This leaves the rollover below
                     // nothing to roll over.
