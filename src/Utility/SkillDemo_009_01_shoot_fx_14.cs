@@ -108,11 +108,11 @@ public class SkillDemo_009_01_shoot_fx_14 : SkillDemoSkillBase, SkillDemoSkillIn
     float elapsedTime = 0.0f;
     // Scaled frame time is added only while not paused, so a stop event lengthens the shield by
     // the paused span.
-    while ((double) elapsedTime < (double) delay)
+    while (elapsedTime < delay)
     {
       if (!this.isPaused)
         elapsedTime += Time.deltaTime;
-      yield return (object) null;
+      yield return null;
     }
     this.EndShield();
   }
