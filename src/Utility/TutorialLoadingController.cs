@@ -9,7 +9,7 @@ namespace Utility
         {
             // Handled only when TutorialPart2Status is 3; otherwise it returns false and nothing
             // is created or sent.
-            if (Singleton<CacheData>.Inst.TutorialPart2Status == 3)
+            if (Singleton<CacheData>.Inst.TutorialPart2Status == TutorialPart2Status.HallDoneGuideStep2)
             {
                 Singleton<BaseCreate>.Inst.CloneTutorialLoading(() =>
                 {

@@ -851,7 +851,7 @@ namespace Utility
                     { 0, 1, 100, 150, 200, 250, 300, 350, 400, 450, 500, 550, 600, 650, 700, 750, 800 }[wait.SelectCount] /
                 100;
             var powerSum = 0;
-            if (CacheData.Inst.TutorialPart2Status == 3)
+            if (CacheData.Inst.TutorialPart2Status == TutorialPart2Status.HallDoneGuideStep2)
             {
                 afterPowerPercent = (int)(afterPowerPercent * ratio);
             }

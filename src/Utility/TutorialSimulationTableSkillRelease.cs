@@ -311,7 +311,7 @@ namespace Utility
                     // earlier, and the start and server time stay the same. For example, offsets
                     // [100, 3000, 300] give duration 600. The first hit still reports time[2] as
                     // its lifetime.
-                    if (skill.SKILL_ID == 190103 && Singleton<CacheData>.Inst.TutorialPart2Status == 1)
+                    if (skill.SKILL_ID == 190103 && Singleton<CacheData>.Inst.TutorialPart2Status == TutorialPart2Status.HallDoneGuideStep0)
                     {
                         realityTimesCut = 2300;
                     }
