@@ -241,7 +241,7 @@ namespace Utility
 
             // Channel entries count as hits only for non-buff skills. For PartyAtkBuff and
             // FlightStandBuff the list is left out here, and durationStat stays FLIGHT_DURATION.
-            if (channeledHitCount > 0 && skillClass.SKILL_TYPE != (int)SkillType.PartyAtkBuff && skillClass.SKILL_TYPE != (int)SkillType.FlightStandBuff)
+            if (channeledHitCount > 0 && skillClass.SKILL_TYPE != SkillType.PartyAtkBuff && skillClass.SKILL_TYPE != SkillType.FlightStandBuff)
             {
                 noChanneling = false;
                 // The shown duration is the span of the first channel entry, [2] minus [1]. For
@@ -269,13 +269,13 @@ namespace Utility
             int skillTypeId = skillClass.SKILL_TYPE;
             // The special effect is checked before the skill type, so it always shows "^" with no
             // hit count. Skill types not listed here leave the previous attack value in place.
-            if (skillClass.SPECIAL_EFFECT.Contains((int)SkillSpecialEffect.FullHealthStandConstantHit))
+            if (skillClass.SPECIAL_EFFECT.Contains(SkillSpecialEffect.FullHealthStandConstantHit))
                 SetAtkValue("^", 0);
-            else if (skillTypeId == (int)SkillType.AttackSingle)
+            else if (skillTypeId == SkillType.AttackSingle)
                 SetAtkValue($"{atk}", noChanneling ? 0 : channeledHitCount);
-            else if (skillTypeId == (int)SkillType.MaxHpHeal || skillTypeId == (int)SkillType.FlightWaveBuff || skillTypeId == (int)SkillType.ShieldSingle)
+            else if (skillTypeId == SkillType.MaxHpHeal || skillTypeId == SkillType.FlightWaveBuff || skillTypeId == SkillType.ShieldSingle)
                 SetAtkValue($"{heal}", noChanneling ? 0 : channeledHitCount);
-            else if (skillTypeId == (int)SkillType.PartyAtkBuff || skillTypeId == (int)SkillType.FlightStandBuff)
+            else if (skillTypeId == SkillType.PartyAtkBuff || skillTypeId == SkillType.FlightStandBuff)
                 SetAtkValue($"{heal}", 0);
 
             txt_FlightCurrentTitle.text = MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("93");
@@ -370,17 +370,17 @@ namespace Utility
             int skillTypeId = now.SKILL_TYPE;
             // The gain for skill types not listed here stays 0. PartyAtkBuff scales from HP here,
             // matching the heal value DisplayInfo shows for it.
-            if (skillTypeId == (int)SkillType.AttackSingle)
+            if (skillTypeId == SkillType.AttackSingle)
                 atkDelta = Math.Floor(ATK * powerScaleNext) - Math.Floor(ATK * powerScale);
-            else if (skillTypeId == (int)SkillType.MaxHpHeal || skillTypeId == (int)SkillType.ShieldSingle || skillTypeId == (int)SkillType.PartyAtkBuff)
+            else if (skillTypeId == SkillType.MaxHpHeal || skillTypeId == SkillType.ShieldSingle || skillTypeId == SkillType.PartyAtkBuff)
                 atkDelta = Math.Floor(HP * powerScaleNext) - Math.Floor(HP * powerScale);
-            else if (skillTypeId == (int)SkillType.FlightWaveBuff || skillTypeId == (int)SkillType.FlightStandBuff)
+            else if (skillTypeId == SkillType.FlightWaveBuff || skillTypeId == SkillType.FlightStandBuff)
                 atkDelta = Math.Floor(HP * powerScaleNext) - Math.Floor(HP * powerScale);
 
             // The highlight is cleared first and turned back on only for a positive gain during a
             // level change.
             ImgUpSkillLvUp2TopAtk.gameObject.SetActive(false);
-            if (now.SPECIAL_EFFECT.Contains((int)SkillSpecialEffect.FullHealthStandConstantHit))
+            if (now.SPECIAL_EFFECT.Contains(SkillSpecialEffect.FullHealthStandConstantHit))
             {
                 SetAtkUp(0);
             }
@@ -394,7 +394,7 @@ namespace Utility
             // For non-attack skills the duration gain is recomputed from GetDurationSeconds and
             // overrides the channel-based value above. This matches what SetFlightStat shows for
             // them.
-            if (skillTypeId != (int)SkillType.AttackSingle)
+            if (skillTypeId != SkillType.AttackSingle)
                 statDelta = GetDurationSeconds(next) - GetDurationSeconds(now);
 
             string statStr = statDelta.ToString(CultureInfo.InvariantCulture);
@@ -497,7 +497,7 @@ namespace Utility
 
             switch (skillClass.SKILL_TYPE)
             {
-                case (int)SkillType.AttackSingle:
+                case SkillType.AttackSingle:
                     ImgRarityBase.sprite = textureInfo?.Sprite_Skill_Attack;
                     ImgTitle.sprite = textureInfo?.Sprite_Info_Skill_Attack;
                     ImgDetailAtk.sprite = SpriteAtk;
@@ -505,8 +505,8 @@ namespace Utility
                     ApplySkillTypeColor(COLOR_SKILL_ATTACK);
                     GoBtnSkillTypeTip.SetActive(false);
                     break;
-                case (int)SkillType.MaxHpHeal:
-                case (int)SkillType.FlightWaveBuff:
+                case SkillType.MaxHpHeal:
+                case SkillType.FlightWaveBuff:
                     ImgRarityBase.sprite = textureInfo?.Sprite_Skill_Defense;
                     ImgTitle.sprite = textureInfo?.Sprite_Info_Skill_Defense;
                     ImgDetailAtk.sprite = SpriteHeal;
@@ -514,7 +514,7 @@ namespace Utility
                     ApplySkillTypeColor(COLOR_SKILL_HEAL);
                     GoBtnSkillTypeTip.SetActive(false);
                     break;
-                case (int)SkillType.ShieldSingle:
+                case SkillType.ShieldSingle:
                     ImgRarityBase.sprite = textureInfo?.Sprite_Skill_Defense;
                     ImgTitle.sprite = textureInfo?.Sprite_Info_Skill_Defense;
                     ImgDetailAtk.sprite = SpriteDef;
@@ -522,7 +522,7 @@ namespace Utility
                     ApplySkillTypeColor(COLOR_SKILL_SHIELD);
                     GoBtnSkillTypeTip.SetActive(true);
                     break;
-                case (int)SkillType.PartyAtkBuff:
+                case SkillType.PartyAtkBuff:
                     ImgRarityBase.sprite = textureInfo?.Sprite_Skill_Defense;
                     ImgTitle.sprite = textureInfo?.Sprite_Info_Skill_Defense;
                     ImgDetailAtk.sprite = SpriteBarrier;
@@ -530,7 +530,7 @@ namespace Utility
                     ApplySkillTypeColor(COLOR_SKILL_RAISE);
                     GoBtnSkillTypeTip.SetActive(true);
                     break;
-                case (int)SkillType.FlightStandBuff:
+                case SkillType.FlightStandBuff:
                     ImgRarityBase.sprite = textureInfo?.Sprite_Skill_Defense;
                     ImgTitle.sprite = textureInfo?.Sprite_Info_Skill_Defense;
                     ImgDetailAtk.sprite = SpriteBarrier;
@@ -657,7 +657,7 @@ namespace Utility
         /// </summary>
         public void SetFlightStat(SkillClass skill, float flightTime)
         {
-            bool isAttack = skill.SKILL_TYPE == (int)SkillType.AttackSingle;
+            bool isAttack = skill.SKILL_TYPE == SkillType.AttackSingle;
             TxtFlight.text = string.Format(ColorTitle,
                 isAttack
                     ? MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("89")
@@ -706,11 +706,11 @@ namespace Utility
         /// </summary>
         private static string GetAtkTitle(int skillType)
         {
-            if (skillType == (int)SkillType.AttackSingle) return MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("84");
-            if (skillType == (int)SkillType.MaxHpHeal || skillType == (int)SkillType.FlightWaveBuff) return MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("85");
-            if (skillType == (int)SkillType.ShieldSingle) return MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("86");
-            if (skillType == (int)SkillType.PartyAtkBuff) return MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("87");
-            if (skillType == (int)SkillType.FlightStandBuff) return MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("50");
+            if (skillType == SkillType.AttackSingle) return MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("84");
+            if (skillType == SkillType.MaxHpHeal || skillType == SkillType.FlightWaveBuff) return MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("85");
+            if (skillType == SkillType.ShieldSingle) return MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("86");
+            if (skillType == SkillType.PartyAtkBuff) return MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("87");
+            if (skillType == SkillType.FlightStandBuff) return MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("50");
             return "";
         }
     }

@@ -58,7 +58,7 @@ namespace Utility
                 // Text actions become their numeric value. Numeric ones pass through unchanged.
                 if (action != null && action.Type == JTokenType.String)
                 {
-                    log["Action"] = (int)SocietiesLogInfo.ParseAction(action.Value<string>());
+                    log["Action"] = SocietiesLogInfo.ParseAction(action.Value<string>());
                 }
             }
         }
