@@ -29,7 +29,7 @@ namespace Utility
         {
             SetReleaseID(releaseID);
             string animation = layer + "_" + target + "_1";
-            var ft = SkillTable.Inst.FindDataByID(skillID);
+            var skillClass = SkillTable.Inst.FindDataByID(skillID);
             // Matches anywhere in the name, so a target holding "bottom" also sets it. Only ever
             // set to true; it stays set for later releases on this instance.
             if (animation.Contains("bottom"))

@@ -31,7 +31,7 @@ namespace Utility
             // decides.
             SetReleaseID(releaseID);
             string animation = layer + "_" + target;
-            var ft = SkillTable.Inst.FindDataByID(skillID);
+            var skillClass = SkillTable.Inst.FindDataByID(skillID);
             // Also true when the target holds "bottom"; nothing in this class sets it back to
             // false.
             if (animation.Contains("bottom"))

@@ -31,7 +31,7 @@ namespace Utility
             // an animation.
             SetReleaseID(releaseID);
             string animation = layer + "_" + target + "_1";
-            var ft = SkillTable.Inst.FindDataByID(skillID);
+            var skillClass = SkillTable.Inst.FindDataByID(skillID);
             // Contains checks the whole name, so "bottom" in the target counts too. The flag is
             // only ever set to true and stays true afterwards.
             if (animation.Contains("bottom"))
