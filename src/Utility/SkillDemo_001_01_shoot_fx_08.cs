@@ -95,9 +95,9 @@ namespace Utility
             // cast. At least three entries are indexed below.
             SkillClass SkillTableEntity = SkillTable.Inst.FindDataByID(skillID);
             List<int> durations = new();
-            foreach (var j in SkillTableEntity.CHANNELING_SKILL)
+            foreach (var item in SkillTableEntity.CHANNELING_SKILL)
             {
-                durations.Add(j[0]);
+                durations.Add(item[0]);
             }
 
             SkillAnimation(durations, isAudio).Forget();

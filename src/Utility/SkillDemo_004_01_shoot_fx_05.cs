@@ -124,9 +124,9 @@ namespace Utility
                 // Element 1 of each CHANNELING_SKILL entry is a step's start time in ms; entries
                 // with 300 and 900 start step 0 at 300 ms and step 1 at 900 ms.
                 List<int> _skillChannelingTime = new List<int>();
-                foreach (var s in skillClass.CHANNELING_SKILL)
+                foreach (var item in skillClass.CHANNELING_SKILL)
                 {
-                    _skillChannelingTime.Add(s[1]);
+                    _skillChannelingTime.Add(item[1]);
                 }
                 SkillAnimation(_skillChannelingTime, animation).Forget();
                 if (isAudio) PlaySkillSource(false);
@@ -154,9 +154,9 @@ namespace Utility
             if(layer == "top")
             {
                 List<int> _skillChannelingTime = new List<int>();
-                foreach (var s in skillClass.CHANNELING_SKILL)
+                foreach (var item in skillClass.CHANNELING_SKILL)
                 {
-                    _skillChannelingTime.Add(s[1]);
+                    _skillChannelingTime.Add(item[1]);
                 }
                 SkillAnimation(_skillChannelingTime, animation).Forget();
 

@@ -131,9 +131,9 @@ namespace Utility
             if (layer == "middle")
             {
                 List<int> durations = new List<int>();
-                foreach (var t in skillClass.CHANNELING_SKILL)
+                foreach (var item in skillClass.CHANNELING_SKILL)
                 {
-                    durations.Add(t[1]);
+                    durations.Add(item[1]);
                 }
                 SkillAnimation(durations, effectName).Forget();
             }

@@ -153,9 +153,9 @@ namespace Utility
             // when a missing index is read.
             List<int> durations = new List<int>();
 
-            foreach (var curt in skillClass.CHANNELING_SKILL)
+            foreach (var item in skillClass.CHANNELING_SKILL)
             {
-                durations.Add(curt[1]);
+                durations.Add(item[1]);
             }
 
             // Fire-and-forget: Skill returns before any stage has played.
