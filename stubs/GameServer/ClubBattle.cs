@@ -1,10 +1,10 @@
-// Server stand-in (no counterpart in the client): club battles. K7 daily boss: the bosses of today's rotation day
+// Server stand-in (no counterpart in the client): club battles. Daily boss: the bosses of today's rotation day
 // (ClubDayBosses rows), a challenge (room|cDB) fought on the normal match's table against the row's monster and scene,
 // then table|finishCDB with the damage, the grade the boss's HP left reaches and that grade's prize; a member has
-// MinorDailyFree challenges a day. K8 weekly boss: the club's boss of the week (ClubWeekBosses rows of season 1 in
+// MinorDailyFree challenges a day. Weekly boss: the club's boss of the week (ClubWeekBosses rows of season 1 in
 // level order) has one HP pool the members' runs wear down; a run (room|cWB) is fought round by round (user|next after
 // a round that fells the boss, against the next level), then table|finishCWB with the run's damage. The runs, damage,
-// boss level and HP are kept per club. K9 race group: seasons of four rounds of three race days (each a whole server
+// boss level and HP are kept per club. Race group: seasons of four rounds of three race days (each a whole server
 // day); a manager signs the club up; its group is the club and the ClubRaceNpcs clubs, whose meters grow by the hour.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Server stand-in (no counterpart in the client): the club race group's runs (K9). A member of a signed-up club picks a
+// Server stand-in (no counterpart in the client): the club race group's runs. A member of a signed-up club picks a
 // pace (club|racegroupentryinfo tells the meters each pace wins or loses) and three characters; room|cRG pairs it with
 // a player of one of the ClubRaceNpcs clubs and the match is played as the ranked match (RankedMatch.cs: order screen,
 // user|readyGroup, table|animation, best of three rounds, MatchType 8). Its table|finishCRG moves the member's net

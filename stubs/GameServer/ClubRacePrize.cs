@@ -1,4 +1,4 @@
-// Server stand-in (no counterpart in the client): the club race group's prizes (K9). A settled round of a season the
+// Server stand-in (no counterpart in the client): the club race group's prizes. A settled round of a season the
 // club raced in earns the member the prize of the club's rank in it (ClubSetting CLUB_RACE_ROUND_PRIZE_ID) once the
 // member ran CLUB_RACE_QUAL_RUN_ROUND runs in it; a season over earns the prize of the club's season rank (its points
 // summed; CLUB_RACE_SEASON_TOP_PRIZE_ID, past them CLUB_RACE_SEASON_JOIN_PRIZE_ID) once the member qualified for

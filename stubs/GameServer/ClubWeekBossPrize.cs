@@ -1,4 +1,4 @@
-// Server stand-in (no counterpart in the client): the week boss's prizes (K8). A past week's club rank (its clubs by
+// Server stand-in (no counterpart in the client): the week boss's prizes. A past week's club rank (its clubs by
 // their members' damage to that week's boss) earns each member with BOSS_RANK_MIN_RUNS runs in it the rank's prize
 // (ClubSetting BOSS_RANK_CLUB_TOP_PRIZE_ID by rank, past them BOSS_RANK_CLUB_JOIN_PRIZE_ID), a ClubPrizes row taken once
 // into the account (Account.WeekBossPrizes). The member's milestone records give a past week's dates only: no milestone

@@ -1,5 +1,5 @@
-// Server stand-in (no counterpart in the client): the club evaluation's and the club plan's prizes of past weeks (K13,
-// K10). A past week a member of the club was active in (entered the club room: Club.ActiveDays) is evaluated as the
+// Server stand-in (no counterpart in the client): the club evaluation's and the club plan's prizes of past weeks.
+// A past week a member of the club was active in (entered the club room: Club.ActiveDays) is evaluated as the
 // review evaluates the week (Evaluation, at the week's last moment); each member active in it earns the ClubPrizes EVAL
 // row of its grade's tier (D 1 … S 5) and the EVAL_RANK row of the club's rank among the clubs that week. A past week's
 // plan earns each member who was in the club when it was activated and active that week its PLAN_PRIZE_ID (a Prizes

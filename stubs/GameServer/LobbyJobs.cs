@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 namespace GameServer
 {
     /// <summary>
-    /// Lobby jobs of issue 19: the announcement list, from the server's own table data/server/Announcements.json.
+    /// Lobby jobs: the announcement list, from the server's own table data/server/Announcements.json.
     /// </summary>
     public partial class GameSocket
     {

@@ -13,8 +13,7 @@ using Xunit;
 namespace Program.Tests.Jobs
 {
     /// <summary>
-    /// Left-overs of the lobby and social issues, through the start program as a player uses them: the ether workshop
-    /// and the battle records.
+    /// The ether workshop and the battle records, through the start program as a player uses them.
     /// </summary>
     [Collection("Game")]
     [TestCaseOrderer("Program.Tests.Jobs.DeclarationOrder", "Program.Tests")]
