@@ -824,7 +824,7 @@ namespace GameServer
         {
             long weekStart = WeekID(now) * 7 * 86400000L;
             var week = Enumerable.Range(0, 7).Select(d => DateTimeOffset.FromUnixTimeMilliseconds(weekStart + d * 86400000L).UtcDateTime.ToString("yyyyMMdd")).ToList();
-            long memberDays = club.Members.Sum(m => (long)Math.Clamp((now - Math.Max(m.JoinTime, weekStart)) / 86400000L + 1, 1, 7));
+            long memberDays = club.Members.Sum(m => Math.Clamp((now - Math.Max(m.JoinTime, weekStart)) / 86400000L + 1, 1, 7));
             long activeDays = club.Members.Sum(m => (long)(club.ActiveDays.TryGetValue(m.AccountID, out var d) ? d.Count(week.Contains) : 0));
             long cost = club.CostWeek == WeekID(now) ? club.WeekCost : club.PrevCostWeek == WeekID(now) ? club.PrevWeekCost : 0;
             var trades = club.Exchanges.Where(o => o.Status == "completed" && WeekID(o.DoneTime) == WeekID(now)).ToList();

@@ -118,7 +118,7 @@ namespace GameServer
             r["MyRank"] = (int)mine["Rank"];
             r["MyPoint"] = (int)mine["Point"];
             r["MyRoundM"] = (long)mine["RoundM"];
-            r["List"] = new JsonArray(group.Select(g => (JsonNode)g.DeepClone()).ToArray());
+            r["List"] = new JsonArray(group.Select(g => g.DeepClone()).ToArray());
             r["PrevRounds"] = new JsonArray(Enumerable.Range(1, round - 1).Select(x => RaceGroupOf(club, season, x).First(g => (bool)g["IsMine"]))
                 .Select((g, i) => (JsonNode)new JsonObject { ["Round"] = i + 1, ["Rank"] = g["Rank"].DeepClone(), ["Point"] = g["Point"].DeepClone(), ["RoundM"] = g["RoundM"].DeepClone() }).ToArray());
         }
