@@ -213,8 +213,7 @@ namespace DG.Tweening
 
         private static float ShortestDelta(float from, float to)
         {
-            float d = ((to - from) % 360f + 540f) % 360f - 180f;
-            return d;
+            return ((to - from) % 360f + 540f) % 360f - 180f;
         }
 
         // A damped wave that starts and ends at 0; the back swings are scaled by elasticity.
