@@ -466,7 +466,7 @@ namespace GameServer
         {
             Club club = MyClub;
             if (club == null) { ClubError(r, ErrClubNotFound); return; }
-            long since = Program.NowMs() - 7 * 86400000L;
+            long since = Program.NowMs() - 7 * DayMs;
             r["List"] = new JsonArray(club.Logs.Where(l => l.Time >= since).OrderByDescending(l => l.Time)
                 .Select(l => (JsonNode)new JsonObject { ["Nickname"] = l.Nickname, ["Action"] = l.Action, ["Time"] = l.Time }).ToArray());
             r["KeepDays"] = 7;
@@ -510,7 +510,7 @@ namespace GameServer
         }
 
         /// <summary>The week a club's plan runs in: whole weeks since the Unix epoch's Thursday, as a number.</summary>
-        private static long WeekID(long ms) => ms / (7 * 86400000L);
+        private static long WeekID(long ms) => ms / (7 * DayMs);
 
         /// <summary>The club level its experience reaches (ClubUpLvs EXP_TOTAL), and that level's row after it.</summary>
         private (int Level, long Next) ClubLevel(Club club)
@@ -732,7 +732,7 @@ namespace GameServer
             bool bought = club.PlanWeek == week;
             r["WeekID"] = week;
             r["ServerNow"] = Program.NowMs();
-            r["ResetTime"] = (week + 1) * 7 * 86400000L;
+            r["ResetTime"] = (week + 1) * 7 * DayMs;
             r["ClubFund"] = club.Fund;
             r["PlanLevel"] = club.PlanLevel;
             r["SelectedPlanLevel"] = bought ? club.PlanBought : 0;
@@ -822,9 +822,9 @@ namespace GameServer
         /// 1000) against the S, A, B and C minimums (EVAL_GRADE_MIN), else D.</summary>
         public static JsonObject Evaluation(Club club, long now, List<int> gradeMin)
         {
-            long weekStart = WeekID(now) * 7 * 86400000L;
-            var week = Enumerable.Range(0, 7).Select(d => DateTimeOffset.FromUnixTimeMilliseconds(weekStart + d * 86400000L).UtcDateTime.ToString("yyyyMMdd")).ToList();
-            long memberDays = club.Members.Sum(m => Math.Clamp((now - Math.Max(m.JoinTime, weekStart)) / 86400000L + 1, 1, 7));
+            long weekStart = WeekID(now) * 7 * DayMs;
+            var week = Enumerable.Range(0, 7).Select(d => DateTimeOffset.FromUnixTimeMilliseconds(weekStart + d * DayMs).UtcDateTime.ToString("yyyyMMdd")).ToList();
+            long memberDays = club.Members.Sum(m => Math.Clamp((now - Math.Max(m.JoinTime, weekStart)) / DayMs + 1, 1, 7));
             long activeDays = club.Members.Sum(m => (long)(club.ActiveDays.TryGetValue(m.AccountID, out var d) ? d.Count(week.Contains) : 0));
             long cost = club.CostWeek == WeekID(now) ? club.WeekCost : club.PrevCostWeek == WeekID(now) ? club.PrevWeekCost : 0;
             var trades = club.Exchanges.Where(o => o.Status == "completed" && WeekID(o.DoneTime) == WeekID(now)).ToList();
@@ -865,7 +865,7 @@ namespace GameServer
             string today = DateTime.UtcNow.ToString("yyyyMMdd");
             r["ClubEvaluationInfo"] = new JsonArray(new JsonObject
             {
-                ["WeekID"] = week, ["ServerNow"] = now, ["WeekEnd"] = (week + 1) * 7 * 86400000L, ["IsFinal"] = false,
+                ["WeekID"] = week, ["ServerNow"] = now, ["WeekEnd"] = (week + 1) * 7 * DayMs, ["IsFinal"] = false,
                 ["ActiveDays"] = club.ActiveDays.TryGetValue(_account.ID, out var days) ? days.Count : 0,
                 ["ActiveToday"] = days?.Contains(today) ?? false, ["ExchangedThisWeek"] = club.Exchanges.Any(o => o.Status == "completed" && WeekID(o.DoneTime) == week && (o.OwnerID == _account.ID || o.TakerID == _account.ID)),
                 ["Rank"] = ranking.FindIndex(x => x.Club == club) + 1, ["ClubTotal"] = ranking.Count, ["Claimed"] = false,

@@ -224,7 +224,7 @@ namespace GameServer
             Club club = MyClub;
             JsonObject boss = club == null ? null : WeekBossOf(club);
             if (boss == null) { ClubError(r, ErrClubNotFound); return; }
-            const long Week = 7 * 86400000L;
+            const long Week = 7 * DayMs;
             r["StartTime"] = WeekNow * Week;
             r["EndTime"] = (WeekNow + 1) * Week;
             r["WeekID"] = WeekNow;
@@ -365,7 +365,7 @@ namespace GameServer
             Club club = MyClub;
             if (club == null) { ClubError(r, ErrClubNotFound); return; }
             var (season, round, day, dayStart) = RaceNow();
-            long roundStart = dayStart - (day - 1) * 86400000L;
+            long roundStart = dayStart - (day - 1) * DayMs;
             bool signed = AutoSignedUp(club);
             var ranked = RaceGroupOf(club);
             Club.RaceRunner runner = RunnerOf(club);
@@ -375,9 +375,9 @@ namespace GameServer
             r["Round"] = round;
             r["Day"] = day;
             r["OpenAt"] = dayStart;
-            r["CloseAt"] = dayStart + 86400000L;
+            r["CloseAt"] = dayStart + DayMs;
             r["SignupState"] = signed ? 2 : 1;
-            r["SignupEndAt"] = roundStart + RaceDays * 86400000L;
+            r["SignupEndAt"] = roundStart + RaceDays * DayMs;
             r["CanManage"] = me != null && me.Role >= 2;
             r["JoinFromRound"] = signed ? 1 : round;
             r["InRoster"] = signed;
@@ -400,7 +400,7 @@ namespace GameServer
         {
             var (nowSeason, nowRound, day, dayStart) = RaceNow();
             if (season < 0) (season, round) = (nowSeason, nowRound);
-            long roundStart = dayStart - (day - 1) * 86400000L;
+            long roundStart = dayStart - (day - 1) * DayMs;
             bool signed = club.RaceSeason == season || club.RacePrevSeason == season;
             long hours = (season, round).CompareTo((nowSeason, nowRound)) switch
             {

@@ -129,7 +129,7 @@ namespace GameServer
             long now = Program.NowMs();
             ExpireOrders(club, AccountOf, now);
             var owned = _account.Characters.Select(c => c.CharacterID).ToHashSet();
-            r["List"] = new JsonArray(club.Exchanges.Where(o => o.Status == "active" || now - o.DoneTime < 7 * 86400000L)
+            r["List"] = new JsonArray(club.Exchanges.Where(o => o.Status == "active" || now - o.DoneTime < 7 * DayMs)
                 .OrderByDescending(o => o.CreateTime).Select(o =>
                 {
                     Account owner = AccountOf(o.OwnerID);

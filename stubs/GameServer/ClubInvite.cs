@@ -28,7 +28,7 @@ namespace GameServer
         /// <summary>The client's own codes: the invite is gone, no such player.</summary>
         public const int ErrInviteMissing = 420207, ErrInvitePlayer = 420208;
         /// <summary>How long an invite waits for its answer (guessed: a day).</summary>
-        public const long InviteLifeMs = 86400000L;
+        public const long InviteLifeMs = DayMs;
 
         private static Club.Invitation LiveInvite(Club club, int accountId, long now) =>
             club?.Invites.FirstOrDefault(i => i.AccountID == accountId && now - i.Time < InviteLifeMs);

@@ -31,7 +31,7 @@ namespace GameServer
         private static void WeekRankTimes(JsonObject r, long week)
         {
             r["UpdateTime"] = Program.NowMs();
-            r["EndTime"] = (week + 1) * 7 * 86400000L;
+            r["EndTime"] = (week + 1) * 7 * DayMs;
             r["WeekID"] = week;
         }
 

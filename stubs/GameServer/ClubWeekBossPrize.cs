@@ -73,7 +73,7 @@ namespace GameServer
         {
             Club club = MyClub;
             if (club == null) { ClubError(r, ErrClubNotFound); return; }
-            const long Week = 7 * 86400000L;
+            const long Week = 7 * DayMs;
             r["Records"] = new JsonArray(PastBossWeeks(club).Where(w => WeekRuns(club, w).Any(x => x.AccountID == _account.ID)).Select(w => (JsonNode)new JsonObject
             {
                 ["StartTime"] = w * Week, ["EndTime"] = (w + 1) * Week, ["WeekID"] = w, ["List"] = new JsonArray(),

@@ -38,7 +38,7 @@ namespace GameServer
             List<long> mine = PastActiveWeeks(club, _account.ID);
             return PastActiveWeeks(club).Select(week =>
             {
-                long end = (week + 1) * 7 * 86400000L - 1;
+                long end = (week + 1) * 7 * DayMs - 1;
                 var ranking = EvaluationRanking(end);
                 int rank = ranking.FindIndex(x => x.Club == club) + 1;
                 string grade = (string)EvaluationOf(club, end)["Grade"];

@@ -33,8 +33,8 @@ namespace GameServer
                 ["CharacterIDs"] = new JsonArray(characters),
                 ["OneSpinCost"] = GachaOneSpinCost,
                 ["TenSpinCost"] = GachaOneSpinCost * 10,
-                ["StartTime"] = now - 86400000L,
-                ["EndTime"] = now + 30 * 86400000L,
+                ["StartTime"] = now - DayMs,
+                ["EndTime"] = now + 30 * DayMs,
                 ["IsCanSpin"] = true,
             };
             var player = new JsonObject
