@@ -146,14 +146,13 @@ namespace Program.Tests.Jobs
         [Fact]
         public void Battle_record_lists_a_given_up_match_with_both_players_and_replays_it_to_its_defeat()
         {
-            const string L = "LobbyMGR/actorScript/LobbyLayer/Cav_Lobby(Clone)/";
             const string G = "GameNormalMGR/actorScript/PublicLayer/";
             const string Record = "LobbyMGR/actorScript/RightLayer/Cav_BattleRecord(Clone)/";
             int from = _run.ServerLog.Length;
-            Click(L + "btn_SetMode");
-            Click(L + "_lobbyFightSettingActor/_content/ModeTypeItem(Clone)[0]");
+            Click(Home + "btn_SetMode");
+            Click(Home + "_lobbyFightSettingActor/_content/ModeTypeItem(Clone)[0]");
             Assert.True(_run.Game.WaitFor(() => Singleton<CacheData>.Inst.GetCardGameType() == 0, 30), "the normal mode was not picked");
-            Click(L + "_lobbyFightSettingActor/btn_StartBattle");
+            Click(Home + "_lobbyFightSettingActor/btn_StartBattle");
             Assert.True(_run.Game.WaitFor(() => Object.FindObjectOfType<CanvasUserCardPool>() is CanvasUserCardPool p && p.cardList.Any(c => c != null && c.SkillID > 0), 120), "the battle did not start");
             Click(G + "Cav_GameSetting(Clone)/btn_Return");
             WaitShown<QUAMEDOR.CanvasDefeat>();

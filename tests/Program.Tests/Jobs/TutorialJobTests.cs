@@ -190,7 +190,7 @@ namespace Program.Tests.Jobs
         [Fact]
         public void A_new_guest_who_follows_the_lobby_guide_fights_its_story_battle_and_the_guide_answers_the_loss()
         {
-            const string Guide = "BaseMGR/Layer/Cav_Guide(Clone)/", Battle = "GameNormalMGR/actorScript/PublicLayer/";
+            const string Guide = "BaseMGR/Layer/Cav_Guide(Clone)/";
             using var game = new SecondGame();
             Assert.True(game.WaitForLine("[BigFSM] LoginState [onEnter]"), "the game did not reach the login screen");
             // The tutorial as the shared start plays it, but the lobby guide is followed, not skipped.
