@@ -96,8 +96,7 @@ namespace GameServer
 
         private static string Str(JsonObject req, string name)
         {
-            JsonNode node = req[name];
-            return node is JsonValue v && v.TryGetValue(out string s) ? s.Trim() : "";
+            return req[name] is JsonValue v && v.TryGetValue(out string s) ? s.Trim() : "";
         }
 
         private static JsonObject Error(int e) => new JsonObject { ["e"] = e };

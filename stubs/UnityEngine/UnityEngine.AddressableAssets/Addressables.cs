@@ -99,8 +99,7 @@ namespace UnityEngine.AddressableAssets
             string id = s_ResourceManager.TransformInternalId(location);
             if (typeof(TObject) == typeof(GameObject) && id.StartsWith("Assets/", StringComparison.Ordinal) && id.EndsWith(".json", StringComparison.Ordinal))
             {
-                string assetsRoot = ViewLoader.AssetsRoot;
-                return (TObject)(object)ViewLoader.Template(k, Path.Combine(assetsRoot, id.Substring("Assets/".Length)));
+                return (TObject)(object)ViewLoader.Template(k, Path.Combine(ViewLoader.AssetsRoot, id.Substring("Assets/".Length)));
             }
             // A ScriptableObject with a file Assets/Views/<key>.json gets that file's fields (JsonUtility).
             if (typeof(ScriptableObject).IsAssignableFrom(typeof(TObject)) && ViewLoader.Exists(k))
