@@ -41,13 +41,13 @@ namespace GameServer
             JsonArray init = _tableLog.Select(x => x["S2CMsg"]["Send"]).FirstOrDefault(x => (string)x["m"] == "init")?["Players"] as JsonArray;
             var players = (packet["Players"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().Select(p =>
             {
-                JsonNode i = init?.FirstOrDefault(x => (string)x["Account"] == (string)p["Account"]);
+                JsonNode initPlayer = init?.FirstOrDefault(x => (string)x["Account"] == (string)p["Account"]);
                 return new Account.RecordPlayer
                 {
-                    PlayerID = (int?)i?["PlayerID"] ?? 0, Account = (string)p["Account"], NickName = (string)p["NickName"],
-                    CharacterID = (int?)p["CharacterID"] ?? 0, CharacterSkinID = (int?)i?["CharacterSkinID"] ?? 0,
+                    PlayerID = (int?)initPlayer?["PlayerID"] ?? 0, Account = (string)p["Account"], NickName = (string)p["NickName"],
+                    CharacterID = (int?)p["CharacterID"] ?? 0, CharacterSkinID = (int?)initPlayer?["CharacterSkinID"] ?? 0,
                     CharacterScoreBefore = (int?)p["BeforeScore"] ?? 0, CharacterScore = (int?)p["AfterScore"] ?? 0,
-                    ResultType = (int?)p["ResultType"] ?? 0, SkillIDs = i?["SkillIDs"]?.ToJsonString() ?? "[]",
+                    ResultType = (int?)p["ResultType"] ?? 0, SkillIDs = initPlayer?["SkillIDs"]?.ToJsonString() ?? "[]",
                 };
             }).ToList();
             _account.BattleRecords.Insert(0, new Account.BattleRecord
