@@ -1,10 +1,10 @@
-// Server stand-in (no counterpart in the client): club battles. K7 daily boss: the bosses of today's rotation day
+// Server stand-in (no counterpart in the client): club battles. Daily boss: the bosses of today's rotation day
 // (ClubDayBosses rows), a challenge (room|cDB) fought on the normal match's table against the row's monster and scene,
 // then table|finishCDB with the damage, the grade the boss's HP left reaches and that grade's prize; a member has
-// MinorDailyFree challenges a day. K8 weekly boss: the club's boss of the week (ClubWeekBosses rows of season 1 in
+// MinorDailyFree challenges a day. Weekly boss: the club's boss of the week (ClubWeekBosses rows of season 1 in
 // level order) has one HP pool the members' runs wear down; a run (room|cWB) is fought round by round (user|next after
 // a round that fells the boss, against the next level), then table|finishCWB with the run's damage. The runs, damage,
-// boss level and HP are kept per club. K9 race group: seasons of four rounds of three race days (each a whole server
+// boss level and HP are kept per club. Race group: seasons of four rounds of three race days (each a whole server
 // day); a manager signs the club up; its group is the club and the ClubRaceNpcs clubs, whose meters grow by the hour.
 using System;
 using System.Collections.Generic;
@@ -224,7 +224,7 @@ namespace GameServer
             Club club = MyClub;
             JsonObject boss = club == null ? null : WeekBossOf(club);
             if (boss == null) { ClubError(r, ErrClubNotFound); return; }
-            const long Week = 7 * 86400000L;
+            const long Week = 7 * DayMs;
             r["StartTime"] = WeekNow * Week;
             r["EndTime"] = (WeekNow + 1) * Week;
             r["WeekID"] = WeekNow;
@@ -365,7 +365,7 @@ namespace GameServer
             Club club = MyClub;
             if (club == null) { ClubError(r, ErrClubNotFound); return; }
             var (season, round, day, dayStart) = RaceNow();
-            long roundStart = dayStart - (day - 1) * 86400000L;
+            long roundStart = dayStart - (day - 1) * DayMs;
             bool signed = AutoSignedUp(club);
             var ranked = RaceGroupOf(club);
             Club.RaceRunner runner = RunnerOf(club);
@@ -375,9 +375,9 @@ namespace GameServer
             r["Round"] = round;
             r["Day"] = day;
             r["OpenAt"] = dayStart;
-            r["CloseAt"] = dayStart + 86400000L;
+            r["CloseAt"] = dayStart + DayMs;
             r["SignupState"] = signed ? 2 : 1;
-            r["SignupEndAt"] = roundStart + RaceDays * 86400000L;
+            r["SignupEndAt"] = roundStart + RaceDays * DayMs;
             r["CanManage"] = me != null && me.Role >= 2;
             r["JoinFromRound"] = signed ? 1 : round;
             r["InRoster"] = signed;
@@ -400,7 +400,7 @@ namespace GameServer
         {
             var (nowSeason, nowRound, day, dayStart) = RaceNow();
             if (season < 0) (season, round) = (nowSeason, nowRound);
-            long roundStart = dayStart - (day - 1) * 86400000L;
+            long roundStart = dayStart - (day - 1) * DayMs;
             bool signed = club.RaceSeason == season || club.RacePrevSeason == season;
             long hours = (season, round).CompareTo((nowSeason, nowRound)) switch
             {

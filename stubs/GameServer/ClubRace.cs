@@ -1,4 +1,4 @@
-// Server stand-in (no counterpart in the client): the club race group's runs (K9). A member of a signed-up club picks a
+// Server stand-in (no counterpart in the client): the club race group's runs. A member of a signed-up club picks a
 // pace (club|racegroupentryinfo tells the meters each pace wins or loses) and three characters; room|cRG pairs it with
 // a player of one of the ClubRaceNpcs clubs and the match is played as the ranked match (RankedMatch.cs: order screen,
 // user|readyGroup, table|animation, best of three rounds, MatchType 8). Its table|finishCRG moves the member's net
@@ -118,7 +118,7 @@ namespace GameServer
             r["MyRank"] = (int)mine["Rank"];
             r["MyPoint"] = (int)mine["Point"];
             r["MyRoundM"] = (long)mine["RoundM"];
-            r["List"] = new JsonArray(group.Select(g => (JsonNode)g.DeepClone()).ToArray());
+            r["List"] = new JsonArray(group.Select(g => g.DeepClone()).ToArray());
             r["PrevRounds"] = new JsonArray(Enumerable.Range(1, round - 1).Select(x => RaceGroupOf(club, season, x).First(g => (bool)g["IsMine"]))
                 .Select((g, i) => (JsonNode)new JsonObject { ["Round"] = i + 1, ["Rank"] = g["Rank"].DeepClone(), ["Point"] = g["Point"].DeepClone(), ["RoundM"] = g["RoundM"].DeepClone() }).ToArray());
         }
