@@ -55,7 +55,7 @@ using Utility.UI;namespace Utility
 
         private readonly List<Text> _txtSelectCharacters = new List<Text>();
 
-        // #4020 稱號／配對特效
+        // 稱號／配對特效
         private Text _txtPlayerTitle;
 
         private Text _txtOpponentTitle;
@@ -120,7 +120,7 @@ using Utility.UI;namespace Utility
 
         #endregion
 
-        #region #4002 準備設定布局切換用節點（3V3 ↔ 2P 單人）
+        #region 準備設定布局切換用節點（3V3 ↔ 2P 單人）
 
         /// <summary> 自己 PlayerMatch 側的遮罩 </summary>
         private GameObject _mask2pMatch;
@@ -168,7 +168,7 @@ using Utility.UI;namespace Utility
         private const string NODE_2P_CHARACTER_ORDER = "2pCharacterOrder";
         private const string NODE_QUESTION_MARK = "questionＭark";
 
-        // #4002 準備設定布局切換用節點（3V3 ↔ 2P 單人）
+        // 準備設定布局切換用節點（3V3 ↔ 2P 單人）
         private const string NODE_MASK_2P_MATCH = "mask_2pMatch";
 
         private const string NODE_TXT_MATCH = "txt_Match";
@@ -178,12 +178,12 @@ using Utility.UI;namespace Utility
         private const string NODE_TXT_TITLE = "txt_Title";
         private const string NODE_TXT_SELECT_CHARACTER = "txt_SelectCharacter";
 
-        // #4020 稱號／配對特效
+        // 稱號／配對特效
         private const string NODE_SPINE_BG = "spine_BG";
         private const string NODE_PLAYER_TITLE = "txt_PlayerTitle";
         private const string NODE_OPPONENT_TITLE = "txt_OpponentTitle";
 
-        // #4020 配對特效
+        // 配對特效
         private const string NODE_PLAYER_MATCH_EFFECT = "spine_PlayerMatchEffect";
 
         private const string NODE_OPPONENT_MATCH_EFFECT = "spine_OpponentMatchEffect";
@@ -247,7 +247,7 @@ using Utility.UI;namespace Utility
         /// </summary>
         public override void ShowCanvas()
         {
-            // 準備畫面按鈕文字依語系刷新（#29420）
+            // 準備畫面按鈕文字依語系刷新
             if (_txtMatch != null)
                 _txtMatch.text = MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString(LocKeyMatchConfirm);
             if (_txtReady != null)
@@ -625,7 +625,7 @@ using Utility.UI;namespace Utility
             GameObject opponentObj = Utilities.Select(RootTransformCache, transform, NODE_OPPONENT_NAME);
             if (opponentObj != null) _txtOpponentName = opponentObj.GetComponent<Text>();
 
-            // #4020 稱號／配對特效
+            // 稱號／配對特效
             InitializeCosmetic();
 
             GameObject timerObj = Utilities.Select(RootTransformCache, transform, NODE_TIMER);
@@ -674,7 +674,7 @@ using Utility.UI;namespace Utility
                 _2pQuestionMark = Utilities.Select(RootTransformCache, _2pCharacterMatch.transform, NODE_QUESTION_MARK);
             }
 
-            // #4002 準備設定布局切換用節點（3V3 ↔ 2P 單人）
+            // 準備設定布局切換用節點（3V3 ↔ 2P 單人）
             if (_2pPlayerMatch != null)
             {
                 _2pPlayerQuestionMark = Utilities.Select(RootTransformCache, _2pPlayerMatch.transform, NODE_QUESTION_MARK);
@@ -1233,7 +1233,7 @@ using Utility.UI;namespace Utility
         }
 
         /// <summary>
-        /// 初始化稱號文字與配對特效來源（#4020）。
+        /// 初始化稱號文字與配對特效來源。
         /// </summary>
         private void InitializeCosmetic()
         {

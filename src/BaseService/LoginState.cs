@@ -48,7 +48,7 @@ namespace BaseService
             Singleton<LobbyCreate>.Inst.ReleaseAllAndReset();
             Singleton<GameCreate>.Inst.ReleaseAllAndReset();
             Singleton<BaseCreate>.Inst.ReleaseAllAndReset();
-            // [C-4] 登出／重新登入後清除大廳社團狀態
+            // 登出／重新登入後清除大廳社團狀態
             Singleton<CacheData>.Inst.InClubRoom = false;
             Singleton<CacheData>.Inst.PendingClubEnter = false;
             Singleton<CacheData>.Inst.ClubObsLateAckDeadline = 0f;
