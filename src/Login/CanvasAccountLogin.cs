@@ -78,8 +78,7 @@ namespace Login
         
         public void OnEventTrigger(EmailLoginResponseEvent events)
         {
-            var result = events;
-            if (result.Type != EmailLoginResponseEventType.DoLogin)
+            if (events.Type != EmailLoginResponseEventType.DoLogin)
             {
                 return;
             }
@@ -96,8 +95,7 @@ namespace Login
 
         public void OnEventTrigger(CanvasLoginEvent events)
         {
-            var result = events;
-            switch (result.Type)
+            switch (events.Type)
             {
                 case CanvasLoginEventType.DoAccountLogin:
                     if (_isShow)
@@ -117,7 +115,7 @@ namespace Login
                     _isDoPrivacyPolicy = true;
                     break;
                 case CanvasLoginEventType.Agree:
-                    _toggleAgree.isOn = result.Agree;
+                    _toggleAgree.isOn = events.Agree;
                     break;
                 case CanvasLoginEventType.DoReset:
                     HideCanvas();

@@ -69,8 +69,7 @@ namespace Login
 
         public void OnEventTrigger(CanvasLoginEvent events)
         {
-            var result = events;
-            switch (result.Type)
+            switch (events.Type)
             {
                 case CanvasLoginEventType.DoForgetPassword:
                     ShowCanvas();

@@ -591,8 +591,7 @@ namespace QUAMEDOR
                     var scoreInfo = ScoreTable.Inst.FindDataByScore(score);
                     if (scoreInfo == null)
                         return null;
-                    var sprite=ScoreSprites.GetSprite($"{scoreInfo.SCORE_ICON}");
-                    return sprite;
+                    return ScoreSprites.GetSprite($"{scoreInfo.SCORE_ICON}");
                 
                 case 1:
                 case 5:
@@ -601,8 +600,7 @@ namespace QUAMEDOR
                     var rankInfo = RankTable.Inst.FindDataByScore(seasonID, score);
                     if (rankInfo == null)
                         return null;
-                    var sprite2 = RankSprites.GetSprite($"{rankInfo.RANK_ICON}");
-                    return sprite2;
+                    return RankSprites.GetSprite($"{rankInfo.RANK_ICON}");
             }
 
             return null;

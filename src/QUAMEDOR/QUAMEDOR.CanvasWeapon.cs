@@ -128,8 +128,7 @@ namespace QUAMEDOR
 
     public void OnEventTrigger(TimeScaleEvent events)
     {
-      TimeScaleEventType type = events.Type;
-      switch (type)
+      switch (events.Type)
       {
         // Both time-scale types set the same countdown speed on both sides.
         case TimeScaleEventType.SkillCountdown:
@@ -192,9 +191,8 @@ namespace QUAMEDOR
                 {
                   List<List<int>> channelingSkill = classByid.CHANNELING_SKILL;
                   int num = 0;
-                  List<List<int>> intListList = channelingSkill;
-                  for (int index1 = 0; index1 < intListList.Count; ++index1)
-                    num += intListList[index1][1];
+                  for (int index1 = 0; index1 < channelingSkill.Count; ++index1)
+                    num += channelingSkill[index1][1];
                   if (num > 0)
                   {
                     Singleton<CharacterEnemyStatus>.Inst.RemoveState(CharacterState.Casting);
@@ -219,9 +217,8 @@ namespace QUAMEDOR
                 {
                   List<List<int>> channelingSkill = classByid.CHANNELING_SKILL;
                   int num = 0;
-                  List<List<int>> intListList = channelingSkill;
-                  for (int index2 = 0; index2 < intListList.Count; ++index2)
-                    num += intListList[index2][1];
+                  for (int index2 = 0; index2 < channelingSkill.Count; ++index2)
+                    num += channelingSkill[index2][1];
                   if (num > 0)
                   {
                     Singleton<CharacterUserStatus>.Inst.RemoveState(CharacterState.Casting);

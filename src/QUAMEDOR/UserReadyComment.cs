@@ -49,8 +49,7 @@ namespace QUAMEDOR
 
         async private UniTaskVoid ErrorMessage(string msg)
         {
-            var content = msg;
-            await MonoSingleton<BaseServiceLocator>.Inst.GetService<CanvasMessageBox>().ShowOKWindowResult("", content);
+            await MonoSingleton<BaseServiceLocator>.Inst.GetService<CanvasMessageBox>().ShowOKWindowResult("", msg);
         }
     }
 
