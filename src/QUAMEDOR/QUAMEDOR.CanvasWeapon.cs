@@ -190,10 +190,10 @@ namespace QUAMEDOR
                 if (classByid.CHANNELING_SKILL.Count > 0)
                 {
                   List<List<int>> channelingSkill = classByid.CHANNELING_SKILL;
-                  int num = 0;
-                  for (int index1 = 0; index1 < channelingSkill.Count; ++index1)
-                    num += channelingSkill[index1][1];
-                  if (num > 0)
+                  int channelingTotal = 0;
+                  for (int i = 0; i < channelingSkill.Count; ++i)
+                    channelingTotal += channelingSkill[i][1];
+                  if (channelingTotal > 0)
                   {
                     Singleton<CharacterEnemyStatus>.Inst.RemoveState(CharacterState.Casting);
                     Singleton<CharacterEnemyStatus>.Inst.AddState(CharacterState.Channeling);
@@ -216,10 +216,10 @@ namespace QUAMEDOR
                 if (classByid.CHANNELING_SKILL.Count > 0)
                 {
                   List<List<int>> channelingSkill = classByid.CHANNELING_SKILL;
-                  int num = 0;
-                  for (int index2 = 0; index2 < channelingSkill.Count; ++index2)
-                    num += channelingSkill[index2][1];
-                  if (num > 0)
+                  int channelingTotal = 0;
+                  for (int i = 0; i < channelingSkill.Count; ++i)
+                    channelingTotal += channelingSkill[i][1];
+                  if (channelingTotal > 0)
                   {
                     Singleton<CharacterUserStatus>.Inst.RemoveState(CharacterState.Casting);
                     Singleton<CharacterUserStatus>.Inst.AddState(CharacterState.Channeling);
@@ -306,7 +306,7 @@ namespace QUAMEDOR
               CharacterWeapon weapon = null;
               Action<CharacterWeapon> timeUpAction = null;
               WaittingRelease waittingRelease = null;
-              bool flag1 = true;
+              bool isTimeOut = true;
               bool isSelf = false;
               int releaseId = tableSkillRelease.Players[index].SkillRelease.ReleaseID;
               if (tableSkillRelease.Players[index].Account == Singleton<GameData>.Inst.EnemyPlayerData.Account)
@@ -355,31 +355,31 @@ namespace QUAMEDOR
                 // three elements and the list must be non-empty. The duration runs from the first
                 // entry's [0] to the last entry's [2]. For example, 1000 to 3400 gives 2.4 s,
                 // counted up from 0 to 2.4.
-                int index1 = skillRelease.HitTimeArgs.Count - 1;
-                long num1 = skillRelease.HitTimeArgs[0][0];
-                float num2 = (skillRelease.HitTimeArgs[index1][2] - num1) / 1000f;
-                config.TimeDuration = num2;
+                int lastHitIndex = skillRelease.HitTimeArgs.Count - 1;
+                long firstHitStart = skillRelease.HitTimeArgs[0][0];
+                float duration = (skillRelease.HitTimeArgs[lastHitIndex][2] - firstHitStart) / 1000f;
+                config.TimeDuration = duration;
                 config.CountdownFrom = 0.0f;
-                config.CountdownTo = num2;
+                config.CountdownTo = duration;
                 config.HitCount = skillRelease.HitMaxCount;
                 List<int> intList = new List<int>();
                 // The hit rounds are element 1 of each entry, narrowed to int.
-                for (int index2 = 0; index2 < skillRelease.HitTimeArgs.Count; ++index2)
-                  intList.Add((int) skillRelease.HitTimeArgs[index2][1]);
+                for (int i = 0; i < skillRelease.HitTimeArgs.Count; ++i)
+                  intList.Add((int) skillRelease.HitTimeArgs[i][1]);
                 config.HitRound = intList;
                 config.TimeUpAction = timeUpAction;
                 config.Rank = classByid.SKILL_RANK;
-                bool flag2 = false;
+                bool canCancel = false;
                 // CanCancel is set when SPECIAL_EFFECT contains 3 anywhere.
-                foreach (int index3 in classByid.SPECIAL_EFFECT)
+                foreach (int effect in classByid.SPECIAL_EFFECT)
                 {
-                  if (index3 == 3)
-                    flag2 = true;
+                  if (effect == 3)
+                    canCancel = true;
                 }
-                config.CanCancel = flag2;
+                config.CanCancel = canCancel;
                 // isTimeOut is true only for a release with a single hit entry.
                 if (config.HitRound.Count > 1)
-                  flag1 = false;
+                  isTimeOut = false;
                 if (waittingRelease != null)
                 {
                   config.Attack = classByid.SKILL_TYPE != 10 ? waittingRelease.AddHP : waittingRelease.Attack;
@@ -388,7 +388,7 @@ namespace QUAMEDOR
                   config.AntiBreakValue = waittingRelease.AntiBreak;
                 }
                 // Release bars do not fade out and are flagged as a release.
-                this.OnSkillProgress(config, weapon, flag1, isSelf, false, true);
+                this.OnSkillProgress(config, weapon, isTimeOut, isSelf, false, true);
               }
             }
           }
@@ -398,27 +398,27 @@ namespace QUAMEDOR
           TableSkillBreak tableSkillBreak = events.TableSkillBreak;
           for (int index = 0; index < tableSkillBreak.Players.Count; ++index)
           {
-            bool flag = false;
+            bool isPlayAll = false;
             int releaseId = tableSkillBreak.Players[index].RemoveReleaseID;
             // A BreakType containing "HitBreak" plays the full break. The exact matches below
             // override it: "BrokenBreak" breaks and "UserCancel" cancels. Any other type cancels.
             if (tableSkillBreak.Players[index].BreakType.Contains("HitBreak"))
-              flag = true;
+              isPlayAll = true;
             switch (tableSkillBreak.Players[index].BreakType)
             {
               case "BrokenBreak":
-                flag = true;
+                isPlayAll = true;
                 break;
               case "UserCancel":
-                flag = false;
+                isPlayAll = false;
                 break;
             }
-            this.Log($"isPlayAll:{flag} BreakType{tableSkillBreak.Players[index].BreakType}");
+            this.Log($"isPlayAll:{isPlayAll} BreakType{tableSkillBreak.Players[index].BreakType}");
             if (tableSkillBreak.Players[index].Account == Singleton<GameData>.Inst.EnemyPlayerData.Account)
             {
               if (this._playerWeapon != null)
               {
-                if (flag)
+                if (isPlayAll)
                   this._playerWeapon.BreakSkill(releaseId, false);
                 else
                   this._playerWeapon.CancelSkill(releaseId);
@@ -426,7 +426,7 @@ namespace QUAMEDOR
             }
             else if (tableSkillBreak.Players[index].Account == Singleton<GameData>.Inst.UserPlayerData.Account && this._userWeapon != null)
             {
-              if (flag)
+              if (isPlayAll)
                 this._userWeapon.BreakSkill(releaseId, false);
               else
                 this._userWeapon.CancelSkill(releaseId);
@@ -438,11 +438,11 @@ namespace QUAMEDOR
           this._skillWait = events.TableSkillWaittingRelease;
           if (this._skillWait == null)
             break;
-          using (List<Player>.Enumerator enumerator1 = this._skillWait.Players.GetEnumerator())
+          using (List<Player>.Enumerator playerEnumerator = this._skillWait.Players.GetEnumerator())
           {
-            while (enumerator1.MoveNext())
+            while (playerEnumerator.MoveNext())
             {
-              Player item = enumerator1.Current;
+              Player item = playerEnumerator.Current;
               if (item.Account == Singleton<GameData>.Inst.EnemyPlayerData.Account)
               {
                 // Sync with the server snapshot in three passes. First drop local entries the
@@ -456,11 +456,11 @@ namespace QUAMEDOR
                   int id = waittingRelease.ReleaseID;
                   if (this._playerWaitReleaseList.Exists(x => x.ReleaseID == id) || waittingRelease.IsRunning)
                   {
-                    using (List<WaittingRelease>.Enumerator enumerator2 = this._playerWaitReleaseList.GetEnumerator())
+                    using (List<WaittingRelease>.Enumerator queuedEnumerator = this._playerWaitReleaseList.GetEnumerator())
                     {
-                      while (enumerator2.MoveNext())
+                      while (queuedEnumerator.MoveNext())
                       {
-                        WaittingRelease current = enumerator2.Current;
+                        WaittingRelease current = queuedEnumerator.Current;
                         if (current.ReleaseID == id)
                         {
                           // Only the three state flags are copied. The queued object keeps its
@@ -476,12 +476,12 @@ namespace QUAMEDOR
                   else
                     this._playerWaitReleaseList.Add(waittingRelease);
                 }
-                using (List<int>.Enumerator enumerator3 = item.RemoveReleaseIDs.GetEnumerator())
+                using (List<int>.Enumerator removeIdEnumerator = item.RemoveReleaseIDs.GetEnumerator())
                 {
-                  while (enumerator3.MoveNext())
+                  while (removeIdEnumerator.MoveNext())
                   {
-                    int rrid = enumerator3.Current;
-                    this._playerWaitReleaseList.RemoveAll(ms => ms.ReleaseID == rrid);
+                    int rrid = removeIdEnumerator.Current;
+                    this._playerWaitReleaseList.RemoveAll(x => x.ReleaseID == rrid);
                   }
                   // Skips the user-account check, since this entry has already been handled as the
                   // enemy.
@@ -496,11 +496,11 @@ namespace QUAMEDOR
                   int id = waittingRelease.ReleaseID;
                   if (this._userWaitReleaseList.Exists(x => x.ReleaseID == id) || waittingRelease.IsRunning)
                   {
-                    using (List<WaittingRelease>.Enumerator enumerator2 = this._userWaitReleaseList.GetEnumerator())
+                    using (List<WaittingRelease>.Enumerator queuedEnumerator = this._userWaitReleaseList.GetEnumerator())
                     {
-                      while (enumerator2.MoveNext())
+                      while (queuedEnumerator.MoveNext())
                       {
-                        WaittingRelease current = enumerator2.Current;
+                        WaittingRelease current = queuedEnumerator.Current;
                         if (current.ReleaseID == id)
                         {
                           current.IsRunning = waittingRelease.IsRunning;
@@ -514,12 +514,12 @@ namespace QUAMEDOR
                   else
                     this._userWaitReleaseList.Add(waittingRelease);
                 }
-                using (List<int>.Enumerator enumerator3 = item.RemoveReleaseIDs.GetEnumerator())
+                using (List<int>.Enumerator removeIdEnumerator = item.RemoveReleaseIDs.GetEnumerator())
                 {
-                  while (enumerator3.MoveNext())
+                  while (removeIdEnumerator.MoveNext())
                   {
-                    int rrid = enumerator3.Current;
-                    this._userWaitReleaseList.RemoveAll(on => on.ReleaseID == rrid);
+                    int rrid = removeIdEnumerator.Current;
+                    this._userWaitReleaseList.RemoveAll(x => x.ReleaseID == rrid);
                   }
                 }
               }
