@@ -106,7 +106,7 @@ namespace GameCharacter
                 _characterShield_EnergyBarBaseData.EnergyBarMAX = maxHP;
                 _characterShield_EnergyBarBaseUI.EnergyBarInit();
                 _totalHP = maxHP.ToString();
-                if ((bool)characterHP)
+                if (characterHP)
                 {
                     SetCurrentHP(player.HP);
                     _characterHP_EnergyBarBaseData.CurrentEnergyBar = player.HP;
@@ -122,7 +122,7 @@ namespace GameCharacter
                         _characterHP_EnergyBarBaseUI.DoHeal(isReconnect);
                     }
                 }
-                if ((bool)characterShield)
+                if (characterShield)
                 {
                     _characterShield_EnergyBarBaseData.CurrentEnergyBar = player.Shield;
                     // A zero shield goes through DoDamage so the bar drains to empty.
@@ -155,7 +155,7 @@ namespace GameCharacter
                     SetCurrentHP(player.HP);
                 }
                 // On first setup the shield's current value is not taken from player.Shield.
-                if ((bool)characterShield)
+                if (characterShield)
                 {
                     _characterShield_EnergyBarBaseData.EnergyBarMAX = maxHP;
                     _characterShield_EnergyBarBaseUI.EnergyBarInit();
@@ -174,7 +174,7 @@ namespace GameCharacter
         {
             ResetBoolBar();
             float maxHP = GetMaxHP(player);
-            if ((bool)characterHP)
+            if (characterHP)
             {
                 _characterHP_EnergyBarBaseData.EnergyBarMAX = maxHP;
                 _characterHP_EnergyBarBaseUI.EnergyBarInit();
@@ -293,7 +293,7 @@ namespace GameCharacter
             {
                 after = 0f;
             }
-            if (!(bool)characterShield || !(after >= 0f))
+            if (!characterShield || !(after >= 0f))
             {
                 return;
             }
@@ -342,7 +342,7 @@ namespace GameCharacter
         {
             Log($"IncreaseShield characterHP:{characterHP} before:{before} after:{after}");
             // A target of 0 returns early, so cb is not invoked in that case.
-            if (!(bool)characterShield || after == 0f)
+            if (!characterShield || after == 0f)
             {
                 return;
             }
@@ -394,7 +394,7 @@ namespace GameCharacter
             Utility.MonsterClass monsterClass = ((Singleton<Utility.CacheData>.Inst.GetCardGameType() == 7) ? null : Singleton<Utility.MonsterTable>.Inst?.FindDataByID(player.CharacterID));
             if (monsterClass != null && monsterClass.MONSTER_HP > 0)
             {
-                return Mathf.Max((float)monsterClass.MONSTER_HP, player.HP);
+                return Mathf.Max(monsterClass.MONSTER_HP, player.HP);
             }
             return player.HP;
         }

@@ -123,7 +123,7 @@ namespace GameCharacter
 
         public virtual void RefreshText()
         {
-            if ((bool)_txtEnergyBarCount)
+            if (_txtEnergyBarCount)
             {
                 _txtEnergyBarCount.text = barBaseData.CurrentEnergyBarStr;
             }
@@ -135,7 +135,7 @@ namespace GameCharacter
 
         public virtual void EnergyBarInit()
         {
-            if ((bool)_energyBar)
+            if (_energyBar)
             {
                 // A maximum of 0 or less is replaced by 1 and the bar is emptied at once, so the
                 // bar is never initialised with a non-positive maximum.

@@ -488,7 +488,7 @@ namespace QUAMEDOR
             // Raised once for each shown second, from 10 down to 0.
             if (timeSpan.TotalSeconds is >= 0 and <= TIME_WARN_10S)
             {
-                TableEvent.Trigger(TableEventType.TimeOutCount, (double)timeSpan.TotalSeconds);
+                TableEvent.Trigger(TableEventType.TimeOutCount, timeSpan.TotalSeconds);
             }
         }
 
