@@ -49,12 +49,12 @@ namespace GameCharacter
             cts = new CancellationTokenSource();
             if (barBaseData.Type == EnergyBarType.HP)
             {
-                EnergyBarFlashing[] array = Character.FindModules<EnergyBarFlashing>();
-                for (int i = 0; i < array.Length; i++)
+                EnergyBarFlashing[] flashings = Character.FindModules<EnergyBarFlashing>();
+                for (int i = 0; i < flashings.Length; i++)
                 {
-                    if (array[i].CharacterModuleID == 100)
+                    if (flashings[i].CharacterModuleID == 100)
                     {
-                        array[i].ResetModule();
+                        flashings[i].ResetModule();
                     }
                 }
                 OnFaderComplete(Character);
@@ -78,20 +78,20 @@ namespace GameCharacter
             {
                 return;
             }
-            Utility.CharacterScale[] array = Character.FindModules<Utility.CharacterScale>();
-            for (int i = 0; i < array.Length; i++)
+            Utility.CharacterScale[] scales = Character.FindModules<Utility.CharacterScale>();
+            for (int i = 0; i < scales.Length; i++)
             {
-                if (array[i].CharacterModuleID == 100)
+                if (scales[i].CharacterModuleID == 100)
                 {
-                    array[i].OnComplete.AddListener(OnScaleComplete);
+                    scales[i].OnComplete.AddListener(OnScaleComplete);
                 }
             }
-            Utility.CharacterFader[] array2 = Character.FindModules<Utility.CharacterFader>();
-            for (int i = 0; i < array2.Length; i++)
+            Utility.CharacterFader[] faders = Character.FindModules<Utility.CharacterFader>();
+            for (int i = 0; i < faders.Length; i++)
             {
-                if (array2[i].CharacterModuleID == 101 || array2[i].CharacterModuleID == 102)
+                if (faders[i].CharacterModuleID == 101 || faders[i].CharacterModuleID == 102)
                 {
-                    array2[i].OnComplete.AddListener(OnFaderComplete);
+                    faders[i].OnComplete.AddListener(OnFaderComplete);
                 }
             }
         }
@@ -103,20 +103,20 @@ namespace GameCharacter
             {
                 return;
             }
-            Utility.CharacterScale[] array = Character.FindModules<Utility.CharacterScale>();
-            for (int i = 0; i < array.Length; i++)
+            Utility.CharacterScale[] scales = Character.FindModules<Utility.CharacterScale>();
+            for (int i = 0; i < scales.Length; i++)
             {
-                if (array[i].CharacterModuleID == 100)
+                if (scales[i].CharacterModuleID == 100)
                 {
-                    array[i].OnComplete.RemoveListener(OnScaleComplete);
+                    scales[i].OnComplete.RemoveListener(OnScaleComplete);
                 }
             }
-            Utility.CharacterFader[] array2 = Character.FindModules<Utility.CharacterFader>();
-            for (int i = 0; i < array2.Length; i++)
+            Utility.CharacterFader[] faders = Character.FindModules<Utility.CharacterFader>();
+            for (int i = 0; i < faders.Length; i++)
             {
-                if (array2[i].CharacterModuleID == 101 || array2[i].CharacterModuleID == 102)
+                if (faders[i].CharacterModuleID == 101 || faders[i].CharacterModuleID == 102)
                 {
-                    array2[i].OnComplete.RemoveListener(OnFaderComplete);
+                    faders[i].OnComplete.RemoveListener(OnFaderComplete);
                 }
             }
         }
@@ -139,9 +139,9 @@ namespace GameCharacter
             {
                 // A maximum of 0 or less is replaced by 1 and the bar is emptied at once, so the
                 // bar is never initialised with a non-positive maximum.
-                bool flag = barBaseData.EnergyBarMAX <= 0f;
-                _energyBar.Initialize(flag ? 1f : barBaseData.EnergyBarMAX);
-                if (flag)
+                bool hasNoMax = barBaseData.EnergyBarMAX <= 0f;
+                _energyBar.Initialize(hasNoMax ? 1f : barBaseData.EnergyBarMAX);
+                if (hasNoMax)
                 {
                     _energyBar.UpdateBar(0f, true, UpdateAnim.Damage);
                 }
@@ -168,13 +168,13 @@ namespace GameCharacter
             if (barBaseData.Type == EnergyBarType.HP && !isReconnect)
             {
                 ShowScale();
-                Utility.CharacterFader[] array = Character.FindModules<Utility.CharacterFader>();
-                for (int i = 0; i < array.Length; i++)
+                Utility.CharacterFader[] faders = Character.FindModules<Utility.CharacterFader>();
+                for (int i = 0; i < faders.Length; i++)
                 {
-                    if (array[i].CharacterModuleID == 101)
+                    if (faders[i].CharacterModuleID == 101)
                     {
-                        array[i].gameObject.SetActive(true);
-                        array[i].DoFadeIn(null);
+                        faders[i].gameObject.SetActive(true);
+                        faders[i].DoFadeIn(null);
                         // Only the first fader with ID 101 is shown.
                         break;
                     }
@@ -193,13 +193,13 @@ namespace GameCharacter
             ShowFlashing(isDamage: false, isReconnect);
             if (barBaseData.Type == EnergyBarType.HP && !isReconnect)
             {
-                Utility.CharacterFader[] array = Character.FindModules<Utility.CharacterFader>();
-                for (int i = 0; i < array.Length; i++)
+                Utility.CharacterFader[] faders = Character.FindModules<Utility.CharacterFader>();
+                for (int i = 0; i < faders.Length; i++)
                 {
-                    if (array[i].CharacterModuleID == 102)
+                    if (faders[i].CharacterModuleID == 102)
                     {
-                        array[i].gameObject.SetActive(true);
-                        array[i].DoFadeIn(null);
+                        faders[i].gameObject.SetActive(true);
+                        faders[i].DoFadeIn(null);
                         break;
                     }
                 }
@@ -222,20 +222,20 @@ namespace GameCharacter
         /// <summary>
         /// Whichever fader finishes, both 101 and 102 are reset and hidden.
         /// </summary>
-        private void OnFaderComplete(Utility.Character arg0)
+        private void OnFaderComplete(Utility.Character character)
         {
-            Utility.CharacterFader[] array = arg0.FindModules<Utility.CharacterFader>();
-            for (int i = 0; i < array.Length; i++)
+            Utility.CharacterFader[] faders = character.FindModules<Utility.CharacterFader>();
+            for (int i = 0; i < faders.Length; i++)
             {
-                if (array[i].CharacterModuleID == 101)
+                if (faders[i].CharacterModuleID == 101)
                 {
-                    array[i].ResetModule();
-                    array[i].gameObject.SetActive(false);
+                    faders[i].ResetModule();
+                    faders[i].gameObject.SetActive(false);
                 }
-                else if (array[i].CharacterModuleID == 102)
+                else if (faders[i].CharacterModuleID == 102)
                 {
-                    array[i].ResetModule();
-                    array[i].gameObject.SetActive(false);
+                    faders[i].ResetModule();
+                    faders[i].gameObject.SetActive(false);
                 }
             }
         }
@@ -251,18 +251,18 @@ namespace GameCharacter
                 GetComponent<Utility.CharacterShieldModule>().SetData(barBaseData.CurrentEnergyBar, isReconnect);
                 return;
             }
-            EnergyBarFlashing[] array = Character.FindModules<EnergyBarFlashing>();
-            for (int i = 0; i < array.Length; i++)
+            EnergyBarFlashing[] flashings = Character.FindModules<EnergyBarFlashing>();
+            for (int i = 0; i < flashings.Length; i++)
             {
-                if (barBaseData.Type == EnergyBarType.HP && array[i].CharacterModuleID == 100)
+                if (barBaseData.Type == EnergyBarType.HP && flashings[i].CharacterModuleID == 100)
                 {
                     if (isDamage && !isReconnect)
                     {
-                        array[i].DoFadeIn(cts);
+                        flashings[i].DoFadeIn(cts);
                     }
                     else
                     {
-                        array[i].ResetModule();
+                        flashings[i].ResetModule();
                     }
                 }
             }
@@ -270,12 +270,12 @@ namespace GameCharacter
 
         private void ShowScale(bool isDamage = true)
         {
-            Utility.CharacterScale[] array = Character.FindModules<Utility.CharacterScale>();
-            for (int i = 0; i < array.Length; i++)
+            Utility.CharacterScale[] scales = Character.FindModules<Utility.CharacterScale>();
+            for (int i = 0; i < scales.Length; i++)
             {
-                if (isDamage && barBaseData.Type == EnergyBarType.HP && array[i].CharacterModuleID == 100)
+                if (isDamage && barBaseData.Type == EnergyBarType.HP && scales[i].CharacterModuleID == 100)
                 {
-                    array[i].DoScale(cts);
+                    scales[i].DoScale(cts);
                 }
             }
         }
@@ -285,10 +285,10 @@ namespace GameCharacter
         /// </summary>
         private void OnScaleComplete(Utility.Character character)
         {
-            Utility.CharacterScale[] array = Character.FindModules<Utility.CharacterScale>();
-            for (int i = 0; i < array.Length; i++)
+            Utility.CharacterScale[] scales = Character.FindModules<Utility.CharacterScale>();
+            for (int i = 0; i < scales.Length; i++)
             {
-                array[i].ResetModule();
+                scales[i].ResetModule();
             }
         }
 
