@@ -863,8 +863,8 @@ public partial class CanvasStudentSkill : BaseUIController,
         // Without character data in the packet, the current level and exp fill both the before and
         // after figures.
         bool hasChar = ce != null && ce.AfterLv != 0;
-        int cl = hasChar ? 0 : GetCharacterLevel(_characterID), ce2 = hasChar ? 0 : GetCharacterExp();
-        int bl = hasChar ? ce.BeforeLv : cl, be = hasChar ? ce.BeforeExp : ce2, al = hasChar ? ce.AfterLv : cl, ae = hasChar ? ce.AfterExp : ce2;
+        int cl = hasChar ? 0 : GetCharacterLevel(_characterID), currentExp = hasChar ? 0 : GetCharacterExp();
+        int bl = hasChar ? ce.BeforeLv : cl, be = hasChar ? ce.BeforeExp : currentExp, al = hasChar ? ce.AfterLv : cl, ae = hasChar ? ce.AfterExp : currentExp;
         // A zero character level means there is nothing to show.
         if (al <= 0)
         {

@@ -108,10 +108,10 @@ public class CardActor : CharacterModule
         // The fill is the countdown value over the seconds set in StartCountDown. With time 1.5
         // and _intTimer 3 the fill is 0.5. A zero or negative ratio is not written, so the image
         // keeps its last fill.
-        float a = _cardTimeup * time / _intTimer;
-        if (a > 0)
+        float fill = _cardTimeup * time / _intTimer;
+        if (fill > 0)
         {
-            RefishTxtTimer(a);
+            RefishTxtTimer(fill);
         }
     }
 

@@ -207,7 +207,7 @@ namespace GameCharacter
             {
                 if (afterPowerLevel > beforePowerLevel)
                 {
-                    var data1 = new PowerDataInfo
+                    var firstSegment = new PowerDataInfo
                     {
                         BeforePowerLevel = beforePowerLevel,
                         BeforePowerPercent = beforePowerPercent,
@@ -215,7 +215,7 @@ namespace GameCharacter
                         AfterPowerPercent = 100
                     };
 
-                    var data2 = new PowerDataInfo
+                    var secondSegment = new PowerDataInfo
                     {
                         BeforePowerLevel = beforePowerLevel,
                         BeforePowerPercent = 0,
@@ -223,12 +223,12 @@ namespace GameCharacter
                         AfterPowerPercent = afterPowerPercent
                     };
                     
-                    powerDataInfos.Add(data1);
-                    powerDataInfos.Add(data2);
+                    powerDataInfos.Add(firstSegment);
+                    powerDataInfos.Add(secondSegment);
                 }
                 else
                 {
-                    var data1 = new PowerDataInfo
+                    var firstSegment = new PowerDataInfo
                     {
                         BeforePowerLevel = beforePowerLevel, 
                         BeforePowerPercent = beforePowerPercent,
@@ -236,7 +236,7 @@ namespace GameCharacter
                         AfterPowerPercent = 0
                     };
 
-                    var data2 = new PowerDataInfo
+                    var secondSegment = new PowerDataInfo
                     {
                         BeforePowerLevel = afterPowerLevel, 
                         BeforePowerPercent = 100,
@@ -244,8 +244,8 @@ namespace GameCharacter
                         AfterPowerPercent = afterPowerPercent
                     };
 
-                    powerDataInfos.Add(data1);
-                    powerDataInfos.Add(data2);
+                    powerDataInfos.Add(firstSegment);
+                    powerDataInfos.Add(secondSegment);
                 }
             }
             else

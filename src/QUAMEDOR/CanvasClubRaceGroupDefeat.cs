@@ -152,31 +152,31 @@ namespace QUAMEDOR
 
                     // Uses GameData.UserPlayerData.Account, while the round loop uses
                     // CacheData.SelfInfo.Account. If several players match, the last one wins. If
-                    // none matches, player1 stays null and the lines below throw.
-                    Player player1 = null;
+                    // none matches, selfPlayer stays null and the lines below throw.
+                    Player selfPlayer = null;
                     foreach (var variablePlayer in GameData.Inst.TableFinishInfo.Players)
                     {
                         if (variablePlayer.Account == GameData.Inst.UserPlayerData.Account)
                         {
-                            player1 = variablePlayer;
+                            selfPlayer = variablePlayer;
                         }
                     }
                     var seasonId = GameData.Inst.TableFinishInfo.SeasonID;
                     // Copies into a new list so that appending activity awards leaves
-                    // player1.Awards unchanged.
-                    _resultAwardList = player1.Awards != null
-                        ? new List<ResultAward>(player1.Awards)
+                    // selfPlayer.Awards unchanged.
+                    _resultAwardList = selfPlayer.Awards != null
+                        ? new List<ResultAward>(selfPlayer.Awards)
                         : new List<ResultAward>();
                     
-                    if (player1.Activitys != null && player1.Activitys.Count > 0)
+                    if (selfPlayer.Activitys != null && selfPlayer.Activitys.Count > 0)
                     {
-                        foreach (var activity in player1.Activitys)
+                        foreach (var activity in selfPlayer.Activitys)
                         {
                             if (activity?.Awards == null) continue;
                             foreach (var t in activity.Awards)
                             {
                                 // Writes the activity ID into each award's TypeKey. This changes
-                                // the award objects held in player1.Activitys, not copies of them.
+                                // the award objects held in selfPlayer.Activitys, not copies of them.
                                 t.TypeKey = $"{activity.ActivityID}";
                                 _resultAwardList.Add(t);
                             }
@@ -199,15 +199,15 @@ namespace QUAMEDOR
                         {
                             // icon is always null here. Each score sprite comes from
                             // GetSpriteScore and may be null.
-                            characterFraction.SetData(player1.NickName,
-                                GetSpriteScore(player1.BeforeScore, seasonId),
-                                GetSpriteScore(player1.AfterScore, seasonId), icon,
-                                player1.BeforeScore, player1.AfterScore,
+                            characterFraction.SetData(selfPlayer.NickName,
+                                GetSpriteScore(selfPlayer.BeforeScore, seasonId),
+                                GetSpriteScore(selfPlayer.AfterScore, seasonId), icon,
+                                selfPlayer.BeforeScore, selfPlayer.AfterScore,
                                  true,skins,
                                 LocalizationMGR.Inst.GetLocalizedString(
                                     $"{CharacterTable.Inst.FindDataByID(events.PlayerResult.CharacterID).CHARACTERS_NAME_ID}"),
                                 events.PlayerResult.CharacterID, "defeat", expBonus,
-                                player1.ScoreAddState, scoreBonus, resultAwardExist);
+                                selfPlayer.ScoreAddState, scoreBonus, resultAwardExist);
                             // A non-empty award list is handed to the award module here. The panel
                             // itself is activated only after the animation.
                             if (resultAwardExist)

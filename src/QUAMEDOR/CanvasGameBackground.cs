@@ -137,20 +137,20 @@ namespace QUAMEDOR
                     _gameStartArmed = false;
                     _gameStartRequested = false;
 
-                    SceneClass data2 = SceneTable.Inst.FindDataByID(events.SceneID);
+                    SceneClass sceneData = SceneTable.Inst.FindDataByID(events.SceneID);
 
-                    if (data2 != null)
+                    if (sceneData != null)
                     {
-                        AudioCacheData.Inst.LoadData(data2.SCENE_BGM, (AudioClip audioClip) =>
+                        AudioCacheData.Inst.LoadData(sceneData.SCENE_BGM, (AudioClip audioClip) =>
                         {
                             ClipInfo info = new ClipInfo();
                             info.ID = events.SceneID;
-                            info.Name = data2.SCENE_BGM;
+                            info.Name = sceneData.SCENE_BGM;
                             info.Clip = audioClip;
                             SoundEvent.Trigger(SoundEventType.PlayBGM, SceneType.TitleScreen, SoundStateType.None, clipInfo: info);
                         });
 
-                        SpineCacheData.Inst.LoadData(data2.BACKGROUND_ID, (bgData) =>
+                        SpineCacheData.Inst.LoadData(sceneData.BACKGROUND_ID, (bgData) =>
                         {
                             // Unlike StopBackground, a failed load still falls through to the
                             // branches below, which then animate the previous skeleton.
@@ -166,7 +166,7 @@ namespace QUAMEDOR
                                 Debug.LogError(string.Format(
                                     "[CanvasGameBackground] Spine 載入失敗 SceneID={0} key={1}，維持上一場背景(StartBackground)",
                                     events.SceneID,
-                                    data2.BACKGROUND_ID));
+                                    sceneData.BACKGROUND_ID));
                             }
 
                             // The tutorial and reconnect branches never arm the opening, so
@@ -175,27 +175,27 @@ namespace QUAMEDOR
                             {
                                 // Scene ID 0 makes ResolveTypeIndex force the day look while a
                                 // tutorial is running.
-                                LoopItem(data2.ANIMATION_STATE, 0);
-                                TimeSetLoopBackground(data2.ANIMATION_STATE, 0);
+                                LoopItem(sceneData.ANIMATION_STATE, 0);
+                                TimeSetLoopBackground(sceneData.ANIMATION_STATE, 0);
                             }
                             else if (CacheData.Inst.ReconnectInfo.Reconnect)
                             {
-                                LoopItem(data2.ANIMATION_STATE, 1);
-                                TimeSetLoopBackground(data2.ANIMATION_STATE, 1);
+                                LoopItem(sceneData.ANIMATION_STATE, 1);
+                                TimeSetLoopBackground(sceneData.ANIMATION_STATE, 1);
                             }
                             else
                             {
-                                GameBackgroundEvent.Trigger(GameBackgroundEventType.StartDrone, 0, data2.TIME_SIGN);
+                                GameBackgroundEvent.Trigger(GameBackgroundEventType.StartDrone, 0, sceneData.TIME_SIGN);
 
                                 // 記下「開始音樂 + reveal 動畫」，等開始特效請求（PlayGameStartEffect）
                                 // 收到、Spine 骨架也就緒（僅備妥不播放）後再一起觸發；
                                 // 不論先收到背景或先收到請求皆可達成集結。
-                                _pendingGameStartOst = data2.GAMESTART_OST;
+                                _pendingGameStartOst = sceneData.GAMESTART_OST;
                                 _pendingGameStartSceneID = events.SceneID;
 
                                 // An unrecognized effect name leaves the animation empty, and
                                 // TryPlayGameStartEffect then plays only the music.
-                                switch (data2.GAMESTART_EFFECT)
+                                switch (sceneData.GAMESTART_EFFECT)
                                 {
                                     case "實戰模擬":
                                         _gameStartAnimation = ANIM_START_BOTTOM_01;
@@ -208,11 +208,11 @@ namespace QUAMEDOR
                                         break;
                                 }
                                 // 背景動畫（骨架初始化）屬「備妥」，可在音樂播之前設定（不計時）。
-                                LoopItem(data2.ANIMATION_STATE, 1);
-                                TimeSetLoopBackground(data2.ANIMATION_STATE, 1);
+                                LoopItem(sceneData.ANIMATION_STATE, 1);
+                                TimeSetLoopBackground(sceneData.ANIMATION_STATE, 1);
                                 // Kept for the reveal's Complete handler, which restores the loop
                                 // for this scene's state.
-                                _pendingAnimationState = data2.ANIMATION_STATE;
+                                _pendingAnimationState = sceneData.ANIMATION_STATE;
                                 _gameStartArmed = true;
                                 TryPlayGameStartEffect();
                             }

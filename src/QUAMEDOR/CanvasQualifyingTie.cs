@@ -271,13 +271,13 @@ playerTemp.BeforeScore, playerTemp.AfterScore,
             base.InitializeUI();
 
             _characterTie = gameObject.GetOrAddComponent<Character>();
-            GameObject temp1 = Utilities.Select(RootTransformCache, transform, "ResultFraction");
-            GameObject temp2 = Utilities.Select(RootTransformCache, transform, "ResultAward");
+            GameObject resultFractionPanel = Utilities.Select(RootTransformCache, transform, "ResultFraction");
+            GameObject resultAwardPanel = Utilities.Select(RootTransformCache, transform, "ResultAward");
             // Both result panels are added as extra module roots before Initialization() is
             // called. The FindModule calls in this class look up modules placed on them.
             _characterTie.AdditionalModuleList = new List<GameObject>();
-            _characterTie.AdditionalModuleList.Add(temp1);
-            _characterTie.AdditionalModuleList.Add(temp2);
+            _characterTie.AdditionalModuleList.Add(resultFractionPanel);
+            _characterTie.AdditionalModuleList.Add(resultAwardPanel);
             _characterTie.Initialization();
             _resultFraction = Utilities.Select(RootTransformCache, transform, "ResultFraction");
             _resultAward = Utilities.Select(RootTransformCache, transform, "ResultAward");

@@ -258,7 +258,7 @@ namespace QUAMEDOR
                 _imgInfoBox.sprite = sprite;
             }
             
-            Sprite sprite1 = resultType switch
+            Sprite titleSprite = resultType switch
             {
                 RESULT_TYPE_VICTORY => _spriteInfoBoxVictoryText,
                 RESULT_TYPE_DEFEAT => _spriteInfoBoxDefeatText,
@@ -266,9 +266,9 @@ namespace QUAMEDOR
                 _ => null
             };
 
-            if (sprite1 != null)
+            if (titleSprite != null)
             {
-                _imgOverTitleTxt.sprite = sprite1;
+                _imgOverTitleTxt.sprite = titleSprite;
             }
         }
     }

@@ -20,9 +20,9 @@ public class UserGroupMatchCancelComment : IPacketHandler {
             AnalyticsBattleTracker.OnMatchCancelled();
         }
         var finalType = isFail ? ClubRaceGroupMatchEventType.CancelFail : ClubRaceGroupMatchEventType.Cancel;
-        var finalType2 = isFail ? GroupMatchEventType.CancelFail : GroupMatchEventType.Cancel;
+        var groupFinalType = isFail ? GroupMatchEventType.CancelFail : GroupMatchEventType.Cancel;
         ClubRaceGroupMatchEvent.Trigger(finalType, null, null, null);
-        GroupMatchEvent.Trigger(finalType2, null, null, null);
+        GroupMatchEvent.Trigger(groupFinalType, null, null, null);
         NormalMatchEvent.Trigger(NormalMatchEventType.OnMatchCancel, null);
     }
 }
