@@ -67,7 +67,7 @@ public partial class CanvasStudentSkill : BaseUIController,
         // other types, the first channel row's [2] minus [1] becomes the flight time, and the last
         // row's [1] becomes the extra cast time. For example, a first row with 200 and 700 ms
         // gives 500 ms of flight.
-        bool isTimedSupport = now.SKILL_TYPE == 22 || now.SKILL_TYPE == 23;
+        bool isTimedSupport = now.SKILL_TYPE == (int)Const.E_SKILL_TYPE.BUFF_OVERTIME || now.SKILL_TYPE == (int)Const.E_SKILL_TYPE.VALUE_OVERTIME;
         if (channelingCount > 0 && !isTimedSupport)
         {
             isPositiveChanneling = false;
@@ -98,7 +98,7 @@ public partial class CanvasStudentSkill : BaseUIController,
         float channelingCast = 0f;
         var ch = skill.CHANNELING_SKILL;
         int channelingCount = ch?.Count ?? 0;
-        bool isTimedSupport = skill.SKILL_TYPE == 22 || skill.SKILL_TYPE == 23;
+        bool isTimedSupport = skill.SKILL_TYPE == (int)Const.E_SKILL_TYPE.BUFF_OVERTIME || skill.SKILL_TYPE == (int)Const.E_SKILL_TYPE.VALUE_OVERTIME;
         if (channelingCount > 0 && !isTimedSupport)
         {
             flightTime = (ch[0][2] - ch[0][1]) / MS_TO_SECOND;
@@ -131,7 +131,7 @@ public partial class CanvasStudentSkill : BaseUIController,
         float current = Mathf.Floor(source * baseValue);
         // isPositive is false only for channelled skills outside types 22 and 23, which show a hit
         // count instead of a plain delta.
-        bool isMultiHit = !isPositive && now.SKILL_TYPE != 22 && now.SKILL_TYPE != 23;
+        bool isMultiHit = !isPositive && now.SKILL_TYPE != (int)Const.E_SKILL_TYPE.BUFF_OVERTIME && now.SKILL_TYPE != (int)Const.E_SKILL_TYPE.VALUE_OVERTIME;
         string currentText = current.ToString("0");
         float deltaValue = 0f;
         if (next != null)

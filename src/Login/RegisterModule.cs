@@ -237,7 +237,7 @@ namespace Login
         private void OnEndEditPassword(string password)
         {
             // Valid means the character rules of CheckPasswordString plus at least 6 characters.
-            if (CheckPasswordString(password) && password.Length >= 6)
+            if (CheckPasswordString(password) && password.Length >= MinPasswordLength)
             {
                 _imgPasswordOk.gameObject.SetActive(true);
                 return;

@@ -31,7 +31,7 @@ namespace QUAMEDOR
 
                 // Game type 8 routes the ready failure to the club race group match. All other
                 // types go to the group match.
-                bool MatchingClubRaceGroup = CacheData.Inst.GetCardGameType() == 8 ;
+                bool MatchingClubRaceGroup = CacheData.Inst.GetCardGameType() == (int)RoomGameType.ClubRaceGroup ;
                 if (MatchingClubRaceGroup)
                     ClubRaceGroupMatchEvent.Trigger(ClubRaceGroupMatchEventType.OnReady);
                 else
@@ -39,7 +39,7 @@ namespace QUAMEDOR
 
                 // For game types 5 and 8 the room is left after the error. ErrorMessage is not
                 // awaited, so QuitRoom fires while the dialog is still open.
-                if ( CacheData.Inst.GetCardGameType() == 5 | MatchingClubRaceGroup)
+                if ( CacheData.Inst.GetCardGameType() == (int)RoomGameType.GroupMatch | MatchingClubRaceGroup)
                 {
                     ErrorMessage(content).Forget();
                     GameEvent.Trigger(GameEventType.QuitRoom);
