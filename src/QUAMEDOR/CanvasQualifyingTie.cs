@@ -181,30 +181,30 @@ namespace QUAMEDOR
                         }
                     }
 
-                    Player playerTemp = null;
+                    Player selfPlayer = null;
                     List<Player> list = Singleton<GameData>.Inst.TableFinishInfo?.Players ?? new List<Player>();
                     // If the same account appears more than once, the last match wins.
                     foreach (Player p in list)
                     {
                         if (p.Account == Singleton<GameData>.Inst.UserPlayerData.Account)
                         {
-                            playerTemp = p;
+                            selfPlayer = p;
                         }
                     }
                     // Without the own player row there is no score or award to show, so only the
                     // back-to-lobby button is offered and the animation is skipped.
-                    if (playerTemp == null)
+                    if (selfPlayer == null)
                     {
                         Debug.LogWarning($"[CanvasQualifyingTie] TableFinishInfo.Players 查無 Account={Singleton<GameData>.Inst.UserPlayerData.Account}");
                         btn_BackLobby.SetActive(true);
                         return;
                     }
 
-                    int archvID = Singleton<GameData>.Inst.TableFinishInfo.SeasonID;
-                    _resultAwardList = playerTemp.Awards != null ? new List<ResultAward>(playerTemp.Awards) : new List<ResultAward>();
-                    if (playerTemp.Activitys != null && playerTemp.Activitys.Count > 0)
+                    int seasonID = Singleton<GameData>.Inst.TableFinishInfo.SeasonID;
+                    _resultAwardList = selfPlayer.Awards != null ? new List<ResultAward>(selfPlayer.Awards) : new List<ResultAward>();
+                    if (selfPlayer.Activitys != null && selfPlayer.Activitys.Count > 0)
                     {
-                        foreach (ResultActivity resultActivity in playerTemp.Activitys)
+                        foreach (ResultActivity resultActivity in selfPlayer.Activitys)
                         {
                             if (resultActivity?.Awards != null)
                             {
@@ -233,13 +233,13 @@ namespace QUAMEDOR
                         // tie.
                         if (item.CharacterModuleID == 1) // 只顯示自己的分數
                         {
-                            item.SetData(playerTemp.NickName, GetSpriteScore(playerTemp.BeforeScore, archvID), GetSpriteScore(playerTemp.AfterScore, archvID), scoreIcon,
-playerTemp.BeforeScore, playerTemp.AfterScore,
+                            item.SetData(selfPlayer.NickName, GetSpriteScore(selfPlayer.BeforeScore, seasonID), GetSpriteScore(selfPlayer.AfterScore, seasonID), scoreIcon,
+selfPlayer.BeforeScore, selfPlayer.AfterScore,
                                 true,
                                 listSkeletonData,
                                 GetCharacterName(events.PlayerResult.CharacterID),
                                 events.PlayerResult.CharacterID,
-                                "tie", expBonus, playerTemp.ScoreAddState, scoreBonus, hasAward);
+                                "tie", expBonus, selfPlayer.ScoreAddState, scoreBonus, hasAward);
 
                             if (hasAward)
                             {
