@@ -104,7 +104,6 @@ namespace Utility
                 {
                     if (info != null)
                     {
-                        // #555
                         Utility.SoundEvent.Trigger(SoundEventType.Stage, SceneType.Fight, SoundStateType.Redal, "P1_footstep");
 
                         idle_1p.skeletonDataAsset = info;
@@ -175,7 +174,6 @@ namespace Utility
                 {
                     if (info != null)
                     {
-                        // #555
                         Utility.SoundEvent.Trigger(SoundEventType.Stage, SceneType.Fight, SoundStateType.Redal, "P2_footstep");
 
                         idle_2p.skeletonDataAsset = info;
@@ -192,7 +190,6 @@ namespace Utility
                             {
                                 idle_2p.AnimationState.SetAnimation(0, "2p_vs_wait01", true);
                             };
-                            // #215
                             if (idle_1p.skeletonDataAsset != null)
                             {
                                 idle_1p.Initialize(true);

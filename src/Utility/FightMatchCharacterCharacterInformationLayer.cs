@@ -46,7 +46,7 @@ namespace Utility
             matchPlayerInfoActor_2p.SetMatchEffectSource(source);
         }
 
-        // #3785：把 RoomNormalPlayerInfo.TitleID / MatchEffectID 經 SeasonCosmeticPlaceholder 解析後寫入對應側 Actor（isSelf 為 1p）。
+        // 把 RoomNormalPlayerInfo.TitleID / MatchEffectID 經 SeasonCosmeticPlaceholder 解析後寫入對應側 Actor（isSelf 為 1p）。
         public void SetCosmetic(QUAMEDOR.RoomNormalPlayerInfo player, bool isSelf)
         {
             // A null player leaves that side's title and match effect unchanged.
@@ -123,14 +123,14 @@ namespace Utility
             }
             else
             {
-                //#177：段位對戰（CardGameType 1/5）可能對戰未定級玩家，RankTable.FindDataByScore 會回 null；
+                //段位對戰（CardGameType 1/5）可能對戰未定級玩家，RankTable.FindDataByScore 會回 null；
                 //      此時隱藏 rank bar；其餘遊戲模式仍維持舊行為。
                 infoActor.SetRankBarVisible(!IsRankedMode() || rankSprite != null);
                 infoActor.SetRank(rankSprite);
             }
         }
 
-        //#345：俱樂部對戰組以 club name 取代積分
+        //俱樂部對戰組以 club name 取代積分
         private static void SetScoreOrClub(MatchPlayerInfoActor actor, int point, QUAMEDOR.Guild club)
         {
             if (IsClubRaceGroup())

@@ -242,7 +242,7 @@ namespace Utility
             }
         }
 
-        // #3637 依頁顯示三個牌組槽（左 / 中 / 右），並更新導覽按鈕與頁圓點
+        // 依頁顯示三個牌組槽（左 / 中 / 右），並更新導覽按鈕與頁圓點
         private void ShowPage(int page)
         {
             if (!IsPaged) return;

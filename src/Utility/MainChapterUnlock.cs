@@ -5,16 +5,16 @@ using Utility.Singleton;
 namespace Utility
 {
     /// <summary>
-    /// 主線章節解鎖判定（#2909）。
+    /// 主線章節解鎖判定。
     /// 判定依據：ChapterMains 表的 PREREQUISITE 欄（章節 / 關卡 / 分數）。
     /// </summary>
     public static class MainChapterUnlock
     {
         /// <summary>「尚未通關前置關卡」提示文字 Key</summary>
         public const string LOC_KEY_STAGE_NOT_CLEARED = "532";
-        /// <summary>「條件不足，需卡牌分數達 {0} 分」提示文字 Key（#2912）</summary>
+        /// <summary>「條件不足，需卡牌分數達 {0} 分」提示文字 Key</summary>
         public const string LOC_KEY_SCORE_HINT = "7230";
-        /// <summary>點鎖頭「卡牌分數不足，需要 {0} 分」Toast Key（#2912）</summary>
+        /// <summary>點鎖頭「卡牌分數不足，需要 {0} 分」Toast Key</summary>
         public const string LOC_KEY_SCORE_NOT_ENOUGH = "7231";
         /// <summary>關卡顯示字「尚未開放」Key（玩家可見）</summary>
         public const string LOC_KEY_NOT_OPEN = "54";
@@ -147,7 +147,7 @@ namespace Utility
         }
 
         /// <summary>
-        /// #2292 主線關卡通關判定（優先依玩家進度 MaxLast）：
+        /// 主線關卡通關判定（優先依玩家進度 MaxLast）：
         /// MaxLast 在同章且關卡 ID 不小於 stage（或為 0）→ 視為已通關；
         /// 已抵達更深章節 → 視為已通關；否則回退為 IsStageCleared。
         /// </summary>
@@ -222,7 +222,7 @@ namespace Utility
         }
 
         /// <summary>
-        /// #2292 玩家進度（MaxLast）是否已抵達「指定章節之後」的任何章節。
+        /// 玩家進度（MaxLast）是否已抵達「指定章節之後」的任何章節。
         /// </summary>
         private static bool IsReachedBeyond(string chapterKey)
         {

@@ -76,7 +76,7 @@ namespace Utility
         private const int TITLE_FONT_EN = 46;
         private const string LOCALE_SUFFIX_EN = "_en";
         // 章節鎖由程式產生為 title 底下的獨立子物件 LockRoot（撐滿 title）：
-        //   鎖頭 img_lock 掛在 title 左邊緣外側，提示 txt_lockHint 置中於章節字串正下方（#2912）。
+        //   鎖頭 img_lock 掛在 title 左邊緣外側，提示 txt_lockHint 置中於章節字串正下方。
         private const float LOCK_ICON_SIZE = 64f;
         private const float LOCK_ICON_GAP = 12f;
         private const float LOCK_HINT_GAP = 8f;
@@ -192,7 +192,7 @@ namespace Utility
                 _txtNextTitle.fontSize = MonoSingleton<LocalizationMGR>.Inst.CurrentImageSuffix == LOCALE_SUFFIX_EN
                     ? TITLE_FONT_EN : TITLE_FONT;
             }
-            // 有章節名時容器顯示（#2749）；無章節名時隱藏，避免整排為空
+            // 有章節名時容器顯示；無章節名時隱藏，避免整排為空
             if (_titleGroup != null)
             {
                 bool show = !string.IsNullOrEmpty(title);
@@ -203,7 +203,7 @@ namespace Utility
         }
 
         /// <summary>
-        /// 設定下一章鎖頭狀態（#2912）：未解鎖時章節字串左側顯示鎖頭；
+        /// 設定下一章鎖頭狀態：未解鎖時章節字串左側顯示鎖頭；
         /// scoreHint 有內容時於章節字串正下方顯示提示文字並加底邊間距
         /// （章節字串 VerticalLayoutGroup padding.bottom），無提示則關閉提示與間距。
         /// </summary>

@@ -52,7 +52,7 @@ namespace Utility
         public List<string[]> Conditions;
         
         /// <summary>
-        /// 背景小圖：SceneBG 欄的圖片鍵（#2847）
+        /// 背景小圖：SceneBG 欄的圖片鍵
         /// </summary>
         public string BackgroundImageKey;
     }

@@ -226,7 +226,7 @@ namespace Utility
         [JsonConverter(typeof(SeasonDateConverter))]
         public long EXTRA_STORY_OPEN_TIME;
 
-        /// <summary>R9-Q3：有回顧劇情才顯示回顧 icon。</summary>
+        /// <summary>有回顧劇情才顯示回顧 icon。</summary>
         public bool HasRecapStory => RECAP_STORY == 1;
 
         /// <summary>有 key 與開播時間才算有番外。</summary>
@@ -244,7 +244,7 @@ namespace Utility
         }
     }
 
-    #region 時間計算（RB-20：日 D 以 +8 當天算，跨日判定以 +8 00:00 為界）
+    #region 時間計算（日 D 以 +8 當天算，跨日判定以 +8 00:00 為界）
 
     public static class SeasonTime
     {
@@ -327,7 +327,7 @@ namespace Utility
         };
 
         /// <summary>
-        /// RB-20 D 以 +8 當天算，12/1 23:57 與 12/2 00:03 屬不同事件日。
+        /// D 以 +8 當天算，12/1 23:57 與 12/2 00:03 屬不同事件日。
         /// 任務系統判「自然日實質前進」必須走這裡，不可用UTC或裝置當地時間的 date。
         /// </summary>
         public static DateTime DateOf(long ms)
