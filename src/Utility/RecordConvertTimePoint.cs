@@ -120,19 +120,19 @@ public class RecordConvertTimePoint : Singleton<RecordConvertTimePoint>
                     resetJsonData.RoundID = Int32.Parse(data.Data["S2CMsg"]["Send"]["RoundID"].ToString());
 
                     playerDefaultDatas.Clear();
-                    foreach (var temp in tableInit.Players)
+                    foreach (var msgPlayer in tableInit.Players)
                     {
                         PlayerDefaultData playerTurnData = new PlayerDefaultData();
-                        playerTurnData.Account = temp.Account;
-                        playerTurnData.AvatarUrl = temp.AvatarUrl;
-                        playerTurnData.CharacterID = temp.CharacterID;
-                        playerTurnData.CharacterRank = temp.CharacterRank;
-                        playerTurnData.HP = temp.HP;
-                        playerTurnData.Icon = temp.Icon;
-                        playerTurnData.IconFrame = temp.IconFrame;
-                        playerTurnData.NickName = temp.NickName;
-                        playerTurnData.PlayerID = temp.PlayerID;
-                        playerTurnData.Shield = temp.Shield;
+                        playerTurnData.Account = msgPlayer.Account;
+                        playerTurnData.AvatarUrl = msgPlayer.AvatarUrl;
+                        playerTurnData.CharacterID = msgPlayer.CharacterID;
+                        playerTurnData.CharacterRank = msgPlayer.CharacterRank;
+                        playerTurnData.HP = msgPlayer.HP;
+                        playerTurnData.Icon = msgPlayer.Icon;
+                        playerTurnData.IconFrame = msgPlayer.IconFrame;
+                        playerTurnData.NickName = msgPlayer.NickName;
+                        playerTurnData.PlayerID = msgPlayer.PlayerID;
+                        playerTurnData.Shield = msgPlayer.Shield;
                         playerDefaultDatas.Add(playerTurnData);
                     }
 
@@ -144,14 +144,14 @@ public class RecordConvertTimePoint : Singleton<RecordConvertTimePoint>
                     // This case and the ones after it copy the last entry, so table|init must come
                     // first. Otherwise the index is -1 and throws.
                     resetJsonData.Players = CopyBtoA(resetJsonDatas[resetJsonDatas.Count - 1].Players);
-                    foreach (var temp in tableFight.Players)
+                    foreach (var msgPlayer in tableFight.Players)
                     {
-                        foreach (var temp2 in resetJsonData.Players)
+                        foreach (var statePlayer in resetJsonData.Players)
                         {
                             // Players are matched by Account. Message entries with no match in the
                             // previous state are ignored.
-                            if (temp2.Account == temp.Account)
-                                temp2.CardInfo = temp.CardInfo;
+                            if (statePlayer.Account == msgPlayer.Account)
+                                statePlayer.CardInfo = msgPlayer.CardInfo;
                         }
                     }
                     break;
@@ -160,20 +160,20 @@ public class RecordConvertTimePoint : Singleton<RecordConvertTimePoint>
 
                     resetJsonData.Players = CopyBtoA(resetJsonDatas[resetJsonDatas.Count - 1].Players);
 
-                    foreach (var temp in tableCardInfo.Players)
+                    foreach (var msgPlayer in tableCardInfo.Players)
                     {
-                        foreach (var temp2 in resetJsonData.Players)
+                        foreach (var statePlayer in resetJsonData.Players)
                         {
-                            if (temp2.Account == temp.Account)
-                                temp2.CardInfo = temp.CardInfo;
+                            if (statePlayer.Account == msgPlayer.Account)
+                                statePlayer.CardInfo = msgPlayer.CardInfo;
                         }
                         // Deleting positions clears that player's selected PosIDs.
-                        if (temp.ModeState == "Delete" && temp.RemovePosIDs.Count > 0)
+                        if (msgPlayer.ModeState == "Delete" && msgPlayer.RemovePosIDs.Count > 0)
                         {
-                            foreach (var temp2 in resetJsonData.Players)
+                            foreach (var statePlayer in resetJsonData.Players)
                             {
-                                if (temp2.Account == temp.Account)
-                                    temp2.PosIDs = new List<int>();
+                                if (statePlayer.Account == msgPlayer.Account)
+                                    statePlayer.PosIDs = new List<int>();
                             }
                         }
                     }
@@ -183,12 +183,12 @@ public class RecordConvertTimePoint : Singleton<RecordConvertTimePoint>
 
                     resetJsonData.Players = CopyBtoA(resetJsonDatas[resetJsonDatas.Count - 1].Players);
 
-                    foreach (var temp in tableSelectCard.Players)
+                    foreach (var msgPlayer in tableSelectCard.Players)
                     {
-                        foreach (var temp2 in resetJsonData.Players)
+                        foreach (var statePlayer in resetJsonData.Players)
                         {
-                            if (temp2.Account == temp.Account)
-                                temp2.PosIDs = temp.PosIDs;
+                            if (statePlayer.Account == msgPlayer.Account)
+                                statePlayer.PosIDs = msgPlayer.PosIDs;
                         }
                     }
                     break;
@@ -197,16 +197,16 @@ public class RecordConvertTimePoint : Singleton<RecordConvertTimePoint>
 
                     resetJsonData.Players = CopyBtoA(resetJsonDatas[resetJsonDatas.Count - 1].Players);
 
-                    foreach (var temp in tableSkillProgress.Players)
+                    foreach (var msgPlayer in tableSkillProgress.Players)
                     {
-                        foreach (var temp2 in resetJsonData.Players)
+                        foreach (var statePlayer in resetJsonData.Players)
                         {
-                            if (temp2.Account == temp.Account)
+                            if (statePlayer.Account == msgPlayer.Account)
                             {
-                                temp2.SkillProgres = temp.SkillProgres;
+                                statePlayer.SkillProgres = msgPlayer.SkillProgres;
                                 // Progress and release are exclusive: setting one clears the
                                 // other.
-                                temp2.SkillRelease = null;
+                                statePlayer.SkillRelease = null;
                             }
                         }
                     }
@@ -216,14 +216,14 @@ public class RecordConvertTimePoint : Singleton<RecordConvertTimePoint>
 
                     resetJsonData.Players = CopyBtoA(resetJsonDatas[resetJsonDatas.Count - 1].Players);
 
-                    foreach (var temp in tableSkillRelease.Players)
+                    foreach (var msgPlayer in tableSkillRelease.Players)
                     {
-                        foreach (var temp2 in resetJsonData.Players)
+                        foreach (var statePlayer in resetJsonData.Players)
                         {
-                            if (temp2.Account == temp.Account)
+                            if (statePlayer.Account == msgPlayer.Account)
                             {
-                                temp2.SkillRelease = temp.SkillRelease;
-                                temp2.SkillProgres = null;
+                                statePlayer.SkillRelease = msgPlayer.SkillRelease;
+                                statePlayer.SkillProgres = null;
                             }
                         }
                     }
@@ -233,14 +233,14 @@ public class RecordConvertTimePoint : Singleton<RecordConvertTimePoint>
 
                     resetJsonData.Players = CopyBtoA(resetJsonDatas[resetJsonDatas.Count - 1].Players);
 
-                    foreach (var temp in tableHit.Players)
+                    foreach (var msgPlayer in tableHit.Players)
                     {
-                        foreach (var temp2 in resetJsonData.Players)
+                        foreach (var statePlayer in resetJsonData.Players)
                         {
-                            if (temp2.Account == temp.Account)
+                            if (statePlayer.Account == msgPlayer.Account)
                             {
                                 // A hit leaves skill progress and release as they were.
-                                temp2.SkillHit = temp.SkillHit;
+                                statePlayer.SkillHit = msgPlayer.SkillHit;
                             }
                         }
                     }
