@@ -61,17 +61,17 @@ namespace Utility
                 var dataSkills = CacheData.Inst.SkillListInfo.Skills;
                 // A character with no matching skill entry still gets a request, with an empty
                 // list.
-                foreach (var node2 in dataSkills)
+                foreach (var characterSkills in dataSkills)
                 {
-                    if (node2.CharacterID == characterID)
+                    if (characterSkills.CharacterID == characterID)
                     {
-                        foreach (var node3 in node2.Datas)
+                        foreach (var skillData in characterSkills.Datas)
                         {
-                            var d = new CharacterSkillLevelUpItem();
-                            d.SkillID = node3.ID;
-                            d.Crystal = 0;
+                            var levelUpItem = new CharacterSkillLevelUpItem();
+                            levelUpItem.SkillID = skillData.ID;
+                            levelUpItem.Crystal = 0;
 
-                            skillLevelUpItems.Add(d);
+                            skillLevelUpItems.Add(levelUpItem);
                         }
                     }
                 }
