@@ -94,9 +94,9 @@ namespace Utility
                 {
                     // Same "skillId-index" format as in the dialog. int.Parse throws on anything
                     // else.
-                    string[] temp = info.ItemClass.TARGET_ID.Split("-");
-                    int index = int.Parse(temp[1]);
-                    int skillId = int.Parse(temp[0]);
+                    string[] parts = info.ItemClass.TARGET_ID.Split("-");
+                    int index = int.Parse(parts[1]);
+                    int skillId = int.Parse(parts[0]);
                     SkillTextureCacheData.Inst.LoadSkillLeftSprite(index, skillId, spr =>
                     {
                         img_icon.sprite = spr;
