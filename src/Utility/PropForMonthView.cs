@@ -157,13 +157,13 @@ namespace Utility
             }
                 
         
-            ItemClass info1 = ItemTable.Inst.FindDataByName(this.Info.ItemName);
-            if (info1 != null)
+            ItemClass itemClass = ItemTable.Inst.FindDataByName(this.Info.ItemName);
+            if (itemClass != null)
             {
                 // The same localized item name fills both title texts. The ?? keeps a null message
                 // id out of the localization lookup.
-                this.txt_TitleBottom.text = LocalizationMGR.Inst.GetLocalizedString(info1.MESSAGE_ID ?? "");
-                this.txt_Title.text = LocalizationMGR.Inst.GetLocalizedString(info1.MESSAGE_ID ?? "");
+                this.txt_TitleBottom.text = LocalizationMGR.Inst.GetLocalizedString(itemClass.MESSAGE_ID ?? "");
+                this.txt_Title.text = LocalizationMGR.Inst.GetLocalizedString(itemClass.MESSAGE_ID ?? "");
             }
             // The total is the row count MonthlyDayTable reports, so 30 rows show "30".
             this.txt_TotalBottom.text = string.Format("{0}", (object)MonthlyDayTable.Inst.GetDataCount());
