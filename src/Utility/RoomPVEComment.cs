@@ -54,9 +54,9 @@ namespace Utility
             Singleton<GameData>.Inst.RoomPVEInfo = info;
             Singleton<GameData>.Inst.SceneID = info.SceneID;
             Singleton<CacheData>.Inst.GoGameNormal = true;
-            SceneClass data1 = Singleton<SceneTable>.Inst.FindDataByID(info.SceneID);
-            if (data1 != null)
-                Singleton<SpineCacheData>.Inst.LoadData(data1.BACKGROUND_ID);
+            SceneClass sceneData = Singleton<SceneTable>.Inst.FindDataByID(info.SceneID);
+            if (sceneData != null)
+                Singleton<SpineCacheData>.Inst.LoadData(sceneData.BACKGROUND_ID);
             Singleton<BaseCreate>.Inst.CloneFightMatchCharacter(() =>
             {
                 Singleton<BaseCreate>.Inst.CloneFightLoading(() =>
