@@ -192,19 +192,19 @@ namespace Utility
 					{
 					case 0:
 					{
-						GameSkinInfo skinInfo3 = GameSkinCacheData.Inst.GetSkinInfo(isSelf: true);
-						if (skinInfo3 != null)
+						GameSkinInfo skinInfo = GameSkinCacheData.Inst.GetSkinInfo(isSelf: true);
+						if (skinInfo != null)
 						{
-							img_SymbolSelect.sprite = skinInfo3.atk_mini_symbol_light;
+							img_SymbolSelect.sprite = skinInfo.atk_mini_symbol_light;
 						}
 						break;
 					}
 					case 1:
 					{
-						GameSkinInfo skinInfo2 = GameSkinCacheData.Inst.GetSkinInfo(isSelf: true);
-						if (skinInfo2 != null)
+						GameSkinInfo skinInfo = GameSkinCacheData.Inst.GetSkinInfo(isSelf: true);
+						if (skinInfo != null)
 						{
-							img_SymbolSelect.sprite = skinInfo2.def_mini_symbol_light;
+							img_SymbolSelect.sprite = skinInfo.def_mini_symbol_light;
 						}
 						break;
 					}
