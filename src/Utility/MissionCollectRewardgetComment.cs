@@ -22,36 +22,36 @@ namespace Utility
             // rejected.
             WaitingEvent.Trigger(WaitingEventType.EndWaiting);
 
-            MissionCollectRewardgetInfo sc = JsonUtility.FromJson<MissionCollectRewardgetInfo>(data.ToString());
+            MissionCollectRewardgetInfo reply = JsonUtility.FromJson<MissionCollectRewardgetInfo>(data.ToString());
 
             // A reply with no awards is treated as a failed claim, the same as a nonzero e or a
             // non-empty ErrString.
-            if (sc == null || sc.e != 0 || !string.IsNullOrEmpty(sc.ErrString)
-                || sc.Awards == null || sc.Awards.Count == 0)
+            if (reply == null || reply.e != 0 || !string.IsNullOrEmpty(reply.ErrString)
+                || reply.Awards == null || reply.Awards.Count == 0)
             {
-                OnClaimFailed(sc);
+                OnClaimFailed(reply);
                 return;
             }
 
             List<GetItemInfo> newGetItemInfos = new List<GetItemInfo>();
 
-            for (int i = 0; i < sc.Awards.Count; i++)
+            for (int i = 0; i < reply.Awards.Count; i++)
             {
                 GetItemInfo info = new GetItemInfo();
                 // DailyExp awards are neither shown in the popup nor added to the local counts.
-                if (sc.Awards[i].PrizeType == "DailyExp")
+                if (reply.Awards[i].PrizeType == "DailyExp")
                 {
                     continue;
                 }
                 info.PrizeID = -1;
-                info.PrizeType = sc.Awards[i].PrizeType;
-                info.TargetID = sc.Awards[i].TargetID;
-                info.Amount = sc.Awards[i].Amount;
+                info.PrizeType = reply.Awards[i].PrizeType;
+                info.TargetID = reply.Awards[i].TargetID;
+                info.Amount = reply.Awards[i].Amount;
                 newGetItemInfos.Add(info);
 
-                int plus_amount = sc.Awards[i].Amount;
-                string type = sc.Awards[i].PrizeType;
-                string targetID = sc.Awards[i].TargetID;
+                int plus_amount = reply.Awards[i].Amount;
+                string type = reply.Awards[i].PrizeType;
+                string targetID = reply.Awards[i].TargetID;
                 // GetItem returns -1 for an item not yet held, so the award becomes the whole
                 // amount. For example, 5 held plus 3 gives 8, and none held plus 3 gives 3.
                 long item = ItemTool.Inst.GetItem(type, targetID);
@@ -75,9 +75,9 @@ namespace Utility
             }
 
             // 通知成就系統刷新
-            if (sc.MissionIDs != null && sc.MissionIDs.Count > 0)
+            if (reply.MissionIDs != null && reply.MissionIDs.Count > 0)
             {
-                AchievementEvent.Trigger(AchievementEventType.MissionRewardClaimed, null, sc.MissionIDs);
+                AchievementEvent.Trigger(AchievementEventType.MissionRewardClaimed, null, reply.MissionIDs);
             }
 
             ClientSend.Inst.MissionCollectList();
