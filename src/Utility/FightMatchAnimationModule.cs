@@ -365,9 +365,9 @@ namespace Utility
             StopTxtTipFadeLoop();
             _txtTip.SetActive(true);
             _txtTipText.text = MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString(LocKeyTip);
-            var color2 = _txtTipText.color;
-            color2.a = 1f;
-            _txtTipText.color = color2;
+            var color = _txtTipText.color;
+            color.a = 1f;
+            _txtTipText.color = color;
             // The yoyo fades from 1 to 0 in 0.5 s and back, one full blink per second, with no
             // end. SetUpdate(true) keeps it running while Time.timeScale is 0.
             _txtTipFadeTweener = _txtTipText
