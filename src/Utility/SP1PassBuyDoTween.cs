@@ -232,20 +232,20 @@ namespace Utility
             Vector2 leftPos = _isForward ? _vector2Right : _vector2Left;
             Vector2 rightPos = _isForward ? _vector2Left : _vector2Right;
 
-            var la = _buyGiftLeftMove.parent;
-            var ra = _buyGiftRightMove.parent;
+            var leftParent = _buyGiftLeftMove.parent;
+            var rightParent = _buyGiftRightMove.parent;
             
             if (_isForward)
             {
-                la.SetSiblingIndex(0);
-                ra.SetSiblingIndex(1);
+                leftParent.SetSiblingIndex(0);
+                rightParent.SetSiblingIndex(1);
                 _buyGiftLeftMove.anchoredPosition = leftPos;
                 _buyGiftRightMove.anchoredPosition = rightPos;
             }
             else
             {
-                la.SetSiblingIndex(1);
-                ra.SetSiblingIndex(0);
+                leftParent.SetSiblingIndex(1);
+                rightParent.SetSiblingIndex(0);
                 _buyGiftLeftMove.anchoredPosition = leftPos;
                 _buyGiftRightMove.anchoredPosition = rightPos;
             }
