@@ -34,8 +34,8 @@ namespace Utility
     #if UNITY_IOS
             SendIosHeartbeat();
     #elif UNITY_ANDROID && !UNITY_EDITOR
-            var abu = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
-            var activity = abu.GetStatic<AndroidJavaObject>("currentActivity");
+            var unityPlayer = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
+            var activity = unityPlayer.GetStatic<AndroidJavaObject>("currentActivity");
             if (activity == null ||
                 !string.Equals(activity.Call<AndroidJavaObject>("getClass").Call<string>("getName"), PLAYER_ACTIVITY_CLASS, StringComparison.Ordinal))
             {
