@@ -225,13 +225,13 @@ namespace Utility
             // fewer than 8 non-zero ids only gets a fade tip.
             if (skillCharacter1List.Count != 0)
             {
-              int num = 0;
+              int skillCount = 0;
               foreach (int id in skillCharacter1List)
               {
                 if (id != 0)
-                  ++num;
+                  ++skillCount;
               }
-              if (num < 8)
+              if (skillCount < 8)
               {
                 TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("4"));
                 return;
@@ -315,13 +315,13 @@ namespace Utility
           {
             if (skillCharacter1List.Count != 0)
             {
-              int num = 0;
+              int skillCount = 0;
               foreach (int id in skillCharacter1List)
               {
                 if (id != 0)
-                  ++num;
+                  ++skillCount;
               }
-              if (num < 8)
+              if (skillCount < 8)
               {
                 TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("4"));
                 return;
@@ -617,11 +617,11 @@ namespace Utility
     /// </summary>
     private void CacheModeSkinImages()
     {
-      GameObject selectImage1 = this.RootTransformCache.Select(this.transform, "img_SetModeType");
-      if ((UnityEngine.Object) selectImage1 != (UnityEngine.Object) null && selectImage1.TryGetComponent<Image>(out this._imgModePanel))
+      GameObject modePanelObject = this.RootTransformCache.Select(this.transform, "img_SetModeType");
+      if ((UnityEngine.Object) modePanelObject != (UnityEngine.Object) null && modePanelObject.TryGetComponent<Image>(out this._imgModePanel))
         this._sprModePanelPoints = this._imgModePanel.sprite;
-      GameObject selectImage2 = this.RootTransformCache.Select(this.transform, "img_SetMode");
-      if (!((UnityEngine.Object) selectImage2 != (UnityEngine.Object) null) || !selectImage2.TryGetComponent<Image>(out this._imgSetMode))
+      GameObject setModeObject = this.RootTransformCache.Select(this.transform, "img_SetMode");
+      if (!((UnityEngine.Object) setModeObject != (UnityEngine.Object) null) || !setModeObject.TryGetComponent<Image>(out this._imgSetMode))
         return;
       this._sprSetModePoints = this._imgSetMode.sprite;
     }
@@ -713,10 +713,10 @@ namespace Utility
 
     private async UniTaskVoid ShowNoSetting(string content)
     {
-      string localizedString1 = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("531");
-      string localizedString2 = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("14");
+      string cancelText = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("531");
+      string confirmText = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("14");
       // Only a Cancel result opens the character screen. Any other result just closes the box.
-      if (await MonoSingleton<BaseServiceLocator>.Inst.GetService<CanvasMessageBox>().ShowSubmitWindowResult("", content, localizedString1, localizedString2) == MessageBox.BoxResult.Cancel)
+      if (await MonoSingleton<BaseServiceLocator>.Inst.GetService<CanvasMessageBox>().ShowSubmitWindowResult("", content, cancelText, confirmText) == MessageBox.BoxResult.Cancel)
         this.OnClickFightingSet();
     }
 
