@@ -263,8 +263,7 @@ namespace Utility
             if (shader == null) { return null; }
             // A new Material is created on every play, so each run starts from the shader's
             // default property values.
-            var material = new Material(shader);
-            return material;
+            return new Material(shader);
         }
 
         void OnClickBack()

@@ -78,9 +78,7 @@ public class RecordConvertTimePoint : Singleton<RecordConvertTimePoint>
     /// </summary>
     public List<Player> CopyBtoA(List<Player> b)
     {
-        List<Player> newPlayer = new List<Player>();
-        newPlayer = JsonConvert.DeserializeObject<List<Player>>(JsonConvert.SerializeObject(b));
-        return newPlayer;
+        return JsonConvert.DeserializeObject<List<Player>>(JsonConvert.SerializeObject(b));
     }
 
     public void Convert(List<JsonData> _records)

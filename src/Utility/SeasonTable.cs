@@ -341,8 +341,7 @@ namespace Utility
         {
             // Both dates are midnights, so TotalDays is whole. Start at 23:57 with now at 00:03
             // the next +8 day gives 2. Before the start day the result is 0 or negative.
-            var day = (int)(DateOf(nowMs) - DateOf(startMs)).TotalDays + 1;
-            return day;
+            return (int)(DateOf(nowMs) - DateOf(startMs)).TotalDays + 1;
         }
 
         public static bool InRange(long startMs, long endMs, long nowMs)
