@@ -97,7 +97,7 @@ namespace Utility
     {
       // Starts the mode list at the hidden position (-600). OnSetMode treats anything below -550
       // as closed, so the first tap opens it.
-      this._parent.localPosition = new Vector3(this._parent.localPosition.x, -600f, 0.0f);
+      this._parent.localPosition = new Vector3(this._parent.localPosition.x, MODE_LIST_HIDDEN_Y, 0.0f);
       this.CacheLockSystemActor();
       this.CacheModeTypeScaleEffect();
       this.CacheModeSkinImages();
@@ -134,10 +134,10 @@ namespace Utility
       }
       // Each row takes 92 (90 height plus 2 spacing) with no spacing after the last. For 3 rows:
       // 92 × 3 − 2 = 274. From four rows up, the height stays at 366 and the rest scrolls.
-      if (this.infoModeList.Count < 4)
-        this._scroll.sizeDelta = (Vector2) new Vector3(247f, 92f * (float) this.infoModeList.Count - 2f, 0.0f);
+      if (this.infoModeList.Count < MAX_VISIBLE_MODE_ITEMS)
+        this._scroll.sizeDelta = (Vector2) new Vector3(MODE_SCROLL_WIDTH, 92f * (float) this.infoModeList.Count - 2f, 0.0f);
       else
-        this._scroll.sizeDelta = (Vector2) new Vector3(247f, 366f, 0.0f);
+        this._scroll.sizeDelta = (Vector2) new Vector3(MODE_SCROLL_WIDTH, MODE_SCROLL_MAX_HEIGHT, 0.0f);
       LayoutRebuilder.ForceRebuildLayoutImmediate(this._scroll);
       // -1 means no mode was saved, so the current type is left as it is.
       if (Singleton<LocalConfig>.Inst.GetAccountData().NowCardGameType != -1)
@@ -231,7 +231,7 @@ namespace Utility
                 if (id != 0)
                   ++skillCount;
               }
-              if (skillCount < 8)
+              if (skillCount < MIN_SKILL_COUNT)
               {
                 TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("4"));
                 return;
@@ -321,7 +321,7 @@ namespace Utility
                 if (id != 0)
                   ++skillCount;
               }
-              if (skillCount < 8)
+              if (skillCount < MIN_SKILL_COUNT)
               {
                 TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("4"));
                 return;
@@ -343,11 +343,11 @@ namespace Utility
         return;
       // Opens only from near the hidden spot and closes only from exactly 0. A tap at any position
       // in between does nothing.
-      if ((double) this._parent.localPosition.y < -550.0)
+      if ((double) this._parent.localPosition.y < MODE_LIST_THRESHOLD_Y)
       {
         this._isLock = true;
         this.IsOpenModeList = true;
-        ((Tween) this._parent.DOLocalMoveY(0.0f, 0.3f).SetLink(((Component) this._parent).gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
+        ((Tween) this._parent.DOLocalMoveY(0.0f, MODE_ANIM_DURATION).SetLink(((Component) this._parent).gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
       }
       else
       {
@@ -355,7 +355,7 @@ namespace Utility
           return;
         this._isLock = true;
         this.IsOpenModeList = false;
-        ((Tween) this._parent.DOLocalMoveY(-600f, 0.3f).SetLink(((Component) this._parent).gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
+        ((Tween) this._parent.DOLocalMoveY(MODE_LIST_HIDDEN_Y, MODE_ANIM_DURATION).SetLink(((Component) this._parent).gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
       }
     }
 
@@ -409,7 +409,7 @@ namespace Utility
         return;
       this._isLock = true;
       this.IsOpenModeList = false;
-      ((Tween) this._parent.DOLocalMoveY(-600f, 0.3f).SetLink(((Component) this._parent).gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
+      ((Tween) this._parent.DOLocalMoveY(MODE_LIST_HIDDEN_Y, MODE_ANIM_DURATION).SetLink(((Component) this._parent).gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
     }
 
     public void RefreshSelect()
@@ -431,7 +431,7 @@ namespace Utility
       // Kills any running slide before setting the position, so the tween cannot move it
       // afterward. _isLock is cleared because the killed tween's onComplete will not run.
       this._parent.DOKill();
-      this._parent.localPosition = new Vector3(this._parent.localPosition.x, -600f, 0.0f);
+      this._parent.localPosition = new Vector3(this._parent.localPosition.x, MODE_LIST_HIDDEN_Y, 0.0f);
     }
 
     public void ShowCurrentRank()
