@@ -185,7 +185,7 @@ namespace Utility
       // unlocked.
       if (!this.GetBattleUnlockStatus())
       {
-        TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("8374"));
+        TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_BATTLE_LOCKED));
       }
       else
       {
@@ -215,7 +215,7 @@ namespace Utility
         // A zero id means no fight character, including when there is no user remark at all.
         if (characterId == 0)
         {
-          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("7217")).Forget();
+          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_NO_CHARACTER_SET)).Forget();
         }
         else
         {
@@ -233,7 +233,7 @@ namespace Utility
               }
               if (skillCount < MIN_SKILL_COUNT)
               {
-                TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("4"));
+                TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_SKILL_NOT_ENOUGH));
                 return;
               }
               // The click sound plays only after the character and skill checks pass.
@@ -246,7 +246,7 @@ namespace Utility
                 // A season ending exactly now is also blocked.
                 if (LobbyFightSettingActor.GetSeasonEndTime() - timeStamp <= 0L)
                 {
-                  TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("7219"));
+                  TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_SEASON_ENDED));
                   return;
                 }
                 // The waiting overlay opened here is closed only inside the open callback.
@@ -263,7 +263,7 @@ namespace Utility
               return;
             }
           }
-          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("7218")).Forget();
+          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_NO_SKILL_SET)).Forget();
         }
       }
     }
@@ -307,7 +307,7 @@ namespace Utility
         }
         if (characterId == 0)
         {
-          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("7217")).Forget();
+          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_NO_CHARACTER_SET)).Forget();
         }
         else
         {
@@ -323,14 +323,14 @@ namespace Utility
               }
               if (skillCount < MIN_SKILL_COUNT)
               {
-                TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("4"));
+                TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_SKILL_NOT_ENOUGH));
                 return;
               }
               FightMatchCharacterEvent.Trigger(FightMatchCharacterEventType.OpenFightMatchCharacter, isSetOpponent: true);
               return;
             }
           }
-          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("7218")).Forget();
+          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_NO_SKILL_SET)).Forget();
         }
       }
     }
@@ -523,7 +523,7 @@ namespace Utility
           ((Component) this._imgScoreIcon).gameObject.SetActive(true);
           ((Component) this._imgRankIcon).gameObject.SetActive(false);
           if ((UnityEngine.Object) this._txtModeTitle != (UnityEngine.Object) null)
-            this._txtModeTitle.text = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("337");
+            this._txtModeTitle.text = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_MODE_TITLE_POINTS);
           ScoreClass scoreClass = Singleton<ScoreTable>.Inst.FindDataByScore(gameScore);
           if (scoreClass != null)
             this._imgScoreIcon.sprite = this._scoreSprites.GetSprite(scoreClass.SCORE_ICON ?? "");
@@ -549,7 +549,7 @@ namespace Utility
             ((Component) this._imgScoreIcon).gameObject.SetActive(false);
             ((Component) this._imgRankIcon).gameObject.SetActive(true);
             if ((UnityEngine.Object) this._txtModeTitle != (UnityEngine.Object) null)
-              this._txtModeTitle.text = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("338");
+              this._txtModeTitle.text = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_MODE_TITLE_RANKING);
             // The rank is looked up with the season from the prize list, not CacheData.SeasonID.
             RankClass rankClass = Singleton<RankTable>.Inst.FindDataByScore(seasonId, gameScore);
             if (rankClass != null)
@@ -713,8 +713,8 @@ namespace Utility
 
     private async UniTaskVoid ShowNoSetting(string content)
     {
-      string cancelText = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("531");
-      string confirmText = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("14");
+      string cancelText = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_GO_TO_SETTING);
+      string confirmText = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_CONFIRM);
       // Only a Cancel result opens the character screen. Any other result just closes the box.
       if (await MonoSingleton<BaseServiceLocator>.Inst.GetService<CanvasMessageBox>().ShowSubmitWindowResult("", content, cancelText, confirmText) == MessageBox.BoxResult.Cancel)
         this.OnClickFightingSet();
