@@ -18,13 +18,13 @@ namespace Utility
         /// </summary>
         public void SetItem(string prizeType, string targetID, long count)
         {
-            var flag = false;
+            var found = false;
 
             foreach (var data in itemRecordInfos)
             {
                 if (data.PrizeType == prizeType && data.TargetID == targetID)
                 {
-                    flag = true;
+                    found = true;
 
                     data.Count = count;
 
@@ -32,7 +32,7 @@ namespace Utility
                 }
             }
 
-            if (!flag)
+            if (!found)
             {
                 var info = new ItemRecordInfo
                 {
