@@ -574,17 +574,17 @@ namespace Utility
     {
       // In ranked mode (type 5) only the card red point is shown. In every other mode the prize
       // point appears on the mode button and on each item.
-      bool flag = Singleton<CacheData>.Inst.GetCardGameType() == 5;
+      bool isRankedMode = Singleton<CacheData>.Inst.GetCardGameType() == 5;
       if ((UnityEngine.Object) this._imgModeRedPoint == (UnityEngine.Object) null)
         this._imgModeRedPoint = this.RootTransformCache.Select(this.transform, "img_Mode_RedPoint");
       if ((UnityEngine.Object) this._imgModeRedPoint != (UnityEngine.Object) null)
-        this._imgModeRedPoint.SetActive(this._hasRankPrizeRedPoint && !flag);
+        this._imgModeRedPoint.SetActive(this._hasRankPrizeRedPoint && !isRankedMode);
       if ((UnityEngine.Object) this._imgCardRedPoint == (UnityEngine.Object) null)
         this._imgCardRedPoint = this.RootTransformCache.Select(this.transform, "img_ModeType_RedPoint");
       if ((UnityEngine.Object) this._imgCardRedPoint != (UnityEngine.Object) null)
-        this._imgCardRedPoint.SetActive(this._hasRankPrizeRedPoint & flag);
+        this._imgCardRedPoint.SetActive(this._hasRankPrizeRedPoint & isRankedMode);
       foreach (ModeTypeItem infoMode in this.infoModeList)
-        infoMode.SetRankPrizeRedPoint(this._hasRankPrizeRedPoint && !flag);
+        infoMode.SetRankPrizeRedPoint(this._hasRankPrizeRedPoint && !isRankedMode);
     }
 
     private void CacheLockSystemActor()
