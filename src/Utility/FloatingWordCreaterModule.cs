@@ -338,11 +338,11 @@ namespace Utility
             character.transform.localPosition = Vector2.zero;
         }
 
-        private void OnCreateChip(Character obj)
+        private void OnCreateChip(Character character)
         {
             // New pool instances are set up once and start hidden until spawned.
-            obj.Initialization();
-            obj.gameObject.SetActive(false);
+            character.Initialization();
+            character.gameObject.SetActive(false);
         }
 
         private Vector2 TargetPosition(string type = null)
