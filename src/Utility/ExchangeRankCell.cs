@@ -47,9 +47,9 @@ namespace Utility
                 {
                     _itemObj.Add(item.gameObject);
                     var list = item.transform.Find("Layout")?.GetComponent<RectTransform>();
-                    foreach (Transform obj in list)
+                    foreach (Transform child in list)
                     {
-                        _exchangeRankItems.Add(obj.GetComponent<ExchangeRankItem>());
+                        _exchangeRankItems.Add(child.GetComponent<ExchangeRankItem>());
                     }
                 }
                 foreach (var rank in _exchangeRankItems)
