@@ -347,7 +347,7 @@ namespace Utility
       {
         this._isLock = true;
         this.IsOpenModeList = true;
-        ((Tween) this._parent.DOLocalMoveY(0.0f, MODE_ANIM_DURATION).SetLink(((Component) this._parent).gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
+        ((Tween) this._parent.DOLocalMoveY(0.0f, MODE_ANIM_DURATION).SetLink(this._parent.gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
       }
       else
       {
@@ -355,7 +355,7 @@ namespace Utility
           return;
         this._isLock = true;
         this.IsOpenModeList = false;
-        ((Tween) this._parent.DOLocalMoveY(MODE_LIST_HIDDEN_Y, MODE_ANIM_DURATION).SetLink(((Component) this._parent).gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
+        ((Tween) this._parent.DOLocalMoveY(MODE_LIST_HIDDEN_Y, MODE_ANIM_DURATION).SetLink(this._parent.gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
       }
     }
 
@@ -367,7 +367,7 @@ namespace Utility
     {
       foreach (ModeTypeItem infoMode in this.infoModeList)
       {
-        if (!((UnityEngine.Object) infoMode == (UnityEngine.Object) null) && (infoMode.MatchType == 5 || infoMode.MatchType == 1))
+        if (!(infoMode == null) && (infoMode.MatchType == 5 || infoMode.MatchType == 1))
         {
           infoMode.SelectByGuide();
           break;
@@ -389,8 +389,8 @@ namespace Utility
     {
       foreach (ModeTypeItem infoMode in this.infoModeList)
       {
-        if (!((UnityEngine.Object) infoMode == (UnityEngine.Object) null) && (infoMode.MatchType == 5 || infoMode.MatchType == 1))
-          return ((Component) infoMode).transform as RectTransform;
+        if (!(infoMode == null) && (infoMode.MatchType == 5 || infoMode.MatchType == 1))
+          return infoMode.transform as RectTransform;
       }
       return (RectTransform) null;
     }
@@ -398,7 +398,7 @@ namespace Utility
     private RectTransform GetNodeRect(string nodeName)
     {
       GameObject gameObject = this.RootTransformCache.Select(this.transform, nodeName);
-      return !((UnityEngine.Object) gameObject != (UnityEngine.Object) null) ? (RectTransform) null : gameObject.transform as RectTransform;
+      return !(gameObject != null) ? (RectTransform) null : gameObject.transform as RectTransform;
     }
 
     public void OnCloseModeTypeList()
@@ -409,7 +409,7 @@ namespace Utility
         return;
       this._isLock = true;
       this.IsOpenModeList = false;
-      ((Tween) this._parent.DOLocalMoveY(MODE_LIST_HIDDEN_Y, MODE_ANIM_DURATION).SetLink(((Component) this._parent).gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
+      ((Tween) this._parent.DOLocalMoveY(MODE_LIST_HIDDEN_Y, MODE_ANIM_DURATION).SetLink(this._parent.gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
     }
 
     public void RefreshSelect()
@@ -467,15 +467,15 @@ namespace Utility
 
     private void EnsureModeTitle()
     {
-      if ((UnityEngine.Object) this._txtModeTitle != (UnityEngine.Object) null)
+      if (this._txtModeTitle != null)
         return;
       // Searches the whole scene root, including inactive objects, and takes the first match. If
       // nothing is found, the search runs again on the next call.
-      foreach (Transform componentsInChild in ((Component) this.transform.root).GetComponentsInChildren<Transform>(true))
+      foreach (Transform componentsInChild in this.transform.root.GetComponentsInChildren<Transform>(true))
       {
-        if (((UnityEngine.Object) componentsInChild).name == "txt_ModeTitle")
+        if (componentsInChild.name == "txt_ModeTitle")
         {
-          this._txtModeTitle = ((Component) componentsInChild).GetComponent<Text>();
+          this._txtModeTitle = componentsInChild.GetComponent<Text>();
           break;
         }
       }
@@ -520,9 +520,9 @@ namespace Utility
       {
         case 0:
           this.ApplyModeSkin(false);
-          ((Component) this._imgScoreIcon).gameObject.SetActive(true);
-          ((Component) this._imgRankIcon).gameObject.SetActive(false);
-          if ((UnityEngine.Object) this._txtModeTitle != (UnityEngine.Object) null)
+          this._imgScoreIcon.gameObject.SetActive(true);
+          this._imgRankIcon.gameObject.SetActive(false);
+          if (this._txtModeTitle != null)
             this._txtModeTitle.text = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_MODE_TITLE_POINTS);
           ScoreClass scoreClass = Singleton<ScoreTable>.Inst.FindDataByScore(gameScore);
           if (scoreClass != null)
@@ -546,9 +546,9 @@ namespace Utility
           {
             int seasonId = Singleton<CacheData>.Inst.GroupRankPrizeListInfo.SeasonID;
             this.ApplyModeSkin(true);
-            ((Component) this._imgScoreIcon).gameObject.SetActive(false);
-            ((Component) this._imgRankIcon).gameObject.SetActive(true);
-            if ((UnityEngine.Object) this._txtModeTitle != (UnityEngine.Object) null)
+            this._imgScoreIcon.gameObject.SetActive(false);
+            this._imgRankIcon.gameObject.SetActive(true);
+            if (this._txtModeTitle != null)
               this._txtModeTitle.text = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_MODE_TITLE_RANKING);
             // The rank is looked up with the season from the prize list, not CacheData.SeasonID.
             RankClass rankClass = Singleton<RankTable>.Inst.FindDataByScore(seasonId, gameScore);
@@ -575,13 +575,13 @@ namespace Utility
       // In ranked mode (type 5) only the card red point is shown. In every other mode the prize
       // point appears on the mode button and on each item.
       bool isRankedMode = Singleton<CacheData>.Inst.GetCardGameType() == 5;
-      if ((UnityEngine.Object) this._imgModeRedPoint == (UnityEngine.Object) null)
+      if (this._imgModeRedPoint == null)
         this._imgModeRedPoint = this.RootTransformCache.Select(this.transform, "img_Mode_RedPoint");
-      if ((UnityEngine.Object) this._imgModeRedPoint != (UnityEngine.Object) null)
+      if (this._imgModeRedPoint != null)
         this._imgModeRedPoint.SetActive(this._hasRankPrizeRedPoint && !isRankedMode);
-      if ((UnityEngine.Object) this._imgCardRedPoint == (UnityEngine.Object) null)
+      if (this._imgCardRedPoint == null)
         this._imgCardRedPoint = this.RootTransformCache.Select(this.transform, "img_ModeType_RedPoint");
-      if ((UnityEngine.Object) this._imgCardRedPoint != (UnityEngine.Object) null)
+      if (this._imgCardRedPoint != null)
         this._imgCardRedPoint.SetActive(this._hasRankPrizeRedPoint & isRankedMode);
       foreach (ModeTypeItem infoMode in this.infoModeList)
         infoMode.SetRankPrizeRedPoint(this._hasRankPrizeRedPoint && !isRankedMode);
@@ -590,7 +590,7 @@ namespace Utility
     private void CacheLockSystemActor()
     {
       GameObject gameObject = this.RootTransformCache.Select(this.transform, "btn_StartBattle");
-      if (!((UnityEngine.Object) gameObject != (UnityEngine.Object) null))
+      if (!(gameObject != null))
         return;
       gameObject.TryGetComponent<LockSystemActor>(out this._lockSystemActor);
     }
@@ -598,7 +598,7 @@ namespace Utility
     private void CacheModeTypeScaleEffect()
     {
       GameObject gameObject = this.RootTransformCache.Select(this.transform, "btn_ModeType");
-      if ((UnityEngine.Object) gameObject == (UnityEngine.Object) null)
+      if (gameObject == null)
         return;
       // Adds the scale effect if the button lacks one. The effect on img_SetModeType is turned
       // off, so only the button's effect stays active.
@@ -606,7 +606,7 @@ namespace Utility
         this._modeTypeScaleEffect = gameObject.AddComponent<ButtonScaleEffect>();
       GameObject selectImage = this.RootTransformCache.Select(this.transform, "img_SetModeType");
       ButtonScaleEffect component;
-      if ((UnityEngine.Object) selectImage != (UnityEngine.Object) null && selectImage.TryGetComponent<ButtonScaleEffect>(out component))
+      if (selectImage != null && selectImage.TryGetComponent<ButtonScaleEffect>(out component))
         component.enabled = false;
       this.RefreshModeTypeScaleEffect();
     }
@@ -618,10 +618,10 @@ namespace Utility
     private void CacheModeSkinImages()
     {
       GameObject modePanelObject = this.RootTransformCache.Select(this.transform, "img_SetModeType");
-      if ((UnityEngine.Object) modePanelObject != (UnityEngine.Object) null && modePanelObject.TryGetComponent<Image>(out this._imgModePanel))
+      if (modePanelObject != null && modePanelObject.TryGetComponent<Image>(out this._imgModePanel))
         this._sprModePanelPoints = this._imgModePanel.sprite;
       GameObject setModeObject = this.RootTransformCache.Select(this.transform, "img_SetMode");
-      if (!((UnityEngine.Object) setModeObject != (UnityEngine.Object) null) || !setModeObject.TryGetComponent<Image>(out this._imgSetMode))
+      if (!(setModeObject != null) || !setModeObject.TryGetComponent<Image>(out this._imgSetMode))
         return;
       this._sprSetModePoints = this._imgSetMode.sprite;
     }
@@ -629,11 +629,11 @@ namespace Utility
     private void ApplyModeSkin(bool isRanked)
     {
       // If a rank sprite is not assigned, the points sprite is used even in ranked mode.
-      if ((UnityEngine.Object) this._imgModePanel != (UnityEngine.Object) null)
-        this._imgModePanel.sprite = isRanked && (UnityEngine.Object) this._sprModePanelRank != (UnityEngine.Object) null ? this._sprModePanelRank : this._sprModePanelPoints;
-      if (!((UnityEngine.Object) this._imgSetMode != (UnityEngine.Object) null))
+      if (this._imgModePanel != null)
+        this._imgModePanel.sprite = isRanked && this._sprModePanelRank != null ? this._sprModePanelRank : this._sprModePanelPoints;
+      if (!(this._imgSetMode != null))
         return;
-      this._imgSetMode.sprite = isRanked && (UnityEngine.Object) this._sprSetModeRank != (UnityEngine.Object) null ? this._sprSetModeRank : this._sprSetModePoints;
+      this._imgSetMode.sprite = isRanked && this._sprSetModeRank != null ? this._sprSetModeRank : this._sprSetModePoints;
     }
 
     private void RefreshModeItemIcons()
@@ -684,7 +684,7 @@ namespace Utility
 
     private void RefreshModeTypeScaleEffect()
     {
-      if ((UnityEngine.Object) this._modeTypeScaleEffect == (UnityEngine.Object) null)
+      if (this._modeTypeScaleEffect == null)
         return;
       // The mode-type button is interactive only in ranked mode (type 5).
       this._modeTypeScaleEffect.isInteractable = Singleton<CacheData>.Inst.GetCardGameType() == 5;
@@ -692,14 +692,14 @@ namespace Utility
 
     private bool GetBattleUnlockStatus()
     {
-      return (UnityEngine.Object) this._lockSystemActor == (UnityEngine.Object) null || this._lockSystemActor.GetUnlockStatus();
+      return this._lockSystemActor == null || this._lockSystemActor.GetUnlockStatus();
     }
 
     private void DestroyAllChildren(Transform parent)
     {
       // Goes backward so the child indexes still to be visited do not shift.
       for (int index = parent.childCount - 1; index >= 0; --index)
-        UnityEngine.Object.Destroy((UnityEngine.Object) parent.GetChild(index).gameObject);
+        UnityEngine.Object.Destroy(parent.GetChild(index).gameObject);
     }
 
     private void RefreshSelectGameType(CardGameInfo data, Transform trans)
