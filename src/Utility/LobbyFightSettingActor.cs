@@ -135,9 +135,9 @@ namespace Utility
       // Each row takes 92 (90 height plus 2 spacing) with no spacing after the last. For 3 rows:
       // 92 × 3 − 2 = 274. From four rows up, the height stays at 366 and the rest scrolls.
       if (this.infoModeList.Count < MAX_VISIBLE_MODE_ITEMS)
-        this._scroll.sizeDelta = (Vector2) new Vector3(MODE_SCROLL_WIDTH, 92f * (float) this.infoModeList.Count - 2f, 0.0f);
+        this._scroll.sizeDelta = new Vector3(MODE_SCROLL_WIDTH, 92f * this.infoModeList.Count - 2f, 0.0f);
       else
-        this._scroll.sizeDelta = (Vector2) new Vector3(MODE_SCROLL_WIDTH, MODE_SCROLL_MAX_HEIGHT, 0.0f);
+        this._scroll.sizeDelta = new Vector3(MODE_SCROLL_WIDTH, MODE_SCROLL_MAX_HEIGHT, 0.0f);
       LayoutRebuilder.ForceRebuildLayoutImmediate(this._scroll);
       // -1 means no mode was saved, so the current type is left as it is.
       if (Singleton<LocalConfig>.Inst.GetAccountData().NowCardGameType != -1)
@@ -343,19 +343,19 @@ namespace Utility
         return;
       // Opens only from near the hidden spot and closes only from exactly 0. A tap at any position
       // in between does nothing.
-      if ((double) this._parent.localPosition.y < MODE_LIST_THRESHOLD_Y)
+      if (this._parent.localPosition.y < MODE_LIST_THRESHOLD_Y)
       {
         this._isLock = true;
         this.IsOpenModeList = true;
-        ((Tween) this._parent.DOLocalMoveY(0.0f, MODE_ANIM_DURATION).SetLink(this._parent.gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
+        this._parent.DOLocalMoveY(0.0f, MODE_ANIM_DURATION).SetLink(this._parent.gameObject).onComplete += () => this._isLock = false;
       }
       else
       {
-        if ((double) this._parent.localPosition.y != 0.0)
+        if (this._parent.localPosition.y != 0.0)
           return;
         this._isLock = true;
         this.IsOpenModeList = false;
-        ((Tween) this._parent.DOLocalMoveY(MODE_LIST_HIDDEN_Y, MODE_ANIM_DURATION).SetLink(this._parent.gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
+        this._parent.DOLocalMoveY(MODE_LIST_HIDDEN_Y, MODE_ANIM_DURATION).SetLink(this._parent.gameObject).onComplete += () => this._isLock = false;
       }
     }
 
@@ -392,24 +392,24 @@ namespace Utility
         if (!(infoMode == null) && (infoMode.MatchType == 5 || infoMode.MatchType == 1))
           return infoMode.transform as RectTransform;
       }
-      return (RectTransform) null;
+      return null;
     }
 
     private RectTransform GetNodeRect(string nodeName)
     {
       GameObject gameObject = this.RootTransformCache.Select(this.transform, nodeName);
-      return !(gameObject != null) ? (RectTransform) null : gameObject.transform as RectTransform;
+      return !(gameObject != null) ? null : gameObject.transform as RectTransform;
     }
 
     public void OnCloseModeTypeList()
     {
       // Closes only when the list is fully open, so a list that is still opening is not
       // interrupted.
-      if ((double) this._parent.localPosition.y != 0.0)
+      if (this._parent.localPosition.y != 0.0)
         return;
       this._isLock = true;
       this.IsOpenModeList = false;
-      ((Tween) this._parent.DOLocalMoveY(MODE_LIST_HIDDEN_Y, MODE_ANIM_DURATION).SetLink(this._parent.gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
+      this._parent.DOLocalMoveY(MODE_LIST_HIDDEN_Y, MODE_ANIM_DURATION).SetLink(this._parent.gameObject).onComplete += () => this._isLock = false;
     }
 
     public void RefreshSelect()
