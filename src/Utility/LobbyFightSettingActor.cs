@@ -109,7 +109,7 @@ namespace Utility
     /// </summary>
     public void Reset()
     {
-      this.DestroyAllChildren((Transform) this._content);
+      this.DestroyAllChildren(this._content);
       this._cardGameInfoList = new List<CardGameInfo>();
       this.infoModeList = new List<ModeTypeItem>();
       this.OnReset();

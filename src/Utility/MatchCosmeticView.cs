@@ -159,7 +159,7 @@ namespace Utility
             outline.halfSampleCountX = 1;
             outline.halfSampleCountY = 1;
 
-            var nameRect = ((Graphic)nameText).rectTransform;
+            var nameRect = nameText.rectTransform;
             var titleRect = title.rectTransform;
             titleRect.sizeDelta = new Vector2(nameRect.sizeDelta.x, TitleHeight);
             // 紧贴昵称侧（上方贴 nameRect.pivot.y 侧，下方贴 (1 - pivot.y) 侧），不依赖固定间距
@@ -172,7 +172,7 @@ namespace Utility
                 ? nameScreenHeight * (1f - namePivotY) + TitleHeight * namePivotY - overlap
                 : -(nameScreenHeight * namePivotY + TitleHeight * (1f - namePivotY)) + overlap;
             // The offset is rotated with the name so a tilted name keeps its title alongside.
-            var offset = ((Transform)nameRect).localRotation * new Vector3(0f, localY, 0f);
+            var offset = nameRect.localRotation * new Vector3(0f, localY, 0f);
             titleRect.anchoredPosition = nameRect.anchoredPosition + new Vector2(offset.x, offset.y);
 
             // The title stays hidden until SetTitle supplies non-empty text.

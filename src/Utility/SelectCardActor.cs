@@ -45,7 +45,7 @@ namespace Utility
 		{
 			if (isSelf)
 			{
-				((Component)img_Select).GetComponent<RectTransform>().sizeDelta = new Vector2(232f, 232f);
+				img_Select.GetComponent<RectTransform>().sizeDelta = new Vector2(232f, 232f);
 			}
 			// Unlike the resting card, the marker is updated for every self card, with or without
 			// a skill. A null or empty list hides it.
@@ -55,16 +55,16 @@ namespace Utility
 				{
 					if (_activityCoin.Count > 0)
 					{
-						((Component)_imgActivity).gameObject.SetActive(true);
+						_imgActivity.gameObject.SetActive(true);
 					}
 					else
 					{
-						((Component)_imgActivity).gameObject.SetActive(false);
+						_imgActivity.gameObject.SetActive(false);
 					}
 				}
 				else
 				{
-					((Component)_imgActivity).gameObject.SetActive(false);
+					_imgActivity.gameObject.SetActive(false);
 				}
 			}
 			_attributesType = attributesType;
@@ -72,7 +72,7 @@ namespace Utility
 			_isSelf = isSelf;
 			userSelect_1.SetActive(false);
 			userSelect_2.SetActive(false);
-			((Component)spine_Light).gameObject.SetActive(false);
+			spine_Light.gameObject.SetActive(false);
 			// Clearing the flag lets the next Show play the glow for the new data.
 			_isShowing = false;
 			if (skillID > 0)
@@ -91,25 +91,25 @@ namespace Utility
 							img_Select.sprite = item.Icon_User;
 							if (item.Icon_User == null)
 							{
-								((Behaviour)img_Select).enabled = false;
+								img_Select.enabled = false;
 							}
 							else
 							{
-								((Behaviour)img_Select).enabled = true;
+								img_Select.enabled = true;
 							}
 							// The frame image is optional. Only skill cards activate it, and cards
 							// without a skill hide it.
 							if (img_Select_Frame != null)
 							{
 								img_Select_Frame.sprite = item.Icon_Frame;
-								((Component)img_Select_Frame).gameObject.SetActive(true);
+								img_Select_Frame.gameObject.SetActive(true);
 								if (item.Icon_Frame == null)
 								{
-									((Behaviour)img_Select_Frame).enabled = false;
+									img_Select_Frame.enabled = false;
 								}
 								else
 								{
-									((Behaviour)img_Select_Frame).enabled = true;
+									img_Select_Frame.enabled = true;
 								}
 							}
 						}
@@ -123,14 +123,14 @@ namespace Utility
 			}
 			else if (img_Select_Frame != null)
 			{
-				((Component)img_Select_Frame).gameObject.SetActive(false);
+				img_Select_Frame.gameObject.SetActive(false);
 			}
 			if (_isSelf)
 			{
 				if (skillID > 0)
 				{
 					userSelect_1.SetActive(true);
-					((Component)spine_Light).gameObject.SetActive(true);
+					spine_Light.gameObject.SetActive(true);
 					// This is true only when both the light sprite and the spine asset exist. Show
 					// starts the animation only then, but the particle is still enabled.
 					_isSetData = false;
@@ -143,11 +143,11 @@ namespace Utility
 							img_BGLight.sprite = GameSkinCacheData.Inst.GetSkinInfo(isSelf: true).atk_light;
 							if (GameSkinCacheData.Inst.GetSkinInfo(isSelf: true).atk_light == null)
 							{
-								((Behaviour)img_BGLight).enabled = false;
+								img_BGLight.enabled = false;
 							}
 							else
 							{
-								((Behaviour)img_BGLight).enabled = true;
+								img_BGLight.enabled = true;
 							}
 							if (GameSkinCacheData.Inst.GetSkinInfo(isSelf: true).atk_light != null && GameSkinCacheData.Inst.GetSkinInfo(isSelf: true).SpineAtk != null)
 							{
@@ -162,11 +162,11 @@ namespace Utility
 							img_BGLight.sprite = GameSkinCacheData.Inst.GetSkinInfo(isSelf: true).def_light;
 							if (GameSkinCacheData.Inst.GetSkinInfo(isSelf: true).def_light == null)
 							{
-								((Behaviour)img_BGLight).enabled = false;
+								img_BGLight.enabled = false;
 							}
 							else
 							{
-								((Behaviour)img_BGLight).enabled = true;
+								img_BGLight.enabled = true;
 							}
 							if (GameSkinCacheData.Inst.GetSkinInfo(isSelf: true).def_light != null && GameSkinCacheData.Inst.GetSkinInfo(isSelf: true).SpineDef != null)
 							{
@@ -180,7 +180,7 @@ namespace Utility
 						img_BGLight.sprite = null;
 						break;
 					}
-					((Graphic)spine_Light).raycastTarget = false;
+					spine_Light.raycastTarget = false;
 					// This re-initialises with the asset just assigned, so switching between
 					// attack and defence takes effect.
 					spine_Light.Initialize(true);
@@ -269,9 +269,9 @@ namespace Utility
 		{
 			// This clears the flag so that the next Show plays the glow again.
 			_isShowing = false;
-			((Behaviour)spine_Light).enabled = false;
-			((Behaviour)spine_particle).enabled = false;
-			((Component)this).gameObject.SetActive(false);
+			spine_Light.enabled = false;
+			spine_particle.enabled = false;
+			this.gameObject.SetActive(false);
 		}
 
 		public void Show()
@@ -280,8 +280,8 @@ namespace Utility
 			// set again, so glows do not stack. Hide or SetInformation clears the flag.
 			if (_isShowing)
 			{
-				Debug.LogWarning("SelectCardActor.Show 重複呼叫已略過（防疊加光暈）：" + ((Component)this).gameObject.name);
-				((Component)this).gameObject.SetActive(true);
+				Debug.LogWarning("SelectCardActor.Show 重複呼叫已略過（防疊加光暈）：" + this.gameObject.name);
+				this.gameObject.SetActive(true);
 				return;
 			}
 			_isShowing = true;
@@ -295,21 +295,21 @@ namespace Utility
 					if (_isSetData)
 					{
 						spine_Light.AnimationState.SetAnimation(0, "atk", false);
-						((Behaviour)spine_Light).enabled = true;
+						spine_Light.enabled = true;
 					}
-					((Behaviour)spine_particle).enabled = true;
+					spine_particle.enabled = true;
 					break;
 				case 1:
 					if (_isSetData)
 					{
 						spine_Light.AnimationState.SetAnimation(0, "def", false);
-						((Behaviour)spine_Light).enabled = true;
+						spine_Light.enabled = true;
 					}
-					((Behaviour)spine_particle).enabled = true;
+					spine_particle.enabled = true;
 					break;
 				}
 			}
-			((Component)this).gameObject.SetActive(true);
+			this.gameObject.SetActive(true);
 		}
 	}
 }
