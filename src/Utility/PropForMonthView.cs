@@ -166,8 +166,8 @@ namespace Utility
                 this.txt_Title.text = LocalizationMGR.Inst.GetLocalizedString(itemClass.MESSAGE_ID ?? "");
             }
             // The total is the row count MonthlyDayTable reports, so 30 rows show "30".
-            this.txt_TotalBottom.text = string.Format("{0}", (object)MonthlyDayTable.Inst.GetDataCount());
-            this.txt_Total.text = string.Format("{0}", (object)MonthlyDayTable.Inst.GetDataCount());
+            this.txt_TotalBottom.text = string.Format("{0}", MonthlyDayTable.Inst.GetDataCount());
+            this.txt_Total.text = string.Format("{0}", MonthlyDayTable.Inst.GetDataCount());
 
             // Default text for a card that is not running. It is replaced below when
             // MonthlyCardTimeup is positive.
