@@ -498,7 +498,7 @@ namespace Utility
             }
             _imgLibraryTitle.sprite = (isFriendTheme ? friendTitle : _defaultTitleSprite);
             _libraryTitleRect.sizeDelta = (isFriendTheme ? FriendTitleSize : _defaultTitleSize);
-            _libraryTitleRect.anchoredPosition = (isFriendTheme ? new Vector2(_defaultTitlePosition.x, -34.5f) : _defaultTitlePosition);
+            _libraryTitleRect.anchoredPosition = (isFriendTheme ? new Vector2(_defaultTitlePosition.x, FriendTitleOffsetY) : _defaultTitlePosition);
             ThemeLayout layout = GetLayout(theme);
             _frameRect.sizeDelta = new Vector2((isStoreTheme ? layout.FrameWidth : _defaultFrameWidth), _frameRect.sizeDelta.y);
             txt_Body.alignment = ((theme != BoxTheme.Library) ? _defaultBodyAlignment : TextAnchor.MiddleLeft);
@@ -559,7 +559,7 @@ namespace Utility
             txt_Cancel.color = textColor;
             txt_Confirm.fontSize = fontSize;
             txt_Cancel.fontSize = fontSize;
-            Vector2 buttonTextPosition = (isFriendTheme ? new Vector2(_defaultButtonTextPosition.x, 3.5f) : _defaultButtonTextPosition);
+            Vector2 buttonTextPosition = (isFriendTheme ? new Vector2(_defaultButtonTextPosition.x, FriendButtonTextOffsetY) : _defaultButtonTextPosition);
             txt_Confirm.rectTransform.anchoredPosition = buttonTextPosition;
             txt_Cancel.rectTransform.anchoredPosition = buttonTextPosition;
             // Outlines are optional components, so they are null-checked. Themed looks draw button

@@ -41,7 +41,7 @@ namespace Utility
 		private Tween _lessTween;
 		private RectTransform _rectPointA;
 		private RectTransform _rectPointB;
-		private float _duration = 0.5f;
+		private float _duration = DefaultDuration;
 		public Action PointFinishCallback;
 		private int _playVersion;
 
