@@ -97,7 +97,7 @@ namespace Utility
     {
       // Starts the mode list at the hidden position (-600). OnSetMode treats anything below -550
       // as closed, so the first tap opens it.
-      this._parent.localPosition = new Vector3(this._parent.localPosition.x, -600f, 0.0f);
+      this._parent.localPosition = new Vector3(this._parent.localPosition.x, MODE_LIST_HIDDEN_Y, 0.0f);
       this.CacheLockSystemActor();
       this.CacheModeTypeScaleEffect();
       this.CacheModeSkinImages();
@@ -109,7 +109,7 @@ namespace Utility
     /// </summary>
     public void Reset()
     {
-      this.DestroyAllChildren((Transform) this._content);
+      this.DestroyAllChildren(this._content);
       this._cardGameInfoList = new List<CardGameInfo>();
       this.infoModeList = new List<ModeTypeItem>();
       this.OnReset();
@@ -134,10 +134,10 @@ namespace Utility
       }
       // Each row takes 92 (90 height plus 2 spacing) with no spacing after the last. For 3 rows:
       // 92 × 3 − 2 = 274. From four rows up, the height stays at 366 and the rest scrolls.
-      if (this.infoModeList.Count < 4)
-        this._scroll.sizeDelta = (Vector2) new Vector3(247f, 92f * (float) this.infoModeList.Count - 2f, 0.0f);
+      if (this.infoModeList.Count < MAX_VISIBLE_MODE_ITEMS)
+        this._scroll.sizeDelta = new Vector3(MODE_SCROLL_WIDTH, 92f * this.infoModeList.Count - 2f, 0.0f);
       else
-        this._scroll.sizeDelta = (Vector2) new Vector3(247f, 366f, 0.0f);
+        this._scroll.sizeDelta = new Vector3(MODE_SCROLL_WIDTH, MODE_SCROLL_MAX_HEIGHT, 0.0f);
       LayoutRebuilder.ForceRebuildLayoutImmediate(this._scroll);
       // -1 means no mode was saved, so the current type is left as it is.
       if (Singleton<LocalConfig>.Inst.GetAccountData().NowCardGameType != -1)
@@ -185,7 +185,7 @@ namespace Utility
       // unlocked.
       if (!this.GetBattleUnlockStatus())
       {
-        TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("8374"));
+        TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_BATTLE_LOCKED));
       }
       else
       {
@@ -215,7 +215,7 @@ namespace Utility
         // A zero id means no fight character, including when there is no user remark at all.
         if (characterId == 0)
         {
-          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("7217")).Forget();
+          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_NO_CHARACTER_SET)).Forget();
         }
         else
         {
@@ -225,15 +225,15 @@ namespace Utility
             // fewer than 8 non-zero ids only gets a fade tip.
             if (skillCharacter1List.Count != 0)
             {
-              int num = 0;
+              int skillCount = 0;
               foreach (int id in skillCharacter1List)
               {
                 if (id != 0)
-                  ++num;
+                  ++skillCount;
               }
-              if (num < 8)
+              if (skillCount < MIN_SKILL_COUNT)
               {
-                TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("4"));
+                TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_SKILL_NOT_ENOUGH));
                 return;
               }
               // The click sound plays only after the character and skill checks pass.
@@ -246,7 +246,7 @@ namespace Utility
                 // A season ending exactly now is also blocked.
                 if (LobbyFightSettingActor.GetSeasonEndTime() - timeStamp <= 0L)
                 {
-                  TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("7219"));
+                  TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_SEASON_ENDED));
                   return;
                 }
                 // The waiting overlay opened here is closed only inside the open callback.
@@ -263,7 +263,7 @@ namespace Utility
               return;
             }
           }
-          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("7218")).Forget();
+          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_NO_SKILL_SET)).Forget();
         }
       }
     }
@@ -307,7 +307,7 @@ namespace Utility
         }
         if (characterId == 0)
         {
-          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("7217")).Forget();
+          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_NO_CHARACTER_SET)).Forget();
         }
         else
         {
@@ -315,22 +315,22 @@ namespace Utility
           {
             if (skillCharacter1List.Count != 0)
             {
-              int num = 0;
+              int skillCount = 0;
               foreach (int id in skillCharacter1List)
               {
                 if (id != 0)
-                  ++num;
+                  ++skillCount;
               }
-              if (num < 8)
+              if (skillCount < MIN_SKILL_COUNT)
               {
-                TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("4"));
+                TipEvent.Trigger(TipEventType.Fade, Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_SKILL_NOT_ENOUGH));
                 return;
               }
               FightMatchCharacterEvent.Trigger(FightMatchCharacterEventType.OpenFightMatchCharacter, isSetOpponent: true);
               return;
             }
           }
-          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("7218")).Forget();
+          this.ShowNoSetting(Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_NO_SKILL_SET)).Forget();
         }
       }
     }
@@ -343,19 +343,19 @@ namespace Utility
         return;
       // Opens only from near the hidden spot and closes only from exactly 0. A tap at any position
       // in between does nothing.
-      if ((double) this._parent.localPosition.y < -550.0)
+      if (this._parent.localPosition.y < MODE_LIST_THRESHOLD_Y)
       {
         this._isLock = true;
         this.IsOpenModeList = true;
-        ((Tween) this._parent.DOLocalMoveY(0.0f, 0.3f).SetLink(((Component) this._parent).gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
+        this._parent.DOLocalMoveY(0.0f, MODE_ANIM_DURATION).SetLink(this._parent.gameObject).onComplete += () => this._isLock = false;
       }
       else
       {
-        if ((double) this._parent.localPosition.y != 0.0)
+        if (this._parent.localPosition.y != 0.0)
           return;
         this._isLock = true;
         this.IsOpenModeList = false;
-        ((Tween) this._parent.DOLocalMoveY(-600f, 0.3f).SetLink(((Component) this._parent).gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
+        this._parent.DOLocalMoveY(MODE_LIST_HIDDEN_Y, MODE_ANIM_DURATION).SetLink(this._parent.gameObject).onComplete += () => this._isLock = false;
       }
     }
 
@@ -367,7 +367,7 @@ namespace Utility
     {
       foreach (ModeTypeItem infoMode in this.infoModeList)
       {
-        if (!((UnityEngine.Object) infoMode == (UnityEngine.Object) null) && (infoMode.MatchType == 5 || infoMode.MatchType == 1))
+        if (!(infoMode == null) && (infoMode.MatchType == 5 || infoMode.MatchType == 1))
         {
           infoMode.SelectByGuide();
           break;
@@ -389,27 +389,27 @@ namespace Utility
     {
       foreach (ModeTypeItem infoMode in this.infoModeList)
       {
-        if (!((UnityEngine.Object) infoMode == (UnityEngine.Object) null) && (infoMode.MatchType == 5 || infoMode.MatchType == 1))
-          return ((Component) infoMode).transform as RectTransform;
+        if (!(infoMode == null) && (infoMode.MatchType == 5 || infoMode.MatchType == 1))
+          return infoMode.transform as RectTransform;
       }
-      return (RectTransform) null;
+      return null;
     }
 
     private RectTransform GetNodeRect(string nodeName)
     {
       GameObject gameObject = this.RootTransformCache.Select(this.transform, nodeName);
-      return !((UnityEngine.Object) gameObject != (UnityEngine.Object) null) ? (RectTransform) null : gameObject.transform as RectTransform;
+      return !(gameObject != null) ? null : gameObject.transform as RectTransform;
     }
 
     public void OnCloseModeTypeList()
     {
       // Closes only when the list is fully open, so a list that is still opening is not
       // interrupted.
-      if ((double) this._parent.localPosition.y != 0.0)
+      if (this._parent.localPosition.y != 0.0)
         return;
       this._isLock = true;
       this.IsOpenModeList = false;
-      ((Tween) this._parent.DOLocalMoveY(-600f, 0.3f).SetLink(((Component) this._parent).gameObject)).onComplete += (TweenCallback) (() => this._isLock = false);
+      this._parent.DOLocalMoveY(MODE_LIST_HIDDEN_Y, MODE_ANIM_DURATION).SetLink(this._parent.gameObject).onComplete += () => this._isLock = false;
     }
 
     public void RefreshSelect()
@@ -431,7 +431,7 @@ namespace Utility
       // Kills any running slide before setting the position, so the tween cannot move it
       // afterward. _isLock is cleared because the killed tween's onComplete will not run.
       this._parent.DOKill();
-      this._parent.localPosition = new Vector3(this._parent.localPosition.x, -600f, 0.0f);
+      this._parent.localPosition = new Vector3(this._parent.localPosition.x, MODE_LIST_HIDDEN_Y, 0.0f);
     }
 
     public void ShowCurrentRank()
@@ -467,15 +467,15 @@ namespace Utility
 
     private void EnsureModeTitle()
     {
-      if ((UnityEngine.Object) this._txtModeTitle != (UnityEngine.Object) null)
+      if (this._txtModeTitle != null)
         return;
       // Searches the whole scene root, including inactive objects, and takes the first match. If
       // nothing is found, the search runs again on the next call.
-      foreach (Transform componentsInChild in ((Component) this.transform.root).GetComponentsInChildren<Transform>(true))
+      foreach (Transform componentsInChild in this.transform.root.GetComponentsInChildren<Transform>(true))
       {
-        if (((UnityEngine.Object) componentsInChild).name == "txt_ModeTitle")
+        if (componentsInChild.name == "txt_ModeTitle")
         {
-          this._txtModeTitle = ((Component) componentsInChild).GetComponent<Text>();
+          this._txtModeTitle = componentsInChild.GetComponent<Text>();
           break;
         }
       }
@@ -520,10 +520,10 @@ namespace Utility
       {
         case 0:
           this.ApplyModeSkin(false);
-          ((Component) this._imgScoreIcon).gameObject.SetActive(true);
-          ((Component) this._imgRankIcon).gameObject.SetActive(false);
-          if ((UnityEngine.Object) this._txtModeTitle != (UnityEngine.Object) null)
-            this._txtModeTitle.text = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("337");
+          this._imgScoreIcon.gameObject.SetActive(true);
+          this._imgRankIcon.gameObject.SetActive(false);
+          if (this._txtModeTitle != null)
+            this._txtModeTitle.text = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_MODE_TITLE_POINTS);
           ScoreClass scoreClass = Singleton<ScoreTable>.Inst.FindDataByScore(gameScore);
           if (scoreClass != null)
             this._imgScoreIcon.sprite = this._scoreSprites.GetSprite(scoreClass.SCORE_ICON ?? "");
@@ -546,10 +546,10 @@ namespace Utility
           {
             int seasonId = Singleton<CacheData>.Inst.GroupRankPrizeListInfo.SeasonID;
             this.ApplyModeSkin(true);
-            ((Component) this._imgScoreIcon).gameObject.SetActive(false);
-            ((Component) this._imgRankIcon).gameObject.SetActive(true);
-            if ((UnityEngine.Object) this._txtModeTitle != (UnityEngine.Object) null)
-              this._txtModeTitle.text = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("338");
+            this._imgScoreIcon.gameObject.SetActive(false);
+            this._imgRankIcon.gameObject.SetActive(true);
+            if (this._txtModeTitle != null)
+              this._txtModeTitle.text = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_MODE_TITLE_RANKING);
             // The rank is looked up with the season from the prize list, not CacheData.SeasonID.
             RankClass rankClass = Singleton<RankTable>.Inst.FindDataByScore(seasonId, gameScore);
             if (rankClass != null)
@@ -574,23 +574,23 @@ namespace Utility
     {
       // In ranked mode (type 5) only the card red point is shown. In every other mode the prize
       // point appears on the mode button and on each item.
-      bool flag = Singleton<CacheData>.Inst.GetCardGameType() == 5;
-      if ((UnityEngine.Object) this._imgModeRedPoint == (UnityEngine.Object) null)
+      bool isRankedMode = Singleton<CacheData>.Inst.GetCardGameType() == 5;
+      if (this._imgModeRedPoint == null)
         this._imgModeRedPoint = this.RootTransformCache.Select(this.transform, "img_Mode_RedPoint");
-      if ((UnityEngine.Object) this._imgModeRedPoint != (UnityEngine.Object) null)
-        this._imgModeRedPoint.SetActive(this._hasRankPrizeRedPoint && !flag);
-      if ((UnityEngine.Object) this._imgCardRedPoint == (UnityEngine.Object) null)
+      if (this._imgModeRedPoint != null)
+        this._imgModeRedPoint.SetActive(this._hasRankPrizeRedPoint && !isRankedMode);
+      if (this._imgCardRedPoint == null)
         this._imgCardRedPoint = this.RootTransformCache.Select(this.transform, "img_ModeType_RedPoint");
-      if ((UnityEngine.Object) this._imgCardRedPoint != (UnityEngine.Object) null)
-        this._imgCardRedPoint.SetActive(this._hasRankPrizeRedPoint & flag);
+      if (this._imgCardRedPoint != null)
+        this._imgCardRedPoint.SetActive(this._hasRankPrizeRedPoint & isRankedMode);
       foreach (ModeTypeItem infoMode in this.infoModeList)
-        infoMode.SetRankPrizeRedPoint(this._hasRankPrizeRedPoint && !flag);
+        infoMode.SetRankPrizeRedPoint(this._hasRankPrizeRedPoint && !isRankedMode);
     }
 
     private void CacheLockSystemActor()
     {
       GameObject gameObject = this.RootTransformCache.Select(this.transform, "btn_StartBattle");
-      if (!((UnityEngine.Object) gameObject != (UnityEngine.Object) null))
+      if (!(gameObject != null))
         return;
       gameObject.TryGetComponent<LockSystemActor>(out this._lockSystemActor);
     }
@@ -598,7 +598,7 @@ namespace Utility
     private void CacheModeTypeScaleEffect()
     {
       GameObject gameObject = this.RootTransformCache.Select(this.transform, "btn_ModeType");
-      if ((UnityEngine.Object) gameObject == (UnityEngine.Object) null)
+      if (gameObject == null)
         return;
       // Adds the scale effect if the button lacks one. The effect on img_SetModeType is turned
       // off, so only the button's effect stays active.
@@ -606,7 +606,7 @@ namespace Utility
         this._modeTypeScaleEffect = gameObject.AddComponent<ButtonScaleEffect>();
       GameObject selectImage = this.RootTransformCache.Select(this.transform, "img_SetModeType");
       ButtonScaleEffect component;
-      if ((UnityEngine.Object) selectImage != (UnityEngine.Object) null && selectImage.TryGetComponent<ButtonScaleEffect>(out component))
+      if (selectImage != null && selectImage.TryGetComponent<ButtonScaleEffect>(out component))
         component.enabled = false;
       this.RefreshModeTypeScaleEffect();
     }
@@ -617,11 +617,11 @@ namespace Utility
     /// </summary>
     private void CacheModeSkinImages()
     {
-      GameObject selectImage1 = this.RootTransformCache.Select(this.transform, "img_SetModeType");
-      if ((UnityEngine.Object) selectImage1 != (UnityEngine.Object) null && selectImage1.TryGetComponent<Image>(out this._imgModePanel))
+      GameObject modePanelObject = this.RootTransformCache.Select(this.transform, "img_SetModeType");
+      if (modePanelObject != null && modePanelObject.TryGetComponent<Image>(out this._imgModePanel))
         this._sprModePanelPoints = this._imgModePanel.sprite;
-      GameObject selectImage2 = this.RootTransformCache.Select(this.transform, "img_SetMode");
-      if (!((UnityEngine.Object) selectImage2 != (UnityEngine.Object) null) || !selectImage2.TryGetComponent<Image>(out this._imgSetMode))
+      GameObject setModeObject = this.RootTransformCache.Select(this.transform, "img_SetMode");
+      if (!(setModeObject != null) || !setModeObject.TryGetComponent<Image>(out this._imgSetMode))
         return;
       this._sprSetModePoints = this._imgSetMode.sprite;
     }
@@ -629,11 +629,11 @@ namespace Utility
     private void ApplyModeSkin(bool isRanked)
     {
       // If a rank sprite is not assigned, the points sprite is used even in ranked mode.
-      if ((UnityEngine.Object) this._imgModePanel != (UnityEngine.Object) null)
-        this._imgModePanel.sprite = isRanked && (UnityEngine.Object) this._sprModePanelRank != (UnityEngine.Object) null ? this._sprModePanelRank : this._sprModePanelPoints;
-      if (!((UnityEngine.Object) this._imgSetMode != (UnityEngine.Object) null))
+      if (this._imgModePanel != null)
+        this._imgModePanel.sprite = isRanked && this._sprModePanelRank != null ? this._sprModePanelRank : this._sprModePanelPoints;
+      if (!(this._imgSetMode != null))
         return;
-      this._imgSetMode.sprite = isRanked && (UnityEngine.Object) this._sprSetModeRank != (UnityEngine.Object) null ? this._sprSetModeRank : this._sprSetModePoints;
+      this._imgSetMode.sprite = isRanked && this._sprSetModeRank != null ? this._sprSetModeRank : this._sprSetModePoints;
     }
 
     private void RefreshModeItemIcons()
@@ -684,7 +684,7 @@ namespace Utility
 
     private void RefreshModeTypeScaleEffect()
     {
-      if ((UnityEngine.Object) this._modeTypeScaleEffect == (UnityEngine.Object) null)
+      if (this._modeTypeScaleEffect == null)
         return;
       // The mode-type button is interactive only in ranked mode (type 5).
       this._modeTypeScaleEffect.isInteractable = Singleton<CacheData>.Inst.GetCardGameType() == 5;
@@ -692,14 +692,14 @@ namespace Utility
 
     private bool GetBattleUnlockStatus()
     {
-      return (UnityEngine.Object) this._lockSystemActor == (UnityEngine.Object) null || this._lockSystemActor.GetUnlockStatus();
+      return this._lockSystemActor == null || this._lockSystemActor.GetUnlockStatus();
     }
 
     private void DestroyAllChildren(Transform parent)
     {
       // Goes backward so the child indexes still to be visited do not shift.
       for (int index = parent.childCount - 1; index >= 0; --index)
-        UnityEngine.Object.Destroy((UnityEngine.Object) parent.GetChild(index).gameObject);
+        UnityEngine.Object.Destroy(parent.GetChild(index).gameObject);
     }
 
     private void RefreshSelectGameType(CardGameInfo data, Transform trans)
@@ -713,10 +713,10 @@ namespace Utility
 
     private async UniTaskVoid ShowNoSetting(string content)
     {
-      string localizedString1 = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("531");
-      string localizedString2 = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString("14");
+      string cancelText = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_GO_TO_SETTING);
+      string confirmText = Utility.Singleton.MonoSingleton<Utility.Localization.LocalizationMGR>.Inst.GetLocalizedString(LOC_KEY_CONFIRM);
       // Only a Cancel result opens the character screen. Any other result just closes the box.
-      if (await MonoSingleton<BaseServiceLocator>.Inst.GetService<CanvasMessageBox>().ShowSubmitWindowResult("", content, localizedString1, localizedString2) == MessageBox.BoxResult.Cancel)
+      if (await MonoSingleton<BaseServiceLocator>.Inst.GetService<CanvasMessageBox>().ShowSubmitWindowResult("", content, cancelText, confirmText) == MessageBox.BoxResult.Cancel)
         this.OnClickFightingSet();
     }
 
