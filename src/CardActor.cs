@@ -81,12 +81,12 @@ public class CardActor : CharacterModule
     Image _imgObstacleTimer;
     public void Initialize()
     {
-        _isBan = Utilities.Select(ebd, transform, "img_ban");
-        _imgCanUseSkill = Utilities.Select(ebd, transform, "img_CanUseSkill");
-        _imgCanUseSymbol = Utilities.Select(ebd, transform, "img_CanUseSymbol");
+        _isBan = Utilities.Select(NodeCache, transform, "img_ban");
+        _imgCanUseSkill = Utilities.Select(NodeCache, transform, "img_CanUseSkill");
+        _imgCanUseSymbol = Utilities.Select(NodeCache, transform, "img_CanUseSymbol");
         ClearCanUseHint();
-        _imgTimer = Utilities.Select(ebd, transform, "timer").GetComponent<Image>();
-        GameObject obstacleTimerObj = Utilities.Select(ebd, transform, "img_ObstacleTimer");
+        _imgTimer = Utilities.Select(NodeCache, transform, "timer").GetComponent<Image>();
+        GameObject obstacleTimerObj = Utilities.Select(NodeCache, transform, "img_ObstacleTimer");
         if (obstacleTimerObj != null)
         {
             _imgObstacleTimer = obstacleTimerObj.GetComponent<Image>();

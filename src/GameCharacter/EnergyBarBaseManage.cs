@@ -54,12 +54,12 @@ namespace GameCharacter
             base.Initialization();
             // GetOrAddComponent guarantees each group has a Character, so the FindModule lookups
             // below have something to search.
-            characterHP = ebd.Select(base.transform, "group_BarHP").GetOrAddComponent<Utility.Character>();
-            characterShield = ebd.Select(base.transform, "group_BarShield").GetOrAddComponent<Utility.Character>();
-            _txtTotalHP = ebd.Select(base.transform, "txt_TotalHP").GetComponent<Text>();
-            _txtCurrentHP = ebd.Select(base.transform, "txt_CurrentHP").GetComponent<Text>();
-            _imgMaxHPBarBG = ebd.Select(base.transform, "img_MaxHPBarBG").GetComponent<Image>();
-            _imgMaxHPBar = ebd.Select(base.transform, "img_MaxHPBar").GetComponent<Image>();
+            characterHP = NodeCache.Select(base.transform, "group_BarHP").GetOrAddComponent<Utility.Character>();
+            characterShield = NodeCache.Select(base.transform, "group_BarShield").GetOrAddComponent<Utility.Character>();
+            _txtTotalHP = NodeCache.Select(base.transform, "txt_TotalHP").GetComponent<Text>();
+            _txtCurrentHP = NodeCache.Select(base.transform, "txt_CurrentHP").GetComponent<Text>();
+            _imgMaxHPBarBG = NodeCache.Select(base.transform, "img_MaxHPBarBG").GetComponent<Image>();
+            _imgMaxHPBar = NodeCache.Select(base.transform, "img_MaxHPBar").GetComponent<Image>();
             // The lowered-max overlay starts hidden. Only SetNewMaxHP shows it, and only when the
             // new cap is below the bar maximum.
             _imgMaxHPBar.gameObject.SetActive(false);

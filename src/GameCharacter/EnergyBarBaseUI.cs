@@ -32,9 +32,9 @@ namespace GameCharacter
         public override void Initialization()
         {
             base.Initialization();
-            _txtEnergyBarCount = ebd.Select(base.transform, "txt_EnergyBar").GetComponent<Text>();
-            _imgGhostBar = ebd.Select(base.transform, "img_GhostBar").GetComponent<Image>();
-            _energyBar = ebd.Select(base.transform, "EnergyBar").GetComponent<MicroBar>();
+            _txtEnergyBarCount = NodeCache.Select(base.transform, "txt_EnergyBar").GetComponent<Text>();
+            _imgGhostBar = NodeCache.Select(base.transform, "img_GhostBar").GetComponent<Image>();
+            _energyBar = NodeCache.Select(base.transform, "EnergyBar").GetComponent<MicroBar>();
             barBaseData = base.GetComponent<EnergyBarBaseData>();
         }
 

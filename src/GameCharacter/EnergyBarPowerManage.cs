@@ -71,10 +71,10 @@ namespace GameCharacter
         {
             base.Initialization();
             // 等级接口
-            characterPower = Utilities.Select(ebd, transform, "group_BarPower").GetOrAddComponent<Character>();
-            img_EnergyLevel = Utilities.Select(ebd, transform, "img_EnergyLevel").GetOrAddComponent<Image>();
-            img_EnergyBg = Utilities.Select(ebd, transform, "img_EnergyBg").GetOrAddComponent<Image>();
-            spine_RoleLevel = Utilities.Select(ebd, transform, "spine_RoleLevel").GetComponent<Spine.Unity.SkeletonGraphic>();
+            characterPower = Utilities.Select(NodeCache, transform, "group_BarPower").GetOrAddComponent<Character>();
+            img_EnergyLevel = Utilities.Select(NodeCache, transform, "img_EnergyLevel").GetOrAddComponent<Image>();
+            img_EnergyBg = Utilities.Select(NodeCache, transform, "img_EnergyBg").GetOrAddComponent<Image>();
+            spine_RoleLevel = Utilities.Select(NodeCache, transform, "spine_RoleLevel").GetComponent<Spine.Unity.SkeletonGraphic>();
             // 取得能量条UI
             energyBarPowerUI = characterPower.FindModule<EnergyBarPowerUI>();
             // 取得能量条资料

@@ -201,8 +201,8 @@ namespace GameCharacter
         {
             base.Initialization();
 
-            _txtFloating = Utilities.Select(ebd, transform, "txt_Floating").GetComponent<Text>();
-            _imgFloatingWordBG = Utilities.Select(ebd, transform, "img_FloatingWordBG").GetComponent<Image>();
+            _txtFloating = Utilities.Select(NodeCache, transform, "txt_Floating").GetComponent<Text>();
+            _imgFloatingWordBG = Utilities.Select(NodeCache, transform, "img_FloatingWordBG").GetComponent<Image>();
 
             characterMovement = Character.FindModule<CharacterMovement>();
             characterScale = Character.FindModule<CharacterScale>();

@@ -104,12 +104,12 @@ namespace GameCharacter
 
             // CanvasGroups are added when missing, so visibility is switched through alpha and the
             // objects stay active.
-            canvasGroupState = Utilities.Select(ebd, transform, "img_State").GetOrAddComponent<CanvasGroup>();
-            canvasGroupStateCount = Utilities.Select(ebd, transform, "img_StateCount").GetOrAddComponent<CanvasGroup>();
+            canvasGroupState = Utilities.Select(NodeCache, transform, "img_State").GetOrAddComponent<CanvasGroup>();
+            canvasGroupStateCount = Utilities.Select(NodeCache, transform, "img_StateCount").GetOrAddComponent<CanvasGroup>();
 
-            _imgState = Utilities.Select(ebd, transform, "img_State").GetComponent<Image>();
-            _imgTime = Utilities.Select(ebd, transform, "img_Time").GetComponent<Image>();
-            _txtCurCount = Utilities.Select(ebd, transform, "txt_StateCount").GetComponent<Text>();
+            _imgState = Utilities.Select(NodeCache, transform, "img_State").GetComponent<Image>();
+            _imgTime = Utilities.Select(NodeCache, transform, "img_Time").GetComponent<Image>();
+            _txtCurCount = Utilities.Select(NodeCache, transform, "txt_StateCount").GetComponent<Text>();
             characterCountDown = Character.FindModule<CharacterCountDown>();
 
             canvasGroupState.alpha = 0;

@@ -201,7 +201,7 @@ namespace GameCharacter
             base.Initialization();
 
             canvasGroup = GetComponent<CanvasGroup>();
-            _txtTemporaryShield = Utility.Other.Utilities.Select(ebd, transform, "txt_TemporaryShield").GetOrAddComponent<Text>();
+            _txtTemporaryShield = Utility.Other.Utilities.Select(NodeCache, transform, "txt_TemporaryShield").GetOrAddComponent<Text>();
 
             Reset();
         }

@@ -32,13 +32,13 @@ namespace Login
         {
             // Nodes are found by these names, and each one gets a ClickEventWithSound that plays
             // sound on click.
-            ClickEventWithSound clickBtnLogin = Utilities.Select(ebd, transform, NodeBtnLogin).AddComponent<ClickEventWithSound>();
+            ClickEventWithSound clickBtnLogin = Utilities.Select(NodeCache, transform, NodeBtnLogin).AddComponent<ClickEventWithSound>();
             clickBtnLogin.OnClickCall = OnClickLogin;
 
-            ClickEventWithSound clickBtnRegister = Utilities.Select(ebd, transform, NodeBtnRegister).AddComponent<ClickEventWithSound>();
+            ClickEventWithSound clickBtnRegister = Utilities.Select(NodeCache, transform, NodeBtnRegister).AddComponent<ClickEventWithSound>();
             clickBtnRegister.OnClickCall = OnClickRegister;
 
-            ClickEventWithSound clickBtnForgotPassword = Utilities.Select(ebd, transform, NodeBtnForgotPassword).AddComponent<ClickEventWithSound>();
+            ClickEventWithSound clickBtnForgotPassword = Utilities.Select(NodeCache, transform, NodeBtnForgotPassword).AddComponent<ClickEventWithSound>();
             clickBtnForgotPassword.OnClickCall = OnClickForgotPassword;
         }
 

@@ -338,7 +338,7 @@ namespace Login
 
         private void InitializeUIClickEvent()
         {
-            ebd.Select(transform, NodeBtnEnterAcademy).AddComponent<ClickEventWithSound>().OnClickCall = OnClickEnter;
+            NodeCache.Select(transform, NodeBtnEnterAcademy).AddComponent<ClickEventWithSound>().OnClickCall = OnClickEnter;
         }
 
         #endregion

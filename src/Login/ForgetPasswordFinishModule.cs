@@ -94,21 +94,21 @@ namespace Login
 
         private void InitializeUI()
         {
-            _inputFieldPassword = Utility.Other.Utilities.Select(ebd, transform, NodeInputFieldPassword).GetComponent<InputField>();
-            _inputFieldEmail = Utility.Other.Utilities.Select(ebd, transform, NodeInputFieldEmail).GetComponent<InputField>();
-            _txtEmailError = Utility.Other.Utilities.Select(ebd, transform, NodeTxtEmailError).GetComponent<Text>();
-            _txtPasswordError = Utility.Other.Utilities.Select(ebd, transform, NodeTxtPasswordError).GetComponent<Text>();
-            _imgEmailError = Utility.Other.Utilities.Select(ebd, transform, NodeImgEmailError).GetComponent<Image>();
-            _imgPasswordError = Utility.Other.Utilities.Select(ebd, transform, NodeImgPasswordError).GetComponent<Image>();
-            _imgEmailOk = Utility.Other.Utilities.Select(ebd, transform, NodeImgEmailOk).GetComponent<Image>();
-            _imgPasswordOk = Utility.Other.Utilities.Select(ebd, transform, NodeImgPasswordOk).GetComponent<Image>();
-            _btnEnterAcademy = Utility.Other.Utilities.Select(ebd, transform, NodeBtnEnterAcademy).GetComponent<Button>();
-            _imgEnterAcademy = Utility.Other.Utilities.Select(ebd, transform, NodeImgEnterAcademy).GetComponent<Image>();
+            _inputFieldPassword = Utility.Other.Utilities.Select(NodeCache, transform, NodeInputFieldPassword).GetComponent<InputField>();
+            _inputFieldEmail = Utility.Other.Utilities.Select(NodeCache, transform, NodeInputFieldEmail).GetComponent<InputField>();
+            _txtEmailError = Utility.Other.Utilities.Select(NodeCache, transform, NodeTxtEmailError).GetComponent<Text>();
+            _txtPasswordError = Utility.Other.Utilities.Select(NodeCache, transform, NodeTxtPasswordError).GetComponent<Text>();
+            _imgEmailError = Utility.Other.Utilities.Select(NodeCache, transform, NodeImgEmailError).GetComponent<Image>();
+            _imgPasswordError = Utility.Other.Utilities.Select(NodeCache, transform, NodeImgPasswordError).GetComponent<Image>();
+            _imgEmailOk = Utility.Other.Utilities.Select(NodeCache, transform, NodeImgEmailOk).GetComponent<Image>();
+            _imgPasswordOk = Utility.Other.Utilities.Select(NodeCache, transform, NodeImgPasswordOk).GetComponent<Image>();
+            _btnEnterAcademy = Utility.Other.Utilities.Select(NodeCache, transform, NodeBtnEnterAcademy).GetComponent<Button>();
+            _imgEnterAcademy = Utility.Other.Utilities.Select(NodeCache, transform, NodeImgEnterAcademy).GetComponent<Image>();
         }
 
         private void InitializeUIClickEvent()
         {
-            Utility.Other.Utilities.Select(ebd, transform, NodeBtnEnterAcademy).AddComponent<ClickEventWithSound>().OnClickCall = OnClickEnterAcademy;
+            Utility.Other.Utilities.Select(NodeCache, transform, NodeBtnEnterAcademy).AddComponent<ClickEventWithSound>().OnClickCall = OnClickEnterAcademy;
             _inputFieldEmail.onValueChanged.AddListener(OnValueChangedEmail);
             _inputFieldEmail.onEndEdit.AddListener(OnEndEditEmail);
             _inputFieldPassword.onValueChanged.AddListener(OnValueChangedPassword);

@@ -109,16 +109,16 @@ namespace Login
 
         private void InitializeUI()
         {
-            _inputFieldEmail = Utility.Other.Utilities.Select(ebd, transform, NodeInputFieldEmail).GetComponent<InputField>();
-            _imgEmailError = Utility.Other.Utilities.Select(ebd, transform, NodeImgEmailError).GetComponent<Image>();
-            _imgEmailOk = Utility.Other.Utilities.Select(ebd, transform, NodeImgEmailOk).GetComponent<Image>();
-            _btnSend = Utility.Other.Utilities.Select(ebd, transform, NodeBtnSend).GetComponent<Button>();
-            _imgSend = Utility.Other.Utilities.Select(ebd, transform, NodeImgSend).GetComponent<Image>();
+            _inputFieldEmail = Utility.Other.Utilities.Select(NodeCache, transform, NodeInputFieldEmail).GetComponent<InputField>();
+            _imgEmailError = Utility.Other.Utilities.Select(NodeCache, transform, NodeImgEmailError).GetComponent<Image>();
+            _imgEmailOk = Utility.Other.Utilities.Select(NodeCache, transform, NodeImgEmailOk).GetComponent<Image>();
+            _btnSend = Utility.Other.Utilities.Select(NodeCache, transform, NodeBtnSend).GetComponent<Button>();
+            _imgSend = Utility.Other.Utilities.Select(NodeCache, transform, NodeImgSend).GetComponent<Image>();
         }
 
         private void InitializeUIClickEvent()
         {
-            Utility.Other.Utilities.Select(ebd, transform, NodeBtnSend).AddComponent<ClickEventWithSound>().OnClickCall = OnClickSend;
+            Utility.Other.Utilities.Select(NodeCache, transform, NodeBtnSend).AddComponent<ClickEventWithSound>().OnClickCall = OnClickSend;
             _inputFieldEmail.onValueChanged.AddListener(OnValueChangedEmail);
             _inputFieldEmail.onEndEdit.AddListener(OnEndEditEmail);
         }

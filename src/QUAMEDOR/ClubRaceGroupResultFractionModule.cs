@@ -254,20 +254,20 @@ namespace QUAMEDOR
         private void InitializeUI()
         {
             // 1. 積分區塊
-            _objPoints = Utilities.Select(ebd, transform, "Points");
-            _objPointLevel = Utilities.Select(ebd, transform, "img_PointLevel");
-            _objInfoBox = Utilities.Select(ebd, transform, "img_infoBox");
-            var nickNameBG = Utilities.Select(ebd, transform, "img_NickNameBG");
+            _objPoints = Utilities.Select(NodeCache, transform, "Points");
+            _objPointLevel = Utilities.Select(NodeCache, transform, "img_PointLevel");
+            _objInfoBox = Utilities.Select(NodeCache, transform, "img_infoBox");
+            var nickNameBG = Utilities.Select(NodeCache, transform, "img_NickNameBG");
             if (nickNameBG != null)
             {
                 _rectNickNameBG = nickNameBG.GetComponent<RectTransform>();
             }
-            _txtNickName = Utilities.Select(ebd, transform, "txt_NickName").GetComponent<Text>();
-            _txtTitlePoints = Utilities.Select(ebd, transform, "txt_TitlePoints")?.GetComponent<Text>();
+            _txtNickName = Utilities.Select(NodeCache, transform, "txt_NickName").GetComponent<Text>();
+            _txtTitlePoints = Utilities.Select(NodeCache, transform, "txt_TitlePoints")?.GetComponent<Text>();
 
             // 2. 團體賽
-            _txtCharacterUser = Utilities.Select(ebd, transform, "txt_CharacterUser")?.GetComponent<Image>();
-            txt_CharacterMaxLevel = Utilities.Select(ebd, transform, "txt_CharacterMaxLevel");
+            _txtCharacterUser = Utilities.Select(NodeCache, transform, "txt_CharacterUser")?.GetComponent<Image>();
+            txt_CharacterMaxLevel = Utilities.Select(NodeCache, transform, "txt_CharacterMaxLevel");
 
             // 快照 RectTransform 設計尺寸
             if (_rect != null)

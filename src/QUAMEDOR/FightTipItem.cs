@@ -85,13 +85,13 @@ namespace QUAMEDOR
         {
             base.Initialization();
 
-            _spineArrowTop = Utilities.Select(ebd, transform, SPINE_ARROW_TOP_KEY)
+            _spineArrowTop = Utilities.Select(NodeCache, transform, SPINE_ARROW_TOP_KEY)
                 .GetComponent<SkeletonGraphic>();
-            _spineArrowBottom = Utilities.Select(ebd, transform, SPINE_ARROW_BOTTOM_KEY)
+            _spineArrowBottom = Utilities.Select(NodeCache, transform, SPINE_ARROW_BOTTOM_KEY)
                 .GetComponent<SkeletonGraphic>();
-            _spineArrowLeft = Utilities.Select(ebd, transform, SPINE_ARROW_LEFT_KEY)
+            _spineArrowLeft = Utilities.Select(NodeCache, transform, SPINE_ARROW_LEFT_KEY)
                 .GetComponent<SkeletonGraphic>();
-            _spineArrowRight = Utilities.Select(ebd, transform, SPINE_ARROW_RIGHT_KEY)
+            _spineArrowRight = Utilities.Select(NodeCache, transform, SPINE_ARROW_RIGHT_KEY)
                 .GetComponent<SkeletonGraphic>();
             
             // Each cell starts with every arrow hidden.

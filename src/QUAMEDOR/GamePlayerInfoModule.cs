@@ -24,9 +24,9 @@ namespace QUAMEDOR
         {
             base.Initialization();
 
-            _txtNickName = Utilities.Select(ebd, transform, "txt_NickName").GetComponent<Text>();
-            _txtNickNameBlack = Utilities.Select(ebd, transform, "txt_NickNameBlack").GetComponent<Text>();
-            _txtLevel = Utilities.Select(ebd, transform, "txt_Level").GetComponent<Text>();
+            _txtNickName = Utilities.Select(NodeCache, transform, "txt_NickName").GetComponent<Text>();
+            _txtNickNameBlack = Utilities.Select(NodeCache, transform, "txt_NickNameBlack").GetComponent<Text>();
+            _txtLevel = Utilities.Select(NodeCache, transform, "txt_Level").GetComponent<Text>();
             
             Reset();
         }

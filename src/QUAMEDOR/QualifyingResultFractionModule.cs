@@ -223,15 +223,15 @@ namespace QUAMEDOR
 
         private void InitializeUI()
         {
-            _objPoints = Utilities.Select(ebd, transform, "Points");
+            _objPoints = Utilities.Select(NodeCache, transform, "Points");
             // Points and txt_NickName are used without a null guard here and in SetData and
             // Refresh, so they must exist; the other children may be absent.
-            _txtNickName = Utilities.Select(ebd, transform, "txt_NickName").GetComponent<Text>();
-            _txtTitlePoints = Utilities.Select(ebd, transform, "txt_TitlePoints")?.GetComponent<Text>();
-            _txtResultVerdict = Utilities.Select(ebd, transform, "txt_ResultVerdict")?.GetComponent<Text>();
+            _txtNickName = Utilities.Select(NodeCache, transform, "txt_NickName").GetComponent<Text>();
+            _txtTitlePoints = Utilities.Select(NodeCache, transform, "txt_TitlePoints")?.GetComponent<Text>();
+            _txtResultVerdict = Utilities.Select(NodeCache, transform, "txt_ResultVerdict")?.GetComponent<Text>();
 
-            _txtCharacterUser = Utilities.Select(ebd, transform, "txt_CharacterUser")?.GetComponent<Image>();
-            txt_CharacterMaxLevel = Utilities.Select(ebd, transform, "txt_CharacterMaxLevel");
+            _txtCharacterUser = Utilities.Select(NodeCache, transform, "txt_CharacterUser")?.GetComponent<Image>();
+            txt_CharacterMaxLevel = Utilities.Select(NodeCache, transform, "txt_CharacterMaxLevel");
         }
 
         /// <summary>

@@ -232,12 +232,12 @@ namespace QUAMEDOR
         private void InitializeUI()
         {
             _canvasGroup = gameObject.GetOrAddComponent<CanvasGroup>();
-            _targetPoint = Utilities.Select(ebd, transform, "Content");
-            _txtTitle = Utilities.Select(ebd, transform, "txt_Title").GetOrAddComponent<Text>();
-            _scrollInitialize = Utilities.Select(ebd, transform, "ResultAwardScrollGrid")
+            _targetPoint = Utilities.Select(NodeCache, transform, "Content");
+            _txtTitle = Utilities.Select(NodeCache, transform, "txt_Title").GetOrAddComponent<Text>();
+            _scrollInitialize = Utilities.Select(NodeCache, transform, "ResultAwardScrollGrid")
                 .GetOrAddComponent<ResultAwardLoopVerticalScrollInitialize>();
             _scrollInitialize.Initialize();
-            var viewport = Utilities.Select(ebd, transform, "ResultAwardScrollGrid");
+            var viewport = Utilities.Select(NodeCache, transform, "ResultAwardScrollGrid");
             _viewportRect = viewport.GetComponent<RectTransform>();
             _contentRect = _targetPoint.GetComponent<RectTransform>();
             _contentLayout = _targetPoint.GetComponent<VerticalLayoutGroup>();

@@ -261,15 +261,15 @@ namespace QUAMEDOR
 
         private void InitializeUI()
         {
-            _objPoints = Utilities.Select(ebd, transform, "Points");
+            _objPoints = Utilities.Select(NodeCache, transform, "Points");
             // txt_NickName must exist because it has no null check. The other children may be
             // missing and stay null.
-            _txtNickName = Utilities.Select(ebd, transform, "txt_NickName").GetComponent<Text>();
-            _txtCharacterUser = Utilities.Select(ebd, transform, "txt_CharacterUser")?.GetComponent<Image>();
+            _txtNickName = Utilities.Select(NodeCache, transform, "txt_NickName").GetComponent<Text>();
+            _txtCharacterUser = Utilities.Select(NodeCache, transform, "txt_CharacterUser")?.GetComponent<Image>();
             _txtCharacterUserRect = _txtCharacterUser?.GetComponent<RectTransform>();
-            _txtCharacterMaxLevel = Utilities.Select(ebd, transform, "txt_CharacterMaxLevel");
-            _txtTitlePoints = Utilities.Select(ebd, transform, "txt_TitlePoints")?.GetComponent<Text>();
-            _txtResultVerdict = Utilities.Select(ebd, transform, "txt_ResultVerdict")?.GetComponent<Text>();
+            _txtCharacterMaxLevel = Utilities.Select(NodeCache, transform, "txt_CharacterMaxLevel");
+            _txtTitlePoints = Utilities.Select(NodeCache, transform, "txt_TitlePoints")?.GetComponent<Text>();
+            _txtResultVerdict = Utilities.Select(NodeCache, transform, "txt_ResultVerdict")?.GetComponent<Text>();
         }
 
         private void SetSubActorData(int beforeExp, int afterExp, int beforeCharacterLv, int afterCharacterLv,

@@ -197,14 +197,14 @@ namespace Utility
         private void InitializeUI()
         {
             _rectTransform = gameObject.GetComponent<RectTransform>();
-            _rectX = Utilities.Select(ebd, transform, "img_X").GetComponent<RectTransform>();
-            _rectFail = Utilities.Select(ebd, transform, "txt_Fail").GetComponent<RectTransform>();
+            _rectX = Utilities.Select(NodeCache, transform, "img_X").GetComponent<RectTransform>();
+            _rectFail = Utilities.Select(NodeCache, transform, "txt_Fail").GetComponent<RectTransform>();
 
-            _imgBarBg = Utilities.Select(ebd, transform, "img_Bar_bg").GetComponent<Image>();
-            _icon = Utilities.Select(ebd, transform, "img_icon").GetComponent<Image>();
-            _name = Utilities.Select(ebd, transform, "txt_name").GetComponent<Text>();
-            _time = Utilities.Select(ebd, transform, "txt_Time").GetComponent<Text>();
-            _fill = Utilities.Select(ebd, transform, "Fill").GetComponent<Image>();
+            _imgBarBg = Utilities.Select(NodeCache, transform, "img_Bar_bg").GetComponent<Image>();
+            _icon = Utilities.Select(NodeCache, transform, "img_icon").GetComponent<Image>();
+            _name = Utilities.Select(NodeCache, transform, "txt_name").GetComponent<Text>();
+            _time = Utilities.Select(NodeCache, transform, "txt_Time").GetComponent<Text>();
+            _fill = Utilities.Select(NodeCache, transform, "Fill").GetComponent<Image>();
         }
 
         private void PlayX()

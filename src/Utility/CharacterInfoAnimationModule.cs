@@ -290,16 +290,16 @@ namespace Utility
         private void InitializeUI()
         {
             info = GetComponent<RectTransform>();
-            var rectLevel = Utilities.Select(ebd, this.transform, "img_Level");
-            var rectLevelFake = Utilities.Select(ebd, this.transform, "img_FakeLevel");
+            var rectLevel = Utilities.Select(NodeCache, this.transform, "img_Level");
+            var rectLevelFake = Utilities.Select(NodeCache, this.transform, "img_FakeLevel");
             rect_Level = rectLevel.GetComponent<RectTransform>();
             img_Level = rectLevel.GetComponent<Image>();
             rect_Level_Fake = rectLevelFake.GetComponent<RectTransform>();
             img_Level_Fake = rectLevelFake.GetComponent<Image>();
-            group_DropTime = Utilities.Select(ebd, this.transform, "group_DropTime");
-            dropTimeBar = Utilities.Select(ebd, this.transform, "img_BackgroundMiddle").GetComponent<Image>();
-            dropTimeLight = Utilities.Select(ebd, this.transform, "img_BackgroundLight").GetComponent<Image>();
-            dropTimeStop = Utilities.Select(ebd, this.transform, "img_BackgroundBlock");
+            group_DropTime = Utilities.Select(NodeCache, this.transform, "group_DropTime");
+            dropTimeBar = Utilities.Select(NodeCache, this.transform, "img_BackgroundMiddle").GetComponent<Image>();
+            dropTimeLight = Utilities.Select(NodeCache, this.transform, "img_BackgroundLight").GetComponent<Image>();
+            dropTimeStop = Utilities.Select(NodeCache, this.transform, "img_BackgroundBlock");
             //countdown init
             _countDown = group_DropTime.GetComponent<CharacterCountDown>();
             _countDown.CountdownRefreshEvent.AddListener(OnCountdownRefresh);

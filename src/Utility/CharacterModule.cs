@@ -18,7 +18,7 @@ namespace Utility
         public virtual bool Authorized => Permitted;
         public int CharacterModuleID => ModuleID;
         protected bool IsInitialized; // 是否已經初始化
-        protected Dictionary<string, GameObject> ebd = new Dictionary<string, GameObject>();
+        protected Dictionary<string, GameObject> NodeCache = new Dictionary<string, GameObject>();
         protected readonly Dictionary<string, GameObject> RootTransformCache = new Dictionary<string, GameObject>();
         protected Character Character;
 

@@ -33,12 +33,12 @@ namespace Utility
         public override void Initialization()
         {
             base.Initialization();
-            ArmorLayout = Utilities.Select(ebd, this.transform, "ArmorLayout");
-            rect = Utilities.Select(ebd, this.transform, "ArmorLayout").GetComponent<RectTransform>();
-            img_Bar = Utilities.Select(ebd, this.transform, "img_Bar");
-            txt_Shield = Utilities.Select(ebd, this.transform, "txt_Shield").GetComponent<Text>();
-            spine_armorAdd = Utilities.Select(ebd, this.transform, "spine_armorAdd").GetComponent<SkeletonGraphic>();
-            spine_armorBreak = Utilities.Select(ebd, this.transform, "spine_armorBreak").GetComponent<SkeletonGraphic>();
+            ArmorLayout = Utilities.Select(NodeCache, this.transform, "ArmorLayout");
+            rect = Utilities.Select(NodeCache, this.transform, "ArmorLayout").GetComponent<RectTransform>();
+            img_Bar = Utilities.Select(NodeCache, this.transform, "img_Bar");
+            txt_Shield = Utilities.Select(NodeCache, this.transform, "txt_Shield").GetComponent<Text>();
+            spine_armorAdd = Utilities.Select(NodeCache, this.transform, "spine_armorAdd").GetComponent<SkeletonGraphic>();
+            spine_armorBreak = Utilities.Select(NodeCache, this.transform, "spine_armorBreak").GetComponent<SkeletonGraphic>();
            
             Reset();
         }
