@@ -93,7 +93,7 @@ namespace BaseService
                 0,
                 Singleton<LocalConfig>.Inst.GetData().GameMusicVolume);
 
-            if (Singleton<CacheData>.Inst.TutorialPart2Status != (int)TutorialPart2Status.EndTutorial)
+            if (Singleton<CacheData>.Inst.TutorialPart2Status != TutorialPart2Status.EndTutorial)
             {
                 Singleton<TutorialData>.Inst.IsTutorial = true;
                 AuthLoadingEvent.Trigger(AuthLoadingEventType.LoginHideCanvas);
@@ -103,22 +103,22 @@ namespace BaseService
                 // 0 in scene 2. Other statuses leave SceneID unchanged.
                 switch (Singleton<CacheData>.Inst.TutorialPart2Status)
                 {
-                    case (int)TutorialPart2Status.HallDoneGuideStep0:
+                    case TutorialPart2Status.HallDoneGuideStep0:
                     {
                         Singleton<TutorialData>.Inst.TutorialStep = 0;
                         Singleton<GameData>.Inst.SceneID          = 2;
                         TutorialPart2Event.Trigger(TutorialPart2Type.StartTutorialStep0, null, null, false, null);
                     }
                         break;
-                    case (int)TutorialPart2Status.HallDoneGuideStep1:
-                    case (int)TutorialPart2Status.HallDoneGuideStep2:
+                    case TutorialPart2Status.HallDoneGuideStep1:
+                    case TutorialPart2Status.HallDoneGuideStep2:
                     {
                         Singleton<TutorialData>.Inst.TutorialStep = 2;
                         Singleton<GameData>.Inst.SceneID          = 3;
                         TutorialPart2Event.Trigger(TutorialPart2Type.StartTutorialStep2, null, null, false, null);
                     }
                         break;
-                    case (int)TutorialPart2Status.HallDoneGuideStep5:
+                    case TutorialPart2Status.HallDoneGuideStep5:
                     {
                         Singleton<TutorialData>.Inst.TutorialStep = 0;
                         CavLoadingEvent.Trigger(CavLoadingEventType.LoadingFinish);
@@ -154,7 +154,7 @@ namespace BaseService
                     {
                         // Only the old tutorial game type sends UserReady from here. Other types
                         // do nothing in this switch.
-                        case (int)CardGameType.Gaming_Version_OLD_Tutorial:
+                        case CardGameType.Gaming_Version_OLD_Tutorial:
                             Singleton<ClientSend>.Inst.UserReady("user");
                             break;
                     }
@@ -329,12 +329,12 @@ namespace BaseService
 
                             // 進入戰鬥 先把大廳場景卸掉
                             if (Singleton<CacheData>.Inst.TutorialPart2Status !=
-                                (int)TutorialPart2Status.EndTutorial)
+                                TutorialPart2Status.EndTutorial)
                             {
                                 UnloadScene();
                             }
 
-                            if (Singleton<CacheData>.Inst.TutorialPart2Status == (int)TutorialPart2Status.EndTutorial)
+                            if (Singleton<CacheData>.Inst.TutorialPart2Status == TutorialPart2Status.EndTutorial)
                             {
                                 // After the tutorial, a normal entry unloads the lobby directly. A
                                 // reconnect first re-requests the character data, then unloads
@@ -354,7 +354,7 @@ namespace BaseService
                                     Singleton<ClientSend>.Inst.RoomReconnect();
                                 }
                             }
-                            else if (Singleton<CacheData>.Inst.TutorialPart2Status == (int)TutorialPart2Status.OpenShopStep6)
+                            else if (Singleton<CacheData>.Inst.TutorialPart2Status == TutorialPart2Status.OpenShopStep6)
                             {
                                 Singleton<ClientSend>.Inst.GetCharacterList(null, "StartCharacter");
                                 Singleton<ClientSend>.Inst.GetCharacterSkin(null, "StartCharacter");
@@ -371,7 +371,7 @@ namespace BaseService
                             {
                                 // 後續都要靠 這個事件 才能正確載入教學扣血
                                 if (Singleton<CacheData>.Inst.TutorialPart2Status !=
-                                    (int)TutorialPart2Status.EndTutorial)
+                                    TutorialPart2Status.EndTutorial)
                                 {
                                     BaseTutorialEvent.Trigger(BaseTutorialType.StartBaseTutorial);
                                 }
@@ -499,8 +499,8 @@ namespace BaseService
             {
                 // Plot modes hand the start decision to BattlePlotEvent instead of the start-fight
                 // canvas.
-                case (int)CardGameType.Plot1P:
-                case (int)CardGameType.Plot2P:
+                case CardGameType.Plot1P:
+                case CardGameType.Plot2P:
                 {
                     BattlePlotEvent.Trigger(BattlePlotEventType.CheckStartCondition);
                 }
@@ -563,7 +563,7 @@ namespace BaseService
             }
 
             // UserQuit is sent only after the tutorial has ended.
-            if (Singleton<CacheData>.Inst.TutorialPart2Status == (int)TutorialPart2Status.EndTutorial)
+            if (Singleton<CacheData>.Inst.TutorialPart2Status == TutorialPart2Status.EndTutorial)
             {
                 Singleton<ClientSend>.Inst.UserQuit("");
             }

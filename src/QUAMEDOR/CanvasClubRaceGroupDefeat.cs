@@ -438,8 +438,8 @@ namespace QUAMEDOR
             _characterDefeat.FindModule<ClubRaceGroupResultFractionAnimationModule>().PlayAnimation(resultAwardExist, "defeat", () =>
             {
                 var cardType = CacheData.Inst.GetCardGameType();
-                if ((cardType == (int) CardGameType.NormalGame ||
-                     cardType == (int) CardGameType.RankedGame) &&
+                if ((cardType == CardGameType.NormalGame ||
+                     cardType == CardGameType.RankedGame) &&
                     _resultAwardList.Count > 0)
                 {
                     _resultAward.SetActive(true);
@@ -464,14 +464,14 @@ namespace QUAMEDOR
         private Sprite GetSpriteScore(int score, int seasonId)
         {
             var cardType = CacheData.Inst.GetCardGameType();
-            if (cardType == (int) CardGameType.NormalGame)
+            if (cardType == CardGameType.NormalGame)
             {
                 if (ScoreSprites != null)
                 {
                     return ScoreSprites.GetSprite(ScoreTable.Inst.FindDataByScore(score).SCORE_ICON ?? "");
                 }
             }
-            else if (cardType == (int) CardGameType.RankedGame)
+            else if (cardType == CardGameType.RankedGame)
             {
                 if (RankSprites != null)
                 {

@@ -21,9 +21,9 @@ namespace QUAMEDOR
         {
             // NULL, PVE and CRG tables are not settled here. The packet is ignored and
             // TableInitInfo stays set.
-            if (CacheData.Inst.GetCardGameType() == (int)CardGameType.NULL ||
-                CacheData.Inst.GetCardGameType() == (int)CardGameType.PVE ||
-                CacheData.Inst.GetCardGameType() == (int)CardGameType.CRG)
+            if (CacheData.Inst.GetCardGameType() == CardGameType.NULL ||
+                CacheData.Inst.GetCardGameType() == CardGameType.PVE ||
+                CacheData.Inst.GetCardGameType() == CardGameType.CRG)
             {
                 return;
             }
@@ -40,11 +40,11 @@ namespace QUAMEDOR
                 GameData.Inst.TopLoadGameData2P = false;
                 info.ApplyBotNames();
                 GameData.Inst.TableFinishInfo = info;
-                if (CacheData.Inst.GetCardGameType() == (int)CardGameType.Zone)
+                if (CacheData.Inst.GetCardGameType() == CardGameType.Zone)
                 {
                     // Zone tables sync the local score from the final player list before any
                     // result screen.
-                    TableResultComment.SyncSelfScoreAfterSettlement((int)CardGameType.Zone, info.Players);
+                    TableResultComment.SyncSelfScoreAfterSettlement(CardGameType.Zone, info.Players);
                 }
 
                 if (!TutorialData.Inst.IsTutorial)

@@ -38,7 +38,7 @@ namespace QUAMEDOR
                 // Monster tables still store the finish data but skip the screens, since
                 // table|result already opened settlement for them.
                 GameData.Inst.TableFinishPve = info;
-                if (CacheData.Inst.GetCardGameType() == (int)CardGameType.Monster)
+                if (CacheData.Inst.GetCardGameType() == CardGameType.Monster)
                 {
                     UnityEngine.Debug.LogWarning("[TableFinishPveComment] 怪物測試場已由 table|result 開結算，略過 finishPVE");
                     GameData.Inst.TableInitInfo = null;
@@ -58,8 +58,8 @@ namespace QUAMEDOR
 
                 // KillBoss and NeverForget are main battles. They use the main screens and a
                 // different wait before the result.
-                bool isMain = CacheData.Inst.GetCardGameType() == (int)CardGameType.KillBoss ||
-                              CacheData.Inst.GetCardGameType() == (int)CardGameType.NeverForget;
+                bool isMain = CacheData.Inst.GetCardGameType() == CardGameType.KillBoss ||
+                              CacheData.Inst.GetCardGameType() == CardGameType.NeverForget;
 
                 switch (result)
                 {
@@ -153,8 +153,8 @@ namespace QUAMEDOR
         {
             // Same main-battle test as isMain, but tutorials always use the fixed delay.
             bool useSkillWait = !TutorialData.Inst.IsTutorial
-                && (CacheData.Inst.GetCardGameType() == (int)CardGameType.KillBoss
-                    || CacheData.Inst.GetCardGameType() == (int)CardGameType.NeverForget);
+                && (CacheData.Inst.GetCardGameType() == CardGameType.KillBoss
+                    || CacheData.Inst.GetCardGameType() == CardGameType.NeverForget);
             if (!useSkillWait)
             {
                 return await UniTask.Delay(LegacyResultDelayMs, cancellationToken: token).SuppressCancellationThrow();

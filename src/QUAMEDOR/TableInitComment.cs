@@ -16,7 +16,7 @@ namespace QUAMEDOR
                 GameData.Inst.TableInitInfo = info;
                 SeasonSettlementBuffer.OnBattleStart();
                 AnalyticsBattleTracker.OnTableInit(info);
-                if (CacheData.Inst.GetCardGameType() == (int)CardGameType.CRG)
+                if (CacheData.Inst.GetCardGameType() == CardGameType.CRG)
                 {
                     CacheData.Inst.ClubRaceGroupBattleStarted = true;
                 }
@@ -92,8 +92,8 @@ namespace QUAMEDOR
         /// </summary>
         private static void RestoreGamePositionForNextRound()
         {
-            if (CacheData.Inst.GetCardGameType() == (int)CardGameType.Zone
-                || CacheData.Inst.GetCardGameType() == (int)CardGameType.CRG)
+            if (CacheData.Inst.GetCardGameType() == CardGameType.Zone
+                || CacheData.Inst.GetCardGameType() == CardGameType.CRG)
             {
                 bool restorable = CacheData.Inst.NowState == BaseService.BaseServiceState.GameNormal;
                 if (restorable && !CacheData.Inst.EnterRecord && !CacheData.Inst.GoLobby && !CacheData.Inst.IsLogOut)

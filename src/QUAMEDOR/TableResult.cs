@@ -59,37 +59,37 @@ namespace QUAMEDOR
 
                 switch (info.MatchType)
                 {
-                    case (int)CardGameType.Rank:
-                    case (int)CardGameType.WeekBoss:
+                    case CardGameType.Rank:
+                    case CardGameType.WeekBoss:
                         // Only Rank and WeekBoss results are added to TableResultList.
                         Singleton<GameData>.Inst.TableResultList.Add(info);
                         ResultRankModule _ResultRankModule = new ResultRankModule();
                         _ResultRankModule.Module(info);
                         // A week boss round with rounds still to come asks for the next one.
-                        if (info.MatchType == (int)CardGameType.WeekBoss && info.CurRoundCount < info.MaxRoundCount)
+                        if (info.MatchType == CardGameType.WeekBoss && info.CurRoundCount < info.MaxRoundCount)
                             SendWeekBossUserNextAsync(info).Forget();
                         break;
-                    case (int)CardGameType.Normal:
-                    case (int)CardGameType.SpecialTraining:
-                    case (int)CardGameType.Mix:
-                    case (int)CardGameType.ConsumeRound:
+                    case CardGameType.Normal:
+                    case CardGameType.SpecialTraining:
+                    case CardGameType.Mix:
+                    case CardGameType.ConsumeRound:
                         // Of the four types sharing this case, only Normal writes the score back
                         // here.
-                        if (info.MatchType == (int)CardGameType.Normal)
+                        if (info.MatchType == CardGameType.Normal)
                             SyncSelfScoreAfterSettlement(info.MatchType, info.Players);
                         ResultModule _ResultModule0 = new ResultModule();
                         _ResultModule0.Module(info);
                         break;
-                    case (int)CardGameType.FriendPK:
+                    case CardGameType.FriendPK:
                         GameEvent.Trigger(GameEventType.TableResult, tableResult: info);
                         CanvasResultDataEvent.Trigger(CanvasResultDataEventType.TableResultSetData, info.Players);
                         break;
-                    case (int)CardGameType.AcceptBossChallenge:
+                    case CardGameType.AcceptBossChallenge:
                         GameEvent.Trigger(GameEventType.TableResult, tableResult: info);
                         CanvasResultDataEvent.Trigger(CanvasResultDataEventType.TableResultSetData, info.Players);
                         break;
-                    case (int)CardGameType.Pve:
-                    case (int)CardGameType.WeakenedPve:
+                    case CardGameType.Pve:
+                    case CardGameType.WeakenedPve:
                         ResultPveModule _ResultPveModule = new ResultPveModule();
                         _ResultPveModule.Module(info);
                         break;
@@ -200,7 +200,7 @@ namespace QUAMEDOR
 
             switch (matchType)
             {
-                case (int)CardGameType.Normal:
+                case CardGameType.Normal:
                     // 一般對戰：回寫目前角色的分數
                     Singleton<CacheData>.Inst.NowCardGameScore = self.AfterScore;
                     // If the character list is missing or lacks this character, only
@@ -210,7 +210,7 @@ namespace QUAMEDOR
                     if (normalResultCharacter != null)
                         normalResultCharacter.Score = self.AfterScore;
                     break;
-                case (int)CardGameType.Rank:
+                case CardGameType.Rank:
                     // 回寫對應模式的對戰積分
                     Singleton<CacheData>.Inst.NowCardGameScore = self.AfterScore;
                     // The Rank entry is found by MatchType; if none matches, only NowCardGameScore

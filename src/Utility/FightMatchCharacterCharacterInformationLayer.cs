@@ -145,13 +145,13 @@ namespace Utility
 
         private static bool IsClubRaceGroup()
         {
-            return CacheData.Inst.GetCardGameType() == (int)CardGameType.ClubRaceGroup;
+            return CacheData.Inst.GetCardGameType() == CardGameType.ClubRaceGroup;
         }
 
         private static bool IsRankedMode()
         {
             int cardGameType = CacheData.Inst.GetCardGameType();
-            return cardGameType == (int)CardGameType.QuickRankedGroup || cardGameType == (int)CardGameType.RankedGroup;
+            return cardGameType == CardGameType.QuickRankedGroup || cardGameType == CardGameType.RankedGroup;
         }
 
         public void Reset()
@@ -169,7 +169,7 @@ namespace Utility
         {
             Sprite rankSprite = null;
 
-            if (CacheData.Inst.GetCardGameType() == (int)CardGameType.BeginnerGroup)
+            if (CacheData.Inst.GetCardGameType() == CardGameType.BeginnerGroup)
             {
                 ScoreClass scoreClass = ScoreTable.Inst.FindDataByScore(point);
 
@@ -183,7 +183,7 @@ namespace Utility
                 }
             }
 
-            if (CacheData.Inst.GetCardGameType() == (int)CardGameType.QuickRankedGroup || CacheData.Inst.GetCardGameType() == (int)CardGameType.RankedGroup)
+            if (CacheData.Inst.GetCardGameType() == CardGameType.QuickRankedGroup || CacheData.Inst.GetCardGameType() == CardGameType.RankedGroup)
             {
                 RankClass rankClass = RankTable.Inst.FindDataByScore(RankTable.Inst.GetCurrentSeasonID(), point);
 

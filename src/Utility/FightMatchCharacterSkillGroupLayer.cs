@@ -99,18 +99,18 @@ namespace Utility
             float group2_PosY = 100;
             switch (Utility.Singleton.Singleton<CacheData>.Inst.GetCardGameType())
             {
-                case (int)CardGameType.Standard:
+                case CardGameType.Standard:
                     frame_sizeY = 284f;
                     group_PosY = 85f;
                     group2_PosY = -19f;
                     break;
-                case (int)CardGameType.Gold:
+                case CardGameType.Gold:
                     frame_sizeY = 354f;
                     group_PosY = 77f;
                     group2_PosY = -47f;
                     break;
-                case (int)CardGameType.EveryShape:
-                case (int)CardGameType.SOS:
+                case CardGameType.EveryShape:
+                case CardGameType.SOS:
                     frame_sizeY = 1200f;
                     group_PosY = 77f;
                     group2_PosY = -47f;
@@ -236,7 +236,7 @@ namespace Utility
             if (IsPaged) ShowPage(select / GroupsPerPage);
             FightMatchCharacterEvent.Trigger(FightMatchCharacterEventType.OnSelectGroupIndex, 0, false, false, false, onSelectIndex);
             // Only the Standard game type plays the move-in here.
-            if (Utility.Singleton.Singleton<CacheData>.Inst.GetCardGameType() == (int)CardGameType.Standard)
+            if (Utility.Singleton.Singleton<CacheData>.Inst.GetCardGameType() == CardGameType.Standard)
             {
                 OnMoveIn();
             }
