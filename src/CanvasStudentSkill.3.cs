@@ -919,7 +919,7 @@ public partial class CanvasStudentSkill : BaseUIController,
             result.EffectBefore = "∞"; result.EffectAfter = "∞"; result.EffectDelta = string.Empty; return;
         }
 
-        float stat = after.SKILL_TYPE == MAX_SKILL_LEVEL ? atk : hp;
+        float stat = after.SKILL_TYPE == SkillType.Attack ? atk : hp;
         // Values are floored, so a stat of 25 with a ratio of 1.5 shows 37.
         float oldValue = Mathf.Floor(stat * (before.BASE_VALUE / BASE_VALUE_SCALE));
         float newValue = Mathf.Floor(stat * (after.BASE_VALUE / BASE_VALUE_SCALE));

@@ -125,7 +125,7 @@ public partial class CanvasStudentSkill : BaseUIController,
             return;
         }
 
-        float source = now.SKILL_TYPE == MAX_SKILL_LEVEL ? atk : hp;
+        float source = now.SKILL_TYPE == SkillType.Attack ? atk : hp;
         // Floors before taking the delta, so the delta is the gap between two shown integers. For
         // example, 12.5 × 1.2 = 15 and 12.5 × 1.3 = 16.25 → 16, so the delta is 1.
         float current = Mathf.Floor(source * baseValue);
