@@ -15,7 +15,7 @@ namespace Utility
     {
         protected readonly Dictionary<string, GameObject> RootTransformCache = new Dictionary<string, GameObject>();
 
-        [Tooltip("#3785 角色站位 Y 微調：腳底沒踩在光圈中心的角色在此補差值（只影響有填的 prefab）")]
+        [Tooltip("角色站位 Y 微調：腳底沒踩在光圈中心的角色在此補差值（只影響有填的 prefab）")]
         [SerializeField]
         private List<StandOffset> standOffsets = new List<StandOffset>();
 

@@ -30,7 +30,7 @@ namespace Utility
 
         UnityEngine.UI.Text txt_GroupTitle;
 
-        [UnityEngine.Header("#3637 牌組翻頁（只有一般配對頁指定）")]
+        [UnityEngine.Header("牌組翻頁（只有一般配對頁指定）")]
         public UnityEngine.UI.Button btn_PrevPage;
         public UnityEngine.UI.Button btn_NextPage;
         public List<UnityEngine.UI.Image> img_PageDots = new List<UnityEngine.UI.Image>();

@@ -64,7 +64,7 @@ namespace Utility
         [Tooltip("章節字串容器（img_nextTitle 的 CanvasGroup）；雲聚顯示、雲散隱藏/淡出")]
         [SerializeField] private CanvasGroup _titleGroup;
 
-        [Header("Next Chapter Lock (#2912)")]
+        [Header("Next Chapter Lock")]
         [Tooltip("下一章未解鎖時，章節字串左側的鎖頭圖（同關卡 img_lock）")]
         [SerializeField] private Sprite _lockSprite;
 

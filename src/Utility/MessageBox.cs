@@ -93,14 +93,14 @@ namespace Utility
 
         public Sprite errorFrame;
 
-        [Header("#3124 圖書館樣式")]
+        [Header("圖書館樣式")]
         public Sprite libraryFrame;
 
         public Sprite libraryConfirm;
 
         public Sprite libraryCancel;
 
-        [Header("#3283 好友樣式")]
+        [Header("好友樣式")]
         public Sprite friendFrame;
 
         public Sprite friendTitle;
