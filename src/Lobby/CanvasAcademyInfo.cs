@@ -33,12 +33,12 @@ namespace Lobby
         private const string STAGE_FORMAT = "{0}-{1}";
         private const float TOAST_SECONDS = 1.9f;
 
-        private const float SCROLL_HINT_END_TOLERANCE = 24f; // #834 距離最底端 24px 起算已到底，不再顯示
-        private const float ARROW_CYCLE = 1.6f;              // #834 箭頭慢速上下飄動週期
-        private const float ARROW_PEAK = 0.55f;              // #834 在這裡切換方向（上→下）
-        private const float ARROW_UP = 3f;                   // #834 往上偏移 3px
-        private const float ARROW_DOWN = 10f;                // #834 往下偏移 10px（往下大於往上，才會有在飄的感覺）
-        private const float ARROW_MIN_ALPHA = 0.65f;         // #834 淡出到最暗時仍不消失
+        private const float SCROLL_HINT_END_TOLERANCE = 24f; // 距離最底端 24px 起算已到底，不再顯示
+        private const float ARROW_CYCLE = 1.6f;              // 箭頭慢速上下飄動週期
+        private const float ARROW_PEAK = 0.55f;              // 在這裡切換方向（上→下）
+        private const float ARROW_UP = 3f;                   // 往上偏移 3px
+        private const float ARROW_DOWN = 10f;                // 往下偏移 10px（往下大於往上，才會有在飄的感覺）
+        private const float ARROW_MIN_ALPHA = 0.65f;         // 淡出到最暗時仍不消失
 
         private const string MODE_FORMAT = "{0}<size=32> vs </size>{0}";
         private const string STAGE_RICH_FORMAT = "<size=64><color=#426e82>{0}</color></size>  {1}";
@@ -300,7 +300,7 @@ namespace Lobby
             SendQuery();
         }
 
-        // ===== 載入逾時（#983）=====
+        // ===== 載入逾時 =====
 
         /// <summary>查詢逾時秒數。</summary>
         private const float QUERY_TIMEOUT_SECONDS = 8f;
@@ -938,7 +938,7 @@ namespace Lobby
             return highest == float.MinValue ? 0f : rect.height - highest;
         }
 
-        // #298：「往下滾」提示。內容尚未捲到底（留一點緩衝）時才顯示。
+        // 「往下滾」提示。內容尚未捲到底（留一點緩衝）時才顯示。
         private void UpdateScrollHint()
         {
             // This is the space still left below the viewport. For example, content 2000, viewport
@@ -953,7 +953,7 @@ namespace Lobby
             if (_scrollFade.activeSelf != show) _scrollFade.SetActive(show);
         }
 
-        // #834 箭頭慢速上下飄動：週期內先往上，到峰值才反轉往下，再平滑回到起點（透明度一起跟著）。
+        // 箭頭慢速上下飄動：週期內先往上，到峰值才反轉往下，再平滑回到起點（透明度一起跟著）。
         private void AnimateScrollArrow()
         {
             // The phase runs 0 to 1 over 1.6 s of unscaled time. t rises to 1 at phase 0.55 and

@@ -12,7 +12,7 @@ using Utility.UI;
 namespace Lobby
 {
 /// <summary>
-/// 社團職位安排彈窗。body 為範圍列（勾選 + #3396 底圖），
+/// 社團職位安排彈窗。body 為範圍列（勾選 + 底圖），
 /// 共 3 列：社長（傳位）／副社長／幹部。
 /// 點類型列只維護本地端高亮勾；送出才呼叫 ClientSend.ClubAppoint。
 /// </summary>

@@ -218,7 +218,7 @@ public class CanvasSocietiesBadge
     #region Event 处理
 
     /// <summary>
-    /// 送出防連點（#3234）：送出後 5 秒內不重送；收到關窗事件即解鎖。
+    /// 送出防連點：送出後 5 秒內不重送；收到關窗事件即解鎖。
     /// </summary>
     private bool IsSubmitInFlight =>
         Time.realtimeSinceStartup - _submitSentAt < SubmitInFlightTimeout;
@@ -263,7 +263,7 @@ public class CanvasSocietiesBadge
     private const string LocKeyProcessing = "771";
 
     /// <summary>
-    /// #3234 送出防連點：按送出記時間，5 秒內不重送。
+    /// 送出防連點：按送出記時間，5 秒內不重送。
     /// </summary>
     private float _submitSentAt = float.MinValue;
     private const int MsgCloseHint = 825; // 點擊空白處關閉
