@@ -36,7 +36,7 @@ public class CanvasSocietiesAppoint
     /// </summary>
     public static bool IsOpened { get; private set; }
 
-    [Header("勾選列底圖（#3396，同招募設定 Cav_SocietiesManage）")]
+    [Header("勾選列底圖（同招募設定 Cav_SocietiesManage）")]
     [SerializeField] private Sprite _sprRowNormal;
     [SerializeField] private Sprite _sprRowPicked;
 

@@ -211,7 +211,7 @@ namespace Lobby
         private float _cancelingSentAt;
         private const float CancelIntentValidSeconds = 15f;
 
-        [Header("創建彈窗選取態底圖（#3745）")]
+        [Header("創建彈窗選取態底圖")]
         [SerializeField]
         private Sprite _sprJoinPicked;
         [SerializeField]

@@ -74,10 +74,10 @@ namespace Lobby
     [Tooltip("六列月份格子間距（一般 272→227）")]
     public float SixRowPitch = 227f;
 
-    [Header("補登條字色（底圖在 CellSprites.MakeupBar，#3373；字色照 V8 badge-text）")]
+    [Header("補登條字色（底圖在 CellSprites.MakeupBar；字色照 V8 badge-text）")]
     public Color32 BadgeMakeupText = new Color32(53, 53, 53, 255);
 
-    [Tooltip("#3491 已補藍章字色（與圓框同色）")]
+    [Tooltip("已補藍章字色（與圓框同色）")]
     public Color32 StampMadeUpText = new Color32(73, 136, 202, 255);
 
     public Color32 DayText = new Color32(70, 99, 89, 255);
