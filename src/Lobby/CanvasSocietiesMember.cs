@@ -798,7 +798,7 @@ namespace Lobby
 
             // 底部提示的語意是「清單還捲得下去」。用最後一個可見項目判斷底部狀態，避免最後一項真實成員、
             // bottom padding 與空白項目在端點造成閃爍。
-            int lastItem = _memberLoopRect.GetLastItem(out float celll);
+            int lastItem = _memberLoopRect.GetLastItem(out float lastItemOffset);
             // A negative index means no visible item was reported, so the hint stays off.
             if (lastItem < 0)
             {
@@ -817,7 +817,7 @@ namespace Lobby
             // bottom padding plus the tolerance. With padding.bottom 20 and a tolerance of 2, it
             // shows above 22 px and hides at 22 or below, so padding alone never counts as more to
             // scroll.
-            return celll > paddingBottom + ScrollHintBottomTolerance;
+            return lastItemOffset > paddingBottom + ScrollHintBottomTolerance;
         }
 
         // ── 文案 ────────────────────────────────────────────────────────────────
