@@ -261,8 +261,8 @@ namespace Lobby
 
             // Stagger delay is (index + 1) × 0.033 s. Index 0 waits 0.033 s and index 9 waits 0.33
             // s.
-            var randowF = (index + 1f) * OpenScaleDelayPerIndex;
-            Invoke(nameof(WaitTime),randowF);
+            var delay = (index + 1f) * OpenScaleDelayPerIndex;
+            Invoke(nameof(WaitTime),delay);
         }
         
         private void WaitTime()
