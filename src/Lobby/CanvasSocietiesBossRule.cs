@@ -115,8 +115,8 @@ namespace Lobby {
         /// 開啟時強制同步重建一次捲軸內容版面，確保規則內容撐開。
         /// </summary>
         private void RebuildRuleLayout() {
-            var lobj = Select(NodeRuleScroll);
-            var scroll = lobj != null ? lobj.GetComponent<ScrollRect>() : null;
+            var scrollObj = Select(NodeRuleScroll);
+            var scroll = scrollObj != null ? scrollObj.GetComponent<ScrollRect>() : null;
             if (scroll == null || scroll.content == null) {
                 return;
             }
@@ -194,15 +194,15 @@ namespace Lobby {
 
         /// <summary> 版面可能是文字節點或整塊 SocietiesSectionHeader（底圖+文字）。 </summary>
         private void SetHead(string node, string text) {
-            var lobj = Select(node);
-            if (lobj == null) {
+            var headObj = Select(node);
+            if (headObj == null) {
                 return;
             }
-            var header = lobj.GetComponent<SocietiesSectionHeader>();
+            var header = headObj.GetComponent<SocietiesSectionHeader>();
             if (header != null) {
                 header.SetText(text);
             } else {
-                SetText(lobj.GetComponent<Text>(), text);
+                SetText(headObj.GetComponent<Text>(), text);
             }
         }
 

@@ -278,15 +278,15 @@ namespace Lobby {
 
         /// <summary> 版面可能是文字節點或整塊 SocietiesSectionHeader（底圖+文字）。 </summary>
         private void ApplySectionHead(string node, string text) {
-            var lobj = Select(node);
-            if (lobj == null) {
+            var headObj = Select(node);
+            if (headObj == null) {
                 return;
             }
-            var header = lobj.GetComponent<SocietiesSectionHeader>();
+            var header = headObj.GetComponent<SocietiesSectionHeader>();
             if (header != null) {
                 header.SetText(text);
             } else {
-                SetText(lobj.GetComponent<Text>(), text);
+                SetText(headObj.GetComponent<Text>(), text);
             }
         }
 
