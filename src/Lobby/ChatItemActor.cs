@@ -25,8 +25,7 @@ namespace Lobby
         {
             // Goes through Unity's JsonUtility on the JObject's text, so only public fields whose
             // names match the reply keys are filled. A null data throws.
-            ChatRoomListInfo info = JsonUtility.FromJson<ChatRoomListInfo>(data.ToString());
-            return info;
+            return JsonUtility.FromJson<ChatRoomListInfo>(data.ToString());
         }
     }
 
