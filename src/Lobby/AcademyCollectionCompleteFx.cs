@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.UI;
-using UObject = UnityEngine.Object;
 
 namespace Lobby
 {
@@ -88,14 +87,14 @@ namespace Lobby
 			for (int i = 0; i < _stars.Length; i++)
 			{
 				_starImages[i] = CreateImage($"fx_Star{i}", base.transform, _spark);
-				_stars[i] = ((Graphic)_starImages[i]).rectTransform;
+				_stars[i] = _starImages[i].rectTransform;
 				_stars[i].anchorMax = (_stars[i].anchorMin = new Vector2(0f, 1f));
 				_stars[i].pivot = new Vector2(0.5f, 0.5f);
 			}
-			if ((UObject)_shineRoot != (UObject)null)
+			if (_shineRoot != null)
 			{
 				_shineImage = CreateImage("fx_Shine", _shineRoot, ShineSprite());
-				_shine = ((Graphic)_shineImage).rectTransform;
+				_shine = _shineImage.rectTransform;
 				_shine.anchorMax = (_shine.anchorMin = new Vector2(0f, 0.5f));
 				_shine.pivot = new Vector2(0f, 0.5f);
 				// Matches the -20° stated by ShineAngle, because the band is rotated 20° here.
@@ -108,13 +107,13 @@ namespace Lobby
 		{
 			// The shine lives under a separate root, so that root is switched on and off together
 			// with this component.
-			if ((UObject)_shineRoot != (UObject)null)
+			if (_shineRoot != null)
 			{
-				((Component)_shineRoot).gameObject.SetActive(true);
+				_shineRoot.gameObject.SetActive(true);
 			}
 			// Play and OnEnable can run before Awake has set _rect, for example on an inactive
 			// object, so the first Tick is skipped until then.
-			if ((UObject)_rect != (UObject)null)
+			if (_rect != null)
 			{
 				Tick();
 			}
@@ -122,9 +121,9 @@ namespace Lobby
 
 		private void OnDisable()
 		{
-			if ((UObject)_shineRoot != (UObject)null)
+			if (_shineRoot != null)
 			{
-				((Component)_shineRoot).gameObject.SetActive(false);
+				_shineRoot.gameObject.SetActive(false);
 			}
 		}
 
@@ -134,7 +133,7 @@ namespace Lobby
 			// it picks up again once the group becomes visible.
 			for (int i = 0; i < _parentGroups.Length; i++)
 			{
-				if ((UObject)_parentGroups[i] != (UObject)null && _parentGroups[i].alpha <= 0f)
+				if (_parentGroups[i] != null && _parentGroups[i].alpha <= 0f)
 				{
 					return;
 				}
@@ -146,7 +145,7 @@ namespace Lobby
 		{
 			_rowIndex = index;
 			_startTime = Time.unscaledTime;
-			if ((UObject)_rect != (UObject)null)
+			if (_rect != null)
 			{
 				Tick();
 			}
@@ -161,7 +160,7 @@ namespace Lobby
 			{
 				ApplyStar(i, clock, size);
 			}
-			if ((UObject)_shine != (UObject)null)
+			if (_shine != null)
 			{
 				ApplyShine(clock);
 			}
@@ -235,8 +234,8 @@ namespace Lobby
 			go.transform.SetParent(parent, worldPositionStays: false);
 			Image image = go.GetComponent<Image>();
 			image.sprite = sprite;
-			((Graphic)image).raycastTarget = false;
-			((Graphic)image).color = new Color(1f, 1f, 1f, 0f);
+			image.raycastTarget = false;
+			image.color = new Color(1f, 1f, 1f, 0f);
 			return image;
 		}
 
@@ -244,16 +243,16 @@ namespace Lobby
 		{
 			// Skips writing the colour when it has not changed, so the graphic is not marked dirty
 			// every frame.
-			if (!Mathf.Approximately(((Graphic)image).color.a, alpha))
+			if (!Mathf.Approximately(image.color.a, alpha))
 			{
-				((Graphic)image).color = new Color(1f, 1f, 1f, alpha);
+				image.color = new Color(1f, 1f, 1f, alpha);
 			}
 		}
 
 		private static Sprite ShineSprite()
 		{
 			// One texture and sprite are shared by every instance and built on first use.
-			if ((UObject)_shineSprite != (UObject)null)
+			if (_shineSprite != null)
 			{
 				return _shineSprite;
 			}
