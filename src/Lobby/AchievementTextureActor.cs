@@ -293,8 +293,8 @@ namespace Lobby
                 // Play 場景的語音沿用 SoundEventType.Speech + SceneType.EmojiBook(14)，
                 // 這裡用 14 以確保與 ChatListItem 表情包場景共用同一套音量/中斷規則
                 SoundEvent.Trigger(SoundEventType.Speech, SceneType.EmojiBook,
-                    SoundStateType.AudioEffect, (string)null, false, false, 0f, 0f, false,
-                    (SoundListSO)null, false, new ClipInfo { ID = 193500, Name = audioKey, Clip = clip }, false);
+                    SoundStateType.AudioEffect, null, false, false, 0f, 0f, false,
+                    null, false, new ClipInfo { ID = 193500, Name = audioKey, Clip = clip }, false);
             });
         }
 

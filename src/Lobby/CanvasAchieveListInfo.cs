@@ -311,7 +311,7 @@ namespace Lobby
         private GameObject FindDescendantGO(string targetName)
         {
             Transform _targetTransform = FindFirstDescendantNamed(transform, targetName);
-            return (UnityEngine.Object)_targetTransform != (UnityEngine.Object)null ? _targetTransform.gameObject : null;
+            return _targetTransform != null ? _targetTransform.gameObject : null;
         }
 
         /// <summary>
@@ -438,7 +438,7 @@ namespace Lobby
             _characterId = characterId;
             // A null list keeps the previously loaded items. SetItems, in contrast, clears them on
             // null.
-            if ((object)items != null)
+            if (items != null)
             {
                 _allItems.Clear();
                 _allItems.AddRange(items);
@@ -1052,7 +1052,7 @@ namespace Lobby
         /// </summary>
         private void ApplyTabLine(int activeTab)
         {
-            if ((UnityEngine.Object)_tabLineRt == (UnityEngine.Object)null || activeTab < 1 || activeTab >= TabCount)
+            if (_tabLineRt == null || activeTab < 1 || activeTab >= TabCount)
             {
                 return;
             }

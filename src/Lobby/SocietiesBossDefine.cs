@@ -1104,7 +1104,7 @@ namespace Lobby
             }
             // Ten-thousandths to whole percent, truncated. Example: 3550 gives 35, while
             // PercentText shows the same value as 35.5.
-            return (int)(ranks[0] / 100);
+            return ranks[0] / 100;
         }
 
         public static long PrizeAmount(int prizeID)

@@ -238,7 +238,7 @@ namespace Lobby
                 rt.pivot = rt.anchorMax = rt.anchorMin = new Vector2(0.5f, 0.5f);
                 rt.sizeDelta = SelectedCheckSize;
                 // 定位：以卡底圖（無則頭像）的中心換算到本物件座標。
-                Graphic _art = _imgInner != null ? (Graphic)_imgInner : _imgIcon;
+                Graphic _art = _imgInner != null ? _imgInner : _imgIcon;
                 if (_art != null)
                 {
                     var ar = _art.rectTransform;

@@ -356,7 +356,7 @@ namespace Lobby
 
             // 記錄數量文字的原始位置
             if (slot.Count != null)
-                slot.CountBasePos = ((Graphic)slot.Count).rectTransform.anchoredPosition;
+                slot.CountBasePos = slot.Count.rectTransform.anchoredPosition;
 
             var levelBg = FindIn<Transform>(root, "img_ExCardLevelBg");
             slot.LevelBg = levelBg != null ? levelBg.gameObject : null;
@@ -366,11 +366,11 @@ namespace Lobby
             // alpha of 0.62 gives a dim factor of 0.38.
             if (slot.Block != null)
             {
-                ((Graphic)slot.Block).raycastTarget = false;
+                slot.Block.raycastTarget = false;
                 slot.BlockReason = FindIn<Text>(slot.Block.transform, "txt_ExCardBlockReason");
                 // 壓暗倍率取受限遮罩不透明度的補數。
-                slot.DimFactor = 1f - ((Graphic)slot.Block).color.a;
-                ((Graphic)slot.Block).enabled = false;
+                slot.DimFactor = 1f - slot.Block.color.a;
+                slot.Block.enabled = false;
             }
 
             // Entries may be null; DimBaseColors matches this order index for index.

@@ -173,7 +173,7 @@ namespace Lobby
         private void CacheTitleLayout(Text title, GameObject badge)
         {
             if (title == null) return;
-            var rect = (RectTransform)title.rectTransform;
+            var rect = title.rectTransform;
             _titleY = rect.anchoredPosition.y;
             // With no badge the centred height equals the original, so the title never moves.
             _titleCenterY = _titleY;
@@ -189,7 +189,7 @@ namespace Lobby
         private void ApplyTitleLayout(bool hasDesc)
         {
             if (_title == null) return;
-            var rect = (RectTransform)_title.rectTransform;
+            var rect = _title.rectTransform;
             var pos = rect.anchoredPosition;
             pos.y = hasDesc ? _titleY : _titleCenterY;
             rect.anchoredPosition = pos;

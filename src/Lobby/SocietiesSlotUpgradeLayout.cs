@@ -275,7 +275,7 @@ namespace Lobby
             // Fit the status chip to its label: width = preferred + padding, label centred.
             var chip = Find(row, "img_SlotUpRowChip");
             if (chip != null)
-                ((Graphic)chip.GetComponent<Image>()).color = ready ? ChipReadyBg : ChipLockedBg;
+                chip.GetComponent<Image>().color = ready ? ChipReadyBg : ChipLockedBg;
             FitRowChip(chip, Text(row, "txt_SlotUpRowChip"));
             SetText(row, "txt_SlotUpRowReq", string.Format(TxtRowReqFormat, data.NeedLevel));
             SetColor(row, "txt_SlotUpRowReq", color);
