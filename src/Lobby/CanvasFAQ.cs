@@ -72,10 +72,10 @@ namespace Lobby
             // The scroll view is rebuilt before the content is moved, so the reset uses the fresh
             // layout.
             LayoutRebuilder.ForceRebuildLayoutImmediate(RootTransformCache.Select(transform, "Scroll View").GetComponent<RectTransform>());
-            var temp = RootTransformCache.Select(transform, "Content").GetComponent<RectTransform>() as Transform;
+            var content = RootTransformCache.Select(transform, "Content").GetComponent<RectTransform>() as Transform;
             // Sets the content's y to 0 so the list starts at the top. The z position is set to 0
             // as well.
-            temp.localPosition = new Vector3(temp.localPosition.x, 0, 0);
+            content.localPosition = new Vector3(content.localPosition.x, 0, 0);
 
         }
 
