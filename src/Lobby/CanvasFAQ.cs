@@ -72,7 +72,7 @@ namespace Lobby
             // The scroll view is rebuilt before the content is moved, so the reset uses the fresh
             // layout.
             LayoutRebuilder.ForceRebuildLayoutImmediate(RootTransformCache.Select(transform, "Scroll View").GetComponent<RectTransform>());
-            var content = RootTransformCache.Select(transform, "Content").GetComponent<RectTransform>() as Transform;
+            var content = RootTransformCache.Select(transform, "Content").GetComponent<RectTransform>();
             // Sets the content's y to 0 so the list starts at the top. The z position is set to 0
             // as well.
             content.localPosition = new Vector3(content.localPosition.x, 0, 0);
