@@ -154,7 +154,7 @@ namespace Lobby
 		private void Tick()
 		{
 			// A later row starts its loop later: row 2 starts 0.74 s after row 0.
-			float clock = Time.unscaledTime - _startTime - (float)_rowIndex * 0.37f;
+			float clock = Time.unscaledTime - _startTime - (float)_rowIndex * RowPhase;
 			Vector2 size = _rect.rect.size;
 			for (int i = 0; i < _stars.Length; i++)
 			{
@@ -170,7 +170,7 @@ namespace Lobby
 		{
 			// Each star starts 0.3 + 0.15·index seconds into the loop, so the last star starts at
 			// 1.05 s.
-			float phase = Mathf.Repeat(clock - (0.3f + (float)index * 0.15f), 5f) / 5f;
+			float phase = Mathf.Repeat(clock - (StarDelay + (float)index * StarStep), Period) / Period;
 			// Segment 0 is the rise and segment 1 is the fall. Past 0.36, t stays at 1, so alpha
 			// stays at 0.
 			int segment = ((!(phase < StarKeys[1].x)) ? 1 : 0);
@@ -193,34 +193,34 @@ namespace Lobby
 
 		private void ApplyShine(float clock)
 		{
-			float phase = Mathf.Repeat(clock, 5f) / 5f;
+			float phase = Mathf.Repeat(clock, Period) / Period;
 			Vector2 size = _shineRoot.rect.size;
 			// The band travels from 45% of the width left of the root to 125%, so it starts and
 			// ends fully outside the root.
-			float travel = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.018f, 0.243f, phase));
+			float travel = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(ShineMoveStart, ShineMoveEnd, phase));
 			float a;
 			// Fades in between 0.09 s and 0.27 s, holds at 0.85 until 1.215 s, and is gone by
 			// 1.395 s.
-			if (phase < 0.018f || phase >= 0.279f)
+			if (phase < ShineMoveStart || phase >= ShineFadeOutEnd)
 			{
 				a = 0f;
 			}
-			else if (phase < 0.054f)
+			else if (phase < ShineFadeInEnd)
 			{
-				a = 0.85f * Mathf.InverseLerp(0.018f, 0.054f, phase);
+				a = ShinePeakAlpha * Mathf.InverseLerp(ShineMoveStart, ShineFadeInEnd, phase);
 			}
-			else if (phase < 0.243f)
+			else if (phase < ShineMoveEnd)
 			{
-				a = 0.85f;
+				a = ShinePeakAlpha;
 			}
 			else
 			{
-				a = 0.85f * (1f - Mathf.InverseLerp(0.243f, 0.279f, phase));
+				a = ShinePeakAlpha * (1f - Mathf.InverseLerp(ShineMoveEnd, ShineFadeOutEnd, phase));
 			}
 			// The band is 18% of the root's width and twice its height, so the tilted band still
 			// covers the full height.
-			_shine.sizeDelta = new Vector2(size.x * 0.18f, size.y * 2f);
-			_shine.anchoredPosition = new Vector2(size.x * Mathf.Lerp(-0.45f, 1.25f, travel), 0f);
+			_shine.sizeDelta = new Vector2(size.x * ShineWidth, size.y * ShineHeight);
+			_shine.anchoredPosition = new Vector2(size.x * Mathf.Lerp(ShineFromLeft, ShineToLeft, travel), 0f);
 			SetAlpha(_shineImage, a);
 		}
 
@@ -267,7 +267,7 @@ namespace Lobby
 				// A triangular falloff over 64 pixels: alpha is 0 at pixels 0 and 63 and close to
 				// 0.53 at the centre.
 				float falloff = 1f - Mathf.Abs((float)i / 63f * 2f - 1f);
-				texture.SetPixel(i, 0, new Color(1f, 1f, 1f, 0.53f * falloff));
+				texture.SetPixel(i, 0, new Color(1f, 1f, 1f, ShineCoreAlpha * falloff));
 			}
 			// Frees the CPU copy of the texture, so it cannot be written again.
 			texture.Apply(updateMipmaps: false, makeNoLongerReadable: true);
