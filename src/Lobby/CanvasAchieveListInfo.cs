@@ -59,9 +59,9 @@ namespace Lobby
         /// <summary>
         /// Indexed by tab number 1..3. Slot 0 is unused, so the size equals TabCount.
         /// </summary>
-        private readonly GameObject[] _tabOnImages = new GameObject[4];
-        private readonly GameObject[] _tabOffImages = new GameObject[4];
-        private readonly GameObject[] _tabRedPoints = new GameObject[4];  // 各頁籤右上角紅點（索引 1..3）；ApplyTabRedPoints 依 HasClaimableInCategory 切換
+        private readonly GameObject[] _tabOnImages = new GameObject[TabCount];
+        private readonly GameObject[] _tabOffImages = new GameObject[TabCount];
+        private readonly GameObject[] _tabRedPoints = new GameObject[TabCount];  // 各頁籤右上角紅點（索引 1..3）；ApplyTabRedPoints 依 HasClaimableInCategory 切換
         private float _tabRowCenterX;
         private float _tabLineSpriteWidth = TabLineSpriteWidthFallback;
 

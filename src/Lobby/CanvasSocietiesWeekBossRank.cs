@@ -38,7 +38,7 @@ namespace Lobby
         /// Length equals PodiumCount; ApplyPodium indexes it by slot. All entries stay 0 until the
         /// first ApplyPodium.
         /// </summary>
-        private readonly long[] _podiumBoundIDs = new long[3];
+        private readonly long[] _podiumBoundIDs = new long[PodiumCount];
         private readonly SocietiesWeekToggle _weekToggle = new SocietiesWeekToggle();
         private readonly SocietiesFlagImage _mineFlag = new SocietiesFlagImage();
         private Text _txtUpdate;

@@ -26,7 +26,7 @@ namespace Lobby
         private readonly List<int> _characterIDs = new List<int>();
         private readonly Dictionary<int, CharacterTargetItem> _activeItems = new Dictionary<int, CharacterTargetItem>();
         private readonly List<int> _despawnBuffer = new List<int>(8);
-        private float _itemWidth = 150f;
+        private float _itemWidth = ItemWidthFallback;
         private int _visibleCount = 6;
         private int _firstVisibleIdx = -1;
         private int _selectedID = -1;

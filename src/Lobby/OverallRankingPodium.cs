@@ -17,7 +17,7 @@ namespace Lobby
         /// <summary>
         /// 前三名插槽：0＝冠軍、1＝亞軍、2＝季軍。
         /// </summary>
-        public Slot[] Slots = new Slot[3];
+        public Slot[] Slots = new Slot[SlotCount];
 
         [Serializable]
         public class Slot
@@ -41,11 +41,11 @@ namespace Lobby
         /// </summary>
         public bool UseAccountScoreIcon = true;
 
-        private readonly OverallRankItemInfo[] _infos = new OverallRankItemInfo[3];
+        private readonly OverallRankItemInfo[] _infos = new OverallRankItemInfo[SlotCount];
 
         public void Initialize()
         {
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < SlotCount; i++)
             {
                 // A for-loop variable is shared across iterations, so each listener needs its own
                 // copy; without it every button would report index 3.
@@ -67,14 +67,14 @@ namespace Lobby
         {
             // Clears all slots first, so a slot with no entry in this call is hidden instead of
             // keeping old data.
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < SlotCount; i++)
                 _infos[i] = null;
 
             if (top != null)
             {
                 foreach (OverallRankItemInfo item in top)
                 {
-                    if (item == null || item.Ranking < 1 || item.Ranking > 3)
+                    if (item == null || item.Ranking < 1 || item.Ranking > SlotCount)
                         continue;
                     // Entries outside ranks 1 to 3 are ignored. A duplicate rank keeps the later
                     // entry.
@@ -82,7 +82,7 @@ namespace Lobby
                 }
             }
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < SlotCount; i++)
                 Bind(Slots[i], _infos[i]);
         }
 

@@ -98,9 +98,9 @@ namespace Lobby
         {
             switch (usedType)
             {
-                case 1: return SocietiesBossDefine.TicketFreeName() + TxtUsedOne;
-                case 2: return SocietiesBossDefine.TicketCompensateName() + TxtUsedOne;
-                case 3: return SocietiesBossDefine.DiamondCountText(usedDiamond);
+                case UsedPeriod: return SocietiesBossDefine.TicketFreeName() + TxtUsedOne;
+                case UsedCompensate: return SocietiesBossDefine.TicketCompensateName() + TxtUsedOne;
+                case UsedDiamondType: return SocietiesBossDefine.DiamondCountText(usedDiamond);
             }
             // Any other usedType, 0 included, adds no suffix.
             return string.Empty;

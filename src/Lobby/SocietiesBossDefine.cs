@@ -431,9 +431,9 @@ namespace Lobby
             // Only the weekday of each probed day matters. Index 0 is this Monday and index 6 is
             // Sunday, matching the Monday-first indexing in WeekDayText.
             var monday = new DateTime(2026, 1, 5);
-            var flags = new bool[7];
+            var flags = new bool[WeekDayCount];
             bool any = false;
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < WeekDayCount; i++)
             {
                 flags[i] = setting.IsWeekBossOpenDay(monday.AddDays(i));
                 if (flags[i])

@@ -119,7 +119,7 @@ namespace Lobby {
                 await WaitUntilAsync(() => CanvasSocietiesInfo.IsOpened || !IsOnline(), InfoOpenWaitMs);
                 if (!IsInSocieties()) return;
                 // 等登入彈窗佇列空閒才彈獎勵視窗
-                await WaitUntilAsync(() => !LobbyLoginPopupQueue.IsBusy || !IsOnline(), 120000);
+                await WaitUntilAsync(() => !LobbyLoginPopupQueue.IsBusy || !IsOnline(), LoginPopupWaitMs);
                 if (!IsInSocieties()) return;
                 // The popup wait has no timeout. It ends only when the popup closes or the client
                 // goes offline, and it yields false on cancel or offline.

@@ -82,7 +82,7 @@ namespace Lobby
         /// Holds the skill each slot currently shows, so an icon callback that arrives late can
         /// tell whether its slot was reused.
         /// </summary>
-        private readonly long[] _slotSkillIDs = new long[5];  // 槽 [0]=想要 / [1]..[4]=可換成 的 skillID（0=空）
+        private readonly long[] _slotSkillIDs = new long[SlotCount];  // 槽 [0]=想要 / [1]..[4]=可換成 的 skillID（0=空）
 
         /// <summary>動作按鈕回呼（由列表注入）</summary>
         public Action<SocietiesExchangeInfo> OnActionCall;

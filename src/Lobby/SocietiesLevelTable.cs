@@ -271,7 +271,7 @@ namespace Lobby
                 SubtitleMsgID = DefaultSubtitleMsgID(level),
                 Title = title,
                 Subtitle = subtitle,
-                Requirement = level > 1 && level < 8
+                Requirement = level > 1 && level < FallbackMaxLevel
                     ? SafeFormat(TxtRequireExp, expTotal.ToString("N0", CultureInfo.InvariantCulture))
                     : string.Empty,
             };
