@@ -50,7 +50,7 @@ namespace Lobby
             // A null tier list gives false. Only State 1 counts as redeemable.
             if (InviterTiers == null) return false;
             for (var i = 0; i < InviterTiers.Count; i++)
-                if (InviterTiers[i] != null && InviterTiers[i].State == 1)
+                if (InviterTiers[i] != null && InviterTiers[i].State == InviteTierState.Redeemable)
                     return true;
             return false;
         }

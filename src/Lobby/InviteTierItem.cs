@@ -96,8 +96,8 @@ namespace Lobby
             ApplyReward(tier.PrizeID);
 
             // Tier state 1 means claimable and 2 means claimed; any other value shows progress.
-            bool claimable = tier.State == 1;
-            bool claimed = tier.State == 2;
+            bool claimable = tier.State == InviteTierState.Redeemable;
+            bool claimed = tier.State == InviteTierState.Redeemed;
 
             _imgGlow.SetActive(claimable);
             _btnClaim.interactable = claimable;
@@ -205,7 +205,7 @@ namespace Lobby
         private void OnClaim()
         {
             // Ignores clicks before binding or on tiers that are not claimable.
-            if (_tier == null || _tier.State != 1)
+            if (_tier == null || _tier.State != InviteTierState.Redeemable)
             {
                 return;
             }
@@ -229,7 +229,7 @@ namespace Lobby
                 Action onClaim = buttonState == ItemInfoButtonState.Claimable
                     ? () =>
                     {
-                        if (tier.State == 1)
+                        if (tier.State == InviteTierState.Redeemable)
                         {
                             _onClaim?.Invoke(tier.Lv);
                         }
@@ -268,9 +268,9 @@ namespace Lobby
         {
             switch (state)
             {
-                case 1:
+                case InviteTierState.Redeemable:
                     return ItemInfoButtonState.Claimable;
-                case 2:
+                case InviteTierState.Redeemed:
                     return ItemInfoButtonState.Claimed;
                 default:
                     return ItemInfoButtonState.NotReached;

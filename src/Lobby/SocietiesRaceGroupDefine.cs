@@ -349,7 +349,7 @@ namespace Lobby
 
         /// <summary>已報名、未被擋、開放中、次數未用完。</summary>
         public static bool HasRunsLeftDot(SocietiesRaceGroupInfo info)
-            => info != null && info.SignupState == 2 && !IsRosterBlocked(info)
+            => info != null && info.SignupState == SocietiesRaceGroupSignupState.Registered && !IsRosterBlocked(info)
                 && IsRaceOpen(info, ServerNowMs) && MyRunsLeft(info) > 0;
         #endregion
 
