@@ -28,7 +28,7 @@ namespace Lobby
             {
                 var info = SocietiesCache.MyInfo;
                 // A missing club or a role value below 2 never shows the dot.
-                if (info == null || !info.HasClub || (int)info.MyRole < 2) return false;
+                if (info == null || !info.HasClub || info.MyRole < SocietiesRole.ViceLeader) return false;
 
                 var setting = Singleton<ClubSettingTable>.Inst;
                 int cur = (int)info.ExchangeSlotLevel;
