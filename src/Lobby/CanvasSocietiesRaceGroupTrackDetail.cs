@@ -269,7 +269,7 @@ public class CanvasSocietiesRaceGroupTrackDetail
 				// Only roster (1) and left (4) members can qualify, and never while the threshold
 				// is 0 or less. For example, with a threshold of 5, 6 runs qualifies and 4 does
 				// not.
-				bool ok = ( state == 1 || state == 4 ) && threshold > 0 && runs >= threshold;
+				bool ok = ( state == SocietiesRaceGroupRosterState.InRoster || state == SocietiesRaceGroupRosterState.Left ) && threshold > 0 && runs >= threshold;
 				if ( ok ) qualified++;
 
 				entries.Add( new MemberEntry { Member = member, State = state, Qualified = ok, Order = i } );
@@ -313,10 +313,10 @@ public class CanvasSocietiesRaceGroupTrackDetail
 
 		SocietiesRaceGroupMember member = entry.Member;
 		// 이탈 멤버만 흐린다.
-		bool left = entry.State == 4;
+		bool left = entry.State == SocietiesRaceGroupRosterState.Left;
 		// Contribution is shown for roster and left members whatever their run count. All other
 		// states show the no-rank text.
-		bool qualified = entry.State == 1 || left;
+		bool qualified = entry.State == SocietiesRaceGroupRosterState.InRoster || left;
 		bool isSelf = !string.IsNullOrEmpty( selfAccount ) && member.Account == selfAccount;
 		SocietiesRaceGroupUiKit.SetTint( row, isSelf ? SocietiesRaceGroupUiKit.TintMine : SocietiesRaceGroupUiKit.TintNormal );
 
@@ -335,7 +335,7 @@ public class CanvasSocietiesRaceGroupTrackDetail
 
 		string role = RoleOf( member, club );
 		// The sub line shows RoundRuns even when qualification used ValidRuns.
-		string state = entry.State == 3 ? SocietiesRaceGroupDefine.MemberBlockedSub.Get()
+		string state = entry.State == SocietiesRaceGroupRosterState.Blocked ? SocietiesRaceGroupDefine.MemberBlockedSub.Get()
 										: SocietiesRaceGroupDefine.MemberRuns.Format( member.RoundRuns );
 		string sub = string.IsNullOrEmpty( role ) ? state : role + SubSeparator + state;
 		SocietiesRaceGroupUiKit.SetText( row, "t_MemberSub", sub );
@@ -370,17 +370,17 @@ public class CanvasSocietiesRaceGroupTrackDetail
 		// State 3 and any unknown state get the not-in-roster tag.
 		switch ( entry.State )
 		{
-			case 1:	// 로스터 멤버.
+			case SocietiesRaceGroupRosterState.InRoster:	// 로스터 멤버.
 				if ( entry.Qualified ) text = SocietiesRaceGroupDefine.MemberTagQualified.Get();
 				break;
 
-			case 2:	// 참여 가능.
+			case SocietiesRaceGroupRosterState.CanJoin:	// 참여 가능.
 				text = SocietiesRaceGroupDefine.MemberTagCanJoin.Get();
 				bg = TagCanJoinBg;
 				fg = TagCanJoinText;
 				break;
 
-			case 4:	// 이탈.
+			case SocietiesRaceGroupRosterState.Left:	// 이탈.
 				text = SocietiesRaceGroupDefine.MemberTagLeft.Get();
 				bg = TagLeftBg;
 				fg = TagLeftText;
@@ -411,9 +411,9 @@ public class CanvasSocietiesRaceGroupTrackDetail
 
 		// 길드 멤버 목록에 없는 계정은 이탈로 본다.
 		if (club != null && !string.IsNullOrEmpty(m.Account) && !club.ContainsKey(m.Account))
-			return 4;
+			return SocietiesRaceGroupRosterState.Left;
 
-		return m.InRoster ? 1 : 3;
+		return m.InRoster ? SocietiesRaceGroupRosterState.InRoster : SocietiesRaceGroupRosterState.Blocked;
 	}
 
 
@@ -423,8 +423,8 @@ public class CanvasSocietiesRaceGroupTrackDetail
 		// States 2, 3 and any unknown value all fall into the middle group.
 		switch ( state )
 		{
-			case 1: return 0;	// 로스터 멤버.
-			case 4:	return 2;	// 이탈 멤버.
+			case SocietiesRaceGroupRosterState.InRoster: return 0;	// 로스터 멤버.
+			case SocietiesRaceGroupRosterState.Left:	return 2;	// 이탈 멤버.
 		}
 		return 1;
 	}

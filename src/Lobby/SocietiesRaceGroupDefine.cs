@@ -402,7 +402,7 @@ namespace Lobby
             // A positive RosterState from the server wins. The InRoster fallback only ever yields
             // 1 or 3, never 2 or 4.
             if (info.RosterState > 0) return info.RosterState;
-            return info.InRoster ? 1 : 3;
+            return info.InRoster ? SocietiesRaceGroupRosterState.InRoster : SocietiesRaceGroupRosterState.Blocked;
         }
 
         /// <summary>有表但被擋：不可出賽。</summary>
@@ -410,7 +410,7 @@ namespace Lobby
         {
             var state = MyRosterState(info);
             // Only 3 and 4 block. States 0 (no info or no roster) and 2 do not.
-            return state == 3 || state == 4;
+            return state == SocietiesRaceGroupRosterState.Blocked || state == SocietiesRaceGroupRosterState.Left;
         }
         #endregion
 

@@ -111,7 +111,7 @@ namespace Lobby
             if (info.Rounds != null)
             {
                 for (int i = 0; i < info.Rounds.Count; i++)
-                    if (info.Rounds[i] != null && info.Rounds[i].State == 2)
+                    if (info.Rounds[i] != null && info.Rounds[i].State == SocietiesRaceGroupRoundState.Settled)
                         return SeasonSumNotJoined;
             }
 
