@@ -46,7 +46,7 @@ namespace Lobby
             var result = payload.Bind;
             // Reasons 1 and 2 both add the friend-full tip after the success tip; the bind itself
             // has still succeeded.
-            if (result != null && (result.FriendFailReason == 1 || result.FriendFailReason == 2))
+            if (result != null && (result.FriendFailReason == InviteFriendFailReason.SelfFull || result.FriendFailReason == InviteFriendFailReason.OtherFull))
                 TipEvent.Trigger(TipEventType.Fade,
                     LocalizationMGR.Inst.GetLocalizedString(KEY_FRIEND_FULL));
             // A null Bind passes null, and Play then does nothing.

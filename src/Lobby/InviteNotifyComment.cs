@@ -37,7 +37,7 @@ namespace Lobby
                 FriendListRefresher.Request();
             }
 
-            if (info.Type == 2)
+            if (info.Type == InviteNotifyType.ValidIncreased)
             {
                 TipEvent.Trigger(TipEventType.Fade,
                     LocalizationMGR.Inst.GetLocalizedStringFormat(KEY_VALID_TIP, info.NickName));
