@@ -68,8 +68,8 @@ namespace Lobby
         public void SwitchTab(int index)
         {
             // These fixed indexes match BeginnerGiftSectionIndex.FirstRecharge and Featured.
-            var isFirstSelected    = index == 0;
-            var isFeaturedSelected = index == 1;
+            var isFirstSelected    = index == BeginnerGiftSectionIndex.FirstRecharge;
+            var isFeaturedSelected = index == BeginnerGiftSectionIndex.Featured;
 
             SetTabSprite(_imgFirstRecharge, BeginnerGiftConst.SpriteKeyFirst, isFirstSelected);
             SetTabSprite(_imgFeatured, BeginnerGiftConst.SpriteKeyFirst, isFeaturedSelected);

@@ -513,11 +513,11 @@ namespace Lobby
 
             switch (index)
             {
-                case 0:
+                case BeginnerGiftSectionIndex.FirstRecharge:
                     _firstRechargeController.ShowCanvas();
                     break;
 
-                case 1:
+                case BeginnerGiftSectionIndex.Featured:
                     _topicController.ShowCanvas();
                     break;
 
