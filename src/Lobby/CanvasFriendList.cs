@@ -291,7 +291,7 @@ namespace Lobby
                     if (IsShow && _nowTag == FriendTag.Invite)
                     {
                         // each-reward notifies arrive one per count, so batch them with a settle timeout
-                        if (events.NotifyType == 2)
+                        if (events.NotifyType == InviteNotifyType.ValidIncreased)
                         {
                             ArmEachAwardPopup();
                         }
