@@ -58,7 +58,7 @@ namespace Lobby
             Debug.LogWarning($"[Invite] bind e:{info.e} ErrString:{info.ErrString}");
             // 1101 re-requests invite info and reports failure with an empty key instead of a
             // message key.
-            if (info.e == 1101)
+            if (info.e == InviteErrorCode.Disabled)
             {
                 Singleton<ClientSend>.Inst.InviteInfo(CACHE_SOURCE);
                 InviteEvent.Trigger(InviteEventType.BindFailed, "");
@@ -71,15 +71,15 @@ namespace Lobby
         {
             switch (errorCode)
             {
-                case 1102:
+                case InviteErrorCode.TooFrequent:
                     return KEY_TOO_FREQUENT;
-                case 1103:
+                case InviteErrorCode.AlreadyBound:
                     return KEY_ALREADY_BOUND;
-                case 1104:
+                case InviteErrorCode.BindExpired:
                     return KEY_EXPIRED;
-                case 1106:
+                case InviteErrorCode.SelfCode:
                     return KEY_SELF_CODE;
-                case 1107:
+                case InviteErrorCode.Mutual:
                     return KEY_MUTUAL;
                 // Any code not listed here maps to KEY_NOT_FOUND.
                 default:
