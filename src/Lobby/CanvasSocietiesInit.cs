@@ -1562,7 +1562,7 @@ namespace Lobby
                 long click = IsCancelIntentValid ? _cancelingClubID : 0;
                 _cancelingClubID = 0;
                 // Error 420102 on a cancel shows its error text and reloads the current list.
-                if (click > 0 && errorCode == 420102)
+                if (click > 0 && errorCode == ClubGroupError.NotFound)
                 {
                     SocietiesErrorText.ShowIfError(errorCode);
                     RequestCurrentList();

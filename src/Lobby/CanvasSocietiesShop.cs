@@ -838,7 +838,7 @@ namespace Lobby
         {
             return SocietiesShopDefine.TabOf(info) == SocietiesShopTab.Race
                 ? SocietiesShopDefine.RaceCoinLackText
-                : MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("8392");
+                : MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString(SocietiesShopDefine.LocKeyCoinLack);
         }
 
         private void OnBuyDone(SocietiesShopBuyInfo info)
@@ -893,14 +893,14 @@ namespace Lobby
 
             // Error 420702 shows the coin-lack text for the matching tab. 420102 shows a message
             // only on the race page. Other codes show nothing here.
-            if (info.e == 420702)
+            if (info.e == SocietiesShopDefine.ErrCoinLack)
             {
                 ShowTipText(racePage ? SocietiesShopDefine.RaceCoinLackText
-                    : MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("8392"));
+                    : MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString(SocietiesShopDefine.LocKeyCoinLack));
                 return;
             }
 
-            if (info.e == 420102 && racePage) ShowTipText(SocietiesShopDefine.RaceLeftClubBuyText);
+            if (info.e == SocietiesShopDefine.ErrNotInClub && racePage) ShowTipText(SocietiesShopDefine.RaceLeftClubBuyText);
         }
 
         private void StartClock()
