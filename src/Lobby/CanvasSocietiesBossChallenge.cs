@@ -459,7 +459,7 @@ namespace Lobby
         private void ApplyStaticTexts()
         {
             // 主標題
-            SetText(SelectText("txt_Title"), SocietiesBossDefine.Msg(MsgPickTitle, "選擇出戰學員"));
+            SetText(SelectText("txt_Title"), SocietiesBossDefine.Msg(MsgPickTitle, TxtPickTitle));
             SetText(_txtRunningHint, SocietiesBossDefine.Msg(MsgRunningHint, TxtRunningHint));
             SetText(SelectText("txt_ChallengeBack"), TxtBack);
             // 選人標題：有 binder 時交給 binder

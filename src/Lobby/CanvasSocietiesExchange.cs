@@ -309,7 +309,7 @@ namespace Lobby
             BindClick("btn_CloseView", CloseView, SoundType.Cancel);
             BindClick("img_NewsTopBanner", CloseView, SoundType.Cancel);
             BindClick("btn_StartExchange", OnClickStartExchange);
-            BindClick("btn_ExchangeHistory", OnClickExchangeHistory);
+            BindClick(NodeBtnExchangeHistory, OnClickExchangeHistory);
             BindClick(NodeBtnSlotUpgrade, OnClickSlotUpgrade);
 
             _btnSlotUpgrade = Utilities.Select(RootTransformCache, transform, NodeBtnSlotUpgrade);
@@ -1068,7 +1068,7 @@ namespace Lobby
             _exOfferSkillIDs.Clear();
             _exHideUnavailable = LoadHideUnavailable();
             if (_exCreateModal != null) _exCreateModal.SetActive(true);
-            if (_exCreateModal != null) SocietiesCloseHintStack.Push(SelectText("txt_ExCreateCloseHint"));
+            if (_exCreateModal != null) SocietiesCloseHintStack.Push(SelectText(NodeExCreateCloseHint));
             RefreshExchangeStep();
         }
 
@@ -1296,7 +1296,7 @@ namespace Lobby
         private void CloseExchangeCreate()
         {
             if (_exCreateModal != null) _exCreateModal.SetActive(false);
-            SocietiesCloseHintStack.Pop(SelectText("txt_ExCreateCloseHint"));
+            SocietiesCloseHintStack.Pop(SelectText(NodeExCreateCloseHint));
             _pickerView.Show(false);
             _confirmView.Show(false);
             _exStep = 1;
@@ -1508,7 +1508,7 @@ namespace Lobby
             SetText(SelectText(NodeCloseHint), TxtCloseHint);
             SetText(SelectText("txt_UpgradeCloseHint"), TxtCloseHint);
             SetText(SelectText("txt_TakeCloseHint"), TxtCloseHint);
-            SetText(SelectText("txt_ExCreateCloseHint"), TxtCloseHint);
+            SetText(SelectText(NodeExCreateCloseHint), TxtCloseHint);
             SetText(SelectText("txt_ExSlotUpgrade"), TxtSlotUpgrade);
             SetText(SelectText("txt_StartExchange"), TxtStartExchangeTitle);
         }

@@ -136,7 +136,7 @@ namespace Lobby
 
             if (localTime.Date == today)
             {
-                return localTime.ToString("HH:mm");
+                return localTime.ToString(LastTimeTodayFormat);
             }
 
             if (localTime.Date == today.AddDays(-1d))
@@ -144,7 +144,7 @@ namespace Lobby
                 return LastTimeYesterdayLabel;
             }
 
-            return localTime.ToString("MM/dd");
+            return localTime.ToString(LastTimeDateFormat);
         }
         
         /// <summary>

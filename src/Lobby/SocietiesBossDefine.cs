@@ -205,7 +205,7 @@ namespace Lobby
             {
                 return title;
             }
-            string separator = LocalizationMGR.IsCjkLocale ? "・" : " · ";
+            string separator = LocalizationMGR.IsCjkLocale ? ResultTitleSeparatorCjk : ResultTitleSeparatorLatin;
             return $"{title}{separator}{difficulty}";
         }
 
