@@ -348,7 +348,7 @@ namespace Lobby
         // 簡述允許高 = 卡片高 - 下緣 - 底距 - 標題區。
         private float SubMaxHeight(int i)
         {
-            return RowHeight(i) - CardBottomEdge - 8f - 90f;
+            return RowHeight(i) - CardBottomEdge - SubBottomPad - 90f;
         }
 
         // 標題與簡述依逐列實測高於卡片內置中擺位。

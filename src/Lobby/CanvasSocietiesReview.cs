@@ -227,7 +227,7 @@ namespace Lobby
 
             // An empty grade shows the _badgeOther image and hides the grade text.
             ApplyTierBadge(string.Empty);
-            SetText(_txtTotal, "-");
+            SetText(_txtTotal, NoDataText);
             SetText(_txtTotalMax, string.Empty);
             SetText(_txtPercent, string.Empty);
             if (_objPercentPill != null) _objPercentPill.SetActive(false);

@@ -102,7 +102,7 @@ namespace Lobby
             // TryApplyStrip has already hidden the fallback root.
             if (TryApplyStrip(info.CharacterID))
             {
-                SetResultIcon(info.ResultType == 1);
+                SetResultIcon(info.ResultType == ResultTypeWin);
                 SetAddPoint(info);
                 ApplySkills(info);
                 return;
@@ -128,7 +128,7 @@ namespace Lobby
             iconScale.x = FlipCharacterIDs.Contains(info.CharacterID) ? -iconScaleAbs : iconScaleAbs;
             iconRect.localScale = iconScale;
 
-            SetResultIcon(info.ResultType == 1);
+            SetResultIcon(info.ResultType == ResultTypeWin);
             SetAddPoint(info);
             ApplySkills(info);
         }

@@ -356,8 +356,8 @@ namespace Lobby
         /// </summary>
         public static long GetOwnedDiamond()
         {
-            long paid = ItemTool.Inst.GetItem("GammaCoin", "1");
-            long free = ItemTool.Inst.GetItem("GammaCoin", "2");
+            long paid = ItemTool.Inst.GetItem("GammaCoin", DiamondTargetIdPaid);
+            long free = ItemTool.Inst.GetItem("GammaCoin", DiamondTargetIdFree);
             long total = paid + free;
             return total >= 0 ? total : 0;
         }
