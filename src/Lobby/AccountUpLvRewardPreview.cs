@@ -158,7 +158,7 @@ namespace Lobby
                 slot.GetComponent<RectTransform>().anchoredPosition = new Vector2(x, -y);
                 // 200 matches neither 201 nor 202, so preview slots show no lock or claimed
                 // overlay.
-                slot.Bind(_validSettings[i], 200);
+                slot.Bind(_validSettings[i], AccountUpLvType.Prize);
             }
 
             // Slots left over from an earlier, longer list are hidden rather than destroyed, so

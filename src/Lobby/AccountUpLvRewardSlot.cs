@@ -66,8 +66,8 @@ namespace Lobby
         public void Bind(PrizeSetting setting, int levelState)
         {
             _setting = setting;
-            _objLock.SetActive(levelState == 201);
-            _objClaimed.SetActive(levelState == 202);
+            _objLock.SetActive(levelState == AccountUpLvType.UnPrize);
+            _objClaimed.SetActive(levelState == AccountUpLvType.ClaimedPrize);
             _imgRarity.sprite = ResolveRaritySprite(setting);
             ApplyIcon(setting);
 

@@ -731,7 +731,7 @@ namespace Lobby
 
             // 200 means reached but unclaimed, 202 claimed, 201 not reached. GetLevelSprite
             // matches the value against AwardID.
-            data.LevelState = 200;
+            data.LevelState = AccountUpLvType.Prize;
             if (sum <= AccountUpLvPrizeInfo.MaxScore)
             {
                 if (!IsPrizesRedeem(lv))
@@ -742,7 +742,7 @@ namespace Lobby
                 else
                 {
                     //已領取
-                    data.LevelState = 202;
+                    data.LevelState = AccountUpLvType.ClaimedPrize;
                 }
 
                 // Only reached prizes, claimed or not, go to the prize control.
@@ -751,7 +751,7 @@ namespace Lobby
             else
             {
                 //什麼都還沒做
-                data.LevelState = 201;
+                data.LevelState = AccountUpLvType.UnPrize;
             }
 
             data.LevelSprite = GetLevelSprite(data.LevelState);
@@ -761,7 +761,7 @@ namespace Lobby
             {
                 // This fixed string is the key GetEnableSystemSprite looks up in Types. Changing
                 // it changes which sprite is found.
-                data.Reward = "獎勵";
+                data.Reward = AccountUpLvEnableSystemType.Prize;
                 data.Title = MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString(prizeInfo.NAME_ID.ToString());
                 data.Tip = MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString(prizeInfo.TIP.ToString());
                 data.RewardSprite = GetEnableSystemSprite(data.Reward);
