@@ -383,17 +383,17 @@ namespace Lobby
         {
             switch (section)
             {
-                case "Battles":
+                case AcademyInfoDefine.SectionBattles:
                     _reply.Records = from.Records ?? new List<AcademyRecord>();
                     break;
-                case "Story":
+                case AcademyInfoDefine.SectionStory:
                     _reply.Story = from.Story;
                     break;
-                case "Bosses":
+                case AcademyInfoDefine.SectionBosses:
                     _reply.DayBoss = from.DayBoss ?? new List<AcademyBossBest>();
                     _reply.WeekBoss = from.WeekBoss ?? new List<AcademyBossBest>();
                     break;
-                case "Collections":
+                case AcademyInfoDefine.SectionCollections:
                     _reply.Collection = from.Collection ?? new List<AcademyCollection>();
                     break;
             }
@@ -490,10 +490,10 @@ namespace Lobby
         {
             switch (section)
             {
-                case "Battles": AddSection(AcademyText.MatchRecord); break;
-                case "Story": AddSection(AcademyText.StoryProgress); break;
-                case "Bosses": AddSection(AcademyText.ClubBoss); break;
-                case "Collections": AddSection(AcademyText.Collection, _sectionTallTemplate); break;
+                case AcademyInfoDefine.SectionBattles: AddSection(AcademyText.MatchRecord); break;
+                case AcademyInfoDefine.SectionStory: AddSection(AcademyText.StoryProgress); break;
+                case AcademyInfoDefine.SectionBosses: AddSection(AcademyText.ClubBoss); break;
+                case AcademyInfoDefine.SectionCollections: AddSection(AcademyText.Collection, _sectionTallTemplate); break;
             }
 
             // A missing entry leaves the enum default, Loading, so an unknown section shows the
@@ -507,10 +507,10 @@ namespace Lobby
 
             switch (section)
             {
-                case "Battles": RenderRecords(reply); break;
-                case "Story": RenderStory(reply.Story); break;
-                case "Bosses": RenderBosses(reply); break;
-                case "Collections": RenderCollections(reply); break;
+                case AcademyInfoDefine.SectionBattles: RenderRecords(reply); break;
+                case AcademyInfoDefine.SectionStory: RenderStory(reply.Story); break;
+                case AcademyInfoDefine.SectionBosses: RenderBosses(reply); break;
+                case AcademyInfoDefine.SectionCollections: RenderCollections(reply); break;
             }
         }
 
@@ -823,7 +823,7 @@ namespace Lobby
                 PlayCompleteFx(row, complete, index);
                 // Only the player's own Title row opens the title picker, and not while it is
                 // coming soon.
-                if (id == "Title" && !soon && reply.IsSelf) BindTitleCollection(row);
+                if (id == AcademyInfoDefine.CollectionTitle && !soon && reply.IsSelf) BindTitleCollection(row);
             }
         }
 
