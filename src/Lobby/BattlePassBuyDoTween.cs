@@ -105,10 +105,10 @@ namespace Lobby
             _sequence = null;
             // Restores the resting layout: left above right, original positions, no tilt or scale,
             // full alpha, and only the left card showing its level award.
-            var parent = _buyGiftLeftMove.parent;
-            var parent1 = _buyGiftRightMove.parent;
-            parent.SetSiblingIndex(1);
-            parent1.SetSiblingIndex(0);
+            var leftParent = _buyGiftLeftMove.parent;
+            var rightParent = _buyGiftRightMove.parent;
+            leftParent.SetSiblingIndex(1);
+            rightParent.SetSiblingIndex(0);
             _buyGiftLeftMove.anchoredPosition  = _vector2Left;
             _buyGiftRightMove.anchoredPosition = _vector2Right;
             ResetPose(_buyGiftLeftMove);
