@@ -938,10 +938,10 @@ namespace Lobby
 			// as the others.
 			if (id > 0)
 				SocietiesWeekPrizeDefine.AppendPrize(awards, id);
-			var row2 = new SocietiesAwardRow();
-			row2.Bind(row.transform);
-			row2.Show(awards);
-			_rowAwards.Add(row2);
+			var awardRow = new SocietiesAwardRow();
+			awardRow.Bind(row.transform);
+			awardRow.Show(awards);
+			_rowAwards.Add(awardRow);
 		}
 
 		/// <summary>
