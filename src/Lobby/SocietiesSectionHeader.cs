@@ -97,15 +97,15 @@ namespace Lobby
                 float labelX = labelRt.localPosition.x + labelRt.rect.xMin;
                 float lineX = _line.localPosition.x + _line.rect.xMin;
                 float lineRightAbs = _line.localPosition.x + _line.rect.xMax;
-                float left2 = labelX + labelWidth + _lineGap;
+                float targetX = labelX + labelWidth + _lineGap;
                 if (lineRightAbs > labelX)
                 {
-                    left2 = Mathf.Min(left2, lineRightAbs);
+                    targetX = Mathf.Min(targetX, lineRightAbs);
                 }
 
                 // Converts the target x from parent space into an offsetMin value by shifting the
                 // current offsetMin by the same distance.
-                left = _line.offsetMin.x + (left2 - lineX);
+                left = _line.offsetMin.x + (targetX - lineX);
             }
 
             // Skips writing offsetMin when it would not change, so a relayout with the same result
