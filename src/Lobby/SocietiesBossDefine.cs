@@ -586,12 +586,12 @@ namespace Lobby
                 return string.Empty;
             }
             int rotation = open.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)open.DayOfWeek;
-            ClubDayBossClass? open0 = ClubDayBossTable.Inst?.FindByRotationDay(rotation, 0);
-            if (open0 == null)
+            ClubDayBossClass? openDayBoss = ClubDayBossTable.Inst?.FindByRotationDay(rotation, 0);
+            if (openDayBoss == null)
             {
                 return string.Empty;
             }
-            MonsterClass? def = MonsterTable.Inst?.FindDataByID(open0.MONSTER_ID);
+            MonsterClass? def = MonsterTable.Inst?.FindDataByID(openDayBoss.MONSTER_ID);
             return def == null || string.IsNullOrEmpty(def.MONSTER_NAME)
                 ? string.Empty
                 : MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString(def.MONSTER_NAME);
