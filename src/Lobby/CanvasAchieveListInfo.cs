@@ -59,9 +59,9 @@ namespace Lobby
         /// <summary>
         /// Indexed by tab number 1..3. Slot 0 is unused, so the size equals TabCount.
         /// </summary>
-        private readonly GameObject[] _tabOnImages = new GameObject[4];
-        private readonly GameObject[] _tabOffImages = new GameObject[4];
-        private readonly GameObject[] _tabRedPoints = new GameObject[4];  // 各頁籤右上角紅點（索引 1..3）；ApplyTabRedPoints 依 HasClaimableInCategory 切換
+        private readonly GameObject[] _tabOnImages = new GameObject[TabCount];
+        private readonly GameObject[] _tabOffImages = new GameObject[TabCount];
+        private readonly GameObject[] _tabRedPoints = new GameObject[TabCount];  // 各頁籤右上角紅點（索引 1..3）；ApplyTabRedPoints 依 HasClaimableInCategory 切換
         private float _tabRowCenterX;
         private float _tabLineSpriteWidth = TabLineSpriteWidthFallback;
 
@@ -311,7 +311,7 @@ namespace Lobby
         private GameObject FindDescendantGO(string targetName)
         {
             Transform _targetTransform = FindFirstDescendantNamed(transform, targetName);
-            return (UnityEngine.Object)_targetTransform != (UnityEngine.Object)null ? _targetTransform.gameObject : null;
+            return _targetTransform != null ? _targetTransform.gameObject : null;
         }
 
         /// <summary>
@@ -438,7 +438,7 @@ namespace Lobby
             _characterId = characterId;
             // A null list keeps the previously loaded items. SetItems, in contrast, clears them on
             // null.
-            if ((object)items != null)
+            if (items != null)
             {
                 _allItems.Clear();
                 _allItems.AddRange(items);
@@ -1052,7 +1052,7 @@ namespace Lobby
         /// </summary>
         private void ApplyTabLine(int activeTab)
         {
-            if ((UnityEngine.Object)_tabLineRt == (UnityEngine.Object)null || activeTab < 1 || activeTab >= TabCount)
+            if (_tabLineRt == null || activeTab < 1 || activeTab >= TabCount)
             {
                 return;
             }

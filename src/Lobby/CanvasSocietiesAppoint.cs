@@ -12,7 +12,7 @@ using Utility.UI;
 namespace Lobby
 {
 /// <summary>
-/// 社團職位安排彈窗。body 為範圍列（勾選 + #3396 底圖），
+/// 社團職位安排彈窗。body 為範圍列（勾選 + 底圖），
 /// 共 3 列：社長（傳位）／副社長／幹部。
 /// 點類型列只維護本地端高亮勾；送出才呼叫 ClientSend.ClubAppoint。
 /// </summary>
@@ -36,7 +36,7 @@ public class CanvasSocietiesAppoint
     /// </summary>
     public static bool IsOpened { get; private set; }
 
-    [Header("勾選列底圖（#3396，同招募設定 Cav_SocietiesManage）")]
+    [Header("勾選列底圖（同招募設定 Cav_SocietiesManage）")]
     [SerializeField] private Sprite _sprRowNormal;
     [SerializeField] private Sprite _sprRowPicked;
 

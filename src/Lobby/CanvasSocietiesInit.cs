@@ -211,7 +211,7 @@ namespace Lobby
         private float _cancelingSentAt;
         private const float CancelIntentValidSeconds = 15f;
 
-        [Header("創建彈窗選取態底圖（#3745）")]
+        [Header("創建彈窗選取態底圖")]
         [SerializeField]
         private Sprite _sprJoinPicked;
         [SerializeField]
@@ -1562,7 +1562,7 @@ namespace Lobby
                 long click = IsCancelIntentValid ? _cancelingClubID : 0;
                 _cancelingClubID = 0;
                 // Error 420102 on a cancel shows its error text and reloads the current list.
-                if (click > 0 && errorCode == 420102)
+                if (click > 0 && errorCode == ClubGroupError.NotFound)
                 {
                     SocietiesErrorText.ShowIfError(errorCode);
                     RequestCurrentList();

@@ -25,8 +25,7 @@ namespace Lobby
         {
             // Goes through Unity's JsonUtility on the JObject's text, so only public fields whose
             // names match the reply keys are filled. A null data throws.
-            ChatRoomListInfo info = JsonUtility.FromJson<ChatRoomListInfo>(data.ToString());
-            return info;
+            return JsonUtility.FromJson<ChatRoomListInfo>(data.ToString());
         }
     }
 
@@ -137,7 +136,7 @@ namespace Lobby
 
             if (localTime.Date == today)
             {
-                return localTime.ToString("HH:mm");
+                return localTime.ToString(LastTimeTodayFormat);
             }
 
             if (localTime.Date == today.AddDays(-1d))
@@ -145,7 +144,7 @@ namespace Lobby
                 return LastTimeYesterdayLabel;
             }
 
-            return localTime.ToString("MM/dd");
+            return localTime.ToString(LastTimeDateFormat);
         }
         
         /// <summary>

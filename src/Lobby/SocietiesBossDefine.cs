@@ -205,7 +205,7 @@ namespace Lobby
             {
                 return title;
             }
-            string separator = LocalizationMGR.IsCjkLocale ? "・" : " · ";
+            string separator = LocalizationMGR.IsCjkLocale ? ResultTitleSeparatorCjk : ResultTitleSeparatorLatin;
             return $"{title}{separator}{difficulty}";
         }
 
@@ -431,9 +431,9 @@ namespace Lobby
             // Only the weekday of each probed day matters. Index 0 is this Monday and index 6 is
             // Sunday, matching the Monday-first indexing in WeekDayText.
             var monday = new DateTime(2026, 1, 5);
-            var flags = new bool[7];
+            var flags = new bool[WeekDayCount];
             bool any = false;
-            for (int i = 0; i < 7; i++)
+            for (int i = 0; i < WeekDayCount; i++)
             {
                 flags[i] = setting.IsWeekBossOpenDay(monday.AddDays(i));
                 if (flags[i])
@@ -586,12 +586,12 @@ namespace Lobby
                 return string.Empty;
             }
             int rotation = open.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)open.DayOfWeek;
-            ClubDayBossClass? open0 = ClubDayBossTable.Inst?.FindByRotationDay(rotation, 0);
-            if (open0 == null)
+            ClubDayBossClass? openDayBoss = ClubDayBossTable.Inst?.FindByRotationDay(rotation, 0);
+            if (openDayBoss == null)
             {
                 return string.Empty;
             }
-            MonsterClass? def = MonsterTable.Inst?.FindDataByID(open0.MONSTER_ID);
+            MonsterClass? def = MonsterTable.Inst?.FindDataByID(openDayBoss.MONSTER_ID);
             return def == null || string.IsNullOrEmpty(def.MONSTER_NAME)
                 ? string.Empty
                 : MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString(def.MONSTER_NAME);
@@ -1104,7 +1104,7 @@ namespace Lobby
             }
             // Ten-thousandths to whole percent, truncated. Example: 3550 gives 35, while
             // PercentText shows the same value as 35.5.
-            return (int)(ranks[0] / 100);
+            return ranks[0] / 100;
         }
 
         public static long PrizeAmount(int prizeID)
