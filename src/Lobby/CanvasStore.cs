@@ -60,13 +60,13 @@ namespace Lobby
         /// <summary>IAP 購買請求的識別鍵。</summary>
         private const string RequestKey = "DefaultShopBuy";
 
-        /// <summary>已上報成功但等後端確認中的商品編號（方案：B1）。</summary>
+        /// <summary>已上報成功但等後端確認中的商品編號。</summary>
         private string _pendingConfirmProductId;
 
-        /// <summary>已上報但尚未收到後端結果的交易（方案：B1）。</summary>
+        /// <summary>已上報但尚未收到後端結果的交易。</summary>
         private string _inflightTransactionId;
 
-        /// <summary>真錢付款是否仍在等原生結果（方案：B1／斷線修復）。</summary>
+        /// <summary>真錢付款是否仍在等原生結果（斷線修復）。</summary>
         private bool _awaitingIapResult;
 
         /// <summary>本次付款發起當下的連線世代；原生結果到達時若不同，代表已重連（斷線修復）。</summary>
@@ -147,7 +147,7 @@ namespace Lobby
                 // stops before sending anything.
                 CloseConfirmBox();
 
-                // 方案：B1 — 已付款尚未拿到結果就斷線：放棄等待，交補單器處理。
+                // 已付款尚未拿到結果就斷線：放棄等待，交補單器處理。
                 AbandonRealMoneyInflight();
 
                 NowPosition position = Singleton<CacheData>.Inst.GetNowPosition();
@@ -313,7 +313,7 @@ namespace Lobby
                     break;
 
                 case StoreType.SendPurchaseProcessingResult:
-                    // 後端通過驗證並已進結帳流程（方案：B1／充值修復）。
+                    // 後端通過驗證並已進結帳流程（充值修復）。
                     // 只在此處確認訂單：訂單一直停在 pending 直到此刻。
                     BlockEvent.Trigger(BlockEventType.HideTransactionBlock);
                     // ConfirmPendingPurchase must run before ClearInflightCheckout, because
@@ -324,7 +324,7 @@ namespace Lobby
                     break;
 
                 case StoreType.SendPurchaseProcessingError:
-                    // 後端處理失敗：放棄等待這筆後端結果（方案：B1）
+                    // 後端處理失敗：放棄等待這筆後端結果
                     BlockEvent.Trigger(BlockEventType.HideTransactionBlock);
                     ClearInflightCheckout();
                     break;
@@ -461,7 +461,7 @@ namespace Lobby
                 {
                     BlockEvent.Trigger(BlockEventType.ShowTransactionBlock);
 
-                    // 方案：B1 — 記下發起代數；若付款期間斷線重連，
+                    // 記下發起代數；若付款期間斷線重連，
                     // OnEventTrigger(IapPurchaseResultEvent) 會攔下成功結果、改走補單。
                     _awaitingIapResult = true;
                     _iapBuyGeneration = _connectionGeneration;
@@ -958,7 +958,7 @@ namespace Lobby
                 }
 
                 // IAP 通過：以收據交後端核銷。記下商品編號，等後端結果
-                // 再由 SendPurchaseProcessingResult 確認訂單（方案：B1／充值修復）。
+                // 再由 SendPurchaseProcessingResult 確認訂單（充值修復）。
                 _pendingConfirmProductId = e.ProductId;
                 _inflightTransactionId = e.TransactionId;
                 _inflightStore = e.Store;
@@ -969,7 +969,7 @@ namespace Lobby
 
             EndTransaction();
 
-            // 付款失敗且仍在同一連線世代：取消後端結帳；送不出去則改釋放商店座位（方案：B1）。
+            // 付款失敗且仍在同一連線世代：取消後端結帳；送不出去則改釋放商店座位。
             if (wasAwaiting && _iapBuyGeneration == _connectionGeneration && Singleton<CacheData>.Inst.InStoreRoom)
             {
                 bool sendOk = Singleton<ClientSend>.Inst.StoreuserCheckout();
@@ -993,7 +993,7 @@ namespace Lobby
             TipEvent.Trigger(TipEventType.Fade, StoreConst.PromptPurchaseFail);
         }
 
-        /// <summary>清除在途真錢交易的追蹤（方案：B1）。</summary>
+        /// <summary>清除在途真錢交易的追蹤。</summary>
         private void ClearInflightCheckout()
         {
             // Removing the id lets a later result for the same transaction be submitted again.
@@ -1008,7 +1008,7 @@ namespace Lobby
         }
 
         /// <summary>
-        /// 付款期間斷線（方案：B1／斷線修復）：放棄等待；已上報的交易交給補單器驗證＋上報。
+        /// 付款期間斷線（斷線修復）：放棄等待；已上報的交易交給補單器驗證＋上報。
         /// </summary>
         private void AbandonRealMoneyInflight()
         {
@@ -1038,7 +1038,7 @@ namespace Lobby
             EndTransaction();
         }
 
-        /// <summary>告訴 IapManager 確認本次購買（後端已處理完成後才呼叫，方案：B1）。</summary>
+        /// <summary>告訴 IapManager 確認本次購買（後端已處理完成後才呼叫）。</summary>
         private void ConfirmPendingPurchase()
         {
             if (string.IsNullOrEmpty(_pendingConfirmProductId))

@@ -12,7 +12,7 @@ using Utility.Singleton;
 
 namespace Utility
 {
-    /// <summary>苹果漏单（#1938）补单测试：查 pending 清单、向 sandbox 取 token 后经 ClientSend.StorePendingCheckout 送出。</summary>
+    /// <summary>苹果漏单补单测试：查 pending 清单、向 sandbox 取 token 后经 ClientSend.StorePendingCheckout 送出。</summary>
     public class QA_PendingOrder : MonoBehaviour, IEventListener<StoreEvent>
     {
         public CanvasGroup canvasGroup;
@@ -20,7 +20,7 @@ namespace Utility
         public Action actionClose;
         public Action actionCloseAll;
 
-        [Header("補單測試參數（#1938 漏單恢復）")]
+        [Header("補單測試參數（漏單恢復）")]
         [SerializeField, Tooltip("第三方平台：apple / apple_sandbox / google")]
         private string _provider = "apple_sandbox";
         [SerializeField, Tooltip("商品代碼（平台 IAP ProductCode）")]
@@ -28,7 +28,7 @@ namespace Utility
         [SerializeField, Tooltip("第三方 token：Apple=收據 Payload / Google=purchaseToken")]
         private string _token = "";
 
-        [Header("Sandbox 未完成交易 API（#1912 note 21877）")]
+        [Header("Sandbox 未完成交易 API")]
         [Tooltip("sandbox 服務 base URL（不含路徑）")]
         [SerializeField] private string _baseUrl = "http://203.0.113.10:9200";
         [Tooltip("測試玩家 ID（查 unfinished 用）")]
