@@ -328,14 +328,14 @@ public class CanvasSocietiesAppoint
             return;
         }
 
+        long targetId = _target.PlayerID;
+
         // 社長列 = 傳位意圖 → 額外確認
         if (newRole == SocietiesRole.Leader
             && !await ConfirmSuccessorAsync())
         {
             return;
         }
-
-        long targetId = _target.PlayerID;
 
         Utility.Singleton.Singleton<Utility.ClientSend>.Inst
             .ClubAppoint(targetId, (int)newRole);
