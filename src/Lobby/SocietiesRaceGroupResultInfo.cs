@@ -32,7 +32,6 @@ namespace Lobby
     [Serializable]
     public class SocietiesRaceGroupResultUnit : SocietiesRaceGroupUnit
     {
-        public int Point;
     }
 
     // 本季前幾輪的簡要成績
