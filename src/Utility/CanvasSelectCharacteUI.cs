@@ -191,7 +191,7 @@ namespace Utility
 			var (owned, used, locked) = CategorizeCharacters();
 
 			// 顯示已擁有角色
-			var sortedList = owned;
+			var sortedList = Lobby.CharacterSorter.Sort(owned, used, locked, (Lobby.CharacterSortType)currentSortIndex, isAscendingOrder).owned;
 
 			// 顯示角色列表
 			DisplayCharacters(sortedList);
