@@ -73,6 +73,7 @@ namespace Utility
             EtherExchangeGoldCell info = transform.GetComponent<EtherExchangeGoldCell>();
             var data = infoListBank.GetListBankData(idx);
             info.Initialize(_loopScrollRect);
+            info.SetData(data);
         }
 
         /// <summary>
