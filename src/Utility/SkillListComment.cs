@@ -17,8 +17,8 @@ namespace Utility
             // A failed reply changes no cache and raises no event.
             if (skillListInfo.e == 0 && string.IsNullOrEmpty(skillListInfo.ErrString))
             {
-                // An absent list becomes empty so the merge and the loop below need no null
-                // checks, and an empty list leaves the cache unchanged.
+                // An absent list becomes empty so the merge and the loop below can walk it, and
+                // an empty list leaves the cache unchanged.
                 skillListInfo.Skills ??= new List<SkillsObj>();
                 // The merge runs before any event fires, so ReloadSkillList listeners read the
                 // updated cache.
@@ -27,6 +27,7 @@ namespace Utility
                 // character 3 is stored under "12-3".
                 foreach (var skillObj in skillListInfo.Skills)
                 {
+                    if (skillObj?.Datas == null) continue;
                     foreach (var skillInfo in skillObj.Datas)
                     {
                         // 寫入統一貨幣快取（key: SkillCurrency）
