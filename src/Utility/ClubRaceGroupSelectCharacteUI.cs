@@ -170,8 +170,8 @@ namespace Utility
                 return;
 
             var (owned, enabled, disabled) = CategorizeCharacters();
-            // Owned characters are shown in the order the table returns them.
-            var sortedList = owned;
+            // Owned characters are shown in the account's saved sort order and direction.
+            var sortedList = Lobby.CharacterSorter.Sort(owned, enabled, disabled, (Lobby.CharacterSortType)currentSortIndex, isAscendingOrder).owned;
 
             DisplayCharacters(sortedList);
             UpdateCharacterInfoList();
