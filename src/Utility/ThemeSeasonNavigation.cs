@@ -116,6 +116,9 @@ namespace Utility
         {
             if (!IsRankSeasonOpen(seasonId, SeasonTime.NowMs())) return false;
             Leave(leave);
+            // The "Open" reply opens the rank-season screen and ends the waiting.
+            WaitingEvent.Trigger(WaitingEventType.StartWaiting, false);
+            ClientSend.Inst.GroupRankPrizeList(seasonId, "Open");
             return true;
         }
 
