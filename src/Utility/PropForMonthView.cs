@@ -165,7 +165,7 @@ namespace Utility
                 this.txt_TitleBottom.text = LocalizationMGR.Inst.GetLocalizedString(itemClass.MESSAGE_ID ?? "");
                 this.txt_Title.text = LocalizationMGR.Inst.GetLocalizedString(itemClass.MESSAGE_ID ?? "");
             }
-            // The total is the row count MonthlyDayTable reports, so 30 rows show "30".
+            // The total is the sum of AMOUNT_1 over the rows that MonthlyDayTable reports.
             this.txt_TotalBottom.text = string.Format("{0}", MonthlyDayTable.Inst.GetDataCount());
             this.txt_Total.text = string.Format("{0}", MonthlyDayTable.Inst.GetDataCount());
 

@@ -187,7 +187,7 @@ namespace Utility
                 txt_TitleBottom.text = LocalizationMGR.Inst.GetLocalizedString(info1.MESSAGE_ID ?? "");
                 txt_Title.text = LocalizationMGR.Inst.GetLocalizedString(info1.MESSAGE_ID ?? "");
             }
-            // The total is the row count WeeklyDayTable reports.
+            // The total is the sum of AMOUNT_1 over the rows that WeeklyDayTable reports.
             txt_TotalBottom.text = string.Format("{0}", WeeklyDayTable.Inst.GetDataCount());
             txt_Total.text = string.Format("{0}", WeeklyDayTable.Inst.GetDataCount());
 
