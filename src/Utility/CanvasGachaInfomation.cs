@@ -219,7 +219,7 @@ namespace Utility
             _txtContent1.GetComponent<Text>().text = MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("381");
             _txtContent2.GetComponent<Text>().text = MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("382");
             _txtContent3.GetComponent<Text>().text = MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("383");
-            _txtContent4.GetComponent<Text>().text = MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("383");
+            _txtContent4.GetComponent<Text>().text = MonoSingleton<LocalizationMGR>.Inst.GetLocalizedString("384");
         }
 
         private void SetText()
