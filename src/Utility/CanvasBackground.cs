@@ -116,8 +116,8 @@ namespace Utility
                     break;
                 case BackgroundEventType.ChangeBackground:
                     // backgroundID is also used as an index into _skeletonDataAssetsTop, so the
-                    // rank case needs at least two entries. Other IDs leave the top Spine
-                    // unchanged.
+                    // rank case needs at least two entries. Other IDs swap the top Spine back to
+                    // their own entry.
                     if(events.BackgroundID == BACKGROUND_ID_RANK)
                     {
                         _scoreBG.StopAnimation();
@@ -128,6 +128,7 @@ namespace Utility
                     {
                         _scoreBG.PlayAnimation();
                         _rankBG.StopAnimation();
+                        PlayBackgroundTop(events.BackgroundID);
                     }
 
                     // The rank band is hidden in both branches.
