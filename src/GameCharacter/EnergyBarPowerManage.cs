@@ -139,14 +139,14 @@ namespace GameCharacter
                 {
                     // A non-empty queue means a sequence is still animating. New segments are then
                     // only appended and get played once the current ones finish.
-                    ResetPower();
-                    
                     if (powerDataInfos != null && powerDataInfos.Count > 0)
                     {
                         CheckePowerLevel(beforePowerLevel, beforePowerPercent, afterPowerLevel, afterPowerPercent);
                     }
                     else if (powerDataInfos == null || powerDataInfos.Count == 0)
                     {
+                        ResetPower();
+
                         if (powerDataInfos == null)
                         {
                             powerDataInfos = new List<PowerDataInfo>();
