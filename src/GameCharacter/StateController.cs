@@ -32,8 +32,9 @@ namespace GameCharacter
 
         public void SetData(List<BuffItems> stateItemInfos = null , List<int> RemoveBuffReleaseID = null)
         {
-            // A null or empty list returns early and leaves the previously shown buffs unchanged.
-            if (stateItemInfos == null || stateItemInfos.Count == 0)
+            // A null list returns early and leaves the previously shown buffs unchanged. An empty
+            // list clears them all below.
+            if (stateItemInfos == null)
             {
                 return;
             }
