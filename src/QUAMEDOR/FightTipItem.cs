@@ -126,8 +126,8 @@ namespace QUAMEDOR
         {
             spine.freeze = false;
             spine.color = _colorShow;
-            spine.AnimationState.SetAnimation(0, animationName, true);
             spine.Initialize(true);
+            spine.AnimationState.SetAnimation(0, animationName, true);
         }
 
         #endregion
