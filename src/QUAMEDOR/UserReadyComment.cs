@@ -33,9 +33,9 @@ namespace QUAMEDOR
                 // types go to the group match.
                 bool MatchingClubRaceGroup = CacheData.Inst.GetCardGameType() == (int)RoomGameType.ClubRaceGroup ;
                 if (MatchingClubRaceGroup)
-                    ClubRaceGroupMatchEvent.Trigger(ClubRaceGroupMatchEventType.OnReady);
+                    ClubRaceGroupMatchEvent.Trigger(ClubRaceGroupMatchEventType.ReadyRejected);
                 else
-                    GroupMatchEvent.Trigger(GroupMatchEventType.OnReady);
+                    GroupMatchEvent.Trigger(GroupMatchEventType.ReadyRejected);
 
                 // For game types 5 and 8 the room is left after the error. ErrorMessage is not
                 // awaited, so QuitRoom fires while the dialog is still open.
