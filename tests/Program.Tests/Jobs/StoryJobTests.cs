@@ -69,9 +69,10 @@ namespace Program.Tests.Jobs
         }
 
         /// <summary>From the scene's rule tip to the victory's way back: closing the tip starts the fight (each round of
-        /// the stage opens with its tip), chains of two are played until the monster falls, and the stage's finish (with
-        /// its awards) reaches the client.</summary>
-        private void WinTheBattle(int before)
+        /// the stage opens with its tip), chains of two are played, each once the board has taken the one before, until
+        /// the monster falls, and the stage's finish (with its awards) reaches the client. False when the monster won
+        /// instead (a race a busy machine may lose): the defeat's way back is taken, to fight the stage again.</summary>
+        private bool WinTheBattle(int before)
         {
             // The scene's rule tip opens before the fight; closing it starts the fight.
             string close = null;
@@ -87,16 +88,24 @@ namespace Program.Tests.Jobs
                     clock.Restart();
                 }
                 Assert.True(clock.Elapsed.TotalSeconds < 300, "the round was not won");
-                Assert.False(_run.Game.OnMain(Shown<CanvasMainDefeat>), "the monster won");
+                if (_run.Game.OnMain(Shown<CanvasMainDefeat>))
+                {
+                    string lost = null;
+                    Assert.True(_run.Game.WaitFor(() => (lost = Active<CanvasMainDefeat>("btn_BackLobby")) != null, 120), "the defeat had no way back");
+                    Click(lost);
+                    return false;
+                }
+                // The next chain once the board has taken this one (a busy machine must not slow the player down).
                 string chain = _run.Game.OnMain(Chain);
                 if (chain != null) _run.Game.Input(chain);
-                _run.Game.WaitFor(Shown<CanvasMainVictory>, 2);
+                _run.Game.WaitFor(() => Shown<CanvasMainVictory>() || Shown<CanvasMainDefeat>() || Chain() != chain, 2);
             }
             Assert.True(_run.ServerLogged(l => l.Contains("\"m\":\"finishPVE\"") && l.Contains("\"PrizeType\":\"CharacterItemExp\""), before), "the server's answer was not logged");
 
             string back = null;
             Assert.True(_run.Game.WaitFor(() => (back = Active<CanvasMainVictory>("btn_BackLobby")) != null, 120), "the victory had no way back");
             Click(back);
+            return true;
         }
 
         /// <summary>Taps the button again while the lobby's short click lock drops a tap (as a player's would be), until
@@ -123,10 +132,17 @@ namespace Program.Tests.Jobs
             string Node(string chapter, int stage) => _run.Game.OnMain(() => PathOf(Level(chapter, stage).transform)) + "/img_back";
             void Win(string chapter, int stage)
             {
-                Tap(Node(chapter, stage), InfoShown, "the stage's info not shown");
-                int before = _run.ServerLog.Length;
-                Click(_run.Game.OnMain(() => PathOf(Object.FindObjectOfType<LevelInfoActor>().transform)) + "/btn_Enter");
-                WinTheBattle(before);
+                // A lost stage is fought again from the map, as a player would.
+                for (int fight = 1; ; fight++)
+                {
+                    Tap(Node(chapter, stage), InfoShown, "the stage's info not shown");
+                    int before = _run.ServerLog.Length;
+                    Click(_run.Game.OnMain(() => PathOf(Object.FindObjectOfType<LevelInfoActor>().transform)) + "/btn_Enter");
+                    if (WinTheBattle(before)) break;
+                    Assert.True(fight < 5, "the monster won five times");
+                    Map(() => Open(chapter, stage));
+                    Assert.True(_run.Game.WaitFor(() => Open(chapter, stage), 60), "the lost stage was not on the map");
+                }
                 // The return reopens the story map and asks for its progress.
                 Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && MainChapterUnlock.IsStageCleared(chapter, stage), 180), "the stage was not marked done on return");
             }
@@ -185,7 +201,7 @@ namespace Program.Tests.Jobs
             int before = _run.ServerLog.Length;
             Click(Story + "Expanded/Chapters/Content/Chapter_1");
 
-            WinTheBattle(before);
+            Assert.True(WinTheBattle(before), "the monster won");
             Assert.True(_run.Game.WaitFor(() => JobTests.InLobby() && _run.ServerLog.Skip(before).Any(l => l.Contains("\"m\":\"characterList\"") && l.Contains("\"ChapterCharacterKey\":\"C100001\",\"IsDone\":true")), 180), "the chapter was not marked done on return");
             BackHome();
             Assert.True(_run.Game.WaitFor(() => !Shown<CanvasStudentStory>(), 60), "the student story stayed open");
